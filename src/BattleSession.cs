@@ -1,0 +1,32 @@
+using System.IO;
+using System.Text.Json;
+using Godot;
+using Lordemex.Framework.Network;
+using Lordemex.Framework.Network.Dto;
+using Lordemex.SharedLogic.Battle.Rules.Models;
+using Lordemex.SharedLogic.Battle.Rules.Models.Budget;
+using Lordemex.SharedLogic.Battle.Rules.Models.Buff;
+using Lordemex.SharedLogic.Network.MessagePack;
+using Lordemex.SharedLogic.Network.Dto.Game;
+using Lordemex.SharedLogic.BattleProcess.Stream;   // ⭐ S1 蓝图 §14.3.3 #2 · BattleSessionSnapshotDto.EventStreams 类型 · D-Stream 入口
+using Client.Presentation;   // ⭐ Wave 9 §0.1.3 字段拆分 · BattleSession 处理 BattleEventResult (PRESENTATION-AUTHORITATIVE 例外)
+
+
+/// <summary>
+/// 战斗会话节点 —— 全局单例，暂停时也保持处理。
+/// </summary>
+public partial class BattleSession : Node
+{
+    /// <summary>
+    /// The setter is private, so only _Ready assigns it, and the most recently readied node wins.
+    /// </summary>
+    public static BattleSession Instance { get; private set; }  // public 让 BattleScene 访问
+
+    public override void _Ready()
+    {
+        Instance = this;
+        // Always keeps this node processing while the scene tree is paused, so stream playback is
+        // not halted by a pause.
+        ProcessMode = ProcessModeEnum.Always;  // ⭐ 防 PoC stream 卡（用户痛点 2026-05-29）
+    }
+}

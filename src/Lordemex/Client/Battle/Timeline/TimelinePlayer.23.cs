@@ -1,0 +1,7 @@
+using Godot;
+
+namespace Lordemex.Client.Battle.Timeline;
+
+public partial class TimelinePlayer : Node
+{
+}
