@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic;
+
+public static class AccountFeaturePermissionKeys
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Diagnostics;
+
+public interface IBattleLogger
+{
+}

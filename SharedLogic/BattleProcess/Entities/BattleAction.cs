@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Entities;
+
+public class BattleAction
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Protocol;
+
+public class ActionBarPredictorBridge
+{
+}

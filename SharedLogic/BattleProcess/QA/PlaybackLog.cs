@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.QA;
+
+public class PlaybackLog
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Scene;
+
+public class ItemSummaryData
+{
+}

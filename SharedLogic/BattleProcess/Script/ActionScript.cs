@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Script;
+
+public class ActionScript
+{
+}

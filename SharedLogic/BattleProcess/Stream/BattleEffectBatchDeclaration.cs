@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.BattleProcess.Stream;
+
+public class BattleEffectBatchDeclaration
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Character.Data;
+
+public class InventoryWalletData
+{
+}

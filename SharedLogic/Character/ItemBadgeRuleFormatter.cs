@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Character;
+
+public static class ItemBadgeRuleFormatter
+{
+}

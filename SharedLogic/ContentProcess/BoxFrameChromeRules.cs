@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.ContentProcess;
+
+public static class BoxFrameChromeRules
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.Contracts;
+
+public enum MovieScriptPlayerState
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.Contracts.Resources;
+
+public class Timeline
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Contracts;
+
+public class LinkContract
+{
+}

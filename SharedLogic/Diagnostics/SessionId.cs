@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Diagnostics;
+
+public static class SessionId
+{
+}

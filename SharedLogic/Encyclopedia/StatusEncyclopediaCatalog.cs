@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Encyclopedia;
+
+public static class StatusEncyclopediaCatalog
+{
+}

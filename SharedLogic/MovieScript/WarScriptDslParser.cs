@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.MovieScript;
+
+public static class WarScriptDslParser
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Network;
+
+public enum ConfigReloadAttemptOutcome
+{
+}

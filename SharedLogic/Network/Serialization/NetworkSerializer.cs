@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Network.Serialization;
+
+public static class NetworkSerializer
+{
+}

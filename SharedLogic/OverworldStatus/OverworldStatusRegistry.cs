@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.OverworldStatus;
+
+public static class OverworldStatusRegistry
+{
+}

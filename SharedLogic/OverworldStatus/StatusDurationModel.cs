@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.OverworldStatus;
+
+public enum StatusDurationModel
+{
+}

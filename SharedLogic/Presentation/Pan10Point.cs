@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Presentation;
+
+public class Pan10Point
+{
+}

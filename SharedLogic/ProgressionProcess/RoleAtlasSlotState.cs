@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.ProgressionProcess;
+
+public class RoleAtlasSlotState
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.QuestProcess;
+
+public class QuestHotspotToken
+{
+}

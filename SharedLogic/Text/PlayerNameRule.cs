@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Text;
+
+public static class PlayerNameRule
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Wardrobe;
+
+public static class OfficialBubbleFrameSelection
+{
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.World;
+
+public static class WorldEnvironmentMath
+{
+}
