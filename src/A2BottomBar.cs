@@ -1,7 +1,6 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using Lordemex.Client.Network.Messages;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.Client.Battle.Visual;
 

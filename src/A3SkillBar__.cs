@@ -1,5 +1,4 @@
 using Godot;
-using Lordemex.Contracts.UI;
 
 using OfficialKit = DORSAREN.UI.OfficialKit;
 

@@ -999,10 +999,10 @@ public partial class AchievementPanel : BasePanel
             // The icon is looked up by id first, then by resolved name, then by the server label,
             // and finally falls back to a generic icon, so the slot is never left without an icon.
             Texture2D? itemIcon = reward.ItemId > 0
-                ? OfficialItemIconLoader.LoadItemIconById(reward.ItemId, false)
+                ? ItemIconLoader.LoadItemIconById(reward.ItemId, false)
                 : null;
-            itemIcon ??= OfficialItemIconLoader.LoadItemIcon(itemName, false)
-                         ?? OfficialItemIconLoader.LoadItemIcon(itemLookupName, false)
+            itemIcon ??= ItemIconLoader.LoadItemIcon(itemName, false)
+                         ?? ItemIconLoader.LoadItemIcon(itemLookupName, false)
                          ?? OfficialKitAssets.GetTexture("res://client/assets/官服原始/ee41f84b132b5d0029e1cde90d0915e67dc914b04b13807f177f2f74b5a29aff.tp@官服原始_client0_UI_14795e93d21ab8200987154f7e2a77aabb47df1e0afe19c0eee0db24548b9185:0x0000027A:1528");
 
             return new ItemCellInfo(

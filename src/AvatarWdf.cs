@@ -53,7 +53,7 @@ public static class AvatarWdf
         {
             // Any exception while loading the fallback icon yields a null result instead of
             // propagating.
-            var itemIcon = OfficialItemIconLoader.LoadItemIcon("信物-" + key, false)?.GetImage();
+            var itemIcon = ItemIconLoader.LoadItemIcon("信物-" + key, false)?.GetImage();
             result = itemIcon != null ? ImageTexture.CreateFromImage(itemIcon) : null;
         }
         catch

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Threading.Tasks;
 using DORSAREN.UI.OfficialKit;
+using Range = Godot.Range;
 
 public abstract partial class BasePanel : Control
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Network;
+using DORSAREN;
 
 /// <summary>
 /// 战斗底幕宿主（适配官版）。

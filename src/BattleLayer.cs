@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.Client.Battle.UI;
+using DORSAREN;
 
 /// <summary>
 /// 战斗层：承载战斗背景宿主与战斗内容。

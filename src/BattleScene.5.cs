@@ -1,14 +1,11 @@
 using Godot;
 using DORSAREN.Autoload;
-using DORSAREN.Client.Play;
 using DORSAREN.Client.Battle.ATB;
 using Lordemex.Client.Battle.Visual;
 using DORSAREN.Client.Services;
 using DORSAREN.Client.Services.Remote;
 using DORSAREN.Network;
 using Lordemex.SharedLogic.BattleProcess.Protocol;
-using Lordemex.SharedLogic.Constants;
-using Lordemex.SharedLogic.Entities;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using System;
 using System.Collections.Generic;

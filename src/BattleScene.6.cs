@@ -1,23 +1,16 @@
 using Godot;
-using LordeMex.Client.Logging;
 using Lordemex.Client.Battle.UI;
 using Lordemex.Contracts;
-using Lordemex.Protocol;
 using Lordemex.SharedLogic.BattleProcess.Scene;
-using Lordemex.SharedLogic.BattleProcess.SceneRuntime.Resolution;
 using Lordemex.SharedLogic.BattleProcess.Entities;
 using Lordemex.SharedLogic.BattleProcess.Stream;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Login;
-using Lordemex.SharedLogic.GameData.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lordemex.Client.UI.Bridge;
 using System.Threading.Tasks;
 using DORSAREN.Client.Services;
 using DORSAREN.Client.Services.Remote;
-using DORSAREN.Client.Diag;
 
 
 public partial class BattleScene : Node2D

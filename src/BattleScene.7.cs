@@ -1,16 +1,10 @@
 using Godot;
 using System.Collections.Generic;
 using Lordemex.SharedLogic.Network.Serialization;
-using Lordemex.Client.Net;
-using Lordemex.Client.Network;
 using Lordemex.SharedLogic.BattleProcess;
-using Lordemex.SharedLogic.BattleProcess.State;
-using Lordemex.SharedLogic.Data.Config;
-using Lordemex.SharedLogic.Data.Model;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.Client.Battle.UI;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.SharedLogic.BattleProcess.Bridge;
 using Lordemex.SharedLogic.BattleProcess.Scene;
 using Lordemex.SharedLogic.BattleProcess.Stream;
 

@@ -5,13 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Lordemex.SharedLogic;
-using Lordemex.SharedLogic.UnitWork;  // ⭐ 夕法：架构师决策 4 单位侧扩：BuildFromWorkExecution 签名切 UnitWorkExecutionResult
-using Lordemex.Core; // BaseEntity 升级 BaseEntityRoot（决策2）
-using Lordemex.SharedLogic.Battle;
-using Lordemex.SharedLogic.Battle.EventStream;       // ⭐ 小法：喂假 BattleEventStream 用（BattleEventStreamFactory）
 using Lordemex.SharedLogic.BattleProcess.Stream;     // ⭐ 紫食方：喂假 BattleEventStream（BattleEventStream/Meta）+ 4 handler（Target/Buff/SkillPerform/DamageAll · PoC 5 步 D-Stream）
 using Lordemex.SharedLogic.Network.Dto.Game;         // ⭐ B-方向：BattleSessionSnapshotDto — SignalR 真事件 Sync 入口
-using SkillJson = Lordemex.SharedLogic.Skill;  // ClientSkillCache JSON 中间类别名
 using System.Threading;   // ⭐ B-方向2026-06-02：驱动循环 Thread / CancellationTokenSource（不阻塞 Godot 主线程）
 using System.Text;        // ⭐ B-方向2026-06-02：StringBuilder（批次 evts O(n²) 修）
 

@@ -1,7 +1,6 @@
 using System;
 using DORSAREN.Client.Battle;
 using Godot;
-using Lordemex.Client.Battle.Entity;
 using Lordemex.SharedLogic.Character.Data;
 
 /// <summary>

@@ -23,7 +23,6 @@ public partial class BattleScene : Node2D
     private BattleUnitEntity _pendingArrowTarget;
 
     private Lordemex.Client.Battle.Visual.BattlePlaybackRouter _eventStreamReplayer;
-    private bool _streamConsuming;
     private bool _consumeKickPending;
     private static BattleScene _activeStreamScene;
     private long _currentCastStartMs;

@@ -1,15 +1,8 @@
 using System.IO;
 using System.Text.Json;
 using Godot;
-using Lordemex.Framework.Network;
-using Lordemex.Framework.Network.Dto;
-using Lordemex.SharedLogic.Battle.Rules.Models;
-using Lordemex.SharedLogic.Battle.Rules.Models.Budget;
-using Lordemex.SharedLogic.Battle.Rules.Models.Buff;
-using Lordemex.SharedLogic.Network.MessagePack;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.BattleProcess.Stream;   // ⭐ S1 蓝图 §14.3.3 #2 · BattleSessionSnapshotDto.EventStreams 类型 · D-Stream 入口
-using Client.Presentation;   // ⭐ Wave 9 §0.1.3 字段拆分 · BattleSession 处理 BattleEventResult (PRESENTATION-AUTHORITATIVE 例外)
 
 
 /// <summary>

@@ -2,10 +2,10 @@ using System;
 using System.Text.Json;
 using System.Collections.Generic;
 using Godot;
-using Lordemex.Client.Avatar;
 using DORSAREN.Autoload;
 using Lordemex.Client.UI;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN.UI.Wardrobe;
 
 /// <summary>
 /// 战斗单位 (client C#).

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.Client.Resource;
 using static Godot.Vector2;
 
 public partial class BattleUnitEntity : Node2D

@@ -1,9 +1,6 @@
 using System;
 using Godot;
-using DORSAREN.Client.Core;
-using DORSAREN.Client.World;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.Client.Resource;
 using DORSAREN.Client.Battle;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using Godot;
 using Lordemex.Client.Battle.Visual;
 using Lordemex.SharedLogic.Battle;
-using Lordemex.SharedLogic.BattleProcess.Visual;
 using System.Collections.Generic;
 
 public partial class BattleUnitEntity : Node2D

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.Client.Battle.Visual;
 using DORSAREN.Net;
+using DORSAREN.UI.Wardrobe;
 
 public partial class BattleUnitModel : Node2D
 {

@@ -9,6 +9,7 @@ using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.Character.Data;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN;
 
 /// <summary>
 /// 三界每日悬赏窗口（window_id=21）。
@@ -628,8 +629,8 @@ public partial class BountyPanel : BasePanel
             ? item.Desc ?? string.Empty
             : hasOfficialEntry && officialEntry != null ? officialEntry.Brief : string.Empty;
 
-        Texture2D? icon = OfficialItemIconLoader.LoadItemIcon(itemName)
-            ?? (rewardItemId > 0 ? OfficialItemIconLoader.LoadItemIconById(rewardItemId) : null)
+        Texture2D? icon = ItemIconLoader.LoadItemIcon(itemName)
+            ?? (rewardItemId > 0 ? ItemIconLoader.LoadItemIconById(rewardItemId) : null)
             ?? (hasOfficialEntry && officialEntry != null
                 ? OfficialItemEncyclopediaSource.LoadIcon(officialEntry.Icon50)
                 : null);

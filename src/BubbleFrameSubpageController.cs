@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Godot;
-using Lordemex.Client.IO;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Wardrobe;
 using DORSAREN.UI.OfficialKit;

@@ -8,6 +8,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Network;
+using DORSAREN.UI.Wardrobe;
+using Environment = System.Environment;
 public partial class CharacterEntity : CharacterBody2D
 {
  async void ApplyOfficialWardrobeAsync(string model, string json, bool bypassRetryBackoff)

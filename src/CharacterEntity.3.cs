@@ -1,8 +1,7 @@
 using Godot;
 using System.Collections.Generic;
-using Lordemex.SharedLogic.Network.Dto.CompleteSolution;
 using DORSAREN.Autoload;
-using DORSAREN.Ui;
+using DORSAREN.UI.Wardrobe;
 
 public partial class CharacterEntity : CharacterBody2D
 {

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using ElmeVo.Utils;
-using DORSAREN.Common.Models;
-using DORSAREN.Common.Models.Protocol;
-using DORSAREN.Common.Service;
 using DORSAREN.Net;
-using DORSAREN.Pathfinding;
 
 public partial class CharacterEntity : Godot.CharacterBody2D
 {

@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
 using Godot;
-using DORSAREN.Core;
-using DORSAREN.Preferences;
-using ZalvaVex.Hula.Wdf;
-using DORSAREN.Platform;
-using Lordemex.Game.Resources;
 using DORSAREN.UI;
 
 public partial class CharacterEntity : CharacterBody2D

@@ -1,12 +1,13 @@
 using DORSAREN.Autoload;
 using Godot;
-using OfficialWardrobeLibrary;
+using static OfficialWardrobeLibrary;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Environment = System.Environment;
 
 public partial class CharacterEntity
 {

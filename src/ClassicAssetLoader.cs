@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 /// <summary>
 /// 经典UI 资产加载器 — 统一走 ResourcePackRegistry（Phase 2 下载 APK 包机制）。

@@ -1,5 +1,4 @@
 using Godot;
-using Mxy.StartPlugin;
 
 /// <summary>素材是 F5 探针: 1x12 像素块 — HP/MP 拉伸矩形</summary>
 public partial class ClassicProgressBar : Control

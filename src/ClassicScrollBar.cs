@@ -1,5 +1,4 @@
 using Godot;
-using Mxy.StartPlugin;
 
 /// <summary>素材是 F5 探针: scrollBar_4.ui (104x16 绿色纵向条)</summary>
 public partial class ClassicScrollBar : Control

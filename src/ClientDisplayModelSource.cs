@@ -1,10 +1,6 @@
-using Lordemex.SharedLogic.Network.Dto.Tool;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Lordemex.SharedLogic.Character.HD;
-using Lordemex.SharedLogic.Character.Http;
-using Lordemex.SharedLogic.Json;
 
 /// <summary>
 /// One resolved action: the body layer, optional weapon layers, and the key that produced them.

@@ -11,6 +11,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
+using FileAccess = System.IO.FileAccess;
+using HttpClient = System.Net.Http.HttpClient;
 
 /// <summary>
 /// 客户端异常自动上报（autoload 名：ClientErrorReporter）。

@@ -547,7 +547,7 @@ public static class AutoBattleMemberProvider
     private static Godot.Texture2D SafeCharAvatar(string model)
     {
         // Any load failure, or an empty model, gives a null avatar instead of an exception.
-        try { return string.IsNullOrEmpty(model) ? null : OfficialItemIconLoader.LoadItemIcon("信物-" + model, false); }
+        try { return string.IsNullOrEmpty(model) ? null : ItemIconLoader.LoadItemIcon("信物-" + model, false); }
         catch { return null; }
     }
 

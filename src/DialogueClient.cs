@@ -5,8 +5,6 @@ using DORSAREN.Autoload;
 using DORSAREN.Net;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Inventory;
-using Lordemex.SharedLogic.Network.Dto.Player;
 
 // DialogueClient · 对话客户端 Autoload
 //

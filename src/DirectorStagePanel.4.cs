@@ -7,9 +7,7 @@ using Lordemex.Client.ContentPlay;
 using Godot;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Enums;
 
-using DirectorF2NetClient = Lordemex.GameClient.DirectorF2NetClient;
 
 /// <summary>
 /// 导演舞台模块子面板：稀有分支覆写、叙事勘合/暗雷奇遇开关、服务端目录同步，

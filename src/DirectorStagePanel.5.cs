@@ -1,12 +1,10 @@
 using DORSAREN.UI.OfficialKit;
 using System.Collections.Generic;
 using System.Linq;
-using DirectorF2NetClient;
-using Giant;
+using static DirectorF2NetClient;
 using Godot;
 using Lordemex.SharedLogic.MovieScript;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using UiKit;
 
 public partial class DirectorStagePanel : BasePanel {
     /// <summary>

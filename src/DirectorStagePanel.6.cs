@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.UIDesign;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class DirectorStagePanel : BasePanel
 {
     // ─── 状态 ───
-    private string _currentLevel3Key = string.Empty;
     /// <summary>
     /// Default benchmark level, tier and lineup selected before the director picks any.
     /// </summary>
@@ -23,10 +21,4 @@ public partial class DirectorStagePanel : BasePanel
     /// letter case share one entry.
     /// </summary>
     private readonly Dictionary<string, bool> _activeOverrides = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>
-    /// Both lists are readonly, so the references never change; only their contents can be
-    /// replaced.
-    /// </summary>
-    private readonly List<DirectorF2NarrativeSceneOptionDto> _narratives = new();
-    private readonly List<DirectorF2NetClient.F2MovieScriptSummaryDto> _movieScripts = new();
 }

@@ -1,7 +1,4 @@
 using Godot;
-using XiYouWug.Client.Net;
-using Game.Client.Contracts;
-using Game.Client.Contracts.Events;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>

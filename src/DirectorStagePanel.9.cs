@@ -3,7 +3,6 @@ using global::Lordemex.Client.ContentPlay;
 using global::Lordemex.SharedLogic.MovieScript;
 using global::Lordemex.SharedLogic.Network.Dto.Dialogue;
 using global::Lordemex.SharedLogic.Network.Dto.Game;
-using global::Lordemex.SharedLogic.Network.Dto.Magic;
 using DORSAREN.Client.Services;
 
 public partial class DirectorStagePanel

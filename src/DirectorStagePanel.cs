@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using DORSAREN.UI.OfficialKit;
-using Lordemex.SharedData.Database.Models;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Http;
-using Lordemex.SharedLogic.Network.Packet.Pve;
-using Lordemex.SharedLogic.Network.Packet.Runtime;
 
 public partial class DirectorStagePanel : BasePanel
 {
@@ -91,9 +87,6 @@ public partial class DirectorStagePanel : BasePanel
     private string _currentLevel3Key = string.Empty;
     private static readonly DirectorF2NetClient.F2MovieScriptSummaryDto[] FallbackMovieScripts = Array.Empty<DirectorF2NetClient.F2MovieScriptSummaryDto>();
 
-    private int _selectedBenchmarkLevel = DirectorLaunchCatalog.DefaultBenchmarkLevelId;
-    private string _selectedBenchmarkTier = DirectorLaunchCatalog.DefaultBenchmarkTierKey;
-    private string _statusMessage = string.Empty;
 
     protected override bool ShowTierBorder => false;
     protected override bool ShowTierBackground => false;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using DORSAREN.Data;
 using DORSAREN.Network; // EncyclopediaTabConfigValidator
+using DORSAREN;
 
 /// <summary>
 /// Tab 数据加载到内存后的表示。

@@ -4,6 +4,7 @@ using System.Linq;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Data;
 using Godot;
+using DORSAREN;
 
 /// <summary>
 /// 百科窗口 — 左侧分类列表 + 右侧物品/技能网格

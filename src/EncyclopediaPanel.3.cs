@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using DORSAREN.Autoload;
 using DORSAREN.Data;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN;
 
 public partial class EncyclopediaPanel : BasePanel
 {

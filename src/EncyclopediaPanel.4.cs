@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Net;
+using DORSAREN;
 
 // ============================================================================
 //  图鉴面板

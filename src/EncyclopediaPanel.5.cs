@@ -12,6 +12,7 @@ using DORSAREN.UI.OfficialKit;
 using System.Threading;
 using Lordemex.SharedLogic.Encyclopedia;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN;
 
 public partial class EncyclopediaPanel : BasePanel
 {

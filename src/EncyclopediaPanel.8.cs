@@ -1,7 +1,3 @@
-using DORSAREN.Client.Modules.Character;
-using DORSAREN.Client.Ui.Theme;
-using DORSAREN.Client.UI;
-using DORSAREN.Client.Ui.Decoration;
 using DORSAREN.Net;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using System;
@@ -9,9 +5,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Client.Services;
-using DORSAREN.Client.Modules.Pet;
 using Lordemex.SharedLogic.Encyclopedia;
 using Godot;
+using DORSAREN;
 
 public partial class EncyclopediaPanel : BasePanel
 {

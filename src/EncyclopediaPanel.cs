@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.Data;
 using DORSAREN.Net;
-using DORSAREN.Network.Protocol;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 
@@ -136,9 +135,7 @@ public partial class EncyclopediaPanel : BasePanel
     private OfficialRichText _statusHeaderTitle;
     private OfficialRichText _statusHeaderHint;
 
-    /// <summary>预览区状态机：Idle=未查看（提示） / Loading=Loading动画 / Preview=预览</summary>
-    private enum StatusAnimStage { Idle, Loading, Preview }
-    private StatusAnimStage _statusStage = StatusAnimStage.Idle;
+    private StatusAnimStage _statusStage;
 
     /// <summary>Loading 区域标签（带省略号「·」递进收束）</summary>
     private OfficialRichText _statusLoadingLabel;

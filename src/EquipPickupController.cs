@@ -1069,7 +1069,7 @@ public partial class EquipPickupController : CanvasLayer
     private void ShowGhost(string name)
     {
         // 优先显示物品图标；缺图时回退首字母。
-        var tex = OfficialItemIconLoader.LoadItemIcon(name, load: false);
+        var tex = ItemIconLoader.LoadItemIcon(name, useBigIcon: false);
         if (tex != null)
         {
             _ghostTex.Texture = tex;

@@ -7,7 +7,6 @@ using DORSAREN.Autoload;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.SharedLogic.Network.Dto.Config;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class FaBaoManagePanel : DataBoundPanel

@@ -2,6 +2,7 @@ using Godot;
 using System.Collections.Generic;
 using DORSAREN.UI.OfficialKit;   // 2.0 G3.0:ApplyFontToTree 须认出 OfficialRichText/Button/Input
 using DORSAREN.Network;   // ClientConfig —— 默认字体一次性强制迁移读写 version 字段
+using FileAccess = Godot.FileAccess;
 
 /// <summary>
 /// 游戏全局字体注册表(AutoLoad)

@@ -5,6 +5,7 @@ using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN.Social;
 
 public partial class FriendChatPanel : DataBoundPanel
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN.Social;
 
 /// <summary>
 /// FriendListPanel — 好友系统联系人列表面板。

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Godot;
 using Lordemex.SharedLogic.Character;
 using Lordemex.SharedLogic.Character.Data;
+using FileAccess = Godot.FileAccess;
 
 public partial class GameManager : Node
 {

@@ -9,6 +9,8 @@ using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN.Frontend.RevealSequence;
+using DORSAREN.UI;
 
 /// <summary>
 /// GameplayLiveClient 专用手写桥接点。

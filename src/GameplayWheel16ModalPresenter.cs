@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Lordemex.SharedLogic.Contracts.Inventory;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN.Frontend.RevealSequence;
 
 public sealed class GameplayWheel16ModalPresenter
 {
@@ -776,7 +776,7 @@ public sealed class GameplayWheel16ModalPresenter
     {
         var (themeSearchKeyword, themeDisplayLabel) = MysteryVisualCycle[mysteryOrdinal % MysteryVisualCycle.Length];
         
-        var icon = OfficialItemIconLoader.LoadItemIcon(themeSearchKeyword, false) ?? OfficialKitAssets.GetTexture("res://client/assets/官服原始/69cff0cadb8aa290102668976d7304a7454739caf996a70cf87677bdef6f4b62.sp@官服原始_20261027_69:0x0000139B:3904");
+        var icon = ItemIconLoader.LoadItemIcon(themeSearchKeyword, false) ?? OfficialKitAssets.GetTexture("res://client/assets/官服原始/69cff0cadb8aa290102668976d7304a7454739caf996a70cf87677bdef6f4b62.sp@官服原始_20261027_69:0x0000139B:3904");
         var cellInfo = new ItemCellInfo(
             true, themeSearchKeyword, "【后台浮动奖池】每轮转盘开启时由服务端在珍稀秘宝池中动态随机填充，指针定格此格时方揭晓真容。",
             "神秘", "", "", "", 0, slotIndex, false, 0, false, ItemInstanceTooltip.Source.Template,
@@ -841,12 +841,12 @@ public sealed class GameplayWheel16ModalPresenter
                 if (!string.IsNullOrEmpty(itemData.Name))
                 {
                     itemName = itemData.Name;
-                    icon = OfficialItemIconLoader.LoadItemIcon(itemName, false);
+                    icon = ItemIconLoader.LoadItemIcon(itemName, false);
                 }
             }
             if (icon == null)
             {
-                icon = OfficialItemIconLoader.LoadItemIconById(id, false);
+                icon = ItemIconLoader.LoadItemIconById(id, false);
             }
         }
 
@@ -854,7 +854,7 @@ public sealed class GameplayWheel16ModalPresenter
         {
             string safeWdfName = MapLabelToVerifiedWdfIconName(label);
             itemName = safeWdfName;
-            icon = OfficialItemIconLoader.LoadItemIcon(safeWdfName, false);
+            icon = ItemIconLoader.LoadItemIcon(safeWdfName, false);
         }
 
         if (icon == null)

@@ -1,4 +1,3 @@
-using Client.Scripts.Ui.Hud;
 using Godot;
 
 /// <summary>

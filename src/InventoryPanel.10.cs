@@ -2,9 +2,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
-using DORSAREN.Systems.UI;
 
-public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
+public partial class InventoryPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelView<InventoryViewModel>
 {
 	private async Task OnMountSlotRightClick()
 	{

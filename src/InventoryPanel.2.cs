@@ -10,9 +10,7 @@ using DORSAREN.Client;
 using DORSAREN.Client.Services;
 using DORSAREN.Autoload;
 using DORSAREN;
-using Lordemex.SharedLogic.Character.Attributes;
 using Lordemex.SharedLogic.Character.Data;
-using static DORSAREN.UI.Components.MainMenuPanel;
 
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {

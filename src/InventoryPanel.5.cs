@@ -335,7 +335,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         if (orn > 0)
         {
             var meta = MountNetClient.TryGetOrnament(orn);
-            Texture2D? icon = meta != null ? OfficialItemIconLoader.LoadItemIcon(meta.Name) : OfficialItemIconLoader.LoadItemIconById(orn);
+            Texture2D? icon = meta != null ? ItemIconLoader.LoadItemIcon(meta.Name) : ItemIconLoader.LoadItemIconById(orn);
             _mountOrnamentIcon.Texture = icon;
             _mountOrnamentIcon.Visible = icon != null;
             if (_mountOrnamentWatermark != null) _mountOrnamentWatermark.Visible = icon == null;
@@ -363,7 +363,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             if (_mountRiderIconTex != null)
             {
                 string stoneName = _mountRiderStoneItemId == 13044 ? "玄灵珠·回春" : "玄灵珠·破军";
-                _mountRiderIconTex.Texture = OfficialItemIconLoader.LoadItemIcon(stoneName) ?? OfficialItemIconLoader.LoadItemIconById(_mountRiderStoneItemId);
+                _mountRiderIconTex.Texture = ItemIconLoader.LoadItemIcon(stoneName) ?? ItemIconLoader.LoadItemIconById(_mountRiderStoneItemId);
             }
             if (_mountRiderOpBtn != null) { _mountRiderOpBtn.CaptionText = "取 下"; _mountRiderOpBtn.IsDisabled = _mountActionInFlight; }
         }

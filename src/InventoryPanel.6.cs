@@ -10,12 +10,6 @@ using DORSAREN.Net;
 /// <summary>Inventory panel with bag grid and mount actions.</summary>
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {
-    private int _currentTab;
-    private int _mountSelectedIdx;
-    private bool _mountActionInFlight;
-    private List<Lordemex.SharedLogic.Network.Dto.Game.MountInfoDto> _mountList = null!;
-    private static readonly Dictionary<int, OfficialWardrobeLibrary> _xiangruiLibCache = new();
-    private static readonly Dictionary<string, XiangruiCachedInfo> _xiangruiInfoCache = new();
 
     private async Task OnUnequipSelectedOrnamentAsync(Lordemex.SharedLogic.Network.Dto.Game.MountInfoDto selected)
     {
@@ -250,7 +244,6 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         }
     }
 
-    private record XiangruiCachedInfo(string MountId, string DisplayName, bool Flying, ImageTexture? Image);
 
     private static XiangruiCachedInfo ResolveXiangruiInfo(string modelName, string mountId, Action<ImageTexture>? onReady = null)
     {

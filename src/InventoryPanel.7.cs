@@ -1,6 +1,4 @@
 using System;
-using DORSAREN.Config.UI;
-using DORSAREN.UI.BackendPage;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 
@@ -23,10 +21,6 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     private bool _hasPetTabSnapshot;
     private long _lastPetRefreshCharId;
     private PetModelPreview _petModelPreview;
-    /// <summary>
-    /// Holds exactly two pet equipment slots, so any index used on it must be 0 or 1.
-    /// </summary>
-    private readonly OfficialItemSlot[] _petEquipSlots = new OfficialItemSlot[2];
 
     // ─── 官方背包：底部独立格子 ───
     private OfficialItemSlot[] _itemCells = Array.Empty<OfficialItemSlot>();
@@ -85,21 +79,14 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     private int _mountRiderStoneItemId;
     private int _mountSelectedIdx;
     private long _mountLastCharId;
-    /// <summary>
-    /// Null until a mount preview signature is first set, unlike the empty-string avatar signature.
-    /// </summary>
-    private string _mountPreviewSig;
     private bool _mountFetchInFlight;
     private bool _mountActionInFlight;
     /// <summary>
     /// Starts false, so the mount page events are not bound until this is set.
     /// </summary>
     private bool _mountEventsBound;
-    private string _mountXiangruiTipTitle;
-    private string _mountXiangruiTipBody;
 
     // ─── 背包底栏状态（对齐 SY_BagWnd.lua 的“柜子格 / 宠物格”）───
-    private int _currentBag; // 当前背包格：UiAssetRoutes.BackpackStorageItemBag 或 UiAssetRoutes.BackpackStorageItemPrimary
     /// <summary>
     /// Negative means no slot is selected; only indices zero or above point at a real slot.
     /// </summary>
@@ -113,21 +100,5 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     public override string CloseSfx => "";
 
     // ─── 官方模式属性 ───
-    public bool IsOfficialHorizontalMode => true;
-    /// <summary>
-    /// IsOfficialHorizontalMode is always true, so this always yields the official backpack width
-    /// and height from UiLayoutContract.
-    /// </summary>
-    public Vector2 OfficialBounds => IsOfficialHorizontalMode
-        ? new Vector2(UiLayoutContract.BackpackOfficialPanelWidth,
-            UiLayoutContract.BackpackOfficialPanelHeight)
-        : new Vector2(UiLayoutContract.BagWidth, UiLayoutContract.BagHeight);
-    /// <summary>
-    /// Follows IsOfficialHorizontalMode, so the official view path is always the one taken.
-    /// </summary>
-    private bool UsesOfficialView =>
-        IsOfficialHorizontalMode;
 
-    // ─── Tab 内容区 ───
-    private Control[] _tabContents;
 }

@@ -4,12 +4,12 @@ using System.Text.Json;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using FileAccess = Godot.FileAccess;
 
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel> {
     private record ItemData(string Icon, string Name, string Desc, string StackText, string LevelText, bool Filled, bool Disabled = false, string TypeText = null, string QualityText = null, bool IsQuestItem = false);
 
     private int _currentBag = 1;        // 背包1~4
-    private int _selectedBagSlot = -1;
     private Control[] _tabContents = new Control[3];
     /// <summary>
     /// Parts 10 to 13 match the same parts in HorizontalWornBindings.
@@ -29,7 +29,6 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
 
     public InventoryPanel() { }
 
-    private string _officialAvatarSignature = "";
     private readonly List<Control> _officialWornOverlays = new();
     private readonly List<Control> _officialPetEquipOverlays = new();
 
@@ -96,6 +95,4 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     /// </summary>
     private static readonly int[] PET_SLOT_SIL_PART = [3, 6, 4, 11];
 
-    /// <summary>灵石弹窗目标选项。</summary>
-    private sealed partial record LingShiTargetOption(string Label, string EquipSource, int EquipPage, int EquipSlot, int EquippedSlotKey, long TargetUid, int? TargetItemId);
 }

@@ -1,11 +1,8 @@
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.Primitives;
-using DORSAREN.UI.Viewmodels;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
-using Lordemex.SharedLogic.Network.Table;
 
 /// <summary>
 /// 背包面板。
@@ -18,9 +15,22 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     /// included.
     /// </summary>
     private sealed record XiangruiCachedInfo(string MountId, string Name, bool Flying, ImageTexture Icon);
-    /// <summary>
-    /// Value record for one target choice; TargetItemId is nullable, so an option can exist with no
-    /// item id.
-    /// </summary>
-    private sealed record LingShiTargetOption(string Label, string EquipSource, int EquipPage, int EquipSlot, int EquippedSlotKey, long TargetUid, int? TargetItemId);
+
+    /// <summary>背包格、钱袋、队长装备（含换队长）任一切片变化都重绘。</summary>
+    protected override StoreField[] DependsOn => new[]
+    {
+        StoreField.Inventory, StoreField.Wallet, StoreField.Characters, StoreField.PartyOrder,
+    };
+
+    /// <summary>按 BuildOfficial 的刷新顺序重绘：先定当前背包页，再填格子。</summary>
+    protected override void Refresh()
+    {
+        if (_officialHost == null) return;
+        RefreshOfficialBagSelection();
+        RefreshOfficialEquipment();
+        RefreshWallet();
+        PopulateItemGrid();
+        RefreshOfficialPetList();
+        RefreshOfficialMountSubpage(false);
+    }
 }

@@ -695,8 +695,8 @@ public static class ItemCellRenderer
             // pixel left and 2 pixels down without shrinking it.
             bool small = cellW < 50f || cellH < 50f;
             Texture2D iconTex = d.IconOverride
-                ?? OfficialItemIconLoader.LoadItemIcon(d.Name, false)
-                ?? (d.ItemId > 0 ? OfficialItemIconLoader.LoadItemIconById(d.ItemId, false) : null);
+                ?? ItemIconLoader.LoadItemIcon(d.Name, false)
+                ?? (d.ItemId > 0 ? ItemIconLoader.LoadItemIconById(d.ItemId, false) : null);
 
             if (iconTex is not null)
             {

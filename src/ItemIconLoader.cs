@@ -346,24 +346,37 @@ public partial class ItemIconLoader : Node
     }
 
 
-    // ─────────────────────────── 实例接口 ───────────────────────────
+    // ─────────────────────────── 静态接口 ───────────────────────────
 
-    internal Texture2D LoadItemIcon(string itemName)
+    internal static Texture2D LoadItemIcon(string itemName, bool useBigIcon = false)
     {
-        return LoadItemIconCore(itemName);
+        return useBigIcon ? LoadItemIconLargeCore(itemName) : LoadItemIconCore(itemName);
     }
 
-    internal Texture2D LoadItemIconById(int itemId)
+    internal static Texture2D LoadItemIconById(int itemId, bool large = false)
     {
 
-        return LoadItemIconByIdCore(itemId, false);
+        return LoadItemIconByIdCore(itemId, large);
     }
 
-    internal Texture2D LoadItemIconLarge(string itemName)
+    internal static Texture2D LoadItemIconLarge(string itemName)
     {
 
         return LoadItemIconLargeCore(itemName);
     }
+
+    /// <summary>有 itemId 时先按 id 取，取不到再按物品名取。</summary>
+    internal static Texture2D LoadItemIconByRef(int itemId, string itemName, bool preferLarge)
+    {
+        var tex = itemId > 0 ? LoadItemIconByIdCore(itemId, preferLarge) : null;
+        return tex ?? (preferLarge ? LoadItemIconLargeCore(itemName) : LoadItemIconCore(itemName));
+    }
+
+    /// <summary>按「道具/…」键读道具图标资源包的原始字节。</summary>
+    internal static byte[] ReadItemPackBytes(string key)
+        => string.IsNullOrEmpty(key) ? null : ResourcePackRegistry.Get("道具图标", key);
+
+    // ─────────────────────────── 实例接口 ───────────────────────────
 
     /// <summary>按 WDF hash 取首帧。</summary>
     internal Texture2D LoadIconByHash(string wdfFile, uint hash)

@@ -46,7 +46,7 @@ public static class ItemTooltipFactory
         return new TooltipContent
         {
             Title = name,
-            Icon = OfficialItemIconLoader.LoadItemIconLarge(key),
+            Icon = ItemIconLoader.LoadItemIconLarge(key),
             Body = desc,
             Footer = footer,
             Quality = quality,

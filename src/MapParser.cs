@@ -1,15 +1,7 @@
 using Godot;
-using DORSAREN.ClientNetworking;
 using DORSAREN.Net;
-using DORSAREN.Constants;
-using DORSAREN.Dto.IO;
-using DORSAREN.IO;
-using DORSAREN.View.Components;
-using DORSAREN.Constants.Geometry;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Services;
 using Lordemex.SharedLogic.World;
-using MinimapMod;
 
 using System;
 using System.Collections.Generic;

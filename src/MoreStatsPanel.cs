@@ -98,7 +98,7 @@ public partial class MoreStatsPanel : DataBoundPanel
     }
 
     private void FormatStatRow(Control rowRoot, IReadOnlyDictionary<string, Control> parts,
-        DORSAREN.UI.OfficialKit.OfficialListItem _)
+        OfficialListItem _)
     {
         // Rows take the width of the attack scroll panel, and fall back to 306 when the shell or
         // field is absent.

@@ -326,7 +326,7 @@ public partial class MountDetailPanel : DataBoundPanel
         // With known ornament metadata, the item icon is looked up by name and the preview
         // thumbnail is used as a fallback; unknown ids use the thumbnail directly.
         Texture2D icon = orn != null
-            ? (OfficialItemIconLoader.LoadItemIcon(orn.Name) ?? MountNetClient.LoadMountPreviewIcon(m.ShapeId, orn.OrnamentId))
+            ? (ItemIconLoader.LoadItemIcon(orn.Name) ?? MountNetClient.LoadMountPreviewIcon(m.ShapeId, orn.OrnamentId))
             : MountNetClient.LoadMountPreviewIcon(m.ShapeId, m.OrnamentItemId);
         ItemCellRenderer.PaintOfficialSlot(_ornamentSlot, new ItemCellInfo(
             true, orn?.Name ?? $"坐骑装饰#{m.OrnamentItemId.Value}", "",

@@ -7,7 +7,6 @@ using DORSAREN.Autoload;
 using DORSAREN.Data;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.Window;
 using SND = Lordemex.SharedLogic.Network.Dto;
 
 /// <summary>

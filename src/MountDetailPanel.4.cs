@@ -15,7 +15,7 @@ public partial class MountDetailPanel : DataBoundPanel
         // The dialog is built once and reused. It is rebuilt only if the node was freed.
         if (_trainDialog != null && GodotObject.IsInstanceValid(_trainDialog)) return;
 
-        _trainDialog = CreatePetStandardDialog("MountTrainDialog", "坐骑驯养", 460, 244, addToSystemsLayer: true, isSubDialog: true);
+        _trainDialog = CreatePetStandardDialog("MountTrainDialog", "坐骑驯养", 460, 244);
 
         CreateNineSlice(_trainDialog, "TrainInfoBox", 16, 40, 428, 66,
             "res://client/assets/官服原始/4a941ad75ab3a9e6cbfa0a3aa2154bd91a95e8dc2554b20c910fddf1a9e4e9e7.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x0000000D:3248",
@@ -216,7 +216,7 @@ public partial class MountDetailPanel : DataBoundPanel
     {
         if (_mainPropDialog != null && GodotObject.IsInstanceValid(_mainPropDialog)) return;
 
-        _mainPropDialog = CreatePetStandardDialog("MountMainPropDialog", "更换主属性", 320, 320, addToSystemsLayer: true, isSubDialog: true);
+        _mainPropDialog = CreatePetStandardDialog("MountMainPropDialog", "更换主属性", 320, 320);
 
         _mpCurrentRt = CreateLabel(_mainPropDialog, "MpHeader", 16, 40, 288, 24, "当前主属性：-", 16, 0xFFD966, 1, 1);
         CreateNineSlice(_mainPropDialog, "MpLightCard", 20, 70, 280, 188,
@@ -310,7 +310,7 @@ public partial class MountDetailPanel : DataBoundPanel
     {
         if (_realmDialog != null && GodotObject.IsInstanceValid(_realmDialog)) return;
 
-        _realmDialog = CreatePetStandardDialog("MountRealmDialog", "坐骑修炼", 368, 544, addToSystemsLayer: true, isSubDialog: true);
+        _realmDialog = CreatePetStandardDialog("MountRealmDialog", "坐骑修炼", 368, 544);
 
         // 左侧：当前装饰槽 + 境界按钮
         CreateLabel(_realmDialog, "LblCurOrn", 16, 40, 104, 24, "当前装饰", 16, 0xFFD966, 1, 1);
@@ -404,7 +404,7 @@ public partial class MountDetailPanel : DataBoundPanel
         if (_realmOrnSlot != null)
         {
             var icon = meta != null
-                ? (OfficialItemIconLoader.LoadItemIcon(meta.Name, false)
+                ? (ItemIconLoader.LoadItemIcon(meta.Name, false)
                    ?? MountNetClient.LoadMountPreviewIcon(mount.ShapeId, meta.OrnamentId))
                 : null;
             ItemCellRenderer.PaintOfficialSlot(_realmOrnSlot, new ItemCellInfo(

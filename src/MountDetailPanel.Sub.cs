@@ -259,7 +259,7 @@ public partial class MountDetailPanel
         _feedDialog.AddChild(feedTabGroup);
         _feedSetTabSelected = setFeedTab;
 
-        _feedHintRt = CreateLabel(_feedDialog, "FeedHintRt", 16, 78, 316, 24, "", fontSize: 16, colorRgb: 0xFFFFFF, isBold: true);
+        _feedHintRt = CreateLabel(_feedDialog, "FeedHintRt", 16, 78, 316, 24, "", fontSize: 16, colorRgb: 0xFFFFFF);
 
         // 喂药格子物品容器 - 经典深色 3248 背景
         CreateNineSlice(_feedDialog, "FeedGridBg", 16, 108, 316, 236, "res://client/assets/官服原始/4a941ad75ab3a9e6cbfa0a3aa2154bd91a95e8dc2554b20c910fddf1a9e4e9e7.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x0000000D:3248", OfficialSkinPresets.DarkInsetPanelPatch, 3);

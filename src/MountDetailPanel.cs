@@ -5,6 +5,17 @@ using DORSAREN.UI.OfficialKit;
 
 public partial class MountDetailPanel : DataBoundPanel
 {
+    /// <summary>
+    /// Which feed or dye dialog to open once a pending load finishes; None means nothing is queued.
+    /// </summary>
+    private enum PendingOpenMode
+    {
+        None,
+        FeedGoodwill,
+        FeedSatiety,
+        Dye,
+    }
+
     public const int WINDOW_ID = 68;
 
     private const float MainW = 406f;

@@ -1,6 +1,5 @@
 using Godot;
 using Lordemex.SharedLogic.MovieScript;
-using Lordemex.SharedLogic.Model;
 using Lordemex.SharedLogic.Wardrobe;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Godot;
 using System.Collections.Generic;
 using Lordemex.SharedLogic.MovieScript;
+using DORSAREN.UI.Wardrobe;
 
 /// <summary>MovieActorNode: 官方组件装配运行时状态机。</summary>
 public partial class MovieActorNode

@@ -7,10 +7,9 @@ using System.Text.Json;
 using System.Threading;
 using DORSAREN.Autoload;
 using Godot;
-using Lordemex.SharedLogic.HuaShengLogic;
 using Lordemex.SharedLogic.MovieScript;
 using static Lordemex.SharedLogic.MovieScript.MovieScriptConstants;
-using DORSAREN.Utils;
+using DORSAREN.UI.Wardrobe;
 
 public partial class MovieActorNode : Node2D
 {

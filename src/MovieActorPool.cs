@@ -10,13 +10,10 @@ using Lordemex.SharedLogic.MovieScript;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
 
-using static DORSAREN.Game.Const.GameConst;
-
 using Godot;
 
 using DORSAREN;
-
-using Environment = DORSAREN.Game.Const.GameConst.Environment;
+using Lordemex.Client.MovieScript;
 
 /// <summary>
 /// 剧本演员池 —— 剧本运行时内存演员集合。

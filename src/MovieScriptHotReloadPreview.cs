@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Godot;
+using Environment = System.Environment;
 
 /// <summary>
 /// 编辑器/开发模式文件监控热重载：

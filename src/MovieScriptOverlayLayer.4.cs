@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using DORSAREN.Core.Display;
 using DORSAREN.UI.OfficialKit;
 
 public partial class MovieScriptOverlayLayer : CanvasLayer

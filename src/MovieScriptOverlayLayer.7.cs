@@ -1,6 +1,5 @@
 using Godot;
 using System;
-using Lordemex.Core;
 
 /// <summary>
 /// 电影剧本层：

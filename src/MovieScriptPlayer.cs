@@ -11,6 +11,7 @@ using Godot;
 using Lordemex.Client.ContentPlay;
 using Lordemex.Client.MovieScript;
 using Lordemex.SharedLogic.MovieScript;
+using DORSAREN.UI.Wardrobe;
 
 /// <summary>
 /// 电影剧场主编排节点。挂到 SceneManager 的<b>同深子树</b>：

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.MovieScript;
+using Lordemex.Client.MovieScript;
 
 /// <summary>
 /// 剧场中层运行期演示助手。用于主游戏入口的中层独立运行期 Smoke 验证：

@@ -8,6 +8,7 @@ using DORSAREN.UI.OfficialKit;
 using Lordemex.Client.ContentPlay;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Quest;
+using Timer = Godot.Timer;
 
 // ───────────────────────────────────────────────────
 // NpcManager — NPC 管理器

@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using System.Collections.Generic;
+using FileAccess = Godot.FileAccess;
 
 /// <summary>NPC 对话立绘加载：优先官服 pack，缺则回退旧 res 路径。</summary>
 public static class NpcPortraitLoader

@@ -1,8 +1,4 @@
 using Godot;
-using GodotSessionDataProvider = Lordemex.Game.Networking.GodotSessionDataProvider;
-using GodotHttpSender = Lordemex.Game.Networking.GodotHttpSender;
-using JsonConfigMapper = Lordemex.Game.Networking.JsonConfigMapper;
-using I18nText = Lordemex.Contracts.Localization.I18n;
 
 // 戳泡泡小游戏的配置项。
 public sealed record OfficialBubbleGameOptions

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Godot;
-using DORSAREN.UI.Theme;
 using DORSAREN.UI.OfficialKit;
 
 /// <summary>

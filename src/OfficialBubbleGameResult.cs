@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using Lordemex.Contracts.Runtime;
 
 /// <summary>
 /// Positional record, so equality and ToString cover all six fields.

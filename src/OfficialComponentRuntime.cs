@@ -15,11 +15,8 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 using System.Collections;
 using System.IO.Compression;
 using Lordemex.Contracts.Network;
-using DORSAREN.Game;
-using DORSAREN.Ui.Item;
-using DORSAREN.Ui.Map;
-using DORSAREN.Ui.Battle;
 using DORSAREN.Network;
+using DORSAREN.UI.Wardrobe;
 
 public static partial class OfficialComponentRuntime
 {

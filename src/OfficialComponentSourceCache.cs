@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using WasReader;
 
 /// <summary>
 /// 官服部件解码源的磁盘缓存。

@@ -5,8 +5,6 @@ using System.Text.Json.Serialization;
 using DORSAREN;
 using DORSAREN.Autoload;
 using Godot;
-using Lordemex.SharedLogic.Core;
-using Lordemex.SharedLogic.Network.Client;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using System;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Env = DORSAREN.Config.Env;
 
 public partial class OfficialMallPanel : DataBoundPanel
 {

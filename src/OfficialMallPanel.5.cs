@@ -10,7 +10,6 @@ using DORSAREN.UI;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using static Lordemex.SharedLogic.Contracts.LinkContract;
 
 public partial class OfficialMallPanel : DataBoundPanel
 {

@@ -11,7 +11,6 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 /// </summary>
 public partial class OfficialMallPanel : DataBoundPanel
 {
-    private OfficialPanelShell _shell;
 
     public override void OnOpened()
     {

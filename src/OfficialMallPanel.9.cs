@@ -6,11 +6,11 @@ using System.Threading.Tasks;
 using Godot;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using WasReader;
+using static WasReader;
 
 public partial class OfficialMallPanel : DataBoundPanel
 {
-	private async void RefreshAppearance(CancellationToken token)
+	private async void RefreshAppearanceCore(CancellationToken token)
 	{
 		if (token.IsCancellationRequested || _library == null || _previewArt == null) return;
 		// Each call bumps the version; the staleness checks after every await compare against it,

@@ -8,7 +8,6 @@ using Godot;
 using DORSAREN.Autoload;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Util;
 
 /// <summary>
 /// 官服窗口化改造版商城。

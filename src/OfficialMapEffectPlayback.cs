@@ -1,5 +1,4 @@
 using Godot;
-using LordemexContracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;

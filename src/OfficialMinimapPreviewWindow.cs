@@ -8,7 +8,6 @@ using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.Client.ContentPlay;
-using Lordemex.Contracts.Protocols.Shared;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 [Godot.ScriptPath("res://client/scripts/ui/window/OfficialMinimapPreviewWindow.cs")]

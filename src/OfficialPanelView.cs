@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using Godot;
 using OfficialUi.Presentation;
+using FileAccess = Godot.FileAccess;
 
 /// <summary>Project adapter around the framework-neutral official prefab view.</summary>
 public sealed class OfficialPanelView : IDisposable {

@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using DORSAREN.Scenes.Main;
-using DORSAREN.Utils;
 using Godot;
 using Godot.Collections;
 using DORSAREN.Net;

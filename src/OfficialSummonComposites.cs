@@ -1,5 +1,4 @@
 using Godot.Collections;
-using DORSAREN.Scenes.Main;
 
 /// 已知的合成形象 ID。
 public static class OfficialSummonComposites

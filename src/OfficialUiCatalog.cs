@@ -3,6 +3,7 @@ using OfficialUi.Presentation;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text.Json;
+using FileAccess = Godot.FileAccess;
 
 public static class OfficialUiCatalog
 {

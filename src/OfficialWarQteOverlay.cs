@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN.wdfp.Game.QTE;
 
 /// <summary>
 /// 官服 UI：战斗 QTE（卸势）全流程覆盖层。

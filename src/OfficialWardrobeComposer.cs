@@ -1,8 +1,6 @@
-using DORSAREN.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MxyContracts;
 
 /// <summary>把官服骨骼、服装、坐骑、光效等显示图层按原始绘制规则组合。</summary>
 public sealed class OfficialWardrobeComposer

@@ -6,6 +6,7 @@ using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Wardrobe;
+using DORSAREN.UI.Wardrobe;
 
 /// <summary>
 /// Renders one ComponentPlayback onto a stage Control, keeping one image node per layer id and one

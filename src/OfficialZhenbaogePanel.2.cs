@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Autoload;
-using DORSAREN.Logic.Bag;
-using DORSAREN.Logic.Items;
 using Godot;
 
 public partial class OfficialZhenbaogePanel : DataBoundPanel

@@ -5,14 +5,12 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using DORSAREN;
 using DORSAREN.Autoload;
-using DORSAREN.Core;
 using DORSAREN.UI;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Net;
 using Godot;
 using Lordemex.SharedLogic.Character.Data;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Rooms;
 using Lordemex.SharedLogic.Network.Dto.Save;
 
 

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using DORSAREN.Core;
-using DORSAREN.GameCore;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.SharedLogic.Enums.Game;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>

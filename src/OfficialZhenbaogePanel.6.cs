@@ -4,13 +4,10 @@ using System.Linq;
 using System.Windows.Input;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.OfficialKit.Components;
 using Godot;
 using Lordemex.SharedLogic.Character.Data;
-using Lordemex.SharedLogic.Keys;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Item;
-using Lordemex.SharedLogic.Network.Dto.User;
 
 /// <summary>珍宝阁官方皮肤面板（市集浏览 / 上架）。</summary>
 /// <remarks>

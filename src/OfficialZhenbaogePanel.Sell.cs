@@ -13,7 +13,6 @@ using DORSAREN.UI.OfficialKit;
 /// </summary>
 public partial class OfficialZhenbaogePanel
 {
-    private int _myListingsSeq;
 
     // ---------------- 输入格式化 ----------------
 

@@ -2,7 +2,6 @@ using DORSAREN;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.SharedLogic.Network.Dto.Emailaction;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
 using System;
@@ -13,6 +12,51 @@ using System.Threading;
 /// <para>购买：装嵌 whole-ui-fc51d625f1d4e360d2f3fabdf8cd4b59（Subpage_）；货币卡、搜索、主 Tab 见主壳</para></summary>
 public partial class OfficialZhenbaogePanel : DataBoundPanel
 {
+    private enum MainTab
+    {
+        Buy,
+        Sale,
+    }
+
+    /// <summary>售卖主签：背包 / 召唤兽。</summary>
+    private enum SellSubTab
+    {
+        Bag,
+        Pet,
+    }
+
+    private enum SortMode
+    {
+        Default,
+        LevelDesc,
+        LevelAsc,
+        PriceAsc,
+        PriceDesc,
+    }
+
+    private enum TreeGroup
+    {
+        Equip,
+        Pet,
+        Props,
+    }
+
+    private enum TreeLeafId
+    {
+        AllItems,
+        EquipAll,
+        EquipWeapon,
+        EquipArmor,
+        EquipAccessory,
+        EquipPet,
+        PetAll,
+        PetNormal,
+        PetSpecial,
+        PropAll,
+        PropConsumable,
+        PropMaterial,
+    }
+
     /// <summary>
     /// Window id assigned to this panel in _Ready before base._Ready() runs.
     /// </summary>

@@ -127,7 +127,7 @@ public partial class OverworldStatusSlot : Control
         // Only the "item:" prefix followed by an integer id, such as "item:42", resolves to an
         // icon. Any other string leaves the slot without a texture.
         if (iconRef.StartsWith("item:") && int.TryParse(iconRef.Substring("item:".Length), out int iconItemId))
-            return OfficialItemIconLoader.LoadItemIconById(iconItemId, false);
+            return ItemIconLoader.LoadItemIconById(iconItemId, false);
         return null;
     }
 }

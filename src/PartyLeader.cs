@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using Lordemex.SharedLogic.Navigation;
 using Lordemex.SharedLogic.Network;
 using DORSAREN.Net;
 using DORSAREN.Autoload;

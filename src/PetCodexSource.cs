@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN;
 
 public static class PetCodexSource
 {

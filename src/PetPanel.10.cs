@@ -3,15 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Lordemex.SharedLogic.Network.Contracts;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Infrastructure.Network;
-using Lordemex.SharedLogic.Infrastructure.Network.Dto.Game;
-using Lordemex.SharedLogic.Infrastructure.Network.Dto.Skill;
-using Lordemex.SharedLogic.Infrastructure.Network.Dto.Pet;
-using Network.Api.Contracts;
 
-public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
+public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelView<PetPanelViewModel>
 {
     private async Task CycleChildJinyiAsync(int step)
     {

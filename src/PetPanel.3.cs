@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.UI.OfficialKit;
+using DORSAREN;
 
 /// <summary>
 /// 召唤兽界面 - 完全对齐元素 451 按钮 + 侧边 Tab。

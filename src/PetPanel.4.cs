@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using DORSAREN.UI.OfficialKit;
-using Lordemex.Client.AppLogic.Features.Game.Queries;
-using Lordemex.Client.AppLogic.Infrastructure;
-using DORSAREN.Scripts.Assets.Core;
-using DORSAREN.Scripts.AppLogic.Infrastructure;
-using Lordemex.Client.AppLogic.Infrastructure.Shell;
-using Lordemex.Client.AppLogic.Infrastructure.Tasks;
 using Lordemex.SharedLogic.Network.Dto.Common;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Monster;
 
 public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
 {

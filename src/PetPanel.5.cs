@@ -6,7 +6,7 @@ using Lordemex.SharedLogic.Network.Dto;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using OfficialKit = DORSAREN.UI.OfficialKit;
 
-public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
+public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelView<PetPanelViewModel>
 {
     private void RefreshOfficialPet(bool rebuildList = false)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using DORSAREN.Client.Infra;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;
 using Godot;
@@ -10,12 +9,6 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
 {
-    private int _selectedIdx = 0;
-    private PetModelPreview _modelPreview;
-    private PetData _currentPet;
-    private OfficialDialog _childJinyiDialog;
-    private List<PetData> _displayPets = new List<PetData>();
-    private List<PetListItemDto> _ownedPets = new List<PetListItemDto>();
 
     private async System.Threading.Tasks.Task ApplyChildJinyiSelectionAsync(int jinyiShapeId)
     {

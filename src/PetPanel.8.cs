@@ -1,17 +1,6 @@
 using Godot;
-using DORSAREN.Api;
-using DORSAREN.Api.Gateways;
-using DORSAREN.Mod;
-using DORSAREN.Mod.Events;
-using DORSAREN.Models.DTOs;
-using DORSAREN.Models.Dtos.Common;
-using DORSAREN.Models.Enums;
-using DORSAREN.Services;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.UI.Components;
-using DORSAREN.UI.Controllers;
-using DORSAREN.UI.Theme;
-using DORSAREN.UI.Viewmodels;
 
 /// <summary>宠物页。</summary>
 public partial class PetPanel : DataBoundPanel, DORSAREN.UI.Components.IPanelView<PetPanelViewModel>

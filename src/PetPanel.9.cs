@@ -1,11 +1,9 @@
 using Godot;
-using DORSAREN.Features;
 using DORSAREN.Network;
-using DORSAREN.Scenes;
-using DORSAREN.Scenes.Adventure;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.Network.Dto;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN;
 
 
 public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
@@ -114,13 +112,6 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
             this.SuperBless = SuperBless;
             this.Spirit = Spirit;
         }
-
-        public string Name { get; init; }
-        public int Level { get; init; }
-        public string Carry { get; init; }
-        public bool Battling { get; init; }
-        public int HpCur { get; init; }
-        public int HpMax { get; init; }
     }
 
     /// <summary>

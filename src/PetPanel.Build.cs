@@ -4,6 +4,7 @@ using System.Linq;
 using DORSAREN.Data;
 using DORSAREN.UI.OfficialKit;
 using Godot;
+using Timer = Godot.Timer;
 
 public partial class PetPanel
 {

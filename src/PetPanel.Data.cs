@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 
-public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel> {
+public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelView<PetPanelViewModel> {
 	/// <summary>
 	/// Immutable snapshot for the pet panel; build changed copies with a "with" expression. Record
 	/// equality compares the list and collection members by reference, so two snapshots holding
 	/// equal but separate skill lists are not equal.
 	/// </summary>
-	public record PetData {
+	public partial record PetData {
 		public string Name { get; init; }
 		public int Level { get; init; }
 		public string Carry { get; init; }

@@ -1,6 +1,5 @@
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Pet;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using DORSAREN.UI.OfficialKit;
 using DORSAREN.Data;
 using JsonNode = System.Text.Json.Nodes.JsonNode;
 using JsonSerializer = System.Text.Json.JsonSerializer;
+using DORSAREN;
 
 /// <summary> 召唤兽资质伴随窗。
 /// </summary>

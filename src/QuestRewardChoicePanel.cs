@@ -885,7 +885,7 @@ public partial class QuestRewardChoicePanel : BasePanel
 
         if (icon == null && opt.ItemId.HasValue && opt.ItemId.Value > 0)
         {
-            icon = OfficialItemIconLoader.LoadItemIconById(opt.ItemId.Value, false);
+            icon = ItemIconLoader.LoadItemIconById(opt.ItemId.Value, false);
         }
 
         string name = opt.Name ?? string.Empty;
@@ -901,7 +901,7 @@ public partial class QuestRewardChoicePanel : BasePanel
 
             if (icon == null)
             {
-                icon = OfficialItemIconLoader.LoadItemIcon(item.Name, useBigIcon: false);
+                icon = ItemIconLoader.LoadItemIcon(item.Name, useBigIcon: false);
             }
         }
 
@@ -930,7 +930,7 @@ public partial class QuestRewardChoicePanel : BasePanel
 
         if (icon == null && !string.IsNullOrWhiteSpace(name))
         {
-            icon = OfficialItemIconLoader.LoadItemIcon(name, false);
+            icon = ItemIconLoader.LoadItemIcon(name, false);
         }
 
         string subtitle = ResolveOptionSubtitle(opt);

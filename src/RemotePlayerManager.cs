@@ -5,6 +5,7 @@ using System.Text.Json;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN.Systems;
 
 /// <summary>
 /// 他图客户端表现层 · 纯跟随（无自主AI）

@@ -1,6 +1,3 @@
-using DORSAREN.Core;
-using DORSAREN.Core.Combat;
-using DORSAREN.DataBridge;
 using DORSAREN.Network;
 using Godot;
 using System;
@@ -9,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.Shared.Network.Interface;
 using System.Linq;
 
 public partial class SceneManager : Node

@@ -10,28 +10,8 @@ using DORSAREN.Client.Services;
 using DORSAREN.Net;
 using DORSAREN.Network;
 using Godot;
-using Lordemex.Client.Core.Input;
-using Lordemex.Client.Core.World;
-using Lordemex.Client.Core.Battle;
-using Lordemex.Client.Core.Behavior;
-using ContentDecoration = Lordemex.Client.Core.Content.Decoration;
-using ContentMap = Lordemex.Client.Core.Content.Map;
-using Lordemex.Client.Core.UI;
-using Lordemex.Client.Core.SceneFlow;
-using Lordemex.Client.Core.Dialog;
 using Lordemex.Client.ContentPlay;
-using Lordemex.Contracts.Invitation;
-using ClientServices = Lordemex.Client.Core.Services;
-using Lordemex.SharedLogic.Client.EventBus;
-using Lordemex.SharedLogic.Common.Constants;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Server;
-using ServerConfigDto = Lordemex.SharedLogic.Network.Dto.Server.ServerConfigDto;
-using Lordemex.SharedLogic.Network.Enums;
-using Lordemex.SharedLogic.Network.Enums.Actions;
-using Lordemex.SharedLogic.Constants;
-using DORSAREN.Models.Role;
-using DORSAREN.Models.Game;
 
 public partial class SceneManager : Node
 {
@@ -62,12 +42,12 @@ public partial class SceneManager : Node
     private CancellationToken battleExitCt;
 
     /// <summary>交付点统一提交继续：先关窗、再代次门控（关窗前的异步步骤可能让代次失效），再提交。返回是否已提交。</summary>
-    private bool ContinueHandedOffUnifiedCommit()
+    private bool ContinueHandedOffUnifiedCommit(DrainedHandoffState handoff)
     {
-        var closeWindows = _pendingDeferredData.closeWindowsOnDeferredCommit;
+        var closeWindows = handoff.Report.SameScene.Switch.closeWindowsOnDeferredCommit;
         // If any drained group asks for it (Item4), windows close even when the deferred data did
         // not request it.
-        foreach (var h in handedOffDrained) if (h.Item4) { closeWindows = true; break; }
+        foreach (var h in handoff.handedOffDrained) if (h.Item4) { closeWindows = true; break; }
         if (closeWindows)
             WindowManager.Instance?.CloseAllWindows();
         // 代次先重判：关窗前的异步步骤可能已让会话代次失效。
@@ -78,28 +58,28 @@ public partial class SceneManager : Node
         var headerOpen = headerNetA != null && headerNetA.IsOpen;
         // 复核前先核节点存活：关窗副作用可能级联离树释放本节点。
         var headerTreeValid = GodotObject.IsInstanceValid(this) && IsInsideTree()
-            && (!handedOffOnlineSwitch || (headerOpen
-                && (handedOffConnGen <= 0L || headerConnGen == handedOffConnGen)
-                && (handedOffEntrySnap.HasToken == false || RuntimeDataStore.IsCurrentSession(handedOffEntrySnap))));
+            && (!handoff.handedOffOnlineSwitch || (headerOpen
+                && (handoff.handedOffConnGen <= 0L || headerConnGen == handoff.handedOffConnGen)
+                && (handoff.handedOffEntrySnap.HasToken == false || RuntimeDataStore.IsCurrentSession(handoff.handedOffEntrySnap))));
         // Drift means the switch went stale while windows were closing. Either another switch
         // started, the scene or owner changed, or, for an online switch, a newer same-generation
         // teleport is pending, live or already applied, or a newer authority move competes for
         // this commit.
         var headerSceneDrift = _isSwitching
-            || CurrentSceneId != handedOffSceneId || CurrentInstanceOwnerId != handedOffInstanceOwnerId
-            || (handedOffOnlineSwitch && handedOffConnGen > 0
-                && (HasNewerSameGenPendingTeleport(handedOffConnGen, handedOffOrderSeq)
-                    || HasLiveSameGenTeleportAfter(handedOffConnGen, handedOffOrderSeq)
-                    || HasConcurrentNewerAuthorityMoveForPendingCommit(handedOffConnGen, handedOffOrderSeq, handedOffSceneId, handedOffInstanceOwnerId)
-                    || AuthorityMoveOrder.IsSupersededByAppliedSameGen(handedOffConnGen, handedOffOrderSeq)));
+            || CurrentSceneId != handoff.handedOffSceneId || CurrentInstanceOwnerId != handoff.handedOffInstanceOwnerId
+            || (handoff.handedOffOnlineSwitch && handoff.handedOffConnGen > 0
+                && (HasNewerSameGenPendingTeleport(handoff.handedOffConnGen, handoff.handedOffOrderSeq)
+                    || HasLiveSameGenTeleportAfter(handoff.handedOffConnGen, handoff.handedOffOrderSeq)
+                    || HasConcurrentNewerAuthorityMoveForPendingCommit(handoff.handedOffConnGen, handoff.handedOffOrderSeq, handoff.handedOffSceneId, handoff.handedOffInstanceOwnerId)
+                    || AuthorityMoveOrder.IsSupersededByAppliedSameGen(handoff.handedOffConnGen, handoff.handedOffOrderSeq)));
         // Any failed check rejects the whole handed-off batch. Waiters are released with false and
         // the shared encounter is dropped instead of being applied.
         if (!headerTreeValid || IsInBattle || _battleTransitioning || headerSceneDrift)
         {
             // 复核失败：本批传送等待者翻 false，共享 encounter 不再随本次提交落地。
-            for (var gi = 0; gi < handedOffDrained.Count; gi++)
+            for (var gi = 0; gi < handoff.handedOffDrained.Count; gi++)
             {
-                var arr = handedOffDrained[gi].Item3;
+                var arr = handoff.handedOffDrained[gi].Item3;
                 if (arr == null) continue;
                 for (var j = 0; j < arr.Count; j++)
                 {
@@ -109,16 +89,16 @@ public partial class SceneManager : Node
                     arr[j].Tcs.TrySetResult(false);
                 }
             }
-            handedOffDrained.Clear();
-            var encT = handedOffEncounter != null;
-            handedOffEncounter = null;
+            handoff.handedOffDrained.Clear();
+            var encT = handoff.handedOffEncounter != null;
+            handoff.handedOffEncounter = null;
             // 同目标免重载传送仍在队列且场景未漂移：由该传送收口，仅清未确认切换标记。
             var coveredBySameTargetNoReload = headerTreeValid && !IsInBattle && !_battleTransitioning && !encT
-                && !_isSwitching && CurrentSceneId == handedOffSceneId && CurrentInstanceOwnerId == handedOffInstanceOwnerId
-                && handedOffOnlineSwitch && handedOffConnGen > 0L
-                && HasQueuedSameTargetNoReloadTeleport(handedOffConnGen, handedOffOrderSeq, handedOffSceneId, handedOffInstanceOwnerId)
-                && !HasNewerSameGenReloadTeleport(handedOffConnGen, handedOffOrderSeq)
-                && !AuthorityMoveOrder.IsSupersededByAppliedSameGen(handedOffConnGen, handedOffOrderSeq);
+                && !_isSwitching && CurrentSceneId == handoff.handedOffSceneId && CurrentInstanceOwnerId == handoff.handedOffInstanceOwnerId
+                && handoff.handedOffOnlineSwitch && handoff.handedOffConnGen > 0L
+                && HasQueuedSameTargetNoReloadTeleport(handoff.handedOffConnGen, handoff.handedOffOrderSeq, handoff.handedOffSceneId, handoff.handedOffInstanceOwnerId)
+                && !HasNewerSameGenReloadTeleport(handoff.handedOffConnGen, handoff.handedOffOrderSeq)
+                && !AuthorityMoveOrder.IsSupersededByAppliedSameGen(handoff.handedOffConnGen, handoff.handedOffOrderSeq);
             // A queued same-target teleport that needs no reload will finish this switch. Clearing
             // only the unconfirmed-switch marker keeps the committed-scene state for that
             // teleport.
@@ -138,39 +118,39 @@ public partial class SceneManager : Node
             if (headerTreeValid && (IsInBattle || _battleTransitioning) && !headerSceneDrift)
             {
                 // 已入战且场景未漂移：记下未确认切换，待战后确认。
-                if (!_initialSceneLoadedAwaitingTeleportConfirm && handedOffOnlineSwitch && handedOffConnGen > 0L)
+                if (!_initialSceneLoadedAwaitingTeleportConfirm && handoff.handedOffOnlineSwitch && handoff.handedOffConnGen > 0L)
                 {
-                    _pendingUnconfirmedSwitchConnGen = handedOffConnGen;
-                    _pendingUnconfirmedSwitchSceneId = handedOffSceneId;
+                    _pendingUnconfirmedSwitchConnGen = handoff.handedOffConnGen;
+                    _pendingUnconfirmedSwitchSceneId = handoff.handedOffSceneId;
                 }
                 return false;
             }
             if (headerTreeValid && !IsInBattle && !_battleTransitioning && headerSceneDrift)
             {
-                GameLog.W($"[SceneManager] SwitchSceneTo 延后提交回调关窗后复核发现更新传送或状态漂移，中止提交并触发重连对位 · scene={handedOffSceneId} curScene={CurrentSceneId} owner={handedOffInstanceOwnerId} curOwner={CurrentInstanceOwnerId} gen={handedOffConnGen} wm={handedOffOrderSeq} switching={_isSwitching}");
+                GameLog.W($"[SceneManager] SwitchSceneTo 延后提交回调关窗后复核发现更新传送或状态漂移，中止提交并触发重连对位 · scene={handoff.handedOffSceneId} curScene={CurrentSceneId} owner={handoff.handedOffInstanceOwnerId} curOwner={CurrentInstanceOwnerId} gen={handoff.handedOffConnGen} wm={handoff.handedOffOrderSeq} switching={_isSwitching}");
                 // 权威状态已与本地装载不一致：同代次连接仍在时强制重连对位。
-                if (handedOffOnlineSwitch && handedOffConnGen > 0 && headerOpen
-                    && headerConnGen == handedOffConnGen)
+                if (handoff.handedOffOnlineSwitch && handoff.handedOffConnGen > 0 && headerOpen
+                    && headerConnGen == handoff.handedOffConnGen)
                 {
                     // The resync is forced only when the same connection generation is still open.
                     // An older generation must never reset a newer session.
-                    headerNetA.ForceReconnectDesyncedSession(handedOffConnGen, "scene_desync_resync");
+                    headerNetA.ForceReconnectDesyncedSession(handoff.handedOffConnGen, "scene_desync_resync");
                 }
             }
             return false;
         }
         // 关窗副作用后代次与场景态仍然有效：记录已应用水位并放行等待者。
-        for (var hi = 0; hi < handedOffDrained.Count; hi++)
+        for (var hi = 0; hi < handoff.handedOffDrained.Count; hi++)
         {
             // Each drained group's own generation and order are recorded before this switch's
             // order, and all of it happens before any waiter is released. A resumed waiter
             // therefore already sees the applied watermark.
-            AuthorityMoveOrder.RecordApplied(handedOffDrained[hi].Item1, handedOffDrained[hi].Item2);
+            AuthorityMoveOrder.RecordApplied(handoff.handedOffDrained[hi].Item1, handoff.handedOffDrained[hi].Item2);
         }
-        AuthorityMoveOrder.RecordApplied(handedOffConnGen, handedOffOrderSeq);
-        for (var gi = 0; gi < handedOffDrained.Count; gi++)
+        AuthorityMoveOrder.RecordApplied(handoff.handedOffConnGen, handoff.handedOffOrderSeq);
+        for (var gi = 0; gi < handoff.handedOffDrained.Count; gi++)
         {
-            var arr = handedOffDrained[gi].Item3;
+            var arr = handoff.handedOffDrained[gi].Item3;
             if (arr == null) continue;
             for (var j = 0; j < arr.Count; j++)
             {
@@ -178,15 +158,15 @@ public partial class SceneManager : Node
                 arr[j].Tcs.TrySetResult(true);
             }
         }
-        handedOffDrained.Clear();
+        handoff.handedOffDrained.Clear();
         // 共享 encounter 仅在非战斗态回放。
-        if (handedOffEncounter != null && !IsInBattle)
+        if (handoff.handedOffEncounter != null && !IsInBattle)
         {
             // The encounter is taken and cleared before it is applied, so a re-entrant call during
             // ApplyMoveReport cannot replay it a second time.
-            var encToApply = handedOffEncounter;
-            handedOffEncounter = null;
-            ApplyEncounterWithAuthorityContext(handedOffConnGen, handedOffOrderSeq,
+            var encToApply = handoff.handedOffEncounter;
+            handoff.handedOffEncounter = null;
+            ApplyEncounterWithAuthorityContext(handoff.handedOffConnGen, handoff.handedOffOrderSeq,
                 () =>
                 {
                     ApplyMoveReport(encToApply, false);
@@ -196,11 +176,11 @@ public partial class SceneManager : Node
     }
 
     /// <summary>交付点放弃提交：等待者翻 false；仍有共享 encounter 且同代次连接在线时强制重连对位。</summary>
-    private void AbortHandedOffUnifiedCommit()
+    private void AbortHandedOffUnifiedCommit(DrainedHandoffState handoff)
     {
-        for (var gi = 0; gi < handedOffDrained.Count; gi++)
+        for (var gi = 0; gi < handoff.handedOffDrained.Count; gi++)
         {
-            var arr = handedOffDrained[gi].Item3;
+            var arr = handoff.handedOffDrained[gi].Item3;
             if (arr == null) continue;
             for (var j = 0; j < arr.Count; j++)
             {
@@ -208,37 +188,37 @@ public partial class SceneManager : Node
                 arr[j].Tcs.TrySetResult(false);
             }
         }
-        handedOffDrained.Clear();
+        handoff.handedOffDrained.Clear();
         // Abort resyncs only if an encounter was still owed and the session is not in battle. With
         // no encounter, releasing the waiters with false is enough.
-        if (handedOffEncounter != null && !IsInBattle && handedOffConnGen > 0L)
+        if (handoff.handedOffEncounter != null && !IsInBattle && handoff.handedOffConnGen > 0L)
         {
             var net = NetworkAutoload.Instance;
-            if (net != null && net.IsOpen && net.ClientConnectionGen == handedOffConnGen)
+            if (net != null && net.IsOpen && net.ClientConnectionGen == handoff.handedOffConnGen)
             {
                 // The encounter is cleared only inside the matching-generation branch. Otherwise
                 // it stays set.
-                handedOffEncounter = null;
+                handoff.handedOffEncounter = null;
                 _sceneFullyCommitted = false;
                 _committedSceneConnGen = 0L;
-                net.ForceReconnectDesyncedSession(handedOffConnGen, "scene_desync_resync");
+                net.ForceReconnectDesyncedSession(handoff.handedOffConnGen, "scene_desync_resync");
             }
         }
     }
 
     /// <summary>丢弃预检 encounter；若确有 encounter 且同代次连接在线，则撤销提交态并强制重连对位。</summary>
-    private bool DropPreflightEncounterAndResync()
+    private bool DropPreflightEncounterAndResync(ReloadSwitchState reload)
     {
         ClearPendingPreflightEncounter();
         // Both the flag and the deferred encounter count as an owed encounter. They are read
         // before being reset.
-        var hadEncounter = hasPreflightEncounter || deferredEnterEncounter != null;
-        hasPreflightEncounter = false;
-        deferredEnterEncounter = null;
-        if (hadEncounter && !IsInBattle && onlineSwitch && switchConnGen > 0L)
+        var hadEncounter = reload.hasPreflightEncounter || reload.Switch.deferredEnterEncounter != null;
+        reload.hasPreflightEncounter = false;
+        reload.Switch.deferredEnterEncounter = null;
+        if (hadEncounter && !IsInBattle && reload.Switch.onlineSwitch && reload.Switch.switchConnGen > 0L)
         {
             var net = NetworkAutoload.Instance;
-            if (net != null && net.IsOpen && net.ClientConnectionGen == switchConnGen)
+            if (net != null && net.IsOpen && net.ClientConnectionGen == reload.Switch.switchConnGen)
             {
                 _pendingUnconfirmedSwitchConnGen = 0L;
                 _pendingUnconfirmedSwitchSceneId = 0;
@@ -246,8 +226,8 @@ public partial class SceneManager : Node
                 _committedSceneConnGen = 0L;
                 // The encounter is marked as delivered so the switch path does not try to apply it
                 // again after the forced resync.
-                switchToEncounterDelivered = true;
-                net.ForceReconnectDesyncedSession(switchConnGen, "scene_desync_resync");
+                reload.Switch.switchToEncounterDelivered = true;
+                net.ForceReconnectDesyncedSession(reload.Switch.switchConnGen, "scene_desync_resync");
                 // true means a resync was started and the caller should stop its commit path.
                 return true;
             }

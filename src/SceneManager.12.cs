@@ -1,11 +1,6 @@
 using Godot;
 using DORSAREN.Autoload;
-using MapRender.Tools;
-using Lordemex.Client.Cameras;
-using Lordemex.Client.Web;
 using Lordemex.SharedLogic.Enums;
-using Lordemex.SharedLogic.Network.Dto.Sys;
-using Stateosidth.Stateproject.Client.Components.Maps;
 using System.Threading;
 using System.Threading.Tasks;
 using System;

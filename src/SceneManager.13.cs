@@ -3,11 +3,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
-using Lordemex.Contracts.Network.Messages.Battle;
 using Lordemex.SharedLogic.Network.Dto;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.Contracts.Network.Messages.Game;
-using Lordemex.Contracts.Network.Messages.System;
 using NetAutoload = DORSAREN.Autoload.NetworkAutoload;
 
 public partial class SceneManager : Node

@@ -1,17 +1,6 @@
-using Lordemex.Client.Rendering;
 using Godot;
-using Lordemex.Client.Data;
-using Lordemex.Client.GameLogic.Map;
-using Lordemex.Client.Maps;
-using Lordemex.Client.Services;
-using Lordemex.Client.Services.Audio;
-using Lordemex.Client.Services.Net;
-using Lordemex.Client.Systems;
-using Lordemex.Client.Tools.Debug;
 using Lordemex.Client.UI;
-using Lordemex.Client.UI.HUD;
 using Lordemex.SharedLogic;
-using Lordemex.SharedLogic.Data.Tables;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Dto.Game;
 

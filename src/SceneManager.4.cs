@@ -10,22 +10,9 @@ using System.Timers;
 using System.Web;
 using System.Xml.Linq;
 using DORSAREN.Net;
-using Lordemex.SharedLogic.Constant;
 using Lordemex.SharedLogic.Network.Dto;
-using Lordemex.SharedLogic.Network.Dto.Chat;
-using Lordemex.SharedLogic.Network.Dto.Combat;
-using Lordemex.SharedLogic.Network.Dto.Concourse;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Goods;
-using Lordemex.SharedLogic.Network.Dto.Mail;
-using Lordemex.SharedLogic.Network.Dto.Store;
-using Lordemex.SharedLogic.Network.Dto.Template;
-using Lordemex.SharedLogic.Protocol.Game;
-using Lordemex.SharedLogic.Protocol.Seria;
-using Lordemex.Net.Clients;
-using Lordemex.Net.Protocol;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
-using Lordemex.SharedLogic.Network.Mapper;
 using System.Text.Json;
 
     public partial class SceneManager : Node

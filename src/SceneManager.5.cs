@@ -5,15 +5,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using DORSAREN.Config;
-using DORSAREN.Models;
 using DORSAREN.Network;
-using DORSAREN.src.SystemsHelper;
 using Lordemex.Client.ContentPlay;
-using Lordemex.SharedLogic.Network.Dto.Battle;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.Interaction;
-using Lordemex.SharedLogic.Network.Protocol;
 
 public partial class SceneManager : Node
 {

@@ -2,7 +2,6 @@ using DORSAREN.Autoload;
 using DORSAREN.Net;
 using Godot;
 using Lordemex.Client.ContentPlay;
-using Lordemex.Client.Picture.Runtime;
 using Lordemex.SharedLogic;
 using Lordemex.SharedLogic.MovieScript;
 using Lordemex.SharedLogic.Network;

@@ -149,7 +149,7 @@ public partial class SceneManager
         }
     }
 
-    private async Task<bool> ExecuteTeleportAsync(
+    private async Task<bool> ExecuteTeleportNowAsync(
         TeleportEventDto dto,
         bool defaultFade,
         long expectedConnGen,

@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using DORSAREN.Systems;
 
 /// <summary>
 /// 场景管理器 - 管理场景切换、角色显示、淡入淡出

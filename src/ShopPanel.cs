@@ -500,7 +500,7 @@ public partial class ShopPanel : BasePanel
             ItemCellRenderer.PaintOfficialSlot(slot, info);
 
             // 图标缺失时在 CellExtras 容器挂一个居中文字占位。
-            if (item != null && OfficialItemIconLoader.LoadItemIcon(item.Name) == null)
+            if (item != null && ItemIconLoader.LoadItemIcon(item.Name) == null)
             {
                 var cellExtras = slot.GetNodeOrNull<Control>("CellExtras");
                 if (cellExtras != null)

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.Screens;
 using Godot;
-using Lordemex.Client.Battle.Combat;
 using Lordemex.Client.Battle.Visual;
 using Lordemex.SharedLogic.Network.Dto.Game;
 

@@ -5,9 +5,7 @@ using System.Linq;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.Client.Network;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Protocol;
 
 public sealed partial class SkillSkinSubpageWidget
 {

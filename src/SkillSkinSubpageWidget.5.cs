@@ -73,7 +73,6 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         "月白", "墨黑", "皎月", "夜阑", "仙玉", "金", "红", "紫", "蓝", "绿", "粉", "青",
     };
 
-    private SubTabMode _activeSubTab = SubTabMode.SkillSkin;
 
     // -------- 模型 / 装备数据 --------
     private readonly List<SetCardUi> _setCards = new();
@@ -90,33 +89,11 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
     private readonly HashSet<string> _learnedSkills = new(StringComparer.Ordinal);
     private readonly Dictionary<string, int> _skillIcons = new(StringComparer.Ordinal);
 
-    private long _characterId;
-    /// <summary>
-    /// Kept apart from the perform-effect ID below so each catalogue records which character it was
-    /// loaded for.
-    /// </summary>
-    private long _loadedSkillSkinCharacterId;
-    private long _loadedPerformCharacterId;
-    private bool _peCatalogLoading;
     private string _selectedSetId = "";
     private string _selectedSkillId = "";
 
-    private int _selectedCastBaseSid;
-    private int _selectedCastSid;
-    private int _castPreviewHue;
-    private int _castPreviewHsIndex;
 
-    private int _selectedAttackBaseSid;
-    private int _selectedAttackSid;
-    private int _attackPreviewHue;
-    private int _attackPreviewHsIndex;
 
-    /// <summary>
-    /// Holds the hue and saturation index of whichever of the cast or attack sub-page is active,
-    /// alongside the per-mode values above.
-    /// </summary>
-    private int CurrentPeHue { get; set; }
-    private int CurrentPeHsIndex { get; set; }
     /// <summary>
     /// Cast and attack effects are keyed by integer sid in separate maps, so the same sid can
     /// appear in both without clashing.
@@ -124,62 +101,22 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
     private readonly Dictionary<int, PerformEffectItemDto> _castBySid = new();
     private readonly Dictionary<int, PerformEffectItemDto> _attackBySid = new();
 
-    private int _requestVersion;
-    private bool _equipBusy;
-    private bool _uiBuilt;
 
     // -------- UI 节点 --------
-    private OfficialNineSlice _headerBg = null!;
-    private OfficialRichText _headerHintLabel = null!;
 
-    private OfficialButton _tabSkillSkinBtn = null!;
-    private OfficialButton _tabCastEffectBtn = null!;
-    private OfficialButton _tabAttackEffectBtn = null!;
 
-    private OfficialNineSlice _previewBg = null!;
-    private ScrollContainer _previewStageClip = null!;
-    private Control _previewStageRoot = null!;
-    private Node2D _previewOrigin = null!;
-    private OfficialRichText _previewTitleLabel = null!;
-    private OfficialRichText _previewSubLabel = null!;
-    private OfficialRichText _emptyHintLabel = null!;
-    private Control _peControlsRoot = null!;
-    private Control _peVariantHost = null!;
-    private OfficialSlider _peHueSlider = null!;
-    private OfficialSlider _peSatSlider = null!;
-    private OfficialRichText _peInfoLabel = null!;
-    private OfficialButton _peResetColorBtn = null!;
-    private OfficialButton _peEquipBtn = null!;
-    private bool _peSyncingSliders;
 
-    private OfficialNineSlice _productBg = null!;
-    private Control _setGridRoot = null!;
-    private OfficialNineSlice _dividerBanner = null!;
-    private ScrollContainer _skillGridScroll = null!;
-    private Control _skillGridContent = null!;
-    private OfficialScrollBar _skillScrollBar = null!;
-    private bool _syncingScroll;
 
-    private Control _peGridRoot = null!;
-    private OfficialNineSlice _peBanner = null!;
-    private OfficialRichText _peBannerLabel = null!;
-    private ScrollContainer _peGridScroll = null!;
-    private Control _peGridContent = null!;
-    private OfficialScrollBar _peScrollBar = null!;
-    private bool _peSyncingScroll;
 
-    private bool _previewPlaying;
     /// <summary>
     /// Starts at 1 rather than 0 so the duration holds a positive value before any preview has
     /// loaded.
     /// </summary>
     private int _previewDurationTicks = 1;
-    private double _previewTickAcc;
     /// <summary>
     /// Starting at -1 keeps the first rendered tick, which is zero or higher, from matching this
     /// value.
     /// </summary>
     private int _lastRenderedTick = -1;
     private string _activeSoundKey = "";
-    private OfficialBattleSound? _activeSound;
 }

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
-using DORSAREN.SkillSkins;
-using DORSAREN.UI.Frames.UIKit;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.Client.ContentPlay;
+using DORSAREN.UI.Hud;
 
 /// <summary>
 /// 状态信息面板：左侧头像 + 右侧状态条（气血/魔法/经验/愤怒）竖排

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.Net;
-using DORSAREN.UI.Utils;
 using DORSAREN.UI.OfficialKit;
 using static TaskRegistry;
 

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using Environment = System.Environment;
 
 public partial class TestEntryPanel : BasePanel
 {

@@ -1,8 +1,3 @@
-using DORSAREN.Data.Dict;
-using DORSAREN.Data.Net;
-using DORSAREN.GameFlow.Battle;
-using DORSAREN.GameFlow.Character;
-using DORSAREN.GameFlow.Package;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.Contracts;

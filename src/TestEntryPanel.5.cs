@@ -1,10 +1,8 @@
 using Godot;
-using Lordemex.Contracts.Dto;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using DORSAREN.UI.OfficialKit;
-using static global::DORSAREN.UI.OfficialKit.OfficialSkinTokens;
 
 /// <summary>
 /// 测试入口面板。

@@ -7,13 +7,11 @@ using DORSAREN.Autoload;
 using DORSAREN.Client.Services;
 using DORSAREN.Data;
 using DORSAREN.Net;
-using DORSAREN.Settings;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.Contracts.Requests.Game;
-using Lordemex.SharedLogic.Models;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using static DORSAREN.Client.Services.ServiceLocator;
+using DORSAREN;
 
 public partial class TestEntryPanel
 {
@@ -359,9 +357,6 @@ public partial class TestEntryPanel
         _ = ServiceLocator.Get<ICharacterService>().SetLifeSkillAsync(acct, name, level);
     }
 
-    private readonly Dictionary<string, OfficialInput> _genEdits = new();
-    private readonly Dictionary<string, DropdownField> _genDrops = new();
-    private readonly Dictionary<string, JsonValueKind> _genKinds = new();
 
     /// <summary>
     /// 通用道具生成器(搜名/id → 选 → 编辑字段 → 发送)。

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.Client;
 using DORSAREN.Client.Services;
-using DORSAREN.Config;
 using DORSAREN.Net;
-using DORSAREN.UI.Items;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 

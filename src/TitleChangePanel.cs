@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using DORSAREN.Autoload;
-using DORSAREN.Autoload.UI;
 using DORSAREN.Net;
 using DORSAREN.UI;
 using DORSAREN.UI.OfficialKit;

@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DORSAREN.Extensions;
 using DORSAREN.UI;
 using DORSAREN.Network;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.OverworldStatus;
 using DORSAREN.Autoload;
-using DORSAREN.GamePanels;
+using DORSAREN.UI.Hud;
 
 public partial class UIManager : Node
 {
@@ -164,7 +163,7 @@ public partial class UIManager : Node
             new BarEntry("气血", COLOR_HP,   hpCur, hpMax > 0 ? hpMax : 1),
             new BarEntry("魔法", COLOR_MP,   mpCur, mpMax > 0 ? mpMax : 1),
             new BarEntry("愤怒", COLOR_RAGE, rageCur, rageMax),
-            new BarEntry("经验", COLOR_EXP,  (int)expCur, expMax > 0 ? (int)expMax : 1, isExp: true)
+            new BarEntry("经验", COLOR_EXP,  (int)expCur, expMax > 0 ? (int)expMax : 1, AsPercent: true)
         };
         var a1 = new StatInfoPanel("人", barsA1, charModel);
         a1.Name = "A1CharacterFrame";
@@ -208,7 +207,7 @@ public partial class UIManager : Node
             {
                 new BarEntry("气血", COLOR_HP, _activePet.CurrentHp, _activePet.MaxHp > 0 ? _activePet.MaxHp : 1),
                 new BarEntry("魔法", COLOR_MP, _activePet.CurrentMp, _activePet.MaxMp > 0 ? _activePet.MaxMp : 1),
-                new BarEntry("经验", COLOR_EXP, (int)_activePet.CurrentExp, _activePet.MaxExp > 0 ? (int)_activePet.MaxExp : 1, isExp: true)
+                new BarEntry("经验", COLOR_EXP, (int)_activePet.CurrentExp, _activePet.MaxExp > 0 ? (int)_activePet.MaxExp : 1, AsPercent: true)
             };
             var petImg = OfficialAvatarLoader.LoadPetAvatar(
                 _activePet.Model,

@@ -7,8 +7,6 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class UIManager : Node
 {
-    // 战斗状态条（planning/round/result 共用一条）
-    private Lordemex.Client.Battle.UI.OfficialBattleStatusBar _officialBattleStatusBar;
 
     /// <summary>界面缩放：选档后设 <c>Root.ContentScaleFactor</c>，并按缩放重算逻辑画布 GAME_W/GAME_H。</summary>
     public void ApplyUiScale(int pct, bool persist = true)

@@ -1,9 +1,8 @@
 using Godot;
 using System.Linq;
 using Lordemex.Contracts;
-using DORSAREN.Client.UI.Panels;
-using DORSAREN.Client.UI.Chat;
 using DORSAREN.Client.Services;
+using DORSAREN;
 
 /// <summary>
 /// UIManager - 界面管理器

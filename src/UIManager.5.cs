@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Lordemex.Client.ContentPlay;
-using Lordemex.SharedLogic.Network.Dto.AiChat;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
-using Lordemex.SharedLogic.Types;
 using DORSAREN.Autoload;
 using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
@@ -315,7 +313,7 @@ public partial class UIManager : Node
         if (summary == null || windowManager == null || hudLayer == null || !GodotObject.IsInstanceValid(hudLayer))
             return;
 
-        var existingPanel = windowManager.GetPanel<Lordemex.Client.ContentPlay.BattleSettlementPanel>(76);
+        var existingPanel = windowManager.GetPanel<BattleSettlementPanel>(76);
         // The same battle and status are already visible, so it is not reopened; reopening would
         // reset the panel's step. The marker is still written so banner paths stay suppressed.
         if (existingPanel != null &&
@@ -330,7 +328,7 @@ public partial class UIManager : Node
             return;
         }
 
-        var panel = windowManager.GetOrCreatePanel<Lordemex.Client.ContentPlay.BattleSettlementPanel>(76);
+        var panel = windowManager.GetOrCreatePanel<BattleSettlementPanel>(76);
         if (panel == null)
             return;
 
@@ -536,7 +534,7 @@ public partial class UIManager : Node
         if (keyEvent.Keycode == Key.F9 && !keyEvent.AltPressed && !keyEvent.CtrlPressed)
         {
             if (_hudInitialized && !IsInBattle())
-                Lordemex.Client.ContentPlay.MapFlightClient.Instance?.Toggle();
+                MapFlightClient.Instance?.Toggle();
             // F9 is always consumed, even when the toggle is skipped.
             GetViewport().SetInputAsHandled();
             return;

@@ -1,14 +1,6 @@
 using Godot;
-using Lordemex.Contracts.Enums;
-using Lordemex.SharedLogic.Network.Dto.Battle;
-using Lordemex.SharedLogic.Network.Dto.Character;
 using Lordemex.SharedLogic.Network.Dto.Save;
-using DORSAREN.Client.Audio;
-using DORSAREN.Client.Character;
-using DORSAREN.Client.Diagnostics;
-using DORSAREN.Client.Net;
 using DORSAREN.Client.Services;
-using Lordemex.SharedLogic.SpellSystem;
 
 public partial class UIManager
 {

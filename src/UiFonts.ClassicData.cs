@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 /// <summary>
 /// 客户端 FontClient.res/Font.res 的字体规格.

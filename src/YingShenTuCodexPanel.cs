@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using DORSAREN;
 
 /// <summary>
 /// 影神图 — 官服式窗口，「影 神 图」标题、分卷页签与阴阳双册翻阅；本文件只绑定逻辑。

@@ -6,6 +6,7 @@ using DORSAREN.Autoload;
 using Godot;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN;
 
 /// <summary>影神图协议客户端：服务端失败则沿用 <see cref="_cachedCatalog"/>。</summary>
 public static class YingShenTuNetClient

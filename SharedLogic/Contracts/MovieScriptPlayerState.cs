@@ -1,5 +1,14 @@
 namespace Lordemex.Contracts;
 
-public enum MovieScriptPlayerState
+/// <summary>A movie script player's current run; Status is one of the Status* names.</summary>
+public class MovieScriptPlayerState
 {
+    public const string StatusIdle = "idle";
+    public const string StatusRunning = "running";
+    public const string StatusSuspended = "suspended";
+    public const string StatusFinished = "finished";
+
+    public string Status { get; set; } = StatusIdle;
+    public string? ScriptId { get; set; }
+    public string? Source { get; set; }
 }

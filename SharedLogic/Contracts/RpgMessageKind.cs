@@ -2,4 +2,7 @@ namespace Lordemex.Contracts;
 
 public enum RpgMessageKind
 {
+    Info,
+    Warning,
+    Error,
 }

@@ -1,5 +1,4 @@
 namespace Lordemex.SharedLogic.MovieScript;
 
-public class MovieEmoteFallbackSpec
-{
-}
+/// <summary>表情的首选动作名（先于通用动作名尝试）。</summary>
+public sealed record MovieEmoteFallbackSpec(string PreferredAction);

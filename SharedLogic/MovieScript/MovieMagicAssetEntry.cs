@@ -1,5 +1,4 @@
 namespace Lordemex.SharedLogic.MovieScript;
 
-public class MovieMagicAssetEntry
-{
-}
+/// <summary>剧本用到的法术动画资源（按内容哈希取包）。</summary>
+public sealed record MovieMagicAssetEntry(string MagicId, string Sha256, string? SoundEvent, int Fps, int OffsetX, int OffsetY);

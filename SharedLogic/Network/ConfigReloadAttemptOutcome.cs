@@ -2,4 +2,7 @@ namespace Lordemex.SharedLogic.Network;
 
 public enum ConfigReloadAttemptOutcome
 {
+    Succeeded,
+    DeferredOrAborted,
+    RetryablePartialFailure,
 }

@@ -1,5 +1,13 @@
 namespace Lordemex.SharedLogic.Network;
 
-public class WebSocketConnectDispatchResult
+/// <summary>What a WebSocket Connect call did with the request.</summary>
+public enum WebSocketConnectDispatchResult
 {
+    SupersededOrRejected,
+    QueuedToMainThread,
+    DeferredBehindRemoteClose,
+    StartedNewConnection,
+    /// <summary>Names callers use for a connect that started at once.</summary>
+    Dispatched = StartedNewConnection,
+    Immediate = StartedNewConnection,
 }

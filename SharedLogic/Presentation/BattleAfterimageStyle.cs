@@ -1,5 +1,12 @@
 namespace Lordemex.SharedLogic.Presentation;
 
-public class BattleAfterimageStyle
+public enum BattleAfterimageStyle
 {
+    Normal,
+    NonDamage,
+    Charge,
+    JumpAttack,
+    FlashMove,
+    Teleport,
+    MainStateReset,
 }

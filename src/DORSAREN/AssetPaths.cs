@@ -1,6 +1,5 @@
 using Godot;
-
-namespace Dorsaren;
+using FileAccess = Godot.FileAccess;
 
 /// <summary>资源路径统一入口，避免各处硬编码相对目录。</summary>
 public static class AssetPaths
@@ -188,7 +187,7 @@ public static class AssetPaths
             fold.StartsWith("pic/对话立绘/", System.StringComparison.OrdinalIgnoreCase))
             return OfficialAvatarLoader.ReadPortraitPackBytes(fold);
         if (fold.StartsWith("道具/", System.StringComparison.OrdinalIgnoreCase))
-            return OfficialItemIconLoader.ReadItemPackBytes(fold);
+            return ItemIconLoader.ReadItemPackBytes(fold);
         // The classic UI pack is tried first for every remaining key; the login pack is only a
         // fallback for keys starting with "login/".
         var ui = OfficialUiTextureLoader.ReadClassicPackBytes(fold);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-namespace Dorsaren;
-
 /// <summary>
 /// 统一的红点/数字角标注册中心。
 ///

@@ -395,9 +395,9 @@ public static class OfficialItemEncyclopediaSource
         };
     }
 
-    public static Control MakeTooltip(EncyclopediaItem item, bool detail)
+    public static Control MakeTooltip(EncyclopediaItem item, bool detailMode = false)
     {
-        var control = ItemTooltipFactory.Make(Content(item, detail), showId: detail, renderBody: detail);
+        var control = ItemTooltipFactory.Make(Content(item, detailMode), showId: detailMode, renderBody: detailMode);
         // 按内容高度为每个 RichTextDisplay 设置高度
         foreach (var child in control.FindChildren("*", recursive: true, owned: false).OfType<RichTextDisplay>())
             child.SetHeight(child.ContentHeight);

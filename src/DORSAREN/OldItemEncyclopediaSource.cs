@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lordemex.SharedLogic.Character.Data;
-using DORSAREN.Infrastructure.GameData;
 using DORSAREN.Network;
 namespace DORSAREN;
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using DORSAREN.Character.Managers;
-using DORSAREN.Crypto;
 using DORSAREN.Data;
 using DORSAREN.Net;
 using DORSAREN.UI.OfficialKit;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using DORSAREN.Map;
 using DORSAREN.Network;
 using DORSAREN.Net;
 using Godot;

@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using Godot;
 
-namespace Lordemex;
 
 public sealed partial class WasReader
 {

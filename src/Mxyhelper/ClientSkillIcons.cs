@@ -1,10 +1,6 @@
-namespace Mxyhelper;
-
 using System;
 using System.Text.Json;
 using Godot;
-using Lordemex.Wda.Contracts;
-using Lordemex.Wdf.Importer;
 
 public static class SkillHoverIcon
 {

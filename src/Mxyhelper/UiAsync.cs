@@ -1,8 +1,6 @@
 using System;
 using Godot;
 
-namespace Mxyhelper;
-
 // UI 异步处理器的统一包装：
 //   ① 入口禁用按钮（防连点）；
 //   ② await 包 try/catch，失败记日志并给出反馈；

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-namespace SolleRia_S2_ModValley;
-
 /// <summary>
 /// 阴阳双册仪式抉择弹窗中的单个选项数据。
 /// </summary>

@@ -2,22 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace TT
-{
     #region WAS
     public partial class WasReader
     {
         #region Types
 
-        /// <summary>
-        /// Pixel layout of a decoded sprite frame.
-        /// </summary>
-        public enum SpritePixelFormat
-        {
-            Bgra32Mask,
-            Bgra32Alpha,
-            Indexed8,
-        }
 
         /// <summary>
         /// One decoded sprite frame.
@@ -99,4 +88,3 @@ namespace TT
         #endregion
     }
     #endregion
-}

@@ -2,4 +2,8 @@ namespace Lordemex.SharedLogic.BattleProcess.Diagnostics;
 
 public enum BattleLogLevel
 {
+    Debug,
+    Info,
+    Warning,
+    Error,
 }

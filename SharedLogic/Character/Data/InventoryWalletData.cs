@@ -1,5 +1,6 @@
 namespace Lordemex.SharedLogic.Character.Data;
 
-public class InventoryWalletData
+public sealed record InventoryWalletData(long Silver, long Xianyu, int Stamina, int MaxStamina, int Vitality, int MaxVitality)
 {
+    public static InventoryWalletData Empty { get; } = new(0L, 0L, 0, 0, 0, 0);
 }

@@ -1,5 +1,9 @@
 namespace Lordemex.Contracts.Network;
 
-public class CandidateShaState
+/// <summary>Candidate SHA-256 hashes collected for one file, trimmed, lower-case and unique.</summary>
+public struct CandidateShaState
 {
+    public List<string> candidateShas;
+
+    public CandidateShaState() => candidateShas = new List<string>();
 }

@@ -1,5 +1,7 @@
 namespace Lordemex.Contracts.Resources;
 
-public class Timeline
+/// <summary>Resource locations of battle timeline data (aliased as <c>Timeline</c> by the player).</summary>
+public static class Timeline
 {
+    public const string ResourceFolder = "timeline";
 }

@@ -1,9 +1,6 @@
 using Godot;
 using System.Threading.Channels;
 using Lordemex.SharedLogic.Network;
-using Lordemex.SharedLogic.Network.Contract;
-using Lordemex.SharedLogic.Network.Contract.Topics;
-using DORSAREN.DebugTools;
 using DORSAREN.Net;
 using DORSAREN.Network;
 using System;

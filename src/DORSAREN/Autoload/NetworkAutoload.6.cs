@@ -7,17 +7,11 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DORSAREN.Network;
-using DORSAREN.Ui.Network;
-using Lordemex.SharedLogic.Serialization;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto;
 using Lordemex.SharedLogic.Network.Dto.Auth;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.User;
 using DORSAREN.Net;
-using DORSAREN.Net.Groups;
-using DORSAREN.Ui.Shell;
-using DORSAREN.Ui.Auth;
 
 namespace DORSAREN.Autoload;
 

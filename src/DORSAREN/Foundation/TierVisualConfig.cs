@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using DorsaRen.Content.Item;
-using DorsaRen.Foundation.Rendering;      // ClassicColorRules
-
-namespace DorsaRen.Foundation;
 
 // Foundation visual configuration (pure data, no I/O, no logic).
 // Single source of truth for "each tier looks like what" in the UI.

@@ -1,12 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using Lordemex.SharedLogic.Api;
-using Lordemex.SharedLogic.Logic;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
-using Lordemex.SharedLogic.Network.Protocol;
-using Lordemex.SharedLogic.State;
 
 namespace DORSAREN.Net;
 

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto;
-using Lordemex.SharedLogic.Network.Dto.Battle;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using NetSaveDto = Lordemex.SharedLogic.Network.Dto.Save;
 
@@ -40,8 +39,8 @@ namespace DORSAREN.Net
             var net = Net();
             if (net == null) return;
             var currentSession = StateApplier.CaptureCurrentSession();
-            var requestSessionUid = currentSession.backendSessionUid;
-            var requestSessionToken = currentSession.characterSessionToken;
+            var requestSessionUid = currentSession.accountId;
+            var requestSessionToken = currentSession.sessionToken;
             // The key covers every input that defines the forge, so a retry reuses the request id
             // only when it is the same action.
             string pendingKey = BuildForgeEquipPendingKey(bp, bs, expectedBookUid, expectedBookItemId,
@@ -136,8 +135,8 @@ namespace DORSAREN.Net
             }
 
             var currentSession = StateApplier.CaptureCurrentSession();
-            var requestSessionUid = currentSession.backendSessionUid;
-            var requestSessionToken = currentSession.characterSessionToken;
+            var requestSessionUid = currentSession.accountId;
+            var requestSessionToken = currentSession.sessionToken;
             // Keyed by slot and material identity. For example, page 2 slot 5 holding uid 900 of
             // item 14035 gives "2:5:900:14035", and a retry on that same stone reuses the id.
             string requestKey = $"{p1}:{s1}:{materialUid}:{materialItemId}";
@@ -207,7 +206,7 @@ namespace DORSAREN.Net
                 Err("合成没成", response.Reason, null);
         }
 
-        public static async Task IdentifyItem(int pageIndex, int slotIndex,
+        public static async Task IdentifyItemAsync(int pageIndex, int slotIndex,
             long? expectedUid = null, int? expectedItemId = null, int? expectedStaminaCost = null)
         {
             var net = Net();
@@ -267,8 +266,8 @@ namespace DORSAREN.Net
                 return;
             }
             var currentSession = StateApplier.CaptureCurrentSession();
-            var requestSessionUid = currentSession.backendSessionUid;
-            var requestSessionToken = currentSession.characterSessionToken;
+            var requestSessionUid = currentSession.accountId;
+            var requestSessionToken = currentSession.sessionToken;
             var response = await net.SendRequestAsync<IdentifyItemRequestDto, IdentifyItemResponseDto>(
                 RequestMessageType.IdentifyItemRequest,
                 new IdentifyItemRequestDto
@@ -310,8 +309,8 @@ namespace DORSAREN.Net
             var net = Net();
             if (net == null) return false;
             var currentSession = StateApplier.CaptureCurrentSession();
-            var requestSessionUid = currentSession.backendSessionUid;
-            var requestSessionToken = currentSession.characterSessionToken;
+            var requestSessionUid = currentSession.accountId;
+            var requestSessionToken = currentSession.sessionToken;
             var response = await net.SendRequestAsync<LingShiTraitOpRequestDto, LingShiTraitOpResponseDto>(
                 RequestMessageType.LingShiTraitOpRequest,
                 new LingShiTraitOpRequestDto

@@ -7,7 +7,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using DORSAREN.Sfx;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
 
@@ -21,12 +20,6 @@ public static partial class CharacterOpsClient
     private static readonly Dictionary<string, string> _pendingMoveItemRequestIds =
         new(StringComparer.Ordinal);
 
-    private readonly record struct PendingSwapPartyRecord(
-        long MinCharId,
-        long MaxCharId,
-        long OrigA,
-        long OrigB,
-        string RequestId);
 
     private static readonly object _repairEquipRetrySync = new();
     private static readonly Dictionary<string, string> _pendingRepairEquipRequestIds =

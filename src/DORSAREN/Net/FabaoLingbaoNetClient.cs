@@ -322,10 +322,10 @@ public static class FaBaoLingBaoNetClient
     }
 
     public static Texture2D? ResolveIcon(int itemId, string? itemName)
-        => OfficialItemIconLoader.LoadItemIconByRef(itemId, itemName, preferLarge: false);
+        => ItemIconLoader.LoadItemIconByRef(itemId, itemName, preferLarge: false);
 
     public static Texture2D? ResolveIconLarge(int itemId, string? itemName)
-        => OfficialItemIconLoader.LoadItemIconByRef(itemId, itemName, preferLarge: true);
+        => ItemIconLoader.LoadItemIconByRef(itemId, itemName, preferLarge: true);
 
     private static void SaveSnapshot(FaBaoLingBaoSnapshot snapshot)
     {

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
 using Lordemex.SharedLogic.Character.Data;
-using Lordemex.SharedLogic.Data;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
 using DORSAREN.Autoload;
@@ -443,7 +442,7 @@ namespace DORSAREN.Net
                 var item = TryGetOrnament(ornamentItemOrId.Value);
                 if (item != null)
                 {
-                    var itemIcon = OfficialItemIconLoader.LoadItemIcon(item.Name, false);
+                    var itemIcon = ItemIconLoader.LoadItemIcon(item.Name, false);
                     if (itemIcon != null) return itemIcon;
                 }
             }
@@ -452,11 +451,11 @@ namespace DORSAREN.Net
             // used; failing that, the pearl icon.
             foreach (var o in GetOrnamentsForMount(shapeId))
             {
-                var fallbackIcon = OfficialItemIconLoader.LoadItemIcon(o.Name, false);
+                var fallbackIcon = ItemIconLoader.LoadItemIcon(o.Name, false);
                 if (fallbackIcon != null) return fallbackIcon;
             }
 
-            return OfficialItemIconLoader.LoadItemIcon("公共坐骑灵珠", false);
+            return ItemIconLoader.LoadItemIcon("公共坐骑灵珠", false);
         }
 
         // ─────────────── 解析工具 ───────────────

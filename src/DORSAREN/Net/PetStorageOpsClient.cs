@@ -6,7 +6,6 @@ using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto;
 using Lordemex.SharedLogic.Network.Dto.Common;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Dto.System;
 
 namespace DORSAREN.Net;
 

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Godot;
 using Lordemex.Contracts;
 using DORSAREN.Network;
+using Environment = System.Environment;
 
 namespace DORSAREN.Net;
 

@@ -22,6 +22,9 @@ using Microsoft.Win32.SafeHandles;
 using DORSAREN.Autoload;
 using DORSAREN.Network;
 using Lordemex.Contracts.Network;
+using Environment = System.Environment;
+using FileAccess = System.IO.FileAccess;
+using RandomNumberGenerator = System.Security.Cryptography.RandomNumberGenerator;
 
 namespace DORSAREN.Net;
 

@@ -12,7 +12,6 @@ using DORSAREN.Network;
 using DeviceId;
 using Godot;
 using Lordemex.Contracts;
-using Lordemex.Contracts.DTOs;
 
 namespace DORSAREN.Net {
     public static partial class RuntimeDataStore {

@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using Godot;
 using DORSAREN.Autoload;
 using DORSAREN.Network;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace DORSAREN.Net
 {

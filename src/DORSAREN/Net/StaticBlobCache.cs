@@ -9,6 +9,9 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using Godot;
+using Environment = System.Environment;
+using FileAccess = System.IO.FileAccess;
+using RandomNumberGenerator = System.Security.Cryptography.RandomNumberGenerator;
 
 namespace DORSAREN.Net;
 

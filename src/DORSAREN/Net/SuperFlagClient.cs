@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using DORSAREN.Backend;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Game;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Godot;
-using DORSAREN.Backend;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Game;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DORSAREN.Character;
 using Godot;
 using Lordemex.SharedLogic.World;
 using DORSAREN.Net;

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Auth;
 
 public class BindActivationResponseDto
 {
+    public bool Success { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Common;
 
 public class PingPongDto
 {
+    public long Ts { get; set; }
 }

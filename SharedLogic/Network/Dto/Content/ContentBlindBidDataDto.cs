@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 
 public class ContentBlindBidDataDto
 {
+    public long FloorPrice { get; set; }
+    public List<long>? QuickBids { get; set; }
 }

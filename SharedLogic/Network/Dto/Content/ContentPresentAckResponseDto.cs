@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 
 public class ContentPresentAckResponseDto
 {
+    public bool Ok { get; set; }
+    public string? Error { get; set; }
 }

@@ -2,4 +2,9 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 
 public class ContentRunAbortResponseDto
 {
+    public bool Ok { get; set; }
+    public string? Error { get; set; }
+    public int AbortedCount { get; set; }
+    public Dictionary<string, long>? AbortedRunEpochs { get; set; }
+    public List<string>? AbortedRunIds { get; set; }
 }

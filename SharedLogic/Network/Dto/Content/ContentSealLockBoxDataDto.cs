@@ -2,4 +2,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 
 public class ContentSealLockBoxDataDto
 {
+    public string? BoxTitle { get; set; }
+    public List<string>? Clues { get; set; }
+    public List<ContentSealSlotDto>? Slots { get; set; }
 }

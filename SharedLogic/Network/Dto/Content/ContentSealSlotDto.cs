@@ -2,4 +2,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 
 public class ContentSealSlotDto
 {
+    public int SlotIndex { get; set; }
+    public string? Label { get; set; }
+    public string? Clue { get; set; }
 }

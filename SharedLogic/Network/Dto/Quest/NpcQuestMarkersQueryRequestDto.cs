@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Quest;
 
 public class NpcQuestMarkersQueryRequestDto
 {
+    public int SceneId { get; set; }
 }

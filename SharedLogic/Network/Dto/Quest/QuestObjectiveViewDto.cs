@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Quest;
 
 public class QuestObjectiveViewDto
 {
+    public string Id { get; set; } = "";
 }

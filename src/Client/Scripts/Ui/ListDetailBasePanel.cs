@@ -1,4 +1,3 @@
-using Client.Scripts.Common;
 using Godot;
 using System;
 using System.Linq;

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Godot;
+using DORSAREN.UI.Wardrobe;
 
 namespace DORSAREN.Client.Battle;
 
@@ -214,7 +215,7 @@ public static class BattleResourcePreheater
         // Outfits are warmed one after another, not in parallel, so elapsed time grows with outfit
         // count.
         foreach (var outfit in outfits)
-            await OfficialWardrobeAnimation.WarmAsync(outfit.OfficialWardrobeModel, outfit.OfficialWardrobeJson);
+            await OfficialWardrobeAnimation.WarmAsync(outfit.OfficialWardrobeModel, outfit.OfficialWardrobeJson, battle: true);
         if (outfits.Length > 0)
             GameLog.I($"[WardrobeBattleReady] outfits={outfits.Length} elapsed_ms={timer.ElapsedMilliseconds} all_battle_actions=true");
     }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Lordemex.Client.Services;
 using Lordemex.SharedLogic.BattleProcess.Protocol;
 using Lordemex.SharedLogic.BattleProcess.Stream;
-using Lordemex.SharedLogic.Network.Dto.Battle;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 namespace DORSAREN.Client.Services;

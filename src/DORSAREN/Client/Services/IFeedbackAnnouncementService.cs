@@ -37,3 +37,16 @@ public sealed record FeedbackContextSnapshot(
         return $"角色：{role} ｜ 场景：{map} ｜ 状态：{battle} ｜ 版本：{ClientVersion} ｜ 最近异常日志：{ClientLogTail.Length}条";
     }
 }
+
+/// <summary>玩家反馈（附现场快照）与登录公告服务。</summary>
+public interface IFeedbackAnnouncementService
+{
+    /// <summary>服务端下发的反馈分类；未下发时为空，由面板回退默认分类。</summary>
+    IReadOnlyList<string> FeedbackCategories { get; }
+
+    Task<AnnouncementFetchResult> FetchLoginAnnouncementsAsync(int limit);
+
+    FeedbackContextSnapshot CaptureContextSnapshot();
+
+    Task<FeedbackSubmitResult> SubmitPlayerFeedbackAsync(string category, string description);
+}

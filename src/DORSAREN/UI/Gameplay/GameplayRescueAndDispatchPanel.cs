@@ -683,7 +683,7 @@ namespace DORSAREN.UI.Gameplay
             {
                 // A right click closes the panel only when the pointer is outside the window, or
                 // when the window is gone. Right clicks inside it are left alone.
-                if (_windowHost == null || !DORSAREN.UI.UiInputGuard.IsHoverWithin(_windowHost))
+                if (_windowHost == null || !UiInputGuard.IsHoverWithin(_windowHost))
                 {
                     Close();
                     _overlay?.AcceptEvent();

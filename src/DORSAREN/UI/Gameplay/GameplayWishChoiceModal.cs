@@ -124,8 +124,8 @@ public sealed class GameplayWishChoiceModal : IDisposable
 
         // A fallback size is used when the manager reports no game size, giving the panel a margin
         // on each side. For example, 668 + 190 = 858 wide.
-        float gw = UI.UIManager.GAME_W > 0 ? UI.UIManager.GAME_W : (ModalWidth + 190f);
-        float gh = UI.UIManager.GAME_H > 0 ? UI.UIManager.GAME_H : (ModalHeight + 120f);
+        float gw = UIManager.GAME_W > 0 ? UIManager.GAME_W : (ModalWidth + 190f);
+        float gh = UIManager.GAME_H > 0 ? UIManager.GAME_H : (ModalHeight + 120f);
 
         _layer = new CanvasLayer { Name = "GameplayWishChoiceLayer", Layer = 92, Visible = false };
         _parentLayer.AddChild(_layer);

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using DORSAREN;
 using DORSAREN.Net;
 using DORSAREN.Network;
-using Lordemex.Protocol;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Auth;
 using Lordemex.SharedLogic.Network.Serialization;

@@ -1,4 +1,3 @@
-using DORSAREN.Classic;
 using Godot;
 
 namespace DORSAREN.UI.OfficialKit;

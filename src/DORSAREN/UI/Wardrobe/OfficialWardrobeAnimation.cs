@@ -7,10 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
-using DORSAREN.Game;
 using DORSAREN.Network;
-using DORSAREN.Core.Logging;
-using WasReader;
 
 namespace DORSAREN.UI.Wardrobe;
 

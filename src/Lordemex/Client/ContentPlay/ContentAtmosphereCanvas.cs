@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DORSAREN.Net;
 using DORSAREN.Network;
-using DORSAREN.QipaoVisual;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;

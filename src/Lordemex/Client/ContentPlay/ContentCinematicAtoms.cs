@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Godot;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.ContentProcess;
+using FileAccess = Godot.FileAccess;
 
 namespace Lordemex.Client.ContentPlay;
 

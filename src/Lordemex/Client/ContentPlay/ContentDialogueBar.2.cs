@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DORSAREN.Services;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.ContentProcess;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using DORSAREN.Gameplay.CharacterShow;
-using DORSAREN.Gameplay.CharacterShow.Phantom;
-using DORSAREN.Gameplay.Sound;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.ContentProcess;
@@ -40,48 +37,15 @@ public partial class ContentDialogueBar : Node
     // 当前流 / 行上下文（用于 backlog 录入与 VO）
     private string _currentFlowId = string.Empty;
 
-    public bool IsBacklogOpen => _backlogOpen;
 
     private string _currentLineKey = string.Empty;
 
-    /// <summary>自动前进。</summary>
-    public bool PlayerAutoEnabled => _playerAutoEnabled;
 
-    /// <summary>快进；开启后暂停自动前进。</summary>
-    public bool SkipToggleEnabled => _skipToggleEnabled;
 
-    /// <summary>当前是否正在播放对白语音。</summary>
-    public bool IsVoiceOverPlaying => _voPlayer != null && _voPlayer.IsVoiceOverActive;
 
-    /// <summary>
-    /// Auto-advance counts as paused whenever any option row exists. The rows must therefore be
-    /// cleared once a choice resolves, or auto mode stays paused.
-    /// </summary>
-    public bool IsAutoPausedForDecision => _optionRows.Count > 0;
 
     private string _currentVoKey = string.Empty;
-    private Node? _overlayRoot;
-    /// <summary>
-    /// These are null until the overlay is built, so code that runs earlier must check them.
-    /// </summary>
-    private Control? _scrim, _back, _topShadow, _nameplateBg;
-    /// <summary>剧情条「X」关闭按钮。</summary>
-    private Button? _closeBtn;
-    private Control? _movieBack, _movieUpper, _movieLower;
-    /// <summary>
-    /// This flag and _movieCurtainTween hold the curtain state. A running tween can be found and
-    /// stopped before a new one starts.
-    /// </summary>
-    private bool _movieCurtainOpened;
-    private Tween? _movieCurtainTween;
-    /// <summary>头像容器。静态立绘（非 Movie）时由 <see cref="PositionStaticFlushPortrait"/> 定位。</summary>
-    private MarginContainer? _portraitHost;
-    private ContentDialogueTextNode? _text;
-    private Label? _name;
     private string _speakerText = "";
-    private Node? _portrait;
-    private VBoxContainer? _choices;
-    private PanelContainer? _choiceBar;
 
     private string _runId = "";
     private string _bodyText = "";
@@ -91,7 +55,6 @@ public partial class ContentDialogueBar : Node
     /// </summary>
     private string _style = "window";
     private string _position = "bottom";
-    private Rect2 _windowBoxRect;
     /// <summary>
     /// This holds a frame count rather than seconds. It is a double so it can be advanced by
     /// fractional steps.
@@ -103,8 +66,6 @@ public partial class ContentDialogueBar : Node
     /// </summary>
     private string _cancelPolicy = "reject";
 
-    private int _shown;
-    private int _total;
     /// <summary>
     /// _optionIds, _optionRows, _optionSelectBgs, _optionTexts, _optionHighlights, _optionUnlocked
     /// and _optionBaseColorRgbs are parallel lists indexed by option position. Adding, removing or
@@ -119,34 +80,17 @@ public partial class ContentDialogueBar : Node
     private readonly List<int> _optionBaseColorRgbs = new();
 
     /// <summary>
-    /// An index into the parallel option lists. Keep it below _optionRows.Count before using it as
-    /// an index.
-    /// </summary>
-    private int _selected;
-    /// <summary>
     /// -1 means no option is hovered. Any other value is an index into the parallel option lists.
     /// </summary>
     private int _hovered = -1;
-    private double _autoFrames;
-    private double _autoDuration;
     private string _plainRevealText = "";
     /// <summary>
     /// The delay is in seconds, as the Sec suffix and float type show.
     /// </summary>
     private float _choiceEmojiSec = 0.1f;
-    private bool _auto;
-    private bool _open;
-    private bool _inBattleScoped;
-    private Vector2 _gameSize;
 
     // ── 情绪与批注
     private string _emotionStyle = "normal";
-    private float _trembleElapsed;
-    private Vector2 _textBasePos;
-    private PanelContainer? _redAnnoCard;
-    private Label? _redAnnoLabel;
-    private RichTextLabel? _redAnnoSeal;
-    private Tween? _redAnnoTween;
     private string _activeRedAnnotation = "";
     /// <summary>
     /// The string "none" stands for no seal. The seal state is a plain string rather than null.
@@ -154,19 +98,12 @@ public partial class ContentDialogueBar : Node
     private string _activeAnnotationSeal = "none";
 
     // ── 选择倒计时
-    private bool _choiceTimeoutActive;
-    private float _choiceTimeoutTotal;
-    private float _choiceTimeoutRemain;
     /// <summary>
     /// The threshold is in seconds and shares units with _choiceTimeoutRemain.
     /// </summary>
     private float _incenseWarnSec = 2.5f;
     private string _choiceTimeoutStyle = "bar";
     private string _choiceTimeoutLabel = "";
-    private float _incensePulseElapsed;
-    private Control? _incenseCanvas;
-    private ShaderMaterial? _incenseMat;
-    private RichTextLabel? _incenseLabelRt;
 
 
 

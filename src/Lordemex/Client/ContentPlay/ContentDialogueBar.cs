@@ -8,10 +8,6 @@ using DORSAREN;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.ContentProcess;
-using Lordemex.SharedLogic.BattleV2;
-using Lordemex.SharedLogic.UI;
-using Lordemex.Contracts.Enums;
-using Lordemex.Contracts.Contracts;
 
 namespace Lordemex.Client.ContentPlay;
 

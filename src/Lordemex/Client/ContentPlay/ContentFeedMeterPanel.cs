@@ -1,9 +1,7 @@
 using Godot;
 using DORSAREN.UI.OfficialKit;
-using Lordemex.SharedLogic.Misc;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Save;
-using Lordemex.SharedLogic.Table;
 using System;
 using System.Collections.Generic;
 using System.Linq;

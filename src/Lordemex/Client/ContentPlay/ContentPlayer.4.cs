@@ -7,6 +7,7 @@ using Lordemex.SharedLogic.Network.Dto.Content;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Environment = System.Environment;
 
 namespace Lordemex.Client.ContentPlay;
 

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Lordemex.SharedLogic.ContentProcess;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Quest;
+using Environment = System.Environment;
 
 namespace Lordemex.Client.ContentPlay
 {

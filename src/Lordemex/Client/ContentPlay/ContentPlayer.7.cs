@@ -11,8 +11,10 @@ using System.IO.Compression;
 using DORSAREN.Autoload;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.Client.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Content;
+using DORSAREN.Frontend.RevealSequence;
+using DORSAREN.wdfp.Game.QTE;
+using DORSAREN.UI;
 
 namespace Lordemex.Client.ContentPlay;
 

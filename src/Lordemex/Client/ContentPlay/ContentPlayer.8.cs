@@ -9,6 +9,7 @@ using DORSAREN.Autoload;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using Environment = System.Environment;
 
 namespace Lordemex.Client.ContentPlay;
 

@@ -1,15 +1,6 @@
 using Godot;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.Launcher.Internal;
-using Lordemex.RenderingEssentials.Presentation;
 using Lordemex.SharedLogic.Network.Dto.Content;
-using Lordemex.Client.ContentPlay.ActorAnimation;
-using Lordemex.Client.ContentPlay.CinematicM2;
-using Lordemex.Client.ContentPlay.Models;
-using Lordemex.Client.ContentPlay.SceneSpriteAnimation;
-using Lordemex.Client.ContentPlay.UiCapability;
-using Lordemex.Client.ContentPlay.WorldWorker;
-using ContentPanel = Lordemex.RenderingEssentials.Presentation.BasePanel;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

@@ -4,18 +4,14 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DORSAREN.Autoload;
-using DORSAREN.Entity.Movement;
 using DORSAREN.UI;
-using DORSAREN.UI.MenuKit;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.Client.ContentPlay.BubbleGame;
-using Lordemex.SharedLogic.GameConfig.Content;
 using Lordemex.SharedLogic.Network.Dto.Content;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Reward;
 using Lordemex.SharedLogic.World;
+using Environment = System.Environment;
 
 namespace Lordemex.Client.ContentPlay;
 
@@ -24,6 +20,20 @@ namespace Lordemex.Client.ContentPlay;
 /// </summary>
 public partial class ContentPlayer : Node
 {
+    private sealed record NpcViewContext(NpcManager Manager, int Scene, long Owner, long Version)
+    {
+        public bool SceneScopeRequested { get; set; }
+        public bool SceneReady { get; set; }
+        public bool WorldManaged { get; set; }
+        public bool HasSceneMinimapTransfers { get; set; }
+        public bool InitialProjectionSettled { get; set; }
+        public long CreatedAtMs { get; } = Environment.TickCount64;
+        public int EventCount { get; set; }
+        public long WorldCommand { get; set; }
+        public long WorldFrame { get; set; } = -1;
+        public string ScopeToken { get; set; } = "";
+    }
+
     private WorldTrajectoryDto _playerOpacity;
     private double _playerOpacityValue = 255d;
     private ContentCinematicAtoms _cinematicAtoms;

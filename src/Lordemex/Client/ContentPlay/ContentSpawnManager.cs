@@ -715,11 +715,11 @@ public partial class ContentSpawnManager : Node
             key.Contains("药", StringComparison.Ordinal) ? "百岁香" : "藏宝图";
         // Large icon, then small icon, then generic fallbacks; the result is null only when none
         // of them load.
-        return OfficialItemIconLoader.LoadItemIconLarge(itemName)
-            ?? OfficialItemIconLoader.LoadItemIcon(itemName)
-            ?? OfficialItemIconLoader.LoadItemIconLarge("藏宝图")
-            ?? OfficialItemIconLoader.LoadItemIcon("藏宝图")
-            ?? OfficialItemIconLoader.LoadItemIcon("制造指南书");
+        return ItemIconLoader.LoadItemIconLarge(itemName)
+            ?? ItemIconLoader.LoadItemIcon(itemName)
+            ?? ItemIconLoader.LoadItemIconLarge("藏宝图")
+            ?? ItemIconLoader.LoadItemIcon("藏宝图")
+            ?? ItemIconLoader.LoadItemIcon("制造指南书");
     }
 
     private static bool HasInteractiveVisual(ActNpc npc)

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class AutoBattleConfigSetResponseDto
 {
+    public bool Success { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class KickedDto
 {
+    public string Reason { get; set; } = "";
 }

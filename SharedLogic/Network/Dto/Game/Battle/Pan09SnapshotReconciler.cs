@@ -1,5 +1,95 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public class Pan09SnapshotReconciler
+public enum Pan09SnapshotApplyMode
 {
+    Reject,
+    Legacy,
+    FullAtomic,
+}
+
+public enum Pan09SnapshotRejectReason
+{
+    None,
+    NullSnapshot,
+    BattleMismatch,
+    StaleActionSeq,
+}
+
+public sealed class Pan09SnapshotApplyResult
+{
+    public Pan09SnapshotApplyMode Mode { get; init; }
+    public Pan09SnapshotRejectReason RejectReason { get; init; }
+    public string? BattleId { get; init; }
+    public string Diagnostic { get; init; } = "";
+    /// <summary>A partial snapshot only tops up state, so transient effects are not replayed from it.</summary>
+    public bool SuppressTransientReplay { get; init; }
+    public bool Accepted => Mode != Pan09SnapshotApplyMode.Reject;
+}
+
+/// <summary>
+/// Decides how a visual snapshot applies: rejected when it belongs to another battle or is older
+/// than the last full snapshot applied, atomically when it is full, and as a partial (legacy) top-up otherwise.
+/// </summary>
+public sealed class Pan09SnapshotReconciler
+{
+    private long? _lastFullActionSeq;
+
+    public string CurrentBattleId { get; private set; } = "";
+
+    public void BeginBattle(string? battleId)
+    {
+        var normalized = (battleId ?? string.Empty).Trim();
+        if (!string.Equals(normalized, CurrentBattleId, StringComparison.Ordinal))
+            _lastFullActionSeq = null;
+        CurrentBattleId = normalized;
+    }
+
+    public void Reset()
+    {
+        CurrentBattleId = "";
+        _lastFullActionSeq = null;
+    }
+
+    public Pan09SnapshotApplyResult Reconcile(BattleVisualSnapshotDto? snapshot)
+    {
+        if (snapshot == null)
+            return Reject(Pan09SnapshotRejectReason.NullSnapshot, null, "snapshot=null");
+
+        var battleId = (snapshot.BattleId ?? string.Empty).Trim();
+        if (battleId.Length > 0 && CurrentBattleId.Length > 0 && !string.Equals(battleId, CurrentBattleId, StringComparison.Ordinal))
+            return Reject(Pan09SnapshotRejectReason.BattleMismatch, battleId, $"battle={battleId} current={CurrentBattleId}");
+        if (battleId.Length > 0 && CurrentBattleId.Length == 0)
+            CurrentBattleId = battleId;
+
+        var seq = snapshot.AuthoritativeActionSeq;
+        if (seq.HasValue && _lastFullActionSeq.HasValue && seq.Value < _lastFullActionSeq.Value)
+            return Reject(Pan09SnapshotRejectReason.StaleActionSeq, battleId, $"seq={seq} last_full={_lastFullActionSeq}");
+
+        if (snapshot.IsFull != true)
+        {
+            return new Pan09SnapshotApplyResult
+            {
+                Mode = Pan09SnapshotApplyMode.Legacy,
+                BattleId = battleId,
+                Diagnostic = $"partial seq={seq?.ToString() ?? "none"}",
+                SuppressTransientReplay = true,
+            };
+        }
+
+        if (seq.HasValue) _lastFullActionSeq = seq;
+        return new Pan09SnapshotApplyResult
+        {
+            Mode = Pan09SnapshotApplyMode.FullAtomic,
+            BattleId = battleId,
+            Diagnostic = $"full seq={seq?.ToString() ?? "none"} timing={snapshot.SnapshotTiming ?? ""}",
+        };
+    }
+
+    private static Pan09SnapshotApplyResult Reject(Pan09SnapshotRejectReason reason, string? battleId, string diagnostic) => new()
+    {
+        Mode = Pan09SnapshotApplyMode.Reject,
+        RejectReason = reason,
+        BattleId = battleId,
+        Diagnostic = diagnostic,
+    };
 }

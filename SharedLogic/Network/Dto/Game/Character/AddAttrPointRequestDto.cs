@@ -2,4 +2,10 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class AddAttrPointRequestDto
 {
+    public long CharacterId { get; set; }
+    public int Constitution { get; set; }
+    public int Mana { get; set; }
+    public int Strength { get; set; }
+    public int Endurance { get; set; }
+    public int Agility { get; set; }
 }

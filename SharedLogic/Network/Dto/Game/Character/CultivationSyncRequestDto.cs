@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class CultivationSyncRequestDto
 {
+    public long TargetAccountId { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class DescribeItemRequestDto
 {
+    public int ItemId { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class ExpandPetCarryRequestDto
 {
+    public long CharacterId { get; set; }
 }

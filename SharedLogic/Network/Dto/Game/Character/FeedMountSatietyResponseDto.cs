@@ -2,4 +2,8 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class FeedMountSatietyResponseDto
 {
+    public bool Success { get; set; }
+    public string? Reason { get; set; }
+    public MountInfoDto? Mount { get; set; }
+    public int SatietyGained { get; set; }
 }

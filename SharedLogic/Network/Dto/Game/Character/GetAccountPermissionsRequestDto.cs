@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class GetAccountPermissionsRequestDto
 {
+    public long TargetAccountId { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class GetCharacterFullRequestDto
 {
+    public long CharacterId { get; set; }
 }

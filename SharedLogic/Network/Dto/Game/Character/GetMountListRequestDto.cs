@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class GetMountListRequestDto
 {
+    public long CharacterId { get; set; }
 }

@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class LingShiTraitResponseDto
 {
+    public bool Success { get; set; }
+    public CharacterDto? Character { get; set; }
 }

@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public enum OfficialDynamicSlotStatus
 {
+    NotDynamicSlot,
+    Decoded,
 }

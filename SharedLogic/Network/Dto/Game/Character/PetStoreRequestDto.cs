@@ -2,4 +2,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class PetStoreRequestDto
 {
+    public long CharacterId { get; set; }
+    public long PetId { get; set; }
+    public int PageIndex { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class PetTameRequestDto
 {
+    public long PetId { get; set; }
 }

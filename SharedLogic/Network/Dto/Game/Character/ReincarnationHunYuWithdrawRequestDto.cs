@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class ReincarnationHunYuWithdrawRequestDto
 {
+    public int HunYuSlot { get; set; }
 }

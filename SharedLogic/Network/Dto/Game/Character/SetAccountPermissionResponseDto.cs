@@ -2,4 +2,8 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class SetAccountPermissionResponseDto
 {
+    public bool Success { get; set; }
+    public IReadOnlyDictionary<string, bool>? Permissions { get; set; }
+    public string? Reason { get; set; }
+    public string? Message { get; set; }
 }

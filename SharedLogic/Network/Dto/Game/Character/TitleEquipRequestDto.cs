@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class TitleEquipRequestDto
 {
+    public long CharacterId { get; set; }
+    public string TitleId { get; set; } = "";
 }

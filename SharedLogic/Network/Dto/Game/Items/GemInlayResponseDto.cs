@@ -2,4 +2,8 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class GemInlayResponseDto
 {
+    public bool Success { get; set; }
+    public string? Reason { get; set; }
+    public InventoryDto? Inventory { get; set; }
+    public WalletDto? Wallet { get; set; }
 }

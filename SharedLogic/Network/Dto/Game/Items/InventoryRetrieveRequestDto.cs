@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class InventoryRetrieveRequestDto
 {
+    public long OverflowId { get; set; }
 }

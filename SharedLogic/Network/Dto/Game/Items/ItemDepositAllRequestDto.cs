@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class ItemDepositAllRequestDto
 {
+    public int BagIndex { get; set; }
 }

@@ -1,5 +1,7 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum ItemLocKind
+/// <summary>ItemSlotRefDto.Kind values (an int on the wire; 1 is the storage).</summary>
+public static class ItemLocKind
 {
+    public const int Inventory = 0;
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class RemoveFurnitureRequestDto
 {
+    public int Index { get; set; }
 }

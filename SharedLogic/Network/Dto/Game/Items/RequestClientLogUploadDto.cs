@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class RequestClientLogUploadDto
 {
+    public string? Reason { get; set; }
 }

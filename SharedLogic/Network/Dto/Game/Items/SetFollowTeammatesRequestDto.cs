@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class SetFollowTeammatesRequestDto
 {
+    public bool Follow { get; set; }
 }

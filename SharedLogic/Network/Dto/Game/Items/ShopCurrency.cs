@@ -1,5 +1,8 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public class ShopCurrency
+public enum ShopCurrency
 {
+    Silver,
+    Xianyu,
+    HunYu,
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class ShopQueryRequestDto
 {
+    public string ShopId { get; set; } = "";
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lordemex.SharedLogic.BattleProcess.ATB;
 using Lordemex.SharedLogic.BattleProcess.Protocol;
 
 namespace DORSAREN.Client.Battle.ATB;

@@ -13,7 +13,6 @@ using System.Threading;
 using Autoload;
 using DORSAREN.Net;
 using Lordemex.SharedLogic.BattleProcess.Entities;
-using Lordemex.SharedLogic.BattleProcess.Action;
 using Lordemex.SharedLogic.BattleProcess.Script;
 using Lordemex.SharedLogic.BattleProcess.Protocol;
 using Lordemex.SharedLogic.BattleProcess.Scene;

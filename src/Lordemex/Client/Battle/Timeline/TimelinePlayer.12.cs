@@ -17,17 +17,14 @@ namespace Lordemex.Client.Battle.Timeline;
 /// </summary>
 public partial class TimelinePlayer : Node
 {
-    private Func<int, BattleUnitEntity> _resolve;
     private TaskCompletionSource<bool> _completion;
     private bool _pan04AdhocInjection;
     private double _pan04MonotonicTick;
     private int _pan04TimelineBaseTick;
-    private readonly Dictionary<int, Drawing> _animations = new();
     private readonly Dictionary<int, (long untilMs, Vector2 delta)> _jitterState = new();
     private readonly Dictionary<int, Vector2> _modelBasePositions = new();
     private readonly Dictionary<int, PaletteDrawing> _palettes = new();
     private readonly Dictionary<int, (BattleUnitEntity entity, bool composite, Sprite2D sprite)> _shadows = new();
-    private readonly Dictionary<int, Vector2> _homes = new();
     private readonly Dictionary<int, float> _standHeights = new();
     private readonly HashSet<int> _terminal = new();
     private readonly Dictionary<int, float> _spawnScales = new();

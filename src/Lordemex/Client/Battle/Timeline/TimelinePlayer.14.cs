@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Lordemex.SharedLogic;
-using Lordemex.SharedLogic.Battle;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
 using Lordemex.Client.Battle.Timeline;

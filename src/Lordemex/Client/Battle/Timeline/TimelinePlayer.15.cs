@@ -7,15 +7,8 @@ using DORSAREN.UI.OfficialKit;
 using System.Text.Json;
 using Godot;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.SharedLogic.AffectedArea;
-using Lordemex.SharedLogic.Battle;
-using Lordemex.SharedLogic.Battle.SealedData;
-using Lordemex.SharedLogic.Bridge;
-using Lordemex.SharedLogic.Data;
-using Lordemex.SharedLogic.Inventory;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
-using Lordemex.SharedLogic.SkillSkin;
 using Lordemex.SharedLogic.Wardrobe;
 using Timeline = Lordemex.Contracts.Resources.Timeline;
 

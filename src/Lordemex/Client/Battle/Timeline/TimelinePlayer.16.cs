@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using static Lordemex.SharedLogic.Network.Dto.Game.BattleTimelineOps;
 
 namespace Lordemex.Client.Battle.Timeline;
 

@@ -15,38 +15,16 @@ public partial class TimelinePlayer : Node
 {
 	private readonly HashSet<TimelineOp> _unreadyComponentOps = new();
 	private readonly List<Drawing> _drawings = new();
-	private readonly Dictionary<int, Drawing> _animations = new();
-	private readonly Dictionary<int, int> _facingDirections = new();
-	private readonly Dictionary<int, Movement> _movements = new();
 	private readonly Dictionary<int, PositionTrack> _positionTracks = new();
 	private readonly Dictionary<int, (int, int)> _drawAbove = new();
 	private readonly Dictionary<string, Drawing> _effects = new();
 	private readonly Dictionary<string, OfficialBattleSound> _sounds = new();
-	private readonly Dictionary<(int, string), StatusDrawing> _statuses = new();
-	private readonly Dictionary<(int, string), float> _statusAlphas = new();
-	private readonly Dictionary<(int, string), (int, int, int)> _statusJitters = new();
-	private readonly Dictionary<int, (long, Vector2)> _jitterState = new();
-	private readonly Dictionary<int, Vector2> _modelBasePositions = new();
-	private readonly Dictionary<int, PaletteDrawing> _palettes = new();
-	private readonly List<(StatusDrawing, long, int)> _fadingStatuses = new();
-	private readonly Dictionary<int, (BattleUnitEntity, bool, bool)> _modelStates = new();
-	private readonly Dictionary<int, (BattleUnitEntity, bool, Sprite2D)> _shadows = new();
-	private readonly Dictionary<int, Vector2> _homes = new();
-	private readonly Dictionary<int, float> _standHeights = new();
-	private readonly HashSet<int> _terminal = new();
 	private readonly HashSet<Drawing> _frozenDrawings = new();
 	private readonly HashSet<int> _visualActors = new();
 	private readonly Dictionary<int, (ulong, bool)> _visualRemovalAt = new();
 	private readonly Dictionary<int, ActorFade> _actorFades = new();
 	private readonly Dictionary<int, ActorAlphaTrack> _actorAlphaTracks = new();
-	private readonly Dictionary<int, float> _actorOpacity = new();
 	private readonly Dictionary<int, (ulong, float)> _actorHeightAt = new();
-	private readonly Dictionary<int, (ulong, float)> _statusOpacityAt = new();
-	private readonly Dictionary<int, SpawnPalette> _spawnPalettes = new();
-	private readonly HashSet<int> _hiddenShadows = new();
-	private readonly Dictionary<int, float> _spawnScales = new();
-	private readonly Dictionary<int, Color> _spawnSilhouettes = new();
-	private readonly Dictionary<string, WasAnimCache.Entry> _palettedActorCache = new();
 
 	/// <summary>
 	/// Scales playback speed; 1 is normal speed.
@@ -194,9 +172,6 @@ public partial class TimelinePlayer : Node
 	private readonly ConditionalWeakTable<Drawing, Wave9ASampleProgress> _wave9ASampleProgress = new();
 	private readonly HashSet<int> _wave9ASpeedupSyncedUnits = new();
 	private string _lastPlaybackError = string.Empty;
-	private readonly List<SpBounceChar> _spBounceChars = new();
-	private readonly Dictionary<int, ActiveBattleBubble> _battleBubbles = new();
-	private readonly Dictionary<(int, string), ActiveBuffBadge> _buffBadges = new();
 
 	/// <summary>PAN-03 attach tracker; the host mutations stay here.</summary>
 	private readonly Lordemex.SharedLogic.Network.Dto.Game.BattleUnitAttachTracker _pan03AttachTracker = new();
@@ -208,44 +183,9 @@ public partial class TimelinePlayer : Node
 	private readonly Dictionary<(int, string), Pan03RoleBadgeVisual> _pan03RoleBadges = new();
 	private readonly Dictionary<int, Vector2> _pan03AttachedChildOriginalPos = new();
 
-	private readonly BattleUnitMaterialState _pan02State = new();
-	private readonly Dictionary<int, ShaderMaterial> _pan02ModelMaterials = new();
-	private readonly Dictionary<int, Material> _pan02SavedModelMaterials = new();
-	private readonly Dictionary<int, ShaderMaterial> _pan02ActorMaterials = new();
-	private readonly Dictionary<int, (Sprite2D, Material)> _pan02SavedActorMaterials = new();
-	private readonly Dictionary<int, (string, bool)> _pan02AppliedPoses = new();
-	private readonly Dictionary<int, bool?> _pan02SavedForceLoops = new();
-	private readonly Dictionary<int, Sprite2D> _pan02HiddenIdleActors = new();
-	private readonly HashSet<int> _pan02ScaledUnits = new();
-	private readonly Dictionary<int, (Vector2, Vector2)> _pan02SavedModelBases = new();
-	private readonly Dictionary<int, HashSet<ulong>> _pan02UnitShadowKeys = new();
-	private readonly Dictionary<ulong, (Sprite2D, Vector2, Vector2)> _pan02SavedShadowBases = new();
 
-	private readonly Pan04TrackArbitrator _pan04Arbitrator = new();
-	private readonly List<Pan04TransientFx> _pan04TransientFx = new();
-	private readonly Dictionary<int, ulong> _pan04BoundEntityInstanceIds = new();
-	private readonly Dictionary<int, Vector2> _pan04ImmutableHomes = new();
-	private readonly Dictionary<int, Vector2> _pan04SettledStandingPos = new();
-	private readonly Dictionary<int, bool> _pan04NativeModelVisible = new();
-	private readonly Dictionary<int, bool> _pan04NativeShadowVisible = new();
-	private readonly Dictionary<int, bool> _pan04AnimSpriteDesiredVisible = new();
-	private readonly Dictionary<int, bool> _pan04TimelineShadowDesiredVisible = new();
-	private readonly HashSet<int> _pan04AnimHiddenNativeShadowUnits = new();
-	private readonly Dictionary<int, float> _pan04BaseModelAlpha = new();
-	private readonly HashSet<int> _pan04ModelOffsetUnits = new();
-	private readonly HashSet<int> _pan04SuppressedPositionTailUnits = new();
-	private readonly HashSet<int> _pan04ActivePlanarUnits = new();
-	private readonly HashSet<int> _pan04HiddenByPlanar = new();
-	private readonly HashSet<int> _pan04HiddenByExternalOp = new();
-	private readonly HashSet<int> _pan04LingYuanBadgeUnits = new();
-	private readonly HashSet<int> _pan04TouchedUnits = new();
 
-	private readonly Pan06HpFeedbackState _pan06State = new();
-	private readonly Dictionary<int, ShaderMaterial> _pan06ActorFlashMaterials = new();
-	private readonly Dictionary<int, (Sprite2D, Material)> _pan06SavedActorMaterials = new();
-	private readonly Dictionary<int, float> _pan06SavedModelBaseMaskAlpha = new();
 
-	private readonly BattleMusicControlState _pan08MusicState = new();
 
 	private readonly Pan09SnapshotReconciler _pan09Reconciler = new();
 	private readonly Dictionary<int, Pan09PendingPan02Expectation> _pan09PendingPan02 = new();
@@ -259,9 +199,6 @@ public partial class TimelinePlayer : Node
 	private readonly HashSet<int> _pan09PendingPan11Units = new();
 	private readonly HashSet<int> _pan09PendingPan12Units = new();
 
-	private readonly Dictionary<int, BattleAfterimageStyle> _pan10ActiveLinearDashUnits = new();
-	private readonly Dictionary<int, Vector2> _pan10LastKnownPositions = new();
-	private readonly HashSet<int> _pan10RecentDashUnits = new();
 
 	private readonly Pan11SchoolQteSpeedupState _pan11State = new();
 	private readonly Dictionary<Pan11SchoolGaugeKey, DORSAREN.UI.OfficialKit.OfficialBattleIntentPin> _pan11GenericGauges = new();

@@ -11,11 +11,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using ActorImageData = Lordemex.SharedLogic.Network.Dto.Game.ActorImageDefinition;
-using FrameSizeOverride = Lordemex.SharedLogic.Network.Dto.Game.FrameSizeDefinition;
 using DORSAREN.UI.OfficialKit;
-using Lordemex.Client.Debugging;
-using Lordemex.SharedLogic.Network.Dto.Game.Skills;
 
 namespace Lordemex.Client.Battle.Timeline;
 
@@ -111,36 +107,19 @@ public partial class TimelinePlayer : Node
         _pan05HasPersistent = false;
     }
 
-    public bool IsPlaying => _completion != null;
-    public int CurrentTick => _cursor?.Tick ?? 0;
     public TimelineOp[] CurrentFacingOps =>
         _animations.Values.Select(drawing => drawing.Op).ToArray();
     public double LastPlaybackMs { get; private set; }
-    Func<int, BattleUnitEntity>? _resolve;
-    Func<int, string, Vector2, bool, bool>? _spawnVisual;
-    Action<int>? _removeVisual;
-    Action<int>? _removeBattlePet;
-    Action<int>? _removeFadedPet;
-    Func<int, bool>? _spawnBattlePet;
-    TimelineCursor? _cursor;
-    TaskCompletionSource<bool>? _completion;
-    ColorRect? _background;
-    OfficialRichText? _castNotice;
-    readonly Dictionary<int, Drawing> _animations = [];
     readonly Dictionary<int, int> _facingDirections = [];
     readonly Dictionary<(int Unit, string Key), StatusDrawing> _statuses = [];
     readonly Dictionary<(int Unit, string Key), float> _statusAlphas = [];
     readonly Dictionary<(int Unit, string Key), (int Amplitude, int CycleMs, int Segment)> _statusJitters = [];
-    readonly Dictionary<int, (long Segment, Vector2 Offset)> _jitterState = [];
-    readonly Dictionary<int, Vector2> _modelBasePositions = [];
-    readonly Dictionary<int, PaletteDrawing> _palettes = [];
     readonly List<(StatusDrawing Status, long StartedMs, int FadeMs)> _fadingStatuses = [];
     readonly Dictionary<int, (BattleUnitEntity Entity, bool HideRoundIndicator, bool MovedByTimeline)> _modelStates = [];
     readonly Dictionary<int, float> _actorOpacity = [];
     readonly Dictionary<int, (ulong Time, float Alpha)> _statusOpacityAt = [];
     readonly Dictionary<int, SpawnPalette> _spawnPalettes = [];
     readonly HashSet<int> _hiddenShadows = [];
-    readonly Dictionary<int, float> _spawnScales = [];
     readonly Dictionary<int, Color> _spawnSilhouettes = [];
     readonly Dictionary<string, WasAnimCache.Entry> _palettedActorCache = [];
     readonly List<SpBounceChar> _spBounceChars = [];
@@ -148,10 +127,6 @@ public partial class TimelinePlayer : Node
     readonly Dictionary<int, ActiveBattleBubble> _battleBubbles = [];
     readonly Dictionary<(int Unit, string Key), ActiveBuffBadge> _buffBadges = [];
 
-    readonly Lordemex.SharedLogic.Presentation.Pan04TrackArbitrator _pan04Arbitrator = new();
-    readonly List<Pan04TransientFx> _pan04TransientFx = [];
-    readonly Dictionary<int, ulong> _pan04BoundEntityInstanceIds = [];
-    readonly Dictionary<int, Vector2> _pan04ImmutableHomes = [];
     readonly Dictionary<int, Vector2> _pan04SettledStandingPos = [];
     readonly Dictionary<int, bool> _pan04NativeModelVisible = [];
     readonly Dictionary<int, bool> _pan04NativeShadowVisible = [];
@@ -165,12 +140,6 @@ public partial class TimelinePlayer : Node
     readonly HashSet<int> _pan04HiddenByPlanar = [];
     readonly HashSet<int> _pan04HiddenByExternalOp = [];
     readonly HashSet<int> _pan04LingYuanBadgeUnits = [];
-    readonly HashSet<int> _pan04TouchedUnits = [];
-    double _pan04MonotonicTick;
-    int _pan04TimelineBaseTick;
-    bool _pan04HasPersistent;
-    bool _pan05HasPersistent;
-    BattleHudIndicatorsController? _pan05HudIndicators;
     public override void _ExitTree()
     {
         _completion?.TrySetCanceled();

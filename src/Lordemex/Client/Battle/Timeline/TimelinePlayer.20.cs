@@ -65,17 +65,4 @@ public partial class TimelinePlayer
         int Last,
         int LoopAt);
 
-    private sealed partial record StatusDrawing(
-        Sprite2D Sprite,
-        WasAnimCache.Entry Images,
-        int Frames,
-        int FrameTick,
-        StatusPhase? Phase = null)
-    {
-        public IReadOnlyList<StatusDrawing>? Buffs   { get; init; }
-        /// <summary>
-        /// Null when no tint track applies to this status drawing.
-        /// </summary>
-        public (long Device, int Station, JsonElement Keys)? TintTrack { get; init; }
-    }
 }

@@ -1,5 +1,4 @@
 using Godot;
-using DORSAREN.Core.Battle;
 using DORSAREN.UI.OfficialKit;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -65,6 +64,4 @@ public partial class TimelinePlayer : Node
         OfficialRichText Node, float BaseX, float BaseY, int WaitTicks, int StepTicks,
         float HeightPx, int LifeTicks, ulong StartedUsec);
 
-    private sealed record ActiveBattleBubble(
-        OfficialBattleChatBubble Node, BattleUnitEntity Unit, ulong ExpireAtUsec);
 }

@@ -2,11 +2,8 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using Godot;
 using Lordemex.Client.Battle;
-using Lordemex.Client.Battle.Config;
-using Lordemex.Client.Battle.Presentation;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using ClientNative = Lordemex.Client.Native.Native;
 
 namespace Lordemex.Client.Battle.Timeline;
 

@@ -1,5 +1,4 @@
 using Godot;
-using Lordemex.Client.Audio;
 using Lordemex.Client.Battle;
 using Lordemex.Client.Battle.Visual;
 using Lordemex.SharedLogic.Network.Dto.Game;

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Godot;
 using Lordemex.Contracts;
-using Lordemex.Client.Rendering;
 using Lordemex.Client.Battle.Visual;
 using Lordemex.SharedLogic.Network.Dto.Game;
 

@@ -3,17 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using Lordemex.Client.Battle.Environment;
 using Lordemex.Client.Battle.Timeline;
 using Lordemex.Client.Battle.UI;
-using Lordemex.Client.Battle.Util;
-using Lordemex.Client.Shared.Log;
-using Lordemex.Client.Shared.Project;
-using Lordemex.SharedLogic.Evidence;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
-using BattleUnitEntity = Lordemex.Client.Battle.Node.BattleUnit;
-using BattleScene = Lordemex.Client.Battle.Node.BattleScene;
 
 namespace Lordemex.Client.Battle.Timeline;
 

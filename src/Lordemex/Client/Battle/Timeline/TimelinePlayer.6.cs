@@ -1,14 +1,13 @@
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.Client.Effect;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Report.Actions;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Environment = System.Environment;
 
 namespace Lordemex.Client.Battle.Timeline;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.Network.Protocol;
 
 namespace Lordemex.Client.Battle.Timeline;
 

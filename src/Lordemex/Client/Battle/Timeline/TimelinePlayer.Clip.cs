@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using DORSAREN.Core;
 using DORSAREN.UI.OfficialKit;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.Client.Core;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
 
@@ -16,19 +14,16 @@ namespace Lordemex.Client.Battle.Timeline;
 [ScriptPath("res://client/scripts/Battle/timeline/TimelinePlayer.cs")]
 public partial class TimelinePlayer : Node
 {
-    private Func<int, BattleUnitEntity?>? _resolve;
     private Func<int, string, Vector2, bool, bool>? _spawnVisual;
     private Action<int>? _removeVisual;
     private Action<int>? _removeBattlePet;
     private Action<int>? _removeFadedPet;
     private Func<int, bool>? _spawnBattlePet;
     private TimelineCursor? _cursor;
-    private TaskCompletionSource<bool>? _completion;
     private ulong _started;
     private double _playbackSeconds;
     private bool _awaitingFirstProcessFrame;
     private bool _isPreparingPlayback;
-    private bool _pan04AdhocInjection;
     private ColorRect? _background;
     private TimelineOp? _backgroundTail;
     private ulong _backgroundTailStarted;
@@ -40,8 +35,6 @@ public partial class TimelinePlayer : Node
     private bool _pan03HasPersistent;
     private bool _pan04HasPersistent;
     private bool _pan05HasPersistent;
-    private bool _pan06HasPersistent;
-    private bool _pan08HasPersistent;
     private bool _pan10HasPersistent;
     private BattleHudIndicatorsController? _pan05HudIndicators;
 
@@ -74,12 +67,9 @@ public partial class TimelinePlayer : Node
     private const double Pan04FlashAfterimageDurationTicks = 18.0;
 
     // PAN-04 timeline-driven monotonic tick.
-    private double _pan04MonotonicTick;
 
     // PAN-04 base timeline tick to subtract when feeding the flash-afterimage iterator.
-    private int _pan04TimelineBaseTick;
 
-    private BattleBossHpBarMount? _pan06BossHpBarMount;
 
     // PAN-07 Env 环境控制器状态。
     private BattleEnvController? _pan07EnvController;
@@ -90,7 +80,6 @@ public partial class TimelinePlayer : Node
     private int _activeFieldBopen;
 
     // PAN-08 战斗语音队列。
-    private BattleVoiceQueueManager? _pan08VoiceQueue;
 
     private string? _pan09BattleId;
 
@@ -110,7 +99,6 @@ public partial class TimelinePlayer : Node
     private BattleCameraCueController? _pan10CameraController;
     private BattleAfterimageController? _pan10AfterimageController;
     private bool _pan10WasTimelinePlaying;
-    private int? _pan10CameraCueStartedOpTick;
 
     // QTE pin 在单位 sprite 上方的最小/最大宽度与文字缩放比
     private const float Pan11PinMinWidthPx = 136f;

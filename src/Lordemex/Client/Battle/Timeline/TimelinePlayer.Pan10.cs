@@ -1,11 +1,7 @@
 using System.IO.Compression;
 using Godot;
-using Lordemex.Cards;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.SharedLogic.Battle.Animation;
-using Lordemex.SharedLogic.Battle.Timeline;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.Stageview3d;
 
 namespace Lordemex.Client.Battle.Timeline;
 

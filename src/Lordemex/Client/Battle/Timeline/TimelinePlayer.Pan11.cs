@@ -1,9 +1,6 @@
 using Godot;
-using Lordemex.Cards;
-using Lordemex.SharedLogic.Battle.Animation;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
-using Lordemex.Stageview3d;
 
 namespace Lordemex.Client.Battle.Timeline;
 

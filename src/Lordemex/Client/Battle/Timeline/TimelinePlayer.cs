@@ -5,11 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using System.Text.Json;
-using DORSAREN.UI.BattleSkin;
-using Lordemex.Client.Battle.Animations;
 using Lordemex.Client.Battle.Visual;
-using Lordemex.Client.Scripts.Battle.Scene;
-using Lordemex.SharedLogic.Battle.System;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Presentation;
 

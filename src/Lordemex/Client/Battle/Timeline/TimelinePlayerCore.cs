@@ -3,15 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using DORSAREN.SharedLogic.Network.Dto.Core;
 using Godot;
-using HardUnit = client.classes.单位.Unit;
-using ClientSkillDef = client.classes.技能.SkillDef;
-using Lordemex.SharedLogic.Pan04;
-using Lordemex.SharedLogic.Pan10;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using DtoTimelineOp = Lordemex.SharedLogic.Network.Dto.Game.TimelineOp;
-using DtoTimelineProgram = Lordemex.SharedLogic.Network.Dto.Game.TimelineProgram;
 
 namespace Lordemex.Client.Battle.Timeline;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DORSAREN.UI.OfficialKit;
 using Godot;
-using Lordemex.Client.Api;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
 namespace Lordemex.Client.Battle.UI

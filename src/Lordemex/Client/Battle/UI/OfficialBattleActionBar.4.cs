@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Lordemex.Client.Services;
 using DORSAREN.UI.OfficialKit;
 
 namespace Lordemex.Client.Battle.UI

@@ -5,9 +5,6 @@ using System.Linq;
 using Godot;
 using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
-using DORSAREN.UI.OfficialKit.Sprite;
-using Lordemex.Client.Config;
-using Lordemex.Client.Services;
 using Lordemex.Client.UI;
 
 namespace Lordemex.Client.Battle.UI;

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Lordemex.Client.Services.Game;
 using Lordemex.SharedLogic.Network;
 using Lordemex.SharedLogic.Network.Dto.Game;
 using DORSAREN.Client.Services;
-using DORSAREN.Client.Services.Gongao;
-using DORSAREN.Client.Services.Assets;
 using DORSAREN.UI.OfficialKit;
 
 namespace Lordemex.Client.Battle.UI;

@@ -1105,13 +1105,13 @@ public static class OfficialBattleAssetResolver
         {
             if (!string.IsNullOrEmpty(name))
             {
-                try { tex = OfficialItemIconLoader.LoadItemIcon(name); } catch { }
+                try { tex = ItemIconLoader.LoadItemIcon(name); } catch { }
             }
             // A numeric id is used only when the name lookup failed. An id such as "item:12" does
             // not parse and is skipped.
             if (tex == null && int.TryParse(id, out int itemId) && itemId > 0)
             {
-                try { tex = OfficialItemIconLoader.LoadItemIconById(itemId); } catch { }
+                try { tex = ItemIconLoader.LoadItemIconById(itemId); } catch { }
             }
             if (tex == null)
             {

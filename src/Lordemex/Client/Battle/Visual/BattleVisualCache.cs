@@ -568,7 +568,7 @@ public static class BattleVisualCache
 
         // Skip the server resolve for official UI SFX keys; these are resolved
         // locally, and asking the server would only produce negative cache entries.
-        if (DORSAREN.Net.OfficialStaticUiAssets.HasUiSfx(key))
+        if (OfficialStaticUiAssets.HasUiSfx(key))
         {
             return;
         }

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
+using DORSAREN.UI.Wardrobe;
 
 namespace Lordemex.Client.Battle.Visual;
 

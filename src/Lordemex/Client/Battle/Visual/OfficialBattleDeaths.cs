@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Godot;
-using Lordemex.SharedLogic.BattleProcess.Model;
 using Lordemex.SharedLogic.BattleProcess.Stream;
 
 namespace Lordemex.Client.Battle.Visual;

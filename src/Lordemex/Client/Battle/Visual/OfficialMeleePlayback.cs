@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Linq;
-using Lordemex.Client.Net;
-using Lordemex.Client.Config;
 using DORSAREN.Net;
 
 namespace Lordemex.Client.Battle.Visual;

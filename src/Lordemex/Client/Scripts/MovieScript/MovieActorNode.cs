@@ -9,10 +9,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Godot;
-using Lordemex.Client.Scripts.Character;
-using Lordemex.Client.Scripts.Map;
-using Lordemex.Client.Scripts.MovieScript.Actions;
-using Lordemex.Client.Scripts.MovieScript.Components;
 using Lordemex.Contracts;
 
 namespace Lordemex.Client.Scripts.MovieScript;

@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Contracts;
-
-public class LinkContract
-{
-}

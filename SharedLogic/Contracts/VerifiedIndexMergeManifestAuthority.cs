@@ -1,5 +1,0 @@
-namespace Lordemex.Contracts;
-
-public class VerifiedIndexMergeManifestAuthority
-{
-}

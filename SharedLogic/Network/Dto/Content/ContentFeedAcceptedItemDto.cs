@@ -1,0 +1,6 @@
+namespace Lordemex.SharedLogic.Network.Dto.Content;
+
+public class ContentFeedAcceptedItemDto
+{
+    public int ItemId { get; set; }
+}

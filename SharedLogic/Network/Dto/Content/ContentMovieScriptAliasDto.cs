@@ -1,0 +1,7 @@
+namespace Lordemex.SharedLogic.Network.Dto.Content;
+
+public class ContentMovieScriptAliasDto
+{
+    public string? Key { get; set; }
+    public string? ActorViewKey { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Lordemex.SharedLogic.Network.Dto.Dialogue;
+
+public class DialogueOptionDto
+{
+    public string Id { get; set; } = "";
+    public string Text { get; set; } = "";
+}

@@ -1,0 +1,5 @@
+namespace Lordemex.SharedLogic.Network.Dto.Game;
+
+public class MapPlatformExtraLayerDto
+{
+}

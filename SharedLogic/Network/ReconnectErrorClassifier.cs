@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Network;
-
-public static class ReconnectErrorClassifier
-{
-}

@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Presentation;
-
-public class BattleDashTrailSession
-{
-}

@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Wardrobe;
-
-public enum OfficialInputBase
-{
-}

@@ -1,0 +1,12 @@
+namespace DORSAREN.UI.OfficialKit;
+
+/// <summary>
+/// Colour tone of a battle graphic-font tip.
+/// </summary>
+public enum BattleGraphicTipTone
+{
+    Neutral,
+    MpBlue,
+    MaxHpWound,
+    Alert,
+}

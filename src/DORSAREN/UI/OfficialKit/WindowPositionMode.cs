@@ -1,0 +1,9 @@
+namespace DORSAREN.UI.OfficialKit;
+
+/// <summary>
+/// Where WindowManager places a registered window.
+/// </summary>
+public enum WindowPositionMode
+{
+    ScreenCenter,
+}

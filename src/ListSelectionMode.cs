@@ -1,0 +1,8 @@
+/// <summary>
+/// VirtualizedListView selection: None ignores SetSelection.
+/// </summary>
+public enum ListSelectionMode
+{
+    None,
+    Single,
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Portrait kind: Large is the full portrait, Avatar prefers the large avatar.
+/// </summary>
+public enum OfficialPortraitTier
+{
+    Large,
+    Avatar,
+}

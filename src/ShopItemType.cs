@@ -1,0 +1,7 @@
+/// <summary>商店商品库存类型。</summary>
+public enum ShopItemType
+{
+    StackableUnlimited,
+    StackableLimited,
+    Unique,
+}
