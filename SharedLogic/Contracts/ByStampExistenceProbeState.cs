@@ -11,14 +11,4 @@ public struct ByStampExistenceProbeState
     public long fallbackLen;
     public long fallbackTicks;
 
-    public void RecordTransient() => anyTransient = true;
-
-    /// <summary>Keeps only the first present candidate's stamp.</summary>
-    public void RecordPresent(long length, long lastWriteUtcTicks)
-    {
-        if (hasFallbackPresent) return;
-        hasFallbackPresent = true;
-        fallbackLen = length;
-        fallbackTicks = lastWriteUtcTicks;
-    }
 }

@@ -3,12 +3,10 @@ namespace Lordemex.Contracts;
 /// <summary>A movie script player's current run; Status is one of the Status* names.</summary>
 public class MovieScriptPlayerState
 {
-    public const string StatusIdle = "idle";
     public const string StatusRunning = "running";
     public const string StatusSuspended = "suspended";
-    public const string StatusFinished = "finished";
 
-    public string Status { get; set; } = StatusIdle;
+    public string Status { get; set; } = "";
     public string? ScriptId { get; set; }
     public string? Source { get; set; }
 }

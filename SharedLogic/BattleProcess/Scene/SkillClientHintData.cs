@@ -1,11 +1,6 @@
 namespace Lordemex.SharedLogic.BattleProcess.Scene;
 
-/// <summary>Client-side targeting hints for one skill.</summary>
+/// <summary>Client-side hints for one skill; the remote service has none to give yet.</summary>
 public class SkillClientHintData
 {
-    public string SkillId { get; set; } = "";
-    public string TargetSide { get; set; } = "";
-    public int TargetCount { get; set; }
-    public bool RequiresTarget { get; set; } = true;
-    public string Hint { get; set; } = "";
 }

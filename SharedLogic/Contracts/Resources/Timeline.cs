@@ -1,7 +1,6 @@
 namespace Lordemex.Contracts.Resources;
 
-/// <summary>Resource locations of battle timeline data (aliased as <c>Timeline</c> by the player).</summary>
+/// <summary>Battle timeline resources; the timeline player imports the name as the alias <c>Timeline</c>.</summary>
 public static class Timeline
 {
-    public const string ResourceFolder = "timeline";
 }

@@ -25,4 +25,7 @@ public class ContentPanelSubmitRespDto
     public ContentBlindBidDataDto? BlindBid { get; set; }
     public ContentFeedMeterDataDto? FeedMeter { get; set; }
     public ContentSealLockBoxDataDto? SealLockBox { get; set; }
+    public string? LedgerChoice { get; set; }
+    public int? SelectedItemId { get; set; }
+    public string? StealthOutcome { get; set; }
 }

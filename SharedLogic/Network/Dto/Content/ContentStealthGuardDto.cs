@@ -10,4 +10,5 @@ public class ContentStealthGuardDto
     public double InitialPhase { get; set; }
     public double VisionRange { get; set; }
     public double VisionHalfAngleDeg { get; set; }
+    public string? Name { get; set; }
 }

@@ -1,13 +1,6 @@
-namespace Lordemex.SharedLogic.Network.Dto.Game;
+using Lordemex.SharedLogic.Battle;
 
-public enum BattleMusicDispatchRoute
-{
-    None,
-    Stop,
-    RestoreDefault,
-    ByMusicId,
-    ByEvent,
-}
+namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>One accepted music op; Generation tags the async request it dispatches.</summary>
 public readonly record struct BattleMusicTransition(
@@ -26,9 +19,6 @@ public sealed class BattleMusicControlState
     /// <summary>A custom song (or an explicit stop) replaced the default battle music.</summary>
     public bool IsCustomOverride { get; private set; }
     public bool HasPendingCustomOverride { get; private set; }
-    public int CurrentMusicId { get; private set; }
-    public string CurrentMusicEvent { get; private set; } = "";
-    public BattleMusicTransition LastTransition { get; private set; }
 
     public BattleMusicTransition ApplyOp(BattleMusicOpPayload? payload, bool hasMusicManager = true)
     {
@@ -55,8 +45,6 @@ public sealed class BattleMusicControlState
             case BattleMusicDispatchRoute.Stop:
                 IsCustomOverride = true;
                 HasPendingCustomOverride = false;
-                CurrentMusicId = 0;
-                CurrentMusicEvent = "";
                 break;
             case BattleMusicDispatchRoute.RestoreDefault:
                 HasPendingCustomOverride = false;
@@ -65,11 +53,10 @@ public sealed class BattleMusicControlState
                 HasPendingCustomOverride = hasMusicManager;
                 break;
         }
-        LastTransition = new BattleMusicTransition(action, route, Generation,
+        return new BattleMusicTransition(action, route, Generation,
             route == BattleMusicDispatchRoute.ByMusicId ? musicId : 0,
             route == BattleMusicDispatchRoute.ByEvent ? musicEvent : "",
             payload.IsAdvanced, Math.Max(0, payload.FadeMs), payload.Loop);
-        return LastTransition;
     }
 
     /// <summary>Commits a finished async dispatch; false when a newer op superseded it.</summary>
@@ -81,17 +68,9 @@ public sealed class BattleMusicControlState
         HasPendingCustomOverride = false;
         if (!ok) return true;
         if (route == BattleMusicDispatchRoute.RestoreDefault)
-        {
             IsCustomOverride = false;
-            CurrentMusicId = Math.Max(0, committedMusicId);
-            CurrentMusicEvent = "";
-        }
         else if (route is BattleMusicDispatchRoute.ByMusicId or BattleMusicDispatchRoute.ByEvent)
-        {
             IsCustomOverride = true;
-            CurrentMusicId = Math.Max(0, committedMusicId);
-            CurrentMusicEvent = committedEvent?.Trim() ?? "";
-        }
         return true;
     }
 
@@ -102,9 +81,6 @@ public sealed class BattleMusicControlState
         _pendingRoute = BattleMusicDispatchRoute.None;
         IsCustomOverride = false;
         HasPendingCustomOverride = false;
-        CurrentMusicId = 0;
-        CurrentMusicEvent = "";
-        LastTransition = default;
     }
 
     /// <summary>

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class CityFlagPointsRequestDto
 {
+    public ItemSlotRefDto? Slot { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class EscortActionResponseDto
 {
+    public EscortStatePushDto? State { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class EscortQueryResponseDto
 {
+    public EscortStatePushDto? State { get; set; }
 }

@@ -8,4 +8,5 @@ public class MapFlightStateDto
     public int Y { get; set; }
     public string? Reason { get; set; }
     public WorldPoseDto? WorldPose { get; set; }
+    public bool Success { get; set; }
 }

@@ -10,4 +10,10 @@ public class MapPlatformPartDto
     public bool Fixed { get; set; }
     public double TargetWorldX { get; set; }
     public double TargetWorldY { get; set; }
+    public string? Action { get; set; }
+    public int Direction { get; set; }
+    public int SourceZ { get; set; }
+    public double WorldX { get; set; }
+    public double WorldY { get; set; }
+    public Dictionary<string, MapPlatformActionFramesDto>? Actions { get; set; }
 }

@@ -13,5 +13,5 @@ public class MapPlayerSyncDto
     public MapTileManifestDto? TileManifest { get; set; }
     public MapBgmHandleDto? MapBgm { get; set; }
     public Dictionary<string, ModelEntityViewDto>? SceneNpcViews { get; set; }
-    public List<SceneVisualViewDto>? SceneEffects { get; set; }
+    public SceneVisualViewDto? SceneEffects { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class OpenPanelDto
 {
+    public int WindowId { get; set; }
 }

@@ -1,5 +1,10 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum PanelRegistry
+/// <summary>面板窗口编号。</summary>
+public static class PanelRegistry
 {
+    public enum PanelId
+    {
+        Pet = 16,
+    }
 }

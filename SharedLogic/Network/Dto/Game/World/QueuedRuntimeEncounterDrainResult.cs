@@ -1,5 +1,3 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public class QueuedRuntimeEncounterDrainResult
-{
-}
+public sealed record QueuedRuntimeEncounterDrainResult(QueuedRuntimeEncounterDrainOutcome Outcome);

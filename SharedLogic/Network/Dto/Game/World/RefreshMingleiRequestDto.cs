@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class RefreshMingleiRequestDto
 {
+    public int MapId { get; set; }
 }

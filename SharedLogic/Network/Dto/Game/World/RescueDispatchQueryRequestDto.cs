@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class RescueDispatchQueryRequestDto
 {
+    public int InitialTab { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class RescueDispatchQueryResponseDto
 {
+    public RescueDispatchStatePushDto? State { get; set; }
 }

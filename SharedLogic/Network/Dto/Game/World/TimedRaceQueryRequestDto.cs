@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class TimedRaceQueryRequestDto
 {
+    public string? GameplayId { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class TimedRaceQueryResponseDto
 {
+    public TimedRaceStatePushDto? State { get; set; }
 }

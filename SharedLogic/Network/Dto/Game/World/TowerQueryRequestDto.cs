@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class TowerQueryRequestDto
 {
+    public string? GameplayId { get; set; }
 }

@@ -2,4 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class WeatherDebugSetRequestDto
 {
+    public int Weather { get; set; }
 }

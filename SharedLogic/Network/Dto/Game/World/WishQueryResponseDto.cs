@@ -2,4 +2,6 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class WishQueryResponseDto
 {
+    public string? MessageZh { get; set; }
+    public WishStatePushDto? State { get; set; }
 }

@@ -477,7 +477,7 @@ public partial class BattleUnitLinkRenderer : Node2D
 
     private static ImageTexture? ResolveAnchorGlowTexture(string? style)
     {
-        string anchorKey = IsHostileStyle(style)
+        OfficialStaticUiAssets.UiTex anchorKey = IsHostileStyle(style)
             ? OfficialStaticUiAssets.UiTex.BattleVxAttackEffect1
             : OfficialStaticUiAssets.UiTex.BattleVxShowPos;
         string? spec = OfficialSkinPresets.ResolveStaticUiSpec(anchorKey);
