@@ -58,7 +58,7 @@ public partial class A2BottomBar : BasePanel
             // itself.
             string tip = name switch { "攻击" => "悬赏", "绘卷" => "影神图", _ => name };
             if (unimplemented) tip += "（敬请期待）";
-            button.MouseEntered += () => TooltipManager.Instance?.Show(ItemTooltipFactory.Info(tip), new Rect2(button.GlobalPosition, button.Size));
+            button.MouseEntered += () => TooltipManager.Instance?.Show(ItemTooltipFactory.Info(tip, null), new Rect2(button.GlobalPosition, button.Size));
             button.MouseExited += () => TooltipManager.Instance?.HideTooltip();
 
             var badge = OfficialSkinPresets.InstantiateKit<OfficialBadge>("res://client/scripts/ui/official_kit/OfficialBadge.tscn", "Badge");

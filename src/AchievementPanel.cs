@@ -986,7 +986,7 @@ public partial class AchievementPanel : BasePanel
             string itemName = rewardLabel;
             string itemDesc = string.Empty;
             if (reward.ItemId > 0 && GameData.Instance != null
-                && GameData.Instance.TryGetItemById(reward.ItemId, out ItemData? item))
+                && GameData.Instance.TryGetItemById(reward.ItemId, out ItemData item))
             {
                 if (!string.IsNullOrWhiteSpace(item.Name))
                     itemName = item.Name;
@@ -1018,7 +1018,7 @@ public partial class AchievementPanel : BasePanel
                 false,
                 0,
                 false,
-                ItemInstanceTooltip.Source.AchievementReward,
+                ItemInstanceTooltip.Source.Template,
                 "",
                 itemIcon,
                 null,
@@ -1026,7 +1026,7 @@ public partial class AchievementPanel : BasePanel
                 null,
                 itemLookupName,
                 ItemId: reward.ItemId,
-                HasInstanceProperties: true);
+                IsStackableOverride: true);
         }
 
         if (resourceKey is "silver" or "reserve_silver")
@@ -1053,15 +1053,15 @@ public partial class AchievementPanel : BasePanel
                 false,
                 0,
                 false,
-                ItemInstanceTooltip.Source.AchievementReward,
+                ItemInstanceTooltip.Source.Template,
                 "",
                 silverIcon,
                 null,
                 0,
                 null,
                 silverName,
-                HasInstanceProperties: true,
-                TooltipContentFunc: () => new ItemTooltipFactory.TooltipContent
+                IsStackableOverride: true,
+                CustomTooltipFactory: () => new ItemTooltipFactory.TooltipContent
                 {
                     Title = title,
                     Body = tipBody,
@@ -1091,15 +1091,15 @@ public partial class AchievementPanel : BasePanel
                 false,
                 0,
                 false,
-                ItemInstanceTooltip.Source.AchievementReward,
+                ItemInstanceTooltip.Source.Template,
                 "",
                 expIcon,
                 null,
                 0,
                 null,
                 expName,
-                HasInstanceProperties: true,
-                TooltipContentFunc: () => new ItemTooltipFactory.TooltipContent
+                IsStackableOverride: true,
+                CustomTooltipFactory: () => new ItemTooltipFactory.TooltipContent
                 {
                     Title = title,
                     Body = tipBody,
@@ -1128,15 +1128,15 @@ public partial class AchievementPanel : BasePanel
             false,
             0,
             false,
-            ItemInstanceTooltip.Source.AchievementReward,
+            ItemInstanceTooltip.Source.Template,
             "",
             otherIcon,
             null,
             0,
             null,
             otherTitle,
-            HasInstanceProperties: true,
-            TooltipContentFunc: () => new ItemTooltipFactory.TooltipContent
+            IsStackableOverride: true,
+            CustomTooltipFactory: () => new ItemTooltipFactory.TooltipContent
             {
                 Title = otherTitle,
                 Body = otherTipBody,

@@ -40,7 +40,7 @@ public partial class BattleLogClient : Node
             ToastManager.Instance.ShowToast(
                 "⚠️ 战斗异常",
                 "#R" + briefMsg + "#W\n详见 godot.log · F12→[导出日志]",
-                duration: 4f, fadeOut: 0.4f, blockInput: true);
+                duration: 4f, fadeSeconds: 0.4f, playSfx: true);
         }
     }
 

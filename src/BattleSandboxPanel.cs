@@ -249,7 +249,7 @@ public partial class BattleSandboxPanel : BasePanel
         float refreshWidth = 72f;
         float refreshX = PANEL_W - OuterPadX - refreshWidth;
         // Passes forceRefresh, so a manual refresh runs even while another request holds _busy.
-        OfficialModalHelper.CreatePresetButton(this, "BtnRefreshSandbox", "刷 新", refreshX, TopBarY, refreshWidth, TopBarH, delegate { _ = LoadCatalogAsync(forceRefresh: true); }, isPrimary: false);
+        OfficialModalHelper.CreatePresetButton(this, "BtnRefreshSandbox", "刷 新", refreshX, TopBarY, refreshWidth, TopBarH, delegate { _ = LoadCatalogAsync(forceRefresh: true); }, primaryRed: false);
 
         float checkboxX = OuterPadX + tabsTotalWidth + 16f;
         // The checkbox gets at least 190px even if that overlaps the refresh button's space.
@@ -283,8 +283,7 @@ public partial class BattleSandboxPanel : BasePanel
             LeftColW,
             unitListHeight,
             28f,
-            ScrollBarW,
-            withBar: true);
+            ScrollBarW);
         _unitList = unitList;
         // The list asks for a row colour by index, so _orderedUnits must stay in the same order as
         // the labels given to it.
@@ -339,10 +338,10 @@ public partial class BattleSandboxPanel : BasePanel
         float quickBtnGap = 6f;
         // Four buttons share the row with three 6px gaps: floor((512 - 18) / 4) = 123px each.
         float quickBtnWidth = Mathf.Floor((InnerW - quickBtnGap * 3f) / 4f);
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickFull", "满血满蓝满怒", InnerX, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("full"); }, isPrimary: true));
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickOneHp", "残血 1 HP", InnerX + (quickBtnWidth + quickBtnGap) * 1f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("one_hp"); }, isPrimary: false));
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickKill", "直接击杀", InnerX + (quickBtnWidth + quickBtnGap) * 2f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("kill"); }, isPrimary: false));
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickRevive", "满状态复活", InnerX + (quickBtnWidth + quickBtnGap) * 3f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("revive"); }, isPrimary: false));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickFull", "满血满蓝满怒", InnerX, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("full"); }, primaryRed: true));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickOneHp", "残血 1 HP", InnerX + (quickBtnWidth + quickBtnGap) * 1f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("one_hp"); }, primaryRed: false));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickKill", "直接击杀", InnerX + (quickBtnWidth + quickBtnGap) * 2f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("kill"); }, primaryRed: false));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnQuickRevive", "满状态复活", InnerX + (quickBtnWidth + quickBtnGap) * 3f, y, quickBtnWidth, TopBarH, delegate { _ = SendQuickStateAsync("revive"); }, primaryRed: false));
         y += TopBarH + 8f;
 
         OfficialSectionHeader attrHeader = CreateSectionHeader(this, "StatsAttrHeader", "基础属性编辑", InnerX, y, InnerW, TopBarH);
@@ -376,7 +375,7 @@ public partial class BattleSandboxPanel : BasePanel
                 colW,
                 TopBarH,
                 delegate { _ = SendSetStatsAsync(); },
-                isPrimary: true));
+                primaryRed: true));
         y += TopBarH + 8f;
 
         OfficialSectionHeader resHeader = CreateSectionHeader(this, "StatsResHeader", "门派资源调节", InnerX, y, InnerW, TopBarH);
@@ -395,8 +394,7 @@ public partial class BattleSandboxPanel : BasePanel
             resListW,
             resListH,
             28f,
-            ScrollBarW,
-            withBar: true);
+            ScrollBarW);
         _resourceList = resourceList;
         _resourceList.RowActivated += OnResourceRowActivated;
         TrackScrollListNodes("ResourceList", resourceList, resourceBar, _pageStatsControls);
@@ -433,14 +431,14 @@ public partial class BattleSandboxPanel : BasePanel
                 resRightW,
                 TopBarH,
                 delegate { _ = SendSetResourceAsync(overrideValue: null); },
-                isPrimary: true));
+                primaryRed: true));
         resCursor += TopBarH + 8f;
 
         float resQuickW = Mathf.Floor((resRightW - 6f) / 2f);
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnResZero", "清零 (0)", resRightX, resCursor, resQuickW, TopBarH, delegate { _ = SendSetResourceAsync(overrideValue: 0); }, isPrimary: false));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnResZero", "清零 (0)", resRightX, resCursor, resQuickW, TopBarH, delegate { _ = SendSetResourceAsync(overrideValue: 0); }, primaryRed: false));
         // The cap is read when the button is pressed, not at build time, so it follows the
         // resource selected at that moment.
-        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnResMax", "拉满上限", resRightX + resQuickW + 6f, resCursor, resQuickW, TopBarH, delegate { _ = SendSetResourceAsync(overrideValue: GetSelectedResourceCap()); }, isPrimary: false));
+        _pageStatsControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnResMax", "拉满上限", resRightX + resQuickW + 6f, resCursor, resQuickW, TopBarH, delegate { _ = SendSetResourceAsync(overrideValue: GetSelectedResourceCap()); }, primaryRed: false));
     }
 
     void BuildForceCastPage(float topY, float bottomY)
@@ -471,13 +469,13 @@ public partial class BattleSandboxPanel : BasePanel
         float cycleW = 76f;
         float selfW = 60f;
         // Target number 0 means no explicit target; it is sent to the server as is.
-        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetAuto", "自动", targetBtnX, y, targetBtnW, TopBarH, delegate { _selectedTargetUnitNumber = 0; UpdateCastTargetLabel(); }, isPrimary: false));
+        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetAuto", "自动", targetBtnX, y, targetBtnW, TopBarH, delegate { _selectedTargetUnitNumber = 0; UpdateCastTargetLabel(); }, primaryRed: false));
         targetBtnX += targetBtnW + 4f;
-        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetCycle", "换目标", targetBtnX, y, cycleW, TopBarH, CycleCastTargetUnit, isPrimary: false));
+        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetCycle", "换目标", targetBtnX, y, cycleW, TopBarH, CycleCastTargetUnit, primaryRed: false));
         targetBtnX += cycleW + 4f;
         // Sets the target to the acting unit as currently selected. A later change of acting unit
         // does not move the target with it.
-        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetSelf", "自身", targetBtnX, y, selfW, TopBarH, delegate { _selectedTargetUnitNumber = _selectedUnitNumber; UpdateCastTargetLabel(); }, isPrimary: false));
+        _pageCastControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnTargetSelf", "自身", targetBtnX, y, selfW, TopBarH, delegate { _selectedTargetUnitNumber = _selectedUnitNumber; UpdateCastTargetLabel(); }, primaryRed: false));
         targetBtnX += selfW + 6f;
 
         float checkboxMaxW = Mathf.Max(90f, InnerX + InnerW - targetBtnX);
@@ -516,8 +514,7 @@ public partial class BattleSandboxPanel : BasePanel
             InnerW,
             skillListH,
             28f,
-            ScrollBarW,
-            withBar: true);
+            ScrollBarW);
         _skillList = skillList;
         _skillList.RowActivated += OnSkillRowActivated;
         TrackScrollListNodes("SkillCatalog", skillList, skillBar, _pageCastControls);
@@ -548,7 +545,7 @@ public partial class BattleSandboxPanel : BasePanel
                 castBtnW,
                 actionRowH,
                 delegate { _ = SendForceCastAsync(); },
-                isPrimary: true));
+                primaryRed: true));
     }
 
     void BuildStatusPage(float topY, float bottomY)
@@ -569,15 +566,14 @@ public partial class BattleSandboxPanel : BasePanel
             activeListW,
             activeListH,
             28f,
-            ScrollBarW,
-            withBar: true);
+            ScrollBarW);
         _activeStatusList = activeStatusList;
         _activeStatusList.RowActivated += OnActiveStatusRowActivated;
         TrackScrollListNodes("ActiveStatuses", activeStatusList, activeBar, _pageStatusControls);
 
         float activeBtnX = InnerX + activeListW + 12f;
-        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnRemoveStatus", "移除选中状态", activeBtnX, y + 4f, activeBtnW, TopBarH, delegate { _ = SendRemoveStatusAsync(); }, isPrimary: false));
-        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnClearStatuses", "清空全部状态", activeBtnX, y + TopBarH + 12f, activeBtnW, TopBarH, delegate { _ = SendClearStatusesAsync(); }, isPrimary: true));
+        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnRemoveStatus", "移除选中状态", activeBtnX, y + 4f, activeBtnW, TopBarH, delegate { _ = SendRemoveStatusAsync(); }, primaryRed: false));
+        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnClearStatuses", "清空全部状态", activeBtnX, y + TopBarH + 12f, activeBtnW, TopBarH, delegate { _ = SendClearStatusesAsync(); }, primaryRed: true));
         y += activeListH + 8f;
 
         OfficialSectionHeader addHeader = CreateSectionHeader(this, "AddStatusHeader", "全量官服状态检索与附加", InnerX, y, InnerW, TopBarH);
@@ -610,7 +606,7 @@ public partial class BattleSandboxPanel : BasePanel
         _statusDurationInput = CreateDarkInput(this, "StatusDurationInput", durationRowX, y + 1f, addInputW, 26f, "3");
         _pageStatusControls.Add(_statusDurationInput);
         durationRowX += addInputW + 6f;
-        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnAddStatus", "挂上选中状态", durationRowX, y, addBtnW, TopBarH, delegate { _ = SendAddStatusAsync(); }, isPrimary: true));
+        _pageStatusControls.Add(OfficialModalHelper.CreatePresetButton(this, "BtnAddStatus", "挂上选中状态", durationRowX, y, addBtnW, TopBarH, delegate { _ = SendAddStatusAsync(); }, primaryRed: true));
         y += TopBarH + 6f;
 
         float catalogH = Mathf.Max(120f, bottomY - y);
@@ -622,8 +618,7 @@ public partial class BattleSandboxPanel : BasePanel
             InnerW,
             catalogH,
             28f,
-            ScrollBarW,
-            withBar: true);
+            ScrollBarW);
         _catalogStatusList = catalogStatusList;
         _catalogStatusList.RowActivated += OnCatalogStatusRowActivated;
         TrackScrollListNodes("StatusCatalog", catalogStatusList, catalogBar, _pageStatusControls);

@@ -36,7 +36,8 @@ public partial class BattleScene : Node2D
 		_SyncOfficialBattleUi(forcePublish: false);
 	}
 
-	private void _SyncOfficialBattleUi(bool forcePublish = false)
+	/// <summary>forceLog 记一行同步摘要；animateCards 让行动条重播当前行动者的焦点扫光。</summary>
+	private void _SyncOfficialBattleUi(bool forcePublish = false, bool forceLog = false, bool animateCards = false)
 	{
 		if (_unitEntityMap == null || _unitEntityMap.Count == 0)
 		{
@@ -142,7 +143,9 @@ public partial class BattleScene : Node2D
 			fingerprint = fingerprint * 31L + actionCount;
 		}
 
-		_officialBattleActionBar?.UpdateUnits(_officialBattleRound, _officialBarEntries, false);
+		_officialBattleActionBar?.UpdateUnits(_officialBattleRound, _officialBarEntries, animateCards);
+		if (forceLog)
+			ClientDiag.V($"[BattleScene·SyncOfficialUi] round={_officialBattleRound} units={_officialBarEntries.Count} actor=#{_currentActor?.UnitNumber ?? 0} fingerprint={fingerprint}");
 		if (forcePublish || fingerprint != _lastOfficialStateFingerprint)
 		{
 			_lastOfficialStateFingerprint = fingerprint;

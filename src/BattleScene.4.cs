@@ -311,6 +311,33 @@ public partial class BattleScene
         }
     }
 
+    /// <summary>战斗 UI 已建且单位已实例化后才通知战斗服务就绪；服务只在续战时消费一次，重复调用无副作用。</summary>
+    private void _CheckBattleUiReady()
+    {
+        if (_officialBattleActionBar == null || _unitEntityMap.Count == 0) return;
+        _battleService?.NotifyBattleReady();
+    }
+
+    /// <summary>
+    /// 按角色名取其本地装备的武器：(主武器键, 副武器键, 武器子类, 角色造型)。武器子类取装备槽 3 的 SubClass；
+    /// 找不到该角色时全为空 / 0。
+    /// </summary>
+    public static (string WeaponKey, string SecondaryWeaponKey, int SubClass, string Model) ResolveEquippedWeapon(string characterName)
+    {
+        var characters = ClientStore.Instance?.Characters;
+        if (characters == null || string.IsNullOrEmpty(characterName)) return (null, null, 0, null);
+        foreach (var ch in characters)
+        {
+            if (ch == null || !string.Equals(ch.Name, characterName, StringComparison.Ordinal)) continue;
+            int subClass = ch.EquipmentSlots != null && ch.EquipmentSlots.TryGetValue(3, out var weapon)
+                && weapon.ValueKind == JsonValueKind.Object
+                && weapon.TryGetProperty("SubClass", out var sub) && sub.ValueKind == JsonValueKind.Number
+                && sub.TryGetInt32(out var value) ? value : 0;
+            return (ch.EquippedBaseWeapon, ch.EquippedBaseWeapon2, subClass, ch.Model);
+        }
+        return (null, null, 0, null);
+    }
+
     private BattleUnitEntity BuildEntityFromSnapshotUnit(
         Lordemex.SharedLogic.Network.Dto.Game.BattleSessionUnitDto unit,
         BattleFormation.FormationData formation)

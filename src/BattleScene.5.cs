@@ -134,7 +134,7 @@ public partial class BattleScene : Node2D
         {
             _actionBarPredictor.OnSnapshot(
                 new ActionBarSnapshot { AllUnitsProgress = snapshot.ResumeActionBars },
-                Time.GetTicksMsec());
+                (long)Time.GetTicksMsec());
             _RefreshActionBarUiFromPredictor();
         }
 

@@ -465,8 +465,8 @@ public partial class BattleScene
         var itemRef = pendingItemParam.StartsWith("item:", StringComparison.OrdinalIgnoreCase)
             ? pendingItemParam[5..].Trim()
             : pendingItemParam;
-        ItemData? item;
-        if (!(int.TryParse(itemRef, out var itemId) && itemId > 0 ? gameData.TryGetItemById(itemId, out item) : gameData.TryGetItem(itemRef, out item)) || item == null)
+        ItemData item;
+        if (!(int.TryParse(itemRef, out var itemId) && itemId > 0 ? gameData.TryGetItemById(itemId, out item) : gameData.TryGetItem(itemRef, out item)))
         {
             return true;
         }

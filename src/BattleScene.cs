@@ -61,6 +61,38 @@ public partial class BattleScene : Node2D
     private ColorRect _blackBgRect;
     private long _hoverPreviewVersion;
 
+    /// <summary>战斗画面底下的纯黑层（画在世界画布之下），遮住进战前的场景。</summary>
+    private void _InitBlackBackgroundLayer()
+    {
+        _blackBgLayer = new CanvasLayer { Name = "BattleBlackBackground", Layer = -1 };
+        _blackBgRect = new ColorRect
+        {
+            Name = "BlackBg",
+            Color = Colors.Black,
+            Position = Vector2.Zero,
+            Size = new Vector2(UIManager.GAME_W, UIManager.GAME_H),
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+        };
+        _blackBgLayer.AddChild(_blackBgRect);
+        AddChild(_blackBgLayer);
+    }
+
+    /// <summary>战斗 UI：行动条与五个战斗面板（命令 / 技能 / 道具 / 召唤 / 自动状态）放在战斗 UI 层，单位状态浮窗随战场。</summary>
+    private void _InstantiateBattleUi()
+    {
+        _battleUiLayer = new CanvasLayer { Name = "BattleUiLayer", Layer = 5 };
+        AddChild(_battleUiLayer);
+        _officialBattleActionBar = new OfficialBattleActionBar { Name = "OfficialBattleActionBar" };
+        _battleUiLayer.AddChild(_officialBattleActionBar);
+        _battleUiLayer.AddChild(new BattleCommandPanel { Name = "BattleCommandPanel" });
+        _battleUiLayer.AddChild(new BattleSkillBar { Name = "BattleSkillBar" });
+        _battleUiLayer.AddChild(new BattleItemBar { Name = "BattleItemBar" });
+        _battleUiLayer.AddChild(new BattleSummonBar { Name = "BattleSummonBar" });
+        _battleUiLayer.AddChild(new AutoBattleStatusPanel { Name = "AutoBattleStatusPanel" });
+        _battleUnitStatusPanel = new BattleUnitStatusPanel { Name = "BattleUnitStatusPanel" };
+        AddChild(_battleUnitStatusPanel);
+    }
+
     public bool AnyActiveSplice => _activeSplices.Count > 0;
     public bool AnyActiveSpellEffect => _activeSpellEffects.Count > 0;
     public bool AnyActiveFloatText => _activeFloatTexts.Count > 0;
@@ -323,18 +355,17 @@ public partial class BattleScene : Node2D
             AddChild(_eventStreamReplayer);
 
             _eventStreamReplayer.Init(
-                resolveEntityByUnitNumber: ResolveEntityByUnitNumber,
+                unitResolver: ResolveEntityByUnitNumber,
                 ackCallback: seq => ClientDiag.V($"[Phase3.3·BattleScene·EventStream AckCallback] seq={seq}"),
-                afterHitCallback: null,
                 unitRemovedCallback: num => { if (!_removedUnitNumbers.Add(num)) { ClientDiag.V($"[★Phase15-BUG4·unitRemovedCallback] unit=#{num} 已在黑名单 · 跳重复"); return; } ClientDiag.V($"[★Phase15-BUG4·unitRemovedCallback] unit=#{num} 加入 _removedUnitNumbers 黑名单 · 行动条同步删槽 · entity 沿泡泡铁律永留(Visible 自管)"); _SyncOfficialBattleUi(true); },
-                ensureSummoned: serverNum => EnsureSummonedEntity(serverNum),
-                onPetRecalled: petNum => OnPetRecalledClearHud(petNum),
-                onPetRemoved: petNum => RemovePetEntityOnLeaveField(petNum),
-                buildVisualEntity: (num, modelKey, pos, isEnemy) => BuildVisualEntity(num, modelKey, pos, isEnemy),
-                removeVisualEntity: num => RemoveVisualEntity(num),
-                applyPresence: ApplyUnitPresence,
-                applyMessage: ApplyUnitMessage,
-                onAtbSnapshot: (ratios, actionCounts, crossedBp, crossedUnit, completedActorId) => {
+                petSpawnCallback: serverNum => EnsureSummonedEntity(serverNum),
+                petRecalledCallback: petNum => OnPetRecalledClearHud(petNum),
+                petLeaveFieldRemoveCallback: petNum => RemovePetEntityOnLeaveField(petNum),
+                visualSpawnCallback: (num, modelKey, pos, isEnemy) => BuildVisualEntity(num, modelKey, pos, isEnemy),
+                visualDespawnCallback: num => RemoveVisualEntity(num),
+                unitPresenceCallback: ApplyUnitPresence,
+                unitMessageCallback: ApplyUnitMessage,
+                atbSnapshotDetailedCallback: (ratios, actionCounts, crossedBp, crossedUnit, completedActorId) => {
                     var firstKeys = string.Join(",", ratios.Keys);
                     ClientDiag.V($"[★Phase11·atbSnapshotCallback·ENTER] this.hash={GetHashCode()} · _actionBarPredictor.hash={_actionBarPredictor?.GetHashCode() ?? -1} · IsInsideTree={IsInsideTree()} · ratios={ratios.Count} · 全键=[{firstKeys}]");
                     // The callback can fire after the predictor is gone; applying then would write

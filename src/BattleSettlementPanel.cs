@@ -387,8 +387,7 @@ public partial class BattleSettlementPanel : BasePanel
                 ColW,
                 DetailScrollH,
                 LeftTabsH,
-                14f,
-                includeScrollBar: true);
+                14f);
         _detailScroll = scrollPair.Item1;
         _detailScrollBar = scrollPair.Item2;
 
@@ -412,7 +411,7 @@ public partial class BattleSettlementPanel : BasePanel
         _footerStatusLabel = OfficialModalHelper.CreateRichLabel(this, "FooterStatusLabel", SidePad, FooterY, innerWidth - FooterBtnW - FooterSecBtnW - 24f, FooterBtnH, "", 16, 0, true, 0xF5EED8, 1);
         // 页脚按钮：副操作（回城指引）+ 主操作（确认并关闭 / 前往轮回司复活）。
         _secondaryBtn = OfficialModalHelper.CreatePresetButton(this, "SecondaryActionBtn", "回城指引", 484f, FooterY, FooterSecBtnW, FooterBtnH, OnSecondaryActionPressed);
-        _primaryBtn = OfficialModalHelper.CreatePresetButton(this, "PrimaryActionBtn", "确认并关闭", 620f, FooterY, FooterBtnW, FooterBtnH, OnPrimaryActionPressed, isPrimary: true);
+        _primaryBtn = OfficialModalHelper.CreatePresetButton(this, "PrimaryActionBtn", "确认并关闭", 620f, FooterY, FooterBtnW, FooterBtnH, OnPrimaryActionPressed, primaryRed: true);
     }
 
     // ════════════ 数据刷新 ════════════

@@ -46,7 +46,7 @@ public partial class BattleSpeedSelector : Control
 
         _tabs = OfficialSkinPresets.EnsureKitChild<OfficialTabGroup>(
             this, "SpeedTabs", "res://client/scripts/ui/official_kit/OfficialTabGroup.tscn");
-        _tabs.Direction = OfficialTabGroup.LayoutDirection.Horizontal;
+        _tabs.Direction = 0; // 横向
         _tabs.InterGap = (int)GAP;
         _tabs.ButtonSize = OfficialSkinPresets.Vec(BTN_W, BTN_H);
         _tabs.FontSize = 16;

@@ -375,7 +375,7 @@ public partial class BattleUnitEntity : Node2D
     /// 换动作: 统一为中文规范名, 处理浮空期姿势锁, 登记/清理攻击相关 lifecycle, 加载模型动作并播放音效.
     ///   消费: 待战 攻击 攻击2 暴击 挨打 死亡 施法 防御
     /// </summary>
-    public void 换动作(string 新动作, bool 复原, bool 更新)
+    public void 换动作(string 新动作, bool 复原 = false, bool 更新 = false)
     {
         string 原动作 = 新动作;
         新动作 = 规范动作名(新动作);

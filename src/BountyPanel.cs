@@ -657,7 +657,7 @@ public partial class BountyPanel : BasePanel
             false,
             0,
             false,
-            ItemInstanceTooltip.Source.StallList,
+            ItemInstanceTooltip.Source.Market,
             "",
             icon,
             null,

@@ -72,7 +72,7 @@ public sealed partial class BubbleFrameSubpageController : Node
     {
         // The controller adds itself under the page only once, so a second Initialize does not
         // parent it twice.
-        if (_pageRoot.GetNodeOrNull<Node>(Name) == null)
+        if (_pageRoot.GetNodeOrNull<Node>((string)Name) == null)
             _pageRoot.AddChild(this);
 
         BindHeaderControls();

@@ -12,7 +12,7 @@ using DORSAREN.UI.Wardrobe;
 using Environment = System.Environment;
 public partial class CharacterEntity : CharacterBody2D
 {
- async void ApplyOfficialWardrobeAsync(string model, string json, bool bypassRetryBackoff)
+ async void ApplyOfficialWardrobeAsync(string model, string json, bool bypassRetryBackoff = false)
  {
   // The flag is read before the first await, so it reflects only how this call was entered. The
   // JSON is normalized before every comparison below.
@@ -89,7 +89,7 @@ public partial class CharacterEntity : CharacterBody2D
    {
     var roundSlices=BuildRequiredFrontSlices(actions,hasFlight);
     if(roundSlices.Length==0)break;
-    if(roundSlices.All(slice=>stagedPrepared.ContainsKey((slice.Action,slice.Direction))))break;
+    if(roundSlices.All(slice=>stagedPrepared.ContainsKey((slice.Action,slice.Dir))))break;
     int beforeCount=stagedPrepared.Count;
     if(!await StageFrontSlicesAsync(model,selectionSnapshot,roundSlices,stagedPrepared,stagedDegraded,pendingVersion,pendingCt))return;
     if(stagedPrepared.Count==beforeCount)break;
@@ -97,7 +97,7 @@ public partial class CharacterEntity : CharacterBody2D
    if(!IsInstanceValid(this)||pendingCt.IsCancellationRequested||pendingVersion!=_pendingComponentVersion)return;
    var missing=BuildRequiredFrontSlices(actions,hasFlight);
    var activeInfo=ResolveRequiredSlice(actions);
-   bool degradedRequired=missing.Any(slice=>!stagedPrepared.ContainsKey((slice.Action,slice.Direction)));
+   bool degradedRequired=missing.Any(slice=>!stagedPrepared.ContainsKey((slice.Action,slice.Dir)));
    // The slice for the current action and facing counts even when it is not among the required
    // front slices.
    bool activePresentationIssue=activeInfo.Item3 is not null && !stagedPrepared.ContainsKey((activeInfo.Action,activeInfo.Direction));
@@ -105,7 +105,7 @@ public partial class CharacterEntity : CharacterBody2D
    if(degradedRequired || activePresentationIssue)
    {
     var degradedMissing=missing.ToList();
-    if(activePresentationIssue && !degradedMissing.Any(slice=>slice.Action==activeInfo.Action && slice.Direction==activeInfo.Direction))degradedMissing.Add((activeInfo.Action!,activeInfo.Direction,true));
+    if(activePresentationIssue && !degradedMissing.Any(slice=>slice.Action==activeInfo.Action && slice.Dir==activeInfo.Direction))degradedMissing.Add((activeInfo.Action!,activeInfo.Direction,true));
     if(!await StageFrontSlicesAsync(model,selectionSnapshot,degradedMissing.ToArray(),stagedPrepared,stagedDegraded,pendingVersion,pendingCt))return;
     if(!IsInstanceValid(this)||pendingCt.IsCancellationRequested||pendingVersion!=_pendingComponentVersion)return;
     activeInfo=ResolveRequiredSlice(actions);
@@ -202,6 +202,15 @@ public partial class CharacterEntity : CharacterBody2D
  /// The fly_ prefix is used only while flying and only when the outfit has a flight action.
  /// </summary>
  string ComponentAction()=>(_flying&&_componentHasFlight?"fly_":"")+(_moving?"walk":"stand");
+ // The slice for the current action and facing, read after the awaits: the flight/move action if offered, else the first action with directions; the facing is kept when that action has it. Choice is null when no action has directions.
+ (string Action,int Direction,OfficialWardrobeLibrary.ActionChoice? Choice) ResolveRequiredSlice(OfficialWardrobeLibrary.ActionChoice[] actions)
+ {
+  bool hasFlight=actions.Any(action=>action.Id=="fly_stand");
+  string desired=(_flying&&hasFlight?"fly_":"")+(_moving?"walk":"stand");
+  var choice=actions.FirstOrDefault(action=>action.Id==desired&&action.Directions.Length!=0)??actions.FirstOrDefault(action=>action.Directions.Length!=0);
+  if(choice is null)return (desired,_currentDir,null);
+  return (choice.Id,choice.Directions.Contains(_currentDir)?_currentDir:choice.Directions[0],choice);
+ }
  void EnsureMapDirectionsPrepared(string model,Dictionary<string,string> selection,OfficialWardrobeLibrary.ActionChoice[] actions,int version,CancellationToken ct)
  {
   // The flag allows only one preparation pass at a time, and a stale version or cancelled token

@@ -837,7 +837,7 @@ public partial class CharacterEntity : Godot.CharacterBody2D
         // Bumping the version makes component loads that are still in flight discard their
         // results.
         _componentVersion++;
-        ClearComponents(releaseCacheLeases: true);
+        ClearComponents(clearTarget: true);
         if (_shadow != null && GodotObject.IsInstanceValid(_shadow))
         {
             _shadow.QueueFree();

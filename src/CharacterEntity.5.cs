@@ -329,31 +329,89 @@ public partial class CharacterEntity : CharacterBody2D
     }
     async Task LoadMapEffectsAsync(System.Text.Json.JsonElement effects, System.Text.Json.JsonElement capabilities, int version)
     {
-        await Task.WhenAll(LoadEffectsAsync(), LoadCapabilitiesAsync());
+        await Task.WhenAll(LoadAuraAsync(), LoadFootprintAsync());
 
-        async Task LoadEffectsAsync()
+        async Task LoadAuraAsync()
         {
-            var loaded = await OfficialMapEffectPlayback.LoadAsync(effects);
-            // The node may have left the tree, or a newer load may have started, while loading was
-            // awaited.
-            if (!IsInsideTree() || version != _mapEffectsVersion) return;
-            _footprintPlan = loaded.Footprint;
-            _mapAuraStart = _mapEffectTick;
-            // The first footprint is due on the next tick.
-            _nextFootprintTick = _mapEffectTick + 1;
-            if (loaded.Aura is { } lower) _lowerAura = NewAuraView(lower, "MapAuraBelow", -20);
-            if (loaded.UpperAura is { } upper)
+            // Missing or not-ready aura data is a silent no-op, not an error.
+            if (!effects.TryGetProperty("aura", out var aura) || !aura.GetProperty("Ready").GetBoolean())
+                return;
+            try
             {
-                _upperAura = NewAuraView(upper, "MapAuraAbove", 530);
+                var roleOffset = OfficialMapEffectPlayback.ParseActorOffset(aura);
+                var lower = await PrepareAuraLayerAsync(aura.GetProperty("Lower"));
+                var upper = await PrepareAuraLayerAsync(aura.GetProperty("Upper"));
+                // The node may have been freed or its components or map effects reloaded while the
+                // layers were prepared; a version mismatch means this result is stale.
+                if (!GodotObject.IsInstanceValid(this) || !IsInsideTree()
+                    || version != _componentVersion || version != _mapEffectsVersion)
+                    return;
+                _mapAuraRoleOffset = roleOffset;
+                if (lower != null)
+                    _lowerAura = NewAuraView(lower, "OfficialAuraLower", lower.UsesTopAnchor ? -31 : -21);
+                if (upper != null)
+                    _upperAura = NewAuraView(upper, "OfficialAuraUpper", upper.UsesTopAnchor ? 31 : 21);
+                if (lower != null || upper != null)
+                {
+                    // The aura clock starts at the current map effect tick.
+                    _mapAuraStart = _mapEffectTick;
+                    int shadowAlpha = aura.GetProperty("ShadowAlpha").GetInt32();
+                    // Scaled by 255.99 so 255 maps just under 1.0; values above the 0.99 cap or
+                    // negative leave the shadow alpha unchanged.
+                    if (shadowAlpha >= 0 && shadowAlpha / 255.99 <= 0.99)
+                        _mapAuraShadowAlpha = (float)(shadowAlpha / 255.99);
+                    GameLog.I("[MapAppearanceEffect] aura ready for ground map");
+                }
+            }
+            catch (Exception e)
+            {
+                GameLog.E("[MapAppearanceEffect] aura: " + e.Message);
             }
         }
 
-        async Task LoadCapabilitiesAsync()
+        async Task<OfficialMapEffectPlayback.Layer> PrepareAuraLayerAsync(System.Text.Json.JsonElement value)
         {
-            var loaded = await OfficialMapEffectPlayback.LoadCapabilitiesAsync(capabilities);
-            if (!IsInsideTree() || version != _mapEffectsVersion || loaded == null) return;
-            if (loaded.ShadowAlpha is { } a) _mapAuraShadowAlpha = a;
-            _mapAuraRoleOffset = new Vector2(loaded.RoleOffsetX, loaded.RoleOffsetY);
+            if (value.ValueKind != System.Text.Json.JsonValueKind.Object)
+                return null;
+            // Only 1, 4 or 8 directions can be played; other counts skip the layer.
+            if (value.GetProperty("Cycle").GetProperty("Directions").GetInt32() is not (1 or 4 or 8))
+            {
+                GameLog.I("[MapAppearanceEffect] aura layer awaiting original direction support");
+                return null;
+            }
+            if (value.TryGetProperty("Trigger", out var trigger) && trigger.ValueKind == System.Text.Json.JsonValueKind.Object
+                && trigger.GetProperty("Directions").GetInt32() is not (1 or 4 or 8))
+            {
+                GameLog.I("[MapAppearanceEffect] aura trigger awaiting original direction support");
+                return null;
+            }
+            return await OfficialMapEffectPlayback.PrepareLayerAsync(value, capabilities);
+        }
+
+        async Task LoadFootprintAsync()
+        {
+            if (!effects.TryGetProperty("footprint", out var footprint) || !footprint.GetProperty("Ready").GetBoolean())
+                return;
+            try
+            {
+                if (footprint.GetProperty("Source").GetProperty("Directions").GetInt32() is not (1 or 4 or 8))
+                {
+                    GameLog.I("[MapAppearanceEffect] footprint awaiting original direction mapping");
+                    return;
+                }
+                var plan = await OfficialMapEffectPlayback.PrepareFootprintAsync(footprint, capabilities);
+                if (!GodotObject.IsInstanceValid(this) || !IsInsideTree()
+                    || version != _componentVersion || version != _mapEffectsVersion)
+                    return;
+                _footprintPlan = plan;
+                // At least 1, so a zero or negative interval cannot be used downstream.
+                _footprintInterval = Math.Max(1, footprint.GetProperty("Interval").GetInt32());
+                GameLog.I("[MapAppearanceEffect] footprint ready for ground map");
+            }
+            catch (Exception e)
+            {
+                GameLog.E("[MapAppearanceEffect] footprint: " + e.Message);
+            }
         }
     }
     AuraView NewAuraView(OfficialMapEffectPlayback.Layer plan, string name, int z)
@@ -474,8 +532,8 @@ public partial class CharacterEntity : CharacterBody2D
         if (show && !scripted) CaptureAuraPhases(playback);
         // A jump height overrides the playback's stand height, so the aura follows the jump.
         var standY = _contentJumpHeight != 0f ? -(int)_contentJumpHeight : playback?.MapAuraStandY ?? 0;
-        RenderAura(_lowerAura);
-        RenderAura(_upperAura);
+        ShowAuraLayer(_lowerAura, scripted, show, offsets, standY);
+        ShowAuraLayer(_upperAura, scripted, show, offsets, standY);
         // Iterating backwards lets marks be removed during the loop.
         for (var i = _footprintMarks.Count - 1; i >= 0; i--)
         {
@@ -499,96 +557,12 @@ public partial class CharacterEntity : CharacterBody2D
             }
             ShowMapEffect(mark.Sprite, frame, mark.Anchor);
         }
-        void RenderAura(AuraView view)
-        {
-            if (view == null || view.Plan.Cycle.Parts == null) return;
-            if (!show)
-            {
-                view.Sprite.Visible = false;
-                return;
-            }
-            // overTime is the tick position within the aura's OverTime cycle.
-            var overTime = (int)((_mapEffectTick - _mapAuraStart) % view.Plan.OverTime);
-            var component = standY + (int)Mathf.Round(_mapAuraRoleOffset.Y);
-            var sprite = view.Plan.Cycle.Parts[view.Phase][0, 0];
-            if (sprite == null)
-            {
-                view.Sprite.Visible = false;
-                return;
-            }
-            var texture = OfficialMapEffectPlayback.Texture(sprite);
-            if (!ReferenceEquals(view.Sprite.Texture, texture))
-            {
-                view.Sprite.Texture = texture;
-            }
-            var modulate = view.Plan.ShadowStart > 0 && overTime >= view.Plan.ShadowStart
-                ? new Color((255 - view.Plan.ShadowColorR) / 255f, (255 - view.Plan.ShadowColorG) / 255f, (255 - view.Plan.ShadowColorB) / 255f)
-                : new Color(Colors.White, 0.75f);
-            // With a shadow alpha set, the tint becomes white, and only the alpha is blended from
-            // the red channel toward 1.
-            if (_mapAuraShadowAlpha.HasValue) modulate = new Color(1f, 1f, 1f, Mathf.Lerp(modulate.R, 1f, _mapAuraShadowAlpha.Value));
-            view.Sprite.Modulate = modulate;
-            view.Sprite.Visible = true;
-            view.Sprite.Position = new Vector2(sprite.KeyX, view.Plan.TextureH - sprite.KeyY + component + view.Plan.Cycle.OriginalOffY);
-            // The trigger pivots apply only during phase 0 of an aura that has a trigger.
-            var positions = view.Plan.Trigger == null || view.Phase != 0
-                ? view.Plan.Cycle.Pivots
-                : view.Plan.Trigger.Pivots;
-            for (var i = 0; i < view.Parts.Length; i++)
-            {
-                var part = positions != null && i < positions.Length ? positions[i] : null;
-                WasReader.SpriteFrame[][] layer;
-                if (view.Plan.Trigger != null && view.Phase == 0) layer = view.Plan.Trigger.Parts;
-                else if (view.Plan.Cycle.EndTime != 0 && view.PhaseY >= view.Plan.Cycle.EndTime.Value) layer = view.Plan.Cycle.Parts;
-                else if (overTime < 1) layer = view.Plan.AfterPartsBeforeTime;
-                else if (view.Plan.AfterCyclePartsAtOverTimeY is { } late && overTime - 1 >= late.Y) layer = late.Parts;
-                else layer = view.Plan.AfterPartsAfterTime;
-                component = standY;
-                if (view.Plan.CurveVelocityY is { } velocity && overTime >= velocity.Start)
-                    component -= velocity.Velocity * (int)(overTime - velocity.Start);
-                component += GetMapAuraScriptOffsetY(view, i);
-                var bodyAnchor = part?.MainPartActionRole ?? 0;
-                if (view.Plan.RoleOffsetYByMainPart is { } byBody && bodyAnchor >= -1)
-                    component += (int)Mathf.Round(byBody[bodyAnchor]);
-                else component += (int)Mathf.Round(_mapAuraRoleOffset.Y);
-                WasReader.SpriteFrame partSprite = null;
-                var pivot = part?.Parts?.Length > 0 ? part.Parts[0] : null;
-                if (pivot != null)
-                {
-                    partSprite = layer?.ElementAtOrDefault(pivot.ActionLayer - 1)?.ElementAtOrDefault(pivot.DirectionLayer - 1);
-                    // Part frames with a vertical offset beyond 69 px are copied with OffsetY 0
-                    // when attached to a body anchor.
-                    if (bodyAnchor >= 0 && partSprite is { OffsetY: > 69 or < -69 })
-                        partSprite = new WasReader.SpriteFrame(
-                            partSprite.Width, partSprite.Height, partSprite.KeyX, partSprite.KeyY,
-                            partSprite.OffsetX, 0, partSprite.Terrain, partSprite.Auxiliary,
-                            partSprite.Pixels, partSprite.IsTexture);
-                }
-                // A body anchor of -2 or lower hides the part.
-                if (pivot == null || bodyAnchor <= -2 || partSprite == null)
-                {
-                    view.Parts[i].Visible = false;
-                    continue;
-                }
-                view.Parts[i].Texture = OfficialMapEffectPlayback.Texture(partSprite);
-                view.Parts[i].Position = new Vector2(
-                    sprite.KeyX + pivot.X - partSprite.KeyX,
-                    component - view.Plan.TextureH + partSprite.KeyY + view.Plan.Cycle.OriginalOffY + pivot.Y - (view.Plan.Cycle.OriginalOffX ? 34 : 0));
-                view.Parts[i].Visible = true;
-            }
-        }
     }
     void CaptureAuraPhases(WasReader.ComponentPlayback playback)
     {
         var tick = _mapEffectTick - _mapAuraStart;
-        CaptureAuraPhase(_lowerAura);
-        CaptureAuraPhase(_upperAura);
-        void CaptureAuraPhase(AuraView view)
-        {
-            // This reads phase from playback, so callers must pass non-null playback whenever an
-            // aura exists.
-            if (view != null) view.PhaseY = playback.Tracks.PhaseY(view.Plan.Cycle.Key, tick, view.Plan.TextureH);
-        }
+        UpdateAuraPhase(_lowerAura, tick, playback);
+        UpdateAuraPhase(_upperAura, tick, playback);
     }
     void ClearFootprintMarks()
     {

@@ -67,7 +67,7 @@ public partial class CharacterEntity : CharacterBody2D
 
 	// === 官方 0x00F2 内建地图环境特效 ===
 	private int _mapEffectsVersion = -1;
-	private readonly List<(Sprite2D Sprite, long Tick, int Direction, Vector2 Position, long? PhaseStart)> _footprintMarks = new();
+	private readonly List<(Sprite2D Sprite, long Start, int Dir, Vector2 Anchor, long? FadeStart)> _footprintMarks = new();
 	private OfficialWardrobeLibrary.ActionChoice[] _componentMapActions = Array.Empty<OfficialWardrobeLibrary.ActionChoice>();
 	private int _componentDirection = -1;
 	private readonly Dictionary<string, (Sprite2D Sprite, OfficialWardrobeLibrary.Frame Frame, bool ItemRoot)> _componentViews = new();

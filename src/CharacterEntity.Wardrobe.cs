@@ -311,8 +311,8 @@ public partial class CharacterEntity
         foreach (var id in _componentViews.Keys.Where(id => !active.Contains(id)).ToArray())
         {
             var orphan = _componentViews[id];
-            orphan.View.GetParent()?.RemoveChild(orphan.View);
-            orphan.View.QueueFree();
+            orphan.Sprite.GetParent()?.RemoveChild(orphan.Sprite);
+            orphan.Sprite.QueueFree();
             _componentViews.Remove(id);
         }
         foreach (var layer in layers)
@@ -336,13 +336,13 @@ public partial class CharacterEntity
             if (!ReferenceEquals(entry.Frame, frame))
             {
                 // Zero-size frames clear the texture instead of uploading an empty image.
-                entry.View.Texture = frame.Width == 0 || frame.Height == 0 ? null :
+                entry.Sprite.Texture = frame.Width == 0 || frame.Height == 0 ? null :
                     OfficialComponentTextures.Get(frame);
-                _componentViews[layer.Id] = (entry.View, frame, layer.Actor);
+                _componentViews[layer.Id] = (entry.Sprite, frame, layer.Actor);
             }
-            entry.View.Visible = true;
-            entry.View.Scale = Vector2.One * FlightScale;
-            entry.View.Position = FlightPosition(new Vector2(frame.X, frame.Y));
+            entry.Sprite.Visible = true;
+            entry.Sprite.Scale = Vector2.One * FlightScale;
+            entry.Sprite.Position = FlightPosition(new Vector2(frame.X, frame.Y));
             if (layer.Actor) _componentBodyFrame = frame;
         }
         _bodyShowingWalk = _moving;
@@ -517,6 +517,6 @@ public partial class CharacterEntity
     public void ApplyContentJumpHeight(float height)
     {
         _contentJumpHeight = height;
-        UpdateFlightVisual(0, immediate: true);
+        UpdateFlightVisual(0, force: true);
     }
 }

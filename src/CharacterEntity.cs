@@ -508,6 +508,6 @@ public partial class CharacterEntity : CharacterBody2D
 			EnsureMapDirectionsPrepared(_componentModel, new Dictionary<string, string>(_componentSelection, StringComparer.Ordinal), _componentMapActions, _componentVersion, _componentLoadToken);
 	}
 
-	public void SetOfficialWardrobe(string model, string json) => ApplyOfficialWardrobeAsync(model, json, forceFresh: false);
-	public void RefreshOfficialWardrobe(string model, string json) => ApplyOfficialWardrobeAsync(model, json, forceFresh: true);
+	public void SetOfficialWardrobe(string model, string json) => ApplyOfficialWardrobeAsync(model, json, bypassRetryBackoff: false);
+	public void RefreshOfficialWardrobe(string model, string json) => ApplyOfficialWardrobeAsync(model, json, bypassRetryBackoff: true);
 }

@@ -57,7 +57,7 @@ public partial class CharacterModelThumb : Control
         {
             _wardrobeHost.Size = Size;
             if (_wardrobeRenderer?.HasPlayback == true)
-                _wardrobeRenderer.Tick(0, 0, "stand", growsFromBottom: !AllowOverflow, forceRebuild: true);
+                _wardrobeRenderer.Tick(0, 0, "stand", true, clampActorBounds: !AllowOverflow, reposition: true);
         }
     }
 
@@ -289,7 +289,7 @@ public partial class CharacterModelThumb : Control
         // stepping is skipped.
         if (_wardrobeRenderer?.HasPlayback == true)
         {
-            _wardrobeRenderer.Tick(delta, 0, "stand", growsFromBottom: !AllowOverflow);
+            _wardrobeRenderer.Tick(delta, 0, "stand", true, clampActorBounds: !AllowOverflow);
             return;
         }
         // With no frames, the modulo below would divide by zero, so the stepping stops here.

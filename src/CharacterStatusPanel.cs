@@ -405,18 +405,18 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
             var d = CurrentPreviewDeltas();
             return $"{_mpCur}/{_mpMaxBase + d.dMp}";
         }, StatFieldKind.ReadOnly, null, null, null, null, () => dnh(CurrentPreviewDeltas().dMp != 0), 210, 36, true),
-        new StatField("怒气", () => _rg, StatFieldKind.ReadOnly, w: 80),
-        new StatField("法防", () => (_fdef + CurrentPreviewDeltas().fdef).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().fdef != 0), w: 80),
-        new StatField("伤害", () => (_dam + CurrentPreviewDeltas().dam).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().dam != 0), w: 80),
-        new StatField("防御", () => (_def + CurrentPreviewDeltas().def).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().def != 0), w: 80),
-        new StatField("速度", () => FormatCharSpeedText(CurrentPreviewDeltas().spd, HasPendingPoints), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().spd != 0), w: 80),
-        new StatField("躲避", () => Mathf.RoundToInt(_dge + CurrentPreviewDeltas().dge).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().dge != 0), w: 80),
-        new StatField("法伤", () => (_fshang + CurrentPreviewDeltas().fsh).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().fsh != 0), w: 80),
-        new StatField("命中", () => (_hit + CurrentPreviewDeltas().hit).ToString(), StatFieldKind.ReadOnly, dirty: () => dnh(CurrentPreviewDeltas().hit != 0), w: 80),
+        new StatField("怒气", () => _rg, StatFieldKind.ReadOnly, ValueWidth: 80),
+        new StatField("法防", () => (_fdef + CurrentPreviewDeltas().fdef).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().fdef != 0), ValueWidth: 80),
+        new StatField("伤害", () => (_dam + CurrentPreviewDeltas().dam).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().dam != 0), ValueWidth: 80),
+        new StatField("防御", () => (_def + CurrentPreviewDeltas().def).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().def != 0), ValueWidth: 80),
+        new StatField("速度", () => FormatCharSpeedText(CurrentPreviewDeltas().spd, HasPendingPoints), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().spd != 0), ValueWidth: 80),
+        new StatField("躲避", () => Mathf.RoundToInt(_dge + CurrentPreviewDeltas().dge).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().dge != 0), ValueWidth: 80),
+        new StatField("法伤", () => (_fshang + CurrentPreviewDeltas().fsh).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().fsh != 0), ValueWidth: 80),
+        new StatField("命中", () => (_hit + CurrentPreviewDeltas().hit).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().hit != 0), ValueWidth: 80),
         MakeAttrStepper(0, "体质"), MakeAttrStepper(1, "魔力"),
         MakeAttrStepper(2, "力量"), MakeAttrStepper(3, "耐力"),
         MakeAttrStepper(4, "敏捷"),
-        new StatField("潜力", () => _free.ToString(), StatFieldKind.ReadOnly, dirty: () => _free > 0 ? ClassicColorRules.SUCCESS : (Color?)null, w: 80),
+        new StatField("潜力", () => _free.ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => _free > 0 ? ClassicColorRules.SUCCESS : (Color?)null, ValueWidth: 80),
     };
 
     private string FormatCharSpeedText(int deltaSpd, bool hasPendingPreview)
@@ -431,9 +431,9 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
     private StatField MakeAttrStepper(int idx, string label)
         => new StatField(
             label,
-            getValue: () => ((new[] { _con, _man, _str, _end, _agi })[idx] + _pend[idx]).ToString(),
-            kind: StatFieldKind.Stepper,
-            onPlus: () =>
+            Value: () => ((new[] { _con, _man, _str, _end, _agi })[idx] + _pend[idx]).ToString(),
+            Kind: StatFieldKind.Stepper,
+            OnInc: () =>
             {
                 if (_battleReadOnly || _free <= 0) return;
                 // Alt or Shift raises the step to 5, never more than the remaining free points:
@@ -441,7 +441,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
                 int n = Mathf.Min(Input.IsKeyPressed(Key.Alt) || Input.IsKeyPressed(Key.Shift) ? 5 : 1, _free);
                 _free -= n; _pend[idx] += n; ReFillBody();
             },
-            onMinus: () =>
+            OnDec: () =>
             {
                 if (_battleReadOnly || _pend[idx] <= 0) return;
                 // Removal is capped at this attribute's pending points, so a pending value never
@@ -449,7 +449,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
                 int n = Mathf.Min(Input.IsKeyPressed(Key.Alt) || Input.IsKeyPressed(Key.Shift) ? 5 : 1, _pend[idx]);
                 _free += n; _pend[idx] -= n; ReFillBody();
             },
-            dirty: () => _pend[idx] > 0 ? ClassicColorRules.DANGER : (Color?)null, w: 80);
+            ValueColorFn: () => _pend[idx] > 0 ? ClassicColorRules.DANGER : (Color?)null, ValueWidth: 80);
     private void ReFillBody()
     {
         ScheduleCharAttrPreview();

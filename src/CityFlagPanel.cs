@@ -69,7 +69,7 @@ public partial class CityFlagPanel : BasePanel
 		const float winW = 328f;
 		const float winH = 300f;
 		OfficialModalHelper.BuildWindowChrome(this, winW, winH, "合成旗 · 选择传送点", OnCloseRequested,
-			out _titleLabel, titlePlateWidth: 192f);
+			out _titleLabel, plateW: 192f);
 
 		// 提示标签
 		_statusLabel = OfficialModalHelper.CreateRichLabel(this, "StatusLabel",

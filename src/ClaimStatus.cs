@@ -5,5 +5,5 @@ public enum ClaimStatus
     /// </summary>
     Claimable = 0,
     Claimed = 1,
-    Locked = 2,
+    NotAchieved = 2,
 }

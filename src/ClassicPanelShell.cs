@@ -197,7 +197,7 @@ public partial class ClassicPanelShell : Control {
 			MouseFilter = MouseFilterEnum.Ignore,
 		};
 		clipPanel.SetAnchorsPreset(LayoutPreset.FullRect);
-		clipPanel.ClipChildren = CanvasItem.ClipChildrenMode.ClipOnly;
+		clipPanel.ClipChildren = CanvasItem.ClipChildrenMode.Only;
 		var clipSb = new StyleBoxFlat {
 			BgColor = Godot.Colors.White,
 			CornerRadiusTopLeft = 6,

@@ -82,13 +82,13 @@ public static class OfficialModelLoader
         {
             // The main weapon is the equipment part. The off-hand comes from the non-equipment
             // load flagged as secondary. Either can be missing without failing the action.
-            if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var primary, loadEquipmentPart: true, isSecondary: false)
+            if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var primary, weaponLayer: true, secondaryWeapon: false)
                 && primary != null && primary.IsValid)
             {
                 weapon = primary;
             }
 
-            if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var secondary, loadEquipmentPart: false, isSecondary: true)
+            if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var secondary, weaponLayer: false, secondaryWeapon: true)
                 && secondary != null && secondary.IsValid)
             {
                 secondaryWeapon = secondary;
@@ -308,13 +308,13 @@ public static class OfficialModelLoader
         if (key.StartsWith("handle:", StringComparison.Ordinal))
             return false;
 
-        if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var primary, loadEquipmentPart: true, isSecondary: false)
+        if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var primary, weaponLayer: true, secondaryWeapon: false)
             && primary != null && primary.IsValid)
         {
             weapon = primary;
         }
 
-        if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var secondary, loadEquipmentPart: false, isSecondary: true)
+        if (BaseModelHd.TryLoadEntityAction(key, actionOrSlot, dyeBands, out var secondary, weaponLayer: false, secondaryWeapon: true)
             && secondary != null && secondary.IsValid)
         {
             secondaryWeapon = secondary;
@@ -353,7 +353,7 @@ public static class OfficialModelLoader
         // Lookup order is: the shooter's equipment-part 子弹, then its non-equipment 子弹, then the
         // weapon key, then the fallback keys in order. No dye bands are applied.
         if (!string.IsNullOrWhiteSpace(entityKey)
-            && BaseModelHd.TryLoadEntityAction(entityKey!, "子弹", null, out var own, loadEquipmentPart: true, isSecondary: false)
+            && BaseModelHd.TryLoadEntityAction(entityKey!, "子弹", null, out var own, weaponLayer: true, secondaryWeapon: false)
             && own != null && own.IsValid)
         {
             projectile = own;
@@ -361,7 +361,7 @@ public static class OfficialModelLoader
         }
 
         if (!string.IsNullOrWhiteSpace(entityKey)
-            && BaseModelHd.TryLoadEntityAction(entityKey!, "子弹", null, out var sideEffect, loadEquipmentPart: false, isSecondary: false)
+            && BaseModelHd.TryLoadEntityAction(entityKey!, "子弹", null, out var sideEffect, weaponLayer: false, secondaryWeapon: false)
             && sideEffect != null && sideEffect.IsValid)
         {
             projectile = sideEffect;
@@ -403,14 +403,14 @@ public static class OfficialModelLoader
         if (string.IsNullOrEmpty(key) || key.StartsWith("handle:", StringComparison.Ordinal))
             return;
 
-        if (wpn == null && BaseModelHd.TryLoadEntityAction(key, slot, bands, out var primary, loadEquipmentPart: true, isSecondary: false)
+        if (wpn == null && BaseModelHd.TryLoadEntityAction(key, slot, bands, out var primary, weaponLayer: true, secondaryWeapon: false)
             && primary != null && primary.IsValid)
         {
             wpn = primary;
             loadedAny = true;
         }
 
-        if (wpn2 == null && BaseModelHd.TryLoadEntityAction(key, slot, bands, out var secondary, loadEquipmentPart: false, isSecondary: true)
+        if (wpn2 == null && BaseModelHd.TryLoadEntityAction(key, slot, bands, out var secondary, weaponLayer: false, secondaryWeapon: true)
             && secondary != null && secondary.IsValid)
         {
             wpn2 = secondary;

@@ -48,8 +48,10 @@ public partial class ClientErrorReporter : Node
     /// <summary>429 窗口截止时间（UTC）· 退避中不发起重复请求 · fatal 即将退出除外</summary>
     private DateTimeOffset _rateLimitedUntilUtc = DateTimeOffset.MinValue;
 
+#if GODOT4_5_OR_GREATER
     /// <summary>Godot 引擎级拦截。持引用以便 _ExitTree 时 OS.RemoveLogger。</summary>
     private CrashGodotLogger? _godotLogger;
+#endif
 
     public override void _EnterTree()
     {
@@ -65,9 +67,11 @@ public partial class ClientErrorReporter : Node
             _pendingDir = ProjectSettings.GlobalizePath("user://logs/pending_crash_reports");
         }
 
-        // 1) Godot 引擎级拦截
+#if GODOT4_5_OR_GREATER
+        // 1) Godot 引擎级拦截（Logger / OS.AddLogger 自 Godot 4.5 起才有）
         _godotLogger = new CrashGodotLogger(this);
         OS.AddLogger(_godotLogger);
+#endif
 
         // 补 AppDomain 兜底（线程池/fire-and-forget 异常） + 未观察的 Task 异常（Unobserved）。
         System.AppDomain.CurrentDomain.UnhandledException += OnAppDomainUnhandled;
@@ -118,11 +122,13 @@ public partial class ClientErrorReporter : Node
 
     public override void _ExitTree()
     {
+#if GODOT4_5_OR_GREATER
         if (_godotLogger != null)
         {
             OS.RemoveLogger(_godotLogger);
             _godotLogger = null;
         }
+#endif
         System.AppDomain.CurrentDomain.UnhandledException -= OnAppDomainUnhandled;
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException -= OnUnobservedTaskException;
         if (BattleLogClient.Instance != null)
@@ -863,6 +869,7 @@ public partial class ClientErrorReporter : Node
     private readonly record struct CrashUploadResult(bool Success, int StatusCode, int? RetryAfterSeconds);
 
     #region ====== Godot 引擎级拦截 ======
+#if GODOT4_5_OR_GREATER
 
     /// <summary>Godot 引擎级日志拦截器 · 持 _owner 引用转交上报。
     /// errorType == 1（Warning）的条目跳过 · 只上报错误。</summary>
@@ -940,5 +947,6 @@ public partial class ClientErrorReporter : Node
             return text.Contains("[ClientErrorReporter", StringComparison.Ordinal);
         }
     }
+#endif
     #endregion
 }

@@ -356,7 +356,7 @@ public partial class CutePetPanel : DataBoundPanel
             return;
         }
         ctrl.MouseEntered += () =>
-            TooltipManager.Instance?.Show(ItemTooltipFactory.Info(tip), new Rect2(ctrl.GlobalPosition, ctrl.Size));
+            TooltipManager.Instance?.Show(ItemTooltipFactory.Info(tip, null), new Rect2(ctrl.GlobalPosition, ctrl.Size));
         ctrl.MouseExited += () => TooltipManager.Instance?.HideTooltip();
     }
 

@@ -416,7 +416,7 @@ public partial class DialogueClient : Node
         if (resp != null)
         {
             BaseModelHd.IngestView(resp.ModelView,
-                resp.ModelBindings, clearPreexisting: false);
+                resp.ModelBindings, isOnDemand: false);
             BaseModelHd.RegisterEntityAlias(resp.Model, resp.ModelView);
         }
 

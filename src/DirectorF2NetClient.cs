@@ -463,14 +463,14 @@ public static class DirectorF2NetClient
 				if (v is null || string.IsNullOrWhiteSpace(v.EntityKey)) continue;
 				viewsByEntityKey[v.EntityKey] = v;
 				// The full binding list is passed with every view.
-				BaseModelHd.IngestView(v, resp.Bindings, logInitialIngest: true);
+				BaseModelHd.IngestView(v, resp.Bindings, isOnDemand: true);
 				OfficialAvatarLoader.IngestModelView(v);
 			}
 		}
 		else if (resp.Bindings is { Count: > 0 })
 		{
 			// 剧本可能只有绑定（故意先绑再 push 视图），仍喂进去等后续 push 用
-			BaseModelHd.IngestView(null, resp.Bindings, logInitialIngest: true);
+			BaseModelHd.IngestView(null, resp.Bindings, isOnDemand: true);
 		}
 
 		// 4) Aliases → RegisterEntityAlias（按 entityKey 反查 view 拿完整 ModelEntityViewDto）

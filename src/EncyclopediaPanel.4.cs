@@ -368,7 +368,7 @@ public partial class EncyclopediaPanel : BasePanel
         cell.Name = SanitizePetCellNodeName(e.Name);
         cell.SetMeta("codex_name", e.Name);
         // A null Model falls back to the entry name.
-        var img = OfficialAvatarLoader.BuildPetPortraitControl(e.Model ?? e.Name, JM_CELL, flipForPlayerPanel: false);
+        var img = OfficialAvatarLoader.BuildPetPortraitControl(e.Model ?? e.Name, JM_CELL, mutated: false);
         img.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         cell.AddChild(img);
         string displayTitle = string.IsNullOrEmpty(e.DisplayName) ? (e.Name ?? "") : e.DisplayName;
@@ -394,7 +394,7 @@ public partial class EncyclopediaPanel : BasePanel
 
     private void ShowPetDetail(PetCodexEntry e)
     {
-        _ = ShowPetDetailAsync(e);
+        _ = OpenPetCodexDetailAsync(e);
     }
 
     private async System.Threading.Tasks.Task ShowPetDetailAsync(PetCodexEntry e)
@@ -404,7 +404,7 @@ public partial class EncyclopediaPanel : BasePanel
             null, "PetDetail", w, h, $"【{e.Name}】详情", () => { });
         var root = modal.ShellRoot;
 
-        var big = OfficialAvatarLoader.BuildPetPortraitControl(e.Model ?? e.Name, 110, flipForPlayerPanel: false);
+        var big = OfficialAvatarLoader.BuildPetPortraitControl(e.Model ?? e.Name, 110, mutated: false);
         // The portrait is centered horizontally: (360 - 110) / 2 = 125.
         big.Position = new Vector2((w - 110) / 2f, 54);
         root.AddChild(big);
@@ -485,7 +485,7 @@ public partial class EncyclopediaPanel : BasePanel
             item.Tooltip ?? "",
             QualityKey: null,
             Extra: item.Level > 0 ? item.Level.ToString() : null,
-            Source: ItemInstanceTooltip.Source.Plain,
+            Source: ItemInstanceTooltip.Source.Template,
             IconTexture: skillIconTex,
             IconKey: isSkillTab ? item.IconKey : null,
             ItemDisplayName: item.Name,
@@ -572,7 +572,7 @@ public partial class EncyclopediaPanel : BasePanel
         return hb;
     }
     // 固定尺寸的空白槽位容器。
-    private static Control CreateSlotBox(int size, bool stopMouse)
+    private static Control CreateSlotBox(int size, bool stopMouse = false)
     {
         var c = (Control)ClassDB.Instantiate("Control").AsGodotObject();
         c.MouseFilter = stopMouse ? Control.MouseFilterEnum.Stop : Control.MouseFilterEnum.Ignore;

@@ -81,7 +81,7 @@ public partial class EncyclopediaPanel : BasePanel
                     TopText: displayName,
                     BottomText: "",
                     Amount: item.Level > 0 ? item.Level.ToString() : null,
-                    Source: ItemInstanceTooltip.Source.Browse,
+                    Source: ItemInstanceTooltip.Source.Template,
                     Icon: tex,
                     ItemId: itemNumeric,
                     ItemName: displayName,
@@ -382,7 +382,7 @@ public partial class EncyclopediaPanel : BasePanel
             bool expanded = autoExpandAll || _expandedStatusGroups.Contains(groupName);
             string arrow = expanded ? "▼" : "▷";
             _catVirtualRows.Add((true, groupName, $"  {arrow} {groupName}（{members.Count}）"));
-            _statusVirtualRows.Add(new StatusVirtualRow(true, groupName, null));
+            _statusVirtualRows.Add(new StatusVirtualRow { IsGroup = true, GroupName = groupName, Caption = _catVirtualRows[^1].Label });
             if (!expanded)
             {
                 return;
@@ -390,7 +390,7 @@ public partial class EncyclopediaPanel : BasePanel
             foreach (var member in members)
             {
                 _catVirtualRows.Add((false, groupName, "  ·   " + member.Name));
-                _statusVirtualRows.Add(new StatusVirtualRow(false, groupName, member));
+                _statusVirtualRows.Add(new StatusVirtualRow { IsGroup = false, GroupName = groupName, Entry = member, Caption = _catVirtualRows[^1].Label });
                 // A selection only counts as visible when its group is expanded. Otherwise the
                 // selection moves to the first displayed entry.
                 if (string.Equals(_selectedStatusId, member.Id, StringComparison.Ordinal))

@@ -13,10 +13,10 @@ public partial class EncyclopediaPanel : BasePanel
     private string _skillState = "全部";
     private string _statusState = "全部";
     /// <summary>
-    /// Header rows carry only Header and non-header rows only Id, so readers must check IsHeader
-    /// before using either field.
+    /// Group rows carry a null Id in the category list, so readers check IsGroup before using Id;
+    /// Label is the caption shown for the row.
     /// </summary>
-    private readonly List<(bool IsHeader, string Header, string Id)> _catVirtualRows =
+    private readonly List<(bool IsGroup, string Id, string Label)> _catVirtualRows =
         new List<(bool, string, string)>();
     private string _petQuery = "";
     private string _petCodexNotice = "";

@@ -68,7 +68,7 @@ public partial class EncyclopediaPanel : BasePanel
     /// <summary>
     /// 技能/召唤兽侧栏绘制：仅当有值时@params：标签、值、值颜色
     /// </summary>
-    private static void AppendDetailKeyValue(
+    private static void AppendDetailLine(
         StringBuilder sb,
         string label,
         string value,

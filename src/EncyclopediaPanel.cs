@@ -338,8 +338,8 @@ public partial class EncyclopediaPanel : BasePanel
             tabNames,
             false, // showInnerFrame，百科原本无内板
             OnTabClicked,
-            w: w,
-            h: TAB_BTN_H,
+            btnW: w,
+            btnH: TAB_BTN_H,
             gap: TAB_GAP).Item1; // The fixed Item1 is OfficialTabGroup
 
         OfficialSkinPresets.ApplyBox(_mainTabGroup, LEFT_X, TOP_CHROME_H, SPAN_W, TAB_BTN_H);
@@ -351,7 +351,7 @@ public partial class EncyclopediaPanel : BasePanel
     {
         (_catList, var catBar) = OfficialModalHelper.CreateScrollListWithBar(
             this, "Cat",
-            LEFT_X, CAT_LIST_Y, LEFT_W, CAT_LIST_H, CAT_ROW_H, SCROLL_BAR_W, hideNativeScrollBar: true);
+            LEFT_X, CAT_LIST_Y, LEFT_W, CAT_LIST_H, CAT_ROW_H, SCROLL_BAR_W, withDarkBackdrop: true);
         _catList.RowColorRgbResolver = ResolveCatListRowColor;
         _catList.RowActivated += OnCatListRowActivated;
 
@@ -381,8 +381,8 @@ public partial class EncyclopediaPanel : BasePanel
             SKILL_STATES,
             false,
             i => SetSkillState(SKILL_STATES[i]),
-            w: skillTabW,
-            h: STATE_BAR_H,
+            btnW: skillTabW,
+            btnH: STATE_BAR_H,
             gap: TAB_GAP).Item1;
         _skillStateBar.Visible = false;
         OfficialSkinPresets.ApplyBox(_skillStateBar, RIGHT_X, 76, RIGHT_W, STATE_BAR_H);
@@ -394,8 +394,8 @@ public partial class EncyclopediaPanel : BasePanel
             STATUS_STATES,
             false,
             i => SetStatusState(STATUS_STATES[i]),
-            w: statusTabW,
-            h: STATE_BAR_H,
+            btnW: statusTabW,
+            btnH: STATE_BAR_H,
             gap: TAB_GAP).Item1;
         _statusStateBar.Visible = false;
         OfficialSkinPresets.ApplyBox(_statusStateBar, RIGHT_X, 76, RIGHT_W, STATE_BAR_H);
@@ -641,7 +641,7 @@ public partial class EncyclopediaPanel : BasePanel
             // The flag is raised around SetText, so the search handler ignores the text change.
             // Clearing the box would otherwise run a search on the old tab.
             _suppressSearch = true;
-            _searchBox.SetText("", fireSignal: false);
+            _searchBox.SetText("", emitChanged: false);
             _searchBox.CloseSuggestions();
             _suppressSearch = false;
         }
@@ -810,7 +810,7 @@ public partial class EncyclopediaPanel : BasePanel
         // the bare skill name.
         _petSearch = carriers ? "技能：" + skillName : skillName;
         _suppressSearch = true; // SetText 会触发 TextChange → 抑制回调避免清搜索
-        _searchBox?.SetText(_petSearch, fireSignal: false);
+        _searchBox?.SetText(_petSearch, emitChanged: false);
         _suppressSearch = false;
         _petFilter = "全部";
         // 临时兽决图鉴化（看得到但不能用）：改回文件页签

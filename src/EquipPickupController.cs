@@ -590,9 +590,9 @@ public partial class EquipPickupController : CanvasLayer
         var resp = await startRequest();
         // A null response changes nothing on the client.
         if (resp == null) return;
-        if (!StateApplier.IsCurrentSession(reqSession.SessionId, reqSession.LoginGen)) return;
-        if (resp.State != null) StateApplier.ApplyReincarnationVault(resp.State, reqSession.SessionId, reqSession.LoginGen);
-        if (resp.Bag != null) StateApplier.ApplyItemStorage(resp.Bag, reqSession.SessionId, reqSession.LoginGen);
+        if (!StateApplier.IsCurrentSession(reqSession.accountId, reqSession.sessionToken)) return;
+        if (resp.State != null) StateApplier.ApplyReincarnationVault(resp.State, reqSession.accountId, reqSession.sessionToken);
+        if (resp.Bag != null) StateApplier.ApplyItemStorage(resp.Bag, reqSession.accountId, reqSession.sessionToken);
     }
 
     /// <summary>把当前拿起的背包物品放到目标记忆栏格。</summary>
@@ -1111,6 +1111,6 @@ public partial class EquipPickupController : CanvasLayer
                 SfxManager.Instance?.Play("出售");
                 ClearStateAfterDrop();
             },
-            onNo: () => Cancel(), yesText: "确认出售", noText: "放回去");
+            onCancel: () => Cancel(), confirmText: "确认出售", cancelText: "放回去");
     }
 }

@@ -83,7 +83,7 @@ public partial class EquipmentRackPanel : DataBoundPanel
                 var controlSize = OfficialSkinPresets.Vec(50, 50);
                 var controlPos = btn.Position + (btn.Size - controlSize) * 0.5f;
                 var slot = ItemCellRenderer.CreateItemSlot(btn.GetParent<Control>(), $"RackSlot_{set}_{partIndex}",
-                    new ItemSlotConfig(Size: 50, Compact: true, PositionOverride: controlPos, RawInputHandler: input => OnSlotInput(input, sc, partIndex)));
+                    new ItemSlotConfig(Size: 50, TransparentBackdrop: true, Position: controlPos, OnGuiInput: input => OnSlotInput(input, sc, partIndex)));
                 slot.SetMeta("equipment_rack_set", set);
                 slot.SetMeta("equipment_rack_part", partIndex);
                 _slots.Add((slot, glow, set, partIndex));
@@ -169,13 +169,13 @@ public partial class EquipmentRackPanel : DataBoundPanel
                 displayed, item == null ? "" : Name(item), "", null, null,
                 null, null, 0, part, false, 0, false,
                 ItemInstanceTooltip.Source.PanelSuit,
-                SlotHint: "", SlotIndex: part,
-                InstanceData: item?.InstanceData,
-                Blocked: blocked,
-                InstanceUid: item?.Uid ?? 0,
+                FooterDesc: "", WornPart: part,
+                TooltipInstance: item?.InstanceData,
+                Locked: blocked,
+                Uid: item?.Uid ?? 0,
                 ItemId: item?.ItemId ?? 0,
-                AllowMoveDespiteLock: allowMove),
-                renderContents: true);
+                Bound: allowMove),
+                attachTooltip: true);
         }
         foreach (var (view, set) in _yupo)
         {
@@ -301,9 +301,9 @@ public partial class EquipmentRackPanel : DataBoundPanel
                 wornItemId = id;
             else if (e.TryGetProperty("Name", out v) && v.ValueKind == JsonValueKind.String && GameData.Instance != null)
             {
-                var cfg = GameData.Instance.TryGetItem(v.GetString() ?? "", out var config) ? config : null;
+                var cfg = GameData.Instance.TryGetItem(v.GetString() ?? "", out var config) ? config : (ItemData?)null;
                 if (cfg is { Id: > 0 })
-                    wornItemId = cfg.Id;
+                    wornItemId = cfg.Value.Id;
             }
             // Any worn object entry without a uid sends 0 instead of null, so a present piece is
             // never reported as an empty worn side.

@@ -105,7 +105,7 @@ public partial class EscSystemMenuPanel : BasePanel
                 return null;
         return OfficialModalHelper.ShowConfirm("返回登录",
             "确定要断开当前连接并返回登录界面吗？", ConfirmReturnToLogin,
-            null, "返回登录", "取消", message_align: 0, host: ResolveConfirmHost());
+            null, "返回登录", "取消", countdownSec: 0, hostOverride: ResolveConfirmHost());
     }
 
     /// <summary>
@@ -118,7 +118,7 @@ public partial class EscSystemMenuPanel : BasePanel
                 return null;
         return OfficialModalHelper.ShowConfirm("退出游戏",
             "确定要退出《拾梦西游》吗？", ConfirmQuitGame,
-            null, "退出游戏", "取消", message_align: 0, host: ResolveConfirmHost());
+            null, "退出游戏", "取消", countdownSec: 0, hostOverride: ResolveConfirmHost());
     }
 
     private void OnReturnLoginPressed() => RequestReturnToLoginConfirm();

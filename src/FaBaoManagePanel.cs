@@ -400,17 +400,17 @@ public partial class FaBaoManagePanel : DataBoundPanel
         // 用 ItemCellRenderer.CreateItemSlot 初始化已有的槽位节点。
         _ = ItemCellRenderer.CreateItemSlot(
             parent: null!,
-            itemData: null,
+            name: null,
             config: new ItemSlotConfig(
-                ItemId: 50,
-                DisableClick: false,
-                RandomPosition: false,
-                CntText: string.Empty,
+                Size: 50,
+                TransparentBackdrop: false,
+                AllowSelect: false,
+                SlotGroup: string.Empty,
                 MouseFilter: Control.MouseFilterEnum.Stop,
-                Size: null,
-                FitCellSize: false,
-                OnGuiInputExtra: onGuiInput),
-            existingWidget: rawSlot);
+                Position: null,
+                HideSelectedFrame: false,
+                OnGuiInput: onGuiInput),
+            existingSlot: rawSlot);
 
         chrome.Slot = rawSlot;
 
@@ -685,72 +685,72 @@ public partial class FaBaoManagePanel : DataBoundPanel
             bool ownedBg = true;
 
             ItemCellInfo info = new ItemCellInfo(
-                ShowCell: ownedBg,
+                Filled: ownedBg,
                 Name: item.Name,
-                Desc: item.Desc,
-                SlotIndex: tierTag,
-                Extra: typeTag,
-                LvText: item.Level > 0 ? $"Lv.{item.Level}" : string.Empty,
-                LeftBottomText: string.Empty,
-                TierLevel: -1,
-                Cnt: -1,
-                DisableClick: false,
-                Choose: isSelected ? 1 : 0,
-                HoverUp: false,
-                Source: ItemInstanceTooltip.Source.SlotManageWin,
-                SkinName: string.Empty,
-                IconTexture2D: icon,
-                IconRendererKind: null,
-                IconRendererData: 0,
-                ModelTextureData: null,
-                IconName: item.Name,
-                OnCoolDown: false,
-                SchoolNum: null,
-                SchoolData: 0,
-                EquipId: item.Uid,
-                IconUrl: null,
-                SchoolShow: null,
-                ItemId: item.ItemId,
-                IsYuShi: null,
+                FallbackDesc: item.Desc,
+                StackText: tierTag,
+                TypeText: typeTag,
+                LevelText: item.Level > 0 ? $"Lv.{item.Level}" : string.Empty,
+                QualityText: string.Empty,
+                Page: -1,
+                Slot: -1,
+                Disabled: false,
+                Selection: isSelected ? 1 : 0,
+                Hidden: false,
+                TooltipSource: ItemInstanceTooltip.Source.SlotManageWin,
+                FooterDesc: string.Empty,
+                IconOverride: icon,
+                HoverSkillName: null,
+                WornPart: 0,
+                TooltipInstance: null,
+                DisplayName: item.Name,
                 Locked: false,
-                BuildTooltipContent: () => BuildItemTooltip(item));
-            ItemCellRenderer.PaintOfficialSlot(slot, info, drawSec: true);
+                OverlayWdf: null,
+                OverlayHash: 0,
+                Uid: item.Uid,
+                OverlaySpec: null,
+                CoverSpec: null,
+                ItemId: item.ItemId,
+                IsStackableOverride: null,
+                IsStockBadge: false,
+                CustomTooltipFactory: () => BuildItemTooltip(item));
+            ItemCellRenderer.PaintOfficialSlot(slot, info, attachTooltip: true);
         }
         else
         {
             ItemCellInfo lockedInfo = new ItemCellInfo(
-                ShowCell: false,
+                Filled: false,
                 Name: string.Empty,
-                Desc: lockReason,
-                SlotIndex: string.Empty,
-                Extra: string.Empty,
-                LvText: string.Empty,
-                LeftBottomText: string.Empty,
-                TierLevel: -1,
-                Cnt: -1,
-                DisableClick: isLocked,
-                Choose: 0,
-                HoverUp: false,
-                Source: ItemInstanceTooltip.Source.SlotManageWin,
-                SkinName: string.Empty,
-                IconTexture2D: null,
-                IconRendererKind: null,
-                IconRendererData: 0,
-                ModelTextureData: null,
-                IconName: null,
-                OnCoolDown: false,
-                SchoolNum: null,
-                SchoolData: 0,
-                EquipId: 0,
-                IconUrl: null,
-                SchoolShow: null,
-                ItemId: 0,
-                IsYuShi: null,
+                FallbackDesc: lockReason,
+                StackText: string.Empty,
+                TypeText: string.Empty,
+                LevelText: string.Empty,
+                QualityText: string.Empty,
+                Page: -1,
+                Slot: -1,
+                Disabled: isLocked,
+                Selection: 0,
+                Hidden: false,
+                TooltipSource: ItemInstanceTooltip.Source.SlotManageWin,
+                FooterDesc: string.Empty,
+                IconOverride: null,
+                HoverSkillName: null,
+                WornPart: 0,
+                TooltipInstance: null,
+                DisplayName: null,
                 Locked: false,
-                BuildTooltipContent: string.IsNullOrEmpty(lockReason)
+                OverlayWdf: null,
+                OverlayHash: 0,
+                Uid: 0,
+                OverlaySpec: null,
+                CoverSpec: null,
+                ItemId: 0,
+                IsStackableOverride: null,
+                IsStockBadge: false,
+                CustomTooltipFactory: string.IsNullOrEmpty(lockReason)
                     ? null
                     : () => ItemTooltipFactory.Info(IsLingBaoTab ? "灵宝佩戴槽" : "法宝佩戴槽", lockReason));
-            ItemCellRenderer.PaintOfficialSlot(slot, lockedInfo, drawSec: !string.IsNullOrEmpty(lockReason));
+            ItemCellRenderer.PaintOfficialSlot(slot, lockedInfo, attachTooltip: !string.IsNullOrEmpty(lockReason));
         }
 
         slot.SetSelectedState(isSelected);
@@ -784,9 +784,9 @@ public partial class FaBaoManagePanel : DataBoundPanel
             string hint = (_fetchInFlight || _pendingForceSync)
                 ? "正在同步服务端数据..."
                 : (_statusHint ?? (IsLingBaoTab ? "暂无灵宝" : "暂无法宝"));
-            _host.SetInputText("ShadowPanelFabaoDetail/EditFaBaoName",        hint,        enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
-            _host.SetInputText("ShadowPanelFabaoDetail/EditExpLevelUp",       string.Empty, enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
-            _host.SetInputText("ShadowPanelFabaoDetail/EditExpXiulian",       string.Empty, enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
+            _host.SetInputText("ShadowPanelFabaoDetail/EditFaBaoName",        hint,        readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
+            _host.SetInputText("ShadowPanelFabaoDetail/EditExpLevelUp",       string.Empty, readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
+            _host.SetInputText("ShadowPanelFabaoDetail/EditExpXiulian",       string.Empty, readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
             return;
         }
 
@@ -799,9 +799,9 @@ public partial class FaBaoManagePanel : DataBoundPanel
             ? $"{realmLabel} · 每{8}行动+1灵元"
             : $"{detail.Aura}/{Math.Max(detail.Aura, detail.MaxAura)}（{realmLabel}）";
 
-        _host.SetInputText("ShadowPanelFabaoDetail/EditFaBaoName",        nameText,  enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
-        _host.SetInputText("ShadowPanelFabaoDetail/EditExpLevelUp",       expLine,   enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
-        _host.SetInputText("ShadowPanelFabaoDetail/EditExpXiulian",       auraLine,  enabled: true, textColor: 0x121423, contentMargin: OfficialSkinPresets.Vec(6, 0));
+        _host.SetInputText("ShadowPanelFabaoDetail/EditFaBaoName",        nameText,  readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
+        _host.SetInputText("ShadowPanelFabaoDetail/EditExpLevelUp",       expLine,   readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
+        _host.SetInputText("ShadowPanelFabaoDetail/EditExpXiulian",       auraLine,  readOnly: true, colorRgb: 0x121423, textOffset: OfficialSkinPresets.Vec(6, 0));
     }
 
     private void RenderActionButtons()
@@ -850,7 +850,7 @@ public partial class FaBaoManagePanel : DataBoundPanel
             _scrollBar.PageFraction = totalRows > 0 ? Mathf.Clamp((float)GRID_ROWS / totalRows, 0.10f, 1.0f) : 1.0f;
             float ratio = maxScrollRows > 0 ? (float)_scrollRowOffset / maxScrollRows : 0f;
             // Set without notifying so this update doesn't re-enter OnScrollRatioChanged.
-            _scrollBar.SetScrollRatio(ratio, notify: false);
+            _scrollBar.SetScrollRatio(ratio, emit: false);
             _scrollBar.RefreshVisual();
         }
 

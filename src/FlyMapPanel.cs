@@ -153,8 +153,8 @@ public partial class FlyMapPanel : BasePanel
         float footerY = titleH + panH + 6f;
         OfficialModalHelper.CreateRichLabel(this, "HintLabel", pad, footerY,
             panW - footerBtnW - 10f, 28, "点击世界地图上的城市即可使用飞行符传送",
-            fontSize: 16, hAlignment: (int)HorizontalAlignment.Left,
-            wrapText: true, fontColor: 0xF5EED8);
+            fontSize: 16, alignMode: 0,
+            singleLine: false, colorRgb: 0xF5EED8);
         OfficialModalHelper.CreatePresetButton(this, "CloseFooterBtn", "关 闭",
             _winW - pad - footerBtnW, footerY, footerBtnW, 28, OnCloseRequested);
     }

@@ -77,7 +77,7 @@ public partial class FreezeSkillSelectPanel : BasePanel
 
         // 外框(边条/纸底/拖带/标题行/关闭钮)+ 正文面板,标题行可动态刷新。
         OfficialModalHelper.BuildWindowChrome(this, WIN_W, WIN_H, _pendingTitle, OnCloseRequested,
-                                              out _titleLabel, titleTextW: 192);
+                                              out _titleLabel, plateW: 192);
         CustomMinimumSize = OfficialSkinPresets.Vec(WIN_W, WIN_H);
         Size              = OfficialSkinPresets.Vec(WIN_W, WIN_H);
 
@@ -88,7 +88,7 @@ public partial class FreezeSkillSelectPanel : BasePanel
         float listH = WIN_H - listTopFromBorder - listBottomReserve;
         (_list, _scrollBar) = OfficialModalHelper.CreateScrollListWithBar(
             this, "SkillSelectList", padX, listTopFromBorder, listW, listH,
-            rowH: LIST_ROW_H, barWidth: 14, showBar: true);
+            rowH: LIST_ROW_H, barW: 14, withDarkBackdrop: true);
 
         // 底栏 取消/确定(84×28,16 间距)
         const float btnH = 28f;
@@ -100,8 +100,8 @@ public partial class FreezeSkillSelectPanel : BasePanel
         // Centres the two buttons: (326 - (84*2 + 16)) * 0.5 = 71, so Cancel spans 71..155 and
         // Confirm 171..255.
         float rowX = (WIN_W - (btnW * 2 + btnGap)) * 0.5f;
-        OfficialModalHelper.CreatePresetButton(this, "CancelBtn", "取 消", rowX, btnRowY, btnW, btnH, OnCloseRequested, isPrimary: false);
-        OfficialModalHelper.CreatePresetButton(this, "ConfirmBtn", "确 定", rowX + btnW + btnGap, btnRowY, btnW, btnH, OnConfirm, isPrimary: true);
+        OfficialModalHelper.CreatePresetButton(this, "CancelBtn", "取 消", rowX, btnRowY, btnW, btnH, OnCloseRequested, primaryRed: false);
+        OfficialModalHelper.CreatePresetButton(this, "ConfirmBtn", "确 定", rowX + btnW + btnGap, btnRowY, btnW, btnH, OnConfirm, primaryRed: true);
 
         SyncBackgroundNow();
         GameLog.D($"[UI] FreezeSkillSelectPanel Ready · ID={WINDOW_ID}");

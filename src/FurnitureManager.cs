@@ -151,7 +151,7 @@ public class FurnitureManager
     // ==========================================================
     private Node2D BuildNode(FurnitureItemDto f, int index)
     {
-        var (tex, _) = LayeredWasStack.LoadPackFrame0("房屋家具", FurnitureAssets.PackKey(f.Item, f.Dir));
+        var (tex, _, _) = LayeredWasStack.LoadPackFrame0("房屋家具", FurnitureAssets.PackKey(f.Item, f.Dir));
         if (tex == null)
         {
             GameLog.D($"[Furniture] 贴图缺 {f.Item}_{f.Dir}");

@@ -153,7 +153,7 @@ public partial class GivePanel : DataBoundPanel
         OfficialModalHelper.CreateRichLabel(this, "BagTitle",
             pad, topY, bagW, 26,
             ClassicColorRules.Rich(ClassicColorRules.TITLE_GOLD, "背 包 道 具（点选待赠物品）"),
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
 
         var bagY = topY + 26 + 4;
         const float bagH = 209f;
@@ -188,7 +188,7 @@ public partial class GivePanel : DataBoundPanel
         OfficialModalHelper.CreateRichLabel(this, "TargetTitle",
             rightX, y, rightW, 26,
             ClassicColorRules.Rich(ClassicColorRules.TITLE_GOLD, "给予目标（NPC / 萌宠）"),
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
         y += 28;
 
         _targetDropdown = CreateTargetDropdown(this, "TargetDropdown", rightX, y, rightW, 28f);
@@ -201,12 +201,12 @@ public partial class GivePanel : DataBoundPanel
             this, "SelectedItemLabel",
             rightX + 6, y + 2, rightW - 10, selBarH - 2,
             "未选中背包物品",
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
         y += selBarH + 8;
 
         OfficialModalHelper.CreateRichLabel(this, "QtyLabel",
             rightX, y, 36, 26, "数量",
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
 
         const float addBtnW = 80f;
         const float qtyGap = 4f;
@@ -224,11 +224,11 @@ public partial class GivePanel : DataBoundPanel
         OfficialSkinPresets.ApplyBox(_qtyStepper, rightX + 36 + qtyGap, y, qtyStepperW, 26);
         AddChild(_qtyStepper);
         _qtyStepper.ApplySkinAndLayout();
-        _qtyStepper.SetRange(1, 1, defaultValue: 1);
+        _qtyStepper.SetRange(1, 1, initialValue: 1);
 
         _addQueueBtn = OfficialModalHelper.CreatePresetButton(
             this, "BtnAddQueue", "加入待赠",
-            rightX + rightW - addBtnW, y, addBtnW, 24, OnAddQueuedItemClicked, primary: false);
+            rightX + rightW - addBtnW, y, addBtnW, 24, OnAddQueuedItemClicked, primaryRed: false);
         y += 34;
 
         const float summaryH = 60f;
@@ -237,13 +237,13 @@ public partial class GivePanel : DataBoundPanel
             this, "QueueSummary",
             rightX + 6, y + 4, rightW - 10, summaryH - 8,
             "待赠清单：可直接点「给予」送出当前选中物品",
-            fontSize: 14, alignment: 0, verticalFill: false);
+            fontSize: 14, alignMode: 0, verticalFill: false);
         y += summaryH + 8;
 
         const float walletLabelW = 60f;
         OfficialModalHelper.CreateRichLabel(this, "CurSilverTitle",
             rightX, y, walletLabelW, 26, "持有钱庄",
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
         var cSilverX = rightX + walletLabelW + 4;
         var cSilverW = rightW - walletLabelW - 4;
         OfficialModalHelper.CreateLightSlotBar(this, "CurSilverBg", cSilverX, y, cSilverW, 26f);
@@ -251,12 +251,12 @@ public partial class GivePanel : DataBoundPanel
             this, "CurSilverLabel",
             cSilverX + 6, y + 2, cSilverW - 10, 24,
             ClassicColorRules.MoneyRich(0),
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
         y += 30;
 
         OfficialModalHelper.CreateRichLabel(this, "GiveSilverTitle",
             rightX, y, 60, 26, "给予银两",
-            fontSize: 14, alignment: 0);
+            fontSize: 14, alignMode: 0);
         _silverInput = OfficialSkinPresets.InstantiateKit<OfficialInput>(
             "res://client/scripts/ui/official_kit/OfficialInput.tscn", "SilverInput");
         _silverInput.BgFramePaths = OfficialSkinPresets.Frames(DarkInputBgFrames);
@@ -277,17 +277,17 @@ public partial class GivePanel : DataBoundPanel
             this, "ReactionLabel",
             rightX + 6, y + 4, rightW - 10, resultH - 8,
             "选择背包物品或输入银两后，点击「给予」即可送达。",
-            fontSize: 14, alignment: 0, verticalFill: false);
+            fontSize: 14, alignMode: 0, verticalFill: false);
 
         const float btnW = 90f;
         const float btnH = 28f;
         var footY = PANEL_H - btnH - 10;
         _clearBtn = OfficialModalHelper.CreatePresetButton(
             this, "BtnClearGive", "清  空",
-            rightX, footY, btnW, btnH, OnClearClicked, primary: false);
+            rightX, footY, btnW, btnH, OnClearClicked, primaryRed: false);
         _giveBtn = OfficialModalHelper.CreatePresetButton(
             this, "BtnConfirmGive", "给  予",
-            rightX + rightW - btnW, footY, btnW, btnH, OnConfirmGiveClicked, primary: true);
+            rightX + rightW - btnW, footY, btnW, btnH, OnConfirmGiveClicked, primaryRed: true);
     }
 
     /// <summary>
@@ -426,7 +426,7 @@ public partial class GivePanel : DataBoundPanel
                         false, string.Empty, string.Empty, string.Empty,
                         string.Empty, string.Empty, string.Empty,
                         _currentBagPage, i, false, 0, false, ItemInstanceTooltip.Source.Bag),
-                    paintHover: false);
+                    attachTooltip: false);
                 continue;
             }
 
@@ -485,7 +485,7 @@ public partial class GivePanel : DataBoundPanel
         if (slot == null)
         {
             _selectedItemLabel?.SetContent("未选中背包物品");
-            _qtyStepper?.SetRange(1, 1, defaultValue: 1);
+            _qtyStepper?.SetRange(1, 1, initialValue: 1);
         }
         else
         {
@@ -496,7 +496,7 @@ public partial class GivePanel : DataBoundPanel
             var tagPart = blocked || !string.IsNullOrEmpty(shortTag) ? $" [{shortTag}]" : string.Empty;
             _selectedItemLabel?.SetContent($"已选：{name} ×{slot.ItemCount}{tagPart}");
             // The range max is at least 1, so the stepper stays valid even if the count reads 0.
-            _qtyStepper?.SetRange(1, Math.Max(1, slot.ItemCount), defaultValue: 1);
+            _qtyStepper?.SetRange(1, Math.Max(1, slot.ItemCount), initialValue: 1);
         }
 
         if (_queuedItems.Count == 0)
@@ -546,14 +546,14 @@ public partial class GivePanel : DataBoundPanel
         if (slot == null)
         {
             ToastManager.Instance?.ShowToast("给予提示", "请先点击左侧背包格子选择物品", 
-                duration: 2.0f, fadeOut: 0.4f, force: true);
+                duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
 
         if (TryGetSlotGiveBlockReason(slot, GetCurrentTarget(), out _, out var reason))
         {
             ToastManager.Instance?.ShowToast("给予提示", reason,
-                duration: 2.0f, fadeOut: 0.4f, force: true);
+                duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
 
@@ -599,7 +599,7 @@ public partial class GivePanel : DataBoundPanel
         if (target == null)
         {
             ToastManager.Instance?.ShowToast("给予提示", "请选择要给予的目标对象", 
-                duration: 2.0f, fadeOut: 0.4f, force: true);
+                duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
 
@@ -612,7 +612,7 @@ public partial class GivePanel : DataBoundPanel
             if (!long.TryParse(silverText, out silverAmount) || silverAmount < 0)
             {
                 ToastManager.Instance?.ShowToast("给予提示", "请输入有效的非负银两整数",
-                    duration: 2.0f, fadeOut: 0.4f, force: true);
+                    duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
                 return;
             }
         }
@@ -641,7 +641,7 @@ public partial class GivePanel : DataBoundPanel
                 if (TryGetSlotGiveBlockReason(slot, target, out _, out var reason))
                 {
                     ToastManager.Instance?.ShowToast("给予提示", reason,
-                        duration: 2.0f, fadeOut: 0.4f, force: true);
+                        duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
                     return;
                 }
 
@@ -660,7 +660,7 @@ public partial class GivePanel : DataBoundPanel
         if (selectedItems.Count == 0 && silverAmount <= 0)
         {
             ToastManager.Instance?.ShowToast("给予提示", "请先选择物品或输入要给予的银两数额",
-                duration: 2.0f, fadeOut: 0.4f, force: true);
+                duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
 
@@ -689,7 +689,7 @@ public partial class GivePanel : DataBoundPanel
                 _reactionLabel?.SetContent(bubble);
 
                 ToastManager.Instance?.ShowToast("给予成功", bubble,
-                    duration: 2.0f, fadeOut: 0.4f, force: true);
+                    duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
                 // The flag is set and both callbacks are cleared before the window may close, so
                 // OnClosed will not report a close without a give.
                 _completedInSession = true;
@@ -723,7 +723,7 @@ public partial class GivePanel : DataBoundPanel
             {
                 ToastManager.Instance?.ShowToast("给予失败", 
                     string.IsNullOrWhiteSpace(resp.Message) ? "未能完成给予" : resp.Message,
-                    duration: 2.0f, fadeOut: 0.4f, force: true);
+                    duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
             }
         }
         finally

@@ -20,7 +20,7 @@ public partial class InventoryPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IP
 		{
 			await RunMountSlotActionAsync(
 				charId,
-				() => SqliteWsClient.UnmountRiderStoneAsync(charId));
+				() => DORSAREN.Net.MountNetClient.RemoveRiderStoneAsync(charId));
 			return;
 		}
 
@@ -45,6 +45,6 @@ public partial class InventoryPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IP
 
 		await RunMountSlotActionAsync(
 			charId,
-			() => SqliteWsClient.SetRiderStoneAsync(charId, stoneSlot.PageIndex, stoneSlot.SlotIndex));
+			() => DORSAREN.Net.MountNetClient.InlayRiderStoneAsync(charId, stoneSlot.Uid));
 	}
 }

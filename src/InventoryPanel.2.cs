@@ -105,7 +105,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
                 }
                 GameLog.D($"[InventoryPanel] 鉴定确认 · page={page} slot={slot} uid={expectedUid} itemId={expectedItemId} cost={cost}");
                 ServiceLocator.Get<ICharacterService>().IdentifyItemAsync(page, slot, expectedUid, expectedItemId, cost);
-            }, onCancel: null, confirmText: "鉴 定", cancelText: "取 消", activePanelKindForBaseline: 0, canvas: null);
+            }, onCancel: null, confirmText: "鉴 定", cancelText: "取 消", countdownSec: 0, hostOverride: null);
     }
     #endregion
     
@@ -125,14 +125,14 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // 召唤兽页签：道具交给召唤兽使用流程
         if (_currentTab == 1)
         {
-            HandlePetItemUse(data, bagIdx, slotIdx);
+            UseBagItemOnSelectedPet(bagIdx, slotIdx, data);
             return;
         }
 
         // 查道具元数据
-        ItemData itemData = default;
-        bool hasItem = DORSAREN.Client.GameData.Instance != null
-            && DORSAREN.Client.GameData.Instance.TryGetItem(data.ItemKey, out itemData);
+        Lordemex.SharedLogic.Character.Data.ItemData itemData = default;
+        bool hasItem = GameData.Instance != null
+            && GameData.Instance.TryGetItem(data.ItemKey, out itemData);
         // 从权威 inventory 找这一格的 itemId 做灵饰特性道具判断
         var __traitSrcItem = GetSharedBagSlot(_currentBag, slotIdx);
         int usedTraitItemId = __traitSrcItem?.ItemId ?? (hasItem ? itemData.Id : 0);
@@ -471,14 +471,14 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         }
 
         // 背包
-        if (cs.Inventory != null && DORSAREN.Client.GameData.Instance != null)
+        if (cs.Inventory != null && GameData.Instance != null)
         {
             // Empty slots are skipped, and the list is ordered by page and then by slot so the
             // labels come out in bag order.
             foreach (var slotRec in cs.Inventory.Where(x => x.ItemId > 0).OrderBy(x => x.PageIndex).ThenBy(x => x.SlotIndex))
             {
                 // 灵饰 = 装备大类 2 且子类 10-13；按 ItemId 反查
-                if (!DORSAREN.Client.GameData.Instance.TryGetItemById(slotRec.ItemId, out var __ltItem)
+                if (!GameData.Instance.TryGetItemById(slotRec.ItemId, out var __ltItem)
                     || __ltItem.Category != 2u || __ltItem.SubCategory < 10 || __ltItem.SubCategory > 13) continue;
                 // 实例须已鉴定
                 if (!(slotRec.InstanceData is JsonElement __ltVe) || __ltVe.ValueKind != JsonValueKind.Object
@@ -558,7 +558,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // The initial bag is clamped into range. For example, 0 selects tab 1, and BAG_COUNT + 3
         // selects the last tab.
         tg.SelectedIndex = Math.Clamp(initialBag1Based - 1, 0, BAG_COUNT - 1);
-        OfficialSkinPresets.StyleBagPageTabGroup(tg, targetSpanW, btnH: 2, hGap: 22f);
+        OfficialSkinPresets.StyleBagPageTabGroup(tg, targetSpanW, gap: 2, btnH: 22f);
         if (onBagChanged1Based != null)
             tg.TabSelected += idx => onBagChanged1Based(idx + 1);
         // The returned sync action clamps the same way before it sets the selection.

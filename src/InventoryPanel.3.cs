@@ -48,20 +48,20 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // caller's disabled, selection and hidden flags are ignored for blank cells.
         if (it == null || (EquipPickupController.Instance?.IsBagSlotPicked(pageIdx, slotIndex) ?? false))
             return new ItemCellInfo(
-                HasValue: false,
-                ItemName: "",
-                Desc: "",
-                Quantity: null,
-                TypeBadgeText: null,
-                LevelBadgeText: null,
-                QualityBadgeText: null,
-                OwnerBag: pageIdx,
-                OwnerSlot: slotIndex,
+                Filled: false,
+                Name: "",
+                FallbackDesc: "",
+                StackText: null,
+                TypeText: null,
+                LevelText: null,
+                QualityText: null,
+                Page: pageIdx,
+                Slot: slotIndex,
                 Disabled: false,
                 Selection: 0,
                 Hidden: false,
                 TooltipSource: ItemInstanceTooltip.Source.None,
-                TooltipViewId: "");
+                FooterDesc: "");
 
         string itemName = ItemInstanceTooltip.NameOf(it);
         var instData = it.InstanceData;
@@ -80,23 +80,23 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
                            questDef.IsQuestItem;
 
         return new ItemCellInfo(
-            HasValue: true,
-            ItemName: itemName,
-            Desc: descForTooltip,
-            Quantity: it.ItemCount > 1 ? it.ItemCount.ToString() : null,
-            TypeBadgeText: ItemBadgeKit.ResolveType(instData),
-            LevelBadgeText: ItemBadgeKit.ResolveLevel(instData),
-            QualityBadgeText: ItemBadgeKit.ResolveQuality(instData),
-            OwnerBag: pageIdx,
-            OwnerSlot: slotIndex,
+            Filled: true,
+            Name: itemName,
+            FallbackDesc: descForTooltip,
+            StackText: it.ItemCount > 1 ? it.ItemCount.ToString() : null,
+            TypeText: ItemBadgeKit.ResolveType(instData),
+            LevelText: ItemBadgeKit.ResolveLevel(instData),
+            QualityText: ItemBadgeKit.ResolveQuality(instData),
+            Page: pageIdx,
+            Slot: slotIndex,
             Disabled: disabled,
             Selection: selection,
             Hidden: hidden,
-            TooltipSource: ItemInstanceTooltip.Source.BagSlot,
-            TooltipViewId: "",
+            TooltipSource: ItemInstanceTooltip.Source.Bag,
+            FooterDesc: "",
             DisplayName: ItemInstanceTooltip.ShownNameOf(it),
             Locked: it.Locked,
-            ItemUid: it.Uid,
+            Uid: it.Uid,
             IsQuestItem: sharedQuest,
             ItemId: it.ItemId,
             Bound: it.Bound);
@@ -221,7 +221,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.StylePresetButton(suit,
                 "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040",
                 OfficialSkinPresets.BlueSecondaryButtonPatch,
-                isPressed: false);
+                goldLightBg: false);
             suit.RefreshFont();
             suit.Activated += () => UIManager.Instance?.ToggleWindow(52);
         }
@@ -231,7 +231,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         if (page.GetNodeOrNull<OfficialButton>("ButtonFabao") == null)
         {
             OfficialModalHelper.CreatePresetButton(
-                page, "ButtonFabao", "法宝灵宝", yupoX, 402f, btnW, btnH, () => UIManager.Instance?.ToggleWindow(75), isPressed: false);
+                page, "ButtonFabao", "法宝灵宝", yupoX, 402f, btnW, btnH, () => UIManager.Instance?.ToggleWindow(75), primaryRed: false);
         }
     }
 
@@ -338,18 +338,18 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // Only the input callback is wired up, with the slot index captured for the click;
         // tooltips and lifecycle binding are turned off here.
         var _ = ItemCellRenderer.CreateItemSlot(
-            host: null,
-            info: null,
+            parent: null,
+            name: null,
             config: new ItemSlotConfig(
                 Size: 50,
-                Compact: false,
-                UseTooltip: false,
-                TooltipOwnerName: "inv_bag_slots",
-                Filter: Control.MouseFilterEnum.Stop,
-                Size2D: null,
-                BindLifecycle: false,
-                OnInput: e => OnItemCellInput(e, index)),
-            slot: rawSlot);
+                TransparentBackdrop: false,
+                AllowSelect: false,
+                SlotGroup: "inv_bag_slots",
+                MouseFilter: Control.MouseFilterEnum.Stop,
+                Position: null,
+                HideSelectedFrame: false,
+                OnGuiInput: e => OnItemCellInput(e, index)),
+            existingSlot: rawSlot);
         rawSlot.SetSelectedState(false);
         _itemCells[index] = rawSlot;
     }
@@ -362,9 +362,9 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.ApplyBox(_horizBagTabGroup, 0f, 234f, 282f, 26f);
             OfficialSkinPresets.StyleBagPageTabGroup(
                 _horizBagTabGroup,
-                containerWidth: 282f,
-                visibleRows: 2,
-                buttonHeight: 26f);
+                targetSpanW: 282f,
+                gap: 2,
+                btnH: 26f);
             // _currentBag is 1-based; the tab index is 0-based.
             _horizBagTabGroup.SelectedIndex = Math.Clamp(_currentBag - 1, 0, BAG_COUNT - 1);
             _horizBagTabGroup.TabSelected += OnOfficialBagTabSelected;
@@ -377,7 +377,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.StylePresetButton(organize,
                 "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084",
                 OfficialSkinPresets.RedButtonPatch,
-                isPressed: false);
+                goldLightBg: false);
             organize.RefreshFont();
             organize.Activated += HandleOrganizeCurrentBag;
         }
@@ -387,7 +387,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.StylePresetButton(sell,
                 "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084",
                 OfficialSkinPresets.RedButtonPatch,
-                isPressed: false);
+                goldLightBg: false);
             sell.RefreshFont();
             sell.Activated += HandleSellCurrentBag;
         }

@@ -5,6 +5,8 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using DORSAREN.Net;
 
 /// <summary>
 /// 背包窗口 - 物品/装备/宠物/坐骑/特殊道具。
@@ -202,6 +204,97 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         }
     }
 
+    /// <summary>召唤兽装备格：有装备时按名称与实例数据绘制，空格悬浮提示部位。</summary>
+    private OfficialItemSlot MakePetEquipSlotV2(int index, string itemName, string jsonData, bool fillParent = false)
+    {
+        var slot = ItemCellRenderer.CreateItemSlot(null, $"PetEquipSlot_{index}", new ItemSlotConfig(50, fillParent));
+        JsonElement? inst = null;
+        if (!string.IsNullOrEmpty(jsonData))
+        {
+            try { using var doc = JsonDocument.Parse(jsonData); inst = doc.RootElement.Clone(); }
+            catch (JsonException) { inst = null; }
+        }
+        string partName = PET_SLOT_NAMES[index];
+        ItemCellRenderer.PaintOfficialSlot(slot, string.IsNullOrEmpty(itemName)
+            ? new ItemCellInfo(Slot: index, WornPart: fillParent ? 0 : PET_SLOT_SIL_PART[index],
+                CustomTooltipFactory: () => ItemTooltipFactory.Info(partName, "(未穿戴)"))
+            : new ItemCellInfo(Filled: true, Name: itemName, QualityText: ItemBadgeKit.ResolveQuality(inst), Slot: index,
+                TooltipSource: ItemInstanceTooltip.Source.Template, TooltipInstance: inst));
+        return slot;
+    }
+
+    private void OnPetRowSelected(int index)
+    {
+        if (index < 0 || index >= _petData.Count) return;
+        _petSelectedIdx = index;
+        _selectedPetId = _petData[index].Id;
+        RefreshOfficialPetList();
+        RefreshOfficialPetVitals();
+        RefreshOfficialPetEquipSlots();
+        RefreshPetModel();
+    }
+
+    /// <summary>照片框里的召唤兽模型：按选中宠物的造型、进阶、变异与外观加载；无宠物时隐藏。</summary>
+    private void RefreshPetModel()
+    {
+        if (_petModelPreview == null || !GodotObject.IsInstanceValid(_petModelPreview)) return;
+        if (_petSelectedIdx < 0 || _petSelectedIdx >= _petData.Count)
+        {
+            _petModelPreview.Visible = false;
+            return;
+        }
+        var pet = _petData[_petSelectedIdx];
+        string model = string.IsNullOrWhiteSpace(pet.Model) ? pet.Kind : pet.Model;
+        _petModelPreview.Visible = true;
+        _petModelPreview.Load(model, pet.IsAdvanced, pet.IsMutated, pet.IsMutated ? pet.AuthCode : null,
+            pet.VariantColorIndex, pet.MengyingThemeId, pet.ChildJinyiShapeId, pet.HasAccessory, pet.AccessoryColorIndex);
+    }
+
+    /// <summary>拉取当前角色携带的召唤兽并重绘召唤兽页；较新的加载或失败时保留旧列表。</summary>
+    private async Task LoadPetTabDataAsync()
+    {
+        long ver = ++_petTabLoadVersion;
+        long charId = CurCharId();
+        if (charId <= 0) return;
+        var (ok, pets) = await PetOpsClient.TryListPetsAsync(charId);
+        if (ver != _petTabLoadVersion || !GodotObject.IsInstanceValid(this) || !ok) return;
+        _petData = pets;
+        _hasPetTabSnapshot = true;
+        _lastPetRefreshCharId = charId;
+        int idx = _petData.FindIndex(p => p.Id == _selectedPetId);
+        _petSelectedIdx = idx >= 0 ? idx : 0;
+        _selectedPetId = _petSelectedIdx < _petData.Count ? _petData[_petSelectedIdx].Id : 0;
+        RefreshOfficialPetList();
+        RefreshOfficialPetVitals();
+        RefreshOfficialPetEquipSlots();
+        RefreshPetModel();
+    }
+
+    /// <summary>同一会话同一召唤兽只接受更新的背包快照版本；无版本号时总是接受。</summary>
+    private static bool ShouldApplyPetEquipSnapshot(long? accountId, string? sessionToken, long petId, long? snapshotVersion)
+    {
+        if (!snapshotVersion.HasValue) return true;
+        var key = (accountId, sessionToken, petId);
+        if (_petEquipAppliedVer.TryGetValue(key, out long applied) && applied >= snapshotVersion.Value) return false;
+        _petEquipAppliedVer[key] = snapshotVersion.Value;
+        return true;
+    }
+
+    /// <summary>穿戴结果立即写回本地宠物缓存，选中该宠时重绘装备格与模型。</summary>
+    private void ApplyPetEquipChangeImmediate(long petId, string equipSlotsJson, string equipItemsJson, string equipUidRefsJson,
+        bool hasAccessory, int accessoryColorIndex)
+    {
+        var pet = _petData.FirstOrDefault(p => p.Id == petId);
+        if (pet == null) return;
+        pet.EquipSlotsJson = equipSlotsJson;
+        pet.EquipItemsJson = equipItemsJson;
+        pet.HasAccessory = hasAccessory;
+        pet.AccessoryColorIndex = accessoryColorIndex;
+        if (petId != _selectedPetId) return;
+        RefreshOfficialPetEquipSlots();
+        RefreshPetModel();
+    }
+
     /// <summary>
     /// Resets the preview signature and the cached list rows so the next refresh rebuilds them for
     /// this page instance. The Init calls must come after the scroll bar setup because
@@ -292,7 +385,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // frame gives a 36 by 36 icon and a 30 by 30 frame still gives 32 by 32.
         float iconW = Mathf.Max(32f, _mountOrnamentBck.Size.X - iconPad * 2f);
         float iconH = Mathf.Max(32f, _mountOrnamentBck.Size.Y - iconPad * 2f);
-        _mountOrnamentIcon = ClassicImage.Of(null, needLinearFilter: true);
+        _mountOrnamentIcon = ClassicImage.Of(null, keepAspect: true);
         _mountOrnamentIcon.Name = "OrnamentSlotIcon";
         _mountOrnamentIcon.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
         _mountOrnamentIcon.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
@@ -391,7 +484,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
                     Mathf.Max(32f, iconBg.Size.Y - innerPad * 2f));
             }
 
-            _mountRiderIconTex = ClassicImage.Of(null, needLinearFilter: true);
+            _mountRiderIconTex = ClassicImage.Of(null, keepAspect: true);
             _mountRiderIconTex.Name = "RiderStoneDynamicIcon";
             _mountRiderIconTex.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
             _mountRiderIconTex.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
@@ -493,7 +586,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.StylePresetButton(_mountTrainBtn, "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040", OfficialSkinPresets.BlueSecondaryButtonPatch);
             _mountTrainBtn.RefreshFont();
             // Train and feed share one handler; the flag chooses the action.
-            _mountTrainBtn.Activated += () => OnMountFeedButtonClicked(feed: false);
+            _mountTrainBtn.Activated += () => OnMountFeedButtonClicked(isSatiety: false);
         }
 
         _mountEatBtn = page.GetNodeOrNull<OfficialButton>("ButtonEat");
@@ -501,7 +594,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         {
             OfficialSkinPresets.StylePresetButton(_mountEatBtn, "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040", OfficialSkinPresets.BlueSecondaryButtonPatch);
             _mountEatBtn.RefreshFont();
-            _mountEatBtn.Activated += () => OnMountFeedButtonClicked(feed: true);
+            _mountEatBtn.Activated += () => OnMountFeedButtonClicked(isSatiety: true);
         }
     }
 

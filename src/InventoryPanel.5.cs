@@ -32,7 +32,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             OfficialSkinPresets.ApplyBox(_mountViewBtn, 246f, 356f, 68f, 26f);
             OfficialSkinPresets.StylePresetButton(_mountViewBtn,
                 "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040",
-                OfficialSkinPresets.BlueSecondaryButtonPatch, captionReactsToState: false);
+                OfficialSkinPresets.BlueSecondaryButtonPatch, goldLightBg: false);
             _mountViewBtn.RefreshFont();
             _mountViewBtn.Activated += OnXiangruiViewClicked;
         }
@@ -41,6 +41,24 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // The fly button is always hidden on this page.
         if (mountFlyBtn != null) mountFlyBtn.Visible = false;
     }
+
+    /// <summary>坐骑缓存更新：是当前角色的数据时按缓存重绘坐骑页。</summary>
+    private void HandleMountDataUpdated(long charId)
+    {
+        if (!IsInsideTree() || _mountPage == null || charId != CurCharId()) return;
+        ApplyMountCacheFor(charId);
+    }
+
+    /// <summary>坐骑页显示时刷新；隐藏时清掉模型预览，下次显示重新加载。</summary>
+    private void OnMountSubpageVisibleChanged()
+    {
+        if (_mountPage == null) return;
+        if (_mountPage.Visible) RefreshOfficialMountSubpage(false);
+        else RenderMountPhotoPreview(null, null);
+    }
+
+    /// <summary>骑乘石槽操作钮：已镶嵌则取下，否则镶嵌背包里第一颗未锁定的玄灵珠。</summary>
+    private Task OnRiderStoneOpClickedAsync() => OnMountSlotRightClick();
 
     private void BindDynamicTooltip(Control host, Func<ItemTooltipFactory.TooltipContent?> provider)
     {
@@ -171,9 +189,12 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         {
             ClearMountListRows();
             if (_mountListEmptyRt == null || !GodotObject.IsInstanceValid(_mountListEmptyRt))
+            {
                 _mountListEmptyRt = OfficialModalHelper.CreateRichLabel(content, "MountEmptyHint", 6f, 6f,
                     Mathf.Max(60, rowW - 12f), 28f, text: "", fontSize: 16, edgeLen: 0, singleLine: true,
-                    defaultColorRgb: 2106166, boundHeight: 0);
+                    colorRgb: 2106166);
+                _mountListEmptyRt.BoundHeight = 0;
+            }
             _mountListEmptyRt.Visible = true;
             _mountListEmptyRt.SetContent(OfficialSkinPresets.WrapColor(2106166, "暂无坐骑(0/10)", "#D"));
             _mountListScroll.SyncStaticChildrenVisibility();
@@ -256,7 +277,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             row = ClassicPanelTemplate.MakeOverlayLayer(true);
             row.Name = $"MountRow_{rowIdx}";
             OfficialModalHelper.CreateRichLabel(row, "RichLabelName", 6f, 1f, Mathf.Max(60, rowW - 6f), rowH - 2f,
-                text: "", fontSize: 16, edgeLen: 0, singleLine: true, defaultColorRgb: 2106166, boundHeight: 0).Name = "RichLabelName";
+                text: "", fontSize: 16, edgeLen: 0, singleLine: true, colorRgb: 2106166).Name = "RichLabelName";
         }
         row.MouseFilter = Control.MouseFilterEnum.Pass;
         OfficialSkinPresets.ApplyBox(row, 0f, rowIdx * rowH, rowW, rowH);

@@ -190,7 +190,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
 
         await RunMountSlotActionAsync(charId, async () =>
         {
-            await MountNetClient.EquipOrnamentAsync(charId, mountId, equipUid: itemUid);
+            await MountNetClient.EquipOrnamentAsync(charId, mountId, itemUid, null, null);
             PopulateItemGrid();
         });
     }

@@ -4,6 +4,17 @@ using Godot;
 
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {
+    public const int WINDOW_ID = 17;
+    /// <summary>背包总页数</summary>
+    private const int BAG_COUNT = InventoryViewModel.BAG_COUNT;
+    private const string InventoryHorizontalScenePath = "res://client/scenes/ui/official_compiled/project-inventory.tscn";
+
+    private InventoryViewModel _vm;
+    private OfficialWholeUiHost _officialHost;
+    private long? _mountActiveRideId;
+    /// <summary>与 _pendingPetUseTok 成对：请求 id 表所属会话的账号。</summary>
+    private long? _pendingPetUseAcc;
+
     private int _currentTab;
     private bool _wasPickupActive;
     private int _petSelectedIdx;

@@ -7,7 +7,7 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 using FileAccess = Godot.FileAccess;
 
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel> {
-    private record ItemData(string Icon, string Name, string Desc, string StackText, string LevelText, bool Filled, bool Disabled = false, string TypeText = null, string QualityText = null, bool IsQuestItem = false);
+    private record ItemData(string Icon, string Name, string Desc, string StackText = null, string LevelText = null, bool Filled = false, bool Disabled = false, string TypeText = null, string QualityText = null, bool IsQuestItem = false);
 
     private int _currentBag = 1;        // 背包1~4
     private Control[] _tabContents = new Control[3];

@@ -12,6 +12,10 @@ public partial class InventoryPanel
 {
     private sealed partial class amk
     {
+        internal long charId;
+        internal InventoryPanel lig;
+        internal Lordemex.SharedLogic.Network.Dto.Save.InventorySlotDto stoneSlot;
+
         /// <summary>
         /// The grid is refreshed after the call finishes, whatever the call returned.
         /// </summary>

@@ -34,6 +34,12 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         // The empty center art shifts when the opposite pendant is worn, so this reads the other
         // side's part from the "yupo" config and checks whether it is occupied.
         bool otherBlocked = read(otherPart).HasValue;
+        // 本面布局里的 [x, y] 坐标。
+        Vector2 Sb(string key)
+        {
+            var p = layout.GetProperty(key);
+            return OfficialSkinPresets.Vec(p[0].GetInt32(), p[1].GetInt32());
+        }
         var bodyControl = CreateYupoControl(false);
         bodyControl.MouseFilter = Control.MouseFilterEnum.Ignore;
         var holeTex = CreateYupoTexture(ItemCellRenderer.YupoButtonTex(yang, 3));
@@ -77,6 +83,35 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         btn.GuiInput += (ev) => input(ev, part, worn);
         bodyControl.AddChild(btn);
         return bodyControl;
+    }
+
+    /// <summary>玉珮主体：底图 + 阴、阳两面（部位号取自玉珮配置）；最小尺寸为底图尺寸。</summary>
+    public static Control BuildOfficialYupoBody(Func<int, System.Text.Json.JsonElement?> read,
+        Action<InputEvent, int, System.Text.Json.JsonElement?> input, Func<int, bool> readBound = null)
+    {
+        var root = OfficialYupoProfile.Value.RootElement;
+        var body = CreateYupoControl(false);
+        body.Name = "NativeYupoBody";
+        var baseTex = ItemCellRenderer.YupoBaseTex();
+        var baseRect = CreateYupoTexture(baseTex);
+        baseRect.Name = "YupoBase";
+        body.AddChild(baseRect);
+        foreach (bool yang in new[] { false, true })
+        {
+            int part = root.GetProperty("yupo").GetProperty(yang ? "yang" : "yin").GetProperty("part").GetInt32();
+            body.AddChild(BuildOfficialYupoPart(root, part, yang, read, input, readBound));
+        }
+        body.CustomMinimumSize = baseTex?.GetSize() ?? Vector2.Zero;
+        body.Size = body.CustomMinimumSize;
+        return body;
+    }
+
+    /// <summary>玉珮点击：只处理按下，交给装备位同款的拾起 / 落下 / 卸下逻辑。</summary>
+    private void OnYupoClickedInput(InputEvent ev, int part, System.Text.Json.JsonElement? worn)
+    {
+        if (ev is not InputEventMouseButton { Pressed: true }) return;
+        OnWornSlotMouse(ev, part, worn);
+        GetViewport()?.SetInputAsHandled();
     }
 
     private static Control CreateYupoControl(bool mousePass)
@@ -141,6 +176,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             new ItemSlotConfig(50, official));
         bool hasWorn = worn.HasValue;
         string wornName = "";
+        var handlers = new EquipSlotHandlers { partName = partName, slot = slot, part = part, hasWorn = hasWorn, store = store, owner = this };
         if (worn.HasValue)
         {
             var data = worn.Value;
@@ -150,24 +186,25 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
                 Filled: true,
                 Name: wornName,
-                Desc: "",
+                FallbackDesc: "",
                 QualityText: ItemBadgeKit.ResolveQuality(worn),
                 Slot: part,
-                Source: ItemInstanceTooltip.Source.Worn,
-                SysDaoju: official ? 0 : part,
-                Instance: data,
-                IsLocked: isLocked,
-                ItemUid: wornUid,
-                IsBoundItem: isBound));
+                TooltipSource: ItemInstanceTooltip.Source.Worn,
+                WornPart: official ? 0 : part,
+                TooltipInstance: data,
+                Locked: isLocked,
+                Uid: wornUid,
+                Bound: isBound));
         }
         else
         {
             ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
                 Slot: part,
-                TooltipFactory: ItemTooltipFactory.Yupo,
-                SysDaoju: official ? 0 : part));
+                CustomTooltipFactory: handlers.BuildEmptyTooltip,
+                WornPart: official ? 0 : part));
         }
-        slot.GuiInput += (ev) => OnWornSlotInput(ev, part, official);
+        handlers.wornName = wornName;
+        slot.GuiInput += handlers.OnSlotInput;
         return slot;
     }
 
@@ -208,7 +245,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             ItemCellRenderer.PaintOfficialSlot(cells[i], new ItemCellInfo(
                 Filled: data.Filled,
                 Name: data.Name,
-                Desc: data.Desc ?? "",
+                FallbackDesc: data.Desc ?? "",
                 StackText: data.StackText,
                 TypeText: data.TypeText,
                 LevelText: data.LevelText,
@@ -216,14 +253,14 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
                 Page: bagIdx,
                 Slot: i,
                 Disabled: data.Disabled,
-                Selected: isSelected ? 1 : 0,
-                Source: ItemInstanceTooltip.Source.Bag,
-                Instance: null,
-                IsLocked: isLocked,
-                ItemUid: slotUid,
+                Selection: isSelected ? 1 : 0,
+                TooltipSource: ItemInstanceTooltip.Source.Bag,
+                TooltipInstance: null,
+                Locked: isLocked,
+                Uid: slotUid,
                 IsQuestItem: data.IsQuestItem,
                 ItemId: slotDto?.ItemId ?? 0,
-                IsBoundItem: isBound));
+                Bound: isBound));
         }
         UpdateSellBagButtonState(bagIdx);
         if (official) SyncOfficialBagSlotSelection();

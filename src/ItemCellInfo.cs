@@ -6,15 +6,15 @@ using System.Text.Json;
 /// 物品格子信息（供 ItemCellArray 使用）
 /// </summary>
 public sealed record class ItemCellInfo(
-    bool Filled,                // 是否有物品
-    string Name,                // 物品名称
-    string FallbackDesc,        // 备用描述（系统层补充的静态模板行：数值摘要 / 兼容旧版 SellDesc）
-    string StackText,           // 堆叠数量文本
-    string TypeText,            // 缩略类型文本（替代 desc.type 作为角标，如“武器/护腕”）
-    string LevelText,           // 缩略等级文本（替代 desc.level 作为角标，如“1级”）
-    string QualityText,         // 缩略品质文本（替代 desc.quality 作为角标，如“普通”，空串则隐藏）
-    int Page,                   // 页
-    int Slot,                   // 槽位索引
+    bool Filled = false,        // 是否有物品
+    string Name = "",           // 物品名称
+    string FallbackDesc = "",   // 备用描述（系统层补充的静态模板行：数值摘要 / 兼容旧版 SellDesc）
+    string StackText = null,    // 堆叠数量文本
+    string TypeText = null,     // 缩略类型文本（替代 desc.type 作为角标，如“武器/护腕”）
+    string LevelText = null,    // 缩略等级文本（替代 desc.level 作为角标，如“1级”）
+    string QualityText = null,  // 缩略品质文本（替代 desc.quality 作为角标，如“普通”，空串则隐藏）
+    int Page = 0,               // 页
+    int Slot = 0,               // 槽位索引
     bool Disabled = false,      // 是否禁用
     int Selection = 0,          // 选中状态：0=未选中, 1=选中, 2-4=其他状态
     bool Hidden = false,        // 是否隐藏

@@ -75,12 +75,12 @@ public partial class ItemGridView : VBoxContainer
                 int slotIdx = i;
                 _cells[i] = ItemCellRenderer.CreateItemSlot(_grid, $"Cell{i}", new ItemSlotConfig(
                     Size: 50,
-                    Inverted: false,
-                    Editing: false,
-                    Value: "",
-                    Mouse: MouseFilterEnum.Stop,
-                    CustomMinimumSize: null,
-                    Pressed: false,
+                    TransparentBackdrop: false,
+                    AllowSelect: false,
+                    SlotGroup: "",
+                    MouseFilter: MouseFilterEnum.Stop,
+                    Position: null,
+                    HideSelectedFrame: false,
                     OnGuiInput: e => OnCellInput(e, slotIdx)));
             }
         }
@@ -132,7 +132,7 @@ public partial class ItemGridView : VBoxContainer
             // Hidden is asked for every cell, filled or not.
             bool hid = IsHidden?.Invoke(Page, s) ?? false;
             info = info with { Disabled = dis, Selection = sel, Hidden = hid };
-            ItemCellRenderer.PaintOfficialSlot(_cells[s], info, inverted: true);
+            ItemCellRenderer.PaintOfficialSlot(_cells[s], info, attachTooltip: true);
         }
     }
 

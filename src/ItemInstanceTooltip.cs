@@ -11,7 +11,7 @@ using DORSAREN.Autoload;
 public static class ItemInstanceTooltip
 {
     /// <summary>槽位来源（背包/仓库 = 页槽 page-storage；Worn = 角色当前身穿；ReincVault = 轮回宝库）。</summary>
-    public enum Source { None, Bag, Storage, Worn, ReincVault, Template }
+    public enum Source { None, Bag, Storage, Worn, ReincVault, Template, MountOrnament, PanelSuit, SlotManageWin, Market, Skill }
 
     public static string Resolve(Source src, int page, int slot, string fallback)
     {
@@ -260,7 +260,7 @@ public static class ItemInstanceTooltip
     // 后端已下发权威 JSON 快照 → 本端不再合成。
     public static string ComposeExtended(string name) => "";
 
-    public static string Compose(string name, JsonElement? instOpt) => ComposeCore(name, instOpt, knownNotWorn: false);
+    public static string Compose(string name, JsonElement? instOpt = null) => ComposeCore(name, instOpt, knownNotWorn: false);
 
     // knownNotWorn 区分真身穿（装备条）vs 背包/仓库条目；
     //   wornPartHint 让灵饰路径传部位（10-13）。

@@ -135,6 +135,33 @@ public static class ItemTooltipFactory
         return new TooltipContent { Lines = _l };
     }
 
+    // ───────────────────────── 玉珮悬浮 ─────────────────────────
+
+    private static Control _yupoTipHost;
+
+    /// <summary>玉珮某面悬浮：已穿戴时显示实例详情（绑定取实例或外部判定），未穿戴不显示。</summary>
+    public static void RefreshYupoTooltipForNativeHost(Control host, System.Text.Json.JsonElement? worn, string name, bool explicitBound)
+    {
+        if (host == null || !worn.HasValue) return;
+        _yupoTipHost = host;
+        string body = ItemInstanceTooltip.Build(worn.Value, name);
+        var (bound, locked) = ItemInstanceTooltip.ResolveLockFlags(worn);
+        TooltipManager.Instance?.Show(
+            ItemContent(name, body, null, ItemBadgeKit.ResolveQuality(worn), null, 0L, false, bound || explicitBound, locked),
+            host.GetGlobalRect());
+    }
+
+    /// <summary>离开玉珮：鼠标已不在最近悬浮的那一面上时才隐藏。</summary>
+    public static void HideYupoTooltipIfAway()
+    {
+        var host = _yupoTipHost;
+        if (host != null && GodotObject.IsInstanceValid(host) && host.IsVisibleInTree()
+            && host.GetGlobalRect().HasPoint(host.GetGlobalMousePosition()))
+            return;
+        _yupoTipHost = null;
+        TooltipManager.Instance?.HideTooltip();
+    }
+
     /// <summary>
     /// Item ID looked up by name in `GameData.Items`;
     /// returns 0 if not found → tooltip skips the [ID:n] line.

@@ -205,7 +205,7 @@ public partial class LoginAnnouncementPanel : BasePanel
         _header.HeaderHeight = HeaderH;
         _header.MouseFilter = MouseFilterEnum.Ignore;
         OfficialSkinPresets.ApplyBox(_header, _layout.BodyX + 12f, _layout.BodyY + 8f, _layout.BodyW - 24f, HeaderH);
-        _header.Configure("近期版本更新与服务公告，感谢陪伴", showClearCta: false, loginAnnouncementStyle: true);
+        _header.Configure("近期版本更新与服务公告，感谢陪伴", showHelp: false, centerTitle: true);
         AddChild(_header);
 
         _scrollBar = OfficialSkinPresets.InstantiateKit<OfficialScrollBar>(
@@ -225,7 +225,7 @@ public partial class LoginAnnouncementPanel : BasePanel
 
         // 中央状态提示文字 — 存储引用，由 RenderList 负责显示与隐藏
         _statusRich = OfficialModalHelper.CreateRichLabel(this, "StatusHint", _layout.ScrollX + SidePad, _layout.ScrollY + 24f, _layout.ScrollW - 32f, 80f, "",
-            size: 16, align: 1, singleLine: false, colorRgb: 0x5C3A1E, edge: 0);
+            fontSize: 16, alignMode: 1, singleLine: false, colorRgb: 0x5C3A1E, edgeLen: 0);
         _statusRich.Visible = false;
 
         // 底部双按钮群组 (居中确认，右侧刷新) 直接悬浮在大窗口内
@@ -293,7 +293,7 @@ public partial class LoginAnnouncementPanel : BasePanel
             _header.HeaderWidth = _layout.BodyW - 24f;
             _header.HeaderHeight = HeaderH;
             OfficialSkinPresets.ApplyBox(_header, _layout.BodyX + 12f, _layout.BodyY + 8f, _layout.BodyW - 24f, HeaderH);
-            _header.Configure("近期版本更新与服务公告，感谢陪伴", showClearCta: false, loginAnnouncementStyle: true);
+            _header.Configure("近期版本更新与服务公告，感谢陪伴", showHelp: false, centerTitle: true);
         }
 
         if (GodotObject.IsInstanceValid(_scrollBar))
@@ -564,7 +564,7 @@ public partial class LoginAnnouncementPanel : BasePanel
         if (!string.IsNullOrWhiteSpace(item.Version))
             title = "[" + item.Version.Trim() + "] " + title; // 历史公告列表标记 version，与纯公告区分
         var titleRich = OfficialModalHelper.CreateRichLabel(card, "Title", pad, curY, innerW, 24f, title,
-            size: 18, align: 0, singleLine: false, colorRgb: 0x121423, edge: 0);
+            fontSize: 18, alignMode: 0, singleLine: false, colorRgb: 0x121423, edgeLen: 0);
         // Setting the bound height to 0 lets the label grow with its wrapped lines. Size.Y is read
         // only after SetContent, when the wrap is known.
         titleRich.BoundHeight = 0f; // 高度由 OfficialRichText 基于实际换行决定
@@ -577,7 +577,7 @@ public partial class LoginAnnouncementPanel : BasePanel
         if (!string.IsNullOrEmpty(timeStr))
         {
             var timeRich = OfficialModalHelper.CreateRichLabel(card, "Time", pad, curY, innerW, 22f,
-                "发布时间：" + timeStr, size: 16, align: 0, singleLine: true, colorRgb: 0xA65200, edge: 0);
+                "发布时间：" + timeStr, fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xA65200, edgeLen: 0);
             curY += MathF.Max(22f, timeRich.Size.Y) + 4f;
         }
 

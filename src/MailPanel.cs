@@ -238,9 +238,9 @@ public partial class MailPanel : BasePanel
         closeBtn.SetFrames(OfficialSkinPresets.Frames("res://client/assets/官服原始/63ddf9904d43b07877ca85bdfcb7ff6692ca4b4410dd5cb3594b5e1ea35a1e3f.tp@官服原始_20261027_63:0x00001513:2068"));
         closeBtn.Activated += OnCloseRequested;
 
-        _summaryHint = OfficialModalHelper.CreateRichLabel(this, "SummaryHint", 18, 36, LeftColW + 40, 24, string.Empty, fontSize: 16, align: 0, singleLine: true, colorRgb: 0xF5EED8);
+        _summaryHint = OfficialModalHelper.CreateRichLabel(this, "SummaryHint", 18, 36, LeftColW + 40, 24, string.Empty, fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xF5EED8);
         _summaryHint.MouseFilter = MouseFilterEnum.Ignore;
-        OfficialModalHelper.CreateRichLabel(this, "ExpireHint", RightColX + 60, 36, RightColW - 60, 24, "请及时查收邮件附件，到期自动清理", fontSize: 16, align: 2, singleLine: true, colorRgb: 0xB8C6E0).MouseFilter = MouseFilterEnum.Ignore;
+        OfficialModalHelper.CreateRichLabel(this, "ExpireHint", RightColX + 60, 36, RightColW - 60, 24, "请及时查收邮件附件，到期自动清理", fontSize: 16, alignMode: 2, singleLine: true, colorRgb: 0xB8C6E0).MouseFilter = MouseFilterEnum.Ignore;
 
         _listBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(this, "MailListInsetBg", NineSliceScene);
         _listBg.FramePaths = OfficialSkinPresets.Frames(InsetPanelFrame);
@@ -282,9 +282,9 @@ public partial class MailPanel : BasePanel
         OfficialSkinPresets.ApplyBox(_detailHeaderBg, RightColX + 8, CardH, RightColW - 16, 62);
         _detailHeaderBg.RefreshVisual();
 
-        _detailTitle = OfficialModalHelper.CreateRichLabel(this, "DetailTitle", RightColX + 16, CardH + 4, RightColW - 32, 26, string.Empty, fontSize: 16, align: 0, singleLine: true, colorRgb: 0xFFD966);
+        _detailTitle = OfficialModalHelper.CreateRichLabel(this, "DetailTitle", RightColX + 16, CardH + 4, RightColW - 32, 26, string.Empty, fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xFFD966);
         _detailTitle.MouseFilter = MouseFilterEnum.Ignore;
-        _detailMeta = OfficialModalHelper.CreateRichLabel(this, "DetailMeta", RightColX + 16, CardH + 34, RightColW - 32, 24, string.Empty, fontSize: 16, align: 0, singleLine: true, colorRgb: 0xB8C6E0);
+        _detailMeta = OfficialModalHelper.CreateRichLabel(this, "DetailMeta", RightColX + 16, CardH + 34, RightColW - 32, 24, string.Empty, fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xB8C6E0);
         _detailMeta.MouseFilter = MouseFilterEnum.Ignore;
 
         _bodyScrollBar = OfficialSkinPresets.EnsureKitChild<OfficialScrollBar>(this, "BodyScrollBar", ScrollBarScene);
@@ -303,7 +303,7 @@ public partial class MailPanel : BasePanel
         {
             _bodyText = OfficialModalHelper.CreateRichLabel(_bodyScroll.ContentRoot, "MailBodyRichText",
                 4, 4, RightColW - 40, DetailBodyH - 8, string.Empty,
-                fontSize: 16, align: 0, singleLine: false, colorRgb: 0xF5EED8);
+                fontSize: 16, alignMode: 0, singleLine: false, colorRgb: 0xF5EED8);
             // Multi-line body text gets extra line spacing. The height measured in
             // RefreshSelectedDetail includes it.
             _bodyText.LineSpace = 4;
@@ -312,12 +312,12 @@ public partial class MailPanel : BasePanel
 
         _attachHeader = OfficialModalHelper.CreateRichLabel(this, "AttachHeader",
             RightColX + 12, ColY + ColH - 106, RightColW - 24, 24, "邮件附件",
-            fontSize: 16, align: 0, singleLine: true, colorRgb: 0xFFD966);
+            fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xFFD966);
         _attachHeader.MouseFilter = MouseFilterEnum.Ignore;
 
         _noAttachHint = OfficialModalHelper.CreateRichLabel(this, "NoAttachHint",
             RightColX + 12, ColY + ColH - 60, RightColW - 24, 26, "本封信件未随附财物或道具",
-            fontSize: 16, align: 1, singleLine: true, colorRgb: 0xB8C6E0);
+            fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xB8C6E0);
         _noAttachHint.MouseFilter = MouseFilterEnum.Ignore;
 
         _attachmentSlots.Clear();
@@ -356,14 +356,14 @@ public partial class MailPanel : BasePanel
         OfficialSkinPresets.ApplyBox(_emptyStateBox, LeftColX, ColY, PanelW - 32, ColH);
         _emptyStateBox.RefreshVisual();
 
-        _emptyTitle = OfficialModalHelper.CreateRichLabel(_emptyStateBox, "EmptyMailTitle", 20, 128, PanelW - 72, 30, "三界驿站暂无来信", fontSize: 18, align: 1, singleLine: true, colorRgb: 0xFFD966);
+        _emptyTitle = OfficialModalHelper.CreateRichLabel(_emptyStateBox, "EmptyMailTitle", 20, 128, PanelW - 72, 30, "三界驿站暂无来信", fontSize: 18, alignMode: 1, singleLine: true, colorRgb: 0xFFD966);
         _emptyTitle.MouseFilter = MouseFilterEnum.Ignore;
-        _emptyDesc = OfficialModalHelper.CreateRichLabel(_emptyStateBox, "EmptyMailDesc", 40, 172, PanelW - 112, 76, "任务补发、副本秘宝、背包溢出转存及官府书信\n均会经由三界驿站寄送至此，请随时留意上方邮箱红点。", fontSize: 16, align: 1, singleLine: false, colorRgb: 0xF5EED8);
+        _emptyDesc = OfficialModalHelper.CreateRichLabel(_emptyStateBox, "EmptyMailDesc", 40, 172, PanelW - 112, 76, "任务补发、副本秘宝、背包溢出转存及官府书信\n均会经由三界驿站寄送至此，请随时留意上方邮箱红点。", fontSize: 16, alignMode: 1, singleLine: false, colorRgb: 0xF5EED8);
         _emptyDesc.LineSpace = 5;
         _emptyDesc.MouseFilter = MouseFilterEnum.Ignore;
         _emptyStateBox.Visible = false;
 
-        _footerStatus = OfficialModalHelper.CreateRichLabel(this, "FooterStatus", 18, PanelH - 46, 410, 26, string.Empty, fontSize: 16, align: 0, singleLine: true, colorRgb: 0xF5EED8);
+        _footerStatus = OfficialModalHelper.CreateRichLabel(this, "FooterStatus", 18, PanelH - 46, 410, 26, string.Empty, fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xF5EED8);
         _footerStatus.MouseFilter = MouseFilterEnum.Ignore;
 
         const float footerBtnH = 30f;
@@ -375,7 +375,7 @@ public partial class MailPanel : BasePanel
         float claimAllX = deleteReadX - 12f - 110f;
 
         _claimBtn = OfficialSkinPresets.EnsureKitChild<OfficialButton>(this, "ClaimSelectedBtn", ButtonScene);
-        OfficialSkinPresets.StylePresetButton(_claimBtn, "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084", OfficialSkinPresets.RedButtonPatch, checkableLike: false);
+        OfficialSkinPresets.StylePresetButton(_claimBtn, "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084", OfficialSkinPresets.RedButtonPatch);
         _claimBtn.CaptionText = "领取附件";
         _claimBtn.FontSize = 16;
         _claimBtn.ColorRgb = 0xF5EED8;
@@ -387,7 +387,7 @@ public partial class MailPanel : BasePanel
         _claimBtn.Activated += OnClaimSelectedPressed;
 
         _claimAllBtn = OfficialSkinPresets.EnsureKitChild<OfficialButton>(this, "ClaimAllBtn", ButtonScene);
-        OfficialSkinPresets.StylePresetButton(_claimAllBtn, "res://client/assets/官服原始/989a1f15d30906342ef3f98b8260d5d18d90b44350a70f0908a5a73a0ab96a1e.tp@官服原始_client0_UI_a9e1a95aa73e84e9df03b463ba81a2cb78d8f59fc80a9dd722d65e244fc99e33:0x00000258:3228", OfficialSkinPresets.GoldButtonPatch, checkableLike: false);
+        OfficialSkinPresets.StylePresetButton(_claimAllBtn, "res://client/assets/官服原始/989a1f15d30906342ef3f98b8260d5d18d90b44350a70f0908a5a73a0ab96a1e.tp@官服原始_client0_UI_a9e1a95aa73e84e9df03b463ba81a2cb78d8f59fc80a9dd722d65e244fc99e33:0x00000258:3228", OfficialSkinPresets.GoldButtonPatch);
         _claimAllBtn.CaptionText = "一键领取";
         _claimAllBtn.FontSize = 16;
         _claimAllBtn.ColorRgb = 0x121423;
@@ -531,7 +531,7 @@ public partial class MailPanel : BasePanel
             {
                 string tag = isClaimed ? "[领]" : "[读]";
                 int stampColor = isSelected ? 0x5C3A1E : 0xB8C6E0;
-                var stampLbl = OfficialModalHelper.CreateRichLabel(row, "StateTag", 4, 8, 38, 26, tag, fontSize: 16, align: 1, singleLine: true, colorRgb: stampColor, edgeLen: isSelected ? 0 : 1);
+                var stampLbl = OfficialModalHelper.CreateRichLabel(row, "StateTag", 4, 8, 38, 26, tag, fontSize: 16, alignMode: 1, singleLine: true, colorRgb: stampColor, edgeLen: isSelected ? 0 : 1);
                 stampLbl.MouseFilter = MouseFilterEnum.Ignore;
             }
 
@@ -555,7 +555,7 @@ public partial class MailPanel : BasePanel
             // of title width. The width never drops below 40 px.
             float titleW = rowW - titleX - (mail.HasAttachments && !isClaimed ? 28f : 8f);
             int titleCol = isSelected ? 0x121423 : (isUnread ? 0xFFD966 : 0xF5EED8);
-            var titleLbl = OfficialModalHelper.CreateRichLabel(row, "RowTitle", titleX, 8, System.Math.Max(40f, titleW), 26, FitSingleLineText(mail.Title, System.Math.Max(40f, titleW - 2), 16), fontSize: 16, align: 0, singleLine: true, colorRgb: titleCol, edgeLen: isSelected ? 0 : 1);
+            var titleLbl = OfficialModalHelper.CreateRichLabel(row, "RowTitle", titleX, 8, System.Math.Max(40f, titleW), 26, FitSingleLineText(mail.Title, System.Math.Max(40f, titleW - 2), 16), fontSize: 16, alignMode: 0, singleLine: true, colorRgb: titleCol, edgeLen: isSelected ? 0 : 1);
             titleLbl.MouseFilter = MouseFilterEnum.Ignore;
 
             int secColor = isSelected ? 0x5C3A1E : 0xB8C6E0;
@@ -563,10 +563,10 @@ public partial class MailPanel : BasePanel
             // The sender text gets 310 − 102 = 208 px. The remaining-days label takes the last 92
             // px of the row.
             float senderW = System.Math.Max(60f, rowW - 102f);
-            var senderLbl = OfficialModalHelper.CreateRichLabel(row, "RowSender", 8f, 40f, senderW, 24f, FitSingleLineText(leftMeta, senderW - 2, 16), fontSize: 16, align: 0, singleLine: true, colorRgb: secColor, edgeLen: isSelected ? 0 : 1);
+            var senderLbl = OfficialModalHelper.CreateRichLabel(row, "RowSender", 8f, 40f, senderW, 24f, FitSingleLineText(leftMeta, senderW - 2, 16), fontSize: 16, alignMode: 0, singleLine: true, colorRgb: secColor, edgeLen: isSelected ? 0 : 1);
             senderLbl.MouseFilter = MouseFilterEnum.Ignore;
 
-            var daysLbl = OfficialModalHelper.CreateRichLabel(row, "RowDays", rowW - 92f, 40f, 84f, 24f, FormatRemainingDays(mail.ExpireAtUnixSec), fontSize: 16, align: 2, singleLine: true, colorRgb: secColor, edgeLen: isSelected ? 0 : 1);
+            var daysLbl = OfficialModalHelper.CreateRichLabel(row, "RowDays", rowW - 92f, 40f, 84f, 24f, FormatRemainingDays(mail.ExpireAtUnixSec), fontSize: 16, alignMode: 2, singleLine: true, colorRgb: secColor, edgeLen: isSelected ? 0 : 1);
             daysLbl.MouseFilter = MouseFilterEnum.Ignore;
 
             cursorY += CardH + 6f;
@@ -639,7 +639,7 @@ public partial class MailPanel : BasePanel
             slot.Visible = true;
             var att = attach[s];
             var cellInfo = BuildAttachmentCellInfo(att, s, claimed);
-            ItemCellRenderer.PaintOfficialSlot(slot, cellInfo, canShowTooltip: true);
+            ItemCellRenderer.PaintOfficialSlot(slot, cellInfo, attachTooltip: true);
             // Claimed attachments are drawn dimmed and partly transparent. Unclaimed ones keep
             // full colour.
             slot.Modulate = claimed ? OfficialKitAssets.Rgb(0xB4B8C2, 215) : ClassicColorRules.WHITE;
@@ -857,7 +857,7 @@ public partial class MailPanel : BasePanel
             UseLevel: 0,
             SlotIndex: slotIndex,
             IsSelected: false,
-            Source: ItemInstanceTooltip.Source.Generic,
+            Source: ItemInstanceTooltip.Source.Template,
             Status: status,
             IconTexture: icon,
             ItemTemplateId: att.ItemTemplateId ?? 0);

@@ -342,8 +342,8 @@ public partial class MeridianPanel : DataBoundPanel
         if (_streamIcon != null)
             _streamIconGlyph = OfficialModalHelper.CreateRichLabel(
                 _streamIcon, "StreamGlyph", 0, 0,
-                _streamIcon.Size.X, _streamIcon.Size.Y, "", 18, 1, outline: true,
-                color: 0xFFD966, justify: 1);
+                _streamIcon.Size.X, _streamIcon.Size.Y, "", 18, 1,
+                colorRgb: 0xFFD966, edgeLen: 1);
         _positionLabels = new[]
         {
             _shell.TryField("RichLabelPosition0") as OfficialRichText,
@@ -464,8 +464,8 @@ public partial class MeridianPanel : DataBoundPanel
                     icon.MouseFilter = Control.MouseFilterEnum.Ignore;
                     player = EnsureIconPlayer(icon, "NodeIconPlayer", icon.Size);
                     glyph = OfficialModalHelper.CreateRichLabel(
-                        icon, "NodeGlyph", 0, 0, icon.Size.X, icon.Size.Y, "", 16, 1, outline: true,
-                        color: 0xFFD966, justify: 1);
+                        icon, "NodeGlyph", 0, 0, icon.Size.X, icon.Size.Y, "", 16, 1,
+                        colorRgb: 0xFFD966, edgeLen: 1);
                 }
                 var node = new NodeCellSlot
                 {
@@ -510,24 +510,18 @@ public partial class MeridianPanel : DataBoundPanel
     {
         if (_shell == null) return;
         _bindings = new OfficialKitBindings(_shell, "meridian",
-            fields: new(),
-            lists: new(StringComparer.Ordinal)
+            fields: new Dictionary<string, StatField>(),
+            lists: new Dictionary<string, OfficialPanelList>(StringComparer.Ordinal)
             {
                 ["特色法术4"] = new OfficialPanelList(
-                    items: () => BuildSkillListItems(4),
-                    header: null,
-                    emptyText: null,
-                    populateRow: (root, parts, item) => PopulateSkillRow(root, parts, item)),
+                    Read: () => BuildSkillListItems(4),
+                    Present: (root, parts, item) => PopulateSkillRow(root, parts, item)),
                 ["特色法术6"] = new OfficialPanelList(
-                    items: () => BuildSkillListItems(6),
-                    header: null,
-                    emptyText: null,
-                    populateRow: (root, parts, item) => PopulateSkillRow(root, parts, item)),
+                    Read: () => BuildSkillListItems(6),
+                    Present: (root, parts, item) => PopulateSkillRow(root, parts, item)),
                 ["特色法术9"] = new OfficialPanelList(
-                    items: () => BuildSkillListItems(9),
-                    header: null,
-                    emptyText: null,
-                    populateRow: (root, parts, item) => PopulateSkillRow(root, parts, item)),
+                    Read: () => BuildSkillListItems(9),
+                    Present: (root, parts, item) => PopulateSkillRow(root, parts, item)),
             });
     }
 
@@ -1363,8 +1357,8 @@ public partial class MeridianPanel : DataBoundPanel
             items.Add(new OfficialListItem($"{stream.StreamName}_{i}_{skillName}",
                 new Dictionary<string, StatField>(StringComparer.Ordinal)
                 {
-                    ["名称"] = new(label: "名称", () => skillName, StatFieldKind.ReadOnly, readonlyWindowId: WINDOW_ID, readonlyTips: 90),
-                    ["说明"] = new(label: "说明", () => desc, StatFieldKind.ReadOnly, readonlyWindowId: WINDOW_ID, readonlyTips: 90),
+                    ["名称"] = new("名称", () => skillName, StatFieldKind.ReadOnly, ValueWidth: 80, LabelWidth: 90),
+                    ["说明"] = new("说明", () => desc, StatFieldKind.ReadOnly, ValueWidth: 80, LabelWidth: 90),
                 }));
         }
         return items;

@@ -22,7 +22,7 @@ public partial class MountDetailPanel : DataBoundPanel
     }
 
     private static OfficialButton CreatePresetButton(Control parent, string name, float x, float y, float w, float h,
-        string caption, bool isRed, int fontSize = 16)
+        string caption, bool isRed = false, int fontSize = 16)
     {
         OfficialButton button = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", name);
         OfficialSkinPresets.ApplyBox(button, x, y, w, h);
@@ -39,7 +39,7 @@ public partial class MountDetailPanel : DataBoundPanel
     }
 
     private static void AttachPillAction(Control pillHost, string overlayName,
-        System.Func<(string title, string body)> tipProvider, System.Action onClick)
+        System.Func<(string title, string body)> tipProvider, System.Action onClick = null)
     {
         if (pillHost == null)
         {
@@ -331,7 +331,7 @@ public partial class MountDetailPanel : DataBoundPanel
         ItemCellRenderer.PaintOfficialSlot(_ornamentSlot, new ItemCellInfo(
             true, orn?.Name ?? $"坐骑装饰#{m.OrnamentItemId.Value}", "",
             null, null, null, null, 0, 0, false, 0, false, ItemInstanceTooltip.Source.MountOrnament,
-            iconTex: icon, itemIndex: m.OrnamentItemId.Value));
+            IconOverride: icon, ItemId: m.OrnamentItemId.Value));
     }
 
     /// <summary>统驭召唤兽头像：4 个槽位按统驭顺序显示召唤兽头像，无则隐藏。</summary>
@@ -383,6 +383,22 @@ public partial class MountDetailPanel : DataBoundPanel
             $"背包可用：福禄丹 x{fulu} · 摄灵珠/高阶灵珠 x{shiling}（可在「修炼」中使用）");
     }
 
+    /// <summary>骑乘装饰槽悬浮：已穿戴时显示装饰名与修炼阶数，未穿戴时提示点击打开修炼。</summary>
+    private (string title, string body) BuildMainSlotTooltip()
+    {
+        MountInfoDto m = CurrentMount();
+        if (m == null)
+        {
+            return ("骑乘装饰", "请先选择坐骑。");
+        }
+        if (!m.OrnamentItemId.HasValue)
+        {
+            return ("骑乘装饰", "未穿戴装饰。\n点击打开修炼界面。");
+        }
+        string oName = MountNetClient.TryGetOrnament(m.OrnamentItemId.Value)?.Name ?? "坐骑装饰";
+        return (oName, $"修炼：{m.OrnamentRealm}/8阶\n点击卸下装饰并退回背包。");
+    }
+
     private (string name, string desc) BuildPetSlotTooltip(int slotIndex)
     {
         MountInfoDto m = CurrentMount();
@@ -429,7 +445,7 @@ public partial class MountDetailPanel : DataBoundPanel
 
     private void OnOpenXiangRuiMallClicked()
     {
-        WindowManager.Instance?.ShowWindow(Window.ShuiJingXiangRuiMall);
+        WindowManager.Instance?.ShowWindow(WindowType.OfficialMall);
     }
 
     private async System.Threading.Tasks.Task OnToggleRideClickedAsync()

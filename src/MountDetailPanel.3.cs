@@ -40,7 +40,7 @@ public partial class MountDetailPanel : DataBoundPanel
 
         // The branch index is clamped so a stale or out-of-range tab cannot index past
         // SkillBranches.
-        var branchSkillIds = SkillBranches[Math.Clamp(_activeSkillBranchIdx, 0, SkillBranches.Length - 1)].Skills;
+        var branchSkillIds = SkillBranches[Math.Clamp(_activeSkillBranchIdx, 0, SkillBranches.Length - 1)].ids;
         
         // When the tab changes, the old selection may not belong to this branch, so the first
         // skill of the branch is selected instead. An empty branch keeps the previous id, and no

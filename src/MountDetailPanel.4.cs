@@ -225,7 +225,7 @@ public partial class MountDetailPanel : DataBoundPanel
 
         for (int i = 0; i < MainPropOptions.Length; i++)
         {
-            string attrName = MainPropOptions[i].AttrName;
+            string attrName = MainPropOptions[i].Id;
             string label = MainPropOptions[i].Label;
             float y = 82 + i * 34;
             var radio = OfficialSkinPresets.InstantiateKit<OfficialSelectButton>(
@@ -271,7 +271,7 @@ public partial class MountDetailPanel : DataBoundPanel
         try
         {
             for (int i = 0; i < MainPropOptions.Length; i++)
-                _mpChecks[i]?.SetSelectedState(string.Equals(MainPropOptions[i].AttrName, _pendingMainAttr, StringComparison.Ordinal));
+                _mpChecks[i]?.SetSelectedState(string.Equals(MainPropOptions[i].Id, _pendingMainAttr, StringComparison.Ordinal));
         }
         finally { _mpSuppressSelect = false; }
     }
@@ -408,38 +408,38 @@ public partial class MountDetailPanel : DataBoundPanel
                    ?? MountNetClient.LoadMountPreviewIcon(mount.ShapeId, meta.OrnamentId))
                 : null;
             ItemCellRenderer.PaintOfficialSlot(_realmOrnSlot, new ItemCellInfo(
-                Present: hasOrn,
-                Title: hasOrn ? (meta?.Name ?? "坐骑装饰") : "",
-                Subtitle: "",
-                FramePath: null,
-                BackgroundPath: null,
-                Cornerpath: null,
-                AtlasPath: null,
-                CircleSize: 0,
-                InlineIconDiameter: 0,
-                StampFromIconPath: false,
-                CacheStamp: 0,
-                AllowNativeTooltip: false,
+                Filled: hasOrn,
+                Name: hasOrn ? (meta?.Name ?? "坐骑装饰") : "",
+                FallbackDesc: "",
+                StackText: null,
+                TypeText: null,
+                LevelText: null,
+                QualityText: null,
+                Page: 0,
+                Slot: 0,
+                Disabled: false,
+                Selection: 0,
+                Hidden: false,
                 TooltipSource: hasOrn ? ItemInstanceTooltip.Source.MountOrnament : ItemInstanceTooltip.Source.None,
-                TooltipEntryId: "",
-                IconTex: icon,
-                IconPath: null,
-                StorageEntryCount: 0,
-                StorageEntry: default,
-                StorageImprintSuppressed: null,
-                IncludeStorageInTooltip: false,
-                TooltipHrefOverride: null,
-                IconOverlaySignature: 0u,
-                IconOverlayDetailsLoaded: false,
-                TooltipHrefRaw: null,
-                TooltipExportedSig: 0u,
-                TooltipExportSeq: 0L,
-                StorageMarkClass: null,
-                TooltipHrefClass: null,
-                IconOverlayDownloadDetailsWhenMissing: false,
-                SortKey: hasOrn ? mount.OrnamentItemId.Value : 0,
-                Bound: null),
-                sharedFallbackIcon: false);
+                FooterDesc: "",
+                IconOverride: icon,
+                HoverSkillName: null,
+                WornPart: 0,
+                TooltipInstance: default,
+                DisplayName: null,
+                Locked: false,
+                OverlayWdf: null,
+                OverlayHash: 0u,
+                BlackMask: false,
+                CoverWdf: null,
+                CoverHash: 0u,
+                Uid: 0L,
+                OverlaySpec: null,
+                CoverSpec: null,
+                IsQuestItem: false,
+                ItemId: hasOrn ? mount.OrnamentItemId.Value : 0,
+                IsStackableOverride: null),
+                attachTooltip: false);
         }
 
         if (_realmLevelRt != null) _realmLevelRt.SetContent(hasOrn ? $"{mount.OrnamentRealm}/{8}阶" : "未穿戴");
@@ -507,45 +507,45 @@ public partial class MountDetailPanel : DataBoundPanel
                 _realmSlotDtos.Add(rc);
                 ItemCellRenderer.PaintOfficialSlot(slot,
                     InventoryPanel.BuildSharedBagCellInfo(rc.PageIndex + 1, rc.SlotIndex, false, 0, false),
-                    sharedFallbackIcon: true);
+                    attachTooltip: true);
             }
             else
             {
                 _realmSlotDtos.Add(null);
                 ItemCellRenderer.PaintOfficialSlot(slot,
                     new ItemCellInfo(
-                        Present: false,
-                        Title: "",
-                        Subtitle: "",
-                        FramePath: null,
-                        BackgroundPath: null,
-                        Cornerpath: null,
-                        AtlasPath: null,
-                        CircleSize: 0,
-                        InlineIconDiameter: i,
-                        StampFromIconPath: false,
-                        CacheStamp: 0,
-                        AllowNativeTooltip: false,
+                        Filled: false,
+                        Name: "",
+                        FallbackDesc: "",
+                        StackText: null,
+                        TypeText: null,
+                        LevelText: null,
+                        QualityText: null,
+                        Page: 0,
+                        Slot: i,
+                        Disabled: false,
+                        Selection: 0,
+                        Hidden: false,
                         TooltipSource: ItemInstanceTooltip.Source.Bag,
-                        TooltipEntryId: "",
-                        IconTex: null,
-                        IconPath: null,
-                        StorageEntryCount: 0,
-                        StorageEntry: default,
-                        StorageImprintSuppressed: null,
-                        IncludeStorageInTooltip: false,
-                        TooltipHrefOverride: null,
-                        IconOverlaySignature: 0u,
-                        IconOverlayDetailsLoaded: false,
-                        TooltipHrefRaw: null,
-                        TooltipExportedSig: 0u,
-                        TooltipExportSeq: 0L,
-                        StorageMarkClass: null,
-                        TooltipHrefClass: null,
-                        IconOverlayDownloadDetailsWhenMissing: false,
-                        SortKey: 0,
-                        Bound: null),
-                    sharedFallbackIcon: true);
+                        FooterDesc: "",
+                        IconOverride: null,
+                        HoverSkillName: null,
+                        WornPart: 0,
+                        TooltipInstance: default,
+                        DisplayName: null,
+                        Locked: false,
+                        OverlayWdf: null,
+                        OverlayHash: 0u,
+                        BlackMask: false,
+                        CoverWdf: null,
+                        CoverHash: 0u,
+                        Uid: 0L,
+                        OverlaySpec: null,
+                        CoverSpec: null,
+                        IsQuestItem: false,
+                        ItemId: 0,
+                        IsStackableOverride: null),
+                    attachTooltip: true);
             }
         }
 

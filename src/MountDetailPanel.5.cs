@@ -63,12 +63,12 @@ public partial class MountDetailPanel : DataBoundPanel
         }
 
         // 其它丹药：确认后调用 use
-        string itemName = GameData.Instance is not null && GameData.Instance.TryGetItemById(slot.ItemId, out ItemData? iData)
+        string itemName = GameData.Instance is not null && GameData.Instance.TryGetItemById(slot.ItemId, out ItemData iData)
             ? (string.IsNullOrEmpty(iData.ShownName) ? iData.Name : iData.ShownName)
             : $"坐骑丹药#{slot.ItemId}";
         // Other items consume exactly one unit, only after the player confirms.
         OfficialModalHelper.ShowConfirm("使用【" + itemName + "】确认", $"确定消耗 1 个【{itemName}】作用于坐骑【{DisplayMountName(m)}】吗？",
-            okAction: () => RunMountMutationAsync(() => MountNetClient.UseMountItemAsync(_targetCharId, m.MountId, slot.Uid, 1)));
+            onConfirm: () => RunMountMutationAsync(() => MountNetClient.UseMountItemAsync(_targetCharId, m.MountId, slot.Uid, 1)));
     }
 
     // ════════════════ 装饰升阶 / 满阶重炼 / 修补 ════════════════
@@ -153,7 +153,7 @@ public partial class MountDetailPanel : DataBoundPanel
         OfficialModalHelper.ShowConfirm(
             "修补坐骑装饰耐久",
             $"当前耐久 {m.OrnamentDurability}/{100}。\n确定消耗 {OfficialSkinPresets.FormatXyqCurrency(cost, true, true, true)} 银两将装饰耐久修补至 {100} 吗？",
-            okAction: () => RunMountMutationAsync(() => MountNetClient.UpgradeOrnamentAsync(_targetCharId, m.MountId, "修补")));
+            onConfirm: () => RunMountMutationAsync(() => MountNetClient.UpgradeOrnamentAsync(_targetCharId, m.MountId, "修补")));
     }
 
 
@@ -215,7 +215,7 @@ public partial class MountDetailPanel : DataBoundPanel
         BuildDyeSwatchRow(_dyeDialog, "OrnDye", 24, 342, _dyeOrnBtns, _dyeOrnSwatches, idx => _dyeOrnIdx = idx);
 
         _dyeCostRt = CreateLabel(_dyeDialog, "DyeCostRt", 18, 404, dialogW - 36, 26, "需要颜灵果：0    现有：0", 16, 0xF5EED8, 1, 1, true);
-        _dyeOkBtn = CreatePresetButton(_dyeDialog, "BtnDyeOk", 72, 436, 104, 32, "确认染色", isPrimary: true);
+        _dyeOkBtn = CreatePresetButton(_dyeDialog, "BtnDyeOk", 72, 436, 104, 32, "确认染色", isRed: true);
         _dyeOkBtn.Activated += () => _ = OnConfirmMountDyeAsync();
         CreatePresetButton(_dyeDialog, "BtnDyeCancel", 188, 436, 104, 32, "取 消").Activated += () => HideOneDialog(_dyeDialog);
     }
@@ -230,8 +230,8 @@ public partial class MountDetailPanel : DataBoundPanel
         {
             // The scheme's own Index is captured, not the loop position, so the callback reports
             // the scheme index.
-            int capturedIdx = MountNetClient.DyeSchemes[i].Index;
-            string schemeLabel = MountNetClient.DyeSchemes[i].Label;
+            int capturedIdx = MountNetClient.DyeSchemes[i].index;
+            string schemeLabel = MountNetClient.DyeSchemes[i].name;
             float x = startX + i * 53;
             OfficialButton btn = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", $"{prefix}Btn_{i}");
             OfficialSkinPresets.ApplyBox(btn, x, y, 50, 52);
@@ -290,7 +290,7 @@ public partial class MountDetailPanel : DataBoundPanel
         // 高亮刷新
         for (int i = 0; i < MountNetClient.DyeSchemes.Length && i < 6; i++)
         {
-            int idx = MountNetClient.DyeSchemes[i].Index;
+            int idx = MountNetClient.DyeSchemes[i].index;
             if (_dyeBodyBtns[i] is not null)
             {
                 bool bodySel = idx == _dyeBodyIdx;

@@ -123,7 +123,7 @@ public partial class MountDetailPanel : DataBoundPanel
     /// <summary>扫描背包中可用作喂好感的物品:
     ///  category 2 或 149 的物品, 但 ItemId 13001-13045 段与坐骑饰品除外。
     /// </summary>
-    private static List<(InventorySlotDto slot, string name)> FindFeedGoodwillSlots()
+    private static List<(InventorySlotDto Slot, string Name)> FindFeedGoodwillSlots()
     {
         var list = new List<(InventorySlotDto, string)>();
         var snap = ClientStore.Instance?.Inventory;
@@ -160,7 +160,7 @@ public partial class MountDetailPanel : DataBoundPanel
         return list;
     }
 
-    private static List<(InventorySlotDto slot, string name)> FindFeedSatietySlots()
+    private static List<(InventorySlotDto Slot, string Name)> FindFeedSatietySlots()
     {
         var list = new List<(InventorySlotDto, string)>();
         var snap = ClientStore.Instance?.Inventory;

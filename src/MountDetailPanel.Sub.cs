@@ -77,7 +77,7 @@ public partial class MountDetailPanel
                 headSlot.MouseFilter = Control.MouseFilterEnum.Ignore;
                 row.AddChild(headSlot);
 
-                var petImg = ClassicImage.Of(OfficialAvatarLoader.LoadPetAvatar(string.IsNullOrWhiteSpace(pet.Model) ? pet.Kind : pet.Model, 38, false, pet.IsMutated, pet.AuthCode, pet.VariantColorIndex, pet.MengyingThemeId, pet.ChildJinyiShapeId, pet.IsAdvanced), sizeFitInner: true);
+                var petImg = ClassicImage.Of(OfficialAvatarLoader.LoadPetAvatar(string.IsNullOrWhiteSpace(pet.Model) ? pet.Kind : pet.Model, 38, false, pet.IsMutated, pet.AuthCode, pet.VariantColorIndex, pet.MengyingThemeId, pet.ChildJinyiShapeId, pet.IsAdvanced), keepAspect: true);
                 petImg.MouseFilter = Control.MouseFilterEnum.Ignore;
                 petImg.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
                 petImg.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
@@ -220,7 +220,7 @@ public partial class MountDetailPanel
                 52, false, false, "",
                 Control.MouseFilterEnum.Stop, OfficialSkinPresets.Vec(x, y), false,
                 null,
-                onSlotLeftClick: () => onSlotLeftClick(capturedIdx)
+                OnLeftClick: () => onSlotLeftClick(capturedIdx)
             ));
             slotsOut[i] = slot;
         }
@@ -332,14 +332,14 @@ public partial class MountDetailPanel
 
                 cell.SetSelectedState(isSel);
                 // The bag page is passed one-based, so PageIndex 0 is requested as page 1.
-                ItemCellInfo info = InventoryPanel.BuildSharedBagCellInfo(slot.PageIndex + 1, slot.SlotIndex, includeRuleFlags: false, forceSelectedFrame: isSel ? 1 : 0, forceLockedFrame: false);
-                ItemCellRenderer.PaintOfficialSlot(cell, info, forceShowFallbackName: true);
+                ItemCellInfo info = InventoryPanel.BuildSharedBagCellInfo(slot.PageIndex + 1, slot.SlotIndex, disabled: false, selection: isSel ? 1 : 0, hidden: false);
+                ItemCellRenderer.PaintOfficialSlot(cell, info, attachTooltip: true);
             }
             else
             {
                 _feedSlotDtos.Add(null);
                 cell.SetSelectedState(false);
-                ItemCellRenderer.PaintOfficialSlot(cell, new ItemCellInfo(false, "", "", null, null, null, null, 0, i), forceShowFallbackName: true);
+                ItemCellRenderer.PaintOfficialSlot(cell, new ItemCellInfo(false, "", "", null, null, null, null, 0, i), attachTooltip: true);
             }
         }
 

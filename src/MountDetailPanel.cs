@@ -176,7 +176,7 @@ public partial class MountDetailPanel : DataBoundPanel
 
     public static void OpenFeedFor(long charId, long mountId, bool isSatiety)
     {
-        OpenWithMode(charId, mountId, isSatiety ? PendingOpenMode.FeedSatiety : PendingOpenMode.FeedGrowth);
+        OpenWithMode(charId, mountId, isSatiety ? PendingOpenMode.FeedSatiety : PendingOpenMode.FeedGoodwill);
     }
 
     public static void OpenDyeFor(long charId, long mountId)
@@ -203,7 +203,7 @@ public partial class MountDetailPanel : DataBoundPanel
     /// Zero or negative ids leave the current target, selection and pending mode as they are. A
     /// call with only a charId therefore keeps the mount that was selected before.
     /// </summary>
-    private void SetTarget(long charId, long mountId, PendingOpenMode mode)
+    private void SetTarget(long charId, long mountId = 0, PendingOpenMode mode = PendingOpenMode.None)
     {
         if (charId > 0) _targetCharId = charId;
         if (mountId > 0) _selectedMountId = mountId;
@@ -215,7 +215,7 @@ public partial class MountDetailPanel : DataBoundPanel
         // The pending mode is tried once against cached data here. It is tried again in
         // OnMountDataUpdated, after the fetch below completes.
         TryFlushPendingOpenMode();
-        FetchCharacterMountsAndPetsAsync(forceRefresh: true);
+        FetchCharacterMountsAndPetsAsync(forceMounts: true);
     }
 
     public override void _Ready()
@@ -267,7 +267,7 @@ public partial class MountDetailPanel : DataBoundPanel
         EnsureValidTargetCharacter();
         Refresh();
         TryFlushPendingOpenMode();
-        FetchCharacterMountsAndPetsAsync(forceRefresh: true);
+        FetchCharacterMountsAndPetsAsync(forceMounts: true);
     }
 
     public override void OnClosed()

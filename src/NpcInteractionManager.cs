@@ -358,7 +358,7 @@ public partial class NpcInteractionManager : Node
         Vector2 npcWorldPos = NpcWorldPosition(npc);
         double npcDist = ContentPlayer.NavigationDistance(
             npc.SceneId, npc.Id, _player.GlobalPosition, npcWorldPos);
-        double interactionRadius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id);
+        double interactionRadius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id, TALK_DIST);
 
         // 点击NPC · 距离 vs 交互半径
         GameLog.D($"[NpcInteraction] 点击 {npc.Name} dist={npcDist:F0} radius={interactionRadius} content={ContentPlayer.HasNpcBinding(npc.SceneId, npc.Id)}");
@@ -404,7 +404,7 @@ public partial class NpcInteractionManager : Node
         double npcDist = ContentPlayer.NavigationDistance(
             _pendingTalkNpc.SceneId, _pendingTalkNpc.Id, _player.GlobalPosition, npcWorldPos);
         double interactionRadius = ContentPlayer.InteractionRadius(
-            _pendingTalkNpc.SceneId, _pendingTalkNpc.Id);
+            _pendingTalkNpc.SceneId, _pendingTalkNpc.Id, TALK_DIST);
 
         if (npcDist <= interactionRadius)
         {
@@ -544,7 +544,7 @@ public partial class NpcInteractionManager : Node
         Vector2 npcWorld = NpcWorldPosition(npc);
         double dist = ContentPlayer.NavigationDistance(
             npc.SceneId, npc.Id, _player.GlobalPosition, npcWorld);
-        double radius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id);
+        double radius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id, TALK_DIST);
         if (dist <= radius)
         {
             GameLog.D($"[NpcInteraction·AutoTalk] 跨图寻路抵达触发对话 {npc.Name}({npc.SceneId}_{npc.Id}) dist={dist:F0}");
@@ -627,7 +627,7 @@ public partial class NpcInteractionManager : Node
         double npcDist = ContentPlayer.NavigationDistance(
             npc.SceneId, npc.Id, _player.GlobalPosition, npcWorld);
         float playerToTarget = _player.GlobalPosition.DistanceTo(req.TargetWorld);
-        double interactionRadius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id);
+        double interactionRadius = ContentPlayer.InteractionRadius(npc.SceneId, npc.Id, TALK_DIST);
 
         bool moving = _player.IsMoving;
         if (moving)
@@ -925,7 +925,7 @@ public partial class NpcInteractionManager : Node
             var resp = await net
                 .SendRequestAsync<Lordemex.SharedLogic.Network.Dto.Game.OpenChestRequestDto,
                     Lordemex.SharedLogic.Network.Dto.Game.OpenChestResponseDto>(
-                    "open_chest_request", req, ct: ct, expectedGen: connGen);
+                    "open_chest_request", req, ct: ct, expectedConnGen: connGen);
             // This node may have left the tree or been cancelled during the await, so nothing is
             // touched after that.
             if (ct.IsCancellationRequested || !GodotObject.IsInstanceValid(this) || !IsInsideTree())
@@ -1022,7 +1022,7 @@ public partial class NpcInteractionManager : Node
             Lordemex.SharedLogic.Network.Dto.Game.MingleiEncounterResponseDto resp =
                 await net.SendRequestAsync<Lordemex.SharedLogic.Network.Dto.Game.MingleiEncounterRequestDto,
                                    Lordemex.SharedLogic.Network.Dto.Game.MingleiEncounterResponseDto>(
-                    "minglei_encounter_request", req, ct: ct, expectedGen: connGen);
+                    "minglei_encounter_request", req, ct: ct, expectedConnGen: connGen);
             if (ct.IsCancellationRequested || !GodotObject.IsInstanceValid(this) || !IsInsideTree())
                 return;
             var curSceneManager = SceneManager.Instance;

@@ -235,8 +235,8 @@ public partial class OfficialAutoBattlePanel : BasePanel
 
         var plSb = OfficialModalHelper.CreateScrollListWithBar(
             this, "Plan", innerX, y, innerW, LeftColW, 25f, 12f, true);
-        _planList = plSb.List;
-        _planBar = plSb.Bar;
+        _planList = plSb.list;
+        _planBar = plSb.bar;
         _planList.RowFontSize = 16;
         _planList.RowCaptionAlign = 1;
         _planList.RowClipCaption = true;
@@ -292,7 +292,8 @@ public partial class OfficialAutoBattlePanel : BasePanel
         // Pinned to the bottom of the body: 34 + 298 - 30 - 7 = 295.
         float applyBtnY = BodyTopY + BodyH - applyBtnH - 7f;
         _applyPlanBtn = OfficialModalHelper.CreatePresetButton(this, "ApplyPlanBtn", "保存并应用",
-            innerX, applyBtnY, innerW, applyBtnH, OnApplyPlanClicked, goldAccent: true);
+            innerX, applyBtnY, innerW, applyBtnH, OnApplyPlanClicked);
+        OfficialSkinPresets.StylePresetButton(_applyPlanBtn, OfficialSkinPresets.GoldButton, OfficialSkinPresets.GoldButtonPatch);
     }
 
     private void BuildMiddleOverviewColumn()
@@ -451,16 +452,16 @@ public partial class OfficialAutoBattlePanel : BasePanel
         const float ofCmdBarW = 12f;
         var cmdSb = OfficialModalHelper.CreateScrollListWithBar(
             this, "Cmd", x, ofCmdTop, ofCmdSzW, ofCmdSzH, CmdRowH, ofCmdBarW, true);
-        _cmdList = cmdSb.List;
-        _cmdBar = cmdSb.Bar;
+        _cmdList = cmdSb.list;
+        _cmdBar = cmdSb.bar;
         // May be null if the helper created no "CmdBg" node. Every later use checks for null
         // first.
         _cmdBg = GetNodeOrNull<OfficialNineSlice>("CmdBg");
         _cmdList.ConfigureStandardDarkVirtualList(
             Math.Max(40f, _cmdList.Size.X),
             CmdRowH,
-            CmdRowGap,
-            fontSize: 17);
+            CmdRowGap);
+        _cmdList.RowFontSize = 17;
         _cmdList.RowCaptionOffset = OfficialSkinPresets.Vec(30f, 0f);
         _cmdList.RowActivated += OnCmdRowActivated;
         // The virtual list reuses row buttons while scrolling, so icons must be reassigned after
@@ -606,7 +607,8 @@ public partial class OfficialAutoBattlePanel : BasePanel
         if (_cmdList != null)
         {
             OfficialSkinPresets.ApplyBox(_cmdList, x + ofListPad, ofCmdTop + ofListPad, ofListSecondW, ofListInnerH);
-            _cmdList.ConfigureStandardDarkVirtualList(ofListSecondW, CmdRowH, CmdRowGap, fontSize: 17);
+            _cmdList.ConfigureStandardDarkVirtualList(ofListSecondW, CmdRowH, CmdRowGap);
+            _cmdList.RowFontSize = 17;
             _cmdList.RowCaptionOffset = OfficialSkinPresets.Vec(30f, 0f);
         }
         if (_cmdBar != null)
@@ -1082,7 +1084,8 @@ public partial class OfficialAutoBattlePanel : BasePanel
             var captions = new string[_currentCmdItems.Count];
             for (int i = 0; i < _currentCmdItems.Count; i++) captions[i] = _currentCmdItems[i].DisplayLabel;
             float ofListSecondW = Math.Max(40f, _cmdList.Size.X);
-            _cmdList.ConfigureStandardDarkVirtualList(ofListSecondW, CmdRowH, CmdRowGap, fontSize: 17);
+            _cmdList.ConfigureStandardDarkVirtualList(ofListSecondW, CmdRowH, CmdRowGap);
+            _cmdList.RowFontSize = 17;
             _cmdList.RowCaptionOffset = OfficialSkinPresets.Vec(30f, 0f);
             _cmdList.SetVirtualOptions(captions,
                 OfficialSkinPresets.Frames("res://client/assets/官服原始/ca28b344053276b690e8ceb96db64d2f5603768492d84730149c21e6ff1030e9.tp@官服原始_20261027_ca:0x000003B9:1724"),

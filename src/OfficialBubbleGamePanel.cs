@@ -263,17 +263,17 @@ public partial class OfficialBubbleGamePanel : Node
 
         _titleLabel = OfficialModalHelper.CreateRichLabel(
             _panelShell, "MiniBallTitleLabel", 24.0f, cursorY, innerW, 32.0f,
-            _options.Title, 18, HorizontalAlignment.Center, true, 0xFFD966, 1);
+            _options.Title, 18, (int)HorizontalAlignment.Center, true, 0xFFD966, 1);
         cursorY += 38.0f;
 
         _hintLabel = OfficialModalHelper.CreateRichLabel(
             _panelShell, "MiniBallHintLabel", 24.0f, cursorY, innerW, 28.0f,
-            _options.Hint, 16, HorizontalAlignment.Center, false, 0xF5EED8, 1);
+            _options.Hint, 16, (int)HorizontalAlignment.Center, false, 0xF5EED8, 1);
         cursorY += 34.0f;
 
         _progressLabel = OfficialModalHelper.CreateRichLabel(
             _panelShell, "MiniBallProgressLabel", 24.0f, cursorY, innerW, 24.0f,
-            string.Empty, 16, HorizontalAlignment.Center, true, 0x4DA6FF, 1);
+            string.Empty, 16, (int)HorizontalAlignment.Center, true, 0x4DA6FF, 1);
         cursorY += 30.0f;
 
         _timeProgressBar = OfficialSkinPresets.EnsureKitChild<OfficialProgressBar>(_panelShell, "TimeProgressBar", "res://client/scripts/ui/official_kit/OfficialProgressBar.tscn");

@@ -10,4 +10,8 @@ public sealed record OfficialBubbleGameResult(
     int ClickCount,
     int TargetClicks,
     int FinalFrame,
-    bool BallAssetLoaded);
+    bool BallAssetLoaded)
+{
+    /// <summary>在时限内戳满目标次数即为过关。</summary>
+    public bool Survived => Outcome == BubbleGameOutcome.Completed;
+}

@@ -454,9 +454,9 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
     {
         if (rawSlot == null) return null;
         ItemCellRenderer.CreateItemSlot(null, null,
-            new ItemSlotConfig(50, InteractiveHoverFrame: false, ShowSelectionBorder: false)
+            new ItemSlotConfig(50, TransparentBackdrop: false, AllowSelect: false)
             {
-                OnClickEvent = ev =>
+                OnGuiInput = ev =>
                 {
                     // Input is consumed on any press so the raw slot does not also handle it. Only
                     // a right click clears a slot.
@@ -492,9 +492,9 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
     private OfficialItemSlot AttachBagSlotCell(OfficialItemSlot rawSlot, int slotIndex)
     {
         ItemCellRenderer.CreateItemSlot(null, null,
-            new ItemSlotConfig(50, InteractiveHoverFrame: false, ShowSelectionBorder: false)
+            new ItemSlotConfig(50, TransparentBackdrop: false, AllowSelect: false)
             {
-                OnClickEvent = ev =>
+                OnGuiInput = ev =>
                 {
                     if (ev is not InputEventMouseButton mb || !mb.Pressed) return;
                     rawSlot.AcceptEvent();
@@ -1097,29 +1097,29 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
     {
         if (slot == null) return;
         var cell = item == null
-            ? new ItemCellInfo(false, "", "", Page: -1, Slot: -1, Source: ItemInstanceTooltip.Source.None)
+            ? new ItemCellInfo(false, "", "", Page: -1, Slot: -1, TooltipSource: ItemInstanceTooltip.Source.None)
             : new ItemCellInfo(
                 Filled: true,
                 Name: item.Name,
-                Desc: FallbackDescOf(item.Name),
+                FallbackDesc: FallbackDescOf(item.Name),
                 StackText: item.StackText,
                 TypeText: item.TypeText,
                 LevelText: item.LevelText,
                 QualityText: item.QualityText,
                 Page: item.Page,
                 Slot: item.Slot,
-                IsFavorite: false,
-                Source: ItemInstanceTooltip.Source.Bag,
-                SlotLockText: string.Empty,
-                SlotLockTexture: null)
+                Hidden: false,
+                TooltipSource: ItemInstanceTooltip.Source.Bag,
+                FooterDesc: string.Empty,
+                IconOverride: null)
             {
-                TooltipContentFactory = () =>
+                CustomTooltipFactory = () =>
                     ItemTooltipFactory.ItemContent(
                         item.Name,
                         ResolveItemDesc(item),
-                        stackText: null,
-                        instanceData: null,
-                        fallbackName: item.Name),
+                        footer: null,
+                        quality: null,
+                        iconKey: item.Name),
             };
 
         ItemCellRenderer.PaintOfficialSlot(slot, cell, item != null);
@@ -1622,12 +1622,12 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
                     op: "huanhua",
                     targetPage: tPage,
                     targetSlot: tSlot,
-                    targetUid: tUid,
-                    targetItemId: tItemId,
+                    expectedTargetUid: tUid,
+                    expectedTargetItemId: tItemId,
                     matPage: mPage,
                     matSlot: mSlot,
-                    matUid: mUid,
-                    matItemId: mItemId);
+                    expectedMatUid: mUid,
+                    expectedMatItemId: mItemId);
             },
             null, "幻 化", "取 消", 0, root);
     }
@@ -1685,12 +1685,12 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
                     op: "reforge_yuanshen",
                     targetPage: tPage,
                     targetSlot: tSlot,
-                    targetUid: tUid,
-                    targetItemId: tItemId,
+                    expectedTargetUid: tUid,
+                    expectedTargetItemId: tItemId,
                     matPage: mPage,
                     matSlot: mSlot,
-                    matUid: mUid,
-                    matItemId: mItemId,
+                    expectedMatUid: mUid,
+                    expectedMatItemId: mItemId,
                     expectedReforgeCount: expectedReforgeCount);
             },
             null, "重 洗", "取 消", 0, root);
@@ -1783,12 +1783,12 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
                     op: "reroll_yupo_qixi",
                     targetPage: tPage,
                     targetSlot: tSlot,
-                    targetUid: tUid,
-                    targetItemId: tItemId,
+                    expectedTargetUid: tUid,
+                    expectedTargetItemId: tItemId,
                     matPage: mPage,
                     matSlot: mSlot,
-                    matUid: mUid,
-                    matItemId: mItemId,
+                    expectedMatUid: mUid,
+                    expectedMatItemId: mItemId,
                     useSilverFallback: useSilverFallback);
             },
             null, "洗 炼", "取 消", 0, root);
@@ -1853,8 +1853,8 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
                     op: op,
                     targetPage: tPage,
                     targetSlot: tSlot,
-                    targetUid: tUid,
-                    targetItemId: tItemId);
+                    expectedTargetUid: tUid,
+                    expectedTargetItemId: tItemId);
             },
             null, "分 解", "取 消", 0, root);
     }

@@ -88,7 +88,7 @@ public partial class OfficialFurnitureEditOverlay : CanvasLayer
     private void BuildUi()
     {
         // ===== 顶部操作条（对齐老版 DecorateOverlay 顶部 Bar，538.933-112.387 · 复用 OfficialBagWindow 的 NineSlice / Button / RichText）=====
-        _actionBarBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(this, "TopActionBarBg");
+        _actionBarBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(this, "TopActionBarBg", OfficialSkinPresets.NineSliceScenePath);
         _actionBarBg.FramePaths = OfficialSkinPresets.Frames("res://client/assets/官服原始/659c653f72b0d32d8ecc29a8b1dbbbce7b57b9e787dd911a19a8e647b50db5fa.tp@官服原始_20261027_65:0x00000E47:2008");
         _actionBarBg.StretchFlag = 3;
         _actionBarBg.PatchMargins = OfficialSkinPresets.DialogShellPatch;
@@ -98,18 +98,18 @@ public partial class OfficialFurnitureEditOverlay : CanvasLayer
         _actionBarBg.RefreshVisual();
 
         // 「完成布置」按钮（对齐老版深绿 Bar 里的完成按钮）
-        OfficialModalHelper.CreatePresetButton(_actionBarBg, "FinishEditBtn", "完成布置", FinishBtnX, BarBtnY, FinishBtnW, BarBtnH, () => SetActive(false), primary: true);
+        OfficialModalHelper.CreatePresetButton(_actionBarBg, "FinishEditBtn", "完成布置", FinishBtnX, BarBtnY, FinishBtnW, BarBtnH, () => SetActive(false), primaryRed: true);
 
         // 「转向」按钮：手上拿着东西时亮，对齐老版 rotInfBtn
-        _rotateBtn = OfficialModalHelper.CreatePresetButton(_actionBarBg, "RotateHeldBtn", "转向", RotateBtnX, BarBtnY, RotateBtnW, BarBtnH, RotateHeld, primary: false);
+        _rotateBtn = OfficialModalHelper.CreatePresetButton(_actionBarBg, "RotateHeldBtn", "转向", RotateBtnX, BarBtnY, RotateBtnW, BarBtnH, RotateHeld, primaryRed: false);
         // 「取消拿起」按钮：手上拿着东西时显示
-        _cancelHoldBtn = OfficialModalHelper.CreatePresetButton(_actionBarBg, "CancelHeldBtn", "取消拿起", CancelHoldBtnX, BarBtnY, CancelHoldBtnW, BarBtnH, OnCancelHeldPressed, primary: false);
+        _cancelHoldBtn = OfficialModalHelper.CreatePresetButton(_actionBarBg, "CancelHeldBtn", "取消拿起", CancelHoldBtnX, BarBtnY, CancelHoldBtnW, BarBtnH, OnCancelHeldPressed, primaryRed: false);
 
         // 当前状态文案：随模式切换切换主体（不拿东西时是操作引导语 · 拿东西时是「按住中」提示）
-        _statusLabel = OfficialModalHelper.CreateRichLabel(_actionBarBg, "StatusLabel", StatusIdleX, StatusY, StatusIdleW, StatusH, IdleHintMarkup, fontSize: 14, align: 0, outline: true, defaultColor: 0xF5EED8);
+        _statusLabel = OfficialModalHelper.CreateRichLabel(_actionBarBg, "StatusLabel", StatusIdleX, StatusY, StatusIdleW, StatusH, IdleHintMarkup, fontSize: 14, alignMode: 0, colorRgb: 0xF5EED8);
 
         // ===== 左侧物品栏（对齐老版 wp.xml #5.1.8）=====
-        _pickerPanelBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(this, "PickerPanelBg");
+        _pickerPanelBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(this, "PickerPanelBg", OfficialSkinPresets.NineSliceScenePath);
         _pickerPanelBg.FramePaths = OfficialSkinPresets.Frames("res://client/assets/官服原始/659c653f72b0d32d8ecc29a8b1dbbbce7b57b9e787dd911a19a8e647b50db5fa.tp@官服原始_20261027_65:0x00000E47:2008");
         _pickerPanelBg.StretchFlag = 3;
         _pickerPanelBg.PatchMargins = OfficialSkinPresets.DialogShellPatch;
@@ -119,16 +119,16 @@ public partial class OfficialFurnitureEditOverlay : CanvasLayer
         _pickerPanelBg.RefreshVisual();
 
         // 标题（官服 section title 装饰条）
-        var pickerHeader = OfficialSkinPresets.EnsureKitChild<OfficialSectionHeader>(_pickerPanelBg, "PickerHeader");
+        var pickerHeader = OfficialSkinPresets.EnsureKitChild<OfficialSectionHeader>(_pickerPanelBg, "PickerHeader", OfficialSkinPresets.SectionHeaderScenePath);
         pickerHeader.HeaderWidth = PickerHeaderW;
         pickerHeader.HeaderHeight = PickerHeaderH;
         pickerHeader.ShowWings = true;
         pickerHeader.ShowBottomDivider = true;
-        pickerHeader.Configure("家具布置", deep: false, bold: true);
+        pickerHeader.Configure("家具布置");
         OfficialSkinPresets.ApplyBox(pickerHeader, PickerPad, PickerPad, PickerHeaderW, PickerHeaderH);
 
-        var listSlot = OfficialModalHelper.CreateScrollListWithBar(_pickerPanelBg, "Furniture", PickerPad, PickerListY, PickerHeaderW, PickerListH, PickerRowH, 14f, virtualized: true);
-        _pickerScroll = listSlot.List;
+        var listSlot = OfficialModalHelper.CreateScrollListWithBar(_pickerPanelBg, "Furniture", PickerPad, PickerListY, PickerHeaderW, PickerListH, PickerRowH, 14f);
+        _pickerScroll = listSlot.list;
 
         RefreshHeldControls();
         RefreshPicker();
@@ -171,7 +171,7 @@ public partial class OfficialFurnitureEditOverlay : CanvasLayer
             string nm = ordered[k].Name;
             int count = ordered[k].Count;
             string label = count > 0 ? $"{nm}（{count}）" : nm;
-            var btn = OfficialModalHelper.CreatePresetButton(content, $"FurnBtn_{k}", label, 2f, rowY, rowW, PickerRowH, () => OnPickerPick(nm), primary: false);
+            var btn = OfficialModalHelper.CreatePresetButton(content, $"FurnBtn_{k}", label, 2f, rowY, rowW, PickerRowH, () => OnPickerPick(nm), primaryRed: false);
             btn.AlphaByte = count > 0 ? PickerOwnedAlpha : PickerUnownedAlpha;
             if (count <= 0)
                 btn.ColorRgb = 0x8A847C; // 灰（老版 Decorate _setupInfoPanel 灰态）

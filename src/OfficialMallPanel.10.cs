@@ -150,7 +150,7 @@ public partial class OfficialMallPanel : DataBoundPanel
             if (!_iconsLoaded)
                 StartBackgroundIconLoad(_library);
 
-            ResetOutfit(restoreCarouselPosition: true);
+            ResetOutfit(restoreSaved: true);
 
             if (_activeNavPage == 1 && _bubbleSubpage != null)
             {
@@ -180,10 +180,19 @@ public partial class OfficialMallPanel : DataBoundPanel
                 {
                     _deferredPageReloadAfterSwitch = false;
                     _ = RequestServerPageAsync(
-                        _loadedLibraryCharId, _category, _searchText, _page, false);
+                        _loadedLibraryCharId, _category, _searchText, _page, false, null);
                 }
             }
         }
+    }
+
+    /// <summary>key 的取值（含缺省）与 captured 快照时一致即视为发出保存后用户未改动。</summary>
+    private static bool SelectionKeyUntouchedSince(Dictionary<string, string> current,
+        Dictionary<string, string> captured, string key)
+    {
+        bool had = captured.TryGetValue(key, out var before);
+        bool has = current.TryGetValue(key, out var now);
+        return had == has && string.Equals(before, now, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -294,7 +303,7 @@ public partial class OfficialMallPanel : DataBoundPanel
                         // never kept.
                         if (save.EchoObserved
                             || !string.Equals(actualCanonical, _savedSelectionCanonical, StringComparison.Ordinal))
-                            SyncLeaderCharacter(refreshAppearance: true);
+                            SyncLeaderCharacter(force: true);
                     }
                 }
                 if (Visible && _wearerId == target && switchSeq == _switchCharSeq)
@@ -401,8 +410,8 @@ public partial class OfficialMallPanel : DataBoundPanel
                 target,
                 capturedModel,
                 savedPicks,
-                onComplete: null,
-                onFailure: ex => GameLog.W(
+                progress: null,
+                completed: ex => GameLog.W(
                     $"[OfficialMall] post-save resource preheat failed cid={target}: {ex.Message}"));
         }
     }

@@ -128,7 +128,7 @@ private void BindWardrobePage()
         colorBtn.GuiInput += OnDyeSelectorGuiInput;
         colorBtn.Activated += () => ActivateDyeCircleSlot(idx);
 
-        var paletteBg = ClassicImage.Of();
+        var paletteBg = ClassicImage.Of(null);
         paletteBg.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
         paletteBg.StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered;
         paletteBg.MouseFilter = Control.MouseFilterEnum.Ignore;

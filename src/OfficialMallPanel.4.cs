@@ -324,6 +324,35 @@ public partial class OfficialMallPanel : DataBoundPanel
 			}
 		}
 
+		/// <summary>
+		/// 把某部位的分段染色并入 dyeKey 现值：先去掉同部位（"部位:" 前缀）的旧段，再按部位、段号排序拼接，
+		/// 同一组段合并结果恒定，可直接与现值比较判断选中。
+		/// </summary>
+		private string MergeHueSegments(string dyeKey, string[] segments)
+		{
+			var prefixes = segments.Select(s => s.Split(':')[0] + ":").ToHashSet(StringComparer.Ordinal);
+			var merged = (_selection.GetValueOrDefault(dyeKey, "") ?? "").Split('|')
+				.Where(e => !string.IsNullOrEmpty(e) && e != "0" && !prefixes.Any(p => e.StartsWith(p, StringComparison.Ordinal)))
+				.Concat(segments.Where(s => !string.IsNullOrEmpty(s)))
+				.OrderBy(e => HueSegmentOrder(e, 0)).ThenBy(e => HueSegmentOrder(e, 1));
+			return string.Join('|', merged);
+		}
+
+		/// <summary>去掉 dyeKey 里以 prefix（"部位:"）开头的段；一段不剩时记为 "0"。</summary>
+		private void RemoveHueSegment(string dyeKey, string prefix)
+		{
+			var kept = (_selection.GetValueOrDefault(dyeKey, "") ?? "").Split('|')
+				.Where(e => !string.IsNullOrEmpty(e) && e != "0" && !e.StartsWith(prefix, StringComparison.Ordinal))
+				.ToList();
+			_selection[dyeKey] = kept.Count > 0 ? string.Join('|', kept) : "0";
+		}
+
+		private static int HueSegmentOrder(string entry, int field)
+		{
+			var parts = entry.Split(':');
+			return field < parts.Length && int.TryParse(parts[field], out int n) ? n : int.MaxValue;
+		}
+
 		private void AddWeaponHueSchemes(string weaponId, int satMax)
 		{
 			_dyeCandidates.Add(new DyeCandidate(

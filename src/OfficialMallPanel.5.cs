@@ -405,7 +405,7 @@ public partial class OfficialMallPanel : DataBoundPanel
             var hasLayer = _componentLayers.TryGetValue(component.Id, out var layer);
             if (!hasLayer)
             {
-                var image = ClassicImage.Of(null, linear: false);
+                var image = ClassicImage.Of(null, keepAspect: false);
                 image.Name = "PreviewActor_" + SafeStageNodeSuffix(component.Id);
                 image.ZIndex = 0;
                 image.Material = OfficialAssemblyMaterial.Premultiplied();
@@ -462,7 +462,7 @@ public partial class OfficialMallPanel : DataBoundPanel
         {
             if (!_componentShadows.TryGetValue(shadow.Kind, out var image))
             {
-                image = ClassicImage.Of(null, linear: false);
+                image = ClassicImage.Of(null, keepAspect: false);
                 image.Name = "PreviewShadow_" + SafeStageNodeSuffix(shadow.Kind.ToString());
                 image.ZIndex = 0;
                 image.Material = OfficialAssemblyMaterial.Premultiplied();
@@ -533,7 +533,7 @@ public partial class OfficialMallPanel : DataBoundPanel
         _btnSaveScheme.SetDisabledState(true);
         try
         {
-            await SaveOutfitAsync();
+            await FlushPendingWearAsync();
         }
         finally
         {

@@ -84,7 +84,7 @@ public partial class OfficialMallPanel : DataBoundPanel
     /// to fall back to.
     /// </summary>
     private Dictionary<string, string> _lastGoodSelection = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (ClassicImage, OfficialWardrobeLibrary.Frame)> _componentLayers = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (ClassicImage Image, OfficialWardrobeLibrary.Frame Frame)> _componentLayers = new(StringComparer.Ordinal);
     private readonly Dictionary<string, ClassicImage> _componentShadows = new(StringComparer.Ordinal);
     private readonly Dictionary<string, WasReader.ComponentPlayback> _prewarmedDirectionPlaybacks = new(StringComparer.Ordinal);
 

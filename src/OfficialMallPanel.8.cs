@@ -52,9 +52,7 @@ public partial class OfficialMallPanel : DataBoundPanel
             OfficialMountAccessoryStyleDto[] MountAccessoryStyles,
             int WeaponSaturationMax,
             OfficialWeaponStyleDto[] WeaponStyles,
-            string[] WeaponStyleItems,
-            Dictionary<string, string> Selection,
-            bool IsWarRide) declared)
+            (string[] WeaponStyleItems, Dictionary<string, string> Selection, bool IsWarRide) WeaponSelection) declared)
         {
             // Every collection is copied, not shared, so later edits to the live controls leave
             // the snapshot unchanged; a null source becomes an empty or default-sized value
@@ -68,9 +66,9 @@ public partial class OfficialMallPanel : DataBoundPanel
                 MountAccessoryStyles = declared.MountAccessoryStyles is null ? Array.Empty<OfficialMountAccessoryStyleDto>() : declared.MountAccessoryStyles.ToArray(),
                 WeaponSaturationMax = declared.WeaponSaturationMax,
                 WeaponStyles = declared.WeaponStyles is null ? Array.Empty<OfficialWeaponStyleDto>() : declared.WeaponStyles.ToArray(),
-                WeaponStyleItems = declared.WeaponStyleItems is null ? Array.Empty<string>() : declared.WeaponStyleItems.ToArray(),
-                Selection = declared.Selection is null ? new Dictionary<string, string>(StringComparer.Ordinal) : new Dictionary<string, string>(declared.Selection, StringComparer.Ordinal),
-                IsWarRide = declared.IsWarRide
+                WeaponStyleItems = declared.WeaponSelection.WeaponStyleItems is null ? Array.Empty<string>() : declared.WeaponSelection.WeaponStyleItems.ToArray(),
+                Selection = declared.WeaponSelection.Selection is null ? new Dictionary<string, string>(StringComparer.Ordinal) : new Dictionary<string, string>(declared.WeaponSelection.Selection, StringComparer.Ordinal),
+                IsWarRide = declared.WeaponSelection.IsWarRide
             };
         }
     }

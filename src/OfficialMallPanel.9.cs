@@ -10,6 +10,13 @@ using static WasReader;
 
 public partial class OfficialMallPanel : DataBoundPanel
 {
+	/// <summary>异步预览刷新恢复后是否仍有效：未取消、外观版本与切角色代次未变、穿戴者与目录角色未变且面板仍在。</summary>
+	private bool IsCurrentPreviewRefresh(CancellationToken token, int version, int switchSeq,
+		long capturedWearerId, int capturedLibraryCharId)
+		=> !token.IsCancellationRequested && version == _appearanceVersion && switchSeq == _switchCharSeq
+			&& _wearerId == capturedWearerId && _loadedLibraryCharId == capturedLibraryCharId
+			&& GodotObject.IsInstanceValid(this);
+
 	private async void RefreshAppearanceCore(CancellationToken token)
 	{
 		if (token.IsCancellationRequested || _library == null || _previewArt == null) return;
@@ -145,8 +152,8 @@ public partial class OfficialMallPanel : DataBoundPanel
 				{
 					var nextJson = await OfficialComponentRuntime.DescribeAsync(
 						library.Data.Character, selCopy, mapExpr, _action,
-						_direction, includePalettes: true, includeAccessories: true,
-						includeGeometry: true, includeDirection: true, token);
+						_direction, true, true,
+						true, true, token);
 					bool currentPreview = IsCurrentPreviewRefresh(token, version, switchSeq,
 						capturedWearerId, capturedLibraryCharId);
 					if (!currentPreview)
@@ -165,7 +172,7 @@ public partial class OfficialMallPanel : DataBoundPanel
 					// A different signature means the running prewarm targets an old look and is
 					// cancelled before new work starts.
 					if (!string.Equals(_dirPrewarmSignature, cacheKey, StringComparison.Ordinal))
-						CancelDirectionPrewarm(saveOutcomeLock: true);
+						CancelDirectionPrewarm(clearCache: true);
 					if (!directionPlaybackDegraded)
 						_prewarmedDirectionPlaybacks[prewarmKey] = playback;
 					else
@@ -195,7 +202,7 @@ public partial class OfficialMallPanel : DataBoundPanel
 				// sees a consistent set.
 				_componentPlayback = playback;
 				_lastGoodSelection = new Dictionary<string, string>(_selection, StringComparer.Ordinal);
-				DisplayComponents(playbackBudgetMs: 0, forceBaseline: true);
+				DisplayComponents(0, reposition: true);
 
 				_btnRotateLeft?.SetDisabledState(false);
 				_btnCycleAction?.SetDisabledState(false);

@@ -243,7 +243,7 @@ public static class OfficialMapEffectPlayback
 
         private ClassicImage CreatePreviewImage(Node parent, string name = null)
         {
-            var image = ClassicImage.Of();
+            var image = ClassicImage.Of(null);
             image.Material = OfficialAssemblyMaterial.Premultiplied();
             image.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
             image.MouseFilter = Control.MouseFilterEnum.Ignore;

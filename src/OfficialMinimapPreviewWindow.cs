@@ -1044,7 +1044,7 @@ public partial class OfficialMinimapPreviewWindow : DataBoundPanel
                 ? 5
                 : (int)marker.Category;
             ApplyMarkerColor(label,
-                OfficialMinimapAssets.MarkerColorRgb(colorCategory, highlighted: true));
+                OfficialMinimapAssets.MarkerColorRgb(colorCategory, hovered: true));
             TooltipManager.Instance?.Show(
                 ItemTooltipFactory.Info(rawName, marker.Description), label.GetGlobalRect());
         };

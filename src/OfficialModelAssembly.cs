@@ -485,7 +485,7 @@ public static class OfficialModelAssembly
         bool loop = true)
     {
         return await OfficialComponentRuntime.RenderLegacyClipAsync(
-            model, selection, context, action, direction, loop, allowStabilized: true);
+            model, selection, context, action, direction, loop);
     }
 
     public static OfficialWardrobeComposer.RenderedClip RenderWardrobeLayers(

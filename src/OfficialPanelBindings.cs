@@ -194,12 +194,12 @@ public sealed class OfficialPanelBindings : IDisposable
                     state.Write(index);
                     // The state is read back after writing because it may keep a value other than
                     // the chosen index.
-                    control.Selected(state.Read());
+                    control.Select(state.Read());
                     control.SetEnabled(state.Enabled?.Invoke() ?? true);
                 };
                 view.Controls.ChoiceSelected += handler;
                 disconnect.Add(() => view.Controls.ChoiceSelected -= handler);
-                refresh.Add(() => { control.Selected(state.Read()); control.SetEnabled(state.Enabled?.Invoke() ?? true); });
+                refresh.Add(() => { control.Select(state.Read()); control.SetEnabled(state.Enabled?.Invoke() ?? true); });
             });
         if (binding.TryGetProperty("ranges", out var sliders))
             foreach (var item in sliders.EnumerateObject()) Bind(item.Value, () =>

@@ -494,14 +494,14 @@ public partial class OfficialWarQteOverlay : Node
     float dialogY = Mathf.Round((UIManager.GAME_H - dialogH) * 0.5f);
 
     _dialogShell = OfficialModalHelper.CreateSolidContainer(
-      host: _hostLayer,
+      parent: _hostLayer,
       name: "QteDialogShell",
       x: dialogX,
       y: dialogY,
       w: dialogW,
       h: dialogH,
       style: OfficialSolidContainerStyle.WindowShell,
-      clip: true
+      blockInput: true
     );
 
     float contentW = dialogW - 48f;
@@ -512,9 +512,9 @@ public partial class OfficialWarQteOverlay : Node
       parent: _dialogShell,
       name: "QteTitleLabel",
       x: 24, y: cursorY, w: contentW, h: 32,
-      content: _options.Title,
-      fontSize: 18, align: 1, bold: true,
-      colorHex: 0xFFD966, bgMode: 1
+      text: _options.Title,
+      fontSize: 18, alignMode: 1, singleLine: true,
+      colorRgb: 0xFFD966, edgeLen: 1
     );
     cursorY += 38;
 
@@ -523,9 +523,9 @@ public partial class OfficialWarQteOverlay : Node
       parent: _dialogShell,
       name: "QteTimesLabel",
       x: 24, y: cursorY, w: contentW, h: 24,
-      content: string.Empty,
-      fontSize: 16, align: 1, bold: true,
-      colorHex: 0xF5EED8, bgMode: 1
+      text: string.Empty,
+      fontSize: 16, alignMode: 1, singleLine: true,
+      colorRgb: 0xF5EED8, edgeLen: 1
     );
     UpdateTimesLabel();
     cursorY += 30;
@@ -535,9 +535,9 @@ public partial class OfficialWarQteOverlay : Node
       parent: _dialogShell,
       name: "QteHintLabel",
       x: 24, y: cursorY, w: contentW, h: 28,
-      content: _options.Hint,
-      fontSize: 16, align: 1, bold: false,
-      colorHex: 0xF5EED8, bgMode: 1
+      text: _options.Hint,
+      fontSize: 16, alignMode: 1, singleLine: false,
+      colorRgb: 0xF5EED8, edgeLen: 1
     );
     cursorY += 44;
 
@@ -620,9 +620,9 @@ public partial class OfficialWarQteOverlay : Node
       parent: _dialogShell,
       name: "QteStatusLabel",
       x: 24, y: cursorY, w: contentW, h: 28,
-      content: "蓄势待发……",
-      fontSize: 16, align: 1, bold: true,
-      colorHex: 0x4DA6FF, bgMode: 1
+      text: "蓄势待发……",
+      fontSize: 16, alignMode: 1, singleLine: true,
+      colorRgb: 0x4DA6FF, edgeLen: 1
     );
     cursorY += 38;
 
@@ -654,19 +654,19 @@ public partial class OfficialWarQteOverlay : Node
       _deflectBtn = OfficialModalHelper.CreatePresetButton(
         parent: _dialogShell,
         name: "DeflectActionBtn",
-        label: "卸 势 [Space]",
+        caption: "卸 势 [Space]",
         x: btnStartX, y: btnY, w: btnW, h: btnH,
-        onClick: () => TryTriggerAction(),
-        primary: true
+        onActivated: () => TryTriggerAction(),
+        primaryRed: true
       );
 
       _cancelBtn = OfficialModalHelper.CreatePresetButton(
         parent: _dialogShell,
         name: "CancelQteBtn",
-        label: "放弃 [Esc]",
+        caption: "放弃 [Esc]",
         x: btnStartX + btnW + gap, y: btnY, w: 120f, h: btnH,
-        onClick: () => TryCancel(),
-        primary: false
+        onActivated: () => TryCancel(),
+        primaryRed: false
       );
     }
     else
@@ -675,10 +675,10 @@ public partial class OfficialWarQteOverlay : Node
       _deflectBtn = OfficialModalHelper.CreatePresetButton(
         parent: _dialogShell,
         name: "DeflectActionBtn",
-        label: "卸 势 [Space]",
+        caption: "卸 势 [Space]",
         x: btnX, y: btnY, w: btnW, h: btnH,
-        onClick: () => TryTriggerAction(),
-        primary: true
+        onActivated: () => TryTriggerAction(),
+        primaryRed: true
       );
     }
   }

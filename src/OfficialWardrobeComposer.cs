@@ -517,7 +517,7 @@ public sealed class OfficialWardrobeComposer
         if (back.Length == 0) return mount;
         // WuxiaMount 自号小于 0 的对象插在 hang 前，非负附属物在 hang 后。
         return MergeLayers(mount.Length, back.Select(layer => (layer.Node, layer.Order, layer.Frames))
-            .Append((source.MainNode, 0, mount))
+            .Append((Node: source.MainNode, Order: 0, Frames: mount))
             .OrderBy(layer => layer.Node).ThenBy(layer => layer.Order).Select(layer => layer.Frames));
     }
 

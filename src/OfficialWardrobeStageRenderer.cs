@@ -211,7 +211,7 @@ public sealed class OfficialWardrobeStageRenderer
         {
             if (!_componentLayers.TryGetValue(layer.Id, out var entry))
             {
-                var img = ClassicImage.Of();
+                var img = ClassicImage.Of(null);
                 img.Name = "WardrobeActor_" + SafeStageNodeSuffix(layer.Id);
                 img.ZIndex = 0;
 
@@ -262,7 +262,7 @@ public sealed class OfficialWardrobeStageRenderer
         {
             if (!_componentShadows.TryGetValue(shadow.Kind, out var img))
             {
-                img = ClassicImage.Of();
+                img = ClassicImage.Of(null);
                 img.Name = "WardrobeShadow_" + SafeStageNodeSuffix(shadow.Kind);
                 img.ZIndex = 0;
                 img.MouseFilter = Godot.Control.MouseFilterEnum.Ignore;

@@ -103,8 +103,8 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
             : (_codexMode || pet.StarLevel <= 0
                 ? (pet.Name ?? string.Empty)
                 : FormatPetStarDisplayName(pet.Name, pet.StarLevel));
-        _officialHost.SetInputText("PanelAttributeView/PanelRight/EditCurName", nameTxt, true, colorRgb: 0x121423, contentOffset: editPos);
-        _officialHost.SetInputText("PanelAttributeView/EditCurHonest", pet?.Loyalty.ToString() ?? string.Empty, true, colorRgb: 0x121423, contentOffset: editPos);
+        _officialHost.SetInputText("PanelAttributeView/PanelRight/EditCurName", nameTxt, true, colorRgb: 0x121423, textOffset: editPos);
+        _officialHost.SetInputText("PanelAttributeView/EditCurHonest", pet?.Loyalty.ToString() ?? string.Empty, true, colorRgb: 0x121423, textOffset: editPos);
         var bases = new (string node, int cur, int pend)[]
         {
             ("RichLabelCurCor", pet?.Vit ?? 0, _petPend[0]),

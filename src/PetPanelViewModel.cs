@@ -41,7 +41,7 @@ public class PetPanelViewModel : ViewModelBase
         {
             GameLog.D($"[PetPanelViewModel] TryListPetsAsync charId={charId}");
             // 只取缩略
-            var pets = await PetOpsClient.ListPetsAsync(charId, detail: false);
+            var pets = await PetOpsClient.ListPetsAsync(charId, includeStorage: false);
             // A null reply is turned into an empty list; callers never get null.
             return (true, pets ?? new List<PetListItemDto>(), "");
         }

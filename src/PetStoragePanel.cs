@@ -93,7 +93,7 @@ public partial class PetStoragePanel : DataBoundPanel, IPanelView<PetStorageView
                 ["存入"] = new(OnStorePressed),
                 ["取出"] = new(OnWithdrawPressed),
             },
-            values: new Dictionary<string, Func<int>>
+            selections: new Dictionary<string, Func<int>>
             {
                 ["仓库页"] = () => _vm!.CurrentPage.Value - 1,
             });

@@ -161,7 +161,7 @@ public partial class PlayerFeedbackPanel : BasePanel
             "仅上报全量日志", legacyX, currentY, legacyW, 28f, OnLegacyLogReportClicked);
 
         _submitBtn = OfficialModalHelper.CreatePresetButton(this, "SubmitFeedbackBtn",
-            "提交反馈", submitX, currentY, submitW, 28f, OnSubmitClicked, primary: true);
+            "提交反馈", submitX, currentY, submitW, 28f, OnSubmitClicked, primaryRed: true);
     }
 
     private static string[] ResolveCategories()

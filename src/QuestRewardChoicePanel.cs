@@ -909,7 +909,7 @@ public partial class QuestRewardChoicePanel : BasePanel
             && string.Equals(opt.Type, "pet", StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrWhiteSpace(opt.PetModel))
         {
-            icon = OfficialAvatarLoader.LoadPetAvatar(opt.PetModel, 44, isMutated: opt.IsMutated);
+            icon = OfficialAvatarLoader.LoadPetAvatar(opt.PetModel, 44, mutated: opt.IsMutated);
         }
 
         if (icon == null)

@@ -290,7 +290,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
         bar.ShowBottomDivider = true;
         bar.HeaderWidth = w;
         bar.HeaderHeight = h;
-        bar.Configure(title, editable: false);
+        bar.Configure(title, showHelp: false);
         OfficialSkinPresets.ApplyBox(bar, x, y, w, h);
         parent.AddChild(bar);
     }
@@ -474,7 +474,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
             HasItem = true, Name = name, DefDesc = def,
             CountText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
             Tab = s.Tab, Slot = s.SlotIndex, DisabledLook = disabled,
-            Source = ItemInstanceTooltip.Source.Reincarnation,
+            Source = ItemInstanceTooltip.Source.ReincVault,
             Nd = ItemInstanceTooltip.ShownNameOfReincVault(s),
             IsCn = isLocked,
             QuestFlag = has && d.IsQuestItem, ItemId = s.ItemId,
@@ -498,7 +498,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
             CountText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
             Tab = page, Slot = slot, DisabledLook = quest,
             // 背包格传 Inventory 源，与 InventoryPanel 同形。
-            Source = ItemInstanceTooltip.Source.Inventory, Nd = ItemInstanceTooltip.ShownNameOf(s), IsCn = s.Locked, QuestFlag = quest, ItemId = s.ItemId, Bound = s.Bound
+            Source = ItemInstanceTooltip.Source.Bag, Nd = ItemInstanceTooltip.ShownNameOf(s), IsCn = s.Locked, QuestFlag = quest, ItemId = s.ItemId, Bound = s.Bound
         };
     }
 
@@ -603,7 +603,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
             }
             else if (filled && !inputLocked)
             {
-                tracker?.PickBag(_bagIdx, slot, ItemInstanceTooltip.NameOf(s));
+                tracker?.PickBag(_bagIdx, slot, ItemInstanceTooltip.NameOf(s), 0);
             }
         }
         else if (mb.ButtonIndex == MouseButton.Right)

@@ -429,7 +429,7 @@ public partial class SceneManager : Node
     }
 
     /// <summary>登记被更新传送取代的重连对位等待者；更新传送需重载场景时先清掉其之前的同代次传送。</summary>
-    private void CollectSupersededWaiter(PendingReconnectPoseRequest supReq, QueuedTeleportRequest newerTp)
+    private void RequeueReconnectPoseBehindNewerTeleport(PendingReconnectPoseRequest supReq, QueuedTeleportRequest newerTp)
     {
         // A null Dto, or a ReloadScene with no value, is treated as a reload. In that case older
         // same-generation teleports are purged first.
@@ -445,7 +445,7 @@ public partial class SceneManager : Node
     }
 
     /// <summary>重连对位已入战时的收口；未入战返回 false。</summary>
-    private bool TrySettleSupersededReconnectInBattle(PendingReconnectPoseRequest supReq, long checkOrderSeq)
+    private bool DiscardReconnectSnapshotIfSuperseded(PendingReconnectPoseRequest supReq, long checkOrderSeq)
     {
         if (!IsInBattle && !_battleTransitioning)
         {

@@ -14,13 +14,13 @@ public partial class SceneManager : Node
     /// 无 worldPose 时依次尝试退出剧场闪回回到原图、确认已提交场景、在当前场景重切。
     /// 真正断线会取消等待，返回 false。
     /// </summary>
-    private async Task<bool> ProcessPendingReconnectPoseAsync(
-        Func<bool> isStillValid,
-        CancellationToken ct,
+    public async Task<bool> ReconcileAfterReconnectAsync(
         bool inBattle,
-        long expectedConnGen,
-        long authorityOrderSeq,
-        Lordemex.SharedLogic.Network.Dto.Game.WorldPoseDto worldPose)
+        Lordemex.SharedLogic.Network.Dto.Game.WorldPoseDto worldPose,
+        Func<bool> isStillValid = null,
+        CancellationToken ct = default,
+        long expectedConnGen = 0,
+        long authorityOrderSeq = 0)
     {
         if (inBattle)
             return true;
@@ -39,18 +39,17 @@ public partial class SceneManager : Node
         long recoverOrderSeq = authorityOrderSeq > 0
             ? authorityOrderSeq
             : AuthorityMoveOrder.AllocateSeq();
-        PurgeStalePendingTeleports(targetConnGen);
+        PurgeStalePendingTeleports(targetConnGen, 0);
         // If the current battle already belongs to a same-generation reconnect teleport, that
         // battle owns the scene; settle it instead of switching maps under it.
         if (IsCurrentBattleOwnedBySameGenTeleport(
-            targetConnGen, recoverOrderSeq, reconnectOwned: true, out long battleOwnedScene))
+            targetConnGen, recoverOrderSeq, strictGreater: false, out long battleOwnedScene))
         {
             return SettleReconnectOwnedBattle(targetConnGen, recoverOrderSeq, battleOwnedScene);
         }
         // Keep the reconnect claim and handshake so the recovery below can still run after stale
         // battle state is cleared.
-        CleanupStaleBattleOnReconnect(dismissVisualToo: true, preserveReconnectClaim: true,
-            clearHandshake: false, battleGen: targetConnGen);
+        CleanupStaleBattleOnReconnect(expectedConnGen: targetConnGen);
 
         if (worldPose == null)
         {
@@ -58,6 +57,11 @@ public partial class SceneManager : Node
             // wait and switch below.
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(GetLifecycleToken(), ct);
             CancellationToken linkedCt = linkedCts.Token;
+            // TryAdoptNewerSameGenTeleportAsync (SceneManager.11) reads this reconcile's context from fields.
+            this.targetConnGen = targetConnGen;
+            this.isStillValid = isStillValid;
+            this.reconnectCt = ct;
+            this.linkedCt = linkedCt;
 
             bool IsReconcileStillCurrent() =>
                 !linkedCt.IsCancellationRequested
@@ -66,7 +70,7 @@ public partial class SceneManager : Node
                 && (isStillValid == null || isStillValid());
 
             bool HasQueuedSameGenTeleport(long orderSeq) =>
-                orderSeq > 0 && BuildTeleportRequestIfPending(orderSeq, requireStale: false) != null;
+                orderSeq > 0 && FindLatestSelfContainedNewerTeleport(targetConnGen, orderSeq) != null;
 
             // 等正在进行的切图 / 传送队列 / pose 队列排空
             while ((_isSwitching || _drainingTeleports || _drainingReconnectPose) && IsReconcileStillCurrent())
@@ -82,15 +86,15 @@ public partial class SceneManager : Node
             // Re-checked after the wait because a battle or teleport may have been claimed by this
             // generation while we yielded.
             if (IsCurrentBattleOwnedBySameGenTeleport(
-                targetConnGen, recoverOrderSeq, reconnectOwned: true, out long zBattleScene))
+                targetConnGen, recoverOrderSeq, strictGreater: false, out long zBattleScene))
             {
                 return SettleReconnectOwnedBattle(targetConnGen, recoverOrderSeq, zBattleScene);
             }
-            PurgeStalePendingTeleports(targetConnGen);
+            PurgeStalePendingTeleports(targetConnGen, 0);
             // A server teleport queued for this seq wins over any local guess about where the
             // player should be.
             if (HasQueuedSameGenTeleport(recoverOrderSeq))
-                return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
 
             // 剧场闪回展示图与真实世界原图不一致：退出闪回，切回原图
             if (_movieTheaterHost != null
@@ -116,7 +120,7 @@ public partial class SceneManager : Node
                     // A teleport may have arrived during the switch; drain it rather than marking
                     // the recovery seq applied over it.
                     if (HasQueuedSameGenTeleport(flashbackEffectiveSeq))
-                        return await DrainQueuedReconnectTeleportAsync(flashbackEffectiveSeq, targetConnGen, isStillValid, linkedCt);
+                        return await TryAdoptNewerSameGenTeleportAsync(flashbackEffectiveSeq);
                     AuthorityMoveOrder.RecordApplied(targetConnGen, flashbackEffectiveSeq);
                     SyncMovieTheaterReturnPoseForCurrentScene();
                     TryResumeSuspendedMovieAfterBattle();
@@ -125,7 +129,7 @@ public partial class SceneManager : Node
                 // Even a failed switch can be superseded by a queued teleport, which is still
                 // worth draining while the reconcile is current.
                 if (stillCurrent && HasQueuedSameGenTeleport(recoverOrderSeq))
-                    return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                    return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
                 return false;
             }
 
@@ -147,7 +151,7 @@ public partial class SceneManager : Node
                 if (!IsReconcileStillCurrent())
                     return false;
                 if (HasQueuedSameGenTeleport(recoverOrderSeq))
-                    return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                    return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
             }
 
             // 场景已提交：向服务器确认进图
@@ -160,13 +164,13 @@ public partial class SceneManager : Node
                 if (reported && stillCurrent)
                 {
                     if (HasQueuedSameGenTeleport(recoverOrderSeq))
-                        return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                        return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
                     // Teleport queue is checked both before and after recording the seq as
                     // applied, so one that arrives around the record is drained rather than
                     // skipped.
                     AuthorityMoveOrder.RecordApplied(targetConnGen, recoverOrderSeq);
                     if (HasQueuedSameGenTeleport(recoverOrderSeq))
-                        return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                        return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
                     // Only stamp the committed generation when the scene is still committed and a
                     // real generation exists, and clear the unconfirmed-switch markers with it.
                     if (_sceneFullyCommitted && targetConnGen > 0)
@@ -180,7 +184,7 @@ public partial class SceneManager : Node
                     return true;
                 }
                 if (stillCurrent && HasQueuedSameGenTeleport(recoverOrderSeq))
-                    return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                    return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
                 return false;
             }
 
@@ -217,16 +221,16 @@ public partial class SceneManager : Node
                 if (switched && stillCurrent)
                 {
                     if (HasQueuedSameGenTeleport(recoverEffectiveSeq))
-                        return await DrainQueuedReconnectTeleportAsync(recoverEffectiveSeq, targetConnGen, isStillValid, linkedCt);
+                        return await TryAdoptNewerSameGenTeleportAsync(recoverEffectiveSeq);
                     AuthorityMoveOrder.RecordApplied(targetConnGen, recoverEffectiveSeq);
                     if (HasQueuedSameGenTeleport(recoverEffectiveSeq))
-                        return await DrainQueuedReconnectTeleportAsync(recoverEffectiveSeq, targetConnGen, isStillValid, linkedCt);
+                        return await TryAdoptNewerSameGenTeleportAsync(recoverEffectiveSeq);
                     SyncMovieTheaterReturnPoseForCurrentScene();
                     TryResumeSuspendedMovieAfterBattle();
                     return true;
                 }
                 if (stillCurrent && HasQueuedSameGenTeleport(recoverOrderSeq))
-                    return await DrainQueuedReconnectTeleportAsync(recoverOrderSeq, targetConnGen, isStillValid, linkedCt);
+                    return await TryAdoptNewerSameGenTeleportAsync(recoverOrderSeq);
                 return false;
             }
 

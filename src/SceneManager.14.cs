@@ -19,22 +19,22 @@ public partial class SceneManager : Node
 		int toSceneId,
 		int tileX,
 		int tileY,
-		bool reloadScene = true,
-		bool defaultFade = true,
-		int navLayer = 0,
 		long instanceOwnerId = 0L,
 		bool exactPosition = false,
+		int navLayer = 0,
 		WorldPoseDto worldPose = null,
-		Vector2? exactWorldPixelPos = null,
-		bool requireEnterMapReport = false,
-		long? authorityOrderWatermark = null,
-		Action<long> onFinalConfirmedSeq = null,
-		Action<bool> onEnterMapReportResult = null,
+		bool defaultFade = true,
+		bool reloadScene = true,
+		CancellationToken ct = default,
 		bool preserveMovieTheater = false,
-		Action<Func<bool>, Action> deferDrainedTeleportFinalizers = null,
-		bool closeWindowsOnDeferredCommit = false,
 		Func<bool> isStillValid = null,
-		CancellationToken ct = default)
+		bool requireEnterMapReport = false,
+		Action<bool> onEnterMapReportResult = null,
+		long? authorityOrderWatermark = null,
+		Vector2? exactWorldPixelPos = null,
+		Action<long> onFinalConfirmedSeq = null,
+		Action<Func<bool>, Action> deferDrainedTeleportFinalizers = null,
+		bool closeWindowsOnDeferredCommit = false)
 	{
 		var ctx = new SwitchSceneState();
 		ctx.ct = ct;

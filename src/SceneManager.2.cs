@@ -59,6 +59,24 @@ public partial class SceneManager : Node
             var orderWatermark = authorityOrderWatermark.HasValue && authorityOrderWatermark.Value >= 0
                 ? authorityOrderWatermark.Value
                 : AuthorityMoveOrder.PeekCurrentSeq();
+            bool IsAuthorityReportSuperseded() => IsAuthorityMoveSupersededAtWatermark(reportConnGen, orderWatermark);
+            // A dropped reply never moves the party; a battle the server already started on it is
+            // re-synced through a reconnect of this generation instead of being lost.
+            void ApplySupersededReportAuthorityErrorNow(MapMoveReportResponseDto dropped, bool noteOrder)
+            {
+                if (dropped == null)
+                    return;
+                if (!string.IsNullOrWhiteSpace(dropped.AuthorityError))
+                    GameLog.D($"[明雷·client] 丢弃回包中的权威纠偏 · map={sceneId} err={dropped.AuthorityError} superseded={noteOrder}");
+                if (!dropped.EncounterTriggered || dropped.Battle == null || IsInBattle)
+                    return;
+                if (!net.IsOpen || net.ClientConnectionGen != reportConnGen)
+                    return;
+                GameLog.W($"[明雷·client] 丢弃的进图上报回包携带服务端已确认遇敌，触发同代次重连对位防吞战 · map={sceneId} gen={reportConnGen} superseded={noteOrder}");
+                _sceneFullyCommitted = false;
+                _committedSceneConnGen = 0L;
+                net.ForceReconnectDesyncedSession(reportConnGen, "scene_desync_resync");
+            }
             // A newer teleport in the same generation already owns authority, so this older
             // enter-map report is not sent at all.
             if (IsAuthorityReportSuperseded())
@@ -365,6 +383,12 @@ public partial class SceneManager : Node
         }
 
         var manifestConnGen = net.ClientConnectionGen;
+        bool IsCurrentNetGeneration(SessionGenSnapshot snap, long connGen)
+        {
+            var live = NetworkAutoload.Instance;
+            return live != null && live.IsOpen && live.ClientConnectionGen == connGen
+                && (!snap.HasToken || RuntimeDataStore.IsCurrentSession(snap));
+        }
         var previousSceneId = CurrentSceneId;
         var previousInstanceOwnerId = CurrentInstanceOwnerId;
         var previousNavLayer = CurrentNavLayer;
@@ -396,6 +420,48 @@ public partial class SceneManager : Node
         }
         MapMoveReportResponseDto deferredTargetEncounter = null;
         bool serverMayHaveMoved = false;
+        // The preflight report may already have moved the player to the target map on the server;
+        // an aborted switch reports the origin pose back, or forces a resync when there is none.
+        async Task SendRestoreReportForAbortedPreflightAsync(bool mayHaveMoved)
+        {
+            if (!mayHaveMoved)
+                return;
+            var live = NetworkAutoload.Instance;
+            if (live == null || !live.IsOpen || live.ClientConnectionGen != manifestConnGen)
+                return;
+            if (hasReliableOriginPose && previousSceneId > 0)
+            {
+                try
+                {
+                    var restoreReq = new MapMoveReportRequestDto
+                    {
+                        MapId = previousSceneId,
+                        X = prevX,
+                        Y = prevY,
+                        NavLayer = previousNavLayer,
+                        InstanceOwnerId = previousInstanceOwnerId
+                    };
+                    var restoreResp = await live.SendRequestAsync<MapMoveReportRequestDto, MapMoveReportResponseDto>(
+                        "map_move_report_request", restoreReq, timeoutMs: 5000, expectedConnGen: manifestConnGen);
+                    if (restoreResp != null && (string.IsNullOrWhiteSpace(restoreResp.AuthorityError)
+                                                || restoreResp.CorrectedMapId == previousSceneId))
+                    {
+                        GameLog.D($"[SceneManifest] 切图中止，已回报原图位置 · map={previousSceneId} pos=({prevX},{prevY}) target={toSceneId}");
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    GameLog.E($"[SceneManifest] 切图中止回报原图位置异常 · map={previousSceneId} · {ex.GetType().Name} · {ex.Message}");
+                }
+            }
+            if (!live.IsOpen || live.ClientConnectionGen != manifestConnGen)
+                return;
+            GameLog.W($"[SceneManifest] 切图中止且原图位置未获服务端确认 · from={previousSceneId} target={toSceneId}，触发同代次重连对位");
+            _sceneFullyCommitted = false;
+            _committedSceneConnGen = 0L;
+            live.ForceReconnectDesyncedSession(manifestConnGen, "scene_desync_resync");
+        }
         // Entity managers are bound to the target scene before the server is asked, so any
         // entities it sends back for the target map have somewhere to go.
         BindSceneEntities(toSceneId);
@@ -620,7 +686,7 @@ public partial class SceneManager : Node
             }
         }
         CompletePendingReconnectPoseWaiters(false);
-        CleanupStaleBattleOnReconnect(showOverlay: false, keepOverlayIfExited: false, force: true);
+        CleanupStaleBattleOnReconnect(restoreOverworld: false);
         _movieTheaterHost?.ForceAbortIfActive("scene_manager_exit_tree");
         _narrativeIsolationTokens.Clear();
         _narrativeIsolationRefCount = 0;

@@ -160,17 +160,16 @@ using System.Text.Json;
                 bool recoverySuperseded = false;
                 QueuedRuntimeEncounterDrainResult? deferredRecoveryEncounter = null;
 
+                // The report stays valid only while no reconnect pose drain or request takes over.
                 bool ok = await ReportEnterMapForMingleiAsync(
                     false,
                     ct,
-                    () => _drainingReconnectPose
-                        || _pendingReconnectPoseRequest?.AcceptedMoving != null,
+                    () => !_drainingReconnectPose
+                        && _pendingReconnectPoseRequest == null,
                     recoveryWm,
-                    retryLastUntilCurrent: true,
-                    didFinalConfirm: result => recoverySuperseded = !result,
-                    consumeEncounter: null,
-                    sessionBaseline: null,
-                    onFinalSeq: confirmWm => AuthorityMoveOrder.RecordApplied(liveConnGen, confirmWm));
+                    requireServerConfirm: true,
+                    onSupersededResult: superseded => recoverySuperseded = superseded,
+                    onConfirmedNavLayer: _ => AuthorityMoveOrder.RecordApplied(liveConnGen, recoveryWm));
                 // After the await, if another flow has committed, switched or entered battle, the
                 // merged teleports are returned to the queue and this flow stands down.
                 if (!Godot.GodotObject.IsInstanceValid(this) || !IsInsideTree() || _sceneFullyCommitted ||
@@ -292,7 +291,7 @@ using System.Text.Json;
                                 if (_pendingTeleports.Count > 0 &&
                                     GodotObject.IsInstanceValid(this) &&
                                     IsInsideTree())
-                                    Callable.From(ScheduleDrainRuntimeEncounterQueue)
+                                    Callable.From(RunDrainPendingTeleports)
                                         .CallDeferred();
                             }
                             else
@@ -325,7 +324,7 @@ using System.Text.Json;
                                     !_isSwitching && !_drainingReconnectPose &&
                                     GodotObject.IsInstanceValid(this) &&
                                     IsInsideTree())
-                                    Callable.From(ScheduleDrainRuntimeEncounterQueue)
+                                    Callable.From(RunDrainPendingTeleports)
                                         .CallDeferred();
                             }
                         }
@@ -445,7 +444,7 @@ using System.Text.Json;
                     // 重确认成功后排空队伍中剩余的同图免重载传送（无需再 ACK），使其头像/导航/网络坐标
                     // 落在当前图权威落点。
                     if (_pendingTeleports.Count > 0 && !IsInBattle && !_battleTransitioning && !_isSwitching && !_drainingReconnectPose)
-                        Callable.From(OpenDrainSameSceneTeleportsAfterRecoveryAsync).CallDeferred();
+                        Callable.From(RunDrainPendingTeleports).CallDeferred();
                     return;
                 }
 
@@ -467,7 +466,7 @@ using System.Text.Json;
                 if (recoverySuperseded &&
                     HasLiveSameGenTeleportAfter(liveConnGen, recoveryWm))
                 {
-                    Callable.From(OpenDrainSameSceneTeleportsAfterRecoveryAsync).CallDeferred();
+                    Callable.From(RunDrainPendingTeleports).CallDeferred();
                     return;
                 }
 
@@ -671,6 +670,31 @@ using System.Text.Json;
                     orphan.QueueFree();
                 }
             }
+        }
+
+        /// <summary>
+        /// 重确认提交后导流切图预检暂存的遇敌：连接代次不符或已被更新权威移动取代则作废，
+        /// 目标不再是当前图则失败，否则进战。
+        /// </summary>
+        private QueuedRuntimeEncounterDrainResult DrainQueuedRuntimeEncountersForSndMusic(long connGen, long orderWatermark)
+        {
+            if (_pendingPreflightEncounterResponse == null)
+                return new QueuedRuntimeEncounterDrainResult(QueuedRuntimeEncounterDrainOutcome.Drained);
+            if ((_pendingPreflightEncounterConnGen > 0 && connGen > 0 && _pendingPreflightEncounterConnGen != connGen)
+                || IsAuthorityMoveSupersededAtWatermark(connGen, orderWatermark))
+            {
+                ClearPendingPreflightEncounter();
+                return new QueuedRuntimeEncounterDrainResult(QueuedRuntimeEncounterDrainOutcome.Superseded);
+            }
+            var pos = _partyLeader?.GlobalPosition ?? Vector2.Zero;
+            if (!TryConsumePreflightEncounter(true, CurrentSceneId, CurrentInstanceOwnerId, CurrentNavLayer,
+                    (int)pos.X, (int)pos.Y, connGen, out var encounter, out _))
+            {
+                ClearPendingPreflightEncounter();
+                return new QueuedRuntimeEncounterDrainResult(QueuedRuntimeEncounterDrainOutcome.Failed);
+            }
+            ApplyMoveReport(encounter, false);
+            return new QueuedRuntimeEncounterDrainResult(QueuedRuntimeEncounterDrainOutcome.Drained);
         }
 
         private void CompletePendingReconnectPoseWaiters(bool result)

@@ -18,7 +18,7 @@ public partial class SceneManager : Node
         if (_drainingReconnectPose)
             return;
         _drainingReconnectPose = true;
-        List<(PendingReconnectPoseRequest Request, QueuedTeleportRequest NewerTeleport)> supersededWaiters = null;
+        supersededWaiters = null;
         try
         {
             while (_pendingReconnectPoseRequest != null && !lifecycleCt.IsCancellationRequested
@@ -208,13 +208,13 @@ public partial class SceneManager : Node
                     !canSkipRedundantReconnectRestore,
                     !canSkipRedundantReconnectRestore,
                     linkedCt,
-                    skipDuplicateCommittedScene: canSkipRedundantReconnectRestore,
+                    preserveMovieTheater: canSkipRedundantReconnectRestore,
                     isStillValid: req.IsStillValid,
-                    framePlayerAfterLoad: true,
-                    arrivalSelfState: null,
-                    consumeTeleportOrderSeq: new long?(req.AuthorityOrderSeq),
-                    consumeTeleportPositionPx: null,
-                    onOrderSeqConsumed: seq =>
+                    requireEnterMapReport: true,
+                    onEnterMapReportResult: null,
+                    authorityOrderWatermark: new long?(req.AuthorityOrderSeq),
+                    exactWorldPixelPos: null,
+                    onFinalConfirmedSeq: seq =>
                     {
                         if (seq > effectiveOrderSeq)
                             effectiveOrderSeq = seq;
@@ -337,6 +337,10 @@ public partial class SceneManager : Node
         try
         {
             var linkedCt = linkedCts.Token;
+            bool IsTeleportOwningCurrentBattle(PendingReconnectPoseRequest r, QueuedTeleportRequest tp, out long battleSeq)
+                => IsTeleportOwnedBySameGenOrNewer(tp, out battleSeq, r);
+            bool TrySettleBattleOwnedReconnect(PendingReconnectPoseRequest r, long checkSeq, bool allowDirectCommit)
+                => TryFinishSupersededReconnectInBattle(checkSeq, allowDirectCommit, r, linkedCt);
             var currentTeleport = initialNewerTeleport;
             while (true)
             {
@@ -565,6 +569,22 @@ public partial class SceneManager : Node
     }
 
     private event Action _battleEnteredDuringSupersededReconnect;
+
+    /// <summary>以给定水位补报当前图进图；rethrowCancellation 时取消以异常抛出。</summary>
+    private async Task<bool> ReportEnterMapForNortafenAsync(
+        bool logWarnOnFail = false,
+        CancellationToken ct = default,
+        Func<bool> isStillValid = null,
+        long? cavansOrderSeqOverride = null,
+        bool rethrowCancellation = false)
+    {
+        var ok = await ReportEnterMapForMingleiAsync(true, ct, isStillValid, cavansOrderSeqOverride, true, null, null, null, null);
+        if (rethrowCancellation)
+            ct.ThrowIfCancellationRequested();
+        if (!ok && logWarnOnFail)
+            GameLog.W($"[SceneManager] 重连收口补报进图未获确认 · scene={CurrentSceneId} owner={CurrentInstanceOwnerId} layer={CurrentNavLayer} wm={cavansOrderSeqOverride}");
+        return ok;
+    }
 
     /// <summary>
     /// When strictGreater is true, a battle at exactly minOrderSeq does not count. A generation of

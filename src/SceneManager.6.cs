@@ -40,6 +40,34 @@ public partial class SceneManager : Node
         int capturedResumeSceneId = CurrentSceneId;
         long capturedResumeOwnerId = CurrentInstanceOwnerId;
         int capturedResumeNavLayer = CurrentNavLayer;
+        // The cleanup and finalize steps live in SceneManager.11 and read this exit's state from
+        // fields; each call hands the locals over and takes the updated flags back.
+        bool NetBreakerExitBattle()
+        {
+            this.battleLayerCleaned = battleLayerCleaned;
+            bool cleaned = CleanupBattleLayerAfterExit();
+            battleLayerCleaned = this.battleLayerCleaned;
+            return cleaned;
+        }
+        bool ContinueAfterExitBattleWatermark(bool deferPostExitRecovery, out Task postExitTask)
+        {
+            this.exitGen = exitGen;
+            this.smExitGen = smExitGen;
+            this.battleLayerCleaned = battleLayerCleaned;
+            this.exitFinalized = exitFinalized;
+            this.exitWaitersCompleted = exitWaitersCompleted;
+            this.postExitRecoveryScheduled = postExitRecoveryScheduled;
+            this.capturedResumeSceneGen = capturedResumeSceneGen;
+            this.capturedResumeSceneId = capturedResumeSceneId;
+            this.capturedResumeOwnerId = capturedResumeOwnerId;
+            this.capturedResumeNavLayer = capturedResumeNavLayer;
+            this.battleExitCt = ct;
+            bool finalized = FinalizeBattleExit(deferPostExitRecovery, out postExitTask);
+            exitFinalized = this.exitFinalized;
+            exitWaitersCompleted = this.exitWaitersCompleted;
+            postExitRecoveryScheduled = this.postExitRecoveryScheduled;
+            return finalized;
+        }
         try
         {
             await teardown.PlayCoverAsync(pickedEffect);
@@ -239,11 +267,11 @@ public partial class SceneManager : Node
                                   net.ClientConnectionGen == liveResumeGen &&
                                   (!resumeSnap.HasToken ||
                                       RuntimeDataStore.IsCurrentSession(resumeSnap)),
-                            watermarkSeqAtPrompt: resumeWm,
-                            strictAuthorityAsync: true,
-                            onSuperseded: sup => resumeSuperseded = sup,
-                            onServerGuardShifted: nl => confirmedResumeNavLayer = nl,
-                            onNavLayerConfirmed: nl => confirmedResumeNavLayer = nl);
+                            authorityOrderWatermark: resumeWm,
+                            requireServerConfirm: true,
+                            onSupersededResult: sup => resumeSuperseded = sup,
+                            onAppliedNavLayer: nl => confirmedResumeNavLayer = nl,
+                            onConfirmedNavLayer: nl => confirmedResumeNavLayer = nl);
                         if (exitGen == _battleLifecycleGen &&
                             !ct.IsCancellationRequested &&
                             GodotObject.IsInstanceValid(this) &&

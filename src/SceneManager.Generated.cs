@@ -107,7 +107,7 @@ public partial class SceneManager
         // ── 冻结大世界 ──
         FreezeOverworldForBattle();
         MusicManager.Instance?.MuteMapBgm();
-        MusicManager.Instance?.PlayBattleBgm(loop: false);
+        MusicManager.Instance?.PlayBattleBgm(isAdvanced: false);
 
         _battleLayer = new BattleLayer();
         _battleLayer.Name = "BattleLayer";
@@ -160,7 +160,7 @@ public partial class SceneManager
         // With expectedConnGen of zero or below there is no generation check and the delegate is
         // null. Callers test for null before they invoke it.
         Func<bool> shouldApplyAuthority = expectedConnGen > 0L
-            ? () => RuntimeDataStore.CaptureSessionSnapshot().ConnectionGen == expectedConnGen
+            ? () => RuntimeDataStore.CaptureSessionSnapshot().ExternalConnectionGen == expectedConnGen
             : null;
         if (shouldApplyAuthority != null && !shouldApplyAuthority())
         {

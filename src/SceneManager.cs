@@ -608,4 +608,28 @@ public partial class SceneManager : Node
             && instanceOwnerId == CurrentInstanceOwnerId
             && navLayer == CurrentNavLayer;
     }
+
+    // 房屋家具：服务端家具 JSON 交给 FurnitureManager，按当前场景层渲染并写寻路阻挡。
+    private FurnitureManager _furniture;
+    private AStarGrid2D _furnitureGrid;
+
+    public void SetHouseFurniture(string furnitureJson)
+    {
+        (_furniture ??= new FurnitureManager()).SetData(furnitureJson);
+    }
+
+    public void RefreshFurnitureRender()
+    {
+        if (_furniture == null)
+            return;
+        // The grid is handed over only when it changed, so the manager can still undo the cells
+        // it blocked on this grid before writing the new layout.
+        var grid = _mapParser?.AstarGrid;
+        if (grid != null && !ReferenceEquals(grid, _furnitureGrid))
+        {
+            _furnitureGrid = grid;
+            _furniture.SetAStar(grid, _mapParser.GridRegion);
+        }
+        _furniture.SpawnForScene(CurrentSceneId, _ySort);
+    }
 }

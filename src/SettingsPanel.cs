@@ -130,7 +130,7 @@ public partial class SettingsPanel : DataBoundPanel
             "PanelBottom/ButtonSaveConfig",
             "PanelBottom/ButtonPackageCard",
             "PanelBottom/ButtonQuitGame");
-        _host.BindButton("PanelBottom/ButtonSellGameCard", OnReportFeedback, caption: "问题反馈");
+        _host.BindButton("PanelBottom/ButtonSellGameCard", OnReportFeedback, captionOverride: "问题反馈");
         var tab = _host.Field<OfficialTabGroup>("GroupButtonSubSetting");
         // Lazy subpages are created up front so that all four pages can be populated. A missing
         // page index is skipped.
@@ -229,7 +229,7 @@ public partial class SettingsPanel : DataBoundPanel
                 // A failed font load is reported to the player. The following refresh puts the
                 // dropdown back on whichever font is actually active.
                 var result = FontRegistry.Instance.ApplyCustomFontFromFile(AssetPaths.ClientAsset("fonts/" + _fontFiles[idx]));
-                if (!result.Ok) Feedback.Emit(FeedbackEvent.Fail, "字体", result.Reason);
+                if (!result.ok) Feedback.Emit(FeedbackEvent.Fail, "字体", result.error);
                 RefreshAllControls();
             });
         AddSectionHeader(page, "SecCosmetic", 196, "外观与场景");

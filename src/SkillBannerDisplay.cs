@@ -48,7 +48,7 @@ public partial class SkillBannerDisplay : CanvasLayer
         // 纯富文本居中 16 粗体白.
         _rtd = OfficialModalHelper.CreateRichLabel(_holder, "BannerText", 0f, 0f,
             UIManager.GAME_W, 24f, string.Empty,
-            fontSize: 16, align: 1, bold: true, color: 0xFFFFFF);
+            fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xFFFFFF);
         // 默认宽 GAME_W · Apply() 读真实 ContentWidth 设左右中央.
         _rtd.AutoWidth = true;
         _rtd.Interactive = false;

@@ -232,7 +232,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         int max = GetScrollMax();
         // Scroll position is turned into a 0..1 ratio for the custom bar; with no scrollable range
         // the ratio is 0, which also avoids division by zero.
-        _skillScrollBar.SetScrollRatio(max > 0 ? Math.Clamp((float)_skillGridScroll.ScrollVertical / max, 0f, 1f) : 0f, emitSignal: false);
+        _skillScrollBar.SetScrollRatio(max > 0 ? Math.Clamp((float)_skillGridScroll.ScrollVertical / max, 0f, 1f) : 0f, emit: false);
         _syncingScroll = false;
     }
     private void OnScrollBarRatioChanged(float ratio)

@@ -91,7 +91,7 @@ public partial class SuperFlagPanel : BasePanel
         // 备注行: [备注] [输入框]
         const float labW = 44f;
         OfficialModalHelper.CreateRichLabel(this, "NoteLabel",
-            cx, cy, labW, 28f, "备注", 16, 0, true, 0xF5EED8, alignMode: 1);
+            cx, cy, labW, 28f, "备注", 16, 1, true, 0xF5EED8);
         var noteX = cx + labW + 6f;
         _noteEdit = OfficialSkinPresets.InstantiateKit<OfficialInput>(
             "res://client/scripts/ui/official_kit/OfficialInput.tscn", "NoteInput");

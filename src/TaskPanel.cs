@@ -82,27 +82,27 @@ public partial class TaskPanel : BasePanel
             toggles: new Dictionary<string, OfficialPanelToggle>
             {
                 ["追踪任务"] = new(
-                    getter: () => IsCurrentTracked(),
-                    setter: OnTrackToggled,
-                    writable: () => CurrentCategory() != null && !BattleReadOnly()),
+                    Read: () => IsCurrentTracked(),
+                    Write: OnTrackToggled,
+                    Enabled: () => CurrentCategory() != null && !BattleReadOnly()),
                 ["追踪面板"] = new(
-                    getter: () => B1QuestTracker.Instance?.Visible ?? false,
-                    setter: on =>
+                    Read: () => B1QuestTracker.Instance?.Visible ?? false,
+                    Write: on =>
                     {
                         if (B1QuestTracker.Instance != null)
                             B1QuestTracker.Instance.Visible = on;
                     },
-                    writable: () => B1QuestTracker.Instance != null && !BattleReadOnly())
+                    Enabled: () => B1QuestTracker.Instance != null && !BattleReadOnly())
             },
             lists: new Dictionary<string, OfficialPanelList>
             {
                 ["任务列表"] = new(
-                    items: ReadCategories,
-                    selection: () => CurrentCategory()?.QuestId.ToString(),
-                    select: SelectCategory),
+                    Read: ReadCategories,
+                    Selected: () => CurrentCategory()?.QuestId.ToString(),
+                    Select: SelectCategory),
                 ["任务详情"] = new(
-                    items: ReadDetails,
-                    configureCell: (_, parts, _) => ConfigureRichContentLink(parts))
+                    Read: ReadDetails,
+                    Present: (_, parts, _) => ConfigureRichContentLink(parts))
             });
 
         _shell.WhenPageReady(0, 0, BindActivePageActions);
@@ -195,23 +195,28 @@ public partial class TaskPanel : BasePanel
             _completedListBinding = new OfficialKitListBinding(_shell,
                 listNode,
                 new OfficialKitListSpec(
-                    new OfficialKitTargetSpec("ScrollPanelTaskList", 0, 1),
+                    new OfficialKitTargetSpec("ScrollPanelTaskList", 0, 1, false),
                     "PanelITEM",
                     new[] { new OfficialKitFieldPairSpec("名称", "RichLabelName") },
                     "ImageSelected",
                     "ImageHover",
-                    DupSlot: 1),
+                    "",
+                    "",
+                    System.Array.Empty<string>(),
+                    Columns: 1,
+                    GapY: 0f,
+                    StretchHighlight: true),
                 new OfficialPanelList(
-                    items: ReadCompletedCategories,
-                    selection: SelectedCompletedKey,
-                    select: SelectCompletedEntry));
+                    Read: ReadCompletedCategories,
+                    Selected: SelectedCompletedKey,
+                    Select: SelectCompletedEntry));
         }
         if (detailNode != null)
         {
             _completedDetailBinding = new OfficialKitListBinding(_shell,
                 detailNode,
                 new OfficialKitListSpec(
-                    new OfficialKitTargetSpec("ScrollPanelTaskInfo", 0, 1),
+                    new OfficialKitTargetSpec("ScrollPanelTaskInfo", 0, 1, false),
                     "PanelITEM",
                     new[]
                     {
@@ -221,11 +226,14 @@ public partial class TaskPanel : BasePanel
                     "",
                     "",
                     "RichLabelContent",
-                    SeparatorName: "ImageButtomLine",
-                    DupSlot: 1),
+                    BottomPart: "ImageButtomLine",
+                    HiddenParts: System.Array.Empty<string>(),
+                    Columns: 1,
+                    GapY: 0f,
+                    StretchHighlight: true),
                 new OfficialPanelList(
-                    items: ReadCompletedDetails,
-                    configureCell: (_, parts, _) => ConfigureRichContentLink(parts)));
+                    Read: ReadCompletedDetails,
+                    Present: (_, parts, _) => ConfigureRichContentLink(parts)));
         }
 
         if (_shell.TryField(0, 1, "ButtonIgnore") is OfficialButton openCodex)
@@ -391,7 +399,7 @@ public partial class TaskPanel : BasePanel
             return cats.Select(cat => new OfficialListItem(cat.QuestId.ToString(), new Dictionary<string, StatField>
             {
                 ["名称"] = new StatField("名称", () => cat.Name, StatFieldKind.ReadOnly,
-                    labelColor: cat.SpecialColor),
+                    ValueColor: cat.SpecialColor),
             })).ToArray();
         }
 
@@ -414,7 +422,7 @@ public partial class TaskPanel : BasePanel
                     ["名称"] = new StatField("名称",
                         () => $"{marker} {groupLabel} ({groupItems.Count})",
                         StatFieldKind.ReadOnly,
-                        labelColor: OfficialKitAssets.Rgb(0x202336)),
+                        ValueColor: OfficialKitAssets.Rgb(0x202336)),
                 }));
 
             // The header is still emitted for a collapsed group so it can be clicked to expand
@@ -429,7 +437,7 @@ public partial class TaskPanel : BasePanel
                 items.Add(new OfficialListItem(cat.QuestId.ToString(), new Dictionary<string, StatField>
                 {
                     ["名称"] = new StatField("名称", () => labelText, StatFieldKind.ReadOnly,
-                        labelColor: cat.SpecialColor),
+                        ValueColor: cat.SpecialColor),
                 }));
             }
         }
@@ -441,7 +449,7 @@ public partial class TaskPanel : BasePanel
             items.Add(new OfficialListItem(cat.QuestId.ToString(), new Dictionary<string, StatField>
             {
                 ["名称"] = new StatField("名称", () => cat.Name, StatFieldKind.ReadOnly,
-                    labelColor: cat.SpecialColor),
+                    ValueColor: cat.SpecialColor),
             }));
 
         return items;

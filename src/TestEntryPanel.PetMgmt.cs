@@ -80,7 +80,7 @@ public partial class TestEntryPanel
         _petBuildRow = EqRow("技能组", _petBuildOpt.View);
         box.AddChild(_petBuildRow);
         _petBuildRow.Visible = false;     // 默认隐藏 · 选中有法术形态的神兽时显示
-        CreateActionBtn(box, "BtnPetGrantConfirm", "确认获取", ActionBtnWidth, 32, OnPetGrantConfirm, primary: true);
+        CreateActionBtn(box, "BtnPetGrantConfirm", "确认获取", ActionBtnWidth, 32, OnPetGrantConfirm, primaryRed: true);
         _petGrantStatus = MakeStatusLabel(box, "PetGrantStatus");
     }
 
@@ -285,7 +285,7 @@ public partial class TestEntryPanel
         // yet.
         EqPopulateLevels();                    // 初始填充联动下拉
         var r3 = MakeHBox(12);
-        CreateActionBtn(r3, "BtnEqConfirm", "确认获取", ActionBtnWidth, 32, OnGrantEquipConfirm, primary: true);
+        CreateActionBtn(r3, "BtnEqConfirm", "确认获取", ActionBtnWidth, 32, OnGrantEquipConfirm, primaryRed: true);
         CreateActionBtn(r3, "BtnEqIdentifyAll", "一键鉴定", ActionBtnWidth, 32, ConfirmIdentifyAll);
         CreateActionBtn(r3, "BtnEqClear", "清理背包", ActionBtnWidth, 32, ConfirmClearBag);
         box.AddChild(r3);
@@ -380,7 +380,7 @@ public partial class TestEntryPanel
         box.AddChild(_genFieldsBox);
         _genQty = MakeStepper(null, "GenQtyStepper", 1, 999, 1, 1, FormFieldWidth);
         box.AddChild(EqRow("数量", _genQty));
-        CreateActionBtn(box, "BtnGenSend", "发送", ActionBtnWidth, 32, OnGenSend, primary: true);
+        CreateActionBtn(box, "BtnGenSend", "发送", ActionBtnWidth, 32, OnGenSend, primaryRed: true);
         _genStatus = MakeStatusLabel(box, "GenStatus");
         // Not awaited. Until it completes, _grantableIds keeps its prior value.
         _ = LoadGrantableIdsAsync();
@@ -400,27 +400,12 @@ public partial class TestEntryPanel
         else GD.Print("[F2_GRANTABLE] 可发清单加载失败(resp null/Success=false)· 搜索将提示未就绪");
     }
 
-    private async void OnGenSearch()
+    private void OnGenSearch()
     {
         var q = _genSearch?.GetValue()?.Trim() ?? "";
         GameLog.D($"[F2·通用道具生成器] 搜索: {q}");
-        var resp = await ServiceLocator.Get<ICharacterService>().SearchItemsAsync(q);
-        // Cleared only after the search returns, so the old list stays visible while the request
-        // is in flight.
-        _genDropdown.Clear(); _genIds.Clear();
-        if (resp is not null && resp.Success && resp.Entries.Count > 0)
-        {
-            // 候选=可发道具
-            foreach (var e in resp.Entries)
-                if (GiftItemSource.GetForgePreview((int)e.Id) != null)
-                {
-                    _genDropdown.AddItem(e.Name); _genIds.Add((int)e.Id);
-                }
-            _genDropdown.Commit(0);
-        }
-        // With no candidates the previous field editors are left as they were.
-        if (_genIds.Count > 0) OnGenSelect();    // 有结果 → 自动选首项(查字段表)
-        UpdateStatus();
+        // 可发清单内按名/id 本地检索（RefreshGenList）
+        RefreshGenList();
     }
 
     private async void OnGenSelect()
@@ -535,13 +520,13 @@ public partial class TestEntryPanel
         }
         Fill("");
         _genDrops[fieldName] = dd;
-        var search = MakeInput(null, "GenSkillBookSearch", $"搜{tier}技能({all.Count})", FormFieldWidth);
+        var search = MakeInput(null, "GenSkillBookSearch", $"搜{tier}技能({all.Count()})", FormFieldWidth);
         // Every keystroke rebuilds the list with ordinal substring matching; an empty query lists
         // all, up to the limit.
         search.ValueChanged += (v, _) => Fill(v?.Trim() ?? "");
         _genFieldsBox!.AddChild(EqRow("搜索技能", search));
         _genFieldsBox.AddChild(EqRow(fieldName, dd.View));
         // An empty tier list is flagged here, and the dropdown stays empty.
-        _genStatus?.SetContent(all.Count == 0 ? $"⚠ 无{tier}召唤兽技能(看百科)" : "选" + tier + "技能后发送");
+        _genStatus?.SetContent(all.Count() == 0 ? $"⚠ 无{tier}召唤兽技能(看百科)" : "选" + tier + "技能后发送");
     }
 }

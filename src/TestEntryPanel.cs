@@ -264,7 +264,7 @@ public partial class TestEntryPanel : BasePanel
         long acct = TargetAccount();
         try
         {
-            var resp = await DORSAREN.Net.AccountPermissionClient.SetPermissionAsync(acct, key, nextEnabled);
+            var resp = await DORSAREN.Net.AccountPermissionClient.SetPermissionAsync(key, nextEnabled, acct);
             if (GodotObject.IsInstanceValid(this) && resp != null && resp.Success)
             {
                 // 以服务端返回的权限为准刷新 UI
@@ -319,7 +319,7 @@ public partial class TestEntryPanel : BasePanel
         long acct = TargetAccount();
         try
         {
-            var resp = await DORSAREN.Net.AccountPermissionClient.SetAllPermissionsAsync(acct, enabled);
+            var resp = await DORSAREN.Net.AccountPermissionClient.SetAllPermissionsAsync(enabled, acct);
             if (GodotObject.IsInstanceValid(this) && resp != null && resp.Success)
             {
                 // 以服务端返回的权限为准刷新 UI

@@ -274,8 +274,8 @@ public partial class TitleChangePanel : DataBoundPanel
             this, "TitleScroll",
             contentX, listTopWithSearch, contentW, listHeightWithSearch,
             28, rowSpacing, true);
-        _titleList = listPair.List;
-        _titleScrollBar = listPair.Bar;
+        _titleList = listPair.list;
+        _titleScrollBar = listPair.bar;
         _titleList.RowColorRgbResolver = ResolveTitleRowColor;
         _titleList.RowActivated += OnTitleRowActivated;
         // Filter changes only re-sync the highlighted row; the selection is held as a source index

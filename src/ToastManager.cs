@@ -40,9 +40,9 @@ public partial class ToastManager : CanvasLayer
         if (Instance == this) Instance = null;
     }
 
-    public void ShowToast(string title, string descBBCode, float duration = 2.0f, float fadeSeconds = 0.4f, bool playSound = true)
+    public void ShowToast(string title, string descBBCode, float duration = 2.0f, float fadeSeconds = 0.4f, bool playSfx = true)
     {
-        if (playSound)
+        if (playSfx)
             SfxManager.Instance?.Play("提示");
 
         var toast = BuildToast(title, descBBCode);

@@ -535,9 +535,8 @@ public partial class UIManager : Node
         DisplayServer.WindowSetFlag(DisplayServer.WindowFlags.ResizeDisabled, false);
         DisplayServer.WindowSetSize(new Vector2I(_baseWinW, _baseWinH));
         CenterWindowOnScreen();
-        // rebuild is false because the window size change alone does not need the HUD to be
-        // rebuilt.
-        ApplyUiScale(_uiScalePercent, rebuild: false);
+        // persist is false: the current scale is only reapplied to the new window size.
+        ApplyUiScale(_uiScalePercent, persist: false);
         if (persist)
         {
             ClientConfig.SetResolutionIndex(idx);

@@ -213,9 +213,9 @@ public partial class UIManager : Node
         // ===== 宠物详情 / 图鉴窗口（懒建，ID 16/27 · 36/37）=====
         windowManager.RegisterFactory(16, () =>
         {
-            // Window 16's factory hands its companion ID 27 and both node names to cpv, so 16 and
+            // Window 16's factory hands its companion ID 27 and both node names to CreatePetPanelPair, so 16 and
             // 27 come up together. Whichever of the two is opened first, both end up built.
-            return cpv(27, "PetPanel", "PetQualPanel");
+            return CreatePetPanelPair(27, "PetPanel", "PetQualPanel");
         });
         windowManager.RegisterFactory(27, () =>
         {
@@ -227,7 +227,7 @@ public partial class UIManager : Node
         });
         windowManager.RegisterFactory(36, () =>
         {
-            return cpv(37, "PetCodexPanel", "PetCodexQualPanel");
+            return CreatePetPanelPair(37, "PetCodexPanel", "PetCodexQualPanel");
         });
         windowManager.RegisterFactory(37, () =>
         {

@@ -239,12 +239,12 @@ public partial class UIManager : Node
 
         settlementNoticeBanner.ShowSettlementNotice(
             summary,
-            onOpenDetail: clickedSummary =>
+            onClicked: clickedSummary =>
             {
                 ShowBattleSettlementPanel(clickedSummary);
                 _ = AckSettlementSilentlyAsync(clickedSummary);
             },
-            onOpenBagExpired: expiredSummary => _ = AckSettlementSilentlyAsync(expiredSummary));
+            onTimeout: expiredSummary => _ = AckSettlementSilentlyAsync(expiredSummary));
     }
 
     /// <summary>

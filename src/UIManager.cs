@@ -39,6 +39,10 @@ public partial class UIManager : Node
     private const int DIALOGUE_HALF_W = 300;
     private const int DIALOGUE_HALF_H = 150;
 
+    // A2 底部操作栏尺寸（贴右下角）
+    public const int BASE_ACTION_BAR_W = 384;
+    public const int BASE_ACTION_BAR_H = 71;
+
     // B1 任务追踪栏：底边与默认下移量
     private const int B1_BOTTOM = 602;
     private const int B1_DEFAULT_TOP_NUDGE = 50;
@@ -149,9 +153,8 @@ public partial class UIManager : Node
         // scale.
         _uiScalePercent = System.Array.IndexOf(UI_SCALE_PCTS, storedUiScale) >= 0 ? storedUiScale : UI_SCALE_AUTO;
 
-        // applyWindow is false, so the stored preset is recorded and applied without resizing the
-        // OS window.
-        ApplyResolution(CurrentResolutionPresetIndex, applyWindow: false);
+        // persist is false: the stored preset is applied without being written back.
+        ApplyResolution(CurrentResolutionPresetIndex, persist: false);
 
         DisplayServer.WindowSetTitle("【拾梦西游---开发中】【QQ 123456789】");
         // The title is set again after the current frame, so a title set elsewhere during startup

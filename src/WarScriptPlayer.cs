@@ -615,10 +615,10 @@ public partial class WarScriptPlayer : Node
             24f,
             name,
             fontSize: 16,
-            matchKitty: 1,
-            outlineEnabled: true,
-            defaultColorRgb: allied ? 0x0E7A2B : 0xFFD966,
-            outlineSize: 1);
+            alignMode: 1,
+            singleLine: true,
+            colorRgb: allied ? 0x0E7A2B : 0xFFD966,
+            edgeLen: 1);
 
         var unit = new StageUnit
         {
@@ -1073,7 +1073,7 @@ public partial class WarScriptPlayer : Node
             bannerW,
             bannerH,
             OfficialSolidContainerStyle.DarkDialog,
-            ellipseMask: false);
+            blockInput: false);
 
         _bannerLabel = OfficialModalHelper.CreateRichLabel(
             _bannerShell,
@@ -1084,10 +1084,10 @@ public partial class WarScriptPlayer : Node
             bannerH - 4f,
             string.Empty,
             fontSize: 16,
-            matchKitty: 1,
-            outlineEnabled: true,
-            defaultColorRgb: 0xFFD966,
-            outlineSize: 1);
+            alignMode: 1,
+            singleLine: true,
+            colorRgb: 0xFFD966,
+            edgeLen: 1);
     }
 
     private void UpdateBanner(string text)
@@ -1112,7 +1112,7 @@ public partial class WarScriptPlayer : Node
                 $"WarUnitTalkCard_{unit.UnitId}",
                 -W * 0.5f, -110f, W, H,
                 OfficialSolidContainerStyle.DarkDialog,
-                ellipseMask: false);
+                blockInput: false);
 
             unit.SpeechText = OfficialModalHelper.CreateRichLabel(
                 unit.SpeechCard,
@@ -1123,10 +1123,10 @@ public partial class WarScriptPlayer : Node
                 H - 4f,
                 text,
                 fontSize: 16,
-                matchKitty: 1,
-                outlineEnabled: false,
-                defaultColorRgb: 0xF5EED8,
-                outlineSize: 1);
+                alignMode: 1,
+                singleLine: false,
+                colorRgb: 0xF5EED8,
+                edgeLen: 1);
         }
         else
         {
@@ -1149,10 +1149,10 @@ public partial class WarScriptPlayer : Node
                 -60f, -84f, 120f, 28f,
                 text,
                 fontSize: 20,
-                matchKitty: 1,
-                outlineEnabled: true,
-                defaultColorRgb: colorRgb,
-                outlineSize: 2);
+                alignMode: 1,
+                singleLine: true,
+                colorRgb: colorRgb,
+                edgeLen: 2);
         }
         else
         {
@@ -1242,7 +1242,7 @@ public partial class WarScriptPlayer : Node
         foreach (var p in _activeFxPlayers)
         {
             if (p is null || !GodotObject.IsInstanceValid(p)) continue;
-            p.Stop(invokeCallback: false);
+            p.Stop(hideVisual: false);
             p.QueueFree();
         }
         _activeFxPlayers.Clear();

@@ -32,7 +32,7 @@ public static class WasAnimCache
     }
 
     /// <summary>按 (wasPath, dir) 取已解码 Frames + Textures；首次走磁盘解码自动缓存。</summary>
-    public static Entry GetOrDecode(string wasPath, int dir)
+    public static Entry GetOrDecode(string wasPath, int dir = 0)
         => GetOrDecode(wasPath, dir, null);
 
     /// <summary>地址句柄解码入口：以 "handle:" 前缀走句柄加载。</summary>
@@ -124,7 +124,7 @@ public static class WasAnimCache
     /// <summary>技能特效帧缓存：官方 wdf「技能特效」WAS。
     /// 键带 "#fx" 与普通缓存隔离；取请求方向（越界退回方向 0），
     /// 解码后缓存；失败返回 IsValid=false。</summary>
-    public static Entry GetOrDecodeSkillFx(string assetPath, int dir, bool pairedSpRows = false)
+    public static Entry GetOrDecodeSkillFx(string assetPath, int dir = 0, bool pairedSpRows = false)
     {
         if (string.IsNullOrEmpty(assetPath)) return Invalid;
         // The "#fx" segment keeps skill effects separate from plain entries of the same path.

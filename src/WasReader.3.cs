@@ -255,8 +255,8 @@ public partial class WasReader
                 {
                     // Depth16 stores little-endian depth. A depth of 0 means no fragment, and any
                     // other depth becomes a fragment with index 0 and alpha 31.
-                    int depth = frame.Pixels[i * 2] | (frame.Pixels[i * 2 + 1] << 8);
-                    pairs[i] = depth == 0 ? default : new(new(0, 31, depth), default);
+                    int depth16 = frame.Pixels[i * 2] | (frame.Pixels[i * 2 + 1] << 8);
+                    pairs[i] = depth16 == 0 ? default : new(new(0, 31, depth16), default);
                     continue;
                 }
                 if (frame.Format != SpritePixelFormat.IndexedDepth)

@@ -224,7 +224,7 @@ public partial class WasReader
                 var raw = Read(sha);
                 // default(JsonElement) has ValueKind Undefined, which marks a plain source with no
                 // palette operations, as passed in by PrepareAsync.
-                clip = await Task.Run(() => { var start = Stopwatch.GetTimestamp(); var result = operations.ValueKind == default ? DecodeSourceClip(raw, sha, null, null, recordPostprocessTicks: true)
+                clip = await Task.Run(() => { var start = Stopwatch.GetTimestamp(); var result = operations.ValueKind == default ? DecodeSourceClip(raw, sha, null, null)
                         : DecodeSourceClipWithPaletteOperations(raw, operations, adaptive, sha, oversaturated, true); decodeTicks = Stopwatch.GetTimestamp() - start; return result; });
                 DecodeCount++; DecodeTicks += decodeTicks;
                 // Only freshly decoded clips are queued for disk. A disk hit is not written back.
@@ -268,7 +268,7 @@ public partial class WasReader
             {
                 var raw = Read(sha);
                 var decodeStart = Stopwatch.GetTimestamp();
-                clip = DecodeSourceClip(raw, sha, recordPostprocessTicks: true);
+                clip = DecodeSourceClip(raw, sha);
                 DecodeCount++;
                 DecodeTicks += Stopwatch.GetTimestamp() - decodeStart;
                 if (cacheDirectory is not null) { var writeStart = Stopwatch.GetTimestamp(); OfficialComponentSourceCache.QueueWrite(cacheDirectory, sha, clip); DiskWriteQueueTicks += Stopwatch.GetTimestamp() - writeStart; }

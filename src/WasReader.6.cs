@@ -69,7 +69,9 @@ public partial class WasReader
         /// </summary>
         IndexedDepth = 1,
         Rgba = 2,
-        Depth16 = 3
+        Depth16 = 3,
+        /// <summary>Decoded TP/SP colour frames: 4 bytes per pixel, straight alpha.</summary>
+        Bgra8888StraightAlpha = 4
     }
 
     /// <summary>帧数据结构 - 包含像素数据和图片对象</summary>

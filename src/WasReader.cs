@@ -63,9 +63,11 @@ public partial class WasReader
             true,
             plan.GetProperty("UsesEquippedWeapon").GetBoolean(),
             plan.GetProperty("UsesOwnerMaskAnchor").GetBoolean(),
-            true);
-        clip.RelativeZ = plan.GetProperty("RelativeZ").EnumerateArray()
-            .Select(z => z.GetInt32()).ToArray();
+            true)
+        {
+            RelativeZ = plan.GetProperty("RelativeZ").EnumerateArray()
+                .Select(z => z.GetInt32()).ToArray()
+        };
         return clip;
     }
 

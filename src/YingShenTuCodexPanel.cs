@@ -225,11 +225,11 @@ public partial class YingShenTuCodexPanel : BasePanel
 		float cellW = Mathf.Floor((tabW - tabGap * (VOLUME_TABS.Length - 1)) / VOLUME_TABS.Length);
 		var (volTabs, _) = OfficialSkinPresets.MakeOfficialTabBar(
 			VOLUME_TABS.Select(t => t.Label).ToArray(),
-			fixedEqualCells: false,
-			tabChanged: SelectVolumeIndex,
-			startIndex: 0,
-			cellW: cellW,
-			tabH: tabH,
+			vertical: false,
+			onChange: SelectVolumeIndex,
+			initialIndex: 0,
+			btnW: cellW,
+			btnH: tabH,
 			gap: (int)tabGap);
 		_volumeTabs = volTabs;
 		OfficialSkinPresets.ApplyBox(volTabs, docLeft, tabTop, tabW, tabH);

@@ -71,7 +71,7 @@ public static class YingShenTuNetClient
 
             BaseModelHd.Ingest(resp.ModelBindings,
                 resp.Entries.Where(e => e.ModelView is not null).Select(e => e.ModelView!),
-                singleView: false);
+                isOnDemand: false);
             // A full fetch (no volume) replaces the cache; a single-volume fetch only replaces
             // that volume's entries, unless no cache exists yet, in which case the partial
             // response becomes the cache.
@@ -116,7 +116,7 @@ public static class YingShenTuNetClient
         if (dto is null) return;
         // The model data is ingested straight away on the receiving thread; the cache and UI
         // updates are deferred to the main thread.
-        BaseModelHd.IngestView(dto.Entry?.ModelView, dto.ModelBindings, singleView: false);
+        BaseModelHd.IngestView(dto.Entry?.ModelView, dto.ModelBindings, isOnDemand: false);
         BaseModelHd.RegisterEntityAlias(dto.Entry?.PortraitModel, dto.Entry?.ModelView);
         Callable.From(() =>
         {

@@ -6,7 +6,6 @@ namespace Lordemex.SharedLogic.MovieScript;
 /// <summary>一部电影剧本：时间轴事件 + 附带的战中剧本（键为剧本 id 或 "war_&lt;id&gt;"）。</summary>
 public sealed class MovieScriptDocument
 {
-    public string? Name { get; set; }
     public MovieScriptType ScriptType { get; set; }
     public int TotalDurationMs { get; set; }
     public bool HideMapAnimation { get; set; }

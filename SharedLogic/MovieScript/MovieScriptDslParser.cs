@@ -15,7 +15,6 @@ public sealed class MovieScriptDslParseResult
 /// 电影剧本 DSL（逐行）：
 /// <code>
 /// # 注释（也可用 //）
-/// @name 开场
 /// @type FullStage            剧本类型（名称或整数）
 /// @duration 12000            总时长（毫秒，可省）
 /// @hide_map_animation true
@@ -103,9 +102,6 @@ public static class MovieScriptDslParser
                         if (war == null) { Error("@end 没有对应的 @war"); break; }
                         doc.WarScripts[war.WarScriptId.ToString(CultureInfo.InvariantCulture)] = war;
                         war = null;
-                        break;
-                    case "name":
-                        doc.Name = rest;
                         break;
                     case "type":
                         if (int.TryParse(rest, NumberStyles.Integer, CultureInfo.InvariantCulture, out int typeValue))

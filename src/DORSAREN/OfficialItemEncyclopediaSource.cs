@@ -397,7 +397,7 @@ public static class OfficialItemEncyclopediaSource
 
     public static Control MakeTooltip(EncyclopediaItem item, bool detailMode = false)
     {
-        var control = ItemTooltipFactory.Make(Content(item, detailMode), showId: detailMode, renderBody: detailMode);
+        var control = ItemTooltipFactory.Make(Content(item, detailMode), showDetail: detailMode, isAdmin: detailMode);
         // 按内容高度为每个 RichTextDisplay 设置高度
         foreach (var child in control.FindChildren("*", recursive: true, owned: false).OfType<RichTextDisplay>())
             child.SetHeight(child.ContentHeight);

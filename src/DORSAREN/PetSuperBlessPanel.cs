@@ -1881,10 +1881,10 @@ public partial class PetSuperBlessPanel : DataBoundPanel
     {
         var iconKey = SkillEncyclopediaSource.PetIconKey(skillName);
         if (string.IsNullOrEmpty(iconKey)) iconKey = skillName;
-        // plainName=true：赐福名可能带"超级"前缀，不解析
+        // 空 tooltipOverride：赐福名可能带"超级"前缀，不解析、不出提示
         var cell = SkillCellFactory.Make(skillName, (int)Math.Max(32f, host.Size.X),
-            level: 0, enableClickEmit: false, enableTooltip: false, locked: false,
-            plainName: true, skillIconName: iconKey);
+            skillId: 0, mustHave: false, locked: false,
+            tooltipOverride: "", iconKey: iconKey);
         cell.MouseFilter = Control.MouseFilterEnum.Ignore;
         OfficialSkillIconLoader.BindSkillCell(cell, iconKey, dimmed);
         host.AddChild(cell);
@@ -2120,7 +2120,7 @@ public partial class PetSuperBlessPanel : DataBoundPanel
         }
         var rect = new Rect2(anchor.GlobalPosition, anchor.Size);
         TooltipManager.Instance?.ShowItemTooltip(name, desc, "", "", rect,
-            subject: GameData.Instance?.GetItemNameById(itemId) ?? name);
+            iconKey: GameData.Instance?.GetItemNameById(itemId) ?? name);
     }
 
     private static void ShowSkillNameTooltip(Control anchor, string skillName)
@@ -2131,7 +2131,7 @@ public partial class PetSuperBlessPanel : DataBoundPanel
         var rect = new Rect2(anchor.GlobalPosition, anchor.Size);
         TooltipManager.Instance?.ShowItemTooltip(
             skillName, desc, "", "", rect,
-            subject: string.IsNullOrEmpty(iconKey) ? skillName : iconKey);
+            iconKey: string.IsNullOrEmpty(iconKey) ? skillName : iconKey);
     }
 
     /// <summary>

@@ -1198,6 +1198,16 @@ namespace DORSAREN.Autoload
             EmitSignal(SignalName.WalletChanged);
         }
 
+        /// <summary>魂玉发放推送：钱包已在时改写余额并刷新钱包。</summary>
+        public void ApplyHunYuGrantedPush(HunYuGrantedPushDto dto)
+        {
+            if (dto == null) return;
+            GameLog.D($"[ClientStore] ApplyHunYuGrantedPush · +{dto.Amount} → 魂玉={dto.HunYu}");
+            if (Wallet == null) return;
+            Wallet.HunYu = dto.HunYu;
+            EmitSignal(SignalName.WalletChanged);
+        }
+
         // [ADR-034] 轮回仓库应用入口
         public void ApplyReincarnationVault(ReincarnationVaultStateDto state)
         {

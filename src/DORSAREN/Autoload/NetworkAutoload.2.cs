@@ -239,10 +239,10 @@ namespace DORSAREN.Autoload
             _pushHandlers.Remove(type);
         }
 
-        public async Task<TResp> SendRequestAsync<TReq, TResp>(string type, TReq payload, int timeoutMs = 5000, CancellationToken ct = default, long? expectedConnectionGen = null)
+        public async Task<TResp> SendRequestAsync<TReq, TResp>(string type, TReq payload, int timeoutMs = 5000, CancellationToken ct = default, long? expectedConnGen = null)
             where TReq : class where TResp : class
         {
-            var outcome = await SendRequestDetailedAsync<TReq, TResp>(type, payload, timeoutMs, ct, expectedConnectionGen);
+            var outcome = await SendRequestDetailedAsync<TReq, TResp>(type, payload, timeoutMs, ct, expectedConnGen);
             return outcome.Response;
         }
 
@@ -285,11 +285,75 @@ namespace DORSAREN.Autoload
             return true;
         }
 
-        public async Task<GameMessage> SendRequestRawAsync<TReq>(string type, TReq payload, int timeoutMs = 5000, CancellationToken ct = default, long? expectedConnectionGen = null)
+        public async Task<GameMessage> SendRequestRawAsync<TReq>(string type, TReq payload, int timeoutMs = 5000, CancellationToken ct = default, long? requiredConnectionGen = null)
             where TReq : class
         {
-            var outcome = await SendRequestRawDetailedAsync(type, payload, timeoutMs, ct, expectedConnectionGen);
+            var outcome = await SendRequestRawDetailedAsync(type, payload, timeoutMs, ct, requiredConnectionGen);
             return outcome.Response;
+        }
+
+        /// <summary>
+        /// Sends one request on the given (or current) connection generation and waits for the
+        /// reply with the same Seq. Timeout, cancellation and a dropped connection return a null
+        /// response; DispatchedToNetwork tells whether the request left the outbound queue.
+        /// </summary>
+        private async Task<RpcSendResult<GameMessage>> SendRequestRawDetailedAsync<TReq>(string type, TReq payload, int timeoutMs, CancellationToken ct, long? expectedConnectionGen, Action<OutboundWireDeliveryState, long> onWireDeliveryResolved = null)
+            where TReq : class
+        {
+            var gen = expectedConnectionGen ?? ClientConnectionGen;
+            if (ct.IsCancellationRequested || !IsConnectionUsable() || gen != ClientConnectionGen)
+            {
+                OutboundCancellationHandle.InvokeDeliveryCallbackSafely(onWireDeliveryResolved, OutboundWireDeliveryState.DroppedBeforeSend, _clock.NowMs());
+                return new RpcSendResult<GameMessage>(null, false);
+            }
+
+            var seq = Interlocked.Increment(ref _seqCounter);
+            var tcs = new TaskCompletionSource<GameMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var handle = new OutboundCancellationHandle(onWireDeliveryResolved);
+            lock (_pendingGate)
+            {
+                _pendingRequests[seq] = (tcs, gen, handle);
+            }
+            var msg = new GameMessage
+            {
+                Type = type,
+                Seq = seq,
+                Ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                Payload = NetworkSerializer.SerializeToElement<TReq>(payload)
+            };
+            var deadline = timeoutMs > 0 ? _clock.NowMs() + timeoutMs : 0L;
+            var err = _client.Send(msg, gen, deadline, handle);
+            if (err != Error.Ok)
+            {
+                lock (_pendingGate)
+                {
+                    _pendingRequests.Remove(seq);
+                }
+                handle.Cancel();
+                handle.TryNotifyDroppedBeforeSend(_clock.NowMs());
+                GameLog.W($"[NetworkAutoload] 请求发送失败 · type={type} · seq={seq} · err={err} · gen={gen}");
+                return new RpcSendResult<GameMessage>(null, false);
+            }
+
+            try
+            {
+                var rsp = timeoutMs > 0
+                    ? await tcs.Task.WaitAsync(TimeSpan.FromMilliseconds(timeoutMs), ct)
+                    : await tcs.Task.WaitAsync(ct);
+                return new RpcSendResult<GameMessage>(rsp, true);
+            }
+            catch (Exception ex) when (ex is TimeoutException || ex is OperationCanceledException)
+            {
+                lock (_pendingGate)
+                {
+                    _pendingRequests.Remove(seq);
+                }
+                // A request still queued is withdrawn; one already on the wire counts as sent.
+                handle.Cancel();
+                if (ex is TimeoutException)
+                    GameLog.W($"[NetworkAutoload] 请求超时 · type={type} · seq={seq} · timeoutMs={timeoutMs}");
+                return new RpcSendResult<GameMessage>(null, handle.DeliveryState == OutboundWireDeliveryState.SentOnWire);
+            }
         }
 
         private void OnConnected()

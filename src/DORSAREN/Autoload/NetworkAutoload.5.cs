@@ -40,7 +40,7 @@ public partial class NetworkAutoload : Node
             SessionGenSnapshot now;
             try
             {
-                pullApplied = await StaticDataClient.PullAllAsync(currentSnap, clientConnectionGen: reloadGen, ct, applyPullResult: true);
+                pullApplied = await StaticDataClient.PullAllAsync(currentSnap, expectedConnGen: reloadGen, ct, requireFreshOrServerUnchanged: true);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

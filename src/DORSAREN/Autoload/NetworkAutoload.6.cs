@@ -99,9 +99,9 @@ public partial class NetworkAutoload : Node
     {
         _clock = GodotMonotonicClock.Instance;
         _heartbeat = new ClientHeartbeatWatchdog(
-            pingIntervalMs: 30_000,
-            livenessTimeoutMs: 60_000,
-            pongTimeoutMs: 10_000);
+            intervalMs: 30_000,
+            timeoutMs: 60_000,
+            transportStallTimeoutMs: 10_000);
         _reconnectWatchdog = new ClientReconnectWatchdog(new ClientReconnectOptions(1000, 5000, 120_000L, 5000L, 100, 5000, 10_000L));
         _kickedCoordinator = new GlobalKickedCoordinator();
         _authorityMoveOrder = new AuthorityMoveOrderCoordinator();
@@ -249,7 +249,7 @@ public partial class NetworkAutoload : Node
             _owner._authorityMoveOrder.ClearPendingReconnectTarget(expectedConnectionGen);
             _owner._heartbeat.OnDisconnected();
             _owner.CancelAllPendingRequests(expectedConnectionGen);
-            _owner._client.ForceAbort(code, reason, expectedConnectionGenForCancel: expectedConnectionGen);
+            _owner._client.ForceAbort(code, reason, expectedConnectionGen: expectedConnectionGen);
         }
     }
 }

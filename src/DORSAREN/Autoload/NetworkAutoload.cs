@@ -207,10 +207,11 @@ public partial class NetworkAutoload : Node
         RegisterPushHandler<HunYuGrantedPushDto>("hun_yu_granted_push", dto =>
         {
             if (dto == null) return;
-            // With a store present, the grant goes through the store's login-push buffer marked as
-            // a protected reward, so a grant that arrives during login is not applied early.
+            // With a store present, the grant goes through the store's login-push buffer as a
+            // protected reward (always replayed), so a grant that arrives during login is not
+            // applied early.
             if (ClientStore.Instance is { } store)
-                store.DispatchOrBufferLoginPush(() => ClientStore.Instance?.ApplyHunYuGrantedPush(dto), isProtectedReward: true);
+                store.DispatchOrBufferLoginPush(() => ClientStore.Instance?.ApplyHunYuGrantedPush(dto), coveredByLoginSnapshot: false);
             else
                 ClientStore.Instance?.ApplyHunYuGrantedPush(dto);
         });
@@ -563,6 +564,12 @@ public partial class NetworkAutoload : Node
     // ===== 等待连接就绪 =====
     //
     // 登录流程等待连接建立并通过验证；await 不会阻塞主线程渲染。
+
+    /// <summary>重连循环（含其重连 RPC）仍在跑，包括已取消但尚未收尾的循环。</summary>
+    private bool IsLogicalReconnectInFlight() => HasRunningReconnectTask();
+
+    /// <summary>连接可供登录：已打开、未排空、代次未撤销，且无重连在途。</summary>
+    private bool IsLoginSessionReady() => IsConnectionUsable() && !IsLogicalReconnectInFlight();
 
     public async Task<bool> WaitForLoginConnectionAsync(CancellationToken ct = default)
     {

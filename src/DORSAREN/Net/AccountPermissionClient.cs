@@ -294,7 +294,7 @@ public static class AccountPermissionClient
 			// still decides order when it runs.
 			store.DispatchOrBufferLoginPush(
 				() => ApplySnapshot(push.Permissions, pushConnGen, pushRxSeq),
-				clearTwoPhaseRxAfter: true);
+				coveredByLoginSnapshot: false);
 		}
 		else
 		{
@@ -317,7 +317,7 @@ public static class AccountPermissionClient
 		where TReq : class
 		where TResp : class
 	{
-		var resp = await net.SendRequestRawAsync(msgType, req, timeoutMs: 5000, connGen: reqConnGen);
+		var resp = await net.SendRequestRawAsync(msgType, req, timeoutMs: 5000, requiredConnectionGen: reqConnGen);
 		if (resp == null)
 		{
 			return (null, 0L);

@@ -76,7 +76,7 @@ namespace DORSAREN.Network
             // before saving, so a non-network write can move a stale URL from the fallback file
             // into the primary path.
             if (!LoadConfig(cfg, out var usedFallback) ||
-                !ClientConfigStorage.ShouldStripServerUrlOnFallbackMigration(usedFallback, writesNetworkUrl: true))
+                !ClientConfigStorage.ShouldStripServerUrlOnFallbackMigration(usedFallback, savingNonNetworkKey: true))
                 return;
             StripNetworkKeys(cfg);
         }

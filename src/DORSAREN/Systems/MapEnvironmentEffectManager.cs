@@ -595,6 +595,55 @@ public partial class MapEnvironmentEffectManager : Node2D
         if (clearEmitters) _ambientVoices.Clear();
     }
 
+    /// <summary>
+    /// Ticks emitter cooldowns, frees voices whose sound ended or whose emitter left its radius,
+    /// then gives free voices to the nearest idle emitters in range. Gain falls off linearly to
+    /// zero at the emitter radius; a radius of 0 or less is heard everywhere at full gain.
+    /// </summary>
+    private void UpdateAmbientSounds(float delta, Vector2 listenerPosition)
+    {
+        if (_ambientPaused || _audioBackendUnavailable) return;
+        float Distance(AmbientSoundEmitter emitter) =>
+            listenerPosition.DistanceTo(new Vector2(emitter.Dto.X, emitter.Dto.Y) * _coordinateScale);
+        bool InRange(AmbientSoundEmitter emitter, float distance) =>
+            emitter.Dto.Radius <= 0 || distance <= emitter.Dto.Radius * _coordinateScale;
+        float Gain(AmbientSoundEmitter emitter, float distance, float layerVolume) =>
+            layerVolume * AmbientGainBoost * (emitter.Dto.Radius <= 0 ? 1f
+                : Math.Clamp(1f - distance / (emitter.Dto.Radius * _coordinateScale), 0f, 1f));
+        foreach (var emitter in _soundEmitters)
+            if (emitter.CooldownSec > 0) emitter.CooldownSec = Math.Max(0f, emitter.CooldownSec - delta);
+        foreach (var slot in _ambientVoices)
+        {
+            if (slot.Emitter is null) continue;
+            var distance = Distance(slot.Emitter);
+            if (!IsInstanceValid(slot.Player) || !slot.Player.Playing || !InRange(slot.Emitter, distance))
+            {
+                ReleaseVoiceSlot(slot);
+                continue;
+            }
+            slot.Player.VolumeDb = Mathf.LinearToDb(Math.Max(Gain(slot.Emitter, distance, slot.LayerVolume), 0.0001f));
+        }
+        var candidates = _soundEmitters
+            .Where(emitter => emitter.ActiveVoiceIndex < 0 && emitter.CooldownSec <= 0)
+            .Select(emitter => (Emitter: emitter, Distance: Distance(emitter)))
+            .Where(entry => InRange(entry.Emitter, entry.Distance))
+            .OrderBy(entry => entry.Distance)
+            .ToList();
+        foreach (var (emitter, distance) in candidates)
+        {
+            var index = FindOrAllocateAmbientVoiceSlot();
+            if (index < 0) break;
+            if (!TryDecodeAmbientStream(emitter, out var stream, out var layerVolume) || stream is null) continue;
+            var slot = _ambientVoices[index];
+            slot.Emitter = emitter;
+            slot.LayerVolume = layerVolume;
+            emitter.ActiveVoiceIndex = index;
+            slot.Player.Stream = stream;
+            slot.Player.VolumeDb = Mathf.LinearToDb(Math.Max(Gain(emitter, distance, layerVolume), 0.0001f));
+            slot.Player.Play();
+        }
+    }
+
     private bool TryDecodeAmbientStream(AmbientSoundEmitter emitter, out AudioStream? stream, out float layerVolume)
     {
         stream = null;

@@ -13,7 +13,7 @@ public class ContentMovieScriptPayloadDto
     public bool CanSkip { get; set; }
     public bool WaitDialogClose { get; set; }
     public string? HeroName { get; set; }
-    public double BattleHandoffAtMs { get; set; }
+    public int BattleHandoffAtMs { get; set; }
     public List<MovieScriptPartyMemberSnapshotDto>? Party { get; set; }
     public List<MovieScriptMagicAssetDto>? MagicAssets { get; set; }
     public List<ContentMovieScriptAliasDto>? Aliases { get; set; }

@@ -6,7 +6,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Content;
 public class ContentPresentBatchDto
 {
     public string RunId { get; set; } = "";
-    public long RunEpoch { get; set; }
+    public string? RunEpoch { get; set; }
     public string BatchId { get; set; } = "";
     public string? FlowId { get; set; }
     public string? BattleId { get; set; }

@@ -5,6 +5,6 @@ public class ContentRunAbortResponseDto
     public bool Ok { get; set; }
     public string? Error { get; set; }
     public int AbortedCount { get; set; }
-    public Dictionary<string, long>? AbortedRunEpochs { get; set; }
+    public Dictionary<string, string>? AbortedRunEpochs { get; set; }
     public List<string>? AbortedRunIds { get; set; }
 }

@@ -4,7 +4,7 @@ public class WorldActorAppearanceDto
 {
     public double Opacity { get; set; }
     public bool? Transparent { get; set; }
-    public string? WalkAnime { get; set; }
-    public string? StepAnime { get; set; }
+    public bool? WalkAnime { get; set; }
+    public bool? StepAnime { get; set; }
     public bool ResetPattern { get; set; }
 }

@@ -303,7 +303,7 @@ public static class LoginNetworkBridge
         try
         {
             pullOk = await Net.StaticDataClient
-                .PullAllAsync(loginSnap, loginConnGen, ct, isAfterLogin: false);
+                .PullAllAsync(loginSnap, loginConnGen, ct, requireFreshOrServerUnchanged: false);
         }
         catch (OperationCanceledException)
         {
@@ -466,7 +466,7 @@ public static class LoginNetworkBridge
                     && !StaticDataClient.HasActiveSessionToken())
                     StaticDataClient.ClearPublishedCatalogConsumers();
                 if (loginCatalogPullStarted)
-                    net.EndLoginInitialCatalogPull(loginConnGen, loginSnap, committedSuccess: false);
+                    net.EndLoginInitialCatalogPull(loginConnGen, loginSnap, allowDrainPending: false);
                 // This flag is still true unless the server answered with an error or with
                 // Success=false. A timeout, a disconnect, an unparsable payload or any later
                 // failure therefore closes the socket as well.
@@ -474,7 +474,7 @@ public static class LoginNetworkBridge
                     net.CloseSocketOnLoginRollback(loginConnGen, loginSnap, "login_rollback");
             }
             else if (loginCatalogPullStarted)
-                net.EndLoginInitialCatalogPull(loginConnGen, loginSnap, committedSuccess: true);
+                net.EndLoginInitialCatalogPull(loginConnGen, loginSnap, allowDrainPending: true);
         }
     }
 }

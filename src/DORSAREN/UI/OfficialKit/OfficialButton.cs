@@ -6,6 +6,17 @@ namespace DORSAREN.UI.OfficialKit;
 [GlobalClass]
 public partial class OfficialButton : Control, IOfficialInteractiveControl
 {
+    /// <summary>StretchFlag 取值：0 整图，非 0 九宫格。</summary>
+    public static class StretchMode { public const int NoStretch = 0; }
+    public static class Stretch { public const int NineSlice = 3; }
+    public static class StretchFlagEnum { public const int NoBorder = 0; public const int AcrossQuad = 3; }
+
+    /// <summary>CheckMode 取值：0 普通按钮，1 点击切换选中，2 点击只选中（同 SelectionGroup 互斥）。</summary>
+    public static class OfficialCheckMode { public const int CheckButton = 1; public const int RadioButton = 2; }
+    public static class CheckModeEnum { public const int DockButton = 2; }
+    public static class ToggleMode { public const int ButtonPressed = 2; }
+    public static class CheckStateEnum { public const int None = 0; }
+
     public bool BlocksRightClickClose => true;
 
     [Export]

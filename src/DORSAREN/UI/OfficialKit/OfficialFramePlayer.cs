@@ -7,6 +7,8 @@ namespace DORSAREN.UI.OfficialKit
     [GlobalClass]
     public partial class OfficialFramePlayer : Control
     {
+        public const string ScenePath = "res://client/scripts/ui/official_kit/OfficialFramePlayer.tscn";
+
         [Signal] public delegate void AnimationFinishedEventHandler();
 
         private string _animSpec = "res://client/assets/官服原始/befcfe18b9ee03dc5fe911bf4f64a9c8b0b30e60ec2be66b73eb5f43a52566cf.tp@官服原始_client0_UI_a9e1a95aa73e84e9df03b463ba81a2cb78d8f59fc80a9dd722d65e244fc99e33:0x000002F6:182716";
@@ -272,13 +274,19 @@ namespace DORSAREN.UI.OfficialKit
         }
 
         /// <summary>
-        /// Stop keeps the current frame and index. By default the last shown frame stays on screen.
+        /// Stop keeps the current frame and index unless resetToFirstFrame rewinds to frame 0. By
+        /// default the shown frame stays on screen.
         /// </summary>
-        public void Stop(bool hideVisual = false)
+        public void Stop(bool hideVisual = false, bool resetToFirstFrame = false)
         {
             _isPlaying = false;
             _frameTimer = 0f;
             SetProcess(false);
+            if (resetToFirstFrame)
+            {
+                _frameIndex = 0;
+                if (_frames.Count > 0) PresentCurrentFrame();
+            }
             if (hideVisual)
             {
                 if (_visualSlice != null) _visualSlice.Visible = false;

@@ -6,6 +6,11 @@ namespace DORSAREN.UI.OfficialKit;
 [GlobalClass]
 public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
 {
+    /// <summary>StretchFlag 取值：0 整图，非 0 按 PatchMargins 九宫格。</summary>
+    public static class StretchMode { public const int H = 3; public const int Tile = 3; public const int CenterRepeat = 3; }
+    public static class Stretch { public const int Normal = 0; public const int Tile = 3; }
+    public static class StretchFlagEnum { public const int TileFill = 3; }
+
     private string[] _framePaths = System.Array.Empty<string>();
     [Export] public string[] FramePaths
     {

@@ -67,9 +67,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "GroupButtonHero",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "GroupButtonHero",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -86,9 +86,9 @@ public static class OfficialProjectSpecs
                                 "project-sub-ref_6e3b2477ef7a1964", "0,0,550,350", "")
                         }),
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -99,46 +99,46 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["银两"] = new(
-                        Path: "EditResource0", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditResource0", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["仙玉"] = new(
-                        Path: "EditResource1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditResource1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["魂玉"] = new(
-                        Path: "EditResource2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditResource2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["召唤兽气血"] = new(
-                        Path: "EditHP", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditHP", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["召唤兽魔法"] = new(
-                        Path: "EditMP", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "EditMP", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["骑乘"] = new(
-                        Path: "ButtonRide", AutomationProgram: 0, AutomationIndex: 2, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonRide", GroupIndex: 0, PageIndex: 2, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["坐骑属性"] = new(
-                        Path: "ButtonAttrb", AutomationProgram: 0, AutomationIndex: 2, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAttrb", GroupIndex: 0, PageIndex: 2, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["出售本页"] = new(
-                        Path: "ButtonSellPage", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonSellPage", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["整理背包"] = new(
-                        Path: "ButtonOrganizePage", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonOrganizePage", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["查看装备方案"] = new(
-                        Path: "ButtonSuitAll", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonSuitAll", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["背包页横排"] = new(
-                        Path: "GroupButtonPagesBottom", AutomationProgram: 1, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "GroupButtonPagesBottom", GroupIndex: 1, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -170,9 +170,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -183,132 +183,132 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["名称"] = new(
-                        Path: "RichLabelsName", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelsName", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["称谓"] = new(
-                        Path: "RichLabelsTitle", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelsTitle", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["门派"] = new(
-                        Path: "RichLabelnSchool", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnSchool", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["等级"] = new(
-                        Path: "RichLabelnLevel", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnLevel", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["人气"] = new(
-                        Path: "RichLabelnPride", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnPride", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["帮贡"] = new(
-                        Path: "RichLabelnOrgOffer", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnOrgOffer", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["气血"] = new(
-                        Path: "RichLabelnHP", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnHP", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["魔法"] = new(
-                        Path: "RichLabelnMP", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnMP", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["怒气"] = new(
-                        Path: "RichLabelnSP", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnSP", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["活力"] = new(
-                        Path: "RichLabelnLP", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnLP", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["体力"] = new(
-                        Path: "RichLabelnFP", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnFP", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["命中"] = new(
-                        Path: "RichLabelnAttack", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnAttack", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["伤害"] = new(
-                        Path: "RichLabelnDamage", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnDamage", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["防御"] = new(
-                        Path: "RichLabelnDefine", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnDefine", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["速度"] = new(
-                        Path: "RichLabelnDex", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnDex", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["法伤"] = new(
-                        Path: "RichLabelnMagicDmg", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnMagicDmg", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["法防"] = new(
-                        Path: "RichLabelnMagicDef", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnMagicDef", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["体质"] = new(
-                        Path: "RichLabelnConstitution", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnConstitution", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["魔力"] = new(
-                        Path: "RichLabelnMagic", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnMagic", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["力量"] = new(
-                        Path: "RichLabelnStrong", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnStrong", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["耐力"] = new(
-                        Path: "RichLabelnResistance", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnResistance", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["敏捷"] = new(
-                        Path: "RichLabelnSpeed", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnSpeed", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["潜力"] = new(
-                        Path: "RichLabelnPoint", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelnPoint", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["经验"] = new(
-                        Path: "RichLabelExp", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "RichLabelExp", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["确认加点"] = new(
-                        Path: "ButtonconfirmChgBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonconfirmChgBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["升级"] = new(
-                        Path: "ButtonupgradeBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonupgradeBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["更多属性"] = new(
-                        Path: "ButtonmorePropBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonmorePropBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["称谓"] = new(
-                        Path: "ButtontitleBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtontitleBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加体质"] = new(
-                        Path: "ButtonincBtn0", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonincBtn0", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少体质"] = new(
-                        Path: "ButtondecBtn0", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtondecBtn0", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加魔力"] = new(
-                        Path: "ButtonincBtn1", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonincBtn1", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少魔力"] = new(
-                        Path: "ButtondecBtn1", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtondecBtn1", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加力量"] = new(
-                        Path: "ButtonincBtn2", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonincBtn2", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少力量"] = new(
-                        Path: "ButtondecBtn2", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtondecBtn2", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加耐力"] = new(
-                        Path: "ButtonincBtn3", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonincBtn3", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少耐力"] = new(
-                        Path: "ButtondecBtn3", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtondecBtn3", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加敏捷"] = new(
-                        Path: "ButtonincBtn4", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonincBtn4", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少敏捷"] = new(
-                        Path: "ButtondecBtn4", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtondecBtn4", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["改名"] = new(
-                        Path: "ButtonRename", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonRename", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["经验"] = new(
-                        Path: "ProgressProgress", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ProgressProgress", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -320,17 +320,17 @@ public static class OfficialProjectSpecs
                 new OfficialKitTargetSpec[]
                 {
                     new(
-                        Path: "ButtonpreviewBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonpreviewBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     new(
-                        Path: "RichLabelnOrgHideOffer", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "RichLabelnOrgHideOffer", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new OfficialKitTargetSpec[]
                 {
                     new(
-                        Path: "ButtonRecomChgBtn", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonRecomChgBtn", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 System.Array.Empty<OfficialKitCategorySpec>(),
                 System.Array.Empty<OfficialKitWornPartSpec>()),
@@ -342,9 +342,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "GroupButtonSubSetting",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 1,
+                        SelectorControl: "GroupButtonSubSetting",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 1,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -377,14 +377,14 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["上报日志"] = new(
-                        Path: "ButtonReportLog", AutomationProgram: 0, AutomationIndex: 6, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonReportLog", GroupIndex: 0, PageIndex: 6, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["自动方案"] = new(
-                        Path: "ButtonAutoPlan", AutomationProgram: 0, AutomationIndex: 4, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAutoPlan", GroupIndex: 0, PageIndex: 4, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["保存设置"] = new(
-                        Path: "ButtonSaveConfig", AutomationProgram: -1, AutomationIndex: -1, Submit: true,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonSaveConfig", GroupIndex: -1, PageIndex: -1, ForceRoot: true,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -392,66 +392,66 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["天气动画"] = new(
-                        Path: "SelectButtonShowWeather", AutomationProgram: 0, AutomationIndex: 2, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonShowWeather", GroupIndex: 0, PageIndex: 2, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["后台播放"] = new(
-                        Path: "SelectButtonBackgroundPlay", AutomationProgram: 0, AutomationIndex: 3, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonBackgroundPlay", GroupIndex: 0, PageIndex: 3, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["自动战斗"] = new(
-                        Path: "SelectButtonAutoBattle", AutomationProgram: 0, AutomationIndex: 4, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonAutoBattle", GroupIndex: 0, PageIndex: 4, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["魔法条"] = new(
-                        Path: "SelectButtonMpBar", AutomationProgram: 0, AutomationIndex: 4, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonMpBar", GroupIndex: 0, PageIndex: 4, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["怒气条"] = new(
-                        Path: "SelectButtonRageBar", AutomationProgram: 0, AutomationIndex: 4, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonRageBar", GroupIndex: 0, PageIndex: 4, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["行动条"] = new(
-                        Path: "SelectButtonSpBar", AutomationProgram: 0, AutomationIndex: 4, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonSpBar", GroupIndex: 0, PageIndex: 4, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["飞行符"] = new(
-                        Path: "SelectButtonFly", AutomationProgram: 0, AutomationIndex: 6, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonFly", GroupIndex: 0, PageIndex: 6, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["城市合成旗"] = new(
-                        Path: "SelectButtonCityFlag", AutomationProgram: 0, AutomationIndex: 6, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonCityFlag", GroupIndex: 0, PageIndex: 6, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["超级合成旗"] = new(
-                        Path: "SelectButtonSuperFlag", AutomationProgram: 0, AutomationIndex: 6, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "SelectButtonSuperFlag", GroupIndex: 0, PageIndex: 6, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["分辨率"] = new(
-                        Path: "DropDownListCompResolution", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompResolution", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["镜头缩放"] = new(
-                        Path: "DropDownListCompCameraZoom", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompCameraZoom", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["界面缩放"] = new(
-                        Path: "DropDownListCompUiScale", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompUiScale", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["站位缩放"] = new(
-                        Path: "DropDownListCompFormationScale", AutomationProgram: 0, AutomationIndex: 1,
-                        Submit: false, ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompFormationScale", GroupIndex: 0, PageIndex: 1,
+                        ForceRoot: false, MinVal: 0d, MaxVal: 100d),
                     ["字体"] = new(
-                        Path: "DropDownListCompFont", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompFont", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["锦衣显示"] = new(
-                        Path: "DropDownListCompGarments", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "DropDownListCompGarments", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["祥瑞显示"] = new(
-                        Path: "DropDownListCompMounts", AutomationProgram: 0, AutomationIndex: 1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "DropDownListCompMounts", GroupIndex: 0, PageIndex: 1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["音乐音量"] = new(
-                        Path: "CScrollMusicVolume", AutomationProgram: 0, AutomationIndex: 3, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "CScrollMusicVolume", GroupIndex: 0, PageIndex: 3, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["音效音量"] = new(
-                        Path: "CScrollSoundVolume", AutomationProgram: 0, AutomationIndex: 3, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "CScrollSoundVolume", GroupIndex: 0, PageIndex: 3, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyLists,
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
@@ -467,9 +467,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "GroupButtonType",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "GroupButtonType",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -494,11 +494,11 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["追踪任务"] = new(
-                        Path: "SelectButtonTrack", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "SelectButtonTrack", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["追踪面板"] = new(
-                        Path: "SelectButtonCheck", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "SelectButtonCheck", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -506,40 +506,40 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["任务列表"] = new(
-                        Container: new(
-                            "ScrollPanelTaskList", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelTaskList", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName")
                         },
-                        SelectorPath: "ImageSelected",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true),
+                        SelectedPart: "ImageSelected",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true),
                     ["任务详情"] = new(
-                        Container: new(
-                            "ScrollPanelTaskInfo", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelTaskInfo", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName"),
                             new("正文", "RichLabelContent")
                         },
-                        SelectorPath: "",
-                        HoverPath: "",
-                        MarkdownPath: "RichLabelContent",
-                        UnderlinePath: "ImageButtomLine",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true)
+                        SelectedPart: "",
+                        HoverPart: "",
+                        AutoHeightPart: "RichLabelContent",
+                        BottomPart: "ImageButtomLine",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -555,17 +555,17 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["阵法"] = new(
-                        Path: "RichLabelLineTxt", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "RichLabelLineTxt", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["阵法"] = new(
-                        Path: "ButtonLine", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonLine", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["成员管理"] = new(
-                        Path: "ButtonRecruit", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonRecruit", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -573,8 +573,8 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["队友跟随"] = new(
-                        Path: "SelectButtonFollowers", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "SelectButtonFollowers", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -582,24 +582,24 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["队员"] = new(
-                        Container: new(
-                            "ScrollPanelMembers", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelMembers", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("姓名", "RichLabelName0"),
                             new("门派", "RichLabelSchool0"),
                             new("序号", "RichLabelID0")
                         },
-                        SelectorPath: "ImageContentBg6",
-                        HoverPath: "",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 5,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: false)
+                        SelectedPart: "ImageContentBg6",
+                        HoverPart: "",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 5,
+                        GapY: 0f,
+                        StretchHighlight: false)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -615,117 +615,117 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["气血"] = new(
-                        Path: "EditHP", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditHP", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["魔法"] = new(
-                        Path: "EditMP", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditMP", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["伤害"] = new(
-                        Path: "EditAttack", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAttack", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["防御"] = new(
-                        Path: "EditDef", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditDef", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["速度"] = new(
-                        Path: "EditSpeed", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditSpeed", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["灵力"] = new(
-                        Path: "EditMagDmg", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditMagDmg", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["法防"] = new(
-                        Path: "EditMagDef", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditMagDef", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["体质"] = new(
-                        Path: "EditCor", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditCor", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["法力"] = new(
-                        Path: "EditMag", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditMag", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["力量"] = new(
-                        Path: "EditStr", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditStr", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["耐力"] = new(
-                        Path: "EditRes", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditRes", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["敏捷"] = new(
-                        Path: "EditCelerity", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditCelerity", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["潜能"] = new(
-                        Path: "EditPoint", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditPoint", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["名称"] = new(
-                        Path: "EditName", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditName", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["忠诚"] = new(
-                        Path: "EditLoyal", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditLoyal", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["参战等级"] = new(
-                        Path: "RichLabelJoinLv", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelJoinLv", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["携带数量"] = new(
-                        Path: "RichLabelTakeN", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelTakeN", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["经验"] = new(
-                        Path: "RichLabelProgressText", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "RichLabelProgressText", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["改名"] = new(
-                        Path: "ButtonRename", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonRename", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["参战"] = new(
-                        Path: "ButtonJoinWar", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonJoinWar", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["确认加点"] = new(
-                        Path: "ButtonChange", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonChange", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["驯养"] = new(
-                        Path: "ButtonTrain", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonTrain", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["放生"] = new(
-                        Path: "ButtonFree", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonFree", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["查看资质"] = new(
-                        Path: "ButtonCheckTalent", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonCheckTalent", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加体质"] = new(
-                        Path: "ButtonAdd0", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAdd0", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少体质"] = new(
-                        Path: "ButtonSub0", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonSub0", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加法力"] = new(
-                        Path: "ButtonAdd1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAdd1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少法力"] = new(
-                        Path: "ButtonSub1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonSub1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加力量"] = new(
-                        Path: "ButtonAdd2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAdd2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少力量"] = new(
-                        Path: "ButtonSub2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonSub2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加耐力"] = new(
-                        Path: "ButtonAdd3", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAdd3", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少耐力"] = new(
-                        Path: "ButtonSub3", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonSub3", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["增加敏捷"] = new(
-                        Path: "ButtonAdd4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonAdd4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["减少敏捷"] = new(
-                        Path: "ButtonSub4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonSub4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["经验"] = new(
-                        Path: "ProgressProgressBar", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ProgressProgressBar", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -735,22 +735,22 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["召唤兽"] = new(
-                        Container: new(
-                            "ScrollPanelSummons", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelSummons", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName")
                         },
-                        SelectorPath: "ImageSelected",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true)
+                        SelectedPart: "ImageSelected",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -765,9 +765,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -779,22 +779,22 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["整理本页"] = new(
-                        Path: "ButtonOrganizePage", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonOrganizePage", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["整理全部"] = new(
-                        Path: "ButtonOrganizeAll", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonOrganizeAll", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["仓库页"] = new(
-                        Path: "GroupButtonStoragePages", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "GroupButtonStoragePages", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["背包页"] = new(
-                        Path: "GroupButtonBagPages", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "GroupButtonBagPages", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -814,9 +814,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -828,19 +828,19 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["存入"] = new(
-                        Path: "ButtonLeft", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonLeft", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["取出"] = new(
-                        Path: "ButtonRight", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonRight", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["仓库页"] = new(
-                        Path: "GroupButtonStoragePages", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "GroupButtonStoragePages", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -849,41 +849,41 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["仓库名单"] = new(
-                        Container: new(
-                            "ScrollPanelStore", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelStore", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName"),
                             new("等级", "RichLabelLevel")
                         },
-                        SelectorPath: "ImageSelected",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true),
+                        SelectedPart: "ImageSelected",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true),
                     ["携带名单"] = new(
-                        Container: new(
-                            "ScrollPanelBag", AutomationProgram: 0, AutomationIndex: 0, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelBag", GroupIndex: 0, PageIndex: 0, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName"),
                             new("等级", "RichLabelLevel")
                         },
-                        SelectorPath: "ImageSelected",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true)
+                        SelectedPart: "ImageSelected",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -914,8 +914,8 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["交换成员"] = new(
-                        Path: "ButtonSwapMember", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonSwapMember", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -927,43 +927,43 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["当前队伍"] = new(
-                        Container: new(
-                            "ScrollPanelActive", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelActive", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("姓名", "RichLabelName0"),
                             new("门派", "RichLabelSchool0"),
                             new("序号", "RichLabelID0")
                         },
-                        SelectorPath: "ImageContentBg6",
-                        HoverPath: "",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 5,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: false),
+                        SelectedPart: "ImageContentBg6",
+                        HoverPart: "",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 5,
+                        GapY: 0f,
+                        StretchHighlight: false),
                     ["候选成员"] = new(
-                        Container: new(
-                            "ScrollPanelCandidates", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelCandidates", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("姓名", "RichLabelName0"),
                             new("门派", "RichLabelSchool0"),
                             new("序号", "RichLabelID0")
                         },
-                        SelectorPath: "ImageContentBg6",
-                        HoverPath: "",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 5,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: false)
+                        SelectedPart: "ImageContentBg6",
+                        HoverPart: "",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 5,
+                        GapY: 0f,
+                        StretchHighlight: false)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -993,32 +993,32 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["攻击资质"] = new(
-                        Path: "EditAmount", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["防御资质"] = new(
-                        Path: "EditAmount1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["体力资质"] = new(
-                        Path: "EditAmount2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["法力资质"] = new(
-                        Path: "EditAmount3", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount3", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["速度资质"] = new(
-                        Path: "EditAmount4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["躲闪资质"] = new(
-                        Path: "EditAmount5", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount5", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["寿命"] = new(
-                        Path: "EditAmount6", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount6", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["成长"] = new(
-                        Path: "EditAmount7", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "EditAmount7", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["五行"] = new(
-                        Path: "EditAmount8", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "EditAmount8", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets, EmptyTargets, EmptyTargets, EmptyTargets,
                 EmptyTargets, EmptyTargets, EmptyTargets, EmptyTargets,
@@ -1044,48 +1044,48 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["类型"] = new(
-                        Path: "DropDownListCompOutType", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "DropDownListCompOutType", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["输出"] = new(
-                        Container: new(
-                            "ScrollPanelOutType", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelOutType", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelInfo"),
                             new("数值", "RichLabelNum")
                         },
-                        SelectorPath: "",
-                        HoverPath: "",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true),
+                        SelectedPart: "",
+                        HoverPart: "",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true),
                     ["抗性"] = new(
-                        Container: new(
-                            "ScrollPanelReType", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelReType", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelInfo"),
                             new("数值", "RichLabelNum")
                         },
-                        SelectorPath: "",
-                        HoverPath: "",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true)
+                        SelectedPart: "",
+                        HoverPart: "",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -1122,44 +1122,44 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["当前阵法"] = new(
-                        Path: "RichLabelDesc", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelDesc", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["号位0"] = new(
-                        Path: "RichLabelNum0", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelNum0", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["号位1"] = new(
-                        Path: "RichLabelNum1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelNum1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["号位2"] = new(
-                        Path: "RichLabelNum2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelNum2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["号位3"] = new(
-                        Path: "RichLabelNum3", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "RichLabelNum3", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["号位4"] = new(
-                        Path: "RichLabelNum4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "RichLabelNum4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["确认"] = new(
-                        Path: "ButtonOK", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonOK", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["位置0"] = new(
-                        Path: "ButtonPerson0", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonPerson0", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["位置1"] = new(
-                        Path: "ButtonPerson1", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonPerson1", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["位置2"] = new(
-                        Path: "ButtonPerson2", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonPerson2", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["位置3"] = new(
-                        Path: "ButtonPerson3", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "ButtonPerson3", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d),
                     ["位置4"] = new(
-                        Path: "ButtonPerson4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                        ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "ButtonPerson4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                        MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,
@@ -1171,22 +1171,22 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["阵法"] = new(
-                        Container: new(
-                            "ScrollPanelFormation", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelFormation", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelName")
                         },
-                        SelectorPath: "ImageSelected",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: System.Array.Empty<string>(),
-                        HoverSelectorVisible: 1,
-                        HoverThreshold: 0f,
-                        SelectOnFocus: true)
+                        SelectedPart: "ImageSelected",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: System.Array.Empty<string>(),
+                        Columns: 1,
+                        GapY: 0f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -1201,9 +1201,9 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: System.Array.Empty<string>(),
-                        DefaultIndex: 0,
+                        SelectorControl: "",
+                        ButtonControls: System.Array.Empty<string>(),
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -1216,71 +1216,71 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitListSpec>(StringComparer.Ordinal)
                 {
                     ["特色法术4"] = new(
-                        Container: new(
-                            "ScrollPanelSkillList4", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelSkillList4", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelSkillName"),
                             new("说明", "RichLabelSkillDesc")
                         },
-                        SelectorPath: "",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: new string[]
+                        SelectedPart: "",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: new string[]
                         {
                             "ImageSelected",
                             "ImageFlag"
                         },
-                        HoverSelectorVisible: 2,
-                        HoverThreshold: 1f,
-                        SelectOnFocus: true),
+                        Columns: 2,
+                        GapY: 1f,
+                        StretchHighlight: true),
                     ["特色法术6"] = new(
-                        Container: new(
-                            "ScrollPanelSkillList6", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelSkillList6", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelSkillName"),
                             new("说明", "RichLabelSkillDesc")
                         },
-                        SelectorPath: "",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: new string[]
+                        SelectedPart: "",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: new string[]
                         {
                             "ImageSelected",
                             "ImageFlag"
                         },
-                        HoverSelectorVisible: 3,
-                        HoverThreshold: 1f,
-                        SelectOnFocus: true),
+                        Columns: 3,
+                        GapY: 1f,
+                        StretchHighlight: true),
                     ["特色法术9"] = new(
-                        Container: new(
-                            "ScrollPanelSkillList9", AutomationProgram: -1, AutomationIndex: -1, Submit: false,
-                            ReadMin: 0d, ReadMax: 100d),
-                        ItemTemplate: "PanelITEM",
+                        Target: new(
+                            "ScrollPanelSkillList9", GroupIndex: -1, PageIndex: -1, ForceRoot: false,
+                            MinVal: 0d, MaxVal: 100d),
+                        TemplateName: "PanelITEM",
                         Fields: new OfficialKitFieldPairSpec[]
                         {
                             new("名称", "RichLabelSkillName"),
                             new("说明", "RichLabelSkillDesc")
                         },
-                        SelectorPath: "",
-                        HoverPath: "ImageHover",
-                        MarkdownPath: "",
-                        UnderlinePath: "",
-                        HoverSelectorPaths: new string[]
+                        SelectedPart: "",
+                        HoverPart: "ImageHover",
+                        AutoHeightPart: "",
+                        BottomPart: "",
+                        HiddenParts: new string[]
                         {
                             "ImageSelected",
                             "ImageFlag"
                         },
-                        HoverSelectorVisible: 3,
-                        HoverThreshold: 1f,
-                        SelectOnFocus: true)
+                        Columns: 3,
+                        GapY: 1f,
+                        StretchHighlight: true)
                 },
                 System.Array.Empty<OfficialKitDisabledTabSpec>(),
                 System.Array.Empty<OfficialKitTargetSpec>(),
@@ -1407,15 +1407,15 @@ public static class OfficialProjectSpecs
                 new OfficialKitPageGroupSpec[]
                 {
                     new(
-                        SelectButtonName: "",
-                        FallbackButtonPaths: new string[]
+                        SelectorControl: "",
+                        ButtonControls: new string[]
                         {
                             "PanelLayout.PanelMain.PanelNavigation.SelectButtonNav0",
                             "PanelLayout.PanelMain.PanelNavigation.SelectButtonNav1",
                             "PanelLayout.PanelMain.PanelNavigation.SelectButtonNav2",
                             "PanelLayout.PanelMain.PanelNavigation.SelectButtonNav3"
                         },
-                        DefaultIndex: 0,
+                        InitialIndex: 0,
                         Pages: new OfficialKitPageSlotSpec[]
                         {
                             new(
@@ -1441,20 +1441,20 @@ public static class OfficialProjectSpecs
                 new Dictionary<string, OfficialKitTargetSpec>(StringComparer.Ordinal)
                 {
                     ["search"] = new(
-                        Path: "PanelLayout.PanelHeader.EditSearch", AutomationProgram: -1, AutomationIndex: -1,
-                        Submit: true, ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "PanelLayout.PanelHeader.EditSearch", GroupIndex: -1, PageIndex: -1,
+                        ForceRoot: true, MinVal: 0d, MaxVal: 100d),
                     ["page0"] = new(
-                        Path: "PanelBody.PanelCatalogue.PanelPager.EditPage", AutomationProgram: 0,
-                        AutomationIndex: 0, Submit: false, ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "PanelBody.PanelCatalogue.PanelPager.EditPage", GroupIndex: 0,
+                        PageIndex: 0, ForceRoot: false, MinVal: 0d, MaxVal: 100d),
                     ["page1"] = new(
-                        Path: "PanelBody.PanelCatalogue.PanelPager.EditPage", AutomationProgram: 0,
-                        AutomationIndex: 1, Submit: false, ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "PanelBody.PanelCatalogue.PanelPager.EditPage", GroupIndex: 0,
+                        PageIndex: 1, ForceRoot: false, MinVal: 0d, MaxVal: 100d),
                     ["page2"] = new(
-                        Path: "PanelBody.PanelCatalogue.PanelPager.EditPage", AutomationProgram: 0,
-                        AutomationIndex: 2, Submit: false, ReadMin: 0d, ReadMax: 100d),
+                        ControlName: "PanelBody.PanelCatalogue.PanelPager.EditPage", GroupIndex: 0,
+                        PageIndex: 2, ForceRoot: false, MinVal: 0d, MaxVal: 100d),
                     ["page3"] = new(
-                        Path: "PanelBody.PanelCatalogue.PanelPager.EditPage", AutomationProgram: 0,
-                        AutomationIndex: 3, Submit: false, ReadMin: 0d, ReadMax: 100d)
+                        ControlName: "PanelBody.PanelCatalogue.PanelPager.EditPage", GroupIndex: 0,
+                        PageIndex: 3, ForceRoot: false, MinVal: 0d, MaxVal: 100d)
                 },
                 EmptyTargets,
                 EmptyTargets,

@@ -6,6 +6,17 @@ namespace DORSAREN.UI.OfficialKit;
 [GlobalClass]
 public partial class OfficialRichText : Control, IOfficialInteractiveControl
 {
+    public const string ScenePath = OfficialSkinPresets.RichTextScenePath;
+
+    /// <summary>AlignMode 取值：0 左，1 居中，2 右。</summary>
+    public static class HorizontalAlign { public const int Center = 1; }
+    public static class RichAlign { public const int Left = 0; }
+
+    /// <summary>VerticalBoundAlign 取值：3 在 BoundHeight 内垂直居中。</summary>
+    public static class VerticalAlign { public const int Center = 3; public const int Middle = 3; }
+    public static class BoundAlign { public const int Centered = 3; }
+    public static class VerticalBoundAlignType { public const int Center = 3; }
+
     /// <summary>可交互时阻止右键关闭。</summary>
     public bool BlocksRightClickClose => Interactive;
 

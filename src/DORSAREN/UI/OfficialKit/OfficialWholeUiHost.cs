@@ -308,7 +308,7 @@ public sealed class OfficialWholeUiHost : IDisposable
         input.SetText(value ?? string.Empty);
     }
 
-    public OfficialButton? BindButton(string nameOrPath, System.Action? onActivated, string? captionOverride = null)
+    public OfficialButton? BindButton(string nameOrPath, System.Action? onActivated = null, string? captionOverride = null)
     {
         var button = Field<OfficialButton>(nameOrPath);
         if (button is null)

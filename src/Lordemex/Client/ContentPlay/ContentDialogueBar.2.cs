@@ -111,7 +111,7 @@ public partial class ContentDialogueBar : Node
                 {
                     // The portrait node is created lazily once and reused; later lines only swap
                     // its texture and size.
-                    _portrait = ClassicImage.Of(portrait, center: false);
+                    _portrait = ClassicImage.Of(portrait, keepAspect: false);
                     _portrait.Name = "ContentMessagePortrait";
                     _portraitHost.AddChild(_portrait);
                 }
@@ -404,7 +404,7 @@ public partial class ContentDialogueBar : Node
         {
             if (_portrait == null)
             {
-                _portrait = ClassicImage.Of(portraitTex, center: false);
+                _portrait = ClassicImage.Of(portraitTex, keepAspect: false);
                 _portrait.Name = "ContentMessagePortrait";
                 _portraitHost.AddChild(_portrait);
             }
@@ -501,11 +501,11 @@ public partial class ContentDialogueBar : Node
         bool isTransparent = _style == "transparent";
         if (isMovie)
         {
-            LayoutMovieOrTransparent(movieStyle: true);
+            LayoutMovieOrTransparent(movie: true);
         }
         else if (isTransparent)
         {
-            LayoutMovieOrTransparent(movieStyle: false);
+            LayoutMovieOrTransparent(movie: false);
         }
         else
         {

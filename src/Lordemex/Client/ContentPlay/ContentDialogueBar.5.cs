@@ -49,7 +49,7 @@ public partial class ContentDialogueBar : Node
                 }
                 // Party members get a fixed -90 offset. NPCs below use their own head-top offset
                 // instead.
-                bm.Show(member, banter.Text, -90f, cacheOffset: false, playSound: false);
+                bm.Show(member, banter.Text, -90f);
                 return true;
             }
         }
@@ -76,11 +76,11 @@ public partial class ContentDialogueBar : Node
                 {
                     var toLeader = leader.GlobalPosition - entity.Node.GlobalPosition;
                     if (toLeader.LengthSquared() > 4f)
-                        entity.SetDirection(CharacterEntity.VectorToDir(toLeader), preserveRandomIdleNext: false);
+                        entity.SetDirection(CharacterEntity.VectorToDir(toLeader));
                 }
                 // The offset is taken after turning, so the bubble uses the NPC's current pose.
                 float offsetY = entity.GetStableBubbleHeadTopOffsetY();
-                bm.Show(entity.Node, banter.Text, offsetY, cacheOffset: false, playSound: false);
+                bm.Show(entity.Node, banter.Text, offsetY);
                 return true;
             }
         }

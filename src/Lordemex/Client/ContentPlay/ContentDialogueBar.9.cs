@@ -160,7 +160,7 @@ public partial class ContentDialogueBar : Node
                 txt.SetFontSize(16);
                 txt.SetDefaultColor(OfficialKitAssets.Rgb(baseColorRgb));
                 txt.EmojiFrameSeconds = _choiceEmojiSec;
-                txt.SetInteractive(value: false);
+                txt.SetInteractive(false);
                 txt.SetText(displayText);
                 row.AddChild(txt);
                 row.MouseEntered +=  delegate

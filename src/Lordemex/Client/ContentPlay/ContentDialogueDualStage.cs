@@ -148,6 +148,29 @@ internal sealed partial class ContentDialogueDualStage
         seat.PortraitSize = Vector2.Zero;
     }
 
+    /// <summary>
+    /// 说话侧提亮、对侧压暗；faceEmo 时说话侧立绘从脚下轻微放大（Slot 轴心在底部中点）。
+    /// </summary>
+    private void ApplySeatBrightness(SeatWidgets seat, float brightness, bool faceEmo)
+    {
+        seat.LightingTween?.Kill();
+        var b = Math.Clamp(brightness, 0f, 1f);
+        var scale = faceEmo ? 1.03f : 1f;
+        if (!_root.IsInsideTree())
+        {
+            seat.Slot.Modulate = new Color(b, b, b, 1f);
+            seat.Slot.Scale = new Vector2(scale, scale);
+            seat.LightingTween = null;
+            return;
+        }
+        var tw = _root.CreateTween();
+        tw.SetParallel(true);
+        tw.TweenProperty(seat.Slot, "modulate", new Color(b, b, b, 1f), 0.18);
+        tw.TweenProperty(seat.Slot, "scale", new Vector2(scale, scale), 0.18)
+            .SetTrans(Tween.TransitionType.Cubic).SetEase(Tween.EaseType.Out);
+        seat.LightingTween = tw;
+    }
+
     public void RegisterUnlockedChoiceId(string? choiceId)
     {
         if (!string.IsNullOrWhiteSpace(choiceId))

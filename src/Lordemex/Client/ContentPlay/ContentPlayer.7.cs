@@ -263,6 +263,23 @@ public partial class ContentPlayer : Node {
 			capturedEpoch));
 	}
 
+	/// <summary>卸势 QTE 终局：命中/失手/超时/放弃都发一次关闭回执；提交失败时可原样重交。</summary>
+	private void HandleWarQteCompleted(OfficialWarQteResult result, string capturedSession, string capturedRunId, string capturedEpoch)
+	{
+		if (result == null || !IsPanelSessionValid(capturedSession, capturedRunId, capturedEpoch)) return;
+		var submitDto = new ContentPanelSubmitDto
+		{
+			RunId = capturedRunId,
+			BusinessSessionRef = capturedSession,
+			Close = true,
+			Action = result.Action,
+			ClickCount = Math.Max(0, result.NeedTimes - result.LeftTimesAfter),
+			Survived = result.Judgment is WarQteJudgment.Perfect or WarQteJudgment.Good
+		};
+		_ = SubmitMiniGameWithRetryAsync(submitDto, capturedSession, capturedRunId, capturedEpoch, "战斗卸势 · QTE",
+			() => HandleWarQteCompleted(result, capturedSession, capturedRunId, capturedEpoch));
+	}
+
 	private void OpenOfficialBubbleGame(ContentPanelShowDto panel) {
 		var schema = panel.OrganData?.Schema;
 		var capturedSession = panel.BusinessSessionRef;

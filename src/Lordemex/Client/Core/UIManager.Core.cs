@@ -10,9 +10,9 @@ public partial class UIManager
     // ── 组队 HP/MP 条数据快照（MemberHpUpdate 推送后存储，握放战斗状态加载）──
     private readonly HashSet<long> _loadingFullIds = new();
     private readonly Dictionary<long, PetListItemDto> _activePets = new();
-    private readonly Dictionary<long, (int HpCur, int HpMax, int MpCur, int MpMax)> _battleMemberHp = new();
-    private readonly Dictionary<long, (int HpCur, int HpMax, int MpCur, int MpMax)> _battlePetHp = new();
-    private readonly Dictionary<long, (int RageCur, int RageMax)> _battleMemberRage = new();
+    private readonly Dictionary<long, (int CurHp, int MaxHp, int CurMp, int MaxMp)> _battleMemberHp = new();
+    private readonly Dictionary<long, (int CurHp, int MaxHp, int CurMp, int MaxMp)> _battlePetHp = new();
+    private readonly Dictionary<long, (int CurRage, int MaxRage)> _battleMemberRage = new();
 
     // ── 设置 Tab UI 状态 ──────────────────────────────────────────
     public int CurrentResolutionPresetIndex { get; private set; } = 5;

@@ -2,7 +2,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class FormationSummaryDto
 {
-    public List<string>? AttrHeaders { get; set; }
+    public string[]? AttrHeaders { get; set; }
     public FormationSideSummaryDto? Side1 { get; set; }
     public FormationSideSummaryDto? Side2 { get; set; }
 }

@@ -9,4 +9,5 @@ public class OpenChestResponseDto
     public int Qty { get; set; }
     public string? InstanceDesc { get; set; }
     public long Amount { get; set; }
+    public string? Reason { get; set; }
 }

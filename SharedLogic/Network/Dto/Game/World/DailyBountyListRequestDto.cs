@@ -2,5 +2,5 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class DailyBountyListRequestDto
 {
-    public int LevelTier { get; set; }
+    public int? LevelTier { get; set; }
 }

@@ -7,10 +7,10 @@ public class MailSummaryDto
     public string? Title { get; set; }
     public string? Body { get; set; }
     public string? SenderName { get; set; }
-    public int SenderType { get; set; }
+    public string? SenderType { get; set; }
     public int Status { get; set; }
     public long CreatedAtUnixSec { get; set; }
-    public long? ExpireAtUnixSec { get; set; }
+    public long ExpireAtUnixSec { get; set; }
     public long? ClaimedAtUnixSec { get; set; }
     public bool HasAttachments { get; set; }
     public List<MailAttachmentPreviewDto>? Attachments { get; set; }

@@ -4,7 +4,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 public class MapPlatformStateDto
 {
     public int MapId { get; set; }
-    public string? Phase { get; set; }
+    public int Phase { get; set; }
     public double WorldX { get; set; }
     public double WorldY { get; set; }
     public double RemainingMs { get; set; }

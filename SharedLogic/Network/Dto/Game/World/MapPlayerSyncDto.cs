@@ -12,6 +12,6 @@ public class MapPlayerSyncDto
     public List<ModelBindingDto>? ModelBindings { get; set; }
     public MapTileManifestDto? TileManifest { get; set; }
     public MapBgmHandleDto? MapBgm { get; set; }
-    public Dictionary<string, ModelEntityViewDto>? SceneNpcViews { get; set; }
+    public List<ModelEntityViewDto>? SceneNpcViews { get; set; }
     public SceneVisualViewDto? SceneEffects { get; set; }
 }

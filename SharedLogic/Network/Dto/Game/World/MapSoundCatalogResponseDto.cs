@@ -11,4 +11,6 @@ public class MapSoundCatalogResponseDto
     public int CurrentMapId { get; set; }
     public MapTileManifestDto? TileManifest { get; set; }
     public MapBgmHandleDto? MapBgm { get; set; }
+    public bool Unchanged { get; set; }
+    public string? Reason { get; set; }
 }

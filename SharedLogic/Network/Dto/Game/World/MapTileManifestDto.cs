@@ -13,10 +13,10 @@ public class MapTileManifestDto
     public int TileSourceWidth { get; set; }
     public int TileSourceHeight { get; set; }
     public Dictionary<int, int[]>? TileSizeOverrides { get; set; }
-    public Dictionary<int, uint[]>? ExtraTiles { get; set; }
+    public Dictionary<int, Dictionary<int, uint>>? ExtraTiles { get; set; }
     public int ExtraSourceWidth { get; set; }
     public int ExtraSourceHeight { get; set; }
     public Dictionary<int, int>? MaskLayers { get; set; }
-    public Dictionary<string, ModelEntityViewDto>? SceneNpcViews { get; set; }
+    public List<ModelEntityViewDto>? SceneNpcViews { get; set; }
     public List<ModelBindingDto>? SceneModelBindings { get; set; }
 }

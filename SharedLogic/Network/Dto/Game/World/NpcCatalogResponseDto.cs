@@ -11,4 +11,7 @@ public class NpcCatalogResponseDto
     public Dictionary<string, ModelEntityViewDto>? ActorViews { get; set; }
     public List<ModelBindingDto>? ModelBindings { get; set; }
     public List<ContentNpcBindingTargetDto>? ContentBindings { get; set; }
+    public bool Unchanged { get; set; }
+    public int Count { get; set; }
+    public string? Reason { get; set; }
 }

@@ -4,6 +4,6 @@ public class WorldActorEffectDto
 {
     public string Operation { get; set; } = "";
     public string ResourceRef { get; set; } = "";
-    public float Volume { get; set; } = 1f;
-    public float Pitch { get; set; } = 1f;
+    public int Volume { get; set; }
+    public int Pitch { get; set; }
 }

@@ -5,8 +5,8 @@ public class WorldPoseDto
 {
     public int SceneId { get; set; }
     public long InstanceOwnerId { get; set; }
-    public int X { get; set; }
-    public int Y { get; set; }
+    public float X { get; set; }
+    public float Y { get; set; }
     public int NavLayer { get; set; }
     public int Heading { get; set; }
 }

@@ -13,4 +13,9 @@ public class YingShenTuEntryDto
     public int SortOrder { get; set; }
     public string? PortraitModel { get; set; }
     public ModelEntityViewDto? ModelView { get; set; }
+    public string? UnlockHint { get; set; }
+    public string? YangOfficialText { get; set; }
+    public bool YangUnlocked { get; set; }
+    public string? YinAnnotationText { get; set; }
+    public bool YinAnnotationUnlocked { get; set; }
 }

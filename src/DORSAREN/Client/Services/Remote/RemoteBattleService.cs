@@ -266,17 +266,17 @@ public sealed class RemoteBattleService : IBattleService
             StatusVisualRegistry.IngestSlice(battle.LegacyVisuals.Statuses);
             BattleSoundManager.Instance?.IngestLegacySounds(battle.LegacyVisuals.UnitSounds, battle.LegacyVisuals.StatusSounds);
         }
-        BaseModelHd.IngestViews(battle.ActorViews, battle.ModelBindings, registerEntityAliases: false);
+        BaseModelHd.IngestViews(battle.ActorViews, battle.ModelBindings, isOnDemand: false);
         if (battle.SummonablePets != null)
             foreach (var pet in battle.SummonablePets)
             {
-                BaseModelHd.IngestView(pet.ModelView, publishToRuntimeCatalog: false);
+                BaseModelHd.IngestView(pet.ModelView, isOnDemand: false);
                 BaseModelHd.RegisterEntityAlias(pet.Model, pet.ModelView);
             }
         if (battle.Snapshot?.Units != null)
             foreach (var u in battle.Snapshot.Units)
             {
-                BaseModelHd.IngestView(u.ModelView, publishToRuntimeCatalog: false);
+                BaseModelHd.IngestView(u.ModelView, isOnDemand: false);
                 BaseModelHd.RegisterEntityAlias(u.ModelKey, u.ModelView);
                 // Re-ingesting an already cached actor clip with the unit's model key binds that
                 // clip to the model this unit uses in the current battle.
@@ -295,17 +295,17 @@ public sealed class RemoteBattleService : IBattleService
             StatusVisualRegistry.IngestSlice(resp.LegacyVisuals.Statuses);
             BattleSoundManager.Instance?.IngestLegacySounds(resp.LegacyVisuals.UnitSounds, resp.LegacyVisuals.StatusSounds);
         }
-        BaseModelHd.IngestViews(resp.ActorViews, resp.ModelBindings, registerEntityAliases: false);
+        BaseModelHd.IngestViews(resp.ActorViews, resp.ModelBindings, isOnDemand: false);
         if (resp.SummonablePets != null)
             foreach (var pet in resp.SummonablePets)
             {
-                BaseModelHd.IngestView(pet.ModelView, publishToRuntimeCatalog: false);
+                BaseModelHd.IngestView(pet.ModelView, isOnDemand: false);
                 BaseModelHd.RegisterEntityAlias(pet.Model, pet.ModelView);
             }
         if (resp.Snapshot?.Units != null)
             foreach (var u in resp.Snapshot.Units)
             {
-                BaseModelHd.IngestView(u.ModelView, publishToRuntimeCatalog: false);
+                BaseModelHd.IngestView(u.ModelView, isOnDemand: false);
                 BaseModelHd.RegisterEntityAlias(u.ModelKey, u.ModelView);
                 if (BattleVisualCache.TryGetActorClip(u.Number, null, null, out var actorClip))
                     BattleVisualCache.IngestActorClip(u.Number, actorClip, null, u.ModelKey);
@@ -324,11 +324,11 @@ public sealed class RemoteBattleService : IBattleService
             StatusVisualRegistry.IngestSlice(resp.LegacyVisuals.Statuses);
             BattleSoundManager.Instance?.IngestLegacySounds(resp.LegacyVisuals.UnitSounds, resp.LegacyVisuals.StatusSounds);
         }
-        BaseModelHd.IngestViews(resp.ActorViews, resp.ModelBindings, registerEntityAliases: false);
+        BaseModelHd.IngestViews(resp.ActorViews, resp.ModelBindings, isOnDemand: false);
         if (resp.Snapshot?.Units != null)
             foreach (var u in resp.Snapshot.Units)
             {
-                BaseModelHd.IngestView(u.ModelView, publishToRuntimeCatalog: false);
+                BaseModelHd.IngestView(u.ModelView, isOnDemand: false);
                 BaseModelHd.RegisterEntityAlias(u.ModelKey, u.ModelView);
                 if (BattleVisualCache.TryGetActorClip(u.Number, null, null, out var actorClip))
                     BattleVisualCache.IngestActorClip(u.Number, actorClip, null, u.ModelKey);
@@ -1076,7 +1076,7 @@ public sealed class RemoteBattleService : IBattleService
             }
             ToastManager.Instance?.ShowToast("退出战斗",
                 string.IsNullOrWhiteSpace(denyReason) ? "此战斗无法强退" : denyReason,
-                durationSec: 2.5f, updateIntervalSec: 0.4f, isTransient: true);
+                duration: 2.5f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
         // [IC-BATTLE-V1-ESC-FIX2·2026-06-18] 禁逃战斗 · 服务端确认后才清本地会话
@@ -1396,9 +1396,9 @@ public sealed class RemoteBattleService : IBattleService
         {
             if (u.Number == unitNumber)
                 return new UnitHpMpData(
-                    Hp: u.Hp, MaxHp: u.MaxHp,
-                    Mp: u.Mp, MaxMp: u.MaxMp,
-                    Rage: u.Rage, TrueMaxHp: u.TrueMaxHp);
+                    CurrentHp: u.Hp, MaxHp: u.MaxHp,
+                    CurrentMp: u.Mp, MaxMp: u.MaxMp,
+                    CurrentRage: u.Rage, TrueMaxHp: u.TrueMaxHp);
         }
         return null;
     }
@@ -1410,10 +1410,10 @@ public sealed class RemoteBattleService : IBattleService
     {
         if (_snapshot == null) return null;
         var units = _snapshot.Units.Select(u =>
-            new FormationUnitInfo(Side1: u.Side + 1, Position: u.Position, Name: u.Name, Formation: u.Formation)).ToList();
+            new FormationUnitInfo(Side: u.Side + 1, Position: u.Position, Name: u.Name, Formation: u.Formation)).ToList();
         return new FormationDisplayData(
-            Formation1: _snapshot.FormationSide1,
-            Formation2: _snapshot.FormationSide2,
+            Side1: _snapshot.FormationSide1,
+            Side2: _snapshot.FormationSide2,
             Units: units,
             Summary: _snapshot.FormationSummary);
     }

@@ -204,13 +204,13 @@ public sealed class RemoteCharacterService : ICharacterService
         int subClass,
         long? expectedUid = null,
         int? expectedItemId = null) =>
-        CharacterOpsClient.ConvertEquipAsync(
+        CharacterOpsClient.ConvertEquip(
             pageIndex,
             slotIndex,
-            targetTemplateId,
-            subClass,
             expectedUid,
-            expectedItemId);
+            expectedItemId,
+            targetTemplateId,
+            subClass);
 
     public Task EquipItemAsync(
         long charId,

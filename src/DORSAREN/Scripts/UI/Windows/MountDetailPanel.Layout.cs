@@ -107,10 +107,10 @@ using Godot;
             BindHoverTip(_rainbowDyeBtn, () => ("坐骑染色", "消耗颜灵果为坐骑本体与专属装饰更换染色方案。"));
             modelStage.AddChild(_rainbowDyeBtn);
 
-            _rideBtn = CreatePresetButton(this, "ButtonRide", 205f, 218f, 88f, 26f, "骑 乘", hover: true, fontSize: 16);
+            _rideBtn = CreatePresetButton(this, "ButtonRide", 205f, 218f, 88f, 26f, "骑 乘", isRed: true, fontSize: 16);
             _rideBtn.Activated += () => OnToggleRideClickedAsync();
             BindHoverTip(_rideBtn, () => ("坐骑骑乘", "骑乘或下马当前选中的坐骑。\n常规坐骑及休闲祥瑞非战时按官服规则收起武器，战骑与进战后正常展示。"));
-            _xiangRuiBtn = CreatePresetButton(this, "ButtonXiangRui", 306f, 218f, 88f, 26f, "祥 瑞", hover: false, fontSize: 16);
+            _xiangRuiBtn = CreatePresetButton(this, "ButtonXiangRui", 306f, 218f, 88f, 26f, "祥 瑞", isRed: false, fontSize: 16);
             _xiangRuiBtn.Activated += OnOpenXiangRuiMallClicked;
 
             CreateLabel(this, "LblName", 12f, 248f, 40f, 26f, "名称", 16, 0xFFFFFF, 0, 1);
@@ -129,7 +129,7 @@ using Godot;
             // text is not used here, and the name is limited to 12 characters.
             _editName.Submitted += (string submitted) => OnRenameClickedAsync();
             AddChild(_editName);
-            _renameBtn = CreatePresetButton(this, "ButtonRename", 198f, 248f, 58f, 26f, "改名", hover: true, fontSize: 16);
+            _renameBtn = CreatePresetButton(this, "ButtonRename", 198f, 248f, 58f, 26f, "改名", isRed: true, fontSize: 16);
             _renameBtn.Activated += () => OnRenameClickedAsync();
 
             // Right-aligned (align 2) bonus text beside the rename button, empty until it is
@@ -142,44 +142,44 @@ using Godot;
             // Header starts at "0/4", which matches the four controlled-pet slots built next.
             _summonHeaderRt = CreateLabel(this, "LblSummonHeader", 120f, 278f, 200f, 22f, "统驭召唤兽 (0/4)", 16, 0xFFD966);
             BuildControlledPetSlots();
-            _summonManageBtn = CreatePresetButton(this, "ButtonSummon", 332f, 309f, 62f, 28f, "统驭", hover: false, fontSize: 16);
+            _summonManageBtn = CreatePresetButton(this, "ButtonSummon", 332f, 309f, 62f, 28f, "统驭", isRed: false, fontSize: 16);
             _summonManageBtn.Activated += () => OpenSummonSubDialog();
 
             CreateLabel(this, "LblLevel", 12f, 350f, 48f, 26f, "等级", 16, 0xFFFFFF, 0, 1);
-            _valLevelRt = CreateStatPill(this, "PillLevel", 62f, 350f, 124f, 26f, "-", align: 0, fontSize: 16);
+            _valLevelRt = CreateStatPill(this, "PillLevel", 62f, 350f, 124f, 26f, "-", alignMode: 0, fontSize: 16);
 
             CreateLabel(this, "LblSpeed", 198f, 350f, 48f, 26f, "移速", 16, 0xFFFFFF, 0, 1);
-            _valSpeedRt = CreateStatPill(this, "PillSpeed", 248f, 350f, 146f, 26f, "-", align: 1, fontSize: 16);
+            _valSpeedRt = CreateStatPill(this, "PillSpeed", 248f, 350f, 146f, 26f, "-", alignMode: 1, fontSize: 16);
             // Tip areas are attached to the parent of each value label. CreateLabel sets the label
             // itself to ignore the mouse, so it could not receive hover or clicks.
             AttachPillAction(_valSpeedRt.GetParent<Control>(), "SpeedTipHit", () => ("大地图个性化移速",
                 "仅单人或作为队长骑乘该坐骑时，大地图触发 +5%~+35% 个性化加速；跟随队员保留外观展示而不叠乘速度。"));
 
             CreateLabel(this, "LblGrowth", 12f, 380f, 48f, 26f, "成长", 16, 0xFFFFFF, 0, 1);
-            _valGrowthRt = CreateStatPill(this, "PillGrowth", 62f, 380f, 124f, 26f, "-", align: 0, fontSize: 16);
+            _valGrowthRt = CreateStatPill(this, "PillGrowth", 62f, 380f, 124f, 26f, "-", alignMode: 0, fontSize: 16);
             AttachPillAction(_valGrowthRt.GetParent<Control>(), "GrowthTipHit", BuildGrowthTooltip);
 
             CreateLabel(this, "LblGoodwill", 198f, 380f, 48f, 26f, "好感", 16, 0xFFFFFF, 0, 1);
-            _valGoodwillRt = CreateStatPill(this, "PillGoodwill", 248f, 380f, 80f, 26f, "-", align: 1, fontSize: 16);
+            _valGoodwillRt = CreateStatPill(this, "PillGoodwill", 248f, 380f, 80f, 26f, "-", alignMode: 1, fontSize: 16);
             // Clicking the goodwill pill opens the feed dialog with false, and the satiety pill
             // below passes true.
             AttachPillAction(_valGoodwillRt.GetParent<Control>(), "GoodwillHit",
                 () => ("坐骑好感度", "好感度影响人物属性加成系数，战斗每满 10 场 -1 点（切磋不扣），可用普通装备喂养提升。\n点击直接打开好感度喂养界面。"),
                 () => OpenFeedSubDialog(false));
-            _xiuLianBtn = CreatePresetButton(this, "ButtonXiuLian", 334f, 380f, 60f, 26f, "修炼", hover: false, fontSize: 16);
+            _xiuLianBtn = CreatePresetButton(this, "ButtonXiuLian", 334f, 380f, 60f, 26f, "修炼", isRed: false, fontSize: 16);
             _xiuLianBtn.Activated += () => OpenRealmSubDialog();
 
             CreateLabel(this, "LblMainProp", 12f, 410f, 48f, 26f, "主属", 16, 0xFFFFFF, 0, 1);
-            _valMainPropRt = CreateStatPill(this, "PillMainProp", 62f, 410f, 60f, 26f, "-", align: 1, fontSize: 16);
-            _selectMainPropBtn = CreatePresetButton(this, "ButtonMainProp", 126f, 410f, 60f, 26f, "更换", hover: false, fontSize: 16);
+            _valMainPropRt = CreateStatPill(this, "PillMainProp", 62f, 410f, 60f, 26f, "-", alignMode: 1, fontSize: 16);
+            _selectMainPropBtn = CreatePresetButton(this, "ButtonMainProp", 126f, 410f, 60f, 26f, "更换", isRed: false, fontSize: 16);
             _selectMainPropBtn.Activated += () => OpenMainPropSubDialog();
 
             CreateLabel(this, "LblSatiety", 198f, 410f, 48f, 26f, "饱食", 16, 0xFFFFFF, 0, 1);
-            _valSatietyRt = CreateStatPill(this, "PillSatiety", 248f, 410f, 80f, 26f, "-", align: 1, fontSize: 16);
+            _valSatietyRt = CreateStatPill(this, "PillSatiety", 248f, 410f, 80f, 26f, "-", alignMode: 1, fontSize: 16);
             AttachPillAction(_valSatietyRt.GetParent<Control>(), "SatietyHit",
                 () => ("坐骑饱食度", "饱食度影响被统御召唤兽的统御技能与内丹放大效果，可用烹饪或三级药品补充。\n点击直接打开饱食度喂养界面。"),
                 () => OpenFeedSubDialog(true));
-            _feedBtn = CreatePresetButton(this, "ButtonFeed", 334f, 410f, 60f, 26f, "喂养", hover: false, fontSize: 16);
+            _feedBtn = CreatePresetButton(this, "ButtonFeed", 334f, 410f, 60f, 26f, "喂养", isRed: false, fontSize: 16);
             _feedBtn.Activated += () =>
             {
                 // The feed button opens with true (the satiety side, going by the satiety pill)
@@ -190,11 +190,11 @@ using Godot;
                 OpenFeedSubDialog(defaultTab);
             };
 
-            _xunYangBtn = CreatePresetButton(this, "ButtonXunYang", 12f, 440f, 66f, 26f, "驯养", hover: false, fontSize: 16);
+            _xunYangBtn = CreatePresetButton(this, "ButtonXunYang", 12f, 440f, 66f, 26f, "驯养", isRed: false, fontSize: 16);
             _xunYangBtn.Activated += () => OpenTrainSubDialog();
-            _freeBtn = CreatePresetButton(this, "ButtonFree", 84f, 440f, 66f, 26f, "放生", hover: false, fontSize: 16);
+            _freeBtn = CreatePresetButton(this, "ButtonFree", 84f, 440f, 66f, 26f, "放生", isRed: false, fontSize: 16);
             _freeBtn.Activated += OnReleaseMountClicked;
-            _dyeBtn = CreatePresetButton(this, "ButtonDye", 156f, 440f, 66f, 26f, "染色", hover: false, fontSize: 16);
+            _dyeBtn = CreatePresetButton(this, "ButtonDye", 156f, 440f, 66f, 26f, "染色", isRed: false, fontSize: 16);
             _dyeBtn.Activated += () => OpenDyeSubDialog();
 
             _showOrnamentChk = OfficialSkinPresets.InstantiateKit<OfficialSelectButton>(
@@ -265,9 +265,9 @@ using Godot;
                 this, "MountOrnamentSlot",
                 new ItemSlotConfig(
                     Size: sz,
-                    ReadOnly: false,
+                    TransparentBackdrop: false,
                     AllowSelect: false,
-                    BkFrame: "",
+                    SlotGroup: "",
                     MouseFilter: Control.MouseFilterEnum.Stop,
                     Position: OfficialSkinPresets.Vec(54f, 288f)));
             _ornamentSlot.GuiInput += (InputEvent ev) =>

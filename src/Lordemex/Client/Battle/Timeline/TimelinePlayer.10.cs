@@ -30,7 +30,7 @@ public partial class TimelinePlayer : Node
 
     private readonly Pan06HpFeedbackState _pan06State = new();
     private readonly Dictionary<int, ShaderMaterial> _pan06ActorFlashMaterials = new();
-    private readonly Dictionary<int, (Sprite2D Sprite, Material BaseMaterial)> _pan06SavedActorMaterials = new();
+    private readonly Dictionary<int, (Sprite2D Sprite, Material Material)> _pan06SavedActorMaterials = new();
     private readonly Dictionary<int, float> _pan06SavedModelBaseMaskAlpha = new();
     private readonly BattleMusicControlState _pan08MusicState = new();
     private readonly Dictionary<int, BattleAfterimageStyle> _pan10ActiveLinearDashUnits = new();
@@ -485,8 +485,7 @@ public partial class TimelinePlayer : Node
             string.IsNullOrEmpty(voiceId) ? null : voiceId,
             string.IsNullOrEmpty(priorityTier) ? "role" : priorityTier,
             durationMs,
-            1f,
-            isSummon: true);
+            1f);
         if (result.Accepted)
         {
             SyncPan08PersistenceFlag();
@@ -625,7 +624,7 @@ public partial class TimelinePlayer : Node
                 EnsurePan10AfterimageController().TrySpawnForUnit(
                     unitId,
                     BattleAfterimageStyle.Teleport,
-                    fromPosition: beforePosition);
+                    overrideWorldPos: beforePosition);
                 _pan10RecentDashUnits.Add(unitId);
                 SyncPan10PersistenceFlag();
             }
@@ -649,7 +648,7 @@ public partial class TimelinePlayer : Node
             EnsurePan10AfterimageController().TrySpawnForUnit(
                 unitId,
                 style,
-                fromPosition: movement.From);
+                overrideWorldPos: movement.From);
             SyncPan10PersistenceFlag();
         }
         else

@@ -233,7 +233,7 @@ public partial class TimelinePlayer : Node
                 return entity;
             },
             footExclusionPolicy: BattleFootExclusionPolicy.HudIndicatorStaysFoot,
-            resolveHeadOverlayLiftPx: GetPan03HeadOverlayLiftPx);
+            resolveExtraHeadLiftPx: GetPan03HeadOverlayLiftPx);
     }
 
     private void SyncPan05PersistenceFlag()
@@ -410,7 +410,7 @@ public partial class TimelinePlayer : Node
         // Sorting roles by ordinal string gives each unit a stable badge order from frame to
         // frame.
         var roleButtons = _pan03RoleBadges
-            .Where(pair => pair.Key.UnitId == unitId
+            .Where(pair => pair.Key.Unit == unitId
                 && GodotObject.IsInstanceValid(pair.Value.Node)
                 && GodotObject.IsInstanceValid(pair.Value.Unit))
             .OrderBy(pair => pair.Key.Role, StringComparer.Ordinal)
@@ -419,7 +419,7 @@ public partial class TimelinePlayer : Node
         if (roleButtons.Length == 0)
             return;
         var statusBadgeCount = _buffBadges.Count(pair =>
-            pair.Key.UnitId == unitId
+            pair.Key.Unit == unitId
             && GodotObject.IsInstanceValid(pair.Value.Node));
         // Pulse timing scales with playback speed; the 0.01 floor keeps a paused or zero speed
         // from freezing the time at exactly zero.
@@ -472,7 +472,7 @@ public partial class TimelinePlayer : Node
         var stackTop = float.PositiveInfinity;
         foreach (var pair in _buffBadges)
         {
-            if (pair.Key.UnitId != unitId)
+            if (pair.Key.Unit != unitId)
                 continue;
             var node = pair.Value.Node;
             if (!GodotObject.IsInstanceValid(node) || node.IsQueuedForDeletion() || !node.Visible)
@@ -488,7 +488,7 @@ public partial class TimelinePlayer : Node
         }
         foreach (var pair in _pan03RoleBadges)
         {
-            if (pair.Key.UnitId != unitId)
+            if (pair.Key.Unit != unitId)
                 continue;
             var node = pair.Value.Node;
             if (!GodotObject.IsInstanceValid(node) || node.IsQueuedForDeletion() || !node.Visible)
@@ -664,7 +664,7 @@ public partial class TimelinePlayer : Node
             // The saved actor material is captured again when the sprite instance changes, so a
             // swapped sprite gets its own restore target and never restores the tint material.
             if (!_pan02SavedActorMaterials.TryGetValue(unitId, out var savedEntry)
-                || !ReferenceEquals(savedEntry.Sprite, anim.Sprite))
+                || !ReferenceEquals(savedEntry.sprite, anim.Sprite))
             {
                 Material? savedActorMat = ReferenceEquals(anim.Sprite.Material, actorMat) ? null : anim.Sprite.Material;
                 _pan02SavedActorMaterials[unitId] = (anim.Sprite, savedActorMat);

@@ -24,7 +24,7 @@ public partial class TimelinePlayer : Node
     private readonly Dictionary<int, (long untilMs, Vector2 delta)> _jitterState = new();
     private readonly Dictionary<int, Vector2> _modelBasePositions = new();
     private readonly Dictionary<int, PaletteDrawing> _palettes = new();
-    private readonly Dictionary<int, (BattleUnitEntity entity, bool composite, Sprite2D sprite)> _shadows = new();
+    private readonly Dictionary<int, (BattleUnitEntity Entity, bool Visible, Sprite2D Sprite)> _shadows = new();
     private readonly Dictionary<int, float> _standHeights = new();
     private readonly HashSet<int> _terminal = new();
     private readonly Dictionary<int, float> _spawnScales = new();
@@ -384,10 +384,10 @@ public partial class TimelinePlayer : Node
 
         // 影子随身体同比例缩放。
         if (_shadows.TryGetValue(unitId, out var shadowRec)
-            && GodotObject.IsInstanceValid(shadowRec.sprite)
-            && !shadowRec.sprite.IsQueuedForDeletion())
+            && GodotObject.IsInstanceValid(shadowRec.Sprite)
+            && !shadowRec.Sprite.IsQueuedForDeletion())
         {
-            ApplyFootScaleToShadowSprite(unitId, shadowRec.sprite, scaleX, scaleY);
+            ApplyFootScaleToShadowSprite(unitId, shadowRec.Sprite, scaleX, scaleY);
         }
 
         // 单位自身的 Shadow 子节点同样跟随。

@@ -18,6 +18,13 @@ namespace Lordemex.Client.Battle.Timeline
     /// </summary>
     public partial class TimelinePlayer : Node
     {
+        /// <summary>Pan05 时间线效果覆盖开关；关闭时持久 alpha 只按 1 - pen 计算。</summary>
+        private static bool s_pan05AlphaTimelineOpacityOverride;
+
+        /// <summary>Pan05 叠层 alpha：单位的 AlphaTweenPeak（0..1）；无状态时为 0。</summary>
+        private static float ComputePan05TimelineStackLayerAlpha(TimelineUnitVisualOffsetState? s)
+            => s == null ? 0f : Math.Clamp(s.AlphaTweenPeak, 0f, 1f);
+
         /// <summary>
         /// 时间线主素材 opacity 通道峰值（与 `TweenPeak` 对齐）；`actionTimelineEffectManage` 计算有效 `twInEffectAlpha` 时的乘子。
         /// **不含** `outxwarrior*` 一律/确保隐身注入的 0（`OnPan05ApplyTimelineForceOutHidden`），见 `notes/力竭闪白渲染规范-v0.1.md`。

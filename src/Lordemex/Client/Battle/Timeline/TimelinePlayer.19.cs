@@ -16,15 +16,15 @@ public partial class TimelinePlayer : Node
 	private readonly HashSet<TimelineOp> _unreadyComponentOps = new();
 	private readonly List<Drawing> _drawings = new();
 	private readonly Dictionary<int, PositionTrack> _positionTracks = new();
-	private readonly Dictionary<int, (int, int)> _drawAbove = new();
+	private readonly Dictionary<int, (int actorId, int until)> _drawAbove = new();
 	private readonly Dictionary<string, Drawing> _effects = new();
 	private readonly Dictionary<string, OfficialBattleSound> _sounds = new();
 	private readonly HashSet<Drawing> _frozenDrawings = new();
 	private readonly HashSet<int> _visualActors = new();
-	private readonly Dictionary<int, (ulong, bool)> _visualRemovalAt = new();
+	private readonly Dictionary<int, (ulong At, bool DeathFade)> _visualRemovalAt = new();
 	private readonly Dictionary<int, ActorFade> _actorFades = new();
 	private readonly Dictionary<int, ActorAlphaTrack> _actorAlphaTracks = new();
-	private readonly Dictionary<int, (ulong, float)> _actorHeightAt = new();
+	private readonly Dictionary<int, (ulong At, float Height)> _actorHeightAt = new();
 
 	/// <summary>
 	/// Scales playback speed; 1 is normal speed.
@@ -35,7 +35,7 @@ public partial class TimelinePlayer : Node
 	/// A drawing stays alive if it loops, carries, or is an animation whose unit is in the terminal
 	/// set, so a unit's final pose remains on screen after its op ends.
 	/// </summary>
-	private bool IsPersistent(Drawing drawing) => Loops(drawing) || Carries(drawing)
+	private bool Keep(Drawing drawing) => Loops(drawing) || Carries(drawing)
 	    || drawing.Animation && _terminal.Contains(I(drawing.Op, "unit"));
 
 	/// <summary>One independently composed full-unit frame.</summary>
@@ -180,7 +180,7 @@ public partial class TimelinePlayer : Node
 	/// Ordinal comparison keeps the string keys exact and culture-independent.
 	/// </summary>
 	private readonly Dictionary<string, Pan03AttachVisual> _pan03AttachVisuals = new(StringComparer.Ordinal);
-	private readonly Dictionary<(int, string), Pan03RoleBadgeVisual> _pan03RoleBadges = new();
+	private readonly Dictionary<(int Unit, string Role), Pan03RoleBadgeVisual> _pan03RoleBadges = new();
 	private readonly Dictionary<int, Vector2> _pan03AttachedChildOriginalPos = new();
 
 
@@ -189,10 +189,10 @@ public partial class TimelinePlayer : Node
 
 	private readonly Pan09SnapshotReconciler _pan09Reconciler = new();
 	private readonly Dictionary<int, Pan09PendingPan02Expectation> _pan09PendingPan02 = new();
-	private readonly Dictionary<(int, string), Pan09PendingRoleBadge> _pan09PendingRoleBadges = new();
+	private readonly Dictionary<(int Unit, string BadgeKey), Pan09PendingRoleBadge> _pan09PendingRoleBadges = new();
 	private readonly Dictionary<string, Pan09PendingAttach> _pan09PendingAttaches = new(StringComparer.Ordinal);
 	private readonly Dictionary<string, Pan09PendingLink> _pan09PendingLinks = new(StringComparer.Ordinal);
-	private readonly Dictionary<(int, string), BattleBuffBadgeSnapshotDto> _pan09PendingBuffBadges = new();
+	private readonly Dictionary<(int Unit, string Kind), BattleBuffBadgeSnapshotDto> _pan09PendingBuffBadges = new();
 	private readonly Dictionary<int, (string, string)> _pan09PendingBubbles = new();
 	private readonly HashSet<int> _pan09PendingPan05Units = new();
 	private readonly HashSet<int> _pan09PendingPan06BossUnits = new();
@@ -210,7 +210,7 @@ public partial class TimelinePlayer : Node
 	/// </summary>
 	private readonly Pan12SkillSkinAndMountState _pan12State = new Pan12SkillSkinAndMountState(null);
 	private readonly Dictionary<int, Pan12RideVisual> _pan12RideVisuals = new();
-	private readonly Dictionary<(int, string), Pan12AvatarEffectVisual> _pan12AvatarVisuals = new();
+	private readonly Dictionary<(int Unit, string EffectId), Pan12AvatarEffectVisual> _pan12AvatarVisuals = new();
 	private readonly Dictionary<int, string> _pan12SyncedWardrobeJson = new();
 	private readonly Dictionary<int, string> _pan12SnapshotDefaultSetIds = new();
 

@@ -111,9 +111,9 @@ public partial class TimelinePlayer : Node
         _animations.Values.Select(drawing => drawing.Op).ToArray();
     public double LastPlaybackMs { get; private set; }
     readonly Dictionary<int, int> _facingDirections = [];
-    readonly Dictionary<(int Unit, string Key), StatusDrawing> _statuses = [];
-    readonly Dictionary<(int Unit, string Key), float> _statusAlphas = [];
-    readonly Dictionary<(int Unit, string Key), (int Amplitude, int CycleMs, int Segment)> _statusJitters = [];
+    readonly Dictionary<(int unit, string id), StatusDrawing> _statuses = [];
+    readonly Dictionary<(int unit, string id), float> _statusAlphas = [];
+    readonly Dictionary<(int unit, string id), (int Min, int Max, int IntervalTicks)> _statusJitters = [];
     readonly List<(StatusDrawing Status, long StartedMs, int FadeMs)> _fadingStatuses = [];
     readonly Dictionary<int, (BattleUnitEntity Entity, bool HideRoundIndicator, bool MovedByTimeline)> _modelStates = [];
     readonly Dictionary<int, float> _actorOpacity = [];
@@ -125,7 +125,7 @@ public partial class TimelinePlayer : Node
     readonly List<SpBounceChar> _spBounceChars = [];
 
     readonly Dictionary<int, ActiveBattleBubble> _battleBubbles = [];
-    readonly Dictionary<(int Unit, string Key), ActiveBuffBadge> _buffBadges = [];
+    readonly Dictionary<(int Unit, string Buff), ActiveBuffBadge> _buffBadges = [];
 
     readonly Dictionary<int, Vector2> _pan04SettledStandingPos = [];
     readonly Dictionary<int, bool> _pan04NativeModelVisible = [];
@@ -247,7 +247,7 @@ public partial class TimelinePlayer : Node
                 if (op.Fields.TryGetValue("shadow", out var sh) && sh.ValueKind == JsonValueKind.Object && sh.TryGetProperty("asset_id", out var si))
                     Images(si.GetString()!, true);
                 if (op.Fields.TryGetValue("settle_animation", out var settleAnimation))
-                    Images(settleAnimation.GetProperty("asset_id").GetString()!, dir: settleAnimation.GetProperty("dir").GetInt32());
+                    Images(settleAnimation.GetProperty("asset_id").GetString()!, direction: settleAnimation.GetProperty("dir").GetInt32());
                 }
             }
             else if (op.Op=="face")
@@ -286,14 +286,14 @@ public partial class TimelinePlayer : Node
             else if (op.Op=="sfx")
             {
                 if (op.Fields.TryGetValue("loop", out var loop) && loop.GetBoolean()) throw new NotSupportedException("[Timeline.UNKNOWN_OP] sfx.loop尚未接入官服循环音轨");
-                try { OfficialBattleSound.Preload(S(op)); }
-                catch (Exception ex) { throw new InvalidOperationException("[Timeline.ASSET_MISSING] id=" + S(op), ex); }
+                try { OfficialBattleSound.Preload(S(op, "sfx_id")); }
+                catch (Exception ex) { throw new InvalidOperationException("[Timeline.ASSET_MISSING] id=" + S(op, "sfx_id"), ex); }
             }
             else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan01ExtendedOp(op.Op))
             {
                 PrecheckPan01Op(op);
                 if(op.Op=="battle_env"&&op.Fields.TryGetValue("fx_id",out var pan01FxId)&&pan01FxId.ValueKind==JsonValueKind.String&&!string.IsNullOrWhiteSpace(pan01FxId.GetString())&&(!op.Fields.TryGetValue("reset",out var pan01Reset)||pan01Reset.ValueKind!=JsonValueKind.True))
-                    EffectImages(op);
+                    EffectImages(op, "fx_id");
             }
             else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan04Op(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan08Op(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsWave9AOp(op.Op))
             {

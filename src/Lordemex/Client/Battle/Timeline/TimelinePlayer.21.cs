@@ -8,10 +8,12 @@ namespace Lordemex.Client.Battle.Timeline;
 public partial class TimelinePlayer : Node
 {
     private sealed record StatusDrawing(
-        Sprite2D Sprite, WasAnimCache.Entry Images, int Frames, int FrameTick, StatusPhase Phase)
+        Sprite2D Sprite, WasAnimCache.Entry Images, int Frames, int FrameTick, StatusPhase? Phase = null)
     {
         public (long Id, int Layer, JsonElement Operations)? Samples { get; init; }
         public IReadOnlyList<StatusDrawing>? ExtraLayers { get; init; }
+        /// <summary>The official pid stored on the sprite when the status was drawn; 0 when absent.</summary>
+        public int Pid => Sprite.HasMeta("timeline_status_pid") ? Sprite.GetMeta("timeline_status_pid").AsInt32() : 0;
 
         /// <summary>
         /// The primary drawing always comes first, then any extra layers in list order; a null

@@ -221,7 +221,7 @@ public partial class TimelinePlayer
         {
             if (_visualRemovalAt[key].At >= oldStarted)
                 _visualRemovalAt[key] = (_visualRemovalAt[key].At + stallUsec,
-                    _visualRemovalAt[key].AttackMotion);
+                    _visualRemovalAt[key].DeathFade);
         }
         foreach (int key in _actorHeightAt.Keys.ToArray())
         {
@@ -231,9 +231,9 @@ public partial class TimelinePlayer
         }
         foreach (int key in _statusOpacityAt.Keys.ToArray())
         {
-            if (_statusOpacityAt[key].At >= oldStarted)
-                _statusOpacityAt[key] = (_statusOpacityAt[key].At + stallUsec,
-                    _statusOpacityAt[key].Opacity);
+            if (_statusOpacityAt[key].Time >= oldStarted)
+                _statusOpacityAt[key] = (_statusOpacityAt[key].Time + stallUsec,
+                    _statusOpacityAt[key].Alpha);
         }
     }
 
@@ -642,8 +642,8 @@ public partial class TimelinePlayer
     /// </summary>
     private WasAnimCache.Entry Images(
         string id,
-        bool effect,
-        int direction,
+        bool effect = false,
+        int direction = 0,
         bool pairedSpRows = false)
     {
         try

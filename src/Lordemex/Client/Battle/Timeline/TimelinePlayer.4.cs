@@ -34,7 +34,7 @@ public partial class TimelinePlayer : Node
                         // SingleOrDefault throws if two status sprites on the unit share the pid.
                         // If nothing matches, Value is null and the op ends at the break with no
                         // effect.
-                        var status = _statuses.SingleOrDefault(x => x.Key.id == entityId && x.Value.Pid == pid);
+                        var status = _statuses.SingleOrDefault(x => x.Key.unit == entityId && x.Value.Pid == pid);
                         if (status.Value is not null)
                         {
                             status.Value.QueueFreeAll(); _statuses.Remove(status.Key);
@@ -305,7 +305,7 @@ public partial class TimelinePlayer : Node
                     // Stage-A effects use their explicit Pbgm PID, never an id-based default.
                     // A negative withheld index (ProcNum=-1 / CanShow=false) stays an asset
                     // reference inside `op.Fields` and must not be drawn or substituted.
-                    var item = new Drawing(sprite, ResolveStageAEffectImages(op, "fx_id"), op) { Started = TickToTimeUsec(op.T) };
+                    var item = new Drawing(sprite, ResolveStageAEffectImages(op, "fx_id"), op, false) { Started = TickToTimeUsec(op.T) };
                     _drawings.Add(item); RegisterStageAOrbitForFx(op, sprite, sourceTick);
                     // Dictionary.Add throws on a duplicate handle. A handle must therefore be
                     // stopped before it is reused.
@@ -439,7 +439,7 @@ public partial class TimelinePlayer : Node
                                 // 治疗/MORPH 模型可见性）。
                                 if (_modelStates.TryGetValue(unitId, out var state))
                                 {
-                                    _modelStates[unitId] = (state.entity, true, state.alpha);
+                                    _modelStates[unitId] = (state.Item1, true, state.Item3);
                                 }
                             }
                             if (_shadows.ContainsKey(unitId))

@@ -239,7 +239,7 @@ public partial class TimelinePlayer
 
         foreach (var (id, removal) in _visualRemovalAt.ToArray())
         {
-            if (time >= removal.Time)
+            if (time >= removal.At)
             {
                 // The removal entry is not dropped here; DespawnActor clears it along with all
                 // other per-actor state.
@@ -249,7 +249,7 @@ public partial class TimelinePlayer
 
         foreach (var (id, change) in _actorHeightAt.ToArray())
         {
-            if (time >= change.Time)
+            if (time >= change.At)
             {
                 ApplyHeight(id, change.Height);
                 _actorHeightAt.Remove(id);
@@ -305,9 +305,9 @@ public partial class TimelinePlayer
                 // to the actor.
                 if (track.IncludeShadow && _shadows.TryGetValue(id, out var shadow))
                 {
-                    var modulate = shadow.Visual.Modulate;
+                    var modulate = shadow.Sprite.Modulate;
                     modulate.A = alpha;
-                    shadow.Visual.Modulate = modulate;
+                    shadow.Sprite.Modulate = modulate;
                 }
                 track.Next++;
                 GameLog.I($"[Timeline.ACTOR_ALPHA] unit={id} tick={tick} alpha={alpha:F8}");
@@ -367,10 +367,10 @@ public partial class TimelinePlayer
         // gone or parented to this actor are freed.
         for (var index = _fadingStatuses.Count - 1; index >= 0; index--)
         {
-            var owner = _fadingStatuses[index].Drawing.Sprite;
+            var owner = _fadingStatuses[index].Status.Sprite;
             if (!GodotObject.IsInstanceValid(owner) || owner.IsQueuedForDeletion() || (entity != null && owner.GetParent() == entity))
             {
-                foreach (var layer in _fadingStatuses[index].Drawing.AllLayers())
+                foreach (var layer in _fadingStatuses[index].Status.AllLayers())
                     if (GodotObject.IsInstanceValid(layer.Sprite) && !layer.Sprite.IsQueuedForDeletion()) layer.Sprite.QueueFree();
                 _fadingStatuses.RemoveAt(index);
             }

@@ -118,8 +118,8 @@ public partial class TimelinePlayer : Node
 			sprite.Material = assemblyPalette.Material;
 		unit.AddChild(sprite);
 		int createdIndex = _shadows.TryGetValue(id, out var shadowPresentation) &&
-			ReferenceEquals(shadowPresentation.Shadow.GetParent(), unit)
-			? shadowPresentation.Shadow.GetIndex() + 1 : 0;
+			ReferenceEquals(shadowPresentation.Sprite.GetParent(), unit)
+			? shadowPresentation.Sprite.GetIndex() + 1 : 0;
 		unit.MoveChild(sprite, createdIndex);
 		int direction;
 		// An initialization while the unit stands at least 2 px from home keeps the facing it
@@ -363,7 +363,7 @@ public partial class TimelinePlayer : Node
 		_statusAlphas[(id, name)] = target;
 		// Alpha statuses on one unit combine by taking their minimum: 0.5 and 0.3 give 0.3. A unit
 		// with no alpha status falls back to 1.
-		float combined = _statusAlphas.Where(pair => pair.Key.Unit == id).Select(pair => pair.Value).DefaultIfEmpty(1f).Min();
+		float combined = _statusAlphas.Where(pair => pair.Key.unit == id).Select(pair => pair.Value).DefaultIfEmpty(1f).Min();
 		bool initial = op.Fields.TryGetValue("initial", out var initialField) && initialField.GetBoolean();
 		if (replacePrevious || initial)
 		{
@@ -403,7 +403,7 @@ public partial class TimelinePlayer : Node
 		// 3ba4 applies the per-unit delta once. Parallel left/right jitters
 		// accumulate just like native Visual.PosX. Preserve the last random
 		// value between 10-tick boundaries instead of flickering every process.
-		foreach (var group in _statusJitters.GroupBy(pair => pair.Key.Unit))
+		foreach (var group in _statusJitters.GroupBy(pair => pair.Key.unit))
 		{
 			int id = group.Key;
 			// When several jitter statuses are on one unit, only the first entry's parameters
@@ -413,9 +413,9 @@ public partial class TimelinePlayer : Node
 			Vector2 offset;
 			// The offset changes only when the interval index changes. Repeated process calls
 			// within one interval reuse the cached offset.
-			if (_jitterState.TryGetValue(id, out var previous) && previous.Interval == interval)
+			if (_jitterState.TryGetValue(id, out var previous) && previous.Item1 == interval)
 			{
-				offset = previous.Offset;
+				offset = previous.Item2;
 			}
 			else
 			{

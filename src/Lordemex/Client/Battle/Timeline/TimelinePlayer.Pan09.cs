@@ -421,13 +421,13 @@ public partial class TimelinePlayer
                 Visible = true
             },
             tick,
-            nowUsec: null,
-            pulseDurationTicks: 1,
-            durationTicks: 0,
-            hasDurationField: true,
-            isPermanentFlag: false,
-            permanentOverrideTicks: 0,
-            isPersistentSnapshot: false);
+            sourceUnit: null,
+            stacks: 1,
+            remainingTurns: 0,
+            permanent: false,
+            showRedDot: false,
+            pulseTicks: 1,
+            clear: false);
         // No visual is built when the tracker unloads the badge or reports no active one.
         if (mut.ShouldUnloadVisual || mut.ActiveBadge == null)
             return;

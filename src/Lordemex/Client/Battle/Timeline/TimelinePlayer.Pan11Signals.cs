@@ -441,7 +441,7 @@ public partial class TimelinePlayer
 
         var gaugeTag = ResolvePan11GaugeTag(entry);
         var caption = FormatPan11GenericGaugeCaption(entry);
-        pin.PinWidth = EstimatePan11PinWidth(caption, forQtePrompt: false);
+        pin.PinWidth = EstimatePan11PinWidth(caption, hasWarningIcon: false);
         pin.Configure(BattleIntentPinMode.SupportMark, caption, gaugeTag);
         pin.Visible = unit == null || unit.Visible;
         pin.SetMeta("pan11_kind", "school_gauge_generic");
@@ -559,7 +559,7 @@ public partial class TimelinePlayer
         // The pin is reconfigured only when the caption text changes, not on every tick.
         if (!string.Equals(_pan11LastQteCaption, caption, StringComparison.Ordinal))
         {
-            _pan11QtePin.PinWidth = EstimatePan11PinWidth(caption, forQtePrompt: true);
+            _pan11QtePin.PinWidth = EstimatePan11PinWidth(caption, hasWarningIcon: true);
             _pan11QtePin.Configure(BattleIntentPinMode.WarningTelegraph, caption, keyHint);
             _pan11LastQteCaption = caption;
         }

@@ -194,9 +194,9 @@ public partial class TimelinePlayer
 			foreach (var id in toRemove)
 			{
 				_pan03AttachTracker.RemoveAttach(id);
-				// Expired attaches are destroyed immediately here. The unit and full clears below
-				// release with destroyNow false instead.
-				ReleasePan03AttachVisual(id, destroyNow: true);
+				// Expired attaches put the child back here. The unit and full clears below
+				// release with restoreChildPos false instead.
+				ReleasePan03AttachVisual(id, restoreChildPos: true);
 			}
 		}
 
@@ -235,11 +235,11 @@ public partial class TimelinePlayer
 		{
 			_pan03LinkRenderer.RemoveLinksForUnit(unit);
 		}
-		// Attach visuals are released without immediate destruction, unlike expiry during ticking.
+		// Attach visuals are released without restoring the child, unlike expiry during ticking.
 		var attachIds = _pan03AttachTracker.RemoveUnit(unit);
 		foreach (var id in attachIds)
 		{
-			ReleasePan03AttachVisual(id, destroyNow: false);
+			ReleasePan03AttachVisual(id, restoreChildPos: false);
 		}
 		_pan03AttachedChildOriginalPos.Remove(unit);
 		var badgeKeys = _pan03RoleBadgeTracker.RemoveUnit(unit);
@@ -274,7 +274,7 @@ public partial class TimelinePlayer
 		_pan03AttachTracker.ClearAll();
 		foreach (var id in _pan03AttachVisuals.Keys.ToArray())
 		{
-			ReleasePan03AttachVisual(id, destroyNow: false);
+			ReleasePan03AttachVisual(id, restoreChildPos: false);
 		}
 		_pan03AttachVisuals.Clear();
 		_pan03AttachedChildOriginalPos.Clear();
@@ -492,16 +492,16 @@ public partial class TimelinePlayer
 		GameLog.I($"[Timeline.PAN04_ACTION_FAIL] submit unit={payload.Unit} track={track} dur={payload.DurationTicks} tip='{Pan04TimelineMath.ResolveActionFailTipText(payload.TipText)}'");
 	}
 
-	private void TickPan04Primitives(double elapsedTicks, bool isTimelinePlaying, double deltaSeconds)
+	private void TickPan04Primitives(double elapsedTicks, bool isTimelineTick, double deltaSeconds = 0.0)
 	{
 		// Nothing is advanced when the timeline is stopped and no persistent state or transient
 		// effects remain.
-		if (!isTimelinePlaying && !_pan04HasPersistent && _pan04TransientFx.Count == 0)
+		if (!isTimelineTick && !_pan04HasPersistent && _pan04TransientFx.Count == 0)
 		{
 			return;
 		}
 		double targetTick;
-		if (isTimelinePlaying)
+		if (isTimelineTick)
 		{
 			// While playing, the target tick never moves backwards past the monotonic tick.
 			targetTick = Math.Max(_pan04MonotonicTick, _pan04TimelineBaseTick + Math.Max(0.0, elapsedTicks));

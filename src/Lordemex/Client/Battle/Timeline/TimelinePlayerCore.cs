@@ -37,9 +37,9 @@ public partial class TimelinePlayer : Godot.Node
         if (clearStatusVisuals)
         {
             // RemoveStatus 会从索引中删除键；先物化键集合再逐个移除。
-            foreach (var key in _statuses.Keys.Where(key => key.Unit == unit).ToArray()) RemoveStatus(unit, key.Status);
-            foreach (var key in _statusAlphas.Keys.Where(key => key.Unit == unit).ToArray()) RemoveStatus(unit, key.Status);
-            foreach (var key in _statusJitters.Keys.Where(key => key.Unit == unit).ToArray()) RemoveStatus(unit, key.Status);
+            foreach (var key in _statuses.Keys.Where(key => key.unit == unit).ToArray()) RemoveStatus(unit, key.id);
+            foreach (var key in _statusAlphas.Keys.Where(key => key.unit == unit).ToArray()) RemoveStatus(unit, key.id);
+            foreach (var key in _statusJitters.Keys.Where(key => key.unit == unit).ToArray()) RemoveStatus(unit, key.id);
             // The palette entry is keyed by unit only, so its status is removed through the stored
             // status id.
             if (_palettes.TryGetValue(unit, out var palette)) RemoveStatus(unit, palette.StatusId);

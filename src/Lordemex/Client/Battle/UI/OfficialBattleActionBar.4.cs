@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
 
 namespace Lordemex.Client.Battle.UI
@@ -306,7 +307,7 @@ public partial class OfficialBattleActionBar : Control
 			{
 				tRow.LastAvatarKey = profileKey;
 				ImageTexture? fullUnit32 = OfficialBattleAssetResolver.LoadUnitFace32(
-					unit.ModelKey, unit.UnitName, useCircularMask: true);
+					unit.ModelKey, unit.UnitName, preferNewPhoto: true);
 				// If masking returns null, the unmasked face is used.
 				ImageTexture? avatarFrame = OfficialBattleAssetResolver.MakeCircularMaskTexture(fullUnit32, (int)faceInnerDim, 28) ?? fullUnit32;
 				tRow.AvatarFace.SetRuntimeTexture(avatarFrame, 0f);
@@ -496,7 +497,7 @@ public partial class OfficialBattleActionBar : Control
 				string targetRingSpec = lastRecord.TargetIsAlly ? _specAllyRing : _specEnemyRing;
 				tRow.TargetRing.SetFrames(FramesOrEmpty(targetRingSpec));
 				ImageTexture? targetTex = OfficialBattleAssetResolver.LoadUnitFace32(
-					lastRecord.TargetModelKey, lastRecord.TargetName, useCircularMask: true);
+					lastRecord.TargetModelKey, lastRecord.TargetName, preferNewPhoto: true);
 				ImageTexture? targetFace = OfficialBattleAssetResolver.MakeCircularMaskTexture(targetTex, 16, 28) ?? targetTex;
 				tRow.TargetFace.SetRuntimeTexture(targetFace, 0f);
 			}
@@ -578,7 +579,7 @@ public partial class OfficialBattleActionBar : Control
 				string targetRingSpec = last.TargetIsAlly ? _specAllyRing : _specEnemyRing;
 				slot.TargetRing.SetFrames(FramesOrEmpty(targetRingSpec));
 				ImageTexture? targetTex = OfficialBattleAssetResolver.LoadUnitFace32(
-					last.TargetModelKey, last.TargetName, useCircularMask: true);
+					last.TargetModelKey, last.TargetName, preferNewPhoto: true);
 				ImageTexture? targetFace = OfficialBattleAssetResolver.MakeCircularMaskTexture(targetTex, 17, 28);
 				slot.TargetFace.SetRuntimeTexture(targetFace, 0f);
 			}
@@ -622,6 +623,24 @@ public partial class OfficialBattleActionBar : Control
 		if (level < 20)
 			return "【" + name + "·Lv" + level + "】";
 		return "【" + name + "·Lv" + level + "+30%】";
+	}
+
+	/// <summary>接入阵法显示数据与阵法点击回调，刷新摘要；表格显示中时随即重排。</summary>
+	public void SetFormationData(FormationDisplayData data, Action<int> onSideClicked)
+	{
+		_formationData = data;
+		_onFormationSideClicked = onSideClicked;
+		UpdateFormationSummaryText();
+		if (_tableVisible)
+			RefreshProgressTable();
+	}
+
+	/// <summary>按住 E 键期间显示进度表格（固定显示时不受影响）。</summary>
+	public void SetProgressTableEKeyHeld(bool held)
+	{
+		_eKeyTableHeld = held;
+		_tableVisible = _tablePinned || _eKeyTableHeld;
+		RefreshProgressTable();
 	}
 
 	private void UpdateFormationSummaryText()

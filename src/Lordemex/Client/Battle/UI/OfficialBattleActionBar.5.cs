@@ -631,14 +631,14 @@ public partial class OfficialBattleActionBar : Godot.Control
         }
     }
 
-    private static OfficialRichText CreateTableLabel(string name, int alignMode, float boundHeight, int fontSize, int colorRgb)
+    private static OfficialRichText CreateTableLabel(string name, int alignMode, float rowH, int fontSize, int colorRgb)
     {
         var label = OfficialSkinPresets.InstantiateKit<OfficialRichText>("res://client/scripts/ui/official_kit/OfficialRichText.tscn", null);
         label.Name = name;
         label.SingleLine = true;
         label.AlignMode = alignMode;
         label.VerticalBoundAlign = 3;
-        label.BoundHeight = boundHeight;
+        label.BoundHeight = rowH;
         label.FontSize = fontSize;
         label.DefaultColorRgb = colorRgb;
         label.EdgeColorRgb = 0x1A120B;
@@ -674,8 +674,8 @@ public partial class OfficialBattleActionBar : Godot.Control
         string name,
         string spec,
         int stretchFlag,
-        Godot.Vector4I margins,
-        bool blockInput)
+        Godot.Vector4I margins = default,
+        bool blockInput = true)
     {
         var slice = OfficialSkinPresets.InstantiateKit<OfficialNineSlice>("res://client/scripts/ui/official_kit/OfficialNineSlice.tscn", null);
         slice.Name = name;

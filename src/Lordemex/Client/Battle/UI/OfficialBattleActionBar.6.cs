@@ -1,17 +1,9 @@
+using DORSAREN.Client.Services;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 
 namespace Lordemex.Client.Battle.UI
 {
-    /// <summary>战斗 ActionBar 的位置模式。</summary>
-    public enum BattleActionBarPosition
-    {
-        /// <summary>垂直方向：齿轮条在右，行 = 单位（正顶行动，负底行动）。</summary>
-        RightVertical = 0,
-        /// <summary>水平方向：齿轮条在下，列 = 单位（正右行动，负左行动）。</summary>
-        BottomHorizontal = 1,
-    }
-
     public partial class OfficialBattleActionBar : Godot.Control
     {
         // ==================== 官方模板 ====================
@@ -72,7 +64,36 @@ namespace Lordemex.Client.Battle.UI
         public BattleActionBarPosition PositionMode => _positionMode;
 
         // ==================== 内部状态 ====================
-        private BattleActionBarPosition _positionMode = BattleActionBarPosition.RightVertical;
+        private BattleActionBarPosition _positionMode = BattleBarSettings.ActionBarPosition;
+
+        // ==================== 布局常量 ====================
+        private const float TopBarHeight = 72f;
+        private const float BottomBarHeight = 72f;
+        private const float LeftBarTopY = 120f;
+        private const float LeftRunwayStartY = 24f;
+        private const float LeftAvatarX = 18f;
+        private const float LeftFocusGlowSideW = 36f;
+        private const float TableColLastActW = 78f;
+        private const float TableColProgressW = 66f;
+        private const float TableColActCountW = 50f;
+        private const float HistoryCircleDim = 21f;
+        private const float HistoryInnerDim = 17f;
+        /// <summary>预览连线脉冲角速度（弧度/秒）。</summary>
+        private const float PreviewPulseSpeed = 6f;
+        private static string ShaGlowRed => OfficialStaticUiAssets.GetSha(OfficialStaticUiAssets.UiTex.BattleGlowRed);
+        private static string ShaGlowBlue => OfficialStaticUiAssets.GetSha(OfficialStaticUiAssets.UiTex.BattleGlowBlue);
+
+        // 轴线锚点：垂直模式用 Y，水平模式用 X；无单位时全为 0。
+        public float PosRunwayBottomY { get; private set; }
+        public float ZeroDividerY { get; private set; }
+        public float NegRunwayTopY { get; private set; }
+        public float PosRunwayLeftX { get; private set; }
+        public float ZeroDividerX { get; private set; }
+        public float NegRunwayRightX { get; private set; }
+        public float ActionPointX { get; private set; }
+
+        private FormationDisplayData _formationData;
+        private System.Action<int> _onFormationSideClicked;
 
         private float _currentColStep;
         private float _currentBarWidth;
@@ -121,7 +142,7 @@ namespace Lordemex.Client.Battle.UI
         // ==================== 布局查询（测试可见） ====================
 
         public float ActionPointZoneHeight => _currentBarHeight;
-        public float RunwayTopY => RotRunwayTopY();
+        public float RunwayTopY => _runwayBar?.Position.Y ?? 0f;
         /// <summary>
         /// A divider that is flagged visible but scaled almost to nothing on Y, mid-animation, is
         /// reported as hidden; 0.01 is the cutoff.
@@ -144,15 +165,13 @@ namespace Lordemex.Client.Battle.UI
         public int ActiveGhostCount => _activeGhostCount;
         public int ActiveLinkCount => _activeLinkCount;
         /// <summary>
-        /// Any mode other than BottomHorizontal, which today means only RightVertical, takes the
-        /// vertical layout path.
+        /// Top and Bottom lay the bar out horizontally; Left takes the vertical layout path.
         /// </summary>
-        private bool IsHorizontalMode => _positionMode == BattleActionBarPosition.BottomHorizontal;
+        private bool IsHorizontalMode => _positionMode != BattleActionBarPosition.Left;
         /// <summary>
-        /// True while either the per-unit display animation or the container animation is still
-        /// running.
+        /// True while any unit's slot is still sliding.
         /// </summary>
-        public bool IsAnimatingPositions => _displayAnimActive || _containerAnimating;
+        public bool IsAnimatingPositions => _unitMotions.Values.Any(motion => motion.IsAnimating);
         public float CurrentColStep => _currentColStep;
         public float CurrentBarWidth => _currentBarWidth;
         public float CurrentBarHeight => _currentBarHeight;
@@ -160,6 +179,6 @@ namespace Lordemex.Client.Battle.UI
         /// <summary>
         /// Counts the cells currently built, not every unit in the battle.
         /// </summary>
-        public int VisibleUnitCount => _cells.Count;
+        public int VisibleUnitCount => _rowPool.Count(slot => slot.Root.Visible);
     }
 }

@@ -137,8 +137,8 @@ public partial class OfficialBattleReplayer : Node
     static IEnumerable<OfficialActionContext> ChildActions(IEnumerable<OfficialResultNode> nodes)
     {
         foreach (var node in nodes) if (node is OfficialActionContext action) yield return action;
-        else if (node is OfficialEffectBatch batch) foreach (var action in ChildActions(batch.Children))
-            yield return action;
+        else if (node is OfficialEffectBatch batch) foreach (var childAction in ChildActions(batch.Children))
+            yield return childAction;
     }
 
     OfficialPresentationOperation PrepareRecordedAction(OfficialResultContext context, OfficialActionContext action)
@@ -495,7 +495,7 @@ public partial class OfficialBattleReplayer : Node
             // the cast clip has no such frame.
             int? end = actor.Definition.Actions[actor.Definition.Cast].Frames
                 .Where(key => (key.Attributes & 2) != 0).Select(key => (int?)key.At).FirstOrDefault();
-            _background = new(backgroundField.Root, backgroundField.Size, definition, end,
+            _background = new(backgroundField.Root, backgroundField.Size, definition.MagicId, definition.BackgroundColor, definition.BackgroundAlpha, end,
                 _releaseFrame + definition.EndFrame);
         }
         // Continuations run asynchronously so TrySetResult inside _Process does not resume the

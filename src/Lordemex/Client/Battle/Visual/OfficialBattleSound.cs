@@ -95,6 +95,15 @@ public partial class OfficialBattleSound : AudioStreamPlayer
         return definition;
     }
 
+    /// <summary>Loads and caches the event's definition ahead of play; throws when it is missing.
+    /// UI events play through the global effects player and are not loaded here.</summary>
+    public static void Preload(string key)
+    {
+        if (string.IsNullOrWhiteSpace(key) || OfficialStaticUiAssets.HasUiSfx(key))
+            return;
+        Load(key);
+    }
+
     private static OfficialBattleSound CreateNoopPlayer(
         Node parent,
         string key,

@@ -23,7 +23,7 @@ public sealed class OfficialPerformanceDefinition
     public int AxisFps { get; private init; }
     public int EndFrame { get; private init; }
     public int HitFrame { get; private init; }
-    public int Part { get; private init; }
+    public AnchorPart Part { get; private init; }
     public bool IsField { get; private init; }
     public int LayerBaseZ { get; private init; }
     public Color BackgroundColor { get; private init; }
@@ -36,7 +36,7 @@ public sealed class OfficialPerformanceDefinition
     {
         // Only successful loads are cached; a skill that throws is re-read from the data store on
         // every call.
-        if (Cache.TryGetValue((skill, allied), out var definition)) return definition;
+        if (Cache.TryGetValue((skill, allied), out var cached)) return cached;
         // The catalog is parsed again on every cache miss. A skill absent from it falls through to
         // the coverage file, whose recorded reason replaces the default message when present.
         if (!JsonSerializer.Deserialize<Dictionary<string, int>>(RuntimeDataStore.ReadText("official_battle/catalog.json"))!.TryGetValue(skill, out var magic))
@@ -121,7 +121,7 @@ public sealed class OfficialPerformanceDefinition
                 $"{sound.GetProperty("event_project").GetString()}:{sound.GetProperty("event").GetString()}"),
             EndFrame = timeline.GetProperty("end_frame").GetInt32(),
             HitFrame = hitFrames[0],
-            Part = root.GetProperty("config").GetProperty("perform_part").GetInt32(),
+            Part = (AnchorPart)root.GetProperty("config").GetProperty("perform_part").GetInt32(),
             IsField = root.TryGetProperty("field", out var field) && field.GetBoolean(),
             LayerBaseZ = root.TryGetProperty("layer_base_z", out var zBase) ? zBase.GetInt32() : 0,
             SourceSha = root.GetProperty("mpf_sha256").GetString(),
@@ -137,6 +137,8 @@ public sealed class OfficialPerformanceDefinition
         GameLog.I($"[OfficialPerformance.LOAD] skill={skill} id={magic} side={definition.SelectedSide} cast_sound={definition.CastSound} source={definition.SourceSha} fps={definition.AxisFps} hit={definition.HitFrame} end={definition.EndFrame}");
         return definition;
     }
+    /// <summary>config.perform_part：特效挂在目标身上的部位。</summary>
+    public enum AnchorPart { Walk = 0, Stand = 1, Fly = 2 }
     public sealed record Attack(int Start, int Duration);
     public sealed record SoundCue(int Frame, string Key);
     public sealed record Layer(string Image, int Z, int Begin, int End, int[] ImageFrames, Vector2 Offset);

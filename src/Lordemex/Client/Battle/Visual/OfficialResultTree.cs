@@ -11,10 +11,10 @@ public abstract record OfficialResultNode(
     int EndEventIdExclusive);
 
 /// <summary>
-/// A single event covers exactly one id, for example ActionId 7 gives the range [7, 8).
+/// A single event covers exactly one id, for example Id 7 gives the range [7, 8).
 /// </summary>
 public sealed record OfficialResultEvent(BattleEvent Event) :
-    OfficialResultNode(Event.ActionId, Event.ActionId + 1);
+    OfficialResultNode(Event.Id, Event.Id + 1);
 
 /// <summary>
 /// Children are nested nodes inside the declaration's range, and Events holds the raw events in

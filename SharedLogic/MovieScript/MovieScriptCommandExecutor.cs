@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.MovieScript;
-
-public class MovieScriptCommandExecutor
-{
-}
