@@ -945,7 +945,7 @@ public partial class AchievementPanel : BasePanel
                     var rewardCell = ItemCellRenderer.CreateItemSlot(
                         card,
                         $"RewardSlot_{ri}",
-                        new ItemSlotConfig(rewardW, SlotPosition: Vec(cursor, pBottom)));
+                        new ItemSlotConfig(rewardW, Position: Vec(cursor, pBottom)));
                     ItemCellRenderer.PaintOfficialSlot(rewardCell, BuildRewardCellInfo(ach.Rewards[ri], ri), true);
                     cursor += rewardStep;
                 }

@@ -486,7 +486,7 @@ public sealed partial class BattleBackgroundHost : Node
             // Only drawStyle 2 asks the decoder for overlap placement.
             bool overlapPlacement = drawStyle == /*OVERLAP*/ 2;
             var imgEntry = WasAnimCache.GetOrDecodeSkillFx(
-                assetPath, applyHtEffectThreshold: 0, preferOverlapPlacement: overlapPlacement);
+                assetPath, pairedSpRows: overlapPlacement);
             if (!imgEntry.IsValid || imgEntry.Textures == null || imgEntry.Textures.Length == 0
                 || imgEntry.Frames == null || imgEntry.Frames.Length == 0)
             {

@@ -58,7 +58,7 @@ public partial class BattleItemBar : BasePanel
         // If the scene has no ImageBg node, the constant fallback origin is used.
         var gridX = bounds != null ? bounds.Position.X + gf.X : GRID_X;
         var gridY = bounds != null ? bounds.Position.Y + gf.Y : GRID_Y;
-        _grid = OfficialSkinPresets.EnsureKitChild<OfficialItemGrid>(_host.Dialog, "ItemGrid");
+        _grid = OfficialSkinPresets.EnsureKitChild<OfficialItemGrid>(_host.Dialog, "ItemGrid", OfficialSkinPresets.ItemGridScenePath);
         OfficialSkinPresets.ApplyBox(_grid, gridX, gridY, GRID_W, GRID_H);
         _grid.UseSkillSlotSkin = false; // 道具格用官方 item_bg 纹理（非技能界斜角）
         _grid.ShowEmptySlots = true;
@@ -76,8 +76,7 @@ public partial class BattleItemBar : BasePanel
             if (slot != null)
             {
                 ItemCellRenderer.CreateItemSlot(null, null,
-                    new ItemSlotConfig(SlotSize: 50, ShowQty: true,
-                        OnRightClick: CloseAndReturn),
+                    new ItemSlotConfig(Size: 50, OnRightClick: CloseAndReturn),
                     slot);
             }
         }
@@ -195,15 +194,15 @@ public partial class BattleItemBar : BasePanel
                           ItemBadgeKit.TryResolveTemplate(itemId, itemTemplateId, out var questItem) && questItem.IsQuestItem;
 
             ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
-                Has: has,
+                Filled: has,
                 Name: itemId ?? "",
-                Missing: missing ? "数量已耗尽" : "",
-                Qty: (has && count > 1) ? count.ToString() : null,
+                FallbackDesc: missing ? "数量已耗尽" : "",
+                StackText: (has && count > 1) ? count.ToString() : null,
                 Page: page,
                 Slot: slotIndex,
-                BattleEnabled: has && !battleUsable,
-                Source: hasData ? ItemInstanceTooltip.Source.Bag : ItemInstanceTooltip.Source.Preview,
-                ItemTemplateId: itemTemplateId,
+                Disabled: has && !battleUsable,
+                TooltipSource: hasData ? ItemInstanceTooltip.Source.Bag : ItemInstanceTooltip.Source.Template,
+                ItemId: itemTemplateId,
                 IsQuestItem: isQuest));
             // 数量耗尽的格子 dim
             slot.Modulate = missing ? OfficialKitAssets.Rgb(0x8a847c, 220) : OfficialKitAssets.Rgb(0xffffff);

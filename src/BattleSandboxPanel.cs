@@ -1635,7 +1635,7 @@ public partial class BattleSandboxPanel : BasePanel
             "res://client/scripts/ui/official_kit/OfficialSectionHeader.tscn");
         header.HeaderWidth = w;
         header.HeaderHeight = h;
-        header.Configure(title, showHelpIcon: false, showHLine: false);
+        header.Configure(title, showHelp: false);
         OfficialSkinPresets.ApplyBox(header, x, y, w, h);
         return header;
     }

@@ -652,9 +652,9 @@ public partial class BattleSettlementPanel : BasePanel
 
         var rows = new System.Collections.Generic.List<OfficialStatRowData>
         {
-            OfficialStatRowData.Single($"{member.Name} Lv.{member.Level}", statusText, labelOnSectionBar: true),
-            OfficialStatRowData.Diff("气血", member.HpBefore.ToString(CultureInfo.InvariantCulture), member.HpAfter.ToString(CultureInfo.InvariantCulture), hpDelta, isWoundRow: false),
-            OfficialStatRowData.Diff("伤势上限", member.HpCapBefore.ToString(CultureInfo.InvariantCulture), member.HpCapAfter.ToString(CultureInfo.InvariantCulture), hpCapDelta, isWoundRow: member.HpCapAfter < member.HpCapBefore),
+            OfficialStatRowData.Single($"{member.Name} Lv.{member.Level}", statusText, highlight: true),
+            OfficialStatRowData.Diff("气血", member.HpBefore.ToString(CultureInfo.InvariantCulture), member.HpAfter.ToString(CultureInfo.InvariantCulture), hpDelta, highlight: false),
+            OfficialStatRowData.Diff("伤势上限", member.HpCapBefore.ToString(CultureInfo.InvariantCulture), member.HpCapAfter.ToString(CultureInfo.InvariantCulture), hpCapDelta, highlight: member.HpCapAfter < member.HpCapBefore),
             OfficialStatRowData.Diff("当前经验", member.ExpBefore.ToString(CultureInfo.InvariantCulture), member.ExpAfter.ToString(CultureInfo.InvariantCulture), expCell, false),
             OfficialStatRowData.Single("银两变动", silverCell),
             OfficialStatRowData.Single("背包掉落", dropCell)
@@ -796,14 +796,14 @@ public partial class BattleSettlementPanel : BasePanel
                     ItemCellRenderer.PaintOfficialSlot(slot,
                         new ItemCellInfo(
                             true, lootName, lootNote, null, null, null, null, 0, i, false, 0, false,
-                            ItemInstanceTooltip.Source.Loot, "", null, null, 0, null, lootName, false,
+                            ItemInstanceTooltip.Source.Template, "", null, null, 0, null, lootName, false,
                             null, 0u, false, null, 0u, loot.Uid, null, null, false, loot.ItemId,
                             null, false, null, false, false));
                     continue;
                 }
             }
             ItemCellRenderer.PaintOfficialSlot(slot,
-                new ItemCellInfo(Found: false, DisplayName: string.Empty, Index: i));
+                new ItemCellInfo(Filled: false, DisplayName: string.Empty, Slot: i));
         }
     }
 
@@ -836,11 +836,13 @@ public partial class BattleSettlementPanel : BasePanel
             sb.Append("#G去向：已直接放入背包#W");
 
         TooltipManager.Instance?.ShowItemTooltip(
-            title: string.IsNullOrWhiteSpace(loot.Name) ? $"道具 #{loot.ItemId}" : loot.Name,
-            body: sb.ToString(),
-            anchorGlobal: new Rect2(slot.GlobalPosition, slot.Size),
-            itemName: loot.Name,
-            itemUid: loot.Uid);
+            name: string.IsNullOrWhiteSpace(loot.Name) ? $"道具 #{loot.ItemId}" : loot.Name,
+            brief: sb.ToString(),
+            footer: "",
+            extended: "",
+            rect: new Rect2(slot.GlobalPosition, slot.Size),
+            iconKey: loot.Name,
+            uid: loot.Uid);
     }
 
     private void RefreshDetailLog(BattleSettlementSummaryDto summary)
@@ -1119,8 +1121,8 @@ public partial class BattleSettlementPanel : BasePanel
         string revivalLabel = string.IsNullOrWhiteSpace(option2?.Label) ? "前往轮回司" : option2.Label;
         OfficialConfirmModal? modalRef = null;
         modalRef = OfficialModalHelper.ShowConfirm(
-            titleContent: title,
-            bodyRawContent: body,
+            title: title,
+            message: body,
             onConfirm: () =>
             {
                 // The field is cleared only if it still points at this modal, so a newer modal is
@@ -1143,8 +1145,7 @@ public partial class BattleSettlementPanel : BasePanel
                 DismissModalInstance(modalRef);
             },
             confirmText: revivalLabel,
-            cancelText: "查看战报",
-            overlayLevel: 0);
+            cancelText: "查看战报");
         _activeReviveModal = modalRef;
         modalRef?.MoveToFront();
         return modalRef;
@@ -1168,8 +1169,8 @@ public partial class BattleSettlementPanel : BasePanel
             $"已抵达轮回司 ({ReincarnationSceneId} · {ReincarnationSpawnX}, {ReincarnationSpawnY})。\n是否立即与【白无常】对话传回长安城 ({ChanganSceneId} · {ChanganSpawnX}, {ChanganSpawnY})？";
         OfficialConfirmModal? modalRef = null;
         modalRef = OfficialModalHelper.ShowConfirm(
-            titleContent: title,
-            bodyRawContent: body,
+            title: title,
+            message: body,
             onConfirm: () =>
             {
                 if (ReferenceEquals(_activeBaiWuChangModal, modalRef))
@@ -1200,8 +1201,7 @@ public partial class BattleSettlementPanel : BasePanel
                 DismissModalInstance(modalRef);
             },
             confirmText: "对话白无常",
-            cancelText: "留在轮回司",
-            overlayLevel: 0);
+            cancelText: "留在轮回司");
         _activeBaiWuChangModal = modalRef;
         modalRef?.MoveToFront();
         return modalRef;

@@ -193,11 +193,9 @@ public partial class BattleSummonBar : BasePanel
 
             var slot = ItemCellRenderer.CreateItemSlot(_host.Dialog, $"BattlePetEquipSlot_{i}",
                 new ItemSlotConfig(
-                    CellSize: Mathf.RoundToInt(EQUIP_SLOT_SZ),
-                    ShowBackdrop: true,
+                    Size: Mathf.RoundToInt(EQUIP_SLOT_SZ),
                     AllowSelect: false,
-                    Position: OfficialSkinPresets.Vec(cellX, cellY),
-                    Editable: true));
+                    Position: OfficialSkinPresets.Vec(cellX, cellY)));
 
             OfficialNineSlice silhouette = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(
                 slot, "EquipSilhouette", "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
@@ -939,41 +937,19 @@ public partial class BattleSummonBar : BasePanel
                 };
 
                 ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
-                    Has: true,
+                    Filled: true,
                     Name: eqName ?? "",
-                    Icon: "",
-                    Bgpic: null, Overlay: null, QualityFrame: null,
-                    Qua: eqQuality,
-                    His: 0, Index: i + 1, Stallable: false, Amount: 0, Locked: false,
-                    SrcType: ItemInstanceTooltip.Source.Template,
-                    CurGid: "",
-                    IconTex: null,
-                    IconKey: null,
-                    Pos: i + 1,
-                    Attrs: eqAttrs,
-                    Importance: null, IsLimited: false, TimeLimitText: null,
-                    IdRule: 0, TimelyPower: 0L, LimitedBizRetain: null,
-                    LimitedMetaJson: null, LimitedCountdownJson: null,
-                    LimitedCountdownFormat: false, LimitedCountdownCharLimit: 0,
-                    LimitedCountdownAfterTrim: null,
-                    LimitedTimerSegmentable: false, LimitedBizHmsAfterTrim: null,
-                    IsLimitedInstanceRecord: false, LimitedRecordGroupKey: null));
+                    QualityText: eqQuality,
+                    Slot: i + 1,
+                    TooltipSource: ItemInstanceTooltip.Source.Template));
             }
             else
             {
                 _equipTipData[i] = null;
                 ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
-                    Has: false,
-                    Name: "", Icon: "", Bgpic: null, Overlay: null, QualityFrame: null,
-                    Qua: null, His: 0, Index: i + 1, Stallable: false, Amount: 0, Locked: false,
-                    SrcType: ItemInstanceTooltip.Source.None, CurGid: "", IconTex: null, IconKey: null,
-                    Pos: 0, Attrs: null, Importance: null, IsLimited: false,
-                    TimeLimitText: null, IdRule: 0, TimelyPower: 0L,
-                    LimitedBizRetain: null, LimitedMetaJson: null, LimitedCountdownJson: null,
-                    LimitedCountdownFormat: false, LimitedCountdownCharLimit: 0,
-                    LimitedCountdownAfterTrim: null,
-                    LimitedTimerSegmentable: false, LimitedBizHmsAfterTrim: null,
-                    IsLimitedInstanceRecord: false, LimitedRecordGroupKey: null));
+                    Filled: false,
+                    Slot: i + 1,
+                    TooltipSource: ItemInstanceTooltip.Source.None));
             }
         }
 
@@ -1058,12 +1034,11 @@ public partial class BattleSummonBar : BasePanel
                 _hoverCard?.HideCard();
                 TooltipManager.Instance.ShowItemTooltip(
                     name: tip.Name!,
-                    subtitle: tip.Brief ?? "",
-                    speaker: "",
-                    message: tip.Extended ?? "",
-                    sourceRect: new Rect2(_lastEquipMousePos, Vector2.One),
-                    quality: tip.Quality,
-                    badge: tip.Name);
+                    brief: tip.Brief ?? "",
+                    footer: "",
+                    extended: tip.Extended ?? "",
+                    rect: new Rect2(_lastEquipMousePos, Vector2.One),
+                    quality: tip.Quality);
                 // The tooltip manager adds its control during this call. Moving it is deferred
                 // until that control exists. The callback does nothing if the mouse has since left
                 // this slot or the panel has been hidden.

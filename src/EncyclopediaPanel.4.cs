@@ -461,8 +461,8 @@ public partial class EncyclopediaPanel : BasePanel
     {
         return ItemCellRenderer.CreateItemSlot(null, slotName, new ItemSlotConfig(
             Size: ITEM_SIZE,
-            StopMouse: false,
-            Card: false,
+            TransparentBackdrop: false,
+            AllowSelect: false,
             SlotGroup: slotGroup));
     }
 
@@ -483,14 +483,14 @@ public partial class EncyclopediaPanel : BasePanel
             true,
             string.IsNullOrEmpty(item.IconKey) ? item.Name : item.IconKey,
             item.Tooltip ?? "",
-            QualityKey: null,
-            Extra: item.Level > 0 ? item.Level.ToString() : null,
-            Source: ItemInstanceTooltip.Source.Template,
-            IconTexture: skillIconTex,
-            IconKey: isSkillTab ? item.IconKey : null,
-            ItemDisplayName: item.Name,
+            QualityText: null,
+            LevelText: item.Level > 0 ? item.Level.ToString() : null,
+            TooltipSource: ItemInstanceTooltip.Source.Template,
+            IconOverride: skillIconTex,
+            HoverSkillName: isSkillTab ? item.IconKey : null,
+            DisplayName: item.Name,
             ItemId: itemId,
-            CopyText: !string.IsNullOrEmpty(item.Tooltip)), refresh: true);
+            PreferFallbackDesc: !string.IsNullOrEmpty(item.Tooltip)), attachTooltip: true);
 
         slot.GuiInput += input =>
         {

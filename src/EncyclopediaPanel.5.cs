@@ -77,18 +77,18 @@ public partial class EncyclopediaPanel : BasePanel
             ItemCellRenderer.PaintOfficialSlot(
                 slot,
                 new ItemCellInfo(
-                    HasContent: tex != null,
-                    TopText: displayName,
-                    BottomText: "",
-                    Amount: item.Level > 0 ? item.Level.ToString() : null,
-                    Source: ItemInstanceTooltip.Source.Template,
-                    Icon: tex,
+                    Filled: tex != null,
+                    Name: displayName,
+                    FallbackDesc: "",
+                    LevelText: item.Level > 0 ? item.Level.ToString() : null,
+                    TooltipSource: ItemInstanceTooltip.Source.Template,
+                    IconOverride: tex,
                     ItemId: itemNumeric,
-                    ItemName: displayName,
-                    ShowRarityBorder: false,
-                    GetTooltip: () => OfficialItemEncyclopediaSource.MakeTooltip(item),
-                    IsWide: false),
-                hoverTooltip: true);
+                    DisplayName: displayName,
+                    IsStockBadge: false,
+                    CustomTooltipFactory: () => OfficialItemEncyclopediaSource.MakeTooltip(item),
+                    Bound: false),
+                attachTooltip: true);
             slot.GuiInput += input =>
             {
                 if (input is InputEventMouseButton mb

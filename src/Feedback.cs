@@ -63,6 +63,7 @@ public static class Feedback
         [FeedbackEvent.Fail]            = new("ui/ui/error_numbers", FeedbackChannel.Toast, false),
         [FeedbackEvent.Warning]         = new("ui_new/ui_new/ui_common_tip_popup", FeedbackChannel.Toast, false),
         [FeedbackEvent.Notify]          = new("ui/ui/ui_message", FeedbackChannel.Toast, false),
+        [FeedbackEvent.Info]            = new("ui/ui/ui_message", FeedbackChannel.Toast, false),
         [FeedbackEvent.Milestone]       = new("ui_new/ui_new/ui_hud_achievement", FeedbackChannel.Toast | FeedbackChannel.Chat, false),
         [FeedbackEvent.Loot]            = new("ui/ui/ui_item_gain", FeedbackChannel.Toast, false),
         [FeedbackEvent.Currency]        = new("ui/ui/ui_trade", FeedbackChannel.Toast, false),

@@ -237,7 +237,7 @@ public partial class GivePanel : DataBoundPanel
             this, "QueueSummary",
             rightX + 6, y + 4, rightW - 10, summaryH - 8,
             "待赠清单：可直接点「给予」送出当前选中物品",
-            fontSize: 14, alignMode: 0, verticalFill: false);
+            fontSize: 14, alignMode: 0, singleLine: false);
         y += summaryH + 8;
 
         const float walletLabelW = 60f;
@@ -277,7 +277,7 @@ public partial class GivePanel : DataBoundPanel
             this, "ReactionLabel",
             rightX + 6, y + 4, rightW - 10, resultH - 8,
             "选择背包物品或输入银两后，点击「给予」即可送达。",
-            fontSize: 14, alignMode: 0, verticalFill: false);
+            fontSize: 14, alignMode: 0, singleLine: false);
 
         const float btnW = 90f;
         const float btnH = 28f;

@@ -1767,11 +1767,11 @@ public partial class LoginScene : Control
         int logoOrigIndex = GodotObject.IsInstanceValid(_logo) ? _logo.GetIndex() : -1;
         LoginForegroundCarrier carrier;
         carrier = LoginForegroundCarrier.GetOrCreate(GetTree());
-        carrier.Adopt(_bgFx, background: true);
+        carrier.Adopt(_bgFx, fullRect: true);
         // logo 交给 carrier 前，按当前布局结果强制可见
         if (GodotObject.IsInstanceValid(_logo) && _hasLayout && _lastLayout.ShowLogo)
             _logo.Visible = true;
-        carrier.Adopt(_logo, background: false);
+        carrier.Adopt(_logo, fullRect: false);
         Callable.From(() =>
         {
             if (!GodotObject.IsInstanceValid(this) || !IsInsideTree()

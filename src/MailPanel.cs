@@ -329,12 +329,12 @@ public partial class MailPanel : BasePanel
         {
             var slot = ItemCellRenderer.CreateItemSlot(this, $"AttachSlot_{i}", new ItemSlotConfig(
                 AttachmentSlotSize,
-                IsShowStrengthLevel: false,
-                IsShowFormatCountInCorner: false,
-                OfficialKit: string.Empty,
+                TransparentBackdrop: false,
+                AllowSelect: false,
+                SlotGroup: string.Empty,
                 MouseFilter: MouseFilterEnum.Stop,
                 Position: OfficialSkinPresets.Vec(attachStartX + (i * 65f), attachStartY),
-                IsShowBindingLabel: true));
+                HideSelectedFrame: true));
             slot.Visible = false;
             _attachmentSlots.Add(slot);
         }
@@ -847,20 +847,20 @@ public partial class MailPanel : BasePanel
         string typeTag = kind switch { "currency" => "货币", "pet" => "召唤兽", "partner" => "伙伴", _ => att.IsBound ? "绑定" : "物品" };
         string status = claimed ? "状态：已领取" : (att.IsBound ? "绑定 · 待领取" : "待领取");
         return new ItemCellInfo(
-            IsPopulated: true,
-            IconText: showName,
-            ItemName: $"{showName} ×{System.Math.Max(1L, att.Count):N0}",
-            LevelText: countText,
-            RarityText: typeTag,
-            DetailText: string.Empty,
+            Filled: true,
+            Name: showName,
+            FallbackDesc: $"{showName} ×{System.Math.Max(1L, att.Count):N0}",
+            StackText: countText,
+            TypeText: typeTag,
+            LevelText: string.Empty,
             QualityText: string.Empty,
-            UseLevel: 0,
-            SlotIndex: slotIndex,
-            IsSelected: false,
-            Source: ItemInstanceTooltip.Source.Template,
-            Status: status,
-            IconTexture: icon,
-            ItemTemplateId: att.ItemTemplateId ?? 0);
+            Page: 0,
+            Slot: slotIndex,
+            Disabled: false,
+            TooltipSource: ItemInstanceTooltip.Source.Template,
+            FooterDesc: status,
+            IconOverride: icon,
+            ItemId: att.ItemTemplateId ?? 0);
     }
 
     private static Texture2D? ResolveCurrencyTexture(string resourceKey, string displayName)

@@ -943,6 +943,13 @@ private static readonly JsonDocumentOptions DeepJsonDocumentOptions = new()
         return true;
     }
 
+    /// <summary>
+    /// Parts missing from the local cache are not downloaded: fetching them from the third-party game's
+    /// servers (with a borrowed Referer) is not done by this code base, so a miss fails like a negative cache entry.
+    /// </summary>
+    private static Task<byte[]> FetchRemoteAndCacheAsync(string sha, bool interactive, CancellationToken cancellationToken)
+        => Task.FromException<byte[]>(new FileNotFoundException("官服部件原件不在本地缓存：" + sha));
+
     internal static async Task<byte[]> ReadPreviewAsync(string sha, bool interactive = true, CancellationToken cancellationToken = default)
     {
         if(TryReadCachedPreview(sha, out var cached))

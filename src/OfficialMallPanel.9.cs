@@ -163,7 +163,7 @@ public partial class OfficialMallPanel : DataBoundPanel
 					directionPlaybackDegraded =
 						OfficialComponentRuntime.HasTransientUnavailableParts(nextJson);
 					var nextSources = await OfficialComponentRuntime.PrepareSourcesAsync(nextJson,
-						includeDyed: true, token);
+						interactive: true, token);
 					if (!IsCurrentPreviewRefresh(token, version, switchSeq,
 						capturedWearerId, capturedLibraryCharId))
 						return;

@@ -228,7 +228,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
         // refresh. Only the visible sub-tab's list is re-rendered.
         if (_mainTab == MainTab.Sale)
         {
-            if (_sellSubTab == SellSubTab.Items)
+            if (_sellSubTab == SellSubTab.Bag)
                 RenderSellBagGrid();
             else
                 RenderSellPetsList();

@@ -261,7 +261,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 		{
 			return false;
 		}
-		if (meta.Leaf == TreeLeafId.All)
+		if (meta.Leaf == TreeLeafId.AllItems)
 		{
 			return true;
 		}
@@ -552,9 +552,9 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 		{
 			int iconSize = 54;
 			var slot = ItemCellRenderer.CreateItemSlot(card, "ItemSlot", new ItemSlotConfig(
-				IconSize: iconSize,
-				AllowDrag: false,
-				Interactive: false,
+				Size: iconSize,
+				TransparentBackdrop: false,
+				AllowSelect: false,
 				MouseFilter: MouseFilterEnum.Stop,
 				Position: OfficialSkinPresets.Vec(10f, 18f)));
 			string iconName = ResolveTemplateName(listing.ItemId, listing.DisplayName);
@@ -568,12 +568,12 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 				listingLevel > 0 ? listingLevel.ToString() : null, null,
 				0, 0, false, 0, false, ItemInstanceTooltip.Source.Market, "",
 				null, null, 0,
-				instJson: instJson,
-				itemName: listing.DisplayName,
-				isExclusive: isExclusive,
-				uid: listing.Uid,
-				itemId: listing.ItemId,
-				lockOn: lockOn);
+				TooltipInstance: instJson,
+				DisplayName: listing.DisplayName,
+				Locked: isExclusive,
+				Uid: listing.Uid,
+				ItemId: listing.ItemId,
+				Bound: lockOn);
 			ItemCellRenderer.PaintOfficialSlot(slot, cell, true);
 			slot.SlotClicked += () => ShowMarketItemTooltip(slot, listing);
 		}
@@ -669,7 +669,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 					if (_mainTab == MainTab.Sale)
 					{
 						await RefreshMyListingsAsync();
-						if (_sellSubTab == SellSubTab.Prop)
+						if (_sellSubTab == SellSubTab.Bag)
 						{
 							RenderSellBagGrid();
 						}
@@ -695,8 +695,8 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 		string content = ItemInstanceTooltip.Compose(templateName, instanceJson);
 		string title = string.IsNullOrEmpty(listing.DisplayName) ? templateName : listing.DisplayName;
 		TooltipManager.Instance?.Show(ItemTooltipFactory.ItemContent(title, content, null,
-			itemId: templateName, uid: listing.Uid, isInManage: false,
-			lockOn: lockOn, isExclusive: isExclusive), anchor.GetGlobalRect());
+			iconKey: templateName, uid: listing.Uid, brokenIcon: false,
+			isBound: lockOn, isLocked: isExclusive), anchor.GetGlobalRect());
 	}
 
 	/// <summary>

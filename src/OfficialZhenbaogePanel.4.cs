@@ -362,7 +362,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 
         if (filtered.Count == 0)
         {
-            OfficialModalHelper.CreateRichLabel(root, "SellPetEmpty", 6, 80, 242, 28, "暂无可上架的随身召唤兽", fontSize: 16, alignment: 1, fitContent: true, fontColor: 0xF5EED8);
+            OfficialModalHelper.CreateRichLabel(root, "SellPetEmpty", 6, 80, 242, 28, "暂无可上架的随身召唤兽", fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xF5EED8);
             _sellPetScroll.VirtualItemCount = 0;
             _sellPetScroll.VirtualRowCaptions = Array.Empty<string>();
             _sellPetScroll.PrecomputedContentHeight = 120f;
@@ -425,14 +425,14 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 
             // 左侧标题
             OfficialModalHelper.CreateRichLabel(rowCard, "Name", 58, 10, 136, 24,
-                TruncateTextToWidth($"{pet.Name} ({pet.Level}级)", 136, fontSize: 16), fontSize: 16, fitContent: true, fontColor: 0x121423);
+                TruncateTextToWidth($"{pet.Name} ({pet.Level}级)", 136, fontSize: 16), fontSize: 16, singleLine: true, colorRgb: 0x121423);
             // 左侧次级文字
             string detail = blockReason == "不可交易类型" ? "不可交易" : blockReason;
             string subLine = ok
                 ? $"{pet.Skills?.Count ?? 0}技能 · 成长{pet.Growth:F2}"
                 : $"[不可上架: {detail}]";
             OfficialModalHelper.CreateRichLabel(rowCard, "Sub", 58, TreeParentH, 136, 24,
-                TruncateTextToWidth(subLine, 136, fontSize: 16), fontSize: 16, fitContent: true, fontColor: ok ? 0x5C3A1E : 0xFF0000);
+                TruncateTextToWidth(subLine, 136, fontSize: 16), fontSize: 16, singleLine: true, colorRgb: ok ? 0x5C3A1E : 0xFF0000);
 
             var btnQuickSelect = OfficialModalHelper.CreatePresetButton(rowCard, "BtnDetail", "详情", 198, 22, 44, 26, () =>
             {

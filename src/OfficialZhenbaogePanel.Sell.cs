@@ -177,15 +177,7 @@ public partial class OfficialZhenbaogePanel
             }
 
             // 与服务端口径一致：总价 = unitPrice * 数量
-            Task<MarketFeePreviewResponseDto> previewTask = MarketClient.PreviewFeeAsync(new MarketFeePreviewRequestDto
-            {
-                Coin = coin,
-                Price = unitPrice * itemQty,
-                ItemKind = itemKind,
-                Quantity = Math.Max(1, itemQty),
-                TemplateKind = _sellCatalog?.TemplateKind ?? "",
-                TemplateSlot = _sellCatalog?.TemplateSlot ?? null
-            });
+            Task<MarketFeePreviewResponseDto> previewTask = MarketClient.PreviewFeeAsync(coin, unitPrice, Math.Max(1, itemQty), seq);
             _ = previewTask.ContinueWith(task =>
             {
                 // A faulted or cancelled request is treated like a failed reply (null), so the
@@ -236,9 +228,9 @@ public partial class OfficialZhenbaogePanel
         MarketOpResultDto result = null;
         int qty = ResolveSelectedSellQty();
         if (_selectedBagSlot != null)
-            result = await MarketClient.ListItemAsync(_selectedBagSlot.SlotIndex, price, _sellCoin, Math.Max(1, qty));
+            result = await MarketClient.ListItemAsync(_selectedBagSlot.PageIndex, _selectedBagSlot.SlotIndex, _sellCoin, price, Math.Max(1, qty));
         else if (_selectedSellPet != null)
-            result = await MarketClient.ListPetAsync(_selectedSellPet.Id, price, _sellCoin);
+            result = await MarketClient.ListPetAsync(_selectedSellPet.Id, _sellCoin, price);
 
         if (result == null)
         {
@@ -266,9 +258,50 @@ public partial class OfficialZhenbaogePanel
         _selectedSellPet = null;
         _feePreviewResp = null;
         ApplyCatalogDefaultsToSellInputs();
-        _sellSubTab = SellSubTab.Mine;
-        RefreshSubtabUi();
-        RefreshAsync();
+        // 本版「我的挂单」常驻右栏：刷新售卖页（子页签、背包、目录、召唤兽与挂单）。
+        RefreshSellTabData();
+    }
+
+    /// <summary>上架后复位输入：清空单价、数量回到 1，费用预览回到待报价状态。</summary>
+    private void ApplyCatalogDefaultsToSellInputs()
+    {
+        _sellPriceInput?.SetText("");
+        _sellQtyStepper?.SetValue(1, false);
+        UpdateSellFeePreview();
+    }
+
+    /// <summary>把 _feePreviewResp 写进四行费用标签；无结果时显示占位。</summary>
+    private void RenderFeePreview()
+    {
+        if (_sellFeeTotalLabel == null) return;
+        var resp = _feePreviewResp;
+        if (resp == null || !resp.Success || !resp.PriceValid)
+        {
+            _sellFeeTotalLabel.SetContent(resp == null ? "总价: —"
+                : !resp.Success ? $"总价: 预览请求失败（{resp.Reason ?? "网络异常"}）"
+                : OfficialSkinPresets.WrapColor(0xFF0000, resp.Reason ?? "单价不合规", "#D"));
+            _sellFeeListingLabel?.SetContent("上架手续费: —");
+            _sellFeeTaxLabel?.SetContent("成交税: —");
+            _sellFeeNetLabel?.SetContent("预计实得: —");
+            return;
+        }
+        int qty = ResolveSelectedSellQty();
+        long unitPrice = long.TryParse(_sellPriceInput?.GetText()?.Trim() ?? "", out long p) ? p : 0;
+        string qtyPrefix = qty > 1 && unitPrice > 0 ? $"{FormatSellAmount(unitPrice, _sellCoin)} × {qty} = " : "";
+        _sellFeeTotalLabel.SetContent($"总价: {qtyPrefix}{FormatSellAmount(resp.Total, _sellCoin)}");
+        _sellFeeListingLabel?.SetContent($"上架手续费: {FormatSellAmount(resp.ListingFee, _sellCoin)}");
+        _sellFeeTaxLabel?.SetContent($"预计成交税: {FormatSellAmount(resp.Tax, _sellCoin)}");
+        _sellFeeNetLabel?.SetContent($"预计实得: {FormatSellAmount(resp.SellerNet, _sellCoin)}（{resp.DurationDays}天）");
+    }
+
+    /// <summary>上架表单的状态提示（以提示条显示，空文本不提示）。</summary>
+    private static class BankFormShell
+    {
+        public static void SetFooterStatus(string text)
+        {
+            if (!string.IsNullOrEmpty(text))
+                ToastManager.Instance?.ShowToast("珍宝阁", text, 2f, 0.4f, true);
+        }
     }
 
     // ---------------- 我的上架列表 ----------------
@@ -507,7 +540,7 @@ public partial class OfficialZhenbaogePanel
     }
 
     /// <summary>像素宽度约束下的字符末尾收尾。</summary>
-    private static string TruncateTextToWidth(string text, float maxWidthPx, int fontSize)
+    private static string TruncateTextToWidth(string text, float maxWidthPx, int fontSize = 16)
     {
         if (string.IsNullOrEmpty(text) || maxWidthPx <= 8f) return text ?? "";
         Font font = OfficialKitAssets.GetFont("res://client/assets/fonts/official_client0_hkyt_w5.ttf");
@@ -537,7 +570,7 @@ public partial class OfficialZhenbaogePanel
 
     private static string FormatSellAmount(long amt, int coin)
     {
-        string core = OfficialSkinPresets.FormatXyqCurrency(amt, withUnit: true, showEmoji: true, isMine: false);
+        string core = OfficialSkinPresets.FormatXyqCurrency(amt, useThousandsSeparator: true, tieredColor: true, lightSlotBackground: false);
         // Coin 1 is labelled 仙玉; every other coin value gets 两.
         return coin == 1 ? core + " 仙玉" : core + " 两";
     }

@@ -207,7 +207,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
     private OfficialScrollList? _myListingsScroll;
 
     private MainTab _mainTab = MainTab.Buy;
-    private TreeLeafId _activeLeaf = TreeLeafId.All;
+    private TreeLeafId _activeLeaf = TreeLeafId.AllItems;
     private SortMode _sortMode = SortMode.Default;
     private int _currentPage = 1;
     private int _totalMatchingCount;
@@ -296,7 +296,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
         }
         else
         {
-            RefreshBrowseAsync(showToast: false);
+            RefreshBrowseAsync(resetPage: false);
             RefreshMyListingsAsync();
         }
     }
@@ -343,7 +343,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
         }
         else
         {
-            RefreshBrowseAsync(showToast: false);
+            RefreshBrowseAsync(resetPage: false);
         }
     }
 
@@ -407,7 +407,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
         OfficialSkinPresets.StylePresetButton(btnReset,
             "res://client/assets/官服原始/7f592e4d706aa61ed78fae67b3ad7914be400439564f3be378cf531ea78e8a3e.tp@官服原始_20261027_7f:0x00000832:2916",
             OfficialSkinPresets.BlueSquareButtonPatch,
-            useModulate: false);
+            goldLightBg: false);
 
         _btnBuyTab = _host.BindButton("ButtonBuy", () => SwitchMainTab(MainTab.Buy), "我要购买");
         _btnSaleTab = _host.BindButton("ButtonSale", () => SwitchMainTab(MainTab.Sale), "我要出售");

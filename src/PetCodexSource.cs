@@ -580,7 +580,7 @@ public static class PetCodexSource
 		{
 			return true;
 		}
-		if (OfficialAvatarLoader.TryResolveShape(name, preferH: false, out var shape) && OfficialAvatarLoader.HasAvatarResource(shape, OfficialAvatarTier.Small))
+		if (OfficialAvatarLoader.TryResolveShape(name, advanced: false, out var shape) && OfficialAvatarLoader.HasAvatarResource(shape, OfficialAvatarTier.Small))
 		{
 			return true;
 		}
@@ -589,7 +589,7 @@ public static class PetCodexSource
 		PetCodexEntry pet;
 		// This is reached only after the catalog has been built, because the last test reads
 		// _byName.
-		if (BaseModelHd.GetCachedAvailableActions(name).Length != 0 || (BaseModelHd.TryGetView(name, out dto) && ((dto.CosmeticSummary?.HasAvatar ?? false) || dto.ShapeId > 0)) || OfficialSummonAppearances.TryGet(name, out outfit) || OfficialSummonVoices.TryResolveShape(name, preferH: false, out var _) || (_byName.TryGetValue(name, out pet) && !pet.NoResource))
+		if (BaseModelHd.GetCachedAvailableActions(name).Length != 0 || (BaseModelHd.TryGetView(name, out dto) && ((dto.CosmeticSummary?.HasAvatar ?? false) || dto.ShapeId > 0)) || OfficialSummonAppearances.TryGet(name, out outfit) || OfficialSummonVoices.TryResolveShape(name, advanced: false, out var _) || (_byName.TryGetValue(name, out pet) && !pet.NoResource))
 		{
 			return true;
 		}

@@ -449,7 +449,7 @@ public partial class PetDewCraftPanel : DataBoundPanel
             ItemCellInfo info = _previewBagSlots != null
                 ? BuildPreviewSlotInfo(dto, i)
                 : InventoryPanel.BuildSharedBagCellInfo(1, i);
-            ItemCellRenderer.PaintOfficialSlot(gridSlot, info, dimmed: true);
+            ItemCellRenderer.PaintOfficialSlot(gridSlot, info, attachTooltip: true);
 
             // The check mark is added only for the two material items with a positive count; empty
             // cells and other items keep only the dimmed painting.
@@ -586,13 +586,13 @@ public partial class PetDewCraftPanel : DataBoundPanel
             // The anchor rect is computed at hover time so it follows the window after dragging.
             var anchorRect = new Rect2(host.GlobalPosition, host.Size);
             TooltipManager.Instance?.ShowItemTooltip(
-                itemName: name,
-                itemDesc: desc,
-                expireInfo: "",
-                obtainInfo: "",
-                anchorRect: anchorRect,
-                tipText: null,
-                configName: GameData.Instance?.GetItemNameById(itemId) ?? name);
+                name: name,
+                brief: desc,
+                footer: "",
+                extended: "",
+                rect: anchorRect,
+                quality: null,
+                iconKey: GameData.Instance?.GetItemNameById(itemId) ?? name);
         };
         host.MouseExited += () => TooltipManager.Instance?.HideTooltip();
     }

@@ -519,10 +519,10 @@ public partial class PetModelPreview : Control, IOfficialInteractiveControl
                 context,
                 actionId,
                 direction,
-                preserveLoadedReaders: true,
-                reusablePlayback: _wardrobeRenderer.Playback,
-                retainFramesForAnimation: true,
-                requireImplicitDefaults: true);
+                loop: true,
+                previous: _wardrobeRenderer.Playback,
+                owner: true,
+                tryOnPreview: true);
             if (!GodotObject.IsInstanceValid(this)
                 || !_wardrobeMode
                 || version != _wardrobeVersion)

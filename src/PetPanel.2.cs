@@ -109,7 +109,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
     {
         _petNameRaw = "";
         _currentPet = null;
-        RefreshOfficialPet(reset: true);
+        RefreshOfficialPet(rebuildList: true);
         RebuildSkillSlots();
         RefreshPetEquipSlots();
         UpdateModelPreview("");
@@ -137,49 +137,49 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
         // An empty skill list is passed as null, not as an empty list.
         var skList = p.Skills != null && p.Skills.Count > 0 ? new List<string>(p.Skills) : null;
             return new PetData(
-                name: p.Name,
-                level: p.Level,
-                sk: ResolveCarrier(p.ActiveByCharacterId),
-                battle: isBattle,
-                hp: p.CurrentHp, maxHp: p.MaxHp,
-                mp: p.CurrentMp, maxMp: p.MaxMp,
-                atk: p.Damage, def: p.Defense, spd: p.Speed,
-                magicPower: p.MagicPower, body: p.Constitution,
-                magic: p.Magic,
-                str: p.Strength, en: p.Stamina, agi: p.Agility,
-                potential: p.Potential, atkPot: p.AttackPotential, defPot: p.DefensePotential,
-                hpPot: p.HpPotential, mpPot: p.MpPotential, spdPot: p.SpeedPotential,
-                dodgePot: p.DodgePotential,
-                lifespan: $"{p.Lifespan}",
-                growth: (float)p.Growth,
-                elem: p.Element,
-                loy: p.Loyalty,
-                exp: (int)p.CurrentExp, maxExp: (int)p.MaxExp,
-                ext: 0, rage: 0, wuxin: 0,
-                skills: skList,
-                dan: null,
+                Name: p.Name,
+                Level: p.Level,
+                Carry: ResolveCarrier(p.ActiveByCharacterId),
+                Battling: isBattle,
+                HpCur: p.CurrentHp, HpMax: p.MaxHp,
+                MpCur: p.CurrentMp, MpMax: p.MaxMp,
+                Atk: p.Damage, Def: p.Defense, Spd: p.Speed,
+                SP: p.MagicPower, Vit: p.Constitution,
+                Mag: p.Magic,
+                Str: p.Strength, End: p.Stamina, Agi: p.Agility,
+                Pot: p.Potential, AtkApt: p.AttackPotential, DefApt: p.DefensePotential,
+                VitApt: p.HpPotential, MagApt: p.MpPotential, SpdApt: p.SpeedPotential,
+                DodgeApt: p.DodgePotential,
+                Lifespan: $"{p.Lifespan}",
+                Growth: (float)p.Growth,
+                Element: p.Element,
+                Loyalty: p.Loyalty,
+                ExpCur: (int)p.CurrentExp, ExpMax: (int)p.MaxExp,
+                Eq0: 0, Eq1: 0, Eq2: 0,
+                Skills: skList,
+                SkillsMagic: null,
                 null,
-                model: p.Model,
-                equipSlotsJson: p.EquipSlotsJson ?? "{}",
-                equipItemsJson: p.EquipItemsJson ?? "{}",
-                     extraSkills: p.UnlockedSlots,   // 解锁额外技能槽数量
-                     skillHardCap: p.SkillSlotHardCap,
-                     lockedSkills: p.LockedSkills != null && p.LockedSkills.Count > 0 ? new HashSet<string>(p.LockedSkills) : null,
-                     imbueCounts: null,
-                     magicDefense: p.MagicDefense,
-                     isMutated: p.IsMutated,
-                     isAdvanced: p.IsAdvanced,
-                     authCode: p.AuthCode ?? "",
-                     variantColorIndex: p.VariantColorIndex,
-                     mengyingThemeId: p.MengyingThemeId,
-                     childJinyiShapeId: p.ChildJinyiShapeId,
-                     hasAccessory: p.HasAccessory,
-                     accessoryColorIndex: p.AccessoryColorIndex
-                     , magicDamage: p.MagicDamage,
-                     battleSpeed: p.BattleSpeed,
-                     starLevel: p.StarLevel,
-                     superBless: p.SuperBless != null && p.SuperBless.Count > 0 ? new List<string>(p.SuperBless) : null,
-                     spirit: p.Spirit);
+                Model: p.Model,
+                EquipSlotsJson: p.EquipSlotsJson ?? "{}",
+                EquipItemsJson: p.EquipItemsJson ?? "{}",
+                     UnlockedSlots: p.UnlockedSlots,   // 解锁额外技能槽数量
+                     SkillSlotHardCap: p.SkillSlotHardCap,
+                     LockedSkills: p.LockedSkills != null && p.LockedSkills.Count > 0 ? new HashSet<string>(p.LockedSkills) : null,
+                     MustHaveSkillsMagic: null,
+                     MagicDefense: p.MagicDefense,
+                     IsMutated: p.IsMutated,
+                     IsAdvanced: p.IsAdvanced,
+                     AuthCode: p.AuthCode ?? "",
+                     VariantColorIndex: p.VariantColorIndex,
+                     MengyingThemeId: p.MengyingThemeId,
+                     ChildJinyiShapeId: p.ChildJinyiShapeId,
+                     HasAccessory: p.HasAccessory,
+                     AccessoryColorIndex: p.AccessoryColorIndex
+                     , MagicDamage: p.MagicDamage,
+                     BattleSpd: p.BattleSpeed,
+                     StarLevel: p.StarLevel,
+                     SuperBless: p.SuperBless != null && p.SuperBless.Count > 0 ? new List<string>(p.SuperBless) : null,
+                     Spirit: p.Spirit);
     }
 
     /// <summary>有待发送的速度预览、或无独立进战速度时显示 Spd + delta；
@@ -243,7 +243,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
         {
             OpenQual();
             ApplyViewModeVisibility();
-            RefreshAll(resetOfficial: true);
+            RefreshAll(rebuildList: true);
             return;
         }
         _viewOpenPending = true;
@@ -281,7 +281,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
         _codexMode = false;
         _viewModePet = null;
         GameLog.D($"[PetPanel] OpenForCharacterBattleView charId={charId}(战斗只读列表)");
-        if (Visible) { OpenQual(); ApplyViewModeVisibility(); RefreshAll(resetOfficial: true); LoadOwnedPetsAsync(); }
+        if (Visible) { OpenQual(); ApplyViewModeVisibility(); RefreshAll(rebuildList: true); LoadOwnedPetsAsync(); }
         else { _charViewOpenPending = true; WindowManager.Instance?.ToggleWindow(WindowId); }
     }
 

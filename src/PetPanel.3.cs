@@ -171,12 +171,12 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
 
         var fields = new Dictionary<string, StatField>
         {
-            ["攻击资质"] = new StatField("攻击资质", () => Treasure(8), StatFieldKind.ReadOnly),
-            ["防御资质"] = new StatField("防御资质", () => Treasure(9), StatFieldKind.ReadOnly),
-            ["体力资质"] = new StatField("体力资质", () => Treasure(10), StatFieldKind.ReadOnly),
-            ["法力资质"] = new StatField("法力资质", () => Treasure(11), StatFieldKind.ReadOnly),
-            ["速度资质"] = new StatField("速度资质", () => Treasure(13), StatFieldKind.ReadOnly),
-            ["躲闪资质"] = new StatField("躲闪资质", () => Treasure(12), StatFieldKind.ReadOnly),
+            ["攻击资质"] = new StatField("攻击资质", AtkAptText, StatFieldKind.ReadOnly),
+            ["防御资质"] = new StatField("防御资质", DefAptText, StatFieldKind.ReadOnly),
+            ["体力资质"] = new StatField("体力资质", VitAptText, StatFieldKind.ReadOnly),
+            ["法力资质"] = new StatField("法力资质", MagAptText, StatFieldKind.ReadOnly),
+            ["速度资质"] = new StatField("速度资质", SpdAptText, StatFieldKind.ReadOnly),
+            ["躲闪资质"] = new StatField("躲闪资质", DodgeAptText, StatFieldKind.ReadOnly),
             ["寿命"] = new StatField("寿命", () => _currentPet?.Lifespan ?? "", StatFieldKind.ReadOnly),
             ["成长"] = new StatField("成长", () => _currentPet != null
                 ? (IsCodexOtherModel(_currentPet) ? "0" : _currentPet.Growth.ToString("F3"))
@@ -534,7 +534,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
         _releaseConfirmModal = OfficialModalHelper.ShowConfirm(
             "放生确认",
             content,
-            () => _ = ExecuteReleaseConfirmedAsync(token, petId, petName, charId, accountId),
+            () => _ = ReleaseCurrentPetAsync(petId, charId, accountId, petName, token),
             () =>
             {
                 if (token == _releaseConfirmToken)
@@ -544,8 +544,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
                 }
             },
             confirmText: "确 定",
-            cancelText: "取 消",
-            confirmKind: OfficialButton.ButtonKind.Red);
+            cancelText: "取 消");
         // When no modal could be shown, the target is cleared so no release stays pending without
         // a dialog.
         if (_releaseConfirmModal == null)

@@ -155,7 +155,7 @@ public partial class PetPanel
         string? pathSummary = iconTex;
         var slot = SkillCellFactory.Make(displayName, cellSize,
             skillIdx, mustHave, isLocked, starLocked, null, showPathFrame,
-            skilltooltipContent, allowRightClickQuery: true, pathSummary);
+            skilltooltipContent, loadIcon: true, pathSummary);
         if (filled) OfficialSkillIconLoader.BindSkillCell(slot, iconTex);
         slot.ShowBackgroundFrame = _qual?.UsesOfficialView != true;
         if (hasTempBless)
@@ -177,7 +177,7 @@ public partial class PetPanel
         }
         // 召唤兽图鉴技能格右键查询
         if (filled && _codexMode)
-            slot.OnRightClick += () => EncyclopediaPanel.OpenSummonQuery(data.SkillName);
+            slot.OnRightClick += () => EncyclopediaPanel.OpenSummonQuery(data.SkillName, true);
         slot.OnLeftClick += () =>
         {
             int stateInt = (int)data.State;
@@ -348,7 +348,7 @@ public partial class PetPanel
         _officialBuildBox.TileCenter = true;
         _officialBuildBox.MouseFilter = MouseFilterEnum.Ignore;
         _officialBuildBox.Visible = false;
-        _officialBuildBox.SetFrames(ModeBgSpec);
+        _officialBuildBox.SetFrames(OfficialSkinPresets.Frames(ModeBgSpec));
         OfficialSkinPresets.ApplyBox(_officialBuildBox, 6, 28, 44, 24);
         btnHost.AddChild(_officialBuildBox);
 
@@ -373,7 +373,25 @@ public partial class PetPanel
             if (evt is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left })
                 CyclePlaceholderShape();
         };
+
+        // 模型区左侧的官方小按钮：整图帧、无文字，挂在 btnHost 上。
+        OfficialButton MakeOfficialKitButton(string name, float x, float y, float w, float h, string frameSpec, Action onClick)
+        {
+            var btn = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", name);
+            btn.StretchFlag = 0;
+            btn.TileCenter = false;
+            btn.SetFrames(OfficialSkinPresets.Frames(frameSpec));
+            btn.CaptionText = "";
+            btn.MouseFilter = MouseFilterEnum.Stop;
+            OfficialSkinPresets.ApplyBox(btn, x, y, w, h);
+            btn.Activated += () => onClick();
+            btnHost.AddChild(btn);
+            return btn;
+        }
     }
+
+    /// <summary>点模型（或左侧形态钮）循环预览一轮基础动作。</summary>
+    private void CyclePlaceholderShape() => CycleAction();
 
     // 星级文案：一星/二星/三星附加在名字后，其余保持原名。
     private static string StarLevelLabel(int starLevel) => starLevel switch

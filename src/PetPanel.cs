@@ -65,7 +65,7 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
     private CancellationTokenSource _petPreviewCts;
     private Lordemex.SharedLogic.Network.Dto.Game.PreviewPetDerivedDto _petPreviewDto;
     private long _petPreviewId;
-    private (int Hp, int Atk, int Def, int Mag, int Spd) _petPreviewPend;
+    private (int c, int m, int s, int t, int a) _petPreviewPend;
     private bool _petPreviewLoading;
     private string _petPreviewError;
 
@@ -167,7 +167,7 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
             // only if it is still valid, visible and in the official view.
             if (IsInstanceValid(this) && Visible && UsesOfficialView)
             {
-                RefreshOfficialPet(force: true);
+                RefreshOfficialPet(rebuildList: true);
             }
         }
         finally
@@ -311,7 +311,7 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
             expandBtn.Activated += OpenPetCarryExpandConfirmDialog;
         }
         string tipTitle = full ? "召唤兽携带上限" : "扩充召唤兽携带栏";
-        string costText = OfficialSkinPresets.FormatXyqCurrency(nextCostSilver, singleZero: true);
+        string costText = OfficialSkinPresets.FormatXyqCurrency(nextCostSilver, useThousandsSeparator: true);
         string tipBody = full
             ? $"当前角色携带上限已达封顶（{currentLimit}/{maxLimit} 格），无法继续扩充。"
             : $"当前上限 {currentLimit}/{maxLimit} 格（每升 20 级自动 +1 格）。点击消耗 {costText} 银两立即扩充 1 格，封顶 {maxLimit} 格。";
@@ -490,9 +490,9 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
             return;
         }
 
-        string costText = OfficialSkinPresets.FormatXyqCurrency(costSilver, singleZero: true);
+        string costText = OfficialSkinPresets.FormatXyqCurrency(costSilver, useThousandsSeparator: true);
         long silverBalance = ClientStore.Instance?.Wallet?.Silver ?? 0L;
-        string currencyText = OfficialSkinPresets.FormatXyqCurrency(silverBalance, singleZero: true);
+        string currencyText = OfficialSkinPresets.FormatXyqCurrency(silverBalance, useThousandsSeparator: true);
         var dialog = EnsurePetCarryExpandConfirmDialog();
         _carryExpandConfirmBody?.SetContent(
             $"确认消耗 {costText} 银两，为当前角色扩充 1 个召唤兽携带栏位？\n"
@@ -544,7 +544,7 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
                 HidePetCarryExpandDialog();
                 // After a successful purchase the list is redrawn and owned pets are reloaded, so
                 // the new limit and the expand row both update.
-                RefreshOfficialPet(force: true);
+                RefreshOfficialPet(rebuildList: true);
                 LoadOwnedPetsAsync();
             }
         }
@@ -706,7 +706,7 @@ public partial class PetPanel : DataBoundPanel, DORSAREN.UI.OfficialKit.IPanelVi
         GameLog.D($"[UI] PetPanel.OnOpened isViewMode={_isViewMode} codex={_codexMode} battleRO={_battleReadOnly} overrideChar={_overrideCharId}");
         OpenQual();
         ApplyViewModeVisibility();
-        RefreshAll(forceReloadPets: true);
+        RefreshAll(rebuildList: true);
         if (!_isViewMode && !_codexMode)
             LoadOwnedPetsAsync();
         CallDeferred(MethodName.FitAndCenter);

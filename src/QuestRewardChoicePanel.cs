@@ -524,13 +524,13 @@ public partial class QuestRewardChoicePanel : BasePanel
                 $"RewardSlot_{i}",
                 new ItemSlotConfig(
                     Mathf.RoundToInt(SlotSize),
-                    ShowZhuangshi: false,
-                    ShowOverlay: false,
-                    Tooltip: string.Empty,
-                    SlotMouseFilter: MouseFilterEnum.Stop,
+                    TransparentBackdrop: false,
+                    AllowSelect: false,
+                    SlotGroup: string.Empty,
+                    MouseFilter: MouseFilterEnum.Stop,
                     Position: Vec(ListPadY, slotX),
-                    ShowLockCountText: false,
-                    OnActivated: () => SelectIndex(capturedIdx)));
+                    HideSelectedFrame: false,
+                    OnLeftClick: () => SelectIndex(capturedIdx)));
             PaintRewardSlot(slot, option, false);
 
             float btnX = cardW - 74f - ListPadY;

@@ -182,9 +182,9 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
             int c = i % 10, r = i / 10;
             _vaultPanels[i] = ItemCellRenderer.CreateItemSlot(inset, $"VaultSlot_{i}", new ItemSlotConfig
             {
-                CellW = 50, HideIcon = false, HideCounterBg = false, CounterPatchSpec = "", CounterMouseFilter = MouseFilterEnum.Stop,
-                Pos = OfficialSkinPresets.Vec(ox + c * step, oy + r * step),
-                BlackMask = false,
+                Size = 50, TransparentBackdrop = false, AllowSelect = false, SlotGroup = "", MouseFilter = MouseFilterEnum.Stop,
+                Position = OfficialSkinPresets.Vec(ox + c * step, oy + r * step),
+                HideSelectedFrame = false,
                 OnGuiInput = e => OnVaultSlotInput(e, idx)
             });
         }
@@ -471,13 +471,13 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
         var (isBound, isLocked) = ItemInstanceTooltip.ResolveLockFlags(ItemInstanceTooltip.ParseInstJson(s.InstanceData));
         return new ItemCellInfo
         {
-            HasItem = true, Name = name, DefDesc = def,
-            CountText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
-            Tab = s.Tab, Slot = s.SlotIndex, DisabledLook = disabled,
-            Source = ItemInstanceTooltip.Source.ReincVault,
-            Nd = ItemInstanceTooltip.ShownNameOfReincVault(s),
-            IsCn = isLocked,
-            QuestFlag = has && d.IsQuestItem, ItemId = s.ItemId,
+            Filled = true, Name = name, FallbackDesc = def,
+            StackText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
+            Page = s.Tab, Slot = s.SlotIndex, Disabled = disabled,
+            TooltipSource = ItemInstanceTooltip.Source.ReincVault,
+            DisplayName = ItemInstanceTooltip.ShownNameOfReincVault(s),
+            Locked = isLocked,
+            IsQuestItem = has && d.IsQuestItem, ItemId = s.ItemId,
             Bound = s.Bound || isBound                  // 绑定态需显示,不与 Locked 合并
         };
     }
@@ -485,7 +485,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
     private static ItemCellInfo BagInfo(InventorySlotDto s, int page, int slot)
     {
         if (s == null || s.ItemId <= 0)
-            return new ItemCellInfo { Tab = page, Slot = slot }; // 空格
+            return new ItemCellInfo { Page = page, Slot = slot }; // 空格
         string name = ItemInstanceTooltip.NameOf(s);
         ItemData d = default;
         bool has = GameData.Instance != null
@@ -494,11 +494,11 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
         bool quest = has && d.IsQuestItem;
         return new ItemCellInfo
         {
-            HasItem = true, Name = name, DefDesc = def,
-            CountText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
-            Tab = page, Slot = slot, DisabledLook = quest,
-            // 背包格传 Inventory 源，与 InventoryPanel 同形。
-            Source = ItemInstanceTooltip.Source.Bag, Nd = ItemInstanceTooltip.ShownNameOf(s), IsCn = s.Locked, QuestFlag = quest, ItemId = s.ItemId, Bound = s.Bound
+            Filled = true, Name = name, FallbackDesc = def,
+            StackText = s.ItemCount > 1 ? s.ItemCount.ToString() : null,
+            Page = page, Slot = slot, Disabled = quest,
+            // 背包格传 Bag 源，与 InventoryPanel 同形。
+            TooltipSource = ItemInstanceTooltip.Source.Bag, DisplayName = ItemInstanceTooltip.ShownNameOf(s), Locked = s.Locked, IsQuestItem = quest, ItemId = s.ItemId, Bound = s.Bound
         };
     }
 

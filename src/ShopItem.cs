@@ -29,5 +29,5 @@ public record ShopItem(
 	/// 仅有限库存且可叠加的物品显示库存徽标。
 	/// </summary>
     public bool ShowStockBadge => ItemType == ShopItemType.StackableLimited &&
-                                  ItemBadgeKit.IsStackableItem(Name, ItemId, detectedStackable: ItemType != ShopItemType.Unique);
+                                  ItemBadgeKit.IsStackableItem(Name, ItemId, explicitStackable: ItemType != ShopItemType.Unique);
 }

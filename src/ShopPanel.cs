@@ -240,8 +240,8 @@ public partial class ShopPanel : BasePanel
             "ShopGridInset",
             x: outerPad,
             y: gridDarkTop,
-            width: insetW,
-            height: insetH);
+            w: insetW,
+            h: insetH);
 
         // 物品网格本身（位于 inset 中央）
         _itemGrid = OfficialSkinPresets.InstantiateKit<OfficialItemGrid>(
@@ -310,13 +310,13 @@ public partial class ShopPanel : BasePanel
             this, "QtyKey",
             x: outerPad,
             y: priceY,
-            width: labelColW,
-            height: priceRowH,
-            bbcode: "数量",
+            w: labelColW,
+            h: priceRowH,
+            text: "数量",
             fontSize: labelFontSize,
             alignMode: 1,
-            edgeOutline: true,
-            defaultColorRgb: 16117464,
+            singleLine: true,
+            colorRgb: 16117464,
             edgeLen: 1);
 
         _qtyStepper = OfficialSkinPresets.InstantiateKit<OfficialNumberStepper>(
@@ -353,10 +353,10 @@ public partial class ShopPanel : BasePanel
             "购 买",
             x: buyBtnX,
             y: priceRowsBottom,
-            width: buyBtnW,
-            height: buyBtnH,
-            onPressed: OnBuyPressed,
-            disabled: true);
+            w: buyBtnW,
+            h: buyBtnH,
+            onActivated: OnBuyPressed,
+            primaryRed: true);
         _buyBtn.SetDisabledState(true);
     }
 
@@ -374,13 +374,13 @@ public partial class ShopPanel : BasePanel
             key + "Key",
             x: x,
             y: y,
-            width: lblW,
-            height: rowH,
-            bbcode: label,
+            w: lblW,
+            h: rowH,
+            text: label,
             fontSize: 16,
             alignMode: 1,
-            edgeOutline: true,
-            defaultColorRgb: 16117464,
+            singleLine: true,
+            colorRgb: 16117464,
             edgeLen: 1);
 
         // 值栏底槽。
@@ -389,8 +389,8 @@ public partial class ShopPanel : BasePanel
             key + "Bar",
             x: valX,
             y: y,
-            width: valW,
-            height: rowH);
+            w: valW,
+            h: rowH);
 
         // 值文字（数值颜色 1184803）。
         return OfficialModalHelper.CreateRichLabel(
@@ -398,13 +398,13 @@ public partial class ShopPanel : BasePanel
             key + "Val",
             x: valX + 6f,
             y: y,
-            width: valW - 12f,
-            height: rowH,
-            bbcode: "",
+            w: valW - 12f,
+            h: rowH,
+            text: "",
             fontSize: 16,
             alignMode: 0,
-            edgeOutline: true,
-            defaultColorRgb: 1184803,
+            singleLine: true,
+            colorRgb: 1184803,
             edgeLen: 0);
     }
 

@@ -33,7 +33,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         _productBg!.AddChild(_dividerBanner);
         OfficialModalHelper.CreateRichLabel((Control)_dividerBanner, "DividerText", 0f, 2f, DividerW, 24f,
             "特效对以下技能生效",
-            fontSize: 16, alignment: 1, bbcodeEnabled: true, colorHex: 0xFFD966, lineSpacing: 1);
+            fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xFFD966, edgeLen: 1);
 
         _skillGridScroll = CreateScrollContainer();
         _skillGridScroll.Name = "SkillGridScroll";
@@ -265,7 +265,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
             }
 
             OfficialModalHelper.CreateRichLabel(container, "SetName", 0f, SetLabelY, SetCardW, 24f,
-                set.Name, fontSize: 16, alignment: 1, bbcodeEnabled: true, colorHex: 0xF5EED8, lineSpacing: 1);
+                set.Name, fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xF5EED8, edgeLen: 1);
 
             _setCards.Add(new SetCardUi
             {
@@ -294,7 +294,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
 
         // The grid is rebuilt for every tab, but preview and header text change only on the
         // Rotmjsp sub-tab.
-        if (_activeSubTab != SubTabMode.Rotmjsp) return;
+        if (_activeSubTab != SubTabMode.SkillSkin) return;
 
         var set = _catalog.Sets.FirstOrDefault(s => string.Equals(s.SetId, _selectedSetId, StringComparison.Ordinal));
         if (_skillSlots.Count > 0)
@@ -361,8 +361,8 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
             MountSkillCellInSlot(ui);
 
             OfficialModalHelper.CreateRichLabel(container, "SkillName", -7f, 50f,
-                64f, 24f, sk.Name, fontSize: 16, alignment: 1, bbcodeEnabled: true,
-                colorHex: 0xF5EED8, lineSpacing: 1);
+                64f, 24f, sk.Name, fontSize: 16, alignMode: 1, singleLine: true,
+                colorRgb: 0xF5EED8, edgeLen: 1);
         }
 
         // At least one row is counted even with no skills, so an empty set still gets a
@@ -385,7 +385,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
             _skillScrollBar.PageFraction = contentH > 0 ? Math.Clamp(SkillGridViewH / contentH, 0.1f, 1f) : 1f;
             // The bar shows only on the Rotmjsp sub-tab and only when the content is taller than
             // the view, so short lists never show an idle bar.
-            _skillScrollBar.Visible = _activeSubTab == SubTabMode.Rotmjsp && maxScroll > 0f;
+            _skillScrollBar.Visible = _activeSubTab == SubTabMode.SkillSkin && maxScroll > 0f;
             SyncScrollBarVisual();
         }
     }

@@ -248,14 +248,14 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
     private void BuildPerformPreviewControls()
     {
         if (_previewBg == null) return;
-        _peControlsRoot = CreateOverlayControl(mouseIgnore: true);
+        _peControlsRoot = CreateOverlayControl(mousePass: true);
         _peControlsRoot.Name = "PerformEffectControls";
         _peControlsRoot.Visible = false;
         OfficialSkinPresets.ApplyBox(_peControlsRoot, 8f, PeCtrlY, PeCtrlW, PeCtrlH);
         _previewBg.AddChild(_peControlsRoot);
 
         OfficialModalHelper.CreateRichLabel(_peControlsRoot, "PeVariantLabel", 0f, 0f, 42f, PeRowLabelH, "变体", 16, 0, true, 0xFFD966, 1);
-        _peVariantHost = CreateOverlayControl(mouseIgnore: true);
+        _peVariantHost = CreateOverlayControl(mousePass: true);
         _peVariantHost.Name = "PeVariantButtons";
         OfficialSkinPresets.ApplyBox(_peVariantHost, 44f, 0f, 264f, 24f);
         _peControlsRoot.AddChild(_peVariantHost);
@@ -282,14 +282,14 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
             "左键预览调色 · 右键图标快捷穿戴/卸下", 16, 1, true, 0xF5EED8, 1);
 
         _peResetColorBtn = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", "PeResetColorBtn");
-        OfficialSkinPresets.StylePresetButton(_peResetColorBtn, "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040", OfficialSkinPresets.BlueSecondaryButtonPatch, mouseIgnore: false);
+        OfficialSkinPresets.StylePresetButton(_peResetColorBtn, "res://client/assets/官服原始/5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040", OfficialSkinPresets.BlueSecondaryButtonPatch, goldLightBg: false);
         _peResetColorBtn.CaptionText = "重置原色";
         OfficialSkinPresets.ApplyBox(_peResetColorBtn, 16f, PeActionRowY, PeActionBtnW, PeActionBtnH);
         _peResetColorBtn.Activated += OnResetPerformColor;
         _peControlsRoot.AddChild(_peResetColorBtn);
 
         _peEquipBtn = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", "PeEquipBtn");
-        OfficialSkinPresets.StylePresetButton(_peEquipBtn, "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084", OfficialSkinPresets.RedButtonPatch, mouseIgnore: false);
+        OfficialSkinPresets.StylePresetButton(_peEquipBtn, "res://client/assets/官服原始/3717b5a2b78dd88b2801d93f54cb8025bdb65a282e3084878acddf1046a2f37b.tp@官服原始_20261027_37:0x00000242:3084", OfficialSkinPresets.RedButtonPatch, goldLightBg: false);
         _peEquipBtn.CaptionText = "穿戴特效";
         OfficialSkinPresets.ApplyBox(_peEquipBtn, 164f, PeActionRowY, PeActionBtnW, PeActionBtnH);
         // The async equip task is discarded on purpose; the click handler cannot await it.
@@ -299,7 +299,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
     private void BuildPerformProductGrid()
     {
         if (_productBg == null) return;
-        _peGridRoot = CreateOverlayControl(mouseIgnore: true);
+        _peGridRoot = CreateOverlayControl(mousePass: true);
         _peGridRoot.Name = "PerformEffectGridRoot";
         _peGridRoot.Visible = false;
         OfficialSkinPresets.ApplyBox(_peGridRoot, 0f, 0f, ProductPanelW, BodyPanelH);
@@ -322,7 +322,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         OfficialSkinPresets.ApplyBox(_peGridScroll, 12f, 42f, SkillGridViewW, PeGridViewH);
         _peGridScroll.GetVScrollBar().ValueChanged += _ => SyncPeScrollBarVisual();
         _peGridRoot.AddChild(_peGridScroll);
-        _peGridContent = CreateOverlayControl(mouseIgnore: true);
+        _peGridContent = CreateOverlayControl(mousePass: true);
         _peGridContent.Name = "PerformGridContent";
         OfficialSkinPresets.ApplyBox(_peGridContent, 0f, 0f, SkillGridViewW, PeGridViewH);
         _peGridScroll.AddChild(_peGridContent);
@@ -357,7 +357,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         }
         else
         {
-            RefreshPerformSubtab(autoPreview: true);
+            RefreshPerformSubtab(resetScroll: true);
         }
     }
     private void ApplySubTabVisibility()
@@ -398,7 +398,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         if (resp.AttackEffects != null) foreach (var it in resp.AttackEffects) _attackBySid[it.Sid] = it;
         // With autoPreview the perform subtab is refreshed once, passing false so that refresh
         // does not trigger another preview.
-        if (autoPreview) RefreshPerformSubtab(autoPreview: false);
+        if (autoPreview) RefreshPerformSubtab(resetScroll: false);
     }
     private bool IsCastTab => _activeSubTab == SubTabMode.CastEffect;
     private string CurrentPeSlotKey => IsCastTab ? "cast" : "attack";

@@ -150,7 +150,7 @@ public sealed partial class SkillSkinSubpageWidget
             var row = i / 4;
             var card = CreateOverlayControl(true);
             card.Name = $"PeCard_{CurrentPeSlotKey}_{model.Sid}";
-            card.ApplyBox(2f + col * PeColStep, 4f + row * PeRowStep, PeCardW, 76f);
+            OfficialSkinPresets.ApplyBox(card, 2f + col * PeColStep, 4f + row * PeRowStep, PeCardW, 76f);
             _peGridContent.AddChild(card);
 
             var slot = OfficialSkinPresets.InstantiateKit<OfficialItemSlot>("res://client/scripts/ui/official_kit/OfficialItemSlot.tscn", $"PeSlot_{model.Sid}");
@@ -173,7 +173,7 @@ public sealed partial class SkillSkinSubpageWidget
                 slot.SetRuntimeTexture(previewTex, 4f);
             }
 
-            slot.ApplyBox(7f, 0f, SetSlotEdge, SetSlotEdge);
+            OfficialSkinPresets.ApplyBox(slot, 7f, 0f, SetSlotEdge, SetSlotEdge);
             card.AddChild(slot);
 
             var capturedBase = model;
@@ -202,11 +202,11 @@ public sealed partial class SkillSkinSubpageWidget
                 wearBadge.Name = $"PeWearingBadge_{model.Sid}";
                 wearBadge.MouseFilter = Control.MouseFilterEnum.Ignore;
                 wearBadge.Visible = false;
-                wearBadge.ApplyBox(0f, 0f, 42f, 16f);
+                OfficialSkinPresets.ApplyBox(wearBadge, 0f, 0f, 42f, 16f);
                 card.AddChild(wearBadge);
             }
 
-            card.CreateRichLabel("PeName", 0f, SetLabelY, PeCardW, 24f, model.Name, 16, 1, true, 16117464, 1);
+            OfficialModalHelper.CreateRichLabel(card, "PeName", 0f, SetLabelY, PeCardW, 24f, model.Name, 16, 1, true, 16117464, 1);
 
             _peCards.Add(new PeCardUi { BaseItem = model, Container = card, Slot = slot, WearBadge = wearBadge });
         }
@@ -218,7 +218,7 @@ public sealed partial class SkillSkinSubpageWidget
         // scroll bar stays hidden.
         var contentH = Math.Max(PeGridViewH, 4f + rows * PeRowStep + 4f);
         _peGridContent.CustomMinimumSize = OfficialSkinPresets.Vec(SkillGridViewW, contentH);
-        _peGridContent.ApplyBox(0f, 0f, SkillGridViewW, contentH);
+        OfficialSkinPresets.ApplyBox(_peGridContent, 0f, 0f, SkillGridViewW, contentH);
 
         // 滚动条联动
         var maxScroll = Math.Max(0f, contentH - PeGridViewH);
@@ -363,12 +363,12 @@ public sealed partial class SkillSkinSubpageWidget
         {
             var (sid, label) = variants[i];
             var btn = OfficialSkinPresets.InstantiateKit<OfficialButton>("res://client/scripts/ui/official_kit/OfficialButton.tscn", $"PeVariantBtn_{sid}");
-            OfficialSkinPresets.StylePresetButton(btn, "res://client/assets/官服原始/7f592e4d706aa61ed78fae67b3ad7914be400439564f3be378cf531ea78e8a3e.tp@官服原始_20261027_7f:0x00000832:2916", OfficialSkinPresets.BlueSquareButtonPatch, panel: false);
+            OfficialSkinPresets.StylePresetButton(btn, "res://client/assets/官服原始/7f592e4d706aa61ed78fae67b3ad7914be400439564f3be378cf531ea78e8a3e.tp@官服原始_20261027_7f:0x00000832:2916", OfficialSkinPresets.BlueSquareButtonPatch, goldLightBg: false);
             btn.CheckMode = 2;
             btn.SelectionGroup = "mall_pe_variant";
             btn.ColorCheckRgb = 0x_FF_D9_66;
             btn.CaptionText = label;
-            btn.ApplyBox(i * (variantW + 4f), 0f, variantW, 24f);
+            OfficialSkinPresets.ApplyBox(btn, i * (variantW + 4f), 0f, variantW, 24f);
             var capturedSid = sid;
             btn.Activated += () =>
             {
@@ -449,8 +449,8 @@ public sealed partial class SkillSkinSubpageWidget
         // Without it, a handler fired by the sync would write the rounded value back and repaint
         // the preview a second time.
         _peSyncingSliders = true;
-        _peHueSlider?.SetValue(CurrentPeHue, raiseEvent: false);
-        _peSatSlider?.SetValue(CurrentPeHsIndex, raiseEvent: false);
+        _peHueSlider?.SetValue(CurrentPeHue, emitSignal: false);
+        _peSatSlider?.SetValue(CurrentPeHsIndex, emitSignal: false);
         _peSyncingSliders = false;
 
         // The selected Sid may not be in the current map, such as a child listed in ChildrenSids
@@ -500,8 +500,8 @@ public sealed partial class SkillSkinSubpageWidget
         CurrentPeHue = 0;
         CurrentPeHsIndex = 0;
         _peSyncingSliders = true;
-        _peHueSlider?.SetValue(0f, raiseEvent: false);
-        _peSatSlider?.SetValue(0f, raiseEvent: false);
+        _peHueSlider?.SetValue(0f, emitSignal: false);
+        _peSatSlider?.SetValue(0f, emitSignal: false);
         _peSyncingSliders = false;
 
         ApplyLivePerformDyeToPreview();

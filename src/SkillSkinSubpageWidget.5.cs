@@ -80,7 +80,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
     private readonly List<PreviewLayerRuntime> _previewLayers = new();
     private readonly List<PeCardUi> _peCards = new();
     private readonly List<PePreviewLayerRuntime> _pePreviewLayers = new();
-    private readonly List<(int Hue, OfficialButton Btn)> _peVariantButtons = new();
+    private readonly List<(int Sid, OfficialButton Button)> _peVariantButtons = new();
     /// <summary>
     /// Ordinal comparison makes these keys match exactly by character, independent of culture and
     /// case, so identifiers must be stored in the same form they are looked up with.

@@ -119,7 +119,7 @@ public sealed partial class SkillSkinSubpageWidget
                 return null;
 
             var asset = OfficialAssetLibrary.Describe(layer.Sha256);
-            return WasAnimCache.GetOrDecodeSkillFx(asset.AssetPath, 0, wgxFmt: false);
+            return WasAnimCache.GetOrDecodeSkillFx(asset.AssetPath, 0, pairedSpRows: false);
         }
         catch (Exception ex)
         {
@@ -201,7 +201,7 @@ public sealed partial class SkillSkinSubpageWidget
         // is still selected first so the hue UI is kept as it was.
         if (isBaseEquipped)
         {
-            SelectPerformBaseTheme(baseItem, preserveHueUi: true);
+            SelectPerformBaseTheme(baseItem, preserveExistingVariant: true);
             await EquipPerformEffectAsync(null, 0, 0);
             return;
         }
@@ -209,7 +209,7 @@ public sealed partial class SkillSkinSubpageWidget
         var currentSelectedBase = GetSelectedPeBaseSid();
         if (currentSelectedBase != baseItem.Sid || !IsSidInFamily(baseItem, GetSelectedPeSid()))
         {
-            SelectPerformBaseTheme(baseItem, preserveHueUi: false);
+            SelectPerformBaseTheme(baseItem, preserveExistingVariant: false);
         }
 
         // A variant already selected inside the family is kept. Otherwise the base sid itself is
@@ -221,7 +221,7 @@ public sealed partial class SkillSkinSubpageWidget
     private async Task EquipPerformEffectAsync(int? sid, int hue, int hsIndex)
     {
         if (_equipBusy) return;
-        if (_peCatalogLoading || _characterId <= 0 || _loadedPerformCharacterId != _characterId || _activeSubTab == SubTabMode.Standard) return;
+        if (_peCatalogLoading || _characterId <= 0 || _loadedPerformCharacterId != _characterId || _activeSubTab == SubTabMode.SkillSkin) return;
         // The permission check applies only to equipping a positive sid. Removing an effect (null
         // sid) is always allowed through.
         if (sid.HasValue && sid.Value > 0 && !DORSAREN.Net.AccountPermissionClient.IsEnabled("skill_skin"))
@@ -260,7 +260,7 @@ public sealed partial class SkillSkinSubpageWidget
 
             _equippedCast = resp.EquippedCast;
             _equippedAttack = resp.EquippedAttack;
-            if (_activeSubTab != SubTabMode.Standard)
+            if (_activeSubTab != SubTabMode.SkillSkin)
             {
                 RefreshPerformWearingBadges();
                 UpdatePerformBanner(_peCards.Count);

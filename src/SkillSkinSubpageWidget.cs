@@ -826,7 +826,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         OfficialSkinPresets.ApplyBox(_previewStageClip, PreviewPad, PreviewPad, PreviewStageW, PreviewStageH);
         _previewBg.AddChild(_previewStageClip);
 
-        _previewStageRoot = CreateOverlayControl(blockInput: true);
+        _previewStageRoot = CreateOverlayControl(mousePass: true);
         _previewStageRoot.Name = "PreviewStageRoot";
         // The minimum size keeps the stage at full size inside the clip container, which would
         // otherwise shrink its child.

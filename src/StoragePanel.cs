@@ -487,7 +487,7 @@ public partial class StoragePanel : DataBoundPanel
         // ── 全部存入 · 绿色按钮 ──
         var depositAllBtn = OfficialModalHelper.CreatePresetButton(bag, "DepositAllBtn",
             "全 部 存 入", INSET_PAD, iy, RIGHT_INNER_W, 32f,
-            DepositAll, useGreenStyle: true);
+            DepositAll, primaryRed: true);
         iy += 44f;
 
         // ── 金色分隔线 1 ──
@@ -504,11 +504,11 @@ public partial class StoragePanel : DataBoundPanel
         // ── 仓库/背包汇总信息 label ──
         _storageSummaryLabel = OfficialModalHelper.CreateRichLabel(bag, "StorageSummaryLabel",
             INSET_PAD, iy, RIGHT_INNER_W, 26f, "",
-            fontSize: 16, align: 0, wrap: true, colorRgb: 0xFFD966, outlineSize: 1);
+            fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xFFD966, edgeLen: 1);
         iy += 30f;
         _bagSummaryLabel = OfficialModalHelper.CreateRichLabel(bag, "BagSummaryLabel",
             INSET_PAD, iy, RIGHT_INNER_W, 26f, "",
-            fontSize: 16, align: 0, wrap: true, colorRgb: 0xF5EED8, outlineSize: 1);
+            fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xF5EED8, edgeLen: 1);
         iy += 34f;
 
         // ── 操作提示 label（自动撑高，避免多行文本被截断） ──
@@ -516,7 +516,7 @@ public partial class StoragePanel : DataBoundPanel
         OfficialModalHelper.CreateRichLabel(bag, "OperationHintLabel",
             INSET_PAD, iy, RIGHT_INNER_W, hintH,
             "左键：拿起或交换 · Shift+左键：选中拆分\n右键：单件快速存取 · Ctrl+右键：整组转移",
-            fontSize: 16, align: 0, wrap: false, colorRgb: 0xB8C6E0, outlineSize: 1);
+            fontSize: 16, alignMode: 0, singleLine: false, colorRgb: 0xB8C6E0, edgeLen: 1);
     }
 
     /// <summary>两行操作区："仓库数量"+输入框+"取出"；"背包数量"+输入框+"存入"。返回下一行 startY。</summary>
@@ -613,10 +613,10 @@ public partial class StoragePanel : DataBoundPanel
         var slot = ItemCellRenderer.CreateItemSlot(parent, $"Slot{idx}", new ItemSlotConfig(
             SLOT_SIZE,
             AllowSelect: false,
-            AutoCluster: false,
-            ClusterOptionsTable: "storage_slots",
+            TransparentBackdrop: false,
+            SlotGroup: "storage_slots",
             MouseFilter: Control.MouseFilterEnum.Stop,
-            OnInput: (input) => OnStorageSlotInput(input, idx)));
+            OnGuiInput: (input) => OnStorageSlotInput(input, idx)));
         _storagePanels[idx] = slot;
     }
 
@@ -697,9 +697,9 @@ public partial class StoragePanel : DataBoundPanel
         bool picked = EquipPickupController.Instance?.IsStorageSlotPicked(addr.Physical, addr.InGroup) == true;
         bool questItem = IsQuestStorageSlot(data);
         var info = new ItemCellInfo(isItem, data.Name, data.Tooltip, isItem && data.Stack > 1 ? data.Stack.ToString() : null,
-            BagPage: addr.Physical, SlotPosition: addr.InGroup, IsQuest: false, TextureMask: isItem && sel ? 1 : 0,
-            IsPicked: picked, IsQuestItem: questItem, SourceKind: ItemInstanceTooltip.Source.Storage,
-            Uid: data.Uid, ItemId: data.ItemId, IsBinding: isItem && data.Bound);
+            Page: addr.Physical, Slot: addr.InGroup, Disabled: false, Selection: isItem && sel ? 1 : 0,
+            Hidden: picked, IsQuestItem: questItem, TooltipSource: ItemInstanceTooltip.Source.Storage,
+            Uid: data.Uid, ItemId: data.ItemId, Bound: isItem && data.Bound);
         if (_storagePanels[idx] is OfficialItemSlot official) ItemCellRenderer.PaintOfficialSlot(official, info, true);
     }
 
@@ -716,10 +716,10 @@ public partial class StoragePanel : DataBoundPanel
         bool kitBinding = dto?.Bound == true || data.Bound;
         bool kitBag = IsQuestStorageSlot(data);
         var info = new ItemCellInfo(isItem, data.Name, data.Tooltip, isItem && data.Stack > 1 ? data.Stack.ToString() : null,
-            BagPage: _bagIdx, SlotPosition: idx, IsQuest: kitBag, TextureMask: isItem && sel ? 2 : 0,
-            IsPicked: picked, IsQuestItem: kitBag, SourceKind: ItemInstanceTooltip.Source.Bag,
-            IsLocked: isItem && kitLocked, Uid: data.Uid,
-            ItemId: data.ItemId, IsBinding: isItem && kitBinding);
+            Page: _bagIdx, Slot: idx, Disabled: kitBag, Selection: isItem && sel ? 2 : 0,
+            Hidden: picked, IsQuestItem: kitBag, TooltipSource: ItemInstanceTooltip.Source.Bag,
+            Locked: isItem && kitLocked, Uid: data.Uid,
+            ItemId: data.ItemId, Bound: isItem && kitBinding);
         if (_bagPanels[idx] is OfficialItemSlot official) ItemCellRenderer.PaintOfficialSlot(official, info, true);
     }
 
@@ -1320,7 +1320,7 @@ public partial class StoragePanel : DataBoundPanel
                 ["整理本页"] = new(HandleOrganizeStorage),
                 ["整理全部"] = new(HandleOrganizeAll),
             },
-            radioIntFields: new Dictionary<string, Func<int>>
+            selections: new Dictionary<string, Func<int>>
             {
                 ["仓库页"] = () => _storagePage,
                 ["背包页"] = () => _bagIdx,

@@ -4,6 +4,9 @@ using FileAccess = Godot.FileAccess;
 /// <summary>资源路径统一入口，避免各处硬编码相对目录。</summary>
 public static class AssetPaths
 {
+    /// <summary>神兵灵石镶嵌音效键（SfxManager.Play），与底座宝石镶嵌同用「强化洗石宝石」。</summary>
+    public const string SfxSacredJewelSocket = "强化洗石宝石";
+
     /// <summary>
     /// Cached on first read of Root and never reset, so the editor/export choice is fixed for the
     /// process lifetime.

@@ -652,11 +652,11 @@ public partial class PetSuperBlessPanel : DataBoundPanel
             ItemCellRenderer.CreateItemSlot(
                 null, null,
                 new ItemSlotConfig(
-                    cellSize: 50,
-                    showFilterContainer: true,
-                    addClickHandler: false,
-                    tooltipText: "",
-                    mouseFilter: MouseFilterEnum.Stop),
+                    Size: 50,
+                    TransparentBackdrop: true,
+                    AllowSelect: false,
+                    SlotGroup: "",
+                    MouseFilter: MouseFilterEnum.Stop),
                 slot);
             // 挂载悬浮框/选中框帧序列
             slot.HoverFramePaths    = OfficialSkinPresets.Frames(BagHoverFramePath);
@@ -2050,11 +2050,11 @@ public partial class PetSuperBlessPanel : DataBoundPanel
         if (dto == null || dto.ItemId <= 0 || dto.ItemCount <= 0)
         {
             return new ItemCellInfo(
-                IsEmpty: false, ItemName: "", TooltipDesc: "",
-                PageIndex: 0, SlotIndex: slotIdx,
-                IsExpandCell: false, Quantity: 0, IsSelected: false,
+                Filled: false, Name: "", FallbackDesc: "",
+                Page: 0, Slot: slotIdx,
+                Disabled: false, Selection: 0, Hidden: false,
                 TooltipSource: ItemInstanceTooltip.Source.None,
-                TooltipSubject: "");
+                FooterDesc: "");
         }
 
         string name = GameData.Instance?.GetItemNameById(dto.ItemId) ?? $"#{dto.ItemId}";
@@ -2075,22 +2075,22 @@ public partial class PetSuperBlessPanel : DataBoundPanel
         string quantityStr = dto.ItemCount > 1 ? dto.ItemCount.ToString() : null;
 
         return new ItemCellInfo(
-            IsEmpty: true,
-            ItemName: name,
-            TooltipDesc: tooltipDesc,
-            Quantity: 0,
-            PageIndex: 0,
-            SlotIndex: slotIdx,
-            IsExpandCell: false,
-            QuantityStr: quantityStr,
-            IsSelected: false,
+            Filled: true,
+            Name: name,
+            FallbackDesc: tooltipDesc,
+            Selection: 0,
+            Page: 0,
+            Slot: slotIdx,
+            Disabled: false,
+            StackText: quantityStr,
+            Hidden: false,
             TooltipSource: ItemInstanceTooltip.Source.Template,
-            TooltipSubject: "",
-            PreviewIconTexture: null,
-            PreviewSubject: null,
-            TemplateId: 0,
-            InstanceData: dto.InstanceData,
-            ShownName: shownName,
+            FooterDesc: "",
+            IconOverride: null,
+            HoverSkillName: null,
+            WornPart: 0,
+            TooltipInstance: dto.InstanceData,
+            DisplayName: shownName,
             Locked: dto.Locked);
     }
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Lordemex.SharedLogic.Character.Data;
 
 /// <summary>One row of the item catalog (template data, not an instance).</summary>
-public struct ItemData
+public record struct ItemData
 {
     public int Id { get; set; }
     public string? Name { get; set; }

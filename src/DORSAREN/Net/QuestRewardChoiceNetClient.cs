@@ -255,7 +255,7 @@ public static class QuestRewardChoiceNetClient
                 // Returning false keeps the panel open for another attempt; true lets it close.
                 return false;
             },
-            onClosed: () => MarkDismissedInSession(dto.QuestId),
-            description: "任务目标已达成，请任选 1 项奖励领取：");
+            onCancelled: () => MarkDismissedInSession(dto.QuestId),
+            subtitleHint: "任务目标已达成，请任选 1 项奖励领取：");
     }
 }

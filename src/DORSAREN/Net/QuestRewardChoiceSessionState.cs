@@ -84,7 +84,7 @@ public sealed class QuestRewardChoiceSessionState
         // if this is called from elsewhere.
         Callable.From(() =>
             {
-                QuestRewardChoicePanel? panel = WindowManager.Instance?.GetPanel<QuestRewardChoicePanel>();
+                QuestRewardChoicePanel? panel = WindowManager.Instance?.GetPanel<QuestRewardChoicePanel>(QuestRewardChoicePanel.WINDOW_ID);
                 if (panel == null) return;
                 panel.ClearDeferredCallback();
             })

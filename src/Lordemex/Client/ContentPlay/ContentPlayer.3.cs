@@ -460,7 +460,7 @@ namespace Lordemex.Client.ContentPlay
                 return _activeAbortTask ?? Task.CompletedTask;
             }
 
-            var task = AbortActiveNarrativeCoreAsync(silentToast);
+            var task = AbortContentRunTask(silentToast);
             _activeAbortTask = task;
             return task;
         }

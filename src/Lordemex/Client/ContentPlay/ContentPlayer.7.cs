@@ -479,7 +479,7 @@ public partial class ContentPlayer : Node {
 			_wheel16PendingStart = false;
 
 			wheelPresenter.Present(wheelData,
-				onSpinComplete: () =>
+				onClosed: () =>
 				{
 					if (!GodotObject.IsInstanceValid(this) || _panelSession != panel.BusinessSessionRef)
 						return;

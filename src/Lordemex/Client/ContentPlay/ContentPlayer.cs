@@ -324,6 +324,16 @@ public partial class ContentPlayer : Node
         }
     }
 
+    /// <summary>气泡头顶偏移：外观包围盒（全局）顶边相对角色原点；量不到外观时用气泡默认的 -90。</summary>
+    private static float ActorBubbleOffset(Node2D actor, Rect2 bounds)
+    {
+        if (bounds.Size.Y <= 0f || !IsInstanceValid(actor))
+        {
+            return -90f;
+        }
+        return bounds.Position.Y - actor.GlobalPosition.Y;
+    }
+
     private async Task<string> PlayActorVisual(PresentItemDto item, string target, string op)
     {
         await WaitForActorReadyAsync(target);

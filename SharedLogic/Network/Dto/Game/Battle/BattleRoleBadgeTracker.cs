@@ -1,14 +1,16 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>What one role badge shows, summed over the units that put it on.</summary>
-public sealed record BattleRoleBadgeSummary(string Label, int AggregatedStacks, int MaxRemainingTurns, bool IsPermanent, bool ShowRedDot);
+/// <summary>ActiveSourceCount: units holding the badge; TotalRefCount: applies still held, summed over them.</summary>
+public sealed record BattleRoleBadgeSummary(string Label, int AggregatedStacks, int MaxRemainingTurns, bool IsPermanent, bool ShowRedDot,
+    int ActiveSourceCount, int TotalRefCount);
 
 public sealed class BattleRoleBadgeState
 {
     public int Unit { get; init; }
     public string BadgeKey { get; init; } = "";
     public string Slot { get; set; } = "top_right";
-    public BattleRoleBadgeSummary Summary { get; set; } = new("", 0, 0, false, false);
+    public BattleRoleBadgeSummary Summary { get; set; } = new("", 0, 0, false, false, 0, 0);
     public int UpdatedTick { get; set; }
     public int PulseTicks { get; set; }
 }
@@ -23,7 +25,7 @@ public sealed record BattleRoleBadgeMutation(BattleRoleBadgeState? ActiveBadge, 
 /// </summary>
 public sealed class BattleRoleBadgeTracker
 {
-    private sealed record SourceEntry(string Label, int Stacks, int RemainingTurns, bool Permanent, bool ShowRedDot);
+    private sealed record SourceEntry(string Label, int Stacks, int RemainingTurns, bool Permanent, bool ShowRedDot, int Refs);
 
     private readonly Dictionary<(int Unit, string Key), Dictionary<int, SourceEntry>> _entries = new();
     private readonly Dictionary<(int Unit, string Key), BattleRoleBadgeState> _badges = new();
@@ -47,7 +49,8 @@ public sealed class BattleRoleBadgeTracker
         else
         {
             var label = string.IsNullOrWhiteSpace(payload.Label) ? key.Item2 : payload.Label.Trim();
-            sources[source] = new SourceEntry(label, Math.Max(0, stacks), Math.Max(0, remainingTurns), permanent, showRedDot);
+            int refs = sources.TryGetValue(source, out var previous) ? previous.Refs + 1 : 1;
+            sources[source] = new SourceEntry(label, Math.Max(0, stacks), Math.Max(0, remainingTurns), permanent, showRedDot, refs);
         }
 
         if (sources.Count == 0)
@@ -67,7 +70,9 @@ public sealed class BattleRoleBadgeTracker
             sources.Values.Sum(e => e.Stacks),
             sources.Values.Max(e => e.RemainingTurns),
             sources.Values.Any(e => e.Permanent),
-            sources.Values.Any(e => e.ShowRedDot));
+            sources.Values.Any(e => e.ShowRedDot),
+            sources.Count,
+            sources.Values.Sum(e => e.Refs));
         badge.UpdatedTick = tick;
         badge.PulseTicks = Math.Max(0, pulseTicks);
         return new BattleRoleBadgeMutation(badge, false);

@@ -10,4 +10,5 @@ public class BattleUnitCatalogResponseDto
     public string? CaptureTauntsJson { get; set; }
     public string? FighttxzJson { get; set; }
     public string? EffectOffsetsJson { get; set; }
+    public string? Reason { get; set; }
 }

@@ -9,7 +9,7 @@ public class GetSkillSkinCatalogResponseDto
     public Dictionary<string, string>? Equipped { get; set; }
     public List<string>? LearnedSkillIds { get; set; }
     /// <summary>Icon id per rule skill id.</summary>
-    public Dictionary<string, string>? SkillIcons { get; set; }
+    public Dictionary<string, int>? SkillIcons { get; set; }
     public Dictionary<string, OfficialAssetRefDto>? UiAssets { get; set; }
 }
 

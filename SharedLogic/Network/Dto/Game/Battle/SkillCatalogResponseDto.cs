@@ -7,4 +7,7 @@ public class SkillCatalogResponseDto
     public string? SkillsJson { get; set; }
     public string? FamiliesJson { get; set; }
     public Dictionary<string, string>? SkillIconTokens { get; set; }
+    public bool Unchanged { get; set; }
+    public int Count { get; set; }
+    public string? Reason { get; set; }
 }

@@ -12,4 +12,7 @@ public class PetCatalogResponseDto
     public IReadOnlyDictionary<string, OfficialAssetRefDto>? SkillIcons { get; set; }
     public IReadOnlyDictionary<string, string>? CodexEntryTokens { get; set; }
     public IReadOnlyDictionary<string, string>? SkillIconTokens { get; set; }
+    public bool Unchanged { get; set; }
+    public int Count { get; set; }
+    public string? Reason { get; set; }
 }

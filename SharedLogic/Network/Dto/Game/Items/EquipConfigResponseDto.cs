@@ -8,4 +8,5 @@ public class EquipConfigResponseDto
     public string? YupoJson { get; set; }
     public string? StoneJson { get; set; }
     public string? WeaponStyleJson { get; set; }
+    public string? Reason { get; set; }
 }

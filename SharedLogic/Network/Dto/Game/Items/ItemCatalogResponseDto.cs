@@ -9,4 +9,5 @@ public class ItemCatalogResponseDto
     public string? ItemsJson { get; set; }
     public string? SortTableJson { get; set; }
     public string? CategoryConfigJson { get; set; }
+    public string? Reason { get; set; }
 }

@@ -8,4 +8,5 @@ public class JingmaiCatalogResponseDto
     public int Count { get; set; }
     public string? JingmaiJson { get; set; }
     public Dictionary<string, string>? SkillIconTokens { get; set; }
+    public string? Reason { get; set; }
 }

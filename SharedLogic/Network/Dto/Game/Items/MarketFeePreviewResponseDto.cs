@@ -7,4 +7,10 @@ public class MarketFeePreviewResponseDto
     public string? Message { get; set; }
     public long RequestSeq { get; set; }
     public bool CanAfford { get; set; }
+    public bool PriceValid { get; set; }
+    public long Total { get; set; }
+    public long ListingFee { get; set; }
+    public long Tax { get; set; }
+    public long SellerNet { get; set; }
+    public int DurationDays { get; set; }
 }

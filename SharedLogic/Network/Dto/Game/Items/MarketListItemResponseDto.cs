@@ -1,8 +1,6 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public class MarketListItemResponseDto
+public class MarketListItemResponseDto : MarketOpResultDto
 {
-    public bool Success { get; set; }
-    public string? Reason { get; set; }
     public InventoryDto? Inventory { get; set; }
 }

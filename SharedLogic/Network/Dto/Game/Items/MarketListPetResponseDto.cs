@@ -1,7 +1,5 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public class MarketListPetResponseDto
+public class MarketListPetResponseDto : MarketOpResultDto
 {
-    public bool Success { get; set; }
-    public string? Reason { get; set; }
 }

@@ -8,4 +8,5 @@ public class StatusVisualCatalogResponseDto
     public string? StatusDefMetaJson { get; set; }
     public string? StatusEncyclopediaJson { get; set; }
     public Dictionary<string, string>? StatusPreviewTokens { get; set; }
+    public string? Reason { get; set; }
 }

@@ -127,7 +127,7 @@ public partial class TimelinePlayer : Godot.Node
         // Status layers are shown again because death does not always clear them; when death
         // passed clearStatusVisuals, no entries remain here for this unit.
         foreach (var (key, status) in _statuses)
-            if (key.Unit == unitId)
+            if (key.unit == unitId)
                 foreach (var layer in status.AllLayers())
                     if (GodotObject.IsInstanceValid(layer.Sprite)) layer.Sprite.Visible = true;
         OnPan06UnitRevived(unitId);

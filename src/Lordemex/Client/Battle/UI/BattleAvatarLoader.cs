@@ -84,10 +84,7 @@ public static class BattleAvatarLoader
                 int.TryParse(pp[3], out var pRace);
                 int.TryParse(pp[5], out var pDng);
                 int.TryParse(pp[6], out var pWis);
-                var petTex = PetAvatarWdf.BuildAvatar(
-                    pp[0], AVATAR_SIZE, allowGeneratedFallback: true,
-                    iron: pIron, name: pp[4],
-                    level: pDng, race: pRace, wisdom: pWis, youth: pYouth);
+                var petTex = PetAvatarWdf.BuildAvatar(pp[0], AVATAR_SIZE, true, pIron, null);
                 if (petTex != null)
                 {
                     _cache[unitName] = petTex;
@@ -119,7 +116,7 @@ public static class BattleAvatarLoader
         else if (OfficialSummonCosmetics.IsChild(actualModel) ||
                  OfficialSummonAppearances.TryGet(actualModel, out _))
         {
-            var petTex = PetAvatarWdf.BuildAvatar(actualModel, AVATAR_SIZE, allowGeneratedFallback: true);
+            var petTex = PetAvatarWdf.BuildAvatar(actualModel, AVATAR_SIZE);
             if (petTex != null)
             {
                 _cache[unitName] = petTex;

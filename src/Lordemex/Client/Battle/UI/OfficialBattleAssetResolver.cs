@@ -478,7 +478,7 @@ public static class OfficialBattleAssetResolver
 
         Image rotated = img.Duplicate(false) as Image;
         if (rotated == null || rotated.IsEmpty()) return null;
-        rotated.Rotate90(ClockDirection.CounterClockwise);
+        rotated.Rotate90(ClockDirection.Counterclockwise);
 
         ImageTexture tex = ImageTexture.CreateFromImage(rotated);
         lock (CacheLock) Rotated90CcwCache[normalizedSpec] = tex;
@@ -535,7 +535,7 @@ public static class OfficialBattleAssetResolver
         if (normalizedRotateDir > 0)
             glow.Rotate90(ClockDirection.Clockwise);
         else if (normalizedRotateDir < 0)
-            glow.Rotate90(ClockDirection.CounterClockwise);
+            glow.Rotate90(ClockDirection.Counterclockwise);
         // The rotation happens before the resize, so the target size refers to the rotated
         // orientation.
         if (glow.GetWidth() != width || glow.GetHeight() != height)
@@ -565,7 +565,7 @@ public static class OfficialBattleAssetResolver
                 return cached;
         }
 
-        ImageTexture[] frames = OfficialKitAssets.GetFrames(normalizedSpec);
+        ImageTexture[] frames = OfficialKitAssets.GetFrames(OfficialSkinPresets.Frames(normalizedSpec));
         if (frames == null || frames.Length == 0)
             return Array.Empty<ImageTexture>();
 

@@ -140,7 +140,7 @@ public partial class OfficialTimelinePlayer : Node
         var markers = data.GetProperty("markers").EnumerateObject().ToDictionary(
             static x => int.Parse(x.Name), static x => x.Value.GetString()!);
         var image = WasAnimCache.GetOrDecodeSkillFx(
-            data.GetProperty("asset").GetString()!, playerColor: 0, mirror: false);
+            data.GetProperty("asset").GetString()!);
         // image_frames must have one entry per frame from 0 to end inclusive and each must index
         // an existing decoded frame; otherwise frames[frame] or image.Frames[index] would throw
         // mid-playback.
