@@ -564,7 +564,11 @@ public static class DirectorF2NetClient
 		string ShortCaption,
 		string FullLabel,
 		string PositionSummary,
-		string AssetSummary);
+		string AssetSummary)
+	{
+		/// <summary>档位占用摘要（目录下发，换装按钮旁提示）。</summary>
+		public string FootprintZh { get; init; } = "";
+	}
 
 	public sealed record BenchmarkLineupMeta(
 		string Key,

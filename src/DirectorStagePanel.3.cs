@@ -516,7 +516,7 @@ public partial class DirectorStagePanel : BasePanel
             previewTopY,
             applyBtnW,
             applyBtnH,
-            OnApplyTierNow,
+            () => _ = TriggerApplyBenchmarkTierAsync(),
             primaryRed: true);
 
         void UpdatePreview()
@@ -569,7 +569,7 @@ public partial class DirectorStagePanel : BasePanel
             // SelectionGroup set in CreateMatrixSelectButton are what keep one button per grid
             // selected afterwards.
             btn.SetSelectedState(meta.Level == _selectedBenchmarkLevel);
-            btn.Activated += (_, _) => { _selectedBenchmarkLevel = meta.Level; UpdatePreview(); };
+            btn.Activated += () => { _selectedBenchmarkLevel = meta.Level; UpdatePreview(); };
             levelGrid.AddChild(btn);
         }
 
@@ -581,7 +581,7 @@ public partial class DirectorStagePanel : BasePanel
             var btn = CreateMatrixSelectButton($"TierMatrixBtn_{i}", meta.ShortCaption, tierCellW, btnH, "DirectorStageTierMatrix");
             OfficialSkinPresets.ApplyBox(btn, gx * (tierCellW + gap), gy * (btnH + rowGap), tierCellW, btnH);
             btn.SetSelectedState(string.Equals(meta.Key, _selectedBenchmarkTier, StringComparison.OrdinalIgnoreCase));
-            btn.Activated += (_, _) => { _selectedBenchmarkTier = meta.Key; UpdatePreview(); };
+            btn.Activated += () => { _selectedBenchmarkTier = meta.Key; UpdatePreview(); };
             tierGrid.AddChild(btn);
         }
 
@@ -593,7 +593,7 @@ public partial class DirectorStagePanel : BasePanel
             var btn = CreateMatrixSelectButton($"LineupMatrixBtn_{i}", meta.ShortCaption, tierCellW, btnH, "DirectorStageLineupMatrix");
             OfficialSkinPresets.ApplyBox(btn, gx * (tierCellW + gap), gy * (btnH + rowGap), tierCellW, btnH);
             btn.SetSelectedState(string.Equals(meta.Key, _selectedLineupKey, StringComparison.OrdinalIgnoreCase));
-            btn.Activated += (_, _) => { _selectedLineupKey = meta.Key; UpdatePreview(); };
+            btn.Activated += () => { _selectedLineupKey = meta.Key; UpdatePreview(); };
             lineupGrid.AddChild(btn);
         }
 

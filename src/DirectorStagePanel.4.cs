@@ -478,6 +478,32 @@ public partial class DirectorStagePanel : BasePanel
             await ForceAbortNarrativeAsync();
     }
 
+    /// <summary>不弹确认地收掉剧情：有本地播放器走其强制收尾（含服务端中断），否则直接请服务端关 run。</summary>
+    private async Task ForceAbortNarrativeAsync()
+    {
+        try
+        {
+            string error = null;
+            if (ContentPlayer.Instance != null)
+                await ContentPlayer.Instance.ForceAbortForReplayAsync();
+            else
+                (_, error) = await DirectorF2NetClient.AbortNarrativeRunAsync();
+            DirectorNarrativeFloatingBar.HideCurrent();
+            if (!string.IsNullOrWhiteSpace(error))
+            {
+                SetStatus("中断剧情失败：" + error);
+                return;
+            }
+            SetStatus("已中断当前剧情演播。");
+            ToastManager.Instance?.ShowToast("剧情演播", "已中断当前剧情演播。", 2.5f, 0.4f, true);
+        }
+        catch (Exception ex)
+        {
+            GameLog.E("[DirectorStage] ForceAbortNarrativeAsync 异常: " + ex.Message);
+            SetStatus("中断剧情异常：" + ex.Message);
+        }
+    }
+
     private void TriggerLocalWheelPreview(int slotCount)
     {
         // The wheel preview needs the map HUD bridge, so without it the tester only gets a status

@@ -96,7 +96,7 @@ public partial class DirectorStagePanel
 				item.ScriptId,
 				displayName,
 				() => LaunchMovieScriptAsync(item, originModuleKey, originSubTabKey),
-				() => ReturnToDirectorPanel(originModuleKey, originSubTabKey, null));
+				() => ReturnToStageLocation(originModuleKey, originSubTabKey, null));
 		}
 		catch (System.Exception ex)
 		{
@@ -112,7 +112,7 @@ public partial class DirectorStagePanel
 
 	// ── 剧情能力实景演武 ──
 
-	private async System.Threading.Tasks.Task LaunchNarrativeCapabilityAsync(DirectorF2NarrativeSceneOptionDto opt, string originModuleKey, string originSubTabKey, string originLevel3Key)
+	private async System.Threading.Tasks.Task LaunchNarrativeCapabilityAsync(DirectorF2NarrativeSceneOptionDto opt, string originModuleKey, string originSubTabKey, string originLevel3Key = null)
 	{
 		if (_busy)
 		{
@@ -207,7 +207,7 @@ public partial class DirectorStagePanel
 				opt.SceneKey,
 				SanitizeDisplayText(opt.TitleZh),
 				() => LaunchNarrativeCapabilityAsync(opt, originModuleKey, originSubTabKey, capturedLevel3Key),
-				() => ReturnToDirectorPanel(originModuleKey, originSubTabKey, capturedLevel3Key));
+				() => ReturnToStageLocation(originModuleKey, originSubTabKey, capturedLevel3Key));
 			// A reply without a run id but with a message is shown as a longer pop-up, since the
 			// status line alone may be missed.
 			if (string.IsNullOrWhiteSpace(started.StartedRunId) && !string.IsNullOrWhiteSpace(started.MessageZh))

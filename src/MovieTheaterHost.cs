@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using Lordemex.SharedLogic.MovieScript;
 
 /// <summary>
 /// 电影剧场无业务逻辑宿主（Node）——只负责：

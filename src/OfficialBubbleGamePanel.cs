@@ -22,6 +22,7 @@ public partial class OfficialBubbleGamePanel : Node
 
     private TaskCompletionSource<OfficialBubbleGameResult> _resultTcs;
     private Action<OfficialBubbleGameResult> _onResolved;
+    private Action _onCancelled;
 
     private CanvasLayer _hostLayer;
     private OfficialNineSlice _panelShell;
@@ -76,7 +77,8 @@ public partial class OfficialBubbleGamePanel : Node
         });
     }
 
-    public Task<OfficialBubbleGameResult> StartSession(OfficialBubbleGameOptions options = null, Action<OfficialBubbleGameResult> onResolved = null)
+    /// <summary>onCancelled, when given, receives a player cancel instead of onResolved.</summary>
+    public Task<OfficialBubbleGameResult> StartSession(OfficialBubbleGameOptions options = null, Action<OfficialBubbleGameResult> onResolved = null, Action onCancelled = null)
     {
         // Tears down any UI from an earlier session before the state is reset, so restarting the
         // same panel does not stack layers.
@@ -92,6 +94,7 @@ public partial class OfficialBubbleGamePanel : Node
         ReceiptCount = 0;
         LastResult = null;
         _onResolved = onResolved;
+        _onCancelled = onCancelled;
         // RunContinuationsAsynchronously keeps awaiters of the result from running inline inside
         // ResolveOnce, so the panel finishes its own state changes before any caller code runs.
         _resultTcs = new TaskCompletionSource<OfficialBubbleGameResult>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -238,9 +241,14 @@ public partial class OfficialBubbleGamePanel : Node
         _resultTcs = null;
         var callback = _onResolved;
         _onResolved = null;
+        var cancelCallback = _onCancelled;
+        _onCancelled = null;
 
         tcs?.TrySetResult(result);
-        callback?.Invoke(result);
+        if (outcome == BubbleGameOutcome.Cancelled && cancelCallback != null)
+            cancelCallback();
+        else
+            callback?.Invoke(result);
     }
 
     private void BuildOfficialUi()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DORSAREN.Network;
+using Lordemex.Contracts.Network;
 
 namespace DORSAREN.Net;
 
@@ -48,20 +49,20 @@ public static partial class RuntimeDataStore
                         string trustedAnchor = ResolveTrustedCacheAnchorDirectory();
                         if (RuntimeCachePathBoundaryGuard.TryReadBoundedRegularFileWithinRoot(sih.acctDir, publishState.cachePath, trustedAnchor, MaxEnvelopeFileBytes, out byte[] bytes, out RuntimeCachePathBoundaryGuard.SafeRegularFileReadStatus _, out var expiresAtUtcTicks, out var _))
                         {
-                            cbd candidates;
+                            CandidateShaState candidates;
                             candidates.candidateShas = new List<string>(4);
                             // Candidate hashes are tried in this order: the hash being persisted,
                             // the disk manifest hash, the disk index hash, then the in-memory
-                            // index hash. Null or blank entries are assumed to be filtered by eod.
-                            eod(sih.normSha, ref candidates);
-                            eod(diskManifestSha, ref candidates);
+                            // index hash. Null or blank entries are skipped by AddCandidateSha.
+                            AddCandidateSha(sih.normSha, ref candidates);
+                            AddCandidateSha(diskManifestSha, ref candidates);
                             if (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(sih.cleanRel, out var mergedEntry))
                             {
-                                eod(mergedEntry.Sha256, ref candidates);
+                                AddCandidateSha(mergedEntry.Sha256, ref candidates);
                             }
                             if (TryGetVerifiedIndexEntry(sih.expectedSnap, sih.cleanRel, out var memoryEntry))
                             {
-                                eod(memoryEntry.Sha256, ref candidates);
+                                AddCandidateSha(memoryEntry.Sha256, ref candidates);
                             }
                             // If the file decrypts under any candidate hash it is accepted as the
                             // same logical file, so it can be overwritten in place rather than
@@ -295,14 +296,14 @@ public static partial class RuntimeDataStore
             // The file is kept if the manifest names it directly, through a case-folded match
             // (skipped for the reserved isolation directory), or as the physical path of an
             // isolated entry.
-            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && snapshot != null && (snapshot.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && eoe(snapshot.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(snapshot).ContainsKey(sja.rel)))
+            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && snapshot != null && (snapshot.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(snapshot.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(snapshot).ContainsKey(sja.rel)))
             {
                 return;
             }
             DiskIndexMergeReadResult diskIndexMergeReadResult = TryReadDiskVerifiedIndexForMerge(sja.siz.expectedSnap, VerifiedIndexFilePath(sja.siz.acctDir), out var diskIndex);
             // The same reference checks run against the disk index; an empty index gives no reason
             // to keep the file.
-            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.TransientFailure || (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.Count > 0 && (diskIndex.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && eoe(diskIndex.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(diskIndex.Keys).ContainsKey(sja.rel))))
+            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.TransientFailure || (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.Count > 0 && (diskIndex.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(diskIndex.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(diskIndex.Keys).ContainsKey(sja.rel))))
             {
                 return;
             }
@@ -315,7 +316,7 @@ public static partial class RuntimeDataStore
             {
                 // A last check against the in-memory manifest under its lock catches entries added
                 // after the disk reads, but only for the same generation.
-                if (_manifestGeneration == sja.siz.expectedSnap.Generation && _manifestFiles != null && (_manifestFiles.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && eoe(_manifestFiles.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(_manifestFiles).ContainsKey(sja.rel)))
+                if (_manifestGeneration == sja.siz.expectedSnap.Generation && _manifestFiles != null && (_manifestFiles.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(_manifestFiles.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(_manifestFiles).ContainsKey(sja.rel)))
                 {
                     return;
                 }
@@ -573,7 +574,7 @@ public static partial class RuntimeDataStore
         }
     }
 
-    private sealed partial class cbz
+    private sealed partial class LegacyKeystoreUpgrade
     {
         public byte[] loadedKey;
 

@@ -203,7 +203,7 @@ namespace DORSAREN.Net
                                 int attempt = Math.Min(item.RetryAttempt + 1, 8);
                                 if (attempt > maxAttempt)
                                     maxAttempt = attempt;
-                                item.RetryAttempt = attempt;
+                                item = item with { RetryAttempt = attempt };
                                 retryPending[entry.Key] = item;
                             }
                         }

@@ -452,7 +452,7 @@ public static partial class RuntimeDataStore
         {
             try
             {
-                await DrainDeferredStaleIndexCleanupsOnBackgroundAsync(initialDelayMs).ConfigureAwait(false);
+                await RunDeferredStaleIndexCleanupAsync(initialDelayMs).ConfigureAwait(false);
             }
             catch
             {

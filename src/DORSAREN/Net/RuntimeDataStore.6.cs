@@ -115,8 +115,8 @@ namespace DORSAREN.Net
                     };
                 }
 
-                // requireExactAccount is false here, so the account check is looser than an exact
-                // match; a decrypt failure counts as corruption and is not retried.
+                // Expired envelopes are refused here; a decrypt failure counts as corruption and
+                // is not retried.
                 if (!TryDecryptEnvelope(
                         expectedSnap.HttpBaseUrl,
                         expectedSnap.AccountId,
@@ -126,7 +126,7 @@ namespace DORSAREN.Net
                         out byte[]? diskPlain,
                         out _,
                         out string reason,
-                        requireExactAccount: false))
+                        allowExpired: false))
                 {
                     return DiskManifestReadStatus.Corrupt;
                 }
@@ -249,7 +249,7 @@ namespace DORSAREN.Net
                         out byte[]? plain,
                         out _,
                         out string reason,
-                        requireExactAccount: false))
+                        allowExpired: false))
                 {
                     // 解密失败或已过期时，磁盘中的旧索引不能参与本次合并。
                     LogW("[RuntimeDataStore] 跨进程合并重读 _verified_index.json 解密或过期失效（reason=" + reason + "），将按本进程已知快照重建");
@@ -457,6 +457,50 @@ namespace DORSAREN.Net
             // ConfirmedMissing only when every candidate path was confirmed absent without any
             // transient error.
             return bs.anyTransient ? FileStampProbeStatus.TransientFailure : FileStampProbeStatus.ConfirmedMissing;
+        }
+
+        /// <summary>
+        /// Probes one candidate path for the by-stamp search: a transient failure is noted in the
+        /// state, and the first present file's stamp becomes the fallback stamp.
+        /// </summary>
+        private static FileStampProbeStatus ByStampProbeFileIdentity(string path, out long length, out long lastWriteUtcTicks, ref ByStampExistenceProbeState bs)
+        {
+            FileStampProbeStatus status = TryCaptureFileStampWithStatus(path, out length, out lastWriteUtcTicks);
+            if (status == FileStampProbeStatus.TransientFailure)
+            {
+                bs.anyTransient = true;
+            }
+            else if (status == FileStampProbeStatus.Present && !bs.hasFallbackPresent)
+            {
+                bs.hasFallbackPresent = true;
+                bs.fallbackLen = length;
+                bs.fallbackTicks = lastWriteUtcTicks;
+            }
+            return status;
+        }
+
+        /// <summary>
+        /// Expected SHA of one path from the disk manifest, read at most once per merge. Without an
+        /// owner snapshot no manifest can be decrypted, so no SHA is known. A transient manifest
+        /// read is reported so the caller defers the key.
+        /// </summary>
+        private static string? GetValidatedMergeManifestExpectedShaForMergeCached(string rel, out bool manifestTransient, ref VerifiedIndexMergeManifestAuthority authority)
+        {
+            if (!authority.Resolved)
+            {
+                authority.Resolved = true;
+                if (authority.OwnerSnap is { } owner)
+                {
+                    authority.DiskManifestStatus = TryReadDiskManifestSnapshot(owner, authority.AccountDirectory, out Dictionary<string, string>? disk, out _);
+                    authority.DiskManifest = authority.DiskManifestStatus == DiskManifestReadStatus.Loaded ? disk : null;
+                }
+            }
+            manifestTransient = authority.DiskManifestStatus == DiskManifestReadStatus.TransientReadFailure;
+            if (authority.DiskManifest != null && authority.DiskManifest.TryGetValue(rel, out string? sha) && !string.IsNullOrWhiteSpace(sha))
+            {
+                return sha.Trim().ToLowerInvariant();
+            }
+            return null;
         }
 
         /// <summary>
@@ -898,15 +942,14 @@ namespace DORSAREN.Net
             {
                 return false;
             }
-            // ownsPayload is false, so the captured collections are treated as not handed over to
-            // the queue.
+            // The retry path arms no flush timer inside the lock.
             return EnqueueDetachedIndexDeltasCore(
                 captured.OwnerSnap,
                 captured.Upserts,
                 captured.Removals,
                 captured.RemovalStamps,
                 captured.RemovalVersions,
-                ownsPayload: false);
+                scheduleTimerInsideLock: false);
         }
 
         private static void ScheduleDetachedIndexRetryAfterPublish()

@@ -261,7 +261,7 @@ namespace DORSAREN.Net
                     // full memory snapshot first and the queued deltas are applied on top. Rebuild
                     // keys that fail verification are tracked as deferred upserts only; removals
                     // are not passed for the rebuild.
-                    if (mergeReadResult is DiskIndexMergeReadResult.Missing or DiskIndexMergeReadResult.Corrupt)
+                    if (mergeReadResult is DiskIndexMergeReadResult.NotFound or DiskIndexMergeReadResult.Corrupt)
                     {
                         // 磁盘索引缺失或损坏：以完整内存验证集合重建，再合并暂存的增量
                         diskEntries = new Dictionary<string, VerifiedEntry>(StringComparer.Ordinal);

@@ -262,19 +262,19 @@ public static partial class RuntimeDataStore
             return UpgradeLegacyUnderMutexCore();
         }
 
-        // With a 0 ms timeout the main thread does not wait for the mutex, and failOpenIfTimeout
-        // lets it proceed when the mutex is taken. Background threads wait up to 5 s.
+        // With a 0 ms timeout the main thread does not wait for the mutex; if it is taken, the
+        // upgrade moves to the background warmup. Background threads wait up to 5 s.
         return ExecuteWithKeystoreMutexOrThrow(
             root,
             timeoutMs: isMainThread ? 0 : 5000,
             UpgradeLegacyUnderMutexCore,
-            failOpenIfTimeout: isMainThread);
+            scheduleWarmupOnTimeout: isMainThread);
 
         byte[] UpgradeLegacyUnderMutexCore()
         {
             // The path chain is checked again under the mutex, because it may have changed between
             // the unlocked read and the rewrite.
-            if (!RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, isDestinationReplace: false))
+            if (!RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, mustExist: false))
             {
                 throw new KeystoreUnavailableException(
                     "拒绝升级 .keystore：加载后路径链已被改变或非法（严禁覆盖/删除）: " + ksPath);
@@ -336,13 +336,13 @@ public static partial class RuntimeDataStore
                         onMovedInsideLock: null,
                         canMoveInsideLock: () =>
                         {
-                            return RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, isDestinationReplace: true);
+                            return RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, mustExist: true);
                         });
                     // A false result can still mean the replace happened. The file is read back,
                     // and success is accepted only if its SHA-256 equals the payload's.
                     if (!upgradeApplied)
                     {
-                        if (!RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, isDestinationReplace: false))
+                        if (!RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(root, ksPath, mustExist: false))
                         {
                             throw new KeystoreVanishedDuringUpgradeException(
                                 "拒绝升级 .keystore：提交前磁盘链已被外部改变或非法（禁止覆盖）: " + ksPath);
@@ -419,6 +419,62 @@ public static partial class RuntimeDataStore
                 }
             }
         }
+    }
+
+    /// <summary>Compares the UTF-8 bytes of two strings in time independent of where they differ.</summary>
+    private static bool ConstantTimeEqualsUtf8(string a, string b)
+    {
+        if (a == null || b == null)
+            return a == b;
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a), Encoding.UTF8.GetBytes(b));
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinFileStat
+    {
+        public uint FileAttributes;
+        public uint CreationLow, CreationHigh, AccessLow, AccessHigh, WriteLow, WriteHigh;
+        public uint VolumeSerialNumber;
+        public uint FileSizeHigh;
+        public uint FileSizeLow;
+        public uint NumberOfLinks;
+        public uint FileIndexHigh;
+        public uint FileIndexLow;
+    }
+
+    [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "GetFileInformationByHandle")]
+    private static extern bool GetWinFileStat(SafeFileHandle hFile, out WinFileStat info);
+
+    /// <summary>
+    /// Opens an existing regular file (no link or reparse point) read-only and reads length,
+    /// last-write ticks and hard-link count from that same handle. On failure no stream is left
+    /// open.
+    /// </summary>
+    private static bool TryOpenWindowsBoundedHandleWithStat(string path, out long length, out long lastWriteUtcTicks,
+        out uint numberOfLinks, out FileStream? stream)
+    {
+        length = 0;
+        lastWriteUtcTicks = 0;
+        numberOfLinks = 0;
+        stream = CacheRootSafeOpenHelper.OpenExistingBoundedReadOnlyFileNoFollow(path, out _);
+        if (stream == null)
+            return false;
+        try
+        {
+            if (OperatingSystem.IsWindows() && GetWinFileStat(stream.SafeFileHandle, out var fi))
+            {
+                length = ((long)fi.FileSizeHigh << 32) | fi.FileSizeLow;
+                lastWriteUtcTicks = DateTime.FromFileTimeUtc(((long)fi.WriteHigh << 32) | fi.WriteLow).Ticks;
+                numberOfLinks = fi.NumberOfLinks;
+                return true;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+        }
+        stream.Dispose();
+        stream = null;
+        return false;
     }
 
     private static bool TryReadMasterKeyFile(byte[] raw, out byte[] masterKey)
@@ -952,7 +1008,7 @@ public static partial class RuntimeDataStore
         }
 
         if (!RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(
-                accountBaseDir, targetPath, isDestinationReplace: false))
+                accountBaseDir, targetPath, mustExist: false))
         {
             throw new IOException("目标路径含重解析点/符号链接或越界，拒绝写盘 target=" + targetPath);
         }
@@ -972,7 +1028,7 @@ public static partial class RuntimeDataStore
         try
         {
             if (!RuntimeCachePathBoundaryGuard.TryCreateTempFileUnderPinnedParent(
-                    parentPin, tmpFileName, bytes, chmod0600: false))
+                    parentPin, tmpFileName, bytes, flushToDisk: false))
             {
                 throw new IOException("在已锁定父目录内创建临时文件失败 target=" + targetPath);
             }

@@ -290,7 +290,7 @@ public static partial class RuntimeDataStore
                                 if (!RuntimeCachePathBoundaryGuard.TryEnsureSafeParentDirectoryWithinRoot(
                                         item.AcctDir, indexPath, expectedAnchorRoot) ||
                                     !RuntimeCachePathBoundaryGuard.VerifyTargetFilePathSafeForWriteOrDelete(
-                                        item.AcctDir, indexPath, alreadyTrustedParentDirExists: false))
+                                        item.AcctDir, indexPath, mustExist: false))
                                 {
                                     throw new IOException("切号补刷 _verified_index.json 目标路径含重解析点或越界: " + indexPath);
                                 }
@@ -309,7 +309,7 @@ public static partial class RuntimeDataStore
                                 try
                                 {
                                     if (!RuntimeCachePathBoundaryGuard.TryCreateTempFileUnderPinnedParent(
-                                            indexPin, indexTmpName, verifiedCipher, alreadyTrustedParentDirExists: false))
+                                            indexPin, indexTmpName, verifiedCipher, flushToDisk: false))
                                     {
                                         throw new IOException(
                                             "切号补刷 _verified_index.json 在锁定父目录内创建临时文件失败: " + indexPath);
@@ -422,7 +422,7 @@ public static partial class RuntimeDataStore
         }
     }
 
-    /// <summary>按 <paramref name="expectedSnap"/> 写出待落盘的 verified 索引，并登记较新快照的内存备份。</summary>
+    /// <summary>按 <paramref name="expectedSnap"/> 写出待落盘的 verified 索引，失败时按退避重排。</summary>
     public static bool FlushVerifiedIndexIfDirty(SessionGenSnapshot? expectedSnap = null)
-        => FlushVerifiedIndexIfDirtyCore(expectedSnap, registerNewerSnapMemoryBackup: true);
+        => FlushVerifiedIndexIfDirtyCore(expectedSnap, scheduleBackoffOnFailure: true);
 }

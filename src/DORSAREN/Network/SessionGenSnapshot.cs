@@ -14,5 +14,8 @@ namespace DORSAREN.Network
         /// Null and empty tokens are both treated as having no token.
         /// </summary>
         public bool HasToken => !string.IsNullOrEmpty(SessionToken);
+
+        /// <summary>不属于任何登录会话的快照（代次 0、无账号、无令牌），供全局文件写入。</summary>
+        public static SessionGenSnapshot CreateGlobalLegacy() => new SessionGenSnapshot(0, 0, null);
     }
 }

@@ -7,6 +7,9 @@ namespace DORSAREN.UI.OfficialKit;
 [GlobalClass]
 public partial class OfficialItemSlot : Control, IOfficialInteractiveControl
 {
+    /// <summary>BkStretchFlag 取值：0 整图，3 按 BkPatchMargins 九宫格。</summary>
+    public static class StretchFlags { public const int Patch3x = 3; }
+
     private string[] _bkFramePaths = Array.Empty<string>();
     private int _bkStretchFlag;
     private Vector4I _bkPatchMargins = Vector4I.Zero;

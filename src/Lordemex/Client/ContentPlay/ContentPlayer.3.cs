@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
+using Lordemex.SharedLogic.MovieScript;
 using Lordemex.SharedLogic.Network.Dto.Content;
 
 namespace Lordemex.Client.ContentPlay
@@ -258,7 +259,7 @@ namespace Lordemex.Client.ContentPlay
                 },
                 confirmText: "中断退出",
                 cancelText: "继续观看",
-                parent: _abortModalLayer);
+                hostOverride: _abortModalLayer);
             if (_abortConfirmModal is null)
             {
                 ContentDialogueBar.SuppressInputForAbortConfirm = false;
@@ -323,7 +324,7 @@ namespace Lordemex.Client.ContentPlay
             ContentDialogueBar.SuppressInputForAbortConfirm = false;
             if (modal is not null && GodotObject.IsInstanceValid(modal))
             {
-                modal.CloseModal(emitCancel: false);
+                modal.CloseModal(emitCancelled: false);
                 modal.QueueFree();
             }
         }

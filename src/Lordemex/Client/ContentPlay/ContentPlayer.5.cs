@@ -140,7 +140,7 @@ public partial class ContentPlayer : Node
             playTask = moviePlayer.PlayDocumentWithBattleHandoffAsync(
                 doc,
                 theaterOptions,
-                battleHandoff: null);
+                isDialogBlocking: null);
         }
         catch (Exception ex)
         {
@@ -421,8 +421,7 @@ public partial class ContentPlayer : Node
         _activeWarScriptPlayer = warPlayer;
         try
         {
-            // The war player is created per call, so its own generation always starts at 0.
-            await warPlayer.PlayAsync(warDoc, expectedWarGen: 0, ResolveLeaderHeroName());
+            await warPlayer.PlayAsync(warDoc, heroShapeId: 0, ResolveLeaderHeroName());
         }
         catch (Exception ex)
         {

@@ -56,10 +56,10 @@ public partial class ContentPlayer : Node
     /// Static, so NPC bindings keyed by map and slot are shared by every ContentPlayer instance and
     /// outlive any one of them.
     /// </summary>
-    static Dictionary<(int Map, int Slot), ContentNpcBindingTargetDto> _npcBindings = new();
+    static Dictionary<(int SceneId, int NpcId), ContentNpcBindingTargetDto> _npcBindings = new();
     private static readonly Dictionary<(int Map, int Slot), bool> NpcInputState = new();
     private static readonly Dictionary<(int Map, int Slot), long> NpcProjectionRevisions = new();
-    private static readonly Dictionary<(int Map, int Slot), (Vector2 Target, string MapName)> NpcMinimapTransfers = new();
+    private static readonly Dictionary<(int SceneId, int NpcId), (Vector2 Position, string Name)> NpcMinimapTransfers = new();
     static IReadOnlyList<ContentSceneMinimapTransferDto> _sceneMinimapTransfers = Array.Empty<ContentSceneMinimapTransferDto>();
     /// <summary>
     /// Each banner node is checked for null and for a freed Godot instance before use, so calling
