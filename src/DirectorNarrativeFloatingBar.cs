@@ -221,7 +221,7 @@ public partial class DirectorNarrativeFloatingBar : Control
 
         // Title width leaves room for the close button: 338 - 24 - 18 - 6 = 290, never below 120.
         var innerW = Mathf.Max(120f, BarW - margin * 2f - CloseSz - 6f);
-        _titleLabel = OfficialModalHelper.CreateRichLabel(this, "FloatingTitle", margin, textTop, innerW, 26f, "演武：", 16, gold: true);
+        _titleLabel = OfficialModalHelper.CreateRichLabel(this, "FloatingTitle", margin, textTop, innerW, 26f, "演武：", 16, colorRgb: OfficialSkinPresets.TextGoldRgb);
 
         _closeBtn = OfficialSkinPresets.EnsureKitChild<OfficialButton>(this, "FloatingCloseBtn");
         _closeBtn.StretchFlag = OfficialButton.Stretch.NineSlice;
@@ -242,10 +242,10 @@ public partial class DirectorNarrativeFloatingBar : Control
         _replayBtn = OfficialModalHelper.CreatePresetButton(this, "BtnReplayNarrative", "重播本项", margin, btnY, halfW, 28, () =>
         {
             _ = TriggerReplayAsync();
-        }, primary: true);
+        }, primaryRed: true);
         _replayBtn.FontSize = 16;
 
-        _returnBtn = OfficialModalHelper.CreatePresetButton(this, "BtnReturnToF3", "返回F3", margin + halfW + gap, btnY, halfW, 28, OnReturnClicked, primary: false);
+        _returnBtn = OfficialModalHelper.CreatePresetButton(this, "BtnReturnToF3", "返回F3", margin + halfW + gap, btnY, halfW, 28, OnReturnClicked, primaryRed: false);
         _returnBtn.FontSize = 16;
     }
 

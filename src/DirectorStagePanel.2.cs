@@ -66,7 +66,7 @@ public partial class DirectorStagePanel : BasePanel
 
             _currentSubIdx = idx;
             RebuildCards();
-        }, _currentSubIdx, minItemWidth: groupW, itemHeight: itemH, itemGap: itemGap);
+        }, _currentSubIdx, btnW: groupW, btnH: itemH, gap: itemGap);
 
         _subTabs = group;
         _subTabs.Name = "SubCategoryTabs";
@@ -431,7 +431,7 @@ public partial class DirectorStagePanel : BasePanel
             },
             "刷新目录", () =>
             {
-                _ = SyncAllCatalogsAsync(forceRefresh: true);
+                _ = SyncAllCatalogsAsync(announce: true);
             });
         // Each card's own height advances the layout cursor, so card height can vary with its
         // text.
@@ -447,7 +447,7 @@ public partial class DirectorStagePanel : BasePanel
                 "严格三源分治已开启，绝不跨源填充其他来源条目；可点击右侧「刷新目录」同步服务端最新目录。",
                 "点击刷新目录同步最新清单", "刷新目录", false, () =>
                 {
-                    _ = SyncAllCatalogsAsync(forceRefresh: true);
+                    _ = SyncAllCatalogsAsync(announce: true);
                 });
             // An empty list stops after the placeholder card; the returned y already includes the
             // gap after it.
@@ -501,7 +501,7 @@ public partial class DirectorStagePanel : BasePanel
             "严格仅展示官服原生大地图剧本（项目自研剧场已移入「项目自建 → 自研微剧本」）。点击「实景播放」即刻按 60 FPS 原速起演，退场百分百复归原地图坐标。",
             DirectorF2NetClient.IsConnected ? "已连接服务端 · 点击即可 60 FPS 原速实景播放" : "离线预览模式 · 登录后可向服务端签名拉取并实景开播",
             "中断当前演播", true, () => { _ = ForceAbortMovieOrNarrativeAsync(); },
-            "刷新目录", () => { _ = SyncMovieScriptsAsync(forceRefresh: true); });
+            "刷新目录", () => { _ = SyncMovieScriptsAsync(announce: true); });
         y += header.Size.Y + gap;
 
         if (officialMovies.Count == 0)
@@ -511,7 +511,7 @@ public partial class DirectorStagePanel : BasePanel
                 "暂无已同步的官服电影剧本",
                 "[待同步]", 0xA65200,
                 "点击右侧「刷新目录」向服务端拉取最新官服原生电影剧本清单。",
-                "严格过滤仅展示官服原生来源剧本", "刷新目录", false, () => { _ = SyncMovieScriptsAsync(forceRefresh: true); });
+                "严格过滤仅展示官服原生来源剧本", "刷新目录", false, () => { _ = SyncMovieScriptsAsync(announce: true); });
             return y + empty.Size.Y + gap;
         }
 

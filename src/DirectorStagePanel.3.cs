@@ -189,7 +189,7 @@ public partial class DirectorStagePanel : BasePanel
             EscapeMarkup(badgeText),
             16,
             2,
-            bold: true,
+            singleLine: true,
             colorRgb: badgeColorRgb);
         badgeRt.MouseFilter = Control.MouseFilterEnum.Ignore;
 
@@ -379,7 +379,7 @@ public partial class DirectorStagePanel : BasePanel
             "一、8 大等级段矩阵（39 / 69 / 89 / 109 / 134 / 145 / 155 / 175级 · 4×2）：",
             16,
             0,
-            bold: true,
+            singleLine: true,
             colorRgb: 0x121423);
         localY += 26 + rowGap;
 
@@ -433,7 +433,7 @@ public partial class DirectorStagePanel : BasePanel
             "二、10 档练度矩阵（15分不及格 → 99分理论极限 · 5×2）：",
             16,
             0,
-            bold: true,
+            singleLine: true,
             colorRgb: 0x121423);
         localY += 26 + rowGap;
 
@@ -458,7 +458,7 @@ public partial class DirectorStagePanel : BasePanel
             "三、10 套 PVE 流派矩阵（五门派互异 · 换装后队长同步变身 · 5×2）：",
             16,
             0,
-            bold: true,
+            singleLine: true,
             colorRgb: 0x121423);
         localY += 26 + rowGap;
 
@@ -505,7 +505,7 @@ public partial class DirectorStagePanel : BasePanel
             "",
             16,
             0,
-            bold: true,
+            singleLine: true,
             colorRgb: 0x121423);
 
         var applyBtn = OfficialModalHelper.CreatePresetButton(
@@ -550,7 +550,7 @@ public partial class DirectorStagePanel : BasePanel
             // The apply button stays visible but is disabled whenever the server catalog has no
             // quota cell for this level and tier pair, so an unmatched combination cannot be
             // submitted.
-            applyBtn.Disabled = DirectorF2NetClient.FindBenchmarkQuota(lv.Level, ti.Key) == null;
+            applyBtn.IsDisabled = DirectorF2NetClient.FindBenchmarkQuota(lv.Level, ti.Key) == null;
 
             var totalH = previewTopY + tallestH + pad;
             FinishLightCard(card, bg, x, y, cardW, totalH);
@@ -614,7 +614,7 @@ public partial class DirectorStagePanel : BasePanel
             btn,
             "res://client/assets/官服原始/d14784e08fa34e6360f691efdbcf70fcb5ec16fba5c095994b26657033ce3248.tp@官服原始_client0_UI_7bd46c2d4262b6b5f58aa2dbca79371db3a5404d927c8ccb9d688b37bda14894:0x00000004:3384",
             OfficialSkinPresets.SubHorizTabPatch,
-            deepMode: false);
+            false);
 
         btn.FontSize = 16;
         btn.CheckMode = 2;

@@ -324,7 +324,7 @@ public partial class DirectorStagePanel : BasePanel
         var tierW = Math.Max(60f, rightBtnX - tierX - rightBtnGap);
         _tierLabel = OfficialModalHelper.CreateRichLabel(this, "TierStatusLabel",
             tierX, TopBarY, tierW, TopBarH, "",
-            fontSize: 16, align: 2, vCenter: true, color: 0xFFD966, outline: 1);
+            fontSize: 16, alignMode: 2, singleLine: true, colorRgb: 0xFFD966, edgeLen: 1);
         UpdateTierHeaderLabel();
 
         _subCategoryInset = OfficialModalHelper.CreateDarkInset(this, "SubCategoryInset",
@@ -358,7 +358,7 @@ public partial class DirectorStagePanel : BasePanel
         OfficialModalHelper.CreateDarkInset(this, "StatusBarBg", statusPadX, FooterY, statusW, FooterH);
         _statusBarLabel = OfficialModalHelper.CreateRichLabel(this, "FooterStatusLabel",
             statusPadX + 10f, FooterY, statusW - 20f, FooterH, EscapeMarkup(_statusMessage),
-            fontSize: 16, align: 0, vCenter: true, color: 0xF5EED8, outline: 1);
+            fontSize: 16, alignMode: 0, singleLine: true, colorRgb: 0xF5EED8, edgeLen: 1);
     }
 
     private void UpdateTierHeaderLabel()

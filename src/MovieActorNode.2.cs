@@ -41,7 +41,7 @@ public partial class MovieActorNode : Node2D
         int initialDir8,
         string? wardrobeJson = null,
         float[]? dyeBands = null,
-        bool isHuasheng = false,
+        bool isHeroClone = false,
         bool allowPlaceholder = true,
         float mapHeightPx = 0f,
         int directionVersion = 1,
@@ -49,17 +49,17 @@ public partial class MovieActorNode : Node2D
         string? colorStr = null,
         string? bubbleBox = null,
         bool isPlayerOrChar = false,
-        int primaryShapeId = 0,
-        int initialGrey = 0,
+        int requestedShapeId = 0,
+        int colorDyeGrey = 0,
         string? avt5 = null,
-        string? avatar = null,
-        string? desc = null,
+        string? avatarSpec = null,
+        string? npcDesc = null,
         string? rideDesc = null,
         string? xuanKa = null,
         int version = 0,
         int blockType = 0,
         string? nsColor = null,
-        bool optional = false)
+        bool isOptional = false)
     {
         ActorId = actorId;
         IsHero = isHero;
@@ -72,8 +72,8 @@ public partial class MovieActorNode : Node2D
         // current candidate keys.
         _baseCandidateKeys = candidateKeys != null ? (string[])candidateKeys.Clone() : Array.Empty<string>();
         // An explicit positive shape id wins; otherwise the id is taken from the candidate keys.
-        _basePrimaryShapeId = primaryShapeId > 0
-            ? primaryShapeId
+        _basePrimaryShapeId = requestedShapeId > 0
+            ? requestedShapeId
             : MovieActorFallbackModelResolver.ExtractShapeIdFromCandidateKeys(_baseCandidateKeys);
         _candidateKeys = (string[])_baseCandidateKeys.Clone();
         PrimaryShapeId = _basePrimaryShapeId;
@@ -82,15 +82,15 @@ public partial class MovieActorNode : Node2D
         _gridRegion = gridRegion;
         _mapHeightPx = mapHeightPx;
         _dyeBands = dyeBands;
-        _isHuasheng = isHuasheng;
+        _isHuasheng = isHeroClone;
         _allowPlaceholder = allowPlaceholder;
         DirectionVersion = directionVersion;
         ColorStr = NormalizeOptionalText(colorStr);
-        AvatarSpec = NormalizeOptionalText(avatar);
+        AvatarSpec = NormalizeOptionalText(avatarSpec);
         AvatarSlots = ParseAvatarSlots(AvatarSpec);
         HasAvatarWardrobe = HasAnyPositiveSlot(AvatarSlots);
         Avt5 = NormalizeOptionalText(avt5) ?? ExtractAvatarSlot5(AvatarSpec);
-        DescSpec = NormalizeOptionalText(desc);
+        DescSpec = NormalizeOptionalText(npcDesc);
         RideDescSpec = NormalizeOptionalText(rideDesc);
         TryParsePositiveInt(RideDescSpec, out var parsedRideDesc);
         ParsedRideDesc = parsedRideDesc;
@@ -112,7 +112,7 @@ public partial class MovieActorNode : Node2D
                 HasNSColorApplied = true;
             }
         }
-        IsOptionalActor = optional;
+        IsOptionalActor = isOptional;
         SetDefaultBubbleStyle(bubbleBox);
         _currentDir = NormalizeDir8(initialDir8);
 
@@ -160,12 +160,12 @@ public partial class MovieActorNode : Node2D
         }
         EnsureShadowMounted();
         SetupHeadLabels();
-        if (initialGrey > 0)
+        if (colorDyeGrey > 0)
         {
             // 0..100 视为百分比，更大的值视为 0..255
-            var grey = initialGrey <= 100
-                ? Mathf.Clamp(initialGrey / 100f, 0f, 1f)
-                : Mathf.Clamp(initialGrey / 255f, 0f, 1f);
+            var grey = colorDyeGrey <= 100
+                ? Mathf.Clamp(colorDyeGrey / 100f, 0f, 1f)
+                : Mathf.Clamp(colorDyeGrey / 255f, 0f, 1f);
             SetGreyTo(grey, 0);
         }
         SyncShadowTransform();
@@ -589,19 +589,19 @@ public partial class MovieActorNode : Node2D
         // The weapon key is tried first only for weapon slots. The raw token is always tried last.
         if (preferWeapon)
         {
-            AddActorKeyIfMissing("weapon:" + token, list);
+            AddUniqueTrimmedKey("weapon:" + token, list);
         }
 
         if (int.TryParse(token, NumberStyles.Integer, CultureInfo.InvariantCulture, out var shapeId)
             && shapeId > 0)
         {
-            AddActorKeyIfMissing($"官服NPC_造型_{shapeId}", list);
-            AddActorKeyIfMissing($"npc:{shapeId:D4}", list);
-            AddActorKeyIfMissing($"npc:{shapeId}", list);
-            AddActorKeyIfMissing($"shape:{shapeId}", list);
+            AddUniqueTrimmedKey($"官服NPC_造型_{shapeId}", list);
+            AddUniqueTrimmedKey($"npc:{shapeId:D4}", list);
+            AddUniqueTrimmedKey($"npc:{shapeId}", list);
+            AddUniqueTrimmedKey($"shape:{shapeId}", list);
         }
 
-        AddActorKeyIfMissing(token, list);
+        AddUniqueTrimmedKey(token, list);
         return list.ToArray();
     }
 
@@ -902,16 +902,16 @@ public partial class MovieActorNode : Node2D
             var offset = ResolveOfficialRideShape(actorShape, rideShape);
             if (offset > 0)
             {
-                AddShapeKeys(offset, list);
+                AddShapeCandidateKeys(offset, list);
             }
         }
 
         if (MovieScriptConstants.CommonRideMap.TryGetValue(rideShape, out var common) && common > 0)
         {
-            AddShapeKeys(common, list);
+            AddShapeCandidateKeys(common, list);
         }
 
-        AddShapeKeys(rideShape, list);
+        AddShapeCandidateKeys(rideShape, list);
         // Without a rider shape, every faction's mapping is added as a candidate, skipping any
         // that equal the raw shape.
         if (actorShape <= 0)
@@ -920,19 +920,19 @@ public partial class MovieActorNode : Node2D
                 && ren > 0
                 && ren != rideShape)
             {
-                AddShapeKeys(ren, list);
+                AddShapeCandidateKeys(ren, list);
             }
             if (MovieScriptConstants.MoRideMap.TryGetValue(rideShape, out var mo)
                 && mo > 0
                 && mo != rideShape)
             {
-                AddShapeKeys(mo, list);
+                AddShapeCandidateKeys(mo, list);
             }
             if (MovieScriptConstants.XianRideMap.TryGetValue(rideShape, out var xian)
                 && xian > 0
                 && xian != rideShape)
             {
-                AddShapeKeys(xian, list);
+                AddShapeCandidateKeys(xian, list);
             }
         }
         return list.ToArray();

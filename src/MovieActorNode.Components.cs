@@ -160,7 +160,7 @@ public partial class MovieActorNode
                 .Where(sha => !string.IsNullOrEmpty(sha))
                 .Cast<string>().Distinct(StringComparer.Ordinal).ToArray();
             var prepared = await OfficialComponentRuntime.PrepareSourcesByShaAsync(
-                shas, includeWeaponSources: false, ct);
+                shas, false, ct);
             if (_cleanedUp || !GodotObject.IsInstanceValid(this) ||
                 ct.IsCancellationRequested || version != _componentVersion)
                 return;
@@ -270,7 +270,7 @@ public partial class MovieActorNode
                     .Where(sha => !string.IsNullOrEmpty(sha))
                     .Cast<string>().Distinct(StringComparer.Ordinal).ToArray();
                 var prepared = await OfficialComponentRuntime.PrepareSourcesByShaAsync(
-                    shas, includeWeaponSources: false, ct);
+                    shas, false, ct);
                 if (_cleanedUp || !GodotObject.IsInstanceValid(this) ||
                     ct.IsCancellationRequested || version != _componentVersion)
                     return;
@@ -328,7 +328,7 @@ public partial class MovieActorNode
                 .Where(sha => !string.IsNullOrEmpty(sha))
                 .Cast<string>().Distinct(StringComparer.Ordinal).ToArray();
             var preparedBySha = await OfficialComponentRuntime.PrepareSourcesByShaAsync(
-                uniqueShas, includeWeaponSources: false, ct);
+                uniqueShas, false, ct);
             if (_cleanedUp || !GodotObject.IsInstanceValid(this) ||
                 ct.IsCancellationRequested || version != _componentVersion)
                 return;

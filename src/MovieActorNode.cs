@@ -567,8 +567,8 @@ public partial class MovieActorNode : Node2D
         var playback = new WasReader.ComponentPlayback(
             desc,
             OfficialComponentRuntime.Sources,
-            cacheFileNameByUri: null,
-            preKeyedClips: clipByFile);
+            null,
+            clipByFile);
         // Sampling frame 0 keeps the first frame's textures alive so the sync start can draw at
         // once.
         foreach (WasReader.ComponentPlayback.Layer layer in playback.Sample(0))
@@ -587,8 +587,8 @@ public partial class MovieActorNode : Node2D
                 model,
                 selection,
                 "map",
-                allowNpc: true,
-                allowDye: true,
+                owner: true,
+                tryOnPreview: true,
                 out OfficialWardrobeLibrary.ActionChoice[] actions))
         {
             return false;
@@ -612,8 +612,8 @@ public partial class MovieActorNode : Node2D
                     action,
                     sliceDirection,
                     flying,
-                    allowNpc: true,
-                    allowDye: true,
+                    owner: true,
+                    tryOnPreview: true,
                     out JsonElement desc))
             {
                 // Slices without a cached descriptor are skipped here and left to the background

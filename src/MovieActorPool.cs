@@ -407,7 +407,7 @@ public sealed class MovieActorPool {
 		string cleanName = !string.IsNullOrWhiteSpace(leader?.Name) ? leader.Name.Trim() : null;
 		string[] candidateKeys = !string.IsNullOrWhiteSpace(liveEntityKey) || !string.IsNullOrWhiteSpace(liveModelKey) || resolvedShapeId > 0 ? BuildHeroCandidateKeys(liveEntityKey, leader, liveModelKey, resolvedShapeId) : null;
 
-		actor.RestoreHeroAppearance(candidateKeys, cleanName, newName: null, newTitle: null, rideShape, officialDir, avt5Override, resolvedShapeId > 0 ? resolvedShapeId : null);
+		actor.RestoreHeroAppearance(candidateKeys, cleanName, liveColorStr: null, liveDyeBands: null, rideShape, officialDir, avt5Override, resolvedShapeId > 0 ? resolvedShapeId : null);
 		return true;
 	}
 
@@ -449,7 +449,7 @@ public sealed class MovieActorPool {
 			if (spec.Dir8 >= 0) {
 				existingSlotActor.SetFacingDir8(spec.Dir8);
 			} else if (spec.OfficialDir >= 0) {
-				existingSlotActor.SetDirectionOfficial(spec.OfficialDir, directionPayloadMatched: true, spec.DirectionVersion);
+				existingSlotActor.SetDirectionOfficial(spec.OfficialDir, isPlayerOrChar: true, spec.DirectionVersion);
 			}
 			if (spec.RideShape > 0) {
 				existingSlotActor.SetMountShape(spec.RideShape);
@@ -715,9 +715,9 @@ public sealed class MovieActorPool {
 			actor.MoveToWorld(targetWorld, speed, useAStar);
 			// The end-of-move facing is always queued. If the move did not start, the facing is
 			// applied immediately as well.
-			actor.SetMoveEndOfficialDir(officialDir, directionPayloadMatched: true, version: 1);
+			actor.SetMoveEndOfficialDir(officialDir, isPlayerOrChar: true, directionVersion: 1);
 			if (!actor.IsMoving) {
-				actor.SetDirectionOfficial(officialDir, directionPayloadMatched: true, version: 1);
+				actor.SetDirectionOfficial(officialDir, isPlayerOrChar: true, directionVersion: 1);
 			}
 			return actor;
 		}
@@ -1176,7 +1176,7 @@ public sealed class MovieActorPool {
 		int applied = 0;
 		foreach (MovieActorNode actor in members) {
 			if (officialDir is not null) {
-				actor.SetDirectionOfficial(officialDir.Value, directionPayloadMatched: true, directionVersion);
+				actor.SetDirectionOfficial(officialDir.Value, isPlayerOrChar: true, directionVersion);
 			}
 			actor.PlayEmote(emote, attr, customEmoteId, overrideText, MovieEmoteActorKind.GroupNpc);
 			applied++;
@@ -1824,7 +1824,7 @@ public sealed class MovieActorPool {
 			return byNumericShape;
 		}
 
-		if (OfficialAvatarLoader.TryResolveShape(modelKey, isNpc: false, out int resolved) && resolved > 0) {
+		if (OfficialAvatarLoader.TryResolveShape(modelKey, advanced: false, out int resolved) && resolved > 0) {
 			return resolved;
 		}
 

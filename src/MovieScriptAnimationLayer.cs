@@ -1259,26 +1259,26 @@ public sealed class MovieScriptAnimationLayer
 
     private static readonly MovieParticleVisualSpec DefaultFallbackParticle = new(
         ParType: 10001,
-        NameCn: "细雨",
-        FileStem: "rain",
+        ZhName: "细雨",
+        Code: "rain",
         IsFollowDefault: false,
-        FrameCount: 56,
-        FrameSec: 1.15f,
-        TextureSize: 640f,
-        AmplitudePx: 36f,
-        DriftX: -0.24f,
-        DriftY: 1.00f,
-        StartRadiusPx: 8f,
-        StartAngleMin: 260f,
-        StartAngleMax: 380f,
-        OriginOffsetY: 0f,
-        SpawnRatePerSec: 320f,
-        MinScale: 1.6f,
-        MaxScale: 2.6f,
+        Amount: 56,
+        LifetimeSec: 1.15f,
+        ExtentX: 640f,
+        ExtentY: 36f,
+        DirX: -0.24f,
+        DirY: 1.00f,
+        SpreadDeg: 8f,
+        VelMin: 260f,
+        VelMax: 380f,
+        GravityX: 0f,
+        GravityY: 320f,
+        ScaleMin: 1.6f,
+        ScaleMax: 2.6f,
         ColorRgb: 0x00B8DCFF,
         AlphaByte: 185,
         Additive: false,
-        HdRequired: false
+        LocalCoords: false
         );
 
     // 与官服 GMPartEff::GetOffsetPos 的用法完全一致：任选索引切片。

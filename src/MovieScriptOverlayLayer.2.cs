@@ -404,13 +404,13 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
             return false;
         }
 
-        byte[]? raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillEffects, normalized);
+        byte[]? raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillFx, normalized);
         if (raw == null)
         {
             string normalizedKey = ResourcePackRegistry.KeyFromAssetPath(normalized);
             if (!string.Equals(normalizedKey, normalized, StringComparison.Ordinal))
             {
-                raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillEffects, normalizedKey);
+                raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillFx, normalizedKey);
             }
         }
 
@@ -422,7 +422,7 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
         {
             string rel = normalized.Substring("wdf/补充资源/电影视频/".Length);
             raw = ResourcePackRegistry.Get(
-                ResourcePackRegistry.SkillEffects,
+                ResourcePackRegistry.SkillFx,
                 "wdf/补充资源/电影视频/wzife/" + rel);
         }
 
@@ -1103,9 +1103,9 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
                 }
             }
 
-            if (ResourcePackRegistry.Has(ResourcePackRegistry.SkillEffects, key))
+            if (ResourcePackRegistry.Has(ResourcePackRegistry.SkillFx, key))
             {
-                byte[]? raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillEffects, key);
+                byte[]? raw = ResourcePackRegistry.Get(ResourcePackRegistry.SkillFx, key);
                 ImageTexture? was = DecodeFirstWasFrameTexture(raw);
                 if (was != null)
                 {

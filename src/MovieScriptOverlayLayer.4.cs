@@ -81,7 +81,7 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
     public void ResetAllImmediate()
     {
         StopVideoClip();
-        HideCurtainChat(immediate: true);
+        HideCurtainChat(clearSlots: true);
         HideMapNameBanner();
         HideVirtualMouse();
         _upCurtainHeight = OfficialUpCurtainHeight;
@@ -150,7 +150,7 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
 
         _maskRect.UseSolidWhiteBase = true;
         _maskRect.PatchMargins = Vector4I.Zero;
-        _maskRect.StretchFlag = TextureRect.StretchModeEnum.KeepCentered;
+        _maskRect.StretchFlag = 3;
         _maskRect.TintRgb = _maskTintRgb;
         _maskRect.AlphaByte = alphaByte;
         _maskRect.Visible = alphaByte > 0;
@@ -170,7 +170,7 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
 
         _mapMaskRect.UseSolidWhiteBase = true;
         _mapMaskRect.PatchMargins = Vector4I.Zero;
-        _mapMaskRect.StretchFlag = TextureRect.StretchModeEnum.KeepCentered;
+        _mapMaskRect.StretchFlag = 3;
         _mapMaskRect.TintRgb = _mapMaskTintRgb;
         _mapMaskRect.AlphaByte = alphaByte;
         _mapMaskRect.Visible = alphaByte > 0;

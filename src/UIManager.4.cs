@@ -96,8 +96,8 @@ public partial class UIManager : Node
         });
         GameLog.D("[UI] SetupWindows: FormationSelectPanel ID=32 懒注册(首开才建)");
 
-        // ===== 冰封意志：技能选择窗口（懒建，ID 47）=====
-        windowManager.RegisterFactory(47, () =>
+        // ===== 冰封意志：技能选择窗口（懒建，ID 40）=====
+        windowManager.RegisterFactory(FreezeSkillSelectPanel.WINDOW_ID, () =>
         {
             var p = new FreezeSkillSelectPanel();
             p.Name = "FreezeSkillSelectPanel";
@@ -108,7 +108,7 @@ public partial class UIManager : Node
             hudLayer.AddChild(p);
             return p;
         });
-        GameLog.D("[UI] SetupWindows: FreezeSkillSelectPanel ID=47 懒注册(首开才建)");
+        GameLog.D("[UI] SetupWindows: FreezeSkillSelectPanel ID=40 懒注册(首开才建)");
 
         // ===== 设置窗口（懒建，ID 13）=====
         windowManager.RegisterFactory(13, () =>
@@ -196,8 +196,8 @@ public partial class UIManager : Node
         });
         GameLog.D("[UI] SetupWindows: SkillPanel ID=15 懒注册(首开才建)");
 
-        // ===== 经脉窗口（懒建，ID 35）=====
-        windowManager.RegisterFactory(35, () =>
+        // ===== 经脉窗口（懒建，ID 80）=====
+        windowManager.RegisterFactory(MeridianPanel.WINDOW_ID, () =>
         {
             var p = new MeridianPanel();
             p.Name = "MeridianPanel";
@@ -208,7 +208,7 @@ public partial class UIManager : Node
             hudLayer.AddChild(p);
             return p;
         });
-        GameLog.D("[UI] SetupWindows: MeridianPanel ID=35 懒注册(首开才建)");
+        GameLog.D("[UI] SetupWindows: MeridianPanel ID=80 懒注册(首开才建)");
 
         // ===== 宠物详情 / 图鉴窗口（懒建，ID 16/27 · 36/37）=====
         windowManager.RegisterFactory(16, () =>
@@ -571,13 +571,13 @@ public partial class UIManager : Node
         });
         GameLog.D("[UI] SetupWindows: EncyclopediaPanel ID=23 懒注册(首开才建)");
 
-        // ===== 角色仓库窗口（懒建，ID 34）=====
-        windowManager.RegisterFactory(34, () =>
+        // ===== 角色仓库窗口（懒建，ID 24）=====
+        windowManager.RegisterFactory(StoragePanel.WINDOW_ID, () =>
         {
-            // The same StoragePanel type backs two windows. WindowId 34 is the character storage
-            // view, and ID 51 below sets OfficialView for the general storage view. Each instance
+            // The same StoragePanel type backs two windows. WindowId 24 is the character storage
+            // view, and ID 50 below sets OfficialView for the general storage view. Each instance
             // carries its own ID.
-            var p = new StoragePanel { WindowId = 34 };
+            var p = new StoragePanel { WindowId = StoragePanel.WINDOW_ID };
             p.Name = "StoragePanel";
             p.Visible = false;
             p.AnchorLeft = 0; p.AnchorTop = 0; p.AnchorRight = 0; p.AnchorBottom = 0;
@@ -586,7 +586,7 @@ public partial class UIManager : Node
             p.CenterOnGameArea();
             return p;
         });
-        GameLog.D("[UI] SetupWindows: StoragePanel ID=34 懒注册(首开才建)");
+        GameLog.D("[UI] SetupWindows: StoragePanel ID=24 懒注册(首开才建)");
 
         // ===== 装备方案（懒建，ID 52）=====
         windowManager.RegisterFactory(52, () =>
@@ -602,16 +602,16 @@ public partial class UIManager : Node
             return p;
         });
 
-        // ===== 通用仓库窗口（官方视图，ID 51）=====
-        windowManager.RegisterFactory(51, () =>
+        // ===== 通用仓库窗口（官方视图，ID 50）=====
+        windowManager.RegisterFactory(StoragePanel.OFFICIAL_WINDOW_ID, () =>
         {
-            // This is a second StoragePanel, told apart from ID 34 by OfficialView and its own
+            // This is a second StoragePanel, told apart from ID 24 by OfficialView and its own
             // WindowId. Its node name also differs so both can sit under hudLayer together.
             var p = new StoragePanel
             {
                 Name = "OfficialStoragePanel",
                 OfficialView = true,
-                WindowId = 51,
+                WindowId = StoragePanel.OFFICIAL_WINDOW_ID,
                 Visible = false,
             };
             hudLayer.AddChild(p);

@@ -513,6 +513,9 @@ namespace DORSAREN.Autoload
             applyAction();
         }
 
+        /// <summary>已穿戴灵饰在请求中的页号：穿戴位不属背包页，与目标选项一样记作 -1。</summary>
+        public static readonly int[] EquippedLingShiPages = { -1 };
+
         public override void _EnterTree() => Instance = this;
 
         public override void _Ready()

@@ -42,6 +42,19 @@ public static partial class CharacterOpsClient
         GameLog.D($"[CharacterOpsClient] 拉角色全量失败 cid={id} · {r?.Reason}");
     }
 
+    /// <summary>get_character_full_request：只取回成功的响应、不应用；调用方核会话后自行应用。</summary>
+    private static async Task<GetCharacterFullResponseDto?> RequestCharacterContextAsync(long characterId)
+    {
+        var net = Net();
+        if (net == null) return null;
+        var r = await net.SendRequestAsync<GetCharacterFullRequestDto, GetCharacterFullResponseDto>(
+            "get_character_full_request",
+            new GetCharacterFullRequestDto { CharacterId = characterId });
+        if (r != null && r.Success) return r;
+        GameLog.D($"[CharacterOpsClient] 拉角色上下文失败 cid={characterId} · {r?.Reason}");
+        return null;
+    }
+
     /// <summary>
     /// save_official_wardrobe_request：服务端持久化锦衣穿搭（覆盖式）。
     /// 服务端返回的 character 覆写本地 ApplyCharacter。

@@ -339,7 +339,7 @@ namespace DORSAREN.Net
             if (response.Success)
                 return true;
 
-            if (response.NeedsConfirmation)
+            if (response.OverwriteRequired)
             {
                 bool choice = await PopupNotice.ShowChoiceAsync(
                     "灵饰词条",
@@ -358,7 +358,7 @@ namespace DORSAREN.Net
                         equippedSlotKey, op,
                         response.TargetUid > 0 ? response.TargetUid : expectedTargetUid,
                         response.TargetItemId > 0 ? response.TargetItemId : expectedTargetItemId,
-                        response.MaterialUid > 0 ? response.MaterialUid : expectedMatUid,
+                        response.MatUid > 0 ? response.MatUid : expectedMatUid,
                         confirmOverwrite: true,
                         expectedExistingTraitType: response.ExistingTraitType,
                         expectedExistingTraitLevel: response.ExistingTraitLevel
@@ -366,13 +366,22 @@ namespace DORSAREN.Net
                 }
                 else
                 {
-                    Toast("已取消");
+                    Toast("灵饰词条", "已取消");
                 }
                 return false;
             }
 
             Err("灵饰词条", string.IsNullOrEmpty(response?.Reason) ? "词条操作失败" : response.Reason);
             return false;
+        }
+
+        /// <summary>覆盖确认文案：优先用服务端原因，否则按现有特性拼出提示。</summary>
+        private static string GetLingShiLockedReasonForConfirmation(LingShiTraitOpResponseDto response)
+        {
+            if (!string.IsNullOrWhiteSpace(response.Reason))
+                return response.Reason;
+            var existType = ItemInstanceTooltip.NormalizeZlsTraitType(response.ExistingTraitType ?? "");
+            return $"将覆盖现有【{existType} {response.ExistingTraitLevel}级】特性且不返还钟灵石，是否继续？";
         }
 
         /// <summary>

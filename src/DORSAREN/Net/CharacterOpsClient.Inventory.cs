@@ -173,7 +173,7 @@ public static partial class CharacterOpsClient
     private static readonly object _forgeEquipRetrySync = new();
     private static readonly Dictionary<string, string> _pendingForgeEquipRequestIds =
         new(StringComparer.Ordinal);
-    private static readonly Dictionary<string, (int rank, int type, string resolvedWid)> _pendingForgeWeaponStyles =
+    private static readonly Dictionary<string, (int tpl, int sub, string requestId)> _pendingForgeWeaponStyles =
         new(StringComparer.Ordinal);
 
     // ---- Gem synthesize / inlay ----

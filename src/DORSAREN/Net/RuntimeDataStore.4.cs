@@ -56,7 +56,7 @@ namespace DORSAREN.Net
 
             // 2) 磁盘加密缓存检查
             if (TryReadVerifiedCachedBytesFromCandidates(expectedSnap, cleanRel, expectedSha,
-                    out byte[] verifiedBytes, treatMissingShaAsManifestConstraint: false))
+                    out byte[] verifiedBytes, isUnmanifestedFallback: false))
             {
                 return verifiedBytes;
             }
@@ -101,7 +101,7 @@ namespace DORSAREN.Net
 
             // 2) 磁盘加密缓存检查
             if (TryReadVerifiedCachedBytesFromCandidates(expectedSnap, cleanRel, expectedSha,
-                    out byte[] verifiedBytes, treatMissingShaAsManifestConstraint: false))
+                    out byte[] verifiedBytes, isUnmanifestedFallback: false))
             {
                 return verifiedBytes;
             }
@@ -154,7 +154,7 @@ namespace DORSAREN.Net
                     if (ct.IsCancellationRequested || !SessionGenGuard.IsCurrent(expectedSnap)) break;
                     if (manifest.TryGetValue(rel, out string sha) && !TryReadFromMemoryCache(expectedSnap, rel, sha, out _))
                     {
-                        if (TryReadVerifiedCachedBytesFromCandidates(expectedSnap, rel, sha, out _, treatMissingShaAsManifestConstraint: false)) continue;
+                        if (TryReadVerifiedCachedBytesFromCandidates(expectedSnap, rel, sha, out _, isUnmanifestedFallback: false)) continue;
                         // These per-iteration copies are what the closure below captures.
                         string captureRel = rel; string captureSha = sha;
                         tasks.Add(Task.Run(async () =>

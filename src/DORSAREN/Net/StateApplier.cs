@@ -357,6 +357,14 @@ public static class StateApplier
         store?.ApplyCharacter(ch);
     }
 
+    /// <summary>按序逐个应用角色快照，每个都走同一会话与版本闸门。</summary>
+    public static void ApplyCharacters(IEnumerable<CharacterDto> characters, long? expectedAccountId, string? expectedSessionToken)
+    {
+        if (characters == null) return;
+        foreach (var ch in characters)
+            ApplyCharacter(ch, expectedAccountId, expectedSessionToken);
+    }
+
     public static void ApplyBattleCharResult(BattleCharResultDto r)
     {
         if (r == null) return;

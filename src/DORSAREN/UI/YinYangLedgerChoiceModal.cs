@@ -266,11 +266,11 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         // modal.
         _overlay.MouseFilter = Control.MouseFilterEnum.Stop;
         _overlay.FocusMode = Control.FocusModeEnum.All;
-        _overlay.ApplyBox(0f, 0f, gameW, gameH);
+        OfficialSkinPresets.ApplyBox(_overlay, 0f, 0f, gameW, gameH);
         _overlay.GuiInput += OnOverlayOrScrimInput;
         _layer.AddChild(_overlay);
 
-        _scrim = _overlay.EnsureKitChild<OfficialNineSlice>(
+        _scrim = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(_overlay,
             "LedgerScrim",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         _scrim.FramePaths = OfficialSkinPresets.Frames(
@@ -279,7 +279,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         _scrim.PatchMargins = OfficialSkinPresets.ItemSlotLockMaskPatch;
         _scrim.AlphaByte = 190;
         _scrim.BlockInput = true;
-        _scrim.ApplyBox(0f, 0f, gameW, gameH);
+        OfficialSkinPresets.ApplyBox(_scrim, 0f, 0f, gameW, gameH);
         _scrim.RefreshVisual();
         _scrim.GuiInput += OnOverlayOrScrimInput;
 
@@ -290,12 +290,12 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         var panelX = Mathf.Round((gameW - panelW) * 0.5f);
         var panelY = Mathf.Round((gameH - panelH) * 0.5f);
 
-        _windowHost = _overlay.EnsureKitChild<OfficialNineSlice>(
+        _windowHost = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(_overlay,
             "LedgerWindowHost",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         _windowHost.AlphaByte = 255;
         _windowHost.BlockInput = true;
-        _windowHost.ApplyBox(panelX, panelY, panelW, panelH);
+        OfficialSkinPresets.ApplyBox(_windowHost, panelX, panelY, panelW, panelH);
         _windowHost.RefreshVisual();
 
         OfficialModalHelper.BuildWindowChrome(
@@ -474,7 +474,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         out OfficialRichText? rewardsLabel,
         out OfficialButton? chooseBtn)
     {
-        var card = parent.EnsureKitChild<OfficialNineSlice>(
+        var card = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(parent,
             namePrefix + "LedgerCard",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         card.FramePaths = OfficialSkinPresets.Frames(isYinSide
@@ -485,12 +485,12 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             ? OfficialSkinPresets.DarkInsetPanelPatch
             : OfficialSkinPresets.LightPanelPatch;
         card.BlockInput = true;
-        card.ApplyBox(x, y, w, h);
+        OfficialSkinPresets.ApplyBox(card, x, y, w, h);
         card.RefreshVisual();
         cardOut = card;
 
         // 选中态描边层
-        var selectFrame = card.EnsureKitChild<OfficialNineSlice>(
+        var selectFrame = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(card,
             namePrefix + "SelectFrame",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         selectFrame.FramePaths = OfficialSkinPresets.Frames(
@@ -502,7 +502,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             : 0xA65200;
         selectFrame.AlphaByte = 85;
         selectFrame.MouseFilter = Control.MouseFilterEnum.Ignore;
-        selectFrame.ApplyBox(0f, 0f, w, h);
+        OfficialSkinPresets.ApplyBox(selectFrame, 0f, 0f, w, h);
         selectFrame.RefreshVisual();
         selectFrameOut = selectFrame;
 
@@ -535,7 +535,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         titleLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         // 标题右侧的徽章底条
-        var badgeBg = card.EnsureKitChild<OfficialNineSlice>(
+        var badgeBg = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(card,
             namePrefix + "BadgeBg",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         badgeBg.FramePaths = isYinSide
@@ -546,7 +546,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             ? OfficialSkinPresets.DarkInsetBarPatch
             : OfficialSkinPresets.LightSilverSlotBarPatch;
         badgeBg.MouseFilter = Control.MouseFilterEnum.Ignore;
-        badgeBg.ApplyBox(contentPad + titleW + 6f, contentPad, badgeMinW, 24f);
+        OfficialSkinPresets.ApplyBox(badgeBg, contentPad + titleW + 6f, contentPad, badgeMinW, 24f);
         badgeBg.RefreshVisual();
 
         badgeLabel = OfficialModalHelper.CreateRichLabel(
@@ -598,7 +598,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         var rewardsBoxH = Mathf.Max(60f, availableH - descBottom - 6f);
         var rewardsBoxY = descBottom;
 
-        var rewardsBox = card.EnsureKitChild<OfficialNineSlice>(
+        var rewardsBox = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(card,
             namePrefix + "RewardsBox",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         rewardsBox.FramePaths = isYinSide
@@ -609,7 +609,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             ? OfficialSkinPresets.TooltipCardPatch
             : OfficialSkinPresets.LightTextBarPatch;
         rewardsBox.MouseFilter = Control.MouseFilterEnum.Ignore;
-        rewardsBox.ApplyBox(
+        OfficialSkinPresets.ApplyBox(rewardsBox,
             contentPad,
             rewardsBoxY,
             contentW,
@@ -632,7 +632,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         rewardsLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         // 右下角 · 点亮印章徽章（初始隐藏，点选后显现）
-        var stampBadge = rewardsBox.EnsureKitChild<OfficialNineSlice>(
+        var stampBadge = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(rewardsBox,
             namePrefix + "StampBadge",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         stampBadge.FramePaths = OfficialSkinPresets.Frames(
@@ -644,7 +644,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         // Anchor the stamp to the bottom-right of the rewards box. With a 93 px box it lands at x
         // = 320 - 43.2 - 6 = 270.8 and y = 93 - 28 - 4 = 61. Its height is stampOffsetY, not
         // stampSize.
-        stampBadge.ApplyBox(
+        OfficialSkinPresets.ApplyBox(stampBadge,
             contentW - stampSize - 6f,
             rewardsBoxH - stampOffsetY - 4f,
             stampSize,
@@ -663,7 +663,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         // The hero seal is centred horizontally and placed a little above the vertical centre
         // (factor 0.48). Its pivot is its middle, so the tilt and the pop scale turn around the
         // centre.
-        heroSeal.ApplyBox(
+        OfficialSkinPresets.ApplyBox(heroSeal,
             ((w - heroSize) * 0.5f),
             (h - heroSize) * 0.48f,
             heroSize,
@@ -1074,12 +1074,12 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             classicSealImage.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
             classicSealImage.TextureFilter = CanvasItem.TextureFilterEnum.Linear;
             classicSealImage.MouseFilter = Control.MouseFilterEnum.Ignore;
-            classicSealImage.ApplyBox(0f, 0f, sealSize, sealSize);
+            OfficialSkinPresets.ApplyBox(classicSealImage, 0f, 0f, sealSize, sealSize);
             host.AddChild(classicSealImage);
             return;
         }
 
-        var shadow = host.EnsureKitChild<OfficialNineSlice>(
+        var shadow = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(host,
             "SealShadow",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         shadow.FramePaths = OfficialSkinPresets.Frames(
@@ -1090,10 +1090,10 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         shadow.MouseFilter = Control.MouseFilterEnum.Ignore;
         // The shadow is offset 6 px down and right of the body. It is added first, so the body
         // draws over it.
-        shadow.ApplyBox(6f, 6f, sealSize, sealSize);
+        OfficialSkinPresets.ApplyBox(shadow, 6f, 6f, sealSize, sealSize);
         shadow.RefreshVisual();
 
-        var body = host.EnsureKitChild<OfficialNineSlice>(
+        var body = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(host,
             "SealBody",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         body.FramePaths = OfficialSkinPresets.Frames(
@@ -1101,10 +1101,10 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         body.StretchFlag = 3;
         body.PatchMargins = OfficialSkinPresets.RedClaimButtonPatch;
         body.MouseFilter = Control.MouseFilterEnum.Ignore;
-        body.ApplyBox(0f, 0f, sealSize, sealSize);
+        OfficialSkinPresets.ApplyBox(body, 0f, 0f, sealSize, sealSize);
         body.RefreshVisual();
 
-        var rim = body.EnsureKitChild<OfficialNineSlice>(
+        var rim = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(body,
             "SealRim",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         rim.FramePaths = OfficialSkinPresets.Frames(
@@ -1115,7 +1115,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         rim.MouseFilter = Control.MouseFilterEnum.Ignore;
         // The rim and the text are inset 6 px on each side, so a seal of size S gives an inner
         // area of S - 12.
-        rim.ApplyBox(6f, 6f, sealSize - 12f, sealSize - 12f);
+        OfficialSkinPresets.ApplyBox(rim, 6f, 6f, sealSize - 12f, sealSize - 12f);
         rim.RefreshVisual();
 
         var word = OfficialModalHelper.CreateRichLabel(
@@ -1169,7 +1169,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         };
         // The stage is centred horizontally and sits a little above the middle (factor 0.44). The
         // pivot at 42 percent height makes the 2.1x entry scale shrink toward the seal area.
-        echoRoot.ApplyBox(
+        OfficialSkinPresets.ApplyBox(echoRoot,
             (rootSize.X - stageW) * 0.5f,
             (rootSize.Y - stageH) * 0.44f,
             stageW,
@@ -1184,7 +1184,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
             Name = "SealHolder",
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
-        sealHolder.ApplyBox(
+        OfficialSkinPresets.ApplyBox(sealHolder,
             (stageW - sealSize) * 0.5f,
             6f,
             sealSize,
@@ -1198,7 +1198,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         // the 185.6 px stage.
         var plaqueY = sealSize + 10f;
         const float plaqueH = 48f;
-        var plaque = echoRoot.EnsureKitChild<OfficialNineSlice>(
+        var plaque = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(echoRoot,
             "LedgerEchoPlaque",
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         plaque.FramePaths = OfficialSkinPresets.Frames(
@@ -1206,7 +1206,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         plaque.StretchFlag = 3;
         plaque.PatchMargins = OfficialSkinPresets.LightRowCardPatch;
         plaque.MouseFilter = Control.MouseFilterEnum.Ignore;
-        plaque.ApplyBox(0f, plaqueY, stageW, plaqueH);
+        OfficialSkinPresets.ApplyBox(plaque, 0f, plaqueY, stageW, plaqueH);
         plaque.RefreshVisual();
 
         var caption = OfficialModalHelper.CreateRichLabel(
@@ -1389,7 +1389,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
     /// <summary>金色分割线。</summary>
     private static void CreateGoldDivider(Node parent, string name, float x, float y, float w)
     {
-        var divider = parent.EnsureKitChild<OfficialNineSlice>(
+        var divider = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(parent,
             name,
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn");
         divider.FramePaths = OfficialSkinPresets.Frames(
@@ -1399,7 +1399,7 @@ public sealed class YinYangLedgerChoiceModal : IDisposable
         divider.StretchFlag = 1;
         divider.PatchMargins = OfficialSkinPresets.DividerLineGoldPatch;
         divider.MouseFilter = Control.MouseFilterEnum.Ignore;
-        divider.ApplyBox(x, y, w, 2f);
+        OfficialSkinPresets.ApplyBox(divider, x, y, w, 2f);
         divider.RefreshVisual();
     }
 }

@@ -378,8 +378,8 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
 
         var (tabs, setIdx) = OfficialSkinPresets.MakeOfficialTabBar(
             new[] { "多小队分路团本", "全服世界首领" },
-            useStandardTabs: false,
-            onSelected: (idx) =>
+            vertical: false,
+            onChange: (idx) =>
             {
                 _activeTab = idx;
                 SyncTabPages();
@@ -388,10 +388,10 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
                 if (idx == 0) { RefreshCoopViews(); RequestTabQueryRefresh(0); }
                 else { RefreshBossViews(); RequestTabQueryRefresh(1); }
             },
-            selectedIdx: _activeTab,
-            singleTabW: tabW,
-            tabH: mainH,
-            spacing: 6);
+            initialIndex: _activeTab,
+            btnW: tabW,
+            btnH: mainH,
+            gap: 6);
         _mainTabs = tabs;
         _setMainTab = setIdx;
         _mainTabs.Name = "RaidBossMainTabs";
@@ -430,7 +430,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             0,
             false,
             colorRgb: OfficialSkinPresets.ColoredGoldRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
         curY += 42f + 6f;
 
         // 3. 总坛首领官服血条 (复用 OfficialProgressBar)
@@ -459,7 +459,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             0,
             true,
             colorRgb: OfficialSkinPresets.WarmGoldCodeRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
         curY += 30f;
 
         // 5. 分路机关进度 (左侧)
@@ -484,7 +484,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             0,
             false,
             colorRgb: OfficialSkinPresets.WarmGoldCodeRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
 
         // 右侧编成
         OfficialNineSlice squadsBox = OfficialModalHelper.CreateDarkInset(_coopPage, "CoopSquadsBox", leftBoxW + panelGap, curY, rightBoxW, bodyH);
@@ -500,7 +500,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             0,
             false,
             colorRgb: OfficialSkinPresets.WarmGoldCodeRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
 
         curY += bodyH + 6f;
 
@@ -544,7 +544,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             2,
             true,
             colorRgb: OfficialSkinPresets.ColoredGoldRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
 
         curY = checkRowY + 28f + 4f;
 
@@ -577,7 +577,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             actBtnW,
             28f,
             () => _ = ExecuteCoopActionAsync("join_room"),
-            useOfficialText: false);
+            primaryRed: false);
 
         _startRaidBtn = OfficialModalHelper.CreatePresetButton(
             _coopPage,
@@ -588,7 +588,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             actBtnW,
             28f,
             () => _ = ExecuteCoopActionAsync("start_raid"),
-            useOfficialText: true);
+            primaryRed: true);
 
         // 7. 测试助攻区（三列等分布局）
         float testY = h - 28f;
@@ -602,7 +602,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteCoopActionAsync("create_room"),
-            useOfficialText: false);
+            primaryRed: false);
 
         _solveLaneBtn = OfficialModalHelper.CreatePresetButton(
             _coopPage,
@@ -613,7 +613,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteCoopActionAsync("solve_lane"),
-            useOfficialText: true);
+            primaryRed: true);
 
         _settleRaidBtn = OfficialModalHelper.CreatePresetButton(
             _coopPage,
@@ -624,7 +624,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteCoopActionAsync("settle"),
-            useOfficialText: false);
+            primaryRed: false);
     }
 
     private void BuildWorldBossPage(float x, float y, float w, float h)
@@ -651,7 +651,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             1,
             false,
             colorRgb: OfficialSkinPresets.ColoredGoldRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
         curY += 42f + 6f;
 
         // 3. 世界首领官服血条
@@ -680,23 +680,23 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             1,
             true,
             colorRgb: OfficialSkinPresets.WarmGoldCodeRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
         curY += 30f;
 
         // 5. 三列梯队页签
         float ectBtnW = (w - 12f) / 3f;
         var (echTabs, setEchIdx) = OfficialSkinPresets.MakeOfficialTabBar(
             new[] { "第一梯队（主力全效）", "第二梯队（60%收益）", "第三梯队（40%尾刀）" },
-            useStandardTabs: false,
-            onSelected: (idx) =>
+            vertical: false,
+            onChange: (idx) =>
             {
                 // Stores the 1-based echelon that goes with each attack or settle request.
                 _selectedEchelon = idx + 1;
             },
-            selectedIdx: 0,
-            singleTabW: ectBtnW,
-            tabH: 24f,
-            spacing: 6);
+            initialIndex: 0,
+            btnW: ectBtnW,
+            btnH: 24f,
+            gap: 6);
         _echelonTabs = echTabs;
         _echelonTabs.Name = "BossEchelonTabs";
         _bossPage.AddChild(_echelonTabs);
@@ -713,8 +713,8 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             w,
             listH,
             rowH: 24f,
-            barWidth: 14f,
-            blockInput: true);
+            barW: 14f,
+            withDarkBackdrop: true);
         _leaderboardList = scrollList;
         _leaderboardBar = scrollBar;
         curY += listH + 4f;
@@ -731,7 +731,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             0,
             true,
             colorRgb: OfficialSkinPresets.ColoredGoldRgb,
-            textOutlineSize: 1);
+            edgeLen: 1);
 
         // 底部测试按钮行位置 h - 28f
         float testY = h - 28f;
@@ -747,7 +747,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteBossActionAsync("attack_sim"),
-            useOfficialText: true);
+            primaryRed: true);
 
         _force1PctBtn = OfficialModalHelper.CreatePresetButton(
             _bossPage,
@@ -758,7 +758,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteBossActionAsync("force_1pct_hp"),
-            useOfficialText: false);
+            primaryRed: false);
 
         _spawnBossBtn = OfficialModalHelper.CreatePresetButton(
             _bossPage,
@@ -769,7 +769,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteBossActionAsync("spawn_boss"),
-            useOfficialText: false);
+            primaryRed: false);
 
         _settleBossBtn = OfficialModalHelper.CreatePresetButton(
             _bossPage,
@@ -780,7 +780,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
             testBtnW,
             28f,
             () => _ = ExecuteBossActionAsync("settle"),
-            useOfficialText: false);
+            primaryRed: false);
     }
 
     private void SyncTabPages()
@@ -892,7 +892,7 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
                     ? "暂无出刀记录，点击下方【模拟出刀报伤】立即上榜！"
                     : "暂无出刀记录，前往大唐边境参与真实讨伐即可上榜！");
             }
-            _leaderboardList.SetVirtualOptions(items.ToArray(), requestedSelectedIndex: null);
+            _leaderboardList.SetVirtualOptions(items.ToArray(), selectedIndex: -1);
         }
 
         _bossFeedbackLabel?.SetContent(_bossState.MessageZh ?? string.Empty);

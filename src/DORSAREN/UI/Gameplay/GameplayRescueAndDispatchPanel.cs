@@ -150,17 +150,17 @@ namespace DORSAREN.UI.Gameplay
             // All lets Open grab focus so the Escape key reaches OnOverlayGuiInput.
             _overlay.MouseFilter = Control.MouseFilterEnum.Stop;
             _overlay.FocusMode = Control.FocusModeEnum.All;
-            _overlay.ApplyBox(0, 0, surfaceWidth, surfaceHeight);
+            OfficialSkinPresets.ApplyBox(_overlay, 0, 0, surfaceWidth, surfaceHeight);
             _overlay.GuiInput += OnOverlayGuiInput;
             _layer.AddChild(_overlay);
 
-            _scrim = _overlay.EnsureKitChild<OfficialNineSlice>("RescueDispatchScrim");
+            _scrim = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(_overlay, "RescueDispatchScrim");
             _scrim.FramePaths = OfficialSkinPresets.Frames("res://client/assets/官服原始/6d82005762034b5846fc98f2fb3a5b8e66f75b60c16f46d62a40849ea92e231b.tp@官服原始_20261027_6d:0x00000C2D:1296");
             _scrim.StretchFlag = 3;
             _scrim.PatchMargins = OfficialSkinPresets.ItemSlotLockMaskPatch;
             _scrim.AlphaByte = 185;
             _scrim.BlockInput = true;
-            _scrim.ApplyBox(0, 0, surfaceWidth, surfaceHeight);
+            OfficialSkinPresets.ApplyBox(_scrim, 0, 0, surfaceWidth, surfaceHeight);
             _scrim.RefreshVisual();
             // The scrim blocks input itself, so it needs the same handler for Escape and the
             // outside right click to work over it.
@@ -171,10 +171,10 @@ namespace DORSAREN.UI.Gameplay
             float panelX = Mathf.Round((surfaceWidth - PanelWidth) * 0.5f);
             float panelY = Mathf.Round((surfaceHeight - PanelHeight) * 0.5f);
 
-            _windowHost = _overlay.EnsureKitChild<OfficialNineSlice>("RescueDispatchWindowHost");
+            _windowHost = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(_overlay, "RescueDispatchWindowHost");
             _windowHost.AlphaByte = 255;
             _windowHost.BlockInput = true;
-            _windowHost.ApplyBox(panelX, panelY, PanelWidth, PanelHeight);
+            OfficialSkinPresets.ApplyBox(_windowHost, panelX, panelY, PanelWidth, PanelHeight);
             _windowHost.RefreshVisual();
 
             OfficialModalHelper.BuildWindowChrome(_windowHost, PanelWidth, PanelHeight, "豪杰护佑 · 伙伴巡查委托", Close, out _windowTitle, 280);
@@ -199,7 +199,7 @@ namespace DORSAREN.UI.Gameplay
                 6);
             _mainTabs.Name = "RescueDispatchMainTabs";
             _windowHost.AddChild(_mainTabs);
-            _mainTabs.ApplyBox(innerX, currentY, innerW, 28);
+            OfficialSkinPresets.ApplyBox(_mainTabs, innerX, currentY, innerW, 28);
             currentY += 36;
 
             // By this point currentY is 39 + 28 + 36 = 103, so pageH = 561.4 − 103 − 18 = 440.4.
@@ -218,7 +218,7 @@ namespace DORSAREN.UI.Gameplay
             // The page container ignores the mouse so that its lists and buttons receive the
             // clicks.
             _rescuePage.MouseFilter = Control.MouseFilterEnum.Ignore;
-            _rescuePage.ApplyBox(x, y, w, h);
+            OfficialSkinPresets.ApplyBox(_rescuePage, x, y, w, h);
             _windowHost.AddChild(_rescuePage);
 
             float bannerH = 80;
@@ -260,7 +260,7 @@ namespace DORSAREN.UI.Gameplay
 
             _dispatchPage = new Control { Name = "SubstituteDispatchPage" };
             _dispatchPage.MouseFilter = Control.MouseFilterEnum.Ignore;
-            _dispatchPage.ApplyBox(x, y, w, h);
+            OfficialSkinPresets.ApplyBox(_dispatchPage, x, y, w, h);
             _windowHost.AddChild(_dispatchPage);
 
             float policyH = 46.4f;
@@ -315,7 +315,7 @@ namespace DORSAREN.UI.Gameplay
                 6);
             _ringTabs.Name = "DispatchRingTabs";
             _dispatchPage.AddChild(_ringTabs);
-            _ringTabs.ApplyBox(rightX, rightRowY, rightW, 24);
+            OfficialSkinPresets.ApplyBox(_ringTabs, rightX, rightRowY, rightW, 24);
             rightRowY += 28;
 
             OfficialModalHelper.CreateRichLabel(_dispatchPage, "DispatchHistoryTitle", rightX, rightRowY, rightW, 24, "最近伙伴巡查委托流水", 16, 0, true, 0xFFD966, 1);

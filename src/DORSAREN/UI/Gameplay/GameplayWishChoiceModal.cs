@@ -206,7 +206,7 @@ public sealed class GameplayWishChoiceModal : IDisposable
 
         // 右侧心愿保底档位选择 (ScrollList)
         float rightListH = bodyH - 51.2f - 6f;
-        var (rList, rBar) = OfficialModalHelper.CreateScrollListWithBar(_windowHost, "WishSlot", rightX, curY, rightW, rightListH, 28f, 14f, skinWithItemSlot: true);
+        var (rList, rBar) = OfficialModalHelper.CreateScrollListWithBar(_windowHost, "WishSlot", rightX, curY, rightW, rightListH, 28f, 14f, withDarkBackdrop: true);
         _slotList = rList;
         _slotBar = rBar;
         _slotList.RowActivated += OnSlotSelected;
@@ -223,8 +223,8 @@ public sealed class GameplayWishChoiceModal : IDisposable
         const float footerH = 32f;
         float footerY = panelH - 18f - footerH;
         const float actionW = 190f;
-        _refreshBtn = OfficialModalHelper.CreatePresetButton(_windowHost, "WishRefreshBtn", "刷新服务端状态", inset, footerY, 136f, footerH, () => _ = HandleRefreshAsync(), primary: false);
-        _lockConfirmBtn = OfficialModalHelper.CreatePresetButton(_windowHost, "WishLockConfirmBtn", "锁定心愿并接取", panelW - inset - actionW, footerY, actionW, footerH, () => _ = HandleConfirmLockAsync(), primary: true);
+        _refreshBtn = OfficialModalHelper.CreatePresetButton(_windowHost, "WishRefreshBtn", "刷新服务端状态", inset, footerY, 136f, footerH, () => _ = HandleRefreshAsync(), primaryRed: false);
+        _lockConfirmBtn = OfficialModalHelper.CreatePresetButton(_windowHost, "WishLockConfirmBtn", "锁定心愿并接取", panelW - inset - actionW, footerY, actionW, footerH, () => _ = HandleConfirmLockAsync(), primaryRed: true);
     }
 
     private void SyncDefaultSelections()

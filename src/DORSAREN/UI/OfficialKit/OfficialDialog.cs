@@ -35,6 +35,10 @@ public partial class OfficialDialog : Control, IOfficialInteractiveControl
     [Signal]
     public delegate void ClosedEventHandler();
 
+    /// <summary>对话框底板九宫所用的套件场景与底图。</summary>
+    public const string KIT_SCENE = OfficialSkinPresets.NineSliceScenePath;
+    public const string DIALOG_BG_ASSET = "res://client/assets/经典风格/官服新版经典/dialog_hd19/img_对话框_bg2.tcp";
+
     [Export] public string WindowSourceId { get; set; } = "";
     private string _windowTitle = "";
 

@@ -395,6 +395,8 @@ public static class OfficialSkinPresets
     public static readonly Vector4I DarkInsetBarPatch = LightSilverSlotBarPatch;
     public static readonly Vector4I DarkInsetPanelPatch = new(26, 19, 26, 23);
     public static readonly Vector4I SolidDarkDialogPatch = new(24, 24, 24, 24);
+    /// <summary>对白框底图 img_对话框_bg2 的九宫边距。</summary>
+    public static readonly Vector4I DialogueBgPatch = new(20, 9, 29, 17);
     public static readonly Vector4I SpeechBubblePatch = new(20, 20, 20, 20);
     public static readonly Vector4I SysVerticalTabPatch = new(29, 5, 35, 18);
     public static readonly Vector4I SubHorizTabPatch = new(28, 0, 34, 0);
@@ -498,6 +500,15 @@ public static class OfficialSkinPresets
     public const int TextMutedGrayRgb = 0x9AA4B2;
     public const int TreeGroupTextRgb = 0xB0C1F7;
     public const int TreeLeafNormalRgb = 0xB0BAE0;
+    public const int ColoredGoldRgb = TextGoldRgb;
+    public const int WarmGoldCodeRgb = 0xD4B87A;
+    public const int LabelEdgeRgb = TextOutlineDarkRgb;
+    public const int WarmCaptionFontSize = 16;
+    // 标准双栏窗体版式（导演台同尺寸）：816×544，外边距 16，左侧宽子页签栏 168。
+    public const float PanelStandardW = 816f;
+    public const float PanelStandardH = 544f;
+    public const float WindowOuterPadX = 16f;
+    public const float SubTabRailWideW = 168f;
     public const int TreeLeafHoverRgb = 0xECEFFF;
     public const int DialogueOptionNormalRedRgb = 0xFF4040;
     public const int DialogueOptionHoverYellowRgb = 0xFFFF66;
@@ -1368,10 +1379,12 @@ public static class OfficialSkinPresets
     /// <summary>
     /// The parent must be non-null because it is dereferenced immediately. An existing child with
     /// this name and type is returned as it is. Otherwise a new instance with that name is added,
-    /// and nothing is added if the scene fails to load.
+    /// and nothing is added if the scene fails to load. Without a scene path the kit scene named
+    /// after T is used (official_kit/T.tscn).
     /// </summary>
-    public static T EnsureKitChild<T>(Node parent, string childName, string scenePath) where T : Node
+    public static T EnsureKitChild<T>(Node parent, string childName, string scenePath = null) where T : Node
     {
+        scenePath ??= $"res://client/scripts/ui/official_kit/{typeof(T).Name}.tscn";
         T node = parent.GetNodeOrNull<T>(childName);
         if (node != null)
         {

@@ -1137,7 +1137,7 @@ void fragment() {
         {
             try
             {
-                var stream = OfficialAudioLoader.DecodeFsbStreamOnceBySha(loopSha, loopIdx, looped: true);
+                var stream = OfficialAudioLoader.DecodeFsbStreamOnceBySha(loopSha, loopIdx, loop: true);
                 if (stream is not null)
                 {
                     var baseVol = Mathf.Clamp((SfxManager.Instance?.GetVolume() ?? 80f) / 100f, 0.1f, 1.0f);

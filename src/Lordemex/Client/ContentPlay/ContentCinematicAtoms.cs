@@ -569,11 +569,11 @@ public sealed partial class ContentCinematicAtoms : Node
             for (int i = 0; i < loops; i++)
             {
                 if (_aborted || (abortedCheck != null && abortedCheck())) return "cancelled";
-                tailLabel.Text = lineA;
+                tailLabel.SetContent(lineA);
                 SfxManager.Instance?.PlayOfficialEvent("ui/ui/ui_click");
                 if (!await WaitSecondsAbortableAsync(tempoMs / 1000f, abortedCheck)) return "cancelled";
                 if (_aborted || (abortedCheck != null && abortedCheck())) return "cancelled";
-                tailLabel.Text = lineB;
+                tailLabel.SetContent(lineB);
                 SfxManager.Instance?.PlayOfficialEvent("ui/ui/ui_click");
                 if (!await WaitSecondsAbortableAsync(tempoMs / 1000f, abortedCheck)) return "cancelled";
             }

@@ -1129,6 +1129,57 @@ void fragment() {
             }
         }
 
+        /// <summary>
+        /// 阴阳字幕逐段显字：每拍多显 chunkChars 个字，durationSeconds 内显完；中断或标签失效时返回 false。
+        /// </summary>
+        public static async Task<bool> PlayYinyangSubtitleTextRevealAsync(
+            OfficialRichText label, string text, double durationSeconds = 0.5, int chunkChars = 1, Func<bool>? abortedCheck = null)
+        {
+            if (label == null || !GodotObject.IsInstanceValid(label))
+            {
+                return false;
+            }
+            label.SetContent(text ?? string.Empty);
+            var display = label.Display;
+            if (display == null || !label.IsInsideTree())
+            {
+                return true;
+            }
+            int total = display.RevealTotal;
+            int chunk = Math.Max(1, chunkChars);
+            int steps = (total + chunk - 1) / chunk;
+            double stepSec = steps > 0 ? Math.Max(0.0, durationSeconds) / steps : 0.0;
+            if (total <= 0 || stepSec <= 0.0)
+            {
+                return abortedCheck?.Invoke() != true;
+            }
+
+            int shown = 0;
+            double acc = 0.0;
+            display.SetRevealChars(0);
+            while (shown < total)
+            {
+                if (abortedCheck?.Invoke() == true)
+                {
+                    return false;
+                }
+                await label.ToSignal(label.GetTree(), SceneTree.SignalName.ProcessFrame);
+                if (!GodotObject.IsInstanceValid(label) || !GodotObject.IsInstanceValid(display))
+                {
+                    return false;
+                }
+                acc += label.GetProcessDeltaTime();
+                while (acc >= stepSec && shown < total)
+                {
+                    acc -= stepSec;
+                    shown = Math.Min(total, shown + chunk);
+                }
+                display.SetRevealChars(shown);
+            }
+            display.SetRevealChars(-1);
+            return true;
+        }
+
         public static void ResetPortraitMood(CanvasItem target)
         {
             if (target == null || !GodotObject.IsInstanceValid(target))

@@ -221,8 +221,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             false,
-            color: 16117464,
-            uiText: 1);
+            colorRgb: 16117464,
+            edgeLen: 1);
         _clueRich.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         float stageY = clueY + 62f;
@@ -257,8 +257,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16767334,
-            uiText: 1);
+            colorRgb: 16767334,
+            edgeLen: 1);
         _statusLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         const float actionBtnW = 120f;
@@ -272,7 +272,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             actionBtnW,
             28f,
             SubmitOrganAsync,
-            primary: true);
+            primaryRed: true);
         // Submit starts disabled until a mode marks the puzzle solved, or until bronze mode
         // enables it through UpdateBronzeSolvedCheck.
         _submitBtn.SetDisabledState(!_solved);
@@ -286,7 +286,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             90f,
             28f,
             CloseByCancel,
-            primary: false);
+            primaryRed: false);
         // Under the "reject" policy every close path is disabled: the footer button, the title-bar
         // button, and the Esc or right-click handlers.
         bool allowClose = _panel.ClosePolicy != "reject";
@@ -515,8 +515,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                     14,
                     1,
                     true,
-                    color: 12853530,
-                    uiText: 0)
+                    colorRgb: 12853530,
+                    edgeLen: 0)
                 .MouseFilter = Control.MouseFilterEnum.Ignore;
             spot.PinBadge = pin;
 
@@ -533,8 +533,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                 14,
                 1,
                 true,
-                color: 1184803,
-                uiText: 0);
+                colorRgb: 1184803,
+                edgeLen: 0);
             spot.ChipLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
         }
     }
@@ -661,8 +661,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             16,
             0,
             true,
-            color: 1184803,
-            uiText: 0);
+            colorRgb: 1184803,
+            edgeLen: 0);
 
         _tavernMoodLabel = OfficialModalHelper.CreateRichLabel(
             leftPanel,
@@ -675,8 +675,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 12853530,
-            uiText: 0);
+            colorRgb: 12853530,
+            edgeLen: 0);
 
         OfficialModalHelper.CreateRichLabel(
             leftPanel,
@@ -689,8 +689,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 6044190,
-            uiText: 0);
+            colorRgb: 6044190,
+            edgeLen: 0);
         _tavernGuardBar = BuildProgressBar(leftPanel, "GuardBar", 12f, 102f, 268f, 18f);
         _tavernGuardBar.Modulate = OfficialKitAssets.Rgb(12853530, 255);
 
@@ -705,8 +705,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 6044190,
-            uiText: 0);
+            colorRgb: 6044190,
+            edgeLen: 0);
         _tavernTruthBar = BuildProgressBar(leftPanel, "TruthBar", 12f, 158f, 268f, 18f);
         _tavernTruthBar.Modulate = OfficialKitAssets.Rgb(948779, 255);
 
@@ -721,8 +721,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             false,
-            color: 1184803,
-            uiText: 0);
+            colorRgb: 1184803,
+            edgeLen: 0);
 
         float tableW = w - 312f - 10f;
         var logCard = OfficialModalHelper.CreateLightSlotBar(stage, "LogCard", 312f, 10f, tableW, 242f);
@@ -737,8 +737,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             false,
-            color: 1184803,
-            uiText: 0);
+            colorRgb: 1184803,
+            edgeLen: 0);
 
         _tavernLogs.Clear();
         _tavernLogs.Add("钱掌柜轻抿苦茶，眼角余光扫过门外：「官爷找小老儿何事？昨夜早早便打烊了。」");
@@ -753,7 +753,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             actionBtnW,
             44f,
             () => ExecuteTavernMove(0),
-            primary: false);
+            primaryRed: false);
 
         CreateStyledButton(
             stage,
@@ -776,7 +776,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             actionBtnW,
             44f,
             () => ExecuteTavernMove(2),
-            primary: true);
+            primaryRed: true);
 
         RefreshTavernUi();
     }
@@ -922,8 +922,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             16,
             0,
             false,
-            color: 1184803,
-            uiText: 0);
+            colorRgb: 1184803,
+            edgeLen: 0);
 
         OfficialModalHelper.CreateRichLabel(
             stage,
@@ -936,8 +936,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16117464,
-            uiText: 1);
+            colorRgb: 16117464,
+            edgeLen: 1);
         _clarityBar = BuildProgressBar(stage, "ClarityBar", 136f, 211f, 214f, 16f);
 
         OfficialModalHelper.CreateRichLabel(
@@ -951,8 +951,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16731469,
-            uiText: 1);
+            colorRgb: 16731469,
+            edgeLen: 1);
         _alertBar = BuildProgressBar(stage, "AlertBar", 136f, 243f, 214f, 16f);
         _alertBar.Modulate = OfficialKitAssets.Rgb(12853530, 255);
 
@@ -967,8 +967,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16767334,
-            uiText: 1);
+            colorRgb: 16767334,
+            edgeLen: 1);
         _focusBar = BuildProgressBar(stage, "FocusBar", 136f, 275f, 214f, 16f);
         _focusBar.Modulate = OfficialKitAssets.Rgb(948779, 255);
 
@@ -983,8 +983,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16767334,
-            uiText: 1);
+            colorRgb: 16767334,
+            edgeLen: 1);
 
         float rightX = 376f;
         float sliderW = w - rightX - 12f;
@@ -999,8 +999,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 16117464,
-            uiText: 1);
+            colorRgb: 16117464,
+            edgeLen: 1);
 
         _distanceSlider = OfficialSkinPresets.InstantiateKit<OfficialSlider>(
             "res://client/scripts/ui/official_kit/OfficialSlider.tscn",
@@ -1218,8 +1218,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                 14,
                 0,
                 true,
-                color: 1184803,
-                uiText: 0);
+                colorRgb: 1184803,
+                edgeLen: 0);
             OfficialModalHelper.CreatePresetButton(
                 discBox,
                 $"RingPrev_{idx}",
@@ -1229,7 +1229,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                 64f,
                 28f,
                 () => StepBronzeRing(ringIdx, -1),
-                primary: false);
+                primaryRed: false);
             _ringValueLabels[idx] = OfficialModalHelper.CreateRichLabel(
                 discBox,
                 $"RingVal_{idx}",
@@ -1241,8 +1241,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                 14,
                 1,
                 true,
-                color: 10899968,
-                uiText: 0);
+                colorRgb: 10899968,
+                edgeLen: 0);
             OfficialModalHelper.CreatePresetButton(
                 discBox,
                 $"RingNext_{idx}",
@@ -1252,7 +1252,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
                 64f,
                 28f,
                 () => StepBronzeRing(ringIdx, 1),
-                primary: false);
+                primaryRed: false);
         }
 
         float rubW = w - 370f - 8f;
@@ -1268,8 +1268,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 1184803,
-            uiText: 0);
+            colorRgb: 1184803,
+            edgeLen: 0);
 
         _rubSteleArea = OfficialModalHelper.CreateDarkInset(rubBox, "SteleSurface", 12f, 38f, rubW - 24f, 214f);
         _rubRevealedText = OfficialModalHelper.CreateRichLabel(
@@ -1283,8 +1283,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             16,
             1,
             false,
-            color: 16767334,
-            uiText: 1);
+            colorRgb: 16767334,
+            edgeLen: 1);
         _rubRevealedText.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         // 尘灰遮罩：初始全覆盖。
@@ -1321,8 +1321,8 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             14,
             0,
             true,
-            color: 6044190,
-            uiText: 0);
+            colorRgb: 6044190,
+            edgeLen: 0);
 
         OfficialModalHelper.CreatePresetButton(
             rubBox,
@@ -1333,7 +1333,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
             108f,
             28f,
             AutoCompleteRubbing,
-            primary: false);
+            primaryRed: false);
 
         _rubBar = BuildProgressBar(rubBox, "RubProgressBar", 12f, 292f, rubW - 24f, 16f);
         _rubBar.SetRatio(0f);
@@ -1935,7 +1935,7 @@ public sealed partial class ContentDetectiveOrgansPanel : Node
         Action onActivated)
     {
         var btn = OfficialSkinPresets.EnsureKitChild<OfficialButton>(parent, name, "res://client/scripts/ui/official_kit/OfficialButton.tscn");
-        OfficialSkinPresets.StylePresetButton(btn, spec, patch, primary: false);
+        OfficialSkinPresets.StylePresetButton(btn, spec, patch, goldLightBg: false);
         btn.CaptionText = caption;
         OfficialSkinPresets.ApplyBox(btn, x, y, w, h);
         btn.Activated += () => onActivated?.Invoke();

@@ -71,7 +71,7 @@ namespace Lordemex.Client.ContentPlay
 			var meterInset = OfficialModalHelper.CreateDarkInset(win, "FeedMeterInset", outerPad, yCursor, innerW, insetH);
 
 			_targetLabel = OfficialModalHelper.CreateRichLabel(meterInset, "TargetLabel", 10f, 4f, innerW - 20f, 24f,
-				string.Empty, 16, 0, true, 0xFFD966, fitContentHeight: 1);
+				string.Empty, 16, 0, true, 0xFFD966, edgeLen: 1);
 			_targetLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 			// 进度条：上方横条，左 10、上 30、宽 innerW-140、高 26
@@ -88,7 +88,7 @@ namespace Lordemex.Client.ContentPlay
 			_meterBar.RefreshVisual();
 
 			_meterValueLabel = OfficialModalHelper.CreateRichLabel(meterInset, "MeterValueLabel", 10f + barW + 6f, 28f, 114f, 24f,
-				string.Empty, 14, 2, true, 0xF5EED8, fitContentHeight: 1);
+				string.Empty, 14, 2, true, 0xF5EED8, edgeLen: 1);
 			_meterValueLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 			yCursor += insetH + 6f;
 
@@ -99,21 +99,22 @@ namespace Lordemex.Client.ContentPlay
 			float scrollH = h - yCursor - footerBlockH - 6f;
 			var (itemsScroll, _) = OfficialModalHelper.CreateScrollListWithBar(
 				win, "FeedItems", outerPad, yCursor, innerW, scrollH,
-				scrollBarWidth: 32f,
-				scrollBarGap: 14f);
+				rowH: 32f,
+				barW: 14f);
 			_itemsScroll = itemsScroll;
 
 			// ── 响应文案 ─────────────────────────────────────────────────────────
 			float reactionY = yCursor + scrollH + 6f;
 			_reactionLabel = OfficialModalHelper.CreateRichLabel(win, "FeedReactionLabel", outerPad, reactionY, innerW, 24f,
-				string.Empty, 14, 0, true, 0xFFD966, fitContentHeight: 1);
+				string.Empty, 14, 0, true, 0xFFD966, edgeLen: 1);
 			_reactionLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 			// ── 页脚按钮 ──────────────────────────────────────────────────────────
 			const float btnW = 120f;
 			float bx = Mathf.Round((w - btnW) * 0.5f);
 			float by = h - 18f - 28f;
-			_closeBtn = OfficialModalHelper.CreatePresetButton(win, "FeedCloseBtn", "暂 先 退 出", bx, by, btnW, 28f, CloseByCancel, enabled: false);
+			_closeBtn = OfficialModalHelper.CreatePresetButton(win, "FeedCloseBtn", "暂 先 退 出", bx, by, btnW, 28f, CloseByCancel);
+			_closeBtn.SetDisabledState(true);
 
 			Refresh();
 		}
@@ -209,7 +210,7 @@ namespace Lordemex.Client.ContentPlay
 			{
 				var empty = OfficialModalHelper.CreateRichLabel(root, "FeedEmpty", gap, gap, rowW, 28f,
 					"暂无可投喂清单。", 14, 1, true, 0xF5EED8,
-					fitContentHeight: 1);
+					edgeLen: 1);
 				empty.MouseFilter = Control.MouseFilterEnum.Ignore;
 				_itemsScroll.PrecomputedContentHeight = 28f + gap * 2f;
 				_itemsScroll.SyncStaticChildrenVisibility();
@@ -230,7 +231,7 @@ namespace Lordemex.Client.ContentPlay
 				float infoW = rowW - feedBtnW - 30f;
 				var info = OfficialModalHelper.CreateRichLabel(row, "Info", 10f, 4f, infoW, rowH - 8f,
 					$"{accepted.Name}（+{accepted.PointsPerUnit} 好感 · 背包持有 {owned}）", 14,
-					0, true, 0x121423, fitContentHeight: 0);
+					0, true, 0x121423, edgeLen: 0);
 				info.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 				// Copies taken per row so each button's lambda keeps its own uid and item id.

@@ -173,7 +173,7 @@ public partial class ContentItemSubmitPanel : Node
                 // A page change during a pending request or after close is undone by snapping the
                 // turner back to the current page without re-emitting, so the grid and turner stay
                 // in step.
-                _pageTurner.SetPage(_page + 1, PageCount, emitEvent: false);
+                _pageTurner.SetPage(_page + 1, PageCount, emitSignal: false);
                 return;
             }
             // The turner is 1-based and _page is 0-based; the clamp guards a page number beyond
@@ -309,7 +309,7 @@ public partial class ContentItemSubmitPanel : Node
         _count.SetContent(IsPresentMode
             ? string.Format(Tr("仅出示·零消耗 · 已选 {0}/{1} 件"), selected, required)
             : string.Format(Tr("已选 {0}/{1} 件"), selected, required));
-        _pageTurner.SetPage(_page + 1, PageCount, emitEvent: false);
+        _pageTurner.SetPage(_page + 1, PageCount, emitSignal: false);
         var closeButton = _win.GetNodeOrNull<OfficialButton>("CloseBtn");
         if (closeButton is not null)
         {
@@ -354,24 +354,20 @@ public partial class ContentItemSubmitPanel : Node
                 // less is left blank.
                 var available = item.ItemCount - selectedCount;
                 info = new ItemCellInfo(true, itemName, desc,
-                    Count: available > 1 ? available.ToString() : null,
-                    Quality: null,
-                    AvatarUrl: null,
-                    HoverDesc: null,
-                    PageIndex: item.PageIndex,
-                    SlotIndex: item.SlotIndex,
-                    SelectionHighlight: disabled,
-                    SelectedCount: selectedCount > 0 ? 1 : 0,
-                    CountUpdated: false,
-                    InventorySource: ItemInstanceTooltip.Source.Bag,
-                    Badge: selectedCount > 0 ? string.Format(Tr("已选 {0} 件"), selectedCount) : "",
-                    InstanceData: item.InstanceData,
-                    ShownName: ItemInstanceTooltip.ShownNameOf(item),
-                    EquippedLocked: item.Locked,
-                    InventoryUid: item.Uid,
+                    StackText: available > 1 ? available.ToString() : null,
+                    QualityText: null,
+                    Page: item.PageIndex,
+                    Slot: item.SlotIndex,
+                    Disabled: disabled,
+                    Selection: selectedCount > 0 ? 1 : 0,
+                    TooltipSource: ItemInstanceTooltip.Source.Bag,
+                    TypeText: selectedCount > 0 ? string.Format(Tr("已选 {0} 件"), selectedCount) : "",
+                    TooltipInstance: item.InstanceData,
+                    DisplayName: ItemInstanceTooltip.ShownNameOf(item),
+                    Locked: item.Locked,
+                    Uid: item.Uid,
                     IsQuestItem: isQuest,
-                    ExactItemId: item.ItemId,
-                    Highlight: null);
+                    ItemId: item.ItemId);
                 // The guide ring plays only where one more pick is still possible: nothing
                 // pending, the total below the requirement, stock left in this stack, and the item
                 // a target.
@@ -381,7 +377,7 @@ public partial class ContentItemSubmitPanel : Node
             else
             {
                 info = new ItemCellInfo(false, "", "", null, null, null, null,
-                    PageIndex: _page, SlotIndex: i, false, 0, false, ItemInstanceTooltip.Source.None, "", null);
+                    Page: _page, Slot: i, false, 0, false, ItemInstanceTooltip.Source.None, "", null);
             }
             ItemCellRenderer.PaintOfficialSlot(_cells[i], info, true);
             _cells[i].SetDisabledState(disabled);
@@ -539,7 +535,7 @@ public partial class ContentItemSubmitPanel : Node
         // The reply is handled on a task, so by the time it returns the node may already be freed
         // or dismissed elsewhere; every branch below checks IsInstanceValid and _open before
         // touching UI.
-        _ = UiAsync.Guard(null, async () =>
+        UiAsync.Guard(null, async () =>
         {
             try
             {

@@ -529,7 +529,7 @@ public partial class ContentSpawnManager : Node
         // Added to the y-sort layer before positioning and applying the View, so both act on a
         // node already in the tree.
         _ySort.AddChild(entity.Node);
-        entity.ApplyContentPosition(pos, force: true);
+        entity.ApplyContentPosition(pos);
         if (npc.View != null)
         {
             string? viewError = ContentPlayer.ApplyNpcView(npc.View, entity);
@@ -1107,8 +1107,7 @@ public partial class ContentSpawnManager : Node
                 readY,
                 readW,
                 readH,
-                OfficialSolidContainerStyle.DarkDialog,
-                addBorder: false);
+                OfficialSolidContainerStyle.DarkDialog);
             _readBarBox.Visible = false;
 
             _readBarLabel = OfficialModalHelper.CreateRichLabel(

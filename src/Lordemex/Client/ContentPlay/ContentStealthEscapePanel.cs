@@ -149,7 +149,7 @@ public sealed partial class ContentStealthEscapePanel : Node
 		_briefingLabel = OfficialModalHelper.CreateRichLabel(hudInset, "BriefingLabel",
 			10, 4, innerW - 20, 32,
 			OfficialSkinPresets.WrapColor(0xF5EED8, briefingText, "#D"),
-			14, bold: false, color: 0xF5EED8);
+			14, singleLine: false, colorRgb: 0xF5EED8);
 		_briefingLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 		// 两个并列进度条：剩余时限 + 警觉值
@@ -161,25 +161,25 @@ public sealed partial class ContentStealthEscapePanel : Node
 
 		var timeBarW = MathF.Max(60, halfW - labelW - valueW - 12);
 		var timeTitleLabel = OfficialModalHelper.CreateRichLabel(hudInset, "TimeTitle",
-			10f, barY, labelW, barH, "剩余时限", 14, bold: true,
-			color: 0xFFD966);
+			10f, barY, labelW, barH, "剩余时限", 14, singleLine: true,
+			colorRgb: 0xFFD966);
 		timeTitleLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 		_timeBar = BuildProgressBar(hudInset, "TimeBar", 10f + labelW, barY + 1f, timeBarW, barH);
 		_timeValueLabel = OfficialModalHelper.CreateRichLabel(hudInset, "TimeVal",
 			10f + labelW + timeBarW + 6f, barY, valueW, barH, $"{_timeLimitSec}s", 14,
-			align: HorizontalAlignment.Right, bold: true, color: 0xF5EED8);
+			alignMode: 2, singleLine: true, colorRgb: 0xF5EED8);
 		_timeValueLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 		var alertX = 20 + halfW;
 		var alertTitleLabel = OfficialModalHelper.CreateRichLabel(hudInset, "AlertTitle",
-			alertX, barY, labelW, barH, "巡卫警觉", 14, bold: true,
-			color: 0xFFD966);
+			alertX, barY, labelW, barH, "巡卫警觉", 14, singleLine: true,
+			colorRgb: 0xFFD966);
 		alertTitleLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 		_alertBar = BuildProgressBar(hudInset, "AlertBar", alertX + labelW, barY + 1f, timeBarW, barH);
 		_alertBar.SetRatio(0);
 		_alertValueLabel = OfficialModalHelper.CreateRichLabel(hudInset, "AlertVal",
 			alertX + labelW + timeBarW + 6f, barY, valueW, barH, $"0/{_maxAlert}", 14,
-			align: HorizontalAlignment.Right, bold: true, color: 0xF5EED8);
+			alignMode: 2, singleLine: true, colorRgb: 0xF5EED8);
 		_alertValueLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 		// 潜行战区画布面板
@@ -208,8 +208,8 @@ public sealed partial class ContentStealthEscapePanel : Node
 		// 当前位置状态行
 		var statusTop = radarY + radarH + 6f;
 		_statusLabel = OfficialModalHelper.CreateRichLabel(win, "StealthStatusLabel",
-			padX, statusTop, innerW, statusH, string.Empty, 14, bold: true,
-			color: 0xFFD966);
+			padX, statusTop, innerW, statusH, string.Empty, 14, singleLine: true,
+			colorRgb: 0xFFD966);
 		_statusLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 		// 方向微调钮 + 快捷目标钮 + 放弃钮
@@ -223,22 +223,22 @@ public sealed partial class ContentStealthEscapePanel : Node
 		var btnsX = winW - padX - rightW;
 
 		OfficialModalHelper.CreatePresetButton(win, "DirLeftBtn", "←", nudgeX, opY, nudgeBtnW, btnH,
-			() => NudgeStep(-12, 0), variant: false);
+			() => NudgeStep(-12, 0), primaryRed: false);
 		OfficialModalHelper.CreatePresetButton(win, "DirUpBtn", "↑", nudgeX + nudgeBtnW + nudgeGap, opY, nudgeBtnW, btnH,
-			() => NudgeStep(0, -10), variant: false);
+			() => NudgeStep(0, -10), primaryRed: false);
 		OfficialModalHelper.CreatePresetButton(win, "DirDownBtn", "↓", nudgeX + (nudgeBtnW + nudgeGap) * 2, opY, nudgeBtnW, btnH,
-			() => NudgeStep(0, 10), variant: false);
+			() => NudgeStep(0, 10), primaryRed: false);
 		OfficialModalHelper.CreatePresetButton(win, "DirRightBtn", "→", nudgeX + (nudgeBtnW + nudgeGap) * 3, opY, nudgeBtnW, btnH,
-			() => NudgeStep(12, 0), variant: false);
+			() => NudgeStep(12, 0), primaryRed: false);
 
 		// 快捷目标
 		_coverBtn = OfficialModalHelper.CreatePresetButton(win, "CoverBtn", "就近入掩体", btnsX, opY, actionBtnW, btnH,
-			MoveToNearestCover, variant: false);
+			MoveToNearestCover, primaryRed: false);
 		_rushExitBtn = OfficialModalHelper.CreatePresetButton(win, "ExitBtn", "直奔出口", btnsX + actionBtnW + actionGap, opY, actionBtnW, btnH,
-			MoveToExit, variant: true);
+			MoveToExit, primaryRed: true);
 
 		// 放弃潜行钮
-		_closeBtn = OfficialModalHelper.CreatePresetButton(win, "CancelStealthBtn", "放弃潜行", btnsX + (actionBtnW + actionGap) * 2f, opY, actionBtnW, btnH, CloseByCancel, variant: false);
+		_closeBtn = OfficialModalHelper.CreatePresetButton(win, "CancelStealthBtn", "放弃潜行", btnsX + (actionBtnW + actionGap) * 2f, opY, actionBtnW, btnH, CloseByCancel, primaryRed: false);
 
 		StepSimulation(0);
 	}
@@ -339,8 +339,8 @@ public sealed partial class ContentStealthEscapePanel : Node
 			var coverName = string.IsNullOrWhiteSpace(cover.Label) ? "掩体" : cover.Label;
 			var coverTag = OfficialModalHelper.CreateRichLabel(surface, $"CoverTag{i}",
 				screen.X - coverLabelW * 0.5f, screen.Y - coverLabelH * 0.5f, coverLabelW, coverLabelH,
-				"[" + coverName + "]", 14, align: HorizontalAlignment.Center, bold: true,
-				color: 0xF5EED8);
+				"[" + coverName + "]", 14, alignMode: 1, singleLine: true,
+				colorRgb: 0xF5EED8);
 			coverTag.MouseFilter = Control.MouseFilterEnum.Ignore;
 		}
 
@@ -361,7 +361,7 @@ public sealed partial class ContentStealthEscapePanel : Node
 		var exitTag = OfficialModalHelper.CreateRichLabel(surface, "ExitTag",
 			exitScreen.X - coverLabelW * 0.5f, exitScreen.Y - coverLabelH * 0.5f, coverLabelW, coverLabelH,
 			string.IsNullOrWhiteSpace(exitPoint.Label) ? "脱身出口" : exitPoint.Label, 14,
-			align: HorizontalAlignment.Center, bold: true, color: 0xFFD966);
+			alignMode: 1, singleLine: true, colorRgb: 0xFFD966);
 		exitTag.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 		// 巡卫：巡逻路线 + 视野锥 + 标记与名称
@@ -424,7 +424,7 @@ public sealed partial class ContentStealthEscapePanel : Node
 			marking.RefreshVisual();
 			var guardLabel = OfficialModalHelper.CreateRichLabel(surface, $"GuardTag{i}",
 				0, 0, coverLabelW, coverLabelH, string.IsNullOrWhiteSpace(guard.Name) ? "巡卫" : guard.Name,
-				14, align: HorizontalAlignment.Center, bold: true, color: 0xFFFFFF);
+				14, alignMode: 1, singleLine: true, colorRgb: 0xFFFFFF);
 			guardLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
 
 			_guardVisuals.Add(new GuardVisual
@@ -461,7 +461,7 @@ public sealed partial class ContentStealthEscapePanel : Node
 		OfficialSkinPresets.ApplyBox(_playerNode, 0, 0, plrDot, plrDot);
 		_playerNode.RefreshVisual();
 		_playerTag = OfficialModalHelper.CreateRichLabel(_playerNode, "PlayerTag", 0, 0, plrDot, plrDot,
-			"我", 14, align: HorizontalAlignment.Center, bold: true, color: 0xFFFFFF);
+			"我", 14, alignMode: 1, singleLine: true, colorRgb: 0xFFFFFF);
 		_playerTag.MouseFilter = Control.MouseFilterEnum.Ignore;
 	}
 

@@ -1073,6 +1073,36 @@ public sealed partial class ContentWorldAuctionDirector : Node
             actor.BubbleOffsetY, false, false);
     }
 
+    /// <summary>
+    /// 地面舞台：主拍台外圈链络环与旋转光栅弧，各买手席位以细链连向拍台；当前最高出价者的链路提亮为朱色。
+    /// </summary>
+    private void DrawGroundStage(Node2D canvas)
+    {
+        if (_cleanedUp)
+            return;
+        var center = _stagePos;
+        float pulse = 0.5f + 0.5f * Mathf.Sin(_elapsed * 3.2f);
+        canvas.DrawCircle(center, 58f, OfficialKitAssets.Rgb(0xFFD966, 26 + (int)(18f * pulse)));
+        canvas.DrawArc(center, 58f, 0f, Mathf.Tau, 48, OfficialKitAssets.Rgb(0xFFD966, 200), 2f, true);
+        canvas.DrawArc(center, 46f, 0f, Mathf.Tau, 40, OfficialKitAssets.Rgb(0xC8A96E, 160), 1.2f, true);
+        var grate = OfficialKitAssets.Rgb(0xFFE9A8, 150 + (int)(80f * pulse));
+        float rot = _elapsed * 0.9f;
+        for (var i = 0; i < 6; i++)
+        {
+            float start = rot + i * Mathf.Tau / 6f;
+            canvas.DrawArc(center, 52f, start, start + 0.5f, 8, grate, 3f, true);
+        }
+        foreach (var buyer in _buyers)
+        {
+            if (buyer?.Root == null || !IsInstanceValid(buyer.Root))
+                continue;
+            bool leading = string.Equals(buyer.Name, _highestBidder, StringComparison.Ordinal);
+            var link = leading ? OfficialKitAssets.Rgb(0xFF4D4D, 200) : OfficialKitAssets.Rgb(0xC8A96E, 110);
+            canvas.DrawLine(buyer.SeatPos, center, link, leading ? 2.4f : 1.2f, true);
+            canvas.DrawArc(buyer.SeatPos, 18f, 0f, Mathf.Tau, 24, link, 1.5f, true);
+        }
+    }
+
     private void UpdateActorMotion(BuyerActor? actor, float dt)
     {
         if (actor == null || !GodotObject.IsInstanceValid(actor.Root))

@@ -237,7 +237,7 @@ public partial class MovieScriptPostFxLayer : CanvasLayer
         try
         {
             // 遮罩贴图节点创建失败时，夜深泛色仍由 shader 单独呈现。
-            _nightShadowMaskImage = ClassicImage.Of(null, ownerOpaque: false);
+            _nightShadowMaskImage = ClassicImage.Of(null);
             _nightShadowMaskImage.Name = "MovieNightShadowMask";
             _nightShadowMaskImage.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
             _nightShadowMaskImage.StretchMode = TextureRect.StretchModeEnum.Scale;
@@ -838,9 +838,9 @@ public partial class MovieScriptPostFxLayer : CanvasLayer
             _chapterTitle,
             _chapterSubTitle,
             _chapterStamp,
-            discolorRemainSec: _discolorRemainSec,
-            discolorGlobal: _discolorGlobal,
-            particleShaders: particleShaderStates);
+            DiscolorRemainSec: _discolorRemainSec,
+            DiscolorGlobal: _discolorGlobal,
+            ParticleShaders: particleShaderStates);
     }
 
     /// <summary>从快照恢复后处理状态（先清零再按快照回填）。
@@ -1151,7 +1151,7 @@ public partial class MovieScriptPostFxLayer : CanvasLayer
             }
 
             // bck 背景图（默认隐藏，仅当 `Bck` 非空时加载）
-            _chapterBckImage = ClassicImage.Of(null, ownerOpaque: true);
+            _chapterBckImage = ClassicImage.Of(null);
             _chapterBckImage.Name = "MovieChapterBckImage";
             _chapterBckImage.ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize;
             _chapterBckImage.StretchMode = TextureRect.StretchModeEnum.KeepAspectCovered;

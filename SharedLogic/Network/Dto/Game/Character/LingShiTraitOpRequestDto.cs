@@ -9,7 +9,7 @@ public class LingShiTraitOpRequestDto
     public int EquippedSlotKey { get; set; }
     public int MatPage { get; set; }
     public int MatSlot { get; set; }
-    public bool ConfirmOverwrite { get; set; }
+    public bool? ConfirmOverwrite { get; set; }
     public long? ExpectedTargetUid { get; set; }
     public int? ExpectedTargetItemId { get; set; }
     public string? ExpectedExistingTraitType { get; set; }

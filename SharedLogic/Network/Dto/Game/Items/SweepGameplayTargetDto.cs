@@ -2,6 +2,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 public class SweepGameplayTargetDto
 {
+    public string GameplayId { get; set; } = "";
     public string TitleZh { get; set; } = "";
     public string CategoryLabelZh { get; set; } = "";
     public bool HasCrushBadge { get; set; }

@@ -294,7 +294,7 @@ public sealed class RemoteCharacterService : ICharacterService
         long? expectedIronUid = null,
         int? expectedIronItemId = null,
         string requestId = null) =>
-        CharacterOpsClient.ForgeEquipAsync(
+        CharacterOpsClient.ForgeAsync(
             bookSlotId,
             ironSlotId,
             enhance,

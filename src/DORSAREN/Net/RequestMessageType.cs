@@ -1,6 +1,6 @@
-namespace Lordemex.SharedLogic.Network.Dto.Game;
+namespace DORSAREN.Net;
 
-/// <summary>请求消息类型字。</summary>
+/// <summary>请求消息类型字（与其余调用处的线上名一致）。</summary>
 public static class RequestMessageType
 {
     public const string ForgeEquipRequest = "forge_equip_request";
