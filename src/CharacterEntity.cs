@@ -472,7 +472,7 @@ public partial class CharacterEntity : CharacterBody2D
 				stagedDegraded.Add((slice.Action, slice.Dir));
 			else stagedDegraded.Remove((slice.Action, slice.Dir));
 			var staged = new WasReader.ComponentPlayback(desc, OfficialComponentRuntime.Sources,
-				preloadFilter: null,
+				previous: null,
 				preparedBySha: desc.GetProperty("Sources").EnumerateArray()
 					.Select(s => s.GetProperty("Id").GetString()).Distinct(StringComparer.Ordinal)
 					.ToDictionary(sha => sha, sha => preparedBySha[sha], StringComparer.Ordinal));

@@ -229,7 +229,7 @@ public partial class OfficialMallPanel : DataBoundPanel
                     .Distinct(StringComparer.Ordinal)
                     .ToDictionary(sha => sha, sha => preparedBySha[sha], StringComparer.Ordinal);
                 var playback = new WasReader.ComponentPlayback(
-                    descriptor, OfficialComponentRuntime.Sources, protectedLayerIds: null, preparedClips: preparedSources);
+                    descriptor, OfficialComponentRuntime.Sources, previous: null, preparedBySha: preparedSources);
                 // 逐帧解码放入后台线程，不阻塞主线程。
                 var warmFrames = await Task.Run(() => playback.PrewarmAllFrames(ct, 16), ct);
                 if (!GodotObject.IsInstanceValid(this) || ct.IsCancellationRequested ||

@@ -523,7 +523,7 @@ public partial class TestEntryPanel
         var search = MakeInput(null, "GenSkillBookSearch", $"搜{tier}技能({all.Count()})", FormFieldWidth);
         // Every keystroke rebuilds the list with ordinal substring matching; an empty query lists
         // all, up to the limit.
-        search.ValueChanged += (v, _) => Fill(v?.Trim() ?? "");
+        search.ValueChanged += v => Fill(v?.Trim() ?? "");
         _genFieldsBox!.AddChild(EqRow("搜索技能", search));
         _genFieldsBox.AddChild(EqRow(fieldName, dd.View));
         // An empty tier list is flagged here, and the dropdown stays empty.

@@ -163,7 +163,7 @@ public static class OfficialModalHelper
     }
 
     /// <summary>创建嵌入框（用于列表卡片等）。每个调用方都会有自己的子控件，容器只做背板。</summary>
-    public static OfficialNineSlice CreateDarkInset(this Node parent, string name, float x, float y, float w, float h)
+    public static OfficialNineSlice CreateDarkInset(Node parent, string name, float x, float y, float w, float h)
     {
         OfficialNineSlice nine = OfficialSkinPresets.EnsureKitChild<OfficialNineSlice>(parent, name, NineSliceScene);
         nine.FramePaths = OfficialSkinPresets.Frames(FrameDarkInsetPanel);
@@ -190,7 +190,7 @@ public static class OfficialModalHelper
 
     /// <summary>OfficialRichText 标准包装。默认：FontSize=16 + SingleLine=true + 描边色 0x1A120B。</summary>
     public static OfficialRichText CreateRichLabel(
-        this Node parent,
+        Node parent,
         string name,
         float x, float y, float w, float h,
         string text = "",
@@ -220,7 +220,7 @@ public static class OfficialModalHelper
     /// <summary>主操作按钮 / 取消按钮 的预设工厂：把 OfficialButton 一站式构建好。
     /// 取消按钮用蓝色次按钮皮，主操作按钮用红色按钮皮。</summary>
     public static OfficialButton CreatePresetButton(
-        this Node parent,
+        Node parent,
         string name,
         string caption,
         float x, float y, float w, float h,

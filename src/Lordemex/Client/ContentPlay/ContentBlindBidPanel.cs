@@ -117,8 +117,8 @@ public sealed partial class ContentBlindBidPanel : Node
 
         var y = 39f;
         const float lotH = 123.2f;
-        var lotParent = win.CreateDarkInset("LotInfoInset", pad, y, innerW, lotH);
-        _lotSummaryLabel = lotParent.CreateRichLabel(
+        var lotParent = OfficialModalHelper.CreateDarkInset(win, "LotInfoInset", pad, y, innerW, lotH);
+        _lotSummaryLabel = OfficialModalHelper.CreateRichLabel(lotParent,
             "LotSummary",
             10f,
             4f,
@@ -130,7 +130,7 @@ public sealed partial class ContentBlindBidPanel : Node
             false,
             CreamText);
         _lotSummaryLabel.MouseFilter = Control.MouseFilterEnum.Ignore;
-        _metricsLabel = lotParent.CreateRichLabel(
+        _metricsLabel = OfficialModalHelper.CreateRichLabel(lotParent,
             "BidMetrics",
             10f,
             lotH - 28f - 4f,
@@ -146,12 +146,12 @@ public sealed partial class ContentBlindBidPanel : Node
         y += lotH + 6f;
         const float rivalH = 67.2f;
 
-        var rivalsRow = win.CreateDarkInset("RivalsGalleryInset", pad, y, innerW, rivalH);
+        var rivalsRow = OfficialModalHelper.CreateDarkInset(win, "RivalsGalleryInset", pad, y, innerW, rivalH);
         const float rivalGap = 6f;
         var wA = (innerW - 20f - rivalGap) * 0.5f;
         var hR = rivalH - 12f;
-        var panelA = rivalsRow.CreateDarkInset("RivalCardA", 10f, 6f, wA, hR);
-        _rivalALabel = panelA.CreateRichLabel(
+        var panelA = OfficialModalHelper.CreateDarkInset(rivalsRow, "RivalCardA", 10f, 6f, wA, hR);
+        _rivalALabel = OfficialModalHelper.CreateRichLabel(panelA,
             "RivalAText",
             6f,
             4f,
@@ -163,8 +163,8 @@ public sealed partial class ContentBlindBidPanel : Node
             false,
             CreamText);
         _rivalALabel.MouseFilter = Control.MouseFilterEnum.Ignore;
-        var panelB = rivalsRow.CreateDarkInset("RivalCardB", 10f + wA + rivalGap, 6f, wA, hR);
-        _rivalBLabel = panelB.CreateRichLabel(
+        var panelB = OfficialModalHelper.CreateDarkInset(rivalsRow, "RivalCardB", 10f + wA + rivalGap, 6f, wA, hR);
+        _rivalBLabel = OfficialModalHelper.CreateRichLabel(panelB,
             "RivalBText",
             6f,
             4f,
@@ -179,7 +179,7 @@ public sealed partial class ContentBlindBidPanel : Node
 
         y += rivalH + 6f;
 
-        _capAdviceLabel = win.CreateRichLabel(
+        _capAdviceLabel = OfficialModalHelper.CreateRichLabel(win,
             "CapAdviceLabel",
             pad,
             y,
@@ -194,7 +194,7 @@ public sealed partial class ContentBlindBidPanel : Node
 
         y += 28f;
         const float promptW = 60f;
-        var promptLabel = win.CreateRichLabel(
+        var promptLabel = OfficialModalHelper.CreateRichLabel(win,
             "BidAmountPrompt",
             pad,
             y,
@@ -230,7 +230,7 @@ public sealed partial class ContentBlindBidPanel : Node
         win.AddChild(_quickRowHost);
 
         y += 34f;
-        _feedbackLabel = win.CreateRichLabel(
+        _feedbackLabel = OfficialModalHelper.CreateRichLabel(win,
             "BidFeedback",
             pad,
             y,
@@ -249,7 +249,7 @@ public sealed partial class ContentBlindBidPanel : Node
         var rowX = Mathf.Round((winW - rowW) * 0.5f);
         const float btnH = 28f;
         var btnY = winH - 18f - btnH;
-        _bidBtn = win.CreatePresetButton(
+        _bidBtn = OfficialModalHelper.CreatePresetButton(win,
             "SubmitBidBtn",
             "暗 递 出 价",
             rowX,
@@ -258,7 +258,7 @@ public sealed partial class ContentBlindBidPanel : Node
             btnH,
             SubmitBidAsync,
             true);
-        _closeBtn = win.CreatePresetButton(
+        _closeBtn = OfficialModalHelper.CreatePresetButton(win,
             "CloseBidBtn",
             "离 开 鬼 市",
             rowX + cardW + gap,
@@ -443,7 +443,7 @@ public sealed partial class ContentBlindBidPanel : Node
         for (var i = 0; i < count; i++)
         {
             var quick = bid.QuickBids[i]; // 捕获局部变量，规避 closure 循环陷阱
-            _quickRowHost.CreatePresetButton(
+            OfficialModalHelper.CreatePresetButton(_quickRowHost,
                 $"QuickBid{i}",
                 "加至 " + ClassicColorRules.MoneyText(quick),
                 i * (cellW + gap),
