@@ -77,10 +77,11 @@ public partial class BattleScene : Node2D
         AddChild(_blackBgLayer);
     }
 
-    /// <summary>战斗 UI：行动条与五个战斗面板（命令 / 技能 / 道具 / 召唤 / 自动状态）放在战斗 UI 层，单位状态浮窗随战场。</summary>
+    /// <summary>战斗 UI：行动条与五个战斗面板（命令 / 技能 / 道具 / 召唤 / 自动状态）放在战斗 UI 层，单位状态浮窗随战场。
+    /// 层 11：高于战场遮罩（BattleLayer 8，拦鼠标）、战斗氛围层 9 与 HUD 10，低于自动战斗顶层 12。</summary>
     private void _InstantiateBattleUi()
     {
-        _battleUiLayer = new CanvasLayer { Name = "BattleUiLayer", Layer = 5 };
+        _battleUiLayer = new CanvasLayer { Name = "BattleUiLayer", Layer = 11 };
         AddChild(_battleUiLayer);
         _officialBattleActionBar = new OfficialBattleActionBar { Name = "OfficialBattleActionBar" };
         _battleUiLayer.AddChild(_officialBattleActionBar);

@@ -422,7 +422,8 @@ public partial class MailPanel : BasePanel
         else if (string.IsNullOrEmpty(_selectedMailUid) || !_mails.Any(m => string.Equals(m.MailUid, _selectedMailUid, System.StringComparison.Ordinal)))
             _selectedMailUid = _mails[0].MailUid;
 
-        // Only preview snapshots set the badge here. In live mode the badge is left to other code.
+        // Only preview snapshots set the badge here. In live mode MailHudButton sets it from
+        // MailNetClient.SyncUpdated.
         if (keepPreviewFlag)
             BadgeManager.Set("邮箱", ComputeDistinctBadgeCount());
 
@@ -791,14 +792,17 @@ public partial class MailPanel : BasePanel
         BadgeManager.Set("邮箱", ComputeDistinctBadgeCount());
     }
 
-    private int ComputeDistinctBadgeCount()
+    private int ComputeDistinctBadgeCount() => DistinctBadgeCount(_mails, _unreadCount, _unclaimedCount);
+
+    /// <summary>邮箱红点数；实时快照由 <see cref="MailHudButton"/> 按同一口径设置。</summary>
+    internal static int DistinctBadgeCount(IReadOnlyCollection<MailSummaryDto> mails, int unread, int unclaimed)
     {
         // With no mails listed, the badge falls back to the larger of the two counts. These come
         // from the server and may cover mail not in this list.
-        if (_mails.Count == 0) return System.Math.Max(_unreadCount, _unclaimedCount);
+        if (mails.Count == 0) return System.Math.Max(unread, unclaimed);
         // A mail that is both unread and claimable is counted once. For example, 3 unread plus 2
         // claimable, where one mail is both, gives a badge of 4.
-        return _mails.Count(m => m.Status == 0 || CanClaimMail(m));
+        return mails.Count(m => m.Status == 0 || CanClaimMail(m));
     }
 
     // ─────────────────────────────────────────────────────────────

@@ -11,7 +11,6 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 /// 天气代码:
 ///   Weather: 0晴 1风 2雨 3雪
 /// </summary>
-[global::Godot.ScriptPathAttribute("res://client/scripts/autoload/WeatherClientStore.cs")]
 public partial class WeatherClientStore : Node {
     /// <summary>
     /// Order must match the weather codes 0..3.

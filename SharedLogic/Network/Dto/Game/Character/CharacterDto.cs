@@ -34,7 +34,7 @@ public class CharacterDto
     public ModelEntityViewDto? ModelView { get; set; }
     public List<ModelBindingDto>? ModelBindings { get; set; }
     public string? ActiveTitleId { get; set; }
-    public string ActiveTitleName { get; set; } = "";
+    public string? ActiveTitleName { get; set; }
     public int PetCarryLimit { get; set; }
     public int PetCarryExpandCount { get; set; }
     public int CutePetShapeId { get; set; }

@@ -3,7 +3,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 public class EquipmentRackRequestDto
 {
     public string? RequestId { get; set; }
-    public string Operation { get; set; } = "";
+    public string Operation { get; set; } = "query";
     public long CharacterId { get; set; }
     public int SetIndex { get; set; }
     public int TargetSetIndex { get; set; }

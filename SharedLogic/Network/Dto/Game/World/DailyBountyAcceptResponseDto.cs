@@ -3,7 +3,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 public class DailyBountyAcceptResponseDto
 {
     public bool Ok { get; set; }
-    public string? ErrorCode { get; set; }
+    public int ErrorCode { get; set; }
     public string? ErrorMessage { get; set; }
     public DailyBountySyncDto? Sync { get; set; }
 }

@@ -3,7 +3,7 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 public class DailyBountySubmitResponseDto
 {
     public bool Ok { get; set; }
-    public string? ErrorCode { get; set; }
+    public int ErrorCode { get; set; }
     public string? ErrorMessage { get; set; }
     public int BonusItemId { get; set; }
     public string? BonusItemName { get; set; }
