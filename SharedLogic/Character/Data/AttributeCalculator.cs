@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Character.Data;
-
-public static class AttributeCalculator
-{
-}

@@ -1,5 +1,0 @@
-namespace Lordemex.SharedLogic.Network.Dto.Game;
-
-public class ImportJson
-{
-}
