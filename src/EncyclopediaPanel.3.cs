@@ -528,7 +528,7 @@ public partial class EncyclopediaPanel : BasePanel
 				return;
 			}
 
-			GameLog.I($"[百科·快点] 右键·请求.send adminsend item(skillName={skillName}|req_type=add_skill) · {skillName}#{skillId}");
+			GameLog.I($"[百科·快点] 右键·请求.send char_skill_request(skillName={skillName}|op=add) · {skillName}#{skillId}");
 			await GrantLeaderSkillAsync(skillName, skillId, sourceType);
 		}
 		catch (Exception ex)
@@ -548,7 +548,7 @@ public partial class EncyclopediaPanel : BasePanel
 				return;
 			}
 
-			GameLog.I($"[百科·赋能] 右键·请求.send adminsend item(skillName={skillName}|req_type=add_skill) · {skillName}#{skillId}");
+			GameLog.I($"[百科·赋能] 右键·请求.send pet_skill_request(skillName={skillName}|add=true) · {skillName}#{skillId}");
 			await GrantActivePetSkillAsync(skillName, skillId, sourceType);
 		}
 		catch (Exception ex)

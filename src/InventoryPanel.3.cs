@@ -30,7 +30,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
 
     /// <summary>
     /// Builds the display record for one shared bag cell. When the slot is empty, or its item is
-    /// currently picked up, the cell is blank but keeps OwnerBag and OwnerSlot so drops and clicks
+    /// currently picked up, the cell is blank but keeps Page and Slot so drops and clicks
     /// still map to the right position.
     /// </summary>
     public static ItemCellInfo BuildSharedBagCellInfo(
@@ -40,7 +40,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         int selection = 0,
         bool hidden = false)
     {
-        // Clamped the same way as in GetSharedBagSlot so OwnerBag matches the page the slot was
+        // Clamped the same way as in GetSharedBagSlot so Page matches the page the slot was
         // actually read from.
         int pageIdx = Math.Clamp(bagNumber1Based - 1, 0, BAG_COUNT - 1);
         var it = GetSharedBagSlot(bagNumber1Based, slotIndex);

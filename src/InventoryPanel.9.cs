@@ -21,8 +21,6 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
 
     public override void _Ready()
     {
-        if (WindowId == 0)
-            WindowId = WINDOW_ID;
         Tier = ContainerTier.T1_Core;
         IsDraggable = true;
         IsCloseable = true;

@@ -15,10 +15,6 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class SceneManager : Node
 {
-    private bool hasPreflightEncounter;
-    private bool reportSuperseded;
-    private MapMoveReportResponseDto preflightEncounterResp;
-
     private long targetConnGen;
     private Func<bool> isStillValid;
     private CancellationToken reconnectCt;
@@ -233,16 +229,6 @@ public partial class SceneManager : Node
             }
         }
         return false;
-    }
-
-    private void MarkReportSuperseded(bool sup)
-    {
-        reportSuperseded = sup;
-    }
-
-    private void ApplyPreflightEncounter()
-    {
-        ApplyMoveReport(preflightEncounterResp);
     }
 
     /// <summary>同代次是否存在比 afterSeq 更新的移动（已应用、在途或排队中）。</summary>

@@ -47,9 +47,9 @@ public partial class SceneManager : Node
         {
             return SettleReconnectOwnedBattle(targetConnGen, recoverOrderSeq, battleOwnedScene);
         }
-        // Keep the reconnect claim and handshake so the recovery below can still run after stale
-        // battle state is cleared.
-        CleanupStaleBattleOnReconnect(expectedConnGen: targetConnGen);
+        // Stale battle state is cleared without resuming a suspended movie; the recovery below
+        // resumes it once the scene is confirmed.
+        CleanupStaleBattleOnReconnect(true, true, false, targetConnGen);
 
         if (worldPose == null)
         {

@@ -9,8 +9,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 // Another version of the server movie-script fetch: it needs MovieScriptPlayer.CurrentState/EnqueueControl,
-// MovieTheaterHost.HttpClient and an inbox allowlist that exist nowhere; SceneManager.Generated.cs holds the working
-// LoadServerMovieScriptAsync. Kept out of the build (see README).
+// MovieTheaterHost.HttpClient and an inbox allowlist that exist nowhere; SceneManager.Generated.cs holds the fetch that
+// builds, LoadServerMovieScriptAsync, which nothing calls either. Kept out of the build (see README).
 public partial class SceneManager
 {
     /// <summary>从服务端拉取并播放剧情脚本。</summary>

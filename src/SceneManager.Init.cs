@@ -56,12 +56,6 @@ public partial class SceneManager : Node
         // 初始化 HUD（先于地图，必须在第一帧前完成）
         UIManager.Instance?.InitializeHUD();
 
-        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        if (!await WaitWhileSwitchPreflightAsync(ct, initEpoch)) return;
-        // 登录后会把 Main3D 白色底图替换为 3D 页。即使网络 EnterMap 早于该按钮到达，
-        // 初始场景也必须等用户打开对应的已载入 3D 页后，才允许升级到同一顶号代次 MapReady。
-        StorageData.HookClientStoreSignals();
-
         SceneTree tree = GetTree();
         Window window = tree.Root;
 
@@ -95,6 +89,14 @@ public partial class SceneManager : Node
             Speed = NavTuning.WalkPxPerSec,
         };
         _ySort?.AddChild(_partyLeader);
+
+        // The map parser and the party leader are set before the first frame: TeleportTrigger
+        // resumes on that frame ahead of this method and reads both once.
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        if (!await WaitWhileSwitchPreflightAsync(ct, initEpoch)) return;
+        // 登录后会把 Main3D 白色底图替换为 3D 页。即使网络 EnterMap 早于该按钮到达，
+        // 初始场景也必须等用户打开对应的已载入 3D 页后，才允许升级到同一顶号代次 MapReady。
+        StorageData.HookClientStoreSignals();
 
         if (_camera != null)
         {
@@ -243,6 +245,7 @@ public partial class SceneManager : Node
                 _mapParser.GridRegion);
         }
         EnsurePartyAndHooksInitialized();
+        _teleportTrigger?.RefreshForScene(CurrentSceneId);
 
         // 相机属于世界装配的一部分：先绑定主角、用地图尺寸夹紧并直接贴齐出生点。
         // 它必须排在 Capability 报名之前；否则 Main 闸会拒绝主角/AStar 已就绪的场景。

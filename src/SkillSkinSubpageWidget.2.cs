@@ -293,7 +293,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         RebuildSkillGrid();
 
         // The grid is rebuilt for every tab, but preview and header text change only on the
-        // Rotmjsp sub-tab.
+        // SkillSkin sub-tab.
         if (_activeSubTab != SubTabMode.SkillSkin) return;
 
         var set = _catalog.Sets.FirstOrDefault(s => string.Equals(s.SetId, _selectedSetId, StringComparison.Ordinal));
@@ -383,7 +383,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
             // The thumb fraction is clamped to 0.1..1 so a very long list keeps a grabbable thumb;
             // a 236 px content in a 118 px view gives 0.5.
             _skillScrollBar.PageFraction = contentH > 0 ? Math.Clamp(SkillGridViewH / contentH, 0.1f, 1f) : 1f;
-            // The bar shows only on the Rotmjsp sub-tab and only when the content is taller than
+            // The bar shows only on the SkillSkin sub-tab and only when the content is taller than
             // the view, so short lists never show an idle bar.
             _skillScrollBar.Visible = _activeSubTab == SubTabMode.SkillSkin && maxScroll > 0f;
             SyncScrollBarVisual();

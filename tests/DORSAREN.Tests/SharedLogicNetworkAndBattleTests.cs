@@ -51,6 +51,28 @@ public class SharedLogicNetworkAndBattleTests
         Assert.Equal((4, "hi"), (parsed.ReadPayload<BattleBubbleOpPayload>().Unit, parsed.ReadPayload<BattleBubbleOpPayload>().Text));
     }
 
+    [Fact]
+    public void ServerTimeline_VisualSnapshotSurvivesTheEventStreamReRead()
+    {
+        // A timeline inside event_streams is re-read from its raw text with default options, as BattlePlaybackRouter does.
+        var resp = NetworkSerializer.Deserialize<BattleSessionActionResponseDto>("""
+            {"event_streams":[{"battle_id":"b1","events":[{"type":"server_timeline","fields":{"timeline":{"action_seq":3,"duration":30,"ops":[],
+            "visual_snapshot":{"battle_id":"b1","is_full":true,"snapshot_timing":"after_action","authoritative_action_seq":3,
+            "unit_stances":[{"unit_number":4,"tint_hex":"#FF0000","scale_x":1.5}],"school_gauges":[{"unit_number":4,"max_value":9}],
+            "boss_phases":[{"unit_number":7,"phase_count":3}],"active_marks":[{"unit_number":5,"kind":"bubble"}],
+            "buff_badges":[{"unit_number":6,"buff_id":"poison","remaining_turns":2}],"battle_env":{"field_skill_id":11,"weather":"rain"}}}}}]}]}
+            """)!;
+        var raw = (JsonElement)resp.EventStreams![0].Events[0].Fields["timeline"];
+        var snapshot = JsonSerializer.Deserialize<ActionTimeline>(raw.GetRawText())!.VisualSnapshot!;
+        Assert.Equal(("b1", true, "after_action", 3L), (snapshot.BattleId, snapshot.IsFull, snapshot.SnapshotTiming, snapshot.AuthoritativeActionSeq));
+        Assert.Equal((4, "#FF0000", 1.5f), (snapshot.UnitStances.Single().UnitNumber, snapshot.UnitStances[0].TintHex, snapshot.UnitStances[0].ScaleX));
+        Assert.Equal((4, 9), (snapshot.SchoolGauges.Single().UnitNumber, snapshot.SchoolGauges[0].MaxValue));
+        Assert.Equal((7, 3), (snapshot.BossPhases.Single().UnitNumber, snapshot.BossPhases[0].PhaseCount));
+        Assert.Equal((5, "bubble"), (snapshot.ActiveMarks.Single().UnitNumber, snapshot.ActiveMarks[0].Kind));
+        Assert.Equal((6, "poison", 2), (snapshot.BuffBadges.Single().UnitNumber, snapshot.BuffBadges[0].BuffId, snapshot.BuffBadges[0].RemainingTurns));
+        Assert.Equal((11, "rain"), (snapshot.BattleEnv!.FieldSkillId, snapshot.BattleEnv.Weather));
+    }
+
     [Theory]
     [InlineData("张三", 2)]
     [InlineData("#R张#n三", 2)]
@@ -117,6 +139,13 @@ public class SharedLogicNetworkAndBattleTests
         Assert.Equal(("s1", "lb9"), BattleUiActionBuilder.ParseLingBaoParam("s1|lb9"));
         Assert.Equal(("s1", (string?)null), BattleUiActionBuilder.ParseLingBaoParam("s1"));
         Assert.Equal(("s1", (string?)null), BattleUiActionBuilder.ParseLingBaoParam("s1|"));
+    }
+
+    [Fact]
+    public void BattleUiActionBuilder_SummonCarriesThePetAuthCodeAsTarget()
+    {
+        var action = BattleUiActionBuilder.Build("summon", "pet-auth-7", null);
+        Assert.Equal(("summon", "pet-auth-7"), (action.Type, action.TargetInstanceId));
     }
 
     [Fact]

@@ -29,6 +29,9 @@ public static class BattleUiActionBuilder
             case "item":
                 action.ItemId = param;
                 break;
+            case "summon":
+                action.TargetInstanceId = param;
+                break;
         }
         return action;
     }

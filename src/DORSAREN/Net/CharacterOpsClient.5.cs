@@ -297,7 +297,7 @@ namespace DORSAREN.Net
         /// Runs one trait operation on an accessory and returns true only when the server reports
         /// success. If the server asks for confirmation and the player agrees, it calls itself once
         /// more with confirmOverwrite set and the identities the server echoed back. A second
-        /// confirmation prompt can come up only if that repeat is answered with NeedsConfirmation
+        /// confirmation prompt can come up only if that repeat is answered with OverwriteRequired
         /// again.
         /// </summary>
         public static async Task<bool> LingShiTraitOp(

@@ -112,7 +112,7 @@ public static partial class CharacterOpsClient
         {
             string partFromBook = "";
             int lvFromBook = 0;
-            // Missing or mistyped fields stay "" and 0. They are passed to ForgeLingShiAsync as
+            // Missing or mistyped fields stay "" and 0. They are passed to ForgeEquip as
             // they are.
             if (bookDto.InstanceData is JsonElement idE && idE.ValueKind == JsonValueKind.Object)
             {
@@ -122,9 +122,9 @@ public static partial class CharacterOpsClient
                     lvFromBook = l.GetInt32();
             }
 
-            await ForgeLingShiAsync(
-                net, bp, bs, ip, isn, partFromBook, lvFromBook, bookUid, bookItemId,
-                ironUid, ironItemId, requestId);
+            await ForgeEquip(
+                partFromBook, lvFromBook, bp, bs, bookUid, bookItemId,
+                ip, isn, ironUid, ironItemId, requestId);
             return;
         }
 
@@ -319,47 +319,5 @@ public static partial class CharacterOpsClient
             Ok("打造成功", $"{type} {level}级{(enhance ? "(强化)" : "")} 入背包", "打造");
         }
         else Err("打造失败", fr2.Reason);
-    }
-
-    /// <summary>
-    /// 灵饰指南书打造：部位与等级由服务端按书内数据决定，模板/子类留 0；超时保留请求号，重试幂等。
-    /// </summary>
-    private static async Task ForgeLingShiAsync(NetworkAutoload net, int bp, int bs, int ip, int isn, string part, int level,
-        long bookUid, int bookItemId, long ironUid, int ironItemId, string requestId)
-    {
-        var (acc, tok) = StateApplier.CaptureCurrentSession();
-        string fingerprint = BuildForgeEquipPendingKey(bp, bs, bookUid, bookItemId, ip, isn, ironUid, ironItemId, false, 0, 0);
-        string reqId = ResolvePendingForgeEquipRequestId(acc, tok, fingerprint, requestId);
-        var fr = await net.SendRequestAsync<ForgeEquipRequestDto, ForgeEquipResponseDto>("forge_equip_request", new ForgeEquipRequestDto
-        {
-            BookPage = bp,
-            BookSlot = bs,
-            IronPage = ip,
-            IronSlot = isn,
-            Enhance = false,
-            TemplateId = 0,
-            SubClass = 0,
-            ExpectedBookUid = bookUid,
-            ExpectedBookItemId = bookItemId,
-            ExpectedIronUid = ironUid,
-            ExpectedIronItemId = ironItemId,
-            RequestId = reqId
-        });
-        if (!StateApplier.IsCurrentSession(acc, tok))
-        {
-            ClearPendingForgeEquipRequestId(acc, tok, fingerprint, reqId);
-            return;
-        }
-        if (fr == null) { Err("打造失败", "网络请求超时，请稍后重试"); return; }
-        ClearPendingForgeEquipRequestId(acc, tok, fingerprint, reqId);
-        if (fr.Success)
-        {
-            if (fr.Inventory != null) StateApplier.ApplyInventory(fr.Inventory, acc, tok);
-            if (fr.Wallet != null) StateApplier.ApplyWallet(fr.Wallet, acc, tok);
-            ApplyForgeLifeForge(fr.LifeForge, fr.Wallet?.SnapshotVersion ?? fr.Inventory?.SnapshotVersion ?? 0, acc, tok);
-            SfxManager.Instance?.Play("鉴定");
-            Ok("打造成功", string.IsNullOrEmpty(part) ? "灵饰 入背包" : $"灵饰 {part} {level}级 入背包", "打造");
-        }
-        else Err("打造失败", fr.Reason);
     }
 }

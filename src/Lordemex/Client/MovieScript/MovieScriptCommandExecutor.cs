@@ -300,6 +300,9 @@ public sealed class MovieScriptCommandExecutor
     {
         int shape = Int(ev, -1, "Shape", "ShapeId");
         string? model = Str(ev, "Model", "ModelKey");
+        // 主角/队员 CHANGE 的 Shape 为 0 且无 Model：换回队长（0 号位）的造型与模型。
+        if (shape == 0 && model == null && playerLike && _options.PartySnapshots?.LastOrDefault(m => m?.SlotIndex == 0) is { } leader)
+            (shape, model) = (leader.ShapeId, leader.ModelKey);
         if (shape > 0 || model != null)
         {
             var keys = MovieActorPool.BuildNpcCandidateKeys(null, model, Math.Max(0, shape), _sceneManagerGetter()?.CurrentSceneId ?? 0);
@@ -410,6 +413,16 @@ public sealed class MovieScriptCommandExecutor
         }
         var color = MovieScriptOverlayLayer.ResolveOfficialWordColor(Str(ev, "Color"), ClassicColorRules.WHITE);
         bool center = !ev.Args.ContainsKey("X") || Int(ev, 0, "Center") != 0;
+        if (Str(ev, "Bck") is { } bck)
+        {
+            _overlay.ShowWordOfficial(new MovieScriptOverlayLayer.OfficialWordSpec
+            {
+                FormattedText = Str(ev, "Text", "1") ?? "", DefaultColor = color, FontSize = Int(ev, 24, "FontSize", "Size"), AutoCenter = center,
+                X = Float(ev, 0f, "X"), Y = Float(ev, 0f, "Y"), PerFrames = 0, HideTimeFrames = 0, FallbackDurationSec = Float(ev, 2f, "Hold", "Sec"),
+                Bck = bck, BckPath = Str(ev, "BckPath") ?? "",
+            });
+            return;
+        }
         _overlay.ShowWord(Str(ev, "Text", "1") ?? "", color, Int(ev, 24, "FontSize", "Size"), center,
             Float(ev, 0f, "X"), Float(ev, 0f, "Y"), Float(ev, 0.5f, "FadeIn"), Float(ev, 2f, "Hold", "Sec"), Float(ev, 0.5f, "FadeOut"));
     }

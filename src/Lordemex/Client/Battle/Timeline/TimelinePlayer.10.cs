@@ -37,9 +37,6 @@ public partial class TimelinePlayer : Node
     private readonly Dictionary<int, Vector2> _pan10LastKnownPositions = new();
     private readonly HashSet<int> _pan10RecentDashUnits = new();
 
-    public bool IsPlaying { get; }
-    public int CurrentTick { get; }
-
     /// <summary>
     /// Records the rage change in the shared feedback state first, so the bar ratio and any cue
     /// come from that state rather than from the raw op values.

@@ -107,6 +107,8 @@ public partial class TimelinePlayer : Node
         _pan05HasPersistent = false;
     }
 
+    public bool IsPlaying => _completion != null;
+    public int CurrentTick => _cursor?.Tick ?? 0;
     public TimelineOp[] CurrentFacingOps =>
         _animations.Values.Select(drawing => drawing.Op).ToArray();
     public double LastPlaybackMs { get; private set; }
