@@ -7,7 +7,7 @@ public static class OfficialMapCoordinates
 
     public static (int X, int Y) ToInternalGrid(int worldHeightPx, int officialX, int officialY)
     {
-        int y = (int)Math.Floor((worldHeightPx - officialY * (double)TilePx) / TilePx);
+        int y = (int)Math.Floor((worldHeightPx - officialY * (double)TilePx) / TilePx) - 1;
         return (officialX, Math.Max(0, y));
     }
 }

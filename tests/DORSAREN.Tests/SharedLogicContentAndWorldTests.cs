@@ -111,7 +111,8 @@ public class SharedLogicContentAndWorldTests
         WorldMotionRules.AdvanceAxis(ref x, ref y, 10, 2, 3);
         Assert.Equal((3d, 2d), (x, y));
         Assert.Equal((1020f, -26f), WorldEnvironmentMath.ComputeSortedSpriteAnchorAndOffsetY(994f, 0f, 26));
-        Assert.Equal((9, 30), OfficialMapCoordinates.ToInternalGrid(800, 9, 10));
+        // Official row 0 is the map's bottom row (800 px high: grid row 39), as the minimap reads it.
+        Assert.Equal(((9, 29), (9, 39)), (OfficialMapCoordinates.ToInternalGrid(800, 9, 10), OfficialMapCoordinates.ToInternalGrid(800, 9, 0)));
     }
 
     [Fact]

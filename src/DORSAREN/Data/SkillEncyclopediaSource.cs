@@ -53,7 +53,7 @@ namespace DORSAREN.Data
                         {
                             var e = new Entry
                             {
-                                Id = Int(s, "id"), Name = Str(s, "name"), Title = Str(s, "title"), Desc = Str(s, "desc"),
+                                Id = Int(s, "skill_id"), Name = Str(s, "name"), Title = Str(s, "title"), Desc = Str(s, "desc"),
                                 TooltipBody = Str(s, "tooltip_body"), CastType = Str(s, "cast_type"),
                                 SourceType = Str(s, "source_type"), DevelopmentStatus = Str(s, "development_status"),
                                 IconKey = Str(s, "icon_key"), Tier = Str(s, "tier"), Family = Str(s, "family"),

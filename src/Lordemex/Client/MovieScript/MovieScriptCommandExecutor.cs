@@ -215,8 +215,11 @@ public sealed class MovieScriptCommandExecutor
             case "CREATE":
                 if (playerLike)
                 {
-                    string key = isChar && Str(ev, "Index") != null ? "player_" + Int(ev, 0, "Index") : actorId;
-                    pool.SpawnHeroClone(key, BuildHeroSpec(ev), ignoreIfExists: Int(ev, 0, "IgnoreIfExists") != 0);
+                    bool partySlot = isChar && Str(ev, "Index") != null;
+                    string key = partySlot ? "player_" + Int(ev, 0, "Index") : actorId;
+                    // 带 Index 的 CHAR 与 QUICK_CREATE 一样取队伍该号位的外观（同预拉取扫描）。
+                    if (partySlot) pool.SpawnQuickCharSlot(Int(ev, 0, "Index"), key, BuildHeroSpec(ev), _options.PartySnapshots, Int(ev, 0, "IgnoreIfExists") != 0);
+                    else pool.SpawnHeroClone(key, BuildHeroSpec(ev), ignoreIfExists: Int(ev, 0, "IgnoreIfExists") != 0);
                     if (isHero || PrimaryHeroActorId == null) PrimaryHeroActorId = key;
                 }
                 else
