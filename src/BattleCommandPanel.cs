@@ -610,7 +610,7 @@ public partial class BattleCommandPanel : BasePanel
                 string taunt = CaptureTaunt.Pick(unit.UnitName);
                 if (!string.IsNullOrEmpty(taunt))
                 {
-                    BubbleManager.Instance?.Show(caster, taunt, -90f);
+                    BubbleManager.Instance?.Show(caster, taunt, -90f, screenSpace: true);
                     GameLog.D($"[捕捉台词] caster=#{caster.UnitNumber}({caster.UnitName}) 对 {unit.UnitName}(称呼={CaptureTaunt.Nickname(unit.UnitName)}) 头顶气泡: {taunt}");
                 }
                 else GameLog.D("[捕捉台词] 服务端台词配置未载(taunts=0)· 跳过气泡 · 对 " + unit.UnitName);
