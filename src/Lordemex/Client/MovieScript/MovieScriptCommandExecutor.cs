@@ -288,7 +288,7 @@ public sealed class MovieScriptCommandExecutor
                 actor.SetAlphaOfficial(Int(ev, 256, "Alpha", "1"), Float(ev, 0f, "Sec"));
                 break;
             case "GREY":
-                actor.SetGreyTo(Int(ev, 0, "Grey", "1") / 255f, Int(ev, 0, "Ms"));
+                actor.SetGreyTo(Grey01(Int(ev, 0, "Grey", "1")), Int(ev, 0, "Ms"));
                 break;
             case "CHANGE":
                 ApplyChange(actor, ev, playerLike, dirVersion);
@@ -395,7 +395,7 @@ public sealed class MovieScriptCommandExecutor
                     pool.EmoteGroupNpc(groupId, emote, Int(ev, 0, "Attr"), ev.Args.ContainsKey("Direction") ? Int(ev, 0, "Direction") : null);
                 break;
             case "ALPHA": pool.SetGroupNpcAlpha(groupId, Int(ev, 256, "Alpha", "1"), Float(ev, 0f, "Sec")); break;
-            case "GREY": pool.SetGroupNpcGreyTo(groupId, Int(ev, 0, "Grey", "1") / 255f, Int(ev, 0, "Ms")); break;
+            case "GREY": pool.SetGroupNpcGreyTo(groupId, Grey01(Int(ev, 0, "Grey", "1")), Int(ev, 0, "Ms")); break;
             case "FLY_ON": pool.SetGroupNpcFlying(groupId, true); break;
             case "FLY_OFF": pool.SetGroupNpcFlying(groupId, false); break;
             case "SAY": pool.SpeakGroupNpcBubble(groupId, Str(ev, "Text", "1") ?? ""); break;
@@ -699,4 +699,7 @@ public sealed class MovieScriptCommandExecutor
 
     private static float Float(MovieScriptEvent? ev, float fallback, params string[] keys)
         => float.TryParse(Str(ev, keys), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) && float.IsFinite(v) ? v : fallback;
+
+    /// <summary>Grey 与创建时同一约定：0..100 视为百分比，更大的值视为 0..255。</summary>
+    private static float Grey01(int raw) => raw <= 100 ? raw / 100f : raw / 255f;
 }
