@@ -83,6 +83,7 @@ public partial class TestEntryPanel
             case "pet": _scrollBox.AddChild(BuildPetMgmtForm()); break;
             default:
                 var entries = _entries.Where(e => e.Tab == _curTab).OrderBy(e => e.Index).ToList();
+                if (_curTab == "role") _scrollBox.AddChild(BuildAcctRow());   // 角色入口按账号ID操作(默认当前账号)
                 if (entries.Count == 0)
                 {
                     MakeStatusLabel(_scrollBox, "EmptyHint").SetContent("本分组暂无入口");

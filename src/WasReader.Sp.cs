@@ -179,10 +179,11 @@ public partial class WasReader
                         _frames[d][f] = new FrameData { X = kx, Y = ky };
                         continue;
                     }
-                    // A frame ends where the nearest later frame starts, or at the end of the data.
+                    // An old SP frame ends where the nearest later frame starts, or at the end of the data;
+                    // a new SP frame ends at the end of the data.
                     int next = end;
                     foreach (uint other in starts)
-                        if (other > rel) next = Math.Min(next, checked(paletteOffset + (int)other));
+                        if (!IsNewSp && other > rel) next = Math.Min(next, checked(paletteOffset + (int)other));
                     DecodeNewSpFrame(data, next, y, palette, kx, ky, w, h, out kx, out ky, out w, out h, out pixels, _preservePremultiplied);
                     if (pairRows && pixels != null) CopyPairedRows(pixels, w, h);
                 }
