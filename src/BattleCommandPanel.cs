@@ -400,6 +400,7 @@ public partial class BattleCommandPanel : BasePanel
         PendingCmd = null;
         PendingParam = null;
         PendingTargetEntity = null;
+        _jinChanSkill = null;
         CloseAllSubPanels();
         BattleCursorManager.Instance?.Reset();
         JiuLiActionCountDisplay.SyncWithCommandPanel();
@@ -533,7 +534,7 @@ public partial class BattleCommandPanel : BasePanel
         if (cmd == "skill" || cmd == "special" || cmd == "fabao" || cmd == "lingbao" || cmd == "item") { OpenSubPanel(cmd); return; }
 
         // 召唤 → 打开召唤宠物面板
-        if (cmd == "summon") { OpenSummonPanel(); return; }
+        if (cmd == "summon") { _jinChanSkill = null; OpenSummonPanel(); return; }
 
         if (cmd == "auto")
         {
