@@ -72,7 +72,7 @@ public partial class BattleEffectPlayer : Node2D
                 effectType: BattleEffectType.Attack);
             // A failed load frees the node through QueueFree. This check turns that into a null
             // return plus a missing-asset report.
-            if (!GodotObject.IsInstanceValid(hitEffect))
+            if (!GodotObject.IsInstanceValid(hitEffect) || hitEffect.IsQueuedForDeletion())
             {
                 ResourceLoadReporter.Missing("被击中", "攻击特效");
                 return null;
@@ -110,7 +110,7 @@ public partial class BattleEffectPlayer : Node2D
         ClientDiag.V($"[BattleEffectPlayer·SpawnAttackEffectAt·吊游偏移放大] parent={((Node)parent).Name}(单位子) name={fxName} " +
             $"asset={assetPath} 局部偏移=(2,-31) 放大={scale} fx_idx={idxAfter} model_idx={modelIdx} parent_child_count={parentChildCount} · 沿吊游 添加攻击特效");
         effect.LoadFromFilePath(assetPath, loop: false, effectType: BattleEffectType.Attack);
-        if (!GodotObject.IsInstanceValid(effect))
+        if (!GodotObject.IsInstanceValid(effect) || effect.IsQueuedForDeletion())
         {
             ResourceLoadReporter.Missing(System.IO.Path.GetFileNameWithoutExtension(assetPath), "攻击特效");
             return null;
@@ -213,7 +213,7 @@ public partial class BattleEffectPlayer : Node2D
             fx.LoadFromFilePath(cfg.AssetPath!, loop: true,
                 effectType: BattleEffectType.Status, dyeBands: dyeBands);
         }
-        if (!GodotObject.IsInstanceValid(fx))
+        if (!GodotObject.IsInstanceValid(fx) || fx.IsQueuedForDeletion())
         {
             ResourceLoadReporter.Missing(effectName, "状态特效");
             return null;
@@ -260,7 +260,7 @@ public partial class BattleEffectPlayer : Node2D
         fx.ZAsRelative = false;
         fx.LoadFromFilePath(assetPath, loop: false, effectType: effectType);
 
-        if (!GodotObject.IsInstanceValid(fx))
+        if (!GodotObject.IsInstanceValid(fx) || fx.IsQueuedForDeletion())
         {
             ResourceLoadReporter.Missing(System.IO.Path.GetFileNameWithoutExtension(assetPath), KindLabel(effectType));
             return null;
@@ -298,7 +298,7 @@ public partial class BattleEffectPlayer : Node2D
             parent.MoveChild(fx, -1);
         }
         fx.LoadFromPackUid(packName, entryUid, nodeName, loop: loop, effectType: effectType, dyeBands: dyeBands);
-        if (!GodotObject.IsInstanceValid(fx))
+        if (!GodotObject.IsInstanceValid(fx) || fx.IsQueuedForDeletion())
         {
             ResourceLoadReporter.Missing(nodeName, KindLabel(effectType));
             return null;
@@ -351,7 +351,7 @@ public partial class BattleEffectPlayer : Node2D
             ClientDiag.V($"[BattleEffectPlayer·SpawnByName·PathDriven] '{effectName}' assetPath='{cfg.AssetPath}' effectType={effectType} finalOffset=({addOffset.X:F0},{addOffset.Y:F0}) · 包→散装");
             fx.LoadFromFilePath(cfg.AssetPath!, loop: false, effectType: effectType);
         }
-        if (!GodotObject.IsInstanceValid(fx))
+        if (!GodotObject.IsInstanceValid(fx) || fx.IsQueuedForDeletion())
         {
             ResourceLoadReporter.Missing(effectName, KindLabel(effectType));
             return null;
@@ -494,7 +494,7 @@ public partial class BattleEffectPlayer : Node2D
         {
             byte[]? bytes = resolveBytes();
             // Failed loads are not cached, so each later spawn calls resolveBytes again. QueueFree
-            // only defers freeing, so callers check IsInstanceValid after loading.
+            // only defers freeing, so callers check IsQueuedForDeletion after loading.
             if (bytes == null)
             {
                 GameLog.E("[BattleEffectPlayer·LoadCore] 资源缺失 · pack=" + packForLog + " key=" + labelForLog);
