@@ -474,7 +474,8 @@ public partial class CharacterEntity : CharacterBody2D
 			var staged = new WasReader.ComponentPlayback(desc, OfficialComponentRuntime.Sources,
 				previous: null,
 				preparedBySha: desc.GetProperty("Sources").EnumerateArray()
-					.Select(s => s.GetProperty("Id").GetString()).Distinct(StringComparer.Ordinal)
+					.Select(s => s.GetProperty("Id").GetString()).Where(sha => !string.IsNullOrEmpty(sha))
+					.Distinct(StringComparer.Ordinal)
 					.ToDictionary(sha => sha, sha => preparedBySha[sha], StringComparer.Ordinal));
 			// Locomotion actions play continuously on the map, so all their frames are prewarmed
 			// off the main thread. Other actions keep only frame 0 and skip empty layers.
