@@ -153,7 +153,15 @@ public static class ClassicAssetLoader
         if (IsPng(data)) return LoadPngAsset(resPath, data);
         // A leading '{' marks a JSON frame-sequence descriptor. It is checked after PNG and before
         // WAS, so any non-PNG buffer starting with that byte is never handed to WasReader.
-        if (data.Length > 0 && data[0] == (byte)'{') return LoadFrameSequence(resPath, data);
+        if (data.Length > 0 && data[0] == (byte)'{')
+        {
+            try { return LoadFrameSequence(resPath, data); }
+            catch (System.Exception ex)
+            {
+                GameLog.E($"[ClassicAssetLoader] 帧序列加载失败: {resPath} ({ex.Message}) · 沿 fallback magenta 16×16");
+                return MakeFallbackAsset(resPath, "sequence fail");
+            }
+        }
 
         // Anything that is neither PNG nor JSON, including an empty buffer, goes to WasReader; a
         // rejected parse ends in the magenta placeholder.
@@ -277,7 +285,7 @@ public static class ClassicAssetLoader
 
     private static WasAsset LoadFrameSequence(string resourcePath, byte[] data)
     {
-        // Unlike the other paths, descriptor problems throw instead of returning the placeholder.
+        // Descriptor problems throw here, and LoadWasUncached turns them into the placeholder.
         // That covers bad JSON, missing properties, an unknown format, an empty frame list or a
         // bad source frame.
         using var document = System.Text.Json.JsonDocument.Parse(data);
@@ -300,6 +308,7 @@ public static class ClassicAssetLoader
         {
             string source = frame.GetProperty("resource").GetString();
             var sourceData = ResourcePackRegistry.Get("经典UI", ResourcePackRegistry.KeyFromAssetPath(source));
+            if (sourceData == null && Godot.FileAccess.FileExists(source)) sourceData = Godot.FileAccess.GetFileAsBytes(source);
             if (sourceData == null || !IsPng(sourceData)) throw new System.InvalidOperationException("Packed source PNG missing: " + source);
             // The SHA-256 hash is compared as lowercase hex, so the descriptor's sha256 values
             // must also be lowercase.
