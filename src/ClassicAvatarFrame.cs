@@ -66,9 +66,9 @@ public partial class ClassicAvatarFrame : Control
     /// 手调同款 · Godot Inspector setter scene-embed instance 不调 · ClassicAvatarFrame 是字段/方法 API 风）</summary>
     private void Refresh()
     {
-        // 框 = native avatar.was 资产 · 经 ClassicPanelTemplate 解析路径
+        // 框 = native avatar.was / pet.was 资产 · 经 ClassicPanelTemplate 解析路径
         ClassicAssetLoader.WasAsset frame = ClassicAssetLoader.LoadWas(
-            ClassicPanelTemplate.NativeClassicPath("avatar"));
+            ClassicPanelTemplate.NativeClassicPath(Type == FrameType.Pet ? "pet" : "avatar"));
         if (frame.Valid)
         {
             _frameBg.Texture = frame.Frames[0, 0];
