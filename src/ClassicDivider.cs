@@ -22,8 +22,8 @@ public partial class ClassicDivider : Control
     private TextureRect _img;
 
     /// <summary>
-    /// _img must exist before Refresh. Calling Bind before _Ready would fail because _img is still
-    /// unset.
+    /// _img must exist before Refresh. Calling Bind before _Ready only records the style, which
+    /// _Ready then applies.
     /// </summary>
     public override void _Ready()
     {
@@ -44,7 +44,8 @@ public partial class ClassicDivider : Control
     public void Bind(DividerStyle style)
     {
         Style = style;
-        Refresh();
+        if (_img != null)
+            Refresh();
     }
 
     private void Refresh()
