@@ -37,6 +37,7 @@ public partial class ClassicItemCell : Control
     private TextureRect _stateLayer = null!;
     private ClassicAssetLoader.WasAsset? _focusAsset;
     private double _focusAnimTime;
+    private bool _pendingDoubleClick;
 
     public override void _Ready()
     {
@@ -188,13 +189,15 @@ public partial class ClassicItemCell : Control
     public override void _GuiInput(InputEvent @event)
     {
         // Clicks fire on release; the press event falls through unaccepted.
+        if (@event is InputEventMouseButton press && press.Pressed && press.ButtonIndex == MouseButton.Left)
+            _pendingDoubleClick = press.DoubleClick;
         if (@event is InputEventMouseButton mb && !mb.Pressed)
         {
             if (mb.ButtonIndex == MouseButton.Left)
             {
                 // A double click reports only OnDoubleClick; the release of its first click
                 // already raised OnLeftClick.
-                if (mb.DoubleClick) OnDoubleClick?.Invoke();
+                if (_pendingDoubleClick) OnDoubleClick?.Invoke();
                 else OnLeftClick?.Invoke();
             }
             else if (mb.ButtonIndex == MouseButton.Right)
