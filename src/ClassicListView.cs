@@ -194,12 +194,11 @@ public partial class ClassicListView : VBoxContainer
         content.OffsetRight = -PAD_L;
         row.OnSelected += () =>
         {
-            // Deselect the previous row only when it is a different one, so clicking the selected
-            // row again leaves it selected. The bounds check covers a stale index after Clear or a
-            // right-click. Rows don't deselect each other, so this handler is what keeps selection
-            // single.
-            if (_selectedIdx >= 0 && _selectedIdx < _rows.Count && _selectedIdx != idx)
-                _rows[_selectedIdx].Selected = false;
+            // Deselect every other row, so clicking the selected row again leaves it selected and
+            // a row still highlighted after a right-click moved SelectedIndex is cleared too. Rows
+            // don't deselect each other, so this handler is what keeps selection single.
+            for (int i = 0; i < _rows.Count; i++)
+                if (i != idx) _rows[i].Selected = false;
             _selectedIdx = idx;
             RowSelected?.Invoke(idx);
             // 键盘导航开启时点行拿焦点，↑/↓ 才能接走当前选中（其它列表语境下点行不抢别处焦点）
@@ -210,9 +209,8 @@ public partial class ClassicListView : VBoxContainer
             // 右键：记下下标并通知调用方（不翻选中态）
             if (ev is InputEventMouseButton mb && mb.Pressed && mb.ButtonIndex == MouseButton.Right)
             {
-                // A right-click moves SelectedIndex without clearing the old row's highlight or
-                // setting this one's. The visible selection and SelectedIndex can then disagree
-                // until the next click or SetSelected.
+                // A right-click moves SelectedIndex but leaves every row's highlight as it is; the
+                // next left-click clears the old highlight wherever it is.
                 _selectedIdx = idx;
                 RowRightClicked?.Invoke(idx);
                 row.AcceptEvent();
