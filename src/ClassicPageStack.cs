@@ -55,6 +55,12 @@ public partial class ClassicPageStack : Container
     public override void _Notification(int what)
     {
         base._Notification(what);
+        if (what == NotificationPredelete)
+        {
+            foreach (var p in _pages)
+                if (GodotObject.IsInstanceValid(p) && p.GetParent() == null) p.Free();
+            return;
+        }
         // Pages not in the tree are never laid out; only the attached page is fitted to the
         // stack's full rectangle.
         if (what == NotificationSortChildren && _current != null)
