@@ -33,7 +33,7 @@ public partial class ClassicSearchBox : Control
         _clearBtn.AddThemeColorOverride("font_color", ClassicColorRules.ACCENT_BD);
         // Setting Text in code does not raise TextChanged, so the empty query is reported directly
         // and at once.
-        _clearBtn.Pressed += () => { _edit.Text = ""; TriggerSearch(""); };
+        _clearBtn.Pressed += () => { _hasPending = false; _edit.Text = ""; TriggerSearch(""); };
         AddChild(_clearBtn);
 
         _edit.TextChanged += OnTextChanged;
