@@ -43,12 +43,12 @@ public partial class ClassicTextBox : MarginContainer
     {
         MouseFilter = Control.MouseFilterEnum.Ignore;
 
-        // Padding insets only the label; the background is anchored full-rect and ignores
-        // container margins.
-        AddThemeConstantOverride("margin_left", PaddingH);
-        AddThemeConstantOverride("margin_right", PaddingH);
-        AddThemeConstantOverride("margin_top", PaddingV);
-        AddThemeConstantOverride("margin_bottom", PaddingV);
+        // Padding insets only the label (via its content margins); container margins are zero so
+        // the background fills the full rect.
+        AddThemeConstantOverride("margin_left", 0);
+        AddThemeConstantOverride("margin_right", 0);
+        AddThemeConstantOverride("margin_top", 0);
+        AddThemeConstantOverride("margin_bottom", 0);
 
         // 背景（九宫格，按 Style 选图）
         _bg = new ClassicNineSlice
@@ -80,6 +80,13 @@ public partial class ClassicTextBox : MarginContainer
             SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         _label.AddThemeColorOverride("font_color", TextColor);
+        _label.AddThemeStyleboxOverride("normal", new StyleBoxEmpty
+        {
+            ContentMarginLeft = PaddingH,
+            ContentMarginRight = PaddingH,
+            ContentMarginTop = PaddingV,
+            ContentMarginBottom = PaddingV,
+        });
         // The font spec supplies its own size; an override is added only when FontSize differs,
         // e.g. spec size 14 with FontSize 14 adds nothing.
         ClassicFontRegistry.ApplyFont(_label, FontSpec);
