@@ -167,7 +167,7 @@ namespace DORSAREN.Autoload
 
             bool closedRollbackConnection = false;
             if (expectedConnGen > 0)
-                CloseSocketOnLoginRollbackInternal(expectedConnGen, expectedSnap, reason, out closedRollbackConnection);
+                closedRollbackConnection = CloseSocketOnLoginRollbackInternal(expectedConnGen, expectedSnap, reason, out _);
 
             // The snapshot is taken again because the rollback above can run callbacks that change
             // the session.
