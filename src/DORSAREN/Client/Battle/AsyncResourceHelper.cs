@@ -111,8 +111,13 @@ public static class AsyncResourceHelper
                     tcs.TrySetResult(null);
                     break;
                 }
-                // There is no timeout: if the status never reaches Loaded or Failed, this loop and
-                // the awaited task never end.
+                if (status == ResourceLoader.ThreadLoadStatus.InvalidResource) {
+                    // Another request already fetched this path; take the cached resource.
+                    tcs.TrySetResult(ResourceLoader.Load(resPath, "", ResourceLoader.CacheMode.Reuse) as T);
+                    break;
+                }
+                // There is no timeout: if the status never reaches Loaded, Failed or InvalidResource,
+                // this loop and the awaited task never end.
                 await Task.Delay(8); // 8ms 轮询，不卡主线程
             }
         });
