@@ -488,6 +488,19 @@ public sealed class RemoteBattleService : IBattleService
         return $"服务端错误({errCode})";
     }
 
+    private void RaiseLocalActionRejected(string reason)
+    {
+        OnActionRejected?.Invoke(new BattleSessionActionResponseDto
+        {
+            Success = false, Reason = reason,
+            Snapshot = _snapshot, NextActorInstanceId = _nextActorInstanceId,
+            NextActorRequiresPlayerInput = !string.IsNullOrEmpty(_pendingPlayerActorInstanceId),
+            NextActorMultiCastCount = _nextMultiCastCount,
+            MoreActionsPending = _moreActionsPending,
+            ActionWindowSeq = _currentActionWindowSeq, NextActorWindowKind = _nextActorWindowKind,
+        });
+    }
+
     private async Task SubmitActionAsync(string actorInstId, BattleAction? battleAction, bool autoResolve = false)
     {
         var net = NetworkAutoload.Instance;
@@ -527,11 +540,13 @@ public sealed class RemoteBattleService : IBattleService
         catch (Exception e)
         {
             GameLog.E($"[RemoteBattleService] SubmitAction RPC 抛 · {e.GetType().Name} · {e.Message}");
+            RaiseLocalActionRejected($"行动 RPC 异常: {e.GetType().Name}");
             return;
         }
         if (resp == null)
         {
             GameLog.E("[RemoteBattleService] SubmitAction resp null · 超时 OR 未连接");
+            RaiseLocalActionRejected("行动响应 null(超时)");
             return;
         }
 
@@ -666,9 +681,9 @@ public sealed class RemoteBattleService : IBattleService
 
         // [Lockstep·Z·2026-06-30 行动节奏]:有 stream 时按 stream 播 · 不另推;无 stream 且无 Timeline 时直接拉下一单位
         if (_moreActionsPending && !submitResp.NextActorRequiresPlayerInput && !submitResp.IsBattleEnded
-            && submitResp.Timeline == null)
+            && (submitResp.PresentationError != null || submitResp.Timeline == null))
         {
-            if (submitResp.EventStreams == null || submitResp.EventStreams.Count == 0)
+            if (submitResp.PresentationError != null || submitResp.EventStreams == null || submitResp.EventStreams.Count == 0)
             {
                 ClientDiag.V($"[Lockstep·A·SubmitAction] 本行动 0 stream · 直接 AdvanceStep 拉下一单位");
                 this.AdvanceStep();
