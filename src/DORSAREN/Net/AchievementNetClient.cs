@@ -18,6 +18,7 @@ public static class AchievementNetClient
     private static AchievementSyncDto _cachedSync;
     private static long? _cachedAccountId;
     private static long _requestGen;
+    private static long _sessionGen;
     private static readonly object DedupLock = new();
     private static readonly Dictionary<(int Seq, string AchievementId), double> RecentNetUnlocks = new();
     private static readonly Dictionary<(int Seq, string AchievementId, string Tier), double> RecentPreviewUnlocks = new();
@@ -50,6 +51,7 @@ public static class AchievementNetClient
         // Bumping the generation makes any list reply already in flight for the old session fail
         // its check and be discarded.
         Interlocked.Increment(ref _requestGen);
+        Interlocked.Increment(ref _sessionGen);
         lock (DedupLock)
         {
             RecentNetUnlocks.Clear();
@@ -82,6 +84,7 @@ public static class AchievementNetClient
         EnsurePushHandlersRegistered();
         // 顺序递增代际：只有非摘要（全量/切片）回包允许覆盖缓存（§4.3.6 竞态修复）
         long myGen = summaryOnly ? Volatile.Read(ref _requestGen) : Interlocked.Increment(ref _requestGen);
+        long mySession = Volatile.Read(ref _sessionGen);
         var net = NetworkAutoload.Instance;
         if (net == null || !net.IsOpen) return CachedSync;
         string cat = string.IsNullOrWhiteSpace(categoryFilter) ? null : categoryFilter.Trim();
@@ -97,7 +100,11 @@ public static class AchievementNetClient
                     SummaryOnly = summaryOnly,
                 });
             if (resp == null) return CachedSync;
-            // Summary replies skip the generation check. ApplyIncomingSync never replaces the
+            // Any reply from an earlier session or account is discarded.
+            EnsureAccountScope();
+            if (mySession != Volatile.Read(ref _sessionGen))
+                return CachedSync;
+            // Summary replies skip the request generation check. ApplyIncomingSync never replaces the
             // items from a summary-only request, so a stale summary cannot clobber newer items.
             if (!summaryOnly && myGen != Volatile.Read(ref _requestGen))
             {
@@ -647,6 +654,7 @@ public static class AchievementNetClient
         {
             _cachedSync = null;
             Interlocked.Increment(ref _requestGen);
+            Interlocked.Increment(ref _sessionGen);
             lock (DedupLock)
             {
                 RecentNetUnlocks.Clear();
