@@ -55,9 +55,9 @@ public static class RuntimeManifestPathMapper
             return true;
         }
 
-        // Reached whenever the case-insensitive lookup did not match; manifest must not be null
-        // here.
-        if (manifest!.ContainsKey(diskRelPath))
+        // Reached whenever the case-insensitive lookup did not match; a null manifest matches
+        // nothing here.
+        if (manifest is not null && manifest.ContainsKey(diskRelPath))
         {
             exactLogicalKey = diskRelPath;
             caseInsensitiveCandidates = null;
