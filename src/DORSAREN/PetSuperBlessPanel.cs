@@ -762,6 +762,11 @@ public partial class PetSuperBlessPanel : DataBoundPanel
             _loadingPets = false;
             if (GodotObject.IsInstanceValid(this))
                 RenderActionButtons();
+            if (needFollowupReload && GodotObject.IsInstanceValid(this))
+            {
+                _needReloadPets = false;
+                _ = LoadInitialAsync();
+            }
         }
 
         // 加载期间又收到重新加载请求时，补发一次
