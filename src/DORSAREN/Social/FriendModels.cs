@@ -286,7 +286,8 @@ public static class FriendSessionStore
 
     public static void MarkRead(long id)
     {
-        var c = GetContact(id);
+        EnsureInitialized();
+        var c = _contacts.FirstOrDefault(x => x.Id == id);
         if (c == null || c.UnreadCount == 0)
             return;
         c.UnreadCount = 0;
@@ -296,7 +297,7 @@ public static class FriendSessionStore
     public static void SendMessageTo(long id, string content)
     {
         EnsureInitialized();
-        var contact = GetContact(id);
+        var contact = _contacts.FirstOrDefault(c => c.Id == id);
         // Blank or whitespace-only text is ignored. Stored text is trimmed.
         if (contact == null || string.IsNullOrWhiteSpace(content))
             return;
