@@ -464,6 +464,7 @@ namespace DORSAREN.UI.Gameplay
             // request is pending.
             _submitting = true;
             RefreshViews();
+            string? resultFeedback = null;
 
             try
             {
@@ -478,7 +479,7 @@ namespace DORSAREN.UI.Gameplay
                     if (_feedbackLabel != null)
                     {
                         int feedbackColor = response.Success ? 0xFFD966 : 0xF81D1D;
-                        _feedbackLabel.SetContent(OfficialSkinPresets.WrapColor(feedbackColor, response.MessageZh, "#D"));
+                        resultFeedback = OfficialSkinPresets.WrapColor(feedbackColor, response.MessageZh, "#D");
                     }
                 }
             }
@@ -488,6 +489,10 @@ namespace DORSAREN.UI.Gameplay
                 // submitting state.
                 _submitting = false;
                 RefreshViews();
+                if (resultFeedback != null && _feedbackLabel != null)
+                {
+                    _feedbackLabel.SetContent(resultFeedback);
+                }
             }
         }
 
