@@ -45,6 +45,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
             if (_stretchFlag == value)
                 return;
             _stretchFlag = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
                 UpdateStateVisual();
         }
@@ -60,6 +61,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
             if (_patchMargins == value)
                 return;
             _patchMargins = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
                 UpdateStateVisual();
         }
@@ -77,6 +79,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
         set
         {
             _iconFramePaths = value ?? Array.Empty<string>();
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
                 RefreshAll();
         }
@@ -129,6 +132,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
             if (_alphaByte == value)
                 return;
             _alphaByte = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
                 RefreshAll();
         }
@@ -327,6 +331,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
         if (CheckMode == 1)
         {
             _isSelected = !_isSelected;
+            ApplyToggleTargets();
             EmitSignal(SignalName.ToggledState, _isSelected);
         }
         else if (CheckMode == 2 && !_isSelected)
@@ -662,7 +667,7 @@ public partial class OfficialButton : Control, IOfficialInteractiveControl
     {
         // A hidden button skips loading in setters, so the first time it becomes visible it loads
         // its frames once.
-        if (what == NotificationVisibilityChanged && Visible && !_visualLoaded && _ninePatch is not null)
+        if (what == NotificationVisibilityChanged && Visible && !_visualLoaded && IsNodeReady())
             RefreshAll();
         else if (what == NotificationResized)
         {
