@@ -259,6 +259,7 @@ public partial class OfficialInput : Control, IOfficialInteractiveControl
 			// single-line editor.
 			_multiEdit.TextChanged += () => EmitSignal(SignalName.ValueChanged, _multiEdit.Text);
 		}
+		SetValue(InitialText);
 		RefreshVisual();
 	}
 
@@ -335,6 +336,8 @@ public partial class OfficialInput : Control, IOfficialInteractiveControl
 			int edge = Math.Max(0, EdgeLen);
 			Vector2 off = TextOffset;
 			Vector2 inner = OfficialSkinPresets.Vec(Math.Max(4f, Size.X - TextOffset.X), Math.Max(4f, Size.Y - TextOffset.Y));
+			string text = _singleEdit != null && _singleEdit.Visible ? _singleEdit.Text
+				: _multiEdit != null && _multiEdit.Visible ? _multiEdit.Text : InitialText;
 
 			if (_singleEdit != null)
 			{
@@ -345,10 +348,9 @@ public partial class OfficialInput : Control, IOfficialInteractiveControl
 				{
 					_singleEdit.Position = off;
 					_singleEdit.Size = inner;
-					// Each refresh writes InitialText back into the visible editor, so any style
-					// change such as FontSize discards what the user typed unless SetValue was
-					// called first.
-					_singleEdit.Text = InitialText;
+					// Each refresh writes the text of the previously visible editor into the visible
+					// editor, so a style change such as FontSize keeps what the user typed.
+					_singleEdit.Text = text;
 					_singleEdit.PlaceholderText = PlaceholderText;
 					// A negative MaxLength is treated as 0, which LineEdit takes to mean no limit.
 					// The multi-line editor has no length limit applied.
@@ -379,7 +381,7 @@ public partial class OfficialInput : Control, IOfficialInteractiveControl
 				{
 					_multiEdit.Position = off;
 					_multiEdit.Size = inner;
-					_multiEdit.Text = InitialText;
+					_multiEdit.Text = text;
 					_multiEdit.PlaceholderText = PlaceholderText;
 					_multiEdit.Editable = !IsReadOnly;
 					if (font != null)
