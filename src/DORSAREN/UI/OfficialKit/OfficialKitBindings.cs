@@ -139,7 +139,8 @@ namespace DORSAREN.UI.OfficialKit
                                 mouse.ButtonIndex == MouseButton.Left &&
                                 (action.Enabled?.Invoke() ?? true))
                             {
-                                action.Run?.Invoke();
+                                if (action.Run != null) action.Run();
+                                else if (action.RunAsync != null) GuardButton(null, action.RunAsync, actionName);
                                 // The click is consumed only when the action ran, so a disabled
                                 // area lets the event propagate.
                                 target.AcceptEvent();
@@ -499,7 +500,6 @@ namespace DORSAREN.UI.OfficialKit
                 }
 
                 running = true;
-                ReevaluateState(); // ② 禁用按钮, 期间不可再点
                 // The completion callback clears the running flag and re-evaluates state one frame
                 // later, so any later Enabled or Visible result replaces the plain re-enable that
                 // GuardButton does in its finally block.
@@ -513,6 +513,7 @@ namespace DORSAREN.UI.OfficialKit
                             ReevaluateState();
                     }).CallDeferred();
                 });
+                ReevaluateState(); // ② 禁用按钮, 期间不可再点
             }
 
             ob.Activated += OnActivated;
