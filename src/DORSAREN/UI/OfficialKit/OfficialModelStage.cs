@@ -119,11 +119,18 @@ public partial class OfficialModelStage : Control, IOfficialInteractiveControl
     private readonly List<Sprite2D> _layeredSprites = new();
     private int _currentActionIndex;
     private Control? _mountedPreview;
+    private string[]? _actorFrameSpec;
 
     public override void _Ready()
     {
         MouseFilter = _clickToCycleAction ? MouseFilterEnum.Pass : MouseFilterEnum.Ignore;
         EnsureChildren(); _readyDone = true;
+        if (_actorFrameSpec is not null)
+        {
+            _actorSprite!.StretchFlag = _isPortraitFit ? 3 : 0;
+            if (_isPortraitFit) _actorSprite.PatchMargins = Vector4I.Zero;
+            _actorSprite.SetFrames(_actorFrameSpec);
+        }
         RefreshStageLayout(); SetProcess(_loadedFrames.Length > 1 && Playing);
     }
 
@@ -286,6 +293,7 @@ public partial class OfficialModelStage : Control, IOfficialInteractiveControl
         _isPortraitFit = false;
         _frameAccum = 0; _animFrame = 0;
         var spec = OfficialSkinPresets.Frames(wasSpec);
+        _actorFrameSpec = spec;
         _loadedFrames = OfficialKitAssets.GetFrames(spec);
         // Before WAS metadata is read, all loaded frames count as one direction. The metadata
         // below replaces this only when it is valid and non-fallback with positive counts.
@@ -324,6 +332,7 @@ public partial class OfficialModelStage : Control, IOfficialInteractiveControl
         _frameAccum = 0; _animFrame = 0;
         _wasCanvasW = 0; _wasCanvasH = 0; _wasBaseX = 0; _wasBaseY = 0;
         var spec = frameSpecs ?? Array.Empty<string>();
+        _actorFrameSpec = spec;
         _loadedFrames = OfficialKitAssets.GetFrames(spec);
         _directionCount = Math.Max(1, directionCount);
         // Integer division drops trailing frames that don't fill a whole direction. Ten frames
@@ -347,6 +356,7 @@ public partial class OfficialModelStage : Control, IOfficialInteractiveControl
         _frameAccum = 0; _animFrame = 0; _directionCount = 1; _framesPerDir = 1; _currentDir = 0;
         _wasCanvasW = 0; _wasCanvasH = 0; _wasBaseX = 0; _wasBaseY = 0;
         var spec = OfficialSkinPresets.Frames(portraitSpec);
+        _actorFrameSpec = spec;
         _loadedFrames = OfficialKitAssets.GetFrames(spec);
         // Stretch flag 3 with zero patch margins scales the whole portrait into its box. Portraits
         // are single static frames, so processing is switched off.
