@@ -39,6 +39,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _stretchFlag = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -58,6 +59,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _patchMargins = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -77,6 +79,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _tileCenter = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -96,6 +99,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _sourceOffset = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -115,6 +119,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _mirrorH = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -134,6 +139,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _tintRgb = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -153,6 +159,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _alphaByte = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
@@ -172,6 +179,7 @@ public partial class OfficialNineSlice : Control, IOfficialInteractiveControl
             }
 
             _additiveBlend = value;
+            _visualLoaded = false;
             if (IsNodeReady() && !_inRefresh && Visible)
             {
                 RefreshVisual();
