@@ -45,6 +45,7 @@ public sealed class OfficialPanelShell : IDisposable
     private readonly List<Action> _disconnect = new();
     private readonly Vector2 _baseSize;
     private Vector2 _growthDelta = Vector2.Zero;
+    private readonly Dictionary<Control, Vector2> _containerGrowth = new();
     private Vector2 _extensionSize = Vector2.Zero;
     private bool _disposed;
 
@@ -78,11 +79,11 @@ public sealed class OfficialPanelShell : IDisposable
 
         owner.AddChild(_canvas);
 
-        if (!string.IsNullOrEmpty(titleOverride))
-            SetTitle(titleOverride);
-
         MountPagesAndIndex();
         BindGrowContainers(_canvas);
+
+        if (!string.IsNullOrEmpty(titleOverride))
+            SetTitle(titleOverride);
 
         owner.SyncBackgroundNow();
 
@@ -470,7 +471,11 @@ public sealed class OfficialPanelShell : IDisposable
                     // panel below _baseSize; an axis that does not hug never grows.
                     var deltaX = hugW ? System.Math.Max(0f, min.X - baseLayoutSize.X) : 0f;
                     var deltaY = hugH ? System.Math.Max(0f, min.Y - baseLayoutSize.Y) : 0f;
-                    var nextGrowthDelta = OfficialSkinPresets.Vec(deltaX, deltaY);
+                    _containerGrowth[ctrl] = OfficialSkinPresets.Vec(deltaX, deltaY);
+                    var nextGrowthDelta = Vector2.Zero;
+                    foreach (var growth in _containerGrowth.Values)
+                        nextGrowthDelta = OfficialSkinPresets.Vec(
+                            Math.Max(nextGrowthDelta.X, growth.X), Math.Max(nextGrowthDelta.Y, growth.Y));
                     // Skipping equal deltas stops a resize loop, since ApplyTotalSize changes
                     // sizes that may emit MinimumSizeChanged again.
                     if (nextGrowthDelta == _growthDelta) return;
