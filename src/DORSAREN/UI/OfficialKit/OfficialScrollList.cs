@@ -197,6 +197,8 @@ public partial class OfficialScrollList : Control
     private readonly List<Control> _pool = new();
     private readonly List<int> _poolBoundIndex = new();
     private readonly Dictionary<Control, bool> _staticBaseVisible = new();
+    /// <summary>上一轮裁剪因超出视口而隐藏的静态子节点（基础可见性仍为 true）。</summary>
+    private readonly HashSet<Control> _culledHidden = new();
     private bool _syncingBar;
     private bool _inRefresh;
     private bool _hasFilteredSourceMap;
@@ -520,7 +522,8 @@ public partial class OfficialScrollList : Control
                 continue;
             }
 
-            _staticBaseVisible[c] = c.Visible;
+            // A child hidden only by the last culling pass stays base-visible.
+            _staticBaseVisible[c] = c.Visible || _culledHidden.Contains(c);
         }
     }
 
@@ -965,6 +968,7 @@ public partial class OfficialScrollList : Control
         // always stay hidden, whatever their position.
         var top = _scrollOffset - 4f;
         var bottom = _scrollOffset + Size.Y + 4f;
+        _culledHidden.Clear();
         foreach (var kv in _staticBaseVisible)
         {
             if (!GodotObject.IsInstanceValid(kv.Key)) continue;
@@ -972,6 +976,7 @@ public partial class OfficialScrollList : Control
             var y = kv.Key.Position.Y;
             var h = Math.Max(1f, kv.Key.Size.Y);
             kv.Key.Visible = (y + h) >= top && y <= bottom;
+            if (!kv.Key.Visible) _culledHidden.Add(kv.Key);
         }
     }
 
