@@ -123,6 +123,8 @@ public partial class OfficialSectionHeader : Control
     private OfficialNineSlice? _dividerLine;
 
     private bool _inRefresh = false;
+    private float _appliedWidth = 0f;
+    private float _givenWidth = 0f;
 
     public override void _Ready()
     {
@@ -161,7 +163,8 @@ public partial class OfficialSectionHeader : Control
             // Once the node is wider than 80, the header grows to fill it but never shrinks below
             // HeaderWidth. Example: Size.X 500 with HeaderWidth 320 lays out at 500. At 80 or less
             // the size is treated as unset, and HeaderWidth floored at 120 is used.
-            float w = Size.X > 80f ? System.Math.Max(_headerSpan, Size.X) : System.Math.Max(120f, _headerSpan);
+            if (!Mathf.IsEqualApprox(Size.X, _appliedWidth)) _givenWidth = Size.X;
+            float w = _givenWidth > 80f ? System.Math.Max(_headerSpan, _givenWidth) : System.Math.Max(120f, _headerSpan);
             float h = System.Math.Max(22f, _headerVertical);
             var box = OfficialSkinPresets.Vec(w, h);
 
@@ -170,6 +173,7 @@ public partial class OfficialSectionHeader : Control
             // below HeaderWidth by HeaderHeight.
             CustomMinimumSize = box;
             Size = box;
+            _appliedWidth = w;
 
             // 背景 banner
             OfficialSkinPresets.ApplyBox(_bannerBg!, 0f, 0f, w, h - 2f);
