@@ -88,13 +88,13 @@ public partial class OfficialSlider : Control, IOfficialInteractiveControl
     [Export] public float RangeLow
     {
         get => _rangeLow;
-        set => SetRangeValues(value, _rangeHigh, emitSignal: false);
+        set => SetRangeValues(value, Math.Max(value, _rangeHigh), emitSignal: false);
     }
 
     [Export] public float RangeHigh
     {
         get => _rangeHigh;
-        set => SetRangeValues(_rangeLow, value, emitSignal: false);
+        set => SetRangeValues(Math.Min(_rangeLow, value), value, emitSignal: false);
     }
 
     [Export] public float SliderWidth
@@ -397,7 +397,8 @@ public partial class OfficialSlider : Control, IOfficialInteractiveControl
                     var distLow = Math.Abs(valueAtPos - _rangeLow);
                     var distHigh = Math.Abs(valueAtPos - _rangeHigh);
                     // In range mode the handle nearer to the click is grabbed. A tie goes to the
-                    // low handle, so clicking on two handles that overlap moves the low one first.
+                    // low handle; for two handles that overlap, ApplyDragValue then takes the one
+                    // on the side of the click.
                     _activeDragThumb = distLow <= distHigh ? 0 : 1;
                     ApplyDragValue(valueAtPos);
                 }
@@ -435,10 +436,13 @@ public partial class OfficialSlider : Control, IOfficialInteractiveControl
 
     /// <summary>
     /// The dragged handle can't cross the other one. It stops at the other's value instead of
-    /// swapping, so the active thumb index stays valid for the rest of the drag.
+    /// swapping. While both handles sit on one value, the one on the side the pointer moves to is
+    /// taken, so overlapping handles can always be pulled apart.
     /// </summary>
     private void ApplyDragValue(float candidate)
     {
+        if (Mathf.IsEqualApprox(_rangeLow, _rangeHigh) && !Mathf.IsEqualApprox(candidate, _rangeLow))
+            _activeDragThumb = candidate > _rangeHigh ? 1 : 0;
         if (_activeDragThumb == 0)
         {
             var clampedLow = Math.Min(candidate, _rangeHigh);
