@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using System.Globalization;
 
 namespace DORSAREN.UI.OfficialKit
 {
@@ -146,10 +147,10 @@ namespace DORSAREN.UI.OfficialKit
             var sep = raw.IndexOf(',');
             // A missing comma or an empty x part is rejected. "10,20" gives 10 and 20.
             if (sep <= 0) return false;
-            // float.TryParse follows the current culture, so the decimal separator depends on the
-            // locale.
-            return float.TryParse(raw.Substring(0, sep), out a)
-                && float.TryParse(raw.Substring(sep + 1), out b);
+            // Parsing uses the invariant culture, so the decimal separator is always a dot
+            // whatever the locale.
+            return float.TryParse(raw.Substring(0, sep), NumberStyles.Float, CultureInfo.InvariantCulture, out a)
+                && float.TryParse(raw.Substring(sep + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out b);
         }
     }
 }
