@@ -48,11 +48,17 @@ public partial class OfficialTutorialGuideOverlay : Control
         // through to the game. Only the skip button stops input.
         MouseFilter = MouseFilterEnum.Ignore;
         AnchorsPreset = (int)LayoutPreset.FullRect;
+        // Children already built here means ShowGuide ran before _Ready, so the state it (or a
+        // later HideGuide) left is kept.
+        bool builtEarly = _built;
         EnsureChildren();
-        Visible = false;
-        // Processing runs only while a guide is shown, which keeps the bob animation idle when the
-        // overlay is hidden.
-        SetProcess(false);
+        if (!builtEarly)
+        {
+            Visible = false;
+            // Processing runs only while a guide is shown, which keeps the bob animation idle when the
+            // overlay is hidden.
+            SetProcess(false);
+        }
     }
 
     public override void _Process(double delta)
