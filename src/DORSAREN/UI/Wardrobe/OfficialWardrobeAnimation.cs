@@ -281,7 +281,8 @@ public sealed class OfficialWardrobeAnimation : IDisposable
         var normalized = library.DefaultSelection();
         // skill_skins select per-skill cast clips rather than clothing, and chat_bubble is
         // likewise not clothing; neither is part of the assembly selection.
-        foreach (var pair in JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? [])
+        foreach (var pair in JsonSerializer.Deserialize<Dictionary<string, string>>(
+            string.IsNullOrEmpty(json) ? "{}" : json) ?? [])
         {
             if (pair.Key is "skill_skins" or "chat_bubble")
                 continue;
