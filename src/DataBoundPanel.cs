@@ -97,6 +97,14 @@ public abstract partial class DataBoundPanel : BasePanel
         Refresh();
     }
 
+    /// <summary>重新入树(已 Ready 过)时按 DependsOn 重新订阅。</summary>
+    public override void _EnterTree()
+    {
+        base._EnterTree();
+        if (IsNodeReady() && _binds.Count == 0)
+            AutoBindDependencies();
+    }
+
     /// <summary>退出树时解订全部已绑定的 Store 信号。</summary>
     public override void _ExitTree()
     {
