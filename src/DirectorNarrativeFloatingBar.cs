@@ -65,8 +65,18 @@ public partial class DirectorNarrativeFloatingBar : Control
         }
         else if (_floatingLayer.GetParent() != host)
         {
-            _floatingLayer.GetParent()?.RemoveChild(_floatingLayer);
-            host.AddChild(_floatingLayer);
+            // Detaching the layer runs the bar's exit handler, which resets the static state; keep
+            // it and put it back once the layer is under the new host.
+            var layer = _floatingLayer;
+            var bar = Current;
+            var suppressed = _suppressedByTheater;
+            var wasVisible = _wasVisibleBeforeTheater;
+            layer.GetParent()?.RemoveChild(layer);
+            host.AddChild(layer);
+            _floatingLayer = layer;
+            Current = bar;
+            _suppressedByTheater = suppressed;
+            _wasVisibleBeforeTheater = wasVisible;
         }
 
         // Order is reapplied each time, even on a reused layer, so it always sits at 98, above the
