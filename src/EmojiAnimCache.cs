@@ -100,13 +100,16 @@ public static class EmojiAnimCache
     /// <summary>取 wdf reader · 按路径缓存 · 同 wdf 跨 id 复用</summary>
     private static WdfReader GetWdf(string path)
     {
-        if (_wdf.TryGetValue(path, out var cached)) return cached;
-        if (!System.IO.File.Exists(path)) { GameLog.D($"[EmojiAnimCache] wdf 不存在: {path}"); _wdf[path] = null; return null; }
-        var r = new WdfReader(path);
-        // Missing or broken archives are cached as null, so they are not opened again.
-        _wdf[path] = r.IsValid ? r : null;  // 失败也记住 · 避免每次重 IO
-        if (!r.IsValid) GameLog.D($"[EmojiAnimCache] WdfReader 无效: {path}");
-        return _wdf[path];
+        lock (_lock)
+        {
+            if (_wdf.TryGetValue(path, out var cached)) return cached;
+            if (!System.IO.File.Exists(path)) { GameLog.D($"[EmojiAnimCache] wdf 不存在: {path}"); _wdf[path] = null; return null; }
+            var r = new WdfReader(path);
+            // Missing or broken archives are cached as null, so they are not opened again.
+            _wdf[path] = r.IsValid ? r : null;  // 失败也记住 · 避免每次重 IO
+            if (!r.IsValid) GameLog.D($"[EmojiAnimCache] WdfReader 无效: {path}");
+            return _wdf[path];
+        }
     }
 
     private static Entry Decode(int id)
