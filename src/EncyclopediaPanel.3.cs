@@ -342,7 +342,7 @@ public partial class EncyclopediaPanel : BasePanel
 		// group.
 		foreach (var it in items.OrderBy(i => i.SubGroup).ThenBy(i => i.SourceName))
 		{
-			if (it.SubGroup != cur)
+			if (grid == null || it.SubGroup != cur)
 			{
 				cur = it.SubGroup;
 				col.AddChild(MakeRichGridCell(cur + "套", 592, false, 16, 0xFFD966));
