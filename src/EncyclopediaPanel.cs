@@ -815,6 +815,11 @@ public partial class EncyclopediaPanel : BasePanel
         _petFilter = "全部";
         // 临时兽决图鉴化（看得到但不能用）：改回文件页签
         int petTab = EncyclopediaData.Tabs.FindIndex(t => t.SourceType == (carriers ? "pet" : "skill"));
+        if (petTab < 0)
+        {
+            GameLog.W("[百科双向查询] 未找到对应页签 方向=" + (carriers ? "pet" : "skill"));
+            return;
+        }
         SelectTab(petTab);
         // 跳到对应查询右侧对应分类（跨 pet 技能 / skill skill 分类）并刷新高亮
         if (!carriers)
