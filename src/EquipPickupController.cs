@@ -923,6 +923,12 @@ public partial class EquipPickupController : CanvasLayer
             Cancel();
             return;
         }
+        if (_kind != Kind.Bag && _kind != Kind.Worn)
+        {
+            Feedback.Emit(FeedbackEvent.Warning, "出售", "只能出售背包或穿戴中的物品");
+            Cancel();
+            return;
+        }
         ShowDiscardPopup();
     }
 
@@ -932,6 +938,12 @@ public partial class EquipPickupController : CanvasLayer
         if (_isQuestItem)
         {
             Feedback.Emit(FeedbackEvent.Warning, "丢弃", "任务关键信物，不可丢弃");
+            Cancel();
+            return;
+        }
+        if (_kind != Kind.Bag && _kind != Kind.Worn)
+        {
+            Feedback.Emit(FeedbackEvent.Warning, "出售", "只能出售背包或穿戴中的物品");
             Cancel();
             return;
         }
