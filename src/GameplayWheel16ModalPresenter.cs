@@ -787,17 +787,20 @@ public sealed class GameplayWheel16ModalPresenter
 
     private static (ItemCellInfo, string) BuildPrizeCellInfo(int slotIndex, GameplayWheel16SlotViewData slot, string fallbackLabel, bool forceRare, bool isMysteryReveal)
     {
-        // During a reveal a mystery-style slot label is skipped in favour of the fallback name.
+        // During a reveal a non-blank fallback name wins, and a mystery-style slot label is never used.
         // Outside a reveal the slot label wins whenever it is non-blank.
-        string finalName = (slot != null && !string.IsNullOrWhiteSpace(slot.Label) && (!isMysteryReveal || !IsMysteryLabel(slot.Label)))
+        string finalName = isMysteryReveal && !string.IsNullOrWhiteSpace(fallbackLabel)
+            ? fallbackLabel
+            : (slot != null && !string.IsNullOrWhiteSpace(slot.Label) && (!isMysteryReveal || !IsMysteryLabel(slot.Label)))
             ? slot.Label
             : (!string.IsNullOrWhiteSpace(fallbackLabel) ? fallbackLabel : $"天命格 #{slotIndex + 1}");
+        bool fromSlot = !isMysteryReveal || (slot != null && string.Equals(finalName, slot.Label, StringComparison.Ordinal));
 
         bool isRare = forceRare || (slot?.IsRareBroadcast ?? false);
         // A null slot or a null Amount counts as 1, so no ×N suffix or corner number appears.
-        long? amount = slot?.Amount ?? 1;
+        long? amount = fromSlot ? (slot?.Amount ?? 1) : 1;
 
-        var (itemName, iconTexture) = ResolveItemIcon(slot?.ItemTemplateId, finalName);
+        var (itemName, iconTexture) = ResolveItemIcon(fromSlot ? slot?.ItemTemplateId : null, finalName);
 
         string displayNameWithTimes = finalName;
         // The ×N suffix is skipped if the name already has a multiplier sign ('×' or 'x') or is a
