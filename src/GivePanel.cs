@@ -619,11 +619,21 @@ public partial class GivePanel : DataBoundPanel
 
         List<GiveItemSlotSelectionDto> selectedItems = new();
         // A non-empty queue takes priority, and the current unqueued selection is ignored. Queued
-        // items are not re-checked against a target that may have changed since they were queued.
+        // items are checked again against the current target, which may have changed since they were queued.
         if (_queuedItems.Count > 0)
         {
+            var invSlots = ClientStore.Instance?.Inventory;
             foreach (var q in _queuedItems)
             {
+                var qSlot = invSlots?.FirstOrDefault(s =>
+                    s.PageIndex == q.PageIndex && s.SlotIndex == q.SlotIndex && s.ItemId > 0 && s.ItemCount > 0);
+                if (qSlot != null && TryGetSlotGiveBlockReason(qSlot, target, out _, out var qReason))
+                {
+                    ToastManager.Instance?.ShowToast("给予提示", qReason,
+                        duration: 2.0f, fadeSeconds: 0.4f, playSfx: true);
+                    return;
+                }
+
                 selectedItems.Add(new GiveItemSlotSelectionDto
                 {
                     PageIndex = q.PageIndex,
