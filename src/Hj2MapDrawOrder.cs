@@ -149,6 +149,19 @@ public partial class Hj2MapDrawOrder : Node
             if (_removed.Count > 0) topologyChanged = true;
         }
 
+        if (_group != null && (!GodotObject.IsInstanceValid(_group) || _group.IsQueuedForDeletion()))
+        {
+            // The group went away with its parent or on leaving the tree, taking every copy with
+            // it, so all copies are rebuilt under a new group.
+            _group = null;
+            foreach (SpriteProxy stale in _copies.Values)
+            {
+                stale.Copy = null;
+                stale.Synced = false;
+            }
+            _ordered.Clear();
+        }
+
         if (_active.Count == 0)
         {
             // When the party has no visible parts, the group is hidden but kept, so it can be
