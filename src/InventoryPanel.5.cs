@@ -115,6 +115,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
 
     private async Task FetchMountListForSubpageAsync(long charId, bool forceFetch)
     {
+        bool refetchForCurrent = false;
         _mountFetchInFlight = true;
         try
         {
@@ -122,7 +123,8 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             // The await can finish after the panel has left the tree or after the user switched
             // character. Rendering then would write another character's mounts into this page, so
             // the result is thrown away.
-            if (!IsInsideTree() || charId != CurCharId()) return;
+            if (!IsInsideTree()) return;
+            if (charId != CurCharId()) { refetchForCurrent = true; return; }
             if (r.Success)
             {
                 // The list is cut to BAG_COUNT entries, matching the cache path, so the row count
@@ -135,7 +137,11 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
             // stays consistent with the controls.
             RenderMountSubpage();
         }
-        finally { _mountFetchInFlight = false; }
+        finally
+        {
+            _mountFetchInFlight = false;
+            if (refetchForCurrent) RefreshOfficialMountSubpage();
+        }
     }
 
     private void ApplyMountCacheFor(long charId)
