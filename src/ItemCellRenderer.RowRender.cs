@@ -49,6 +49,21 @@ public static class ItemCellRenderer
     private const string META_SCORE_GEN = "_equip_score_gen";
     private const string META_SCORE_UID = "_equip_score_uid";
     private const string META_SLOT_CONFIGURED = "_ic_slot_configured";
+    private const string META_GUI_INPUT = "_ic_gui_input", META_CLICK_INPUT = "_ic_click_input";
+
+    private static void ReplaceGuiInput(Control slot, string key, Callable? cb)
+    {
+        if (slot.HasMeta(key))
+        {
+            var old = slot.GetMeta(key).As<Callable>();
+            if (slot.IsConnected(Control.SignalName.GuiInput, old))
+                slot.Disconnect(Control.SignalName.GuiInput, old);
+            slot.RemoveMeta(key);
+        }
+        if (cb is null) return;
+        slot.Connect(Control.SignalName.GuiInput, cb.Value);
+        slot.SetMeta(key, cb.Value);
+    }
 
     private static readonly Color C_SEL2 = ClassicColorRules.QUAL_RARE;
 
@@ -253,14 +268,15 @@ public static class ItemCellRenderer
         if (richLabel is not null)
             richLabel.SetContent(string.Empty);
 
-        // These handlers are added on every call and never removed. Calling this again on an
-        // existing slot stacks duplicate input handlers.
-        if (config.OnGuiInput != null)
-            slot.GuiInput += ev => config.OnGuiInput(ev);
+        // Each call replaces the input handlers connected by the previous call on this slot.
+        ReplaceGuiInput(slot, META_GUI_INPUT, config.OnGuiInput != null
+            ? Callable.From<InputEvent>(ev => config.OnGuiInput(ev))
+            : (Callable?)null);
 
+        ReplaceGuiInput(slot, META_CLICK_INPUT, null);
         if (config.OnLeftClick != null || config.OnRightClick != null)
         {
-            slot.GuiInput += ev =>
+            ReplaceGuiInput(slot, META_CLICK_INPUT, Callable.From<InputEvent>(ev =>
             {
                 if (ev is not InputEventMouseButton mb || !mb.Pressed) return;
                 // Left click is handled first and returns, so one press never fires both
@@ -276,7 +292,7 @@ public static class ItemCellRenderer
                     slot.AcceptEvent();
                     config.OnRightClick();
                 }
-            };
+            }));
         }
 
         if (!slot.HasMeta(META_SLOT_CONFIGURED))
