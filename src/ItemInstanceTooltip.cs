@@ -386,7 +386,7 @@ public static class ItemInstanceTooltip
             return sb.ToString().TrimEnd('\n');
         }
         // HpMax/MpMax 与 Hp/Mp 兼容
-        if (HasAny(inst, "Hit","HitRate","Damage","Defense","Mp","MpMax","LingPower","Hp","HpMax","Speed","Durability","DurabilityMax","Effects","SpecialSkills","HuanHuaAttribute") || !string.IsNullOrEmpty(JStr(inst, "部位")))
+        if (!HasAny(inst, "Hit","HitRate","Damage","Defense","Mp","MpMax","LingPower","Hp","HpMax","Speed","Durability","DurabilityMax","Effects","SpecialSkills","HuanHuaAttribute") && string.IsNullOrEmpty(JStr(inst, "部位")))
         {
             // 有 healDesc 则先追加效果段，随后逐字段输出
             sb.Append(healSection);

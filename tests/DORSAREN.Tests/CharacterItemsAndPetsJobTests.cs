@@ -54,6 +54,15 @@ public class CharacterItemsAndPetsJobTests
     }
 
     [Fact]
+    public void Inventory_EquipmentTooltipFormatsStatsAndEffects()
+    {
+        string text = ItemInstanceTooltip.Build(Json("{\"Damage\":120,\"Effects\":[\"必中\"]}"), "青铜短剑");
+        Assert.Contains("#Y伤害 +120", text);
+        Assert.Contains("#S特效 必中", text);
+        Assert.DoesNotContain("Damage", text);
+    }
+
+    [Fact]
     public void Inventory_SellBagRequestIdFollowsTheSellableManifest()
     {
         static SellBagExpectedSlotDto S(int slot, int count, int item = 1001) => new() { SlotIndex = slot, Uid = 70 + slot, ItemId = item, ItemCount = count };
