@@ -582,7 +582,7 @@ public partial class LoginAnnouncementPanel : BasePanel
         }
 
         // Body takes precedence over Summary; Summary is used only when Body is blank.
-        string contentStr = !string.IsNullOrWhiteSpace(item.Body) ? item.Body.Trim() : item.Summary.Trim();
+        string contentStr = !string.IsNullOrWhiteSpace(item.Body) ? item.Body.Trim() : (item.Summary?.Trim() ?? string.Empty);
         if (!string.IsNullOrEmpty(contentStr))
         {
             var contentRich = OfficialSkinPresets.InstantiateKit<OfficialRichText>(
