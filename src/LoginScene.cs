@@ -132,6 +132,8 @@ public partial class LoginScene : Control
     private bool _hasLayout;
     private bool _registerModeActive;
     private bool _viewportSignalsBound;
+    private Tween _cardHideTween;
+    private Tween _cardShowTween;
 
     // 网络 busy 标志
     private bool _networkBusy = false;
@@ -875,7 +877,10 @@ public partial class LoginScene : Control
         fromCard.PivotOffset = fromCard.Size / 2f;
         toCard.PivotOffset   = toCard.Size / 2f;
 
+        _cardHideTween?.Kill();
+        _cardShowTween?.Kill();
         var toHide = CreateTween();
+        _cardHideTween = toHide;
         toHide.TweenProperty(fromCard, "modulate:a", 0.0f, 0.3);
         toHide.Parallel().TweenProperty(fromCard, "scale", new Vector2(0.95f, 0.95f), 0.3);
         // The outgoing card is hidden and its scale reset only when the tween ends, so it is full
@@ -893,6 +898,7 @@ public partial class LoginScene : Control
         toCard.Modulate = ClassicColorRules.With(ClassicColorRules.WHITE, 0f);
         toCard.Scale = new Vector2(0.95f, 0.95f);
         var toShow = CreateTween();
+        _cardShowTween = toShow;
         toShow.TweenProperty(toCard, "modulate:a", 1.0f, 0.3);
         toShow.Parallel().TweenProperty(toCard, "scale", Vector2.One, 0.3);
     }
