@@ -101,6 +101,22 @@ public class BattleJobTests
     }
 
     [Fact]
+    public void Battle_StatusTextReadsDecimalsTheSameUnderAnyLocale()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var ctx = new Dictionary<string, object?> { ["atk"] = 10, ["rate"] = "1.5" };
+            Assert.Equal("5|15", TemplateInterpolator.Render("{atk*0.5}|{atk*rate}", null, ctx));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void AutoBattle_UnitStagesFollowTheConstantStage()
     {
         var unit = new AutoBattleUnitConfig { Actions = new() { new AutoBattleAction { Cmd = "magic", Param = "101", Target = 6 } } };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Lordemex.Client.Battle.Data;
@@ -93,7 +94,7 @@ public static class TemplateInterpolator
                 {
                     // The number goes back into the string through ToString, so the same culture's
                     // number format must hold when it is parsed again.
-                    if (layer != null && layer.TryGetValue(varKey, out var v)) return ToDouble(v).ToString();
+                    if (layer != null && layer.TryGetValue(varKey, out var v)) return ToDouble(v).ToString(CultureInfo.InvariantCulture);
                 }
             }
             return varKey;
@@ -117,14 +118,14 @@ public static class TemplateInterpolator
         expr = expr.Replace(" ", "");
 
         // 纯数字
-        if (double.TryParse(expr, out result)) return true;
+        if (double.TryParse(expr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)) return true;
 
         // 乘法
         if (expr.Contains('*'))
         {
             var parts = expr.Split('*');
             // Exactly two operands; "a*b*c" and mixed operators such as "a*b+c" all fail.
-            if (parts.Length == 2 && double.TryParse(parts[0], out double a) && double.TryParse(parts[1], out double b))
+            if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double a) && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double b))
             {
                 result = a * b;
                 return true;
@@ -135,7 +136,7 @@ public static class TemplateInterpolator
         if (expr.Contains('+'))
         {
             var parts = expr.Split('+');
-            if (parts.Length == 2 && double.TryParse(parts[0], out double a) && double.TryParse(parts[1], out double b))
+            if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double a) && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double b))
             {
                 result = a + b;
                 return true;
@@ -146,7 +147,7 @@ public static class TemplateInterpolator
         if (expr.Contains('-') && !expr.StartsWith("-"))
         {
             var parts = expr.Split('-');
-            if (parts.Length == 2 && double.TryParse(parts[0], out double a) && double.TryParse(parts[1], out double b))
+            if (parts.Length == 2 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double a) && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double b))
             {
                 result = a - b;
                 return true;
@@ -164,6 +165,6 @@ public static class TemplateInterpolator
         if (v is int i) return i;
         if (v is long l) return l;
         // Other types go through their text; anything unparsable counts as 0.
-        return double.TryParse(v.ToString(), out var parsed) ? parsed : 0;
+        return double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 }
