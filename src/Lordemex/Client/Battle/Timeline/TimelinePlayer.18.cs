@@ -33,8 +33,8 @@ namespace Lordemex.Client.Battle.Timeline
         {
             if (s == null)
             {
-                // A fighter with no offset state gets opacity 0, not full opacity.
-                return 0f;
+                // A fighter with no offset state gets full opacity.
+                return 1f;
             }
 
             var idle = s.IdleAlpha;
@@ -119,11 +119,10 @@ namespace Lordemex.Client.Battle.Timeline
         /// </summary>
         private static bool ShouldForceZeroTimelineMasterOpacity(TimelineUnitVisualOffsetState? s)
         {
-            // All three must hold to hide: a forced-out state alone, or one whose status backup
-            // still exists, keeps the sprite visible; a null state never hides.
+            // Both must hold to hide: a forced-out state alone keeps the sprite visible, whether
+            // or not a status backup exists; a null state never hides.
             return s != null &&
                    s.SimulatedPowerForceOut &&
-                   !s.HasStatusBackup &&
                    s.WaitForPowerForceOutHide;
         }
     }
