@@ -366,6 +366,7 @@ namespace Lordemex.Client.Battle.Visual
                         FlipH = activeActor.FlipH,
                         FlipV = activeActor.FlipV,
                         ZIndex = 0,
+                        Centered = activeActor.Centered,
                         Premultiplied = isActorPremul
                     });
                 }
@@ -394,6 +395,7 @@ namespace Lordemex.Client.Battle.Visual
                         FlipH = child.FlipH,
                         FlipV = child.FlipV,
                         ZIndex = child.ZIndex,
+                        Centered = child.Centered,
                         Premultiplied = IsPremultipliedMaterial(child.Material) || isActorPremul
                     });
                 }
@@ -431,6 +433,7 @@ namespace Lordemex.Client.Battle.Visual
                         FlipH = child.FlipH,
                         FlipV = child.FlipV,
                         ZIndex = child.ZIndex,
+                        Centered = child.Centered,
                         Premultiplied = IsPremultipliedMaterial(child.Material)
                     });
                 }
@@ -470,7 +473,7 @@ namespace Lordemex.Client.Battle.Visual
                 CapturedLayer layer = layers[i];
                 var ghostSprite = new Sprite2D
                 {
-                    Centered = false,
+                    Centered = layer.Centered,
                     Texture = layer.Texture,
                     Position = layer.LocalPosition,
                     Offset = layer.Offset,
@@ -582,6 +585,7 @@ namespace Lordemex.Client.Battle.Visual
             bool FlipH,
             bool FlipV,
             int ZIndex,
-            bool Premultiplied);
+            bool Premultiplied,
+            bool Centered);
     }
 }
