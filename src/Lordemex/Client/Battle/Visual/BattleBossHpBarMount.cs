@@ -134,7 +134,10 @@ public sealed class BattleBossHpBarMount {
         if (state == null || !state.ShouldMountBossBar)
             return;
 
+        var hadBar = _mountedBars.TryGetValue(unitId, out var existing) && IsLive(existing);
         SyncMountedBar(unitId, state, ResolveLiveEntity(unitId));
+        if (!hadBar && _mountedBars.ContainsKey(unitId))
+            RelayoutMountedBars();
     }
 
     /// <summary>隐藏顶部条但保留 Pan06 frozen HP%，供 ANM_WITH 延后重挂（PAN-07D 残留）。</summary>
