@@ -233,6 +233,7 @@ public sealed class BattleEnvController
         _formationSlots.Clear();
         _weatherSprites.Clear();
         _fireworkNodes.Clear();
+        _activeWeatherVisualKey = string.Empty;
 
         _boundStage = stage;
         _envRoot = new Node2D
