@@ -719,7 +719,7 @@ public static class BattleVisualCache
                 .Take(maxKeys)
                 .ToList();
             // Every pending key is in flight, so nothing is sent and no timer is rescheduled.
-            // Those keys stay pending until a later request starts the timer again.
+            // Those keys stay pending until their in-flight request finishes and takes them.
             if (batchKeys.Count == 0)
             {
                 return;
@@ -802,11 +802,16 @@ public static class BattleVisualCache
                         {
                             toInvoke.AddRange(list);
                         }
+                        if (PendingSoundCallbacks.TryGetValue(key, out var late))
+                        {
+                            toInvoke.AddRange(late.Where(cb => !toInvoke.Contains(cb)));
+                        }
                     }
                     else
                     {
                         SoundNegativeUntilMs[key] = now + NegativeTtlMs;
                     }
+                    PendingSoundCallbacks.Remove(key);
                 }
             }
 
@@ -834,6 +839,7 @@ public static class BattleVisualCache
                 {
                     InFlightSounds.Remove(key);
                     SoundNegativeUntilMs[key] = now + NegativeTtlMs;
+                    PendingSoundCallbacks.Remove(key);
                 }
             }
             GameLog.W("[BattleVisualCache] ResolveRuntimeVisualRequest(battle_sound) failed: " + ex.Message);
