@@ -163,7 +163,10 @@ public partial class OfficialActorPlayback : Node2D
         // 帧号来自同一秒服务器会话；连续位置由 BattleView 推导，游戏帧只表示当前表演像素。
         var image = frame * (clip.Frames.Length - 1) / (duration - 1);
         DrawFrame(clip, image);
-        PlayFrameSounds(clip, frame);
+        // Sounds fire for the images in (previous frame's image, image], so a repeated image
+        // plays nothing and a skipped image still plays once.
+        var previous = frame == 0 ? -1 : (frame - 1) * (clip.Frames.Length - 1) / (duration - 1);
+        for (var shown = previous + 1; shown <= image; shown++) PlayFrameSounds(clip, shown);
     }
     public void Face(int direction) => _presentationDirection = direction;
     public void FinishAction() => Idle();
