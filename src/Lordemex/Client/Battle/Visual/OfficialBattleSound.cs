@@ -116,6 +116,8 @@ public partial class OfficialBattleSound : AudioStreamPlayer
             _serial = ++_nextSerial
         };
         parent.AddChild(player);
+        // A silent player has nothing to finish, so it frees itself on the next idle step.
+        Callable.From(() => player.Release("noop")).CallDeferred();
         return player;
     }
 
