@@ -124,9 +124,9 @@ public partial class OfficialMeleePlayback : Node
 		// Without a return the run ends at the attack end, so the next strike in a sequence starts
 		// from the destination.
 		_returnEnd = _returnStart + (returnHome ? returnFrames : 0);
-		// With 5 impact images and HitFrameWait 3, the effect spans hit frame +12; an evade shows
+		// With 5 impact images and HitFrameWait 3, the effect ends at hit frame +15; an evade shows
 		// no effect, so it ends at the hit frame.
-		_effectEnd = evaded ? _hitFrame : _hitFrame + (_impactImages.Frames.Length - 1) * rules.HitFrameWait;
+		_effectEnd = evaded ? _hitFrame : _hitFrame + _impactImages.Frames.Length * rules.HitFrameWait;
 		_forwardDirection = rules.ImageDirection(_destination - _approachOrigin, approach.Directions);
 		_attackDirection = rules.ImageDirection(target.Unit.Position - _destination, attack.Directions);
 		_backDirection = rules.ImageDirection(_home - _destination, backoff.Directions);
