@@ -86,6 +86,7 @@ public sealed partial class ContentAtmosphereCanvas : CanvasLayer
 
         // The heartbeat preset is not in Presets, so it can only be reached through these aliases
         // and its own code/name, not by listing presets.
+        map[HeartbeatDangerAlias.Id] = HeartbeatDangerAlias;
         map["heartbeat_danger"] = HeartbeatDangerAlias;
         map["heart_danger"] = HeartbeatDangerAlias;
         map["心率濒危"] = HeartbeatDangerAlias;
