@@ -1390,7 +1390,7 @@ void fragment() {
             // not run the rest of the sequence inside that handler.
             var flipTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             var doneTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _activeInputTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var inputTcs = _activeInputTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             // The first advance triggers the flip and every later one closes the card; keyboard,
             // button and TriggerActiveRashomonFlip all share this action.
             _activeRashomonAdvanceAction = () =>
@@ -1422,8 +1422,8 @@ void fragment() {
                 // The flip waits on either an advance or the shared input source; the input source
                 // only resolves as "cancelled" here, because Space or Enter is routed to the
                 // advance action first.
-                var completedTask = await Task.WhenAny(flipTcs.Task, _activeInputTcs.Task);
-                if (completedTask == _activeInputTcs.Task || _aborted || abortedCheck?.Invoke() == true)
+                var completedTask = await Task.WhenAny(flipTcs.Task, inputTcs.Task);
+                if (completedTask == inputTcs.Task || _aborted || abortedCheck?.Invoke() == true)
                 {
                     return "cancelled";
                 }
@@ -1515,8 +1515,8 @@ void fragment() {
                 actionBtn.CaptionText = "真相已明 · 收卷";
                 actionBtn.SetDisabledState(false);
 
-                var result = await Task.WhenAny(doneTcs.Task, _activeInputTcs.Task);
-                return result == _activeInputTcs.Task || _aborted || abortedCheck?.Invoke() == true
+                var result = await Task.WhenAny(doneTcs.Task, inputTcs.Task);
+                return result == inputTcs.Task || _aborted || abortedCheck?.Invoke() == true
                     ? "cancelled"
                     : "completed";
             }
@@ -1854,7 +1854,7 @@ void fragment() {
                                 // A beat with no readable at_pct is timed by its position in the
                                 // array, 0.45 per step, so the third beat and later land at 0.9 or
                                 // past the end.
-                                float at = el.TryGetProperty("at_pct", out var atEl) && atEl.TryGetSingle(out var atVal)
+                                float at = el.TryGetProperty("at_pct", out var atEl) && atEl.ValueKind == JsonValueKind.Number && atEl.TryGetSingle(out var atVal)
                                     ? Mathf.Clamp(atVal, 0f, 0.95f)
                                     : idx * 0.45f;
                                 string text = null;
