@@ -896,9 +896,15 @@ public partial class ContentPlayer : Node
                     return "failed";
                 }
 
-                // Expects an "enabled" key holding "true" or "false" (bool.Parse ignores case). A
-                // missing key or any other text throws.
-                music.MapAutoplayEnabled = bool.Parse(item.Params["enabled"]);
+                // Expects an "enabled" key holding "true" or "false" (case is ignored). A
+                // missing key or any other text fails.
+                if (!item.Params.TryGetValue("enabled", out string? enabledRaw) ||
+                    !bool.TryParse(enabledRaw, out bool enabledValue))
+                {
+                    return "failed";
+                }
+
+                music.MapAutoplayEnabled = enabledValue;
                 GameLog.I($"[ContentAudio] map BGM autoplay={music.MapAutoplayEnabled}");
                 return "completed";
 
