@@ -676,7 +676,7 @@ public partial class ContentPlayer : Node
                         playback.Moving = false;
                     }
                 }
-                else if (trajectory.Interpolation == "source_axis_snap")
+                else if (trajectory.Interpolation == "source_axis_snap" && playback.Next < trajectory.Points.Count)
                 {
                     WorldPointDto point = trajectory.Points[playback.Next];
                     WorldMotionRules.AdvanceAxis(ref playback.X, ref playback.Y, point.X, point.Y, trajectory.SpeedWorldPerSecond / 60d);
