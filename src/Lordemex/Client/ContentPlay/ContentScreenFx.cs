@@ -119,7 +119,13 @@ public sealed partial class ContentScreenFx : CanvasLayer
                     + OfficialSkinPresets.Vec(_sourceShakeSmoothX, micro);
             }
         }
-        else _sourceShakeSmoothX = 0f;
+        else
+        {
+            var camera = _shakeTarget;
+            if (_sourceShakeSmoothX != 0f && camera != null && GodotObject.IsInstanceValid(camera))
+                camera.Offset = _shakeOrigin;
+            _sourceShakeSmoothX = 0f;
+        }
     }
 
     // ---------------- 字幕 + 按键跳过 ----------------
@@ -142,6 +148,7 @@ public sealed partial class ContentScreenFx : CanvasLayer
         // On leaving the tree, the tweens stop, the curtain claim is dropped, and both kinds of
         // shake restore their camera origin before the awaiters are released.
         _overlayTween?.Kill();
+        _overlayTween?.EmitSignal(Tween.SignalName.Finished);
         CancelIntertitle();
         if (ActiveCurtain == this) ActiveCurtain = null;
         _sourceTone.Clear();
@@ -254,8 +261,10 @@ public sealed partial class ContentScreenFx : CanvasLayer
 
     private async Task TweenTo(Color target, float dur)
     {
-        // Only one overlay tween runs at a time. The killed tween is replaced by the new target.
+        // Only one overlay tween runs at a time. The killed tween is replaced by the new target,
+        // and its awaiter is released.
         _overlayTween?.Kill();
+        _overlayTween?.EmitSignal(Tween.SignalName.Finished);
         _overlayTween = CreateTween();
         _overlayTween.TweenProperty(_overlay, "color", target, dur)
             .SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.InOut);
