@@ -1003,6 +1003,17 @@ public sealed partial class ContentStealthEscapePanel : Node
 			_overrideHint = resp.RebuttalText ?? resp.Error ?? "尚未抵达脱身位置，请继续潜行。";
 			_worldDirector?.ResumeAfterRejection(_overrideHint);
 		}
+		catch (Exception e)
+		{
+			GD.PushWarning(e.Message);
+			if (!GodotObject.IsInstanceValid(this) || !_open)
+			{
+				return;
+			}
+			_outcomeSent = false;
+			_overrideHint = "未收到服务端判定回执，请重试。";
+			_worldDirector?.ResumeAfterRejection(_overrideHint);
+		}
 		finally
 		{
 			// Cleared in finally so even a throwing submit leaves the panel accepting input.
