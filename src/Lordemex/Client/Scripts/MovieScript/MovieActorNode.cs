@@ -1598,7 +1598,7 @@ public partial class MovieActorNode : Node2D
 		var dir8 = (int)Mathf.Floor(angle / 45f);
 		dir8 = dir8 % 8;
 
-		SetDirectionOfficial(dir8);
+		SetDirectionOfficial(ToOfficialDirection(ActorView.NormalizeMacroMoveDirection(dir8)));
 	}
 
 	public void QueueComponentVersion(UnifiedAppearanceComponentVersion? version)
@@ -1737,7 +1737,7 @@ public partial class MovieActorNode : Node2D
 	{
 		// 坐骑 id 解析
 		var resolved = LU_Active_Mount(0, 0, shape);
-		GetOfficialRideShape("", "", out _, out var fallback);
+		GetOfficialRideShape("", shape, out _, out var fallback);
 		if (!string.IsNullOrEmpty(resolved)
 			&& OfficialRawManifest?.Exists(resolved, expectPreviewImage: true) == true)
 			return resolved;
@@ -1764,7 +1764,7 @@ public partial class MovieActorNode : Node2D
 		// changed since it was queued.
 		if (!_pendingMoveEndIsPlayerOrChar || DirectionVersion == _pendingMoveEndDirectionVersion)
 			return;
-		SetDirectionOfficial(CurrentDir);
+		SetDirectionOfficial(_currentDir);
 	}
 
 	/// <summary>
