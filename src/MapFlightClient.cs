@@ -32,7 +32,7 @@ public partial class MapFlightClient : Node
         var network = NetworkAutoload.Instance;
         if (network == null)
         {
-            CallDeferred(nameof(Register));
+            GetTree().Connect(SceneTree.SignalName.ProcessFrame, Callable.From(Register), (uint)GodotObject.ConnectFlags.OneShot);
             return;
         }
         network.RegisterPushHandler<MapFlightStateDto>("map_flight_state", state =>
