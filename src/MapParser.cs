@@ -643,16 +643,16 @@ public partial class MapParser : Node2D
                 if (repaired is null || repaired.Length < 100)
                 {
                     // The shared sets are only changed on the main thread. Background failures
-                    // remove the key through a deferred call, which lets the block be queued
-                    // again.
-                    Callable.From<bool>(() => _decodingBlocks.Remove(blockKey)).CallDeferred();
+                    // remove the key and mark the block failed through a deferred call, so it is
+                    // not queued again.
+                    Callable.From(() => { _decodingBlocks.Remove(blockKey); if (gen == _mapGeneration) RejectWebp(blockKey, "JPEG repair produced no usable data"); }).CallDeferred();
                     return;
                 }
                 var img = new Godot.Image();
                 if (img.LoadJpgFromBuffer(repaired) != Error.Ok)
                 {
                     img.Dispose();
-                    Callable.From<bool>(() => _decodingBlocks.Remove(blockKey)).CallDeferred();
+                    Callable.From(() => { _decodingBlocks.Remove(blockKey); if (gen == _mapGeneration) RejectWebp(blockKey, "JPEG decode failed"); }).CallDeferred();
                     return;
                 }
                 img.Convert(Godot.Image.Format.Rgba8);
@@ -693,10 +693,10 @@ public partial class MapParser : Node2D
     {
         // JPEG修复
         byte[]? repaired = JpegRepair(data);
-        // Results under 100 bytes are treated as unusable and the block is left unloaded, without
-        // being marked failed.
+        // Results under 100 bytes are treated as unusable and the block is marked failed.
         if (repaired == null || repaired.Length < 100)
         {
+            RejectWebp(blockKey, "JPEG repair produced no usable data");
             return; // 数据过小不能传入
         }
         var img = new Godot.Image();
@@ -713,6 +713,7 @@ public partial class MapParser : Node2D
         else
         {
             img.Dispose();
+            RejectWebp(blockKey, "JPEG decode failed");
         }
     }
 
