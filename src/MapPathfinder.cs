@@ -70,7 +70,7 @@ public static class MapPathfinder
     static float GetValue(int index1, int index2)
     {
         foreach (var e in _lineList)
-            if ((e.FromScene == index1 && e.ToScene == index2) || (e.ToScene == index2 && e.FromScene == index1))
+            if ((e.FromScene == index1 && e.ToScene == index2) || (e.FromScene == index2 && e.ToScene == index1))
             {
                 var dx = e.X - e.Tx;
                 var dy = e.Y - e.Ty;
@@ -264,6 +264,7 @@ public static class MapPathfinder
             nextPoint = GetNextCheckPoint(ctx);
         }
 
-        return GetFinalPathList(ctx.CurAllPathList);
+        if (ctx.MinPathList == null) return startIndex == endIndex ? GetFinalPathList(ctx.CurAllPathList) : null;
+        return GetFinalPathList(new List<PathItem> { ctx.MinPathList });
     }
 }
