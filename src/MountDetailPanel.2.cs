@@ -608,7 +608,8 @@ public partial class MountDetailPanel : DataBoundPanel
         EnsureValidTargetCharacter();
         long charId = _targetCharId;
         // Only one mount fetch runs at a time; a second request while one is pending is ignored,
-        // not merged with a force flag.
+        // not merged with a force flag. If the target changed meanwhile, a fetch for the new
+        // target starts once the pending one ends.
         if (charId <= 0 || _mountFetchInFlight)
         {
             return;
@@ -631,6 +632,10 @@ public partial class MountDetailPanel : DataBoundPanel
         finally
         {
             _mountFetchInFlight = false;
+            if (IsInsideTree() && charId != _targetCharId)
+            {
+                _ = FetchCharacterMountsAndPetsAsync(forceMounts);
+            }
         }
         // Pets are loaded after the mount flag is released and only when they belong to a
         // different character, so switching characters refetches pets and plain mount refreshes do
