@@ -212,7 +212,11 @@ public partial class MountDetailPanel : DataBoundPanel
         CreateLabel(_dyeDialog, "LblOrnDye", 18, 312, 160, 24, "专属装饰配色", 16, 0xFFFFFF, 0, 1, true);
         CreateNineSlice(_dyeDialog, "OrnDyeBox", 18, 338, dialogW - 36, 60,
             "res://client/assets/官服原始/4a941ad75ab3a9e6cbfa0a3aa2154bd91a95e8dc2554b20c910fddf1a9e4e9e7.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x0000000D:3248", OfficialSkinPresets.DarkInsetPanelPatch, 3, true);
-        BuildDyeSwatchRow(_dyeDialog, "OrnDye", 24, 342, _dyeOrnBtns, _dyeOrnSwatches, idx => _dyeOrnIdx = idx);
+        BuildDyeSwatchRow(_dyeDialog, "OrnDye", 24, 342, _dyeOrnBtns, _dyeOrnSwatches, idx =>
+        {
+            _dyeOrnIdx = idx;
+            RenderDyeSubDialog(false);
+        });
 
         _dyeCostRt = CreateLabel(_dyeDialog, "DyeCostRt", 18, 404, dialogW - 36, 26, "需要颜灵果：0    现有：0", 16, 0xF5EED8, 1, 1, true);
         _dyeOkBtn = CreatePresetButton(_dyeDialog, "BtnDyeOk", 72, 436, 104, 32, "确认染色", isRed: true);
