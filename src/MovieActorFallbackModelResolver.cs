@@ -46,11 +46,11 @@ public static class MovieActorFallbackModelResolver
         // 少儿优先
         if (primary >= 101 && primary <= 106)
         {
-            // In the child range the even ids are taken as male; male children step to 12 and then
-            // 211, the others to 10 and then 1.
+            // In the child range the even ids are taken as male; male children step to 10 and then
+            // 1, the others to 12 and then 211.
             bool male = primary == 102 || primary == 104 || primary == 106;
-            AddUnique(male ? 12 : 10); // 玄彩娥/龙太子
-            AddUnique(male ? 211 : 1); // 桃夭夭/逍遥生
+            AddUnique(male ? 10 : 12); // 龙太子/玄彩娥
+            AddUnique(male ? 1 : 211); // 逍遥生/桃夭夭
         }
         else if (primary >= 2000 && primary <= 19999)
         {
