@@ -281,10 +281,10 @@ public partial class MovieActorNode : Node2D
 
     public void TeleportToWorld(Vector2 worldPos)
     {
-        // Passing !IsMoving tells the stop routine whether a walk was in progress. It runs before
+        // Passing IsMoving tells the stop routine whether a walk was in progress. It runs before
         // the position changes, so no later movement frame can move the actor away from the
         // teleport target.
-        StopMovementInternal(!IsMoving);
+        StopMovementInternal(IsMoving);
         _exactPosition = worldPos;
         GlobalPosition = worldPos;
         SyncShadowTransform();
