@@ -1222,8 +1222,10 @@ public partial class MusicManager : Node
     /// <summary>设置音乐音量（0~100），保持现有用户设置持久化语义不变</summary>
     public void SetMusicVolume(float volume0to100)
     {
+        bool wasSilent = !_musicEnabled || _userVolume <= 0f;
         _userVolume = Mathf.Clamp(volume0to100 / 100f, 0f, 1f);
         ApplyVolume();
+        if (wasSilent) ResumeStalledPlayers();
     }
 
     /// <summary>获取当前音乐音量（0~100）</summary>
@@ -1259,9 +1261,21 @@ public partial class MusicManager : Node
         get => _musicEnabled;
         set
         {
+            bool wasSilent = !_musicEnabled || _userVolume <= 0f;
             _musicEnabled = value;
             ApplyVolume();
+            if (wasSilent) ResumeStalledPlayers();
         }
+    }
+
+    /// <summary>音乐重新可闻时，启动已换好流但因静音未开播的播放器。</summary>
+    private void ResumeStalledPlayers()
+    {
+        if (_exiting || !_musicEnabled || _userVolume <= 0f) return;
+        if (_mapPlayer != null && GodotObject.IsInstanceValid(_mapPlayer) && _mapPlayer.Stream != null && !_mapPlayer.Playing)
+            _mapPlayer.Play();
+        if (_battlePlayer != null && GodotObject.IsInstanceValid(_battlePlayer) && _battlePlayer.Stream != null && !_battlePlayer.Playing)
+            _battlePlayer.Play();
     }
 
     private void StartMapFadeIn(bool crossfade)
