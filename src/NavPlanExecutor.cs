@@ -70,6 +70,8 @@ public partial class NavPlanExecutor : Node
         // Bumping the generation invalidates any await still in flight from the previous plan,
         // even when the same list instance is passed again.
         _planGen++;
+        _waitClearSwitch = false;
+        _suspended = false;
         _autoTalkToken = autoTalkToken;
         _legs = legs;
         _cursor = 0;
@@ -132,6 +134,9 @@ public partial class NavPlanExecutor : Node
         // The cursor advances here, not when the transition is sent, so a map switch that never
         // completes leaves the leg unconsumed and _waitScene set.
         Instance._cursor++;
+        // While suspended, the next leg is left for Resume to start.
+        if (Instance._suspended)
+            return;
         // The new map may report ready while the previous switch is still tearing down; starting
         // the next leg then would issue a request that collides with it, so _Process retries once
         // IsSwitching clears.
