@@ -354,6 +354,8 @@ public partial class NpcInteractionManager : Node
             return;
 
         CancelAutoTalk();
+        _pendingMobId = 0;
+        _pendingChestId = null;
 
         Vector2 npcWorldPos = NpcWorldPosition(npc);
         double npcDist = ContentPlayer.NavigationDistance(
