@@ -1740,6 +1740,10 @@ void fragment() {
                 (!_contentMoving && _contentStepAnime == false)
                 || (_contentMoving && _contentWalkAnime == false)))
             {
+                if (_timer.OneShot)
+                {
+                    _timer.Start(-1);
+                }
                 return;
             }
             if (_body == null || !_body.HasLayers)
