@@ -39,6 +39,6 @@ public partial class OfficialAnimateBinding : Node {
         elapsed+=delta; int advance=(int)(elapsed/interval); if(advance==0)return; elapsed-=advance*interval;
         int next=frame+advance;
         if(loop)ShowFrame(next%frames.FrameNum);
-        else { ShowFrame(next); if(next>=frames.FrameNum-1)SetProcess(false); }
+        else { ShowFrame(next); if(next>=frames.FrameNum-1&&mode!=1)SetProcess(false); }
     }
 }
