@@ -57,9 +57,10 @@ public static class OfficialComponentSourceCache
             pendingWrites = Task.Run(async () =>
             {
                 await previous.ConfigureAwait(false);
-                var path = FilePath(directory, sha);
+                string path = null;
                 try
                 {
+                    path = FilePath(directory, sha);
                     Write(directory, sha, clip);
                     // A later successful write to the same path clears an earlier failure, so
                     // FlushAsync reports only paths whose most recent write failed.
@@ -67,7 +68,7 @@ public static class OfficialComponentSourceCache
                 }
                 catch (Exception e)
                 {
-                    lock (WriteGate) writeFailures[path] = e;
+                    lock (WriteGate) writeFailures[path ?? directory + "|" + sha] = e;
                     GameLog.E("[ComponentSourceCache] write_failed source=" + sha + " reason=" + e);
                 }
             });
