@@ -295,6 +295,7 @@ public static class OfficialMapEffectPlayback
             var selection = selected.GetValueOrDefault();
             if (selection.Phase.Pivots is null)
             {
+                foreach (var part in node.Parts) ApplyFrame(part, null, Vector2.Zero);
                 ApplyFrame(node.Root, selection.Phase.Parts[0].Frames[selection.Index], anchor);
                 return;
             }
