@@ -146,7 +146,7 @@ public partial class OfficialMapPlatformController : Node
                 _parts.Add(definition.Id, part);
                 GameLog.I($"[OfficialPlatform·Part] map={state.MapId} shape={definition.ShapeId} uid=0x{definition.EntryUid:X8}");
             }
-            else if (definition.Actions is { Count: > 0 } && part.Actions.Count == 0) part.Actions = definition.Actions;
+            else if (definition.Actions is { Count: > 0 } && part.Actions.Count == 0) { part.Actions = definition.Actions; part.Actions.TryGetValue(part.Action, out part.Frames); }
             part.Node.Position = new Vector2((float)definition.WorldX, (float)definition.WorldY);
             // Dynamic WASDB layer lives inside the dynamic Y-sort root.
             // Source z is not an absolute canvas order: the official client
