@@ -1149,7 +1149,7 @@ public partial class OfficialMinimapPreviewWindow : DataBoundPanel
         {
             _ = LoadViewAsync();
         }
-        if (_map is null)
+        if (_map is null || _map.Texture is null)
         {
             return;
         }
