@@ -126,7 +126,7 @@ public static class OfficialModelAssembly
             parts,
             row.TryGetProperty("swap_front_back", out JsonElement swap) && swap.GetBoolean(),
             row.TryGetProperty("native_same_frame", out JsonElement swap2) && swap2.GetBoolean(),
-            row.TryGetProperty("native_same_frame", out _) ? row.GetProperty("z").GetInt32() : 7,
+            row.TryGetProperty("z", out JsonElement mz) ? mz.GetInt32() : 7,
             specialFbDirs,
             maxFrames);
     }
