@@ -217,10 +217,10 @@ public sealed class OfficialPanelView : IDisposable {
 			if (next == extensionSize) return;
 			extensionSize = next;
 			frame.Size = inset.Size = next;
-			// Width is rebuilt from the main width and the height from the height captured at
+			// Width is rebuilt from the right edge and the height from the height captured at
 			// append time, so repeated resizes replace the extension's share instead of adding to
 			// it.
-			Size = new(width + next.X, Mathf.Max(mainHeight, next.Y));
+			Size = new(frame.Position.X + next.X, Mathf.Max(mainHeight, next.Y));
 			canvas.Size = Size;
 			host.CustomMinimumSize = host.Size = Size;
 			GameLog.D($"[OfficialPanelView] extension resized={next} total={Size}");
@@ -243,6 +243,7 @@ public sealed class OfficialPanelView : IDisposable {
 			bind();
 		}
 		view!.PageBuilt += Ready;
+		Ready();
 	}
 	public string PagePrefab(int group, int page) => pagePrefabs[group][page];
 
