@@ -81,6 +81,7 @@ public static class OfficialSummonSkillIcons
         {
             StaticSpecs.Clear();
             DynamicSpecs.Clear();
+            KeyByOfficialId.Clear();
             MissingTokens.Clear();
         }
     }
