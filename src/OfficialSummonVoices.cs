@@ -173,7 +173,8 @@ public static class OfficialSummonVoices
             // Data already cached for this shape counts as success and fires onLoaded right away
             // on the caller's thread. Only one fetch per shape is allowed at a time; a second
             // concurrent caller gets false and no callback.
-            if (SummonScenarios.ContainsKey(shapeId) || ShapeActionSfx.ContainsKey(shapeId))
+            if (SummonScenarios.ContainsKey(shapeId) || ShapeActionSfx.ContainsKey(shapeId)
+                || ShapeToVoiceId.ContainsKey(shapeId))
             {
                 onLoaded?.Invoke();
                 return true;
@@ -255,13 +256,16 @@ public static class OfficialSummonVoices
     public static bool TryGetVoiceId(int shape, out int voiceId)
     {
         EnsureLoaded();
-        if (ShapeToVoiceId.TryGetValue(shape, out voiceId)) return true;
-        if (AdvancedToBaseShape.TryGetValue(shape, out var baseShape) && ShapeToVoiceId.TryGetValue(baseShape, out voiceId))
-            return true;
-        if (SummonScenarios.ContainsKey(shape))
+        lock (Gate)
         {
-            voiceId = shape;
-            return true;
+            if (ShapeToVoiceId.TryGetValue(shape, out voiceId)) return true;
+            if (AdvancedToBaseShape.TryGetValue(shape, out var baseShape) && ShapeToVoiceId.TryGetValue(baseShape, out voiceId))
+                return true;
+            if (SummonScenarios.ContainsKey(shape))
+            {
+                voiceId = shape;
+                return true;
+            }
         }
 
         // A miss starts a background fetch and returns false straight away. A caller that asks
@@ -274,16 +278,21 @@ public static class OfficialSummonVoices
     public static IReadOnlyDictionary<string, VoiceLine[]> GetAllScenarios(int shape)
     {
         EnsureLoaded();
-        return TryGetVoiceId(shape, out var id) && SummonScenarios.TryGetValue(id, out var scenarios)
+        return TryGetVoiceId(shape, out var id) && TryGetScenarios(id, out var scenarios)
             ? scenarios
             : new Dictionary<string, VoiceLine[]>();
+    }
+
+    private static bool TryGetScenarios(int id, out Dictionary<string, VoiceLine[]> scenarios)
+    {
+        lock (Gate) return SummonScenarios.TryGetValue(id, out scenarios!);
     }
 
     public static VoiceLine[] GetVoices(int shape, SummonVoiceTrigger trigger)
     {
         EnsureLoaded();
         return TryGetVoiceId(shape, out var id)
-            && SummonScenarios.TryGetValue(id, out var scenarios)
+            && TryGetScenarios(id, out var scenarios)
             && scenarios.TryGetValue(TriggerKeys[trigger], out var lines)
                 ? lines
                 : [];
@@ -298,14 +307,21 @@ public static class OfficialSummonVoices
     {
         EnsureLoaded();
         var key = ActionKeyMap.TryGetValue(action ?? "", out var mapped) ? mapped : (action ?? "");
-        if (ShapeActionSfx.TryGetValue(shape, out var actions) && actions.TryGetValue(key, out var found))
-            return found;
-        if (AdvancedToBaseShape.TryGetValue(shape, out var baseShape)
-            && ShapeActionSfx.TryGetValue(baseShape, out var baseActions)
-            && baseActions.TryGetValue(key, out found))
-            return found;
-        // Both the shape's own table and its base shape's table missed, so a fetch is started.
-        // Shapes of 0 or below never trigger one.
+        lock (Gate)
+        {
+            if (ShapeActionSfx.TryGetValue(shape, out var actions) && actions.TryGetValue(key, out var found))
+                return found;
+            if (ShapeToVoiceId.TryGetValue(shape, out var voiceShape)
+                && ShapeActionSfx.TryGetValue(voiceShape, out var voiceActions)
+                && voiceActions.TryGetValue(key, out found))
+                return found;
+            if (AdvancedToBaseShape.TryGetValue(shape, out var baseShape)
+                && ShapeActionSfx.TryGetValue(baseShape, out var baseActions)
+                && baseActions.TryGetValue(key, out found))
+                return found;
+        }
+        // The shape's own table, its voice shape's and its base shape's all missed, so a fetch is
+        // started. Shapes of 0 or below never trigger one.
         if (shape > 0) _ = RequestVoiceAsync(null, shape);
         return null;
     }
@@ -483,7 +499,8 @@ public static class OfficialSummonVoices
 
         // Lines whose cue is known are preferred. If none are known, the whole pool is used, and a
         // line with no cue just logs its text.
-        var playable = lines.Where(c => !string.IsNullOrEmpty(c.CueId) && Cues.ContainsKey(c.CueId!)).ToArray();
+        VoiceLine[] playable;
+        lock (Gate) playable = lines.Where(c => !string.IsNullOrEmpty(c.CueId) && Cues.ContainsKey(c.CueId!)).ToArray();
         var pool = playable.Length > 0 ? playable : lines;
         var key = $"vo:{shape}:{TriggerKeys[trigger]}";
         var index = NextIndex(key, pool.Length);
@@ -613,7 +630,9 @@ public static class OfficialSummonVoices
         ActiveVoiceChannel? voiceChannel = null)
     {
         EnsureLoaded();
-        if (!Cues.TryGetValue(cueId, out var cue) || cue.Layers.Length == 0) return false;
+        CueDef? cue;
+        lock (Gate) Cues.TryGetValue(cueId, out cue);
+        if (cue == null || cue.Layers.Length == 0) return false;
 
         try
         {
