@@ -329,9 +329,12 @@ public partial class OfficialWarQteOverlay : Node
       }
       else
       {
-        // With nothing to report, processing stops and visuals are freed without completing the
-        // task.
+        // With nothing to report, processing stops, visuals are freed and the task is cancelled.
         IsActive = false;
+        var pendingTcs = _resultTcs;
+        _resultTcs = null;
+        _onResolved = null;
+        pendingTcs?.TrySetCanceled();
         SetProcess(false);
         SetProcessInput(false);
         DisposeVisuals();
