@@ -127,6 +127,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 
     private MainTab _mainTab = MainTab.Buy;
     private TreeLeafId _activeLeaf = TreeLeafId.AllItems;
+    private readonly Dictionary<TreeGroup, bool> _treeExpanded = new();
     private SortMode _sortMode = SortMode.Default;
     private MarketCoinFilter _coinFilter = MarketCoinFilter.All;
     private string _keyword = "";
@@ -343,11 +344,12 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
             bool expanded = !(items.Visible && items.GetChildCount() > 0);
             SetChildrenVisible(this, items, expanded);
             items.Visible = expanded;
+            _treeExpanded[group] = expanded;
             EnsureSubTreeChildrenBuilt(items, leaves, expanded);
             HideSubpageNodes(this, _subpage);
             UnmarkSubpageIgnoreMouse(this, _subpage);
-            // The whole tree is rebuilt, which recreates every section with its default expansion,
-            // and the open state set just above is not carried over.
+            // The whole tree is rebuilt, and each section is recreated with the open state
+            // recorded just above.
             RebuildCategoryTree(treeTop);
             // The deferred calls run after the rebuild has settled in the frame, so hiding and
             // scroll nudging apply to the new nodes.
@@ -355,6 +357,10 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
             CallDeferred(nameof(NudgeScroll), _treeScroll);
         };
 
+        if (_treeExpanded.TryGetValue(group, out var savedExpanded))
+        {
+            defaultExpanded = savedExpanded;
+        }
         items.Visible = defaultExpanded;
         if (defaultExpanded)
         {
@@ -396,17 +402,27 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
     {
         var top = offset.Y + 4f;
 
-        _btnSortDefault = StoreComponents.ShortPill(this, _subpage, "默认", new Vector2(offset.X + 4f, top));
-        _btnSortDefault.Pressed += OnSortClicked;
+        var host = isSale ? _sellRoot : _subpage;
 
-        _btnSortLevel = StoreComponents.ShortPill(this, _subpage, "等级↓", new Vector2(offset.X + 74f, top));
-        _btnSortLevel.Pressed += ToggleLevelSort;
+        var btnDefault = StoreComponents.ShortPill(this, host, "默认", new Vector2(offset.X + 4f, top));
+        btnDefault.Pressed += OnSortClicked;
 
-        _btnSortPrice = StoreComponents.ShortPill(this, _subpage, "价格↓", new Vector2(offset.X + 144f, top));
-        _btnSortPrice.Pressed += TogglePriceSort;
+        var btnLevel = StoreComponents.ShortPill(this, host, "等级↓", new Vector2(offset.X + 74f, top));
+        btnLevel.Pressed += ToggleLevelSort;
 
-        _btnCoinFilter = StoreComponents.ShortPill(this, _subpage, "全部币种", new Vector2(offset.X + 214f, top));
-        _btnCoinFilter.Pressed += CycleCoinFilter;
+        var btnPrice = StoreComponents.ShortPill(this, host, "价格↓", new Vector2(offset.X + 144f, top));
+        btnPrice.Pressed += TogglePriceSort;
+
+        var btnCoin = StoreComponents.ShortPill(this, host, "全部币种", new Vector2(offset.X + 214f, top));
+        btnCoin.Pressed += CycleCoinFilter;
+
+        if (!isSale)
+        {
+            _btnSortDefault = btnDefault;
+            _btnSortLevel = btnLevel;
+            _btnSortPrice = btnPrice;
+            _btnCoinFilter = btnCoin;
+        }
     }
 
     private void BuildPagerBar(Vector2 offset, Vector2 cardSize)
@@ -972,9 +988,9 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
             // whether the cell shows an item or an empty slot.
             bag.SlotTypes.TryGetValue(order[i], out var itemId);
             var data = GameData.Instance.TryGetItemById(itemId, out var item) ? item : null;
-            // The slot name uses the index within the page order, so the same index on different
-            // pages gives the same name; changing page clears the selection for that reason.
-            var name = new ItemSlotName(bagIndex, i);
+            // The slot name uses the real slot from the page order; changing page still clears
+            // the selection.
+            var name = new ItemSlotName(bagIndex, order[i]);
             var slot = new ItemSlotButton
             {
                 Name = $"BagCell{i}",
@@ -995,7 +1011,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
             slot.SetItem(data);
             slot.Disabled = !IsBagSlotListable(name, data, out _);
             // A separate copy for the closure, so each cell's handler keeps its own slot name.
-            var captured = new ItemSlotName(bagIndex, i);
+            var captured = new ItemSlotName(bagIndex, order[i]);
             slot.Pressed += () => OnSellBagSlotClicked(captured);
             _sellBagHost.AddChild(slot);
         }
