@@ -411,7 +411,7 @@ public partial class PartyManager : Node
         SyncChainPrewarmPolicy();
         // After a reorder the new leader must become visible and the old one hidden, so visibility
         // is reapplied whenever followers are hidden.
-        if (!ShowFollowers) SetShowFollowers(false);
+        if (_narrativeIsolated || !ShowFollowers) ApplyFollowerVisibility();
     }
 
     /// <summary>Leader 走容器位移速度脚本；跟队必须保持探测过的 Idle/Move 动画状态机。</summary>
