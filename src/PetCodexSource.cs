@@ -778,6 +778,10 @@ public static class PetCodexSource
 				List<PetCifuSkillEntry> list2 = new List<PetCifuSkillEntry>();
 				foreach (JsonElement item7 in item6.Value.EnumerateArray())
 				{
+					if (item7.ValueKind != JsonValueKind.Object)
+					{
+						continue;
+					}
 					string text = (item7.TryGetProperty("技能", out var value2) && value2.ValueKind == JsonValueKind.String) ? (value2.GetString() ?? "") : "";
 					int num = ((item7.TryGetProperty("官服编号", out var value3) && value3.ValueKind == JsonValueKind.Number && value3.TryGetInt32(out var value4)) ? value4 : 0);
 					string text2 = ((item7.TryGetProperty("说明", out var value5) && value5.ValueKind == JsonValueKind.String) ? (value5.GetString() ?? "") : "");
