@@ -78,9 +78,9 @@ public partial class PetPanel
         if (hardCap > 0)
         {
             int cap = Math.Min(hardCap, pageSlots);
-            // Unlocked is never below the filled count and never above the cap, so existing skills
-            // always fit in the unlocked range even when UnlockedSlots is stale or zero.
-            int unlocked = Math.Clamp(unlockedSlots, filled, cap);
+            // Unlocked is never below the filled count (up to the cap) and never above the cap, so
+            // existing skills fit in the unlocked range even when UnlockedSlots is stale or zero.
+            int unlocked = Math.Clamp(unlockedSlots, Math.Min(filled, cap), cap);
             // With a hard cap, filled skills are written without a page bound, so a skill count
             // above CODEX_WINDOW_ID would run past the array.
             for (int i = 0; i < filled; i++)
