@@ -92,7 +92,7 @@ public partial class ReboundFloatDisplay : Node2D
         // 初始 Y = -54 + _图片高度(0)
         _sprite.Position = new Vector2(OFFSET_X, OFFSET_Y_BASE + _图片高度);
 
-        Position = _spawnPosition;
+        GlobalPosition = _spawnPosition;
     }
 
     public override void _Process(double delta)
