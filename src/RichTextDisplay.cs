@@ -214,8 +214,8 @@ public partial class RichTextDisplay : Control
     // 运行时设置（供界面模块动态配置）
     // ====================================================================
 
-    public void SetFontSize(int sz) { if (sz > 0 && sz != _fontSize) { _fontSize = sz; RemeasureFont(); } }
-    public void SetFont(Font f) { if (f != null) { SelectFont(f); RemeasureFont(); } }
+    public void SetFontSize(int sz) { if (sz > 0 && sz != _fontSize) { _fontSize = sz; RemeasureFont(); if (_addRecord.Count > 0) RebuildLayout(_maxWidth); QueueRedraw(); } }
+    public void SetFont(Font f) { if (f != null) { SelectFont(f); RemeasureFont(); if (_addRecord.Count > 0) RebuildLayout(_maxWidth); QueueRedraw(); } }
 
     private void SelectFont(Font font)
     {
@@ -939,11 +939,11 @@ public partial class RichTextDisplay : Control
                 if (seg != null)
                 {
                     seg.X = x;
-                    // A right-aligned line pins each segment to the right edge. AddLine then
+                    // A right-aligned line places segments one after another. AddLine then
                     // recomputes line.X from the real extents.
                     if (line.Right)
                     {
-                        seg.X = _maxWidth - seg.Width;
+                        seg.X = line.Width;
                     }
                     line = AddSegToLine(line, seg);
                     x = line.Width;
@@ -1645,8 +1645,16 @@ void fragment() {
 
     private void TryClickLink(Vector2 mouseLocal)
     {
-        // Click hit-testing ignores the _vCenter padding that _Draw adds.
+        // Click hit-testing adds the same _vCenter padding that _Draw adds.
         float baseY = _startY + SourceVerticalOffset;
+        if (_vCenter && _step == 1)
+        {
+            float totalH = 0;
+            for (int k = _startIdx; k <= _targetIdx && k < _displayList.Count; k++)
+                totalH += _displayList[k].Height + (k > _startIdx ? _lineGap : 0);
+            float topPad = Size.Y - totalH;
+            if (topPad > 0) baseY += topPad / 2f;
+        }
         if (_step == 1)
         {
             for (int i = _startIdx; i <= _targetIdx; i++)
@@ -1684,8 +1692,8 @@ void fragment() {
             if (hit)
             {
                 // map_route/map_walk 预览路线；其他动作链接把动作名 + 参数交给业务层。
-                if (seg.ActionName == "map_route") DORSAREN.Net.NavPathClient.PreviewMapRoute(int.Parse(seg.MapId), false);
-                else if (seg.ActionName == "map_walk") DORSAREN.Net.NavPathClient.PreviewMapRoute(int.Parse(seg.MapId), true);
+                if (seg.ActionName == "map_route") { if (int.TryParse(seg.MapId, out int routeMap)) DORSAREN.Net.NavPathClient.PreviewMapRoute(routeMap, false); }
+                else if (seg.ActionName == "map_walk") { if (int.TryParse(seg.MapId, out int walkMap)) DORSAREN.Net.NavPathClient.PreviewMapRoute(walkMap, true); }
                 else if (!string.IsNullOrEmpty(seg.ActionName))
                     EmitSignal(SignalName.ActionLinkClicked, seg.ActionName, seg.CoordX ?? "");
                 else FireNavigation(seg);
