@@ -95,12 +95,21 @@ public partial class SceneManager : Node
                     // checks use the same value the server was told about. A move applied during
                     // the await then shows up as superseded.
                     var skipConfirmWatermark = AuthorityMoveOrder.PeekCurrentSeq();
-                    var skipConfirmOk = await ReportEnterMapForNortafenAsync(
-                        logWarnOnFail: true,
-                        ct: linkedCt,
-                        isStillValid: req.IsStillValid,
-                        cavansOrderSeqOverride: skipConfirmWatermark,
-                        rethrowCancellation: true);
+                    bool skipConfirmOk;
+                    try
+                    {
+                        skipConfirmOk = await ReportEnterMapForNortafenAsync(
+                            logWarnOnFail: true,
+                            ct: linkedCt,
+                            isStillValid: req.IsStillValid,
+                            cavansOrderSeqOverride: skipConfirmWatermark,
+                            rethrowCancellation: true);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        req.Tcs.TrySetResult(false);
+                        continue;
+                    }
                     var skipConfirmValid = !linkedCt.IsCancellationRequested
                         && GodotObject.IsInstanceValid(this) && IsInsideTree()
                         && (req.IsStillValid == null || req.IsStillValid());
