@@ -21,7 +21,7 @@ public record ShopItem(
 		{
 			ShopItemType.StackableUnlimited => 9999,
 			ShopItemType.StackableLimited => Stock ?? 0,
-			ShopItemType.Unique => 20,
+			ShopItemType.Unique => 1,
 			_ => 1
 		};
 

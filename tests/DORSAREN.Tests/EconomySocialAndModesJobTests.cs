@@ -57,7 +57,7 @@ public class EconomySocialAndModesJobTests
         Assert.False(Item(ShopItemType.StackableUnlimited, null).ShowStockBadge);
         Assert.Equal(3, Item(ShopItemType.StackableLimited, 3).MaxPerBuy);
         Assert.Equal(0, Item(ShopItemType.StackableLimited, null).MaxPerBuy);
-        Assert.Equal(20, Item(ShopItemType.Unique, null).MaxPerBuy);
+        Assert.Equal(1, Item(ShopItemType.Unique, null).MaxPerBuy);
     }
 
     [Fact]
