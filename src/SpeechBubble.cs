@@ -241,6 +241,7 @@ public partial class SpeechBubble : Node2D
 
     private void Animate()
     {
+        if (IsAcceleratingDismiss) return;
         // Kill any earlier tween so that two fades never race to free the node.
         _lifeTween?.Kill();
         _lifeTween = CreateTween();
