@@ -44,11 +44,11 @@ public partial class TeleportTrigger : Node2D
         var sm = SceneManager.Instance;
         if (_player == null || sm == null || sm.IsSwitching || sm.IsInBattle || _inFlight) return;
         if (NavPlanExecutor.IsActive) return;
-        if (_cooldown > 0f) { _cooldown -= (float)delta; return; }
-
         var pos  = _player.GlobalPosition;
         // Cells are 20 units square and floored, so a position of (45, -3) maps to cell (2, -1).
         var cell = new Vector2I(Mathf.FloorToInt(pos.X / 20.0f), Mathf.FloorToInt(pos.Y / 20.0f));
+        // While cooling down, the cell the player stands on counts as already submitted.
+        if (_cooldown > 0f) { _cooldown -= (float)delta; _lastSubmittedCell = cell; return; }
         if (_officialCells.Contains(cell))
         {
             // Fires once per cell entry; leaving official cells resets the sentinel so re-entering
