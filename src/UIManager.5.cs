@@ -27,7 +27,10 @@ public partial class UIManager : Node
     private bool IsSettlementAlreadyActiveOrAcked(BattleSettlementSummaryDto summary)
     {
         if (summary == null || string.IsNullOrWhiteSpace(summary.BattleId)) return false;
-        if (summary.Acked || summary.SettlementStatus == 3) return true; // 已成功发放或真实 3 ACK 锁
+        if (summary.SettlementStatus == 3) return true; // 真实 3 ACK 锁
+        bool isPendingStatus = summary.SettlementStatus == 1 || summary.SettlementStatus == 2;
+        if (!isPendingStatus && summary.Acked &&
+            !(summary.NeedsRevivePrompt && !summary.ReviveConfirmed)) return true; // 已成功发放且无待确认复活提示
         // 本会话已为同 battleId+status 自动展示过（命中确认按钮/关闭提示按钮）
         if (_lastAutoPresentedSettlement is var (lastBid, lastStatus) &&
             string.Equals(lastBid, summary.BattleId, StringComparison.Ordinal) &&
