@@ -79,9 +79,10 @@ public partial class VirtualizedListView<TData, TCell> : ScrollContainer
         _content.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(_content);
 
-        // Only scrolling triggers the visibility update; a resize is picked up only in the single
-        // _Process pass that RefreshAll enables.
+        // Scrolling and resizing trigger the visibility update; the single _Process pass that
+        // RefreshAll enables covers the first layout.
         GetVScrollBar().ValueChanged += _ => UpdateVisibleCells();
+        Resized += UpdateVisibleCells;
 
         // A source assigned before the node was ready was stored without a refresh, because
         // _content did not exist yet.
@@ -95,7 +96,7 @@ public partial class VirtualizedListView<TData, TCell> : ScrollContainer
             UpdateVisibleCells();
         
         // Processing runs for one frame per refresh; if Size.X is still 0 in that frame, nothing
-        // is laid out until the next scroll.
+        // is laid out until the next scroll or resize.
         SetProcess(false);
     }
 
