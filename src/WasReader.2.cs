@@ -142,7 +142,7 @@ public partial class WasReader
                 }
             }
             if (!rawPremultiplied) nativePalette = null;
-            if (rawPremultiplied && !_preservePremultiplied) UnpremultiplySpPixels(palette);
+            if (rawPremultiplied) UnpremultiplySpPixels(palette);
         }
         if (_dyeBands != null)
         {
