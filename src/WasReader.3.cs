@@ -166,7 +166,7 @@ public partial class WasReader
         }
         internal void SetPalette(string id, int[][] colors) => palettes[id] = colors;
         private byte[] Raw(string sha) => bytes.TryGetValue(sha, out byte[]? b) ? b : bytes[sha] = readSource == null ? OfficialAssetLibrary.Read(OfficialAssetLibrary.Describe(sha)) : readSource(sha);
-        private SpriteClip Source(string sha) => sharedSource != null ? sharedSource(sha) : sources.TryGetValue(sha, out SpriteClip? c) ? c : sources[sha] = DecodeSourceClip(bytes[sha], sha, null, null, preservePremultiplied);
+        private SpriteClip Source(string sha) => sharedSource != null ? sharedSource(sha) : sources.TryGetValue(sha, out SpriteClip? c) ? c : sources[sha] = DecodeSourceClip(Raw(sha), sha, null, null, preservePremultiplied);
         private SpriteFrame SourceFrame(string sha, int direction, int frame)
         {
             SpriteClip source = Source(sha);
