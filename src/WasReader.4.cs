@@ -68,8 +68,8 @@ public partial class WasReader
         internal void StoreSource(string key, SpriteClip clip)
         {
             // The same three steps as in StoreClip, but the clip is not put into Clips here. Only
-            // the buffers and the use order are recorded.
-            lock (cacheGate) { ClipBuffers(clip, true); Touch(0, key); if (key.Contains("/ops/")) PaletteDecodedFrames += clip.Frames.Length; }
+            // the buffers, the use order and the clip for a later release by Trim are recorded.
+            lock (cacheGate) { if (storedSources.Remove(key, out var previous)) ClipBuffers(previous, false); storedSources.Add(key, clip); ClipBuffers(clip, true); Touch(0, key); if (key.Contains("/ops/")) PaletteDecodedFrames += clip.Frames.Length; }
         }
         internal void StoreFrame(string key, OfficialWardrobeLibrary.Frame frame, bool root)
         {
@@ -135,6 +135,7 @@ public partial class WasReader
         /// two separate allocations.
         /// </summary>
         readonly Dictionary<byte[], int> buffers = new(ReferenceEqualityComparer.Instance);
+        readonly Dictionary<string, SpriteClip> storedSources = [];
         readonly object cacheGate = new();
         public ComponentSources(Func<string, byte[]> read, string? cacheDirectory = null) { this.read = read; this.cacheDirectory = cacheDirectory; }
         internal byte[] Read(string sha)
@@ -329,6 +330,7 @@ public partial class WasReader
                         // same key.
                         if (Bytes.Remove(entry.Key, out var bytes)) Buffer(bytes, false);
                         if (Clips.Remove(entry.Key, out var clip)) ClipBuffers(clip, false);
+                        if (storedSources.Remove(entry.Key, out var stored)) ClipBuffers(stored, false);
                         SourceEvictions++;
                     }
                     else if ((entry.Kind == 2 ? RootFrames : Frames).Remove(entry.Key, out var frame))
