@@ -117,7 +117,7 @@ public partial class WasReader
     {
         if (frame.Format != SpritePixelFormat.IndexedDepth) return frame;
         byte[]? repaired = null;
-        // Border pixels are skipped so the row above and the current row start always exist.
+        // Border pixels are skipped so the pixels above and below always exist.
         for (int y = 1; y < frame.Height - 1; ++y)
             for (int x = 1; x < frame.Width - 1; ++x)
             {
@@ -127,9 +127,9 @@ public partial class WasReader
                 // everything else keeps its own value.
                 if (alpha[pixel + 3] == 0 || alpha[pixel + 1] != 0 || alpha[pixel + 2] != 0)
                     continue;
-                // down is the start of the current row, not the row below, so the fallback reads
-                // the row's first pixel.
-                int up = (y - 1) * frame.Width * 4, down = y * frame.Width * 4;
+                // up and down are the pixels directly above and below this one; down is the
+                // fallback.
+                int up = ((y - 1) * frame.Width + x) * 4, down = ((y + 1) * frame.Width + x) * 4;
                 int depth = alpha[up + 1] << 8 | alpha[up + 2];
                 if (depth == 0) depth = alpha[down + 1] << 8 | alpha[down + 2];
                 if (depth == 0) continue;
