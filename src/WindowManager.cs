@@ -198,7 +198,7 @@ public partial class WindowManager : Node, IWindowManager
     /// </summary>
     public void ToggleWindow(int windowId)
     {
-        if (IsWindowVisible(windowId))
+        if (IsWindowVisible(windowId) && !IsHiddenByBattle(windowId))
         {
             CloseWindow(windowId);
         }
@@ -213,12 +213,23 @@ public partial class WindowManager : Node, IWindowManager
     /// </summary>
     public void ShowWindow(int windowId)
     {
-        if (IsWindowVisible(windowId))
+        if (IsWindowVisible(windowId) && !IsHiddenByBattle(windowId))
         {
             FocusWindow(windowId);
             return;
         }
         OpenWindow(windowId);
+    }
+
+    /// <summary>战斗中可打开的窗口仍在 visibleWindows 中、但因进战斗被隐藏。</summary>
+    private bool IsHiddenByBattle(int windowId)
+    {
+        return battleMode
+            && BATTLE_OPENABLE_WHITELIST.Contains(windowId)
+            && instances.TryGetValue(windowId, out var panel)
+            && panel != null
+            && GodotObject.IsInstanceValid(panel)
+            && !panel.Visible;
     }
 
     /// <summary>
@@ -242,7 +253,9 @@ public partial class WindowManager : Node, IWindowManager
                 && !BATTLE_OPENABLE_WHITELIST.Contains(windowId);
             if (battleMode && BATTLE_OPENABLE_WHITELIST.Contains(windowId))
             {
-                if (!BATTLE_EXIT_KEEP_OPEN_IDS.Contains(windowId))
+                // A window open before battle and only hidden by it stays in visibleWindows and is
+                // restored on leaving battle, not closed.
+                if (!BATTLE_EXIT_KEEP_OPEN_IDS.Contains(windowId) && !visibleWindows.Contains(windowId))
                 {
                     openedDuringBattle.Add(windowId);
                     GameLog.D($"[WindowManager·战斗开窗] id={windowId} 战斗白名单允许渲染 · 退战斗自动关");
