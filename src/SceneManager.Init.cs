@@ -192,7 +192,7 @@ public partial class SceneManager : Node
                 }
                 await ClientStore.Instance.EnsureCurrentMapManifestAsync(
                     DORSAREN.Net.RuntimeDataStore.CaptureSessionSnapshot(), nc.ClientConnectionGen,
-                    ct, () => CanBeginDeferredTeleportDrain());
+                    ct, () => InitStillCurrent() && SessionStillCurrent());
                 if (!await WaitWhileSwitchPreflightAsync(ct, initEpoch)) return;
             }
 
