@@ -267,7 +267,7 @@ public partial class CharacterEntity : CharacterBody2D
       _sliceRetryAfterTicks[sliceKey]=Environment.TickCount64+SliceRetryBackoffMs;
       continue;
      }
-     var sources=descriptor.GetProperty("Sources");var clipsBySha=sources.EnumerateArray().Select(s=>s.GetProperty("Id").GetString()).Distinct(StringComparer.Ordinal).ToDictionary(sha=>sha,sha=>preparedBySha[sha],StringComparer.Ordinal);
+     var sources=descriptor.GetProperty("Sources");var clipsBySha=sources.EnumerateArray().Select(s=>s.GetProperty("Id").GetString()).Where(sha=>!string.IsNullOrEmpty(sha)).Distinct(StringComparer.Ordinal).ToDictionary(sha=>sha,sha=>preparedBySha[sha],StringComparer.Ordinal);
      var playback=new WasReader.ComponentPlayback(descriptor,OfficialComponentRuntime.Sources,null,clipsBySha);
      if(IsOverworldLocomotionAction(slice.Action))
      {
