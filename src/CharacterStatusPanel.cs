@@ -375,7 +375,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
         if (wm == null) return;
         // If the panel is already visible, opening it again would close it, so it is refreshed to
         // show the new index instead.
-        if (!wm.IsWindowVisible(WINDOW_ID))
+        if (!wm.IsWindowVisible(WINDOW_ID) || !Visible)
             wm.ToggleWindow(WINDOW_ID);
         else
             Refresh();

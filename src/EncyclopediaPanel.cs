@@ -793,7 +793,7 @@ public partial class EncyclopediaPanel : BasePanel
         var wm = uiMgr.GetWindowManager();
         // The window is toggled only when it is hidden, because toggling a visible window would
         // close it.
-        if (!wm.IsWindowVisible(WINDOW_ID))
+        if (!wm.IsWindowVisible(WINDOW_ID) || wm.GetPanel<EncyclopediaPanel>(WINDOW_ID)?.Visible != true)
             wm.ToggleWindow(WINDOW_ID);
         var panel = wm.GetOrCreatePanel<EncyclopediaPanel>(WINDOW_ID);
         // The query is applied on a later frame, after the panel has finished building its tree on
