@@ -11,7 +11,7 @@ using Lordemex.SharedLogic.Network.Packet.Pve;
 using Lordemex.SharedLogic.Network.Packet.Runtime;
 
 // First-commit version of three fields of DirectorStagePanel.cs with their own starting values (DirectorLaunchCatalog
-// .DefaultBenchmarkLevelId/.DefaultBenchmarkTierKey, which exist nowhere; an empty status): DirectorStagePanel.6.cs declares
+// .DefaultBenchmarkLevelId/.DefaultBenchmarkTierKey, which exist nowhere; an empty status): DirectorStagePanel.SelectionFields.cs declares
 // the same fields, and its versions are kept (109, "80_graduated", the ready message). Kept out of the build (see README).
 public partial class DirectorStagePanel : BasePanel
 {

@@ -8,7 +8,7 @@ using DORSAREN.UI.OfficialKit;
 using Godot;
 
 // First-commit version of StatusAnimStage of EncyclopediaPanel.cs: an Idle/Loading/Preview state enum. The kept
-// StatusAnimStage is the status preview stage control of EncyclopediaPanel.7.cs, which _statusStage now holds.
+// StatusAnimStage is the status preview stage control of EncyclopediaPanel.StatusPreviewStage.cs, which _statusStage now holds.
 // Kept out of the build (see README).
 public partial class EncyclopediaPanel : BasePanel
 {

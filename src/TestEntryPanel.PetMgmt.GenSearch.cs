@@ -17,7 +17,7 @@ using static DORSAREN.Client.Services.ServiceLocator;
 
 // First-commit version of TestEntryPanel.PetMgmt.cs's item search: it calls ICharacterService.SearchItemsAsync,
 // GiftItemSource.GetForgePreview and UpdateStatus, which exist nowhere. The kept OnGenSearch calls RefreshGenList
-// (TestEntryPanel.6.cs). Kept out of the build (see README).
+// (TestEntryPanel.AccountOps.cs). Kept out of the build (see README).
 public partial class TestEntryPanel
 {
     private async void OnGenSearch()

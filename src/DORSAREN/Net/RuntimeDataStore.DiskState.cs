@@ -12,7 +12,7 @@ using DORSAREN.Network;
 
 namespace DORSAREN.Net;
 
-// Outer methods of the closure classes in RuntimeDataStore.10 (persist, disk loads, read, prune)
+// Outer methods of the closure classes in RuntimeDataStore.DiskStateClosures (persist, disk loads, read, prune)
 // and the manifest publish and HTTP helpers SyncManifestAsync and the fetch paths call.
 public static partial class RuntimeDataStore
 {

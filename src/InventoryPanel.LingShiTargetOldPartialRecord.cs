@@ -5,8 +5,8 @@ using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
-// First-commit version of the LingShiTargetOption record of InventoryPanel.8.cs, one of three declarations of the type in
-// the first commit (also InventoryPanel.9.cs). The kept one is InventoryPanel.2.cs's readonly struct with the same
+// First-commit version of the LingShiTargetOption record of InventoryPanel.CacheFields.cs, one of three declarations of the type in
+// the first commit (also InventoryPanel.Lifecycle.cs). The kept one is InventoryPanel.BagItemUse.cs's readonly struct with the same
 // properties, which CollectLingShiTargets builds. Kept out of the build (see README).
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel> {
     /// <summary>灵石弹窗目标选项。</summary>

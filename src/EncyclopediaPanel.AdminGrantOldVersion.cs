@@ -8,9 +8,9 @@ using DORSAREN.Autoload;
 using DORSAREN.Data;
 using DORSAREN.UI.OfficialKit;
 
-// First-commit version of the admin quick skill grants of EncyclopediaPanel.3.cs: they call ClientStore.SendAdminRequestAsync,
+// First-commit version of the admin quick skill grants of EncyclopediaPanel.TablesAndCells.cs: they call ClientStore.SendAdminRequestAsync,
 // AdminItemRequestPath/AdminItemListPath, ClientStore.Pet and SkillEncyclopediaFactory, which exist nowhere. The kept
-// methods call GrantLeaderSkillAsync/GrantActivePetSkillAsync (EncyclopediaPanel.8.cs). Kept out of the build (see README).
+// methods call GrantLeaderSkillAsync/GrantActivePetSkillAsync (EncyclopediaPanel.GrantsAndPetDetail.cs). Kept out of the build (see README).
 public partial class EncyclopediaPanel : BasePanel
 {
 	private static async Task AdminQuickGrantLeaderSkillAsync(string skillName, int skillId, string sourceType)

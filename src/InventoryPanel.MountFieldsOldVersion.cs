@@ -7,9 +7,9 @@ using Godot;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Net;
 
-// First-commit version of the field block of InventoryPanel.6.cs (_mountList = null!, _xiangruiInfoCache without the Ordinal
-// comparer): it declares again fields that InventoryPanel.7.cs (_currentTab, _mountSelectedIdx, _mountActionInFlight) and
-// InventoryPanel.8.cs (_mountList, the xiangrui caches) keep. Kept out of the build (see README).
+// First-commit version of the field block of InventoryPanel.MountBagActions.cs (_mountList = null!, _xiangruiInfoCache without the Ordinal
+// comparer): it declares again fields that InventoryPanel.UiFields.cs (_currentTab, _mountSelectedIdx, _mountActionInFlight) and
+// InventoryPanel.CacheFields.cs (_mountList, the xiangrui caches) keep. Kept out of the build (see README).
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {
     private int _currentTab;

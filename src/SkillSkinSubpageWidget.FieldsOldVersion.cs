@@ -5,8 +5,8 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.Client.Battle.Visual;
 using DORSAREN.UI.OfficialKit;
 
-// First-commit version of fields of SkillSkinSubpageWidget.5.cs: CurrentPeHue/CurrentPeHsIndex as auto-properties (kept:
-// SkillSkinSubpageWidget.3.cs's per-tab computed ones), _peVariantButtons as (Hue, Btn) (kept: (Sid, Button) in .5.cs) and
+// First-commit version of fields of SkillSkinSubpageWidget.UiTypes.cs: CurrentPeHue/CurrentPeHsIndex as auto-properties (kept:
+// SkillSkinSubpageWidget.PreviewAndTabs.cs's per-tab computed ones), _peVariantButtons as (Hue, Btn) (kept: (Sid, Button) in .5.cs) and
 // `= null!` copies of fields whose kept declarations are in SkillSkinSubpageWidget.cs. Kept out of the build (see README).
 public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteractiveControl
 {

@@ -4,9 +4,9 @@ using DORSAREN.UI.BackendPage;
 using DORSAREN.UI.OfficialKit;
 using Godot;
 
-// First-commit versions of fields and properties of InventoryPanel.7.cs (a two-slot _petEquipSlots, mount preview and tip
+// First-commit versions of fields and properties of InventoryPanel.UiFields.cs (a two-slot _petEquipSlots, mount preview and tip
 // strings, _currentBag and _tabContents with no starting values, an OfficialBounds from UiLayoutContract, which exists nowhere):
-// they clash with the kept fields of InventoryPanel.8.cs and properties of InventoryPanel.2.cs. Kept out of the build (see README).
+// they clash with the kept fields of InventoryPanel.CacheFields.cs and properties of InventoryPanel.BagItemUse.cs. Kept out of the build (see README).
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {
     /// <summary>

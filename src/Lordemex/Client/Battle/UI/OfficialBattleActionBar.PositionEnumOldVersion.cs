@@ -1,7 +1,7 @@
 using DORSAREN.UI.OfficialKit;
 using Godot;
 
-// First-commit version of the BattleActionBarPosition enum of OfficialBattleActionBar.6.cs (RightVertical,
+// First-commit version of the BattleActionBarPosition enum of OfficialBattleActionBar.Fields.cs (RightVertical,
 // BottomHorizontal): inside Lordemex.Client.Battle.UI it would hide the kept enum, src/BattleActionBarPosition.cs (Top,
 // Left, Bottom), which BattleBarSettings, SettingsPanel and the bar's layout use. Kept out of the build (see README).
 namespace Lordemex.Client.Battle.UI

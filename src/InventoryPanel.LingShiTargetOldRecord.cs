@@ -7,8 +7,8 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 using Lordemex.SharedLogic.Network.Dto.Save;
 using Lordemex.SharedLogic.Network.Table;
 
-// First-commit version of the LingShiTargetOption record of InventoryPanel.9.cs, one of three declarations of the type in
-// the first commit (also InventoryPanel.8.cs). The kept one is InventoryPanel.2.cs's readonly struct with the same
+// First-commit version of the LingShiTargetOption record of InventoryPanel.Lifecycle.cs, one of three declarations of the type in
+// the first commit (also InventoryPanel.CacheFields.cs). The kept one is InventoryPanel.BagItemUse.cs's readonly struct with the same
 // properties, which CollectLingShiTargets builds. Kept out of the build (see README).
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {

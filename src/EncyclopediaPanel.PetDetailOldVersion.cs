@@ -8,7 +8,7 @@ using DORSAREN;
 
 // Another version of the pet codex detail: it needs OfficialModalHelper.BuildCenteredModal, OfficialScroll,
 // BaseModelData, UIColors and PetCodexEntry.AttrSpecies/AttrTotal, which exist nowhere (no species data in the codex);
-// ShowPetDetail opens OpenPetCodexDetailAsync (EncyclopediaPanel.8.cs). Kept out of the build (see README).
+// ShowPetDetail opens OpenPetCodexDetailAsync (EncyclopediaPanel.GrantsAndPetDetail.cs). Kept out of the build (see README).
 public partial class EncyclopediaPanel : BasePanel
 {
     private async System.Threading.Tasks.Task ShowPetDetailAsync(PetCodexEntry e)

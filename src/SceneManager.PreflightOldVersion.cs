@@ -1,7 +1,7 @@
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
-// First-commit preflight-encounter fields and helpers of SceneManager.11.cs, used by nothing: the reload switch keeps
+// First-commit preflight-encounter fields and helpers of SceneManager.HandoffAndExit.cs, used by nothing: the reload switch keeps
 // this state in ReloadSwitchState (SceneManager.SwitchStates.cs: hasPreflightEncounter, preflightEncounterResp,
 // reportSuperseded, OnReportSuperseded, ApplyPreflightEncounter). Kept out of the build (see README).
 public partial class SceneManager : Node

@@ -40,7 +40,7 @@ public partial class SceneManager : Node
         int capturedResumeSceneId = CurrentSceneId;
         long capturedResumeOwnerId = CurrentInstanceOwnerId;
         int capturedResumeNavLayer = CurrentNavLayer;
-        // The cleanup and finalize steps live in SceneManager.11 and read this exit's state from
+        // The cleanup and finalize steps live in SceneManager.HandoffAndExit and read this exit's state from
         // fields; each call hands the locals over and takes the updated flags back.
         bool NetBreakerExitBattle()
         {

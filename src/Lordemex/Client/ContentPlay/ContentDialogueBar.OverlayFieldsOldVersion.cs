@@ -10,7 +10,7 @@ using Lordemex.SharedLogic.ContentProcess;
 
 namespace Lordemex.Client.ContentPlay;
 
-// First-commit version of the overlay fields and state properties of ContentDialogueBar.8.cs: Godot-native node types
+// First-commit version of the overlay fields and state properties of ContentDialogueBar.StateFields.cs: Godot-native node types
 // (Label, PanelContainer, ...), double/Vector2 counters and other property bodies than the kept declarations in
 // ContentDialogueBar.cs (Official* kit types, int/Vector2I). Kept out of the build (see README).
 public partial class ContentDialogueBar : Node

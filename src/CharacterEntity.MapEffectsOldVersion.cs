@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-// First-commit version of the map aura/footprint loading and drawing of CharacterEntity.5.cs, written against another
+// First-commit version of the map aura/footprint loading and drawing of CharacterEntity.HeadPathEffects.cs, written against another
 // version of OfficialMapEffectPlayback (LoadAsync, Texture, Layer.OverTime, ShadowColorR...) that exists nowhere.
-// CharacterEntity.5.cs now uses the matching bodies of CharacterEntity.9.cs. Kept out of the build (see README).
+// CharacterEntity.HeadPathEffects.cs now uses the matching bodies of CharacterEntity.MapEffectsClosureVersion.cs. Kept out of the build (see README).
 public partial class CharacterEntity : CharacterBody2D
 {
     async Task LoadMapEffectsAsync(System.Text.Json.JsonElement effects, System.Text.Json.JsonElement capabilities, int version)

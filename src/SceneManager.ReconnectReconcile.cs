@@ -57,7 +57,7 @@ public partial class SceneManager : Node
             // wait and switch below.
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(GetLifecycleToken(), ct);
             CancellationToken linkedCt = linkedCts.Token;
-            // TryAdoptNewerSameGenTeleportAsync (SceneManager.11) reads this reconcile's context from fields.
+            // TryAdoptNewerSameGenTeleportAsync (SceneManager.HandoffAndExit) reads this reconcile's context from fields.
             this.targetConnGen = targetConnGen;
             this.isStillValid = isStillValid;
             this.reconnectCt = ct;

@@ -5,8 +5,8 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 namespace Lordemex.Client.Battle.Timeline;
 
-// First-commit version of the StatusDrawing record of TimelinePlayer.20.cs: a second declaration of the record, with
-// Buffs and TintTrack, which nothing reads. The kept record is in TimelinePlayer.21.cs (Samples, ExtraLayers, AllLayers,
+// First-commit version of the StatusDrawing record of TimelinePlayer.MotionRecords.cs: a second declaration of the record, with
+// Buffs and TintTrack, which nothing reads. The kept record is in TimelinePlayer.DrawingRecords.cs (Samples, ExtraLayers, AllLayers,
 // SetAlpha, QueueFreeAll). Kept out of the build (see README).
 public partial class TimelinePlayer
 {

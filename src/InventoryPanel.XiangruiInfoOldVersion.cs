@@ -7,8 +7,8 @@ using Godot;
 using DORSAREN.UI.OfficialKit;
 using DORSAREN.Net;
 
-// First-commit version of the XiangruiCachedInfo record of InventoryPanel.6.cs (DisplayName, Image): a second declaration
-// of the record. The kept one is InventoryPanel.9.cs's (Name, Icon), which InventoryPanel.6.cs builds. Kept out of the build
+// First-commit version of the XiangruiCachedInfo record of InventoryPanel.MountBagActions.cs (DisplayName, Image): a second declaration
+// of the record. The kept one is InventoryPanel.Lifecycle.cs's (Name, Icon), which InventoryPanel.MountBagActions.cs builds. Kept out of the build
 // (see README).
 public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewModel>
 {

@@ -10,9 +10,9 @@ using DORSAREN.UI.OfficialKit;
 using Godot;
 using GodotFileAccess = Godot.FileAccess;
 
-// First-commit version of CycleChildJinyiAsync of PetPanel.6.cs: it stops at the ends of the jinyi list and reads
+// First-commit version of CycleChildJinyiAsync of PetPanel.CosmeticDialogs.cs: it stops at the ends of the jinyi list and reads
 // OfficialSummonCosmetics.ChildShapeIdSpace and ChildJinyiEntry.UnlockStage, which exist nowhere. The kept method is
-// PetPanel.10.cs's CycleChildJinyiAsync, which wraps around. Kept out of the build (see README).
+// PetPanel.CycleAndRelease.cs's CycleChildJinyiAsync, which wraps around. Kept out of the build (see README).
 public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
 {
     // Moves a child pet's jinyi forward/backward one form.

@@ -8,8 +8,8 @@ using Lordemex.SharedLogic.Network.Dto.Events;
 
 namespace Lordemex.Client.Battle.UI;
 
-// First-commit version of the field block of OfficialBattleActionBar.7.cs with its own starting values (empty _spec* names,
-// a 70x760 bar, round 1): OfficialBattleActionBar.6.cs declares the same fields, and its versions are kept (named _spec*
+// First-commit version of the field block of OfficialBattleActionBar.UnitEntry.cs with its own starting values (empty _spec* names,
+// a 70x760 bar, round 1): OfficialBattleActionBar.Fields.cs declares the same fields, and its versions are kept (named _spec*
 // parts, no starting sizes, round -1). Kept out of the build (see README).
 public partial class OfficialBattleActionBar : Control
 {

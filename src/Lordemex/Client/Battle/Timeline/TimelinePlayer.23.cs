@@ -1,7 +1,0 @@
-using Godot;
-
-namespace Lordemex.Client.Battle.Timeline;
-
-public partial class TimelinePlayer : Node
-{
-}
