@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-// First-commit version of the SpritePixelFormat enum of TT/WasReader.cs (Bgra32Mask, Bgra32Alpha, Indexed8), in namespace
+// First-commit version of the SpritePixelFormat enum of TT/WasReader.cs, now WasReader.Types.cs (Bgra32Mask, Bgra32Alpha, Indexed8), in namespace
 // TT, which that file no longer has. The kept enum is WasReader.PixelFormat.cs's SpritePixelFormat (byte codes IndexedDepth, Rgba,
 // Depth16, Bgra8888StraightAlpha), which the decoders read. Kept out of the build (see README).
 namespace TT
