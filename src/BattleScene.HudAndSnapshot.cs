@@ -93,7 +93,7 @@ public partial class BattleScene
     private void _RefreshSkillBarForActor(BattleUnitEntity entity)
     {
         if (entity == null || _battleService == null) return;
-        // 战内 HUD 统一 BattleSkillBar.Instance · 6b61d50 body（Path C 换正式）
+        // 战内 HUD 统一 BattleSkillBar.Instance
         var bar = BattleSkillBar.Instance;
         if (bar == null) return;
         var skills = _battleService.GetAvailableSkillsByInstanceId(entity.InstanceId);
@@ -128,7 +128,7 @@ public partial class BattleScene
         if (_currentActor == null) { reason = "_currentActor null · 0 unit 行动中"; return false; }
         if (_battleService == null) { reason = "_battleService null"; return false; }
 
-        // #11-B 沿 unit MP 沿 local mp field（_battleService.GetUnitHpMp）→ 不沿 replay.Units[i].Mp 残留
+        // 沿 unit MP 沿 local mp field（_battleService.GetUnitHpMp）→ 不沿 replay.Units[i].Mp 残留
         //   replay.Units[i].Mp 有时 surviving 上一伤亡 state · Repeat gate 永远 false
         //   local mp 沿 PerformCurrentActionBar 后真实· gate 适用 现 actor
         var hm = _battleService.GetUnitHpMp(_currentActor.UnitNumber);
@@ -139,7 +139,7 @@ public partial class BattleScene
     }
 
     /// <summary>
-    /// #12 取证反馈② · caster 返回触发批：reset 列表显式 Idle。
+    /// caster 返回触发批：reset 列表显式 Idle。
     /// 防御：上批事件流 EffectTrigger reset 丢/晚发/目标漏含 → 卡 "法术施放中"。
     /// 支持字符串 List、int 数组等形态，逐单位 换动作("") 归静步态。
     /// </summary>
@@ -175,7 +175,7 @@ public partial class BattleScene
     }
 
     /// <summary>
-    /// #3a 取证反馈③：本客户端主动召还（兗婴工仱调 → unit_32 回射）→ 清战内 HUD
+    /// 本客户端主动召还（兗婴工仱调 → unit_32 回射）→ 清战内 HUD
     /// 出战宠（官方 Fight_View.ShowChat）：幻影伙伴/自动战斗面板/1/2宠槽位不再残留。
     /// </summary>
     private void OnPetRecalledClearHud(int petNumber)
@@ -291,7 +291,7 @@ public partial class BattleScene
         }
 
             _officialBattleRound = Math.Max(1, snapshot.CurrentRound);
-            // R-F3 客户端视觉消化点（UnionFight.Add 等价）：原始背景放这里 · 且必须在首次刷 UI / 进战前
+            // 客户端视觉消化点（UnionFight.Add 等价）：原始背景放这里 · 且必须在首次刷 UI / 进战前
             ApplyVisualSnapshot((_battleService as DORSAREN.Client.Services.Remote.RemoteBattleService)?.GetVisualSnapshot());
             _SyncOfficialBattleUi(true);
 
@@ -300,9 +300,9 @@ public partial class BattleScene
             GameLog.I($"[Perf.FirstFrame] battle_enter_ms={firstFrameMs} units={created}");
             BaseModelHd.LogStats("battle_enter");
 
-            // ✅ #9 战斗开始时显示队伍倾向条（袚 Fight_View.ShowFightList · 转为 HUD 顶部）
+            // 战斗开始时显示队伍倾向条（袚 Fight_View.ShowFightList · 转为 HUD 顶部）
             _ShowFormationInfoBar();
-            // M2 Wake 边界守门：「OnBattleSnapshotReadyHandler 安装? Wake 作 idempotent · 所有数据齐全后才喊战斗窗」
+            // Wake 边界守门：「OnBattleSnapshotReadyHandler 安装? Wake 作 idempotent · 所有数据齐全后才喊战斗窗」
             _CheckBattleUiReady();
         }
         catch (Exception ex)
@@ -352,7 +352,7 @@ public partial class BattleScene
         bool isEnemy = unit.Side == 1;
         bool isPet = unit.Type == 2;
 
-        // ✅ #8 高级宠 ModelName 后缀 +2 · 大牙兔2 → +3（官方 PetList_1.OnLoadShowModel · isbb=true）
+        // 高级宠 ModelName 后缀 +2 · 大牙兔2 → +3（官方 PetList_1.OnLoadShowModel · isbb=true）
         // 沿 data_json 顶="高级" + rarity=advanced 时触发
         if (isPet && unit.IsAdvanced)
             dataModel = PetModelService.ResolveDisplayModel(dataModel, true);
@@ -383,7 +383,7 @@ public partial class BattleScene
         GameLog.D($"[站位地基·定位·共用建路] {(isEnemy ? "敌" : "我")} #{unit.Number}({unit.Name}) formation_slot={unit.FormationSlot} → slotIdx={zeroBasedSlot} pos=({pos.X:F0},{pos.Y:F0})");
 
         // 服务器 auth 返 weaponSubClass=0 · Legacy ResolveEquippedWeapon 靠 Baolu 冲零
-        // 个体装备阵数据 char.weapon · client 侧（替代小 bug#2 残留 / S001doc M2.3c-B⑩）
+        // 个体装备阵数据 char.weapon · client 侧
         // 官方：model2 先取装备武器，无则 FightModel fallback 10（裸手）再按 AttackStyle
         string wKeyRaw = string.Empty, wKeySecRaw = string.Empty;
         if (!isEnemy && !isPet)
@@ -518,7 +518,7 @@ public partial class BattleScene
             _unitActionCount[ka.Key] = ka.Value;
         _actionBarPredictor.OnSnapshot(new ActionBarSnapshot { AllUnitsProgress = snapshot.ResumeActionBars }, (long)Time.GetTicksMsec());
         _RefreshActionBarUiFromPredictor();
-        // R-F3 首帧消歧客户端点：OnBattleSnapshotReadyHandler / RestoreCurrentBattleState 需自冲视觉原始背景
+        // 首帧消歧客户端点：OnBattleSnapshotReadyHandler / RestoreCurrentBattleState 需自冲视觉原始背景
         ApplyVisualSnapshot((_battleService as DORSAREN.Client.Services.Remote.RemoteBattleService)?.GetVisualSnapshot());
         ClientDiag.V($"[BattleResume·Hydrated] units={snapshot.Units.Count} progress={snapshot.ResumeActionBars.Count}");
     }

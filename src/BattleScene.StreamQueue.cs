@@ -5,16 +5,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Lordemex.SharedLogic;
-using Lordemex.SharedLogic.BattleProcess.Stream;     // ⭐ 紫食方：喂假 BattleEventStream（BattleEventStream/Meta）+ 4 handler（Target/Buff/SkillPerform/DamageAll · PoC 5 步 D-Stream）
-using Lordemex.SharedLogic.Network.Dto.Game;         // ⭐ B-方向：BattleSessionSnapshotDto — SignalR 真事件 Sync 入口
-using System.Threading;   // ⭐ B-方向2026-06-02：驱动循环 Thread / CancellationTokenSource（不阻塞 Godot 主线程）
-using System.Text;        // ⭐ B-方向2026-06-02：StringBuilder（批次 evts O(n²) 修）
+using Lordemex.SharedLogic.BattleProcess.Stream;     // ⭐ 紫食方：喂假 BattleEventStream（BattleEventStream/Meta）+ 4 handler（Target/Buff/SkillPerform/DamageAll）
+using Lordemex.SharedLogic.Network.Dto.Game;         // BattleSessionSnapshotDto — SignalR 真事件 Sync 入口
+using System.Threading;   // 驱动循环 Thread / CancellationTokenSource（不阻塞 Godot 主线程）
+using System.Text;        // StringBuilder（批次 evts O(n²) 修）
 
 
 public partial class BattleScene : Node2D
 {
 	/// <summary>
-	/// ClientBattleService 决策门放行（LRP2·O1）后消费 stream 队列：
+	/// ClientBattleService 决策门放行后消费 stream 队列：
 	/// 顺序 + 下一 await 是严格顺序保——stream 0 await 播完才 stream 1，
 	/// 多过场 / 多伤害 / buff 各占各的时间，不与下一过场抢跑。
 	/// 播完再刷脸上 HP / Mana / Buff（same-frame 设值对头部 ProgressBar 有效）。
@@ -32,7 +32,7 @@ public partial class BattleScene : Node2D
 		// Stays true once AdvanceStep has been sent for the current non-ATB stream. It is reset on
 		// each new non-ATB stream, and it also stops the after-loop call from asking a second
 		// time.
-		bool moreActionsPendingStarted = false; // A方案·无缝衔接标志（防重复发单）
+		bool moreActionsPendingStarted = false; // 无缝衔接标志（防重复发单）
 		try
 		{
 		while (_streamQueue.Count > 0)
@@ -103,12 +103,12 @@ public partial class BattleScene : Node2D
 				continue;
 			}
 
-			// ⭐ Phase 3.3 2026-06-01 · stream.TurnActorId 沿 stream 序切 _currentActor
-			// 用户痛点 2026-06-01：底栏之所以看起来"同 actor 半截"，是因为之前 RefreshActionBar
+			// stream.TurnActorId 沿 stream 序切 _currentActor
+			// 底栏之所以看起来"同 actor 半截"，是因为之前 RefreshActionBar
 			// 完全依赖 OnBattleStateChanged → TryDequeueNextReadyActor 状态字段，stream 推完了
 			// 状态字段未及时更新。这里直接读 nextStream.TurnActorId 切焦点，让 actionbar share
 			// stream 节奏（每条 stream 一个焦点 = 与动画同步）。
-			// ⭐ M1 2026-06-01：ATB-Only 通知流的 TurnActorId 是 "36"(Player 自己,引擎用作
+			// ATB-Only 通知流的 TurnActorId 是 "36"(Player 自己,引擎用作
 			// runtime owner ID),而非真 caster。若直接 TurnActorId == _currentActor.UnitNumber
 			// 会把 panel 标签从 culaisu 改成"36·Player",误导玩家以为现在轮到自己出手。
 			// 排除 SnapshotOnly 流 = ATB 通知流（emit/unregister/只为推 UI 头部头像）。
@@ -164,9 +164,9 @@ public partial class BattleScene : Node2D
 
 			if (_eventStreamReplayer != null)
 			{
-				// ⭐ 2026-06-03 详修 10 小法(ResultBubble 锁步重得): await 播映，确保每个 stream 播完才出气泡。
+				// ResultBubble 锁步重得: await 播映，确保每个 stream 播完才出气泡。
 				//   单 await 只影响本 stream · 并发重入由 _streamConsuming 标志挡住。
-				// ⭐ 2026-06-03 详修 21 小法(级联 await 双守): 单 stream 播放异常不能卡死整个队列。
+				// 级联 await 双守: 单 stream 播放异常不能卡死整个队列。
 				//   卡死形成单向锁=战场失去演出输入，留 GameLog 后续排查触发点。
 				try
 				{
@@ -182,7 +182,7 @@ public partial class BattleScene : Node2D
 				}
 			}
 
-			// ⭐ 37 小法·2026-06-04 · 锁步并行：Replayer 播完后立即推进 MoreActionsPending，
+			// 锁步并行：Replayer 播完后立即推进 MoreActionsPending，
 			// 让下一单位的施法预热提前启动，与本 stream 之后的 UI 刷新重叠。
 			// · 条件：本 stream 非 ATB-only(那种只推 UI 头像、源于 AdvanceStep 自身)
 			// · 条件：queue 已空或下一个还是 ATB-only
@@ -217,7 +217,7 @@ public partial class BattleScene : Node2D
 			_streamConsuming = false;
 		}
 
-		// ⭐ Sandbox P2·静默补帧 + 活战中行动条对齐
+		// ⭐ Sandbox·静默补帧 + 活战中行动条对齐
 		if (_pendingSandboxSnapshotAfterStreams != null && _streamQueue.Count == 0)
 		{
 			// The field is cleared before syncing so the same snapshot is never applied twice.
@@ -226,7 +226,7 @@ public partial class BattleScene : Node2D
 			SyncAuthoritativeSnapshotSilent(_pendSnap);
 		}
 
-		// ⭐ Lockstep·A·2026-06-06 · 无缝补推
+		// 无缝补推
 		// 循环内未发过 AdvanceStep 时，队列空后补推：先播帧 -> 后推进下一单位。
 		if (!moreActionsPendingStarted
 			&& _battleService != null
@@ -241,17 +241,17 @@ public partial class BattleScene : Node2D
 			_battleService.AdvanceStep();
 		}
 
-		// ⭐ Phase 3.3 2026-06-01 · 最后一个 stream 播完若有 PlayerReady pending → 仍需要打开面板
+		// 最后一个 stream 播完若有 PlayerReady pending → 仍需要打开面板
 		// 途径：_officialBattleRound==0+AdvanceStep 时 OnBattleStateChanged 同步设置了
 		// _pendingPlayerReadyEntity 然后 RefreshActionBar 触发 stream，stream 播完时
 		// TryDequeueNextReadyActor 没机会再被直接调（状态机用 await 推进）。这里在 stream
-		// 队列播空时检查一遍 → 用户痛点 2026-06-01：「能放技能」普攻由 actionbar 驱动。
+		// 队列播空时检查一遍 → 「能放技能」普攻由 actionbar 驱动。
 		if (_pendingPlayerReadyEntity != null)
 		{
 			// The pending entity is taken and cleared first, so it is dispatched only once.
 			var pr = _pendingPlayerReadyEntity;
 			_pendingPlayerReadyEntity = null;
-			// ⭐ 自动战斗门（2026-06-04 · 修）· deferred 路径 · 队列全空时 PlayerReady 自动派发
+			// ⭐ 自动战斗门 · deferred 路径 · 队列全空时 PlayerReady 自动派发
 			var (alliesName, alliesIcon) = BuildAutoBattleAllies();
 			AutoBattleStatusPanel.Instance?.SetAllies(alliesName, alliesIcon);
 			EnsureAutoStatusVisible(alliesName, alliesIcon);
@@ -277,7 +277,7 @@ public partial class BattleScene : Node2D
 		}
 		else if (_currentActor != null && !_isAwaitingPlayerDecision)
 		{
-			// ⭐ Phase 3.3 用户痛点 2026-06-01 · 队列空 + 无 pending → 释放 focus = null
+			// 队列空 + 无 pending → 释放 focus = null
 			// - 不让底栏一直高亮最后一个播完的 stream caster（视觉证据：底栏合为一个长条）
 			// - focus = null 让其它同批 stream actor 的头像都按 IsReady 显示为深色
 			ClientDiag.V($"[ATB-Stream-D-UI·队列空·无 pending] _currentActor=#{_currentActor.UnitNumber}({_currentActor.UnitName}) → null 失焦(等下个 stream)");
@@ -287,7 +287,7 @@ public partial class BattleScene : Node2D
 		}
 		else if (_currentActor != null && _isAwaitingPlayerDecision)
 		{
-			// ⭐ Phase 3.3 2026-06-01 · 玩家刚好在 AdvanceStep(0) 时 actionbar 焦点已是 PlayerReady caster
+			// 玩家刚好在 AdvanceStep(0) 时 actionbar 焦点已是 PlayerReady caster
 			// 这种情况下队列播空 → 保持当前 focus(玩家正在出招) · _isAwaitingPlayerDecision 保留 true
 			ClientDiag.V($"[ATB-Stream-D-UI·队列空·决策期保持 focus] _currentActor=#{_currentActor.UnitNumber}({_currentActor.UnitName}) · _isAwaitingPlayerDecision=true · 0 清(等玩家出指令)");
 		}

@@ -11,7 +11,7 @@ using Lordemex.SharedLogic.BattleProcess.Protocol;
 using Lordemex.SharedLogic.BattleProcess.Scene;
 using System.Collections.Concurrent;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.BattleProcess.Stream;  // [Phase3.3] BattleEventStream
+using Lordemex.SharedLogic.BattleProcess.Stream;  // BattleEventStream
 
 public partial class BattleScene : Node2D
 {

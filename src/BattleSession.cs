@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.Json;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
-using Lordemex.SharedLogic.BattleProcess.Stream;   // ⭐ S1 蓝图 §14.3.3 #2 · BattleSessionSnapshotDto.EventStreams 类型 · D-Stream 入口
+using Lordemex.SharedLogic.BattleProcess.Stream;   // BattleSessionSnapshotDto.EventStreams 类型
 
 
 /// <summary>
@@ -20,6 +20,6 @@ public partial class BattleSession : Node
         Instance = this;
         // Always keeps this node processing while the scene tree is paused, so stream playback is
         // not halted by a pause.
-        ProcessMode = ProcessModeEnum.Always;  // ⭐ 防 PoC stream 卡（用户痛点 2026-05-29）
+        ProcessMode = ProcessModeEnum.Always;  // ⭐ 防 PoC stream 卡
     }
 }

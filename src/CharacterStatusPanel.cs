@@ -76,7 +76,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
 
     public int ViewedCharacterIndex => _viewIdx;
 
-    // v0.65 角色加点服务端试算 · 防抖 + 防乱序 (对齐官服 attrUp 的「向下数据」同步提交思路)
+    // 角色加点服务端试算 · 防抖 + 防乱序 (对齐官服 attrUp 的「向下数据」同步提交思路)
     private long _previewSeq;
     /// <summary>
     /// Every new schedule cancels and disposes the previous source, so at most one debounced
@@ -682,7 +682,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
         SetCharField("RichLabelnOrgOffer", loaded ? _cont.ToString() : string.Empty);
         SetCharField("RichLabelnSchool", loaded ? _school : string.Empty);
         SetCharField("RichLabelMenGong", loaded ? _cont.ToString() : string.Empty);
-        // v0.65 服务端试算 · HasPendingPoints + 快照对齐时累加差值；否则预览=存档基线。
+        // 服务端试算 · HasPendingPoints + 快照对齐时累加差值；否则预览=存档基线。
         var d = loaded ? CurrentPreviewDeltas() : default;
         string pendingHint = loaded ? CurrentPendingHint() : null;
         int dHp = d.dHp;

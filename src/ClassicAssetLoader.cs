@@ -4,7 +4,7 @@ using Godot;
 using FileAccess = Godot.FileAccess;
 
 /// <summary>
-/// 经典UI 资产加载器 — 统一走 ResourcePackRegistry（Phase 2 下载 APK 包机制）。
+/// 经典UI 资产加载器 — 统一走 ResourcePackRegistry（下载 APK 包机制）。
 ///
 /// ★ 资源链：
 ///   1. ResourcePackRegistry.Get("经典UI", key) 命中 → 用 APK 包原始字节

@@ -1,7 +1,7 @@
 using Godot;
 using System;
 
-/// <summary>经典面板快照 · BL-073 · ADR-001 · CHG-126 · Self-Healing-UI Phase 1</summary>
+/// <summary>经典面板快照</summary>
 public static class ClassicVisualSnapshot
 {
     public const string SNAPSHOT_DIR = "user://snapshots/";

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// 反馈表现层(P4-T2 · 设计 §10):统一"音/视觉反馈 + 可见提示(toast/chat)"出口 · 产品不再逐 call-site
+/// 反馈表现层:统一"音/视觉反馈 + 可见提示(toast/chat)"出口 · 产品不再逐 call-site
 /// 手挑音效(避免「反馈不统一 + 提示不可见」)。产品只发 <see cref="FeedbackEvent"/> · 此处按表 → 播音
 /// (per-action 覆盖 > 事件默认)+ 按渠道默认出 toast/chat;里程碑事件播升级特效。
 /// 可选资源缺失静默降级(SfxManager 空则停)。逐窗体收口靠 <see cref="Emit(FeedbackEvent, string?, string?, string?)"/> 入口。

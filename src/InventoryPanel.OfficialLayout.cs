@@ -147,7 +147,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         if (hero == null) return;
         hero.Captions = new[] { "人物", "召唤兽", "坐骑" };
         hero.Direction = 0;
-        hero.InterGap = 6;                      // #1-1 控件间距=6
+        hero.InterGap = 6;                      // 控件间距=6
         hero.ButtonSize = OfficialSkinPresets.Vec(90f, 28f);
         hero.FontSize = 16;
         OfficialSkinPresets.ApplyBox(hero, 18f, 40f, 282f, 28f);

@@ -37,9 +37,9 @@ public sealed class MovieActorPool {
 
 	private readonly Dictionary<string, MovieActorNode> _actors = new(StringComparer.Ordinal);
 	private readonly Dictionary<string, GroupNpcEntry> _groups = new(StringComparer.Ordinal);
-	/// <summary>MOV-17-BB1：快速角色建号槽位索引器。允许别名 ID 与官服 Script_Party_N ID 并行映射，支持直接通过这些别名 ID 引用快速角色建号生成的临时槽位克隆体。</summary>
+	/// <summary>快速角色建号槽位索引器。允许别名 ID 与官服 Script_Party_N ID 并行映射，支持直接通过这些别名 ID 引用快速角色建号生成的临时槽位克隆体。</summary>
 	private readonly Dictionary<string, int> _quickCharIndexByActorId = new(StringComparer.Ordinal);
-	/// <summary>MOV-17-BB1：快速角色建号剧本自定义 ID 指向官服规范槽位 ID 的映射别名表，用于正片队伍引用、LINEUP 和排队。</summary>
+	/// <summary>快速角色建号剧本自定义 ID 指向官服规范槽位 ID 的映射别名表，用于正片队伍引用、LINEUP 和排队。</summary>
 	private readonly Dictionary<string, string> _actorAliases = new(StringComparer.Ordinal);
 	private readonly Dictionary<GridBlockKey, GridBlockEntry> _activeGridBlocks = new();
 	private readonly Dictionary<MovieActorNode, GridBlockKey> _actorOccupiedBlock = new();
@@ -161,7 +161,7 @@ public sealed class MovieActorPool {
 			return false;
 		}
 
-		// MOV-18-R5：dst(目标格) 验证豁免机制！
+		// dst(目标格) 验证豁免机制！
 		// 如果是演员自己占据的格子，且没有其他的演员叠加在此格，则真实官服允许其原地/邻接停稳！
 		if (_actorOccupiedBlock.TryGetValue(actor, out GridBlockKey key)) {
 			if (ReferenceEquals(key.Grid, _astarGrid) && key.Cell == cell) {
@@ -383,7 +383,7 @@ public sealed class MovieActorPool {
 
 		MovieActorNode actor = new MovieActorNode { Name = "MovieHero_" + id };
 		_ySortLayer.AddChild(actor);
-		// MOV-15-G2(DEBT-PLAYER-CLONE-ORPHANED-M1)：Hero/Party 克隆体强制传入 isPlayerOrChar=true 及 requestedShapeId，彻底去污染兽类回退；状态同步 required=true 拦截。
+		// Hero/Party 克隆体强制传入 isPlayerOrChar=true 及 requestedShapeId，彻底去污染兽类回退；状态同步 required=true 拦截。
 		actor.Initialize(id, true, name, title, candidates, _shadowLayer, _astarGrid, _gridRegion, worldPos, dir8, wardrobeJson, dyeBands, isHeroClone: spec?.IsHuasheng ?? false, allowPlaceholder: true, mapHeightPx: mapHeight, directionVersion: directionVersion, rideShape: spec?.RideShape ?? 0, colorStr: spec?.ColorStr, bubbleBox: spec?.BubbleBox, isPlayerOrChar: true, requestedShapeId: heroShapeId, colorDyeGrey: spec?.Grey ?? 0, avt5: spec?.Avt5, avatarSpec: spec?.Avatar, npcDesc: spec?.Desc, rideDesc: spec?.RideDesc, xuanKa: spec?.XuanKa, version: spec?.Version ?? 0, blockType: spec?.BlockType ?? 0, nsColor: spec?.NSColor, isOptional: spec?.Optional ?? false);
 
 		_actors[id] = actor;
@@ -391,7 +391,7 @@ public sealed class MovieActorPool {
 		return actor;
 	}
 
-	/// <summary>MOV-12-BB1：按当前队长刷新池内主角克隆体外观（候选模型、名字、坐骑、朝向、Avt5 覆盖）。</summary>
+	/// <summary>按当前队长刷新池内主角克隆体外观（候选模型、名字、坐骑、朝向、Avt5 覆盖）。</summary>
 	public bool RestoreHeroAppearance(string actorId, int? rideShape = null, int? officialDir = null, string avt5Override = null) {
 		MovieActorNode actor = GetActor(actorId);
 		if (actor is null) return false;
@@ -411,7 +411,7 @@ public sealed class MovieActorPool {
 		return true;
 	}
 
-	/// <summary>MOV-15-G3(DEBT-QUICK-CREATE-NO-SPAWN-M1)：QUICK_CREATE 真新建路径——最小 dto 画布完成可发现 NPC/玩家克隆体 spawn。</summary>
+	/// <summary>QUICK_CREATE 真新建路径——最小 dto 画布完成可发现 NPC/玩家克隆体 spawn。</summary>
 	public MovieActorNode SpawnQuickCharSlot(int index, string actorId, MovieHeroCloneSpec spec = null, IReadOnlyList<MoviePartyMemberSnapshot> partySnapshots = null, bool ignoreIfExists = true) {
 		if (_ySortLayer is null || !GodotObject.IsInstanceValid(_ySortLayer)) {
 			throw new InvalidOperationException("MovieActorPool 未绑定有效 MovieYSortLayer，无法执行 QUICK_CREATE。");
@@ -607,7 +607,7 @@ public sealed class MovieActorPool {
 	}
 
 	/// <summary>按 actorId 取池内演员；不存在返回 null。
-	/// MOV-15-G3(DEBT-PARTY-DELETED-NOT-HIDDEN-M1)：解析 actorId 时也命中别名与 _quickCharIndexByActorId，使 PLAYER DELETE 命中同槽位 Party ID。</summary>
+	/// 解析 actorId 时也命中别名与 _quickCharIndexByActorId，使 PLAYER DELETE 命中同槽位 Party ID。</summary>
 	public MovieActorNode GetActor(string actorId) {
 		if (string.IsNullOrWhiteSpace(actorId)) return null;
 		string key = actorId.Trim();
@@ -704,7 +704,7 @@ public sealed class MovieActorPool {
 		Vector2 slotOffset = GetLineupSlotOffsetPx(lineupType, normalizedSlot);
 		Vector2 targetWorld = ClampWorldToGridBounds(anchorWorld + slotOffset);
 
-		// 优先按 actorId（含别名）匹配；未匹配时回退官服队伍槽位 ID（MOV-17-BB1）
+		// 优先按 actorId（含别名）匹配；未匹配时回退官服队伍槽位 ID
 		MovieActorNode actor = !string.IsNullOrWhiteSpace(actorId) ? GetActor(actorId) : null;
 		if (actor is null) {
 			string officialSlotId = GetPartySlotActorId(normalizedSlot);
@@ -1194,7 +1194,7 @@ public sealed class MovieActorPool {
 		return members.Count;
 	}
 
-	/// <summary>GROUP_NPC SET_ALPHA（MOV-18-BB1）：将同一群体 ID 下所有成员的不透明度瞬间或平滑渐变至目标值。
+	/// <summary>GROUP_NPC SET_ALPHA：将同一群体 ID 下所有成员的不透明度瞬间或平滑渐变至目标值。
 	/// 按 AS3 原始 0-100 alpha 尺度传入，由成员内部换算至 Godot 0-1。</summary>
 	public int SetGroupNpcAlpha(string groupId, int rawOfficialAlpha, float durationSec = 0f) {
 		IReadOnlyList<MovieActorNode> members = GetGroupMembers(groupId);
@@ -1212,7 +1212,7 @@ public sealed class MovieActorPool {
 		return members.Count;
 	}
 
-	/// <summary>GROUP_NPC SET_FLY（MOV-18-BB1）：为池内同群体 ID 所有成员批量设置飞行抬升。</summary>
+	/// <summary>GROUP_NPC SET_FLY：为池内同群体 ID 所有成员批量设置飞行抬升。</summary>
 	public int SetGroupNpcFlying(string groupId, bool flying, float heightPx = 38f) {
 		IReadOnlyList<MovieActorNode> members = GetGroupMembers(groupId);
 		foreach (MovieActorNode actor in members) {
@@ -1429,7 +1429,7 @@ public sealed class MovieActorPool {
 		CharacterDto leader = slotIndex == 0 ? ResolveLeaderCharacter() : null;
 		string[] candidates = BuildPartyMemberCandidateKeys(member, leader);
 
-		// MOV-15-G2(DEBT-PLAYER-CLONE-ORPHANED-M1)：Party 槽位克隆体强制传入 isPlayerOrChar=true，禁止 Party 克隆体兽类化。
+		// Party 槽位克隆体强制传入 isPlayerOrChar=true，禁止 Party 克隆体兽类化。
 		MovieActorNode actor = new MovieActorNode { Name = slotIndex == 0 ? "MovieHero_" + actorId : $"MovieParty_{slotIndex}" };
 		_ySortLayer.AddChild(actor);
 		actor.Initialize(

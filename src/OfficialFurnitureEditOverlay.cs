@@ -4,7 +4,7 @@ using DORSAREN.UI.OfficialKit;
 using Godot;
 using Lordemex.SharedLogic.Network.Dto.Game;
 
-/// <summary>第 2 步·多人自由摆放 · 布置模式（自己的家内）。
+/// <summary>多人自由摆放 · 布置模式（自己的家内）。
 public partial class OfficialFurnitureEditOverlay : CanvasLayer
 {
     public static OfficialFurnitureEditOverlay Instance { get; private set; }

@@ -45,12 +45,12 @@ public partial class SceneManager : Node
     private long _pendingOfflineSwitchInstanceOwnerId = 0;
     private bool IsSwitching => _isSwitching;
 
-    // 战斗过渡层（Phase 5d.2–5d.6：signal 由 HandleEnterBattle 订阅 IBattleSessionController）
+    // 战斗过渡层（signal 由 HandleEnterBattle 订阅 IBattleSessionController）
     private BattleLayer _battleLayer;
     private bool _battleTransitioning = false;
     // 入场 overlay 期间用户按 Esc：abort 走本地退场路径完整清 overlay/黑幕
     private bool _abortPendingEnterBattle = false;
-    // Port01：go_back 退场时置此 flag，让 ScheduleServerPoseReconcile 跳过 battle-exit settle。
+    // go_back 退场时置此 flag，让 ScheduleServerPoseReconcile 跳过 battle-exit settle。
     // go_back 那次场景切换是"离开战斗画面"，不是"战斗内坐标 settle"，
     // 所以思过崖/沉默沼泽这类连通点会被误判为 battle-exit 而触发本不该发生的发包。
     private bool _suppressNextExitSettlement = false;

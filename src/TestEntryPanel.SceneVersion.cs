@@ -24,16 +24,16 @@ public partial class TestEntryPanel : BasePanel
     private Control _btnOnlineBattle;  // 在线对战按钮（匹配）
     private Control _btnOnlineBattleDebug;  // 在线对战 · 调试按钮（贡山场景）
     private Control _btnOnlineBattleB;  // 在线对战 · 坚1坚2（白名单用户专用，5155）
-    private Control _btnOnlineBattlePvp;  // 在线对战 · 人族PVP（文档§6.24 PhaseF · 5155 人族卒 PVP）
+    private Control _btnOnlineBattlePvp;  // 在线对战 · 人族PVP（5155 人族卒 PVP）
     private Control _btnGameLog;  // 游戏日志按钮（拉取服务器日志）
-    private Control _btnPangxieTest;  // PANGXIE · Phase A 测试按钮
+    private Control _btnPangxieTest;  // PANGXIE · 测试按钮
     private Control _btnPangxieVolcanoTest;  // PANGXIE · PVE 火山富士坚1v10 按钮
-    private Control _btnPhaseAHash;  // [PANGXIE·PHASE-A·TEST] hash 自检按钮（顶部）
-    private Control _btnPhaseASmoke;  // [PANGXIE·PHASE-A·TEST] MessagePack 序列化自检按钮（顶部）
-    private Control _btnPhaseAVerify;  // [PANGXIE·PHASE-A·TEST] 抢答验证按钮（顶部）
-    private Control _btnOnlineBattlePhaseA;  // [PANGXIE·PHASE-A·TEST] Phase A 测试对战按钮（顶部）
+    private Control _btnPhaseAHash;  // [PANGXIE·TEST] hash 自检按钮（顶部）
+    private Control _btnPhaseASmoke;  // [PANGXIE·TEST] MessagePack 序列化自检按钮（顶部）
+    private Control _btnPhaseAVerify;  // [PANGXIE·TEST] 抢答验证按钮（顶部）
+    private Control _btnOnlineBattlePhaseA;  // [PANGXIE·TEST] 测试对战按钮（顶部）
     private Control _btnTestSoldiersVs10;  // [PANGXIE·人族卒 vs 10 巢地皮影·PvE] 弹 NpcLevelSelectPanel 选 Lv（顶部 · 带返回按钮 · 默认 Lv1）← 刚果对战前测试
-    private Control _btnDevAutoTest100;  // [PANGXIE·DEV_AUTO_TEST·P0·2026-05-10] 一键联机 · wins/total 可配
+    private Control _btnDevAutoTest100;  // [PANGXIE·DEV_AUTO_TEST] 一键联机 · wins/total 可配
 
     // 退出按钮
     private Control _btnBack;
@@ -54,16 +54,16 @@ public partial class TestEntryPanel : BasePanel
         _btnOnlineBattle = FindChild("ButtonOnlineBattle", true, false) as Control;  // 在线对战按钮（匹配）
         _btnOnlineBattleDebug = FindChild("ButtonOnlineBattleDebug", true, false) as Control;  // 在线对战 · 调试按钮
         _btnOnlineBattleB = FindChild("ButtonOnlineBattlePvP", true, false) as Control;  // 在线对战 · 坚1坚2 按钮（白名单用户专用，5155）
-        _btnOnlineBattlePvp = FindChild("ButtonOnlineBattlePvp5155", true, false) as Control;  // 人族PVP 按钮（文档§6.24 PhaseF · 5155 人族卒 PVP）
+        _btnOnlineBattlePvp = FindChild("ButtonOnlineBattlePvp5155", true, false) as Control;  // 人族PVP 按钮（5155 人族卒 PVP）
         _btnGameLog = FindChild("ButtonGameLog", true, false) as Control;  // 游戏日志按钮
-        _btnPangxieTest = FindChild("ButtonPangxieTest", true, false) as Control;  // PANGXIE · Phase A 测试按钮
+        _btnPangxieTest = FindChild("ButtonPangxieTest", true, false) as Control;  // PANGXIE · 测试按钮
         _btnPangxieVolcanoTest = FindChild("ButtonPangxieVolcanoTest", true, false) as Control;  // PANGXIE · PVE 火山富士坚1v10 按钮
-        _btnPhaseAHash = FindChild("ButtonPhaseAHash", true, false) as Control;  // [PANGXIE·PHASE-A·TEST] hash 自检按钮
-        _btnPhaseASmoke = FindChild("ButtonPhaseASmoke", true, false) as Control;  // [PANGXIE·PHASE-A·TEST] MessagePack 冒烟自检按钮
-        _btnPhaseAVerify = FindChild("ButtonPhaseAVerify", true, false) as Control;  // [PANGXIE·PHASE-A·TEST] 抢答验证按钮
-        _btnOnlineBattlePhaseA = FindChild("ButtonOnlineBattlePhaseA", true, false) as Control;  // [PANGXIE·PHASE-A·TEST] Phase A 测试对战按钮
+        _btnPhaseAHash = FindChild("ButtonPhaseAHash", true, false) as Control;  // [PANGXIE·TEST] hash 自检按钮
+        _btnPhaseASmoke = FindChild("ButtonPhaseASmoke", true, false) as Control;  // [PANGXIE·TEST] MessagePack 冒烟自检按钮
+        _btnPhaseAVerify = FindChild("ButtonPhaseAVerify", true, false) as Control;  // [PANGXIE·TEST] 抢答验证按钮
+        _btnOnlineBattlePhaseA = FindChild("ButtonOnlineBattlePhaseA", true, false) as Control;  // [PANGXIE·TEST] 测试对战按钮
         _btnTestSoldiersVs10 = FindChild("ButtonTestSoldiersVs10", true, false) as Control;  // [PANGXIE·人族卒 vs 10 巢地皮影] 测试对战按钮（顶部）
-        _btnDevAutoTest100 = FindChild("ButtonDevAutoTest100", true, false) as Control;  // [PANGXIE·DEV_AUTO_TEST·P0·2026-05-10] 一键联机按钮
+        _btnDevAutoTest100 = FindChild("ButtonDevAutoTest100", true, false) as Control;  // [PANGXIE·DEV_AUTO_TEST] 一键联机按钮
         _btnBack = FindChild("ButtonBack", true, false) as Control;
 
         // 连接按钮信号
@@ -92,7 +92,7 @@ public partial class TestEntryPanel : BasePanel
         if (_btnPangxieVolcanoTest != null)
             ConnectButtonSignal(_btnPangxieVolcanoTest, OnPangxieVolcanoTestPressed);
 
-        // [PANGXIE·PHASE-A·TEST] Phase A 前端测试 3 个按钮（顶部醒目）
+        // [PANGXIE·TEST] 前端测试 3 个按钮（顶部醒目）
         if (_btnPhaseAHash != null)
             ConnectButtonSignal(_btnPhaseAHash, OnPhaseAHashPressed);
         if (_btnPhaseASmoke != null)
@@ -100,7 +100,7 @@ public partial class TestEntryPanel : BasePanel
         if (_btnPhaseAVerify != null)
             ConnectButtonSignal(_btnPhaseAVerify, OnPhaseAVerifyPressed);
 
-        // [PANGXIE·PHASE-A·TEST] Phase A 测试对战按钮（连 5153 BattleSessionService 测双向 RPC）
+        // [PANGXIE·TEST] 测试对战按钮（连 5153 BattleSessionService 测双向 RPC）
         if (_btnOnlineBattlePhaseA != null)
             ConnectButtonSignal(_btnOnlineBattlePhaseA, OnOnlineBattlePhaseAPressed);
 
@@ -108,7 +108,7 @@ public partial class TestEntryPanel : BasePanel
         if (_btnTestSoldiersVs10 != null)
             ConnectButtonSignal(_btnTestSoldiersVs10, OnTestSoldiersVs10Pressed);
         
-        // [PANGXIE·DEV_AUTO_TEST·P0·2026-05-10] 一键联机按钮
+        // [PANGXIE·DEV_AUTO_TEST] 一键联机按钮
         if (_btnDevAutoTest100 != null)
             ConnectButtonSignal(_btnDevAutoTest100, OnDevAutoTest100Pressed);
         if (_btnBack != null)
@@ -201,7 +201,7 @@ public partial class TestEntryPanel : BasePanel
     }
 
     /// <summary>
-    /// 在线对战 · 5155 人族PVP 按钮（文档§6.24 PhaseF · 5155 人族卒 PVP）
+    /// 在线对战 · 5155 人族PVP 按钮（5155 人族卒 PVP）
     ///
     /// 走 5155 BattleSession 真匹配路径 · 必有 Winner 真值（玩家 1/玩家 2 · 非本地 sim 假值）
     /// 流程：弹 NpcLevelSelectPanel 输 npc-Lv（mapId 参数化 · 1506 兜底）→
@@ -225,7 +225,7 @@ public partial class TestEntryPanel : BasePanel
     }
 
     /// <summary>
-    /// PANGXIE · Phase A 测试按钮点击
+    /// PANGXIE · 测试按钮点击
     /// 
     /// 功能说明：发起 BattleSession 双向 RPC 自检
     /// </summary>
@@ -238,7 +238,7 @@ public partial class TestEntryPanel : BasePanel
     }
 
     /// <summary>
-    /// [PANGXIE·PHASE-A·TEST] PVE 火山富士对战按钮（顶部醒目按钮）
+    /// [PANGXIE·TEST] PVE 火山富士对战按钮（顶部醒目按钮）
     /// 
     /// 流程：客户端走完整 PVE 流程（activity_board mode=PVE → sim_report type=2 → LLB1_SimReportHandlerPVE.ExtreAction) 
     /// → ShiJie_VolcanoScene 启动 → BattleSessionClient 自动检测 llb1_sim_seed_data 缓存 → 切 5153 服务端权威权 
@@ -295,7 +295,7 @@ public partial class TestEntryPanel : BasePanel
     #region PANGXIE Phase A · 5153/5150 双向 RPC 测试入口（前端阶段优先）
 
     /// <summary>
-    /// Phase A 测试入口 · 检查当前是否可用 5153 连接 + 发 RPC + 打印结果
+    /// 测试入口 · 检查当前是否可用 5153 连接 + 发 RPC + 打印结果
     /// （不涉及 Godot 联动，console.log 直接看）
     /// </summary>
     public async void Phase_A_TestBattleSessionRpcAsync()

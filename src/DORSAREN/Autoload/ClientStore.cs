@@ -642,7 +642,7 @@ namespace DORSAREN.Autoload
                 ClientErrorReporter.Instance?.ReportManualAsync(reason);
             });
 
-            // [ADR-035 权限下发 P2] 快照落地 → 转发 ClientStore；账号级 push 通道同步注册
+            // [ADR-035 权限下发] 快照落地 → 转发 ClientStore；账号级 push 通道同步注册
             DORSAREN.Net.AccountPermissionClient.OnSnapshotApplied = perms => ApplyFeaturePermissions(perms);
             DORSAREN.Net.AccountPermissionClient.EnsurePushHandlersRegistered();
 
@@ -796,7 +796,7 @@ namespace DORSAREN.Autoload
                     !string.Equals(SessionToken, expectedSnap.SessionToken, StringComparison.Ordinal))
                     return false;
 
-                // P0-3R origin 作为普通参与字段（null 不是万能绿灯）
+                // origin 作为普通参与字段（null 不是万能绿灯）
                 // 三态契约：expectedSnap.HttpBaseUrl 有值且 SessionOrigin 为异站 → reject
                 // （旧登录残留不会级联清掉刚登录成功的新账号）
                 if (!string.IsNullOrEmpty(expectedSnap.HttpBaseUrl) &&
@@ -927,7 +927,7 @@ namespace DORSAREN.Autoload
                 return false;
             if (AccountId.Value != clearedSnap.AccountId) return false;
             if (!string.Equals(SessionToken, clearedSnap.SessionToken, StringComparison.Ordinal)) return false;
-            // P0-3R origin 作为普通参与字段（null 不是万能绿灯）
+            // origin 作为普通参与字段（null 不是万能绿灯）
             // 三态契约与上方 RollbackFailedLoginIfMatching 一致：clearedSnap.HttpBaseUrl 非空 +
             // 当前 SessionOrigin 为异站 → reject（防断开回调把另一站点的新 session 级联清掉）
             if (!string.IsNullOrEmpty(clearedSnap.HttpBaseUrl) &&
@@ -991,7 +991,7 @@ namespace DORSAREN.Autoload
             // The map cache is cleared only when owned by this snapshot or by no one, so a newer
             // session's manifests survive.
             ClearMapResourceManifestsIfOwnedByOrUncommitted(expectedSnap);
-            // Error#106：界面队伍面板只监听 CharactersChanged；强制下线清理后通知已打开的
+            // 界面队伍面板只监听 CharactersChanged；强制下线清理后通知已打开的
             // 队伍/角色/仓库等面板立即清空。
             EmitSignal(SignalName.CharactersChanged);
             EmitSignal(SignalName.InventoryChanged);

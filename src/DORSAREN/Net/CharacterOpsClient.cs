@@ -16,7 +16,7 @@ namespace DORSAREN.Net
     /// </summary>
     public static partial class CharacterOpsClient
     {
-        /// <summary>队序换队长 · 换队伍换位 · 1.2 串行化(M-13:原线程安全说明)；原生单线程采用进程内同步门。</summary>
+        /// <summary>队序换队长 · 换队伍换位 · 串行化；原生单线程采用进程内同步门。</summary>
         private static int _partyOrderOpInFlight;
 
         private static long _pendingSwapPartyAcc;
@@ -64,7 +64,7 @@ namespace DORSAREN.Net
         {
             var net = NetworkAutoload.Instance;
             if (net == null) { Toast("操作失败", "网络未就绪"); return null; }
-            if (!net.IsOpen)   // §二 B3
+            if (!net.IsOpen)
             {
                 // 维持每次 toast 时重触发重连(防永久停死)。
                 net.EnsureReconnect();
@@ -83,11 +83,11 @@ namespace DORSAREN.Net
             var resp = await net.SendRequestAsync<GainExpRequestDto, GainExpResponseDto>(
                 "gain_exp_request",
                 new GainExpRequestDto { CharacterId = leaderId, Amount = amount, TargetAccountId = targetAccountId });
-            // 代际已换 → 本次 await 的响应属旧账号,丢弃(C-1/C-2/C-3)。
+            // 代际已换 → 本次 await 的响应属旧账号,丢弃。
             if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;
             if (resp != null && resp.Success)
             {
-                // §修升级字段整块替换:仅当服务端回包带 Character 时才应用(穷尽同步 SSOT)
+                // 升级字段整块替换:仅当服务端回包带 Character 时才应用(穷尽同步 SSOT)
                 if (resp.Character != null) StateApplier.ApplyCharacter(resp.Character, sess.accountId, sess.sessionToken);
                 // A reply without a Character means the experience went to another account's
                 // leader, and nothing local changes.
@@ -104,12 +104,12 @@ namespace DORSAREN.Net
             var sess = StateApplier.CaptureCurrentSession();
             var resp = await net.SendRequestAsync<LevelUpRequestDto, LevelUpResponseDto>(
                 "level_up_request", new LevelUpRequestDto { CharacterId = leaderId.Value });
-            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;
             // Failure includes a null reply. In that case Reason is null and no message is shown.
             if (resp != null && resp.LeveledUp)
             {
                 StateApplier.ApplyCharacter(resp.Character, sess.accountId, sess.sessionToken);
-                LevelUpFx.Play();   // F-5:升级全屏"恭喜升级"特效
+                LevelUpFx.Play();   // 升级全屏"恭喜升级"特效
                 Ok("升级成功", $"Lv{resp.Level} · 最大气血 {resp.Character?.Derived?.MaxHp ?? 0}", "升级");
             }
             else Err("升级", resp?.Reason);
@@ -125,11 +125,11 @@ namespace DORSAREN.Net
             var resp = await net.SendRequestAsync<LevelUpRequestDto, LevelUpResponseDto>(
                 "level_up_request",
                 new LevelUpRequestDto { CharacterId = leaderId.Value, Levels = levels, NoExpCost = true });
-            if (!StateApplier.IsCurrentSession(sess2.accountId, sess2.sessionToken)) return;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess2.accountId, sess2.sessionToken)) return;
             if (resp != null && resp.LeveledUp)
             {
                 StateApplier.ApplyCharacter(resp.Character, sess2.accountId, sess2.sessionToken);
-                LevelUpFx.Play();   // F-5:DEBUG 直升同款全屏特效
+                LevelUpFx.Play();   // DEBUG 直升同款全屏特效
                 Ok("升级成功", $"+{resp.LeveledCount}级 → Lv{resp.Level} · 最大气血 {resp.Character?.Derived?.MaxHp ?? 0}", "升级");
             }
             else Err("升级", resp?.Reason);
@@ -144,7 +144,7 @@ namespace DORSAREN.Net
             var resp = await net.SendRequestAsync<AddAttrPointRequestDto, AddAttrPointResponseDto>(
                 "add_attr_point_request",
                 new AddAttrPointRequestDto { CharacterId = leaderId.Value, Constitution = con, Mana = mana, Strength = str, Endurance = end, Agility = agi });
-            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;
             if (resp != null && resp.Success)
             {
                 StateApplier.ApplyCharacter(resp.Character, sess.accountId, sess.sessionToken);
@@ -154,10 +154,10 @@ namespace DORSAREN.Net
         }
 
         /// <summary>
-        /// 加点面板"最终 归拢"(EV-ALREADY-A-STAT-PANEL-MODIFY-ATTR-PREVIEW Phase 3 · 拍板 A):
+        /// 加点面板"最终 归拢":
         /// 调服务端只读预览通道(preview_attr_point_request),服务端跑与 AddAttrAsync 一字不差的
         /// 校验+加点+派生链(不扣费/不落库),把"加点后的预期战斗属性"连同 requestSeq 一起回传,
-        /// 供 AttrPanelBridge.OnPreviewReplied 覆盖居中 10 行(红绿标"往上涨"通道A.b)。
+        /// 供 AttrPanelBridge.OnPreviewReplied 覆盖居中 10 行(红绿标"往上涨")。
         /// 本方法本身不抛错：网络失败/未连接一律构造一个 Success=false 且带原 requestSeq 的
         /// 响应返回,由 Bridge.OnPreviewReplied 据此执行"回落静态预览(还原绿框原始值)"。
         /// </summary>
@@ -182,7 +182,7 @@ namespace DORSAREN.Net
             }
         }
 
-        /// <summary>U-6 第二阶段 · 改名(粘贴建) · 成功返回 true(调用方才 dismiss 面板)。</summary>
+        /// <summary>改名(粘贴建) · 成功返回 true(调用方才 dismiss 面板)。</summary>
         public static async Task<bool> RenameAsync(string newName)
         {
             var leaderId = LeaderId();
@@ -191,7 +191,7 @@ namespace DORSAREN.Net
             var sess3 = StateApplier.CaptureCurrentSession();
             var resp = await net.SendRequestAsync<RenameRequestDto, RenameResponseDto>(
                 "rename_request", new RenameRequestDto { CharacterId = leaderId.Value, NewName = newName });
-            if (!StateApplier.IsCurrentSession(sess3.accountId, sess3.sessionToken)) return false;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess3.accountId, sess3.sessionToken)) return false;
             if (resp != null && resp.Success)
             {
                 StateApplier.ApplyCharacter(resp.Character, sess3.accountId, sess3.sessionToken);
@@ -203,7 +203,7 @@ namespace DORSAREN.Net
             return false;
         }
 
-        /// <summary>F-2 开发者快捷(DEBUG):塞测试装备。服务端强管线造一件强神兵(services really run) → 穿上战力真跳变。</summary>
+        /// <summary>开发者快捷(DEBUG):塞测试装备。服务端强管线造一件强神兵(services really run) → 穿上战力真跳变。</summary>
         public static async Task EquipTestItemAsync()
         {
             var leaderId = LeaderId();
@@ -212,7 +212,7 @@ namespace DORSAREN.Net
             var sess = StateApplier.CaptureCurrentSession();
             var resp = await net.SendRequestAsync<EquipTestItemRequestDto, EquipTestItemResponseDto>(
                 "equip_test_item_request", new EquipTestItemRequestDto { CharacterId = leaderId.Value });
-            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;
             if (resp != null && resp.Success)
             {
                 StateApplier.ApplyCharacter(resp.Character, sess.accountId, sess.sessionToken);
@@ -236,7 +236,7 @@ namespace DORSAREN.Net
                    && string.Equals(store.SessionToken, sessionToken, StringComparison.Ordinal);
         }
 
-        /// <summary>队列仙童切换队长(1.3 竖箭头收口)· 成功回包仅传权威 <c>orderedCharacterIds</c> · 客就地 <see cref="StateApplier.ReorderCharacters"/> + <see cref="PartyManager.SyncOrderFromCharacterIds"/>。</summary>
+        /// <summary>队列仙童切换队长(竖箭头收口)· 成功回包仅传权威 <c>orderedCharacterIds</c> · 客就地 <see cref="StateApplier.ReorderCharacters"/> + <see cref="PartyManager.SyncOrderFromCharacterIds"/>。</summary>
         public static async Task SwitchLeaderAsync(long newLeaderId)
         {
             var net = Net();
@@ -311,7 +311,7 @@ namespace DORSAREN.Net
                     // field is missing.
                     StateApplier.ReorderCharacters(ids);
                     PartyManager.Instance?.SyncOrderFromCharacterIds(ids);
-                    // 1.5 反馈条一条统一收口 · 成功仅就地换序 · 不再提示成功(1.5 U-6)。
+                    // 反馈条一条统一收口 · 成功仅就地换序 · 不再提示成功。
                 }
                 else
                 {
@@ -337,14 +337,14 @@ namespace DORSAREN.Net
             var resp = await net.SendRequestAsync<GrantCharacterRequestDto, GrantCharacterResponseDto>(
                 "grant_character_request",
                 new GrantCharacterRequestDto { Model = model, Level = level, TargetAccountId = targetAccountId });
-            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;   // C-1/C-2/C-3
+            if (!StateApplier.IsCurrentSession(sess.accountId, sess.sessionToken)) return;
             if (resp != null && resp.Success)
             {
                 // Local state changes only when the character belongs to this account. A grant to
                 // another account returns no Character.
                 if (resp.Character != null) StateApplier.ApplyCharacter(resp.Character, sess.accountId, sess.sessionToken);
                 Toast("获得角色", resp.Character != null ? $"{model} Lv{level} 已获得" : $"{model} Lv{level} 已发目标账号");
-            }   // §修:资源总线 assign 的角色下发是自己账号队伍变化要 Apply(回放广播同收)
+            }   // 资源总线 assign 的角色下发是自己账号队伍变化要 Apply(回放广播同收)
             else Err("获得角色", resp?.Reason);
         }
 
@@ -497,7 +497,7 @@ namespace DORSAREN.Net
             return true;
         }
 
-        /// <summary>M-13 队伍换位 · requestId 缺省按 min/max 角色对复用(DEBUG 秒试不返回旧换位排序)。</summary>
+        /// <summary>队伍换位 · requestId 缺省按 min/max 角色对复用(DEBUG 秒试不返回旧换位排序)。</summary>
         public static async Task SwapPartyMembersAsync(long idA, long idB, string requestId = null)
         {
             var net = Net();

@@ -28,7 +28,7 @@ public partial class ContentPlayer : Node
         // Bumping the sequence invalidates any blocking hook still awaiting completion, so a
         // callback that arrives late will not resume this destroyed player.
         _blockingHookSeq++;
-        // v0.6：ContentPlayer 销毁前确保全局剧场退出挂起态，防止 Singleton 脱离状态机遗失。
+        // ContentPlayer 销毁前确保全局剧场退出挂起态，防止 Singleton 脱离状态机遗失。
         StopActiveWarScriptPlayer("exit_tree");
         // Before the base call, teardown puts every shared presenter back to its resting state:
         // narrative audio overrides, the dark cinema overlay, the notice banner and the camera

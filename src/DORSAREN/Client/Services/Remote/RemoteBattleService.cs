@@ -24,7 +24,7 @@ using Lordemex.SharedLogic.Network.Dto.Dialogue;
 using Lordemex.SharedLogic.Network.Serialization;
 
 /// <summary>
-/// 远程战斗服务(2026-06-12 · Phase 2c · 真接通 Server BattleSessionManager)
+/// 远程战斗服务(真接通 Server BattleSessionManager)
 ///
 /// 模式
 /// - 0 本地战斗核心 · 走 Server RPC 拉起 · Server 持 BattleSession + BattleFormula
@@ -37,10 +37,10 @@ public sealed class RemoteBattleService : IBattleService
     private BattleSessionSnapshotDto? _snapshot;
     private BattleVisualSnapshotDto? _visualSnapshot;
     private string? _nextActorInstanceId;
-    // ====== [IC-LEAD4-ACTIONQ·问题1b] 行动哨兵窗口 · 收 battle_session_start_response 后绑 ======
+    // ====== 行动哨兵窗口 · 收 battle_session_start_response 后绑 ======
     private long _currentActionWindowSeq;
     private string? _nextActorWindowKind;
-    // [ECHO] 前端最新 BuildActionBar query 请求序号(单调递增 · CAS)· 返回 seq ≠ 最新 → 丢弃 · 防用户飞速操作时旧请求晚达盖新请求
+    // 前端最新 BuildActionBar query 请求序号(单调递增 · CAS)· 返回 seq ≠ 最新 → 丢弃 · 防用户飞速操作时旧请求晚达盖新请求
     private long _previewQuerySeq;
     // [黎魂·多技能入队 · SubmitAction 合进去]
     private List<MultiCastEntryDto>? _pendingMultiCast;
@@ -57,7 +57,7 @@ public sealed class RemoteBattleService : IBattleService
     private IReadOnlyList<SummonablePetDto> _summonablePets = new List<SummonablePetDto>();
     public string? CurrentBattleSessionId => _sessionId;
 
-    /// <summary>事件驱动最新整场状态快照(Phase 3 新增 美术/技能特效联动 · null=未进战斗/未收到)</summary>
+    /// <summary>事件驱动最新整场状态快照(美术/技能特效联动 · null=未进战斗/未收到)</summary>
     public BattleVisualSnapshotDto?                               GetVisualSnapshot()               => _visualSnapshot;
     public long                                                   CurrentActionWindowSeq            => _currentActionWindowSeq;
     public string?                                                NextActorWindowKind               => _nextActorWindowKind;
@@ -70,22 +70,22 @@ public sealed class RemoteBattleService : IBattleService
 
     public bool IsInBattle => !string.IsNullOrEmpty(_sessionId);
 
-    /// <summary>2026-06-13 · Phase 3.1 · 战斗结束 event</summary>
+    /// <summary>战斗结束 event</summary>
     public event Action<object?>? OnBattleEnd;
 
-    /// <summary>开战被服务端拒绝/或开战前异常时触发 · 上层可解除"开战请求中"锁(2026-06-15·改用类型化回调·IIC 0反射)</summary>
+    /// <summary>开战被服务端拒绝/或开战前异常时触发 · 上层可解除"开战请求中"锁(改用类型化回调·IIC 0反射)</summary>
     public event Action<string>? OnStartBattleFailed;
     public event Action? OnFlowCompleted;
 
     public event Action<UIFlow>? OnUIFlowReceived;
 
-    /// <summary>[演出契约降级·2026-06-16] 缺演出条目·非阻塞触发</summary>
+    /// <summary>[演出契约降级] 缺演出条目·非阻塞触发</summary>
     public event Action<string, string>? OnPresentationMissingNonBlocking;
 
-    /// <summary>服务端拒绝玩家行动提交(2026-06-16·改用类型化回调·IIC 0反射)</summary>
+    /// <summary>服务端拒绝玩家行动提交(改用类型化回调·IIC 0反射)</summary>
     public event Action<BattleSessionActionResponseDto>? OnActionRejected;
 
-    /// <summary>2026-06-13 · Phase 4.4 · StartBattle (Client→Server RPC)</summary>
+    /// <summary>StartBattle (Client→Server RPC)</summary>
     /// <summary>开战前置数据(地图剧情带入 · MapId=0 走 F2 测试 StarterMapId 回退)</summary>
     public void StartBattle(BattleStartContext ctx)
     {
@@ -107,7 +107,7 @@ public sealed class RemoteBattleService : IBattleService
             ContentPlayer.Instance?.ClearPendingBattleStart();
             SceneManager.Instance?.ForceExitBattle();
         }
-        OnStartBattleFailed?.Invoke(reason);  // 2026-06-15 · 失败也触发 · 上层解开战锁(类型化·IIC 0反射)
+        OnStartBattleFailed?.Invoke(reason);  // 失败也触发 · 上层解开战锁(类型化·IIC 0反射)
     }
     private async Task StartBattleAsync(BattleStartContext ctx)
     {
@@ -120,23 +120,23 @@ public sealed class RemoteBattleService : IBattleService
             OnStartBattleFailed?.Invoke("未连接服务器(先登录)");
             return;
         }
-        // [阵容修复·2026-07-25] F2 测试按钮也会开战
+        // F2 测试按钮也会开战
         _pendingWildBattle = null;
         GameLog.D($"[RemoteBattleService·阵容修] StartBattle 透传 · MapId={ctx.MapId}(0=F2测试1506) leadName={ctx.LeadMonsterName ?? "null(暗雷/F2纯roll)"} leadLv={ctx.LeadMonsterLevel}");
 
         var swRpc = System.Diagnostics.Stopwatch.StartNew();
         var req = new BattleSessionStartRequestDto
         {
-            MapId             = ctx.MapId,            // ★ 2026-06-15 · 0=F2 测试按钮(服务端回退 StarterMapId)
+            MapId             = ctx.MapId,            // 0=F2 测试按钮(服务端回退 StarterMapId)
             OriginTileX       = ctx.OriginTileX,
             OriginTileY       = ctx.OriginTileY,
             OriginFacing      = ctx.OriginFacing,
-            LeadMonsterName   = ctx.LeadMonsterName,   // ★ 2026-06-13 · Phase 4.4.1 全系统总检 K1 阵容 seed
+            LeadMonsterName   = ctx.LeadMonsterName,   // 阵容 seed
             LeadMonsterLevel  = ctx.LeadMonsterLevel,
-            BattleType        = ctx.BattleType,        // ★ 2026-06-14 · 多类型战斗框架 · 0=Normal(野战·0影响原行为)
+            BattleType        = ctx.BattleType,        // 多类型战斗框架 · 0=Normal(野战·0影响原行为)
             EncounterId       = ctx.EncounterId,       // ★ 遇敌文件 EncounterId · 非暗雷/炼狱为null
-            ChosenTier        = ctx.ChosenTier,        // ★ 2026-06-27 · 主导境界;-1=未知
-            PracticeMode      = ctx.PracticeMode,      // ★ 2026-07-09 · 练习场门禁
+            ChosenTier        = ctx.ChosenTier,        // 主导境界;-1=未知
+            PracticeMode      = ctx.PracticeMode,      // 练习场门禁
             PracticeDummyCount = ctx.PracticeDummyCount,
         };
 
@@ -148,13 +148,13 @@ public sealed class RemoteBattleService : IBattleService
         catch (Exception e)
         {
             GameLog.E($"[RemoteBattleService] StartBattle RPC 抛 · {e.GetType().Name} · {e.Message}");
-            NotifyStartBattleRejected($"开战 RPC 异常: {e.GetType().Name}"); // [Test08-DIAG]
+            NotifyStartBattleRejected($"开战 RPC 异常: {e.GetType().Name}");
             return;
         }
         if (resp == null)
         {
             GameLog.E("[RemoteBattleService] StartBattle resp null · 超时 OR 未连接");
-            NotifyStartBattleRejected("开战响应 null(超时)"); // [Test08-DIAG]
+            NotifyStartBattleRejected("开战响应 null(超时)");
             return;
         }
 
@@ -170,14 +170,14 @@ public sealed class RemoteBattleService : IBattleService
         if (battle == null)
         {
             GameLog.E("[RemoteBattleService] StartBattle resp 反序列化失败");
-            NotifyStartBattleRejected("开战响应反序列化失败"); // [Test08-DIAG]
+            NotifyStartBattleRejected("开战响应反序列化失败");
             return;
         }
         if (!battle.Success)
         {
             var reason = string.IsNullOrWhiteSpace(battle.Reason) ? "服务端拒绝开战" : battle.Reason;
             GameLog.E($"[RemoteBattleService] StartBattle server 拒 · {reason}");
-            NotifyStartBattleRejected(reason); // [Test08-DIAG]
+            NotifyStartBattleRejected(reason);
             return;
         }
 
@@ -204,10 +204,10 @@ public sealed class RemoteBattleService : IBattleService
 
         OnBattleSnapshotReady?.Invoke(battle.Snapshot);
 
-        // [Lockstep·Z·2026-06-30 行动节奏]:存服务端先手决策 · 走 stream 再断
+        // 行动节奏:存服务端先手决策 · 走 stream 再断
         _moreActionsPending = battle.MoreActionsPending;
 
-        // [Lockstep·2026-06-30 按单位拿 stream + 完整确认模型 · Y]
+        // 按单位拿 stream + 完整确认模型
         // === 第一段·先行 stream 入队(敌方先手 BGM-1)===
         if (battle.InitialEventStreams != null && battle.InitialEventStreams.Count > 0)
         {
@@ -224,8 +224,8 @@ public sealed class RemoteBattleService : IBattleService
                 OnEventStreamReceived?.Invoke(stream);
             }
         }
-        // [Phase5·2026-06-30 · 修时序夹心·stream 已入队 · 换 OnPlayerActionRequired 推玩家输入栏]:
-        // ★ Client·Phase5 · NextActorRequiresPlayerInput · ui 显示"轮到你行动"选择时
+        // stream 已入队 · 换 OnPlayerActionRequired 推玩家输入栏:
+        // NextActorRequiresPlayerInput · ui 显示"轮到你行动"选择时
         if (battle.NextActorRequiresPlayerInput && !string.IsNullOrEmpty(battle.NextActorInstanceId))
         {
             ClientDiag.V($"[RemoteBattleService·Phase5·StartBattle] 玩家方需决策 actor={battle.NextActorInstanceId} · 触 OnPlayerActionRequired(stream 已入队 · 决策将 defer 到敌方先手回放完)");
@@ -242,7 +242,7 @@ public sealed class RemoteBattleService : IBattleService
         if (battle.IsBattleEnded) HandleBattleEnded(battle.Winner);
     }
 
-    /// <summary>开战绑定前置数据(StartBattle 开战 · 与续战同源都走这 · 2026-07-02 Stage5·8)</summary>
+    /// <summary>开战绑定前置数据(StartBattle 开战 · 与续战同源都走这)</summary>
     private static void IngestBattleStartBindings(BattleSessionStartResponseDto battle)
     {
         if (battle == null) return;
@@ -442,7 +442,7 @@ public sealed class RemoteBattleService : IBattleService
             return;
         }
 
-        // [阵容修复 §5.2.1·2026-07-28 玩家选技能 actor 解空]
+        // 玩家选技能 actor 解空
         // ①actor 传了就用 ②0 传 → 沿 _nextActorInstanceId ③再 0 → unitNum 反查本机 snapshot unit 取 InstanceId。
         string actorInstIdForSubmit;
         // Actor resolution order: a non-empty string id, then a positive unit number looked up in
@@ -465,7 +465,7 @@ public sealed class RemoteBattleService : IBattleService
         _ = SubmitActionAsync(actorInstIdForSubmit, battleAction);
     }
 
-    /// <summary>2026-06-20 · 决策自动化 · auto-before-act hook 专用入口 · 客户端只发空行动 + AutoResolve=true · Server 自决 target / skillId。</summary>
+    /// <summary>决策自动化 · auto-before-act hook 专用入口 · 客户端只发空行动 + AutoResolve=true · Server 自决 target / skillId。</summary>
     public void RequestAutoResolve(string actorInstanceId)
     {
         if (!IsInBattle)
@@ -515,12 +515,12 @@ public sealed class RemoteBattleService : IBattleService
         {
             var req = new BattleSessionActionRequestDto
             {
-                // [2026-06-13 协议修] SessionId null → string.Empty
+                // SessionId null → string.Empty
                 SessionId        = _sessionId ?? string.Empty,
                 ActorInstanceId  = actorInstId,
-                ActionWindowSeq  = _currentActionWindowSeq, // [ECHO] 服务端拒跨窗口 ActionWindow
+                ActionWindowSeq  = _currentActionWindowSeq, // 服务端拒跨窗口 ActionWindow
                 PresentationView = BattleScene.Instance!.CapturePresentationView(),
-                // ★ Phase 5 · autoResolve=true → 服务端 BattleFormula 自决 · 全字段可空
+                // autoResolve=true → 服务端 BattleFormula 自决 · 全字段可空
                 ActionType       = autoResolve ? string.Empty : battleAction!.Type.ToString(),
                 SkillId          = autoResolve ? null : battleAction!.SkillId,
                 TargetInstanceId = autoResolve ? null : battleAction!.TargetInstanceId,
@@ -565,7 +565,7 @@ public sealed class RemoteBattleService : IBattleService
                 NextActorMultiCastCount = _nextMultiCastCount,
                 MoreActionsPending = _moreActionsPending,
                 ActionWindowSeq = _currentActionWindowSeq, NextActorWindowKind = _nextActorWindowKind,
-            }); // 2026-06-16 · 拒绝行动 → UnlockInput 解玩家输入锁(类型化·IIC 0反射)
+            }); // 拒绝行动 → UnlockInput 解玩家输入锁(类型化·IIC 0反射)
             return;
         }
 
@@ -599,7 +599,7 @@ public sealed class RemoteBattleService : IBattleService
             // A pending content continuation keeps stepping enabled regardless of what the server
             // reports.
             _moreActionsPending = submitResp.MoreActionsPending || _contentContinuePending;
-            OnActionRejected?.Invoke(submitResp); // 2026-06-16 · 拒绝行动 → UnlockInput 解玩家输入锁(类型化·IIC 0反射)
+            OnActionRejected?.Invoke(submitResp); // 拒绝行动 → UnlockInput 解玩家输入锁(类型化·IIC 0反射)
             // 客户端据 NextActorRequiresPlayerInput=true 补拉玩家输入栏
             if (submitResp.NextActorRequiresPlayerInput && !string.IsNullOrEmpty(submitResp.NextActorInstanceId))
             {
@@ -609,13 +609,13 @@ public sealed class RemoteBattleService : IBattleService
             return;
         }
 
-        // 2026-06-13 FIX · Client 端同步刷新本地 snapshot + actor_id
+        // Client 端同步刷新本地 snapshot + actor_id
         _snapshot = submitResp.Snapshot;
         _visualSnapshot = submitResp.VisualSnapshot;
         IngestBattleActionBindings(submitResp);
         if (submitResp.SummonablePets != null) _summonablePets = submitResp.SummonablePets;
         _nextActorInstanceId = submitResp.NextActorInstanceId;
-        _currentActionWindowSeq = submitResp.ActionWindowSeq; // [ECHO] 跟服务端真窗口一致 · 0 断链
+        _currentActionWindowSeq = submitResp.ActionWindowSeq; // 跟服务端真窗口一致 · 0 断链
         _nextActorWindowKind = submitResp.NextActorWindowKind;
         _nextMultiCastCount = submitResp.NextActorMultiCastCount;
         _moreActionsPending = submitResp.MoreActionsPending || _contentContinuePending;
@@ -626,7 +626,6 @@ public sealed class RemoteBattleService : IBattleService
         else
             ClientDiag.V($"[RemoteBattleService] SubmitAction OK · nextActor={_nextActorInstanceId} morePending={_moreActionsPending} ended={submitResp.IsBattleEnded} winner={submitResp.Winner} 可召宠={_summonablePets.Count}");
 
-        // [Phase3.2·RemoteBattleService·UpdatedCharacters] ★ Client·2026-06-27 ·
         // 战后服务端行动队列逐行动结算写回·玩家方单位 sync 权威真值 · 刷新 HUD(HP/MP/死亡)
         if (submitResp.UpdatedCharacters is { Count: > 0 } afterAction)
         {
@@ -653,7 +652,7 @@ public sealed class RemoteBattleService : IBattleService
                 BattleVisualCache.IngestInitialVisualSnapshot(submitResp.VisualSnapshot);
             }
 
-            // [Phase3.1·RemoteBattleService·EventStreams] 服务端已执行后续单位自动结算 · 多事件流逐段入队
+            // 服务端已执行后续单位自动结算 · 多事件流逐段入队
             {
                 if (submitResp.EventStreams != null && submitResp.EventStreams.Count > 0)
                 {
@@ -667,7 +666,7 @@ public sealed class RemoteBattleService : IBattleService
             }
         }
 
-        // [黎魂·Phase5·2026-06-30 · 修时序夹心]:NextActor 又需玩家决策 → 推 ui 输入栏
+        // [黎魂] NextActor 又需玩家决策 → 推 ui 输入栏
         if (submitResp.NextActorRequiresPlayerInput && !string.IsNullOrEmpty(submitResp.NextActorInstanceId))
         {
             _pendingPlayerActorInstanceId = submitResp.NextActorInstanceId;
@@ -679,7 +678,7 @@ public sealed class RemoteBattleService : IBattleService
             _pendingPlayerActorInstanceId = null;
         }
 
-        // [Lockstep·Z·2026-06-30 行动节奏]:有 stream 时按 stream 播 · 不另推;无 stream 且无 Timeline 时直接拉下一单位
+        // 行动节奏:有 stream 时按 stream 播 · 不另推;无 stream 且无 Timeline 时直接拉下一单位
         if (_moreActionsPending && !submitResp.NextActorRequiresPlayerInput && !submitResp.IsBattleEnded
             && (submitResp.PresentationError != null || submitResp.Timeline == null))
         {
@@ -712,12 +711,12 @@ public sealed class RemoteBattleService : IBattleService
     }
 
     // ====================================================================
-    // [Lockstep·A 2026-06-30] 行动节奏 Client 端：AdvanceStep state machine + interlock
+    // 行动节奏 Client 端：AdvanceStep state machine + interlock
     // ====================================================================
     private bool _stepInFlight = false;
     private bool _pendingAdvance = false;
     private bool _contentContinuePending = false;
-    /// <summary>[Lockstep·A] Client 主入口 · 推下一行动 · interlock 防止 多发重入</summary>
+    /// <summary>Client 主入口 · 推下一行动 · interlock 防止 多发重入</summary>
     public void AdvanceStep()
     {
         if (!IsInBattle) return;
@@ -757,7 +756,7 @@ public sealed class RemoteBattleService : IBattleService
                 return;
             }
 
-            // [Lockstep·B 2026-06-30 防御] 发 step RPC 前先等 on/off 推送落服务端
+            // 防御：发 step RPC 前先等 on/off 推送落服务端
             await AutoBattleNetClient.WaitForPendingPushAsync();
             ClientDiag.V($"[RemoteBattleService·AdvanceStep·B保险] on/off 推送已排空(落服务端)· 放行 step 请求下一单位");
 
@@ -822,7 +821,6 @@ public sealed class RemoteBattleService : IBattleService
             _moreActionsPending = stepResp.MoreActionsPending || _contentContinuePending;
             ClientDiag.V($"[RemoteBattleService] AdvanceStep OK · nextActor={_nextActorInstanceId} morePending={_moreActionsPending} ended={stepResp.IsBattleEnded} winner={stepResp.Winner}");
 
-            // [Phase3.2·RemoteBattleService·UpdatedCharacters·AdvanceStep] ★ Client·2026-06-27 ·
             // 与 SubmitAction 对称 · AdvanceStep 行动队列逐行动结算写回
             if (stepResp.UpdatedCharacters is { Count: > 0 } afterStepAction)
             {
@@ -859,7 +857,7 @@ public sealed class RemoteBattleService : IBattleService
                     }
                 }
             }
-            // [Phase5·2026-06-30] Server 返 NextActorRequiresPlayerInput=true → 推 ui
+            // Server 返 NextActorRequiresPlayerInput=true → 推 ui
             deferAutoAfterAck = stepResp.NextActorRequiresPlayerInput && !string.IsNullOrEmpty(stepResp.NextActorInstanceId);
             if (deferAutoAfterAck)
             {
@@ -906,7 +904,7 @@ public sealed class RemoteBattleService : IBattleService
         }
     }
 
-    /// <summary>[2026-06-29 ECHO] 行动条预刷新查询 · 旧请求晚达则丢弃</summary>
+    /// <summary>行动条预刷新查询 · 旧请求晚达则丢弃</summary>
     public async Task<BattleActionBarPreviewResponseDto?> RequestActionBarPreviewAsync(BattleActionBarPreviewRequestDto request)
     {
         if (request == null || string.IsNullOrEmpty(_sessionId)) return null;
@@ -944,9 +942,9 @@ public sealed class RemoteBattleService : IBattleService
         }
     }
 
-    // ==================== Phase 3 · 事件流 (BattleEventStream 协议对齐) ====================
+    // ==================== 事件流 (BattleEventStream 协议对齐) ====================
 
-    /// <summary>[Phase 3 IC-3.T2] Wrap Timeline 到 BattleEventStream(单个 server_timeline 事件)</summary>
+    /// <summary>Wrap Timeline 到 BattleEventStream(单个 server_timeline 事件)</summary>
     private static BattleEventStream WrapTimeline(ActionTimeline timeline, ActionScript script, Lordemex.SharedLogic.Network.Dto.Game.BattleVisualSnapshotDto? actionVisualSnapshot = null)
     {
         // The action's visual snapshot is attached only when the timeline has none of its own; the
@@ -966,7 +964,7 @@ public sealed class RemoteBattleService : IBattleService
         return stream;
     }
 
-    /// <summary>[演出契约降级·2026-06-16] 缺演出条目·非阻塞·跳 timeline·直推 snapshot·触反馈事件·0 阻塞</summary>
+    /// <summary>[演出契约降级] 缺演出条目·非阻塞·跳 timeline·直推 snapshot·触反馈事件·0 阻塞</summary>
     private void HandlePresentationMissingNonBlocking(BattleSessionActionResponseDto response)
     {
         string ruleId = response.ActionScript?.Root?.RuleSkillId ?? "未知";
@@ -992,7 +990,7 @@ public sealed class RemoteBattleService : IBattleService
     }
 
 
-    /// <summary>[IC-BATTLE-V1-NARRATIVE-ABORT] 剧情取消导致战斗会话结束 · Client 直接清本地战斗状态</summary>
+    /// <summary>剧情取消导致战斗会话结束 · Client 直接清本地战斗状态</summary>
     public void ClearBattleOnNarrativeAbort()
     {
         ContentPlayer.Instance?.ClearPendingBattleStart();
@@ -1009,7 +1007,7 @@ public sealed class RemoteBattleService : IBattleService
         OnBattleEnd?.Invoke(null);
     }
 
-    /// <summary>2026-06-14 · 玩家退战 · 补发 ExitRequest · 解 server session</summary>
+    /// <summary>玩家退战 · 补发 ExitRequest · 解 server session</summary>
     public void NotifyBattleEnded()
     {
         ClientDiag.V($"[RemoteBattleService] NotifyBattleEnded · sessionId='{_sessionId ?? "null"}'");
@@ -1031,7 +1029,7 @@ public sealed class RemoteBattleService : IBattleService
             _sessionId = null; _snapshot = null; _visualSnapshot = null; _nextActorInstanceId = null;
             OnBattleEnd?.Invoke(null); // 触发 IBattleService.OnBattleEnd → 退战斗
         }
-        // fire & track · 主线程不等 RPC · 2026-06-19 · 记录完成状态·重进等待防竞态
+        // fire & track · 主线程不等 RPC · 记录完成状态·重进等待防竞态
         _exitBattleRpcTask = ExitBattleAsync(sentId, "PlayerExit", rollbackSnapshot, rollbackNextActor, deferredEndSignal);
     }
 
@@ -1094,7 +1092,7 @@ public sealed class RemoteBattleService : IBattleService
                 duration: 2.5f, fadeSeconds: 0.4f, playSfx: true);
             return;
         }
-        // [IC-BATTLE-V1-ESC-FIX2·2026-06-18] 禁逃战斗 · 服务端确认后才清本地会话
+        // 禁逃战斗 · 服务端确认后才清本地会话
         if (deferredEndSignal && string.Equals(_sessionId, sessionId, StringComparison.Ordinal))
         {
             _sessionId = null; _snapshot = null; _nextActorInstanceId = null;
@@ -1102,7 +1100,6 @@ public sealed class RemoteBattleService : IBattleService
         }
         ClientDiag.V($"[RemoteBattleService] ExitBattle RPC OK · sessionId={sessionId}");
 
-        // [Phase3.2·RemoteBattleService·UpdatedCharacters·ExitBattle] ★ Client·2026-06-27 ·
         // ESC 退战强退也带战后队列快照 · 写回玩家方单位真值
         if (exitResp?.UpdatedCharacters is { Count: > 0 } afterExit)
         {
@@ -1317,7 +1314,7 @@ public sealed class RemoteBattleService : IBattleService
         OnFlowCompleted?.Invoke();
     }
 
-    /// <summary>[Phase 3.4.2] 空壳保留给 legacy callers</summary>
+    /// <summary>空壳保留给 legacy callers</summary>
     public void NotifyClientAckSequenceEnd(string sequenceKey)
     {
     }
@@ -1326,7 +1323,7 @@ public sealed class RemoteBattleService : IBattleService
     {
     }
 
-    // ===================== IBattleService Stage 1 stub methods =====================
+    // ===================== IBattleService stub methods =====================
 
     public void Tick(long deltaMs)
     {
@@ -1385,22 +1382,22 @@ public sealed class RemoteBattleService : IBattleService
     public SkillClientHintData? GetSkillClientHint(string? skillId)
         => null;
 
-    // Phase 3 · 事件流回调
+    // 事件流回调
     public event Action<BattleEventStream>? OnEventStreamReceived;
 
-    // IC-BATTLE-V1-Z-FIX-REASON · 战斗态快照回调
+    // 战斗态快照回调
     public event Action<BattleSessionSnapshotDto>? OnBattleSnapshotReady;
 
     public BattleSessionSnapshotDto? GetSnapshot() => _snapshot;
 
-    // Stage 8: 玩家行动请求回调
+    // 玩家行动请求回调
     public event Action<string>? OnPlayerActionRequired;
 
-    /// <summary>[Lockstep·Z 2026-06-30 行动 节奏] 等待玩家决策的 actor</summary>
+    /// <summary>等待玩家决策的 actor</summary>
     private string? _pendingPlayerActorInstanceId = null;
     public string? GetPendingPlayerActorInstanceId() => _pendingPlayerActorInstanceId;
 
-    /// <summary>[Lockstep·Z 2026-06-30] 服务端还有待推进的行动</summary>
+    /// <summary>服务端还有待推进的行动</summary>
     private bool _moreActionsPending = false;
     public bool MoreActionsPending => _moreActionsPending;
 
