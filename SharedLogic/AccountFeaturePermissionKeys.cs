@@ -49,6 +49,6 @@ public static class AccountFeaturePermissionKeys
             try { parsed = JsonSerializer.Deserialize<Dictionary<string, bool>>(json); }
             catch (JsonException) { parsed = null; }
         }
-        return ToEffectiveDictionary((IReadOnlyDictionary<string, bool>?)parsed);
+        return ToEffectiveDictionary(parsed);
     }
 }

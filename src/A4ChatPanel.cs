@@ -344,8 +344,8 @@ public partial class A4ChatPanel : BasePanel
     {
         // 右侧 3 按钮 · 翻页↑/翻页↓/清空
         var defs = new[] { ("res://client/assets/官服原始/8b61985d467d7be4684045993656188d727798b7237b0fc85ee29c6d4f5d7d53.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x00000013:1128", "向上翻页", (Action)ScrollUp),
-                           ("res://client/assets/官服原始/23dd3881b96495fcce28ca1edbee23ac547cde1841f83e47c102a8150dfc00d9.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x00000008:1128", "向下翻页", (Action)ScrollDown),
-                           ("res://client/assets/官服原始/f33a90d5d153868ddc96e2177016030fa9d7225bb7b0739ff2740056cfe43b73.tp@官服原始_client0_UI_a9e1a95aa73e84e9df03b463ba81a2cb78d8f59fc80a9dd722d65e244fc99e33:0x000003B0:1708", "清空当前频道", (Action)ClearMessages) };
+                           ("res://client/assets/官服原始/23dd3881b96495fcce28ca1edbee23ac547cde1841f83e47c102a8150dfc00d9.tp@官服原始_client0_UI_7a1ca5f8a2be6b7cc4563a979b85cf15702a5c5c97f6887311535d3779e47226:0x00000008:1128", "向下翻页", ScrollDown),
+                           ("res://client/assets/官服原始/f33a90d5d153868ddc96e2177016030fa9d7225bb7b0739ff2740056cfe43b73.tp@官服原始_client0_UI_a9e1a95aa73e84e9df03b463ba81a2cb78d8f59fc80a9dd722d65e244fc99e33:0x000003B0:1708", "清空当前频道", ClearMessages) };
         _toolButtons = new OfficialButton[defs.Length];
         int sz = TOOLBTN_SZ;
         int gap = 4;

@@ -872,7 +872,7 @@ public partial class AchievementPanel : BasePanel
         progress.RefreshVisual();
         // The ratio is clamped to 0..1, so overshooting progress, such as 12/10, draws a full bar.
         float ratio = ach.Progress.Target > 0
-            ? Math.Clamp((float)ach.Progress.Current / (float)ach.Progress.Target, 0f, 1f)
+            ? Math.Clamp(ach.Progress.Current / (float)ach.Progress.Target, 0f, 1f)
             : 0f;
         progress.SetRatio(ratio);
         string progText = concealed ? "?/?" : $"{ach.Progress.Current}/{ach.Progress.Target}";

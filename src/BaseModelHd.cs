@@ -1121,8 +1121,8 @@ public static class BaseModelHd
                     (byte)System.Math.Clamp(ft.WaitTime, 0, 255),
                     (ushort)System.Math.Clamp(ft.Attributes, 0, 65535),
                     (ushort)System.Math.Clamp(ft.Reserved, 0, 65535),
-                    (Dictionary<string, int>)null,
-                    (WasReader.DescriptionEvent[])null);
+                    null,
+                    null);
             }
 
             var extra = string.IsNullOrEmpty(dto.ExtraDataBase64)

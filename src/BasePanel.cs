@@ -435,7 +435,7 @@ public abstract partial class BasePanel : Control
         }
 
         // Esc：只关闭最上层可见、且允许 Esc 关闭的面板。
-        if (WindowId >= 0 && CloseOnEsc && @event is InputEventKey keyEvent && keyEvent.Pressed && !keyEvent.Echo && (Key)keyEvent.Keycode == Key.Escape)
+        if (WindowId >= 0 && CloseOnEsc && @event is InputEventKey keyEvent && keyEvent.Pressed && !keyEvent.Echo && keyEvent.Keycode == Key.Escape)
         {
             // 有选择浮层或确认弹窗时，Esc 交给它们处理。
             if (OfficialModalHelper.HasActiveSelectOverlay

@@ -107,7 +107,7 @@ public partial class BattleEffectPlayer : Node2D
         int parentChildCount = parent.GetChildCount();
         var modelChild = parent.GetNodeOrNull("BattleUnitModel");
         int modelIdx = modelChild != null ? modelChild.GetIndex() : -1;
-        ClientDiag.V($"[BattleEffectPlayer·SpawnAttackEffectAt·吊游偏移放大] parent={((Node)parent).Name}(单位子) name={fxName} " +
+        ClientDiag.V($"[BattleEffectPlayer·SpawnAttackEffectAt·吊游偏移放大] parent={parent.Name}(单位子) name={fxName} " +
             $"asset={assetPath} 局部偏移=(2,-31) 放大={scale} fx_idx={idxAfter} model_idx={modelIdx} parent_child_count={parentChildCount} · 沿吊游 添加攻击特效");
         effect.LoadFromFilePath(assetPath, loop: false, effectType: BattleEffectType.Attack);
         if (!GodotObject.IsInstanceValid(effect) || effect.IsQueuedForDeletion())

@@ -1700,7 +1700,7 @@ public partial class BattleSandboxPanel : BasePanel
             return null;
         }
 
-        return int.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? (int?)v : null;
+        return int.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : null;
     }
 
     /// <summary>

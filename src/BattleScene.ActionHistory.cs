@@ -250,7 +250,7 @@ public partial class BattleScene : Node2D
 			{
 				continue;
 			}
-			if (!_TryExtractActionScript((Dictionary<string, object>)evt.Fields, out var script) || script?.Root == null)
+			if (!_TryExtractActionScript(evt.Fields, out var script) || script?.Root == null)
 			{
 				continue;
 			}
@@ -499,7 +499,7 @@ public partial class BattleScene : Node2D
 				continue;
 			}
 			actionStartOrder.Add(i);
-			int evtActor = _ResolveEventFieldUnitNumber((Dictionary<string, object>)evt.Fields, "actor_id");
+			int evtActor = _ResolveEventFieldUnitNumber(evt.Fields, "actor_id");
 			if (actorNum == 0 && evtActor > 0)
 			{
 				actorNum = evtActor;
@@ -525,7 +525,7 @@ public partial class BattleScene : Node2D
 					}
 				}
 				var evt = stream.Events[startIdx];
-				var evtFields = (Dictionary<string, object>)evt.Fields;
+				var evtFields = evt.Fields;
 				string skillId = _ReadEventFieldStr(evtFields, "skill_id");
 				string actionCategory = _ReadEventFieldStr(evtFields, "action_category");
 				string itemIconId = _ReadEventFieldStr(evtFields, "item_icon_id");
@@ -539,7 +539,7 @@ public partial class BattleScene : Node2D
 					{
 						continue;
 					}
-					var segFields = (Dictionary<string, object>)seg.Fields;
+					var segFields = seg.Fields;
 					if (seg.Type == "skill_banner" && string.IsNullOrEmpty(banner))
 					{
 						banner = _ReadEventFieldStr(segFields, "text");
@@ -599,7 +599,7 @@ public partial class BattleScene : Node2D
 			}
 			if (evt.Type == "status_added")
 			{
-				var evtFields = (Dictionary<string, object>)evt.Fields;
+				var evtFields = evt.Fields;
 				string statusId = _ReadEventFieldStr(evtFields, "status_id");
 				int targetNum = _ResolveEventFieldUnitNumber(evtFields, "target_id");
 				if (statusId == "防御中")

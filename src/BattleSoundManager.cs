@@ -313,7 +313,7 @@ public partial class BattleSoundManager : Node
             "施法" => "magic",
             "死亡" => "die",
             "逃跑" => "escape",
-            _ => (string?)null,
+            _ => null,
         };
         if (clipAction == null) return false;
         if (!cachedClip.Actions.TryGetValue(clipAction, out var clipItem)
@@ -322,7 +322,7 @@ public partial class BattleSoundManager : Node
             cachedClip.Actions.TryGetValue("attack", out clipItem);
         }
         if (clipItem?.Sounds == null || clipItem.Sounds.Count == 0) return false;
-        var playHost = host ?? (Node)this;
+        var playHost = host ?? this;
         foreach (var cue in clipItem.Sounds)
         {
             if (string.IsNullOrWhiteSpace(cue.SoundKey)) continue;
@@ -349,7 +349,7 @@ public partial class BattleSoundManager : Node
             }
             if (OfficialSummonVoices.HasActionSfx(tryShape, actionCn))
             {
-                OfficialSummonVoices.PlayActionSfx(host ?? (Node)this, tryShape, actionCn);
+                OfficialSummonVoices.PlayActionSfx(host ?? this, tryShape, actionCn);
                 return true;
             }
         }

@@ -742,8 +742,8 @@ public partial class BattleUnitModel : Node2D
                         // The description's entries pick source images by index. Each is clamped
                         // into the decoded range, so an index beyond the decoded frames repeats
                         // the last image.
-                        _frames = _officialDescription.Frames.Select(frame => hdEntry.Frames[Math.Clamp((int)frame.Frame, 0, hdEntry.Frames.Length - 1)]).ToArray();
-                        _textures = _officialDescription.Frames.Select(frame => hdEntry.Textures[Math.Clamp((int)frame.Frame, 0, hdEntry.Textures.Length - 1)]).ToArray();
+                        _frames = _officialDescription.Frames.Select(frame => hdEntry.Frames[Math.Clamp(frame.Frame, 0, hdEntry.Frames.Length - 1)]).ToArray();
+                        _textures = _officialDescription.Frames.Select(frame => hdEntry.Textures[Math.Clamp(frame.Frame, 0, hdEntry.Textures.Length - 1)]).ToArray();
                     }
                     _weaponFrames = null; _weaponTextures = null;
                     if (BaseModelHd.TryResolveActionHandle(view, handleAction, out var wHandle, true, false))
@@ -878,8 +878,8 @@ public partial class BattleUnitModel : Node2D
         {
             // The description reorders or repeats source images into playback order. For example,
             // entries [0,0,1] play image 0 twice, then image 1.
-            _frames = _officialDescription.Frames.Select(f => main.Frames[(int)f.Frame]).ToArray();
-            _textures = _officialDescription.Frames.Select(f => main.Textures[(int)f.Frame]).ToArray();
+            _frames = _officialDescription.Frames.Select(f => main.Frames[f.Frame]).ToArray();
+            _textures = _officialDescription.Frames.Select(f => main.Textures[f.Frame]).ToArray();
         }
         LoadBodySubLayers(Path.GetFileNameWithoutExtension(wasPath));
         LoadEquippedWeaponLayers(stem);
@@ -1607,8 +1607,8 @@ public partial class BattleUnitModel : Node2D
         _officialDescription = mainEntry.BaseDescription ?? BuildActorActionDescription(actDto, mainEntry.Frames.Length);
         if (_officialDescription != null && _officialDescription.Frames.Length > 0)
         {
-            _frames = _officialDescription.Frames.Select(f => mainEntry.Frames[Math.Clamp((int)f.Frame, 0, mainEntry.Frames.Length - 1)]).ToArray();
-            _textures = _officialDescription.Frames.Select(f => mainEntry.Textures[Math.Clamp((int)f.Frame, 0, mainEntry.Textures.Length - 1)]).ToArray();
+            _frames = _officialDescription.Frames.Select(f => mainEntry.Frames[Math.Clamp(f.Frame, 0, mainEntry.Frames.Length - 1)]).ToArray();
+            _textures = _officialDescription.Frames.Select(f => mainEntry.Textures[Math.Clamp(f.Frame, 0, mainEntry.Textures.Length - 1)]).ToArray();
         }
         else
         {

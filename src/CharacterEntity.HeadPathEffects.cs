@@ -433,7 +433,7 @@ public partial class CharacterEntity : CharacterBody2D
             Visible = false,
             Material = OfficialAssemblyMaterial.Premultiplied()
         };
-        (parent ?? (Node)this).AddChild(sprite, true);
+        (parent ?? this).AddChild(sprite, true);
         return sprite;
     }
     static void ShowMapEffect(Sprite2D sprite, WasReader.SpriteFrame frame, Vector2 anchor)

@@ -39,7 +39,7 @@ public partial class ClassicImageCanvas : Control
         // is a TextureRect and stays.
         foreach (var child in GetChildren())
             if (child is TextureButton)
-                ((Node)child).QueueFree();
+                child.QueueFree();
     }
 
     /// <param name="centered">true=图中心对齐 pos（覆盖按钮作图标）；false=pos 为左上角（无图标按钮）</param>

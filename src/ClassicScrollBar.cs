@@ -20,7 +20,7 @@ public partial class ClassicScrollBar : Control
 
         // The direction is fixed when the bar is built; changing Dir later has no effect.
         _bar = Dir == Direction.Vertical
-            ? (ScrollBar)new VScrollBar()
+            ? new VScrollBar()
             : new HScrollBar();
         // Range and page are copied once here; setting the exported properties after _Ready does
         // not reach the inner bar.

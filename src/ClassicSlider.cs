@@ -29,7 +29,7 @@ public partial class ClassicSlider : Control
         // 创建内部 slider（HSlider 或 VSlider）
         _slider = Direction == Orientation.Vertical
             ? new VSlider()
-            : (Godot.Range)new HSlider();
+            : new HSlider();
         // Range settings are copied in at _Ready; later edits to MinValue or MaxValue do not reach
         // the inner slider.
         _slider.MinValue = MinValue;

@@ -59,7 +59,7 @@ public partial class ClassicTabBar : Control
         MouseFilter = MouseFilterEnum.Stop;
 
         _box = Dir == Orientation.Vertical
-            ? (BoxContainer)new VBoxContainer()
+            ? new VBoxContainer()
             : new HBoxContainer();
         _box.MouseFilter = MouseFilterEnum.Ignore;
         _box.AddThemeConstantOverride("separation", 4);

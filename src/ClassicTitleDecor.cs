@@ -101,7 +101,7 @@ public partial class ClassicTitleDecor : Control
 			: title.Length * 20;
 		// Example: a 100 px title gives ceil((100−20)/16) = 5. A title of 20 px or less gives 0 or
 		// below and is clamped up to 1.
-		int idx = Mathf.CeilToInt((textW - 20) / (float)VARIANT_STEP);
+		int idx = Mathf.CeilToInt((textW - 20) / VARIANT_STEP);
 		return Mathf.Clamp(idx, VARIANT_MIN, VARIANT_MAX);
 	}
 

@@ -50,7 +50,7 @@ public partial class DamageFloatDisplay : Node2D
 
         // Without a valid FloatAnchor, the unit's canvas origin is moved up by a fixed head
         // offset. Negative Y is up in screen space.
-        return ((CanvasItem)unit).GetGlobalTransformWithCanvas().Origin + new Vector2(0f, FALLBACK_HEAD_OFFSET_Y);
+        return unit.GetGlobalTransformWithCanvas().Origin + new Vector2(0f, FALLBACK_HEAD_OFFSET_Y);
     }
 
     public static OfficialBattleSkillTip SpawnSkillTip(

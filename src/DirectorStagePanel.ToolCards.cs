@@ -421,7 +421,7 @@ public partial class DirectorStagePanel : BasePanel
         localY += levelGridH + 8;
 
         var tierColumns = 5;
-        var tierCellW = MathF.Floor((innerW - gap * (tierColumns - 1)) / (float)tierColumns);
+        var tierCellW = MathF.Floor((innerW - gap * (tierColumns - 1)) / tierColumns);
         var tierGridW = tierCellW * tierColumns + gap * (tierColumns - 1);
         OfficialModalHelper.CreateRichLabel(
             card,

@@ -528,7 +528,7 @@ public partial class EncyclopediaPanel : BasePanel
             bool show = n != null
                 && (_skillState == "全部" || n.DevelopmentStatus == _skillState)
                 && (_petSearch.Length == 0 || n.Name.Contains(_petSearch) || n.Desc.Contains(_petSearch));
-            jgrid.AddChild(show ? MakeJingmaiCell(school, n!) : (Control)CreateSlotBox(JM_CELL));
+            jgrid.AddChild(show ? MakeJingmaiCell(school, n!) : CreateSlotBox(JM_CELL));
         } }
         v.AddChild(jgrid);
         var extraAbilities = stream.Nodes.Where(n => n.Kind == "额外能力" || n.Kind == "终极技" || n.Kind == "称谓")

@@ -137,7 +137,7 @@ public partial class EquipPickupController : CanvasLayer
     {
         if (!Active) return;
         var m = GetViewport().GetMousePosition();
-        var node = _ghostTex.Visible ? (Control)_ghostTex : (Control)_ghostLbl;
+        var node = _ghostTex.Visible ? _ghostTex : (Control)_ghostLbl;
         // The offset of 22 is half of GHOST_SZ (44), which centres the 44×44 ghost on the mouse.
         // If GHOST_SZ changes, this offset must change with it.
         node.Position = new Vector2(m.X - 22, m.Y - 22);

@@ -140,7 +140,7 @@ public partial class FreezeSkillSelectPanel : BasePanel
         }
         foreach (var node in toFree) node.QueueFree();
 
-        float rowInnerW = Math.Max(190, (float)_list.Size.X - 12);
+        float rowInnerW = Math.Max(190, _list.Size.X - 12);
         const float padX = 6f;
         for (int i = 0; i < _pendingOptions.Count; i++)
         {

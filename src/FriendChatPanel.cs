@@ -192,7 +192,7 @@ public partial class FriendChatPanel : DataBoundPanel
                 _inputBox.MultiLineEditor.GuiInput += (ev) => {
                     // Echo repeats are skipped, so holding Enter sends only once.
                     if (ev is InputEventKey k && k.Pressed && !k.Echo &&
-                        ((Key)k.Keycode == Key.Enter || (Key)k.Keycode == Key.KpEnter) &&
+                        (k.Keycode == Key.Enter || k.Keycode == Key.KpEnter) &&
                         !k.ShiftPressed)
                     {
                         // The event is consumed so the editor does not also insert a newline.

@@ -271,7 +271,7 @@ public static class ItemCellRenderer
         // Each call replaces the input handlers connected by the previous call on this slot.
         ReplaceGuiInput(slot, META_GUI_INPUT, config.OnGuiInput != null
             ? Callable.From<InputEvent>(ev => config.OnGuiInput(ev))
-            : (Callable?)null);
+            : null);
 
         ReplaceGuiInput(slot, META_CLICK_INPUT, null);
         if (config.OnLeftClick != null || config.OnRightClick != null)

@@ -430,8 +430,8 @@ public static class ItemInstanceTooltip
         else if (!string.IsNullOrEmpty(wx)) sb.Append("#Y五行 ").Append(wx).Append('\n');
         var baseA = new List<string>();
         void AddB(string ip, string lb)
-        { int v = JInt(inst, ip); if (v != 0) baseA.Add((string)$"{lb} {(v >= 0 ? "+" : "")}{v}"); }
-        { int v = JInt(inst, "HitRate"); if (v != 0) baseA.Add((string)$"命中率 +{v}%"); }
+        { int v = JInt(inst, ip); if (v != 0) baseA.Add($"{lb} {(v >= 0 ? "+" : "")}{v}"); }
+        { int v = JInt(inst, "HitRate"); if (v != 0) baseA.Add($"命中率 +{v}%"); }
         AddB("Hit", "命中"); AddB("Damage", "伤害"); AddB("Defense", "防御"); AddB("Mp", "魔法"); AddB("MpMax", "魔法上限"); AddB("LingPower", "灵力"); AddB("Hp", "气血"); AddB("HpMax", "气血上限"); AddB("Speed", "速度");
         // 饰品的敏捷归入附加属性（绿字），其余装备归入基础属性
         if (!tmplIsAccessory) AddB("Agility", "敏捷");
@@ -451,10 +451,10 @@ public static class ItemInstanceTooltip
         // 五维与绿字附加属性（绿色）
         var extA = new List<string>();
         void AddE(string pb, string pg)
-        { int v = JInt(inst, pb); if (v != 0) extA.Add((string)$"{pg} {(v >= 0 ? "+" : "")}{v}"); }
+        { int v = JInt(inst, pb); if (v != 0) extA.Add($"{pg} {(v >= 0 ? "+" : "")}{v}"); }
         AddE("Constitution", "体质"); AddE("Strength", "力量"); AddE("Stamina", "耐力"); AddE("Magic", "魔力"); if (tmplIsAccessory) AddE("Agility", "敏捷");
         // Green entries with an empty type or a zero value are skipped.
-        if (inst.TryGetProperty("绿字", out var lv) && lv.ValueKind == JsonValueKind.Array) foreach (JsonElement e in lv.EnumerateArray()) { string t = JStr(e, "Type"); int v = JInt(e, "Value"); if (!string.IsNullOrEmpty(t) && v != 0) extA.Add((string)$"{t} {(v >= 0 ? "+" : "")}{v}"); }
+        if (inst.TryGetProperty("绿字", out var lv) && lv.ValueKind == JsonValueKind.Array) foreach (JsonElement e in lv.EnumerateArray()) { string t = JStr(e, "Type"); int v = JInt(e, "Value"); if (!string.IsNullOrEmpty(t) && v != 0) extA.Add($"{t} {(v >= 0 ? "+" : "")}{v}"); }
         AppendPaired(sb, extA, "#G");
         // 幻化属性：基础 + 额外
         if (inst.TryGetProperty("HuanHuaAttribute", out var hh) && hh.ValueKind == JsonValueKind.Object)
@@ -520,7 +520,7 @@ public static class ItemInstanceTooltip
     { for (int i = 0; i < cells.Count; i += 2) { sb.Append(color).Append(cells[i]); if (i + 1 < cells.Count) sb.Append("   ").Append(color).Append(cells[i + 1]); sb.Append('\n'); } }
 
     private static string HuanStr(JsonElement e)
-    { string t = JStr(e, "Type"); int v = JInt(e, "Value") + JInt(e, "Enhancement"); return string.IsNullOrEmpty(t) || v == 0 ? null : (string)$"{t} {(v >= 0 ? "+" : "")}{v}"; }
+    { string t = JStr(e, "Type"); int v = JInt(e, "Value") + JInt(e, "Enhancement"); return string.IsNullOrEmpty(t) || v == 0 ? null : $"{t} {(v >= 0 ? "+" : "")}{v}"; }
 
     private static bool HasAny(JsonElement o, params string[] keys)
     { foreach (string k in keys) if (o.TryGetProperty(k, out _)) return true; return false; }

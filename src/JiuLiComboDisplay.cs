@@ -291,7 +291,7 @@ public partial class JiuLiComboDisplay : CanvasLayer
         // Use GAME_W as fallback so the UI never pops to left when viewport is unavailable.
         float vw = vpW > 1f
             ? (UIManager.GAME_W > 0 ? MathF.Min(UIManager.GAME_W, vpW) : vpW)
-            : (float)UIManager.GAME_W;
+            : UIManager.GAME_W;
 
         // Uses the unscaled texture width, while the panel itself is drawn at 0.5 scale; 225 is
         // half of PanelWidth, used when no background texture loaded.

@@ -63,7 +63,7 @@ public partial class LoadingOverlay : CanvasLayer
         var bgFrame = OfficialSkinPresets.InstantiateKit<OfficialNineSlice>(
             "res://client/scripts/ui/official_kit/OfficialNineSlice.tscn", "LoadingBackdrop");
         bgFrame.FramePaths = OfficialSkinPresets.Frames("res://client/assets/官服原始/b27f7c7fb1c7c952b1af5f69ce3f4c06a75c3f19a75dc903f37ecc3fcf678f0e.tp@官服原始_client0_UI_1487ab583d4944c5b655133244c53de0dd972f4be2b753201b62ba83764971b3:0x0000002D:1332");
-        bgFrame.StretchFlag = (int)OfficialNineSlice.StretchMode.CenterRepeat;
+        bgFrame.StretchFlag = OfficialNineSlice.StretchMode.CenterRepeat;
         bgFrame.PatchMargins = OfficialSkinPresets.DarkInputBgPatch;
         bgFrame.TintRgb = 0;
         bgFrame.AlphaByte = 255;

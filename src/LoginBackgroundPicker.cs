@@ -20,7 +20,7 @@ public static class LoginBackgroundPicker
 		// A null result from a missing image is not cached, so each call picks and loads again.
 		if (_sessionBg != null) return _sessionBg;
 		// Randi modulo 7 gives 0..6, plus one gives 1..7 to match the file numbering.
-		_sessionIdx = (int)(GD.Randi() % (uint)BgCount) + 1;      // 1..BgCount
+		_sessionIdx = (int)(GD.Randi() % BgCount) + 1;      // 1..BgCount
 		// D2 pads the index, e.g. 3 gives login_bg_03.png.
 		string path = $"{BgDir}login_bg_{_sessionIdx:D2}.png";
 		_sessionBg = AssetPaths.LoadTexture(path);

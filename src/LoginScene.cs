@@ -235,7 +235,7 @@ public partial class LoginScene : Control
         // a key is held.
         if (e is not InputEventKey k || !k.Pressed || k.Echo) return;
 
-        if ((Key)k.Keycode == Key.Escape)
+        if (k.Keycode == Key.Escape)
         {
             // Esc first closes the topmost overlay; only with no overlay open does it leave the
             // register card, and on the login card it quits the game.
@@ -253,7 +253,7 @@ public partial class LoginScene : Control
             return;
         }
 
-        if ((Key)k.Keycode is Key.Enter or Key.KpEnter)
+        if (k.Keycode is Key.Enter or Key.KpEnter)
         {
             // Enter is left to the open overlay so it does not also submit the card underneath.
             if (HasOpenOverlay())
@@ -1792,7 +1792,7 @@ public partial class LoginScene : Control
             var tree = GetTree();
             // ChangeSceneToFile is only attempted once the session is confirmed live; a null tree
             // is treated as a failure so the visuals are still restored.
-            var loadErr = (Error)(tree?.ChangeSceneToFile(MainScene) ?? Error.Failed);
+            var loadErr = tree?.ChangeSceneToFile(MainScene) ?? Error.Failed;
             if (loadErr != Error.Ok)
             {
                 GameLog.E($"[LoginScene.Network] EnterMainScene ChangeSceneToFile({MainScene}) 失败 err={loadErr}，回滚登录态并还原登录视觉层");

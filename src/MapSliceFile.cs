@@ -120,7 +120,7 @@ public sealed class MapSliceFile : IDisposable
         var avail = pos < _length ? (long)(_length - pos) : 0;
         // Reads are trimmed to the bytes left in the slice, e.g. asking for 100 with 40 left
         // returns 40 bytes.
-        var toRead = (ulong)Math.Min((ulong)len, (ulong)avail);
+        var toRead = Math.Min((ulong)len, (ulong)avail);
         if (toRead == 0) return System.Array.Empty<byte>();
         return _file.GetBuffer((long)toRead);
     }

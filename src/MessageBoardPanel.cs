@@ -699,7 +699,7 @@ public partial class MessageBoardPanel : BasePanel
         // Dropdown rows 0..3 map to severity 1..4, so they line up with SEV_LABEL and the clamp in
         // BuildBugMeta. With the default SelectedIndex of 1, a post goes out with severity 2.
         // Non-bug posts send null.
-        int? severity = _composeCat == "bug" ? _severityOpt.SelectedIndex + 1 : (int?)null;
+        int? severity = _composeCat == "bug" ? _severityOpt.SelectedIndex + 1 : null;
         // Empty or whitespace repro is sent as null rather than an empty string.
         var repro = _composeCat == "bug" ? _reproEdit.GetText().Trim() : null;
         GameLog.D($"[MessageBoardPanel] 提交留言 cat={_composeCat} len={content.Length}");

@@ -307,7 +307,7 @@ public partial class MountDetailPanel : DataBoundPanel
         }
         _modelPreview.Visible = true;
         // A hidden ornament is passed as null so the preview model is drawn without it.
-        _modelPreview.LoadClassicMount(ch, m.ShapeId, m.HideOrnament ? (int?)null : m.OrnamentItemId, m.DyeJson);
+        _modelPreview.LoadClassicMount(ch, m.ShapeId, m.HideOrnament ? null : m.OrnamentItemId, m.DyeJson);
     }
 
     /// <summary>骑乘装饰槽：官方槽位底 + 装饰图标（优先按装饰名称取物品图标，否则复用预览缩略图）；无装饰时显示空槽。</summary>
@@ -457,7 +457,7 @@ public partial class MountDetailPanel : DataBoundPanel
         }
         bool isRiding = (_activeRideId.HasValue && _activeRideId.Value == m.MountId) || m.IsActiveRide;
         // A null mount id asks the server to dismount; otherwise it rides this mount.
-        await RunMountMutationAsync(() => MountNetClient.RideMountAsync(_targetCharId, isRiding ? (long?)null : m.MountId));
+        await RunMountMutationAsync(() => MountNetClient.RideMountAsync(_targetCharId, isRiding ? null : m.MountId));
     }
 
     private void OnShowOrnamentSelectionChanged(bool showOrnament)

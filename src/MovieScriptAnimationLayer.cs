@@ -444,7 +444,7 @@ public sealed class MovieScriptAnimationLayer
                         bgAlphaByte = 0f;
                         bgFadeIn = true;
                     }
-                    bgSlice.AlphaByte = Mathf.Clamp((int)Mathf.RoundToInt(bgAlphaByte), 0, 255);
+                    bgSlice.AlphaByte = Mathf.Clamp(Mathf.RoundToInt(bgAlphaByte), 0, 255);
                     bgSlice.Visible = true;
                     DORSAREN.UI.OfficialKit.OfficialSkinPresets.ApplyBox(bgSlice, 0, 0, vp.X, vp.Y);
                     bgSlice.RefreshVisual();
@@ -700,7 +700,7 @@ public sealed class MovieScriptAnimationLayer
 
             // 走摄像机时：节点对齐相机 top-left。
             var camProbe = cameraGetter?.Invoke();
-            if (camProbe != null && GodotObject.IsInstanceValid((GodotObject)camProbe))
+            if (camProbe != null && GodotObject.IsInstanceValid(camProbe))
                 layer.GlobalPosition = camProbe.GlobalPosition - vp * 0.5f;
             else if (!followCamera && worldPosition != Vector2.Zero)
                 layer.GlobalPosition = worldPosition - vp * 0.5f;
@@ -839,7 +839,7 @@ public sealed class MovieScriptAnimationLayer
                 // fade finishes in about 1.33 s. After that BgFadeIn is cleared and the slice is
                 // no longer refreshed.
                 entry.BgAlphaByte = MathF.Min(OfficialNeedBgMaxAlphaByte, entry.BgAlphaByte + (float)(deltaSec * OfficialNeedBgFadeAlphaPerSec));
-                entry.BgSlice.AlphaByte = Mathf.Clamp((int)Mathf.RoundToInt(entry.BgAlphaByte), 0, 255);
+                entry.BgSlice.AlphaByte = Mathf.Clamp(Mathf.RoundToInt(entry.BgAlphaByte), 0, 255);
                 entry.BgSlice.RefreshVisual();
                 if (entry.BgAlphaByte >= OfficialNeedBgMaxAlphaByte - 0.01f)
                     entry.BgFadeIn = false;
@@ -937,7 +937,7 @@ public sealed class MovieScriptAnimationLayer
             else if (!p.IsFollow && p.CameraGetter != null)
             {
                 var cam = p.CameraGetter();
-                if (cam != null && GodotObject.IsInstanceValid((GodotObject)cam))
+                if (cam != null && GodotObject.IsInstanceValid(cam))
                     p.Node.GlobalPosition = cam.GlobalPosition - p.ViewportSize * 0.5f;
             }
 

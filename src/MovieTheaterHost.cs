@@ -383,7 +383,7 @@ public partial class MovieTheaterHost : Node
         {
             ApplyStandaloneIsolation(isolateWorld, hideEnv, out world);
             // Fallback order is bound mount root, then the host's parent, then the host itself.
-            mountParent = _standaloneMountRoot ?? GetParent() ?? (Node)this;
+            mountParent = _standaloneMountRoot ?? GetParent() ?? this;
             shadowRef = _standaloneShadowLayer;
             yRef = _standaloneYSort;
         }

@@ -1299,7 +1299,7 @@ void fragment() {
             // 贴图标记
             if (_questMarkerSprite != null && _questMarkerSprite.Visible)
             {
-                float texHeight = Mathf.Max(16f, (float)_questMarkerLastTexH);
+                float texHeight = Mathf.Max(16f, _questMarkerLastTexH);
                 float markerScaleX = _questMarkerSprite.Scale.X;
                 float markerScaleY = _questMarkerSprite.Scale.Y;
                 float spriteOriginOffsetY = -_questMarkerLastOy;
@@ -1641,7 +1641,7 @@ void fragment() {
                 _roleBody.Modulate = bright;
             }
             // 头名：悬停时金色覆盖
-            _headName?.SetColorOverride(_hovered ? ClassicColorRules.OFFICIAL_LABEL_FOCUS : (Color?)null);
+            _headName?.SetColorOverride(_hovered ? ClassicColorRules.OFFICIAL_LABEL_FOCUS : null);
         }
 
         public void BeginDialogueFacing()
@@ -1959,7 +1959,7 @@ void fragment() {
                 // 角色外观优先，其次内容模型与动作。
                 string error = view.RoleAppearance != null
                     ? ApplyRoleAppearance(view.RoleAppearance)
-                    : ApplyContentModel(view.Model, view.Action, view.ActionFrameCount is { } frames ? frames / (double)view.ActionFrameRate.Value : (double?)null);
+                    : ApplyContentModel(view.Model, view.Action, view.ActionFrameCount is { } frames ? frames / (double)view.ActionFrameRate.Value : null);
                 error ??= ApplyContentHeadEffect(view.HeadEffect);
                 if (error != null)
                 {

@@ -20,7 +20,7 @@ public partial class OfficialAnimateBinding : Node {
         // sharing the theme stylebox.
         style=(StyleBoxTexture)image.GetThemeStylebox("panel").Duplicate();
         image.AddThemeStyleboxOverride("panel",style);
-        style.Texture=(Texture2D)frames.Frames[0,frame];
+        style.Texture=frames.Frames[0,frame];
         if(mode!=0){
             image.MouseFilter=Control.MouseFilterEnum.Pass;
             image.MouseEntered+=()=>{hovered=true;if(mode==2)ShowFrame(2);};
@@ -30,7 +30,7 @@ public partial class OfficialAnimateBinding : Node {
         GameLog.D($"[OfficialAnimate] control={target.Name} frames={frames.FrameNum} interval_ms={interval*1000} loop={loop} mode={mode}");
     }
     public override void _Ready() => SetProcess(interval>0&&frames.FrameNum>1);
-    private void ShowFrame(int index){frame=Math.Min(index,frames.FrameNum-1); style.Texture=(Texture2D)frames.Frames[0,frame];}
+    private void ShowFrame(int index){frame=Math.Min(index,frames.FrameNum-1); style.Texture=frames.Frames[0,frame];}
     public override void _Process(double delta) {
         // Mode 2 changes frames only on hover and clicks; mode 1 animates only while hovered.
         if(!image.IsVisibleInTree()||mode==2||(mode==1&&!hovered))return;

@@ -95,7 +95,7 @@ public static class OfficialAssetLibrary
 
             // Computed in long so a large record count cannot overflow; for example 1000 records
             // need 16 + 1000 × 44 = 44016 bytes. Trailing bytes beyond this are accepted.
-            long expected = (long)HeaderBytes + ((long)recCount * RecordBytes);
+            long expected = HeaderBytes + ((long)recCount * RecordBytes);
             if (bytes.Length < expected)
             {
                 GameLog.W($"[OfficialAssets.BIN] truncated payload actual={bytes.Length} expected={expected}");

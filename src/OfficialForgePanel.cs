@@ -1128,7 +1128,7 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
         {
             // The plus label goes under a CellExtras child when one exists, so it is drawn with
             // the slot's other extras.
-            var extraParent = slot.GetNodeOrNull<Godot.Control>("CellExtras") ?? (Godot.Control)slot;
+            var extraParent = slot.GetNodeOrNull<Godot.Control>("CellExtras") ?? slot;
             var sz = slot.Size.X > 0 ? slot.Size.X : 50f;
             var plus = OfficialModalHelper.CreateRichLabel(extraParent, "EmptyPlus", 0f, 0f, sz, sz,
                 "+", 28, 1, true, 0xF5EED8, 1);
@@ -1612,7 +1612,7 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
         // panel's parent, or the panel itself.
         var root = UIManager.Instance?.HudLayer is { Visible: true } hudLayer
             ? hudLayer
-            : GetParent() ?? (Godot.Node)this;
+            : GetParent() ?? this;
         OfficialModalHelper.ShowConfirm(
             "确认装备幻化",
             $"确认消耗 150级【{_slot1Item.Name}】与【陨铁】×1 进行幻化？\n成功率 75%（无强化石防碎），25% 碎裂返还 0.5× 拆解熟练度。\n此操作不可逆！",
@@ -1675,7 +1675,7 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
 
         var root = UIManager.Instance?.HudLayer is { Visible: true } hudLayer2
             ? hudLayer2
-            : GetParent() ?? (Godot.Node)this;
+            : GetParent() ?? this;
         OfficialModalHelper.ShowConfirm(
             "确认重洗元身",
             hint,
@@ -1773,7 +1773,7 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
 
         var root = UIManager.Instance?.HudLayer is { Visible: true } hudLayer
             ? hudLayer
-            : GetParent() ?? (Godot.Node)this;
+            : GetParent() ?? this;
         OfficialModalHelper.ShowConfirm(
             "确认洗炼奇袭",
             $"确定消耗 {costHint} 重洗【{_slot1Item.Name}】的奇袭蓝字？\n· 原有白字主副属性 100% 锁定不变\n· 20% 几率洗出 1~4 档奇袭/化劲/坚固蓝字并覆盖旧奇袭词条",
@@ -1843,7 +1843,7 @@ public partial class OfficialForgePanel : DataBoundPanel, IPanelView<ForgeViewMo
 
         var root = UIManager.Instance?.HudLayer is { Visible: true } hudLayer
             ? hudLayer
-            : GetParent() ?? (Godot.Node)this;
+            : GetParent() ?? this;
         OfficialModalHelper.ShowConfirm(
             "确认分解",
             hint,

@@ -250,7 +250,7 @@ internal static class OfficialLoginSkinHelper
         btn.FocusMode = Control.FocusModeEnum.None;
 
         // regular / disabled 保持原位，pressed 统一下沉。
-        var size = frames.Length > 0 ? ((Texture2D)frames[0]).GetSize() : OfficialKit.OfficialSkinPresets.Vec(120, 32);
+        var size = frames.Length > 0 ? frames[0].GetSize() : OfficialKit.OfficialSkinPresets.Vec(120, 32);
         SetFixedSize(btn, size.X, size.Y);
 
         // Frame order is normal, pressed, hover, disabled. Any state missing from the array falls

@@ -471,10 +471,10 @@ public partial class OfficialMallPanel : DataBoundPanel
                 _componentShadows.Add(shadow.Kind, image);
             }
             image.Texture = OfficialComponentTextures.Get(shadow.Frame);
-            var w = (float)shadow.Frame.Width * shadow.ScaleX;
-            var h = (float)shadow.Frame.Height * shadow.ScaleY;
-            var x = _previewOrigin.X + shadow.X + (float)shadow.Frame.X * shadow.ScaleX;
-            var y = _previewOrigin.Y + shadow.Y + (float)shadow.Frame.Y * shadow.ScaleY;
+            var w = shadow.Frame.Width * shadow.ScaleX;
+            var h = shadow.Frame.Height * shadow.ScaleY;
+            var x = _previewOrigin.X + shadow.X + shadow.Frame.X * shadow.ScaleX;
+            var y = _previewOrigin.Y + shadow.Y + shadow.Frame.Y * shadow.ScaleY;
             OfficialSkinPresets.ApplyBox(image, x, y, w, h);
             image.Modulate = new Color(Colors.White, shadow.Alpha);
             // A shadow at zero alpha is hidden outright, not just drawn transparent.

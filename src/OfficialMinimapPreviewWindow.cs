@@ -462,7 +462,7 @@ public partial class OfficialMinimapPreviewWindow : DataBoundPanel
             marker.Node.Visible = _categoryChecks[marker.Category].IsSelected || taskHighlight;
             if (marker.Node is OfficialRichText label)
             {
-                int colorCategory = taskHighlight ? 5 : (int)marker.Category;
+                int colorCategory = taskHighlight ? 5 : marker.Category;
                 ApplyMarkerColor(label,
                     OfficialMinimapAssets.MarkerColorRgb(colorCategory));
             }
@@ -1042,7 +1042,7 @@ public partial class OfficialMinimapPreviewWindow : DataBoundPanel
         {
             int colorCategory = marker.IsTaskTarget && _categoryChecks[5].IsSelected
                 ? 5
-                : (int)marker.Category;
+                : marker.Category;
             ApplyMarkerColor(label,
                 OfficialMinimapAssets.MarkerColorRgb(colorCategory, hovered: true));
             TooltipManager.Instance?.Show(
@@ -1052,7 +1052,7 @@ public partial class OfficialMinimapPreviewWindow : DataBoundPanel
         {
             int colorCategory = marker.IsTaskTarget && _categoryChecks[5].IsSelected
                 ? 5
-                : (int)marker.Category;
+                : marker.Category;
             ApplyMarkerColor(label,
                 OfficialMinimapAssets.MarkerColorRgb(colorCategory));
             TooltipManager.Instance?.HideTooltip();

@@ -137,7 +137,7 @@ public sealed class OfficialPrefabView : IDisposable
     /// <summary>
     /// A prefab document may wrap MainMap inside mhxy_data. Both shapes are accepted.
     /// </summary>
-    private JsonObject Main(string id) { var document = prefabs[id]["document"]; return (document["mhxy_data"] ?? (JsonNode)document)["MainMap"].AsObject(); }
+    private JsonObject Main(string id) { var document = prefabs[id]["document"]; return (document["mhxy_data"] ?? document)["MainMap"].AsObject(); }
 
     public Control Build(string id, ISet<string> skip = null)
     {

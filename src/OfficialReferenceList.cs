@@ -127,7 +127,7 @@ sealed class OfficialReferenceList
       var captionHeight = 0f;
       if (spec["caption"] is JsonValue captionPart)
       {
-        var caption = (Control)parts[captionPart.GetValue<string>()];
+        var caption = parts[captionPart.GetValue<string>()];
         var display = caption as RichTextDisplay ?? caption.GetChildren(false).OfType<RichTextDisplay>().Single();
         var text = record["row_caption"]?.GetValue<string>() ?? record["label"].GetValue<string>();
         display.SetText(text);
@@ -144,7 +144,7 @@ sealed class OfficialReferenceList
         var expanded = record["tree_header"]?.GetValue<bool>() ?? false;
         foreach (var (name, value) in treeParts)
         {
-          var part = (Control)parts[value.GetValue<string>()];
+          var part = parts[value.GetValue<string>()];
           // Background shows for any header; the other parts show only when their name matches the
           // expanded state.
           part.Visible = hasHeader && (name == "background" || name == "expanded" == expanded);
@@ -171,7 +171,7 @@ sealed class OfficialReferenceList
           var position = record["row_icon_point"] is JsonArray point ? new Vector2(point[0].GetValue<float>(), point[1].GetValue<float>()) : iconPoint;
           if (record["row_icon_center_in"] is JsonValue host)
           {
-            var hostPosition = (Control)parts[host.GetValue<string>()];
+            var hostPosition = parts[host.GetValue<string>()];
             // Centring in a host part overrides both the record's point and the template point.
             position = hostPosition.GetMeta("official_position").AsVector2() + (hostPosition.Size - icon.Size) / 2;
           }

@@ -70,7 +70,7 @@ public partial class OfficialSourceTabBinding : Node
         }
         // Every slot gets the same texture, so the frame shown comes only from the state machine
         // and not from Godot's own slot switching.
-        foreach (var style in styles) style.Texture = (Texture2D)frames.Frames[0, frame];
+        foreach (var style in styles) style.Texture = frames.Frames[0, frame];
         button.SetMeta("official_frame", frame);
     }
 

@@ -344,7 +344,7 @@ public static class PanelLayoutVerifier
         {
             if (sctrl is ClassicScrollList csl && csl.RowHeight > 0)
             {
-                float stepY = (float)csl.RowHeight + (float)csl.RowSeparation;
+                float stepY = csl.RowHeight + (float)csl.RowSeparation;
                 if (stepY > 0 && srect.Size.Y > 0)
                 {
                     // One separator is added so that N rows plus N-1 gaps divide evenly. Example:

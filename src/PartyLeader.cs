@@ -664,8 +664,8 @@ public partial class PartyLeader : CharacterBody2D
             // The click's own viewport position is mapped through the inverse canvas transform,
             // rather than polling the mouse, so the facing uses where the press happened.
             var worldTarget = GetCanvasTransform().AffineInverse()
-                              * ((InputEventMouse)mb2).Position;
-            GameLog.D($"[WorldInput.Right] viewport={((InputEventMouse)mb2).Position} world={worldTarget} polled={GetGlobalMousePosition()}");
+                              * mb2.Position;
+            GameLog.D($"[WorldInput.Right] viewport={mb2.Position} world={worldTarget} polled={GetGlobalMousePosition()}");
             // v054: 网络模式 · 走 ContentPlayer.StopWorld 由服务端停步并对齐.
             if (Lordemex.Client.ContentPlay.ContentPlayer.RequiresWorldHost)
             {

@@ -1048,7 +1048,7 @@ public partial class PetModelPreview : Control, IOfficialInteractiveControl
             ? (_officialColor > 0 || _officialAppearance.Body(_advanced).Colors.Length > 0
                 ? _officialColor
                 : (_variantColorIndex >= 0 ? _variantColorIndex : (int?)null))
-            : (_variantColorIndex >= 0 ? _variantColorIndex : (int?)null);
+            : (_variantColorIndex >= 0 ? _variantColorIndex : null);
         // Dedup key over every input sent to the server, action included. An identical repeat
         // request is skipped; a change to any field sends a new one.
         var key = $"{entityKey}|{_baseKey}|{starLevel}|{stageBodyKind}|{bodyShapeId}|{colorIndex}|{_advanced}|{_mutated}|{_action}";

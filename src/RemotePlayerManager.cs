@@ -359,7 +359,7 @@ public partial class RemotePlayerManager : Node
                 // 7000..7102 are shown, anything else is left out.
                 int? authorityOrnamentId = meta != null
                     ? meta.OrnamentId
-                    : (ornamentId is >= 7000 and <= 7102 ? (int?)ornamentId : null);
+                    : (ornamentId is >= 7000 and <= 7102 ? ornamentId : null);
                 if (authorityOrnamentId is int shown)
                     values["classic_ride_ornament"] = shown.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }

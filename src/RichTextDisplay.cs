@@ -1445,7 +1445,7 @@ public partial class RichTextDisplay : Control
                 // and TryClickLink.
                 var line = _displayList[i];
                 if (i != _startIdx) baseY += _lineGap + _displayList[i - 1].Height;
-                bool lineHit = DrawDisplayLine(line, baseY, mouseInside ? mouseLocal : (Vector2?)null);
+                bool lineHit = DrawDisplayLine(line, baseY, mouseInside ? mouseLocal : null);
                 if (lineHit) hyperlinkHit = true;
             }
         }
@@ -1456,7 +1456,7 @@ public partial class RichTextDisplay : Control
                 if (i < 0 || i >= _displayList.Count) continue;
                 var line = _displayList[i];
                 baseY -= _lineGap + line.Height;
-                bool lineHit = DrawDisplayLine(line, baseY, mouseInside ? mouseLocal : (Vector2?)null);
+                bool lineHit = DrawDisplayLine(line, baseY, mouseInside ? mouseLocal : null);
                 if (lineHit) hyperlinkHit = true;
             }
         }

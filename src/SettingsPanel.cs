@@ -361,7 +361,7 @@ public partial class SettingsPanel : DataBoundPanel
     {
         var left = OfficialSkinPresets.InstantiateKit<OfficialNineSlice>("res://client/scripts/ui/official_kit/OfficialNineSlice.tscn", name + "_Left");
         left.FramePaths = OfficialSkinPresets.Frames(SectionLeftLine);
-        left.StretchFlag = (int)OfficialNineSlice.StretchMode.Tile;
+        left.StretchFlag = OfficialNineSlice.StretchMode.Tile;
         left.PatchMargins = new Vector4I(1, 0, 6, 0);
         left.TileCenter = true;
         // The left line starts at x 15 and the right one at x 263, each 132 wide. The title box
@@ -371,7 +371,7 @@ public partial class SettingsPanel : DataBoundPanel
         parent.AddChild(left, false, Node.InternalMode.Disabled);
         var right = OfficialSkinPresets.InstantiateKit<OfficialNineSlice>("res://client/scripts/ui/official_kit/OfficialNineSlice.tscn", name + "_Right");
         right.FramePaths = OfficialSkinPresets.Frames(SectionRightLine);
-        right.StretchFlag = (int)OfficialNineSlice.StretchMode.Tile;
+        right.StretchFlag = OfficialNineSlice.StretchMode.Tile;
         right.PatchMargins = new Vector4I(6, 0, 1, 0);
         right.TileCenter = true;
         OfficialSkinPresets.ApplyBox(right, 263, y + 7, 132, 5);
@@ -402,14 +402,14 @@ public partial class SettingsPanel : DataBoundPanel
 
         var dd = OfficialSkinPresets.InstantiateKit<OfficialDropdown>("res://client/scripts/ui/official_kit/OfficialDropdown.tscn", dropdownName);
         dd.HeaderFrames = OfficialSkinPresets.Frames(DropdownHeaderAsset);
-        dd.HeaderStretchFlag = (int)OfficialNineSlice.StretchMode.Tile;
+        dd.HeaderStretchFlag = OfficialNineSlice.StretchMode.Tile;
         dd.HeaderPatchMargins = new Vector4I(10, 6, 10, 6);
         dd.HeaderBgRect = new Rect2(0, 1, 256, 25);
         dd.ArrowButtonFrames = OfficialSkinPresets.Frames(DropdownArrowBtnAsset);
         // The 26×26 arrow button sits at x 230 on the 256-wide header. The selected label ends at
         // 9+218=227, just left of it.
         dd.ArrowButtonRect = new Rect2(230, 0, 26, 26);
-        dd.ArrowButtonStretchFlag = (int)OfficialNineSlice.StretchMode.Tile;
+        dd.ArrowButtonStretchFlag = OfficialNineSlice.StretchMode.Tile;
         dd.ArrowButtonPatchMargins = new Vector4I(8, 8, 8, 8);
         // 展开态箭头帧 · 叠层 12×6
         dd.ArrowUpFrames = OfficialSkinPresets.Frames(
@@ -580,7 +580,7 @@ public partial class SettingsPanel : DataBoundPanel
         btn.FramePaths = OfficialSkinPresets.Frames(
             "res://client/assets/官服原始/" +
             "5009ed96dd4f312a145945217077be0b827c9e9cab6f4e6a7e67e56c731e7687.tp@官服原始_20261027_50:0x000000F6:3040");
-        btn.StretchFlag = (int)OfficialNineSlice.StretchMode.Tile;
+        btn.StretchFlag = OfficialNineSlice.StretchMode.Tile;
         btn.PatchMargins = OfficialSkinPresets.BlueSecondaryButtonPatch;
         btn.TileCenter = true;
         btn.CaptionText = caption;

@@ -458,7 +458,7 @@ public partial class ShopPanel : BasePanel
             string? stockText = showStockBadge ? (item!.Stock?.ToString() ?? "") : null;
             // Unique items are painted as unavailable; the badge text is empty when ShowStockBadge
             // is set but Stock is null.
-            bool? available = item != null ? (bool?)(item.ItemType != ShopItemType.Unique) : null;
+            bool? available = item != null ? item.ItemType != ShopItemType.Unique : null;
 
             var info = new ItemCellInfo(
                 item != null,

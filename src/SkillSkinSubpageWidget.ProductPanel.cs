@@ -31,7 +31,7 @@ public sealed partial class SkillSkinSubpageWidget : Control, IOfficialInteracti
         _dividerBanner.BlockInput = false;
         OfficialSkinPresets.ApplyBox(_dividerBanner, 10f, 164f, DividerW, 28f);
         _productBg!.AddChild(_dividerBanner);
-        OfficialModalHelper.CreateRichLabel((Control)_dividerBanner, "DividerText", 0f, 2f, DividerW, 24f,
+        OfficialModalHelper.CreateRichLabel(_dividerBanner, "DividerText", 0f, 2f, DividerW, 24f,
             "特效对以下技能生效",
             fontSize: 16, alignMode: 1, singleLine: true, colorRgb: 0xFFD966, edgeLen: 1);
 

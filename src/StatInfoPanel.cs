@@ -514,7 +514,7 @@ public partial class StatInfoPanel : BasePanel
 
             // Dots are spaced evenly around the circle and start 70 to 90 pixels from the target.
             float angle = (float)i / DotCount * Mathf.Tau;
-            float dist = BaseRadius + (float)GD.RandRange(10, 30);
+            float dist = BaseRadius + GD.RandRange(10, 30);
             var startPos = target + OfficialSkinPresets.Vec(
                 Mathf.Cos(angle) * dist,
                 Mathf.Sin(angle) * dist);

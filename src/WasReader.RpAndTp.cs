@@ -40,13 +40,13 @@ public partial class WasReader
                 // their key and have no pixels.
                 if (offset == 0 && size == 0)
                     continue;
-                long pointer = (long)start + offset;
+                long pointer = start + offset;
                 // Image data may not overlap the header or tables and must end inside this
                 // resource.
                 if (pointer < limit || pointer + size > start + length)
                     throw new System.IO.InvalidDataException("RP embedded image is outside the resource data.");
                 byte[] png = new byte[(int)size];
-                System.Array.Copy(data, pointer, png, 0, (long)size);
+                System.Array.Copy(data, pointer, png, 0, size);
                 Godot.Image decoded = new Godot.Image();
                 Godot.Error error = decoded.LoadPngFromBuffer(png);
                 if (error != Godot.Error.Ok)

@@ -295,7 +295,7 @@ public class WdfReader : IDisposable
             ? Convert.ToUInt32(nameOrHex, 16) : StringId(nameOrHex);
         if (!_entries.TryGetValue(h, out var e)) return null;
         ulong avail = e.Offset < _fileLength ? _fileLength - e.Offset : 0;
-        int len = checked((int)Math.Min((ulong)e.Size, avail));
+        int len = checked((int)Math.Min(e.Size, avail));
         var nh = _nativeHandle;
         if (nh != null)
         {
@@ -306,7 +306,7 @@ public class WdfReader : IDisposable
         lock (_fsLock)
         {
             if (_closed || _fs == null || !GodotObject.IsInstanceValid(_fs)) return null;
-            _fs.Seek((ulong)e.Offset);
+            _fs.Seek(e.Offset);
             return _fs.GetBuffer(len);
         }
     }
@@ -332,7 +332,7 @@ public class WdfReader : IDisposable
         lock (_fsLock)
         {
             if (_closed || _fs == null || !GodotObject.IsInstanceValid(_fs)) return null;
-            _fs.Seek((ulong)e.Offset);
+            _fs.Seek(e.Offset);
             var two = _fs.GetBuffer(2);
             return Encoding.ASCII.GetString(two);
         }

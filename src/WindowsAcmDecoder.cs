@@ -129,7 +129,7 @@ public static class WindowsAcmDecoder
                 wFormatTag = WAVE_FORMAT_GSM610,
                 nChannels = channels,
                 nSamplesPerSec = sampleRate,
-                nAvgBytesPerSec = sampleRate * (uint)blockAlign / samplesPerBlock,
+                nAvgBytesPerSec = sampleRate * blockAlign / samplesPerBlock,
                 nBlockAlign = blockAlign,
                 wBitsPerSample = 0,
                 cbSize = 2
@@ -143,7 +143,7 @@ public static class WindowsAcmDecoder
             wFormatTag = WAVE_FORMAT_PCM,
             nChannels = channels,
             nSamplesPerSec = sampleRate,
-            nAvgBytesPerSec = sampleRate * (uint)channels * 2,
+            nAvgBytesPerSec = sampleRate * channels * 2,
             nBlockAlign = (ushort)(channels * 2),
             wBitsPerSample = 16,
             cbSize = 0

@@ -48,7 +48,7 @@ public class NpcContentAndQuestJobTests
         Assert.True(show.RequiresRewardChoice && show.RewardChoices!.Count == 1);
         Assert.Equal(25, Payload<OpenPanelDto>("""{"window_id":25}""").WindowId);
         var tp = Payload<TeleportEventDto>("""{"scene_id":1070,"x":30,"y":40,"reload_scene":true}""");
-        Assert.Equal((1070, 30, 40, (bool?)true), (tp.SceneId, tp.X, tp.Y, tp.ReloadScene));
+        Assert.Equal((1070, 30, 40, true), (tp.SceneId, tp.X, tp.Y, tp.ReloadScene));
     }
 
     [Fact]

@@ -201,7 +201,7 @@ public static partial class RuntimeDataStore
                 // successful DPAPI unwrap.
                 if (TryReadMasterKeyFile(raw, out var key, out var loadedFlag))
                 {
-                    if (OperatingSystem.IsWindows() && loadedFlag == (byte)0)
+                    if (OperatingSystem.IsWindows() && loadedFlag == 0)
                     {
                         // The link count observed during the read must be 1. Rewriting a file that
                         // has other hard links would replace only this name, while the plain key

@@ -311,8 +311,8 @@ namespace DORSAREN.Net
                         if (preserveVerifiedIndexOnDelete) return;
                         // R15-F7-6：有文件戳时，索引记录与文件 (size,ticks) 相符才移除
                         indexRemoved = RemoveVerifiedIndexLocked(expectedSnap, cleanRel,
-                            haveStamp ? curLen : (long?)null,
-                            haveStamp ? curTicks : (long?)null,
+                            haveStamp ? curLen : null,
+                            haveStamp ? curTicks : null,
                             haveStamp);
 
                         var memEntry = MemoryCache.TryGetValue(cleanRel, out var memoryCandidateAfterDelete) ? memoryCandidateAfterDelete : null;

@@ -804,7 +804,7 @@ namespace DORSAREN.Network
                             st.StMode,
                             st.StUid,
                             st.StNlink,
-                            (ulong)(uint)st.StDev,
+                            (uint)st.StDev,
                             st.StIno,
                             st.StSize,
                             ComputeUtcTicksFromUnixTimespec(st.StMtimeSec, st.StMtimeNsec));
@@ -824,7 +824,7 @@ namespace DORSAREN.Network
                         statx.StxNlink,
                         ((ulong)statx.StxDevMajor << 32) | statx.StxDevMinor,
                         statx.StxIno,
-                        statx.StxSize <= (ulong)long.MaxValue ? (long)statx.StxSize : long.MaxValue,
+                        statx.StxSize <= long.MaxValue ? (long)statx.StxSize : long.MaxValue,
                         ComputeUtcTicksFromUnixTimespec(statx.StxMtimeSec, statx.StxMtimeNsec));
                     return true;
                 }
@@ -928,7 +928,7 @@ namespace DORSAREN.Network
                             st.StMode,
                             st.StUid,
                             st.StNlink,
-                            (ulong)(uint)st.StDev,
+                            (uint)st.StDev,
                             st.StIno,
                             st.StSize,
                             ComputeUtcTicksFromUnixTimespec(st.StMtimeSec, st.StMtimeNsec));
@@ -947,7 +947,7 @@ namespace DORSAREN.Network
                         statx.StxNlink,
                         ((ulong)statx.StxDevMajor << 32) | statx.StxDevMinor,
                         statx.StxIno,
-                        statx.StxSize <= (ulong)long.MaxValue ? (long)statx.StxSize : long.MaxValue,
+                        statx.StxSize <= long.MaxValue ? (long)statx.StxSize : long.MaxValue,
                         ComputeUtcTicksFromUnixTimespec(statx.StxMtimeSec, statx.StxMtimeNsec));
                     return true;
                 }

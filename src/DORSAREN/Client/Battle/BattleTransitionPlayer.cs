@@ -49,7 +49,7 @@ namespace DORSAREN.Client.Battle
             // Layer 100 keeps this layer above the world map and the battle UI, so black can cover
             // both before the battle is shown.
             Layer = 100;
-            _root = ClassicPanelTemplate.Node() as Control;
+            _root = ClassicPanelTemplate.Node();
             _root.Name = "TransitionRoot";
             // Stop makes the root swallow mouse input, so clicks never reach the scenes underneath
             // while a transition is showing.

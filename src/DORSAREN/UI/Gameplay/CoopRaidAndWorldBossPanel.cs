@@ -1186,12 +1186,12 @@ public sealed class CoopRaidAndWorldBossPanel : IDisposable
     {
         if (dmg >= 100000000L)
         {
-            double yi = (double)dmg / 100000000.0;
+            double yi = dmg / 100000000.0;
             return yi.ToString("F2", CultureInfo.InvariantCulture) + "亿";
         }
         if (dmg >= 10000L)
         {
-            double wan = (double)dmg / 10000.0;
+            double wan = dmg / 10000.0;
             return wan.ToString("F1", CultureInfo.InvariantCulture) + "万";
         }
         return dmg.ToString(CultureInfo.InvariantCulture);

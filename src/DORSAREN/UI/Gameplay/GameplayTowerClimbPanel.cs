@@ -358,7 +358,7 @@ namespace DORSAREN.UI.Gameplay
             {
                 // This is the cleared share, for example 37 of 100 floors gives 0.37. A MaxFloor
                 // of 0 shows an empty bar instead of dividing by zero.
-                float ratio = activeTower.MaxFloor > 0 ? (float)activeTower.HighestClearedFloor / (float)activeTower.MaxFloor : 0f;
+                float ratio = activeTower.MaxFloor > 0 ? activeTower.HighestClearedFloor / (float)activeTower.MaxFloor : 0f;
                 _floorProgressBar.SetRatio(ratio);
             }
 
@@ -395,7 +395,7 @@ namespace DORSAREN.UI.Gameplay
                     
                     // For example 3000 issued of a 10000 cap gives 0.3. The clamp keeps the bar
                     // full when issued exceeds the cap, and a cap of 0 gives an empty bar.
-                    float poolRatio = activeTower.WeeklyPoolCap > 0 ? (float)activeTower.WeeklyPoolIssued / (float)activeTower.WeeklyPoolCap : 0f;
+                    float poolRatio = activeTower.WeeklyPoolCap > 0 ? activeTower.WeeklyPoolIssued / (float)activeTower.WeeklyPoolCap : 0f;
                     _xianyuPoolBar.SetRatio(Math.Clamp(poolRatio, 0f, 1f));
                 }
                 else

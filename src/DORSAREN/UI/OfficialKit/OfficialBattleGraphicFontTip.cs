@@ -351,7 +351,7 @@ public partial class OfficialBattleGraphicFontTip : Control
         // Elapsed time is counted in 60-per-second ticks and then scaled by the speed multiplier.
         // For example, 500,000 µs is 30 ticks, and at speed 2 that becomes 60 ticks, which reaches
         // the default lifetime.
-        var localTicks = (double)elapsedUsec / 1_000_000d * 60d;
+        var localTicks = elapsedUsec / 1_000_000d * 60d;
         return localTicks * _speedMultiplier;
     }
 

@@ -197,7 +197,7 @@ public partial class OfficialBattleSkillTip : Control
         // Triangle wave on the phase p = (elapsed - wait) / step: 1 - |p - 1| peaks at p = 1 and
         // is zero at p = 0 and p = 2. Example: wait 4, step 10, height 18 gives 0 up to tick 4,
         // -18 at tick 14 and 0 again at tick 24.
-        double wave = 1d - Math.Abs((elapsedTicks - waitTicks) / (double)stepTicks - 1d);
+        double wave = 1d - Math.Abs((elapsedTicks - waitTicks) / stepTicks - 1d);
         // Written as !(wave > 0) so a NaN wave also yields no offset, and everything outside the
         // single bump stays at rest.
         if (!(wave > 0d)) return 0f;

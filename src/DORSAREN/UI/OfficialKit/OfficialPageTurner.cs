@@ -164,7 +164,7 @@ public partial class OfficialPageTurner : Control, IOfficialInteractiveControl
             _centerBg!.RefreshVisual();
 
             _pageLabel!.BoundHeight = barVertical;
-            _pageLabel.VerticalBoundAlign = (int)OfficialRichText.VerticalAlign.Middle;
+            _pageLabel.VerticalBoundAlign = OfficialRichText.VerticalAlign.Middle;
             // The label is inset by the gap on each side inside the centre background, so its
             // width is centreWidth - 8.
             OfficialSkinPresets.ApplyBox(_pageLabel, cx + gap, 0, centerWidth - gap * 2f, barVertical);
@@ -202,7 +202,7 @@ public partial class OfficialPageTurner : Control, IOfficialInteractiveControl
             _prevBtn.FramePaths = OfficialSkinPresets.Frames(
                 "res://client/assets/官服原始/4c43e4cc723a1398ce6784ce9415cb2398bb4078aeacbeb71fe54580ed9dfbe4.tp@官服原始_20261027_4c:0x00000625:2928"
             );
-            _prevBtn.StretchFlag = (int)OfficialButton.StretchMode.NoStretch;
+            _prevBtn.StretchFlag = OfficialButton.StretchMode.NoStretch;
             _prevBtn.CaptionText = string.Empty;
             _prevBtn.Activated += PrevPage;
         }
@@ -217,7 +217,7 @@ public partial class OfficialPageTurner : Control, IOfficialInteractiveControl
             _centerBg.FramePaths = OfficialSkinPresets.Frames(
                 "res://client/assets/官服原始/b27f7c7fb1c7c952b1af5f69ce3f4c06a75c3f19a75dc903f37ecc3fcf678f0e.tp@官服原始_client0_UI_1487ab583d4944c5b655133244c53de0dd972f4be2b753201b62ba83764971b3:0x0000002D:1332"
             );
-            _centerBg.StretchFlag = (int)OfficialNineSlice.StretchMode.H;
+            _centerBg.StretchFlag = OfficialNineSlice.StretchMode.H;
             _centerBg.PatchMargins = OfficialSkinPresets.DarkInputBgPatch;
             // The background and label ignore the mouse so that clicks pass through the centre box
             // instead of being taken by it.
@@ -235,7 +235,7 @@ public partial class OfficialPageTurner : Control, IOfficialInteractiveControl
             _pageLabel.DefaultColorRgb = 0xF5EED8;
             _pageLabel.EdgeLen = 1;
             _pageLabel.EdgeColorRgb = 0x1A120B;
-            _pageLabel.AlignMode = (int)OfficialRichText.HorizontalAlign.Center;
+            _pageLabel.AlignMode = OfficialRichText.HorizontalAlign.Center;
             _pageLabel.SingleLine = true;
             _pageLabel.MouseFilter = MouseFilterEnum.Ignore;
         }
@@ -250,7 +250,7 @@ public partial class OfficialPageTurner : Control, IOfficialInteractiveControl
             _nextBtn.FramePaths = OfficialSkinPresets.Frames(
                 "res://client/assets/官服原始/b8d06e451fa0aa3bcee954e82c8f9b79558ab031a6c748e0f559ddd2dcdc8f2e.tp@官服原始_20261027_b8:0x00001373:2932"
             );
-            _nextBtn.StretchFlag = (int)OfficialButton.StretchMode.NoStretch;
+            _nextBtn.StretchFlag = OfficialButton.StretchMode.NoStretch;
             _nextBtn.CaptionText = string.Empty;
             _nextBtn.Activated += NextPage;
         }

@@ -157,11 +157,11 @@ public sealed partial class ContentAtmosphereCanvas : CanvasLayer
         var host = preferredHost;
         if (host == null || !GodotObject.IsInstanceValid(host))
         {
-            host = ContentPlayer.Instance as Node;
+            host = ContentPlayer.Instance;
         }
         if (host == null || !GodotObject.IsInstanceValid(host))
         {
-            host = UIManager.Instance as Node;
+            host = UIManager.Instance;
         }
         if (host == null || !GodotObject.IsInstanceValid(host))
         {

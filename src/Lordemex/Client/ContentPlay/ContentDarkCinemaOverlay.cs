@@ -751,7 +751,7 @@ void fragment() {
                 // The texture's aspect is kept at 0.1 or more and its height at 1 px or more so a
                 // broken texture cannot divide by zero.
                 float texAspect = MathF.Max(0.1f, cgTexture.GetWidth() /
-                    MathF.Max(1f, (float)cgTexture.GetHeight()));
+                    MathF.Max(1f, cgTexture.GetHeight()));
                 float stripAspect = vs.X / MathF.Max(1f, artH);
                 // visibleH is the fraction of the image height shown in the strip; for a 1:1 image
                 // in a 2.35:1 strip it is 1 / 2.35 ≈ 0.43, raised to 0.45, so there is always some
@@ -1093,7 +1093,7 @@ void fragment() {
                 mat.SetShaderParameter("flash_amount", 1f);
                 SfxManager.Instance?.PlayOfficialEvent("ui/ui/Choose_brand");
 
-                var host = tweenHost ?? (Node)target;
+                var host = tweenHost ?? target;
                 // Tweens need a node in the tree; if the host is outside it, the flash stays at
                 // full white and is never reset.
                 if (host.IsInsideTree())

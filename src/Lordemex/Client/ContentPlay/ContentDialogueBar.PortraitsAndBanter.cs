@@ -20,7 +20,7 @@ public partial class ContentDialogueBar : Node
         _nameplateBg.Visible = false;
         _closeBtn.Visible = false;
         _text.SetOutline(OfficialKitAssets.Rgb(0x1A120B), movie ? 0 : 2);
-        var windowW = movie ? (float)_gameSize.X : ContentPresentationConstants.MessageWindowWidth(_gameSize.X);
+        var windowW = movie ? _gameSize.X : ContentPresentationConstants.MessageWindowWidth(_gameSize.X);
         var padW = windowW - Padding * 2;
         _text.SetFixedWidth(padW);
         _text.SetText(_bodyText);

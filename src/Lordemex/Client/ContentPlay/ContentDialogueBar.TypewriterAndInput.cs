@@ -439,7 +439,7 @@ public partial class ContentDialogueBar
             _incenseCanvas = new ClassicImage
             {
                 Name = "TangIncenseBurnCanvas",
-                Texture = (Texture2D)OfficialKitAssets.GetTexture("res://client/assets/官服原始/f0ae16992ddcb6405dcd18e2fe585373e314a18b570629f554deb39202176505.tp@官服原始_20261027_f0:0x00001025:2084"),
+                Texture = OfficialKitAssets.GetTexture("res://client/assets/官服原始/f0ae16992ddcb6405dcd18e2fe585373e314a18b570629f554deb39202176505.tp@官服原始_20261027_f0:0x00001025:2084"),
                 ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
                 StretchMode = TextureRect.StretchModeEnum.Scale,
                 MouseFilter = Control.MouseFilterEnum.Ignore,

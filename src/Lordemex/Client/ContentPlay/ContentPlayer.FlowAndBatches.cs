@@ -175,7 +175,7 @@ namespace Lordemex.Client.ContentPlay
         {
             base._Input(input);
             if (input is not InputEventKey key || !key.Pressed || key.Echo
-                || (Key)key.Keycode != Key.Escape)
+                || key.Keycode != Key.Escape)
             {
                 return;
             }

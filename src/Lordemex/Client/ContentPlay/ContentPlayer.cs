@@ -576,7 +576,7 @@ public partial class ContentPlayer : Node
         {
             // Matches by reference. The method returns right after removing, so the dictionary is
             // not enumerated again after the change.
-            if ((object)playback.Entity == (object)entity)
+            if (playback.Entity == entity)
             {
                 _actorPlayback.Remove(key);
                 GameLog.D($"[ContentActor] release actor={key} command={playback.Trajectory.CommandId} moving={playback.Moving} timers={playback.Trajectory.OpacityTweens.Count}");
@@ -818,7 +818,7 @@ public partial class ContentPlayer : Node
             // Progress is clamped to 1 and only the change since the last tick is added, so the
             // total applied always equals Delta. For example, Frames 10 and Delta -255 give -25.5
             // per tick.
-            double progress = Math.Min(1d, (double)tween.Time / (double)tween.Frames);
+            double progress = Math.Min(1d, tween.Time / (double)tween.Frames);
             opacity += tween.Delta * (progress - tween.LastS);
             tween.LastS = progress;
             if (tween.Time >= tween.Frames)

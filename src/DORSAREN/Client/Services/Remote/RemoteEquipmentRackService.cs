@@ -123,7 +123,7 @@ public sealed class RemoteEquipmentRackService : IEquipmentRackService
                     {
                         _pendingRackRequestIds[pendingKey] = (
                             resolvedReqId,
-                            isSwapSet ? request.ExpectedRackEmpty : (bool?)null);
+                            isSwapSet ? request.ExpectedRackEmpty : null);
                     }
                 }
                 else if (hadPending)
@@ -142,7 +142,7 @@ public sealed class RemoteEquipmentRackService : IEquipmentRackService
                     resolvedReqId = Guid.NewGuid().ToString("N");
                     _pendingRackRequestIds[pendingKey] = (
                         resolvedReqId,
-                        isSwapSet ? request.ExpectedRackEmpty : (bool?)null);
+                        isSwapSet ? request.ExpectedRackEmpty : null);
                 }
             }
 

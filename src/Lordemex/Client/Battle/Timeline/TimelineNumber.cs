@@ -90,7 +90,7 @@ public partial class TimelineNumber:Node2D
             }
             var entry=flash?flashEntry:baseEntry;
             var frame=entry.Frames[image];
-            sprite.Texture=(Texture2D)entry.Textures[image];
+            sprite.Texture=entry.Textures[image];
             // 官服整张帧图和作者出图都以左上为 (0,0)；Offset 不能按精灵居中再处理。
             sprite.Position=x+new Vector2(0,y)-new Vector2(frame.X,frame.Y);
         }

@@ -976,8 +976,8 @@ void fragment() {
             // Drops are created once and then reused. They keep the screen size from their first
             // build, so later resizes do not re-spread them.
             if (_drops.Count > 0) return;
-            float w = Mathf.Max((float)UIManager.GAME_W, 1f);
-            float h = Mathf.Max((float)UIManager.GAME_H, 1f);
+            float w = Mathf.Max(UIManager.GAME_W, 1f);
+            float h = Mathf.Max(UIManager.GAME_H, 1f);
             // There are 108 drops, split evenly across three depth layers by i % 3. Farther layers
             // are slower, shorter, thinner and fainter. For example, layer 0 falls at 520–650 px/s
             // and layer 2 at 1080–1210 px/s.
@@ -1003,8 +1003,8 @@ void fragment() {
         {
             if (!_stormActive) return;
             float dt = (float)delta;
-            float w = Mathf.Max((float)UIManager.GAME_W, 1f);
-            float h = Mathf.Max((float)UIManager.GAME_H, 1f);
+            float w = Mathf.Max(UIManager.GAME_W, 1f);
+            float h = Mathf.Max(UIManager.GAME_H, 1f);
             _gustPhase += dt * 1.9f;
             // The wind factor swings between -0.42 and -0.26, so rain always slants to the left. A
             // drop moves left at 26–42% of its fall speed.
@@ -1106,7 +1106,7 @@ void fragment() {
             float cx = sx;
             // The segment count is clamped to at least 1, so segs = 0 cannot divide by zero. Each
             // point drops by an equal step and drifts sideways by a random walk of ±jitterX.
-            float segDy = spanY / Mathf.Max(1f, (float)segs);
+            float segDy = spanY / Mathf.Max(1f, segs);
             for (int i = 1; i <= segs; i++)
             {
                 cx += _rng.RandfRange(-jitterX, jitterX);
@@ -1118,8 +1118,8 @@ void fragment() {
         public override void _Draw()
         {
             if (!_stormActive) return;
-            float w = Mathf.Max((float)UIManager.GAME_W, 1f);
-            float h = Mathf.Max((float)UIManager.GAME_H, 1f);
+            float w = Mathf.Max(UIManager.GAME_W, 1f);
+            float h = Mathf.Max(UIManager.GAME_H, 1f);
             float gust = -0.34f - MathF.Sin(_gustPhase) * 0.08f;
 
             Color layer0 = OfficialKitAssets.Rgb(0xB8C6E0, 62);

@@ -356,12 +356,12 @@ public static class OfficialBattleAssetResolver
 
         // The cache is keyed by the source's RID rather than the texture object. A freed RID id
         // reused by a new resource would return a stale circle.
-        ulong srcRid = ((Resource)src).GetRid().Id;
+        ulong srcRid = src.GetRid().Id;
         string key = $"circ|{srcRid}|{diameter}|{cropFromSize}";
         lock (CacheLock)
             if (CircularCache.TryGetValue(key, out ImageTexture cached)) return cached;
 
-        Image source = ((Texture2D)src).GetImage();
+        Image source = src.GetImage();
         if (source == null || source.IsEmpty()) return null;
 
         Image img = (Image)source.Duplicate(false);
@@ -807,7 +807,7 @@ public static class OfficialBattleAssetResolver
     public static ImageTexture BuildHorizontalThreeSliceTexture(ImageTexture srcTex, int targetWidth, int endCapPx = 6)
     {
         if (srcTex == null) return null;
-        Image srcImg = ((Texture2D)srcTex).GetImage();
+        Image srcImg = srcTex.GetImage();
         if (srcImg == null || srcImg.IsEmpty()) return null;
 
         int origW = srcImg.GetWidth();
@@ -819,7 +819,7 @@ public static class OfficialBattleAssetResolver
 
         // The cache is keyed by the source's instance id, so a different texture object with the
         // same image gets its own entry.
-        string cacheKey = $"{((GodotObject)srcTex).GetInstanceId()}|{desiredW}|{capW}";
+        string cacheKey = $"{srcTex.GetInstanceId()}|{desiredW}|{capW}";
         lock (CacheLock)
             if (ThreeSliceCache.TryGetValue(cacheKey, out ImageTexture cached)) return cached;
 
@@ -866,7 +866,7 @@ public static class OfficialBattleAssetResolver
     public static ImageTexture BuildVerticalThreeSliceTexture(ImageTexture srcTex, int targetHeight, int endCapPx = 6)
     {
         if (srcTex == null) return null;
-        Image srcImg = ((Texture2D)srcTex).GetImage();
+        Image srcImg = srcTex.GetImage();
         if (srcImg == null || srcImg.IsEmpty()) return null;
 
         int origW = srcImg.GetWidth();
@@ -875,7 +875,7 @@ public static class OfficialBattleAssetResolver
         int capH = Math.Clamp(endCapPx, 1, Math.Max(1, (origH - 1) / 2));
         int desiredH = Math.Max(capH * 2 + 1, targetHeight);
 
-        string cacheKey = $"{((GodotObject)srcTex).GetInstanceId()}|{desiredH}|{capH}";
+        string cacheKey = $"{srcTex.GetInstanceId()}|{desiredH}|{capH}";
         lock (CacheLock)
             if (VerticalThreeSliceCache.TryGetValue(cacheKey, out ImageTexture cached)) return cached;
 
@@ -918,7 +918,7 @@ public static class OfficialBattleAssetResolver
         int desiredH = Math.Max(1, targetHeight);
         // The key uses the raw endCapPx, while the slice cache key uses the clamped cap. Different
         // cap arguments can therefore give different entries here for the same slice.
-        string cacheKey = $"{((GodotObject)srcTex).GetInstanceId()}|{desiredH}|{endCapPx}";
+        string cacheKey = $"{srcTex.GetInstanceId()}|{desiredH}|{endCapPx}";
         lock (CacheLock)
             if (VerticalFadeRunwayCache.TryGetValue(cacheKey, out ImageTexture cached)) return cached;
 
@@ -958,7 +958,7 @@ public static class OfficialBattleAssetResolver
     {
         if (srcTex == null) return null;
         int desiredW = Math.Max(1, targetWidth);
-        string cacheKey = $"{((GodotObject)srcTex).GetInstanceId()}|{desiredW}|{endCapPx}";
+        string cacheKey = $"{srcTex.GetInstanceId()}|{desiredW}|{endCapPx}";
         lock (CacheLock)
             if (HorizontalFadeRunwayCache.TryGetValue(cacheKey, out ImageTexture cached)) return cached;
 

@@ -629,7 +629,7 @@ public partial class OfficialBattleReplayer : Node
                 {
                     int imageFrame = visual.Layer.ImageFrames[effectFrame - visual.Layer.Begin];
                     var frameData = visual.Entry.Frames[imageFrame];
-                    visual.Sprite.Texture = (Texture2D)visual.Entry.Textures[imageFrame];
+                    visual.Sprite.Texture = visual.Entry.Textures[imageFrame];
                     visual.Sprite.Position = visual.Offset + visual.Layer.Offset +
                         new Vector2(-frameData.X, -frameData.Y);
                     // A layer frame with no texture stays hidden rather than drawing an empty

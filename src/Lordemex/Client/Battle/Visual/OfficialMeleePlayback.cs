@@ -134,8 +134,8 @@ public partial class OfficialMeleePlayback : Node
 		// 随机偏移只产生一次，暂停帧内保持当前值，避免每帧重新掷随机数。
 		_impactOffset = target.Definition.CenterOffset
 			+ new Vector2(
-				(float)GD.RandRange(rules.RandomOffsetMin, rules.RandomOffsetMax),
-				(float)GD.RandRange(rules.RandomOffsetMin, rules.RandomOffsetMax));
+				GD.RandRange(rules.RandomOffsetMin, rules.RandomOffsetMax),
+				GD.RandRange(rules.RandomOffsetMin, rules.RandomOffsetMax));
 		_elapsed = 0.0;
 		_previous = -1;
 		// Continuations run asynchronously so the awaiting code does not resume inside _Process
@@ -395,7 +395,7 @@ public partial class OfficialMeleePlayback : Node
 			// With HitFrameWait 3, frames hit+0..2 show image 0 and hit+3..5 show image 1.
 			int index = (frame - _hitFrame) / _rules.HitFrameWait;
 			WasReader.FrameData data = _impactImages.Frames[index];
-			_impact.Texture = (Texture2D)_impactImages.Textures[index];
+			_impact.Texture = _impactImages.Textures[index];
 			_impact.Position = _impactOffset + new Vector2(-data.X, -data.Y);
 		}
 		_impact.Visible = visible;

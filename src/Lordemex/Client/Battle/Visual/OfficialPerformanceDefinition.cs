@@ -114,7 +114,7 @@ public sealed class OfficialPerformanceDefinition
             AxisFps = timeline.GetProperty("axis_fps").GetInt32(),
             CastSound = castSound,
             SelectedSide = selectedSide,
-            BackgroundColor = Color.Color8((byte)background[0].GetByte(), (byte)background[1].GetByte(), (byte)background[2].GetByte()),
+            BackgroundColor = Color.Color8(background[0].GetByte(), background[1].GetByte(), background[2].GetByte()),
             BackgroundAlpha = background[3].GetInt32(),
             Sound = sound.ValueKind == JsonValueKind.Null ? null : new SoundCue(
                 sound.GetProperty("frame").GetInt32(),
