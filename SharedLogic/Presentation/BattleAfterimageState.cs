@@ -23,7 +23,7 @@ public sealed class BattleDashTrailSession
     public int UnitId { get; init; }
     public BattleAfterimageStyle Style { get; init; }
     public double RemainingSec { get; set; }
-    public Pan10Point? LastSampledPos { get; set; }
+    public WorldPoint? LastSampledPos { get; set; }
 }
 
 public sealed record BattleAfterimageTickResult(IReadOnlyList<long> ExpiredIds, IReadOnlyList<BattleAfterimageEntry> AliveEntries);
@@ -42,7 +42,7 @@ public sealed class BattleAfterimageState
     private readonly double _minSpawnIntervalSec;
     private readonly List<BattleAfterimageEntry> _entries = new();
     private readonly Dictionary<int, BattleDashTrailSession> _trails = new();
-    private readonly Dictionary<int, (Pan10Point Pos, double At)> _lastSpawn = new();
+    private readonly Dictionary<int, (WorldPoint Pos, double At)> _lastSpawn = new();
     private long _nextId;
     private double _clockSec;
 
@@ -64,25 +64,25 @@ public sealed class BattleAfterimageState
     public static bool ShouldSpawnForLinearMove(float fromX, float fromY, float toX, float toY, int durationTicks, bool isBackToHome)
     {
         if (isBackToHome) return false;
-        double distance = new Pan10Point(fromX, fromY).DistanceTo(new Pan10Point(toX, toY));
+        double distance = new WorldPoint(fromX, fromY).DistanceTo(new WorldPoint(toX, toY));
         if (distance < MinDashDistancePx) return false;
         return durationTicks <= 0 || distance / durationTicks >= MinDashSpeedPxPerTick;
     }
 
     /// <summary>The same rule over the path of a keyframed move; <paramref name="durationTicks"/> is first to last key.</summary>
-    public static bool ShouldSpawnForKeyframeMove(List<Pan10MoveKeyframe> keys, out int durationTicks)
+    public static bool ShouldSpawnForKeyframeMove(List<MoveKeyframe> keys, out int durationTicks)
     {
         durationTicks = 0;
         if (keys == null || keys.Count < 2) return false;
         durationTicks = Math.Max(0, keys[^1].Tick - keys[0].Tick);
         double length = 0;
         for (int i = 1; i < keys.Count; i++)
-            length += new Pan10Point(keys[i - 1].X, keys[i - 1].Y).DistanceTo(new Pan10Point(keys[i].X, keys[i].Y));
+            length += new WorldPoint(keys[i - 1].X, keys[i - 1].Y).DistanceTo(new WorldPoint(keys[i].X, keys[i].Y));
         if (length < MinDashDistancePx) return false;
         return durationTicks == 0 || length / durationTicks >= MinDashSpeedPxPerTick;
     }
 
-    public void BeginDashTrail(int unitId, double durationSec, BattleAfterimageStyle style, Pan10Point? origin)
+    public void BeginDashTrail(int unitId, double durationSec, BattleAfterimageStyle style, WorldPoint? origin)
     {
         if (unitId == 0) return;
         _trails[unitId] = new BattleDashTrailSession
@@ -104,7 +104,7 @@ public sealed class BattleAfterimageState
         replacedEntryIds = Array.Empty<long>();
         if (ownerUnitId == 0 || !float.IsFinite(worldX) || !float.IsFinite(worldY)) return false;
 
-        var pos = new Pan10Point(worldX, worldY);
+        var pos = new WorldPoint(worldX, worldY);
         if (!bypassThrottle && _lastSpawn.TryGetValue(ownerUnitId, out var last)
             && (_clockSec - last.At < _minSpawnIntervalSec || last.Pos.DistanceTo(pos) < MinSpawnDistancePx))
             return false;

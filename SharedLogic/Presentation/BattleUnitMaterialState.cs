@@ -48,7 +48,7 @@ public sealed class BattleUnitTintLayer
 public sealed record BattleUnitPoseState(string Pose, bool Loop, double StartSec, double? EndSec);
 
 /// <summary>
-/// PAN-02 per-unit presentation state: tint layers, a held pose and a scale override, on a clock
+/// Per-unit presentation state: tint layers, a held pose and a scale override, on a clock
 /// in seconds. Ops carry ticks at 60 per second.
 /// </summary>
 public sealed class BattleUnitMaterialState

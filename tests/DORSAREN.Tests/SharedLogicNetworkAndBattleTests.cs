@@ -84,25 +84,25 @@ public class SharedLogicNetworkAndBattleTests
         => Assert.Equal(expected, PlayerNameRule.VisibleLength(name));
 
     [Fact]
-    public void Pan04TimelineMath_TickConversions()
+    public void TimelineMath_TickConversions()
     {
-        Assert.Equal(1_000_000UL, Pan04TimelineMath.TickDeltaToUsec(60, 1f));
-        Assert.Equal(1_500_000UL, Pan04TimelineMath.TickDeltaToUsec(180, 2f));
-        Assert.Equal(0UL, Pan04TimelineMath.TickDeltaToUsec(-5, 1f));
-        Assert.Equal(30, Pan04TimelineMath.ElapsedTicksSince(1_500_000, 1_000_000, 1d));
-        Assert.Equal(0, Pan04TimelineMath.ElapsedTicksSince(1, 2, 1d));
+        Assert.Equal(1_000_000UL, TimelineMath.TickDeltaToUsec(60, 1f));
+        Assert.Equal(1_500_000UL, TimelineMath.TickDeltaToUsec(180, 2f));
+        Assert.Equal(0UL, TimelineMath.TickDeltaToUsec(-5, 1f));
+        Assert.Equal(30, TimelineMath.ElapsedTicksSince(1_500_000, 1_000_000, 1d));
+        Assert.Equal(0, TimelineMath.ElapsedTicksSince(1, 2, 1d));
     }
 
     [Fact]
-    public void Pan04TimelineMath_SubmitStartTick()
+    public void TimelineMath_SubmitStartTick()
     {
-        Assert.True(Pan04TimelineMath.TryResolveSubmitStartTick(10, 100, 0, true, false, out var start, out _));
+        Assert.True(TimelineMath.TryResolveSubmitStartTick(10, 100, 0, true, false, out var start, out _));
         Assert.Equal(110, start);
-        Assert.True(Pan04TimelineMath.TryResolveSubmitStartTick(10, 100, 55.2, false, true, out start, out _));
+        Assert.True(TimelineMath.TryResolveSubmitStartTick(10, 100, 55.2, false, true, out start, out _));
         Assert.Equal(56, start);
-        Assert.False(Pan04TimelineMath.TryResolveSubmitStartTick(10, 100, 0, false, false, out _, out var error));
+        Assert.False(TimelineMath.TryResolveSubmitStartTick(10, 100, 0, false, false, out _, out var error));
         Assert.NotEmpty(error);
-        Assert.False(Pan04TimelineMath.TryResolveSubmitStartTick(-1, 0, 0, true, false, out _, out _));
+        Assert.False(TimelineMath.TryResolveSubmitStartTick(-1, 0, 0, true, false, out _, out _));
     }
 
     [Fact]

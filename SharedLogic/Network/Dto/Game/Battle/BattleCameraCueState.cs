@@ -56,7 +56,7 @@ public sealed class BattleCameraCueState
         return scaled;
     }
 
-    public BattleCameraTransformSample Apply(CameraCueOpPayload payload, float viewportWidth, float viewportHeight, Func<int, Pan10Point?>? resolveUnit)
+    public BattleCameraTransformSample Apply(CameraCueOpPayload payload, float viewportWidth, float viewportHeight, Func<int, WorldPoint?>? resolveUnit)
     {
         var cue = (payload.CueType ?? string.Empty).Trim().ToLowerInvariant();
         if (cue is "reset" or "clear" or "release")
@@ -66,7 +66,7 @@ public sealed class BattleCameraCueState
         float x = float.IsFinite(payload.OffsetX) ? payload.OffsetX : 0f;
         float y = float.IsFinite(payload.OffsetY) ? payload.OffsetY : 0f;
         _focusUnit = payload.FocusUnit;
-        if (payload.FocusUnit != 0 && resolveUnit?.Invoke(payload.FocusUnit) is Pan10Point focus)
+        if (payload.FocusUnit != 0 && resolveUnit?.Invoke(payload.FocusUnit) is WorldPoint focus)
         {
             x += (viewportWidth * 0.5f - focus.X) * _focusPullWeight;
             y += (viewportHeight * 0.5f - focus.Y) * _focusPullWeight;
@@ -93,7 +93,7 @@ public sealed class BattleCameraCueState
         return CurrentSample = Evaluate();
     }
 
-    public BattleCameraTransformSample Tick(double deltaSeconds, float viewportWidth, float viewportHeight, Func<int, Pan10Point?>? resolveUnit)
+    public BattleCameraTransformSample Tick(double deltaSeconds, float viewportWidth, float viewportHeight, Func<int, WorldPoint?>? resolveUnit)
     {
         if (_phase is BattleCameraCuePhase.Idle or BattleCameraCuePhase.Static) return CurrentSample;
         _elapsed += double.IsFinite(deltaSeconds) && deltaSeconds > 0 ? deltaSeconds : 0d;

@@ -19,7 +19,7 @@ public sealed class BattleRoleBadgeState
 public sealed record BattleRoleBadgeMutation(BattleRoleBadgeState? ActiveBadge, bool ShouldUnloadVisual);
 
 /// <summary>
-/// PAN-03 role badges per (unit, badge key). Each source unit keeps its own entry (no source = the
+/// Role badges per (unit, badge key). Each source unit keeps its own entry (no source = the
 /// default entry); the badge shows the sum of stacks, the longest remaining turns, and is permanent
 /// or red-dotted when any entry is.
 /// </summary>

@@ -12,7 +12,7 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer
 {
-    private static void PrecheckPan01Op(TimelineOp op)
+    private static void PrecheckPresentationOp(TimelineOp op)
     {
         var assetId = TryReadOptionalString(op, "asset_id");
         if (string.IsNullOrEmpty(assetId))
@@ -181,7 +181,7 @@ public partial class TimelinePlayer
             var entity = Unit(unit);
             // A suppressed unit skips its whole tail by marking every sample consumed, which
             // leaves the settle step below still able to run once the duration ends.
-            if (_pan04SuppressedPositionTailUnits.Contains(unit))
+            if (_suppressedPositionTailUnits.Contains(unit))
             {
                 drawing.NextTailPosition = samples.GetArrayLength();
             }
@@ -216,7 +216,7 @@ public partial class TimelinePlayer
                 // drawing started.
                 StartAnimation(
                     settleAnimation.Deserialize<TimelineOp>()!,
-                    drawing.Started + Pan04TimelineMath.TickDeltaToUsec(end - drawing.Op.T, SpeedMultiplier));
+                    drawing.Started + TimelineMath.TickDeltaToUsec(end - drawing.Op.T, SpeedMultiplier));
                 GameLog.I($"[Timeline.ACTOR_TAIL_END] unit={entity.UnitNumber} tick={end}");
             }
             else
@@ -333,7 +333,7 @@ public partial class TimelinePlayer
             battlePet.HomePosition = battlePet.Position = Point(op.Fields["pos"]);
             battlePet.ZIndex = (int)battlePet.Position.Y + battlePet.ZBoost;
             ApplySpawnOptions(id, battlePet, op, false);
-            OnPan08UnitSpawned(id, op);
+            OnUnitSpawned(id, op);
             GameLog.I($"[Timeline.BATTLE_PET_SPAWN] unit={id} source={owner} tick={op.T} pos={battlePet.Position}");
             return;
         }
@@ -400,16 +400,16 @@ public partial class TimelinePlayer
         _actorOpacity.Remove(id); _actorFades.Remove(id); _actorAlphaTracks.Remove(id); _actorHeightAt.Remove(id);
         _modelStates.Remove(id);
         _shadows.Remove(id); _movements.Remove(id); _positionTracks.Remove(id); _homes.Remove(id); _standHeights.Remove(id); _terminal.Remove(id);
-        ClearPan04UnitState(id);
-        ClearPan02UnitState(id);
-        ClearPan03UnitState(id);
-        ClearPan05UnitState(id);
-        ClearPan06UnitState(id);
-        ClearPan08UnitState(id);
-        ClearPan10UnitState(id);
-        InvalidatePan09PendingForUnit(id);
-        ClearPan11UnitState(id);
-        ClearPan12UnitState(id);
+        ClearTrackUnitState(id);
+        ClearMaterialUnitState(id);
+        ClearLinkBadgeUnitState(id);
+        ClearHudIndicatorUnitState(id);
+        ClearHpFeedbackUnitState(id);
+        ClearAudioUnitState(id);
+        ClearCameraAfterimageUnitState(id);
+        InvalidatePendingForUnit(id);
+        ClearSchoolQteUnitState(id);
+        ClearSkinMountUnitState(id);
         // Do not retain a stale comparison override when an owner id is reused.
         ResetWave9ALocalModelSpeedup(id);
         // Removal path depends on the id: visual actor, pet with a death fade, or plain pet
@@ -435,10 +435,10 @@ public partial class TimelinePlayer
     {
         var hasBase = _actorOpacity.TryGetValue(id, out var baseAlpha);
         var targetAlpha = hasBase ? baseAlpha : 1f;
-        var extraAlpha = GetPan04OpacityMultiplier(id);
+        var extraAlpha = GetTrackOpacityMultiplier(id);
         // An extra multiplier within 0.0001 of 1 counts as inactive.
         var hasExtra = Math.Abs(extraAlpha - 1f) > 0.0001f;
-        var effectiveAlpha = Pan04TimelineMath.CombineOpacity(targetAlpha, extraAlpha);
+        var effectiveAlpha = TimelineMath.CombineOpacity(targetAlpha, extraAlpha);
 
         if (_animations.TryGetValue(id, out var drawing) && GodotObject.IsInstanceValid(drawing.Sprite))
         {
@@ -454,7 +454,7 @@ public partial class TimelinePlayer
         {
             // With neither opacity state active, do not create a model-owned
             // baseline merely to write the value that already exists.
-            if (!hasExtra && !hasBase && !_pan04BaseModelAlpha.ContainsKey(id))
+            if (!hasExtra && !hasBase && !_baseModelAlpha.ContainsKey(id))
             {
                 return;
             }
@@ -462,17 +462,17 @@ public partial class TimelinePlayer
             {
                 // The model's own alpha is captured once, the first time any override applies, so
                 // repeated calls combine against the original instead of compounding.
-                if (!_pan04BaseModelAlpha.TryGetValue(id, out var modelAlpha))
+                if (!_baseModelAlpha.TryGetValue(id, out var modelAlpha))
                 {
                     modelAlpha = entity.Model.Modulate.A;
-                    _pan04BaseModelAlpha[id] = modelAlpha;
+                    _baseModelAlpha[id] = modelAlpha;
                 }
 
                 var modulate = entity.Model.Modulate;
-                modulate.A = Pan04TimelineMath.CombineOpacity(modelAlpha, effectiveAlpha);
+                modulate.A = TimelineMath.CombineOpacity(modelAlpha, effectiveAlpha);
                 entity.Model.Modulate = modulate;
             }
-            else if (_pan04BaseModelAlpha.Remove(id, out var modelAlpha))
+            else if (_baseModelAlpha.Remove(id, out var modelAlpha))
             {
                 var modulate = entity.Model.Modulate;
                 modulate.A = modelAlpha;
@@ -488,8 +488,8 @@ public partial class TimelinePlayer
             ? drawing.Sprite.Scale.Y
             : _spawnScales.GetValueOrDefault(unit, 1f);
         // Height is scaled by the sprite's Y scale and negated because Godot's Y axis points down.
-        var height = (float)Pan04TimelineMath.CombineHeightOffset(_standHeights.GetValueOrDefault(unit), GetPan04HeightOffset(unit));
-        var hiddenX = GetPan04HorizontalOffsetX(unit);
+        var height = (float)TimelineMath.CombineHeightOffset(_standHeights.GetValueOrDefault(unit), GetTrackHeightOffset(unit));
+        var hiddenX = GetTrackHorizontalOffsetX(unit);
         return new Vector2(horizontalState.X + hiddenX, (-height * scale) + horizontalState.Y);
     }
 

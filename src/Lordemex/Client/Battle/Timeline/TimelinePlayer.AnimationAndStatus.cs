@@ -47,7 +47,7 @@ public partial class TimelinePlayer : Node
 			// The model's visibility and processing state are captured once, on the first spawn,
 			// before they are turned off. Later spawns must not overwrite them with the hidden
 			// state.
-			bool restoredVisible = GetPan04RestoredBaseModelVisible(id, unit);
+			bool restoredVisible = GetRestoredBaseModelVisible(id, unit);
 			_modelStates.Add(id, (unit, restoredVisible, unit.Model.IsProcessing()));
 			// Native unit creation installs a live WAS Animation. The timeline
 			// stream now owns the figure. Stop only native image advancement;
@@ -79,9 +79,9 @@ public partial class TimelinePlayer : Node
 			};
 			_shadows.Add(id, (
 				unit,
-				GetPan04RestoredBaseShadowVisible(id, unit, nativeShadow),
+				GetRestoredBaseShadowVisible(id, unit, nativeShadow),
 				shadowSprite));
-			_pan04TimelineShadowDesiredVisible[id] = true;
+			_timelineShadowDesiredVisible[id] = true;
 			if (nativeShadow != null) nativeShadow.Visible = false;
 			unit.AddChild(shadowSprite);
 			// Index 0 puts the timeline shadow first among the unit's children, under every later
@@ -90,9 +90,9 @@ public partial class TimelinePlayer : Node
 		}
 		// Any QuickMove/Planar MoveTo remains native motion, even though the
 		// unit figure is timeline-owned. Only Planar displacement is erased.
-		if (!_pan04ActivePlanarUnits.Contains(id))
-			_pan04SuppressedPositionTailUnits.Remove(id);
-		_pan04AnimHiddenNativeShadowUnits.Remove(id);
+		if (!_activePlanarUnits.Contains(id))
+			_suppressedPositionTailUnits.Remove(id);
+		_animHiddenNativeShadowUnits.Remove(id);
 		// A replaced drawing is removed from every list, so a freed sprite is never sampled again.
 		if (_animations.Remove(id, out Drawing previous))
 		{
@@ -153,15 +153,15 @@ public partial class TimelinePlayer : Node
 				unit.AddChild(shadowSprite);
 				_shadows[id] = (
 					unit,
-					GetPan04RestoredBaseShadowVisible(id, unit, nativeShadow),
+					GetRestoredBaseShadowVisible(id, unit, nativeShadow),
 					shadowSprite);
 				nativeShadow.Visible = false;
-				_pan04TimelineShadowDesiredVisible[id] = false;
+				_timelineShadowDesiredVisible[id] = false;
 			}
 		}
 		_drawings.Add(drawing);
 		_animations[id] = drawing;
-		_pan04AnimSpriteDesiredVisible[id] = true;
+		_animSpriteDesiredVisible[id] = true;
 		// A stored explicit opacity comes first. The effective-opacity path runs only when there
 		// is none.
 		if (_actorOpacity.TryGetValue(id, out float opacity))
@@ -169,15 +169,15 @@ public partial class TimelinePlayer : Node
 		// 3ac0/4198 are owner packs. C0 is not created by the normal refresh.
 		// 3aad's post-death state selector can create C2 after C0 despite
 		// native-map order, so that envelope is instead owned by 3ae2.
-		else if (Math.Abs(GetPan04OpacityMultiplier(id) - 1f) > 0.0001f ||
-			_pan04BaseModelAlpha.ContainsKey(id))
+		else if (Math.Abs(GetTrackOpacityMultiplier(id) - 1f) > 0.0001f ||
+			_baseModelAlpha.ContainsKey(id))
 		{
 			ApplyEffectiveActorOpacity(id);
 		}
 		SyncEffectiveModelPosition(id, unit);
 		// Sampling at op.T right away shows the first frame in the same process step as the spawn.
 		Sample(drawing, op.T);
-		SyncPan04UnitVisibility(id, unit);
+		SyncTrackUnitVisibility(id, unit);
 	}
 	private void SampleBackgroundTail(TimelineOp op)
 	{
@@ -346,7 +346,7 @@ public partial class TimelinePlayer : Node
 			if (_animations.TryGetValue(id, out Drawing animation))
 			{
 				animation.Sprite.Material = palette.Material;
-				OnPan06ActorBaseMaterialChanged(id, palette.Material);
+				OnActorBaseMaterialChanged(id, palette.Material);
 			}
 			GameLog.I($"[Timeline.PALETTE] op=add unit={id} id={name} pid={I(op, "official_pid")} frame={frame} first_gold={firstGold} period={period}");
 		}

@@ -225,7 +225,7 @@ public partial class TimelinePlayer
                     ? null
                     : OfficialAssemblyMaterial.Premultiplied();
                 paletteDrawing.Sprite.Material = restore;
-                OnPan06ActorBaseMaterialChanged(unit, restore);
+                OnActorBaseMaterialChanged(unit, restore);
             }
 
             long frame = (long)(
@@ -285,7 +285,7 @@ public partial class TimelinePlayer
                         unit,
                         jitterActor);
                 }
-                else if (!_pan04ModelOffsetUnits.Contains(unit))
+                else if (!_modelOffsetUnits.Contains(unit))
                 {
                     _modelBasePositions.Remove(unit);
                 }
@@ -376,10 +376,10 @@ public partial class TimelinePlayer
             return;
         }
 
-        ClearPan04UnitState(unitId);
-        OnPan06UnitDowned(unitId);
-        OnPan12UnitDowned(unitId);
-        ClearPan10UnitState(unitId);
+        ClearTrackUnitState(unitId);
+        OnHpFeedbackUnitDowned(unitId);
+        OnSkinMountUnitDowned(unitId);
+        ClearCameraAfterimageUnitState(unitId);
         // A unit already terminal whose frozen drawing is still live only keeps its down pose,
         // with the model hidden behind that drawing.
         if (_terminal.Contains(unitId)
@@ -447,8 +447,8 @@ public partial class TimelinePlayer
         _standHeights.Remove(unitId);
         _drawAbove.Remove(unitId);
         _actorOpacity.Remove(unitId);
-        // Opacity is applied again only for units that have a stored Pan04 base alpha.
-        if (_pan04BaseModelAlpha.ContainsKey(unitId))
+        // Opacity is applied again only for units that have a stored track base alpha.
+        if (_baseModelAlpha.ContainsKey(unitId))
         {
             ApplyEffectiveActorOpacity(unitId);
         }
@@ -510,7 +510,7 @@ public partial class TimelinePlayer
             return;
         }
 
-        ClearPan04UnitState(unitId);
+        ClearTrackUnitState(unitId);
         // Records whether the unit was terminal before removing it, since that decides whether its
         // active drawing is dropped below.
         bool wasTerminal = _terminal.Remove(unitId);
@@ -619,8 +619,8 @@ public partial class TimelinePlayer
             }
         }
 
-        OnPan06UnitRevived(unitId);
-        OnPan12UnitRevived(unitId);
+        OnHpFeedbackUnitRevived(unitId);
+        OnSkinMountUnitRevived(unitId);
         if (_completion == null && !HasPersistentVisuals)
         {
             SetProcess(false);
@@ -790,16 +790,16 @@ public partial class TimelinePlayer
         _homes.Remove(unitId);
         _standHeights.Remove(unitId);
         _terminal.Remove(unitId);
-        ClearPan04UnitState(unitId);
-        ClearPan02UnitState(unitId);
-        ClearPan03UnitState(unitId);
-        ClearPan05UnitState(unitId);
-        ClearPan06UnitState(unitId);
-        ClearPan08UnitState(unitId);
-        ClearPan10UnitState(unitId);
-        InvalidatePan09PendingForUnit(unitId);
-        ClearPan11UnitState(unitId);
-        ClearPan12UnitState(unitId);
+        ClearTrackUnitState(unitId);
+        ClearMaterialUnitState(unitId);
+        ClearLinkBadgeUnitState(unitId);
+        ClearHudIndicatorUnitState(unitId);
+        ClearHpFeedbackUnitState(unitId);
+        ClearAudioUnitState(unitId);
+        ClearCameraAfterimageUnitState(unitId);
+        InvalidatePendingForUnit(unitId);
+        ClearSchoolQteUnitState(unitId);
+        ClearSkinMountUnitState(unitId);
         ResetWave9ALocalModelSpeedup(unitId);
         // Processing stops only when no completion is pending and no persistent visual still needs
         // per-frame updates.

@@ -31,101 +31,101 @@ public partial class TimelinePlayer : Node
     private OfficialRichText? _castNotice;
     private Vector2 _castNoticeAnchor;
     private ulong _castNoticeUntil;
-    private bool _pan02HasPersistent;
-    private bool _pan03HasPersistent;
-    private bool _pan04HasPersistent;
-    private bool _pan05HasPersistent;
-    private bool _pan10HasPersistent;
-    private BattleHudIndicatorsController? _pan05HudIndicators;
+    private bool _materialHasPersistent;
+    private bool _linkBadgeHasPersistent;
+    private bool _trackHasPersistent;
+    private bool _hudIndicatorHasPersistent;
+    private bool _cameraAfterimageHasPersistent;
+    private BattleHudIndicatorsController? _hudIndicators;
 
-    private const float Pan03RoleBadgeBaseScale = 0.78f;
-    private const float Pan03RoleBadgeBaseHeightPx = 54f;
-    private const float Pan03RoleBadgeHeadBaseLiftPx = 12f;
-    private const float Pan03RoleBadgeStackGapPx = 4f;
-    private const float Pan03RoleBadgePulseBoost = 0.22f;
-    private const float Pan03PulseSpriteBasePx = 46f;
-    private const float Pan03PulseSpriteExpandPx = 82f;
+    private const float RoleBadgeBaseScale = 0.78f;
+    private const float RoleBadgeBaseHeightPx = 54f;
+    private const float RoleBadgeHeadBaseLiftPx = 12f;
+    private const float RoleBadgeStackGapPx = 4f;
+    private const float RoleBadgePulseBoost = 0.22f;
+    private const float PulseSpriteBasePx = 46f;
+    private const float PulseSpriteExpandPx = 82f;
 
-    // PAN-03 单位连线渲染器。
-    private BattleUnitLinkRenderer? _pan03LinkRenderer;
+    // 单位连线渲染器。
+    private BattleUnitLinkRenderer? _linkRenderer;
 
-    // PAN-02 unit material / pose 的 shader 路径
-    private const string Pan02MaterialShaderPath = "res://client/shaders/battle_unit_material.gdshader";
+    // Unit material / pose 的 shader 路径
+    private const string MaterialShaderPath = "res://client/shaders/battle_unit_material.gdshader";
 
-    // PAN-02 cached shader resource
-    private static Godot.Shader? _pan02MaterialShader;
+    // Cached shader resource
+    private static Godot.Shader? _materialShader;
 
-    // PAN-02 warn-once flag for the shader load failure
-    private static bool _pan02ShaderWarned;
+    // Warn-once flag for the shader load failure
+    private static bool _materialShaderWarned;
 
-    // PAN-02 last clock observed for dt computation (microseconds)
-    private ulong _pan02LastClockUsec;
+    // Last clock observed for dt computation (microseconds)
+    private ulong _materialLastClockUsec;
 
-    // PAN-02 accumulated clock seconds (monotonic)
-    private double _pan02ClockSeconds;
+    // Accumulated clock seconds (monotonic)
+    private double _materialClockSeconds;
 
-    private const double Pan04FlashAfterimageDurationTicks = 18.0;
+    private const double FlashAfterimageDurationTicks = 18.0;
 
-    // PAN-04 timeline-driven monotonic tick.
+    // Timeline-driven monotonic tick.
 
-    // PAN-04 base timeline tick to subtract when feeding the flash-afterimage iterator.
+    // Base timeline tick to subtract when feeding the flash-afterimage iterator.
 
 
-    // PAN-07 Env 环境控制器状态。
-    private BattleEnvController? _pan07EnvController;
-    private bool _pan07HasPersistent;
-    private int? _pan07StartedOpTick;
+    // Env 环境控制器状态。
+    private BattleEnvController? _envController;
+    private bool _envHasPersistent;
+    private int? _envStartedOpTick;
     private int _fieldTurnTimeoutDeltaSec;
     private int _activeFieldSkillId;
     private int _activeFieldBopen;
 
-    // PAN-08 战斗语音队列。
+    // 战斗语音队列。
 
-    private string? _pan09BattleId;
+    private string? _battleId;
 
     /// <summary>
     /// 暂存的 AfterAction 快照，等 battle_timeline_start 后再应用。
     /// </summary>
-    private BattleVisualSnapshotDto? _pan09DeferredAfterActionSnapshot;
+    private BattleVisualSnapshotDto? _deferredAfterActionSnapshot;
 
     /// <summary>
     /// 最近一次 snapshot 应用结果。
     /// </summary>
-    private Pan09SnapshotApplyResult? _pan09LastResult;
+    private SnapshotApplyResult? _lastResult;
 
-    private bool _pan09BattleLifecycleSubscribed;
+    private bool _battleLifecycleSubscribed;
 
-    // PAN-10 镜头与残影栈控制器 + 状态
-    private BattleCameraCueController? _pan10CameraController;
-    private BattleAfterimageController? _pan10AfterimageController;
-    private bool _pan10WasTimelinePlaying;
+    // 镜头与残影栈控制器 + 状态
+    private BattleCameraCueController? _cameraController;
+    private BattleAfterimageController? _afterimageController;
+    private bool _wasTimelinePlaying;
 
     // QTE pin 在单位 sprite 上方的最小/最大宽度与文字缩放比
-    private const float Pan11PinMinWidthPx = 136f;
-    private const float Pan11PinMaxWidthPx = 280f;
-    private const float Pan11PinBaseWidthPx = 92f;
-    private const float Pan11PinCharWidthPx = 14f;
-    private const float Pan11GenericGaugeLiftPx = 56f;
-    private const float Pan11HuanMoFxFps = 12f;
+    private const float PinMinWidthPx = 136f;
+    private const float PinMaxWidthPx = 280f;
+    private const float PinBaseWidthPx = 92f;
+    private const float PinCharWidthPx = 14f;
+    private const float GenericGaugeLiftPx = 56f;
+    private const float HuanMoFxFps = 12f;
 
-    // PAN-11 QTE/Intent pin — standalone official rich-text bubble above the unit actor.
-    private OfficialBattleIntentPin? _pan11QtePin;
-    private int? _pan11QteStartedOpTick;
-    private bool _pan11HasPersistent;
+    // QTE/Intent pin — standalone official rich-text bubble above the unit actor.
+    private OfficialBattleIntentPin? _qtePin;
+    private int? _qteStartedOpTick;
+    private bool _schoolQteHasPersistent;
 
-    // PAN-12 子系统：技能预览特效
-    private const double Pan12MountFrameRateHz = 10.0;
-    private const double Pan12AvatarEffectFrameRateHz = 15.0;
-    private const float Pan12AvatarHeadLiftPx = 10.0f;
-    private const float Pan12FrameSlotLiftPx = 4f;
+    // 技能预览特效
+    private const double MountFrameRateHz = 10.0;
+    private const double AvatarEffectFrameRateHz = 15.0;
+    private const float AvatarHeadLiftPx = 10.0f;
+    private const float FrameSlotLiftPx = 4f;
 
-    // PAN-12 技能预览状态
-    private static Lordemex.SharedLogic.Presentation.Pan12SkillSkinIndex? _pan12SharedSkinIndex;
-    private static bool _pan12SharedPackProbeAttempted;
-    private int? _pan12AvatarStartedOpTick;
-    private bool _pan12IndexInitialized;
-    private bool _pan12MissingCatalogLogged;
-    private bool _pan12HasPersistent;
+    // 技能预览状态
+    private static Lordemex.SharedLogic.Presentation.SkillSkinIndex? _sharedSkinIndex;
+    private static bool _sharedPackProbeAttempted;
+    private int? _avatarStartedOpTick;
+    private bool _indexInitialized;
+    private bool _missingCatalogLogged;
+    private bool _skinMountHasPersistent;
 
     /// <summary>
     /// An op uses component art only when it carries component_clips and preparation did not mark
@@ -292,78 +292,78 @@ public partial class TimelinePlayer : Node
 
     private void ApplyUnitTintOp(TimelineOp op)
     {
-        // The PAN-02 clock advances before the op is applied, so the op's start time and the later
+        // The material clock advances before the op is applied, so the op's start time and the later
         // evaluation share the same time base.
-        var clockSec = AdvancePan02ClockSeconds();
-        var unit = _pan02State.ApplyTintOp(op, clockSec);
+        var clockSec = AdvanceMaterialClockSeconds();
+        var unit = _materialState.ApplyTintOp(op, clockSec);
         // A unit id of zero or below means the op targeted nothing, so no sync or log follows.
         if (unit <= 0) return;
 
         var unitEntity = _resolve(unit);
-        SyncPan02TintForUnit(unit, unitEntity, clockSec);
-        RefreshPan02PersistentFlag();
+        SyncTintForUnit(unit, unitEntity, clockSec);
+        RefreshMaterialPersistentFlag();
 
-        var active = _pan02State.GetActiveTint(unit);
-        GameLog.I($"[Timeline.PAN02_TINT] unit={unit} active_mode={active?.Mode ?? BattleUnitMaterialMode.None} priority={active?.Priority ?? 0} layers={_pan02State.GetTintLayerCount(unit)}");
+        var active = _materialState.GetActiveTint(unit);
+        GameLog.I($"[Timeline.PAN02_TINT] unit={unit} active_mode={active?.Mode ?? BattleUnitMaterialMode.None} priority={active?.Priority ?? 0} layers={_materialState.GetTintLayerCount(unit)}");
     }
 
     private void ApplyUnitPoseOp(TimelineOp op)
     {
-        var clockSec = AdvancePan02ClockSeconds();
-        var unit = _pan02State.ApplyPoseOp(op, clockSec);
+        var clockSec = AdvanceMaterialClockSeconds();
+        var unit = _materialState.ApplyPoseOp(op, clockSec);
         if (unit <= 0) return;
 
         var unitEntity = _resolve(unit);
-        SyncPan02PoseForUnit(unit, unitEntity);
-        RefreshPan02PersistentFlag();
+        SyncPoseForUnit(unit, unitEntity);
+        RefreshMaterialPersistentFlag();
 
-        var pose = _pan02State.GetActivePose(unit);
+        var pose = _materialState.GetActivePose(unit);
         GameLog.I($"[Timeline.PAN02_POSE] unit={unit} pose={pose?.Pose ?? "idle"} loop={pose?.Loop ?? true} override={pose != null}");
     }
 
     private void ApplyUnitScaleOp(TimelineOp op)
     {
-        var clockSec = AdvancePan02ClockSeconds();
-        var unit = _pan02State.ApplyScaleOp(op, clockSec);
+        var clockSec = AdvanceMaterialClockSeconds();
+        var unit = _materialState.ApplyScaleOp(op, clockSec);
         if (unit <= 0) return;
 
         var unitEntity = _resolve(unit);
-        SyncPan02ScaleForUnit(unit, unitEntity, clockSec);
-        RefreshPan02PersistentFlag();
+        SyncScaleForUnit(unit, unitEntity, clockSec);
+        RefreshMaterialPersistentFlag();
 
-        var (sx, sy, hasOverride) = _pan02State.EvaluateScale(unit, clockSec);
+        var (sx, sy, hasOverride) = _materialState.EvaluateScale(unit, clockSec);
         GameLog.I($"[Timeline.PAN02_SCALE] unit={unit} scale=({sx:F3},{sy:F3}) override={hasOverride}");
     }
 
     /// <summary>
-    /// 推进 PAN-02 材质、姿态与缩放状态。
+    /// 推进材质、姿态与缩放状态。
     /// </summary>
-    private void TickPan02MaterialAndPose(int tick)
+    private void TickMaterialAndPose(int tick)
     {
         // Skips all work when nothing is active and no unit holds an altered material, pose or
         // scale, keeping idle frames cheap.
-        if (!_pan02HasPersistent
-            && _pan02ModelMaterials.Count == 0
-            && _pan02ActorMaterials.Count == 0
-            && _pan02AppliedPoses.Count == 0
-            && _pan02ScaledUnits.Count == 0)
+        if (!_materialHasPersistent
+            && _modelMaterials.Count == 0
+            && _actorMaterials.Count == 0
+            && _appliedPoses.Count == 0
+            && _scaledUnits.Count == 0)
         {
             return;
         }
 
-        var clockSec = AdvancePan02ClockSeconds();
+        var clockSec = AdvanceMaterialClockSeconds();
         // Units are gathered from the state and every cache, so a unit whose effect just ended is
         // still synced once and restored to its base look.
-        var affectedUnits = new HashSet<int>(_pan02State.Tick(clockSec));
-        foreach (var trackedUnit in _pan02State.GetTrackedUnits())
+        var affectedUnits = new HashSet<int>(_materialState.Tick(clockSec));
+        foreach (var trackedUnit in _materialState.GetTrackedUnits())
             affectedUnits.Add(trackedUnit);
-        foreach (var unit in _pan02ModelMaterials.Keys)
+        foreach (var unit in _modelMaterials.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02ActorMaterials.Keys)
+        foreach (var unit in _actorMaterials.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02AppliedPoses.Keys)
+        foreach (var unit in _appliedPoses.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02ScaledUnits)
+        foreach (var unit in _scaledUnits)
             affectedUnits.Add(unit);
 
         foreach (var unit in affectedUnits)
@@ -373,59 +373,59 @@ public partial class TimelinePlayer : Node
             // later ticks no longer visit it.
             if (unitEntity == null || !GodotObject.IsInstanceValid(unitEntity) || unitEntity.IsQueuedForDeletion())
             {
-                PurgePan02UnitCaches(unit);
-                _pan02State.ClearUnit(unit);
+                PurgeMaterialUnitCaches(unit);
+                _materialState.ClearUnit(unit);
                 continue;
             }
 
-            SyncPan02TintForUnit(unit, unitEntity, clockSec);
-            SyncPan02PoseForUnit(unit, unitEntity);
-            SyncPan02ScaleForUnit(unit, unitEntity, clockSec);
+            SyncTintForUnit(unit, unitEntity, clockSec);
+            SyncPoseForUnit(unit, unitEntity);
+            SyncScaleForUnit(unit, unitEntity, clockSec);
         }
 
         // Recomputed after sync so that expired effects stop keeping the tick path alive.
-        _pan02HasPersistent = _pan02State.HasAnyActiveState;
+        _materialHasPersistent = _materialState.HasAnyActiveState;
     }
 
     /// <summary>
-    /// 清理单位的 PAN-02 状态并恢复其显示。
+    /// 清理单位的材质、姿态与缩放状态并恢复其显示。
     /// </summary>
-    private void ClearPan02UnitState(int unit)
+    private void ClearMaterialUnitState(int unit)
     {
-        _pan02State.ClearUnit(unit);
+        _materialState.ClearUnit(unit);
         // _resolve is checked here because clearing can happen before the resolver is set.
         var unitEntity = _resolve != null ? _resolve(unit) : null;
         if (unitEntity != null && GodotObject.IsInstanceValid(unitEntity) && !unitEntity.IsQueuedForDeletion())
         {
             // Restoration runs before the caches are purged, since restoring reads the saved
             // originals held in them.
-            RestorePan02TintForUnit(unit, unitEntity);
-            RestorePan02PoseForUnit(unit, unitEntity);
-            RestorePan02ScaleForUnit(unit, unitEntity);
+            RestoreTintForUnit(unit, unitEntity);
+            RestorePoseForUnit(unit, unitEntity);
+            RestoreScaleForUnit(unit, unitEntity);
         }
-        PurgePan02UnitCaches(unit);
-        _pan02HasPersistent = _pan02State.HasAnyActiveState;
+        PurgeMaterialUnitCaches(unit);
+        _materialHasPersistent = _materialState.HasAnyActiveState;
     }
 
     /// <summary>
-    /// 清理全部单位的 PAN-02 状态并恢复其显示。
+    /// 清理全部单位的材质、姿态与缩放状态并恢复其显示。
     /// </summary>
-    private void ClearAllPan02States()
+    private void ClearAllMaterialStates()
     {
         // Saved model bases and shadow keys are included too, so units with only saved data are
         // still restored.
-        var affectedUnits = new HashSet<int>(_pan02State.GetTrackedUnits());
-        foreach (var unit in _pan02ModelMaterials.Keys)
+        var affectedUnits = new HashSet<int>(_materialState.GetTrackedUnits());
+        foreach (var unit in _modelMaterials.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02ActorMaterials.Keys)
+        foreach (var unit in _actorMaterials.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02AppliedPoses.Keys)
+        foreach (var unit in _appliedPoses.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02ScaledUnits)
+        foreach (var unit in _scaledUnits)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02SavedModelBases.Keys)
+        foreach (var unit in _savedModelBases.Keys)
             affectedUnits.Add(unit);
-        foreach (var unit in _pan02UnitShadowKeys.Keys)
+        foreach (var unit in _unitShadowKeys.Keys)
             affectedUnits.Add(unit);
 
         foreach (var unit in affectedUnits)
@@ -433,31 +433,31 @@ public partial class TimelinePlayer : Node
             var unitEntity = _resolve != null ? _resolve(unit) : null;
             if (unitEntity != null && GodotObject.IsInstanceValid(unitEntity) && !unitEntity.IsQueuedForDeletion())
             {
-                RestorePan02TintForUnit(unit, unitEntity);
-                RestorePan02PoseForUnit(unit, unitEntity);
-                RestorePan02ScaleForUnit(unit, unitEntity);
+                RestoreTintForUnit(unit, unitEntity);
+                RestorePoseForUnit(unit, unitEntity);
+                RestoreScaleForUnit(unit, unitEntity);
             }
         }
 
         // Caches are cleared only after every live unit has been restored from them; clearing
         // first would lose the originals.
-        _pan02State.ClearAll();
-        _pan02ModelMaterials.Clear();
-        _pan02SavedModelMaterials.Clear();
-        _pan02ActorMaterials.Clear();
-        _pan02SavedActorMaterials.Clear();
-        _pan02AppliedPoses.Clear();
-        _pan02SavedForceLoops.Clear();
-        _pan02HiddenIdleActors.Clear();
-        _pan02ScaledUnits.Clear();
-        _pan02SavedModelBases.Clear();
-        _pan02UnitShadowKeys.Clear();
-        _pan02SavedShadowBases.Clear();
+        _materialState.ClearAll();
+        _modelMaterials.Clear();
+        _savedModelMaterials.Clear();
+        _actorMaterials.Clear();
+        _savedActorMaterials.Clear();
+        _appliedPoses.Clear();
+        _savedForceLoops.Clear();
+        _hiddenIdleActors.Clear();
+        _scaledUnits.Clear();
+        _savedModelBases.Clear();
+        _unitShadowKeys.Clear();
+        _savedShadowBases.Clear();
         // Resetting the clock makes the next advance start a fresh time base rather than compute a
         // gap from the old clock.
-        _pan02LastClockUsec = 0;
-        _pan02ClockSeconds = 0;
-        _pan02HasPersistent = false;
+        _materialLastClockUsec = 0;
+        _materialClockSeconds = 0;
+        _materialHasPersistent = false;
     }
 
     /// <summary>
@@ -467,7 +467,7 @@ public partial class TimelinePlayer : Node
     {
         var payload = op.ReadPayload<BattleLinkOpPayload>();
         // 兼容协议约定：当 fields.remove=true 时覆盖 payload.Clear。
-        var normalized = TryReadPan03Bool(op, "remove") && !payload.Clear
+        var normalized = TryReadLinkBadgeBool(op, "remove") && !payload.Clear
             ? payload with { Clear = true }
             : payload;
         // The cursor tick is preferred so links time from the current playback position; the op's
@@ -477,28 +477,28 @@ public partial class TimelinePlayer : Node
         if (BattleLinkLifecycleTracker.IsRemovePayload(normalized))
         {
             // A clear never creates the renderer; with no renderer there are no links to remove.
-            if (_pan03LinkRenderer != null && GodotObject.IsInstanceValid(_pan03LinkRenderer))
+            if (_linkRenderer != null && GodotObject.IsInstanceValid(_linkRenderer))
             {
-                var removeResult = _pan03LinkRenderer.UpsertOrClear(
+                var removeResult = _linkRenderer.UpsertOrClear(
                     normalized, tick, _resolve, IsUnitTerminal, nowUsec, SpeedMultiplier);
                 GameLog.I($"[Timeline.PAN03_LINK] op=clear id='{normalized.LinkId}' src={normalized.SourceUnit} dst={normalized.TargetUnit} removed={removeResult.RemovedLinkIds.Count}");
             }
-            RefreshPan03HasPersistent();
+            RefreshLinkBadgeHasPersistent();
             return;
         }
-        var renderer = EnsurePan03LinkRenderer();
+        var renderer = EnsureLinkRenderer();
         if (renderer == null)
         {
-            RefreshPan03HasPersistent();
+            RefreshLinkBadgeHasPersistent();
             return;
         }
 
         var mutation = renderer.UpsertOrClear(
             normalized, tick, _resolve, IsUnitTerminal, nowUsec, SpeedMultiplier);
-        RefreshPan03HasPersistent();
+        RefreshLinkBadgeHasPersistent();
         // Processing is turned on only while something persists, so per-frame link updates run
         // just as long as needed.
-        if (_pan03HasPersistent) SetProcess(true);
+        if (_linkBadgeHasPersistent) SetProcess(true);
         GameLog.I($"[Timeline.PAN03_LINK] op=upsert id='{mutation.UpsertedLink?.LinkId ?? normalized.LinkId}' src={normalized.SourceUnit} dst={normalized.TargetUnit} style='{normalized.Style}' dur={normalized.DurationTicks} active={renderer.ActiveLinkCount}");
     }
 
@@ -508,17 +508,17 @@ public partial class TimelinePlayer : Node
     private void ApplyUnitAttachOp(TimelineOp op)
     {
         var payload = op.ReadPayload<UnitAttachOpPayload>();
-        var normalized = TryReadPan03Bool(op, "remove") && !payload.Clear
+        var normalized = TryReadLinkBadgeBool(op, "remove") && !payload.Clear
             ? payload with { Clear = true }
             : payload;
         var tick = _cursor?.Tick ?? op.T;
         // duration_ticks wins over pulse_ticks; with neither, zero is passed to the tracker.
-        var durationTicks = TryReadPan03Int(op, "duration_ticks") ?? TryReadPan03Int(op, "pulse_ticks") ?? 0;
+        var durationTicks = TryReadLinkBadgeInt(op, "duration_ticks") ?? TryReadLinkBadgeInt(op, "pulse_ticks") ?? 0;
         var assetId = TryReadOptionalString(op, "asset_id");
         var nowUsec = Time.GetTicksUsec();
-        var mutation = _pan03AttachTracker.Apply(normalized, tick, durationTicks);
+        var mutation = _attachTracker.Apply(normalized, tick, durationTicks);
         foreach (var removedId in mutation.RemovedAttachIds)
-            ReleasePan03AttachVisual(removedId, true);
+            ReleaseAttachVisual(removedId, true);
 
         var attach = mutation.UpsertedAttach;
         if (attach != null)
@@ -526,17 +526,17 @@ public partial class TimelinePlayer : Node
             var host = _resolve(attach.HostUnit);
             // A dead or invalid host drops the attach from the tracker as well, so it is not
             // retried on later ticks.
-            if (!IsPan03UnitAliveAndValid(host, attach.HostUnit))
+            if (!IsUnitAliveAndValid(host, attach.HostUnit))
             {
-                _pan03AttachTracker.RemoveAttach(attach.AttachId);
-                ReleasePan03AttachVisual(attach.AttachId, false);
+                _attachTracker.RemoveAttach(attach.AttachId);
+                ReleaseAttachVisual(attach.AttachId, false);
             }
             else
             {
                 // Any existing visual for this id is released before a new one is built, so an
                 // upsert never leaves two visuals.
-                ReleasePan03AttachVisual(attach.AttachId, false);
-                var visual = new Pan03AttachVisual
+                ReleaseAttachVisual(attach.AttachId, false);
+                var visual = new AttachVisual
                 {
                     State = attach,
                     StartedUsec = nowUsec,
@@ -547,20 +547,20 @@ public partial class TimelinePlayer : Node
                     var child = _resolve(attach.ChildUnit);
                     // A dead child aborts the whole upsert, so no pulse sprite or visual is
                     // registered for this attach.
-                    if (!IsPan03UnitAliveAndValid(child, attach.ChildUnit))
+                    if (!IsUnitAliveAndValid(child, attach.ChildUnit))
                     {
-                        _pan03AttachTracker.RemoveAttach(attach.AttachId);
-                        RefreshPan03HasPersistent();
+                        _attachTracker.RemoveAttach(attach.AttachId);
+                        RefreshLinkBadgeHasPersistent();
                         return;
                     }
                     // Only the first original position is kept, so repeated attaches of the same
                     // child still restore to where it stood before any attach.
-                    if (!_pan03AttachedChildOriginalPos.ContainsKey(attach.ChildUnit))
-                        _pan03AttachedChildOriginalPos[attach.ChildUnit] = child.Position;
+                    if (!_attachedChildOriginalPos.ContainsKey(attach.ChildUnit))
+                        _attachedChildOriginalPos[attach.ChildUnit] = child.Position;
                     PositionAttachedChild(host, child, attach);
                 }
-                SpawnPan03AttachPulseSprite(visual, host, assetId);
-                _pan03AttachVisuals[attach.AttachId] = visual;
+                SpawnAttachPulseSprite(visual, host, assetId);
+                _attachVisuals[attach.AttachId] = visual;
                 GameLog.I($"[Timeline.PAN03_ATTACH] op=upsert id='{attach.AttachId}' host={attach.HostUnit} child={attach.ChildUnit} anchor='{attach.Anchor}' pulse={attach.IsEventPulse} dur={attach.DurationTicks}");
             }
         }
@@ -569,7 +569,7 @@ public partial class TimelinePlayer : Node
             GameLog.I($"[Timeline.PAN03_ATTACH] op=clear id='{normalized.AttachId}' removed={mutation.RemovedAttachIds.Count}");
         }
 
-        RefreshPan03HasPersistent();
-        if (_pan03HasPersistent) SetProcess(true);
+        RefreshLinkBadgeHasPersistent();
+        if (_linkBadgeHasPersistent) SetProcess(true);
     }
 }

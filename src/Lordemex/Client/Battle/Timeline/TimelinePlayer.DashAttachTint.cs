@@ -14,7 +14,7 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer : Node
 {
-    private void OnPan10DashOp(TimelineOp op)
+    private void OnDashOp(TimelineOp op)
     {
         switch (op.Op)
         {
@@ -29,15 +29,15 @@ public partial class TimelinePlayer : Node
                     // keeps a trail of at least 1/60 s even when every phase is zero, e.g. out 6 +
                     // hold 12 + back 6 = 24 ticks gives 0.4 s.
                     var total = Math.Max(1, p.OutTicks + p.HoldTicks + p.BackTicks) / 60.0;
-                    EnsurePan10AfterimageController().BeginDashTrail(
+                    EnsureAfterimageController().BeginDashTrail(
                         p.Unit,
                         total,
                         BattleAfterimageStyle.JumpAttack,
                         true);
                     // Recording the unit before syncing the persistence flag keeps the flag in
                     // step with the new trail, so processing continues while it plays.
-                    _pan10RecentDashUnits.Add(p.Unit);
-                    SyncPan10PersistenceFlag();
+                    _recentDashUnits.Add(p.Unit);
+                    SyncCameraAfterimagePersistenceFlag();
                     break;
                 }
 
@@ -47,13 +47,13 @@ public partial class TimelinePlayer : Node
                     if (p.Unit == 0)
                         return;
                     var total = Math.Max(1, p.HideTicks + p.StrikeTicks + p.BackHideTicks) / 60.0;
-                    EnsurePan10AfterimageController().BeginDashTrail(
+                    EnsureAfterimageController().BeginDashTrail(
                         p.Unit,
                         total,
                         BattleAfterimageStyle.FlashMove,
                         true);
-                    _pan10RecentDashUnits.Add(p.Unit);
-                    SyncPan10PersistenceFlag();
+                    _recentDashUnits.Add(p.Unit);
+                    SyncCameraAfterimagePersistenceFlag();
                     break;
                 }
 
@@ -65,58 +65,58 @@ public partial class TimelinePlayer : Node
                     // Force moves only have move and return phases, so they use the jump-attack
                     // trail style with the final flag set to false instead of true.
                     var total = Math.Max(1, p.MoveTicks + p.ReturnTicks) / 60.0;
-                    EnsurePan10AfterimageController().BeginDashTrail(
+                    EnsureAfterimageController().BeginDashTrail(
                         p.Unit,
                         total,
                         BattleAfterimageStyle.JumpAttack,
                         false);
-                    _pan10RecentDashUnits.Add(p.Unit);
-                    SyncPan10PersistenceFlag();
+                    _recentDashUnits.Add(p.Unit);
+                    SyncCameraAfterimagePersistenceFlag();
                     break;
                 }
         }
     }
 
-    private void OnPan10MovementSampled(int unitId, Vector2 from, Vector2 to, float progress)
+    private void OnMovementSampled(int unitId, Vector2 from, Vector2 to, float progress)
     {
         if (unitId == 0)
             return;
         // The interpolated position is stored for every sampled unit, even units not dashing, so
         // later effects can read a last known position.
-        _pan10LastKnownPositions[unitId] = from.Lerp(to, progress);
-        if (!_pan10ActiveLinearDashUnits.TryGetValue(unitId, out var style))
+        _lastKnownPositions[unitId] = from.Lerp(to, progress);
+        if (!_activeLinearDashUnits.TryGetValue(unitId, out var style))
             return;
-        EnsurePan10AfterimageController().OnLinearMovementSampled(unitId, from, to, progress, style);
+        EnsureAfterimageController().OnLinearMovementSampled(unitId, from, to, progress, style);
         // The 0.999 threshold treats a sample within float error of the end as finished, so a
         // linear dash whose last progress value misses 1.0 exactly still ends.
         if (progress >= 0.999f)
-            _pan10ActiveLinearDashUnits.Remove(unitId);
-        SyncPan10PersistenceFlag();
+            _activeLinearDashUnits.Remove(unitId);
+        SyncCameraAfterimagePersistenceFlag();
     }
 
-    private void TickPan10CameraAndAfterimage(int tick, double deltaSeconds)
+    private void TickCameraAndAfterimage(int tick, double deltaSeconds)
     {
         var isPlaying = IsPlaying;
         // This only fires on the frame playback goes from playing to stopped; dash bookkeeping is
         // reset, but trails already spawned keep fading through the ticks below.
-        if (_pan10WasTimelinePlaying && !isPlaying)
+        if (_wasTimelinePlaying && !isPlaying)
         {
             // 时间轴结束时清掉冲刺状态，但不强行抹掉正在播放的视觉拖影。
-            _pan10CameraCueStartedOpTick = null;
-            _pan10ActiveLinearDashUnits.Clear();
-            _pan10RecentDashUnits.Clear();
-            _pan10CameraController?.OnTimelinePlaybackEnded();
+            _cameraCueStartedOpTick = null;
+            _activeLinearDashUnits.Clear();
+            _recentDashUnits.Clear();
+            _cameraController?.OnTimelinePlaybackEnded();
         }
-        _pan10WasTimelinePlaying = isPlaying;
+        _wasTimelinePlaying = isPlaying;
 
-        var cameraBusy = _pan10CameraController != null && _pan10CameraController.HasActiveCameraCue;
-        var afterimageBusy = _pan10AfterimageController != null && _pan10AfterimageController.HasActiveVisuals;
+        var cameraBusy = _cameraController != null && _cameraController.HasActiveCameraCue;
+        var afterimageBusy = _afterimageController != null && _afterimageController.HasActiveVisuals;
         // With nothing active, the pending cue start tick is dropped and persistence is cleared,
         // so a stale start tick can never apply to a later cue.
         if (!cameraBusy && !afterimageBusy)
         {
-            _pan10CameraCueStartedOpTick = null;
-            _pan10HasPersistent = false;
+            _cameraCueStartedOpTick = null;
+            _cameraAfterimageHasPersistent = false;
             return;
         }
 
@@ -129,9 +129,9 @@ public partial class TimelinePlayer : Node
             // The first camera tick after a cue starts uses the intra-frame elapsed time for the
             // starting op, so the cue lines up with its op within the frame; the start tick is
             // consumed so this happens only once.
-            if (_pan10CameraCueStartedOpTick is { } startedOp)
+            if (_cameraCueStartedOpTick is { } startedOp)
             {
-                _pan10CameraCueStartedOpTick = null;
+                _cameraCueStartedOpTick = null;
                 var waveIntra = ComputeWave8BIntraFrameElapsedSec(startedOp);
                 cameraDelta = BattleCameraCueState.ResolveEffectiveTickDeltaSec(
                     deltaSeconds,
@@ -142,120 +142,120 @@ public partial class TimelinePlayer : Node
             // a no-op tick.
             if (cameraDelta > 0)
             {
-                _pan10CameraController.Tick(cameraDelta);
+                _cameraController.Tick(cameraDelta);
             }
         }
         else
         {
-            _pan10CameraCueStartedOpTick = null;
+            _cameraCueStartedOpTick = null;
         }
 
         if (afterimageBusy)
-            _pan10AfterimageController.Tick(baseTickDelta);
+            _afterimageController.Tick(baseTickDelta);
         // Busy state is read again after ticking, because the ticks above may have finished the
         // last cue or trail.
-        _pan10HasPersistent = (_pan10CameraController?.HasActiveCameraCue ?? false)
-            || (_pan10AfterimageController?.HasActiveVisuals ?? false);
+        _cameraAfterimageHasPersistent = (_cameraController?.HasActiveCameraCue ?? false)
+            || (_afterimageController?.HasActiveVisuals ?? false);
     }
 
-    private void EndPan10TimelineSession()
+    private void EndCameraAfterimageTimelineSession()
     {
         // Unlike the end-of-playback branch in the tick, this also resyncs persistence at once,
         // since no further tick may run after the session ends.
-        _pan10WasTimelinePlaying = false;
-        _pan10CameraCueStartedOpTick = null;
-        _pan10ActiveLinearDashUnits.Clear();
-        _pan10RecentDashUnits.Clear();
-        _pan10CameraController?.OnTimelinePlaybackEnded();
-        SyncPan10PersistenceFlag();
+        _wasTimelinePlaying = false;
+        _cameraCueStartedOpTick = null;
+        _activeLinearDashUnits.Clear();
+        _recentDashUnits.Clear();
+        _cameraController?.OnTimelinePlaybackEnded();
+        SyncCameraAfterimagePersistenceFlag();
     }
 
-    private void ClearPan10UnitState(int unit)
+    private void ClearCameraAfterimageUnitState(int unit)
     {
-        _pan10ActiveLinearDashUnits.Remove(unit);
-        _pan10LastKnownPositions.Remove(unit);
-        _pan10RecentDashUnits.Remove(unit);
-        _pan10CameraController?.OnUnitCleared(unit);
+        _activeLinearDashUnits.Remove(unit);
+        _lastKnownPositions.Remove(unit);
+        _recentDashUnits.Remove(unit);
+        _cameraController?.OnUnitCleared(unit);
 
         // The pending cue start is kept only while a camera cue is still running after this unit's
         // cue is cleared.
-        if (_pan10CameraController == null || !_pan10CameraController.HasActiveCameraCue)
-            _pan10CameraCueStartedOpTick = null;
-        _pan10AfterimageController?.ClearUnit(unit);
-        _pan10HasPersistent = (_pan10CameraController?.HasActiveCameraCue ?? false)
-            || (_pan10AfterimageController?.HasActiveVisuals ?? false);
+        if (_cameraController == null || !_cameraController.HasActiveCameraCue)
+            _cameraCueStartedOpTick = null;
+        _afterimageController?.ClearUnit(unit);
+        _cameraAfterimageHasPersistent = (_cameraController?.HasActiveCameraCue ?? false)
+            || (_afterimageController?.HasActiveVisuals ?? false);
     }
 
-    private void ClearAllPan10States()
+    private void ClearAllCameraAfterimageStates()
     {
-        _pan10ActiveLinearDashUnits.Clear();
-        _pan10LastKnownPositions.Clear();
-        _pan10RecentDashUnits.Clear();
-        _pan10WasTimelinePlaying = false;
-        _pan10CameraCueStartedOpTick = null;
-        _pan10CameraController?.ClearAll();
-        _pan10AfterimageController?.ClearAll();
-        _pan10HasPersistent = false;
+        _activeLinearDashUnits.Clear();
+        _lastKnownPositions.Clear();
+        _recentDashUnits.Clear();
+        _wasTimelinePlaying = false;
+        _cameraCueStartedOpTick = null;
+        _cameraController?.ClearAll();
+        _afterimageController?.ClearAll();
+        _cameraAfterimageHasPersistent = false;
     }
-    /// <summary>P05 HUD 状态指示层控制器。</summary>
-    public Lordemex.Client.Battle.Visual.BattleHudIndicatorsController Pan05HudIndicators
+    /// <summary>HUD 状态指示层控制器。</summary>
+    public Lordemex.Client.Battle.Visual.BattleHudIndicatorsController HudIndicators
     {
         get
         {
-            return EnsurePan05HudIndicators();
+            return EnsureHudIndicators();
         }
     }
 
     /// <summary>外部（战局同步层）可直接调用的视觉快照同步入口，接受网络 DTO 并驱动 HUD 指示层。</summary>
-    public void ApplyPan05VisualSnapshot(BattleVisualSnapshotDto snapshot, int tick = 0)
+    public void ApplyHudIndicatorVisualSnapshot(BattleVisualSnapshotDto snapshot, int tick = 0)
     {
-        var controller = EnsurePan05HudIndicators();
+        var controller = EnsureHudIndicators();
         controller.ApplyVisualSnapshot(snapshot, tick);
-        SyncPan05PersistenceFlag();
+        SyncHudIndicatorPersistenceFlag();
     }
 
     /// <summary>设置 HUD 指示层的可见阶段。</summary>
-    public void SetPan05VisibilityPhase(BattleHudVisibilityPhase phase)
+    public void SetVisibilityPhase(BattleHudVisibilityPhase phase)
     {
-        var controller = EnsurePan05HudIndicators();
+        var controller = EnsureHudIndicators();
         controller.SetVisibilityPhase(phase);
-        SyncPan05PersistenceFlag();
+        SyncHudIndicatorPersistenceFlag();
     }
 
-    private Lordemex.Client.Battle.Visual.BattleHudIndicatorsController EnsurePan05HudIndicators()
+    private Lordemex.Client.Battle.Visual.BattleHudIndicatorsController EnsureHudIndicators()
     {
         // The controller is created lazily on first access and reused after that; the unit
         // resolver is wrapped so a null resolver gives a null unit.
-        return _pan05HudIndicators ??= new Lordemex.Client.Battle.Visual.BattleHudIndicatorsController(
+        return _hudIndicators ??= new Lordemex.Client.Battle.Visual.BattleHudIndicatorsController(
             resolveUnit: id =>
             {
                 var entity = _resolve?.Invoke(id);
                 return entity;
             },
             footExclusionPolicy: BattleFootExclusionPolicy.HudIndicatorStaysFoot,
-            resolveExtraHeadLiftPx: GetPan03HeadOverlayLiftPx);
+            resolveExtraHeadLiftPx: GetHeadOverlayLiftPx);
     }
 
-    private void SyncPan05PersistenceFlag()
+    private void SyncHudIndicatorPersistenceFlag()
     {
-        _pan05HasPersistent = _pan05HudIndicators != null && _pan05HudIndicators.HasActiveVisuals;
+        _hudIndicatorHasPersistent = _hudIndicators != null && _hudIndicators.HasActiveVisuals;
         // 必须接管Process
-        if (_pan05HasPersistent)
+        if (_hudIndicatorHasPersistent)
         {
             SetProcess(true);
         }
     }
 
     // ====================================================================
-    // PAN-03 连线 + 附着 + 身份条 实现
+    // 连线 + 附着 + 身份条 实现
     // ====================================================================
 
-    private Lordemex.Client.Battle.Visual.BattleUnitLinkRenderer? EnsurePan03LinkRenderer()
+    private Lordemex.Client.Battle.Visual.BattleUnitLinkRenderer? EnsureLinkRenderer()
     {
         // A cached renderer that was freed or is queued for deletion is replaced instead of
         // reused.
-        if (_pan03LinkRenderer != null && GodotObject.IsInstanceValid(_pan03LinkRenderer) && !_pan03LinkRenderer.IsQueuedForDeletion())
-            return _pan03LinkRenderer;
+        if (_linkRenderer != null && GodotObject.IsInstanceValid(_linkRenderer) && !_linkRenderer.IsQueuedForDeletion())
+            return _linkRenderer;
         var parent = GetParent();
         // Without a valid parent the renderer cannot join the scene, so null is returned and no
         // links are drawn.
@@ -266,11 +266,11 @@ public partial class TimelinePlayer : Node
             Name = "Pan03BattleUnitLinkRenderer"
         };
         parent.AddChild(renderer, false, Node.InternalMode.Disabled);
-        _pan03LinkRenderer = renderer;
+        _linkRenderer = renderer;
         return renderer;
     }
 
-    private void SpawnPan03AttachPulseSprite(Pan03AttachVisual visual, BattleUnitEntity host, string assetId)
+    private void SpawnAttachPulseSprite(AttachVisual visual, BattleUnitEntity host, string assetId)
     {
         var parent = GetParent();
         if (parent == null || !GodotObject.IsInstanceValid(parent))
@@ -309,11 +309,11 @@ public partial class TimelinePlayer : Node
         visual.PulseFrames = frames;
         // Calling the update with zero elapsed time places and scales the sprite before its first
         // frame is drawn.
-        UpdatePan03AttachPulseSprite(visual, host, 0);
+        UpdateAttachPulseSprite(visual, host, 0);
     }
 
     /// <summary>每帧按 host 位置刷新脉冲 Sprite；事件脉冲抬升更高。</summary>
-    private static void UpdatePan03AttachPulseSprite(Pan03AttachVisual visual, BattleUnitEntity host, double elapsedSec)
+    private static void UpdateAttachPulseSprite(AttachVisual visual, BattleUnitEntity host, double elapsedSec)
     {
         var sprite = visual.PulseSprite;
         if (sprite == null || !GodotObject.IsInstanceValid(sprite) || sprite.IsQueuedForDeletion())
@@ -349,7 +349,7 @@ public partial class TimelinePlayer : Node
             // Ease-out quadratic: at progress 0.5 eased is 0.75, so the sprite grows by 27 px over
             // the base size.
             var eased = 1f - (1f - progress) * (1f - progress);
-            var pulseSize = (Pan03PulseSpriteBasePx + 36f * eased) / textureSize;
+            var pulseSize = (PulseSpriteBasePx + 36f * eased) / textureSize;
             sprite.Scale = OfficialSkinPresets.Vec(pulseSize, pulseSize);
         }
         // alpha 衰减：alpha = 1 - progress²
@@ -372,10 +372,10 @@ public partial class TimelinePlayer : Node
         SyncAttachedFxDepth(child);
     }
 
-    /// <summary>PAN-03 detach / 时间轴重置时：移除脉冲精灵 + （可选）还原 child 位置。</summary>
-    private void ReleasePan03AttachVisual(string attachId, bool restoreChildPos)
+    /// <summary>detach / 时间轴重置时：移除脉冲精灵 + （可选）还原 child 位置。</summary>
+    private void ReleaseAttachVisual(string attachId, bool restoreChildPos)
     {
-        if (!_pan03AttachVisuals.Remove(attachId, out var visual))
+        if (!_attachVisuals.Remove(attachId, out var visual))
             return;
         if (visual.PulseSprite != null && GodotObject.IsInstanceValid(visual.PulseSprite) && !visual.PulseSprite.IsQueuedForDeletion())
             visual.PulseSprite.QueueFree();
@@ -384,10 +384,10 @@ public partial class TimelinePlayer : Node
         if (restoreChildPos
             && !visual.State.IsEventPulse
             && visual.State.ChildUnit != 0
-            && _pan03AttachedChildOriginalPos.Remove(visual.State.ChildUnit, out var savedPos))
+            && _attachedChildOriginalPos.Remove(visual.State.ChildUnit, out var savedPos))
         {
             var child = _resolve(visual.State.ChildUnit);
-            if (IsPan03UnitAliveAndValid(child, visual.State.ChildUnit))
+            if (IsUnitAliveAndValid(child, visual.State.ChildUnit))
             {
                 child.Position = savedPos;
                 // Restoring drops the +1 given while attached, so the Z goes back to Y plus boost.
@@ -397,19 +397,19 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private void FreePan03RoleBadgeVisual((int UnitId, string Role) key)
+    private void FreeRoleBadgeVisual((int UnitId, string Role) key)
     {
-        if (!_pan03RoleBadges.Remove(key, out var visual))
+        if (!_roleBadges.Remove(key, out var visual))
             return;
         if (GodotObject.IsInstanceValid(visual.Node) && !visual.Node.IsQueuedForDeletion())
             visual.Node.QueueFree();
     }
 
-    private void LayoutPan03RoleBadgesForUnit(int unitId, ulong nowUsec)
+    private void LayoutRoleBadgesForUnit(int unitId, ulong nowUsec)
     {
         // Sorting roles by ordinal string gives each unit a stable badge order from frame to
         // frame.
-        var roleButtons = _pan03RoleBadges
+        var roleButtons = _roleBadges
             .Where(pair => pair.Key.Unit == unitId
                 && GodotObject.IsInstanceValid(pair.Value.Node)
                 && GodotObject.IsInstanceValid(pair.Value.Unit))
@@ -427,7 +427,7 @@ public partial class TimelinePlayer : Node
         for (var i = 0; i < roleButtons.Length; i++)
         {
             var visual = roleButtons[i];
-            var scale = Pan03RoleBadgeBaseScale;
+            var scale = RoleBadgeBaseScale;
             if (visual.PulseDurationSec > 0.001)
             {
                 // Guarding against a clock earlier than the pulse start avoids unsigned underflow
@@ -440,7 +440,7 @@ public partial class TimelinePlayer : Node
                     var progress = (float)(pulseElapsed / visual.PulseDurationSec);
                     // The sine gives a swell that is back to base scale at both ends, peaking at
                     // progress 0.5.
-                    scale = Pan03RoleBadgeBaseScale * (1f + Pan03RoleBadgePulseBoost * MathF.Sin(MathF.PI * progress));
+                    scale = RoleBadgeBaseScale * (1f + RoleBadgePulseBoost * MathF.Sin(MathF.PI * progress));
                 }
             }
             visual.Node.Scale = OfficialSkinPresets.Vec(scale, scale);
@@ -462,7 +462,7 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private float GetPan03HeadOverlayLiftPx(int unitId)
+    private float GetHeadOverlayLiftPx(int unitId)
     {
         if (unitId == 0)
             return 0f;
@@ -486,7 +486,7 @@ public partial class TimelinePlayer : Node
             if (node.Size.Y > 0.5f)
                 stackTop = MathF.Min(stackTop, node.Position.Y);
         }
-        foreach (var pair in _pan03RoleBadges)
+        foreach (var pair in _roleBadges)
         {
             if (pair.Key.Unit != unitId)
                 continue;
@@ -517,24 +517,24 @@ public partial class TimelinePlayer : Node
         return MathF.Max(MathF.Max(0f, sockTop - stackTop) + 4f, sockStackLift);
     }
 
-    private bool IsPan03UnitAliveAndValid(BattleUnitEntity? unit, int unitId)
+    private bool IsUnitAliveAndValid(BattleUnitEntity? unit, int unitId)
     {
         if (unitId == 0 || IsUnitTerminal(unitId))
             return false;
         return unit != null && GodotObject.IsInstanceValid(unit) && unit.IsInsideTree() && !unit.IsHidden;
     }
 
-    private void RefreshPan03HasPersistent()
+    private void RefreshLinkBadgeHasPersistent()
     {
-        _pan03HasPersistent = (_pan03LinkRenderer != null
-                               && GodotObject.IsInstanceValid(_pan03LinkRenderer)
-                               && _pan03LinkRenderer.HasActiveLinks)
-                              || _pan03AttachTracker.Count > 0
-                              || _pan03AttachVisuals.Count > 0
-                              || _pan03RoleBadges.Count > 0;
+        _linkBadgeHasPersistent = (_linkRenderer != null
+                               && GodotObject.IsInstanceValid(_linkRenderer)
+                               && _linkRenderer.HasActiveLinks)
+                              || _attachTracker.Count > 0
+                              || _attachVisuals.Count > 0
+                              || _roleBadges.Count > 0;
     }
 
-    private static int? TryReadPan03Int(TimelineOp op, string key)
+    private static int? TryReadLinkBadgeInt(TimelineOp op, string key)
     {
         if (!op.Fields.TryGetValue(key, out var value))
             return null;
@@ -547,106 +547,106 @@ public partial class TimelinePlayer : Node
         return parsed;
     }
 
-    private static bool TryReadPan03Bool(TimelineOp op, string key)
+    private static bool TryReadLinkBadgeBool(TimelineOp op, string key)
     {
         // Only a JSON true counts; a missing key, false, or "true" as a string all give false.
         return op.Fields.TryGetValue(key, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.True;
     }
 
-    private double AdvancePan02ClockSeconds()
+    private double AdvanceMaterialClockSeconds()
     {
         var now = Time.GetTicksUsec();
-        if (_pan02LastClockUsec == 0)
+        if (_materialLastClockUsec == 0)
         {
-            _pan02LastClockUsec = now;
-            return _pan02ClockSeconds;
+            _materialLastClockUsec = now;
+            return _materialClockSeconds;
         }
         // A clock that has not moved or has gone back adds nothing and keeps the old baseline.
-        if (now > _pan02LastClockUsec)
+        if (now > _materialLastClockUsec)
         {
-            var deltaSec = (now - _pan02LastClockUsec) / 1_000_000.0;
-            _pan02ClockSeconds += deltaSec * Math.Max(0.01, SpeedMultiplier);
-            _pan02LastClockUsec = now;
+            var deltaSec = (now - _materialLastClockUsec) / 1_000_000.0;
+            _materialClockSeconds += deltaSec * Math.Max(0.01, SpeedMultiplier);
+            _materialLastClockUsec = now;
         }
-        return _pan02ClockSeconds;
+        return _materialClockSeconds;
     }
 
-    private static Shader? LoadPan02MaterialShader()
+    private static Shader? LoadMaterialShader()
     {
-        if (_pan02MaterialShader != null && GodotObject.IsInstanceValid(_pan02MaterialShader))
-            return _pan02MaterialShader;
-        _pan02MaterialShader = GD.Load<Shader>(Pan02MaterialShaderPath);
+        if (_materialShader != null && GodotObject.IsInstanceValid(_materialShader))
+            return _materialShader;
+        _materialShader = GD.Load<Shader>(MaterialShaderPath);
         // The warning is logged once per process; loading is tried again on later calls.
-        if (_pan02MaterialShader == null && !_pan02ShaderWarned)
+        if (_materialShader == null && !_materialShaderWarned)
         {
-            _pan02ShaderWarned = true;
-            GameLog.W($"[Timeline.PAN02] 未能加载材质着色器: {Pan02MaterialShaderPath}");
+            _materialShaderWarned = true;
+            GameLog.W($"[Timeline.PAN02] 未能加载材质着色器: {MaterialShaderPath}");
         }
-        return _pan02MaterialShader;
+        return _materialShader;
     }
 
-    private void RefreshPan02PersistentFlag()
+    private void RefreshMaterialPersistentFlag()
     {
-        _pan02HasPersistent = _pan02State.HasAnyActiveState;
-        // 有活跃状态时唤醒 _Process，以便后续帧清理过期的 Pan02State 项。
-        if (_pan02HasPersistent)
+        _materialHasPersistent = _materialState.HasAnyActiveState;
+        // 有活跃状态时唤醒 _Process，以便后续帧清理过期的 _materialState 项。
+        if (_materialHasPersistent)
             SetProcess(true);
     }
 
     /// <summary>清掉指定 unit 的材质与状态缓存，避免继承幽灵材质或状态缓存。</summary>
-    private void PurgePan02UnitCaches(int unitId)
+    private void PurgeMaterialUnitCaches(int unitId)
     {
-        _pan02ModelMaterials.Remove(unitId);
-        _pan02SavedModelMaterials.Remove(unitId);
-        _pan02ActorMaterials.Remove(unitId);
-        _pan02SavedActorMaterials.Remove(unitId);
-        _pan02AppliedPoses.Remove(unitId);
-        _pan02SavedForceLoops.Remove(unitId);
-        _pan02HiddenIdleActors.Remove(unitId);
-        _pan02ScaledUnits.Remove(unitId);
-        _pan02SavedModelBases.Remove(unitId);
+        _modelMaterials.Remove(unitId);
+        _savedModelMaterials.Remove(unitId);
+        _actorMaterials.Remove(unitId);
+        _savedActorMaterials.Remove(unitId);
+        _appliedPoses.Remove(unitId);
+        _savedForceLoops.Remove(unitId);
+        _hiddenIdleActors.Remove(unitId);
+        _scaledUnits.Remove(unitId);
+        _savedModelBases.Remove(unitId);
         // 清该 unit 名下所有影子基线，避免删单位后基线残留
-        if (_pan02UnitShadowKeys.Remove(unitId, out var set))
+        if (_unitShadowKeys.Remove(unitId, out var set))
         {
             // Shadow baselines are keyed by entries other than unit id, so they are removed
             // through the unit's key set.
             foreach (var k in set)
-                _pan02SavedShadowBases.Remove(k);
+                _savedShadowBases.Remove(k);
         }
     }
 
-    private void SyncPan02TintForUnit(int unitId, BattleUnitEntity entity, double nowSec)
+    private void SyncTintForUnit(int unitId, BattleUnitEntity entity, double nowSec)
     {
         if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsQueuedForDeletion())
             return;
-        var tint = _pan02State.GetActiveTint(unitId);
+        var tint = _materialState.GetActiveTint(unitId);
         if (tint is null)
         {
             // 染色自然过期：仅还原 tint。
-            RestorePan02TintForUnit(unitId, entity);
+            RestoreTintForUnit(unitId, entity);
             return;
         }
 
-        var shader = LoadPan02MaterialShader();
+        var shader = LoadMaterialShader();
         if (shader == null)
             return;
 
         // 模型材质
         if (entity.Model != null && GodotObject.IsInstanceValid(entity.Model) && !entity.Model.IsQueuedForDeletion())
         {
-            if (!_pan02ModelMaterials.TryGetValue(unitId, out var mat))
+            if (!_modelMaterials.TryGetValue(unitId, out var mat))
             {
                 mat = new ShaderMaterial { Shader = shader };
-                _pan02ModelMaterials[unitId] = mat;
+                _modelMaterials[unitId] = mat;
             }
             // The original material is saved only when swapping in the tint material, so the saved
             // entry is never the tint material itself.
             if (entity.Model.Material != mat)
             {
-                _pan02SavedModelMaterials[unitId] = entity.Model.Material;
+                _savedModelMaterials[unitId] = entity.Model.Material;
                 entity.Model.Material = mat;
             }
-            var modelPremult = IsPremultipliedMaterial(_pan02SavedModelMaterials.GetValueOrDefault(unitId));
+            var modelPremult = IsPremultipliedMaterial(_savedModelMaterials.GetValueOrDefault(unitId));
             ApplyTintUniforms(mat, tint, nowSec, modelPremult,
                 ResolveEffectiveLightGold(unitId, entity), entity.Model.ActorMaskAlpha, entity.Model.StealthAlpha, entity.Model.染色色, entity.Model.染色强度);
         }
@@ -655,19 +655,19 @@ public partial class TimelinePlayer : Node
         if (_animations.TryGetValue(unitId, out var anim) && anim.Sprite != null
             && GodotObject.IsInstanceValid(anim.Sprite) && !anim.Sprite.IsQueuedForDeletion())
         {
-            if (!_pan02ActorMaterials.TryGetValue(unitId, out var actorMat))
+            if (!_actorMaterials.TryGetValue(unitId, out var actorMat))
             {
                 actorMat = new ShaderMaterial { Shader = shader };
-                _pan02ActorMaterials[unitId] = actorMat;
+                _actorMaterials[unitId] = actorMat;
             }
             var actorIsMesh = anim.Components != null;
             // The saved actor material is captured again when the sprite instance changes, so a
             // swapped sprite gets its own restore target and never restores the tint material.
-            if (!_pan02SavedActorMaterials.TryGetValue(unitId, out var savedEntry)
+            if (!_savedActorMaterials.TryGetValue(unitId, out var savedEntry)
                 || !ReferenceEquals(savedEntry.sprite, anim.Sprite))
             {
                 Material? savedActorMat = ReferenceEquals(anim.Sprite.Material, actorMat) ? null : anim.Sprite.Material;
-                _pan02SavedActorMaterials[unitId] = (anim.Sprite, savedActorMat);
+                _savedActorMaterials[unitId] = (anim.Sprite, savedActorMat);
             }
             if (anim.Sprite.Material != actorMat)
                 anim.Sprite.Material = actorMat;

@@ -173,46 +173,46 @@ public partial class TimelinePlayer : Node
 	private readonly HashSet<int> _wave9ASpeedupSyncedUnits = new();
 	private string _lastPlaybackError = string.Empty;
 
-	/// <summary>PAN-03 attach tracker; the host mutations stay here.</summary>
-	private readonly Lordemex.SharedLogic.Network.Dto.Game.BattleUnitAttachTracker _pan03AttachTracker = new();
-	private readonly BattleRoleBadgeTracker _pan03RoleBadgeTracker = new();
+	/// <summary>Attach tracker; the host mutations stay here.</summary>
+	private readonly Lordemex.SharedLogic.Network.Dto.Game.BattleUnitAttachTracker _attachTracker = new();
+	private readonly BattleRoleBadgeTracker _roleBadgeTracker = new();
 	/// <summary>
 	/// Ordinal comparison keeps the string keys exact and culture-independent.
 	/// </summary>
-	private readonly Dictionary<string, Pan03AttachVisual> _pan03AttachVisuals = new(StringComparer.Ordinal);
-	private readonly Dictionary<(int Unit, string Role), Pan03RoleBadgeVisual> _pan03RoleBadges = new();
-	private readonly Dictionary<int, Vector2> _pan03AttachedChildOriginalPos = new();
+	private readonly Dictionary<string, AttachVisual> _attachVisuals = new(StringComparer.Ordinal);
+	private readonly Dictionary<(int Unit, string Role), RoleBadgeVisual> _roleBadges = new();
+	private readonly Dictionary<int, Vector2> _attachedChildOriginalPos = new();
 
 
 
 
 
-	private readonly Pan09SnapshotReconciler _pan09Reconciler = new();
-	private readonly Dictionary<int, Pan09PendingPan02Expectation> _pan09PendingPan02 = new();
-	private readonly Dictionary<(int Unit, string BadgeKey), Pan09PendingRoleBadge> _pan09PendingRoleBadges = new();
-	private readonly Dictionary<string, Pan09PendingAttach> _pan09PendingAttaches = new(StringComparer.Ordinal);
-	private readonly Dictionary<string, Pan09PendingLink> _pan09PendingLinks = new(StringComparer.Ordinal);
-	private readonly Dictionary<(int Unit, string Kind), BattleBuffBadgeSnapshotDto> _pan09PendingBuffBadges = new();
-	private readonly Dictionary<int, (string, string)> _pan09PendingBubbles = new();
-	private readonly HashSet<int> _pan09PendingPan05Units = new();
-	private readonly HashSet<int> _pan09PendingPan06BossUnits = new();
-	private readonly HashSet<int> _pan09PendingPan11Units = new();
-	private readonly HashSet<int> _pan09PendingPan12Units = new();
+	private readonly SnapshotReconciler _reconciler = new();
+	private readonly Dictionary<int, PendingMaterialExpectation> _pendingMaterialExpectations = new();
+	private readonly Dictionary<(int Unit, string BadgeKey), PendingRoleBadge> _pendingRoleBadges = new();
+	private readonly Dictionary<string, PendingAttach> _pendingAttaches = new(StringComparer.Ordinal);
+	private readonly Dictionary<string, PendingLink> _pendingLinks = new(StringComparer.Ordinal);
+	private readonly Dictionary<(int Unit, string Kind), BattleBuffBadgeSnapshotDto> _pendingBuffBadges = new();
+	private readonly Dictionary<int, (string, string)> _pendingBubbles = new();
+	private readonly HashSet<int> _pendingHudIndicatorUnits = new();
+	private readonly HashSet<int> _pendingBossUnits = new();
+	private readonly HashSet<int> _pendingSchoolQteUnits = new();
+	private readonly HashSet<int> _pendingSkinMountUnits = new();
 
 
-	private readonly Pan11SchoolQteSpeedupState _pan11State = new();
-	private readonly Dictionary<Pan11SchoolGaugeKey, DORSAREN.UI.OfficialKit.OfficialBattleIntentPin> _pan11GenericGauges = new();
-	private readonly Dictionary<int, Pan11HuanMoFxVisual> _pan11HuanMoFxVisuals = new();
-	private string _pan11LastQteCaption = string.Empty;
+	private readonly SchoolQteSpeedupState _schoolQteState = new();
+	private readonly Dictionary<SchoolGaugeKey, DORSAREN.UI.OfficialKit.OfficialBattleIntentPin> _genericGauges = new();
+	private readonly Dictionary<int, HuanMoFxVisual> _huanMoFxVisuals = new();
+	private string _lastQteCaption = string.Empty;
 
 	/// <summary>
 	/// Built with a null argument.
 	/// </summary>
-	private readonly Pan12SkillSkinAndMountState _pan12State = new Pan12SkillSkinAndMountState(null);
-	private readonly Dictionary<int, Pan12RideVisual> _pan12RideVisuals = new();
-	private readonly Dictionary<(int Unit, string EffectId), Pan12AvatarEffectVisual> _pan12AvatarVisuals = new();
-	private readonly Dictionary<int, string> _pan12SyncedWardrobeJson = new();
-	private readonly Dictionary<int, string> _pan12SnapshotDefaultSetIds = new();
+	private readonly SkillSkinAndMountState _skinMountState = new SkillSkinAndMountState(null);
+	private readonly Dictionary<int, RideVisual> _rideVisuals = new();
+	private readonly Dictionary<(int Unit, string EffectId), AvatarEffectVisual> _avatarVisuals = new();
+	private readonly Dictionary<int, string> _syncedWardrobeJson = new();
+	private readonly Dictionary<int, string> _snapshotDefaultSetIds = new();
 
 	private readonly Dictionary<string, WasAnimCache.Entry> _stageAPalettedFxCache = new(StringComparer.Ordinal);
 
@@ -228,11 +228,11 @@ public partial class TimelinePlayer : Node
 	/// <summary>
 	/// Action slots tried for a mount, in this order.
 	/// </summary>
-	private static readonly string[] Pan12MountActionSlots = ["站立", "待机", "待战"];
+	private static readonly string[] MountActionSlots = ["站立", "待机", "待战"];
 
 	/// <summary>Packed skill-skin catalog locations, tried in order.</summary>
 	private static readonly (string Package, string VirtualRelativePath)[]
-	    Pan12PackedSkinCatalogCandidates =
+	    PackedSkinCatalogCandidates =
 	[
 		("技能特效", "presentation/skill_skins.json"),
 		("技能特效", "skill_skins.json"),
@@ -243,5 +243,5 @@ public partial class TimelinePlayer : Node
 	/// Lock object guarding the shared skill-skin index, which is static and so shared across
 	/// player instances.
 	/// </summary>
-	private static readonly object Pan12SharedIndexGate = new();
+	private static readonly object SharedSkinIndexGate = new();
 }

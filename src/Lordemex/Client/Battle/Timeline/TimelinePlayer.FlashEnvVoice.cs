@@ -14,41 +14,41 @@ namespace Lordemex.Client.Battle.Timeline
 {
 public partial class TimelinePlayer : Node
 {
-    private BattleBossHpBarMount EnsurePan06BossHpBarMount()
+    private BattleBossHpBarMount EnsureBossHpBarMount()
     {
-        return _pan06BossHpBarMount ??= new BattleBossHpBarMount(id => _resolve?.Invoke(id), () => this, _pan06State);
+        return _bossHpBarMount ??= new BattleBossHpBarMount(id => _resolve?.Invoke(id), () => this, _hpFeedbackState);
     }
 
-    private void SyncPan06PersistenceFlag()
+    private void SyncHpFeedbackPersistenceFlag()
     {
-        _pan06HasPersistent = _pan06State.HasAnyActiveVisual
-            || (_pan06BossHpBarMount != null && _pan06BossHpBarMount.HasMountedBars)
-            || _pan06ActorFlashMaterials.Count > 0
-            || _pan06SavedModelBaseMaskAlpha.Count > 0;
-        if (_pan06HasPersistent)
+        _hpFeedbackHasPersistent = _hpFeedbackState.HasAnyActiveVisual
+            || (_bossHpBarMount != null && _bossHpBarMount.HasMountedBars)
+            || _actorFlashMaterials.Count > 0
+            || _savedModelBaseMaskAlpha.Count > 0;
+        if (_hpFeedbackHasPersistent)
         {
             SetProcess(true);
         }
     }
 
-    private void SyncPan06HitFlashForUnit(int unitId, BattleUnitEntity entity)
+    private void SyncHitFlashForUnit(int unitId, BattleUnitEntity entity)
     {
-        float alpha = _pan06State.GetHitFlashAlpha(unitId);
+        float alpha = _hpFeedbackState.GetHitFlashAlpha(unitId);
         // Alphas at or below 0.001 count as finished, which restores the unit instead of leaving a
         // near-invisible flash material on it.
         if (alpha <= 0.001f)
         {
-            RestorePan06HitFlashForUnit(unitId, entity);
+            RestoreHitFlashForUnit(unitId, entity);
             return;
         }
         if (entity.Model != null && GodotObject.IsInstanceValid(entity.Model) && !entity.Model.IsQueuedForDeletion())
         {
             // The model's base mask alpha is saved on the first flashing frame only, so later
             // frames compare against the pre-flash value, not a value the flash already raised.
-            if (!_pan06SavedModelBaseMaskAlpha.TryGetValue(unitId, out float savedAlpha))
+            if (!_savedModelBaseMaskAlpha.TryGetValue(unitId, out float savedAlpha))
             {
                 savedAlpha = entity.Model.ActorMaskAlpha;
-                _pan06SavedModelBaseMaskAlpha[unitId] = savedAlpha;
+                _savedModelBaseMaskAlpha[unitId] = savedAlpha;
             }
             // The flash can only raise the mask, never lower it: base 0.3 with flash 0.8 gives
             // 0.8, base 0.9 with flash 0.2 keeps 0.9.
@@ -66,32 +66,32 @@ public partial class TimelinePlayer : Node
         // When the palette-shader material is already on the sprite, the flash is driven through
         // its own mask_alpha instead of swapping materials, and any swap bookkeeping for this unit
         // is dropped.
-        if (_pan02ActorMaterials.TryGetValue(unitId, out ShaderMaterial pan02Material)
-            && GodotObject.IsInstanceValid(pan02Material)
-            && ReferenceEquals(drawing.Sprite.Material, pan02Material))
+        if (_actorMaterials.TryGetValue(unitId, out ShaderMaterial material)
+            && GodotObject.IsInstanceValid(material)
+            && ReferenceEquals(drawing.Sprite.Material, material))
         {
-            pan02Material.SetShaderParameter("mask_alpha", alpha);
-            _pan06ActorFlashMaterials.Remove(unitId);
-            _pan06SavedActorMaterials.Remove(unitId);
+            material.SetShaderParameter("mask_alpha", alpha);
+            _actorFlashMaterials.Remove(unitId);
+            _flashSavedActorMaterials.Remove(unitId);
             return;
         }
-        Shader shader = LoadPan02MaterialShader();
+        Shader shader = LoadMaterialShader();
         if (shader == null)
         {
             return;
         }
-        if (!_pan06ActorFlashMaterials.TryGetValue(unitId, out ShaderMaterial flashMaterial) || !GodotObject.IsInstanceValid(flashMaterial))
+        if (!_actorFlashMaterials.TryGetValue(unitId, out ShaderMaterial flashMaterial) || !GodotObject.IsInstanceValid(flashMaterial))
         {
             flashMaterial = new ShaderMaterial { Shader = shader };
-            _pan06ActorFlashMaterials[unitId] = flashMaterial;
+            _actorFlashMaterials[unitId] = flashMaterial;
         }
         // The saved original material is captured only once per sprite instance; if the sprite was
         // replaced, the entry is refreshed. The flash material itself is never recorded as the
         // "previous" one, so restore cannot put the flash back.
-        if (!_pan06SavedActorMaterials.TryGetValue(unitId, out var savedMaterial) || !ReferenceEquals(savedMaterial.Sprite, drawing.Sprite))
+        if (!_flashSavedActorMaterials.TryGetValue(unitId, out var savedMaterial) || !ReferenceEquals(savedMaterial.Sprite, drawing.Sprite))
         {
             Material previous = ReferenceEquals(drawing.Sprite.Material, flashMaterial) ? null : drawing.Sprite.Material;
-            _pan06SavedActorMaterials[unitId] = (drawing.Sprite, previous);
+            _flashSavedActorMaterials[unitId] = (drawing.Sprite, previous);
         }
         bool structuredActor = drawing.Components != null;
         if (!ReferenceEquals(drawing.Sprite.Material, flashMaterial))
@@ -122,9 +122,9 @@ public partial class TimelinePlayer : Node
         flashMaterial.SetShaderParameter("material_intensity", 0.0f);
     }
 
-    private void RestorePan06HitFlashForUnit(int unitId, BattleUnitEntity entity)
+    private void RestoreHitFlashForUnit(int unitId, BattleUnitEntity entity)
     {
-        if (_pan06SavedModelBaseMaskAlpha.Remove(unitId, out float savedAlpha)
+        if (_savedModelBaseMaskAlpha.Remove(unitId, out float savedAlpha)
             && entity.Model != null
             && GodotObject.IsInstanceValid(entity.Model)
             && !entity.Model.IsQueuedForDeletion())
@@ -135,18 +135,18 @@ public partial class TimelinePlayer : Node
                 modelMat.SetShaderParameter("mask_alpha", savedAlpha);
             }
         }
-        if (_pan02ActorMaterials.TryGetValue(unitId, out ShaderMaterial pan02Material) && GodotObject.IsInstanceValid(pan02Material))
+        if (_actorMaterials.TryGetValue(unitId, out ShaderMaterial material) && GodotObject.IsInstanceValid(material))
         {
-            pan02Material.SetShaderParameter("mask_alpha", 0.0f);
+            material.SetShaderParameter("mask_alpha", 0.0f);
         }
         // With no flash material recorded, the sprite was never swapped, so only the
         // saved-material entry needs dropping.
-        if (!_pan06ActorFlashMaterials.Remove(unitId, out ShaderMaterial flashMaterial))
+        if (!_actorFlashMaterials.Remove(unitId, out ShaderMaterial flashMaterial))
         {
-            _pan06SavedActorMaterials.Remove(unitId);
+            _flashSavedActorMaterials.Remove(unitId);
             return;
         }
-        _pan06SavedActorMaterials.Remove(unitId, out var saved);
+        _flashSavedActorMaterials.Remove(unitId, out var saved);
         if (_animations.TryGetValue(unitId, out Drawing drawing) && GodotObject.IsInstanceValid(drawing.Sprite) && !drawing.Sprite.IsQueuedForDeletion())
         {
             // The sprite is restored only if it still holds the flash material; a material set by
@@ -191,21 +191,21 @@ public partial class TimelinePlayer : Node
     /// Drops per-unit flash bookkeeping without touching any node, for units whose visuals are
     /// being discarded.
     /// </summary>
-    private void PurgePan06FlashCaches(int unitId)
+    private void PurgeFlashCaches(int unitId)
     {
-        _pan06ActorFlashMaterials.Remove(unitId);
-        _pan06SavedActorMaterials.Remove(unitId);
-        _pan06SavedModelBaseMaskAlpha.Remove(unitId);
+        _actorFlashMaterials.Remove(unitId);
+        _flashSavedActorMaterials.Remove(unitId);
+        _savedModelBaseMaskAlpha.Remove(unitId);
     }
 
-    /// <summary>PAN_06：按快照写伤天花板 + 钳当前真气血。</summary>
-    private void SyncPan06WoundBloodBar(int unitId, BattleUnitEntity entity)
+    /// <summary>按快照写伤天花板 + 钳当前真气血。</summary>
+    private void SyncWoundBloodBar(int unitId, BattleUnitEntity entity)
     {
         if (entity.BloodBar == null || !GodotObject.IsInstanceValid(entity.BloodBar))
         {
             return;
         }
-        Pan06WoundCapState cap = _pan06State.GetWoundCap(unitId);
+        WoundCapState cap = _hpFeedbackState.GetWoundCap(unitId);
         if (cap == null)
         {
             return;
@@ -219,15 +219,15 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    /// <summary>PAN_06 图形字提示上屏（经 DamageFloatDisplay）。</summary>
-    private void SpawnPan06GraphicCue(BattleUnitEntity entity, Pan06CueRecord cue, TimelineOp op)
+    /// <summary>图形字提示上屏（经 DamageFloatDisplay）。</summary>
+    private void SpawnGraphicCue(BattleUnitEntity entity, CueRecord cue, TimelineOp op)
     {
         if (string.IsNullOrWhiteSpace(cue.Text))
         {
             return;
         }
         // A missing, non-integer or non-positive life falls back to 60 ticks.
-        int lifeTicks = TryReadPan06Int(op, "life_ticks").GetValueOrDefault(60);
+        int lifeTicks = TryReadHpFeedbackInt(op, "life_ticks").GetValueOrDefault(60);
         if (lifeTicks <= 0)
         {
             lifeTicks = 60;
@@ -237,7 +237,7 @@ public partial class TimelinePlayer : Node
         bool liveTimelineClock = _completion != null && _started != 0;
         ulong nowUsec = liveTimelineClock ? TickToTimeUsec(op.T) : Time.GetTicksUsec();
         ulong expireUsec = (ulong) (liveTimelineClock ? TickToTimeUsec(op.T + lifeTicks) : 0);
-        BattleGraphicTipTone tone = MapPan06CueTone(cue.Tone);
+        BattleGraphicTipTone tone = MapCueTone(cue.Tone);
         try
         {
             DamageFloatDisplay.SpawnGraphicFontTip(
@@ -280,7 +280,7 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private BattleUnitEntity ResolvePan06LiveEntity(int unitId)
+    private BattleUnitEntity ResolveHpFeedbackLiveEntity(int unitId)
     {
         BattleUnitEntity entity = _resolve?.Invoke(unitId);
         if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsQueuedForDeletion() || !entity.IsInsideTree())
@@ -290,13 +290,13 @@ public partial class TimelinePlayer : Node
         return entity;
     }
 
-    private static BattleGraphicTipTone MapPan06CueTone(Pan06CueTone tone)
+    private static BattleGraphicTipTone MapCueTone(CueTone tone)
     {
         return tone switch
         {
-            Pan06CueTone.MpCost => BattleGraphicTipTone.MpBlue,
-            Pan06CueTone.MaxHpWound => BattleGraphicTipTone.MaxHpWound,
-            Pan06CueTone.Alert => BattleGraphicTipTone.Alert,
+            CueTone.MpCost => BattleGraphicTipTone.MpBlue,
+            CueTone.MaxHpWound => BattleGraphicTipTone.MaxHpWound,
+            CueTone.Alert => BattleGraphicTipTone.Alert,
             _ => BattleGraphicTipTone.Neutral
         };
     }
@@ -305,7 +305,7 @@ public partial class TimelinePlayer : Node
     /// Any one of these flags hides the float; show_float hides only when explicitly false, a
     /// missing key does not.
     /// </summary>
-    private static bool IsPan06FloatSuppressed(TimelineOp op)
+    private static bool IsFloatSuppressed(TimelineOp op)
     {
         if (op.Fields.TryGetValue("suppress_float", out JsonElement suppress) && suppress.ValueKind == JsonValueKind.True)
         {
@@ -326,22 +326,22 @@ public partial class TimelinePlayer : Node
         return false;
     }
 
-    private static double? ResolvePan06HitFlashDurationOverride(TimelineOp op)
+    private static double? ResolveHitFlashDurationOverride(TimelineOp op)
     {
         // Milliseconds win over ticks; ticks are converted at 60 per second, so 30 ticks gives 0.5
         // s. Non-positive values are ignored.
-        if (TryReadPan06Float(op, "flash_ms") is { } ms && ms > 0f)
+        if (TryReadHpFeedbackFloat(op, "flash_ms") is { } ms && ms > 0f)
         {
             return ms / 1000.0;
         }
-        if (TryReadPan06Int(op, "flash_ticks") is { } ticks && ticks > 0)
+        if (TryReadHpFeedbackInt(op, "flash_ticks") is { } ticks && ticks > 0)
         {
             return ticks / 60.0;
         }
         return null;
     }
 
-    private static int? TryReadPan06Int(TimelineOp op, string key)
+    private static int? TryReadHpFeedbackInt(TimelineOp op, string key)
     {
         // Non-numeric values and numbers outside Int32 range both read as absent.
         if (!op.Fields.TryGetValue(key, out JsonElement element) || element.ValueKind != JsonValueKind.Number || !element.TryGetInt32(out int value))
@@ -351,7 +351,7 @@ public partial class TimelinePlayer : Node
         return value;
     }
 
-    private static float? TryReadPan06Float(TimelineOp op, string key)
+    private static float? TryReadHpFeedbackFloat(TimelineOp op, string key)
     {
         if (!op.Fields.TryGetValue(key, out JsonElement element) || element.ValueKind != JsonValueKind.Number || !element.TryGetSingle(out float value))
         {
@@ -360,7 +360,7 @@ public partial class TimelinePlayer : Node
         return value;
     }
 
-    public bool HasPan07Persistent => _pan07HasPersistent;
+    public bool HasEnvPersistent => _envHasPersistent;
 
     public int ActiveFieldTurnTimeoutDeltaSec => _fieldTurnTimeoutDeltaSec;
 
@@ -368,10 +368,10 @@ public partial class TimelinePlayer : Node
 
     public int ActiveFieldBopen => _activeFieldBopen;
 
-    /// <summary>PAN_07：进程级当前战场回合超时增量（秒）。</summary>
+    /// <summary>进程级当前战场回合超时增量（秒）。</summary>
     public static int CurrentFieldTurnTimeoutDeltaSec { get; private set; }
     /// <summary>
-    /// PAN_07 战场回合倒计时同步扩展点：实例级事件与全局静态事件。
+    /// 战场回合倒计时同步扩展点：实例级事件与全局静态事件。
     /// bopen<=0 即清零；值未变化时不重复广播。
     /// </summary>
     public event Action<int, int, int> FieldTurnTimeoutDeltaChanged;
@@ -405,26 +405,26 @@ public partial class TimelinePlayer : Node
         GameLog.I($"[Timeline.BATTLE_ENV_TIMEOUT] field={nextSkillId} bopen={nextBopen} timeout_delta_sec={nextTimeout}");
     }
 
-    /// <summary>PAN_07 当前战场环境控制器（按需创建）。</summary>
-    public BattleEnvController Pan07EnvController => EnsurePan07EnvController();
+    /// <summary>当前战场环境控制器（按需创建）。</summary>
+    public BattleEnvController EnvController => EnsureEnvController();
 
-    private BattleEnvController EnsurePan07EnvController()
+    private BattleEnvController EnsureEnvController()
     {
         // 战斗环境层挂在战场舞台节点之下。
-        return _pan07EnvController ??= new BattleEnvController(ResolveBattleStageNode2D, null);
+        return _envController ??= new BattleEnvController(ResolveBattleStageNode2D, null);
     }
 
-    private void SyncPan07PersistenceFlag()
+    private void SyncEnvPersistenceFlag()
     {
-        _pan07HasPersistent = _pan07EnvController?.HasActiveVisual == true;
-        if (_pan07HasPersistent)
+        _envHasPersistent = _envController?.HasActiveVisual == true;
+        if (_envHasPersistent)
         {
             SetProcess(true);
         }
     }
 
     /// <summary>
-    /// PAN_07 battle_env 指令入口：交由控制器应用；播放中出现过渡或烟花时记下该 op 的 tick，
+    /// battle_env 指令入口：交由控制器应用；播放中出现过渡或烟花时记下该 op 的 tick，
     /// 供表现钟抵扣帧内偏移。
     /// </summary>
     public void ApplyBattleEnvOp(TimelineOp op)
@@ -434,13 +434,13 @@ public partial class TimelinePlayer : Node
             return;
         }
         var payload = op.ReadPayload<BattleEnvOpPayload>();
-        Pan07EnvApplyResult result = EnsurePan07EnvController().ApplyOp(payload);
+        EnvApplyResult result = EnsureEnvController().ApplyOp(payload);
         // The tick is kept only when this op started a transition or firework during playback; any
         // other op clears a pending tick.
-        _pan07StartedOpTick = IsPlaying && (result.Sample.IsTransitioning || result.SpawnedFirework != null)
+        _envStartedOpTick = IsPlaying && (result.Sample.IsTransitioning || result.SpawnedFirework != null)
             ? op.T
             : null;
-        SyncPan07PersistenceFlag();
+        SyncEnvPersistenceFlag();
         GameLog.I($"[Timeline.PAN07_BATTLE_ENV] t={op.T} reset={payload.Reset} "
                   + $"weather='{result.Sample.Weather}' intensity={result.Sample.WeatherIntensity:F2} "
                   + $"overlay='{result.Sample.OverlayPreset}' "
@@ -450,7 +450,7 @@ public partial class TimelinePlayer : Node
     }
 
     /// <summary>按快照中的服务端 DTO 重建战场环境当前态，并同步回合超时增量。</summary>
-    public void ApplyPan07VisualSnapshot(BattleVisualSnapshotDto snapshot)
+    public void ApplyEnvVisualSnapshot(BattleVisualSnapshotDto snapshot)
     {
         if (snapshot?.BattleEnv == null)
         {
@@ -458,34 +458,34 @@ public partial class TimelinePlayer : Node
         }
         // A snapshot replaces state outright, so no op-relative frame offset applies to the next
         // tick.
-        _pan07StartedOpTick = null;
-        Pan07EnvApplyResult result = EnsurePan07EnvController().ApplySnapshot(snapshot.BattleEnv);
+        _envStartedOpTick = null;
+        EnvApplyResult result = EnsureEnvController().ApplySnapshot(snapshot.BattleEnv);
         BattleEnvSnapshotDto env = snapshot.BattleEnv;
         UpdateFieldTurnTimeoutDelta(env.Bopen > 0 ? env.FieldSkillId : 0, env.Bopen > 0 ? env.TurnTimeoutDeltaSec : 0, env.Bopen);
-        SyncPan07PersistenceFlag();
+        SyncEnvPersistenceFlag();
         GameLog.I($"[Timeline.PAN07_SNAPSHOT] weather='{result.Sample.Weather}' overlay='{result.Sample.OverlayPreset}' "
                   + $"dim={result.Sample.CurrentDimAlpha:F2} form='{result.Sample.FormationPreset}'/{result.Sample.AllyFormationPreset}/{result.Sample.EnemyFormationPreset} "
                   + $"cleared_fireworks={result.ClearedFireworks.Count}");
     }
 
     /// <summary>
-    /// PAN_07 表现钟：推进控制器。若有待消费的起始 op tick，播放中只推进该 op 自身的帧内经过时间。
+    /// 表现钟：推进控制器。若有待消费的起始 op tick，播放中只推进该 op 自身的帧内经过时间。
     /// </summary>
-    public void TickPan07BattleEnv(double realDeltaSec)
+    public void TickBattleEnv(double realDeltaSec)
     {
-        if (_pan07EnvController == null || !_pan07EnvController.HasActiveVisual)
+        if (_envController == null || !_envController.HasActiveVisual)
         {
             // 无活动表现：清掉起始 tick 与持久标志。
-            _pan07StartedOpTick = null;
-            _pan07HasPersistent = false;
+            _envStartedOpTick = null;
+            _envHasPersistent = false;
             return;
         }
         // Non-finite or negative frame deltas are treated as 0 so the controller never steps
         // backwards or by NaN.
         double delta = double.IsFinite(realDeltaSec) && realDeltaSec > 0d ? realDeltaSec : 0d;
-        if (_pan07StartedOpTick is int opTick)
+        if (_envStartedOpTick is int opTick)
         {
-            _pan07StartedOpTick = null;
+            _envStartedOpTick = null;
             if (IsPlaying)
             {
                 // On the first tick after an op started an effect, the step is limited to the time
@@ -494,87 +494,87 @@ public partial class TimelinePlayer : Node
                 delta = Math.Clamp(ComputeWave8BIntraFrameElapsedSec(opTick), 0d, delta);
             }
         }
-        _pan07EnvController.Tick(delta);
+        _envController.Tick(delta);
         // Persistence follows the controller after each step, so processing can stop once the last
         // effect ends.
-        _pan07HasPersistent = _pan07EnvController.HasActiveVisual;
+        _envHasPersistent = _envController.HasActiveVisual;
     }
 
-    /// <summary>PAN_07 时间轴会话起播：清掉上次遗留的起始 op tick。</summary>
-    public void BeginPan07TimelineSession(ActionTimeline timeline)
+    /// <summary>时间轴会话起播：清掉上次遗留的起始 op tick。</summary>
+    public void BeginEnvTimelineSession(ActionTimeline timeline)
     {
-        _pan07StartedOpTick = null;
-        SyncPan07PersistenceFlag();
+        _envStartedOpTick = null;
+        SyncEnvPersistenceFlag();
     }
 
-    /// <summary>PAN_07 时间轴会话收尾：清掉起始 op tick。</summary>
-    public void EndPan07TimelineSession()
+    /// <summary>时间轴会话收尾：清掉起始 op tick。</summary>
+    public void EndEnvTimelineSession()
     {
-        _pan07StartedOpTick = null;
-        SyncPan07PersistenceFlag();
+        _envStartedOpTick = null;
+        SyncEnvPersistenceFlag();
     }
 
-    public void ClearPan07EnvState()
+    public void ClearEnvState()
     {
-        _pan07StartedOpTick = null;
-        _pan07EnvController?.ClearAll();
-        _pan07HasPersistent = false;
+        _envStartedOpTick = null;
+        _envController?.ClearAll();
+        _envHasPersistent = false;
         // Resetting through the update path also broadcasts the zeroed timeout when it had been
         // non-zero.
         UpdateFieldTurnTimeoutDelta(0, 0, 0);
     }
 
     // ══════════════════════════════════════════════════════════
-    //  PAN_08 语音队列 + 战斗音乐控制
+    //  语音队列 + 战斗音乐控制
     // ══════════════════════════════════════════════════════════
 
-    /// <summary>PAN_08 当前语音队列管理器（按需创建）。</summary>
-    public BattleVoiceQueueManager Pan08VoiceQueue => EnsurePan08VoiceQueue();
+    /// <summary>当前语音队列管理器（按需创建）。</summary>
+    public BattleVoiceQueueManager VoiceQueue => EnsureVoiceQueue();
 
-    /// <summary>PAN_08 播放器级音乐控制状态。</summary>
-    public BattleMusicControlState Pan08MusicState => _pan08MusicState;
+    /// <summary>播放器级音乐控制状态。</summary>
+    public BattleMusicControlState MusicState => _musicState;
 
     /// <summary>技能语音播报中时，动作音效应静默。</summary>
-    public bool ShouldMutePan08ActionSfx(int unitId = 0)
+    public bool ShouldMuteActionSfx(int unitId = 0)
     {
-        return _pan08VoiceQueue != null && _pan08VoiceQueue.ShouldMuteActionSfx(unitId);
+        return _voiceQueue != null && _voiceQueue.ShouldMuteActionSfx(unitId);
     }
 
     /// <summary>暂存进场语音，待统一发出。</summary>
-    public bool StagePan08EntranceVoice(BattleVoiceOpPayload payload, bool isSummon)
+    public bool StageEntranceVoice(BattleVoiceOpPayload payload, bool isSummon)
     {
-        return EnsurePan08VoiceQueue().StageEntranceVoice(payload, isSummon);
+        return EnsureVoiceQueue().StageEntranceVoice(payload, isSummon);
     }
 
-    public BattleVoiceEnqueueResult FlushPan08EntranceVoices(bool? preferSummonOverride = null)
+    public BattleVoiceEnqueueResult FlushEntranceVoices(bool? preferSummonOverride = null)
     {
-        BattleVoiceEnqueueResult result = EnsurePan08VoiceQueue().FlushEntranceVoices(preferSummonOverride);
-        SyncPan08PersistenceFlag();
+        BattleVoiceEnqueueResult result = EnsureVoiceQueue().FlushEntranceVoices(preferSummonOverride);
+        SyncAudioPersistenceFlag();
         return result;
     }
 
-    private BattleVoiceQueueManager EnsurePan08VoiceQueue()
+    private BattleVoiceQueueManager EnsureVoiceQueue()
     {
-        return _pan08VoiceQueue ??= new BattleVoiceQueueManager(this, id => _resolve?.Invoke(id));
+        return _voiceQueue ??= new BattleVoiceQueueManager(this, id => _resolve?.Invoke(id));
     }
 
-    private void SyncPan08PersistenceFlag()
+    private void SyncAudioPersistenceFlag()
     {
-        _pan08HasPersistent = _pan08VoiceQueue != null && _pan08VoiceQueue.HasActiveOrPending;
-        if (_pan08HasPersistent)
+        _audioHasPersistent = _voiceQueue != null && _voiceQueue.HasActiveOrPending;
+        if (_audioHasPersistent)
         {
             SetProcess(true);
         }
     }
 
-    private static string TryReadPan08OptionalString(TimelineOp op, string field)
+    private static string TryReadAudioOptionalString(TimelineOp op, string field)
     {
         return op.Fields.TryGetValue(field, out JsonElement element) && element.ValueKind == JsonValueKind.String
             ? (element.GetString() ?? string.Empty).Trim()
             : string.Empty;
     }
 
-    private static bool? TryReadPan08OptionalBool(TimelineOp op, string field)
+    private static bool? TryReadAudioOptionalBool(TimelineOp op, string field)
     {
         if (!op.Fields.TryGetValue(field, out JsonElement element))
         {
@@ -591,7 +591,7 @@ public partial class TimelinePlayer : Node
     /// <summary>
     /// Missing, non-numeric or negative values all read as 0.
     /// </summary>
-    private static int TryReadPan08OptionalInt(TimelineOp op, string field)
+    private static int TryReadAudioOptionalInt(TimelineOp op, string field)
     {
         return op.Fields.TryGetValue(field, out JsonElement element)
                && element.ValueKind == JsonValueKind.Number
@@ -601,92 +601,92 @@ public partial class TimelinePlayer : Node
     }
 
     // ══════════════════════════════════════════════════════════
-    //  PAN_09 快照调和
+    //  快照调和
     // ══════════════════════════════════════════════════════════
 
-    /// <summary>PAN_09 快照调和器。</summary>
-    public Pan09SnapshotReconciler Pan09Reconciler => _pan09Reconciler;
+    /// <summary>快照调和器。</summary>
+    public SnapshotReconciler Reconciler => _reconciler;
 
     /// <summary>当前战斗 ID——播放器绑定的会话键；无会话时回落调和器当前战斗 ID。</summary>
-    public string ActivePan09BattleId => _pan09BattleId ?? _pan09Reconciler.CurrentBattleId;
+    public string ActiveBattleId => _battleId ?? _reconciler.CurrentBattleId;
 
     /// <summary>最近一次快照应用结果。</summary>
-    public Pan09SnapshotApplyResult LastPan09ApplyResult => _pan09LastResult;
+    public SnapshotApplyResult LastApplyResult => _lastResult;
 
-    public Pan09SnapshotRejectReason LastPan09RejectReason => _pan09LastResult?.RejectReason ?? Pan09SnapshotRejectReason.None;
+    public SnapshotRejectReason LastRejectReason => _lastResult?.RejectReason ?? SnapshotRejectReason.None;
 
     /// <summary>
     /// A stored initial visual snapshot for the active battle also counts as pending work.
     /// </summary>
-    public bool HasPan09PendingWork => _pan09DeferredAfterActionSnapshot != null
-                                       || HasAnyPan09PendingUnitRetries()
-                                       || BattleVisualCache.PeekInitialVisualSnapshot(ActivePan09BattleId) != null;
+    public bool HasPendingSnapshotWork => _deferredAfterActionSnapshot != null
+                                       || HasAnyPendingUnitRetries()
+                                       || BattleVisualCache.PeekInitialVisualSnapshot(ActiveBattleId) != null;
 
     /// <summary>开启新的战斗会话：切换战斗时清掉旧战斗的初始快照，并重置搁置快照、单位重试与最近结果。</summary>
-    public void BeginPan09BattleSession(string battleId)
+    public void BeginBattleSession(string battleId)
     {
-        EnsurePan09BattleLifecycleSubscribed();
-        string previousBattleId = ActivePan09BattleId;
-        string nextBattleId = NormalizePan09BattleId(battleId);
+        EnsureBattleLifecycleSubscribed();
+        string previousBattleId = ActiveBattleId;
+        string nextBattleId = NormalizeBattleId(battleId);
         // Only the previous battle's initial snapshot is cleared, and only when switching to a
         // different id; re-beginning the same battle keeps it.
         if (!string.IsNullOrEmpty(previousBattleId) && !string.Equals(previousBattleId, nextBattleId, StringComparison.Ordinal))
         {
             BattleVisualCache.ClearInitialVisualSnapshot(previousBattleId);
         }
-        _pan09DeferredAfterActionSnapshot = null;
-        ClearPan09PendingUnitRetries();
-        _pan09LastResult = null;
-        _pan09BattleId = nextBattleId;
-        _pan09Reconciler.BeginBattle(_pan09BattleId);
+        _deferredAfterActionSnapshot = null;
+        ClearPendingUnitRetries();
+        _lastResult = null;
+        _battleId = nextBattleId;
+        _reconciler.BeginBattle(_battleId);
     }
 
-    private void EnsurePan09BattleLifecycleSubscribed()
+    private void EnsureBattleLifecycleSubscribed()
     {
         // Subscription is attempted on each session start until the event bus exists, and happens
         // once.
-        if (_pan09BattleLifecycleSubscribed || UIEventBus.Instance == null)
+        if (_battleLifecycleSubscribed || UIEventBus.Instance == null)
         {
             return;
         }
-        UIEventBus.Instance.BattleEntered += OnPan09BattleEntered;
-        UIEventBus.Instance.BattleExited += OnPan09BattleExited;
-        _pan09BattleLifecycleSubscribed = true;
+        UIEventBus.Instance.BattleEntered += OnBattleEntered;
+        UIEventBus.Instance.BattleExited += OnBattleExited;
+        _battleLifecycleSubscribed = true;
     }
 
-    private void UnsubscribePan09BattleLifecycle()
+    private void UnsubscribeBattleLifecycle()
     {
-        if (!_pan09BattleLifecycleSubscribed)
+        if (!_battleLifecycleSubscribed)
         {
             return;
         }
         if (UIEventBus.Instance != null)
         {
-            UIEventBus.Instance.BattleEntered -= OnPan09BattleEntered;
-            UIEventBus.Instance.BattleExited -= OnPan09BattleExited;
+            UIEventBus.Instance.BattleEntered -= OnBattleEntered;
+            UIEventBus.Instance.BattleExited -= OnBattleExited;
         }
-        _pan09BattleLifecycleSubscribed = false;
+        _battleLifecycleSubscribed = false;
     }
 
-    private void OnPan09BattleEntered()
+    private void OnBattleEntered()
     {
-        string activeBattleId = ActivePan09BattleId;
+        string activeBattleId = ActiveBattleId;
         if (string.IsNullOrEmpty(activeBattleId))
         {
             return;
         }
-        string enteredBattleId = NormalizePan09BattleId(BattleVisualCache.PeekInitialVisualSnapshot(null)?.BattleId);
+        string enteredBattleId = NormalizeBattleId(BattleVisualCache.PeekInitialVisualSnapshot(null)?.BattleId);
         // A battle entered under a different id than the bound session resets this player's
         // snapshot state without the full exit clear; an unknown entered id changes nothing.
         if (!string.IsNullOrEmpty(enteredBattleId) && !string.Equals(activeBattleId, enteredBattleId, StringComparison.Ordinal))
         {
-            ClearPan09State(false);
+            ClearSnapshotState(false);
         }
     }
 
-    private void OnPan09BattleExited()
+    private void OnBattleExited()
     {
-        ClearPan09State(true);
+        ClearSnapshotState(true);
     }
 }
 }

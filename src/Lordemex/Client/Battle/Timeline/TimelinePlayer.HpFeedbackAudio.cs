@@ -18,37 +18,37 @@ public partial class TimelinePlayer : Node
     /// null result as "unit has no entity" and skips the visual work.
     /// </summary>
     private Func<int, BattleUnitEntity> _resolve;
-    private bool _pan06HasPersistent;
-    private bool _pan08HasPersistent;
-    private BattleBossHpBarMount _pan06BossHpBarMount;
-    private BattleVoiceQueueManager _pan08VoiceQueue;
-    private int? _pan10CameraCueStartedOpTick;
+    private bool _hpFeedbackHasPersistent;
+    private bool _audioHasPersistent;
+    private BattleBossHpBarMount _bossHpBarMount;
+    private BattleVoiceQueueManager _voiceQueue;
+    private int? _cameraCueStartedOpTick;
 
     private readonly Dictionary<int, Drawing> _animations = new();
     private readonly Dictionary<int, Movement> _movements = new();
     private readonly Dictionary<int, Vector2> _homes = new();
 
-    private readonly Pan06HpFeedbackState _pan06State = new();
-    private readonly Dictionary<int, ShaderMaterial> _pan06ActorFlashMaterials = new();
-    private readonly Dictionary<int, (Sprite2D Sprite, Material Material)> _pan06SavedActorMaterials = new();
-    private readonly Dictionary<int, float> _pan06SavedModelBaseMaskAlpha = new();
-    private readonly BattleMusicControlState _pan08MusicState = new();
-    private readonly Dictionary<int, BattleAfterimageStyle> _pan10ActiveLinearDashUnits = new();
-    private readonly Dictionary<int, Vector2> _pan10LastKnownPositions = new();
-    private readonly HashSet<int> _pan10RecentDashUnits = new();
+    private readonly HpFeedbackState _hpFeedbackState = new();
+    private readonly Dictionary<int, ShaderMaterial> _actorFlashMaterials = new();
+    private readonly Dictionary<int, (Sprite2D Sprite, Material Material)> _flashSavedActorMaterials = new();
+    private readonly Dictionary<int, float> _savedModelBaseMaskAlpha = new();
+    private readonly BattleMusicControlState _musicState = new();
+    private readonly Dictionary<int, BattleAfterimageStyle> _activeLinearDashUnits = new();
+    private readonly Dictionary<int, Vector2> _lastKnownPositions = new();
+    private readonly HashSet<int> _recentDashUnits = new();
 
     /// <summary>
     /// Records the rage change in the shared feedback state first, so the bar ratio and any cue
     /// come from that state rather than from the raw op values.
     /// </summary>
-    private void OnPan06RageChanged(int unitId, int oldRage, int newRage, TimelineOp op)
+    private void OnRageChanged(int unitId, int oldRage, int newRage, TimelineOp op)
     {
-        var liveEntity = ResolvePan06LiveEntity(unitId);
+        var liveEntity = ResolveHpFeedbackLiveEntity(unitId);
         // Falls back to a bar maximum of 150 when there is no live entity or its maximum is zero
         // or negative, so the ratio never divides by zero.
         var maxRageForBar = liveEntity != null && liveEntity.最大愤怒 > 0 ? liveEntity.最大愤怒 : 150;
-        var suppressFloat = IsPan06FloatSuppressed(op);
-        var (rageState, rageCue) = _pan06State.RecordSpChange(unitId, oldRage, newRage, maxRageForBar, op.T, suppressFloat);
+        var suppressFloat = IsFloatSuppressed(op);
+        var (rageState, rageCue) = _hpFeedbackState.RecordSpChange(unitId, oldRage, newRage, maxRageForBar, op.T, suppressFloat);
 
         if (liveEntity?.BloodBar != null && GodotObject.IsInstanceValid(liveEntity.BloodBar))
         {
@@ -63,36 +63,36 @@ public partial class TimelinePlayer : Node
 
         if (rageCue.HasValue && rageCue.Value.ShouldSpawnNewTip && liveEntity != null)
         {
-            SpawnPan06GraphicCue(liveEntity, rageCue.Value, op);
+            SpawnGraphicCue(liveEntity, rageCue.Value, op);
         }
     }
 
-    private void OnPan06HpCapChanged(int unitId, int oldHpCap, int newHpCap, TimelineOp op)
+    private void OnHpCapChanged(int unitId, int oldHpCap, int newHpCap, TimelineOp op)
     {
-        var liveEntity = ResolvePan06LiveEntity(unitId);
+        var liveEntity = ResolveHpFeedbackLiveEntity(unitId);
         // A missing true_max_hp becomes 0, and the state is expected to treat 0 as unknown rather
         // than as a real cap.
-        var trueMaxHp = TryReadPan06Int(op, "true_max_hp") ?? 0;
-        var suppressFloat = IsPan06FloatSuppressed(op);
-        var woundCue = _pan06State.RecordHpCapChange(unitId, oldHpCap, newHpCap, trueMaxHp, op.T, suppressFloat).Item2;
+        var trueMaxHp = TryReadHpFeedbackInt(op, "true_max_hp") ?? 0;
+        var suppressFloat = IsFloatSuppressed(op);
+        var woundCue = _hpFeedbackState.RecordHpCapChange(unitId, oldHpCap, newHpCap, trueMaxHp, op.T, suppressFloat).Item2;
 
         if (liveEntity != null)
         {
             // The blood bar is re-synced from the recorded wound cap even when no cue spawns, so
             // the bar tracks every cap change.
-            SyncPan06WoundBloodBar(unitId, liveEntity);
+            SyncWoundBloodBar(unitId, liveEntity);
             if (woundCue.HasValue && woundCue.Value.ShouldSpawnNewTip)
             {
-                SpawnPan06GraphicCue(liveEntity, woundCue.Value, op);
+                SpawnGraphicCue(liveEntity, woundCue.Value, op);
             }
         }
     }
 
-    private void OnPan06HitOp(TimelineOp op)
+    private void OnHitOp(TimelineOp op)
     {
         // Unit id 0 is treated as "no unit" and the whole op is ignored, including the hit word
         // cue.
-        var unitId = TryReadPan06Int(op, "unit") ?? 0;
+        var unitId = TryReadHpFeedbackInt(op, "unit") ?? 0;
         if (unitId == 0)
         {
             return;
@@ -102,33 +102,33 @@ public partial class TimelinePlayer : Node
         // still flashes.
         var skipFlash = op.Fields.TryGetValue("flash", out var flashElement) &&
                         flashElement.ValueKind == JsonValueKind.False;
-        var liveEntity = ResolvePan06LiveEntity(unitId);
+        var liveEntity = ResolveHpFeedbackLiveEntity(unitId);
         if (!skipFlash)
         {
             var style = TryReadOptionalString(op, "style");
-            var hitMaskAlpha = TryReadPan06Float(op, "mask_alpha");
-            var hitFlashDurationOverride = ResolvePan06HitFlashDurationOverride(op);
-            _pan06State.TriggerHitFlash(unitId, style, hitMaskAlpha, hitFlashDurationOverride, op.T);
+            var hitMaskAlpha = TryReadHpFeedbackFloat(op, "mask_alpha");
+            var hitFlashDurationOverride = ResolveHitFlashDurationOverride(op);
+            _hpFeedbackState.TriggerHitFlash(unitId, style, hitMaskAlpha, hitFlashDurationOverride, op.T);
             if (liveEntity != null)
             {
-                SyncPan06HitFlashForUnit(unitId, liveEntity);
+                SyncHitFlashForUnit(unitId, liveEntity);
             }
             // Refresh the persistence flag after starting a flash, or the per-frame tick could
             // take its early exit and the flash would never fade.
-            SyncPan06PersistenceFlag();
+            SyncHpFeedbackPersistenceFlag();
         }
 
         // The hit word cue is evaluated whether or not the flash was skipped.
-        var hitCue = _pan06State.EvaluateHitWordCue(op);
+        var hitCue = _hpFeedbackState.EvaluateHitWordCue(op);
         if (hitCue.HasValue && hitCue.Value.ShouldSpawnNewTip && liveEntity != null)
         {
-            SpawnPan06GraphicCue(liveEntity, hitCue.Value, op);
+            SpawnGraphicCue(liveEntity, hitCue.Value, op);
         }
     }
 
-    private void OnPan06FloatingTextOp(TimelineOp op)
+    private void OnFloatingTextOp(TimelineOp op)
     {
-        var cues = _pan06State.ProcessFloatingTextOp(op);
+        var cues = _hpFeedbackState.ProcessFloatingTextOp(op);
         if (cues.Count == 0)
         {
             return;
@@ -137,7 +137,7 @@ public partial class TimelinePlayer : Node
         // All cues from one floating text op are taken to belong to the unit of the first cue, so
         // one entity lookup serves the whole batch.
         var unitId = cues[0].UnitId;
-        var liveEntity = ResolvePan06LiveEntity(unitId);
+        var liveEntity = ResolveHpFeedbackLiveEntity(unitId);
         if (liveEntity == null)
         {
             return;
@@ -148,13 +148,13 @@ public partial class TimelinePlayer : Node
             var cue = cues[i];
             if (cue.ShouldSpawnNewTip)
             {
-                SpawnPan06GraphicCue(liveEntity, cue, op);
+                SpawnGraphicCue(liveEntity, cue, op);
             }
             else if (cue.ShouldUpgradeToneOnly)
             {
                 // A cue that only upgrades tone recolours the newest tip already shown instead of
                 // adding another one.
-                TryUpgradeLatestGraphicTipTone(liveEntity, cue.Text, MapPan06CueTone(cue.Tone));
+                TryUpgradeLatestGraphicTipTone(liveEntity, cue.Text, MapCueTone(cue.Tone));
             }
         }
     }
@@ -162,25 +162,25 @@ public partial class TimelinePlayer : Node
     /// <summary>
     /// A downed unit's boss bar is hidden but its state kept, so a later revive can show it again.
     /// </summary>
-    private void OnPan06UnitDowned(int unit)
+    private void OnHpFeedbackUnitDowned(int unit)
     {
-        _pan06State.MarkUnitDowned(unit);
-        _pan06BossHpBarMount?.HideUnitBarKeepState(unit);
+        _hpFeedbackState.MarkUnitDowned(unit);
+        _bossHpBarMount?.HideUnitBarKeepState(unit);
         var entity = _resolve?.Invoke(unit);
         // With a live entity the original material is put back; with a freed or dying one only the
         // caches are dropped, because its sprite must not be touched.
         if (entity != null && GodotObject.IsInstanceValid(entity) && !entity.IsQueuedForDeletion())
         {
-            RestorePan06HitFlashForUnit(unit, entity);
+            RestoreHitFlashForUnit(unit, entity);
         }
         else
         {
-            PurgePan06FlashCaches(unit);
+            PurgeFlashCaches(unit);
         }
-        SyncPan06PersistenceFlag();
+        SyncHpFeedbackPersistenceFlag();
     }
 
-    private void OnPan06UnitRevived(int unit)
+    private void OnHpFeedbackUnitRevived(int unit)
     {
         var entity = _resolve?.Invoke(unit);
         var hasLiveEntity = entity != null && GodotObject.IsInstanceValid(entity) && !entity.IsQueuedForDeletion();
@@ -189,65 +189,65 @@ public partial class TimelinePlayer : Node
         // The larger of the recorded true max HP and the entity's max HP is used, so a stale or
         // missing value on either side cannot shrink the cap; both fall back to 0.
         var spawnTrueMaxHp = Math.Max(
-            _pan06State.GetWoundCap(unit)?.TrueMaxHp ?? 0,
+            _hpFeedbackState.GetWoundCap(unit)?.TrueMaxHp ?? 0,
             hasLiveEntity ? Math.Max(0, entity!.最大气血) : 0);
-        var bossState = _pan06State.MarkUnitRevived(unit, currentHp, spawnTrueMaxHp, CurrentTick);
+        var bossState = _hpFeedbackState.MarkUnitRevived(unit, currentHp, spawnTrueMaxHp, CurrentTick);
         if (bossState != null && bossState.ShouldMountBossBar)
         {
-            EnsurePan06BossHpBarMount().SyncUnitFromState(unit);
+            EnsureBossHpBarMount().SyncUnitFromState(unit);
         }
 
         if (hasLiveEntity)
         {
-            SyncPan06WoundBloodBar(unit, entity!);
+            SyncWoundBloodBar(unit, entity!);
         }
-        SyncPan06PersistenceFlag();
+        SyncHpFeedbackPersistenceFlag();
     }
 
     /// <summary>
     /// The saved base material is replaced only while a flash material or a saved material exists
     /// for the unit, so restoring a flash brings back the new base and not the old one.
     /// </summary>
-    private void OnPan06ActorBaseMaterialChanged(int unit, Material newBaseMaterial)
+    private void OnActorBaseMaterialChanged(int unit, Material newBaseMaterial)
     {
         if (_animations.TryGetValue(unit, out var drawingForBase) &&
             GodotObject.IsInstanceValid(drawingForBase.Sprite) &&
             !drawingForBase.Sprite.IsQueuedForDeletion())
         {
-            if (_pan06SavedActorMaterials.ContainsKey(unit) || _pan06ActorFlashMaterials.ContainsKey(unit))
+            if (_flashSavedActorMaterials.ContainsKey(unit) || _actorFlashMaterials.ContainsKey(unit))
             {
-                _pan06SavedActorMaterials[unit] = (drawingForBase.Sprite, newBaseMaterial);
+                _flashSavedActorMaterials[unit] = (drawingForBase.Sprite, newBaseMaterial);
             }
         }
         else
         {
-            _pan06SavedActorMaterials.Remove(unit);
+            _flashSavedActorMaterials.Remove(unit);
         }
 
         // 0.001 is the threshold below which the flash counts as finished; after that the cached
         // materials for the unit are dropped rather than re-synced.
-        if (_pan06State.GetHitFlashAlpha(unit) > 0.001f)
+        if (_hpFeedbackState.GetHitFlashAlpha(unit) > 0.001f)
         {
-            var liveEntity = ResolvePan06LiveEntity(unit);
+            var liveEntity = ResolveHpFeedbackLiveEntity(unit);
             if (liveEntity != null)
             {
-                SyncPan06HitFlashForUnit(unit, liveEntity);
+                SyncHitFlashForUnit(unit, liveEntity);
             }
         }
         else
         {
-            _pan06ActorFlashMaterials.Remove(unit);
-            _pan06SavedActorMaterials.Remove(unit);
+            _actorFlashMaterials.Remove(unit);
+            _flashSavedActorMaterials.Remove(unit);
         }
     }
 
-    private void TickPan06HpAndFeedback(int tick, double deltaSeconds)
+    private void TickHpAndFeedback(int tick, double deltaSeconds)
     {
         // Nothing to animate: no persistent state, no flash or mask caches and no mounted boss
         // bars, so the frame is skipped.
-        if (!_pan06HasPersistent && _pan06ActorFlashMaterials.Count == 0 &&
-            _pan06SavedModelBaseMaskAlpha.Count == 0 &&
-            (_pan06BossHpBarMount == null || !_pan06BossHpBarMount.HasMountedBars))
+        if (!_hpFeedbackHasPersistent && _actorFlashMaterials.Count == 0 &&
+            _savedModelBaseMaskAlpha.Count == 0 &&
+            (_bossHpBarMount == null || !_bossHpBarMount.HasMountedBars))
         {
             return;
         }
@@ -259,68 +259,68 @@ public partial class TimelinePlayer : Node
         // A flash that started within this frame advances only by the time elapsed since it
         // started, scaled and capped at the frame delta, so it does not jump ahead by a whole
         // frame.
-        var touchedFlashUnits = new HashSet<int>(_pan06State.TickHitFlashes(scaledDt,
+        var touchedFlashUnits = new HashSet<int>(_hpFeedbackState.TickHitFlashes(scaledDt,
             (_, startTick) => Math.Min(scaledDt, ComputeWave8BIntraFrameElapsedSec(startTick) * speed)));
         // Units tracked by the state and units with leftover material caches are merged, so every
         // unit with a cache gets restored or purged even after its flash has ended.
-        foreach (var unitId in _pan06State.TrackedFlashUnits)
+        foreach (var unitId in _hpFeedbackState.TrackedFlashUnits)
         {
             touchedFlashUnits.Add(unitId);
         }
 
-        foreach (var unitId in _pan06ActorFlashMaterials.Keys)
+        foreach (var unitId in _actorFlashMaterials.Keys)
         {
             touchedFlashUnits.Add(unitId);
         }
-        foreach (var unitId in _pan06SavedModelBaseMaskAlpha.Keys)
+        foreach (var unitId in _savedModelBaseMaskAlpha.Keys)
         {
             touchedFlashUnits.Add(unitId);
         }
 
         foreach (var unitId in touchedFlashUnits)
         {
-            var liveEntity = ResolvePan06LiveEntity(unitId);
+            var liveEntity = ResolveHpFeedbackLiveEntity(unitId);
             // An entity that no longer resolves has its caches dropped, so freed sprites are never
             // referenced again.
             if (liveEntity == null)
             {
-                PurgePan06FlashCaches(unitId);
+                PurgeFlashCaches(unitId);
                 continue;
             }
 
-            SyncPan06HitFlashForUnit(unitId, liveEntity);
+            SyncHitFlashForUnit(unitId, liveEntity);
         }
 
-        _pan06BossHpBarMount?.Tick();
-        SyncPan06PersistenceFlag();
+        _bossHpBarMount?.Tick();
+        SyncHpFeedbackPersistenceFlag();
     }
 
-    private void ClearPan06UnitState(int unit)
+    private void ClearHpFeedbackUnitState(int unit)
     {
-        _pan06State.ClearUnit(unit);
-        _pan06BossHpBarMount?.ClearUnit(unit);
+        _hpFeedbackState.ClearUnit(unit);
+        _bossHpBarMount?.ClearUnit(unit);
         var entity = _resolve?.Invoke(unit);
         if (entity != null && GodotObject.IsInstanceValid(entity) && !entity.IsQueuedForDeletion())
         {
-            RestorePan06HitFlashForUnit(unit, entity);
+            RestoreHitFlashForUnit(unit, entity);
         }
         else
         {
-            PurgePan06FlashCaches(unit);
+            PurgeFlashCaches(unit);
         }
-        SyncPan06PersistenceFlag();
+        SyncHpFeedbackPersistenceFlag();
     }
 
-    private void ClearAllPan06States()
+    private void ClearAllHpFeedbackStates()
     {
         // Live entities have their original materials restored before the caches and the state are
         // cleared, because clearing first would lose the saved base materials.
-        var touchedFlashUnits = new HashSet<int>(_pan06State.TrackedFlashUnits);
-        foreach (var unitId in _pan06ActorFlashMaterials.Keys)
+        var touchedFlashUnits = new HashSet<int>(_hpFeedbackState.TrackedFlashUnits);
+        foreach (var unitId in _actorFlashMaterials.Keys)
         {
             touchedFlashUnits.Add(unitId);
         }
-        foreach (var unitId in _pan06SavedModelBaseMaskAlpha.Keys)
+        foreach (var unitId in _savedModelBaseMaskAlpha.Keys)
         {
             touchedFlashUnits.Add(unitId);
         }
@@ -329,21 +329,21 @@ public partial class TimelinePlayer : Node
             var entity = _resolve?.Invoke(unitId);
             if (entity != null && GodotObject.IsInstanceValid(entity) && !entity.IsQueuedForDeletion())
             {
-                RestorePan06HitFlashForUnit(unitId, entity);
+                RestoreHitFlashForUnit(unitId, entity);
             }
         }
-        _pan06BossHpBarMount?.ClearAll();
-        _pan06State.ClearAll();
-        _pan06ActorFlashMaterials.Clear();
-        _pan06SavedActorMaterials.Clear();
-        _pan06SavedModelBaseMaskAlpha.Clear();
-        _pan06HasPersistent = false;
+        _bossHpBarMount?.ClearAll();
+        _hpFeedbackState.ClearAll();
+        _actorFlashMaterials.Clear();
+        _flashSavedActorMaterials.Clear();
+        _savedModelBaseMaskAlpha.Clear();
+        _hpFeedbackHasPersistent = false;
     }
 
     /// <summary>
     /// Warms up assets ahead of time and logs; it never changes playback state.
     /// </summary>
-    private void PrecheckPan08Op(TimelineOp op)
+    private void PrecheckAudioOp(TimelineOp op)
     {
         if (op.Op == "battle_voice")
         {
@@ -398,7 +398,7 @@ public partial class TimelinePlayer : Node
         var payload = op.ReadPayload<BattleMusicOpPayload>();
         var mm = MusicManager.Instance;
         var hasAutoload = mm != null;
-        var transition = _pan08MusicState.ApplyOp(payload, hasMusicManager: hasAutoload);
+        var transition = _musicState.ApplyOp(payload, hasMusicManager: hasAutoload);
         // The generation is captured before dispatch so an async callback can tell a stale request
         // from the current one.
         var reqGen = transition.Generation;
@@ -414,15 +414,15 @@ public partial class TimelinePlayer : Node
                     // Each completion is committed with the captured generation; a music id route
                     // reports no event and an event route reports id 0.
                     mm.RestoreDefaultBattleBgm(payload.IsAdvanced, transition.FadeMs, (ok, committedId) =>
-                        _pan08MusicState.CommitAsyncResult(reqGen, ok, committedId, null));
+                        _musicState.CommitAsyncResult(reqGen, ok, committedId, null));
                     break;
                 case BattleMusicDispatchRoute.ByMusicId:
                     mm.ChangeBattleBgmById(transition.TargetMusicId, transition.Loop, transition.FadeMs,
-                        (ok, committedId) => _pan08MusicState.CommitAsyncResult(reqGen, ok, committedId, null));
+                        (ok, committedId) => _musicState.CommitAsyncResult(reqGen, ok, committedId, null));
                     break;
                 case BattleMusicDispatchRoute.ByEvent:
                     mm.ChangeBattleBgmByEvent(transition.TargetMusicEvent, transition.Loop, transition.FadeMs,
-                        (ok, committedEvent) => _pan08MusicState.CommitAsyncResult(reqGen, ok, 0, committedEvent));
+                        (ok, committedEvent) => _musicState.CommitAsyncResult(reqGen, ok, 0, committedEvent));
                     break;
             }
         }
@@ -434,50 +434,50 @@ public partial class TimelinePlayer : Node
     private void ApplyBattleVoiceOp(TimelineOp op)
     {
         var payload = op.ReadPayload<BattleVoiceOpPayload>();
-        var voiceQueue = EnsurePan08VoiceQueue();
+        var voiceQueue = EnsureVoiceQueue();
         BattleVoiceEnqueueResult result;
         // Entrance voices are staged but not played until a later entrance_flush op releases them.
         if (string.Equals(payload.Scene, "entrance_stage", StringComparison.OrdinalIgnoreCase))
         {
             // An explicit is_summon value takes precedence; otherwise the entity's pet flag is
             // used, and false when neither is available.
-            var isSummon = TryReadPan08OptionalBool(op, "is_summon") ?? _resolve?.Invoke(payload.Unit)?.IsPet ?? false;
+            var isSummon = TryReadAudioOptionalBool(op, "is_summon") ?? _resolve?.Invoke(payload.Unit)?.IsPet ?? false;
             voiceQueue.StageEntranceVoice(payload, isSummon);
             GameLog.D($"[Timeline.BATTLE_VOICE_STAGE] t={op.T} unit={payload.Unit} summon={isSummon} voice='{payload.VoiceId}' staged={voiceQueue.State.StagedEntranceCount}");
             return;
         }
         if (string.Equals(payload.Scene, "entrance_flush", StringComparison.OrdinalIgnoreCase))
         {
-            var preferSummon = TryReadPan08OptionalBool(op, "prefer_summon");
+            var preferSummon = TryReadAudioOptionalBool(op, "prefer_summon");
             var flushed = voiceQueue.FlushEntranceVoices(preferSummon);
-            SyncPan08PersistenceFlag();
+            SyncAudioPersistenceFlag();
             GameLog.I($"[Timeline.BATTLE_VOICE_FLUSH] t={op.T} started='{flushed.StartedVoice?.VoiceId ?? ""}' queued='{flushed.QueuedVoice?.VoiceId ?? ""}'");
             return;
         }
         result = voiceQueue.Enqueue(payload);
-        SyncPan08PersistenceFlag();
+        SyncAudioPersistenceFlag();
         GameLog.I($"[Timeline.BATTLE_VOICE] t={op.T} unit={payload.Unit} tier='{payload.PriorityTier}' prio={BattleVoiceQueueState.ResolvePriority(payload)} scene='{payload.Scene}' clear={result.Cleared} started='{result.StartedVoice?.VoiceId ?? ""}' queued='{result.QueuedVoice?.VoiceId ?? ""}' stopped='{result.StoppedVoice?.VoiceId ?? ""}' pending={voiceQueue.PendingCount}");
     }
 
-    private void OnPan08UnitSpawned(int unitId, TimelineOp op)
+    private void OnUnitSpawned(int unitId, TimelineOp op)
     {
-        var voiceId = TryReadPan08OptionalString(op, "voice_id");
+        var voiceId = TryReadAudioOptionalString(op, "voice_id");
         if (string.IsNullOrEmpty(voiceId))
         {
-            voiceId = TryReadPan08OptionalString(op, "summon_voice");
+            voiceId = TryReadAudioOptionalString(op, "summon_voice");
         }
-        var playAppear = TryReadPan08OptionalBool(op, "play_appear_voice") == true;
+        var playAppear = TryReadAudioOptionalBool(op, "play_appear_voice") == true;
         // There is nothing to queue without a voice id and without the play_appear_voice flag.
         if (string.IsNullOrEmpty(voiceId) && !playAppear)
         {
             return;
         }
 
-        var priorityTier = TryReadPan08OptionalString(op, "voice_priority_tier");
-        var durationMs = TryReadPan08OptionalInt(op, "voice_duration_ms");
+        var priorityTier = TryReadAudioOptionalString(op, "voice_priority_tier");
+        var durationMs = TryReadAudioOptionalInt(op, "voice_duration_ms");
         // Missing values are normalised: an empty id becomes null, an empty tier becomes "role",
         // and the volume is fixed at 1.
-        var result = EnsurePan08VoiceQueue().TryEnqueueSummonSpawnVoice(
+        var result = EnsureVoiceQueue().TryEnqueueSummonSpawnVoice(
             unitId,
             string.IsNullOrEmpty(voiceId) ? null : voiceId,
             string.IsNullOrEmpty(priorityTier) ? "role" : priorityTier,
@@ -485,63 +485,63 @@ public partial class TimelinePlayer : Node
             1f);
         if (result.Accepted)
         {
-            SyncPan08PersistenceFlag();
+            SyncAudioPersistenceFlag();
             GameLog.I($"[Timeline.PAN08_SUMMON_VOICE] t={op.T} unit={unitId} started='{result.StartedVoice?.VoiceId ?? ""}' queued='{result.QueuedVoice?.VoiceId ?? ""}'");
         }
     }
 
-    private void TickPan08Audio(int tick, double deltaSeconds)
+    private void TickAudio(int tick, double deltaSeconds)
     {
         // Without a voice queue there is never any pending audio, so the persistence flag is
         // cleared.
-        if (_pan08VoiceQueue == null)
+        if (_voiceQueue == null)
         {
-            _pan08HasPersistent = false;
+            _audioHasPersistent = false;
             return;
         }
-        _pan08VoiceQueue.Tick(deltaSeconds);
-        _pan08HasPersistent = _pan08VoiceQueue.HasActiveOrPending;
+        _voiceQueue.Tick(deltaSeconds);
+        _audioHasPersistent = _voiceQueue.HasActiveOrPending;
     }
 
-    private void ClearPan08UnitState(int unit)
+    private void ClearAudioUnitState(int unit)
     {
-        if (_pan08VoiceQueue != null)
+        if (_voiceQueue != null)
         {
-            _pan08VoiceQueue.ClearUnit(unit);
+            _voiceQueue.ClearUnit(unit);
         }
-        _pan08HasPersistent = _pan08VoiceQueue != null && _pan08VoiceQueue.HasActiveOrPending;
+        _audioHasPersistent = _voiceQueue != null && _voiceQueue.HasActiveOrPending;
     }
 
-    private void ClearAllPan08States()
+    private void ClearAllAudioStates()
     {
-        if (_pan08VoiceQueue != null)
+        if (_voiceQueue != null)
         {
-            _pan08VoiceQueue.ClearAll();
+            _voiceQueue.ClearAll();
         }
         // Music is stopped immediately, with zero fade, only when a custom override is active or
         // pending; the default battle music is left for the music state's exit.
-        if (_pan08MusicState.IsCustomOverride || _pan08MusicState.HasPendingCustomOverride)
+        if (_musicState.IsCustomOverride || _musicState.HasPendingCustomOverride)
         {
             MusicManager.Instance?.StopBattleBgm(0);
         }
-        _pan08MusicState.ExitBattle();
-        _pan08HasPersistent = false;
+        _musicState.ExitBattle();
+        _audioHasPersistent = false;
     }
 
     private void ApplyCameraCueOp(TimelineOp op)
     {
         var payload = op.ReadPayload<CameraCueOpPayload>();
-        var sample = EnsurePan10CameraController().ApplyCameraCue(payload);
+        var sample = EnsureCameraController().ApplyCameraCue(payload);
         // The start tick is remembered only while playing and while the cue is still active after
         // being applied; otherwise it is cleared.
-        _pan10CameraCueStartedOpTick = IsPlaying && sample.IsActive ? op.T : null;
-        SyncPan10PersistenceFlag();
+        _cameraCueStartedOpTick = IsPlaying && sample.IsActive ? op.T : null;
+        SyncCameraAfterimagePersistenceFlag();
         GameLog.I($"[Timeline.PAN10_CAMERA_CUE] t={op.T} cue='{payload.CueType}' focus={payload.FocusUnit} " +
                   $"zoom={payload.Zoom:F2} off=({payload.OffsetX:F1},{payload.OffsetY:F1}) " +
                   $"shake={payload.ShakeAmplitude:F1} dur={payload.DurationTicks} phase={sample.Phase}");
     }
 
-    private void OnPan10UnitMoveOp(int unitId, TimelineOp op)
+    private void OnUnitMoveOp(int unitId, TimelineOp op)
     {
         if (unitId == 0 || _resolve == null)
         {
@@ -564,7 +564,7 @@ public partial class TimelinePlayer : Node
             keysElement.GetArrayLength() >= 2)
         {
             var keyCount = keysElement.GetArrayLength();
-            var keys = new List<Pan10MoveKeyframe>(keyCount);
+            var keys = new List<MoveKeyframe>(keyCount);
             for (var i = 0; i < keyCount; i++)
             {
                 var element = keysElement[i];
@@ -573,7 +573,7 @@ public partial class TimelinePlayer : Node
                 var tick = element.TryGetProperty("tick", out var tickElement) && tickElement.ValueKind == JsonValueKind.Number
                     ? Math.Max(0, tickElement.GetInt32())
                     : 0;
-                keys.Add(new Pan10MoveKeyframe(tick, point.X, point.Y));
+                keys.Add(new MoveKeyframe(tick, point.X, point.Y));
             }
 
             var shouldSpawnKeyframe = BattleAfterimageState.ShouldSpawnForKeyframeMove(keys, out var keyframeDurationTicks);
@@ -582,14 +582,14 @@ public partial class TimelinePlayer : Node
                 // Ticks are converted to seconds at 60 per second, with a minimum of one tick; for
                 // example 30 ticks gives 0.5 s.
                 var durationSec = Math.Max(1, keyframeDurationTicks) / 60d;
-                EnsurePan10AfterimageController().BeginDashTrail(unitId, durationSec, BattleAfterimageStyle.Charge);
-                _pan10RecentDashUnits.Add(unitId);
-                SyncPan10PersistenceFlag();
+                EnsureAfterimageController().BeginDashTrail(unitId, durationSec, BattleAfterimageStyle.Charge);
+                _recentDashUnits.Add(unitId);
+                SyncCameraAfterimagePersistenceFlag();
             }
 
             // The last known position is updated on every path, because the next teleport uses it
             // as its start point.
-            _pan10LastKnownPositions[unitId] = entity.Position;
+            _lastKnownPositions[unitId] = entity.Position;
             return;
         }
 
@@ -608,8 +608,8 @@ public partial class TimelinePlayer : Node
         // home position, then the current position, in that order.
         if (durationTicks == 0)
         {
-            _pan10ActiveLinearDashUnits.Remove(unitId);
-            var beforePosition = _pan10LastKnownPositions.TryGetValue(unitId, out var lastKnownPosition)
+            _activeLinearDashUnits.Remove(unitId);
+            var beforePosition = _lastKnownPositions.TryGetValue(unitId, out var lastKnownPosition)
                 ? lastKnownPosition
                 : _homes.TryGetValue(unitId, out var homePos) ? homePos : entity.Position;
             if (explicitAfterimage || BattleAfterimageState.ShouldSpawnForLinearMove(
@@ -618,14 +618,14 @@ public partial class TimelinePlayer : Node
                     0,
                     isBackToHome))
             {
-                EnsurePan10AfterimageController().TrySpawnForUnit(
+                EnsureAfterimageController().TrySpawnForUnit(
                     unitId,
                     BattleAfterimageStyle.Teleport,
                     overrideWorldPos: beforePosition);
-                _pan10RecentDashUnits.Add(unitId);
-                SyncPan10PersistenceFlag();
+                _recentDashUnits.Add(unitId);
+                SyncCameraAfterimagePersistenceFlag();
             }
-            _pan10LastKnownPositions[unitId] = entity.Position;
+            _lastKnownPositions[unitId] = entity.Position;
             return;
         }
 
@@ -637,28 +637,28 @@ public partial class TimelinePlayer : Node
         {
             // A linear move right after a dash or teleport uses the Charge style; otherwise it
             // uses Normal.
-            var style = _pan10RecentDashUnits.Contains(unitId)
+            var style = _recentDashUnits.Contains(unitId)
                 ? BattleAfterimageStyle.Charge
                 : BattleAfterimageStyle.Normal;
-            _pan10ActiveLinearDashUnits[unitId] = style;
-            _pan10RecentDashUnits.Add(unitId);
-            EnsurePan10AfterimageController().TrySpawnForUnit(
+            _activeLinearDashUnits[unitId] = style;
+            _recentDashUnits.Add(unitId);
+            EnsureAfterimageController().TrySpawnForUnit(
                 unitId,
                 style,
                 overrideWorldPos: movement.From);
-            SyncPan10PersistenceFlag();
+            SyncCameraAfterimagePersistenceFlag();
         }
         else
         {
-            _pan10ActiveLinearDashUnits.Remove(unitId);
+            _activeLinearDashUnits.Remove(unitId);
             // Returning home without an afterimage ends the dash chain, so the next move goes back
             // to Normal style.
             if (isBackToHome)
             {
-                _pan10RecentDashUnits.Remove(unitId);
+                _recentDashUnits.Remove(unitId);
             }
         }
 
-        _pan10LastKnownPositions[unitId] = entity.Position;
+        _lastKnownPositions[unitId] = entity.Position;
     }
 }

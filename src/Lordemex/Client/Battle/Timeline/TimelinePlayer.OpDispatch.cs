@@ -14,14 +14,14 @@ public partial class TimelinePlayer : Node
 {
     private void Execute(TimelineOp op, long sourceTick)
     {
-        // With ad hoc pan04 injection, a completion and a cursor all present, sampling follows the
+        // With ad hoc track-op injection, a completion and a cursor all present, sampling follows the
         // cursor's tick instead of the op's own tick. Otherwise it uses op.T, so every state below
         // is sampled at the moment the op was scheduled.
-        var samplingTick = _pan04AdhocInjection && _completion is not null && _cursor is not null ? _cursor.Tick : op.T;
-        // Movements are sampled first, then pan04, then draw order. Depth sorting reads unit
+        var samplingTick = _adhocInjection && _completion is not null && _cursor is not null ? _cursor.Tick : op.T;
+        // Movements are sampled first, then the track ops, then draw order. Depth sorting reads unit
         // positions, so running ApplyDrawOrder before SampleMovements would sort by the previous
         // frame's positions.
-        SampleMovements(samplingTick); if (_pan04AdhocInjection) { AdvancePan04AndSync(_pan04MonotonicTick); } else { TickPan04Primitives(op.T, true); } ApplyDrawOrder(samplingTick);
+        SampleMovements(samplingTick); if (_adhocInjection) { AdvanceTracksAndSync(_monotonicTick); } else { TickTrackPrimitives(op.T, true); } ApplyDrawOrder(samplingTick);
         switch (op.Op)
         {
             case "status":
@@ -203,12 +203,12 @@ public partial class TimelinePlayer : Node
                     // Keyed tracks and linear movements are mutually exclusive, and both are
                     // cleared here, so only one source ever writes the unit's position.
                     _positionTracks.Remove(unitId);
-                    CancelPan04PlanarTrackForExternalMove(unitId);
+                    CancelPlanarTrackForExternalMove(unitId);
                     if (op.Fields.TryGetValue("keys", out var keys))
                     {
                         _movements.Remove(unitId);
                         _positionTracks.Add(unitId, new(unit, keys, TickToTimeUsec(op.T)));
-                        OnPan10UnitMoveOp(unitId, op);
+                        OnUnitMoveOp(unitId, op);
                         break;
                     }
                     var to = op.Fields["to"];
@@ -223,7 +223,7 @@ public partial class TimelinePlayer : Node
                     // as Y + ZBoost, and attached effects are resynced.
                     if (ticks == 0) { unit.Position = target; unit.ZIndex = (int)target.Y + unit.ZBoost; SyncAttachedFxDepth(unit); _movements.Remove(unitId); }
                     else _movements[unitId] = new(unit, unit.Position, target, op.T, ticks);
-                    OnPan10UnitMoveOp(unitId, op);
+                    OnUnitMoveOp(unitId, op);
                     break;
                 }
             case "draw_above":
@@ -319,7 +319,7 @@ public partial class TimelinePlayer : Node
                 {
                     var unit = op.Fields.TryGetValue("unit", out var unitField) ? unitField.GetInt32() : (int?)null;
                     // With no unit field, the mute check receives unit 0.
-                    if (ShouldMutePan08ActionSfx(unit.GetValueOrDefault())) break;
+                    if (ShouldMuteActionSfx(unit.GetValueOrDefault())) break;
                     var volume = op.Fields["volume"].GetSingle();
                     var reuse = op.Fields.TryGetValue("reuse_playing_event", out var reuseField) && reuseField.GetBoolean();
                     var sound = OfficialBattleSound.Play(this, S(op, "sfx_id"), volume, unit, reuse);
@@ -347,28 +347,28 @@ public partial class TimelinePlayer : Node
                     if (value > 0 && (old <= 0 || Unit(unitId).IsDownDead || _terminal.Contains(unitId)))
                     {
                         _terminal.Remove(unitId);
-                        ClearPan04UnitState(unitId);
+                        ClearTrackUnitState(unitId);
                         Unit(unitId).复活重置();
-                        OnPan06UnitRevived(unitId);
-                        OnPan12UnitRevived(unitId);
+                        OnHpFeedbackUnitRevived(unitId);
+                        OnSkinMountUnitRevived(unitId);
                         // The model state is reset to visible and opaque on revival.
                         if (_modelStates.ContainsKey(unitId)) _modelStates[unitId] = (Unit(unitId), true, true);
                         // While a timeline animation sprite represents the unit, the native model
                         // stays hidden and unprocessed so the two never draw together.
                         if (_animations.ContainsKey(unitId)) { Unit(unitId).Model.Visible = false; Unit(unitId).Model.SetProcess(false); }
                     }
-                    OnPan06HpChanged(unitId, old, value, op);
+                    OnHpChanged(unitId, old, value, op);
                     break;
                 }
-            case "mp": ApplyMpWithPan06(op); break;
+            case "mp": ApplyMpWithFeedback(op); break;
             case "rage":
-                ApplyRageWithPan06(op);
+                ApplyRageWithFeedback(op);
                 break;
             case "resource":
                 {
                     var resourceId = S(op, "resource_id");
                     var hud = op.Fields.TryGetValue("hud_widget", out var hudField) && hudField.ValueKind == JsonValueKind.String ? hudField.GetString() : null;
-                    if (resourceId == "max_hp") { ApplyMaxHpWithPan06(op); break; }
+                    if (resourceId == "max_hp") { ApplyMaxHpWithFeedback(op); break; }
                     // Shield parts replace the whole list as (source_name, value) pairs. Both
                     // fields are required for every part.
                     if (resourceId == "shield") { Unit(I(op, "unit")).更新护盾分量(op.Fields["parts"].EnumerateArray().Select(part => (part.GetProperty("source_name").GetString()!, part.GetProperty("value").GetInt32())).ToList()); break; }
@@ -377,7 +377,7 @@ public partial class TimelinePlayer : Node
                         // `zlcs_ajdrawing`/`zlcs_ljaction` 是官方静态 HUD 数字，只显示 0..3；
                         // 战报/持久为正表示 MISSION_NOT_CLOSED，不能当成武神 aj 或伙伴 lj
                         // 的可见攻击次数。pos=-1 时官方不显示它，也不能创建 -1 精灵。
-                        if (!TryHandlePan11LegacyResourceOp(op) && hud == "jiuli_combo") JiuLiComboDisplay.Show(this, I(op, "value"));
+                        if (!TryHandleLegacyResourceOp(op) && hud == "jiuli_combo") JiuLiComboDisplay.Show(this, I(op, "value"));
                         break;
                     }
                     var unit = Unit(I(op, "unit")); var value = I(op, "value"); unit.门派资源[resourceId] = value;
@@ -393,7 +393,7 @@ public partial class TimelinePlayer : Node
                     }
                     break;
                 }
-            case "hit": OnPan06HitOp(op); break;
+            case "hit": OnHitOp(op); break;
             case "spawn": SpawnActor(op); break;
             case "shape":
                 {
@@ -424,17 +424,17 @@ public partial class TimelinePlayer : Node
                     {
                         if (alive)
                         {
-                            EnsurePan04EntityBinding(unitId, entity!);
-                            RecordPan04ExternalHideWarrior(unitId, false, entity);
+                            EnsureEntityBinding(unitId, entity!);
+                            RecordExternalHideWarrior(unitId, false, entity);
                             // Units animated by the timeline toggle the timeline sprite. Other
                             // units toggle the native model.
                             if (_animations.ContainsKey(unitId))
                             {
-                                _pan04AnimSpriteDesiredVisible[unitId] = true;
+                                _animSpriteDesiredVisible[unitId] = true;
                             }
                             else
                             {
-                                _pan04NativeModelVisible[unitId] = true;
+                                _nativeModelVisible[unitId] = true;
                                 // 匹配原生模型的活绑定也恢复阴影（阴影独立于 Host 的
                                 // 治疗/MORPH 模型可见性）。
                                 if (_modelStates.TryGetValue(unitId, out var state))
@@ -444,7 +444,7 @@ public partial class TimelinePlayer : Node
                             }
                             if (_shadows.ContainsKey(unitId))
                             {
-                                _pan04TimelineShadowDesiredVisible[unitId] = true;
+                                _timelineShadowDesiredVisible[unitId] = true;
                             }
                             else
                             {
@@ -452,56 +452,56 @@ public partial class TimelinePlayer : Node
                                 // a timeline animation also marks it visible again.
                                 if (_animations.ContainsKey(unitId))
                                 {
-                                    _pan04AnimHiddenNativeShadowUnits.Remove(unitId);
+                                    _animHiddenNativeShadowUnits.Remove(unitId);
                                 }
                                 else
                                 {
-                                    _pan04AnimHiddenNativeShadowUnits.Remove(unitId);
-                                    _pan04NativeShadowVisible[unitId] = true;
+                                    _animHiddenNativeShadowUnits.Remove(unitId);
+                                    _nativeShadowVisible[unitId] = true;
                                 }
                             }
-                            SyncPan04UnitVisibility(unitId, entity!);
+                            SyncTrackUnitVisibility(unitId, entity!);
                         }
                         else
                         {
                             // The unhide is still recorded for a missing entity, so it applies
                             // once the entity binds.
-                            RecordPan04ExternalHideWarrior(unitId, false, null);
+                            RecordExternalHideWarrior(unitId, false, null);
                         }
                     }
                     else if (hideWarrior)
                     {
                         if (alive)
                         {
-                            RecordPan04ExternalHideWarrior(unitId, true, entity!);
-                            SyncPan04UnitVisibility(unitId, entity!);
+                            RecordExternalHideWarrior(unitId, true, entity!);
+                            SyncTrackUnitVisibility(unitId, entity!);
                         }
                     }
                     else if (alive)
                     {
-                        EnsurePan04EntityBinding(unitId, entity!);
-                        if (_animations.ContainsKey(unitId)) _pan04AnimSpriteDesiredVisible[unitId] = false;
-                        else _pan04NativeModelVisible[unitId] = false;
+                        EnsureEntityBinding(unitId, entity!);
+                        if (_animations.ContainsKey(unitId)) _animSpriteDesiredVisible[unitId] = false;
+                        else _nativeModelVisible[unitId] = false;
                         if (_shadows.ContainsKey(unitId))
                         {
-                            _pan04TimelineShadowDesiredVisible[unitId] = false;
+                            _timelineShadowDesiredVisible[unitId] = false;
                         }
                         else if (_animations.ContainsKey(unitId))
                         {
                             // The native shadow's visibility is captured only once, before the
                             // first hide, so a later show can restore it.
-                            if (!_pan04NativeShadowVisible.ContainsKey(unitId))
+                            if (!_nativeShadowVisible.ContainsKey(unitId))
                             {
                                 var nativeShadow = entity!.GetNodeOrNull<CanvasItem>("Shadow");
-                                if (nativeShadow is not null && GodotObject.IsInstanceValid(nativeShadow)) _pan04NativeShadowVisible[unitId] = nativeShadow.Visible;
+                                if (nativeShadow is not null && GodotObject.IsInstanceValid(nativeShadow)) _nativeShadowVisible[unitId] = nativeShadow.Visible;
                             }
-                            _pan04AnimHiddenNativeShadowUnits.Add(unitId);
+                            _animHiddenNativeShadowUnits.Add(unitId);
                         }
                         else
                         {
-                            _pan04NativeShadowVisible[unitId] = false;
+                            _nativeShadowVisible[unitId] = false;
                         }
-                        SyncPan04UnitVisibility(unitId, entity!);
+                        SyncTrackUnitVisibility(unitId, entity!);
                     }
                     else
                     {
@@ -578,7 +578,7 @@ public partial class TimelinePlayer : Node
                 break;
             case "floating_text":
                 ApplyFloatingText(op);
-                OnPan06FloatingTextOp(op);
+                OnFloatingTextOp(op);
                 break;
             case "battle_bubble":
                 ApplyBattleBubble(op);
@@ -618,15 +618,15 @@ public partial class TimelinePlayer : Node
                 break;
             case "jump_attack":
                 ApplyJumpAttackOp(op);
-                OnPan10DashOp(op);
+                OnDashOp(op);
                 break;
             case "flash_move":
                 ApplyFlashMoveOp(op);
-                OnPan10DashOp(op);
+                OnDashOp(op);
                 break;
             case "force_move":
                 ApplyForceMoveOp(op);
-                OnPan10DashOp(op);
+                OnDashOp(op);
                 break;
             case "action_fail":
                 ApplyActionFailOp(op);

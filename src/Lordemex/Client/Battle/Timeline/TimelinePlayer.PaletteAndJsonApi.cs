@@ -25,9 +25,9 @@ public partial class TimelinePlayer : Node
         if (!(paletteOverride ?? _spawnPalettes).TryGetValue(unitId, out var spawn) || spawn.Program.Length == 0)
         {
             if (op.Fields.ContainsKey("asset_id") && !S(op, "asset_id").StartsWith("components:", StringComparison.Ordinal)
-                && HasPan12SkillSkinMetadata(op))
+                && HasSkillSkinMetadata(op))
             {
-                return ResolvePan12OrBaseImages(op, "asset_id", false, direction, false);
+                return ResolveSkinOrBaseImages(op, "asset_id", false, direction, false);
             }
             return ActorImages(op, direction);
         }
@@ -448,17 +448,17 @@ public partial class TimelinePlayer : Node
             }
             // The ad-hoc flag is set only while this single op runs. The finally clears it on
             // every return and throw.
-            _pan04AdhocInjection = true;
+            _adhocInjection = true;
             try
             {
-                if (TimelineOpNames.IsPan04Op(op.Op))
+                if (TimelineOpNames.IsTrackOp(op.Op))
                 {
-                    if (!Pan04TimelineMath.TryValidatePan04Op(op, out var validationError))
+                    if (!TimelineMath.TryValidateTrackOp(op, out var validationError))
                     {
                         GameLog.W($"[Timeline.EXEC_OP_JSON_REJECT] op={op.Op} t={op.T} err={validationError}");
                         return false;
                     }
-                    if (!CanAcceptPan04TimelineOp(op, out var sessionError))
+                    if (!CanAcceptTrackTimelineOp(op, out var sessionError))
                     {
                         GameLog.W($"[Timeline.EXEC_OP_JSON_REJECT] op={op.Op} t={op.T} err={sessionError}");
                         return false;
@@ -475,7 +475,7 @@ public partial class TimelinePlayer : Node
             }
             finally
             {
-                _pan04AdhocInjection = false;
+                _adhocInjection = false;
             }
         }
         catch (Exception ex)
@@ -520,12 +520,12 @@ public partial class TimelinePlayer : Node
         return null;
     }
 
-    void PrecheckPan04OrPan08Op(TimelineOp op) {
-        if (TimelineOpNames.IsPan04Op(op.Op)) { PrecheckPan04Op(op); return; }
-        if (TimelineOpNames.IsPan08Op(op.Op)) PrecheckPan08Op(op);
+    void PrecheckTrackOrAudioOp(TimelineOp op) {
+        if (TimelineOpNames.IsTrackOp(op.Op)) { PrecheckTrackOp(op); return; }
+        if (TimelineOpNames.IsAudioOp(op.Op)) PrecheckAudioOp(op);
     }
 
-    void ApplyMpWithPan06(TimelineOp op) {
+    void ApplyMpWithFeedback(TimelineOp op) {
         var unitId = I(op, "unit");
         var newMp = I(op, "value");
         var entity = Unit(unitId);
@@ -533,25 +533,25 @@ public partial class TimelinePlayer : Node
         // after values.
         var oldMp = entity.魔法;
         entity.同步魔法(newMp);
-        OnPan06MpChanged(unitId, oldMp, newMp, op);
+        OnMpChanged(unitId, oldMp, newMp, op);
     }
 
-    void ApplyRageWithPan06(TimelineOp op) {
+    void ApplyRageWithFeedback(TimelineOp op) {
         var unitId = I(op, "unit");
         var newRage = I(op, "value");
         var entity = Unit(unitId);
         var oldRage = entity.愤怒;
         entity.同步愤怒(newRage);
-        OnPan06RageChanged(unitId, oldRage, newRage, op);
+        OnRageChanged(unitId, oldRage, newRage, op);
     }
 
-    void ApplyMaxHpWithPan06(TimelineOp op) {
+    void ApplyMaxHpWithFeedback(TimelineOp op) {
         var unitId = I(op, "unit");
         var newHpCap = I(op, "value");
         var entity = Unit(unitId);
         var oldHpCap = entity.最大气血;
         entity.设置气血上限(newHpCap);
-        OnPan06HpCapChanged(unitId, oldHpCap, newHpCap, op);
+        OnHpCapChanged(unitId, oldHpCap, newHpCap, op);
     }
 
     /// <summary>按当前速率在本地累加采样进度，返回已推进的整 tick 数。</summary>
@@ -578,19 +578,19 @@ public partial class TimelinePlayer : Node
 
     // ---------------- 会话生命周期 ----------------
     void BeginWave8BTimelineSession(ActionTimeline timeline) {
-        EnsurePan12SkillSkinIndexLoaded();
-        BeginPan07TimelineSession(timeline);
-        BeginPan11TimelineSession();
-        BeginPan09TimelineSession(timeline);
-        BeginPan06TimelineSession(timeline);
+        EnsureSkillSkinIndexLoaded();
+        BeginEnvTimelineSession(timeline);
+        BeginSchoolQteTimelineSession();
+        BeginSnapshotTimelineSession(timeline);
+        BeginHpFeedbackTimelineSession(timeline);
         SyncAllWave9ALocalModelSpeedups();
     }
 
     void EndWave8BTimelineSession() {
-        EndPan06TimelineSession();
-        EndPan10TimelineSession();
-        EndPan07TimelineSession();
-        EndPan09TimelineSession();
+        EndHpFeedbackTimelineSession();
+        EndCameraAfterimageTimelineSession();
+        EndEnvTimelineSession();
+        EndSnapshotTimelineSession();
         SyncAllWave9ALocalModelSpeedups();
     }
 
@@ -603,35 +603,35 @@ public partial class TimelinePlayer : Node
             / Math.Max(0.01, (double)SpeedMultiplier));
     }
 
-    /// <summary>推进 Pan06 / Pan08 / Pan10 状态。</summary>
+    /// <summary>推进 HP 反馈、音频与镜头/残影状态。</summary>
     void TickWave8B(int tick, double deltaSeconds) {
-        TickPan06HpAndFeedback(tick, deltaSeconds);
-        TickPan08Audio(tick, deltaSeconds);
-        TickPan10CameraAndAfterimage(tick, deltaSeconds);
+        TickHpAndFeedback(tick, deltaSeconds);
+        TickAudio(tick, deltaSeconds);
+        TickCameraAndAfterimage(tick, deltaSeconds);
     }
 
-    /// <summary>Wave 9.A：每帧推进 Pan07/Pan09/Pan11/Pan12 状态并同步本地模型加速。</summary>
+    /// <summary>每帧推进环境、快照、门派量表/QTE 与技能皮肤/坐骑状态并同步本地模型加速。</summary>
     void TickWave9A(int tick, double realDeltaSeconds) {
-        TickPan07BattleEnv(realDeltaSeconds);
-        TickPan09Snapshot(tick);
-        TickPan11(realDeltaSeconds);
-        TickPan12(realDeltaSeconds);
+        TickBattleEnv(realDeltaSeconds);
+        TickSnapshot(tick);
+        TickSchoolQte(realDeltaSeconds);
+        TickSkinMount(realDeltaSeconds);
         SyncAllWave9ALocalModelSpeedups();
     }
 
-    /// <summary>清空 Pan06 / Pan08 / Pan10 状态。</summary>
+    /// <summary>清空 HP 反馈、音频与镜头/残影状态。</summary>
     void ClearAllWave8BStates() {
-        ClearAllPan06States();
-        ClearAllPan08States();
-        ClearAllPan10States();
+        ClearAllHpFeedbackStates();
+        ClearAllAudioStates();
+        ClearAllCameraAfterimageStates();
     }
 
     /// <summary>外部用：立刻清空所有 9.A 状态。</summary>
     public void ClearAllWave9AStates() {
-        ClearPan07EnvState();
-        ClearPan09State();
-        ClearAllPan11States();
-        ClearAllPan12States();
+        ClearEnvState();
+        ClearSnapshotState();
+        ClearAllSchoolQteStates();
+        ClearAllSkinMountStates();
         ResetAllWave9ALocalModelSpeedups();
         // Processing stops only when no playback is running and nothing persistent is still on
         // screen.
@@ -643,7 +643,7 @@ public partial class TimelinePlayer : Node
     void SyncWave9ALocalModelSpeedup(int unitId) {
         // Unit 0 means no unit, and nothing is done without a resolver.
         if (unitId == 0 || _resolve == null) return;
-        var multiplier = GetPan11UnitModelSpeedMultiplier(unitId);
+        var multiplier = GetUnitModelSpeedMultiplier(unitId);
         var entity = _resolve(unitId);
         if (entity is not null && GodotObject.IsInstanceValid(entity) &&
             entity.Model is not null && GodotObject.IsInstanceValid(entity.Model)) {
@@ -661,18 +661,18 @@ public partial class TimelinePlayer : Node
 
     void SyncAllWave9ALocalModelSpeedups() {
         // Skips the work when no speedup is active and none was ever applied.
-        if (_wave9ASpeedupSyncedUnits.Count == 0 && _pan11State.ActiveSpeedups.Count == 0) return;
+        if (_wave9ASpeedupSyncedUnits.Count == 0 && _schoolQteState.ActiveSpeedups.Count == 0) return;
 
         // Keys are copied first so the loop does not enumerate a collection that the sync step may
         // change.
-        foreach (var unitId in _pan11State.ActiveSpeedups.Keys.ToArray()) {
+        foreach (var unitId in _schoolQteState.ActiveSpeedups.Keys.ToArray()) {
             SyncWave9ALocalModelSpeedup(unitId);
         }
 
         // Units still tracked but no longer active are put back to normal speed. The copy is
         // needed because reset removes from the set.
         foreach (var unitId in _wave9ASpeedupSyncedUnits.ToArray()) {
-            if (!_pan11State.ActiveSpeedups.ContainsKey(unitId)) {
+            if (!_schoolQteState.ActiveSpeedups.ContainsKey(unitId)) {
                 ResetWave9ALocalModelSpeedup(unitId);
             }
         }
@@ -699,7 +699,7 @@ public partial class TimelinePlayer : Node
         _wave9ASpeedupSyncedUnits.Clear();
     }
 
-    static int TryGetPan11FxTargetUnit(TimelineOp op) {
+    static int TryGetFxTargetUnit(TimelineOp op) {
         // An attach object with a numeric unit takes priority over a top-level unit. 0 means no
         // target.
         if (op.Fields.TryGetValue("attach", out var attach) && attach.ValueKind == JsonValueKind.Object
@@ -711,32 +711,32 @@ public partial class TimelinePlayer : Node
             && unit.TryGetInt32(out var unitId) ? unitId : 0;
     }
 
-    void BeginPan06TimelineSession(ActionTimeline timeline) {
-        _pan06State.BeginTimelineSession(timeline);
+    void BeginHpFeedbackTimelineSession(ActionTimeline timeline) {
+        _hpFeedbackState.BeginTimelineSession(timeline);
     }
 
-    void EndPan06TimelineSession() {
-        _pan06State.EndTimelineSession();
+    void EndHpFeedbackTimelineSession() {
+        _hpFeedbackState.EndTimelineSession();
     }
 
     void ApplyPhaseStepOp(TimelineOp op) {
         var payload = op.ReadPayload<PhaseStepOpPayload>();
         // Unit 0 marks an op with no target, so it is ignored.
         if (payload.Unit == 0) return;
-        var (bar, cue) = EnsurePan06BossHpBarMount().ApplyPhaseStep(payload, op.T);
-        if (cue is Pan06CueRecord phaseCue) {
-            var entity = ResolvePan06LiveEntity(payload.Unit);
-            if (entity is not null) SpawnPan06GraphicCue(entity, phaseCue, op);
+        var (bar, cue) = EnsureBossHpBarMount().ApplyPhaseStep(payload, op.T);
+        if (cue is CueRecord phaseCue) {
+            var entity = ResolveHpFeedbackLiveEntity(payload.Unit);
+            if (entity is not null) SpawnGraphicCue(entity, phaseCue, op);
         }
-        SyncPan06PersistenceFlag();
+        SyncHpFeedbackPersistenceFlag();
         GameLog.I($"[Timeline.PAN06_PHASE_STEP] t={op.T} unit={payload.Unit} phase={payload.PhaseIndex}/{payload.PhaseCount} name='{payload.PhaseName}' cutin='{payload.CutinAssetId}' mounted={bar?.ShouldMountBossBar ?? false}");
     }
 
     void ApplyHpBarStyleOp(TimelineOp op) {
         var payload = op.ReadPayload<HpBarStyleOpPayload>();
         if (payload.Unit == 0) return;
-        var bossState = EnsurePan06BossHpBarMount().ApplyHpBarStyle(payload, op.T);
-        var entity = ResolvePan06LiveEntity(payload.Unit);
+        var bossState = EnsureBossHpBarMount().ApplyHpBarStyle(payload, op.T);
+        var entity = ResolveHpFeedbackLiveEntity(payload.Unit);
         if (entity is not null) {
             // Only a live entity gets the cap change and the bar resync. Boss-bar state above is
             // updated either way.
@@ -745,31 +745,31 @@ public partial class TimelinePlayer : Node
                 if (entity.最大气血 != payload.HpCap) {
                     entity.设置气血上限(payload.HpCap);
                 }
-                SyncPan06WoundBloodBar(payload.Unit, entity);
+                SyncWoundBloodBar(payload.Unit, entity);
             }
-            if (Pan06HpFeedbackState.ParseHpBarStyle(payload.Style) == Pan06HpBarVisualStyle.Entering
+            if (HpFeedbackState.ParseHpBarStyle(payload.Style) == HpBarVisualStyle.Entering
                 && entity.IsEnemy) {
                 // The Entering style reveals the bar only for enemy units.
                 entity.RevealBloodBar();
             }
         }
-        SyncPan06PersistenceFlag();
+        SyncHpFeedbackPersistenceFlag();
         GameLog.I($"[Timeline.PAN06_HP_BAR_STYLE] t={op.T} unit={payload.Unit} style='{payload.Style}' seg={payload.CurrentSegment}/{payload.Segments} hp_cap={payload.HpCap} mounted={bossState?.ShouldMountBossBar ?? false}");
     }
 
-    void OnPan06HpChanged(int unitId, int oldHp, int newHp, TimelineOp op) {
-        var entity = ResolvePan06LiveEntity(unitId);
+    void OnHpChanged(int unitId, int oldHp, int newHp, TimelineOp op) {
+        var entity = ResolveHpFeedbackLiveEntity(unitId);
         // A missing entity counts as max 0, and a negative max is clamped to 0.
         var trueMaxHp = entity is null ? 0 : Math.Max(0, entity.最大气血);
-        var wound = _pan06State.GetWoundCap(unitId);
+        var wound = _hpFeedbackState.GetWoundCap(unitId);
         // The wound cap's recorded true max wins when it is larger than the entity's current max.
         // That keeps the ratio relative to the uncapped pool.
         var woundMaxHp = Math.Max(wound?.TrueMaxHp ?? 0, trueMaxHp);
         // The boss mount is only created or synced when one already exists or this unit has a boss
         // bar.
-        if (_pan06BossHpBarMount != null || _pan06State.GetBossBar(unitId) != null)
+        if (_bossHpBarMount != null || _hpFeedbackState.GetBossBar(unitId) != null)
         {
-            EnsurePan06BossHpBarMount().SyncUnitHp(unitId, newHp, woundMaxHp, op.T);
+            EnsureBossHpBarMount().SyncUnitHp(unitId, newHp, woundMaxHp, op.T);
         }
         // The ratio is skipped when the max is 0, so it never divides by zero.
         if (entity?.BloodBar is { } bar && GodotObject.IsInstanceValid(bar) && woundMaxHp > 0)
@@ -781,11 +781,11 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    void OnPan06MpChanged(int unitId, int oldMp, int newMp, TimelineOp op) {
-        var entity = ResolvePan06LiveEntity(unitId);
+    void OnMpChanged(int unitId, int oldMp, int newMp, TimelineOp op) {
+        var entity = ResolveHpFeedbackLiveEntity(unitId);
         var maxMp = entity is null ? 0 : entity.最大魔法;
-        var isSuppressed = IsPan06FloatSuppressed(op);
-        var (state, cue) = _pan06State.RecordMpChange(unitId, oldMp, newMp, maxMp, op.T, isSuppressed);
+        var isSuppressed = IsFloatSuppressed(op);
+        var (state, cue) = _hpFeedbackState.RecordMpChange(unitId, oldMp, newMp, maxMp, op.T, isSuppressed);
         // The bar ratio is only written when the recorded max MP is positive.
         if (entity?.BloodBar is { } bar && GodotObject.IsInstanceValid(bar) && state.MaxMp > 0)
         {
@@ -794,7 +794,7 @@ public partial class TimelinePlayer : Node
         // A tip is spawned only when the recorded change asks for a new one.
         if (cue is { } c && c.ShouldSpawnNewTip)
         {
-            if (entity is not null) SpawnPan06GraphicCue(entity, c, op);
+            if (entity is not null) SpawnGraphicCue(entity, c, op);
         }
     }
 }

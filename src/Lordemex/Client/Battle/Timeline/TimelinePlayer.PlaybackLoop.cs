@@ -28,7 +28,7 @@ public partial class TimelinePlayer
             await PrepareComponentsAsync(timeline);
             Preload(timeline);
             _cursor = new TimelineCursor(timeline);
-            BeginPan04TimelineSession();
+            BeginTrackTimelineSession();
             BeginWave8BTimelineSession(timeline);
             _completion = new TaskCompletionSource<bool>();
             _started = Time.GetTicksUsec();
@@ -43,7 +43,7 @@ public partial class TimelinePlayer
             AdvanceActorTails(_started);
 
             SampleMovements(0);
-            TickPan04Primitives(0.0, isTimelineTick: true, 0.0);
+            TickTrackPrimitives(0.0, isTimelineTick: true, 0.0);
             ApplyDrawOrder(0);
 
             foreach (Drawing drawing in _drawings.Where(d => !_frozenDrawings.Contains(d) && !Loops(d) && !Carries(d)).ToArray())
@@ -86,9 +86,9 @@ public partial class TimelinePlayer
                     }
                     // A visibility value recorded earlier takes precedence, and the value saved at
                     // start fills in only when none exists.
-                    if (!_pan04NativeModelVisible.ContainsKey(unitId))
+                    if (!_nativeModelVisible.ContainsKey(unitId))
                     {
-                        _pan04NativeModelVisible[unitId] = nativeVisible;
+                        _nativeModelVisible[unitId] = nativeVisible;
                     }
                     current.Model.SetProcess(nativeProcess);
                     touchedModels.Add(unitId);
@@ -107,8 +107,8 @@ public partial class TimelinePlayer
                     !Keep(_animations[key])).ToArray())
                 {
                     _animations.Remove(key);
-                    _pan04AnimSpriteDesiredVisible.Remove(key);
-                    _pan04AnimHiddenNativeShadowUnits.Remove(key);
+                    _animSpriteDesiredVisible.Remove(key);
+                    _animHiddenNativeShadowUnits.Remove(key);
                 }
                 // Model states are kept only for units whose kept animation still overrides them.
                 foreach (int key in _modelStates.Keys.Where(key =>
@@ -123,7 +123,7 @@ public partial class TimelinePlayer
                     BattleUnitEntity unit = _resolve.Invoke(unitId);
                     if (unit != null && GodotObject.IsInstanceValid(unit))
                     {
-                        SyncPan04UnitVisibility(unitId, unit);
+                        SyncTrackUnitVisibility(unitId, unit);
                         SyncEffectiveModelPosition(unitId, unit);
                     }
                     ApplyEffectiveActorOpacity(unitId);
@@ -370,10 +370,10 @@ public partial class TimelinePlayer
             int preCompletionTick = _started > 0 && tailUsec >= _started
                 ? (int)((float)((tailUsec - _started) * 60UL) * SpeedMultiplier / 1000000.0f)
                 : (int)(sourceTick & int.MaxValue);
-            TickPan04Primitives(0.0, isTimelineTick: false, delta);
-            TickPan02MaterialAndPose(preCompletionTick);
-            TickPan03LinksAndBadges(preCompletionTick);
-            TickPan05HudIndicators(preCompletionTick);
+            TickTrackPrimitives(0.0, isTimelineTick: false, delta);
+            TickMaterialAndPose(preCompletionTick);
+            TickLinksAndBadges(preCompletionTick);
+            TickHudIndicators(preCompletionTick);
             TickWave8B(preCompletionTick, Math.Max(0.0, delta));
             TickWave9A(preCompletionTick, Math.Max(0.0, delta));
             if (!HasPersistentVisuals) SetProcess(false);
@@ -401,12 +401,12 @@ public partial class TimelinePlayer
             AdvanceActorTails(tailEndUsec);
             int currentTick = _cursor.Tick;
             SampleMovements(currentTick);
-            TickPan04Primitives(elapsedSeconds * 60.0, isTimelineTick: true, frameSeconds);
+            TickTrackPrimitives(elapsedSeconds * 60.0, isTimelineTick: true, frameSeconds);
             ApplyDrawOrder(currentTick);
             foreach (Drawing one in _drawings.Where(d => !_frozenDrawings.Contains(d) && !Loops(d) && !Carries(d))) Sample(one, currentTick);
-            TickPan02MaterialAndPose(currentTick);
-            TickPan03LinksAndBadges(currentTick);
-            TickPan05HudIndicators(currentTick);
+            TickMaterialAndPose(currentTick);
+            TickLinksAndBadges(currentTick);
+            TickHudIndicators(currentTick);
             TickWave8B(currentTick, frameSeconds);
             TickWave9A(currentTick, frameSeconds);
             if (_cursor.Completed)
@@ -437,7 +437,7 @@ public partial class TimelinePlayer
         _started + (ulong)(tick * 1000000.0 / (60.0 * Math.Max(0.01, SpeedMultiplier)));
 
     private static int ElapsedTicksSince(ulong nowUsec, ulong startedUsec, double speedMultiplier) =>
-        SharedLogic.Presentation.Pan04TimelineMath.ElapsedTicksSince(
+        SharedLogic.Presentation.TimelineMath.ElapsedTicksSince(
             nowUsec,
             startedUsec,
             speedMultiplier);
@@ -457,7 +457,7 @@ public partial class TimelinePlayer
     /// True while anything still needs per-frame ticking after playback. Any item here keeps
     /// _Process running.
     /// </summary>
-    private bool HasPersistentVisuals => _castNotice != null || _spBounceChars.Count > 0 || _battleBubbles.Count > 0 || _buffBadges.Count > 0 || _pan02HasPersistent || _pan03HasPersistent || _pan04HasPersistent || _pan05HasPersistent || _pan06HasPersistent || _pan08HasPersistent || _pan10HasPersistent || HasPan07Persistent || HasPan09PendingWork || HasPan11Persistent || HasPan12Persistent || HasStageAPersistent || _statuses.Count > 0 || _statusJitters.Count > 0 || _palettes.Count > 0 || _fadingStatuses.Count > 0 || _animations.Count > 0 || _effects.Count > 0 || _drawings.Any(Carries) || _backgroundTail != null || _actorFades.Count > 0 || _visualRemovalAt.Count > 0 || _actorHeightAt.Count > 0 || _statusOpacityAt.Count > 0 || _positionTracks.Count > 0 || _actorAlphaTracks.Count > 0;
+    private bool HasPersistentVisuals => _castNotice != null || _spBounceChars.Count > 0 || _battleBubbles.Count > 0 || _buffBadges.Count > 0 || _materialHasPersistent || _linkBadgeHasPersistent || _trackHasPersistent || _hudIndicatorHasPersistent || _hpFeedbackHasPersistent || _audioHasPersistent || _cameraAfterimageHasPersistent || HasEnvPersistent || HasPendingSnapshotWork || HasSchoolQtePersistent || HasSkinMountPersistent || HasStageAPersistent || _statuses.Count > 0 || _statusJitters.Count > 0 || _palettes.Count > 0 || _fadingStatuses.Count > 0 || _animations.Count > 0 || _effects.Count > 0 || _drawings.Any(Carries) || _backgroundTail != null || _actorFades.Count > 0 || _visualRemovalAt.Count > 0 || _actorHeightAt.Count > 0 || _statusOpacityAt.Count > 0 || _positionTracks.Count > 0 || _actorAlphaTracks.Count > 0;
 
     private WasAnimCache.Entry EffectImages(TimelineOp op, string asset)
     {
@@ -470,7 +470,7 @@ public partial class TimelinePlayer
             ? dirValue.GetInt32() : 0;
         bool pairedSpRows = op.Fields.TryGetValue("draw_style", out JsonElement drawStyleValue)
             && drawStyleValue.GetInt32() == 2;
-        return ResolvePan12OrBaseImages(op, asset, true, direction, pairedSpRows);
+        return ResolveSkinOrBaseImages(op, asset, true, direction, pairedSpRows);
     }
 
     /// <summary>

@@ -16,14 +16,14 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer
 {
-    public void TickPan12(double realDeltaSec)
+    public void TickSkinMount(double realDeltaSec)
     {
         // Nothing to animate or track: return early so idle frames do no work. The start marker is
         // still cleared below.
-        if (!_pan12HasPersistent && _pan12RideVisuals.Count == 0 && _pan12AvatarVisuals.Count == 0 && !_pan12State.HasAnyActiveVisual)
+        if (!_skinMountHasPersistent && _rideVisuals.Count == 0 && _avatarVisuals.Count == 0 && !_skinMountState.HasAnyActiveVisual)
         {
             // 空闲时清掉 avatar 起播标记，不能把这一次帧时间永久冻在队列里。
-            _pan12AvatarStartedOpTick = null;
+            _avatarStartedOpTick = null;
             return;
         }
 
@@ -34,37 +34,37 @@ public partial class TimelinePlayer
         // When an avatar op started inside this frame, state only advances by the part of the
         // frame after it started, capped at dt, so a fresh effect does not lose a whole frame of
         // lifetime. The marker is consumed here so it applies to one tick only.
-        if (_pan12AvatarStartedOpTick is { } startedOpTick)
+        if (_avatarStartedOpTick is { } startedOpTick)
         {
-            _pan12AvatarStartedOpTick = null;
+            _avatarStartedOpTick = null;
             advanceSec = Math.Min(dt, ComputeWave8BIntraFrameElapsedSec(startedOpTick));
         }
         // Completed avatar effects come back from the state advance, and their sprites are freed
         // before the per-unit loops so a finished effect is not positioned or animated once more.
-        var advance = _pan12State.Advance(advanceSec);
+        var advance = _skinMountState.Advance(advanceSec);
         if (advance.CompletedAvatarEffects.Count > 0)
         {
-            FreePan12AvatarEffectEntries(advance.CompletedAvatarEffects);
+            FreeAvatarEffectEntries(advance.CompletedAvatarEffects);
         }
 
-        // Iterate over a copy of the keys because RestorePan12RideVisualForUnit removes entries
+        // Iterate over a copy of the keys because RestoreRideVisualForUnit removes entries
         // from the dictionary during the loop.
-        foreach (var unitId in _pan12RideVisuals.Keys.ToArray())
+        foreach (var unitId in _rideVisuals.Keys.ToArray())
         {
-            Pan12RideVisual visual = _pan12RideVisuals[unitId];
-            BattleUnitEntity? entity = ResolvePan12LiveEntity(unitId);
+            RideVisual visual = _rideVisuals[unitId];
+            BattleUnitEntity? entity = ResolveSkinMountLiveEntity(unitId);
             // A dead, terminal or missing unit and a freed sprite both drop the visual, but only
             // the unit cases also clear the ride state. A sprite freed while the unit still lives
             // leaves the state mounted.
             if (entity is null || entity.IsDownDead || _terminal.Contains(unitId) ||
                 !GodotObject.IsInstanceValid(visual.Sprite) || visual.Sprite.IsQueuedForDeletion())
             {
-                RestorePan12RideVisualForUnit(unitId);
+                RestoreRideVisualForUnit(unitId);
                 if (entity is null || entity.IsDownDead || _terminal.Contains(unitId))
                 {
                     // The dismount is sent with Clear set so the state forgets the ride; the
                     // trailing true is passed the same way as for avatar clears below.
-                    _pan12State.ApplyWarRideOp(new WarRideOpPayload
+                    _skinMountState.ApplyWarRideOp(new WarRideOpPayload
                     {
                         Unit = unitId,
                         Action = "dismount",
@@ -75,32 +75,32 @@ public partial class TimelinePlayer
             }
             // The state decides whether the unit is still mounted; a visual whose entry is gone or
             // unmounted is removed without touching state.
-            if (!_pan12State.TryGetWarRide(unitId, out Pan12WarRideEntry rideEntry) ||
+            if (!_skinMountState.TryGetWarRide(unitId, out WarRideEntry rideEntry) ||
                 !rideEntry.IsMounted)
             {
-                RestorePan12RideVisualForUnit(unitId);
+                RestoreRideVisualForUnit(unitId);
                 continue;
             }
 
             // The ride clock uses the full dt, not the clipped advanceSec, so the sprite frame and
             // the state lifetime may differ by part of a frame.
             visual.ElapsedSeconds += dt;
-            ApplyPan12SpriteFrame(visual.Sprite, visual.Textures, visual.Frames, visual.ElapsedSeconds, Pan12MountFrameRateHz);
+            ApplySpriteFrame(visual.Sprite, visual.Textures, visual.Frames, visual.ElapsedSeconds, MountFrameRateHz);
         }
 
         // Same pattern as the ride loop: iterate over a key snapshot because
-        // FreePan12AvatarVisualByKey mutates the dictionary.
-        foreach (var key in _pan12AvatarVisuals.Keys.ToArray())
+        // FreeAvatarVisualByKey mutates the dictionary.
+        foreach (var key in _avatarVisuals.Keys.ToArray())
         {
-            Pan12AvatarEffectVisual visual = _pan12AvatarVisuals[key];
-            BattleUnitEntity? entity = ResolvePan12LiveEntity(key.Unit);
+            AvatarEffectVisual visual = _avatarVisuals[key];
+            BattleUnitEntity? entity = ResolveSkinMountLiveEntity(key.Unit);
             if (entity is null || entity.IsDownDead || _terminal.Contains(key.Unit) ||
                 !GodotObject.IsInstanceValid(visual.Sprite) || visual.Sprite.IsQueuedForDeletion())
             {
-                FreePan12AvatarVisualByKey(key);
+                FreeAvatarVisualByKey(key);
                 if (entity is null || entity.IsDownDead || _terminal.Contains(key.Unit))
                 {
-                    _pan12State.ApplyWarAvatarEffectOp(new WarAvatarEffectOpPayload
+                    _skinMountState.ApplyWarAvatarEffectOp(new WarAvatarEffectOpPayload
                     {
                         Unit = key.Unit,
                         EffectId = key.EffectId,
@@ -111,18 +111,18 @@ public partial class TimelinePlayer
             }
 
             visual.ElapsedSeconds += dt;
-            ApplyPan12SpriteFrame(visual.Sprite, visual.Textures, visual.Frames, visual.ElapsedSeconds, Pan12AvatarEffectFrameRateHz);
+            ApplySpriteFrame(visual.Sprite, visual.Textures, visual.Frames, visual.ElapsedSeconds, AvatarEffectFrameRateHz);
             // Reposition every tick because head height and draw depth can change while the effect
             // plays.
-            PositionPan12AvatarEffectSprite(visual.Sprite, entity, visual.Slot);
+            PositionAvatarEffectSprite(visual.Sprite, entity, visual.Slot);
         }
 
         // Recompute last, after all removals, so the persistence flag reflects what is still
         // alive.
-        SyncPan12PersistenceFlag();
+        SyncSkinMountPersistenceFlag();
     }
 
-    public void ClearPan12UnitState(int unit)
+    public void ClearSkinMountUnitState(int unit)
     {
         // Unit id 0 is treated as no unit throughout these methods and is ignored.
         if (unit == 0)
@@ -131,43 +131,43 @@ public partial class TimelinePlayer
         }
         // Visuals are removed before the state is cleared, so the ride restore runs while the
         // visual entry still holds the offset to undo.
-        RestorePan12RideVisualForUnit(unit);
-        FreePan12AvatarEffectsForUnit(unit);
+        RestoreRideVisualForUnit(unit);
+        FreeAvatarEffectsForUnit(unit);
         // Dropping the wardrobe fingerprint forces the next sync for this unit to reparse its
         // skins.
-        _pan12SyncedWardrobeJson.Remove(unit);
-        _pan12SnapshotDefaultSetIds.Remove(unit);
-        _pan12State.ClearUnit(unit);
-        SyncPan12PersistenceFlag();
+        _syncedWardrobeJson.Remove(unit);
+        _snapshotDefaultSetIds.Remove(unit);
+        _skinMountState.ClearUnit(unit);
+        SyncSkinMountPersistenceFlag();
     }
 
-    public void ClearAllPan12States()
+    public void ClearAllSkinMountStates()
     {
         // Sprites are restored and freed first, then the per-unit caches and state are cleared;
         // the flag is cleared last and directly, since nothing remains.
-        RestoreAllPan12RideVisuals();
-        FreeAllPan12AvatarVisuals();
-        _pan12SyncedWardrobeJson.Clear();
-        _pan12SnapshotDefaultSetIds.Clear();
-        _pan12AvatarStartedOpTick = null;
-        _pan12State.ClearAll();
-        _pan12HasPersistent = false;
+        RestoreAllRideVisuals();
+        FreeAllAvatarVisuals();
+        _syncedWardrobeJson.Clear();
+        _snapshotDefaultSetIds.Clear();
+        _avatarStartedOpTick = null;
+        _skinMountState.ClearAll();
+        _skinMountHasPersistent = false;
     }
 
-    private void SyncPan12PersistenceFlag()
+    private void SyncSkinMountPersistenceFlag()
     {
-        _pan12HasPersistent = _pan12State.HasAnyActiveVisual ||
-            _pan12RideVisuals.Count > 0 ||
-            _pan12AvatarVisuals.Count > 0;
+        _skinMountHasPersistent = _skinMountState.HasAnyActiveVisual ||
+            _rideVisuals.Count > 0 ||
+            _avatarVisuals.Count > 0;
         // Processing is only switched on here, never off, so a node already processing keeps doing
-        // so and relies on the early return in TickPan12 when idle.
-        if (_pan12HasPersistent)
+        // so and relies on the early return in TickSkinMount when idle.
+        if (_skinMountHasPersistent)
         {
             SetProcess(true);
         }
     }
 
-    private BattleUnitEntity? ResolvePan12LiveEntity(int unitId)
+    private BattleUnitEntity? ResolveSkinMountLiveEntity(int unitId)
     {
         if (unitId == 0 || _resolve == null)
         {
@@ -184,12 +184,12 @@ public partial class TimelinePlayer
     }
 
     /// <summary>
-    /// 从单位当前 WardrobeJson 同步 PAN12 衣柜技能皮肤；
+    /// 从单位当前 WardrobeJson 同步衣柜技能皮肤；
     /// 只在 WardrobeJson 指纹变化时重建，避免高频反序列化。
     /// </summary>
-    private void SyncPan12UnitWardrobeSkins(int unitId)
+    private void SyncUnitWardrobeSkins(int unitId)
     {
-        BattleUnitEntity? entity = ResolvePan12LiveEntity(unitId);
+        BattleUnitEntity? entity = ResolveSkinMountLiveEntity(unitId);
         if (entity is null)
         {
             return;
@@ -198,7 +198,7 @@ public partial class TimelinePlayer
         // Ordinal string equality against the last synced JSON is the fingerprint check. A null
         // wardrobe is normalised to empty, so a unit with no wardrobe parses once and is then
         // skipped.
-        if (_pan12SyncedWardrobeJson.TryGetValue(unitId, out string? syncedFingerprint) &&
+        if (_syncedWardrobeJson.TryGetValue(unitId, out string? syncedFingerprint) &&
             string.Equals(syncedFingerprint, wardrobeJson, StringComparison.Ordinal))
         {
             return;
@@ -206,17 +206,17 @@ public partial class TimelinePlayer
 
         // The fingerprint is stored before parsing, so the same JSON is not reparsed on every call
         // even if the parse yields nothing.
-        _pan12SyncedWardrobeJson[unitId] = wardrobeJson;
+        _syncedWardrobeJson[unitId] = wardrobeJson;
         Dictionary<string,string> equipped = OfficialSkillSkinSelection.ParseFromWardrobeJson(wardrobeJson);
-        string defaultSetId = _pan12SnapshotDefaultSetIds.GetValueOrDefault(unitId);
-        _pan12State.SetUnitEquippedSkins(unitId, equipped, defaultSetId);
+        string defaultSetId = _snapshotDefaultSetIds.GetValueOrDefault(unitId);
+        _skinMountState.SetUnitEquippedSkins(unitId, equipped, defaultSetId);
     }
 
-    private static Pan12SkillSkinIndex TryLoadPan12SkinIndexFromPackedWdf()
+    private static SkillSkinIndex TryLoadSkinIndexFromPackedWdf()
     {
         // Candidates are tried in order. An empty pack entry, an index with zero entries or a
         // thrown exception moves on to the next one; if all fail, the empty index is returned.
-        foreach (var (pack, key) in Pan12PackedSkinCatalogCandidates)
+        foreach (var (pack, key) in PackedSkinCatalogCandidates)
         {
             try
             {
@@ -225,7 +225,7 @@ public partial class TimelinePlayer
                 {
                     continue;
                 }
-                Pan12SkillSkinIndex index = Pan12SkillSkinIndex.LoadFromJson(Encoding.UTF8.GetString(bytes), out _);
+                SkillSkinIndex index = SkillSkinIndex.LoadFromJson(Encoding.UTF8.GetString(bytes), out _);
                 if (index.EntryCount > 0)
                 {
                     return index;
@@ -236,15 +236,15 @@ public partial class TimelinePlayer
                 GameLog.D($"[Timeline.PAN12_SKINS] packed candidate skip pack='{pack}' key='{key}': {ex.Message}");
             }
         }
-        return Pan12SkillSkinIndex.Empty;
+        return SkillSkinIndex.Empty;
     }
 
-    private static Pan12SkinCandidateProbe ProbePan12SkinLayer(Pan12SkillSkinLayer layer, int direction, bool pairedSpRows)
+    private static SkinCandidateProbe ProbeSkinLayer(SkillSkinLayer layer, int direction, bool pairedSpRows)
     {
-        return ProbePan12SkinLayer(layer, direction, pairedSpRows, out _);
+        return ProbeSkinLayer(layer, direction, pairedSpRows, out _);
     }
 
-    private static Pan12SkinCandidateProbe ProbePan12SkinLayer(Pan12SkillSkinLayer layer, int direction, bool pairedSpRows,
+    private static SkinCandidateProbe ProbeSkinLayer(SkillSkinLayer layer, int direction, bool pairedSpRows,
         out WasAnimCache.Entry? decodedEntry)
     {
         decodedEntry = null;
@@ -252,18 +252,18 @@ public partial class TimelinePlayer
         string sha256 = (layer.Sha256 ?? string.Empty).Trim();
         if (string.IsNullOrEmpty(sha256))
         {
-            return Pan12SkinCandidateProbe.Missing("empty_sha256");
+            return SkinCandidateProbe.Missing("empty_sha256");
         }
         try
         {
             if (!OfficialAssetLibrary.ContainsReference(sha256))
             {
-                return Pan12SkinCandidateProbe.Missing("not_indexed:" + sha256);
+                return SkinCandidateProbe.Missing("not_indexed:" + sha256);
             }
             OfficialAssetLibrary.Asset asset = OfficialAssetLibrary.Describe(sha256);
             if (!OfficialAssetLibrary.PackExists(asset.PackName))
             {
-                return Pan12SkinCandidateProbe.Missing("pack_missing:" + asset.PackName);
+                return SkinCandidateProbe.Missing("pack_missing:" + asset.PackName);
             }
             // Negative directions are clamped to 0 before decoding.
             WasAnimCache.Entry entry = WasAnimCache.GetOrDecodeSkillFx(asset.AssetPath, Math.Max(0, direction), pairedSpRows);
@@ -272,21 +272,21 @@ public partial class TimelinePlayer
             if (!entry.IsValid || entry.Frames == null || entry.Frames.Length == 0 ||
                 entry.Textures == null || entry.Textures.Length == 0)
             {
-                return Pan12SkinCandidateProbe.DecodeError("decode_invalid:" + sha256);
+                return SkinCandidateProbe.DecodeError("decode_invalid:" + sha256);
             }
             // The direction count comes from the raw asset header, separately from the decoded
             // entry.
-            int directionCount = ProbePan12DirectionCount(asset);
+            int directionCount = ProbeDirectionCount(asset);
             decodedEntry = entry;
-            return Pan12SkinCandidateProbe.Valid(directionCount, entry.Frames.Length);
+            return SkinCandidateProbe.Valid(directionCount, entry.Frames.Length);
         }
         catch (Exception ex)
         {
-            return Pan12SkinCandidateProbe.DecodeError("probe_exception:" + ex.Message);
+            return SkinCandidateProbe.DecodeError("probe_exception:" + ex.Message);
         }
     }
 
-    private static int ProbePan12DirectionCount(OfficialAssetLibrary.Asset asset)
+    private static int ProbeDirectionCount(OfficialAssetLibrary.Asset asset)
     {
         try
         {
@@ -309,18 +309,18 @@ public partial class TimelinePlayer
         return 1;
     }
 
-    private bool ProbePan12MountAvailable(WarRideOpPayload payload)
+    private bool ProbeMountAvailable(WarRideOpPayload payload)
     {
         // AssetId wins when present; MountKey is only consulted when AssetId is blank.
         if (!string.IsNullOrWhiteSpace(payload.AssetId))
         {
-            return ProbePan12GenericAssetAvailable(payload.AssetId.Trim());
+            return ProbeGenericAssetAvailable(payload.AssetId.Trim());
         }
         return !string.IsNullOrWhiteSpace(payload.MountKey) &&
-            ProbePan12MountKeyAvailable(payload.MountKey.Trim());
+            ProbeMountKeyAvailable(payload.MountKey.Trim());
     }
 
-    private static bool ProbePan12MountKeyAvailable(string mountKey)
+    private static bool ProbeMountKeyAvailable(string mountKey)
     {
         if (string.IsNullOrWhiteSpace(mountKey))
         {
@@ -329,7 +329,7 @@ public partial class TimelinePlayer
         string key = mountKey.Trim();
         // A mount key is first tried as a generic asset id, then as a model name with the mount
         // action slots.
-        if (ProbePan12GenericAssetAvailable(key))
+        if (ProbeGenericAssetAvailable(key))
         {
             return true;
         }
@@ -337,7 +337,7 @@ public partial class TimelinePlayer
         {
             return OfficialModelLoader.TryLoadAction(
                 key,
-                Pan12MountActionSlots,
+                MountActionSlots,
                 out _);
         }
         catch
@@ -349,16 +349,16 @@ public partial class TimelinePlayer
     /// <summary>
     /// 可选特效素材预检：资产缺失或不可用时返回 false。
     /// </summary>
-    private static bool ProbePan12AvatarAssetAvailable(string assetId)
+    private static bool ProbeAvatarAssetAvailable(string assetId)
     {
         if (string.IsNullOrWhiteSpace(assetId))
         {
             return false;
         }
-        return ProbePan12GenericAssetAvailable(assetId.Trim());
+        return ProbeGenericAssetAvailable(assetId.Trim());
     }
 
-    private static bool ProbePan12GenericAssetAvailable(string assetId)
+    private static bool ProbeGenericAssetAvailable(string assetId)
     {
         try
         {
@@ -411,7 +411,7 @@ public partial class TimelinePlayer
         }
     }
 
-    private static bool TryDecodePan12MountFrames(WarRideOpPayload payload, int direction,
+    private static bool TryDecodeMountFrames(WarRideOpPayload payload, int direction,
         out ImageTexture[] textures, out WasReader.FrameData[] frames)
     {
         textures = Array.Empty<ImageTexture>();
@@ -419,7 +419,7 @@ public partial class TimelinePlayer
         string assetId = (payload.AssetId ?? string.Empty).Trim();
         if (!string.IsNullOrEmpty(assetId))
         {
-            return TryDecodePan12GenericFrames(assetId, direction, out textures, out frames);
+            return TryDecodeGenericFrames(assetId, direction, out textures, out frames);
         }
 
         string key = (payload.MountKey ?? string.Empty).Trim();
@@ -428,13 +428,13 @@ public partial class TimelinePlayer
             return false;
         }
 
-        if (TryDecodePan12GenericFrames(key, direction, out textures, out frames))
+        if (TryDecodeGenericFrames(key, direction, out textures, out frames))
         {
             return true;
         }
         try
         {
-            if (OfficialModelLoader.TryLoadAction(key, Pan12MountActionSlots, out LoadedModelAction action)
+            if (OfficialModelLoader.TryLoadAction(key, MountActionSlots, out LoadedModelAction action)
                 && action.Body != null
                 && action.Body.IsValid
                 && action.Body.FrameNum > 0)
@@ -478,7 +478,7 @@ public partial class TimelinePlayer
     /// 从 <see cref="WarAvatarEffectOpPayload"/> 取可解码资源 ID：
     /// <c>AssetId</c> 优先，回落 <c>EffectKey</c>。
     /// </summary>
-    private static string ResolvePan12AvatarCandidateAssetId(WarAvatarEffectOpPayload payload)
+    private static string ResolveAvatarCandidateAssetId(WarAvatarEffectOpPayload payload)
     {
         string assetId = (payload.AssetId ?? string.Empty).Trim();
         if (!string.IsNullOrEmpty(assetId))
@@ -488,18 +488,18 @@ public partial class TimelinePlayer
         return (payload.EffectKey ?? string.Empty).Trim();
     }
 
-    private static bool TryDecodePan12AvatarFrames(string assetId,
+    private static bool TryDecodeAvatarFrames(string assetId,
         out ImageTexture[] textures, out WasReader.FrameData[] frames)
     {
         // Avatar effects have no facing, so they always decode direction 0.
-        return TryDecodePan12GenericFrames(assetId, 0, out textures, out frames);
+        return TryDecodeGenericFrames(assetId, 0, out textures, out frames);
     }
 
     /// <summary>
     /// 泛解码：handle 走 <see cref="WasAnimCache.GetOrDecode"/>，sha256 / wdfuid / 资源包路径走
     /// <see cref="WasAnimCache.GetOrDecodeSkillFx"/>，res:// 走官方素材帧。解不出一律 false。
     /// </summary>
-    private static bool TryDecodePan12GenericFrames(string assetId, int direction,
+    private static bool TryDecodeGenericFrames(string assetId, int direction,
         out ImageTexture[] textures, out WasReader.FrameData[] frames)
     {
         textures = Array.Empty<ImageTexture>();
@@ -605,12 +605,12 @@ public partial class TimelinePlayer
         }
     }
 
-    private void MountPan12RideVisual(BattleUnitEntity entity, Pan12WarRideEntry entry,
+    private void MountRideVisual(BattleUnitEntity entity, WarRideEntry entry,
         ImageTexture[] textures, WasReader.FrameData[] frames)
     {
         // Any earlier ride for this unit is undone first, so its model offset is reversed before a
         // new one is applied and offsets never stack.
-        RestorePan12RideVisualForUnit(entry.Unit);
+        RestoreRideVisualForUnit(entry.Unit);
         var sprite = new Sprite2D
         {
             Name = $"Pan12WarRide_{entry.Unit}",
@@ -621,7 +621,7 @@ public partial class TimelinePlayer
             Position = Vector2.Zero
         };
         entity.AddChild(sprite);
-        ApplyPan12SpriteFrame(sprite, textures, frames, 0d, Pan12MountFrameRateHz);
+        ApplySpriteFrame(sprite, textures, frames, 0d, MountFrameRateHz);
         // A non-finite offset counts as 0. Offsets within ±0.001 are not applied, and the restore
         // uses the same threshold, so apply and undo always match.
         float baseOffsetY = float.IsFinite(entry.OffsetY) ? entry.OffsetY : 0f;
@@ -635,7 +635,7 @@ public partial class TimelinePlayer
         entity.SetMeta("pan12_war_ride_active", true);
         entity.SetMeta("pan12_war_ride_key", entry.MountKey);
         entity.SetMeta("pan12_war_ride_offset_y", baseOffsetY);
-        _pan12RideVisuals[entry.Unit] = new Pan12RideVisual
+        _rideVisuals[entry.Unit] = new RideVisual
         {
             Unit = entry.Unit,
             MountKey = entry.MountKey,
@@ -648,11 +648,11 @@ public partial class TimelinePlayer
         };
     }
 
-    private void RestorePan12RideVisualForUnit(int unitId)
+    private void RestoreRideVisualForUnit(int unitId)
     {
         // Removing first makes the restore idempotent: a second call for the same unit is a no-op
         // and cannot undo the offset twice.
-        if (!_pan12RideVisuals.Remove(unitId, out Pan12RideVisual? visual))
+        if (!_rideVisuals.Remove(unitId, out RideVisual? visual))
         {
             return;
         }
@@ -660,7 +660,7 @@ public partial class TimelinePlayer
         {
             visual.Sprite.QueueFree();
         }
-        // The entity is resolved directly instead of through ResolvePan12LiveEntity, so unit 0 and
+        // The entity is resolved directly instead of through ResolveSkinMountLiveEntity, so unit 0 and
         // a missing resolver (null via ?.) both skip the offset undo.
         BattleUnitEntity? entity = _resolve?.Invoke(unitId);
         if (entity is not null && GodotObject.IsInstanceValid(entity) && !entity.IsQueuedForDeletion())
@@ -685,23 +685,23 @@ public partial class TimelinePlayer
         }
     }
 
-    private void RestoreAllPan12RideVisuals()
+    private void RestoreAllRideVisuals()
     {
-        foreach (int unitId in _pan12RideVisuals.Keys.ToArray())
+        foreach (int unitId in _rideVisuals.Keys.ToArray())
         {
-            RestorePan12RideVisualForUnit(unitId);
+            RestoreRideVisualForUnit(unitId);
         }
         // The clear is a safeguard; each restore has already removed its own key.
-        _pan12RideVisuals.Clear();
+        _rideVisuals.Clear();
     }
 
-    private void MountPan12AvatarEffectVisual(BattleUnitEntity entity, Pan12AvatarEffectEntry entry,
+    private void MountAvatarEffectVisual(BattleUnitEntity entity, AvatarEffectEntry entry,
         ImageTexture[] textures, WasReader.FrameData[] frames)
     {
         var key = (entry.Unit, entry.EffectId);
         // Replacing the visual for the same unit and effect frees the old sprite first, so only
         // one sprite per key is ever attached.
-        FreePan12AvatarVisualByKey(key);
+        FreeAvatarVisualByKey(key);
         var sprite = new Sprite2D
         {
             Name = $"Pan12AvatarFx_{entry.Unit}_{entry.EffectId}",
@@ -714,9 +714,9 @@ public partial class TimelinePlayer
         sprite.SetMeta("pan12_avatar_effect_slot", entry.Slot);
         entity.AddChild(sprite);
         // Positioned before the first frame so the sprite never draws at the origin for one frame.
-        PositionPan12AvatarEffectSprite(sprite, entity, entry.Slot);
-        ApplyPan12SpriteFrame(sprite, textures, frames, 0d, Pan12AvatarEffectFrameRateHz);
-        _pan12AvatarVisuals[key] = new Pan12AvatarEffectVisual
+        PositionAvatarEffectSprite(sprite, entity, entry.Slot);
+        ApplySpriteFrame(sprite, textures, frames, 0d, AvatarEffectFrameRateHz);
+        _avatarVisuals[key] = new AvatarEffectVisual
         {
             Unit = entry.Unit,
             EffectId = entry.EffectId,
@@ -729,7 +729,7 @@ public partial class TimelinePlayer
         };
     }
 
-    private void PositionPan12AvatarEffectSprite(Sprite2D sprite, BattleUnitEntity entity, string slot)
+    private void PositionAvatarEffectSprite(Sprite2D sprite, BattleUnitEntity entity, string slot)
     {
         if (slot.Equals("foot", StringComparison.OrdinalIgnoreCase))
         {
@@ -744,32 +744,32 @@ public partial class TimelinePlayer
         // configured head lift.
         float lift = slot.Equals("frame", StringComparison.OrdinalIgnoreCase)
             ? headY - 4f
-            : headY - Pan12AvatarHeadLiftPx;
+            : headY - AvatarHeadLiftPx;
         sprite.Position = new Vector2(0f, lift);
         sprite.ZIndex = Math.Clamp(DrawDepth(entity) + 4, -4096, 4096);
     }
 
-    private void FreePan12AvatarEffectEntries(IReadOnlyList<Pan12AvatarEffectEntry> entries)
+    private void FreeAvatarEffectEntries(IReadOnlyList<AvatarEffectEntry> entries)
     {
         for (int i = 0; i < entries.Count; i++)
         {
-            FreePan12AvatarVisualByKey((entries[i].Unit, entries[i].EffectId));
+            FreeAvatarVisualByKey((entries[i].Unit, entries[i].EffectId));
         }
     }
 
-    private void FreePan12AvatarEffectsForUnit(int unitId)
+    private void FreeAvatarEffectsForUnit(int unitId)
     {
-        foreach (var key in _pan12AvatarVisuals.Keys.Where(k => k.Unit == unitId).ToArray())
+        foreach (var key in _avatarVisuals.Keys.Where(k => k.Unit == unitId).ToArray())
         {
-            FreePan12AvatarVisualByKey(key);
+            FreeAvatarVisualByKey(key);
         }
     }
 
-    private void FreePan12AvatarVisualByKey((int Unit, string EffectId) key)
+    private void FreeAvatarVisualByKey((int Unit, string EffectId) key)
     {
         // Removing before freeing makes repeated frees for a key harmless; a sprite already freed
         // or queued is not queued again.
-        if (!_pan12AvatarVisuals.Remove(key, out Pan12AvatarEffectVisual? visual))
+        if (!_avatarVisuals.Remove(key, out AvatarEffectVisual? visual))
         {
             return;
         }
@@ -779,12 +779,12 @@ public partial class TimelinePlayer
         }
     }
 
-    private void FreeAllPan12AvatarVisuals()
+    private void FreeAllAvatarVisuals()
     {
-        foreach (var key in _pan12AvatarVisuals.Keys.ToArray())
+        foreach (var key in _avatarVisuals.Keys.ToArray())
         {
-            FreePan12AvatarVisualByKey(key);
+            FreeAvatarVisualByKey(key);
         }
-        _pan12AvatarVisuals.Clear();
+        _avatarVisuals.Clear();
     }
 }

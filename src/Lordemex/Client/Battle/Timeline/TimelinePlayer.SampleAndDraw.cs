@@ -31,7 +31,7 @@ public partial class TimelinePlayer : Node
             _actorOpacity.Remove(id);
             // Once the opacity entry is gone, the effective opacity is recomputed so the model
             // does not keep a faded alpha.
-            if (_pan04BaseModelAlpha.ContainsKey(id))
+            if (_baseModelAlpha.ContainsKey(id))
                 ApplyEffectiveActorOpacity(id);
         }
         foreach (var id in _spawnPalettes.Keys.Where(id => !pending.Contains(id)).ToArray())
@@ -100,14 +100,14 @@ public partial class TimelinePlayer : Node
         _standHeights.Clear();
         _terminal.Clear();
         _facingDirections.Clear();
-        ClearAllPan04States();
+        ClearAllTrackStates();
         // Without keepDeathFades every per-actor state is cleared; with it these states are kept
         // for the fades that are still running.
         if (!keepDeathFades)
         {
-            ClearAllPan06States();
-            ClearAllPan08States();
-            ClearAllPan10States();
+            ClearAllHpFeedbackStates();
+            ClearAllAudioStates();
+            ClearAllCameraAfterimageStates();
         }
     }
 
@@ -127,7 +127,7 @@ public partial class TimelinePlayer : Node
             SyncAttachedFxDepth(movement.Unit);
             // The sampled factor is passed along so state tied to the movement can follow the same
             // progress.
-            OnPan10MovementSampled(movement.Unit.UnitNumber, movement.From, movement.To, t);
+            OnMovementSampled(movement.Unit.UnitNumber, movement.From, movement.To, t);
         }
     }
 
@@ -240,7 +240,7 @@ public partial class TimelinePlayer : Node
         {
             var unit = I(op, "unit");
             // The unit's model speed scales how fast its frames advance.
-            var cadence = GetPan11UnitModelSpeedMultiplier(unit);
+            var cadence = GetUnitModelSpeedMultiplier(unit);
             var duration = I(op, "duration");
             sampleLocal = AdvanceWave9ASampleLocal(drawing, tick, cadence);
             // A looping animation wraps within its duration. A non-looping one holds its last
@@ -256,9 +256,9 @@ public partial class TimelinePlayer : Node
         }
         else
         {
-            var fxTargetUnit = TryGetPan11FxTargetUnit(op);
+            var fxTargetUnit = TryGetFxTargetUnit(op);
             // An effect with no target unit, returned as 0, plays at normal speed.
-            var fxCadence = fxTargetUnit == 0 ? 1f : GetPan11UnitFxSpeedMultiplier(fxTargetUnit);
+            var fxCadence = fxTargetUnit == 0 ? 1f : GetUnitFxSpeedMultiplier(fxTargetUnit);
             sampleLocal = AdvanceWave9ASampleLocal(drawing, tick, fxCadence);
             // Looping effects cycle frames. Example: sampleLocal=25, img_tick=4, image_count=3
             // gives 6 % 3 = 0.

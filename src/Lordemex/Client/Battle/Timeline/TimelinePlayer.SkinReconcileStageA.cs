@@ -6,20 +6,20 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer : Node
 {
-    private void ReconcilePan12VisualsFromState(int? onlyUnitId = null)
+    private void ReconcileSkinMountVisualsFromState(int? onlyUnitId = null)
     {
-        foreach (var unitId in _pan12RideVisuals.Keys.ToArray())
+        foreach (var unitId in _rideVisuals.Keys.ToArray())
         {
             if (onlyUnitId.HasValue && unitId != onlyUnitId.Value)
                 continue;
             // Removes a ride overlay when the state has no entry for the unit or the unit is no
             // longer mounted. ToArray snapshots the keys because the restore changes the
             // dictionary.
-            if (!_pan12State.TryGetWarRide(unitId, out var realEntry) || !realEntry.IsMounted)
-                RestorePan12RideVisualForUnit(unitId);
+            if (!_skinMountState.TryGetWarRide(unitId, out var realEntry) || !realEntry.IsMounted)
+                RestoreRideVisualForUnit(unitId);
         }
 
-        foreach (var kv in _pan12State.ActiveRides)
+        foreach (var kv in _skinMountState.ActiveRides)
         {
             var entry = kv.Value;
             if (onlyUnitId.HasValue && entry.Unit != onlyUnitId.Value) continue;
@@ -27,17 +27,17 @@ public partial class TimelinePlayer : Node
 
             // An overlay with the same mount key is kept as is, so reconciling every frame does
             // not decode again. A changed mount key replaces the overlay.
-            if (_pan12RideVisuals.TryGetValue(entry.Unit, out var existing)
+            if (_rideVisuals.TryGetValue(entry.Unit, out var existing)
                 && string.Equals(existing.MountKey, entry.MountKey, StringComparison.Ordinal))
                 continue;
 
-            var live = ResolvePan12LiveEntity(entry.Unit);
+            var live = ResolveSkinMountLiveEntity(entry.Unit);
             // Downed, dead or terminal units get no new overlay. The state entry stays, so a later
             // reconcile can mount it again.
             if (live == null || live.IsDownDead || _terminal.Contains(entry.Unit))
                 continue;
 
-            var dir = ResolvePan12UnitDirection(entry.Unit, live);
+            var dir = ResolveUnitDirection(entry.Unit, live);
             // The recorded state is repacked as a sync op so state-driven mounting shares the
             // decode path with live ride ops. An empty asset id becomes null.
             var opSyncShape = new WarRideOpPayload
@@ -51,46 +51,46 @@ public partial class TimelinePlayer : Node
                 AssetId = string.IsNullOrEmpty(entry.AssetId) ? null : entry.AssetId,
                 Reversible = entry.Reversible
             };
-            if (TryDecodePan12MountFrames(opSyncShape, dir, out var textures, out var frames))
-                MountPan12RideVisual(live, entry, textures, frames);
+            if (TryDecodeMountFrames(opSyncShape, dir, out var textures, out var frames))
+                MountRideVisual(live, entry, textures, frames);
         }
 
         // desired is built from all units even when onlyUnitId is set. The filter then limits
         // which visuals are freed or mounted.
         var desired = new HashSet<(int Unit, string EffectId)>();
-        foreach (var entry in _pan12State.ActiveAvatarEffects)
+        foreach (var entry in _skinMountState.ActiveAvatarEffects)
             desired.Add((entry.Unit, entry.EffectId));
 
-        foreach (var key in _pan12AvatarVisuals.Keys.ToArray())
+        foreach (var key in _avatarVisuals.Keys.ToArray())
         {
             if (onlyUnitId.HasValue && key.Unit != onlyUnitId.Value) continue;
             if (!desired.Contains(key))
-                FreePan12AvatarVisualByKey(key);
+                FreeAvatarVisualByKey(key);
         }
 
-        foreach (var entry in _pan12State.ActiveAvatarEffects)
+        foreach (var entry in _skinMountState.ActiveAvatarEffects)
         {
             if (onlyUnitId.HasValue && entry.Unit != onlyUnitId.Value) continue;
             var key = (entry.Unit, entry.EffectId);
             // The sprite comes from AssetId, or from EffectKey when AssetId is empty. A visual is
             // rebuilt only when the resolved asset or the slot changes.
             var spriteAssetId = !string.IsNullOrEmpty(entry.AssetId) ? entry.AssetId : entry.EffectKey;
-            if (_pan12AvatarVisuals.TryGetValue(key, out var existing)
+            if (_avatarVisuals.TryGetValue(key, out var existing)
                 && string.Equals(existing.AssetId, spriteAssetId, StringComparison.Ordinal)
                 && string.Equals(existing.Slot, entry.Slot, StringComparison.Ordinal))
                 continue;
 
-            var live = ResolvePan12LiveEntity(entry.Unit);
+            var live = ResolveSkinMountLiveEntity(entry.Unit);
             if (live == null || live.IsDownDead || _terminal.Contains(entry.Unit))
                 continue;
-            if (!TryDecodePan12AvatarFrames(spriteAssetId, out var textures, out var frames))
+            if (!TryDecodeAvatarFrames(spriteAssetId, out var textures, out var frames))
                 continue;
 
-            MountPan12AvatarEffectVisual(live, entry, textures, frames);
+            MountAvatarEffectVisual(live, entry, textures, frames);
         }
     }
 
-    private static void ApplyPan12SpriteFrame(Godot.Sprite2D sprite, ImageTexture[] textures, WasReader.FrameData[] frames, double elapsedSec, double fps)
+    private static void ApplySpriteFrame(Godot.Sprite2D sprite, ImageTexture[] textures, WasReader.FrameData[] frames, double elapsedSec, double fps)
     {
         if (textures.Length == 0) return;
         // A single texture stays static. Otherwise the frame loops: index = floor(elapsed*fps) mod
@@ -106,7 +106,7 @@ public partial class TimelinePlayer : Node
             sprite.Offset = new Vector2(-frames[index].X, -frames[index].Y);
     }
 
-    private int ResolvePan12UnitDirection(int unitId, BattleUnitEntity entity)
+    private int ResolveUnitDirection(int unitId, BattleUnitEntity entity)
     {
         // The tracked facing beats the entity's own field, so turns recorded during the replay are
         // honoured.
@@ -115,7 +115,7 @@ public partial class TimelinePlayer : Node
         return entity.方向;
     }
 
-    private static bool HasPan12SkillSkinMetadata(TimelineOp op)
+    private static bool HasSkillSkinMetadata(TimelineOp op)
     {
         return op.Fields.ContainsKey("base_mid")
                || op.Fields.ContainsKey("skill_skin_set_id")
@@ -125,15 +125,15 @@ public partial class TimelinePlayer : Node
                || op.Fields.ContainsKey("skill_id");
     }
 
-    private static int ResolvePan12UnitIdFromOp(TimelineOp op)
+    private static int ResolveUnitIdFromOp(TimelineOp op)
     {
         // Unit id precedence: unit, then caster_unit, then source_unit, then attach.unit. A value
         // of 0 is treated as missing and falls through to attach.
-        var unit = TryReadPan12Int(op, "unit");
+        var unit = TryReadSkinMountInt(op, "unit");
         if (!unit.HasValue)
         {
-            var caster = TryReadPan12Int(op, "caster_unit");
-            unit = caster ?? TryReadPan12Int(op, "source_unit");
+            var caster = TryReadSkinMountInt(op, "caster_unit");
+            unit = caster ?? TryReadSkinMountInt(op, "source_unit");
         }
         if (unit.HasValue && unit.Value != 0)
             return unit.Value;
@@ -143,11 +143,11 @@ public partial class TimelinePlayer : Node
         return 0;
     }
 
-    private static int ResolvePan12RequiredDirections(TimelineOp op)
+    private static int ResolveRequiredDirections(TimelineOp op)
     {
         // A positive explicit count wins. Otherwise the highest sampled dir plus one. Example:
         // samples with dir 0..4 need 5 directions.
-        var required = TryReadPan12Int(op, "required_directions");
+        var required = TryReadSkinMountInt(op, "required_directions");
         if (required.HasValue && required.Value > 0)
             return required.Value;
         if (op.Fields.TryGetValue("direction_samples", out var samples) && samples.ValueKind == JsonValueKind.Array)
@@ -161,7 +161,7 @@ public partial class TimelinePlayer : Node
             if (maxDir >= 0)
                 return maxDir + 1;
         }
-        var dir = TryReadPan12Int(op, "dir");
+        var dir = TryReadSkinMountInt(op, "dir");
         // A lone dir of 0 gives 0, meaning no requirement, not 1. Example: dir 3 gives 4.
         return dir.HasValue && dir.Value > 0 ? dir.Value + 1 : 0;
     }
@@ -169,7 +169,7 @@ public partial class TimelinePlayer : Node
     /// <summary>
     /// Mínimo de frames (imagens no .was) que a opção precisa para aplicar; 0 = sem requisito.
     /// </summary>
-    public static int ResolvePan12RequiredMinFrames(TimelineOp? op)
+    public static int ResolveRequiredMinFrames(TimelineOp? op)
     {
         // The result is the maximum over every frame count and index-derived count found at top
         // level and in each layer object. 0 means no requirement.
@@ -177,15 +177,15 @@ public partial class TimelinePlayer : Node
 
         int maxReq = 0;
         // 1) Campos diretos do op (contagem de frames que a opção pretende usar).
-        if (TryReadPan12Int(op, "frames") is int df && df > maxReq) maxReq = df;
-        if (TryReadPan12Int(op, "image_count") is int dic && dic > maxReq) maxReq = dic;
+        if (TryReadSkinMountInt(op, "frames") is int df && df > maxReq) maxReq = df;
+        if (TryReadSkinMountInt(op, "image_count") is int dic && dic > maxReq) maxReq = dic;
 
         if (op.Fields.TryGetValue("steady_images", out var si))
-            maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(si));
+            maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(si));
         if (op.Fields.TryGetValue("samples", out var sm))
-            maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(sm));
+            maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(sm));
         if (op.Fields.TryGetValue("image_samples", out var isp))
-            maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(isp));
+            maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(isp));
 
         // 2) Dentro de cada layer.
         if (op.Fields.TryGetValue("layers", out var layers) && layers.ValueKind == JsonValueKind.Array)
@@ -198,11 +198,11 @@ public partial class TimelinePlayer : Node
                 if (layer.TryGetProperty("image_count", out var lic) && lic.ValueKind == JsonValueKind.Number && lic.TryGetInt32(out var licr))
                     maxReq = Math.Max(maxReq, licr);
                 if (layer.TryGetProperty("steady_images", out var lsi))
-                    maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(lsi));
+                    maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(lsi));
                 if (layer.TryGetProperty("samples", out var lsm))
-                    maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(lsm));
+                    maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(lsm));
                 if (layer.TryGetProperty("image_samples", out var lisp))
-                    maxReq = Math.Max(maxReq, ReadPan12MaxFrameRequirementFromArray(lisp));
+                    maxReq = Math.Max(maxReq, ReadMaxFrameRequirementFromArray(lisp));
             }
         }
 
@@ -214,7 +214,7 @@ public partial class TimelinePlayer : Node
     /// (<c>[1,1,2,4]</c>) ou objetos (<c>[{ "dir": 0, "image": 3 }]</c>).
     /// Retorna <c>maxIndex + 1</c> (número mínimo de frames).
     /// </summary>
-    private static int ReadPan12MaxFrameRequirementFromArray(JsonElement arr)
+    private static int ReadMaxFrameRequirementFromArray(JsonElement arr)
     {
         if (arr.ValueKind != JsonValueKind.Array) return 0;
         int maxReq = 0;
@@ -241,14 +241,14 @@ public partial class TimelinePlayer : Node
         return maxReq;
     }
 
-    private static string TryReadPan12OptionalString(TimelineOp op, string key)
+    private static string TryReadSkinMountOptionalString(TimelineOp op, string key)
     {
         if (op.Fields.TryGetValue(key, out var value) && value.ValueKind == JsonValueKind.String)
             return (value.GetString() ?? string.Empty).Trim();
         return string.Empty;
     }
 
-    private static int? TryReadPan12Int(TimelineOp op, string key)
+    private static int? TryReadSkinMountInt(TimelineOp op, string key)
     {
         // Only JSON numbers that fit Int32 are read. Strings, fractions or overflowing values give
         // null.

@@ -18,93 +18,93 @@ namespace Lordemex.Client.Battle.Timeline;
 [Godot.ScriptPath("res://client/scripts/Battle/timeline/TimelinePlayer.cs")]
 public partial class TimelinePlayer : Node
 {
-    private void ClearAllPan04States() {
-        HashSet<int> scopeUnits = [.._pan04TouchedUnits];
-        foreach (int unit in _pan04BoundEntityInstanceIds.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04ImmutableHomes.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04SettledStandingPos.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04NativeModelVisible.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04NativeShadowVisible.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04AnimSpriteDesiredVisible.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04TimelineShadowDesiredVisible.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04AnimHiddenNativeShadowUnits) scopeUnits.Add(unit);
-        foreach (int unit in _pan04BaseModelAlpha.Keys) scopeUnits.Add(unit);
-        foreach (int unit in _pan04ModelOffsetUnits) scopeUnits.Add(unit);
-        foreach (int unit in _pan04SuppressedPositionTailUnits) scopeUnits.Add(unit);
-        foreach (int unit in _pan04ActivePlanarUnits) scopeUnits.Add(unit);
-        foreach (int unit in _pan04HiddenByPlanar) scopeUnits.Add(unit);
-        foreach (int unit in _pan04HiddenByExternalOp) scopeUnits.Add(unit);
-        foreach (int unit in _pan04LingYuanBadgeUnits) scopeUnits.Add(unit);
-        foreach (var fx in _pan04TransientFx) scopeUnits.Add(fx.Unit);
+    private void ClearAllTrackStates() {
+        HashSet<int> scopeUnits = [.._touchedUnits];
+        foreach (int unit in _boundEntityInstanceIds.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _immutableHomes.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _settledStandingPos.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _nativeModelVisible.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _nativeShadowVisible.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _animSpriteDesiredVisible.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _timelineShadowDesiredVisible.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _animHiddenNativeShadowUnits) scopeUnits.Add(unit);
+        foreach (int unit in _baseModelAlpha.Keys) scopeUnits.Add(unit);
+        foreach (int unit in _modelOffsetUnits) scopeUnits.Add(unit);
+        foreach (int unit in _suppressedPositionTailUnits) scopeUnits.Add(unit);
+        foreach (int unit in _activePlanarUnits) scopeUnits.Add(unit);
+        foreach (int unit in _hiddenByPlanar) scopeUnits.Add(unit);
+        foreach (int unit in _hiddenByExternalOp) scopeUnits.Add(unit);
+        foreach (int unit in _lingYuanBadgeUnits) scopeUnits.Add(unit);
+        foreach (var fx in _transientFx) scopeUnits.Add(fx.Unit);
 
-        foreach (int unit in scopeUnits) ClearPan04UnitState(unit);
-        foreach (var fx in _pan04TransientFx) {
+        foreach (int unit in scopeUnits) ClearTrackUnitState(unit);
+        foreach (var fx in _transientFx) {
             if (GodotObject.IsInstanceValid(fx.Sprite) && !fx.Sprite.IsQueuedForDeletion()) fx.Sprite.QueueFree();
         }
-        _pan04TransientFx.Clear();
-        _pan04Arbitrator.ClearAll();
-        _pan04BoundEntityInstanceIds.Clear();
-        _pan04ImmutableHomes.Clear();
-        _pan04SettledStandingPos.Clear();
-        _pan04NativeModelVisible.Clear();
-        _pan04NativeShadowVisible.Clear();
-        _pan04AnimSpriteDesiredVisible.Clear();
-        _pan04TimelineShadowDesiredVisible.Clear();
-        _pan04AnimHiddenNativeShadowUnits.Clear();
-        foreach (int unit in _pan04BaseModelAlpha.Keys.Where(u => !_actorOpacity.ContainsKey(u)).ToArray()) _pan04BaseModelAlpha.Remove(unit);
-        _pan04ModelOffsetUnits.Clear();
-        _pan04SuppressedPositionTailUnits.Clear();
-        _pan04ActivePlanarUnits.Clear();
-        _pan04HiddenByPlanar.Clear();
-        _pan04HiddenByExternalOp.Clear();
-        _pan04LingYuanBadgeUnits.Clear();
-        _pan04TouchedUnits.Clear();
-        _pan04MonotonicTick = 0;
-        _pan04TimelineBaseTick = 0;
-        _pan04HasPersistent = false;
+        _transientFx.Clear();
+        _arbitrator.ClearAll();
+        _boundEntityInstanceIds.Clear();
+        _immutableHomes.Clear();
+        _settledStandingPos.Clear();
+        _nativeModelVisible.Clear();
+        _nativeShadowVisible.Clear();
+        _animSpriteDesiredVisible.Clear();
+        _timelineShadowDesiredVisible.Clear();
+        _animHiddenNativeShadowUnits.Clear();
+        foreach (int unit in _baseModelAlpha.Keys.Where(u => !_actorOpacity.ContainsKey(u)).ToArray()) _baseModelAlpha.Remove(unit);
+        _modelOffsetUnits.Clear();
+        _suppressedPositionTailUnits.Clear();
+        _activePlanarUnits.Clear();
+        _hiddenByPlanar.Clear();
+        _hiddenByExternalOp.Clear();
+        _lingYuanBadgeUnits.Clear();
+        _touchedUnits.Clear();
+        _monotonicTick = 0;
+        _timelineBaseTick = 0;
+        _trackHasPersistent = false;
     }
 
     private void ApplyTacticsMarkOp(TimelineOp op) {
         var payload = op.ReadPayload<TacticsMarkOpPayload>();
         if (payload.Unit == 0) return;
-        EnsurePan05HudIndicators().ApplyTacticsMark(payload, op.T);
-        SyncPan05PersistenceFlag();
+        EnsureHudIndicators().ApplyTacticsMark(payload, op.T);
+        SyncHudIndicatorPersistenceFlag();
         GameLog.I($"[Timeline.TACTICS_MARK] t={op.T} unit={payload.Unit} mark_id='{payload.MarkId}' kind='{payload.Kind}' visible={payload.Visible} text='{payload.Text}'");
     }
 
     private void ApplyIntentTelegraphOp(TimelineOp op) {
         var payload = op.ReadPayload<IntentTelegraphOpPayload>();
         if (payload.Unit == 0) return;
-        EnsurePan05HudIndicators().ApplyIntentTelegraph(payload, op.T);
-        SyncPan05PersistenceFlag();
+        EnsureHudIndicators().ApplyIntentTelegraph(payload, op.T);
+        SyncHudIndicatorPersistenceFlag();
         GameLog.I($"[Timeline.INTENT_TELEGRAPH] t={op.T} unit={payload.Unit} key='{payload.IntentKey}' severity='{payload.Severity}' target={payload.TargetUnit} visible={payload.Visible} label='{payload.Label}'");
     }
 
     private void ApplyFootIndicatorOp(TimelineOp op) {
         var payload = op.ReadPayload<FootIndicatorOpPayload>();
         if (payload.Unit == 0) return;
-        EnsurePan05HudIndicators().ApplyFootIndicator(payload, op.T);
-        SyncPan05PersistenceFlag();
+        EnsureHudIndicators().ApplyFootIndicator(payload, op.T);
+        SyncHudIndicatorPersistenceFlag();
         GameLog.I($"[Timeline.FOOT_INDICATOR] t={op.T} unit={payload.Unit} camp='{payload.Camp}' ring={payload.ShowRing} arrow={payload.ShowArrow} angle={payload.ArrowAngleDeg:F1} visible={payload.Visible}");
     }
 
-    private void TickPan05HudIndicators(int tick) {
-        if (_pan05HudIndicators == null) {
-            _pan05HasPersistent = false;
+    private void TickHudIndicators(int tick) {
+        if (_hudIndicators == null) {
+            _hudIndicatorHasPersistent = false;
             return;
         }
-        _pan05HudIndicators.Tick(tick);
-        _pan05HasPersistent = _pan05HudIndicators.HasActiveVisuals;
+        _hudIndicators.Tick(tick);
+        _hudIndicatorHasPersistent = _hudIndicators.HasActiveVisuals;
     }
 
-    private void ClearPan05UnitState(int unit) {
-        _pan05HudIndicators?.ClearUnit(unit);
-        _pan05HasPersistent = _pan05HudIndicators?.HasActiveVisuals == true;
+    private void ClearHudIndicatorUnitState(int unit) {
+        _hudIndicators?.ClearUnit(unit);
+        _hudIndicatorHasPersistent = _hudIndicators?.HasActiveVisuals == true;
     }
 
-    private void ClearAllPan05States() {
-        _pan05HudIndicators?.ClearAll();
-        _pan05HasPersistent = false;
+    private void ClearAllHudIndicatorStates() {
+        _hudIndicators?.ClearAll();
+        _hudIndicatorHasPersistent = false;
     }
 
     public bool IsPlaying => _completion != null;
@@ -129,19 +129,19 @@ public partial class TimelinePlayer : Node
     readonly Dictionary<int, ActiveBattleBubble> _battleBubbles = [];
     readonly Dictionary<(int Unit, string Buff), ActiveBuffBadge> _buffBadges = [];
 
-    readonly Dictionary<int, Vector2> _pan04SettledStandingPos = [];
-    readonly Dictionary<int, bool> _pan04NativeModelVisible = [];
-    readonly Dictionary<int, bool> _pan04NativeShadowVisible = [];
-    readonly Dictionary<int, bool> _pan04AnimSpriteDesiredVisible = [];
-    readonly Dictionary<int, bool> _pan04TimelineShadowDesiredVisible = [];
-    readonly HashSet<int> _pan04AnimHiddenNativeShadowUnits = [];
-    readonly Dictionary<int, float> _pan04BaseModelAlpha = [];
-    readonly HashSet<int> _pan04ModelOffsetUnits = [];
-    readonly HashSet<int> _pan04SuppressedPositionTailUnits = [];
-    readonly HashSet<int> _pan04ActivePlanarUnits = [];
-    readonly HashSet<int> _pan04HiddenByPlanar = [];
-    readonly HashSet<int> _pan04HiddenByExternalOp = [];
-    readonly HashSet<int> _pan04LingYuanBadgeUnits = [];
+    readonly Dictionary<int, Vector2> _settledStandingPos = [];
+    readonly Dictionary<int, bool> _nativeModelVisible = [];
+    readonly Dictionary<int, bool> _nativeShadowVisible = [];
+    readonly Dictionary<int, bool> _animSpriteDesiredVisible = [];
+    readonly Dictionary<int, bool> _timelineShadowDesiredVisible = [];
+    readonly HashSet<int> _animHiddenNativeShadowUnits = [];
+    readonly Dictionary<int, float> _baseModelAlpha = [];
+    readonly HashSet<int> _modelOffsetUnits = [];
+    readonly HashSet<int> _suppressedPositionTailUnits = [];
+    readonly HashSet<int> _activePlanarUnits = [];
+    readonly HashSet<int> _hiddenByPlanar = [];
+    readonly HashSet<int> _hiddenByExternalOp = [];
+    readonly HashSet<int> _lingYuanBadgeUnits = [];
     public override void _ExitTree()
     {
         _completion?.TrySetCanceled();
@@ -179,10 +179,10 @@ public partial class TimelinePlayer : Node
             if (GodotObject.IsInstanceValid(buffBadge.Node) && !buffBadge.Node.IsQueuedForDeletion()) buffBadge.Node.QueueFree();
         }
         _buffBadges.Clear();
-        ClearAllPan04States();
-        ClearAllPan02States();
-        ClearAllPan03States();
-        ClearAllPan05States();
+        ClearAllTrackStates();
+        ClearAllMaterialStates();
+        ClearAllLinkBadgeStates();
+        ClearAllHudIndicatorStates();
         ClearAllWave8BStates();
         ClearAllWave9AStates();
         ClearAllStageAStates();
@@ -197,7 +197,7 @@ public partial class TimelinePlayer : Node
 
     public void Preload(ActionTimeline timeline)
     {
-        EnsurePan12SkillSkinIndexLoaded();
+        EnsureSkillSkinIndexLoaded();
         var globalAnimationOps = _animations.ToDictionary(pair => pair.Key, pair => pair.Value.Op);
         var globalFaces = new Dictionary<int, int>();
         var globalSpawnPositions = new Dictionary<int, int>();
@@ -229,7 +229,7 @@ public partial class TimelinePlayer : Node
                 throw new ArgumentOutOfRangeException(nameof(timeline), "[Timeline.SPAWN_SCALE] scale must be positive");
             if (op.Op=="anim")
             {
-                PrecheckPan12Op(op);
+                PrecheckSkinMountOp(op);
                 int preloadAnimationUnit = I(op,"unit");
                 int preloadDirection = op.Fields.TryGetValue("dir", out var direction) ? direction.GetInt32()
                     : globalFaces.TryGetValue(preloadAnimationUnit, out int faced) ? faced
@@ -261,12 +261,12 @@ public partial class TimelinePlayer : Node
             }
             else if (op.Op=="fx")
             {
-                PrecheckPan12Op(op);
+                PrecheckSkinMountOp(op);
                 PreloadStageAFxOp(op);
             }
             else if (op.Op=="status")
             {
-                PrecheckPan12Op(op);
+                PrecheckSkinMountOp(op);
                 PreloadStageAStatusOp(op);
             }
             else if (op.Op=="number")
@@ -291,16 +291,16 @@ public partial class TimelinePlayer : Node
                 try { OfficialBattleSound.Preload(S(op, "sfx_id")); }
                 catch (Exception ex) { throw new InvalidOperationException("[Timeline.ASSET_MISSING] id=" + S(op, "sfx_id"), ex); }
             }
-            else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan01ExtendedOp(op.Op))
+            else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPresentationOp(op.Op))
             {
-                PrecheckPan01Op(op);
-                if(op.Op=="battle_env"&&op.Fields.TryGetValue("fx_id",out var pan01FxId)&&pan01FxId.ValueKind==JsonValueKind.String&&!string.IsNullOrWhiteSpace(pan01FxId.GetString())&&(!op.Fields.TryGetValue("reset",out var pan01Reset)||pan01Reset.ValueKind!=JsonValueKind.True))
+                PrecheckPresentationOp(op);
+                if(op.Op=="battle_env"&&op.Fields.TryGetValue("fx_id",out var fxId)&&fxId.ValueKind==JsonValueKind.String&&!string.IsNullOrWhiteSpace(fxId.GetString())&&(!op.Fields.TryGetValue("reset",out var reset)||reset.ValueKind!=JsonValueKind.True))
                     EffectImages(op, "fx_id");
             }
-            else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan04Op(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsPan08Op(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsWave9AOp(op.Op))
+            else if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsTrackOp(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsAudioOp(op.Op) || Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsWave9AOp(op.Op))
             {
-                if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsWave9AOp(op.Op)) PrecheckPan12Op(op);
-                else PrecheckPan04OrPan08Op(op);
+                if (Lordemex.SharedLogic.Network.Dto.Game.TimelineOpNames.IsWave9AOp(op.Op)) PrecheckSkinMountOp(op);
+                else PrecheckTrackOrAudioOp(op);
             }
             else if (op.Op == "pet_bless_trigger")
             {

@@ -18,11 +18,11 @@ namespace Lordemex.Client.Battle.Timeline
     /// </summary>
     public partial class TimelinePlayer : Node
     {
-        /// <summary>Pan05 时间线效果覆盖开关；关闭时持久 alpha 只按 1 - pen 计算。</summary>
-        private static bool s_pan05AlphaTimelineOpacityOverride;
+        /// <summary>时间线效果覆盖开关；关闭时持久 alpha 只按 1 - pen 计算。</summary>
+        private static bool s_alphaTimelineOpacityOverride;
 
-        /// <summary>Pan05 叠层 alpha：单位的 AlphaTweenPeak（0..1）；无状态时为 0。</summary>
-        private static float ComputePan05TimelineStackLayerAlpha(TimelineUnitVisualOffsetState? s)
+        /// <summary>叠层 alpha：单位的 AlphaTweenPeak（0..1）；无状态时为 0。</summary>
+        private static float ComputeTimelineStackLayerAlpha(TimelineUnitVisualOffsetState? s)
             => s == null ? 0f : Math.Clamp(s.AlphaTweenPeak, 0f, 1f);
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Lordemex.Client.Battle.Timeline
             }
 
             var idle = s.IdleAlpha;
-            var pl = ComputePan05TimelineStackLayerAlpha(s);
+            var pl = ComputeTimelineStackLayerAlpha(s);
             // Screen-style merge of the two layers: the result is at least as opaque as either
             // one, e.g. idle 0.5 and layer 0.4 give 1 - 0.5*0.6 = 0.7; both at 0 stay 0.
             return 1f - (1f - idle) * (1f - pl);
@@ -46,21 +46,21 @@ namespace Lordemex.Client.Battle.Timeline
 
         /// <summary>
         /// **规范优先序 2**（`actionTimelineEffectManage` 的 `twInEffectAlpha`）：
-        /// 默认与原公式一致；在 **Pan05 timeline 效果覆盖仍在采样** 且 `AlphaTweenFrameHold` 为真时，
+        /// 默认与原公式一致；在 **timeline 效果覆盖仍在采样** 且 `AlphaTweenFrameHold` 为真时，
         /// **每一次** `OnPan02ApplyVisuals` pose/表现 durable alpha, 由贴盘侧调用本方法，
-        /// 右侧为 **`1 - (1 - durablePen) * ComputePan05TimelineStackLayerAlpha(null)`（不并入 PlanarTween, 见 `ComputePan05TimelineStackLayerAlpha`）**，
+        /// 右侧为 **`1 - (1 - durablePen) * ComputeTimelineStackLayerAlpha(null)`（不并入 PlanarTween, 见 `ComputeTimelineStackLayerAlpha`）**，
         /// 与 `ComputeEffectiveActorOpacity` 的乘 `multBase` 链**可叠乘**（示例见规范边界条款）；
         /// 左侧 **用到的** `durablePen` 在固帧窗内由 `OnPan05SyncAlphaTweenFrameHold` 勾画住物理最后一帧，
         /// 避免 `durableAlpha *= (1 - pen)` 在每帧迭代后自降。
         /// </summary>
-        private static float computePan05TimelineAssetOpacityDurableFormula(double nowUsec, float durablePen)
+        private static float computeTimelineAssetOpacityDurableFormula(double nowUsec, float durablePen)
         {
             // Passing null asks for the shared stack layer alpha rather than one fighter's;
             // nowUsec is not read here.
-            var tl = ComputePan05TimelineStackLayerAlpha(null);
+            var tl = ComputeTimelineStackLayerAlpha(null);
             // A layer alpha at or below 0.02, or the override switch being off, falls back to the
             // plain 1 - durablePen, so a near-zero layer cannot zero out the whole result.
-            if (tl <= 0.02f || !s_pan05AlphaTimelineOpacityOverride)
+            if (tl <= 0.02f || !s_alphaTimelineOpacityOverride)
             {
                 return 1f - durablePen;
             }
@@ -74,16 +74,16 @@ namespace Lordemex.Client.Battle.Timeline
         /// 时间线缓动状态（onTick 程序化写值）：复刻 Pixi `pixiTimelineCache.js` 的
         /// `tweenAlpha` / `tweenX` / `tweenY` / `tweenRotation` / `tweenScaleX` / `tweenScaleY` 上限统一应用，
         /// 取代 `BattleClientPresentation` 旧启发式爬跳里**已删除**的隐身/原地爪/`tempFadeOut`。
-        /// 只**纳入 Pan05 的 `AlphaTweenPeak` 峰值** 与 **静态** idle `Alpha` 的 *1× 2-层* 复合；**不**并入 PlanarTween, 见本文件 Pan02 叠乘段。
+        /// 只**纳入 `AlphaTweenPeak` 峰值** 与 **静态** idle `Alpha` 的 *1× 2-层* 复合；**不**并入 PlanarTween, 见本文件叠乘段。
         /// </summary>
         /// <summary>
         /// 时间线主素材 opacity 通道（规范优先序 1 `halfBattlePowerState.twOpacity`）专用入口。
         /// 调用位点：`OnPan02ApplyVisuals` 的整数 opacity 字节。
         /// **仅**在 `OnPan05ApplyTimelineForceOutHidden` 显式 add/touch 时写入的
         /// **`SimulatedPowerForceOut` + `WaitForPowerForceOutHide`** 置值活跃时返回 0；
-        /// 跳过 Pan04 overlay + 死亡 fade + `battleActorDirectDrawState` 状态的中间路采样。
+        /// 跳过轨道 overlay + 死亡 fade + `battleActorDirectDrawState` 状态的中间路采样。
         /// **不再**按 `powerForceOutState` 单字段判定，避免夹具/旧 JSON 缺 `wait*` 时误隐身。
-        /// 刻意**不**把 PlanarTween 的 X/Y 叠加写简单字段，细节见文件内 Pan02 叠乘说明。
+        /// 刻意**不**把 PlanarTween 的 X/Y 叠加写简单字段，细节见文件内叠乘说明。
         /// </summary>
         private static float computeTwTimelineOpacity(double nowUsec, TimelineUnitVisualOffsetState? s)
         {
@@ -101,11 +101,11 @@ namespace Lordemex.Client.Battle.Timeline
         /// - **active**：仅当已 **显式** 写置值（`pan05AddPowerForceOutRestoreIfAbsent` 处理过 JSON `add` 或本地兜底）时的
         ///   `SimulatedPowerForceOut = true`；**撤离吧改写** 置为假时的 `PowerForceOutState` 置值常为 **null**，不可单看 `powerForceOutState` 判定。
         /// - **结束时行为**：`false` 且显式 `pan05WaitForPowerForceOutHideRestore`（`WaitForPowerForceOutHide: true` 被识别）→ `OnPan05ApplyTimelineForceOutHidden` 维持 `intTw=0`（true 铁隐身，与原 `force` 分支等价）。
-        ///   `false` 且**没有**显式 `WaitForPowerForceOutHide`（含 null、漏写、拼错、夹具）→ 不维持隐身，随后 Pan02（优先序 3/4）还原常态。
+        ///   `false` 且**没有**显式 `WaitForPowerForceOutHide`（含 null、漏写、拼错、夹具）→ 不维持隐身，随后材质/姿态层（优先序 3/4）还原常态。
         /// - **backup 未消费**：与上者等价；`pan05ResetUnitState` 对无 `SimulatedPowerForceOut` 消费均清 null，**新**上 battle 首帧
         ///   （VServer/多包/回看）可 `WithoutActorRestore` 强顶 36；续采时指针上调但**不**补 backup。拆「纯 36 态」等后续需求。
         /// </summary>
-        private static float computePan05ForceOutHiddenTimelineOpacityOr0(double nowUsec, TimelineUnitVisualOffsetState? s)
+        private static float computeForceOutHiddenTimelineOpacityOr0(double nowUsec, TimelineUnitVisualOffsetState? s)
         {
             // -1 is a sentinel meaning "no forced value", so callers can tell it apart from a real
             // 0 and fall through to the normal opacity path.

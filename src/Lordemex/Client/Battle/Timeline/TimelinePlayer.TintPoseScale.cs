@@ -12,15 +12,15 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Timeline;
 
 /// <summary>
-/// 消费协议无关的 <see cref="TimelineOp"/>，驱动单位的 pan 02 材质/姿态/缩放与 pan 04 轨道演出。
-/// pan 04 当前恢复基线/持久目标仍是 battle-home。
+/// 消费协议无关的 <see cref="TimelineOp"/>，驱动单位的材质/姿态/缩放与轨道演出。
+/// 轨道当前恢复基线/持久目标仍是 battle-home。
 /// </summary>
 public partial class TimelinePlayer : Node
 {
     private TaskCompletionSource<bool> _completion;
-    private bool _pan04AdhocInjection;
-    private double _pan04MonotonicTick;
-    private int _pan04TimelineBaseTick;
+    private bool _adhocInjection;
+    private double _monotonicTick;
+    private int _timelineBaseTick;
     private readonly Dictionary<int, (long untilMs, Vector2 delta)> _jitterState = new();
     private readonly Dictionary<int, Vector2> _modelBasePositions = new();
     private readonly Dictionary<int, PaletteDrawing> _palettes = new();
@@ -28,29 +28,29 @@ public partial class TimelinePlayer : Node
     private readonly Dictionary<int, float> _standHeights = new();
     private readonly HashSet<int> _terminal = new();
     private readonly Dictionary<int, float> _spawnScales = new();
-    private readonly BattleUnitMaterialState _pan02State = new();
-    private readonly Dictionary<int, ShaderMaterial> _pan02ModelMaterials = new();
-    private readonly Dictionary<int, Material> _pan02SavedModelMaterials = new();
-    private readonly Dictionary<int, ShaderMaterial> _pan02ActorMaterials = new();
-    private readonly Dictionary<int, (Sprite2D sprite, Material material)> _pan02SavedActorMaterials = new();
-    private readonly Dictionary<int, (string Pose, bool Loop)> _pan02AppliedPoses = new();
-    private readonly Dictionary<int, bool?> _pan02SavedForceLoops = new();
-    private readonly Dictionary<int, Sprite2D> _pan02HiddenIdleActors = new();
-    private readonly HashSet<int> _pan02ScaledUnits = new();
-    private readonly Dictionary<int, (Vector2 position, Vector2 scale)> _pan02SavedModelBases = new();
-    private readonly Dictionary<int, HashSet<ulong>> _pan02UnitShadowKeys = new();
-    private readonly Dictionary<ulong, (Sprite2D sprite, Vector2 position, Vector2 scale)> _pan02SavedShadowBases = new();
-    private readonly Pan04TrackArbitrator _pan04Arbitrator = new();
-    private readonly List<Pan04TransientFx> _pan04TransientFx = new();
-    private readonly Dictionary<int, ulong> _pan04BoundEntityInstanceIds = new();
-    private readonly Dictionary<int, Vector2> _pan04ImmutableHomes = new();
-    private readonly HashSet<int> _pan04TouchedUnits = new();
+    private readonly BattleUnitMaterialState _materialState = new();
+    private readonly Dictionary<int, ShaderMaterial> _modelMaterials = new();
+    private readonly Dictionary<int, Material> _savedModelMaterials = new();
+    private readonly Dictionary<int, ShaderMaterial> _actorMaterials = new();
+    private readonly Dictionary<int, (Sprite2D sprite, Material material)> _savedActorMaterials = new();
+    private readonly Dictionary<int, (string Pose, bool Loop)> _appliedPoses = new();
+    private readonly Dictionary<int, bool?> _savedForceLoops = new();
+    private readonly Dictionary<int, Sprite2D> _hiddenIdleActors = new();
+    private readonly HashSet<int> _scaledUnits = new();
+    private readonly Dictionary<int, (Vector2 position, Vector2 scale)> _savedModelBases = new();
+    private readonly Dictionary<int, HashSet<ulong>> _unitShadowKeys = new();
+    private readonly Dictionary<ulong, (Sprite2D sprite, Vector2 position, Vector2 scale)> _savedShadowBases = new();
+    private readonly TrackArbitrator _arbitrator = new();
+    private readonly List<TransientFx> _transientFx = new();
+    private readonly Dictionary<int, ulong> _boundEntityInstanceIds = new();
+    private readonly Dictionary<int, Vector2> _immutableHomes = new();
+    private readonly HashSet<int> _touchedUnits = new();
 
-    private void RestorePan02TintForUnit(int unitId, BattleUnitEntity entity)
+    private void RestoreTintForUnit(int unitId, BattleUnitEntity entity)
     {
-        if (_pan02ModelMaterials.Remove(unitId, out var modelMat))
+        if (_modelMaterials.Remove(unitId, out var modelMat))
         {
-            _pan02SavedModelMaterials.Remove(unitId, out var saved);
+            _savedModelMaterials.Remove(unitId, out var saved);
             // The saved material goes back only if the Model still holds the tint material created
             // here; a material set by other code in the meantime is kept.
             if (entity.Model != null && GodotObject.IsInstanceValid(entity.Model)
@@ -64,12 +64,12 @@ public partial class TimelinePlayer : Node
         {
             // No tint material was recorded, so any stale saved entry is dropped to keep the two
             // maps paired.
-            _pan02SavedModelMaterials.Remove(unitId);
+            _savedModelMaterials.Remove(unitId);
         }
 
-        if (_pan02ActorMaterials.Remove(unitId, out var actorMat))
+        if (_actorMaterials.Remove(unitId, out var actorMat))
         {
-            _pan02SavedActorMaterials.Remove(unitId, out var savedActor);
+            _savedActorMaterials.Remove(unitId, out var savedActor);
             if (_animations.TryGetValue(unitId, out var draw)
                 && GodotObject.IsInstanceValid(draw.Sprite)
                 && !draw.Sprite.IsQueuedForDeletion())
@@ -78,7 +78,7 @@ public partial class TimelinePlayer : Node
                 // replaced it since, that newer material is left alone.
                 if (draw.Sprite.Material == actorMat)
                 {
-                    // 解除 pan 02 染色时回到组件材质语义，
+                    // 解除染色时回到组件材质语义，
                     // 而非恢复成普通单图材质。
                     if (_palettes.TryGetValue(unitId, out var pal))
                     {
@@ -98,7 +98,7 @@ public partial class TimelinePlayer : Node
                     }
                 }
 
-                // 同 actor 的组件节点也须逐层解除 pan 02 材质。
+                // 同 actor 的组件节点也须逐层解除材质。
                 if (draw.Components != null)
                 {
                     foreach (var child in draw.Sprite.GetChildren(false).OfType<Sprite2D>())
@@ -133,7 +133,7 @@ public partial class TimelinePlayer : Node
         {
             // Same pairing rule for the actor maps: a saved entry without an applied material is
             // discarded.
-            _pan02SavedActorMaterials.Remove(unitId);
+            _savedActorMaterials.Remove(unitId);
         }
     }
 
@@ -193,18 +193,18 @@ public partial class TimelinePlayer : Node
         mat.SetShaderParameter("effect_time", (float)nowSec);
     }
 
-    private void SyncPan02PoseForUnit(int unitId, BattleUnitEntity entity)
+    private void SyncPoseForUnit(int unitId, BattleUnitEntity entity)
     {
         if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsQueuedForDeletion())
         {
             return;
         }
 
-        var pose = _pan02State.GetActivePose(unitId);
+        var pose = _materialState.GetActivePose(unitId);
         if (pose == null)
         {
-            // 没有 active pose：若之前 pan-02 改写过 animation/loop，则恢复。
-            RestorePan02PoseForUnit(unitId, entity);
+            // 没有 active pose：若之前姿态覆盖改写过 animation/loop，则恢复。
+            RestorePoseForUnit(unitId, entity);
             return;
         }
 
@@ -217,13 +217,13 @@ public partial class TimelinePlayer : Node
 
         // Reapply only when the pose name or the loop flag changed; otherwise the action would
         // restart every frame.
-        var needsApply = !_pan02AppliedPoses.TryGetValue(unitId, out var applied)
+        var needsApply = !_appliedPoses.TryGetValue(unitId, out var applied)
             || !string.Equals(applied.Pose, pose.Pose, StringComparison.Ordinal)
             || applied.Loop != pose.Loop;
         if (needsApply)
         {
             // 第一次应用：保存原始 ForceLoop，再叠加 pose 的 loop。
-            _pan02SavedForceLoops.TryAdd(unitId, entity.Model.ForceLoop);
+            _savedForceLoops.TryAdd(unitId, entity.Model.ForceLoop);
             entity.Model.ForceLoop = pose.Loop;
 
             // 演出中的 pose 由 Model 承担，循环中的 actor 退位。
@@ -235,7 +235,7 @@ public partial class TimelinePlayer : Node
                 && !activeDrawing.Sprite.IsQueuedForDeletion())
             {
                 activeDrawing.Sprite.Visible = false;
-                _pan02HiddenIdleActors[unitId] = activeDrawing.Sprite;
+                _hiddenIdleActors[unitId] = activeDrawing.Sprite;
                 entity.Model.Visible = true;
                 entity.Model.SetProcess(true);
             }
@@ -244,13 +244,13 @@ public partial class TimelinePlayer : Node
             // hidden first so the Model is visible when the action starts.
             var action = BattleUnitMaterialState.MapPoseToBattleAction(pose.Pose);
             entity.PlayOfficialAction(action);
-            _pan02AppliedPoses[unitId] = (pose.Pose, pose.Loop);
+            _appliedPoses[unitId] = (pose.Pose, pose.Loop);
             return;
         }
 
         // 当前 pose 与最后一次应用的相同，但 actor 的 Visible 可能被外部重新设置过，
         // 所以每帧重新检查：本系统隐藏的 actor 必须保持隐藏，Model 保持显示。
-        if (_pan02HiddenIdleActors.TryGetValue(unitId, out var hidden)
+        if (_hiddenIdleActors.TryGetValue(unitId, out var hidden)
             && _animations.TryGetValue(unitId, out var drawing)
             && ReferenceEquals(drawing.Sprite, hidden))
         {
@@ -267,13 +267,13 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private void RestorePan02PoseForUnit(int unitId, BattleUnitEntity entity)
+    private void RestorePoseForUnit(int unitId, BattleUnitEntity entity)
     {
         // All three entries are removed up front so a partial state (for example loop saved but
         // pose never played) is still cleaned up.
-        var hadApplied = _pan02AppliedPoses.Remove(unitId);
-        var hadSavedLoop = _pan02SavedForceLoops.Remove(unitId, out var savedLoop);
-        var hadHidden = _pan02HiddenIdleActors.Remove(unitId, out var hidden);
+        var hadApplied = _appliedPoses.Remove(unitId);
+        var hadSavedLoop = _savedForceLoops.Remove(unitId, out var savedLoop);
+        var hadHidden = _hiddenIdleActors.Remove(unitId, out var hidden);
         // Nothing was changed by this system for the unit, so no restore is done and the Model's
         // current action is not interrupted.
         if (!hadApplied && !hadSavedLoop && !hadHidden)
@@ -310,7 +310,7 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private void SyncPan02ScaleForUnit(int unitId, BattleUnitEntity entity, double nowSec)
+    private void SyncScaleForUnit(int unitId, BattleUnitEntity entity, double nowSec)
     {
         if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsQueuedForDeletion())
         {
@@ -319,14 +319,14 @@ public partial class TimelinePlayer : Node
 
         // While inactive, the saved bases are restored and released, so the next activation
         // snapshots fresh values.
-        var (scaleX, scaleY, active) = _pan02State.EvaluateScale(unitId, nowSec);
+        var (scaleX, scaleY, active) = _materialState.EvaluateScale(unitId, nowSec);
         if (!active)
         {
-            RestorePan02ScaleForUnit(unitId, entity);
+            RestoreScaleForUnit(unitId, entity);
             return;
         }
 
-        _pan02ScaledUnits.Add(unitId);
+        _scaledUnits.Add(unitId);
         // 受击 jitter 偏移叠加在缩放结果之上。
         var jitter = _jitterState.TryGetValue(unitId, out var j) ? j.delta : Vector2.Zero;
 
@@ -338,7 +338,7 @@ public partial class TimelinePlayer : Node
         {
             // The base is captured once per activation; later frames scale from it, so the factor
             // is never applied on top of an already scaled value.
-            if (!_pan02SavedModelBases.TryGetValue(unitId, out var savedModel))
+            if (!_savedModelBases.TryGetValue(unitId, out var savedModel))
             {
                 // 基准不得含 jitter，否则锁脚会把 jitter 抵消；优先用站位记录。
                 Vector2 basePos;
@@ -351,7 +351,7 @@ public partial class TimelinePlayer : Node
                     basePos = entity.Model.Position;
                 }
                 savedModel = (basePos, entity.Model.Scale);
-                _pan02SavedModelBases[unitId] = savedModel;
+                _savedModelBases[unitId] = savedModel;
             }
             // Example: base position (10, -40), base scale 1, factor 1.5: the foot at (0,0) stays
             // put while the body grows to scale 1.5 around it.
@@ -405,16 +405,16 @@ public partial class TimelinePlayer : Node
         // Shadow snapshots are keyed by node instance id, since the shared shadow and the unit's
         // own Shadow child are different nodes that may both belong to one unit.
         var key = shadow.GetInstanceId();
-        if (!_pan02SavedShadowBases.TryGetValue(key, out var saved))
+        if (!_savedShadowBases.TryGetValue(key, out var saved))
         {
             // The first call snapshots the pre-scale transform; later calls reuse it, so restore
             // never uses a foot-locked position as its base.
             saved = (shadow, shadow.Position, shadow.Scale);
-            _pan02SavedShadowBases[key] = saved;
-            if (!_pan02UnitShadowKeys.TryGetValue(unitId, out var keys))
+            _savedShadowBases[key] = saved;
+            if (!_unitShadowKeys.TryGetValue(unitId, out var keys))
             {
                 keys = new HashSet<ulong>();
-                _pan02UnitShadowKeys[unitId] = keys;
+                _unitShadowKeys[unitId] = keys;
             }
 
             keys.Add(key);
@@ -426,11 +426,11 @@ public partial class TimelinePlayer : Node
         shadow.Scale = new Vector2(ft.ScaleX, ft.ScaleY);
     }
 
-    private void RestorePan02ScaleForUnit(int unitId, BattleUnitEntity entity)
+    private void RestoreScaleForUnit(int unitId, BattleUnitEntity entity)
     {
-        var hadApplied = _pan02ScaledUnits.Remove(unitId);
-        var hadModelBase = _pan02SavedModelBases.Remove(unitId, out var savedModel);
-        var hadShadowKeys = _pan02UnitShadowKeys.Remove(unitId, out var shadowKeys);
+        var hadApplied = _scaledUnits.Remove(unitId);
+        var hadModelBase = _savedModelBases.Remove(unitId, out var savedModel);
+        var hadShadowKeys = _unitShadowKeys.Remove(unitId, out var shadowKeys);
         if (!hadApplied && !hadModelBase && !hadShadowKeys)
         {
             return;
@@ -462,7 +462,7 @@ public partial class TimelinePlayer : Node
         {
             foreach (var key in shadowKeys)
             {
-                if (_pan02SavedShadowBases.Remove(key, out var saved)
+                if (_savedShadowBases.Remove(key, out var saved)
                     && GodotObject.IsInstanceValid(saved.sprite)
                     && !saved.sprite.IsQueuedForDeletion())
                 {
@@ -473,75 +473,75 @@ public partial class TimelinePlayer : Node
         }
     }
 
-    private void BeginPan04TimelineSession()
+    private void BeginTrackTimelineSession()
     {
         // Ceiling makes a new session start at or after the current clock tick, so
         // timeline-relative ticks never land in the past.
-        _pan04TimelineBaseTick = (int)Math.Ceiling(_pan04MonotonicTick);
+        _timelineBaseTick = (int)Math.Ceiling(_monotonicTick);
     }
 
-    private bool TryResolvePan04SubmitStartTick(TimelineOp op, out int submitStartTick, out string error)
+    private bool TryResolveSubmitStartTick(TimelineOp op, out int submitStartTick, out string error)
     {
-        return Pan04TimelineMath.TryResolveSubmitStartTick(
+        return TimelineMath.TryResolveSubmitStartTick(
             op.T,
-            _pan04TimelineBaseTick,
-            _pan04MonotonicTick,
+            _timelineBaseTick,
+            _monotonicTick,
             _completion != null,
-            _pan04AdhocInjection,
+            _adhocInjection,
             out submitStartTick,
             out error);
     }
 
-    private bool CanAcceptPan04TimelineOp(TimelineOp op, out string error)
+    private bool CanAcceptTrackTimelineOp(TimelineOp op, out string error)
     {
         // Duration and start tick are both needed so the whole span of the op can be
         // range-checked, not just its start.
-        var duration = Pan04TimelineMath.GetOpDurationTicks(op);
-        if (!TryResolvePan04SubmitStartTick(op, out var startTick, out error))
+        var duration = TimelineMath.GetOpDurationTicks(op);
+        if (!TryResolveSubmitStartTick(op, out var startTick, out error))
             return false;
-        return Pan04TimelineMath.TryValidateOpScheduleRange(op.T, duration, startTick, ref error);
+        return TimelineMath.TryValidateOpScheduleRange(op.T, duration, startTick, ref error);
     }
 
-    private double ResolvePan04CurrentTickForSubmit(int submitStartTick)
+    private double ResolveCurrentTickForSubmit(int submitStartTick)
     {
         // An op scheduled earlier than the clock is evaluated at the current tick; the clock is
         // never rewound for it.
-        return Math.Max(_pan04MonotonicTick, submitStartTick);
+        return Math.Max(_monotonicTick, submitStartTick);
     }
 
     /// <summary>
     /// True only when a live entity now sits under a unit id that was bound to a different node
     /// instance.
     /// </summary>
-    private bool IsPan04EntityRebound(int unitId, BattleUnitEntity entity)
+    private bool IsEntityRebound(int unitId, BattleUnitEntity entity)
     {
         return entity != null
             && GodotObject.IsInstanceValid(entity)
             && !entity.IsQueuedForDeletion()
-            && _pan04BoundEntityInstanceIds.TryGetValue(unitId, out var boundInstanceId)
+            && _boundEntityInstanceIds.TryGetValue(unitId, out var boundInstanceId)
             && boundInstanceId != entity.GetInstanceId();
     }
 
-    private void PruneReboundPan04Entities()
+    private void PruneReboundEntities()
     {
-        if (_resolve == null || _pan04BoundEntityInstanceIds.Count == 0)
+        if (_resolve == null || _boundEntityInstanceIds.Count == 0)
         {
             return;
         }
 
-        // Keys are copied first because ClearPan04UnitState changes the dictionary during the
+        // Keys are copied first because ClearTrackUnitState changes the dictionary during the
         // loop.
-        foreach (var unitId in _pan04BoundEntityInstanceIds.Keys.ToArray())
+        foreach (var unitId in _boundEntityInstanceIds.Keys.ToArray())
         {
             var entity = _resolve(unitId);
-            if (IsPan04EntityRebound(unitId, entity))
+            if (IsEntityRebound(unitId, entity))
             {
-                ClearPan04UnitState(unitId);
+                ClearTrackUnitState(unitId);
             }
         }
     }
 
-    private bool EnsurePan04EntityBinding(int unitId, BattleUnitEntity entity)
+    private bool EnsureEntityBinding(int unitId, BattleUnitEntity entity)
     {
         if (entity == null || !GodotObject.IsInstanceValid(entity) || entity.IsQueuedForDeletion())
         {
@@ -551,17 +551,17 @@ public partial class TimelinePlayer : Node
         var instanceId = entity.GetInstanceId();
         // A new node under the same unit id drops all state tied to the old node before binding
         // the new one.
-        if (_pan04BoundEntityInstanceIds.TryGetValue(unitId, out var existing)
+        if (_boundEntityInstanceIds.TryGetValue(unitId, out var existing)
             && existing != instanceId)
         {
-            ClearPan04UnitState(unitId);
+            ClearTrackUnitState(unitId);
         }
 
-        _pan04BoundEntityInstanceIds[unitId] = instanceId;
+        _boundEntityInstanceIds[unitId] = instanceId;
         return true;
     }
 
-    private bool TryResolvePan04Home(int unit, out BattleUnitEntity entity, out Pan04Point homePoint)
+    private bool TryResolveHome(int unit, out BattleUnitEntity entity, out PlanarPoint homePoint)
     {
         entity = null;
         homePoint = default;
@@ -571,7 +571,7 @@ public partial class TimelinePlayer : Node
         }
 
         var candidate = _resolve(unit);
-        if (!EnsurePan04EntityBinding(unit, candidate))
+        if (!EnsureEntityBinding(unit, candidate))
         {
             return false;
         }
@@ -579,7 +579,7 @@ public partial class TimelinePlayer : Node
         entity = candidate;
         // 单位死亡后 BattleUnitEntity.HomePosition 可能回落到 Position；保留
         // 运行时绑定的不可变 home，防止死亡位置成为恢复/持久终态。
-        if (!_pan04ImmutableHomes.TryGetValue(unit, out var home))
+        if (!_immutableHomes.TryGetValue(unit, out var home))
         {
             if (entity.HasHomePosition)
             {
@@ -594,7 +594,7 @@ public partial class TimelinePlayer : Node
                 home = entity.Position;
             }
 
-            _pan04ImmutableHomes[unit] = home;
+            _immutableHomes[unit] = home;
         }
 
         // The legacy map is filled only if empty, so an existing entry there is never overwritten.
@@ -602,61 +602,61 @@ public partial class TimelinePlayer : Node
         {
             _homes[unit] = home;
         }
-        homePoint = new Pan04Point(home.X, home.Y);
-        _pan04Arbitrator.SetHome(unit, homePoint);
+        homePoint = new PlanarPoint(home.X, home.Y);
+        _arbitrator.SetHome(unit, homePoint);
         return true;
     }
 
-    private int ResolvePan04UiOpTick(double eventTick)
+    private int ResolveUiOpTick(double eventTick)
     {
         if (_completion != null)
         {
             // Inside a timeline, the UI tick is relative to the session base and clamped at zero
             // for events before it.
-            return Math.Max(0, (int)Math.Round(eventTick - _pan04TimelineBaseTick));
+            return Math.Max(0, (int)Math.Round(eventTick - _timelineBaseTick));
         }
 
         // ADHOC 不经 timeline；为每次 submit 生成独立 ID，保证同目标并发命令共存。
         return unchecked((int)((Godot.Time.GetTicksUsec() * 60UL / 1_000_000UL) & 0x7fffffff));
     }
 
-    private void AdvancePan04AndSync(double targetTick)
+    private void AdvanceTracksAndSync(double targetTick)
     {
         // 只做数值 Max，时钟单调不回退。
-        if (!Pan04TimelineMath.IsFinite(targetTick))
+        if (!TimelineMath.IsFinite(targetTick))
         {
             return;
         }
 
-        _pan04MonotonicTick = Math.Max(_pan04MonotonicTick, targetTick);
+        _monotonicTick = Math.Max(_monotonicTick, targetTick);
         // Rebound entities are pruned before advancing so no boundary event is applied to a node
         // that replaced the old one.
-        PruneReboundPan04Entities();
+        PruneReboundEntities();
 
         // With nothing tracked, touched or live there is no work; the clock has already advanced
         // regardless.
-        if (_pan04Arbitrator.TrackedUnitCount == 0
-            && _pan04TransientFx.Count == 0
-            && _pan04TouchedUnits.Count == 0)
+        if (_arbitrator.TrackedUnitCount == 0
+            && _transientFx.Count == 0
+            && _touchedUnits.Count == 0)
         {
             return;
         }
 
         // Boundary events are handled before syncing visuals so each unit's sync sees the state
         // after its track transitions.
-        var boundaryEvents = _pan04Arbitrator.AdvanceToTick(_pan04MonotonicTick);
+        var boundaryEvents = _arbitrator.AdvanceToTick(_monotonicTick);
         for (var i = 0; i < boundaryEvents.Count; i++)
         {
-            HandlePan04BoundaryEvent(boundaryEvents[i]);
+            HandleBoundaryEvent(boundaryEvents[i]);
         }
 
         // A copy is iterated because sync or boundary handling can change the touched set.
-        foreach (var unit in _pan04TouchedUnits.ToArray())
+        foreach (var unit in _touchedUnits.ToArray())
         {
-            SyncPan04UnitVisuals(unit);
+            SyncTrackUnitVisuals(unit);
         }
 
-        SamplePan04TransientFx(_pan04MonotonicTick);
-        RefreshPan04PersistentFlag();
+        SampleTransientFx(_monotonicTick);
+        RefreshTrackPersistentFlag();
     }
 }

@@ -25,7 +25,7 @@ public partial class TimelinePlayer : Node
         public int LastTick;
         public double AccumulatedTicks;
     }
-    private sealed class Pan03AttachVisual
+    private sealed class AttachVisual
     {
         public required BattleUnitAttachState State { get; set; }
         public Sprite2D PulseSprite { get; set; }
@@ -33,7 +33,7 @@ public partial class TimelinePlayer : Node
         public ulong StartedUsec { get; set; }
         public double PulseDurationSec { get; set; }
     }
-    private sealed class Pan03RoleBadgeVisual
+    private sealed class RoleBadgeVisual
     {
         public required OfficialBattleBuffBadge Node { get; init; }
         public required BattleUnitEntity Unit { get; set; }
@@ -41,7 +41,7 @@ public partial class TimelinePlayer : Node
         public ulong PulseStartedUsec { get; set; }
         public double PulseDurationSec { get; set; }
     }
-    private sealed class Pan04TransientFx
+    private sealed class TransientFx
     {
         public required int Unit { get; init; }
         public required Sprite2D Sprite { get; init; }
@@ -60,21 +60,21 @@ public partial class TimelinePlayer : Node
     /// <summary>
     /// ExpectedTintSequence is null when no specific tint update is being awaited.
     /// </summary>
-    private readonly record struct Pan09PendingPan02Expectation(
+    private readonly record struct PendingMaterialExpectation(
         long? ExpectedTintSequence,
         string ExpectedPose,
         bool HasScaleOverride);
-    private readonly record struct Pan09PendingRoleBadge(int UnitId, string BadgeKey, string Label, string Slot);
-    private readonly record struct Pan09PendingAttach(string AttachId, int HostUnitId, int ChildUnitId, string Anchor);
-    private readonly record struct Pan09PendingLink(
+    private readonly record struct PendingRoleBadge(int UnitId, string BadgeKey, string Label, string Slot);
+    private readonly record struct PendingAttach(string AttachId, int HostUnitId, int ChildUnitId, string Anchor);
+    private readonly record struct PendingLink(
         string LinkId,
         int SourceUnitId,
         int TargetUnitId,
         string Style,
         string AssetId);
-    private sealed class Pan11HuanMoFxVisual
+    private sealed class HuanMoFxVisual
     {
-        public Pan11HuanMoFxVisual(Sprite2D sprite, WasAnimCache.Entry images, string assetId)
+        public HuanMoFxVisual(Sprite2D sprite, WasAnimCache.Entry images, string assetId)
         {
             Sprite = sprite;
             Images = images;
@@ -86,8 +86,8 @@ public partial class TimelinePlayer : Node
         public string AssetId { get; }
         public double ElapsedSeconds { get; set; }
     }
-    // PAN-12: 维持态持续覆盖层视图状态。
-    private sealed class Pan12RideVisual
+    // 维持态持续覆盖层视图状态。
+    private sealed class RideVisual
     {
         public required int Unit { get; init; }
         public required string MountKey { get; set; }
@@ -106,7 +106,7 @@ public partial class TimelinePlayer : Node
         /// </summary>
         public float AppliedOffsetY { get; set; }
     }
-    private sealed class Pan12AvatarEffectVisual
+    private sealed class AvatarEffectVisual
     {
         public required int Unit { get; init; }
         public required string EffectId { get; init; }

@@ -21,9 +21,9 @@ public partial class TimelinePlayer
 		// The live cursor tick is preferred, so badges applied while scrubbing are stamped with
 		// the playhead rather than the op's authored time.
 		var tick = _cursor?.Tick ?? op.T;
-		var sourceUnit = TryReadPan03Int(op, "source_unit");
-		var stacks = TryReadPan03Int(op, "stacks");
-		var remaining = TryReadPan03Int(op, "remaining_turns");
+		var sourceUnit = TryReadLinkBadgeInt(op, "source_unit");
+		var stacks = TryReadLinkBadgeInt(op, "stacks");
+		var remaining = TryReadLinkBadgeInt(op, "remaining_turns");
 		// An explicit JSON true/false wins. Otherwise the badge counts as permanent only when the
 		// op carries neither "stacks" nor "remaining_turns". For example, an op with only
 		// "stacks": 3 is not permanent.
@@ -31,13 +31,13 @@ public partial class TimelinePlayer
 			&& (permanentEl.ValueKind == JsonValueKind.True || permanentEl.ValueKind == JsonValueKind.False)
 				? permanentEl.GetBoolean()
 				: !stacks.HasValue && !remaining.HasValue;
-		var showRedDot = TryReadPan03Bool(op, "show_red_dot");
-		var clear = TryReadPan03Bool(op, "clear") || TryReadPan03Bool(op, "remove");
+		var showRedDot = TryReadLinkBadgeBool(op, "show_red_dot");
+		var clear = TryReadLinkBadgeBool(op, "clear") || TryReadLinkBadgeBool(op, "remove");
 		// Pulse length is in 60 Hz ticks and defaults to 18 ticks, which is 0.3 s. Negative values
 		// are clamped to 0 when the duration is computed below.
-		var pulseTicks = TryReadPan03Int(op, "pulse_ticks") ?? 18;
+		var pulseTicks = TryReadLinkBadgeInt(op, "pulse_ticks") ?? 18;
 		var iconSpec = TryReadOptionalString(op, "icon_spec");
-		var mutation = _pan03RoleBadgeTracker.Apply(
+		var mutation = _roleBadgeTracker.Apply(
 			role,
 			tick,
 			sourceUnit,
@@ -56,23 +56,23 @@ public partial class TimelinePlayer
 		{
 			if (mutation.ShouldUnloadVisual)
 			{
-				FreePan03RoleBadgeVisual(visualKey);
-				LayoutPan03RoleBadgesForUnit(role.Unit, Time.GetTicksUsec());
-				_pan05HudIndicators?.RefreshUnitLayout(role.Unit);
+				FreeRoleBadgeVisual(visualKey);
+				LayoutRoleBadgesForUnit(role.Unit, Time.GetTicksUsec());
+				_hudIndicators?.RefreshUnitLayout(role.Unit);
 				GameLog.I($"[Timeline.PAN03_ROLE_BADGE] op=unload unit={role.Unit} key='{badgeKey}' source={(sourceUnit?.ToString() ?? "default")}");
 			}
-			RefreshPan03HasPersistent();
+			RefreshLinkBadgeHasPersistent();
 			return;
 		}
 
 		var unit = _resolve(role.Unit);
 		// A dead or invalid unit drops every tracked badge of that unit, not just this key, so
 		// stale entries cannot resurrect later.
-		if (!IsPan03UnitAliveAndValid(unit, role.Unit))
+		if (!IsUnitAliveAndValid(unit, role.Unit))
 		{
-			_pan03RoleBadgeTracker.RemoveUnit(role.Unit);
-			FreePan03RoleBadgeVisual(visualKey);
-			RefreshPan03HasPersistent();
+			_roleBadgeTracker.RemoveUnit(role.Unit);
+			FreeRoleBadgeVisual(visualKey);
+			RefreshLinkBadgeHasPersistent();
 			return;
 		}
 
@@ -82,7 +82,7 @@ public partial class TimelinePlayer
 		var now = Time.GetTicksUsec();
 		// The node is rebuilt when the cached one is missing, already freed, or queued for
 		// deletion. Reusing a queued node would configure something about to vanish.
-		if (!_pan03RoleBadges.TryGetValue(visualKey, out var visual)
+		if (!_roleBadges.TryGetValue(visualKey, out var visual)
 			|| !GodotObject.IsInstanceValid(visual.Node)
 			|| visual.Node.IsQueuedForDeletion())
 		{
@@ -92,9 +92,9 @@ public partial class TimelinePlayer
 			// of the float layer's own Z.
 			node.ZIndex = 1006;
 			node.ZAsRelative = false;
-			node.Scale = OfficialSkinPresets.Vec(Pan03RoleBadgeBaseScale, Pan03RoleBadgeBaseScale);
+			node.Scale = OfficialSkinPresets.Vec(RoleBadgeBaseScale, RoleBadgeBaseScale);
 			layer.AddChild(node);
-			visual = new Pan03RoleBadgeVisual
+			visual = new RoleBadgeVisual
 			{
 				Node = node,
 				Unit = unit,
@@ -102,7 +102,7 @@ public partial class TimelinePlayer
 				PulseStartedUsec = now,
 				PulseDurationSec = Math.Max(0, pulseTicks) / 60.0,
 			};
-			_pan03RoleBadges[visualKey] = visual;
+			_roleBadges[visualKey] = visual;
 		}
 		else
 		{
@@ -120,44 +120,44 @@ public partial class TimelinePlayer
 			summary.IsPermanent,
 			summary.ShowRedDot,
 			string.IsNullOrWhiteSpace(iconSpec) ? null : iconSpec);
-		LayoutPan03RoleBadgesForUnit(role.Unit, now);
-		_pan05HudIndicators?.RefreshUnitLayout(role.Unit);
+		LayoutRoleBadgesForUnit(role.Unit, now);
+		_hudIndicators?.RefreshUnitLayout(role.Unit);
 
-		RefreshPan03HasPersistent();
+		RefreshLinkBadgeHasPersistent();
 		// Per-frame processing is switched on only while persistent state exists. Transient badges
 		// rely on their caller's processing.
-		if (_pan03HasPersistent) SetProcess(true);
+		if (_linkBadgeHasPersistent) SetProcess(true);
 		GameLog.I(
 			$"[Timeline.PAN03_ROLE_BADGE] op=upsert unit={role.Unit} key='{badgeKey}' " +
 			$"label='{summary.Label}' slot='{mutation.ActiveBadge.Slot}' sources={summary.ActiveSourceCount} " +
 			$"refs={summary.TotalRefCount} stacks={summary.AggregatedStacks}");
 	}
 
-	private void TickPan03LinksAndBadges(int tick)
+	private void TickLinksAndBadges(int tick)
 	{
 		var now = Time.GetTicksUsec();
 		// Speed is floored at 0.01 so a zero or negative multiplier cannot freeze or reverse
 		// attach timers.
 		var speed = Math.Max(0.01f, SpeedMultiplier);
-		if (_pan03LinkRenderer != null && GodotObject.IsInstanceValid(_pan03LinkRenderer))
+		if (_linkRenderer != null && GodotObject.IsInstanceValid(_linkRenderer))
 		{
-			_pan03LinkRenderer.RefreshAll(tick, _resolve, IsUnitTerminal, now, speed);
+			_linkRenderer.RefreshAll(tick, _resolve, IsUnitTerminal, now, speed);
 		}
 
-		if (_pan03AttachTracker.Count > 0 || _pan03AttachVisuals.Count > 0)
+		if (_attachTracker.Count > 0 || _attachVisuals.Count > 0)
 		{
 			var toRemove = new List<string>();
 			// Iterating over a snapshot is required because expired attaches are collected and
 			// removed only after the loop.
-			foreach (var attach in _pan03AttachTracker.ActiveAttaches.ToArray())
+			foreach (var attach in _attachTracker.ActiveAttaches.ToArray())
 			{
 				var host = _resolve(attach.HostUnit);
-				if (!IsPan03UnitAliveAndValid(host, attach.HostUnit))
+				if (!IsUnitAliveAndValid(host, attach.HostUnit))
 				{
 					toRemove.Add(attach.AttachId);
 					continue;
 				}
-				if (!_pan03AttachVisuals.TryGetValue(attach.AttachId, out var visual))
+				if (!_attachVisuals.TryGetValue(attach.AttachId, out var visual))
 				{
 					toRemove.Add(attach.AttachId);
 					continue;
@@ -181,7 +181,7 @@ public partial class TimelinePlayer
 				if (!attach.IsEventPulse && attach.ChildUnit != 0)
 				{
 					var child = _resolve(attach.ChildUnit);
-					if (!IsPan03UnitAliveAndValid(child, attach.ChildUnit))
+					if (!IsUnitAliveAndValid(child, attach.ChildUnit))
 					{
 						toRemove.Add(attach.AttachId);
 						continue;
@@ -189,30 +189,30 @@ public partial class TimelinePlayer
 					PositionAttachedChild(host, child, attach);
 				}
 
-				UpdatePan03AttachPulseSprite(visual, host, elapsed);
+				UpdateAttachPulseSprite(visual, host, elapsed);
 			}
 			foreach (var id in toRemove)
 			{
-				_pan03AttachTracker.RemoveAttach(id);
+				_attachTracker.RemoveAttach(id);
 				// Expired attaches put the child back here. The unit and full clears below
 				// release with restoreChildPos false instead.
-				ReleasePan03AttachVisual(id, restoreChildPos: true);
+				ReleaseAttachVisual(id, restoreChildPos: true);
 			}
 		}
 
-		if (_pan03RoleBadges.Count > 0)
+		if (_roleBadges.Count > 0)
 		{
 			// The set ensures layout runs once per unit, even when a unit has several badges.
 			var badgeTrim = new HashSet<int>();
-			foreach (var (visualKey, visual) in _pan03RoleBadges.ToArray())
+			foreach (var (visualKey, visual) in _roleBadges.ToArray())
 			{
 				var unit = _resolve(visualKey.Unit);
-				if (!IsPan03UnitAliveAndValid(unit, visualKey.Unit)
+				if (!IsUnitAliveAndValid(unit, visualKey.Unit)
 					|| !GodotObject.IsInstanceValid(visual.Node)
 					|| visual.Node.IsQueuedForDeletion())
 				{
-					_pan03RoleBadgeTracker.RemoveUnit(visualKey.Unit);
-					FreePan03RoleBadgeVisual(visualKey);
+					_roleBadgeTracker.RemoveUnit(visualKey.Unit);
+					FreeRoleBadgeVisual(visualKey);
 					continue;
 				}
 				visual.Unit = unit;
@@ -221,83 +221,83 @@ public partial class TimelinePlayer
 			}
 			foreach (var uid in badgeTrim)
 			{
-				LayoutPan03RoleBadgesForUnit(uid, now);
+				LayoutRoleBadgesForUnit(uid, now);
 			}
 		}
 
-		RefreshPan03HasPersistent();
+		RefreshLinkBadgeHasPersistent();
 	}
 
-	private void ClearPan03UnitState(int unit)
+	private void ClearLinkBadgeUnitState(int unit)
 	{
 		if (unit == 0) return;
-		if (_pan03LinkRenderer != null && GodotObject.IsInstanceValid(_pan03LinkRenderer))
+		if (_linkRenderer != null && GodotObject.IsInstanceValid(_linkRenderer))
 		{
-			_pan03LinkRenderer.RemoveLinksForUnit(unit);
+			_linkRenderer.RemoveLinksForUnit(unit);
 		}
 		// Attach visuals are released without restoring the child, unlike expiry during ticking.
-		var attachIds = _pan03AttachTracker.RemoveUnit(unit);
+		var attachIds = _attachTracker.RemoveUnit(unit);
 		foreach (var id in attachIds)
 		{
-			ReleasePan03AttachVisual(id, restoreChildPos: false);
+			ReleaseAttachVisual(id, restoreChildPos: false);
 		}
-		_pan03AttachedChildOriginalPos.Remove(unit);
-		var badgeKeys = _pan03RoleBadgeTracker.RemoveUnit(unit);
+		_attachedChildOriginalPos.Remove(unit);
+		var badgeKeys = _roleBadgeTracker.RemoveUnit(unit);
 		foreach (var key in badgeKeys)
 		{
-			FreePan03RoleBadgeVisual(key);
+			FreeRoleBadgeVisual(key);
 		}
 		// This second pass frees visuals whose keys the tracker no longer reported, so no orphan
 		// node stays on the unit.
-		foreach (var key in _pan03RoleBadges.Keys.Where(k => k.Unit == unit).ToArray())
+		foreach (var key in _roleBadges.Keys.Where(k => k.Unit == unit).ToArray())
 		{
-			FreePan03RoleBadgeVisual(key);
+			FreeRoleBadgeVisual(key);
 		}
-		_pan05HudIndicators?.RefreshUnitLayout(unit);
-		RefreshPan03HasPersistent();
+		_hudIndicators?.RefreshUnitLayout(unit);
+		RefreshLinkBadgeHasPersistent();
 	}
 
-	private void ClearAllPan03States()
+	private void ClearAllLinkBadgeStates()
 	{
-		if (_pan03LinkRenderer != null)
+		if (_linkRenderer != null)
 		{
-			if (GodotObject.IsInstanceValid(_pan03LinkRenderer))
+			if (GodotObject.IsInstanceValid(_linkRenderer))
 			{
-				_pan03LinkRenderer.ClearAll();
-				if (!_pan03LinkRenderer.IsQueuedForDeletion())
-					_pan03LinkRenderer.QueueFree();
+				_linkRenderer.ClearAll();
+				if (!_linkRenderer.IsQueuedForDeletion())
+					_linkRenderer.QueueFree();
 			}
 			// The reference is dropped even when the renderer was already invalid, so a new one is
 			// created next time.
-			_pan03LinkRenderer = null;
+			_linkRenderer = null;
 		}
-		_pan03AttachTracker.ClearAll();
-		foreach (var id in _pan03AttachVisuals.Keys.ToArray())
+		_attachTracker.ClearAll();
+		foreach (var id in _attachVisuals.Keys.ToArray())
 		{
-			ReleasePan03AttachVisual(id, restoreChildPos: false);
+			ReleaseAttachVisual(id, restoreChildPos: false);
 		}
-		_pan03AttachVisuals.Clear();
-		_pan03AttachedChildOriginalPos.Clear();
+		_attachVisuals.Clear();
+		_attachedChildOriginalPos.Clear();
 		// Affected units are captured before the dictionaries are cleared, so their HUD layout can
 		// still be refreshed afterwards.
-		var affectedUnits = _pan03RoleBadges.Keys.Select(k => k.Unit).Distinct().ToArray();
-		_pan03RoleBadgeTracker.ClearAll();
-		foreach (var key in _pan03RoleBadges.Keys.ToArray())
+		var affectedUnits = _roleBadges.Keys.Select(k => k.Unit).Distinct().ToArray();
+		_roleBadgeTracker.ClearAll();
+		foreach (var key in _roleBadges.Keys.ToArray())
 		{
-			FreePan03RoleBadgeVisual(key);
+			FreeRoleBadgeVisual(key);
 		}
-		_pan03RoleBadges.Clear();
+		_roleBadges.Clear();
 		foreach (var uid in affectedUnits)
 		{
-			_pan05HudIndicators?.RefreshUnitLayout(uid);
+			_hudIndicators?.RefreshUnitLayout(uid);
 		}
-		_pan03HasPersistent = false;
+		_linkBadgeHasPersistent = false;
 	}
 
-	private void PrecheckPan04Op(TimelineOp op)
+	private void PrecheckTrackOp(TimelineOp op)
 	{
 		// A failed precheck only logs. The op is still applied, or rejected, by its own handler.
-		if (!Pan04TimelineMath.TryValidatePan04Op(op, out var validationError))
+		if (!TimelineMath.TryValidateTrackOp(op, out var validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_PRECHECK_REJECT] t={op.T} op={op.Op} err={validationError}");
 			return;
@@ -338,165 +338,165 @@ public partial class TimelinePlayer
 	{
 		// The checks short-circuit in order, so validationError holds the message from whichever
 		// step failed first.
-		if (!Pan04TimelineMath.TryReadLingBaoStagePayload(op, out var payload, out var validationError)
+		if (!TimelineMath.TryReadLingBaoStagePayload(op, out var payload, out var validationError)
 			|| payload == null
-			|| !CanAcceptPan04TimelineOp(op, out validationError)
-			|| !TryResolvePan04SubmitStartTick(op, out var startTick, out validationError))
+			|| !CanAcceptTrackTimelineOp(op, out validationError)
+			|| !TryResolveSubmitStartTick(op, out var startTick, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=lingbao_stage t={op.T} err={validationError}");
 			return;
 		}
 		// A terminal unit, or one with no resolvable home, is skipped silently. This is not logged
 		// as a rejection.
-		if (IsUnitTerminal(payload.Unit) || !TryResolvePan04Home(payload.Unit, out _, out var home))
+		if (IsUnitTerminal(payload.Unit) || !TryResolveHome(payload.Unit, out _, out var home))
 		{
 			return;
 		}
-		if (!_pan04Arbitrator.TrySubmitLingBaoStage(startTick, payload, home, out var track, out validationError))
+		if (!_arbitrator.TrySubmitLingBaoStage(startTick, payload, home, out var track, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=lingbao_stage unit={payload.Unit} stage='{payload.Stage}' err={validationError}");
 			return;
 		}
-		_pan04TouchedUnits.Add(payload.Unit);
-		AdvancePan04AndSync(ResolvePan04CurrentTickForSubmit(startTick));
+		_touchedUnits.Add(payload.Unit);
+		AdvanceTracksAndSync(ResolveCurrentTickForSubmit(startTick));
 		GameLog.I($"[Timeline.PAN04_LINGBAO] submit unit={payload.Unit} track={track} stage='{payload.Stage}' outcome='{payload.Outcome ?? "triggered"}' dur={payload.DurationTicks} delta={payload.LingYuanDelta}");
 	}
 
 	private void ApplyJumpAttackOp(TimelineOp op)
 	{
-		if (!Pan04TimelineMath.TryReadJumpAttackPayload(op, out var payload, out var validationError)
+		if (!TimelineMath.TryReadJumpAttackPayload(op, out var payload, out var validationError)
 			|| payload == null
-			|| !CanAcceptPan04TimelineOp(op, out validationError)
-			|| !TryResolvePan04SubmitStartTick(op, out var startTick, out validationError))
+			|| !CanAcceptTrackTimelineOp(op, out validationError)
+			|| !TryResolveSubmitStartTick(op, out var startTick, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=jump_attack t={op.T} err={validationError}");
 			return;
 		}
-		if (IsUnitTerminal(payload.Unit) || !TryResolvePan04Home(payload.Unit, out var unit, out var home))
+		if (IsUnitTerminal(payload.Unit) || !TryResolveHome(payload.Unit, out var unit, out var home))
 		{
 			return;
 		}
 		// Syncing the live position first lets an idle unit's movement start from where it
 		// currently stands rather than a stale ground position.
-		_pan04Arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new Pan04Point(unit.Position.X, unit.Position.Y));
-		var now = ResolvePan04CurrentTickForSubmit(startTick);
-		if (!_pan04Arbitrator.TrySubmitJumpAttack(startTick, payload, home, now, out var track, out validationError))
+		_arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new PlanarPoint(unit.Position.X, unit.Position.Y));
+		var now = ResolveCurrentTickForSubmit(startTick);
+		if (!_arbitrator.TrySubmitJumpAttack(startTick, payload, home, now, out var track, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=jump_attack unit={payload.Unit} err={validationError}");
 			return;
 		}
 		// External movement is preempted only after the arbitrator accepted the submit. A rejected
 		// op leaves existing motion untouched.
-		PreemptExternalMovementForPan04(payload.Unit);
-		_pan04ActivePlanarUnits.Add(payload.Unit);
-		_pan04TouchedUnits.Add(payload.Unit);
-		AdvancePan04AndSync(now);
+		PreemptExternalMovementForTrack(payload.Unit);
+		_activePlanarUnits.Add(payload.Unit);
+		_touchedUnits.Add(payload.Unit);
+		AdvanceTracksAndSync(now);
 		GameLog.I($"[Timeline.PAN04_JUMP] submit unit={payload.Unit} track={track} to=({payload.ToX:F1},{payload.ToY:F1}) out={payload.OutTicks} hold={payload.HoldTicks} back={payload.BackTicks} h={payload.CurveHeight:F1}");
 	}
 
 	private void ApplyFlashMoveOp(TimelineOp op)
 	{
-		if (!Pan04TimelineMath.TryReadFlashMovePayload(op, out var payload, out var validationError)
+		if (!TimelineMath.TryReadFlashMovePayload(op, out var payload, out var validationError)
 			|| payload == null
-			|| !CanAcceptPan04TimelineOp(op, out validationError)
-			|| !TryResolvePan04SubmitStartTick(op, out var startTick, out validationError))
+			|| !CanAcceptTrackTimelineOp(op, out validationError)
+			|| !TryResolveSubmitStartTick(op, out var startTick, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=flash_move t={op.T} err={validationError}");
 			return;
 		}
-		if (IsUnitTerminal(payload.Unit) || !TryResolvePan04Home(payload.Unit, out var unit, out var home))
+		if (IsUnitTerminal(payload.Unit) || !TryResolveHome(payload.Unit, out var unit, out var home))
 		{
 			return;
 		}
 		// The source position is captured before the move so the afterimage spawns where the unit
 		// started.
 		var sourcePos = unit.Position;
-		_pan04Arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new Pan04Point(sourcePos.X, sourcePos.Y));
-		var now = ResolvePan04CurrentTickForSubmit(startTick);
-		if (!_pan04Arbitrator.TrySubmitFlashMove(startTick, payload, home, now, out var track, out validationError))
+		_arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new PlanarPoint(sourcePos.X, sourcePos.Y));
+		var now = ResolveCurrentTickForSubmit(startTick);
+		if (!_arbitrator.TrySubmitFlashMove(startTick, payload, home, now, out var track, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=flash_move unit={payload.Unit} err={validationError}");
 			return;
 		}
-		PreemptExternalMovementForPan04(payload.Unit);
-		_pan04ActivePlanarUnits.Add(payload.Unit);
-		_pan04TouchedUnits.Add(payload.Unit);
+		PreemptExternalMovementForTrack(payload.Unit);
+		_activePlanarUnits.Add(payload.Unit);
+		_touchedUnits.Add(payload.Unit);
 		if (!string.IsNullOrWhiteSpace(payload.AfterimageAssetId))
 		{
-			// The afterimage lives from the submit tick for Pan04FlashAfterimageDurationTicks.
-			SpawnPan04OptionalFx(
+			// The afterimage lives from the submit tick for FlashAfterimageDurationTicks.
+			SpawnOptionalFx(
 				payload.Unit,
 				payload.AfterimageAssetId,
 				sourcePos,
 				now,
-				now + Pan04FlashAfterimageDurationTicks,
+				now + FlashAfterimageDurationTicks,
 				"flash_afterimage");
 		}
-		AdvancePan04AndSync(now);
+		AdvanceTracksAndSync(now);
 		GameLog.I($"[Timeline.PAN04_FLASH] submit unit={payload.Unit} track={track} to=({payload.ToX:F1},{payload.ToY:F1}) hide={payload.HideTicks} strike={payload.StrikeTicks} back_hide={payload.BackHideTicks}");
 	}
 
 	private void ApplyForceMoveOp(TimelineOp op)
 	{
-		if (!Pan04TimelineMath.TryReadForceMovePayload(op, out var payload, out var validationError)
+		if (!TimelineMath.TryReadForceMovePayload(op, out var payload, out var validationError)
 			|| payload == null
-			|| !CanAcceptPan04TimelineOp(op, out validationError)
-			|| !TryResolvePan04SubmitStartTick(op, out var startTick, out validationError))
+			|| !CanAcceptTrackTimelineOp(op, out validationError)
+			|| !TryResolveSubmitStartTick(op, out var startTick, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=force_move t={op.T} err={validationError}");
 			return;
 		}
-		if (IsUnitTerminal(payload.Unit) || !TryResolvePan04Home(payload.Unit, out var unit, out var home))
+		if (IsUnitTerminal(payload.Unit) || !TryResolveHome(payload.Unit, out var unit, out var home))
 		{
 			return;
 		}
-		_pan04Arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new Pan04Point(unit.Position.X, unit.Position.Y));
-		var now = ResolvePan04CurrentTickForSubmit(startTick);
-		if (!_pan04Arbitrator.TrySubmitForceMove(startTick, payload, home, now, out var track, out validationError))
+		_arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new PlanarPoint(unit.Position.X, unit.Position.Y));
+		var now = ResolveCurrentTickForSubmit(startTick);
+		if (!_arbitrator.TrySubmitForceMove(startTick, payload, home, now, out var track, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=force_move unit={payload.Unit} err={validationError}");
 			return;
 		}
-		PreemptExternalMovementForPan04(payload.Unit);
-		_pan04ActivePlanarUnits.Add(payload.Unit);
-		_pan04TouchedUnits.Add(payload.Unit);
-		AdvancePan04AndSync(now);
-		GameLog.I($"[Timeline.PAN04_FORCE_MOVE] submit unit={payload.Unit} track={track} to=({payload.ToX:F1},{payload.ToY:F1}) move={payload.MoveTicks} finish='{Pan04TimelineMath.NormalizeForceMoveFinish(payload.Finish)}' ret={payload.ReturnTicks}");
+		PreemptExternalMovementForTrack(payload.Unit);
+		_activePlanarUnits.Add(payload.Unit);
+		_touchedUnits.Add(payload.Unit);
+		AdvanceTracksAndSync(now);
+		GameLog.I($"[Timeline.PAN04_FORCE_MOVE] submit unit={payload.Unit} track={track} to=({payload.ToX:F1},{payload.ToY:F1}) move={payload.MoveTicks} finish='{TimelineMath.NormalizeForceMoveFinish(payload.Finish)}' ret={payload.ReturnTicks}");
 	}
 
 	private void ApplyActionFailOp(TimelineOp op)
 	{
-		if (!Pan04TimelineMath.TryReadActionFailPayload(op, out var payload, out var validationError)
+		if (!TimelineMath.TryReadActionFailPayload(op, out var payload, out var validationError)
 			|| payload == null
-			|| !CanAcceptPan04TimelineOp(op, out validationError)
-			|| !TryResolvePan04SubmitStartTick(op, out var startTick, out validationError))
+			|| !CanAcceptTrackTimelineOp(op, out validationError)
+			|| !TryResolveSubmitStartTick(op, out var startTick, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=action_fail t={op.T} err={validationError}");
 			return;
 		}
-		if (IsUnitTerminal(payload.Unit) || !TryResolvePan04Home(payload.Unit, out var unit, out var home))
+		if (IsUnitTerminal(payload.Unit) || !TryResolveHome(payload.Unit, out var unit, out var home))
 		{
 			return;
 		}
-		_pan04Arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new Pan04Point(unit.Position.X, unit.Position.Y));
-		var now = ResolvePan04CurrentTickForSubmit(startTick);
-		if (!_pan04Arbitrator.TrySubmitActionFail(startTick, payload, home, now, out var track, out validationError))
+		_arbitrator.SyncLiveGroundPosIfIdle(payload.Unit, home, new PlanarPoint(unit.Position.X, unit.Position.Y));
+		var now = ResolveCurrentTickForSubmit(startTick);
+		if (!_arbitrator.TrySubmitActionFail(startTick, payload, home, now, out var track, out validationError))
 		{
 			GameLog.W($"[Timeline.PAN04_REJECT] op=action_fail unit={payload.Unit} err={validationError}");
 			return;
 		}
-		PreemptExternalMovementForPan04(payload.Unit);
+		PreemptExternalMovementForTrack(payload.Unit);
 		// Action fail is not added to the active planar set, unlike jump, flash and force moves.
-		_pan04TouchedUnits.Add(payload.Unit);
-		AdvancePan04AndSync(now);
-		GameLog.I($"[Timeline.PAN04_ACTION_FAIL] submit unit={payload.Unit} track={track} dur={payload.DurationTicks} tip='{Pan04TimelineMath.ResolveActionFailTipText(payload.TipText)}'");
+		_touchedUnits.Add(payload.Unit);
+		AdvanceTracksAndSync(now);
+		GameLog.I($"[Timeline.PAN04_ACTION_FAIL] submit unit={payload.Unit} track={track} dur={payload.DurationTicks} tip='{TimelineMath.ResolveActionFailTipText(payload.TipText)}'");
 	}
 
-	private void TickPan04Primitives(double elapsedTicks, bool isTimelineTick, double deltaSeconds = 0.0)
+	private void TickTrackPrimitives(double elapsedTicks, bool isTimelineTick, double deltaSeconds = 0.0)
 	{
 		// Nothing is advanced when the timeline is stopped and no persistent state or transient
 		// effects remain.
-		if (!isTimelineTick && !_pan04HasPersistent && _pan04TransientFx.Count == 0)
+		if (!isTimelineTick && !_trackHasPersistent && _transientFx.Count == 0)
 		{
 			return;
 		}
@@ -504,19 +504,19 @@ public partial class TimelinePlayer
 		if (isTimelineTick)
 		{
 			// While playing, the target tick never moves backwards past the monotonic tick.
-			targetTick = Math.Max(_pan04MonotonicTick, _pan04TimelineBaseTick + Math.Max(0.0, elapsedTicks));
+			targetTick = Math.Max(_monotonicTick, _timelineBaseTick + Math.Max(0.0, elapsedTicks));
 		}
 		else
 		{
 			// While not playing, time advances from wall time: seconds times 60 times speed. For
 			// example, 0.5 s at speed 2 adds 60 ticks.
 			var delta = Math.Max(0.0, deltaSeconds) * 60.0 * Math.Max(0.0, SpeedMultiplier);
-			targetTick = _pan04MonotonicTick + delta;
+			targetTick = _monotonicTick + delta;
 		}
-		AdvancePan04AndSync(targetTick);
+		AdvanceTracksAndSync(targetTick);
 	}
 
-	private void ClearPan04UnitState(int unit)
+	private void ClearTrackUnitState(int unit)
 	{
 		var currentUnit = _resolve != null ? _resolve(unit) : null;
 		var hasCurrentUnit = currentUnit != null
@@ -525,57 +525,57 @@ public partial class TimelinePlayer
 		// A differing instance id means the unit id now maps to a replacement node. Visual state
 		// must then not be written back onto it.
 		var hadStaleBoundEntity = false;
-		if (_pan04BoundEntityInstanceIds.TryGetValue(unit, out var boundInstanceId))
+		if (_boundEntityInstanceIds.TryGetValue(unit, out var boundInstanceId))
 		{
 			hadStaleBoundEntity = hasCurrentUnit && currentUnit!.GetInstanceId() != boundInstanceId;
 		}
 		// These flags are captured as they are removed, to decide whether the visibility resync
 		// below is needed.
-		var hadExternalOpHidden = _pan04HiddenByExternalOp.Remove(unit);
-		var hadPlanarHidden = _pan04HiddenByPlanar.Remove(unit);
-		var hadNativeVisibility = _pan04NativeModelVisible.ContainsKey(unit)
-			|| _pan04NativeShadowVisible.ContainsKey(unit)
-			|| _pan04AnimSpriteDesiredVisible.ContainsKey(unit)
-			|| _pan04TimelineShadowDesiredVisible.ContainsKey(unit)
-			|| _pan04AnimHiddenNativeShadowUnits.Contains(unit);
-		_pan04BoundEntityInstanceIds.Remove(unit);
-		_pan04ActivePlanarUnits.Remove(unit);
-		_pan04SuppressedPositionTailUnits.Remove(unit);
-		_pan04AnimHiddenNativeShadowUnits.Remove(unit);
-		_pan04Arbitrator.ClearUnit(unit);
-		_pan04ImmutableHomes.Remove(unit);
-		_pan04SettledStandingPos.Remove(unit);
-		_pan04TouchedUnits.Remove(unit);
-		ReleasePan04TransientFxByUnit(unit);
-		ClearPan04LingYuanBadge(unit);
+		var hadExternalOpHidden = _hiddenByExternalOp.Remove(unit);
+		var hadPlanarHidden = _hiddenByPlanar.Remove(unit);
+		var hadNativeVisibility = _nativeModelVisible.ContainsKey(unit)
+			|| _nativeShadowVisible.ContainsKey(unit)
+			|| _animSpriteDesiredVisible.ContainsKey(unit)
+			|| _timelineShadowDesiredVisible.ContainsKey(unit)
+			|| _animHiddenNativeShadowUnits.Contains(unit);
+		_boundEntityInstanceIds.Remove(unit);
+		_activePlanarUnits.Remove(unit);
+		_suppressedPositionTailUnits.Remove(unit);
+		_animHiddenNativeShadowUnits.Remove(unit);
+		_arbitrator.ClearUnit(unit);
+		_immutableHomes.Remove(unit);
+		_settledStandingPos.Remove(unit);
+		_touchedUnits.Remove(unit);
+		ReleaseTransientFxByUnit(unit);
+		ClearLingYuanBadge(unit);
 		// Visuals are restored only on the same live node that this state was bound to. Otherwise
 		// the cached offsets and base positions are discarded.
 		if (hasCurrentUnit && !hadStaleBoundEntity)
 		{
 			if (hadExternalOpHidden || hadPlanarHidden || hadNativeVisibility)
 			{
-				SyncPan04UnitVisibility(unit, currentUnit!);
+				SyncTrackUnitVisibility(unit, currentUnit!);
 			}
-			ApplyPan04OffsetsToUnitVisual(unit, currentUnit!);
+			ApplyTrackOffsetsToUnitVisual(unit, currentUnit!);
 			ApplyEffectiveActorOpacity(unit);
 		}
 		else
 		{
-			_pan04ModelOffsetUnits.Remove(unit);
+			_modelOffsetUnits.Remove(unit);
 			_modelBasePositions.Remove(unit);
 		}
 		// The native visibility maps are cleared only after the resync above has run while they
 		// were still present.
-		_pan04NativeModelVisible.Remove(unit);
-		_pan04NativeShadowVisible.Remove(unit);
-		_pan04AnimSpriteDesiredVisible.Remove(unit);
-		_pan04TimelineShadowDesiredVisible.Remove(unit);
+		_nativeModelVisible.Remove(unit);
+		_nativeShadowVisible.Remove(unit);
+		_animSpriteDesiredVisible.Remove(unit);
+		_timelineShadowDesiredVisible.Remove(unit);
 		// Base alpha is kept only when the same live unit still has an opacity entry that may
 		// depend on it.
 		if (!hasCurrentUnit || hadStaleBoundEntity || !_actorOpacity.ContainsKey(unit))
 		{
-			_pan04BaseModelAlpha.Remove(unit);
+			_baseModelAlpha.Remove(unit);
 		}
-		RefreshPan04PersistentFlag();
+		RefreshTrackPersistentFlag();
 	}
 }

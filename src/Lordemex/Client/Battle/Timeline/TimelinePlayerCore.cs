@@ -15,10 +15,10 @@ public partial class TimelinePlayer : Godot.Node
     {
         // All per-unit state is torn down before the unit is added to the terminal set, so
         // listeners run while the unit is not yet terminal.
-        ClearPan04UnitState(unit);
-        OnPan06UnitDowned(unit);
-        OnPan12UnitDowned(unit);
-        ClearPan10UnitState(unit);
+        ClearTrackUnitState(unit);
+        OnHpFeedbackUnitDowned(unit);
+        OnSkinMountUnitDowned(unit);
+        ClearCameraAfterimageUnitState(unit);
         _terminal.Add(unit);
         var target = Unit(unit);
         // "vanish" hides the whole unit; any other style keeps it visible in its down pose.
@@ -49,7 +49,7 @@ public partial class TimelinePlayer : Godot.Node
     private void ApplyRevive(DtoTimelineOp op)
     {
         var unitId = I(op, "unit");
-        ClearPan04UnitState(unitId);
+        ClearTrackUnitState(unitId);
         var target = _resolve(unitId);
         if (target == null || !GodotObject.IsInstanceValid(target)) return;
         if (op.Fields.TryGetValue("hp", out var hp) && hp.ValueKind == JsonValueKind.Number)
@@ -130,8 +130,8 @@ public partial class TimelinePlayer : Godot.Node
             if (key.unit == unitId)
                 foreach (var layer in status.AllLayers())
                     if (GodotObject.IsInstanceValid(layer.Sprite)) layer.Sprite.Visible = true;
-        OnPan06UnitRevived(unitId);
-        OnPan12UnitRevived(unitId);
+        OnHpFeedbackUnitRevived(unitId);
+        OnSkinMountUnitRevived(unitId);
         GameLog.I($"[Timeline.REVIVE] unit={unitId} hp={target.气血}");
     }
 
@@ -262,7 +262,7 @@ public partial class TimelinePlayer : Godot.Node
                 "res://client/scripts/ui/official_kit/OfficialBattleBuffBadge.tscn", $"BuffBadge_{payload.Unit}_{payload.BuffId}");
             node.ZIndex = 1005;
             node.ZAsRelative = false;
-            node.Scale = DORSAREN.UI.OfficialKit.OfficialSkinPresets.Vec(Pan03RoleBadgeBaseScale, Pan03RoleBadgeBaseScale);
+            node.Scale = DORSAREN.UI.OfficialKit.OfficialSkinPresets.Vec(RoleBadgeBaseScale, RoleBadgeBaseScale);
             layer.AddChild(node);
             active = new ActiveBuffBadge(node, unit);
             _buffBadges[key] = active;

@@ -4,7 +4,7 @@ namespace Lordemex.Client.Battle.Timeline
     public sealed class TimelineUnitVisualOffsetState
     {
         public float IdleAlpha { get; set; }
-        /// <summary>Pan05 时间线 alpha 缓动峰值（TweenPeak）。</summary>
+        /// <summary>时间线 alpha 缓动峰值（TweenPeak）。</summary>
         public float AlphaTweenPeak { get; set; }
         /// <summary>已显式写入力竭强制出场。</summary>
         public bool SimulatedPowerForceOut { get; set; }

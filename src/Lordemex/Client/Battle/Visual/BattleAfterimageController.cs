@@ -8,7 +8,7 @@ using DORSAREN.UI.OfficialKit;
 namespace Lordemex.Client.Battle.Visual
 {
     /// <summary>
-    /// Godot-side presenter for Pan10 afterimages.
+    /// Godot-side presenter for battle afterimages.
     /// Captures a snapshot of the actor's current pose and spawns a fading ghost node.
     /// Limits the number of active afterimages in total and per unit.
     /// </summary>
@@ -67,9 +67,9 @@ namespace Lordemex.Client.Battle.Visual
             BattleUnitEntity entity = ResolveLiveEntity(unitId);
             // An explicit origin wins; otherwise the live entity's position is used, and null when
             // the unit cannot be resolved.
-            Pan10Point? origin = overrideOriginWorldPos.HasValue
-                ? new Pan10Point(overrideOriginWorldPos.Value.X, overrideOriginWorldPos.Value.Y)
-                : entity is null ? null : new Pan10Point(entity.Position.X, entity.Position.Y);
+            WorldPoint? origin = overrideOriginWorldPos.HasValue
+                ? new WorldPoint(overrideOriginWorldPos.Value.X, overrideOriginWorldPos.Value.Y)
+                : entity is null ? null : new WorldPoint(entity.Position.X, entity.Position.Y);
 
             State.BeginDashTrail(unitId, durationSec, style, origin);
 
@@ -251,7 +251,7 @@ namespace Lordemex.Client.Battle.Visual
                         continue;
                     }
 
-                    var currentPos = new Pan10Point(entity.Position.X, entity.Position.Y);
+                    var currentPos = new WorldPoint(entity.Position.X, entity.Position.Y);
                     bool shouldSpawn = false;
 
                     // The first tick of a session always spawns; after that a ghost needs at least

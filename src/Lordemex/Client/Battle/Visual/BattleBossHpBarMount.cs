@@ -9,12 +9,12 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Visual;
 
 /// <summary>
-/// Live 内挂载 / 实时上报“首领血条”的控制器（PAN-05V、PAN-06G）。
+/// Live 内挂载 / 实时上报“首领血条”的控制器。
 ///
-/// PAN-05V 路径：HP_BAR_STYLE 把 <see cref="Pan06BossBarState"/> 转为 <see cref="OfficialBossHpBar"/>，
+/// HP_BAR_STYLE 把 <see cref="BossBarState"/> 转为 <see cref="OfficialBossHpBar"/>，
 /// 挂到战场飘字层。
 ///
-/// PAN-06G：RawHp 首领单位创建后在 Tick 中自动挂载；RawHp 随 HP 刷新；PHASE_STEP 覆盖内容阶段；
+/// RawHp 首领单位创建后在 Tick 中自动挂载；RawHp 随 HP 刷新；PHASE_STEP 覆盖内容阶段；
 /// 权威快照恢复首领阶段状态。多首领纵向 stacking。
 /// </summary>
 public sealed class BattleBossHpBarMount {
@@ -24,7 +24,7 @@ public sealed class BattleBossHpBarMount {
     /// </summary>
     private readonly Func<int, BattleUnitEntity?> _resolveUnit;
     private readonly Func<Node?> _resolveHostNode;
-    private readonly Pan06HpFeedbackState _state;
+    private readonly HpFeedbackState _state;
     private readonly Dictionary<int, OfficialBossHpBar> _mountedBars = new();
     private bool _subscribed;
     private float _lastLayoutWidth = -1f;
@@ -37,7 +37,7 @@ public sealed class BattleBossHpBarMount {
     public BattleBossHpBarMount(
         Func<int, BattleUnitEntity?> resolveUnit,
         Func<Node?> resolveHostNode,
-        Pan06HpFeedbackState state)
+        HpFeedbackState state)
     {
         _resolveUnit = resolveUnit ?? throw new ArgumentNullException(nameof(resolveUnit));
         _resolveHostNode = resolveHostNode ?? throw new ArgumentNullException(nameof(resolveHostNode));
@@ -49,7 +49,7 @@ public sealed class BattleBossHpBarMount {
 
     public int MountedCount => _mountedBars.Count;
     /// <summary>
-    /// True when Pan06 state still wants a bar even if none is mounted yet, so Tick keeps running
+    /// True when the HP feedback state still wants a bar even if none is mounted yet, so Tick keeps running
     /// until the node can be created.
     /// </summary>
     public bool HasMountedBars => _mountedBars.Count > 0 || _state.HasAnyMountedBossBar;
@@ -58,8 +58,8 @@ public sealed class BattleBossHpBarMount {
     public OfficialBossHpBar? GetMountedBar(int unitId) =>
         _mountedBars.TryGetValue(unitId, out var bar) && IsLive(bar) ? bar : null;
 
-    /// <summary>处理一帧 BDA HP_BAR_STYLE 载荷：更新 Pan06 状态 + 必要时挂载/更新战场条（PAN-05V）。</summary>
-    public Pan06BossBarState? ApplyHpBarStyle(HpBarStyleOpPayload payload, int tick = 0)
+    /// <summary>处理一帧 BDA HP_BAR_STYLE 载荷：更新 HP 反馈状态 + 必要时挂载/更新战场条。</summary>
+    public BossBarState? ApplyHpBarStyle(HpBarStyleOpPayload payload, int tick = 0)
     {
         if (payload == null || payload.Unit == 0) return null;
 
@@ -76,8 +76,8 @@ public sealed class BattleBossHpBarMount {
         return state;
     }
 
-    /// <summary>处理一帧 BDA PHASE_STEP 载荷：进入内容阶段并刷新已挂载条（PAN-06G）。</summary>
-    public (Pan06BossBarState? State, Pan06CueRecord? Cue) ApplyPhaseStep(PhaseStepOpPayload payload, int tick = 0)
+    /// <summary>处理一帧 BDA PHASE_STEP 载荷：进入内容阶段并刷新已挂载条。</summary>
+    public (BossBarState? State, CueRecord? Cue) ApplyPhaseStep(PhaseStepOpPayload payload, int tick = 0)
     {
         if (payload == null || payload.Unit == 0)
             return (null, null);
@@ -93,7 +93,7 @@ public sealed class BattleBossHpBarMount {
     }
 
     /// <summary>
-    /// 从权威 VisualSnapshot 恢复首领阶段状态与血条（PAN-10E）。
+    /// 从权威 VisualSnapshot 恢复首领阶段状态与血条。
     /// 用于 PHASE_RESET、跳段、首屏锚点恢复。
     /// </summary>
     public void ApplyVisualSnapshot(BattleVisualSnapshotDto? snapshot, int tick = 0)
@@ -125,7 +125,7 @@ public sealed class BattleBossHpBarMount {
         RelayoutMountedBars();
     }
 
-    /// <summary>Live 每帧按真实 HP 同步 RawHp 首领血条（PAN-06G 路径 A）。</summary>
+    /// <summary>Live 每帧按真实 HP 同步 RawHp 首领血条。</summary>
     public void SyncUnitHp(int unitId, int newHp, int maxHp, int tick = 0)
     {
         var state = _state.SyncBossBarFromUnitHp(unitId, newHp, maxHp, tick);
@@ -140,14 +140,14 @@ public sealed class BattleBossHpBarMount {
             RelayoutMountedBars();
     }
 
-    /// <summary>隐藏顶部条但保留 Pan06 frozen HP%，供 ANM_WITH 延后重挂（PAN-07D 残留）。</summary>
+    /// <summary>隐藏顶部条但保留 HP 反馈状态中的 frozen HP%，供 ANM_WITH 延后重挂。</summary>
     public void HideUnitBarKeepState(int unitId)
     {
         if (RemoveMountedBar(unitId))
             RelayoutMountedBars();
     }
 
-    /// <summary>从 Pan06 状态重建单首领条并刷新 stacking（PAN-07D 渐现尾帧）。</summary>
+    /// <summary>从 HP 反馈状态重建单首领条并刷新 stacking（渐现尾帧）。</summary>
     public void SyncUnitFromState(int unitId)
     {
         var state = _state.GetBossBar(unitId);
@@ -164,7 +164,7 @@ public sealed class BattleBossHpBarMount {
 
     /// <summary>
     /// 每帧同步：为尚未挂载的首领挂条 / 显隐跟随单位 / 移除失效或不应挂载的条，必要时重新布局。
-    /// 不清空 Pan06 状态；单独销毁由 ClearUnit 显式驱动。
+    /// 不清空 HP 反馈状态；单独销毁由 ClearUnit 显式驱动。
     /// </summary>
     public void Tick()
     {
@@ -231,14 +231,14 @@ public sealed class BattleBossHpBarMount {
             RelayoutMountedBars();
     }
 
-    /// <summary>单位死亡 / 地图切换清理时调用：销毁对应首领条（PAN-06G 销毁路径）。</summary>
+    /// <summary>单位死亡 / 地图切换清理时调用：销毁对应首领条。</summary>
     public void ClearUnit(int unitId)
     {
         if (RemoveMountedBar(unitId))
             RelayoutMountedBars();
     }
 
-    /// <summary>全量清空（PAN-06V 地图切换预清理）。</summary>
+    /// <summary>全量清空（地图切换预清理）。</summary>
     public void ClearAll()
     {
         Unsubscribe();
@@ -252,7 +252,7 @@ public sealed class BattleBossHpBarMount {
 
     // ── 内部 ──
 
-    private void SyncMountedBar(int unitId, Pan06BossBarState bossState, BattleUnitEntity? entity)
+    private void SyncMountedBar(int unitId, BossBarState bossState, BattleUnitEntity? entity)
     {
         EnsureSubscribed();
 
@@ -287,7 +287,7 @@ public sealed class BattleBossHpBarMount {
             _mountedBars[unitId] = bar;
         }
 
-        // Name fallback order: Pan06 boss name, then unit name, then a generated label with the
+        // Name fallback order: the boss name in the HP feedback state, then unit name, then a generated label with the
         // unit id.
         var name = !string.IsNullOrWhiteSpace(bossState.BossName)
             ? bossState.BossName
@@ -308,7 +308,7 @@ public sealed class BattleBossHpBarMount {
     }
 
     /// <summary>
-    /// 当前已挂载条的垂直 stacking 与可用宽度绑定（PAN-06G 补充）：
+    /// 当前已挂载条的垂直 stacking 与可用宽度绑定：
     /// 1) 顶部条底边 + 4px gap = 下一条顶边；
     /// 2) 横向始终按当前 HpBar 实际尺寸居中（不依赖创建时 OfficialSkinPresets 尺寸）；
     /// 3) 按 BarPosition 自动避让 BDA 动作条（<see cref="BattleBarSettings.ActionBarPosition"/>）。
@@ -324,7 +324,7 @@ public sealed class BattleBossHpBarMount {
         _lastBarPosition = BattleBarSettings.ActionBarPosition;
 
         const float gap = 4f;
-        // Top：战场上方避开动作条；其他位置：Boss 条贴近战场顶部（PAN-06G）。
+        // Top：战场上方避开动作条；其他位置：Boss 条贴近战场顶部。
         var y = _lastBarPosition == BattleActionBarPosition.Top ? 86f : 6f;
 
         // Stacking order is by ascending unit id so the same set of bosses always lays out

@@ -7,7 +7,7 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Visual;
 
 /// <summary>
-/// Godot Live 运镜时间线消费层（PAN-10U）。
+/// Godot Live 运镜时间线消费层。
 ///
 /// 职责：
 /// <list type="bullet">
@@ -176,14 +176,14 @@ public sealed class BattleCameraCueController
         return stage;
     }
 
-    private Pan10Point? ResolveUnitPoint(int unitId)
+    private WorldPoint? ResolveUnitPoint(int unitId)
     {
         var entity = _resolveUnit(unitId);
         if (!IsLive(entity))
             return null;
 
         // Focus uses the unit's Position in its parent's space, not its global position.
-        return new Pan10Point(entity!.Position.X, entity.Position.Y);
+        return new WorldPoint(entity!.Position.X, entity.Position.Y);
     }
 
     private static (float Width, float Height) ResolveViewportSize(Node2D? stage)

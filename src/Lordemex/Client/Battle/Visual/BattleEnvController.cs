@@ -23,7 +23,7 @@ public sealed class BattleEnvController
     private const int MaxRenderedFireworkBurstsPerCue = 8;
 
     private readonly Func<Node2D?> _resolveStage;
-    private readonly Pan07BattleEnvState _state;
+    private readonly BattleEnvState _state;
     private readonly Dictionary<string, ImageTexture[]> _optionalAssetCache = new(StringComparer.Ordinal);
     private readonly Dictionary<string, FormationSlotVisual> _formationSlots = new(StringComparer.Ordinal);
     private readonly Dictionary<long, ActiveFireworkVisual> _fireworkNodes = new();
@@ -42,15 +42,15 @@ public sealed class BattleEnvController
 
     public BattleEnvController(
         Func<Node2D?> resolveStage,
-        Pan07BattleEnvState? state = null)
+        BattleEnvState? state = null)
     {
         _resolveStage = resolveStage ?? throw new ArgumentNullException(nameof(resolveStage));
-        _state = state ?? new Pan07BattleEnvState();
+        _state = state ?? new BattleEnvState();
     }
 
-    public Pan07BattleEnvState State => _state;
+    public BattleEnvState State => _state;
 
-    public Pan07EnvRenderSample CurrentSample => _state.CurrentSample;
+    public EnvRenderSample CurrentSample => _state.CurrentSample;
 
     public bool HasActiveVisual => _state.HasActiveVisual || _fireworkNodes.Count > 0;
 
@@ -58,9 +58,9 @@ public sealed class BattleEnvController
 
     public bool IsRootLive => IsLive(_envRoot);
 
-    public Pan07EnvApplyResult ApplyOp(BattleEnvOpPayload payload)
+    public EnvApplyResult ApplyOp(BattleEnvOpPayload payload)
     {
-        Pan07EnvApplyResult result = _state.ApplyOp(payload);
+        EnvApplyResult result = _state.ApplyOp(payload);
         if (!result.Changed)
         {
             return result;
@@ -74,7 +74,7 @@ public sealed class BattleEnvController
         // gets created for an empty scene.
         if (result.WasReset)
         {
-            Pan07EnvRenderSample resetSample = result.Sample;
+            EnvRenderSample resetSample = result.Sample;
             if (!resetSample.HasActiveVisual)
             {
                 HideOwnedVisualLayers();
@@ -82,18 +82,18 @@ public sealed class BattleEnvController
             }
         }
 
-        Pan07EnvRenderSample sample = result.Sample;
+        EnvRenderSample sample = result.Sample;
         SyncAllVisualLayers(in sample, result.SpawnedFirework);
         return result;
     }
 
-    public Pan07EnvApplyResult ApplySnapshot(BattleEnvSnapshotDto snapshot)
+    public EnvApplyResult ApplySnapshot(BattleEnvSnapshotDto snapshot)
     {
-        Pan07EnvApplyResult result = _state.ApplySnapshot(snapshot);
+        EnvApplyResult result = _state.ApplySnapshot(snapshot);
         // A snapshot replaces the whole state, so every firework node is dropped. Any fireworks
         // still active are spawned again by UpdateFireworkVisuals.
         DestroyAllFireworkNodes();
-        Pan07EnvRenderSample sample = result.Sample;
+        EnvRenderSample sample = result.Sample;
         if (!sample.HasActiveVisual)
         {
             HideOwnedVisualLayers();
@@ -105,7 +105,7 @@ public sealed class BattleEnvController
         return result;
     }
 
-    public Pan07EnvAdvanceResult Tick(double realDeltaSeconds)
+    public EnvAdvanceResult Tick(double realDeltaSeconds)
     {
         // NaN, infinite, zero and negative deltas all become 0, so the visual clock never runs
         // backwards and the state still gets advanced by zero.
@@ -117,13 +117,13 @@ public sealed class BattleEnvController
             _visualClockSec += safeDelta;
         }
 
-        Pan07EnvAdvanceResult advance = _state.Advance(safeDelta);
+        EnvAdvanceResult advance = _state.Advance(safeDelta);
         if (advance.CompletedFireworks.Count > 0)
         {
             DestroyFireworkNodes(advance.CompletedFireworks);
         }
 
-        Pan07EnvRenderSample sample = advance.Sample;
+        EnvRenderSample sample = advance.Sample;
         // Layers stay visible while firework nodes remain, even when the sample reports no active
         // visual.
         if (!sample.HasActiveVisual && _fireworkNodes.Count == 0)
@@ -141,9 +141,9 @@ public sealed class BattleEnvController
     /// Keeps the root and layers attached but destroys fireworks and weather sprites. The weather
     /// key is cleared so the next weather sample rebuilds its sprites.
     /// </summary>
-    public Pan07EnvResetResult ResetEnv()
+    public EnvResetResult ResetEnv()
     {
-        Pan07EnvResetResult result = _state.ResetEnv();
+        EnvResetResult result = _state.ResetEnv();
         DestroyAllFireworkNodes();
         ClearWeatherSprites();
         HideOwnedVisualLayers();
@@ -157,9 +157,9 @@ public sealed class BattleEnvController
     /// Detaches everything and forgets the stage. The asset cache is also dropped, so missing
     /// assets are looked up and reported again.
     /// </summary>
-    public Pan07EnvResetResult ClearAll()
+    public EnvResetResult ClearAll()
     {
-        Pan07EnvResetResult result = _state.ClearAll();
+        EnvResetResult result = _state.ClearAll();
         DestroyAllFireworkNodes();
         _formationSlots.Clear();
         _weatherSprites.Clear();
@@ -185,7 +185,7 @@ public sealed class BattleEnvController
     /// <summary>
     /// Bails out with no live stage. In that case state still advances but nothing is drawn.
     /// </summary>
-    private void SyncAllVisualLayers(in Pan07EnvRenderSample sample, Pan07FireworkCue? spawnedFirework)
+    private void SyncAllVisualLayers(in EnvRenderSample sample, FireworkCue? spawnedFirework)
     {
         if (!EnsureEnvRootAttached(out Vector2 viewportSize))
         {
@@ -290,7 +290,7 @@ public sealed class BattleEnvController
         return true;
     }
 
-    private void UpdateOverlayVisual(in Pan07EnvRenderSample sample, Vector2 viewportSize)
+    private void UpdateOverlayVisual(in EnvRenderSample sample, Vector2 viewportSize)
     {
         if (!IsLive(_overlayRect))
         {
@@ -299,7 +299,7 @@ public sealed class BattleEnvController
 
         _overlayRect!.Position = Vector2.Zero;
         _overlayRect.Size = viewportSize;
-        float alpha = Pan07BattleEnvState.SanitizeAlpha(sample.CurrentDimAlpha);
+        float alpha = BattleEnvState.SanitizeAlpha(sample.CurrentDimAlpha);
         // Below 0.001 the overlay is treated as off, both hidden and transparent.
         if (alpha <= 0.001f)
         {
@@ -314,7 +314,7 @@ public sealed class BattleEnvController
         _overlayRect.SetMeta("pan07_overlay_preset", sample.OverlayPreset);
     }
 
-    private void UpdateFormationVisuals(in Pan07EnvRenderSample sample, Vector2 viewportSize)
+    private void UpdateFormationVisuals(in EnvRenderSample sample, Vector2 viewportSize)
     {
         if (!IsLive(_formationLayer))
         {
@@ -427,7 +427,7 @@ public sealed class BattleEnvController
         visual.Sprite.SetMeta("pan07_formation_asset_id", formationAssetId);
     }
 
-    private void UpdateWeatherVisual(in Pan07EnvRenderSample sample, Vector2 viewportSize)
+    private void UpdateWeatherVisual(in EnvRenderSample sample, Vector2 viewportSize)
     {
         if (!IsLive(_weatherLayer))
         {
@@ -602,7 +602,7 @@ public sealed class BattleEnvController
         }
     }
 
-    private void SpawnFireworkNode(Pan07FireworkCue cue, Vector2 viewportSize)
+    private void SpawnFireworkNode(FireworkCue cue, Vector2 viewportSize)
     {
         if (!IsLive(_fireworkLayer))
         {
@@ -693,7 +693,7 @@ public sealed class BattleEnvController
 
     private void UpdateFireworkVisuals(Vector2 viewportSize)
     {
-        IReadOnlyList<Pan07FireworkCue> active = _state.ActiveFireworks;
+        IReadOnlyList<FireworkCue> active = _state.ActiveFireworks;
         if (active.Count == 0)
         {
             return;
@@ -701,7 +701,7 @@ public sealed class BattleEnvController
 
         for (int index = 0; index < active.Count; index++)
         {
-            Pan07FireworkCue cue = active[index];
+            FireworkCue cue = active[index];
             if (!_fireworkNodes.TryGetValue(cue.Sequence, out ActiveFireworkVisual? visual))
             {
                 // Lazily spawns cues that have no node yet, such as those restored from a
@@ -800,7 +800,7 @@ public sealed class BattleEnvController
         }
 
         var activeSeq = new HashSet<long>();
-        IReadOnlyList<Pan07FireworkCue> active = _state.ActiveFireworks;
+        IReadOnlyList<FireworkCue> active = _state.ActiveFireworks;
         for (int index = 0; index < active.Count; index++)
         {
             activeSeq.Add(active[index].Sequence);
@@ -827,7 +827,7 @@ public sealed class BattleEnvController
         }
     }
 
-    private void DestroyFireworkNodes(IReadOnlyList<Pan07FireworkCue> cues)
+    private void DestroyFireworkNodes(IReadOnlyList<FireworkCue> cues)
     {
         for (int index = 0; index < cues.Count; index++)
         {

@@ -7,7 +7,7 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 namespace Lordemex.Client.Battle.Visual;
 
-/// <summary>战战斗3 Pan05 战斗条：数据规则在 shared <see cref="BattleHudIndicatorState"/>，Godot 节点在此同步。</summary>
+/// <summary>战战斗3 战斗条：数据规则在 shared <see cref="BattleHudIndicatorState"/>，Godot 节点在此同步。</summary>
 public sealed class BattleHudIndicatorsController
 {
     private const float HeadPinBaseLiftPx = 12f;

@@ -613,12 +613,12 @@ namespace Lordemex.Client.Battle.Visual
             }
         }
 
-        public void BeginPan09BattleSession(string battleId)
+        public void BeginBattleSession(string battleId)
         {
             // An explicit begin always restarts the session, even for the same id. Blank ids
             // become null.
             _activeBattleId = string.IsNullOrWhiteSpace(battleId) ? null : battleId.Trim();
-            _serverTimeline?.BeginPan09BattleSession(_activeBattleId);
+            _serverTimeline?.BeginBattleSession(_activeBattleId);
         }
 
         private void EnsureWave9ABattleSession(string battleId)
@@ -631,7 +631,7 @@ namespace Lordemex.Client.Battle.Visual
             if (string.Equals(_activeBattleId, normalized, StringComparison.Ordinal))
                 return;
             _activeBattleId = normalized;
-            _serverTimeline.BeginPan09BattleSession(normalized);
+            _serverTimeline.BeginBattleSession(normalized);
         }
 
         /// <summary>

@@ -1,13 +1,13 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum Pan09SnapshotApplyMode
+public enum SnapshotApplyMode
 {
     Reject,
     Legacy,
     FullAtomic,
 }
 
-public enum Pan09SnapshotRejectReason
+public enum SnapshotRejectReason
 {
     None,
     NullSnapshot,
@@ -15,22 +15,22 @@ public enum Pan09SnapshotRejectReason
     StaleActionSeq,
 }
 
-public sealed class Pan09SnapshotApplyResult
+public sealed class SnapshotApplyResult
 {
-    public Pan09SnapshotApplyMode Mode { get; init; }
-    public Pan09SnapshotRejectReason RejectReason { get; init; }
+    public SnapshotApplyMode Mode { get; init; }
+    public SnapshotRejectReason RejectReason { get; init; }
     public string? BattleId { get; init; }
     public string Diagnostic { get; init; } = "";
     /// <summary>A partial snapshot only tops up state, so transient effects are not replayed from it.</summary>
     public bool SuppressTransientReplay { get; init; }
-    public bool Accepted => Mode != Pan09SnapshotApplyMode.Reject;
+    public bool Accepted => Mode != SnapshotApplyMode.Reject;
 }
 
 /// <summary>
 /// Decides how a visual snapshot applies: rejected when it belongs to another battle or is older
 /// than the last full snapshot applied, atomically when it is full, and as a partial (legacy) top-up otherwise.
 /// </summary>
-public sealed class Pan09SnapshotReconciler
+public sealed class SnapshotReconciler
 {
     private long? _lastFullActionSeq;
 
@@ -50,26 +50,26 @@ public sealed class Pan09SnapshotReconciler
         _lastFullActionSeq = null;
     }
 
-    public Pan09SnapshotApplyResult Reconcile(BattleVisualSnapshotDto? snapshot)
+    public SnapshotApplyResult Reconcile(BattleVisualSnapshotDto? snapshot)
     {
         if (snapshot == null)
-            return Reject(Pan09SnapshotRejectReason.NullSnapshot, null, "snapshot=null");
+            return Reject(SnapshotRejectReason.NullSnapshot, null, "snapshot=null");
 
         var battleId = (snapshot.BattleId ?? string.Empty).Trim();
         if (battleId.Length > 0 && CurrentBattleId.Length > 0 && !string.Equals(battleId, CurrentBattleId, StringComparison.Ordinal))
-            return Reject(Pan09SnapshotRejectReason.BattleMismatch, battleId, $"battle={battleId} current={CurrentBattleId}");
+            return Reject(SnapshotRejectReason.BattleMismatch, battleId, $"battle={battleId} current={CurrentBattleId}");
         if (battleId.Length > 0 && CurrentBattleId.Length == 0)
             CurrentBattleId = battleId;
 
         var seq = snapshot.AuthoritativeActionSeq;
         if (seq.HasValue && _lastFullActionSeq.HasValue && seq.Value < _lastFullActionSeq.Value)
-            return Reject(Pan09SnapshotRejectReason.StaleActionSeq, battleId, $"seq={seq} last_full={_lastFullActionSeq}");
+            return Reject(SnapshotRejectReason.StaleActionSeq, battleId, $"seq={seq} last_full={_lastFullActionSeq}");
 
         if (snapshot.IsFull != true)
         {
-            return new Pan09SnapshotApplyResult
+            return new SnapshotApplyResult
             {
-                Mode = Pan09SnapshotApplyMode.Legacy,
+                Mode = SnapshotApplyMode.Legacy,
                 BattleId = battleId,
                 Diagnostic = $"partial seq={seq?.ToString() ?? "none"}",
                 SuppressTransientReplay = true,
@@ -77,17 +77,17 @@ public sealed class Pan09SnapshotReconciler
         }
 
         if (seq.HasValue) _lastFullActionSeq = seq;
-        return new Pan09SnapshotApplyResult
+        return new SnapshotApplyResult
         {
-            Mode = Pan09SnapshotApplyMode.FullAtomic,
+            Mode = SnapshotApplyMode.FullAtomic,
             BattleId = battleId,
             Diagnostic = $"full seq={seq?.ToString() ?? "none"} timing={snapshot.SnapshotTiming ?? ""}",
         };
     }
 
-    private static Pan09SnapshotApplyResult Reject(Pan09SnapshotRejectReason reason, string? battleId, string diagnostic) => new()
+    private static SnapshotApplyResult Reject(SnapshotRejectReason reason, string? battleId, string diagnostic) => new()
     {
-        Mode = Pan09SnapshotApplyMode.Reject,
+        Mode = SnapshotApplyMode.Reject,
         RejectReason = reason,
         BattleId = battleId,
         Diagnostic = diagnostic,

@@ -1,6 +1,6 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum Pan11SchoolGaugeMode
+public enum SchoolGaugeMode
 {
     Generic,
     SchoolJiuLi,
@@ -8,9 +8,9 @@ public enum Pan11SchoolGaugeMode
     GenericGauge = Generic,
 }
 
-public readonly record struct Pan11SchoolGaugeKey(int Unit, Pan11SchoolGaugeMode Mode, string SchoolKey, string ResourceId);
+public readonly record struct SchoolGaugeKey(int Unit, SchoolGaugeMode Mode, string SchoolKey, string ResourceId);
 
-public sealed class Pan11SpeedupEntry
+public sealed class SpeedupEntry
 {
     public int Unit { get; init; }
     public float ModelRate { get; init; } = 1f;
@@ -19,44 +19,44 @@ public sealed class Pan11SpeedupEntry
     public double? RemainingSeconds { get; set; }
 }
 
-public sealed record Pan11SchoolGaugeUpdateResult(
-    bool Applied, bool Deduplicated, bool ShouldRender, bool UseImmediateVisual, bool PlayAnimatedCue, Pan11SchoolGaugeEntry? Entry)
+public sealed record SchoolGaugeUpdateResult(
+    bool Applied, bool Deduplicated, bool ShouldRender, bool UseImmediateVisual, bool PlayAnimatedCue, SchoolGaugeEntry? Entry)
 {
-    public static readonly Pan11SchoolGaugeUpdateResult Rejected = new(false, false, false, false, false, null);
+    public static readonly SchoolGaugeUpdateResult Rejected = new(false, false, false, false, false, null);
 }
 
-public sealed record Pan11QteUpdateResult(
-    bool Accepted, bool Cancelled, bool IgnoredStaleCancel, bool ReplacedSameId, Pan11QtePromptEntry? ActivePrompt, Pan11QtePromptEntry? RemovedPrompt);
+public sealed record QteUpdateResult(
+    bool Accepted, bool Cancelled, bool IgnoredStaleCancel, bool ReplacedSameId, QtePromptEntry? ActivePrompt, QtePromptEntry? RemovedPrompt);
 
-public sealed record Pan11SpeedupUpdateResult(bool Accepted, int Unit, bool Cleared, float EffectiveModelRate, float EffectiveFxRate);
+public sealed record SpeedupUpdateResult(bool Accepted, int Unit, bool Cleared, float EffectiveModelRate, float EffectiveFxRate);
 
-public sealed record Pan11HuanMoUpdateResult(bool Accepted, bool Cleared, Pan11HuanMoEntry? Current);
+public sealed record HuanMoUpdateResult(bool Accepted, bool Cleared, HuanMoEntry? Current);
 
-public sealed record Pan11GaugeSnapshotResult(IReadOnlyList<Pan11SchoolGaugeEntry> AppliedEntries, IReadOnlyList<Pan11SchoolGaugeEntry> RemovedEntries);
+public sealed record GaugeSnapshotResult(IReadOnlyList<SchoolGaugeEntry> AppliedEntries, IReadOnlyList<SchoolGaugeEntry> RemovedEntries);
 
-public sealed record Pan11AdvanceResult(Pan11QtePromptEntry? ExpiredQte, IReadOnlyList<Pan11HuanMoEntry> ExpiredHuanMoEntries);
+public sealed record SchoolQteAdvanceResult(QtePromptEntry? ExpiredQte, IReadOnlyList<HuanMoEntry> ExpiredHuanMoEntries);
 
-public sealed record Pan11ClearUnitResult(bool ShouldHideJiuLiCombo, bool ShouldHideJiuLiActionCount, Pan11QtePromptEntry? RemovedQte);
+public sealed record ClearUnitResult(bool ShouldHideJiuLiCombo, bool ShouldHideJiuLiActionCount, QtePromptEntry? RemovedQte);
 
 /// <summary>
 /// Engine-free state of school gauges (JiuLi combo / action count and generic gauges), the QTE
 /// prompt, war-animation speedups and HuanMo transformations. Ticks are 60 per second.
 /// </summary>
-public sealed class Pan11SchoolQteSpeedupState
+public sealed class SchoolQteSpeedupState
 {
     private const double TicksPerSecond = 60d;
     private const int DefaultQteWindowTicks = 90;
 
-    private readonly Dictionary<Pan11SchoolGaugeKey, Pan11SchoolGaugeEntry> _gauges = new();
-    private readonly Dictionary<int, Pan11SpeedupEntry> _speedups = new();
-    private readonly Dictionary<int, Pan11HuanMoEntry> _huanMo = new();
+    private readonly Dictionary<SchoolGaugeKey, SchoolGaugeEntry> _gauges = new();
+    private readonly Dictionary<int, SpeedupEntry> _speedups = new();
+    private readonly Dictionary<int, HuanMoEntry> _huanMo = new();
     private long _qteGeneration;
     private long _huanMoSequence;
 
-    public Pan11QtePromptEntry? ActiveQte { get; private set; }
-    public IReadOnlyDictionary<int, Pan11SpeedupEntry> ActiveSpeedups => _speedups;
-    public IReadOnlyDictionary<int, Pan11HuanMoEntry> ActiveHuanMoStates => _huanMo;
-    public IEnumerable<Pan11SchoolGaugeEntry> ActiveGauges => _gauges.Values;
+    public QtePromptEntry? ActiveQte { get; private set; }
+    public IReadOnlyDictionary<int, SpeedupEntry> ActiveSpeedups => _speedups;
+    public IReadOnlyDictionary<int, HuanMoEntry> ActiveHuanMoStates => _huanMo;
+    public IEnumerable<SchoolGaugeEntry> ActiveGauges => _gauges.Values;
 
     public bool HasAnyActiveTimer =>
         ActiveQte != null
@@ -65,11 +65,11 @@ public sealed class Pan11SchoolQteSpeedupState
 
     public bool HasAnyActiveVisual => ActiveQte != null || _huanMo.Count > 0 || _gauges.Values.Any(g => g.Visible);
 
-    public static Pan11SchoolGaugeKey BuildGaugeKey(int unit, Pan11SchoolGaugeMode mode, string? schoolKey, string? resourceId) =>
+    public static SchoolGaugeKey BuildGaugeKey(int unit, SchoolGaugeMode mode, string? schoolKey, string? resourceId) =>
         new(unit, mode, (schoolKey ?? string.Empty).Trim(), (resourceId ?? string.Empty).Trim());
 
     /// <summary>An explicit mode wins, then the school key, then the legacy HUD widget name; anything else is generic.</summary>
-    public static Pan11SchoolGaugeMode ParseGaugeMode(string? mode, string? schoolKey, string? hudWidget)
+    public static SchoolGaugeMode ParseGaugeMode(string? mode, string? schoolKey, string? hudWidget)
     {
         foreach (var raw in new[] { mode, hudWidget, schoolKey })
         {
@@ -79,13 +79,13 @@ public sealed class Pan11SchoolQteSpeedupState
                 case "school_jiuli":
                 case "jiuli":
                 case "jiuli_combo":
-                    return Pan11SchoolGaugeMode.SchoolJiuLi;
+                    return SchoolGaugeMode.SchoolJiuLi;
                 case "school_jiuli_action_count":
                 case "jiuli_action_count":
-                    return Pan11SchoolGaugeMode.SchoolJiuLiActionCount;
+                    return SchoolGaugeMode.SchoolJiuLiActionCount;
             }
         }
-        return Pan11SchoolGaugeMode.Generic;
+        return SchoolGaugeMode.Generic;
     }
 
     public void BeginTimelineSession()
@@ -94,11 +94,11 @@ public sealed class Pan11SchoolQteSpeedupState
         ActiveQte = null;
     }
 
-    public Pan11SchoolGaugeUpdateResult ApplySchoolGaugeOp(SchoolGaugeOpPayload payload, int tick)
+    public SchoolGaugeUpdateResult ApplySchoolGaugeOp(SchoolGaugeOpPayload payload, int tick)
     {
-        if (payload.Unit == 0) return Pan11SchoolGaugeUpdateResult.Rejected;
+        if (payload.Unit == 0) return SchoolGaugeUpdateResult.Rejected;
         var mode = ParseGaugeMode(payload.Mode, payload.SchoolKey, payload.HudWidget);
-        return Upsert(new Pan11SchoolGaugeEntry
+        return Upsert(new SchoolGaugeEntry
         {
             Unit = payload.Unit,
             Mode = mode,
@@ -113,11 +113,11 @@ public sealed class Pan11SchoolQteSpeedupState
     }
 
     /// <summary>A "resource" op whose hud_widget names a school gauge; a negative value hides it.</summary>
-    public Pan11SchoolGaugeUpdateResult ApplyLegacyResourceGauge(int unit, string hudWidget, int value, int total, int tick, string? resourceId)
+    public SchoolGaugeUpdateResult ApplyLegacyResourceGauge(int unit, string hudWidget, int value, int total, int tick, string? resourceId)
     {
         var mode = ParseGaugeMode(null, null, hudWidget);
-        if (unit == 0 || mode == Pan11SchoolGaugeMode.Generic) return Pan11SchoolGaugeUpdateResult.Rejected;
-        return Upsert(new Pan11SchoolGaugeEntry
+        if (unit == 0 || mode == SchoolGaugeMode.Generic) return SchoolGaugeUpdateResult.Rejected;
+        return Upsert(new SchoolGaugeEntry
         {
             Unit = unit,
             Mode = mode,
@@ -129,15 +129,15 @@ public sealed class Pan11SchoolQteSpeedupState
         }, animated: true);
     }
 
-    public Pan11GaugeSnapshotResult ApplySchoolGaugeSnapshots(IReadOnlyList<BattleSchoolGaugeSnapshotDto>? gauges, bool isFull)
+    public GaugeSnapshotResult ApplySchoolGaugeSnapshots(IReadOnlyList<BattleSchoolGaugeSnapshotDto>? gauges, bool isFull)
     {
-        var applied = new List<Pan11SchoolGaugeEntry>();
-        var removed = new List<Pan11SchoolGaugeEntry>();
-        var seen = new HashSet<Pan11SchoolGaugeKey>();
+        var applied = new List<SchoolGaugeEntry>();
+        var removed = new List<SchoolGaugeEntry>();
+        var seen = new HashSet<SchoolGaugeKey>();
         foreach (var g in gauges ?? Array.Empty<BattleSchoolGaugeSnapshotDto>())
         {
             if (g == null || g.UnitNumber == 0) continue;
-            var entry = new Pan11SchoolGaugeEntry
+            var entry = new SchoolGaugeEntry
             {
                 Unit = g.UnitNumber,
                 Mode = ParseGaugeMode(g.Mode, g.SchoolKey, g.HudWidget),
@@ -162,31 +162,31 @@ public sealed class Pan11SchoolQteSpeedupState
                 removed.Add(entry);
             }
         }
-        return new Pan11GaugeSnapshotResult(applied, removed);
+        return new GaugeSnapshotResult(applied, removed);
     }
 
-    public IEnumerable<Pan11SchoolGaugeEntry> GetGenericGauges() =>
-        _gauges.Values.Where(g => g.Mode == Pan11SchoolGaugeMode.Generic).ToList();
+    public IEnumerable<SchoolGaugeEntry> GetGenericGauges() =>
+        _gauges.Values.Where(g => g.Mode == SchoolGaugeMode.Generic).ToList();
 
-    public Pan11SchoolGaugeEntry? GetPrimaryJiuLiCombo() => Primary(Pan11SchoolGaugeMode.SchoolJiuLi);
+    public SchoolGaugeEntry? GetPrimaryJiuLiCombo() => Primary(SchoolGaugeMode.SchoolJiuLi);
 
-    public Pan11SchoolGaugeEntry? GetPrimaryJiuLiActionCount() => Primary(Pan11SchoolGaugeMode.SchoolJiuLiActionCount);
+    public SchoolGaugeEntry? GetPrimaryJiuLiActionCount() => Primary(SchoolGaugeMode.SchoolJiuLiActionCount);
 
-    public Pan11QteUpdateResult ApplyQtePromptOp(QtePromptOpPayload payload)
+    public QteUpdateResult ApplyQtePromptOp(QtePromptOpPayload payload)
     {
         var promptId = (payload.PromptId ?? string.Empty).Trim();
         if (payload.Cancel)
         {
             var active = ActiveQte;
             if (active == null || (promptId.Length > 0 && !string.Equals(active.PromptId, promptId, StringComparison.Ordinal)))
-                return new Pan11QteUpdateResult(false, false, true, false, active, null);
+                return new QteUpdateResult(false, false, true, false, active, null);
             ActiveQte = null;
-            return new Pan11QteUpdateResult(true, true, false, false, null, active);
+            return new QteUpdateResult(true, true, false, false, null, active);
         }
 
         bool replacedSameId = ActiveQte != null && string.Equals(ActiveQte.PromptId, promptId, StringComparison.Ordinal);
         int windowTicks = payload.WindowTicks > 0 ? payload.WindowTicks : DefaultQteWindowTicks;
-        var entry = new Pan11QtePromptEntry
+        var entry = new QtePromptEntry
         {
             Unit = payload.Unit,
             PromptId = promptId,
@@ -197,43 +197,43 @@ public sealed class Pan11SchoolQteSpeedupState
             RemainingSeconds = windowTicks / TicksPerSecond,
         };
         ActiveQte = entry;
-        return new Pan11QteUpdateResult(true, false, false, replacedSameId, entry, null);
+        return new QteUpdateResult(true, false, false, replacedSameId, entry, null);
     }
 
-    public Pan11SpeedupUpdateResult ApplyWarAnimSpeedupOp(WarAnimSpeedupOpPayload payload)
+    public SpeedupUpdateResult ApplyWarAnimSpeedupOp(WarAnimSpeedupOpPayload payload)
     {
-        if (payload.Unit == 0) return new Pan11SpeedupUpdateResult(false, 0, false, 1f, 1f);
+        if (payload.Unit == 0) return new SpeedupUpdateResult(false, 0, false, 1f, 1f);
         float model = SanitizeRate(payload.ModelRate);
         float fx = SanitizeRate(payload.FxRate);
         if (payload.Clear || (Math.Abs(model - 1f) < 0.001f && Math.Abs(fx - 1f) < 0.001f))
         {
             _speedups.Remove(payload.Unit);
-            return new Pan11SpeedupUpdateResult(true, payload.Unit, true, 1f, 1f);
+            return new SpeedupUpdateResult(true, payload.Unit, true, 1f, 1f);
         }
-        _speedups[payload.Unit] = new Pan11SpeedupEntry
+        _speedups[payload.Unit] = new SpeedupEntry
         {
             Unit = payload.Unit,
             ModelRate = model,
             FxRate = fx,
             RemainingSeconds = payload.DurationTicks > 0 ? payload.DurationTicks / TicksPerSecond : null,
         };
-        return new Pan11SpeedupUpdateResult(true, payload.Unit, false, model, fx);
+        return new SpeedupUpdateResult(true, payload.Unit, false, model, fx);
     }
 
     public float GetUnitModelSpeedMultiplier(int unit) => _speedups.TryGetValue(unit, out var s) ? s.ModelRate : 1f;
 
     public float GetUnitFxSpeedMultiplier(int unit) => _speedups.TryGetValue(unit, out var s) ? s.FxRate : 1f;
 
-    public Pan11HuanMoUpdateResult ApplyHuanMoOp(HuanMoOpPayload payload)
+    public HuanMoUpdateResult ApplyHuanMoOp(HuanMoOpPayload payload)
     {
-        if (payload.Unit == 0) return new Pan11HuanMoUpdateResult(false, false, null);
+        if (payload.Unit == 0) return new HuanMoUpdateResult(false, false, null);
         var action = (payload.Action ?? string.Empty).Trim().ToLowerInvariant();
         if (payload.Clear || action is "clear" or "exit" or "end")
         {
             bool had = _huanMo.Remove(payload.Unit);
-            return new Pan11HuanMoUpdateResult(had, true, null);
+            return new HuanMoUpdateResult(had, true, null);
         }
-        var entry = new Pan11HuanMoEntry
+        var entry = new HuanMoEntry
         {
             Unit = payload.Unit,
             Action = action,
@@ -244,10 +244,10 @@ public sealed class Pan11SchoolQteSpeedupState
             RemainingSeconds = payload.DurationTicks > 0 ? payload.DurationTicks / TicksPerSecond : null,
         };
         _huanMo[payload.Unit] = entry;
-        return new Pan11HuanMoUpdateResult(true, false, entry);
+        return new HuanMoUpdateResult(true, false, entry);
     }
 
-    public bool TryGetHuanMoState(int unit, out Pan11HuanMoEntry entry)
+    public bool TryGetHuanMoState(int unit, out HuanMoEntry entry)
     {
         if (_huanMo.TryGetValue(unit, out var found))
         {
@@ -276,7 +276,7 @@ public sealed class Pan11SchoolQteSpeedupState
             if (_huanMo.TryGetValue(stance.UnitNumber, out var current)
                 && current.FormKey == form && current.AssetId == asset && current.Stage == stance.HuanMoStage)
                 continue;
-            _huanMo[stance.UnitNumber] = new Pan11HuanMoEntry
+            _huanMo[stance.UnitNumber] = new HuanMoEntry
             {
                 Unit = stance.UnitNumber,
                 Action = "snapshot",
@@ -294,11 +294,11 @@ public sealed class Pan11SchoolQteSpeedupState
     }
 
     /// <summary>The QTE window runs on <paramref name="qteElapsed"/>; speedups and forms on <paramref name="realElapsed"/>.</summary>
-    public Pan11AdvanceResult Advance(double qteElapsed, double realElapsed)
+    public SchoolQteAdvanceResult Advance(double qteElapsed, double realElapsed)
     {
         double qteDt = double.IsFinite(qteElapsed) && qteElapsed > 0 ? qteElapsed : 0;
         double dt = double.IsFinite(realElapsed) && realElapsed > 0 ? realElapsed : 0;
-        Pan11QtePromptEntry? expiredQte = null;
+        QtePromptEntry? expiredQte = null;
         if (ActiveQte != null)
         {
             ActiveQte.RemainingSeconds = Math.Max(0, ActiveQte.RemainingSeconds - qteDt);
@@ -314,7 +314,7 @@ public sealed class Pan11SchoolQteSpeedupState
             s.RemainingSeconds -= dt;
             if (s.RemainingSeconds <= 0) _speedups.Remove(s.Unit);
         }
-        var expiredForms = new List<Pan11HuanMoEntry>();
+        var expiredForms = new List<HuanMoEntry>();
         foreach (var h in _huanMo.Values.ToList())
         {
             if (!h.RemainingSeconds.HasValue) continue;
@@ -323,28 +323,28 @@ public sealed class Pan11SchoolQteSpeedupState
             _huanMo.Remove(h.Unit);
             expiredForms.Add(h);
         }
-        return new Pan11AdvanceResult(expiredQte, expiredForms);
+        return new SchoolQteAdvanceResult(expiredQte, expiredForms);
     }
 
-    public Pan11ClearUnitResult ClearUnit(int unit)
+    public ClearUnitResult ClearUnit(int unit)
     {
         bool hideCombo = false, hideActionCount = false;
         foreach (var (key, entry) in _gauges.ToArray())
         {
             if (key.Unit != unit) continue;
             _gauges.Remove(key);
-            hideCombo |= entry.Mode == Pan11SchoolGaugeMode.SchoolJiuLi && Primary(Pan11SchoolGaugeMode.SchoolJiuLi) == null;
-            hideActionCount |= entry.Mode == Pan11SchoolGaugeMode.SchoolJiuLiActionCount && Primary(Pan11SchoolGaugeMode.SchoolJiuLiActionCount) == null;
+            hideCombo |= entry.Mode == SchoolGaugeMode.SchoolJiuLi && Primary(SchoolGaugeMode.SchoolJiuLi) == null;
+            hideActionCount |= entry.Mode == SchoolGaugeMode.SchoolJiuLiActionCount && Primary(SchoolGaugeMode.SchoolJiuLiActionCount) == null;
         }
         _speedups.Remove(unit);
         _huanMo.Remove(unit);
-        Pan11QtePromptEntry? removedQte = null;
+        QtePromptEntry? removedQte = null;
         if (ActiveQte != null && ActiveQte.Unit == unit)
         {
             removedQte = ActiveQte;
             ActiveQte = null;
         }
-        return new Pan11ClearUnitResult(hideCombo, hideActionCount, removedQte);
+        return new ClearUnitResult(hideCombo, hideActionCount, removedQte);
     }
 
     public void ClearAll()
@@ -355,7 +355,7 @@ public sealed class Pan11SchoolQteSpeedupState
         ActiveQte = null;
     }
 
-    private Pan11SchoolGaugeUpdateResult Upsert(Pan11SchoolGaugeEntry entry, bool animated)
+    private SchoolGaugeUpdateResult Upsert(SchoolGaugeEntry entry, bool animated)
     {
         var key = KeyOf(entry);
         _gauges.TryGetValue(key, out var previous);
@@ -364,16 +364,16 @@ public sealed class Pan11SchoolQteSpeedupState
             && previous.SubValue == entry.SubValue && previous.Visible == entry.Visible
             && previous.Label == entry.Label;
         _gauges[key] = entry;
-        if (same) return new Pan11SchoolGaugeUpdateResult(true, true, false, true, false, entry);
+        if (same) return new SchoolGaugeUpdateResult(true, true, false, true, false, entry);
         // Only a visible rise plays the animated cue; a drop, hide or first sight is set directly.
         bool rise = animated && entry.Visible && previous != null && previous.Visible && entry.Value > previous.Value;
-        return new Pan11SchoolGaugeUpdateResult(true, false, true, !rise, rise, entry);
+        return new SchoolGaugeUpdateResult(true, false, true, !rise, rise, entry);
     }
 
-    private Pan11SchoolGaugeEntry? Primary(Pan11SchoolGaugeMode mode) =>
+    private SchoolGaugeEntry? Primary(SchoolGaugeMode mode) =>
         _gauges.Values.Where(g => g.Mode == mode && g.Visible).OrderBy(g => g.Unit).FirstOrDefault();
 
-    private static Pan11SchoolGaugeKey KeyOf(Pan11SchoolGaugeEntry e) => BuildGaugeKey(e.Unit, e.Mode, e.SchoolKey, e.ResourceId);
+    private static SchoolGaugeKey KeyOf(SchoolGaugeEntry e) => BuildGaugeKey(e.Unit, e.Mode, e.SchoolKey, e.ResourceId);
 
     private static float SanitizeRate(float rate) => float.IsFinite(rate) && rate > 0f ? Math.Clamp(rate, 0.05f, 20f) : 1f;
 }

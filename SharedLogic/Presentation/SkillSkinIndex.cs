@@ -5,7 +5,7 @@ using Lordemex.SharedLogic.Network.Serialization;
 namespace Lordemex.SharedLogic.Presentation;
 
 /// <summary>One image layer of a skinned skill effect.</summary>
-public sealed class Pan12SkillSkinLayer
+public sealed class SkillSkinLayer
 {
     public string Sha256 { get; init; } = "";
     public int Z { get; init; }
@@ -17,35 +17,35 @@ public sealed class Pan12SkillSkinLayer
 /// Skill skin layers by (set id, rule skill id), built from the skill-skin catalog sets or from a
 /// JSON document of the same shape ({"sets":[...]} or a bare array of sets).
 /// </summary>
-public sealed class Pan12SkillSkinIndex
+public sealed class SkillSkinIndex
 {
-    private readonly Dictionary<(string SetId, string RuleSkillId), IReadOnlyList<Pan12SkillSkinLayer>> _entries;
+    private readonly Dictionary<(string SetId, string RuleSkillId), IReadOnlyList<SkillSkinLayer>> _entries;
 
-    private Pan12SkillSkinIndex(Dictionary<(string, string), IReadOnlyList<Pan12SkillSkinLayer>> entries, int setCount)
+    private SkillSkinIndex(Dictionary<(string, string), IReadOnlyList<SkillSkinLayer>> entries, int setCount)
     {
         _entries = entries;
         SetCount = setCount;
     }
 
-    public static Pan12SkillSkinIndex Empty { get; } = new(new(), 0);
+    public static SkillSkinIndex Empty { get; } = new(new(), 0);
 
     public int SetCount { get; }
     public int EntryCount => _entries.Count;
 
-    public bool TryGetLayers(string setId, string ruleSkillId, out IReadOnlyList<Pan12SkillSkinLayer> layers)
+    public bool TryGetLayers(string setId, string ruleSkillId, out IReadOnlyList<SkillSkinLayer> layers)
     {
         if (_entries.TryGetValue((setId.Trim(), ruleSkillId.Trim()), out var found))
         {
             layers = found;
             return true;
         }
-        layers = Array.Empty<Pan12SkillSkinLayer>();
+        layers = Array.Empty<SkillSkinLayer>();
         return false;
     }
 
-    public static Pan12SkillSkinIndex FromSets(IEnumerable<SkillSkinSetDto>? sets)
+    public static SkillSkinIndex FromSets(IEnumerable<SkillSkinSetDto>? sets)
     {
-        var entries = new Dictionary<(string, string), IReadOnlyList<Pan12SkillSkinLayer>>();
+        var entries = new Dictionary<(string, string), IReadOnlyList<SkillSkinLayer>>();
         int setCount = 0;
         foreach (var set in sets ?? Array.Empty<SkillSkinSetDto>())
         {
@@ -57,7 +57,7 @@ public sealed class Pan12SkillSkinIndex
                 var layers = skill.Preview.Layers
                     .Where(l => l != null && !string.IsNullOrWhiteSpace(l.Sha256))
                     .OrderBy(l => l.Z)
-                    .Select(l => new Pan12SkillSkinLayer
+                    .Select(l => new SkillSkinLayer
                     {
                         Sha256 = l.Sha256!.Trim(),
                         Z = l.Z,
@@ -68,10 +68,10 @@ public sealed class Pan12SkillSkinIndex
                     entries[(set.SetId.Trim(), skill.RuleSkillId.Trim())] = layers;
             }
         }
-        return entries.Count == 0 && setCount == 0 ? Empty : new Pan12SkillSkinIndex(entries, setCount);
+        return entries.Count == 0 && setCount == 0 ? Empty : new SkillSkinIndex(entries, setCount);
     }
 
-    public static Pan12SkillSkinIndex LoadFromJson(string? json, out string error)
+    public static SkillSkinIndex LoadFromJson(string? json, out string error)
     {
         error = string.Empty;
         if (string.IsNullOrWhiteSpace(json))
@@ -101,7 +101,7 @@ public sealed class Pan12SkillSkinIndex
         }
     }
 
-    public static Pan12SkillSkinIndex LoadFromFile(string path, out string error)
+    public static SkillSkinIndex LoadFromFile(string path, out string error)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {

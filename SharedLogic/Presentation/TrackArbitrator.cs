@@ -2,10 +2,10 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 namespace Lordemex.SharedLogic.Presentation;
 
-/// <summary>What a unit's Pan04 tracks show at the arbitrator's current tick.</summary>
-public readonly record struct Pan04RenderState(
-    Pan04Point GroundPos,
-    Pan04PlanarTrackKind ActivePlanarTrack,
+/// <summary>What a unit's tracks show at the arbitrator's current tick.</summary>
+public readonly record struct RenderState(
+    PlanarPoint GroundPos,
+    PlanarTrackKind ActivePlanarTrack,
     bool IsHidden,
     double HeightOffset,
     double HorizontalOffsetX,
@@ -13,12 +13,12 @@ public readonly record struct Pan04RenderState(
     bool HasAnyActiveState);
 
 /// <summary>
-/// Pan04 per-unit tracks on one monotonic tick clock (60 per second): one planar track (jump_attack
+/// Per-unit tracks on one monotonic tick clock (60 per second): one planar track (jump_attack
 /// and force_move move the ground position, flash_move hides / strikes / hides back), one lingbao
 /// stage and one action-fail stagger. A newer op of a lane replaces the older one. Phase boundaries
-/// come out of <see cref="AdvanceToTick"/> as <see cref="Pan04BoundaryEvent"/>s in tick order.
+/// come out of <see cref="AdvanceToTick"/> as <see cref="BoundaryEvent"/>s in tick order.
 /// </summary>
-public sealed class Pan04TrackArbitrator
+public sealed class TrackArbitrator
 {
     private const double FailShakeAmplitudePx = 6d;
     private const double FailShakePeriodTicks = 8d;
@@ -30,7 +30,7 @@ public sealed class Pan04TrackArbitrator
         public int Id;
         public PlanarOp Op;
         public int StartTick;
-        public Pan04Point From, To, Home;
+        public PlanarPoint From, To, Home;
         public int Phase1, Phase2, Phase3;
         public double CurveHeight;
         public bool Stay;
@@ -46,14 +46,14 @@ public sealed class Pan04TrackArbitrator
 
     private sealed class UnitTracks
     {
-        public Pan04Point Home;
-        public Pan04Point Ground;
+        public PlanarPoint Home;
+        public PlanarPoint Ground;
         public PlanarTrack? Planar;
         public TimedTrack? LingBao;
         public TimedTrack? Fail;
     }
 
-    private sealed record ScheduledEvent(int TrackId, Pan04BoundaryEvent Event);
+    private sealed record ScheduledEvent(int TrackId, BoundaryEvent Event);
 
     private readonly Dictionary<int, UnitTracks> _units = new();
     private readonly List<ScheduledEvent> _pending = new();
@@ -67,17 +67,17 @@ public sealed class Pan04TrackArbitrator
 
     public bool HasAnyActiveState => _units.Any(pair => IsActive(pair.Key, pair.Value));
 
-    public void SetHome(int unit, Pan04Point home) => Ensure(unit, home).Home = home;
+    public void SetHome(int unit, PlanarPoint home) => Ensure(unit, home).Home = home;
 
     /// <summary>Moves the idle ground position to where the unit stands now; a unit on a planar track keeps its track.</summary>
-    public void SyncLiveGroundPosIfIdle(int unit, Pan04Point home, Pan04Point livePos)
+    public void SyncLiveGroundPosIfIdle(int unit, PlanarPoint home, PlanarPoint livePos)
     {
         var tracks = Ensure(unit, home);
         tracks.Home = home;
         if (tracks.Planar == null) tracks.Ground = livePos;
     }
 
-    public bool TrySubmitLingBaoStage(int startTick, LingBaoStageOpPayload payload, Pan04Point home, out int track, out string error)
+    public bool TrySubmitLingBaoStage(int startTick, LingBaoStageOpPayload payload, PlanarPoint home, out int track, out string error)
     {
         track = 0;
         var stage = (payload.Stage ?? string.Empty).Trim().ToLowerInvariant();
@@ -96,27 +96,27 @@ public sealed class Pan04TrackArbitrator
         switch (stage)
         {
             case "pre":
-                Schedule(track, Pan04BoundaryEventKind.LingBaoPreStart, payload.Unit, startTick, assetId: payload.AssetId);
+                Schedule(track, BoundaryEventKind.LingBaoPreStart, payload.Unit, startTick, assetId: payload.AssetId);
                 if (outcome is "short_abort" or "abort" or "aborted" or "interrupted")
                 {
-                    Schedule(track, Pan04BoundaryEventKind.LingBaoPreShortAbortEnd, payload.Unit, end);
-                    Schedule(track, Pan04BoundaryEventKind.LingBaoEnd, payload.Unit, end);
+                    Schedule(track, BoundaryEventKind.LingBaoPreShortAbortEnd, payload.Unit, end);
+                    Schedule(track, BoundaryEventKind.LingBaoEnd, payload.Unit, end);
                 }
                 break;
             case "main":
-                Schedule(track, Pan04BoundaryEventKind.LingBaoMainStart, payload.Unit, startTick, assetId: payload.AssetId);
+                Schedule(track, BoundaryEventKind.LingBaoMainStart, payload.Unit, startTick, assetId: payload.AssetId);
                 if (payload.LingYuanDelta != 0)
-                    Schedule(track, Pan04BoundaryEventKind.LingBaoResourceCommit, payload.Unit, end, lingYuanDelta: payload.LingYuanDelta);
+                    Schedule(track, BoundaryEventKind.LingBaoResourceCommit, payload.Unit, end, lingYuanDelta: payload.LingYuanDelta);
                 break;
             default:
-                Schedule(track, Pan04BoundaryEventKind.LingBaoPostStart, payload.Unit, startTick, assetId: payload.AssetId);
-                Schedule(track, Pan04BoundaryEventKind.LingBaoEnd, payload.Unit, end);
+                Schedule(track, BoundaryEventKind.LingBaoPostStart, payload.Unit, startTick, assetId: payload.AssetId);
+                Schedule(track, BoundaryEventKind.LingBaoEnd, payload.Unit, end);
                 break;
         }
         return true;
     }
 
-    public bool TrySubmitJumpAttack(int startTick, JumpAttackOpPayload payload, Pan04Point home, double now, out int track, out string error)
+    public bool TrySubmitJumpAttack(int startTick, JumpAttackOpPayload payload, PlanarPoint home, double now, out int track, out string error)
     {
         track = 0;
         if (!CheckTarget(payload.ToX, payload.ToY, out error) || !CheckTicks(out error, payload.OutTicks, payload.HoldTicks, payload.BackTicks))
@@ -128,18 +128,18 @@ public sealed class Pan04TrackArbitrator
         }
         track = StartPlanar(payload.Unit, home, now, new PlanarTrack
         {
-            Op = PlanarOp.Jump, StartTick = startTick, To = new Pan04Point(payload.ToX, payload.ToY),
+            Op = PlanarOp.Jump, StartTick = startTick, To = new PlanarPoint(payload.ToX, payload.ToY),
             Phase1 = payload.OutTicks, Phase2 = payload.HoldTicks, Phase3 = payload.BackTicks, CurveHeight = payload.CurveHeight,
         });
         return true;
     }
 
-    public bool TrySubmitFlashMove(int startTick, FlashMoveOpPayload payload, Pan04Point home, double now, out int track, out string error)
+    public bool TrySubmitFlashMove(int startTick, FlashMoveOpPayload payload, PlanarPoint home, double now, out int track, out string error)
     {
         track = 0;
         if (!CheckTarget(payload.ToX, payload.ToY, out error) || !CheckTicks(out error, payload.HideTicks, payload.StrikeTicks, payload.BackHideTicks))
             return false;
-        var to = new Pan04Point(payload.ToX, payload.ToY);
+        var to = new PlanarPoint(payload.ToX, payload.ToY);
         track = StartPlanar(payload.Unit, home, now, new PlanarTrack
         {
             Op = PlanarOp.Flash, StartTick = startTick, To = to,
@@ -147,31 +147,31 @@ public sealed class Pan04TrackArbitrator
         });
         // Leaving the strike point leaves an afterimage there.
         if (!string.IsNullOrWhiteSpace(payload.AfterimageAssetId))
-            Schedule(track, Pan04BoundaryEventKind.FlashAfterimageSpawn, payload.Unit,
+            Schedule(track, BoundaryEventKind.FlashAfterimageSpawn, payload.Unit,
                 startTick + payload.HideTicks + payload.StrikeTicks, assetId: payload.AfterimageAssetId, targetPos: to);
         return true;
     }
 
-    public bool TrySubmitForceMove(int startTick, ForceMoveOpPayload payload, Pan04Point home, double now, out int track, out string error)
+    public bool TrySubmitForceMove(int startTick, ForceMoveOpPayload payload, PlanarPoint home, double now, out int track, out string error)
     {
         track = 0;
-        bool stay = Pan04TimelineMath.NormalizeForceMoveFinish(payload.Finish) == "stay";
+        bool stay = TimelineMath.NormalizeForceMoveFinish(payload.Finish) == "stay";
         if (!CheckTarget(payload.ToX, payload.ToY, out error) || !CheckTicks(out error, payload.MoveTicks, stay ? 0 : payload.ReturnTicks))
             return false;
-        var to = new Pan04Point(payload.ToX, payload.ToY);
+        var to = new PlanarPoint(payload.ToX, payload.ToY);
         track = StartPlanar(payload.Unit, home, now, new PlanarTrack
         {
             Op = PlanarOp.Force, StartTick = startTick, To = to, Stay = stay,
             Phase1 = payload.MoveTicks, Phase3 = stay ? 0 : payload.ReturnTicks,
         });
         if (stay)
-            Schedule(track, Pan04BoundaryEventKind.ForceMoveSettled, payload.Unit, startTick + payload.MoveTicks, targetPos: to);
+            Schedule(track, BoundaryEventKind.ForceMoveSettled, payload.Unit, startTick + payload.MoveTicks, targetPos: to);
         else
-            Schedule(track, Pan04BoundaryEventKind.ForceMoveReturnedHome, payload.Unit, startTick + payload.MoveTicks + payload.ReturnTicks);
+            Schedule(track, BoundaryEventKind.ForceMoveReturnedHome, payload.Unit, startTick + payload.MoveTicks + payload.ReturnTicks);
         return true;
     }
 
-    public bool TrySubmitActionFail(int startTick, ActionFailOpPayload payload, Pan04Point home, double now, out int track, out string error)
+    public bool TrySubmitActionFail(int startTick, ActionFailOpPayload payload, PlanarPoint home, double now, out int track, out string error)
     {
         track = 0;
         if (!CheckTicks(out error, payload.DurationTicks)) return false;
@@ -180,12 +180,12 @@ public sealed class Pan04TrackArbitrator
         track = ++_nextTrackId;
         // A fail submitted late starts its stagger from now.
         tracks.Fail = new TimedTrack { Id = track, StartTick = Math.Max(startTick, (int)Math.Floor(now)), DurationTicks = payload.DurationTicks };
-        Schedule(track, Pan04BoundaryEventKind.ActionFailTip, payload.Unit, startTick, tipText: payload.TipText);
+        Schedule(track, BoundaryEventKind.ActionFailTip, payload.Unit, startTick, tipText: payload.TipText);
         return true;
     }
 
     /// <summary>Advances the clock (never backwards), ends finished tracks and returns the boundaries reached, in tick order.</summary>
-    public IReadOnlyList<Pan04BoundaryEvent> AdvanceToTick(double tick)
+    public IReadOnlyList<BoundaryEvent> AdvanceToTick(double tick)
     {
         if (double.IsFinite(tick) && tick > _tick) _tick = tick;
         var due = _pending.Where(e => e.Event.EventTick <= _tick).OrderBy(e => e.Event.EventTick).ToList();
@@ -204,13 +204,13 @@ public sealed class Pan04TrackArbitrator
         return due.Select(e => e.Event).ToList();
     }
 
-    public Pan04RenderState GetRenderState(int unit, Pan04Point home)
+    public RenderState GetRenderState(int unit, PlanarPoint home)
     {
         if (!_units.TryGetValue(unit, out var tracks))
-            return new Pan04RenderState(home, Pan04PlanarTrackKind.None, false, 0d, 0d, 1f, false);
+            return new RenderState(home, PlanarTrackKind.None, false, 0d, 0d, 1f, false);
 
         var ground = tracks.Ground;
-        var kind = Pan04PlanarTrackKind.None;
+        var kind = PlanarTrackKind.None;
         bool hidden = false;
         double height = 0d;
         if (tracks.Planar is { } p && _tick >= p.StartTick)
@@ -223,7 +223,7 @@ public sealed class Pan04TrackArbitrator
             double fade = Math.Clamp(1d - t / f.DurationTicks, 0d, 1d);
             offsetX = FailShakeAmplitudePx * fade * Math.Sin(2d * Math.PI * t / FailShakePeriodTicks);
         }
-        return new Pan04RenderState(ground, kind, hidden, height, offsetX, hidden ? 0f : 1f, IsActive(unit, tracks));
+        return new RenderState(ground, kind, hidden, height, offsetX, hidden ? 0f : 1f, IsActive(unit, tracks));
     }
 
     /// <summary>Stops the unit's planar track where it stands now; false when it had none.</summary>
@@ -248,7 +248,7 @@ public sealed class Pan04TrackArbitrator
         _pending.Clear();
     }
 
-    private int StartPlanar(int unit, Pan04Point home, double now, PlanarTrack track)
+    private int StartPlanar(int unit, PlanarPoint home, double now, PlanarTrack track)
     {
         var tracks = Ensure(unit, home);
         tracks.Home = home;
@@ -265,53 +265,53 @@ public sealed class Pan04TrackArbitrator
         return track.Id;
     }
 
-    private static (Pan04Point Ground, Pan04PlanarTrackKind Kind, bool Hidden, double Height) SamplePlanar(PlanarTrack p, double t)
+    private static (PlanarPoint Ground, PlanarTrackKind Kind, bool Hidden, double Height) SamplePlanar(PlanarTrack p, double t)
     {
         double end1 = p.Phase1, end2 = p.Phase1 + p.Phase2, end3 = p.Total;
         switch (p.Op)
         {
             case PlanarOp.Flash:
-                if (t < end1) return (p.From, Pan04PlanarTrackKind.Mebius3Out, true, 0d);
-                if (t < end2) return (p.To, Pan04PlanarTrackKind.Mebius3Rest, false, 0d);
-                return (p.Home, Pan04PlanarTrackKind.Mebius3Post, t < end3, 0d);
+                if (t < end1) return (p.From, PlanarTrackKind.Mebius3Out, true, 0d);
+                if (t < end2) return (p.To, PlanarTrackKind.Mebius3Rest, false, 0d);
+                return (p.Home, PlanarTrackKind.Mebius3Post, t < end3, 0d);
             case PlanarOp.Jump:
                 if (t < end1)
                 {
                     double q = Progress(t, p.Phase1);
-                    return (Lerp(p.From, p.To, q), Pan04PlanarTrackKind.Lingjiao, false, p.CurveHeight * Math.Sin(Math.PI * q));
+                    return (Lerp(p.From, p.To, q), PlanarTrackKind.Lingjiao, false, p.CurveHeight * Math.Sin(Math.PI * q));
                 }
-                if (t < end2) return (p.To, Pan04PlanarTrackKind.Lingjiao, false, 0d);
+                if (t < end2) return (p.To, PlanarTrackKind.Lingjiao, false, 0d);
                 if (t < end3)
                 {
                     double q = Progress(t - end2, p.Phase3);
-                    return (Lerp(p.To, p.Home, q), Pan04PlanarTrackKind.Lingjiao, false, p.CurveHeight * Math.Sin(Math.PI * q));
+                    return (Lerp(p.To, p.Home, q), PlanarTrackKind.Lingjiao, false, p.CurveHeight * Math.Sin(Math.PI * q));
                 }
-                return (p.Home, Pan04PlanarTrackKind.None, false, 0d);
+                return (p.Home, PlanarTrackKind.None, false, 0d);
             default:
-                if (t < end1) return (Lerp(p.From, p.To, Progress(t, p.Phase1)), Pan04PlanarTrackKind.Lingjiao, false, 0d);
-                if (p.Stay) return (p.To, Pan04PlanarTrackKind.None, false, 0d);
-                if (t < end3) return (Lerp(p.To, p.Home, Progress(t - end2, p.Phase3)), Pan04PlanarTrackKind.Lingjiao, false, 0d);
-                return (p.Home, Pan04PlanarTrackKind.None, false, 0d);
+                if (t < end1) return (Lerp(p.From, p.To, Progress(t, p.Phase1)), PlanarTrackKind.Lingjiao, false, 0d);
+                if (p.Stay) return (p.To, PlanarTrackKind.None, false, 0d);
+                if (t < end3) return (Lerp(p.To, p.Home, Progress(t - end2, p.Phase3)), PlanarTrackKind.Lingjiao, false, 0d);
+                return (p.Home, PlanarTrackKind.None, false, 0d);
         }
     }
 
     private static double Progress(double t, int span) => span <= 0 ? 1d : Math.Clamp(t / span, 0d, 1d);
 
-    private static Pan04Point Lerp(Pan04Point a, Pan04Point b, double q) => new(a.X + (b.X - a.X) * q, a.Y + (b.Y - a.Y) * q);
+    private static PlanarPoint Lerp(PlanarPoint a, PlanarPoint b, double q) => new(a.X + (b.X - a.X) * q, a.Y + (b.Y - a.Y) * q);
 
     private bool IsActive(int unit, UnitTracks tracks) =>
         tracks.Planar != null || tracks.LingBao != null || tracks.Fail != null || _pending.Any(e => e.Event.Unit == unit);
 
-    private UnitTracks Ensure(int unit, Pan04Point home)
+    private UnitTracks Ensure(int unit, PlanarPoint home)
     {
         if (!_units.TryGetValue(unit, out var tracks))
             _units[unit] = tracks = new UnitTracks { Home = home, Ground = home };
         return tracks;
     }
 
-    private void Schedule(int trackId, Pan04BoundaryEventKind kind, int unit, double tick,
-        string? assetId = null, Pan04Point? targetPos = null, int? lingYuanDelta = null, string? tipText = null) =>
-        _pending.Add(new ScheduledEvent(trackId, new Pan04BoundaryEvent
+    private void Schedule(int trackId, BoundaryEventKind kind, int unit, double tick,
+        string? assetId = null, PlanarPoint? targetPos = null, int? lingYuanDelta = null, string? tipText = null) =>
+        _pending.Add(new ScheduledEvent(trackId, new BoundaryEvent
         {
             Kind = kind, Unit = unit, EventTick = tick, AssetId = assetId, TargetPos = targetPos,
             LingYuanDelta = lingYuanDelta, TipText = tipText,

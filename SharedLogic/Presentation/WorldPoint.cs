@@ -1,8 +1,8 @@
 namespace Lordemex.SharedLogic.Presentation;
 
-public readonly record struct Pan10Point(float X, float Y)
+public readonly record struct WorldPoint(float X, float Y)
 {
-    public double DistanceTo(Pan10Point other)
+    public double DistanceTo(WorldPoint other)
     {
         double dx = other.X - X, dy = other.Y - Y;
         return Math.Sqrt(dx * dx + dy * dy);
@@ -10,4 +10,4 @@ public readonly record struct Pan10Point(float X, float Y)
 }
 
 /// <summary>One key of a keyframed move: timeline tick and position.</summary>
-public readonly record struct Pan10MoveKeyframe(int Tick, float X, float Y);
+public readonly record struct MoveKeyframe(int Tick, float X, float Y);

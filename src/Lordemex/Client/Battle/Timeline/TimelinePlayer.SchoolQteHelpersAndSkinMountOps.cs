@@ -10,22 +10,22 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer
 {
-    #region PAN11-CLIENT-BS-BATTLE-WARNING-001 青云 QTE / 门派圆环
+    #region 青云 QTE / 门派圆环
 
-    private void SyncPan11PersistenceFlag()
+    private void SyncSchoolQtePersistenceFlag()
     {
         // Any live timer, visual, generic gauge, QTE pin or effect keeps per-frame processing on.
         // This only turns processing on; turning it off is left to other code.
-        _pan11HasPersistent = _pan11State.HasAnyActiveTimer
-            || _pan11State.HasAnyActiveVisual
-            || _pan11GenericGauges.Count > 0
-            || IsPan11NodeLive(_pan11QtePin)
-            || _pan11HuanMoFxVisuals.Count > 0;
-        if (_pan11HasPersistent)
+        _schoolQteHasPersistent = _schoolQteState.HasAnyActiveTimer
+            || _schoolQteState.HasAnyActiveVisual
+            || _genericGauges.Count > 0
+            || IsNodeLive(_qtePin)
+            || _huanMoFxVisuals.Count > 0;
+        if (_schoolQteHasPersistent)
             SetProcess(true);
     }
 
-    private BattleUnitEntity? ResolvePan11LiveEntity(int unitId)
+    private BattleUnitEntity? ResolveSchoolQteLiveEntity(int unitId)
     {
         var entity = _resolve?.Invoke(unitId);
         // A unit that is freed, queued for deletion or outside the tree counts as absent, so no
@@ -35,7 +35,7 @@ public partial class TimelinePlayer
         return entity;
     }
 
-    private float ResolvePan11ViewportWidth()
+    private float ResolveViewportWidth()
     {
         // The configured game size takes priority; the viewport is read only when it is unset, and
         // a visible size of 120 px or less is ignored as not yet laid out.
@@ -55,7 +55,7 @@ public partial class TimelinePlayer
         return 1080f;
     }
 
-    private float ResolvePan11ViewportHeight()
+    private float ResolveViewportHeight()
     {
         if (UIManager.GAME_H > 0)
             return UIManager.GAME_H;
@@ -85,7 +85,7 @@ public partial class TimelinePlayer
         return w <= 0;
     }
 
-    private static int ResolvePan11ActionCountTotal(Pan11SchoolGaugeEntry entry)
+    private static int ResolveActionCountTotal(SchoolGaugeEntry entry)
     {
         // A positive sub value overrides the maximum as the total action count; zero, a negative
         // value or null falls back to MaxValue.
@@ -94,7 +94,7 @@ public partial class TimelinePlayer
         return entry.MaxValue;
     }
 
-    private static string ResolvePan11GaugeTag(Pan11SchoolGaugeEntry entry)
+    private static string ResolveGaugeTag(SchoolGaugeEntry entry)
     {
         // Short labels of up to 3 characters and school keys of up to 4 are used as the tag;
         // longer text falls through to the default tag.
@@ -105,7 +105,7 @@ public partial class TimelinePlayer
         return "门派";
     }
 
-    private static string FormatPan11GenericGaugeCaption(Pan11SchoolGaugeEntry entry)
+    private static string FormatGenericGaugeCaption(SchoolGaugeEntry entry)
     {
         // Invariant culture keeps the numbers free of locale digit grouping, for example "3/10".
         string bar = entry.Value.ToString(CultureInfo.InvariantCulture) + "/" + entry.MaxValue.ToString(CultureInfo.InvariantCulture);
@@ -114,7 +114,7 @@ public partial class TimelinePlayer
         return entry.Label + " " + bar;
     }
 
-    private static string FormatPan11QteCaption(Pan11QtePromptEntry entry)
+    private static string FormatQteCaption(QtePromptEntry entry)
     {
         string prompt = string.IsNullOrWhiteSpace(entry.PromptText) ? "时机判定" : entry.PromptText;
         // Always one decimal place with a dot, for example 2.25 becomes "2.3s" under the "0.0"
@@ -123,21 +123,21 @@ public partial class TimelinePlayer
         return prompt + " " + remain + "s";
     }
 
-    private static float EstimatePan11PinWidth(string caption, bool hasWarningIcon)
+    private static float EstimatePinWidth(string caption, bool hasWarningIcon)
     {
         // An empty caption is sized as if it had 4 characters, so the pin never collapses below a
         // short prompt width before the clamp applies.
         int len = string.IsNullOrEmpty(caption) ? 4 : caption.Length;
         float icon = hasWarningIcon ? 22f : 0f;
-        return Math.Clamp(Pan11PinBaseWidthPx + icon + len * Pan11PinCharWidthPx, Pan11PinMinWidthPx, Pan11PinMaxWidthPx);
+        return Math.Clamp(PinBaseWidthPx + icon + len * PinCharWidthPx, PinMinWidthPx, PinMaxWidthPx);
     }
 
-    private static bool IsPan11NodeLive(Node? node)
+    private static bool IsNodeLive(Node? node)
     {
         return node != null && GodotObject.IsInstanceValid(node) && !node.IsQueuedForDeletion();
     }
 
-    private static int? TryReadPan11Int(TimelineOp op, string key)
+    private static int? TryReadSchoolQteInt(TimelineOp op, string key)
     {
         if (!op.Fields.TryGetValue(key, out var el) || el.ValueKind != JsonValueKind.Number)
             return null;
@@ -146,7 +146,7 @@ public partial class TimelinePlayer
         return v;
     }
 
-    private static string TryReadPan11String(TimelineOp op, string key)
+    private static string TryReadSchoolQteString(TimelineOp op, string key)
     {
         if (!op.Fields.TryGetValue(key, out var el) || el.ValueKind != JsonValueKind.String)
             return string.Empty;
@@ -155,96 +155,96 @@ public partial class TimelinePlayer
 
     #endregion
 
-    #region PAN12-CLIENT-CT-SKIN-001 技能皮肤 / 坐骑动态 (N2)
+    #region 技能皮肤 / 坐骑动态
 
-    public bool HasPan12Persistent => _pan12HasPersistent;
+    public bool HasSkinMountPersistent => _skinMountHasPersistent;
 
-    public Pan12SkillSkinAndMountState Pan12State => _pan12State;
-    public Pan12SkillSkinIndex Pan12SkinIndex => _pan12State.SkinIndex;
+    public SkillSkinAndMountState SkinMountState => _skinMountState;
+    public SkillSkinIndex SkinIndex => _skinMountState.SkinIndex;
 
-    /// <summary>PAN12-CLIENT-CT-SKIN-001：Memory Sample API 与 TryLoadPan12SkinIndexFromPackedWdf 共用进程级索引。</summary>
-    public static void SetSharedPan12SkillSkinIndex(Pan12SkillSkinIndex index)
+    /// <summary>Memory Sample API 与 TryLoadSkinIndexFromPackedWdf 共用进程级索引。</summary>
+    public static void SetSharedSkillSkinIndex(SkillSkinIndex index)
     {
-        lock (Pan12SharedIndexGate)
+        lock (SharedSkinIndexGate)
         {
-            _pan12SharedSkinIndex = index;
+            _sharedSkinIndex = index;
             // Installing a non-null index also marks the packed probe as done, so later lazy loads
             // reuse this index instead of reading the packed file.
-            _pan12SharedPackProbeAttempted = index != null;
+            _sharedPackProbeAttempted = index != null;
         }
     }
 
-    public void SetPan12SkillSkinIndex(Pan12SkillSkinIndex? index)
+    public void SetSkillSkinIndex(SkillSkinIndex? index)
     {
-        _pan12State.SetSkinIndex(index ?? Pan12SkillSkinIndex.Empty);
-        _pan12IndexInitialized = true;
+        _skinMountState.SetSkinIndex(index ?? SkillSkinIndex.Empty);
+        _indexInitialized = true;
     }
 
-    public bool LoadPan12SkillSkinCatalog(GetSkillSkinCatalogResponseDto catalog)
+    public bool LoadSkillSkinCatalog(GetSkillSkinCatalogResponseDto catalog)
     {
         if (catalog == null || catalog.Sets == null || catalog.Sets.Count == 0)
         {
-            SetPan12SkillSkinIndex(Pan12SkillSkinIndex.Empty);
+            SetSkillSkinIndex(SkillSkinIndex.Empty);
             return false;
         }
-        Pan12SkillSkinIndex index = Pan12SkillSkinIndex.FromSets(catalog.Sets);
+        SkillSkinIndex index = SkillSkinIndex.FromSets(catalog.Sets);
         // The catalog index is shared even when it has no entries, unlike the JSON and file
         // loaders, which share only a non-empty index.
-        SetSharedPan12SkillSkinIndex(index);
-        SetPan12SkillSkinIndex(index);
+        SetSharedSkillSkinIndex(index);
+        SetSkillSkinIndex(index);
         GameLog.I($"[Timeline.PAN12_SKINS] loaded catalog sets={index.SetCount} entries={index.EntryCount}");
         return index.EntryCount > 0;
     }
 
-    public bool LoadPan12SkillSkinJson(string json, out string error)
+    public bool LoadSkillSkinJson(string json, out string error)
     {
         // The instance index is replaced even on a failed load, so a bad source clears any earlier
         // skin choices for this player.
-        Pan12SkillSkinIndex index = Pan12SkillSkinIndex.LoadFromJson(json, out error);
-        SetPan12SkillSkinIndex(index);
+        SkillSkinIndex index = SkillSkinIndex.LoadFromJson(json, out error);
+        SetSkillSkinIndex(index);
         if (index.EntryCount > 0)
         {
-            SetSharedPan12SkillSkinIndex(index);
+            SetSharedSkillSkinIndex(index);
             return true;
         }
         return false;
     }
 
-    public bool LoadPan12SkillSkinFromFile(string path, out string error)
+    public bool LoadSkillSkinFromFile(string path, out string error)
     {
-        Pan12SkillSkinIndex index = Pan12SkillSkinIndex.LoadFromFile(path, out error);
-        SetPan12SkillSkinIndex(index);
+        SkillSkinIndex index = SkillSkinIndex.LoadFromFile(path, out error);
+        SetSkillSkinIndex(index);
         if (index.EntryCount > 0)
         {
-            SetSharedPan12SkillSkinIndex(index);
+            SetSharedSkillSkinIndex(index);
             return true;
         }
         return false;
     }
 
     /// <summary>Lazy default-empty index when samples / harness did not inject one.</summary>
-    public void EnsurePan12SkillSkinIndexLoaded()
+    public void EnsureSkillSkinIndexLoaded()
     {
         // The flag is set before loading, so this runs at most once per player even when every
         // source turns out empty.
-        if (_pan12IndexInitialized)
+        if (_indexInitialized)
             return;
-        _pan12IndexInitialized = true;
+        _indexInitialized = true;
 
-        Pan12SkillSkinIndex? shared;
+        SkillSkinIndex? shared;
         bool probe;
         // The probe flag is claimed inside the lock, so only one caller per process ever attempts
         // the packed index load, even if it later returns an empty index.
-        lock (Pan12SharedIndexGate)
+        lock (SharedSkinIndexGate)
         {
-            shared = _pan12SharedSkinIndex;
-            probe = shared == null && !_pan12SharedPackProbeAttempted;
+            shared = _sharedSkinIndex;
+            probe = shared == null && !_sharedPackProbeAttempted;
             if (probe)
-                _pan12SharedPackProbeAttempted = true;
+                _sharedPackProbeAttempted = true;
         }
         if (shared != null)
         {
-            _pan12State.SetSkinIndex(shared);
+            _skinMountState.SetSkinIndex(shared);
             return;
         }
 
@@ -252,45 +252,45 @@ public partial class TimelinePlayer
         // index goes straight to the empty index without waiting.
         if (probe)
         {
-            Pan12SkillSkinIndex probed = TryLoadPan12SkinIndexFromPackedWdf();
+            SkillSkinIndex probed = TryLoadSkinIndexFromPackedWdf();
             // An empty probe result is never stored as shared, so a later catalog or JSON load can
             // still install a real index.
             if (probed.EntryCount > 0)
             {
-                lock (Pan12SharedIndexGate)
+                lock (SharedSkinIndexGate)
                 {
-                    _pan12SharedSkinIndex = probed;
+                    _sharedSkinIndex = probed;
                 }
-                _pan12State.SetSkinIndex(probed);
+                _skinMountState.SetSkinIndex(probed);
                 GameLog.I($"[Timeline.PAN12_SKINS] loaded packed index sets={probed.SetCount} entries={probed.EntryCount}");
                 return;
             }
         }
 
-        _pan12State.SetSkinIndex(Pan12SkillSkinIndex.Empty);
-        if (!_pan12MissingCatalogLogged)
+        _skinMountState.SetSkinIndex(SkillSkinIndex.Empty);
+        if (!_missingCatalogLogged)
         {
-            _pan12MissingCatalogLogged = true;
+            _missingCatalogLogged = true;
             GameLog.D("[Timeline.PAN12_SKINS] skill_skins index unavailable; defaulting to empty index with base asset fallback");
         }
     }
 
-    public void PrecheckPan12Op(TimelineOp? op)
+    public void PrecheckSkinMountOp(TimelineOp? op)
     {
         if (op == null || string.IsNullOrWhiteSpace(op.Op))
             return;
-        EnsurePan12SkillSkinIndexLoaded();
+        EnsureSkillSkinIndexLoaded();
         if (op.Op == "com_warride")
         {
             WarRideOpPayload payload = op.ReadPayload<WarRideOpPayload>();
-            bool available = !payload.Clear && ProbePan12MountAvailable(payload);
+            bool available = !payload.Clear && ProbeMountAvailable(payload);
             GameLog.D($"[Timeline.PAN12_PRECHECK] t={op.T} op=com_warride unit={payload.Unit} action='{payload.Action}' mount='{payload.MountKey}' asset='{payload.AssetId}' available={available}");
             return;
         }
         if (op.Op == "war_avatar_effect")
         {
             WarAvatarEffectOpPayload effect = op.ReadPayload<WarAvatarEffectOpPayload>();
-            bool available = !effect.Clear && ProbePan12AvatarAssetAvailable(ResolvePan12AvatarCandidateAssetId(effect));
+            bool available = !effect.Clear && ProbeAvatarAssetAvailable(ResolveAvatarCandidateAssetId(effect));
             GameLog.D($"[Timeline.PAN12_PRECHECK] t={op.T} op=war_avatar_effect unit={effect.Unit} id='{effect.EffectId}' key='{effect.EffectKey}' asset='{effect.AssetId}' available={available}");
             return;
         }
@@ -299,18 +299,18 @@ public partial class TimelinePlayer
             string baseField = op.Op == "fx" ? "fx_id" : "asset_id";
             if (!op.Fields.ContainsKey(baseField))
                 return;
-            if (!HasPan12SkillSkinMetadata(op))
+            if (!HasSkillSkinMetadata(op))
                 return;
-            int direction = TryReadPan12Int(op, "dir") ?? 0;
-            bool pairedSpRows = TryReadPan12Int(op, "draw_style") == 2;
-            int requiredDirections = ResolvePan12RequiredDirections(op);
-            int requiredMinFrames = ResolvePan12RequiredMinFrames(op);
-            Pan12SkinResolutionDecision decision = ResolvePan12SkillSkinForOp(op, baseField, requiredDirections, direction, pairedSpRows, requiredMinFrames);
+            int direction = TryReadSkinMountInt(op, "dir") ?? 0;
+            bool pairedSpRows = TryReadSkinMountInt(op, "draw_style") == 2;
+            int requiredDirections = ResolveRequiredDirections(op);
+            int requiredMinFrames = ResolveRequiredMinFrames(op);
+            SkinResolutionDecision decision = ResolveSkillSkinForOp(op, baseField, requiredDirections, direction, pairedSpRows, requiredMinFrames);
             GameLog.D($"[Timeline.PAN12_SKIN_PRECHECK] t={op.T} op={op.Op} unit={decision.Unit} base_mid={decision.BaseMid} set='{decision.RequestedSetId}' req_frames={requiredMinFrames} use_skin={decision.UseSkin} reason={decision.FallbackReason} diag='{decision.Diagnostic}'");
         }
     }
 
-    public Pan12SkinResolutionDecision ResolvePan12SkillSkinForOp(
+    public SkinResolutionDecision ResolveSkillSkinForOp(
         TimelineOp op,
         string baseAssetField = "fx_id",
         int requiredDirections = 0,
@@ -318,48 +318,48 @@ public partial class TimelinePlayer
         bool pairedSpRows = false,
         int requiredMinFrames = 0)
     {
-        EnsurePan12SkillSkinIndexLoaded();
-        int unitId = ResolvePan12UnitIdFromOp(op);
-        int baseMid = TryReadPan12Int(op, "base_mid") ?? 0;
-        string setId = TryReadPan12OptionalString(op, "skill_skin_set_id");
+        EnsureSkillSkinIndexLoaded();
+        int unitId = ResolveUnitIdFromOp(op);
+        int baseMid = TryReadSkinMountInt(op, "base_mid") ?? 0;
+        string setId = TryReadSkinMountOptionalString(op, "skill_skin_set_id");
         // Set id keys are tried from most to least specific; the first non-empty one wins.
         if (string.IsNullOrEmpty(setId))
-            setId = TryReadPan12OptionalString(op, "skin_set_id");
+            setId = TryReadSkinMountOptionalString(op, "skin_set_id");
         if (string.IsNullOrEmpty(setId))
-            setId = TryReadPan12OptionalString(op, "set_id");
-        string ruleSkillId = TryReadPan12OptionalString(op, "rule_skill_id");
+            setId = TryReadSkinMountOptionalString(op, "set_id");
+        string ruleSkillId = TryReadSkinMountOptionalString(op, "rule_skill_id");
         if (string.IsNullOrEmpty(ruleSkillId))
-            ruleSkillId = TryReadPan12OptionalString(op, "skill_id");
-        string baseAssetId = TryReadPan12OptionalString(op, baseAssetField);
-        int effectiveMinFrames = requiredMinFrames > 0 ? requiredMinFrames : ResolvePan12RequiredMinFrames(op);
+            ruleSkillId = TryReadSkinMountOptionalString(op, "skill_id");
+        string baseAssetId = TryReadSkinMountOptionalString(op, baseAssetField);
+        int effectiveMinFrames = requiredMinFrames > 0 ? requiredMinFrames : ResolveRequiredMinFrames(op);
         // Wardrobe skins for the unit are synced just before resolving, so the choice reflects the
         // unit's current equipment; unit 0 skips the sync.
         if (unitId != 0)
-            SyncPan12UnitWardrobeSkins(unitId);
-        return _pan12State.ResolveSkinForPlayback(
+            SyncUnitWardrobeSkins(unitId);
+        return _skinMountState.ResolveSkinForPlayback(
             unitId,
             baseMid,
             string.IsNullOrEmpty(setId) ? null : setId,
             baseAssetId,
             Math.Max(0, requiredDirections),
             string.IsNullOrEmpty(ruleSkillId) ? null : ruleSkillId,
-            layer => ProbePan12SkinLayer(layer, direction, pairedSpRows),
+            layer => ProbeSkinLayer(layer, direction, pairedSpRows),
             effectiveMinFrames);
     }
 
-    public bool TryResolvePan12SkillSkinImages(
+    public bool TryResolveSkillSkinImages(
         TimelineOp op,
         string baseAssetField,
         bool effect,
         int direction,
         bool pairedSpRows,
         out WasAnimCache.Entry? skinImages,
-        out Pan12SkinResolutionDecision decision)
+        out SkinResolutionDecision decision)
     {
         skinImages = null;
-        int requiredDirections = ResolvePan12RequiredDirections(op);
-        int requiredMinFrames = ResolvePan12RequiredMinFrames(op);
-        decision = ResolvePan12SkillSkinForOp(op, baseAssetField, requiredDirections, direction, pairedSpRows, requiredMinFrames);
+        int requiredDirections = ResolveRequiredDirections(op);
+        int requiredMinFrames = ResolveRequiredMinFrames(op);
+        decision = ResolveSkillSkinForOp(op, baseAssetField, requiredDirections, direction, pairedSpRows, requiredMinFrames);
         if (!decision.UseSkin || decision.SelectedLayers.Count == 0 || string.IsNullOrWhiteSpace(decision.EffectiveAssetId))
             return false;
         var layer = decision.SelectedLayers[0];
@@ -367,7 +367,7 @@ public partial class TimelinePlayer
         // required index plus one, or the op's own minimum if larger. Example:
         // MaxRequiredFrameIndex 7 with requiredMinFrames 6 needs 8 frames.
         int materializeMinFrames = Math.Max(layer.MaxRequiredFrameIndex + 1, requiredMinFrames);
-        Pan12SkinCandidateProbe probe = ProbePan12SkinLayer(layer, direction, pairedSpRows, out var entry);
+        SkinCandidateProbe probe = ProbeSkinLayer(layer, direction, pairedSpRows, out var entry);
         // The probe counts and the decoded entry are checked separately, because a probe can
         // report enough frames while the cached entry holds fewer frames or textures.
         if (!probe.AssetExists
@@ -383,19 +383,19 @@ public partial class TimelinePlayer
         {
             // Reasons are checked in order: missing asset first, then decode failure, then
             // direction shortfall; anything else that failed is reported as a frame mismatch.
-            Pan12SkinFallbackReason reason = !probe.AssetExists
-                ? Pan12SkinFallbackReason.AssetMissing
+            SkinFallbackReason reason = !probe.AssetExists
+                ? SkinFallbackReason.AssetMissing
                 : !probe.DecodeSucceeded
-                    ? Pan12SkinFallbackReason.DecodeFailed
+                    ? SkinFallbackReason.DecodeFailed
                     : requiredDirections > 1 && probe.DirectionCount > 0 && probe.DirectionCount < requiredDirections
-                        ? Pan12SkinFallbackReason.DirectionMismatch
-                        : Pan12SkinFallbackReason.FrameMismatch;
-            string diagnostic = reason == Pan12SkinFallbackReason.FrameMismatch
+                        ? SkinFallbackReason.DirectionMismatch
+                        : SkinFallbackReason.FrameMismatch;
+            string diagnostic = reason == SkinFallbackReason.FrameMismatch
                 ? $"frame_mismatch:probe={probe.FrameCount} frames={entry?.Frames?.Length ?? 0} tex={entry?.Textures?.Length ?? 0} need={materializeMinFrames}"
                 : probe.Error ?? "runtime_skin_sample_fallback";
             // The state downgrades its locked choice for this unit and set, so later resolutions
             // fall back to base art instead of retrying the broken layer.
-            decision = _pan12State.DowngradeLockedSkinToFallback(
+            decision = _skinMountState.DowngradeLockedSkinToFallback(
                 decision.Unit,
                 decision.BaseMid,
                 decision.RequestedSetId,
@@ -409,11 +409,11 @@ public partial class TimelinePlayer
         return true;
     }
 
-    public WasAnimCache.Entry? ResolvePan12OrBaseImages(TimelineOp op, string baseAssetField, bool effect, int direction, bool pairedSpRows = false)
+    public WasAnimCache.Entry? ResolveSkinOrBaseImages(TimelineOp op, string baseAssetField, bool effect, int direction, bool pairedSpRows = false)
     {
         // Skin art is tried only when the op carries skin metadata; any failure returns the base
         // images for the same field.
-        if (HasPan12SkillSkinMetadata(op) && TryResolvePan12SkillSkinImages(op, baseAssetField, effect, direction, pairedSpRows, out WasAnimCache.Entry? skinImages, out _))
+        if (HasSkillSkinMetadata(op) && TryResolveSkillSkinImages(op, baseAssetField, effect, direction, pairedSpRows, out WasAnimCache.Entry? skinImages, out _))
             return skinImages;
         return Images(S(op, baseAssetField), effect, direction, pairedSpRows);
     }
@@ -430,72 +430,72 @@ public partial class TimelinePlayer
         if (payload.Clear || string.Equals(payload.Action, "dismount", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(payload.Action, "clear", StringComparison.OrdinalIgnoreCase) || string.Equals(payload.Action, "off", StringComparison.OrdinalIgnoreCase))
         {
-            Pan12WarRideUpdateResult dismounted = _pan12State.ApplyWarRideOp(payload, true);
-            RestorePan12RideVisualForUnit(payload.Unit);
-            SyncPan12PersistenceFlag();
+            WarRideUpdateResult dismounted = _skinMountState.ApplyWarRideOp(payload, true);
+            RestoreRideVisualForUnit(payload.Unit);
+            SyncSkinMountPersistenceFlag();
             GameLog.I($"[Timeline.PAN12_WAR_RIDE] t={op.T} unit={payload.Unit} action=dismount restored={dismounted.RestoredToFoot} changed={dismounted.Changed}");
             return;
         }
-        BattleUnitEntity? entity = ResolvePan12LiveEntity(payload.Unit);
+        BattleUnitEntity? entity = ResolveSkinMountLiveEntity(payload.Unit);
         // A missing, downed or terminal unit gets its ride cleared in state as well as in visuals,
         // so a later snapshot cannot remount it.
         if (entity == null || entity.IsDownDead || _terminal.Contains(payload.Unit))
         {
-            RestorePan12RideVisualForUnit(payload.Unit);
-            _pan12State.ApplyWarRideOp(payload with { Clear = true, Action = "dismount" }, true);
-            SyncPan12PersistenceFlag();
+            RestoreRideVisualForUnit(payload.Unit);
+            _skinMountState.ApplyWarRideOp(payload with { Clear = true, Action = "dismount" }, true);
+            SyncSkinMountPersistenceFlag();
             GameLog.D($"[Timeline.PAN12_WAR_RIDE] t={op.T} unit={payload.Unit} skipped (missing or downed entity)");
             return;
         }
-        int direction = ResolvePan12UnitDirection(payload.Unit, entity);
+        int direction = ResolveUnitDirection(payload.Unit, entity);
         // Decode success is passed into the state, which decides whether to accept the mount or
         // record a degraded fallback.
-        bool mountFramesOk = TryDecodePan12MountFrames(payload, direction, out Godot.ImageTexture[] mountTex, out WasReader.FrameData[] mountFrames);
-        Pan12WarRideUpdateResult update = _pan12State.ApplyWarRideOp(payload, mountFramesOk);
+        bool mountFramesOk = TryDecodeMountFrames(payload, direction, out Godot.ImageTexture[] mountTex, out WasReader.FrameData[] mountFrames);
+        WarRideUpdateResult update = _skinMountState.ApplyWarRideOp(payload, mountFramesOk);
         // Any rejected or degraded update restores the on-foot visual, so a half-applied mount is
         // never left on screen.
         if (!update.Accepted || update.DegradedFallback || update.Entry == null || !update.Entry.IsMounted)
         {
-            RestorePan12RideVisualForUnit(payload.Unit);
-            SyncPan12PersistenceFlag();
+            RestoreRideVisualForUnit(payload.Unit);
+            SyncSkinMountPersistenceFlag();
             GameLog.W($"[Timeline.PAN12_WAR_RIDE] t={op.T} unit={payload.Unit} mount='{payload.MountKey}' asset='{payload.AssetId}' degraded=true reason='{update.Entry?.FallbackReason ?? "unavailable"}'");
             return;
         }
-        MountPan12RideVisual(entity, update.Entry, mountTex, mountFrames);
-        SyncPan12PersistenceFlag();
+        MountRideVisual(entity, update.Entry, mountTex, mountFrames);
+        SyncSkinMountPersistenceFlag();
         GameLog.I($"[Timeline.PAN12_WAR_RIDE] t={op.T} unit={payload.Unit} action='{payload.Action}' mount='{update.Entry.MountKey}' ride_id={update.Entry.RideId} offset_y={update.Entry.OffsetY:F1} reversible={update.Entry.Reversible} frames={mountTex.Length}");
     }
 
-    public void RestorePan12ReversibleMounts()
+    public void RestoreReversibleMounts()
     {
-        IReadOnlyList<int> reverted = _pan12State.RestoreReversibleMounts();
+        IReadOnlyList<int> reverted = _skinMountState.RestoreReversibleMounts();
         for (int i = 0; i < reverted.Count; i++)
         {
-            RestorePan12RideVisualForUnit(reverted[i]);
+            RestoreRideVisualForUnit(reverted[i]);
         }
-        SyncPan12PersistenceFlag();
+        SyncSkinMountPersistenceFlag();
     }
 
-    public void OnPan12UnitDowned(int unit)
+    public void OnSkinMountUnitDowned(int unit)
     {
         if (unit == 0)
             return;
         // Downing and reviving reset the unit the same way: ride visual, avatar effects and state
         // are all cleared.
-        RestorePan12RideVisualForUnit(unit);
-        FreePan12AvatarEffectsForUnit(unit);
-        _pan12State.ClearUnit(unit);
-        SyncPan12PersistenceFlag();
+        RestoreRideVisualForUnit(unit);
+        FreeAvatarEffectsForUnit(unit);
+        _skinMountState.ClearUnit(unit);
+        SyncSkinMountPersistenceFlag();
     }
 
-    public void OnPan12UnitRevived(int unit)
+    public void OnSkinMountUnitRevived(int unit)
     {
         if (unit == 0)
             return;
-        RestorePan12RideVisualForUnit(unit);
-        FreePan12AvatarEffectsForUnit(unit);
-        _pan12State.ClearUnit(unit);
-        SyncPan12PersistenceFlag();
+        RestoreRideVisualForUnit(unit);
+        FreeAvatarEffectsForUnit(unit);
+        _skinMountState.ClearUnit(unit);
+        SyncSkinMountPersistenceFlag();
     }
 
     public void ApplyWarAvatarEffectOp(TimelineOp? op)
@@ -507,70 +507,70 @@ public partial class TimelinePlayer
             return;
         if (payload.Clear)
         {
-            Pan12AvatarEffectUpdateResult cleared = _pan12State.ApplyWarAvatarEffectOp(payload, true);
+            AvatarEffectUpdateResult cleared = _skinMountState.ApplyWarAvatarEffectOp(payload, true);
             // Entries removed by the state must have their visuals freed here; the state only
             // reports them.
-            FreePan12AvatarEffectEntries(cleared.RemovedEntries);
-            SyncPan12PersistenceFlag();
+            FreeAvatarEffectEntries(cleared.RemovedEntries);
+            SyncSkinMountPersistenceFlag();
             GameLog.I($"[Timeline.PAN12_AVATAR_FX] t={op.T} unit={payload.Unit} id='{payload.EffectId}' clear=true removed={cleared.RemovedEntries.Count}");
             return;
         }
-        BattleUnitEntity? entity = ResolvePan12LiveEntity(payload.Unit);
+        BattleUnitEntity? entity = ResolveSkinMountLiveEntity(payload.Unit);
         if (entity == null || entity.IsDownDead || _terminal.Contains(payload.Unit))
         {
             // The effect is still recorded with decode marked as failed, so the state can retire
             // it consistently with a real failure.
-            Pan12AvatarEffectUpdateResult no = _pan12State.ApplyWarAvatarEffectOp(payload, false);
-            FreePan12AvatarEffectEntries(no.RemovedEntries);
-            SyncPan12PersistenceFlag();
+            AvatarEffectUpdateResult no = _skinMountState.ApplyWarAvatarEffectOp(payload, false);
+            FreeAvatarEffectEntries(no.RemovedEntries);
+            SyncSkinMountPersistenceFlag();
             GameLog.D($"[Timeline.PAN12_AVATAR_FX] t={op.T} unit={payload.Unit} skipped (missing or downed entity)");
             return;
         }
-        string candidateAsset = ResolvePan12AvatarCandidateAssetId(payload);
-        bool framesOk = TryDecodePan12AvatarFrames(candidateAsset, out Godot.ImageTexture[] tex, out WasReader.FrameData[] frames);
-        Pan12AvatarEffectUpdateResult update = _pan12State.ApplyWarAvatarEffectOp(payload, framesOk);
-        FreePan12AvatarEffectEntries(update.RemovedEntries);
+        string candidateAsset = ResolveAvatarCandidateAssetId(payload);
+        bool framesOk = TryDecodeAvatarFrames(candidateAsset, out Godot.ImageTexture[] tex, out WasReader.FrameData[] frames);
+        AvatarEffectUpdateResult update = _skinMountState.ApplyWarAvatarEffectOp(payload, framesOk);
+        FreeAvatarEffectEntries(update.RemovedEntries);
         if (update.DegradedAndCompleted || !update.ShouldMountVisual || update.Entry == null)
         {
-            SyncPan12PersistenceFlag();
+            SyncSkinMountPersistenceFlag();
             GameLog.W($"[Timeline.PAN12_AVATAR_FX] t={op.T} unit={payload.Unit} id='{payload.EffectId}' key='{payload.EffectKey}' asset='{candidateAsset}' degraded_completed={update.DegradedAndCompleted}");
             return;
         }
-        MountPan12AvatarEffectVisual(entity, update.Entry, tex, frames);
+        MountAvatarEffectVisual(entity, update.Entry, tex, frames);
         // The start tick is recorded only while playing and only for effects that end; indefinite
         // effects need no start tick.
         if (IsPlaying && !update.Entry.IsIndefinite)
-            _pan12AvatarStartedOpTick = op.T;
-        SyncPan12PersistenceFlag();
+            _avatarStartedOpTick = op.T;
+        SyncSkinMountPersistenceFlag();
         GameLog.I($"[Timeline.PAN12_AVATAR_FX] t={op.T} unit={payload.Unit} id='{update.Entry.EffectId}' slot='{update.Entry.Slot}' loop={update.Entry.Loop} dur={update.Entry.DurationSeconds:F2}s frames={tex.Length}");
     }
 
-    public void ApplyPan12VisualSnapshot(BattleVisualSnapshotDto? snapshot)
+    public void ApplySkinMountVisualSnapshot(BattleVisualSnapshotDto? snapshot)
     {
         // With no explicit flag, only a snapshot marked as full replaces all visuals; a null
         // snapshot is treated as partial.
-        ApplyPan12VisualSnapshot(snapshot, snapshot?.IsFull == true);
+        ApplySkinMountVisualSnapshot(snapshot, snapshot?.IsFull == true);
     }
 
-    public void ApplyPan12VisualSnapshot(BattleVisualSnapshotDto? snapshot, bool replaceAll)
+    public void ApplySkinMountVisualSnapshot(BattleVisualSnapshotDto? snapshot, bool replaceAll)
     {
-        EnsurePan12SkillSkinIndexLoaded();
+        EnsureSkillSkinIndexLoaded();
         // A full replace tears down every ride and avatar visual and clears the per-unit default
         // sets before the state is rebuilt, so nothing stale survives.
         if (replaceAll)
         {
-            RestoreAllPan12RideVisuals();
-            FreeAllPan12AvatarVisuals();
-            _pan12SnapshotDefaultSetIds.Clear();
-            _pan12AvatarStartedOpTick = null;
+            RestoreAllRideVisuals();
+            FreeAllAvatarVisuals();
+            _snapshotDefaultSetIds.Clear();
+            _avatarStartedOpTick = null;
         }
         if (snapshot == null)
         {
             // A null full snapshot still clears the stance state; a null partial snapshot changes
             // nothing.
             if (replaceAll)
-                _pan12State.ApplyUnitStanceSnapshots(null, true, null, null);
-            SyncPan12PersistenceFlag();
+                _skinMountState.ApplyUnitStanceSnapshots(null, true, null, null);
+            SyncSkinMountPersistenceFlag();
             return;
         }
         if (snapshot.UnitStances != null)
@@ -580,33 +580,33 @@ public partial class TimelinePlayer
                 // Blank set ids are skipped and never overwrite an earlier default for that unit.
                 if (stance == null || stance.UnitNumber == 0 || string.IsNullOrWhiteSpace(stance.SkillSkinSetId))
                     continue;
-                _pan12SnapshotDefaultSetIds[stance.UnitNumber] = stance.SkillSkinSetId.Trim();
+                _snapshotDefaultSetIds[stance.UnitNumber] = stance.SkillSkinSetId.Trim();
             }
         }
-        _pan12State.ApplyUnitStanceSnapshots(
+        _skinMountState.ApplyUnitStanceSnapshots(
             snapshot.UnitStances,
             replaceAll,
-            ProbePan12MountKeyAvailable,
-            ProbePan12AvatarAssetAvailable);
+            ProbeMountKeyAvailable,
+            ProbeAvatarAssetAvailable);
         // Passing null reconciles every unit; the single-stance path below passes just that unit.
-        ReconcilePan12VisualsFromState(null);
-        SyncPan12PersistenceFlag();
+        ReconcileSkinMountVisualsFromState(null);
+        SyncSkinMountPersistenceFlag();
     }
 
-    public void ApplyPan12UnitStanceSnapshotSingle(BattleUnitStanceSnapshotDto? stance)
+    public void ApplySkinMountUnitStanceSnapshotSingle(BattleUnitStanceSnapshotDto? stance)
     {
         if (stance == null || stance.UnitNumber == 0)
             return;
-        EnsurePan12SkillSkinIndexLoaded();
+        EnsureSkillSkinIndexLoaded();
         if (!string.IsNullOrWhiteSpace(stance.SkillSkinSetId))
-            _pan12SnapshotDefaultSetIds[stance.UnitNumber] = stance.SkillSkinSetId.Trim();
-        _pan12State.ApplyUnitStanceSnapshots(
+            _snapshotDefaultSetIds[stance.UnitNumber] = stance.SkillSkinSetId.Trim();
+        _skinMountState.ApplyUnitStanceSnapshots(
             new[] { stance },
             false,
-            ProbePan12MountKeyAvailable,
-            ProbePan12AvatarAssetAvailable);
-        ReconcilePan12VisualsFromState(stance.UnitNumber);
-        SyncPan12PersistenceFlag();
+            ProbeMountKeyAvailable,
+            ProbeAvatarAssetAvailable);
+        ReconcileSkinMountVisualsFromState(stance.UnitNumber);
+        SyncSkinMountPersistenceFlag();
     }
 
     #endregion

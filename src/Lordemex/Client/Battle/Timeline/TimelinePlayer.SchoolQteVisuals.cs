@@ -9,7 +9,7 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Timeline;
 
 /// <summary>
-/// PAN11 SchoolQTE speedup visuals.
+/// School gauge, QTE and speedup visuals.
 /// </summary>
 public partial class TimelinePlayer
 {
@@ -23,25 +23,25 @@ public partial class TimelinePlayer
 
         // The state decides whether the op is applied; rejected ops change nothing and are not
         // logged.
-        var result = _pan11State.ApplyWarAnimSpeedupOp(payload);
+        var result = _schoolQteState.ApplyWarAnimSpeedupOp(payload);
         if (!result.Accepted)
         {
             return;
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
         GameLog.I($"[Timeline.PAN11_WAR_ANIM_SPEEDUP] t={op.T} unit={result.Unit} cleared={result.Cleared} " +
                   $"model_rate={result.EffectiveModelRate:F2} fx_rate={result.EffectiveFxRate:F2} dur_ticks={payload.DurationTicks}");
     }
 
-    public float GetPan11UnitModelSpeedMultiplier(int unit)
+    public float GetUnitModelSpeedMultiplier(int unit)
     {
-        return _pan11State.GetUnitModelSpeedMultiplier(unit);
+        return _schoolQteState.GetUnitModelSpeedMultiplier(unit);
     }
 
-    public float GetPan11UnitFxSpeedMultiplier(int unit)
+    public float GetUnitFxSpeedMultiplier(int unit)
     {
-        return _pan11State.GetUnitFxSpeedMultiplier(unit);
+        return _schoolQteState.GetUnitFxSpeedMultiplier(unit);
     }
 
     public void ApplyHuanMoOp(TimelineOp op)
@@ -52,7 +52,7 @@ public partial class TimelinePlayer
             return;
         }
 
-        var result = _pan11State.ApplyHuanMoOp(payload);
+        var result = _schoolQteState.ApplyHuanMoOp(payload);
         if (!result.Accepted)
         {
             return;
@@ -62,25 +62,25 @@ public partial class TimelinePlayer
         // pushed to the unit.
         if (result.Cleared)
         {
-            ClearPan11HuanMoVisual(payload.Unit);
+            ClearHuanMoVisual(payload.Unit);
         }
         else if (result.Current != null)
         {
-            SyncPan11HuanMoVisual(result.Current);
+            SyncHuanMoVisual(result.Current);
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
         GameLog.I($"[Timeline.PAN11_HUANMO] t={op.T} unit={payload.Unit} cleared={result.Cleared} " +
                   $"action='{result.Current?.Action ?? "clear"}' form='{result.Current?.FormKey ?? string.Empty}' " +
                   $"stage={result.Current?.Stage ?? 0} seq={result.Current?.Sequence ?? 0}");
     }
 
-    public void ApplyPan11VisualSnapshot(BattleVisualSnapshotDto snapshot)
+    public void ApplySchoolQteVisualSnapshot(BattleVisualSnapshotDto snapshot)
     {
-        // A null snapshot is treated as a reset of all PAN11 state.
+        // A null snapshot is treated as a reset of all school gauge / QTE state.
         if (snapshot == null)
         {
-            ClearAllPan11States();
+            ClearAllSchoolQteStates();
             return;
         }
 
@@ -89,22 +89,22 @@ public partial class TimelinePlayer
         bool isFull = snapshot.IsFull == true;
         if (isFull)
         {
-            _pan11QteStartedOpTick = null;
-            HideAndFreePan11QteVisual();
+            _qteStartedOpTick = null;
+            HideAndFreeQteVisual();
         }
 
         // A partial snapshot with no gauge entries leaves the gauge state untouched.
         if (isFull || snapshot.SchoolGauges is { Count: > 0 })
         {
-            var gaugeResult = _pan11State.ApplySchoolGaugeSnapshots(snapshot.SchoolGauges, isFull);
+            var gaugeResult = _schoolQteState.ApplySchoolGaugeSnapshots(snapshot.SchoolGauges, isFull);
             for (var i = 0; i < gaugeResult.RemovedEntries.Count; i++)
             {
                 var removed = gaugeResult.RemovedEntries[i];
                 // Only generic gauges have their own pins; the JiuLi modes use the shared combo
                 // and action-count displays.
-                if (removed.Mode == Pan11SchoolGaugeMode.GenericGauge)
+                if (removed.Mode == SchoolGaugeMode.GenericGauge)
                 {
-                    RemovePan11GenericGaugePin(Pan11SchoolQteSpeedupState.BuildGaugeKey(removed.Unit, removed.Mode, removed.SchoolKey, removed.ResourceId));
+                    RemoveGenericGaugePin(SchoolQteSpeedupState.BuildGaugeKey(removed.Unit, removed.Mode, removed.SchoolKey, removed.ResourceId));
                 }
             }
 
@@ -113,17 +113,17 @@ public partial class TimelinePlayer
             for (var i = 0; i < gaugeResult.AppliedEntries.Count; i++)
             {
                 var entry = gaugeResult.AppliedEntries[i];
-                if (entry.Mode == Pan11SchoolGaugeMode.SchoolJiuLi)
+                if (entry.Mode == SchoolGaugeMode.SchoolJiuLi)
                 {
                     hasCurrentJiuLiCombo = true;
                 }
-                else if (entry.Mode == Pan11SchoolGaugeMode.SchoolJiuLiActionCount)
+                else if (entry.Mode == SchoolGaugeMode.SchoolJiuLiActionCount)
                 {
                     hasCurrentJiuLiActionCount = true;
                 }
                 else
                 {
-                    RenderPan11GenericGauge(entry);
+                    RenderGenericGauge(entry);
                 }
             }
 
@@ -131,7 +131,7 @@ public partial class TimelinePlayer
             // applied, so they refresh only on a full snapshot or when a JiuLi entry changed.
             if (isFull || hasCurrentJiuLiCombo)
             {
-                var primaryCombo = _pan11State.GetPrimaryJiuLiCombo();
+                var primaryCombo = _schoolQteState.GetPrimaryJiuLiCombo();
                 if (primaryCombo != null)
                 {
                     JiuLiComboDisplay.SetValueImmediate(this, primaryCombo.Value, true);
@@ -144,10 +144,10 @@ public partial class TimelinePlayer
 
             if (isFull || hasCurrentJiuLiActionCount)
             {
-                var primaryActionCount = _pan11State.GetPrimaryJiuLiActionCount();
+                var primaryActionCount = _schoolQteState.GetPrimaryJiuLiActionCount();
                 if (primaryActionCount != null)
                 {
-                    var total = ResolvePan11ActionCountTotal(primaryActionCount);
+                    var total = ResolveActionCountTotal(primaryActionCount);
                     JiuLiActionCountDisplay.SetValueImmediate(this, primaryActionCount.Value, total, true);
                 }
                 else
@@ -159,68 +159,68 @@ public partial class TimelinePlayer
 
         if (isFull || snapshot.UnitStances is { Count: > 0 })
         {
-            _pan11State.ApplyUnitStanceSnapshots(snapshot.UnitStances, isFull);
+            _schoolQteState.ApplyUnitStanceSnapshots(snapshot.UnitStances, isFull);
             if (isFull)
             {
-                // Keys are copied first because ClearPan11HuanMoVisual removes entries from the
+                // Keys are copied first because ClearHuanMoVisual removes entries from the
                 // dictionary during the loop.
-                foreach (var unitId in _pan11HuanMoFxVisuals.Keys.ToArray())
+                foreach (var unitId in _huanMoFxVisuals.Keys.ToArray())
                 {
-                    if (!_pan11State.ActiveHuanMoStates.ContainsKey(unitId))
+                    if (!_schoolQteState.ActiveHuanMoStates.ContainsKey(unitId))
                     {
-                        ClearPan11HuanMoVisual(unitId);
+                        ClearHuanMoVisual(unitId);
                     }
                 }
             }
 
-            // Every active transformation is resynced; SyncPan11HuanMoVisual returns early when
+            // Every active transformation is resynced; SyncHuanMoVisual returns early when
             // the unit already shows the same asset.
-            foreach (var entry in _pan11State.ActiveHuanMoStates.Values)
+            foreach (var entry in _schoolQteState.ActiveHuanMoStates.Values)
             {
-                SyncPan11HuanMoVisual(entry);
+                SyncHuanMoVisual(entry);
             }
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
     }
 
     /// <summary>
     /// Re-applies stored visuals for one unit, for cases where the unit node did not exist when the
     /// state changed.
     /// </summary>
-    public void RetryPan11UnitVisualsFromState(int unitId)
+    public void RetrySchoolQteUnitVisualsFromState(int unitId)
     {
         if (unitId == 0)
         {
             return;
         }
 
-        foreach (var gauge in _pan11State.GetGenericGauges())
+        foreach (var gauge in _schoolQteState.GetGenericGauges())
         {
             if (gauge.Unit == unitId)
             {
-                RenderPan11GenericGauge(gauge);
+                RenderGenericGauge(gauge);
             }
         }
 
-        if (_pan11State.TryGetHuanMoState(unitId, out var huanmo))
+        if (_schoolQteState.TryGetHuanMoState(unitId, out var huanmo))
         {
-            SyncPan11HuanMoVisual(huanmo);
+            SyncHuanMoVisual(huanmo);
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
     }
 
     /// <summary>
-    /// Per-frame driver; skips all work when nothing PAN11-related is active, and clears the
+    /// Per-frame driver; skips all work when no school gauge / QTE state is active, and clears the
     /// pending QTE start tick so a stale tick is never used later.
     /// </summary>
-    public void TickPan11(double realDeltaSec)
+    public void TickSchoolQte(double realDeltaSec)
     {
-        if (!_pan11HasPersistent && !_pan11State.HasAnyActiveTimer && !_pan11State.HasAnyActiveVisual &&
-            _pan11GenericGauges.Count == 0 && _pan11QtePin == null && _pan11HuanMoFxVisuals.Count == 0)
+        if (!_schoolQteHasPersistent && !_schoolQteState.HasAnyActiveTimer && !_schoolQteState.HasAnyActiveVisual &&
+            _genericGauges.Count == 0 && _qtePin == null && _huanMoFxVisuals.Count == 0)
         {
-            _pan11QteStartedOpTick = null;
+            _qteStartedOpTick = null;
             return;
         }
 
@@ -230,14 +230,14 @@ public partial class TimelinePlayer
         var advanceElapsed = elapsed;
         // On the first frame after a QTE starts, only the time elapsed since the start op within
         // this frame is applied to the prompt, not the whole frame delta.
-        if (_pan11QteStartedOpTick is { } startedTick)
+        if (_qteStartedOpTick is { } startedTick)
         {
-            _pan11QteStartedOpTick = null;
+            _qteStartedOpTick = null;
             var intraFrameElapsed = ComputeWave8BIntraFrameElapsedSec(startedTick);
             // The intra-frame time is clamped to [0, elapsed] so it can never exceed the real
             // frame time.
             advanceElapsed = Math.Min(elapsed, Math.Max(0, intraFrameElapsed));
-            var qte = _pan11State.ActiveQte;
+            var qte = _schoolQteState.ActiveQte;
             // Keeps the prompt alive for at least one rendered frame: advance stops 1 ms short of
             // expiry, e.g. 0.2 s remaining gives an advance of 0.199 s.
             if (qte != null && advanceElapsed >= qte.RemainingSeconds)
@@ -248,58 +248,58 @@ public partial class TimelinePlayer
 
         // Advance gets two durations: the clamped one and the full real one; it returns the QTE
         // and HuanMo entries that expired.
-        var result = _pan11State.Advance(advanceElapsed, elapsed);
+        var result = _schoolQteState.Advance(advanceElapsed, elapsed);
         if (result.ExpiredQte != null)
         {
-            HideAndFreePan11QteVisual();
+            HideAndFreeQteVisual();
             GameLog.I($"[Timeline.PAN11_QTE_EXPIRED] prompt_id='{result.ExpiredQte.PromptId}' unit={result.ExpiredQte.Unit}");
         }
-        else if (_pan11State.ActiveQte != null)
+        else if (_schoolQteState.ActiveQte != null)
         {
-            RenderPan11QteVisual(_pan11State.ActiveQte);
+            RenderQteVisual(_schoolQteState.ActiveQte);
         }
-        else if (_pan11QtePin != null)
+        else if (_qtePin != null)
         {
-            HideAndFreePan11QteVisual();
+            HideAndFreeQteVisual();
         }
 
         for (var i = 0; i < result.ExpiredHuanMoEntries.Count; i++)
         {
-            ClearPan11HuanMoVisual(result.ExpiredHuanMoEntries[i].Unit);
+            ClearHuanMoVisual(result.ExpiredHuanMoEntries[i].Unit);
         }
 
         // Frame animation only moves forward on positive time, so a zero delta leaves the current
         // frame unchanged.
-        if (elapsed > 0 && _pan11HuanMoFxVisuals.Count > 0)
+        if (elapsed > 0 && _huanMoFxVisuals.Count > 0)
         {
-            TickPan11HuanMoFxVisuals(elapsed);
+            TickHuanMoFxVisuals(elapsed);
         }
 
         // Pins follow their units' screen positions, so they are laid out again every tick.
-        if (_pan11GenericGauges.Count > 0)
+        if (_genericGauges.Count > 0)
         {
-            RelayoutPan11GenericGauges();
+            RelayoutGenericGauges();
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
     }
 
     /// <summary>
     /// Unit id 0 means no unit and is ignored throughout this file.
     /// </summary>
-    public void ClearPan11UnitState(int unit)
+    public void ClearSchoolQteUnitState(int unit)
     {
         if (unit == 0)
         {
             return;
         }
 
-        var result = _pan11State.ClearUnit(unit);
-        // Keys are copied before removal because RemovePan11GenericGaugePin changes the
+        var result = _schoolQteState.ClearUnit(unit);
+        // Keys are copied before removal because RemoveGenericGaugePin changes the
         // dictionary.
-        foreach (var key in _pan11GenericGauges.Keys.Where(k => k.Unit == unit).ToArray())
+        foreach (var key in _genericGauges.Keys.Where(k => k.Unit == unit).ToArray())
         {
-            RemovePan11GenericGaugePin(key);
+            RemoveGenericGaugePin(key);
         }
 
         if (result.ShouldHideJiuLiCombo)
@@ -314,46 +314,46 @@ public partial class TimelinePlayer
 
         if (result.RemovedQte != null)
         {
-            _pan11QteStartedOpTick = null;
-            HideAndFreePan11QteVisual();
+            _qteStartedOpTick = null;
+            HideAndFreeQteVisual();
         }
 
-        ClearPan11HuanMoVisual(unit);
-        SyncPan11PersistenceFlag();
+        ClearHuanMoVisual(unit);
+        SyncSchoolQtePersistenceFlag();
     }
 
     /// <summary>
     /// Resets everything: state, both JiuLi displays, all gauge pins, the QTE pin and
     /// transformation sprites.
     /// </summary>
-    public void ClearAllPan11States()
+    public void ClearAllSchoolQteStates()
     {
-        _pan11QteStartedOpTick = null;
-        _pan11State.ClearAll();
+        _qteStartedOpTick = null;
+        _schoolQteState.ClearAll();
         JiuLiComboDisplay.HideNow();
         JiuLiActionCountDisplay.HideOnBattleExit();
 
-        foreach (var pin in _pan11GenericGauges.Values.Where(IsPan11NodeLive))
+        foreach (var pin in _genericGauges.Values.Where(IsNodeLive))
         {
             pin.QueueFree();
         }
-        _pan11GenericGauges.Clear();
-        HideAndFreePan11QteVisual();
-        foreach (var unitId in _pan11HuanMoFxVisuals.Keys.ToArray())
+        _genericGauges.Clear();
+        HideAndFreeQteVisual();
+        foreach (var unitId in _huanMoFxVisuals.Keys.ToArray())
         {
-            ClearPan11HuanMoVisual(unitId);
+            ClearHuanMoVisual(unitId);
         }
 
         // Clears any entries whose sprites were already gone and so were not removed by the loop.
-        _pan11HuanMoFxVisuals.Clear();
-        _pan11HasPersistent = false;
+        _huanMoFxVisuals.Clear();
+        _schoolQteHasPersistent = false;
     }
 
-    private void RenderPan11SchoolGauge(Pan11SchoolGaugeEntry entry, bool useImmediate, bool playAnimatedCue)
+    private void RenderSchoolGauge(SchoolGaugeEntry entry, bool useImmediate, bool playAnimatedCue)
     {
         switch (entry.Mode)
         {
-            case Pan11SchoolGaugeMode.SchoolJiuLi:
+            case SchoolGaugeMode.SchoolJiuLi:
                 // Without an animated cue the value is set directly; it is visible only when the
                 // entry is visible and positive.
                 if (useImmediate || !playAnimatedCue)
@@ -370,8 +370,8 @@ public partial class TimelinePlayer
                 }
                 break;
 
-            case Pan11SchoolGaugeMode.SchoolJiuLiActionCount:
-                var total = ResolvePan11ActionCountTotal(entry);
+            case SchoolGaugeMode.SchoolJiuLiActionCount:
+                var total = ResolveActionCountTotal(entry);
                 // A count with a total of 1 or less, or a value of 0 or less, is hidden instead of
                 // shown.
                 if (!entry.Visible || entry.Value <= 0 || total <= 1)
@@ -389,23 +389,23 @@ public partial class TimelinePlayer
                 break;
 
             default:
-                RenderPan11GenericGauge(entry);
+                RenderGenericGauge(entry);
                 break;
         }
     }
 
-    private void RenderPan11GenericGauge(Pan11SchoolGaugeEntry entry)
+    private void RenderGenericGauge(SchoolGaugeEntry entry)
     {
-        var key = Pan11SchoolQteSpeedupState.BuildGaugeKey(entry.Unit, entry.Mode, entry.SchoolKey, entry.ResourceId);
+        var key = SchoolQteSpeedupState.BuildGaugeKey(entry.Unit, entry.Mode, entry.SchoolKey, entry.ResourceId);
         if (!entry.Visible)
         {
-            RemovePan11GenericGaugePin(key);
+            RemoveGenericGaugePin(key);
             return;
         }
 
         // With no live unit the pin is hosted on this player and stacks in the top-right corner
         // instead.
-        var unit = ResolvePan11LiveEntity(entry.Unit);
+        var unit = ResolveSchoolQteLiveEntity(entry.Unit);
         Node hostNode = unit ?? (IsInstanceValid(this) && IsInsideTree() ? (Node)this : null);
         if (hostNode == null)
         {
@@ -419,7 +419,7 @@ public partial class TimelinePlayer
         }
 
         // A pin is rebuilt when it is missing or its node has been freed outside this code.
-        if (!_pan11GenericGauges.TryGetValue(key, out var pin) || !IsPan11NodeLive(pin))
+        if (!_genericGauges.TryGetValue(key, out var pin) || !IsNodeLive(pin))
         {
             var tag = string.IsNullOrEmpty(key.ResourceId) ? string.Empty : "_" + key.ResourceId;
             pin = OfficialSkinPresets.InstantiateKit<OfficialBattleIntentPin>(
@@ -436,12 +436,12 @@ public partial class TimelinePlayer
             // at 1023 sits above them.
             pin.ZIndex = 1007;
             layer.AddChild(pin, false, Node.InternalMode.Disabled);
-            _pan11GenericGauges[key] = pin;
+            _genericGauges[key] = pin;
         }
 
-        var gaugeTag = ResolvePan11GaugeTag(entry);
-        var caption = FormatPan11GenericGaugeCaption(entry);
-        pin.PinWidth = EstimatePan11PinWidth(caption, hasWarningIcon: false);
+        var gaugeTag = ResolveGaugeTag(entry);
+        var caption = FormatGenericGaugeCaption(entry);
+        pin.PinWidth = EstimatePinWidth(caption, hasWarningIcon: false);
         pin.Configure(BattleIntentPinMode.SupportMark, caption, gaugeTag);
         pin.Visible = unit == null || unit.Visible;
         pin.SetMeta("pan11_kind", "school_gauge_generic");
@@ -450,30 +450,30 @@ public partial class TimelinePlayer
         pin.SetMeta("pan11_resource_id", key.ResourceId);
         pin.SetMeta("pan11_value", entry.Value);
         pin.SetMeta("pan11_max_value", entry.MaxValue);
-        RelayoutPan11GenericGauges();
+        RelayoutGenericGauges();
     }
 
-    private void RelayoutPan11GenericGauges()
+    private void RelayoutGenericGauges()
     {
-        if (_pan11GenericGauges.Count == 0)
+        if (_genericGauges.Count == 0)
         {
             return;
         }
 
-        var viewportWidth = ResolvePan11ViewportWidth();
+        var viewportWidth = ResolveViewportWidth();
         var floatingCount = 0;
         var unitStackIndex = new Dictionary<int, int>();
         // The ordinal sort by unit, school and resource gives a stable stacking order between
         // frames.
-        foreach (var pair in _pan11GenericGauges
+        foreach (var pair in _genericGauges
                      .OrderBy(p => p.Key.Unit)
                      .ThenBy(p => p.Key.SchoolKey, StringComparer.Ordinal)
                      .ThenBy(p => p.Key.ResourceId, StringComparer.Ordinal).ToArray())
         {
             var pin = pair.Value;
-            if (!IsPan11NodeLive(pin))
+            if (!IsNodeLive(pin))
             {
-                _pan11GenericGauges.Remove(pair.Key);
+                _genericGauges.Remove(pair.Key);
                 continue;
             }
 
@@ -481,7 +481,7 @@ public partial class TimelinePlayer
             // height are used instead.
             var width = pin.Size.X > 1 ? pin.Size.X : pin.PinWidth;
             var height = pin.Size.Y > 1 ? pin.Size.Y : 32f;
-            var unit = ResolvePan11LiveEntity(pair.Key.Unit);
+            var unit = ResolveSchoolQteLiveEntity(pair.Key.Unit);
             if (unit != null)
             {
                 pin.Visible = unit.Visible;
@@ -498,7 +498,7 @@ public partial class TimelinePlayer
                 var anchor = DamageFloatDisplay.ResolveUnitScreenAnchor(unit);
                 pin.Position = OfficialSkinPresets.Vec(
                     MathF.Round(anchor.X - width * 0.5f),
-                    MathF.Round(anchor.Y - Pan11GenericGaugeLiftPx - height - stackYOffset));
+                    MathF.Round(anchor.Y - GenericGaugeLiftPx - height - stackYOffset));
             }
             else
             {
@@ -512,17 +512,17 @@ public partial class TimelinePlayer
         }
     }
 
-    private void RemovePan11GenericGaugePin(Pan11SchoolGaugeKey key)
+    private void RemoveGenericGaugePin(SchoolGaugeKey key)
     {
-        if (_pan11GenericGauges.Remove(key, out var pin) && IsPan11NodeLive(pin))
+        if (_genericGauges.Remove(key, out var pin) && IsNodeLive(pin))
         {
             pin.QueueFree();
         }
     }
 
-    private void RenderPan11QteVisual(Pan11QtePromptEntry entry)
+    private void RenderQteVisual(QtePromptEntry entry)
     {
-        var promptNode = entry.Unit == 0 ? null : ResolvePan11LiveEntity(entry.Unit);
+        var promptNode = entry.Unit == 0 ? null : ResolveSchoolQteLiveEntity(entry.Unit);
         Node promptHostNode = promptNode ?? (IsInstanceValid(this) && IsInsideTree() ? (Node)this : null);
         if (promptHostNode == null)
         {
@@ -537,71 +537,71 @@ public partial class TimelinePlayer
 
         // The QTE pin is created once and reused; resetting the cached caption forces the new pin
         // to be configured.
-        if (!IsPan11NodeLive(_pan11QtePin))
+        if (!IsNodeLive(_qtePin))
         {
-            _pan11QtePin = OfficialSkinPresets.InstantiateKit<OfficialBattleIntentPin>(
+            _qtePin = OfficialSkinPresets.InstantiateKit<OfficialBattleIntentPin>(
                 "res://client/scripts/ui/official_kit/OfficialBattleIntentPin.tscn",
                 "Pan11QtePromptPin");
-            if (_pan11QtePin == null)
+            if (_qtePin == null)
             {
                 return;
             }
 
-            _pan11QtePin.MouseFilter = Control.MouseFilterEnum.Ignore;
-            _pan11QtePin.ZAsRelative = false;
-            _pan11QtePin.ZIndex = 1023;
-            layer.AddChild(_pan11QtePin, false, Node.InternalMode.Disabled);
-            _pan11LastQteCaption = string.Empty;
+            _qtePin.MouseFilter = Control.MouseFilterEnum.Ignore;
+            _qtePin.ZAsRelative = false;
+            _qtePin.ZIndex = 1023;
+            layer.AddChild(_qtePin, false, Node.InternalMode.Disabled);
+            _lastQteCaption = string.Empty;
         }
 
-        var caption = FormatPan11QteCaption(entry);
+        var caption = FormatQteCaption(entry);
         var keyHint = string.IsNullOrWhiteSpace(entry.KeyHint) ? "QTE" : entry.KeyHint;
         // The pin is reconfigured only when the caption text changes, not on every tick.
-        if (!string.Equals(_pan11LastQteCaption, caption, StringComparison.Ordinal))
+        if (!string.Equals(_lastQteCaption, caption, StringComparison.Ordinal))
         {
-            _pan11QtePin.PinWidth = EstimatePan11PinWidth(caption, hasWarningIcon: true);
-            _pan11QtePin.Configure(BattleIntentPinMode.WarningTelegraph, caption, keyHint);
-            _pan11LastQteCaption = caption;
+            _qtePin.PinWidth = EstimatePinWidth(caption, hasWarningIcon: true);
+            _qtePin.Configure(BattleIntentPinMode.WarningTelegraph, caption, keyHint);
+            _lastQteCaption = caption;
         }
 
-        _pan11QtePin.Visible = true;
-        _pan11QtePin.SetMeta("pan11_kind", "qte_prompt");
-        _pan11QtePin.SetMeta("pan11_prompt_id", entry.PromptId);
-        _pan11QtePin.SetMeta("pan11_unit", entry.Unit);
-        _pan11QtePin.SetMeta("pan11_generation", entry.Generation);
+        _qtePin.Visible = true;
+        _qtePin.SetMeta("pan11_kind", "qte_prompt");
+        _qtePin.SetMeta("pan11_prompt_id", entry.PromptId);
+        _qtePin.SetMeta("pan11_unit", entry.Unit);
+        _qtePin.SetMeta("pan11_generation", entry.Generation);
 
-        var viewportWidth = ResolvePan11ViewportWidth();
-        var viewportHeight = ResolvePan11ViewportHeight();
-        var width = _pan11QtePin.Size.X > 1 ? _pan11QtePin.Size.X : _pan11QtePin.PinWidth;
+        var viewportWidth = ResolveViewportWidth();
+        var viewportHeight = ResolveViewportHeight();
+        var width = _qtePin.Size.X > 1 ? _qtePin.Size.X : _qtePin.PinWidth;
         // Centered horizontally at 68% of the viewport height, with a 24 px minimum from the left
         // edge.
         var x = MathF.Round(MathF.Max(24f, (viewportWidth - width) * 0.5f));
         var y = MathF.Round(viewportHeight * 0.68f);
-        _pan11QtePin.Position = OfficialSkinPresets.Vec(x, y);
+        _qtePin.Position = OfficialSkinPresets.Vec(x, y);
     }
 
-    private void HideAndFreePan11QteVisual()
+    private void HideAndFreeQteVisual()
     {
-        if (IsPan11NodeLive(_pan11QtePin))
+        if (IsNodeLive(_qtePin))
         {
-            _pan11QtePin.QueueFree();
+            _qtePin.QueueFree();
         }
 
         // Set to null even if the node was already freed, so the next render creates a fresh pin.
-        _pan11QtePin = null;
-        _pan11LastQteCaption = string.Empty;
+        _qtePin = null;
+        _lastQteCaption = string.Empty;
     }
 
-    private void SyncPan11HuanMoVisual(Pan11HuanMoEntry entry)
+    private void SyncHuanMoVisual(HuanMoEntry entry)
     {
-        var unit = ResolvePan11LiveEntity(entry.Unit);
+        var unit = ResolveSchoolQteLiveEntity(entry.Unit);
         if (unit == null)
         {
             return;
         }
 
         // The form, action, stage and sequence are written as metadata on the unit node;
-        // ClearPan11HuanMoVisual removes the same four keys.
+        // ClearHuanMoVisual removes the same four keys.
         unit.SetMeta("pan11_huanmo_form", entry.FormKey);
         unit.SetMeta("pan11_huanmo_action", entry.Action);
         unit.SetMeta("pan11_huanmo_stage", entry.Stage);
@@ -610,20 +610,20 @@ public partial class TimelinePlayer
         // An entry with no asset keeps its metadata but has no effect sprite.
         if (string.IsNullOrWhiteSpace(entry.AssetId))
         {
-            RemovePan11HuanMoFxNodeOnly(entry.Unit);
+            RemoveHuanMoFxNodeOnly(entry.Unit);
             return;
         }
 
         // If the same asset is already showing on a live sprite, it is kept so its animation does
         // not restart.
-        if (_pan11HuanMoFxVisuals.TryGetValue(entry.Unit, out var visual)
-            && IsPan11NodeLive(visual.Sprite)
+        if (_huanMoFxVisuals.TryGetValue(entry.Unit, out var visual)
+            && IsNodeLive(visual.Sprite)
             && string.Equals(visual.AssetId, entry.AssetId, StringComparison.Ordinal))
         {
             return;
         }
 
-        RemovePan11HuanMoFxNodeOnly(entry.Unit);
+        RemoveHuanMoFxNodeOnly(entry.Unit);
         try
         {
             var images = Images(entry.AssetId, true, 0, false);
@@ -643,7 +643,7 @@ public partial class TimelinePlayer
             // with the unit origin.
             sprite.Offset = OfficialSkinPresets.Vec(-first.X, -first.Y);
             unit.AddChild(sprite, false, Node.InternalMode.Disabled);
-            _pan11HuanMoFxVisuals[entry.Unit] = new Pan11HuanMoFxVisual(sprite, images, entry.AssetId);
+            _huanMoFxVisuals[entry.Unit] = new HuanMoFxVisual(sprite, images, entry.AssetId);
         }
         catch (Exception e)
         {
@@ -651,19 +651,19 @@ public partial class TimelinePlayer
         }
     }
 
-    private void TickPan11HuanMoFxVisuals(double realDeltaSec)
+    private void TickHuanMoFxVisuals(double realDeltaSec)
     {
-        foreach (var pair in _pan11HuanMoFxVisuals.ToArray())
+        foreach (var pair in _huanMoFxVisuals.ToArray())
         {
             var fx = pair.Value;
             // Entries whose sprite was freed or whose images became invalid are dropped here.
-            if (!IsPan11NodeLive(fx.Sprite) || !fx.Images.IsValid || fx.Images.Textures.Length == 0)
+            if (!IsNodeLive(fx.Sprite) || !fx.Images.IsValid || fx.Images.Textures.Length == 0)
             {
-                _pan11HuanMoFxVisuals.Remove(pair.Key);
+                _huanMoFxVisuals.Remove(pair.Key);
                 continue;
             }
 
-            var speed = GetPan11UnitFxSpeedMultiplier(pair.Key);
+            var speed = GetUnitFxSpeedMultiplier(pair.Key);
             fx.ElapsedSeconds += realDeltaSec * speed;
             // Plays at 12 frames per second scaled by the unit's effect speed and loops: at a
             // speed of 2 and 1 s elapsed, frame 24 modulo the frame count.
@@ -674,10 +674,10 @@ public partial class TimelinePlayer
         }
     }
 
-    private void ClearPan11HuanMoVisual(int unitId)
+    private void ClearHuanMoVisual(int unitId)
     {
-        RemovePan11HuanMoFxNodeOnly(unitId);
-        // This uses the raw resolver rather than ResolvePan11LiveEntity, so metadata is still
+        RemoveHuanMoFxNodeOnly(unitId);
+        // This uses the raw resolver rather than ResolveSchoolQteLiveEntity, so metadata is still
         // removed from hidden or not-yet-live units that are valid.
         var unit = _resolve?.Invoke(unitId);
         if (unit != null && IsInstanceValid(unit) && !unit.IsQueuedForDeletion())
@@ -701,9 +701,9 @@ public partial class TimelinePlayer
         }
     }
 
-    private void RemovePan11HuanMoFxNodeOnly(int unitId)
+    private void RemoveHuanMoFxNodeOnly(int unitId)
     {
-        if (_pan11HuanMoFxVisuals.Remove(unitId, out var visual) && IsPan11NodeLive(visual.Sprite))
+        if (_huanMoFxVisuals.Remove(unitId, out var visual) && IsNodeLive(visual.Sprite))
         {
             visual.Sprite.QueueFree();
         }

@@ -8,12 +8,12 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Timeline;
 
 /// <summary>
-/// PAN-09 拆分 partial：休眠单位（骑乘/时装占位）挂载重试。
+/// 拆分 partial：休眠单位（骑乘/时装占位）挂载重试。
 /// </summary>
 public partial class TimelinePlayer
 {
-    /// <summary>PAN-12：records unmounted dormant costume/ride placeholders; only mounted when base unit actually remounts.</summary>
-    private void RecordPan12PendingUnits(BattleVisualSnapshotDto snapshot)
+    /// <summary>Records unmounted dormant costume/ride placeholders; only mounted when base unit actually remounts.</summary>
+    private void RecordSkinMountPendingUnits(BattleVisualSnapshotDto snapshot)
     {
         // A snapshot without stance data queues nothing for a later ride or costume mount.
         if (snapshot.UnitStances is null)
@@ -24,7 +24,7 @@ public partial class TimelinePlayer
         for (int i = 0; i < snapshot.UnitStances.Count; i++)
         {
             BattleUnitStanceSnapshotDto stance = snapshot.UnitStances[i];
-            // Unit number 0 means "no unit". ResolvePan09LiveEntity never resolves 0, so queuing
+            // Unit number 0 means "no unit". ResolveSnapshotLiveEntity never resolves 0, so queuing
             // it would leave an entry that can never mount.
             if (stance is null || stance.UnitNumber == 0)
             {
@@ -40,16 +40,16 @@ public partial class TimelinePlayer
             }
 
             // Only units that are not live and not terminal are queued for a later mount.
-            if (ResolvePan09LiveEntity(stance.UnitNumber) is not null || IsUnitTerminal(stance.UnitNumber))
+            if (ResolveSnapshotLiveEntity(stance.UnitNumber) is not null || IsUnitTerminal(stance.UnitNumber))
             {
                 continue;
             }
 
-            _pan09PendingPan12Units.Add(stance.UnitNumber);
+            _pendingSkinMountUnits.Add(stance.UnitNumber);
         }
     }
 
-    /// <summary>PAN-10: refresh persistent camera transform from a dormant snapshot's env record (rewind hydration).</summary>
+    /// <summary>Refresh persistent camera transform from a dormant snapshot's env record (rewind hydration).</summary>
     private void ApplySnapshotCameraEnvStatic(BattleEnvSnapshotDto? env)
     {
         if (env is null)
@@ -68,13 +68,13 @@ public partial class TimelinePlayer
         // example, zoom 1.0005 with offsets (0.3, -0.4) counts as default.
         if (MathF.Abs(zoom - 1f) < eps && MathF.Abs(ox) < offsetEps && MathF.Abs(oy) < offsetEps)
         {
-            ResetPan10CameraImmediate();
+            ResetCameraImmediate();
             return;
         }
 
         // Zero duration and zero shake make this a static transform applied at once rather than an
         // animated cue.
-        EnsurePan10CameraController().ApplyCameraCue(new CameraCueOpPayload
+        EnsureCameraController().ApplyCameraCue(new CameraCueOpPayload
         {
             CueType = "zoom",
             Zoom = zoom,
@@ -84,7 +84,7 @@ public partial class TimelinePlayer
             DurationTicks = 0,
         });
         // Sync after the cue so the persistence flag reflects the controller's new state.
-        SyncPan10PersistenceFlag();
+        SyncCameraAfterimagePersistenceFlag();
     }
 
     private void ClearTransientBattleBubblesForSnapshot()
@@ -104,12 +104,12 @@ public partial class TimelinePlayer
     }
 
     /// <summary>
-    /// PAN-09: 在单位 remount/rehydrate 后重放已登记但当时无存活端点的待挂载条目。
+    /// 在单位 remount/rehydrate 后重放已登记但当时无存活端点的待挂载条目。
     /// </summary>
-    private void RetryPendingPan09UnitVisuals(int tick)
+    private void RetryPendingUnitVisuals(int tick)
     {
         // Cheap early exit when every retry queue is empty.
-        if (!HasAnyPan09PendingUnitRetries())
+        if (!HasAnyPendingUnitRetries())
         {
             return;
         }
@@ -119,75 +119,75 @@ public partial class TimelinePlayer
         // Units that gain a role or buff badge in this pass. Their badge layout runs once, after
         // every queue has been processed.
         HashSet<int> unitsNeedingBadgeLayout = new();
-        if (_pan09PendingPan02.Count > 0)
+        if (_pendingMaterialExpectations.Count > 0)
         {
-            // The PAN-02 clock advances once per pass, so every unit below is evaluated at the
+            // The material clock advances once per pass, so every unit below is evaluated at the
             // same time.
-            double pan02Seconds = AdvancePan02ClockSeconds();
+            double seconds = AdvanceMaterialClockSeconds();
             // Every queue is iterated over a ToArray copy because entries are removed inside the
             // loop. The rule is the same for all queues: terminal units are dropped, units not yet
             // live stay for a later pass, and live units are handled once and then removed.
-            foreach (KeyValuePair<int, Pan09PendingPan02Expectation> kv in _pan09PendingPan02.ToArray())
+            foreach (KeyValuePair<int, PendingMaterialExpectation> kv in _pendingMaterialExpectations.ToArray())
             {
                 int unitId = kv.Key;
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingPan02.Remove(unitId);
+                    _pendingMaterialExpectations.Remove(unitId);
                     continue;
                 }
 
-                BattleUnitEntity? entity = ResolvePan09LiveEntity(unitId);
+                BattleUnitEntity? entity = ResolveSnapshotLiveEntity(unitId);
                 if (entity is null)
                 {
                     continue;
                 }
 
-                Pan09PendingPan02Expectation exp = kv.Value;
+                PendingMaterialExpectation exp = kv.Value;
                 // Tint is re-synced only if the state still holds the expected sequence. A newer
                 // tint means the recorded expectation no longer applies.
                 if (exp.ExpectedTintSequence is { } wantTint
-                    && _pan02State.GetActiveTint(unitId) is { } tint
+                    && _materialState.GetActiveTint(unitId) is { } tint
                     && tint.Sequence == wantTint)
                 {
-                    SyncPan02TintForUnit(unitId, entity, pan02Seconds);
+                    SyncTintForUnit(unitId, entity, seconds);
                 }
 
                 // Pose is re-synced only if the active pose equals the expected one by ordinal
                 // comparison. An empty expected pose skips this.
                 if (exp.ExpectedPose is { Length: > 0 } wantPose
-                    && _pan02State.GetActivePose(unitId) is { } pose
+                    && _materialState.GetActivePose(unitId) is { } pose
                     && string.Equals(pose.Pose, wantPose, StringComparison.Ordinal))
                 {
-                    SyncPan02PoseForUnit(unitId, entity);
+                    SyncPoseForUnit(unitId, entity);
                 }
 
                 // Scale is re-synced only when the override was expected and the third element of
                 // the scale evaluation is true.
-                if (exp.HasScaleOverride && _pan02State.EvaluateScale(unitId, pan02Seconds).Item3)
+                if (exp.HasScaleOverride && _materialState.EvaluateScale(unitId, seconds).Item3)
                 {
-                    SyncPan02ScaleForUnit(unitId, entity, pan02Seconds);
+                    SyncScaleForUnit(unitId, entity, seconds);
                 }
 
                 // Removed even when nothing matched: each live unit gets exactly one retry.
-                _pan09PendingPan02.Remove(unitId);
+                _pendingMaterialExpectations.Remove(unitId);
             }
 
-            RefreshPan02PersistentFlag();
+            RefreshMaterialPersistentFlag();
         }
 
-        if (_pan09PendingRoleBadges.Count > 0)
+        if (_pendingRoleBadges.Count > 0)
         {
             bool any = false;
-            foreach (KeyValuePair<(int UnitId, string BadgeKey), Pan09PendingRoleBadge> kv in _pan09PendingRoleBadges.ToArray())
+            foreach (KeyValuePair<(int UnitId, string BadgeKey), PendingRoleBadge> kv in _pendingRoleBadges.ToArray())
             {
-                Pan09PendingRoleBadge item = kv.Value;
+                PendingRoleBadge item = kv.Value;
                 if (IsUnitTerminal(item.UnitId))
                 {
-                    _pan09PendingRoleBadges.Remove(kv.Key);
+                    _pendingRoleBadges.Remove(kv.Key);
                     continue;
                 }
 
-                BattleUnitEntity? unit = ResolvePan09LiveEntity(item.UnitId);
+                BattleUnitEntity? unit = ResolveSnapshotLiveEntity(item.UnitId);
                 if (unit is null)
                 {
                     continue;
@@ -195,115 +195,115 @@ public partial class TimelinePlayer
 
                 // A badge is mounted only if neither the local dictionary nor the tracker already
                 // holds it, which prevents duplicates.
-                if (IsPan03UnitAliveAndValid(unit, item.UnitId)
-                    && !_pan03RoleBadges.ContainsKey(kv.Key)
-                    && _pan03RoleBadgeTracker.GetBadge(item.UnitId, item.BadgeKey) is null)
+                if (IsUnitAliveAndValid(unit, item.UnitId)
+                    && !_roleBadges.ContainsKey(kv.Key)
+                    && _roleBadgeTracker.GetBadge(item.UnitId, item.BadgeKey) is null)
                 {
-                    MountPan03RoleBadgeStatic(item.UnitId, unit, item.BadgeKey, item.Label, item.Slot, tick, retryPersistentTicksUsec);
+                    MountRoleBadgeStatic(item.UnitId, unit, item.BadgeKey, item.Label, item.Slot, tick, retryPersistentTicksUsec);
                     unitsNeedingBadgeLayout.Add(item.UnitId);
                     any = true;
                 }
 
                 // Removed whether or not a mount happened, so a badge that fails the alive check
                 // is not retried.
-                _pan09PendingRoleBadges.Remove(kv.Key);
+                _pendingRoleBadges.Remove(kv.Key);
             }
 
             if (any)
             {
-                RefreshPan03HasPersistent();
+                RefreshLinkBadgeHasPersistent();
             }
         }
 
-        if (_pan09PendingAttaches.Count > 0)
+        if (_pendingAttaches.Count > 0)
         {
             bool any = false;
             // Reused as the ref buffer for TryGetAttach across iterations; its value is not read
             // afterwards.
             BattleUnitAttachState existingAttach = default;
-            foreach (KeyValuePair<string, Pan09PendingAttach> kv in _pan09PendingAttaches.ToArray())
+            foreach (KeyValuePair<string, PendingAttach> kv in _pendingAttaches.ToArray())
             {
-                Pan09PendingAttach item = kv.Value;
+                PendingAttach item = kv.Value;
                 // Both ends must survive. If either host or child is terminal, the attach is
                 // dropped, and both must be live before it is tried.
                 if (IsUnitTerminal(item.HostUnitId) || IsUnitTerminal(item.ChildUnitId))
                 {
-                    _pan09PendingAttaches.Remove(kv.Key);
+                    _pendingAttaches.Remove(kv.Key);
                     continue;
                 }
 
-                BattleUnitEntity? host = ResolvePan09LiveEntity(item.HostUnitId);
-                BattleUnitEntity? child = ResolvePan09LiveEntity(item.ChildUnitId);
+                BattleUnitEntity? host = ResolveSnapshotLiveEntity(item.HostUnitId);
+                BattleUnitEntity? child = ResolveSnapshotLiveEntity(item.ChildUnitId);
                 if (host is null || child is null)
                 {
                     continue;
                 }
 
-                if (IsPan03UnitAliveAndValid(host, item.HostUnitId)
-                    && IsPan03UnitAliveAndValid(child, item.ChildUnitId)
-                    && !_pan03AttachTracker.TryGetAttach(item.AttachId, ref existingAttach))
+                if (IsUnitAliveAndValid(host, item.HostUnitId)
+                    && IsUnitAliveAndValid(child, item.ChildUnitId)
+                    && !_attachTracker.TryGetAttach(item.AttachId, ref existingAttach))
                 {
-                    MountPan03AttachStatic(item.HostUnitId, item.ChildUnitId, host, child, item.Anchor, tick, retryPersistentTicksUsec);
+                    MountAttachStatic(item.HostUnitId, item.ChildUnitId, host, child, item.Anchor, tick, retryPersistentTicksUsec);
                     any = true;
                 }
 
-                _pan09PendingAttaches.Remove(kv.Key);
+                _pendingAttaches.Remove(kv.Key);
             }
 
             if (any)
             {
-                RefreshPan03HasPersistent();
+                RefreshLinkBadgeHasPersistent();
             }
         }
 
-        if (_pan09PendingLinks.Count > 0)
+        if (_pendingLinks.Count > 0)
         {
             bool any = false;
-            foreach (KeyValuePair<string, Pan09PendingLink> kv in _pan09PendingLinks.ToArray())
+            foreach (KeyValuePair<string, PendingLink> kv in _pendingLinks.ToArray())
             {
-                Pan09PendingLink item = kv.Value;
+                PendingLink item = kv.Value;
                 // Like attaches, a link needs both endpoints. A terminal endpoint drops the link,
                 // and a missing one defers it.
                 if (IsUnitTerminal(item.SourceUnitId) || IsUnitTerminal(item.TargetUnitId))
                 {
-                    _pan09PendingLinks.Remove(kv.Key);
+                    _pendingLinks.Remove(kv.Key);
                     continue;
                 }
 
-                BattleUnitEntity? src = ResolvePan09LiveEntity(item.SourceUnitId);
-                BattleUnitEntity? tgt = ResolvePan09LiveEntity(item.TargetUnitId);
+                BattleUnitEntity? src = ResolveSnapshotLiveEntity(item.SourceUnitId);
+                BattleUnitEntity? tgt = ResolveSnapshotLiveEntity(item.TargetUnitId);
                 if (src is null || tgt is null)
                 {
                     continue;
                 }
 
-                if (IsPan03UnitAliveAndValid(src, item.SourceUnitId) && IsPan03UnitAliveAndValid(tgt, item.TargetUnitId))
+                if (IsUnitAliveAndValid(src, item.SourceUnitId) && IsUnitAliveAndValid(tgt, item.TargetUnitId))
                 {
-                    MountPan03LinkStatic(item.LinkId, item.SourceUnitId, item.TargetUnitId, item.Style, item.AssetId, tick, retryPersistentTicksUsec);
+                    MountLinkStatic(item.LinkId, item.SourceUnitId, item.TargetUnitId, item.Style, item.AssetId, tick, retryPersistentTicksUsec);
                     any = true;
                 }
 
-                _pan09PendingLinks.Remove(kv.Key);
+                _pendingLinks.Remove(kv.Key);
             }
 
             if (any)
             {
-                RefreshPan03HasPersistent();
+                RefreshLinkBadgeHasPersistent();
             }
         }
 
-        if (_pan09PendingBuffBadges.Count > 0)
+        if (_pendingBuffBadges.Count > 0)
         {
-            foreach (KeyValuePair<(int UnitId, string Kind), BattleBuffBadgeSnapshotDto> kv in _pan09PendingBuffBadges.ToArray())
+            foreach (KeyValuePair<(int UnitId, string Kind), BattleBuffBadgeSnapshotDto> kv in _pendingBuffBadges.ToArray())
             {
                 BattleBuffBadgeSnapshotDto item = kv.Value;
                 if (IsUnitTerminal(item.UnitNumber))
                 {
-                    _pan09PendingBuffBadges.Remove(kv.Key);
+                    _pendingBuffBadges.Remove(kv.Key);
                     continue;
                 }
 
-                BattleUnitEntity? unit = ResolvePan09LiveEntity(item.UnitNumber);
+                BattleUnitEntity? unit = ResolveSnapshotLiveEntity(item.UnitNumber);
                 if (unit is null)
                 {
                     continue;
@@ -315,22 +315,22 @@ public partial class TimelinePlayer
                     unitsNeedingBadgeLayout.Add(item.UnitNumber);
                 }
 
-                _pan09PendingBuffBadges.Remove(kv.Key);
+                _pendingBuffBadges.Remove(kv.Key);
             }
         }
 
-        if (_pan09PendingBubbles.Count > 0)
+        if (_pendingBubbles.Count > 0)
         {
-            foreach (KeyValuePair<int, (string Text, string Style)> kv in _pan09PendingBubbles.ToArray())
+            foreach (KeyValuePair<int, (string Text, string Style)> kv in _pendingBubbles.ToArray())
             {
                 int unitId = kv.Key;
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingBubbles.Remove(unitId);
+                    _pendingBubbles.Remove(unitId);
                     continue;
                 }
 
-                if (ResolvePan09LiveEntity(unitId) is null)
+                if (ResolveSnapshotLiveEntity(unitId) is null)
                 {
                     continue;
                 }
@@ -338,32 +338,32 @@ public partial class TimelinePlayer
                 // A bubble already on the unit is kept, not replaced by the pending text.
                 if (!_battleBubbles.ContainsKey(unitId))
                 {
-                    EnsurePan05HudIndicators().ApplyBattleBubble(
+                    EnsureHudIndicators().ApplyBattleBubble(
                         new BattleBubbleOpPayload
                         {
                             Unit = unitId,
                             Text = kv.Value.Text,
                             Style = kv.Value.Style,
                         });
-                    SyncPan05PersistenceFlag();
+                    SyncHudIndicatorPersistenceFlag();
                 }
 
-                _pan09PendingBubbles.Remove(unitId);
+                _pendingBubbles.Remove(unitId);
             }
         }
 
-        if (_pan09PendingPan05Units.Count > 0)
+        if (_pendingHudIndicatorUnits.Count > 0)
         {
             bool any = false;
-            foreach (int unitId in _pan09PendingPan05Units.ToArray())
+            foreach (int unitId in _pendingHudIndicatorUnits.ToArray())
             {
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingPan05Units.Remove(unitId);
+                    _pendingHudIndicatorUnits.Remove(unitId);
                     continue;
                 }
 
-                if (ResolvePan09LiveEntity(unitId) is null)
+                if (ResolveSnapshotLiveEntity(unitId) is null)
                 {
                     continue;
                 }
@@ -371,91 +371,91 @@ public partial class TimelinePlayer
                 // Nothing is mounted per unit here. A single Tick after the loop redraws HUD
                 // indicators for every unit that became live.
                 any = true;
-                _pan09PendingPan05Units.Remove(unitId);
+                _pendingHudIndicatorUnits.Remove(unitId);
             }
 
             // If the HUD indicators were never created, live units are still dequeued without a
             // redraw.
-            if (any && _pan05HudIndicators is not null)
+            if (any && _hudIndicators is not null)
             {
-                _pan05HudIndicators.Tick(tick);
-                SyncPan05PersistenceFlag();
+                _hudIndicators.Tick(tick);
+                SyncHudIndicatorPersistenceFlag();
             }
         }
 
-        if (_pan09PendingPan06BossUnits.Count > 0)
+        if (_pendingBossUnits.Count > 0)
         {
-            foreach (int unitId in _pan09PendingPan06BossUnits.ToArray())
+            foreach (int unitId in _pendingBossUnits.ToArray())
             {
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingPan06BossUnits.Remove(unitId);
+                    _pendingBossUnits.Remove(unitId);
                     continue;
                 }
 
-                if (ResolvePan09LiveEntity(unitId) is null)
+                if (ResolveSnapshotLiveEntity(unitId) is null)
                 {
                     continue;
                 }
 
                 // The boss bar syncs from state when a mount exists. The unit is dequeued either
                 // way.
-                _pan06BossHpBarMount?.SyncUnitFromState(unitId);
-                SyncPan06PersistenceFlag();
-                _pan09PendingPan06BossUnits.Remove(unitId);
+                _bossHpBarMount?.SyncUnitFromState(unitId);
+                SyncHpFeedbackPersistenceFlag();
+                _pendingBossUnits.Remove(unitId);
             }
         }
 
-        if (_pan09PendingPan11Units.Count > 0)
+        if (_pendingSchoolQteUnits.Count > 0)
         {
-            foreach (int unitId in _pan09PendingPan11Units.ToArray())
+            foreach (int unitId in _pendingSchoolQteUnits.ToArray())
             {
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingPan11Units.Remove(unitId);
+                    _pendingSchoolQteUnits.Remove(unitId);
                     continue;
                 }
 
-                if (ResolvePan09LiveEntity(unitId) is null)
+                if (ResolveSnapshotLiveEntity(unitId) is null)
                 {
                     continue;
                 }
 
-                foreach (Pan11SchoolGaugeEntry gauge in _pan11State.ActiveGauges)
+                foreach (SchoolGaugeEntry gauge in _schoolQteState.ActiveGauges)
                 {
                     // Only visible generic-mode gauges belonging to this unit are re-rendered
                     // here.
-                    if (gauge.Unit != unitId || gauge.Mode != Pan11SchoolGaugeMode.Generic || !gauge.Visible)
+                    if (gauge.Unit != unitId || gauge.Mode != SchoolGaugeMode.Generic || !gauge.Visible)
                     {
                         continue;
                     }
 
-                    RenderPan11GenericGauge(gauge);
+                    RenderGenericGauge(gauge);
                 }
 
                 // The HuanMo visual is re-created only if the unit has state for it and no visual
                 // exists yet.
-                if (_pan11State.TryGetHuanMoState(unitId, out Pan11HuanMoEntry snapshot) && !_pan11HuanMoFxVisuals.ContainsKey(unitId))
+                if (_schoolQteState.TryGetHuanMoState(unitId, out HuanMoEntry snapshot) && !_huanMoFxVisuals.ContainsKey(unitId))
                 {
-                    SyncPan11HuanMoVisual(snapshot);
+                    SyncHuanMoVisual(snapshot);
                 }
 
-                SyncPan11PersistenceFlag();
-                _pan09PendingPan11Units.Remove(unitId);
+                SyncSchoolQtePersistenceFlag();
+                _pendingSchoolQteUnits.Remove(unitId);
             }
         }
 
-        if (_pan09PendingPan12Units.Count > 0)
+        if (_pendingSkinMountUnits.Count > 0)
         {
-            foreach (int unitId in _pan09PendingPan12Units.ToArray())
+            foreach (int unitId in _pendingSkinMountUnits.ToArray())
             {
                 if (IsUnitTerminal(unitId))
                 {
-                    _pan09PendingPan12Units.Remove(unitId);
+                    _pendingSkinMountUnits.Remove(unitId);
                     continue;
                 }
 
-                BattleUnitEntity? entity = ResolvePan09LiveEntity(unitId);
+                BattleUnitEntity? entity = ResolveSnapshotLiveEntity(unitId);
                 if (entity is null)
                 {
                     continue;
@@ -465,11 +465,11 @@ public partial class TimelinePlayer
                 // visuals.
                 if (!entity.IsDownDead)
                 {
-                    SyncPan12SingleUnitPendingVisuals(unitId, entity);
+                    SyncSingleUnitPendingVisuals(unitId, entity);
                 }
 
-                SyncPan12PersistenceFlag();
-                _pan09PendingPan12Units.Remove(unitId);
+                SyncSkinMountPersistenceFlag();
+                _pendingSkinMountUnits.Remove(unitId);
             }
         }
 
@@ -478,24 +478,24 @@ public partial class TimelinePlayer
         foreach (int badgedUnitId in unitsNeedingBadgeLayout)
         {
             UpdateBuffBadgesForUnit(badgedUnitId);
-            LayoutPan03RoleBadgesForUnit(badgedUnitId, retryPersistentTicksUsec);
-            _pan05HudIndicators?.RefreshUnitLayout(badgedUnitId);
+            LayoutRoleBadgesForUnit(badgedUnitId, retryPersistentTicksUsec);
+            _hudIndicators?.RefreshUnitLayout(badgedUnitId);
         }
     }
 
-    /// <summary>Mounts PAN-12 costume/ride placeholders after the base actor is alive again (after apply_snapshot remount).</summary>
-    private void SyncPan12SingleUnitPendingVisuals(int unitId, BattleUnitEntity entity)
+    /// <summary>Mounts costume/ride placeholders after the base actor is alive again (after apply_snapshot remount).</summary>
+    private void SyncSingleUnitPendingVisuals(int unitId, BattleUnitEntity entity)
     {
         // The ride mounts only when state says the unit is mounted, and either no visual exists or
         // the existing one shows a different mount key.
-        if (_pan12State.TryGetWarRide(unitId, out Pan12WarRideEntry? mount)
+        if (_skinMountState.TryGetWarRide(unitId, out WarRideEntry? mount)
             && mount is { IsMounted: true })
         {
-            if (!_pan12RideVisuals.TryGetValue(unitId, out Pan12RideVisual? existing)
+            if (!_rideVisuals.TryGetValue(unitId, out RideVisual? existing)
                 || !string.Equals(existing.MountKey, mount.MountKey, StringComparison.Ordinal))
             {
                 // Direction is resolved per unit because frame decoding depends on it.
-                int dir = ResolvePan12UnitDirection(unitId, entity);
+                int dir = ResolveUnitDirection(unitId, entity);
                 WarRideOpPayload payload = new()
                 {
                     Unit = mount.Unit,
@@ -509,68 +509,68 @@ public partial class TimelinePlayer
                 };
                 // If decoding fails the ride stays unmounted, and since the caller then dequeues
                 // the unit, it is not retried.
-                if (TryDecodePan12MountFrames(payload, dir, out ImageTexture[]? textures, out WasReader.FrameData[]? metadata))
+                if (TryDecodeMountFrames(payload, dir, out ImageTexture[]? textures, out WasReader.FrameData[]? metadata))
                 {
-                    MountPan12RideVisual(entity, mount, textures!, metadata!);
+                    MountRideVisual(entity, mount, textures!, metadata!);
                 }
             }
         }
 
-        foreach (Pan12AvatarEffectEntry entry in _pan12State.GetUnitAvatarEffects(unitId))
+        foreach (AvatarEffectEntry entry in _skinMountState.GetUnitAvatarEffects(unitId))
         {
             (int AvatarUnitId, string EffectId) key = (entry.Unit, entry.EffectId);
-            if (_pan12AvatarVisuals.ContainsKey(key))
+            if (_avatarVisuals.ContainsKey(key))
             {
                 continue;
             }
 
             // EffectKey is used as the asset id when AssetId is null or empty.
             string assetId = !string.IsNullOrEmpty(entry.AssetId) ? entry.AssetId : entry.EffectKey;
-            if (TryDecodePan12AvatarFrames(assetId, out ImageTexture[]? textures, out WasReader.FrameData[]? metadata))
+            if (TryDecodeAvatarFrames(assetId, out ImageTexture[]? textures, out WasReader.FrameData[]? metadata))
             {
-                MountPan12AvatarEffectVisual(entity, entry, textures!, metadata!);
+                MountAvatarEffectVisual(entity, entry, textures!, metadata!);
             }
         }
     }
 
     /// <summary>
-    /// This must list the same ten queues as CountPan09PendingItems and
-    /// ClearPan09PendingUnitRetries. A new queue has to be added to all three.
+    /// This must list the same ten queues as CountPendingItems and
+    /// ClearPendingUnitRetries. A new queue has to be added to all three.
     /// </summary>
-    private bool HasAnyPan09PendingUnitRetries() =>
-        _pan09PendingPan02.Count > 0
-        || _pan09PendingRoleBadges.Count > 0
-        || _pan09PendingAttaches.Count > 0
-        || _pan09PendingLinks.Count > 0
-        || _pan09PendingBuffBadges.Count > 0
-        || _pan09PendingBubbles.Count > 0
-        || _pan09PendingPan05Units.Count > 0
-        || _pan09PendingPan06BossUnits.Count > 0
-        || _pan09PendingPan11Units.Count > 0
-        || _pan09PendingPan12Units.Count > 0;
+    private bool HasAnyPendingUnitRetries() =>
+        _pendingMaterialExpectations.Count > 0
+        || _pendingRoleBadges.Count > 0
+        || _pendingAttaches.Count > 0
+        || _pendingLinks.Count > 0
+        || _pendingBuffBadges.Count > 0
+        || _pendingBubbles.Count > 0
+        || _pendingHudIndicatorUnits.Count > 0
+        || _pendingBossUnits.Count > 0
+        || _pendingSchoolQteUnits.Count > 0
+        || _pendingSkinMountUnits.Count > 0;
 
-    private int CountPan09PendingItems() =>
-        _pan09PendingPan02.Count + _pan09PendingRoleBadges.Count + _pan09PendingAttaches.Count +
-        _pan09PendingLinks.Count + _pan09PendingBuffBadges.Count + _pan09PendingBubbles.Count +
-        _pan09PendingPan05Units.Count + _pan09PendingPan06BossUnits.Count +
-        _pan09PendingPan11Units.Count + _pan09PendingPan12Units.Count;
+    private int CountPendingItems() =>
+        _pendingMaterialExpectations.Count + _pendingRoleBadges.Count + _pendingAttaches.Count +
+        _pendingLinks.Count + _pendingBuffBadges.Count + _pendingBubbles.Count +
+        _pendingHudIndicatorUnits.Count + _pendingBossUnits.Count +
+        _pendingSchoolQteUnits.Count + _pendingSkinMountUnits.Count;
 
-    private void ClearPan09PendingUnitRetries()
+    private void ClearPendingUnitRetries()
     {
-        _pan09PendingPan02.Clear();
-        _pan09PendingRoleBadges.Clear();
-        _pan09PendingAttaches.Clear();
-        _pan09PendingLinks.Clear();
-        _pan09PendingBuffBadges.Clear();
-        _pan09PendingBubbles.Clear();
-        _pan09PendingPan05Units.Clear();
-        _pan09PendingPan06BossUnits.Clear();
-        _pan09PendingPan11Units.Clear();
-        _pan09PendingPan12Units.Clear();
+        _pendingMaterialExpectations.Clear();
+        _pendingRoleBadges.Clear();
+        _pendingAttaches.Clear();
+        _pendingLinks.Clear();
+        _pendingBuffBadges.Clear();
+        _pendingBubbles.Clear();
+        _pendingHudIndicatorUnits.Clear();
+        _pendingBossUnits.Clear();
+        _pendingSchoolQteUnits.Clear();
+        _pendingSkinMountUnits.Clear();
     }
 
     /// <summary>
-    /// PAN-09: 收集快照引用的单位（姿态单位、附着/连线目标、学派量表、Boss 阶段、标记、Buff 徽章）。
+    /// 收集快照引用的单位（姿态单位、附着/连线目标、学派量表、Boss 阶段、标记、Buff 徽章）。
     /// 无解析器或无引用单位时返回 true；<paramref name="requireAllReferencedUnits"/> 为 true 时要求全部存活，
     /// 否则任一存活即可。
     /// </summary>
@@ -671,7 +671,7 @@ public partial class TimelinePlayer
         {
             foreach (int unitId in referenced)
             {
-                if (ResolvePan09LiveEntity(unitId) is null)
+                if (ResolveSnapshotLiveEntity(unitId) is null)
                 {
                     return false;
                 }
@@ -683,7 +683,7 @@ public partial class TimelinePlayer
         // Lenient mode: one live referenced unit is enough.
         foreach (int unitId in referenced)
         {
-            if (ResolvePan09LiveEntity(unitId) is not null)
+            if (ResolveSnapshotLiveEntity(unitId) is not null)
             {
                 return true;
             }
@@ -692,7 +692,7 @@ public partial class TimelinePlayer
         return false;
     }
 
-    private BattleUnitEntity? ResolvePan09LiveEntity(int unitId)
+    private BattleUnitEntity? ResolveSnapshotLiveEntity(int unitId)
     {
         if (unitId == 0 || _resolve is null)
         {
@@ -714,7 +714,7 @@ public partial class TimelinePlayer
         return entity;
     }
 
-    private static string? NormalizePan09BattleId(string? battleId)
+    private static string? NormalizeBattleId(string? battleId)
     {
         // Blank ids become null, and others are trimmed, so " b1 " and "b1" compare equal.
         if (string.IsNullOrWhiteSpace(battleId))

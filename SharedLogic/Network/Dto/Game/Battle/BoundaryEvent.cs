@@ -1,8 +1,8 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public readonly record struct Pan04Point(double X, double Y);
+public readonly record struct PlanarPoint(double X, double Y);
 
-public enum Pan04PlanarTrackKind
+public enum PlanarTrackKind
 {
     None,
     Lingjiao,
@@ -11,7 +11,7 @@ public enum Pan04PlanarTrackKind
     Mebius3Post,
 }
 
-public enum Pan04BoundaryEventKind
+public enum BoundaryEventKind
 {
     LingBaoPreStart,
     LingBaoPreShortAbortEnd,
@@ -25,14 +25,14 @@ public enum Pan04BoundaryEventKind
     ActionFailTip,
 }
 
-/// <summary>A phase boundary a Pan04 track crossed while the clock advanced.</summary>
-public sealed class Pan04BoundaryEvent
+/// <summary>A phase boundary a track crossed while the clock advanced.</summary>
+public sealed class BoundaryEvent
 {
-    public Pan04BoundaryEventKind Kind { get; init; }
+    public BoundaryEventKind Kind { get; init; }
     public int Unit { get; init; }
     public double EventTick { get; init; }
     public string? AssetId { get; init; }
-    public Pan04Point? TargetPos { get; init; }
+    public PlanarPoint? TargetPos { get; init; }
     public int? LingYuanDelta { get; init; }
     public string? TipText { get; init; }
 }

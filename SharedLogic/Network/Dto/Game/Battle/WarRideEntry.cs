@@ -1,7 +1,7 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>单位战斗坐骑状态。</summary>
-public sealed class Pan12WarRideEntry
+public sealed class WarRideEntry
 {
     public int Unit { get; set; }
     public bool IsMounted { get; set; }

@@ -1,7 +1,7 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>单位身上挂载的一个战斗形象特效。</summary>
-public sealed class Pan12AvatarEffectEntry
+public sealed class AvatarEffectEntry
 {
     public int Unit { get; set; }
     public string EffectId { get; set; } = "";

@@ -4,10 +4,10 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 namespace Lordemex.SharedLogic.Presentation;
 
 /// <summary>
-/// Tick arithmetic and payload checks for the Pan04 planar ops (lingbao_stage, jump_attack,
+/// Tick arithmetic and payload checks for the planar ops (lingbao_stage, jump_attack,
 /// flash_move, force_move, action_fail). Ticks are 60 per second.
 /// </summary>
-public static class Pan04TimelineMath
+public static class TimelineMath
 {
     public const double TicksPerSecond = 60d;
     /// <summary>Longest span one op may schedule (30 s).</summary>
@@ -34,7 +34,7 @@ public static class Pan04TimelineMath
     public static float CombineOpacity(float baseAlpha, float extraAlpha) =>
         Math.Clamp((float.IsFinite(baseAlpha) ? baseAlpha : 1f) * (float.IsFinite(extraAlpha) ? extraAlpha : 1f), 0f, 1f);
 
-    /// <summary>The stand height raised by a Pan04 height offset (e.g. a jump arc).</summary>
+    /// <summary>The stand height raised by a height offset (e.g. a jump arc).</summary>
     public static double CombineHeightOffset(double standHeight, double heightOffset) =>
         (double.IsFinite(standHeight) ? standHeight : 0d) + (double.IsFinite(heightOffset) ? heightOffset : 0d);
 
@@ -109,7 +109,7 @@ public static class Pan04TimelineMath
         return true;
     }
 
-    public static bool TryValidatePan04Op(TimelineOp op, out string error) => op.Op switch
+    public static bool TryValidateTrackOp(TimelineOp op, out string error) => op.Op switch
     {
         "lingbao_stage" => TryReadLingBaoStagePayload(op, out _, out error),
         "jump_attack" => TryReadJumpAttackPayload(op, out _, out error),

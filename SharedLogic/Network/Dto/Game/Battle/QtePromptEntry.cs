@@ -1,7 +1,7 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>当前生效的 QTE 时机提示。</summary>
-public sealed class Pan11QtePromptEntry
+public sealed class QtePromptEntry
 {
     public string PromptId { get; set; } = "";
     public long Generation { get; set; }

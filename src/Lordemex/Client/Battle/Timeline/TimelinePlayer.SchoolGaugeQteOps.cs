@@ -5,32 +5,32 @@ using Lordemex.SharedLogic.Presentation;
 namespace Lordemex.Client.Battle.Timeline;
 
 /// <summary>
-/// PAN-11 拆分 partial：学派量表与 QTE 提示视觉（school_gauge / qte_prompt）。
+/// 拆分 partial：学派量表与 QTE 提示视觉（school_gauge / qte_prompt）。
 /// </summary>
 public partial class TimelinePlayer
 {
-    /// <summary>PAN-11 snapshot state exposed for tests / debug overlay.</summary>
-    public Pan11SchoolQteSpeedupState Pan11State => _pan11State;
+    /// <summary>School gauge / QTE state exposed for tests / debug overlay.</summary>
+    public SchoolQteSpeedupState SchoolQteState => _schoolQteState;
 
-    /// <summary>PAN-11 persistent-visual flag.</summary>
-    public bool HasPan11Persistent => _pan11HasPersistent;
+    /// <summary>School gauge / QTE persistent-visual flag.</summary>
+    public bool HasSchoolQtePersistent => _schoolQteHasPersistent;
 
     /// <summary>Reset timeline-time bookkeeping at the start of a timeline session.</summary>
-    public void BeginPan11TimelineSession()
+    public void BeginSchoolQteTimelineSession()
     {
         // Both the QTE start tick and the state's session bookkeeping reset together, so timings
         // from an earlier session do not carry over.
-        _pan11QteStartedOpTick = null;
-        _pan11State.BeginTimelineSession();
+        _qteStartedOpTick = null;
+        _schoolQteState.BeginTimelineSession();
     }
 
     /// <summary>
-    /// PAN-11: routes a legacy resource op carrying a <c>hud_widget</c> to the school gauge path.
+    /// Routes a legacy resource op carrying a <c>hud_widget</c> to the school gauge path.
     /// Returns true when the op was consumed there.
     /// </summary>
-    public bool TryHandlePan11LegacyResourceOp(TimelineOp op)
+    public bool TryHandleLegacyResourceOp(TimelineOp op)
     {
-        string widget = TryReadPan11String(op, "hud_widget");
+        string widget = TryReadSchoolQteString(op, "hud_widget");
         // Without a hud_widget the op is not consumed, and the caller handles it as a normal
         // resource op.
         if (string.IsNullOrEmpty(widget))
@@ -38,19 +38,19 @@ public partial class TimelinePlayer
             return false;
         }
 
-        Pan11SchoolGaugeMode mode = Pan11SchoolQteSpeedupState.ParseGaugeMode(null, null, widget);
+        SchoolGaugeMode mode = SchoolQteSpeedupState.ParseGaugeMode(null, null, widget);
         // Generic-mode widgets are left to the caller. Only school modes are consumed here.
-        if (mode == Pan11SchoolGaugeMode.Generic)
+        if (mode == SchoolGaugeMode.Generic)
         {
             return false;
         }
 
-        int unitId = TryReadPan11Int(op, "unit") ?? 0;
-        int value = TryReadPan11Int(op, "value") ?? 0;
+        int unitId = TryReadSchoolQteInt(op, "unit") ?? 0;
+        int value = TryReadSchoolQteInt(op, "value") ?? 0;
         // max_value is preferred, then total, then 0.
-        int total = TryReadPan11Int(op, "max_value") ?? TryReadPan11Int(op, "total") ?? 0;
-        string assetId = TryReadPan11String(op, "resource_id");
-        Pan11SchoolGaugeUpdateResult legacyResult = _pan11State.ApplyLegacyResourceGauge(unitId, widget, value, total, op.T, assetId);
+        int total = TryReadSchoolQteInt(op, "max_value") ?? TryReadSchoolQteInt(op, "total") ?? 0;
+        string assetId = TryReadSchoolQteString(op, "resource_id");
+        SchoolGaugeUpdateResult legacyResult = _schoolQteState.ApplyLegacyResourceGauge(unitId, widget, value, total, op.T, assetId);
         // When the state rejects the update, the op is reported as not consumed so the caller's
         // path runs.
         if (!legacyResult.Applied)
@@ -60,12 +60,12 @@ public partial class TimelinePlayer
 
         if (legacyResult.ShouldRender && legacyResult.Entry is not null)
         {
-            RenderPan11SchoolGauge(legacyResult.Entry, legacyResult.UseImmediateVisual, legacyResult.PlayAnimatedCue);
+            RenderSchoolGauge(legacyResult.Entry, legacyResult.UseImmediateVisual, legacyResult.PlayAnimatedCue);
         }
 
         // Synced even when rendering was skipped, for example on a deduplicated update, because
         // the state may still have changed.
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
         GameLog.I(
             $"[Timeline.PAN11_LEGACY_RESOURCE] t={op.T} unit={unitId} widget='{widget}' val={value} " +
             $"dedup={legacyResult.Deduplicated} render={legacyResult.ShouldRender} anim={legacyResult.PlayAnimatedCue}");
@@ -81,7 +81,7 @@ public partial class TimelinePlayer
             return;
         }
 
-        Pan11SchoolGaugeUpdateResult gaugeResult = _pan11State.ApplySchoolGaugeOp(payload, op.T);
+        SchoolGaugeUpdateResult gaugeResult = _schoolQteState.ApplySchoolGaugeOp(payload, op.T);
         if (!gaugeResult.Applied || gaugeResult.Entry is null)
         {
             return;
@@ -89,10 +89,10 @@ public partial class TimelinePlayer
 
         if (gaugeResult.ShouldRender)
         {
-            RenderPan11SchoolGauge(gaugeResult.Entry, gaugeResult.UseImmediateVisual, gaugeResult.PlayAnimatedCue);
+            RenderSchoolGauge(gaugeResult.Entry, gaugeResult.UseImmediateVisual, gaugeResult.PlayAnimatedCue);
         }
 
-        SyncPan11PersistenceFlag();
+        SyncSchoolQtePersistenceFlag();
         GameLog.I(
             $"[Timeline.PAN11_SCHOOL_GAUGE] t={op.T} unit={payload.Unit} mode={gaugeResult.Entry.Mode} "
             + $"school='{gaugeResult.Entry.SchoolKey}' val={gaugeResult.Entry.Value}/{gaugeResult.Entry.MaxValue} "
@@ -109,7 +109,7 @@ public partial class TimelinePlayer
             GameLog.I($"[Timeline.PAN11_QTE_PROMPT] t={op.T} op=skip_zero_window prompt_id='{payload.PromptId}' unit={payload.Unit}");
             return;
         }
-        Pan11QteUpdateResult qteResult = _pan11State.ApplyQtePromptOp(payload);
+        QteUpdateResult qteResult = _schoolQteState.ApplyQtePromptOp(payload);
         // A cancel for a prompt that is no longer active leaves the current prompt and its visual
         // in place.
         if (qteResult.IgnoredStaleCancel)
@@ -120,9 +120,9 @@ public partial class TimelinePlayer
 
         if (qteResult.Cancelled)
         {
-            _pan11QteStartedOpTick = null;
-            HideAndFreePan11QteVisual();
-            SyncPan11PersistenceFlag();
+            _qteStartedOpTick = null;
+            HideAndFreeQteVisual();
+            SyncSchoolQtePersistenceFlag();
             GameLog.I(
                 $"[Timeline.PAN11_QTE_PROMPT] t={op.T} op=cancel prompt_id='{qteResult.RemovedPrompt?.PromptId}'");
             return;
@@ -134,9 +134,9 @@ public partial class TimelinePlayer
         }
 
         // The start tick is recorded only during playback. When not playing it stays null.
-        _pan11QteStartedOpTick = IsPlaying ? op.T : null;
-        RenderPan11QteVisual(qteResult.ActivePrompt);
-        SyncPan11PersistenceFlag();
+        _qteStartedOpTick = IsPlaying ? op.T : null;
+        RenderQteVisual(qteResult.ActivePrompt);
+        SyncSchoolQtePersistenceFlag();
         GameLog.I(
             $"[Timeline.PAN11_QTE_PROMPT] t={op.T} op=show prompt_id='{qteResult.ActivePrompt.PromptId}' " +
             $"unit={qteResult.ActivePrompt.Unit} dur={qteResult.ActivePrompt.TotalDurationSeconds:F2}s replaced={qteResult.ReplacedSameId}");

@@ -2,7 +2,7 @@ using Lordemex.SharedLogic.Presentation;
 
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum Pan12SkinFallbackReason
+public enum SkinFallbackReason
 {
     None,
     NoSkinSelected,
@@ -14,7 +14,7 @@ public enum Pan12SkinFallbackReason
 }
 
 /// <summary>What probing one skin layer's asset found.</summary>
-public sealed class Pan12SkinCandidateProbe
+public sealed class SkinCandidateProbe
 {
     public bool AssetExists { get; init; }
     public bool DecodeSucceeded { get; init; }
@@ -22,61 +22,61 @@ public sealed class Pan12SkinCandidateProbe
     public int FrameCount { get; init; }
     public string? Error { get; init; }
 
-    public static Pan12SkinCandidateProbe Missing(string error) => new() { Error = error };
-    public static Pan12SkinCandidateProbe DecodeError(string error) => new() { AssetExists = true, Error = error };
-    public static Pan12SkinCandidateProbe Valid(int directionCount, int frameCount) =>
+    public static SkinCandidateProbe Missing(string error) => new() { Error = error };
+    public static SkinCandidateProbe DecodeError(string error) => new() { AssetExists = true, Error = error };
+    public static SkinCandidateProbe Valid(int directionCount, int frameCount) =>
         new() { AssetExists = true, DecodeSucceeded = true, DirectionCount = directionCount, FrameCount = frameCount };
 }
 
 /// <summary>Whether an op plays with a skill skin or falls back to its base asset, and why.</summary>
-public sealed class Pan12SkinResolutionDecision
+public sealed class SkinResolutionDecision
 {
     public int Unit { get; init; }
     public int BaseMid { get; init; }
     public string? RequestedSetId { get; init; }
     public string BaseAssetId { get; init; } = "";
     public bool UseSkin { get; init; }
-    public Pan12SkinFallbackReason FallbackReason { get; init; }
+    public SkinFallbackReason FallbackReason { get; init; }
     public string Diagnostic { get; init; } = "";
-    public IReadOnlyList<Pan12SkillSkinLayer> SelectedLayers { get; init; } = Array.Empty<Pan12SkillSkinLayer>();
+    public IReadOnlyList<SkillSkinLayer> SelectedLayers { get; init; } = Array.Empty<SkillSkinLayer>();
     /// <summary>The skin's first layer when a skin is used, else the base asset.</summary>
     public string? EffectiveAssetId { get; init; }
 }
 
-public sealed record Pan12WarRideUpdateResult(bool Accepted, bool Changed, bool DegradedFallback, bool RestoredToFoot, Pan12WarRideEntry? Entry);
+public sealed record WarRideUpdateResult(bool Accepted, bool Changed, bool DegradedFallback, bool RestoredToFoot, WarRideEntry? Entry);
 
-public sealed record Pan12AvatarEffectUpdateResult(
-    Pan12AvatarEffectEntry? Entry, IReadOnlyList<Pan12AvatarEffectEntry> RemovedEntries, bool ShouldMountVisual, bool DegradedAndCompleted);
+public sealed record AvatarEffectUpdateResult(
+    AvatarEffectEntry? Entry, IReadOnlyList<AvatarEffectEntry> RemovedEntries, bool ShouldMountVisual, bool DegradedAndCompleted);
 
-public sealed record Pan12AdvanceResult(IReadOnlyList<Pan12AvatarEffectEntry> CompletedAvatarEffects);
+public sealed record SkinMountAdvanceResult(IReadOnlyList<AvatarEffectEntry> CompletedAvatarEffects);
 
 /// <summary>
 /// Engine-free state of skill-skin choices, battle mounts and avatar effects per unit. Timeline
 /// ticks are 60 per second.
 /// </summary>
-public sealed class Pan12SkillSkinAndMountState
+public sealed class SkillSkinAndMountState
 {
     private const double TicksPerSecond = 60d;
 
     private readonly Dictionary<int, Dictionary<string, string>> _equippedSkins = new();
     private readonly Dictionary<int, string> _defaultSetIds = new();
-    private readonly Dictionary<(int Unit, int BaseMid, string SetId), (Pan12SkinFallbackReason Reason, string Diagnostic)> _lockedFallbacks = new();
-    private readonly Dictionary<int, Pan12WarRideEntry> _rides = new();
-    private readonly List<Pan12AvatarEffectEntry> _avatarEffects = new();
+    private readonly Dictionary<(int Unit, int BaseMid, string SetId), (SkinFallbackReason Reason, string Diagnostic)> _lockedFallbacks = new();
+    private readonly Dictionary<int, WarRideEntry> _rides = new();
+    private readonly List<AvatarEffectEntry> _avatarEffects = new();
 
-    public Pan12SkillSkinAndMountState(Pan12SkillSkinIndex? index)
+    public SkillSkinAndMountState(SkillSkinIndex? index)
     {
-        SkinIndex = index ?? Pan12SkillSkinIndex.Empty;
+        SkinIndex = index ?? SkillSkinIndex.Empty;
     }
 
-    public Pan12SkillSkinIndex SkinIndex { get; private set; }
-    public IReadOnlyDictionary<int, Pan12WarRideEntry> ActiveRides => _rides;
-    public IEnumerable<Pan12AvatarEffectEntry> ActiveAvatarEffects => _avatarEffects.ToList();
+    public SkillSkinIndex SkinIndex { get; private set; }
+    public IReadOnlyDictionary<int, WarRideEntry> ActiveRides => _rides;
+    public IEnumerable<AvatarEffectEntry> ActiveAvatarEffects => _avatarEffects.ToList();
     public bool HasAnyActiveVisual => _rides.Values.Any(r => r.IsMounted) || _avatarEffects.Count > 0;
 
-    public void SetSkinIndex(Pan12SkillSkinIndex? index)
+    public void SetSkinIndex(SkillSkinIndex? index)
     {
-        SkinIndex = index ?? Pan12SkillSkinIndex.Empty;
+        SkinIndex = index ?? SkillSkinIndex.Empty;
         _lockedFallbacks.Clear();
     }
 
@@ -88,32 +88,32 @@ public sealed class Pan12SkillSkinAndMountState
         else _defaultSetIds[unit] = defaultSetId.Trim();
     }
 
-    public Pan12SkinResolutionDecision ResolveSkinForPlayback(int unit, int baseMid, string? requestedSetId, string? baseAssetId,
-        int requiredDirections, string? ruleSkillId, Func<Pan12SkillSkinLayer, Pan12SkinCandidateProbe> probe, int requiredMinFrames)
+    public SkinResolutionDecision ResolveSkinForPlayback(int unit, int baseMid, string? requestedSetId, string? baseAssetId,
+        int requiredDirections, string? ruleSkillId, Func<SkillSkinLayer, SkinCandidateProbe> probe, int requiredMinFrames)
     {
         string baseAsset = baseAssetId ?? string.Empty;
         string? setId = !string.IsNullOrWhiteSpace(requestedSetId) ? requestedSetId.Trim()
             : ruleSkillId != null && _equippedSkins.TryGetValue(unit, out var worn) && worn.TryGetValue(ruleSkillId, out var wornSet) && !string.IsNullOrWhiteSpace(wornSet) ? wornSet.Trim()
             : _defaultSetIds.TryGetValue(unit, out var fallbackSet) ? fallbackSet : null;
         if (setId == null)
-            return Fallback(unit, baseMid, null, baseAsset, Pan12SkinFallbackReason.NoSkinSelected, "no_skin_selected");
+            return Fallback(unit, baseMid, null, baseAsset, SkinFallbackReason.NoSkinSelected, "no_skin_selected");
         if (_lockedFallbacks.TryGetValue((unit, baseMid, setId), out var locked))
             return Fallback(unit, baseMid, setId, baseAsset, locked.Reason, locked.Diagnostic);
         if (string.IsNullOrWhiteSpace(ruleSkillId) || !SkinIndex.TryGetLayers(setId, ruleSkillId, out var layers) || layers.Count == 0)
-            return Fallback(unit, baseMid, setId, baseAsset, Pan12SkinFallbackReason.NotInIndex, $"not_indexed:{setId}/{ruleSkillId}");
+            return Fallback(unit, baseMid, setId, baseAsset, SkinFallbackReason.NotInIndex, $"not_indexed:{setId}/{ruleSkillId}");
 
         var layer = layers[0];
         var result = probe(layer);
         int needFrames = Math.Max(Math.Max(1, requiredMinFrames), layer.MaxRequiredFrameIndex + 1);
-        Pan12SkinFallbackReason reason =
-            !result.AssetExists ? Pan12SkinFallbackReason.AssetMissing
-            : !result.DecodeSucceeded ? Pan12SkinFallbackReason.DecodeFailed
-            : requiredDirections > 1 && result.DirectionCount > 0 && result.DirectionCount < requiredDirections ? Pan12SkinFallbackReason.DirectionMismatch
-            : result.FrameCount < needFrames ? Pan12SkinFallbackReason.FrameMismatch
-            : Pan12SkinFallbackReason.None;
-        if (reason != Pan12SkinFallbackReason.None)
+        SkinFallbackReason reason =
+            !result.AssetExists ? SkinFallbackReason.AssetMissing
+            : !result.DecodeSucceeded ? SkinFallbackReason.DecodeFailed
+            : requiredDirections > 1 && result.DirectionCount > 0 && result.DirectionCount < requiredDirections ? SkinFallbackReason.DirectionMismatch
+            : result.FrameCount < needFrames ? SkinFallbackReason.FrameMismatch
+            : SkinFallbackReason.None;
+        if (reason != SkinFallbackReason.None)
             return Fallback(unit, baseMid, setId, baseAsset, reason, result.Error ?? $"frames={result.FrameCount} need={needFrames} dirs={result.DirectionCount}");
-        return new Pan12SkinResolutionDecision
+        return new SkinResolutionDecision
         {
             Unit = unit,
             BaseMid = baseMid,
@@ -127,8 +127,8 @@ public sealed class Pan12SkillSkinAndMountState
     }
 
     /// <summary>Remembers that this skin failed for the unit, so later plays use the base asset straight away.</summary>
-    public Pan12SkinResolutionDecision DowngradeLockedSkinToFallback(int unit, int baseMid, string? setId, string? baseAssetId,
-        Pan12SkinFallbackReason reason, string diagnostic)
+    public SkinResolutionDecision DowngradeLockedSkinToFallback(int unit, int baseMid, string? setId, string? baseAssetId,
+        SkinFallbackReason reason, string diagnostic)
     {
         if (!string.IsNullOrWhiteSpace(setId))
             _lockedFallbacks[(unit, baseMid, setId.Trim())] = (reason, diagnostic ?? string.Empty);
@@ -136,19 +136,19 @@ public sealed class Pan12SkillSkinAndMountState
     }
 
     /// <summary>A dismount (Clear or action dismount/clear/off) puts the unit on foot; a mount whose frames did not decode degrades to foot.</summary>
-    public Pan12WarRideUpdateResult ApplyWarRideOp(WarRideOpPayload payload, bool mountFramesOk)
+    public WarRideUpdateResult ApplyWarRideOp(WarRideOpPayload payload, bool mountFramesOk)
     {
-        if (payload.Unit == 0) return new Pan12WarRideUpdateResult(false, false, false, false, null);
+        if (payload.Unit == 0) return new WarRideUpdateResult(false, false, false, false, null);
         var action = (payload.Action ?? string.Empty).Trim().ToLowerInvariant();
         if (payload.Clear || action is "dismount" or "clear" or "off")
         {
             bool had = _rides.Remove(payload.Unit);
-            return new Pan12WarRideUpdateResult(true, had, false, had, null);
+            return new WarRideUpdateResult(true, had, false, had, null);
         }
         if (string.IsNullOrWhiteSpace(payload.MountKey))
-            return new Pan12WarRideUpdateResult(false, false, false, false, null);
+            return new WarRideUpdateResult(false, false, false, false, null);
 
-        var entry = new Pan12WarRideEntry
+        var entry = new WarRideEntry
         {
             Unit = payload.Unit,
             IsMounted = mountFramesOk,
@@ -164,10 +164,10 @@ public sealed class Pan12SkillSkinAndMountState
             || previous.MountKey != entry.MountKey || previous.IsMounted != entry.IsMounted || previous.OffsetY != entry.OffsetY;
         if (mountFramesOk) _rides[payload.Unit] = entry;
         else _rides.Remove(payload.Unit);
-        return new Pan12WarRideUpdateResult(true, changed, !mountFramesOk, false, entry);
+        return new WarRideUpdateResult(true, changed, !mountFramesOk, false, entry);
     }
 
-    public bool TryGetWarRide(int unit, out Pan12WarRideEntry entry)
+    public bool TryGetWarRide(int unit, out WarRideEntry entry)
     {
         if (_rides.TryGetValue(unit, out var found))
         {
@@ -190,23 +190,23 @@ public sealed class Pan12SkillSkinAndMountState
     /// Adds, replaces or (Clear) removes an avatar effect; one that failed to decode is recorded as
     /// done at once rather than shown.
     /// </summary>
-    public Pan12AvatarEffectUpdateResult ApplyWarAvatarEffectOp(WarAvatarEffectOpPayload payload, bool framesOk)
+    public AvatarEffectUpdateResult ApplyWarAvatarEffectOp(WarAvatarEffectOpPayload payload, bool framesOk)
     {
-        var removed = new List<Pan12AvatarEffectEntry>();
-        if (payload.Unit == 0) return new Pan12AvatarEffectUpdateResult(null, removed, false, false);
+        var removed = new List<AvatarEffectEntry>();
+        if (payload.Unit == 0) return new AvatarEffectUpdateResult(null, removed, false, false);
         var effectId = (payload.EffectId ?? payload.EffectKey ?? string.Empty).Trim();
         if (payload.Clear)
         {
             removed.AddRange(_avatarEffects.Where(e => e.Unit == payload.Unit && (effectId.Length == 0 || e.EffectId == effectId)));
             _avatarEffects.RemoveAll(removed.Contains);
-            return new Pan12AvatarEffectUpdateResult(null, removed, false, false);
+            return new AvatarEffectUpdateResult(null, removed, false, false);
         }
 
         var slot = (payload.Slot ?? string.Empty).Trim();
         // One effect per id, and one per non-empty slot, on a unit.
         removed.AddRange(_avatarEffects.Where(e => e.Unit == payload.Unit && (e.EffectId == effectId || (slot.Length > 0 && e.Slot == slot))));
         _avatarEffects.RemoveAll(removed.Contains);
-        var entry = new Pan12AvatarEffectEntry
+        var entry = new AvatarEffectEntry
         {
             Unit = payload.Unit,
             EffectId = effectId,
@@ -216,12 +216,12 @@ public sealed class Pan12SkillSkinAndMountState
             Loop = payload.Loop,
             DurationSeconds = Math.Max(0, payload.DurationTicks) / TicksPerSecond,
         };
-        if (!framesOk) return new Pan12AvatarEffectUpdateResult(entry, removed, false, true);
+        if (!framesOk) return new AvatarEffectUpdateResult(entry, removed, false, true);
         _avatarEffects.Add(entry);
-        return new Pan12AvatarEffectUpdateResult(entry, removed, true, false);
+        return new AvatarEffectUpdateResult(entry, removed, true, false);
     }
 
-    public IEnumerable<Pan12AvatarEffectEntry> GetUnitAvatarEffects(int unit) => _avatarEffects.Where(e => e.Unit == unit).ToList();
+    public IEnumerable<AvatarEffectEntry> GetUnitAvatarEffects(int unit) => _avatarEffects.Where(e => e.Unit == unit).ToList();
 
     /// <summary>
     /// Mounts and avatar effects from stances. A full snapshot first clears all of them; a ride or
@@ -242,7 +242,7 @@ public sealed class Pan12SkillSkinAndMountState
             if (stance.RideActive == true && !string.IsNullOrWhiteSpace(stance.RideMountKey)
                 && (mountAvailable == null || mountAvailable(stance.RideMountKey.Trim())))
             {
-                _rides[unit] = new Pan12WarRideEntry
+                _rides[unit] = new WarRideEntry
                 {
                     Unit = unit,
                     IsMounted = true,
@@ -261,16 +261,16 @@ public sealed class Pan12SkillSkinAndMountState
                 var asset = string.IsNullOrWhiteSpace(stance.AvatarEffectAssetId) ? null : stance.AvatarEffectAssetId.Trim();
                 _avatarEffects.RemoveAll(e => e.Unit == unit && e.EffectId == id);
                 if (avatarAvailable == null || avatarAvailable(asset ?? id))
-                    _avatarEffects.Add(new Pan12AvatarEffectEntry { Unit = unit, EffectId = id, EffectKey = id, AssetId = asset, Loop = true });
+                    _avatarEffects.Add(new AvatarEffectEntry { Unit = unit, EffectId = id, EffectKey = id, AssetId = asset, Loop = true });
             }
         }
     }
 
     /// <summary>Ages timed avatar effects; returns the ones that ended.</summary>
-    public Pan12AdvanceResult Advance(double deltaSeconds)
+    public SkinMountAdvanceResult Advance(double deltaSeconds)
     {
         double dt = double.IsFinite(deltaSeconds) && deltaSeconds > 0 ? deltaSeconds : 0;
-        var completed = new List<Pan12AvatarEffectEntry>();
+        var completed = new List<AvatarEffectEntry>();
         foreach (var effect in _avatarEffects.ToList())
         {
             if (effect.IsIndefinite) continue;
@@ -279,7 +279,7 @@ public sealed class Pan12SkillSkinAndMountState
             _avatarEffects.Remove(effect);
             completed.Add(effect);
         }
-        return new Pan12AdvanceResult(completed);
+        return new SkinMountAdvanceResult(completed);
     }
 
     public void ClearUnit(int unit)
@@ -301,7 +301,7 @@ public sealed class Pan12SkillSkinAndMountState
         _lockedFallbacks.Clear();
     }
 
-    private static Pan12SkinResolutionDecision Fallback(int unit, int baseMid, string? setId, string baseAsset, Pan12SkinFallbackReason reason, string diagnostic) => new()
+    private static SkinResolutionDecision Fallback(int unit, int baseMid, string? setId, string baseAsset, SkinFallbackReason reason, string diagnostic) => new()
     {
         Unit = unit,
         BaseMid = baseMid,

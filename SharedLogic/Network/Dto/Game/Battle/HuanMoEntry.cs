@@ -1,7 +1,7 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
 /// <summary>单位幻魔形态状态。</summary>
-public sealed class Pan11HuanMoEntry
+public sealed class HuanMoEntry
 {
     public int Unit { get; set; }
     public string FormKey { get; set; } = "";

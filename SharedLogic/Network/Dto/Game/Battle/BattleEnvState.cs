@@ -5,12 +5,12 @@ namespace Lordemex.SharedLogic.Network.Dto.Game;
 /// "battle_env" ops and snapshots change it; <see cref="Advance"/> moves dim fades and
 /// fireworks forward in real seconds. Timeline ticks are 60 per second.
 /// </summary>
-public sealed class Pan07BattleEnvState
+public sealed class BattleEnvState
 {
     private const double TicksPerSecond = 60d;
     private const double DefaultFireworkSeconds = 1.5d;
 
-    private readonly List<Pan07FireworkCue> _fireworks = new();
+    private readonly List<FireworkCue> _fireworks = new();
     private readonly Dictionary<string, string> _degradedAssets = new(StringComparer.Ordinal);
     private long _fireworkSequence;
 
@@ -30,20 +30,20 @@ public sealed class Pan07BattleEnvState
     private string _enemyFormationPreset = "";
     private string _enemyFormationAssetId = "";
 
-    public IReadOnlyList<Pan07FireworkCue> ActiveFireworks => _fireworks;
+    public IReadOnlyList<FireworkCue> ActiveFireworks => _fireworks;
 
-    public Pan07EnvRenderSample CurrentSample => BuildSample();
+    public EnvRenderSample CurrentSample => BuildSample();
 
     public bool HasActiveVisual => CurrentSample.HasActiveVisual;
 
     public static float SanitizeAlpha(float alpha) => float.IsFinite(alpha) ? Math.Clamp(alpha, 0f, 1f) : 0f;
 
-    public Pan07EnvApplyResult ApplyOp(BattleEnvOpPayload payload)
+    public EnvApplyResult ApplyOp(BattleEnvOpPayload payload)
     {
         if (payload.Reset)
         {
             var cleared = ResetCore(payload.TransitionTicks);
-            return new Pan07EnvApplyResult(BuildSample(), true, true, false, null, cleared);
+            return new EnvApplyResult(BuildSample(), true, true, false, null, cleared);
         }
 
         bool changed = false;
@@ -66,10 +66,10 @@ public sealed class Pan07BattleEnvState
             changed = true;
         }
 
-        Pan07FireworkCue? spawned = null;
+        FireworkCue? spawned = null;
         if (!string.IsNullOrWhiteSpace(payload.Firework) || !string.IsNullOrWhiteSpace(payload.FireworkAssetId))
         {
-            spawned = new Pan07FireworkCue
+            spawned = new FireworkCue
             {
                 Sequence = ++_fireworkSequence,
                 Preset = (payload.Firework ?? string.Empty).Trim(),
@@ -81,11 +81,11 @@ public sealed class Pan07BattleEnvState
             changed = true;
         }
 
-        return new Pan07EnvApplyResult(BuildSample(), changed, false, touchedDim, spawned, Array.Empty<Pan07FireworkCue>());
+        return new EnvApplyResult(BuildSample(), changed, false, touchedDim, spawned, Array.Empty<FireworkCue>());
     }
 
     /// <summary>Replaces the whole environment; fireworks are dropped and the dim is applied at once.</summary>
-    public Pan07EnvApplyResult ApplySnapshot(BattleEnvSnapshotDto snapshot)
+    public EnvApplyResult ApplySnapshot(BattleEnvSnapshotDto snapshot)
     {
         var cleared = _fireworks.ToArray();
         _fireworks.Clear();
@@ -101,16 +101,16 @@ public sealed class Pan07BattleEnvState
         _enemyFormationPreset = (snapshot.EnemyFormationPreset ?? string.Empty).Trim();
         _enemyFormationAssetId = (snapshot.EnemyFormationAssetId ?? string.Empty).Trim();
         BeginDim(SanitizeAlpha(snapshot.BgDim), 0);
-        return new Pan07EnvApplyResult(BuildSample(), true, false, true, null, cleared);
+        return new EnvApplyResult(BuildSample(), true, false, true, null, cleared);
     }
 
-    public Pan07EnvAdvanceResult Advance(double deltaSeconds)
+    public EnvAdvanceResult Advance(double deltaSeconds)
     {
         double dt = double.IsFinite(deltaSeconds) && deltaSeconds > 0d ? deltaSeconds : 0d;
         if (_dimElapsed < _dimDuration)
             _dimElapsed = Math.Min(_dimDuration, _dimElapsed + dt);
 
-        var completed = new List<Pan07FireworkCue>();
+        var completed = new List<FireworkCue>();
         for (int i = _fireworks.Count - 1; i >= 0; i--)
         {
             var cue = _fireworks[i];
@@ -121,18 +121,18 @@ public sealed class Pan07BattleEnvState
                 completed.Insert(0, cue);
             }
         }
-        return new Pan07EnvAdvanceResult(BuildSample(), completed);
+        return new EnvAdvanceResult(BuildSample(), completed);
     }
 
     /// <summary>Clears the environment (dim fades out) but keeps degraded-asset records.</summary>
-    public Pan07EnvResetResult ResetEnv() => new(ResetCore(0));
+    public EnvResetResult ResetEnv() => new(ResetCore(0));
 
-    public Pan07EnvResetResult ClearAll()
+    public EnvResetResult ClearAll()
     {
         var cleared = ResetCore(0);
         _degradedAssets.Clear();
         _fireworkSequence = 0;
-        return new Pan07EnvResetResult(cleared);
+        return new EnvResetResult(cleared);
     }
 
     public void MarkAssetDegraded(string assetKey, string reason)
@@ -141,7 +141,7 @@ public sealed class Pan07BattleEnvState
             _degradedAssets[assetKey] = reason ?? string.Empty;
     }
 
-    private IReadOnlyList<Pan07FireworkCue> ResetCore(int transitionTicks)
+    private IReadOnlyList<FireworkCue> ResetCore(int transitionTicks)
     {
         var cleared = _fireworks.ToArray();
         _fireworks.Clear();
@@ -170,7 +170,7 @@ public sealed class Pan07BattleEnvState
         return _dimFrom + (_dimTarget - _dimFrom) * t;
     }
 
-    private Pan07EnvRenderSample BuildSample() => new()
+    private EnvRenderSample BuildSample() => new()
     {
         Weather = _weather,
         WeatherIntensity = _weatherIntensity,
@@ -204,7 +204,7 @@ public sealed class Pan07BattleEnvState
 }
 
 /// <summary>What the environment layers should show right now.</summary>
-public readonly struct Pan07EnvRenderSample
+public readonly struct EnvRenderSample
 {
     public string Weather { get; init; }
     public float WeatherIntensity { get; init; }
@@ -229,7 +229,7 @@ public readonly struct Pan07EnvRenderSample
         || ActiveFireworkCount > 0;
 }
 
-public sealed class Pan07FireworkCue
+public sealed class FireworkCue
 {
     public long Sequence { get; init; }
     public string Preset { get; init; } = "";
@@ -240,14 +240,14 @@ public sealed class Pan07FireworkCue
     public double Progress => DurationSeconds <= 0d ? 1d : Math.Clamp(ElapsedSeconds / DurationSeconds, 0d, 1d);
 }
 
-public sealed record Pan07EnvApplyResult(
-    Pan07EnvRenderSample Sample,
+public sealed record EnvApplyResult(
+    EnvRenderSample Sample,
     bool Changed,
     bool WasReset,
     bool TouchedBgDim,
-    Pan07FireworkCue? SpawnedFirework,
-    IReadOnlyList<Pan07FireworkCue> ClearedFireworks);
+    FireworkCue? SpawnedFirework,
+    IReadOnlyList<FireworkCue> ClearedFireworks);
 
-public sealed record Pan07EnvAdvanceResult(Pan07EnvRenderSample Sample, IReadOnlyList<Pan07FireworkCue> CompletedFireworks);
+public sealed record EnvAdvanceResult(EnvRenderSample Sample, IReadOnlyList<FireworkCue> CompletedFireworks);
 
-public sealed record Pan07EnvResetResult(IReadOnlyList<Pan07FireworkCue> ClearedFireworks);
+public sealed record EnvResetResult(IReadOnlyList<FireworkCue> ClearedFireworks);

@@ -1,10 +1,10 @@
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-/// <summary>单位门派资源/通用计量条的当前值（由 Pan11SchoolQteSpeedupState 维护）。</summary>
-public sealed class Pan11SchoolGaugeEntry
+/// <summary>单位门派资源/通用计量条的当前值（由 SchoolQteSpeedupState 维护）。</summary>
+public sealed class SchoolGaugeEntry
 {
     public int Unit { get; set; }
-    public Pan11SchoolGaugeMode Mode { get; set; }
+    public SchoolGaugeMode Mode { get; set; }
     public string? SchoolKey { get; set; }
     public string? ResourceId { get; set; }
     public string? Label { get; set; }

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Lordemex.SharedLogic.Network.Dto.Game;
 
-public enum Pan06CueTone
+public enum CueTone
 {
     Neutral,
     MpCost,
@@ -10,7 +10,7 @@ public enum Pan06CueTone
     Alert,
 }
 
-public enum Pan06HpBarVisualStyle
+public enum HpBarVisualStyle
 {
     Normal,
     Entering,
@@ -19,10 +19,10 @@ public enum Pan06HpBarVisualStyle
 }
 
 /// <summary>A graphic-font tip to show over a unit, or (ShouldUpgradeToneOnly) to recolour the last one.</summary>
-public readonly record struct Pan06CueRecord(
-    int UnitId, string Category, Pan06CueTone Tone, string Text, bool ShouldSpawnNewTip, bool ShouldUpgradeToneOnly);
+public readonly record struct CueRecord(
+    int UnitId, string Category, CueTone Tone, string Text, bool ShouldSpawnNewTip, bool ShouldUpgradeToneOnly);
 
-public sealed class Pan06WoundCapState
+public sealed class WoundCapState
 {
     public int TrueMaxHp { get; set; }
     public int HpCap { get; set; }
@@ -30,21 +30,21 @@ public sealed class Pan06WoundCapState
     public float HpCapRatio => TrueMaxHp > 0 ? Math.Clamp((float)HpCap / TrueMaxHp, 0f, 1f) : 1f;
 }
 
-public readonly record struct Pan06MpState(int Mp, int MaxMp)
+public readonly record struct MpState(int Mp, int MaxMp)
 {
     public float MpRatio => MaxMp > 0 ? Math.Clamp((float)Mp / MaxMp, 0f, 1f) : 0f;
 }
 
-public readonly record struct Pan06SpState(int Sp, int MaxSp)
+public readonly record struct SpState(int Sp, int MaxSp)
 {
     public float SpRatio => MaxSp > 0 ? Math.Clamp((float)Sp / MaxSp, 0f, 1f) : 0f;
 }
 
 /// <summary>Top-of-screen boss HP bar of one unit: bars (segments), the current bar's fill, and the content phase.</summary>
-public sealed class Pan06BossBarState
+public sealed class BossBarState
 {
     public int Unit { get; init; }
-    public Pan06HpBarVisualStyle Style { get; set; }
+    public HpBarVisualStyle Style { get; set; }
     public string? BossName { get; set; }
     public int TotalBars { get; set; } = 1;
     public int CurrentBar { get; set; } = 1;
@@ -56,7 +56,7 @@ public sealed class Pan06BossBarState
     public bool Downed { get; set; }
 
     public bool ShouldMountBossBar =>
-        Visible && !Downed && (Style is Pan06HpBarVisualStyle.Segmented or Pan06HpBarVisualStyle.RawHp || TotalBars > 1 || PhaseCount > 0);
+        Visible && !Downed && (Style is HpBarVisualStyle.Segmented or HpBarVisualStyle.RawHp || TotalBars > 1 || PhaseCount > 0);
 
     public string FormatPhaseTitle()
     {
@@ -81,7 +81,7 @@ public sealed class Pan06BossBarState
 /// Engine-free HP feedback of a battle: hit flashes, wound caps, MP/SP change cues, floating-text
 /// tone upgrades and boss bars. Ticks are 60 per second.
 /// </summary>
-public sealed class Pan06HpFeedbackState
+public sealed class HpFeedbackState
 {
     private const float DefaultFlashAlpha = 0.6f;
     private const double DefaultFlashSeconds = 0.15d;
@@ -96,11 +96,11 @@ public sealed class Pan06HpFeedbackState
     }
 
     private readonly Dictionary<int, HitFlash> _flashes = new();
-    private readonly Dictionary<int, Pan06WoundCapState> _wounds = new();
-    private readonly Dictionary<int, Pan06BossBarState> _bossBars = new();
+    private readonly Dictionary<int, WoundCapState> _wounds = new();
+    private readonly Dictionary<int, BossBarState> _bossBars = new();
     // Cues already produced in this session, by (unit, tick, text), so a floating text of the
     // same change recolours the tip instead of adding a second one.
-    private readonly Dictionary<(int Unit, int Tick, string Text), Pan06CueTone> _recentCues = new();
+    private readonly Dictionary<(int Unit, int Tick, string Text), CueTone> _recentCues = new();
     private readonly HashSet<(int Unit, int Tick, string Text)> _shownFloatTexts = new();
 
     public IEnumerable<int> TrackedFlashUnits => _flashes.Keys.ToList();
@@ -108,13 +108,13 @@ public sealed class Pan06HpFeedbackState
     public bool HasAnyMountedBossBar => _bossBars.Values.Any(b => b.ShouldMountBossBar);
     public bool HasAnyActiveVisual => _flashes.Count > 0 || HasAnyMountedBossBar;
 
-    public static Pan06HpBarVisualStyle ParseHpBarStyle(string? style) =>
+    public static HpBarVisualStyle ParseHpBarStyle(string? style) =>
         (style ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "entering" or "enter" => Pan06HpBarVisualStyle.Entering,
-            "segmented" or "boss" or "boss_segmented" => Pan06HpBarVisualStyle.Segmented,
-            "raw_hp" or "rawhp" or "boss_raw_hp" => Pan06HpBarVisualStyle.RawHp,
-            _ => Pan06HpBarVisualStyle.Normal,
+            "entering" or "enter" => HpBarVisualStyle.Entering,
+            "segmented" or "boss" or "boss_segmented" => HpBarVisualStyle.Segmented,
+            "raw_hp" or "rawhp" or "boss_raw_hp" => HpBarVisualStyle.RawHp,
+            _ => HpBarVisualStyle.Normal,
         };
 
     public void BeginTimelineSession(ActionTimeline? timeline)
@@ -174,63 +174,63 @@ public sealed class Pan06HpFeedbackState
 
     // ---- resource changes ----
 
-    public (Pan06MpState State, Pan06CueRecord? Cue) RecordMpChange(int unit, int oldMp, int newMp, int maxMp, int tick, bool suppressed)
+    public (MpState State, CueRecord? Cue) RecordMpChange(int unit, int oldMp, int newMp, int maxMp, int tick, bool suppressed)
     {
-        var state = new Pan06MpState(newMp, Math.Max(0, maxMp));
+        var state = new MpState(newMp, Math.Max(0, maxMp));
         if (suppressed || newMp >= oldMp) return (state, null);
-        return (state, Cue(unit, tick, "mp", Pan06CueTone.MpCost, $"-{oldMp - newMp}"));
+        return (state, Cue(unit, tick, "mp", CueTone.MpCost, $"-{oldMp - newMp}"));
     }
 
-    public (Pan06SpState State, Pan06CueRecord? Cue) RecordSpChange(int unit, int oldSp, int newSp, int maxSp, int tick, bool suppressed)
+    public (SpState State, CueRecord? Cue) RecordSpChange(int unit, int oldSp, int newSp, int maxSp, int tick, bool suppressed)
     {
-        var state = new Pan06SpState(newSp, Math.Max(0, maxSp));
+        var state = new SpState(newSp, Math.Max(0, maxSp));
         if (suppressed || newSp >= oldSp) return (state, null);
-        return (state, Cue(unit, tick, "sp", Pan06CueTone.Neutral, $"-{oldSp - newSp}"));
+        return (state, Cue(unit, tick, "sp", CueTone.Neutral, $"-{oldSp - newSp}"));
     }
 
     /// <summary>Records a wound (HP cap) change; a lowered cap gives a wound cue.</summary>
-    public (Pan06WoundCapState State, Pan06CueRecord? Cue) RecordHpCapChange(int unit, int oldCap, int newCap, int trueMaxHp, int tick, bool suppressed)
+    public (WoundCapState State, CueRecord? Cue) RecordHpCapChange(int unit, int oldCap, int newCap, int trueMaxHp, int tick, bool suppressed)
     {
         if (!_wounds.TryGetValue(unit, out var wound))
-            _wounds[unit] = wound = new Pan06WoundCapState();
+            _wounds[unit] = wound = new WoundCapState();
         wound.TrueMaxHp = Math.Max(wound.TrueMaxHp, Math.Max(trueMaxHp, Math.Max(oldCap, newCap)));
         wound.HpCap = Math.Max(0, newCap);
         if (suppressed || newCap >= oldCap) return (wound, null);
-        return (wound, Cue(unit, tick, "wound", Pan06CueTone.MaxHpWound, $"-{oldCap - newCap}"));
+        return (wound, Cue(unit, tick, "wound", CueTone.MaxHpWound, $"-{oldCap - newCap}"));
     }
 
-    public Pan06WoundCapState? GetWoundCap(int unit) => _wounds.TryGetValue(unit, out var w) ? w : null;
+    public WoundCapState? GetWoundCap(int unit) => _wounds.TryGetValue(unit, out var w) ? w : null;
 
     /// <summary>A "hit" op with a "word" (e.g. 暴击) gives an alert cue.</summary>
-    public Pan06CueRecord? EvaluateHitWordCue(TimelineOp op)
+    public CueRecord? EvaluateHitWordCue(TimelineOp op)
     {
         int unit = ReadInt(op, "unit");
         var word = ReadString(op, "word");
         if (unit == 0 || string.IsNullOrWhiteSpace(word) || IsTrue(op, "suppress_float")) return null;
-        return Cue(unit, op.T, "hit_word", Pan06CueTone.Alert, word.Trim());
+        return Cue(unit, op.T, "hit_word", CueTone.Alert, word.Trim());
     }
 
     /// <summary>
     /// A floating text that repeats a cue already produced for the unit at the same tick upgrades that
     /// tip's tone; otherwise it is remembered so a later cue of the same change is not shown twice.
     /// </summary>
-    public IReadOnlyList<Pan06CueRecord> ProcessFloatingTextOp(TimelineOp op)
+    public IReadOnlyList<CueRecord> ProcessFloatingTextOp(TimelineOp op)
     {
         int unit = ReadInt(op, "unit");
         var text = ReadString(op, "text")?.Trim();
-        if (unit == 0 || string.IsNullOrEmpty(text)) return Array.Empty<Pan06CueRecord>();
+        if (unit == 0 || string.IsNullOrEmpty(text)) return Array.Empty<CueRecord>();
         var key = (unit, op.T, text);
         if (_recentCues.TryGetValue(key, out var tone))
-            return new[] { new Pan06CueRecord(unit, "floating_text", tone, text, false, true) };
+            return new[] { new CueRecord(unit, "floating_text", tone, text, false, true) };
         _shownFloatTexts.Add(key);
-        return Array.Empty<Pan06CueRecord>();
+        return Array.Empty<CueRecord>();
     }
 
     // ---- boss bars ----
 
-    public Pan06BossBarState? GetBossBar(int unit) => _bossBars.TryGetValue(unit, out var b) ? b : null;
+    public BossBarState? GetBossBar(int unit) => _bossBars.TryGetValue(unit, out var b) ? b : null;
 
-    public Pan06BossBarState? ApplyHpBarStyle(HpBarStyleOpPayload payload, int tick, string? unitName, int maxHp)
+    public BossBarState? ApplyHpBarStyle(HpBarStyleOpPayload payload, int tick, string? unitName, int maxHp)
     {
         if (payload.Unit == 0) return null;
         var bar = EnsureBar(payload.Unit);
@@ -243,7 +243,7 @@ public sealed class Pan06HpFeedbackState
         return bar;
     }
 
-    public (Pan06BossBarState? State, Pan06CueRecord? Cue) ApplyPhaseStep(PhaseStepOpPayload payload, int tick, string? unitName)
+    public (BossBarState? State, CueRecord? Cue) ApplyPhaseStep(PhaseStepOpPayload payload, int tick, string? unitName)
     {
         if (payload.Unit == 0) return (null, null);
         var bar = EnsureBar(payload.Unit);
@@ -252,9 +252,9 @@ public sealed class Pan06HpFeedbackState
         bar.PhaseName = payload.PhaseName;
         bar.Visible = true;
         if (string.IsNullOrWhiteSpace(bar.BossName)) bar.BossName = unitName;
-        Pan06CueRecord? cue = string.IsNullOrWhiteSpace(payload.PhaseName)
+        CueRecord? cue = string.IsNullOrWhiteSpace(payload.PhaseName)
             ? null
-            : Cue(payload.Unit, tick, "phase", Pan06CueTone.Alert, payload.PhaseName.Trim());
+            : Cue(payload.Unit, tick, "phase", CueTone.Alert, payload.PhaseName.Trim());
         return (bar, cue);
     }
 
@@ -281,7 +281,7 @@ public sealed class Pan06HpFeedbackState
     }
 
     /// <summary>Moves a tracked boss bar to the unit's HP; untracked units return null.</summary>
-    public Pan06BossBarState? SyncBossBarFromUnitHp(int unit, int hp, int maxHp, int tick)
+    public BossBarState? SyncBossBarFromUnitHp(int unit, int hp, int maxHp, int tick)
     {
         if (!_bossBars.TryGetValue(unit, out var bar)) return null;
         if (maxHp > 0) bar.SetOverallRatio((float)Math.Max(0, hp) / maxHp);
@@ -295,7 +295,7 @@ public sealed class Pan06HpFeedbackState
     }
 
     /// <summary>A revived boss shows its bar again; a currentHp below 0 keeps the frozen fill.</summary>
-    public Pan06BossBarState? MarkUnitRevived(int unit, int currentHp, int trueMaxHp, int tick)
+    public BossBarState? MarkUnitRevived(int unit, int currentHp, int trueMaxHp, int tick)
     {
         if (!_bossBars.TryGetValue(unit, out var bar)) return null;
         bar.Downed = false;
@@ -319,20 +319,20 @@ public sealed class Pan06HpFeedbackState
         _shownFloatTexts.Clear();
     }
 
-    private Pan06BossBarState EnsureBar(int unit)
+    private BossBarState EnsureBar(int unit)
     {
         if (!_bossBars.TryGetValue(unit, out var bar))
-            _bossBars[unit] = bar = new Pan06BossBarState { Unit = unit };
+            _bossBars[unit] = bar = new BossBarState { Unit = unit };
         return bar;
     }
 
-    private Pan06CueRecord Cue(int unit, int tick, string category, Pan06CueTone tone, string text)
+    private CueRecord Cue(int unit, int tick, string category, CueTone tone, string text)
     {
         var key = (unit, tick, text);
         _recentCues[key] = tone;
         // The same text already shown by a floating text op this tick: recolour it instead.
         bool alreadyShown = _shownFloatTexts.Contains(key);
-        return new Pan06CueRecord(unit, category, tone, text, !alreadyShown, alreadyShown);
+        return new CueRecord(unit, category, tone, text, !alreadyShown, alreadyShown);
     }
 
     private static int ReadInt(TimelineOp op, string key) =>

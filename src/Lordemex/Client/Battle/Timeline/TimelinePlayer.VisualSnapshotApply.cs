@@ -11,7 +11,7 @@ namespace Lordemex.Client.Battle.Timeline;
 
 public partial class TimelinePlayer
 {
-    public void BeginPan09TimelineSession(ActionTimeline? timeline)
+    public void BeginSnapshotTimelineSession(ActionTimeline? timeline)
     {
         // A bootstrap snapshot is first consumed only when every unit it references is ready; if
         // that fails, it is applied anyway with whatever units exist, and the missing ones are
@@ -21,26 +21,26 @@ public partial class TimelinePlayer
         var snapshot = timeline?.VisualSnapshot;
         if (snapshot == null)
             return;
-        // A full snapshot timed after the action is held until EndPan09TimelineSession, so the
+        // A full snapshot timed after the action is held until EndSnapshotTimelineSession, so the
         // action's own transient visuals are not overwritten mid-play. Partial or earlier-timed
         // snapshots apply at tick 0.
         if (snapshot.IsFull == true && IsAfterActionTiming(snapshot.SnapshotTiming))
         {
             // Only one deferred snapshot is kept; a later one in the same session replaces the
             // earlier one.
-            _pan09DeferredAfterActionSnapshot = snapshot;
+            _deferredAfterActionSnapshot = snapshot;
             GameLog.D($"[Timeline.PAN09_DEFER] battle='{snapshot.BattleId}' seq={snapshot.AuthoritativeActionSeq} " +
                       $"timing='{snapshot.SnapshotTiming}' deferred_until_end=true");
             return;
         }
         ApplyFullVisualSnapshot(snapshot, tick: 0);
     }
-    public void EndPan09TimelineSession()
+    public void EndSnapshotTimelineSession()
     {
         // The field is cleared before applying, so a snapshot is never applied twice even if a
         // later session ends without deferring anything.
-        var deferred = _pan09DeferredAfterActionSnapshot;
-        _pan09DeferredAfterActionSnapshot = null;
+        var deferred = _deferredAfterActionSnapshot;
+        _deferredAfterActionSnapshot = null;
         if (deferred != null)
         {
             // A deferred full snapshot clears and rebuilds the pending queues itself, so no
@@ -48,108 +48,108 @@ public partial class TimelinePlayer
             ApplyFullVisualSnapshot(deferred, CurrentTick);
             return;
         }
-        RetryPendingPan09UnitVisuals(CurrentTick);
+        RetryPendingUnitVisuals(CurrentTick);
     }
     public bool TryConsumeBootstrapVisualSnapshot() => TryConsumeBootstrapVisualSnapshot(requireAllReferencedUnits: true);
     public bool TryConsumeBootstrapVisualSnapshot(bool requireAllReferencedUnits)
     {
         if (!BattleVisualCache.TryConsumeInitialVisualSnapshot(
-                ActivePan09BattleId,
+                ActiveBattleId,
                 candidate => AreSnapshotReferencedUnitsReady(candidate, requireAllReferencedUnits),
                 out var snapshot)
             || snapshot == null)
             return false;
-        if (string.IsNullOrEmpty(_pan09BattleId))
+        if (string.IsNullOrEmpty(_battleId))
         {
-            var normalized = NormalizePan09BattleId(snapshot.BattleId);
+            var normalized = NormalizeBattleId(snapshot.BattleId);
             if (!string.IsNullOrEmpty(normalized))
-                _pan09BattleId = normalized;
+                _battleId = normalized;
         }
         return ApplyFullVisualSnapshot(snapshot, CurrentTick).Accepted;
     }
 
-    public void TickPan09Snapshot(int tick)
+    public void TickSnapshot(int tick)
     {
         // A bootstrap snapshot may arrive after the session begins, so each tick retries it, but
         // only with every referenced unit ready.
-        if (BattleVisualCache.PeekInitialVisualSnapshot(ActivePan09BattleId) != null)
+        if (BattleVisualCache.PeekInitialVisualSnapshot(ActiveBattleId) != null)
             TryConsumeBootstrapVisualSnapshot(requireAllReferencedUnits: true);
-        if (HasAnyPan09PendingUnitRetries())
-            RetryPendingPan09UnitVisuals(tick);
+        if (HasAnyPendingUnitRetries())
+            RetryPendingUnitVisuals(tick);
     }
-    public void InvalidatePan09PendingForUnit(int unitId)
+    public void InvalidatePendingForUnit(int unitId)
     {
         // A unit number of 0 means "no unit" everywhere in this file, so it has nothing pending to
         // drop.
         if (unitId == 0) return;
-        _pan09PendingPan02.Remove(unitId);
+        _pendingMaterialExpectations.Remove(unitId);
         // Keys are copied with ToArray before removal so the dictionary is not modified while it
         // is being enumerated.
-        foreach (var key in _pan09PendingRoleBadges.Keys.Where(k => k.Unit == unitId).ToArray())
-            _pan09PendingRoleBadges.Remove(key);
-        foreach (var kv in _pan09PendingAttaches.Where(kv => kv.Value.HostUnitId == unitId || kv.Value.ChildUnitId == unitId).ToArray())
-            _pan09PendingAttaches.Remove(kv.Key);
-        foreach (var kv in _pan09PendingLinks.Where(kv => kv.Value.SourceUnitId == unitId || kv.Value.TargetUnitId == unitId).ToArray())
-            _pan09PendingLinks.Remove(kv.Key);
-        foreach (var key in _pan09PendingBuffBadges.Keys.Where(k => k.Unit == unitId).ToArray())
-            _pan09PendingBuffBadges.Remove(key);
-        _pan09PendingBubbles.Remove(unitId);
-        _pan09PendingPan05Units.Remove(unitId);
-        _pan09PendingPan06BossUnits.Remove(unitId);
-        _pan09PendingPan11Units.Remove(unitId);
-        _pan09PendingPan12Units.Remove(unitId);
+        foreach (var key in _pendingRoleBadges.Keys.Where(k => k.Unit == unitId).ToArray())
+            _pendingRoleBadges.Remove(key);
+        foreach (var kv in _pendingAttaches.Where(kv => kv.Value.HostUnitId == unitId || kv.Value.ChildUnitId == unitId).ToArray())
+            _pendingAttaches.Remove(kv.Key);
+        foreach (var kv in _pendingLinks.Where(kv => kv.Value.SourceUnitId == unitId || kv.Value.TargetUnitId == unitId).ToArray())
+            _pendingLinks.Remove(kv.Key);
+        foreach (var key in _pendingBuffBadges.Keys.Where(k => k.Unit == unitId).ToArray())
+            _pendingBuffBadges.Remove(key);
+        _pendingBubbles.Remove(unitId);
+        _pendingHudIndicatorUnits.Remove(unitId);
+        _pendingBossUnits.Remove(unitId);
+        _pendingSchoolQteUnits.Remove(unitId);
+        _pendingSkinMountUnits.Remove(unitId);
     }
-    public Pan09SnapshotApplyResult ApplyFullVisualSnapshot(BattleVisualSnapshotDto snapshot)
+    public SnapshotApplyResult ApplyFullVisualSnapshot(BattleVisualSnapshotDto snapshot)
         => ApplyFullVisualSnapshot(snapshot, CurrentTick);
-    public Pan09SnapshotApplyResult ApplyFullVisualSnapshot(BattleVisualSnapshotDto snapshot, int tick)
+    public SnapshotApplyResult ApplyFullVisualSnapshot(BattleVisualSnapshotDto snapshot, int tick)
     {
         // The reconciler decides the mode, and its result is stored even on Reject, so
-        // _pan09LastResult always reflects the most recent attempt.
-        var result = _pan09Reconciler.Reconcile(snapshot);
-        _pan09LastResult = result;
+        // _lastResult always reflects the most recent attempt.
+        var result = _reconciler.Reconcile(snapshot);
+        _lastResult = result;
         switch (result.Mode)
         {
-            case Pan09SnapshotApplyMode.Reject:
+            case SnapshotApplyMode.Reject:
                 GameLog.W($"[Timeline.PAN09_REJECT] reason={result.RejectReason} diag='{result.Diagnostic}'");
                 return result;
-            case Pan09SnapshotApplyMode.Legacy:
+            case SnapshotApplyMode.Legacy:
                 // The battle id is adopted only when none is set yet; a snapshot never switches an
                 // already bound battle.
-                if (string.IsNullOrEmpty(_pan09BattleId))
-                    _pan09BattleId = NormalizePan09BattleId(result.BattleId);
+                if (string.IsNullOrEmpty(_battleId))
+                    _battleId = NormalizeBattleId(result.BattleId);
                 ApplyLegacyPartialSnapshotInternal(snapshot, tick);
                 GameLog.I($"[Timeline.PAN09_LEGACY] diag='{result.Diagnostic}' " +
                           $"suppress_replay={result.SuppressTransientReplay}");
                 return result;
-            case Pan09SnapshotApplyMode.FullAtomic:
-                if (string.IsNullOrEmpty(_pan09BattleId))
-                    _pan09BattleId = NormalizePan09BattleId(result.BattleId);
+            case SnapshotApplyMode.FullAtomic:
+                if (string.IsNullOrEmpty(_battleId))
+                    _battleId = NormalizeBattleId(result.BattleId);
                 ApplyFullAtomicSnapshotInternal(snapshot, result, tick);
                 GameLog.I($"[Timeline.PAN09_FULL] diag='{result.Diagnostic}' " +
                           $"stances={snapshot.UnitStances.Count} gauges={snapshot.SchoolGauges.Count} " +
                           $"boss={snapshot.BossPhases.Count} marks={snapshot.ActiveMarks.Count} " +
                           $"buffs={snapshot.BuffBadges.Count} weather='{snapshot.BattleEnv?.Weather}' " +
-                          $"pending_items={CountPan09PendingItems()}");
+                          $"pending_items={CountPendingItems()}");
                 return result;
             default:
                 return result;
         }
     }
-    public void ClearPan09State()
+    public void ClearSnapshotState()
     {
-        ClearPan09State(clearAllCachedBootstraps: false);
+        ClearSnapshotState(clearAllCachedBootstraps: false);
     }
-    public void ClearPan09State(bool clearAllCachedBootstraps)
+    public void ClearSnapshotState(bool clearAllCachedBootstraps)
     {
-        UnsubscribePan09BattleLifecycle();
-        // The id is read before _pan09BattleId is cleared, because ActivePan09BattleId may depend
+        UnsubscribeBattleLifecycle();
+        // The id is read before _battleId is cleared, because ActiveBattleId may depend
         // on it and the cached bootstrap must be removed for the battle that was active.
-        var removedBattleId = ActivePan09BattleId;
-        _pan09DeferredAfterActionSnapshot = null;
-        ClearPan09PendingUnitRetries();
-        _pan09LastResult = null;
-        _pan09BattleId = null;
-        _pan09Reconciler.Reset();
+        var removedBattleId = ActiveBattleId;
+        _deferredAfterActionSnapshot = null;
+        ClearPendingUnitRetries();
+        _lastResult = null;
+        _battleId = null;
+        _reconciler.Reset();
         if (clearAllCachedBootstraps)
             BattleVisualCache.ClearAllInitialVisualSnapshots();
         else
@@ -162,49 +162,49 @@ public partial class TimelinePlayer
     private void ApplyLegacyPartialSnapshotInternal(BattleVisualSnapshotDto snapshot, int tick)
     {
         if (snapshot.BossPhases != null && snapshot.BossPhases.Count > 0)
-            ApplyPan06VisualSnapshot(snapshot, tick);
+            ApplyHpFeedbackVisualSnapshot(snapshot, tick);
         if (snapshot.ActiveMarks != null && snapshot.ActiveMarks.Count > 0)
-            ApplyPan05VisualSnapshot(snapshot, tick);
+            ApplyHudIndicatorVisualSnapshot(snapshot, tick);
     }
     private void ApplyFullAtomicSnapshotInternal(
         BattleVisualSnapshotDto snapshot,
-        Pan09SnapshotApplyResult result,
+        SnapshotApplyResult result,
         int tick)
     {
         // Order matters: pending queues are cleared first so each Record step below refills them
         // from this snapshot alone. Every Apply step clears its own state before reading the list,
         // which makes the snapshot atomic: anything absent from it disappears from the screen.
-        ClearPan09PendingUnitRetries();
+        ClearPendingUnitRetries();
         ClearTransientBattleBubblesForSnapshot();
-        ApplyPan02StancesAtomic(snapshot.UnitStances);
-        ApplyPan03StancesAtomic(snapshot.UnitStances, tick);
-        ApplyPan11VisualSnapshot(snapshot);
-        RecordPan11PendingUnits(snapshot);
-        ApplyPan12VisualSnapshot(snapshot);
-        RecordPan12PendingUnits(snapshot);
-        ApplyPan06VisualSnapshot(snapshot, tick);
-        SyncPan06BossHiddenOverrides(snapshot.BossPhases);
-        RecordPan06PendingBossUnits(snapshot.BossPhases);
+        ApplyMaterialStancesAtomic(snapshot.UnitStances);
+        ApplyLinkBadgeStancesAtomic(snapshot.UnitStances, tick);
+        ApplySchoolQteVisualSnapshot(snapshot);
+        RecordSchoolQtePendingUnits(snapshot);
+        ApplySkinMountVisualSnapshot(snapshot);
+        RecordSkinMountPendingUnits(snapshot);
+        ApplyHpFeedbackVisualSnapshot(snapshot, tick);
+        SyncBossHiddenOverrides(snapshot.BossPhases);
+        RecordPendingBossUnits(snapshot.BossPhases);
         ApplyBuffBadgesAtomic(snapshot.BuffBadges);
-        ApplyPan05VisualSnapshot(snapshot, tick);
-        RecordPan05PendingMarks(snapshot.ActiveMarks);
-        ApplyPan07VisualSnapshot(snapshot);
+        ApplyHudIndicatorVisualSnapshot(snapshot, tick);
+        RecordPendingMarks(snapshot.ActiveMarks);
+        ApplyEnvVisualSnapshot(snapshot);
         ApplySnapshotCameraEnvStatic(snapshot.BattleEnv);
         // Per-frame processing is turned on only while some unit still waits to spawn, so
-        // TickPan09Snapshot can keep retrying.
-        if (HasAnyPan09PendingUnitRetries())
+        // TickSnapshot can keep retrying.
+        if (HasAnyPendingUnitRetries())
             SetProcess(true);
     }
-    private void ApplyPan02StancesAtomic(IReadOnlyList<BattleUnitStanceSnapshotDto>? stances)
+    private void ApplyMaterialStancesAtomic(IReadOnlyList<BattleUnitStanceSnapshotDto>? stances)
     {
         // All tint, pose and scale state is dropped even when the list is empty, so an empty
         // snapshot resets every unit to neutral.
-        ClearAllPan02States();
+        ClearAllMaterialStates();
         if (stances == null || stances.Count == 0)
             return;
         // One clock value is shared by every unit in this pass, so all overrides start at the same
         // instant.
-        var clock = AdvancePan02ClockSeconds();
+        var clock = AdvanceMaterialClockSeconds();
         for (var i = 0; i < stances.Count; i++)
         {
             var stance = stances[i];
@@ -215,7 +215,7 @@ public partial class TimelinePlayer
             // no tint.
             if (!string.IsNullOrWhiteSpace(stance.TintHex) && stance.TintIntensity > 0f)
             {
-                _pan02State.ApplyTint(unit,
+                _materialState.ApplyTint(unit,
                     new UnitTintOpPayload
                     {
                         Unit = unit,
@@ -234,7 +234,7 @@ public partial class TimelinePlayer
             if (!string.IsNullOrWhiteSpace(stance.Pose) &&
                 !string.Equals(stance.Pose.Trim(), "idle", StringComparison.OrdinalIgnoreCase))
             {
-                _pan02State.ApplyPose(unit,
+                _materialState.ApplyPose(unit,
                     new UnitPoseOpPayload
                     {
                         Unit = unit,
@@ -248,7 +248,7 @@ public partial class TimelinePlayer
             // example 1.00005 counts as unscaled, while 0.9 is applied.
             if (MathF.Abs(stance.ScaleX - 1f) > 0.0001f || MathF.Abs(stance.ScaleY - 1f) > 0.0001f)
             {
-                _pan02State.ApplyScale(unit,
+                _materialState.ApplyScale(unit,
                     new UnitScaleOpPayload
                     {
                         Unit = unit,
@@ -258,35 +258,35 @@ public partial class TimelinePlayer
                     },
                     clock);
             }
-            var entity = ResolvePan09LiveEntity(unit);
+            var entity = ResolveSnapshotLiveEntity(unit);
             if (entity != null)
             {
-                SyncPan02TintForUnit(unit, entity, clock);
-                SyncPan02PoseForUnit(unit, entity);
-                SyncPan02ScaleForUnit(unit, entity, clock);
+                SyncTintForUnit(unit, entity, clock);
+                SyncPoseForUnit(unit, entity);
+                SyncScaleForUnit(unit, entity, clock);
             }
             else
             {
                 // For a unit not yet spawned, the state that was just written is read back and
                 // remembered, so a later retry can tell whether the expected tint sequence, pose
                 // and scale were applied.
-                var tint = _pan02State.GetActiveTint(unit);
-                var pose = _pan02State.GetActivePose(unit);
-                var hasScale = _pan02State.EvaluateScale(unit, clock).HasOverride;
+                var tint = _materialState.GetActiveTint(unit);
+                var pose = _materialState.GetActivePose(unit);
+                var hasScale = _materialState.EvaluateScale(unit, clock).HasOverride;
                 if ((tint != null || pose != null) || hasScale)
                 {
-                    _pan09PendingPan02[unit] = new Pan09PendingPan02Expectation(
+                    _pendingMaterialExpectations[unit] = new PendingMaterialExpectation(
                         tint?.Sequence,
                         pose?.Pose,
                         hasScale);
                 }
             }
         }
-        RefreshPan02PersistentFlag();
+        RefreshMaterialPersistentFlag();
     }
-    private void ApplyPan03StancesAtomic(IReadOnlyList<BattleUnitStanceSnapshotDto>? stances, int tick)
+    private void ApplyLinkBadgeStancesAtomic(IReadOnlyList<BattleUnitStanceSnapshotDto>? stances, int tick)
     {
-        ClearAllPan03States();
+        ClearAllLinkBadgeStates();
         if (stances == null || stances.Count == 0)
             return;
         var nowUsec = Time.GetTicksUsec();
@@ -305,13 +305,13 @@ public partial class TimelinePlayer
             {
                 var label = string.IsNullOrWhiteSpace(stance.RoleBadge) ? badgeKey : stance.RoleBadge.Trim();
                 var slot = string.IsNullOrWhiteSpace(stance.RoleBadgeSlot) ? "top_right" : stance.RoleBadgeSlot.Trim();
-                var entity = ResolvePan09LiveEntity(unit);
+                var entity = ResolveSnapshotLiveEntity(unit);
                 // A unit that exists but is not alive or valid gets neither a badge nor a pending
                 // entry; only units that have not spawned and are not terminal are queued.
-                if (IsPan03UnitAliveAndValid(entity, unit))
-                    MountPan03RoleBadgeStatic(unit, entity!, badgeKey, label, slot, tick, nowUsec);
+                if (IsUnitAliveAndValid(entity, unit))
+                    MountRoleBadgeStatic(unit, entity!, badgeKey, label, slot, tick, nowUsec);
                 else if (entity == null && !IsUnitTerminal(unit))
-                    _pan09PendingRoleBadges[(unit, badgeKey)] = new Pan09PendingRoleBadge(unit, badgeKey, label, slot);
+                    _pendingRoleBadges[(unit, badgeKey)] = new PendingRoleBadge(unit, badgeKey, label, slot);
             }
             if (stance.AttachedToUnit != 0 && stance.AttachedToUnit != unit)
             {
@@ -322,23 +322,23 @@ public partial class TimelinePlayer
                 // snapshot.
                 if (!BattleUnitAttachTracker.IsPulseAnchor(anchor))
                 {
-                    var host = ResolvePan09LiveEntity(stance.AttachedToUnit);
-                    var child = ResolvePan09LiveEntity(unit);
-                    if (IsPan03UnitAliveAndValid(host, stance.AttachedToUnit)
-                        && IsPan03UnitAliveAndValid(child, unit))
+                    var host = ResolveSnapshotLiveEntity(stance.AttachedToUnit);
+                    var child = ResolveSnapshotLiveEntity(unit);
+                    if (IsUnitAliveAndValid(host, stance.AttachedToUnit)
+                        && IsUnitAliveAndValid(child, unit))
                     {
-                        MountPan03AttachStatic(stance.AttachedToUnit, unit, host!, child!, anchor, tick, nowUsec);
+                        MountAttachStatic(stance.AttachedToUnit, unit, host!, child!, anchor, tick, nowUsec);
                     }
                     else if ((host == null || child == null)
                         && !IsUnitTerminal(stance.AttachedToUnit)
                         && !IsUnitTerminal(unit))
                     {
                         // The id follows the same "attach:host:child:anchor" form that
-                        // MountPan03AttachStatic builds, so a pending entry and its later mount
+                        // MountAttachStatic builds, so a pending entry and its later mount
                         // refer to the same attach.
                         var attachId = $"attach:{stance.AttachedToUnit}:{unit}:{anchor}";
-                        _pan09PendingAttaches[attachId] =
-                            new Pan09PendingAttach(attachId, stance.AttachedToUnit, unit, anchor);
+                        _pendingAttaches[attachId] =
+                            new PendingAttach(attachId, stance.AttachedToUnit, unit, anchor);
                     }
                 }
             }
@@ -349,27 +349,27 @@ public partial class TimelinePlayer
                 // The link id does not include the asset id, so two stances with the same source,
                 // target and style share one link.
                 var linkId = $"link:{unit}:{stance.LinkedTargetUnit}:{style}";
-                var src = ResolvePan09LiveEntity(unit);
-                var dst = ResolvePan09LiveEntity(stance.LinkedTargetUnit);
-                if (IsPan03UnitAliveAndValid(src, unit) && IsPan03UnitAliveAndValid(dst, stance.LinkedTargetUnit))
+                var src = ResolveSnapshotLiveEntity(unit);
+                var dst = ResolveSnapshotLiveEntity(stance.LinkedTargetUnit);
+                if (IsUnitAliveAndValid(src, unit) && IsUnitAliveAndValid(dst, stance.LinkedTargetUnit))
                 {
-                    MountPan03LinkStatic(linkId, unit, stance.LinkedTargetUnit, style, assetId, tick, nowUsec);
+                    MountLinkStatic(linkId, unit, stance.LinkedTargetUnit, style, assetId, tick, nowUsec);
                 }
                 else if ((src == null || dst == null)
                     && !IsUnitTerminal(unit)
                     && !IsUnitTerminal(stance.LinkedTargetUnit))
                 {
-                    _pan09PendingLinks[linkId] = new Pan09PendingLink(linkId, unit, stance.LinkedTargetUnit, style, assetId);
+                    _pendingLinks[linkId] = new PendingLink(linkId, unit, stance.LinkedTargetUnit, style, assetId);
                 }
             }
         }
-        RefreshPan03HasPersistent();
-        // Processing is turned on only when persistent pan03 visuals exist, so they can be kept
+        RefreshLinkBadgeHasPersistent();
+        // Processing is turned on only when persistent link, attach and role-badge visuals exist, so they can be kept
         // updated each frame.
-        if (_pan03HasPersistent)
+        if (_linkBadgeHasPersistent)
             SetProcess(true);
     }
-    private void MountPan03LinkStatic(
+    private void MountLinkStatic(
         string linkId,
         int sourceUnitId,
         int targetUnitId,
@@ -378,7 +378,7 @@ public partial class TimelinePlayer
         int tick,
         ulong nowUsec)
     {
-        var mount = EnsurePan03LinkRenderer();
+        var mount = EnsureLinkRenderer();
         if (mount == null)
             return;
         mount.UpsertOrClear(
@@ -397,7 +397,7 @@ public partial class TimelinePlayer
             nowUsec,
             SpeedMultiplier);
     }
-    private void MountPan03RoleBadgeStatic(
+    private void MountRoleBadgeStatic(
         int unitId,
         BattleUnitEntity entity,
         string badgeKey,
@@ -411,7 +411,7 @@ public partial class TimelinePlayer
             return;
         var effectiveLabel = string.IsNullOrWhiteSpace(rawLabel) ? badgeKey : rawLabel.Trim();
         var effectiveSlot = string.IsNullOrWhiteSpace(rawSlot) ? "top_right" : rawSlot.Trim();
-        var mut = _pan03RoleBadgeTracker.Apply(
+        var mut = _roleBadgeTracker.Apply(
             new RoleBadgeOpPayload
             {
                 Unit = unitId,
@@ -434,17 +434,17 @@ public partial class TimelinePlayer
         var key = (unitId, badgeKey);
         // Any existing node for this unit and badge is freed before a new one is added, so
         // remounting never stacks duplicates.
-        FreePan03RoleBadgeVisual(key);
+        FreeRoleBadgeVisual(key);
         var badge = OfficialSkinPresets.InstantiateKit<OfficialBattleBuffBadge>(
             "res://client/scripts/ui/official_kit/OfficialBattleBuffBadge.tscn", $"RoleBadge_{unitId}_{badgeKey}");
         // The absolute Z index places role badges at 1006, one above buff badges at 1005.
         badge.ZIndex = 1006;
         badge.ZAsRelative = false;
-        badge.Scale = OfficialSkinPresets.Vec(Pan03RoleBadgeBaseScale, Pan03RoleBadgeBaseScale);
+        badge.Scale = OfficialSkinPresets.Vec(RoleBadgeBaseScale, RoleBadgeBaseScale);
         layer.AddChild(badge);
         var s = mut.ActiveBadge.Summary;
         badge.Configure(s.Label, s.AggregatedStacks, s.MaxRemainingTurns, s.IsPermanent, s.ShowRedDot);
-        _pan03RoleBadges[key] = new Pan03RoleBadgeVisual
+        _roleBadges[key] = new RoleBadgeVisual
         {
             Node = badge,
             Unit = entity,
@@ -452,9 +452,9 @@ public partial class TimelinePlayer
             PulseStartedUsec = nowUsec,
             PulseDurationSec = 0.0
         };
-        LayoutPan03RoleBadgesForUnit(unitId, nowUsec);
+        LayoutRoleBadgesForUnit(unitId, nowUsec);
     }
-    private void MountPan03AttachStatic(
+    private void MountAttachStatic(
         int hostUnitId,
         int childUnitId,
         BattleUnitEntity host,
@@ -467,7 +467,7 @@ public partial class TimelinePlayer
         if (BattleUnitAttachTracker.IsPulseAnchor(anchor))
             return;
         var syntheticAttachId = $"attach:{hostUnitId}:{childUnitId}:{anchor}";
-        var mut = _pan03AttachTracker.Apply(
+        var mut = _attachTracker.Apply(
             new UnitAttachOpPayload
             {
                 AttachId = syntheticAttachId,
@@ -482,10 +482,10 @@ public partial class TimelinePlayer
             return;
         // The child's position from before its first attach is saved only once, so re-attaching
         // never overwrites it with an already moved position.
-        if (!_pan03AttachedChildOriginalPos.ContainsKey(childUnitId))
-            _pan03AttachedChildOriginalPos[childUnitId] = child.Position;
+        if (!_attachedChildOriginalPos.ContainsKey(childUnitId))
+            _attachedChildOriginalPos[childUnitId] = child.Position;
         PositionAttachedChild(host, child, active);
-        _pan03AttachVisuals[active.AttachId] = new Pan03AttachVisual
+        _attachVisuals[active.AttachId] = new AttachVisual
         {
             State = active,
             PulseSprite = null,
@@ -521,11 +521,11 @@ public partial class TimelinePlayer
                 // expired and skipped.
                 if (!item.Permanent && item.Stacks <= 0 && item.RemainingTurns <= 0)
                     continue;
-                var entity = ResolvePan09LiveEntity(item.UnitNumber);
+                var entity = ResolveSnapshotLiveEntity(item.UnitNumber);
                 if (entity == null)
                 {
                     if (!IsUnitTerminal(item.UnitNumber))
-                        _pan09PendingBuffBadges[(item.UnitNumber, item.BuffId.Trim())] = item;
+                        _pendingBuffBadges[(item.UnitNumber, item.BuffId.Trim())] = item;
                     continue;
                 }
                 if (MountSingleBuffBadgeStatic(item, entity))
@@ -536,7 +536,7 @@ public partial class TimelinePlayer
         foreach (var unitId in touchedUnits)
         {
             UpdateBuffBadgesForUnit(unitId);
-            LayoutPan03RoleBadgesForUnit(unitId, now);
+            LayoutRoleBadgesForUnit(unitId, now);
         }
         if (_buffBadges.Count > 0)
             SetProcess(true);
@@ -558,7 +558,7 @@ public partial class TimelinePlayer
             "res://client/scripts/ui/official_kit/OfficialBattleBuffBadge.tscn", $"BuffBadge_{item.UnitNumber}_{buffId}");
         badge.ZIndex = 1005;
         badge.ZAsRelative = false;
-        badge.Scale = OfficialSkinPresets.Vec(Pan03RoleBadgeBaseScale, Pan03RoleBadgeBaseScale);
+        badge.Scale = OfficialSkinPresets.Vec(RoleBadgeBaseScale, RoleBadgeBaseScale);
         layer.AddChild(badge);
         badge.Configure(
             title,
@@ -570,21 +570,21 @@ public partial class TimelinePlayer
         return true;
     }
 
-    private void SyncPan06BossHiddenOverrides(IReadOnlyList<BattleBossPhaseSnapshotDto>? bossPhases)
+    private void SyncBossHiddenOverrides(IReadOnlyList<BattleBossPhaseSnapshotDto>? bossPhases)
     {
         // Without a mounted boss bar there is nothing to hide; the boss state itself is left
         // untouched.
-        if (bossPhases == null || _pan06BossHpBarMount == null)
+        if (bossPhases == null || _bossHpBarMount == null)
             return;
         for (var i = 0; i < bossPhases.Count; i++)
         {
             var boss = bossPhases[i];
             if (boss == null || boss.UnitNumber == 0) continue;
             if (boss.Visible == false)
-                _pan06BossHpBarMount.HideUnitBarKeepState(boss.UnitNumber);
+                _bossHpBarMount.HideUnitBarKeepState(boss.UnitNumber);
         }
     }
-    private void RecordPan05PendingMarks(IReadOnlyList<BattleActiveMarkSnapshotDto>? marks)
+    private void RecordPendingMarks(IReadOnlyList<BattleActiveMarkSnapshotDto>? marks)
     {
         if (marks == null)
             return;
@@ -596,8 +596,8 @@ public partial class TimelinePlayer
             if (mark.Visible == false)
                 continue;
             // Only marks for units that have not spawned and are not terminal are queued; live
-            // units already got theirs from ApplyPan05VisualSnapshot.
-            if (ResolvePan09LiveEntity(mark.UnitNumber) != null)
+            // units already got theirs from ApplyHudIndicatorVisualSnapshot.
+            if (ResolveSnapshotLiveEntity(mark.UnitNumber) != null)
                 continue;
             if (IsUnitTerminal(mark.UnitNumber))
                 continue;
@@ -606,15 +606,15 @@ public partial class TimelinePlayer
             if (string.Equals(mark.Kind, "bubble", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(mark.Label))
             {
                 var style = string.IsNullOrWhiteSpace(mark.Style) ? "dark_translucent" : mark.Style.Trim();
-                _pan09PendingBubbles[mark.UnitNumber] = (mark.Label.Trim(), style);
+                _pendingBubbles[mark.UnitNumber] = (mark.Label.Trim(), style);
             }
             else
             {
-                _pan09PendingPan05Units.Add(mark.UnitNumber);
+                _pendingHudIndicatorUnits.Add(mark.UnitNumber);
             }
         }
     }
-    private void RecordPan06PendingBossUnits(IReadOnlyList<BattleBossPhaseSnapshotDto>? bossPhases)
+    private void RecordPendingBossUnits(IReadOnlyList<BattleBossPhaseSnapshotDto>? bossPhases)
     {
         if (bossPhases == null)
             return;
@@ -625,11 +625,11 @@ public partial class TimelinePlayer
                 continue;
             if (boss.Visible == false)
                 continue;
-            if (ResolvePan09LiveEntity(boss.UnitNumber) == null && !IsUnitTerminal(boss.UnitNumber))
-                _pan09PendingPan06BossUnits.Add(boss.UnitNumber);
+            if (ResolveSnapshotLiveEntity(boss.UnitNumber) == null && !IsUnitTerminal(boss.UnitNumber))
+                _pendingBossUnits.Add(boss.UnitNumber);
         }
     }
-    private void RecordPan11PendingUnits(BattleVisualSnapshotDto snapshot)
+    private void RecordSchoolQtePendingUnits(BattleVisualSnapshotDto snapshot)
     {
         if (snapshot.SchoolGauges != null)
         {
@@ -638,8 +638,8 @@ public partial class TimelinePlayer
                 var gauge = snapshot.SchoolGauges[i];
                 if (gauge == null || gauge.UnitNumber == 0 || !gauge.Visible)
                     continue;
-                if (ResolvePan09LiveEntity(gauge.UnitNumber) == null && !IsUnitTerminal(gauge.UnitNumber))
-                    _pan09PendingPan11Units.Add(gauge.UnitNumber);
+                if (ResolveSnapshotLiveEntity(gauge.UnitNumber) == null && !IsUnitTerminal(gauge.UnitNumber))
+                    _pendingSchoolQteUnits.Add(gauge.UnitNumber);
             }
         }
         if (snapshot.UnitStances != null)
@@ -647,12 +647,12 @@ public partial class TimelinePlayer
             for (var i = 0; i < snapshot.UnitStances.Count; i++)
             {
                 var stance = snapshot.UnitStances[i];
-                // A stance with a HuanMoForm also needs the pan11 retry, even when the unit has no
+                // A stance with a HuanMoForm also needs the school/QTE retry, even when the unit has no
                 // visible gauge.
                 if (stance == null || stance.UnitNumber == 0 || string.IsNullOrWhiteSpace(stance.HuanMoForm))
                     continue;
-                if (ResolvePan09LiveEntity(stance.UnitNumber) == null && !IsUnitTerminal(stance.UnitNumber))
-                    _pan09PendingPan11Units.Add(stance.UnitNumber);
+                if (ResolveSnapshotLiveEntity(stance.UnitNumber) == null && !IsUnitTerminal(stance.UnitNumber))
+                    _pendingSchoolQteUnits.Add(stance.UnitNumber);
             }
         }
     }
