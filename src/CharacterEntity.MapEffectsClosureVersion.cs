@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 public partial class CharacterEntity : CharacterBody2D
 {
-    private sealed partial class gt
+    private sealed partial class MapEffectsLoadScope
     {
         internal async Task LoadAuraAsync()
         {

@@ -399,20 +399,20 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
             // lower cap stays as is. Example: cur 500, cap 800, max 1000 shows "500/800/1000".
             int cap = _hpCap >= _hpMaxBase ? maxHp : _hpCap;
             return $"{_hpCur}/{cap}/{maxHp}";
-        }, StatFieldKind.ReadOnly, null, null, null, null, () => dnh(CurrentPreviewDeltas().dHp != 0), 210, 36, true),
+        }, StatFieldKind.ReadOnly, null, null, null, null, () => ChangedValueColor(CurrentPreviewDeltas().dHp != 0), 210, 36, true),
         new StatField("魔法", () =>
         {
             var d = CurrentPreviewDeltas();
             return $"{_mpCur}/{_mpMaxBase + d.dMp}";
-        }, StatFieldKind.ReadOnly, null, null, null, null, () => dnh(CurrentPreviewDeltas().dMp != 0), 210, 36, true),
+        }, StatFieldKind.ReadOnly, null, null, null, null, () => ChangedValueColor(CurrentPreviewDeltas().dMp != 0), 210, 36, true),
         new StatField("怒气", () => _rg, StatFieldKind.ReadOnly, ValueWidth: 80),
-        new StatField("法防", () => (_fdef + CurrentPreviewDeltas().fdef).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().fdef != 0), ValueWidth: 80),
-        new StatField("伤害", () => (_dam + CurrentPreviewDeltas().dam).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().dam != 0), ValueWidth: 80),
-        new StatField("防御", () => (_def + CurrentPreviewDeltas().def).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().def != 0), ValueWidth: 80),
-        new StatField("速度", () => FormatCharSpeedText(CurrentPreviewDeltas().spd, HasPendingPoints), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().spd != 0), ValueWidth: 80),
-        new StatField("躲避", () => Mathf.RoundToInt(_dge + CurrentPreviewDeltas().dge).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().dge != 0), ValueWidth: 80),
-        new StatField("法伤", () => (_fshang + CurrentPreviewDeltas().fsh).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().fsh != 0), ValueWidth: 80),
-        new StatField("命中", () => (_hit + CurrentPreviewDeltas().hit).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => dnh(CurrentPreviewDeltas().hit != 0), ValueWidth: 80),
+        new StatField("法防", () => (_fdef + CurrentPreviewDeltas().fdef).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().fdef != 0), ValueWidth: 80),
+        new StatField("伤害", () => (_dam + CurrentPreviewDeltas().dam).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().dam != 0), ValueWidth: 80),
+        new StatField("防御", () => (_def + CurrentPreviewDeltas().def).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().def != 0), ValueWidth: 80),
+        new StatField("速度", () => FormatCharSpeedText(CurrentPreviewDeltas().spd, HasPendingPoints), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().spd != 0), ValueWidth: 80),
+        new StatField("躲避", () => Mathf.RoundToInt(_dge + CurrentPreviewDeltas().dge).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().dge != 0), ValueWidth: 80),
+        new StatField("法伤", () => (_fshang + CurrentPreviewDeltas().fsh).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().fsh != 0), ValueWidth: 80),
+        new StatField("命中", () => (_hit + CurrentPreviewDeltas().hit).ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => ChangedValueColor(CurrentPreviewDeltas().hit != 0), ValueWidth: 80),
         MakeAttrStepper(0, "体质"), MakeAttrStepper(1, "魔力"),
         MakeAttrStepper(2, "力量"), MakeAttrStepper(3, "耐力"),
         MakeAttrStepper(4, "敏捷"),
@@ -791,5 +791,5 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
     /// <summary>
     /// Colours a field in the danger colour when its value changed, otherwise leaves the default.
     /// </summary>
-    internal static Color? dnh(bool changed) => changed ? ClassicColorRules.DANGER : (Color?)null;
+    internal static Color? ChangedValueColor(bool changed) => changed ? ClassicColorRules.DANGER : (Color?)null;
 }

@@ -33,7 +33,7 @@ public partial class SkillHoverIconDriver : Node
     private Texture2D _static;
     private string    _wasAbs, _skill;
     private ImageTexture[] _frames;
-    private int       _i;
+    private int       _frameIndex;
     private double    _acc;
     private bool      _playing;
     // 悬停时动态图标的帧间隔（秒）；只影响悬停动画，不影响静态图标。
@@ -73,7 +73,7 @@ public partial class SkillHoverIconDriver : Node
         }
         if (_frames.Length == 0) return;
         // 悬停后从头循环播放
-        _i = 0; _acc = 0; _playing = true; SetProcess(true);
+        _frameIndex = 0; _acc = 0; _playing = true; SetProcess(true);
     }
 
     private void OnExit()
@@ -90,7 +90,7 @@ public partial class SkillHoverIconDriver : Node
         // Subtracting one interval rather than zeroing keeps the leftover time: at FRAME_DT 0.1
         // and a 0.25 s frame, _acc becomes 0.15 and the next frame follows on the next tick. Only
         // one frame is advanced per tick.
-        _acc -= FRAME_DT; _i = (_i + 1) % _frames.Length; _icon.Texture = _frames[_i];
+        _acc -= FRAME_DT; _frameIndex = (_frameIndex + 1) % _frames.Length; _icon.Texture = _frames[_frameIndex];
     }
 
     public override void _ExitTree()                           // 离树时退订悬停源事件，避免之后还回调

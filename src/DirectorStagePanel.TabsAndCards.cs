@@ -230,14 +230,13 @@ public partial class DirectorStagePanel : BasePanel
         for (int idx = 0; idx < groups.Count; idx++)
         {
             (string key, int count) = groups[idx];
-            // Despite the names, row is the column index within a line and line is the row index.
-            int row = idx % 5;
-            int line = idx / 5;
+            int col = idx % 5;
+            int row = idx / 5;
             // A per-iteration copy is captured so each button's handler selects its own key.
             string capturedKey = key;
 
             OfficialButton btn = CreateMatrixSelectButton($"Level3Btn_{idx}", $"{key}({count})", itemW, buttonH, "DirectorStageLevel3Atoms");
-            OfficialSkinPresets.ApplyBox(btn, row * (itemW + gapX), line * (buttonH + lineGap), itemW, buttonH);
+            OfficialSkinPresets.ApplyBox(btn, col * (itemW + gapX), row * (buttonH + lineGap), itemW, buttonH);
             btn.SetSelectedState(string.Equals(key, _currentLevel3Key, StringComparison.Ordinal));
 
             btn.Activated += () =>

@@ -160,21 +160,21 @@ public partial class EquipmentRackPanel : DataBoundPanel
             // the item appears only in the hand and not in two places.
             var displayed = item != null && EquipPickupController.Instance?.IsRackSlotPicked(set, part) != true;
             glow.Visible = !displayed;
-            var (locked, lockedOnly) = ItemInstanceTooltip.ResolveLockFlags(item?.InstanceData);
-            // Bound or locked pieces still allow moving inside the rack; only a lock that does
-            // nothing but restrict blocks the cell.
-            bool allowMove = displayed && (item?.Bound == true || locked);
-            bool blocked = displayed && lockedOnly;
+            var (bound, locked) = ItemInstanceTooltip.ResolveLockFlags(item?.InstanceData);
+            // A shown piece is marked bound when the rack snapshot or its instance data says so,
+            // and locked when its instance data says so; an empty or picked-up cell shows neither.
+            bool showBound = displayed && (item?.Bound == true || bound);
+            bool showLocked = displayed && locked;
             ItemCellRenderer.PaintOfficialSlot(slot, new ItemCellInfo(
                 displayed, item == null ? "" : Name(item), "", null, null,
                 null, null, 0, part, false, 0, false,
                 ItemInstanceTooltip.Source.PanelSuit,
                 FooterDesc: "", WornPart: part,
                 TooltipInstance: item?.InstanceData,
-                Locked: blocked,
+                Locked: showLocked,
                 Uid: item?.Uid ?? 0,
                 ItemId: item?.ItemId ?? 0,
-                Bound: allowMove),
+                Bound: showBound),
                 attachTooltip: true);
         }
         foreach (var (view, set) in _yupo)

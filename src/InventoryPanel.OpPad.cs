@@ -10,10 +10,10 @@ using Lordemex.SharedLogic.Network.Dto.Game;
 
 public partial class InventoryPanel
 {
-    private sealed partial class amk
+    private sealed partial class RiderStoneOpScope
     {
         internal long charId;
-        internal InventoryPanel lig;
+        internal InventoryPanel owner;
         internal Lordemex.SharedLogic.Network.Dto.Save.InventorySlotDto stoneSlot;
 
         /// <summary>
@@ -22,13 +22,13 @@ public partial class InventoryPanel
         internal async Task RemoveRiderStoneAndRefresh()
         {
             await MountNetClient.RemoveRiderStoneAsync(charId);
-            lig.PopulateItemGrid();
+            owner.PopulateItemGrid();
         }
 
         internal async Task InlayRiderStoneAndRefresh()
         {
             await MountNetClient.InlayRiderStoneAsync(charId, stoneSlot.Uid);
-            lig.PopulateItemGrid();
+            owner.PopulateItemGrid();
         }
     }
 
@@ -82,9 +82,9 @@ public partial class InventoryPanel
             glow.Visible = true;
             GameLog.D($"[NativeYupo] hover part={part} worn={hasWorn} image={img.Position} highlight={glow.Position}");
             string text = ItemInstanceTooltip.Build(value, nmCap);
-            var (flag2, flag3) = ItemInstanceTooltip.ResolveLockFlags(value);
+            var (bound, locked) = ItemInstanceTooltip.ResolveLockFlags(value);
             // The item shows as locked if either the item data or explicitBound says it is bound.
-            TooltipManager.Instance?.Show(ItemTooltipFactory.ItemContent(nmCap, text, null, ItemBadgeKit.ResolveQuality(worn), null, 0L, false, flag2 || explicitBound, flag3), btn.GetGlobalRect());
+            TooltipManager.Instance?.Show(ItemTooltipFactory.ItemContent(nmCap, text, null, ItemBadgeKit.ResolveQuality(worn), null, 0L, false, bound || explicitBound, locked), btn.GetGlobalRect());
         }
 
         internal void OnHoverExit()
@@ -175,11 +175,11 @@ public partial class InventoryPanel
             if (id > 0)
             {
                 GameLog.D($"[InventoryPanel] 右击卸下 · part={part}({partName}) · leader={id} · 沿 VM.TryUnequip");
-                var (flag3, text2) = owner._vm.TryUnequip(part);
+                var (ok, message) = owner._vm.TryUnequip(part);
                 // A failure with no message is silent.
-                if (!flag3 && !string.IsNullOrEmpty(text2))
+                if (!ok && !string.IsNullOrEmpty(message))
                 {
-                    Feedback.Emit(FeedbackEvent.Fail, "行囊", text2, null);
+                    Feedback.Emit(FeedbackEvent.Fail, "行囊", message, null);
                 }
             }
         }

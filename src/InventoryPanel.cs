@@ -27,7 +27,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         var worn = read(part);
         bool hasWorn = worn.HasValue;
         // 已穿戴道具名（无则空）
-        string wjCap = worn.HasValue && worn.Value.TryGetProperty("Name", out var nmE) ? nmE.GetString() ?? "" : "";
+        string wornName = worn.HasValue && worn.Value.TryGetProperty("Name", out var nmE) ? nmE.GetString() ?? "" : "";
         string scheme = yang ? "yang" : "yin";
         var layout = root.GetProperty("yupo").GetProperty(scheme);
         int otherPart = root.GetProperty("yupo").GetProperty(yang ? "yin" : "yang").GetProperty("part").GetInt32();
@@ -72,11 +72,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         btn.Size = OfficialSkinPresets.Vec(hit[2].GetInt32(), hit[3].GetInt32());
         // 已绑定判定：未提供 readBound 时视为未绑定。
         bool explicitBound = readBound != null && readBound(part);
-        // 捕获一次穿戴数据、名称与绑定判定，供事件回调使用。
-        var wjCapCap = worn;
-        string nmCap = wjCap;
-        bool explicitBoundCap = explicitBound;
-        btn.MouseEntered += () => ItemTooltipFactory.RefreshYupoTooltipForNativeHost(btn, wjCapCap, nmCap, explicitBoundCap);
+        btn.MouseEntered += () => ItemTooltipFactory.RefreshYupoTooltipForNativeHost(btn, worn, wornName, explicitBound);
         btn.MouseExited += () => ItemTooltipFactory.HideYupoTooltipIfAway();
         // The input callback receives the worn value captured at build time, so the widget must be
         // rebuilt after equipment changes for clicks to see new data.

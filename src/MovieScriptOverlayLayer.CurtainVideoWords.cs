@@ -748,7 +748,7 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
     }
 
     /// <summary>按单行文字量测选取对白字号档位，返回每行宽度与字号；无档位适配时取最后一档。</summary>
-    public static (float posX, int fontSizeP) MeasureOfficialAutoAdjust(string formattedText, bool isVertical)
+    public static (float lineWidthPx, int fontSizeP) MeasureOfficialAutoAdjust(string formattedText, bool isVertical)
     {
         string oneLine = StripRichTagsToOneLine(formattedText);
         // Measuring always uses the font from style 5, whatever font the caption is later drawn

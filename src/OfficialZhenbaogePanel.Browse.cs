@@ -559,7 +559,7 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 				Position: OfficialSkinPresets.Vec(10f, 18f)));
 			string iconName = ResolveTemplateName(listing.ItemId, listing.DisplayName);
 			var instJson = ItemInstanceTooltip.ParseInstJson(listing.InstanceData);
-			(bool lockOn, bool isExclusive) = ItemInstanceTooltip.ResolveLockFlags(instJson);
+			(bool bound, bool locked) = ItemInstanceTooltip.ResolveLockFlags(instJson);
 			int listingLevel = ResolveListingLevel(listing);
 			var cell = new ItemCellInfo(
 				true, iconName, "",
@@ -570,10 +570,10 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 				null, null, 0,
 				TooltipInstance: instJson,
 				DisplayName: listing.DisplayName,
-				Locked: isExclusive,
+				Locked: locked,
 				Uid: listing.Uid,
 				ItemId: listing.ItemId,
-				Bound: lockOn);
+				Bound: bound);
 			ItemCellRenderer.PaintOfficialSlot(slot, cell, true);
 			slot.SlotClicked += () => ShowMarketItemTooltip(slot, listing);
 		}
@@ -691,12 +691,12 @@ public partial class OfficialZhenbaogePanel : DataBoundPanel
 	{
 		string templateName = ResolveTemplateName(listing.ItemId, listing.DisplayName);
 		var instanceJson = ItemInstanceTooltip.ParseInstJson(listing.InstanceData);
-		(bool lockOn, bool isExclusive) = ItemInstanceTooltip.ResolveLockFlags(instanceJson);
+		(bool bound, bool locked) = ItemInstanceTooltip.ResolveLockFlags(instanceJson);
 		string content = ItemInstanceTooltip.Compose(templateName, instanceJson);
 		string title = string.IsNullOrEmpty(listing.DisplayName) ? templateName : listing.DisplayName;
 		TooltipManager.Instance?.Show(ItemTooltipFactory.ItemContent(title, content, null,
 			iconKey: templateName, uid: listing.Uid, brokenIcon: false,
-			isBound: lockOn, isLocked: isExclusive), anchor.GetGlobalRect());
+			isBound: bound, isLocked: locked), anchor.GetGlobalRect());
 	}
 
 	/// <summary>

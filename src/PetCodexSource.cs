@@ -189,15 +189,15 @@ public static class PetCodexSource
 		{
 			return false;
 		}
-		string text = NormalizeHighSkillName(carriedSkill);
+		string normalized = NormalizeHighSkillName(carriedSkill);
 		// The tiered match only applies when the carried skill belongs to the low/high table.
 		// Other skills must match a slot name exactly. For example, carried "夜战" normalises to
 		// "高级夜战" and matches a slot named "超级夜战" or "高级夜战", and the result is "超级夜战".
-		bool flag = ZishuLowToHigh.ContainsKey(carriedSkill) || ZishuHighSet.Contains(text);
+		bool tiered = ZishuLowToHigh.ContainsKey(carriedSkill) || ZishuHighSet.Contains(normalized);
 		foreach (PetCifuSkillEntry item in cifuPool)
 		{
 			// Slots with official id 56230 or the placeholder name "未明之赐" are never matched.
-			if (!(item == null) && item.OfficialId != 56230 && !string.IsNullOrEmpty(item.Name) && !string.Equals(item.Name, "未明之赐", StringComparison.Ordinal) && (item.Name == carriedSkill || (flag && NormalizeHighSkillName(item.Name) == text)))
+			if (!(item == null) && item.OfficialId != 56230 && !string.IsNullOrEmpty(item.Name) && !string.Equals(item.Name, "未明之赐", StringComparison.Ordinal) && (item.Name == carriedSkill || (tiered && NormalizeHighSkillName(item.Name) == normalized)))
 			{
 				// The super name is built from the carried skill, not from the slot name, so both
 				// tiers of a skill produce the same result.
@@ -214,13 +214,13 @@ public static class PetCodexSource
 		{
 			return false;
 		}
-		string text = NormalizeHighSkillName(cifu.Name);
+		string normalized = NormalizeHighSkillName(cifu.Name);
 		// This is the same rule as TryMatchCarriedCifu seen from the slot side: an exact name
 		// match, or a tiered match when the slot's skill is in the low/high table.
-		bool flag = ZishuLowToHigh.ContainsKey(cifu.Name) || ZishuHighSet.Contains(text);
+		bool tiered = ZishuLowToHigh.ContainsKey(cifu.Name) || ZishuHighSet.Contains(normalized);
 		foreach (string carriedSkill in carriedSkills)
 		{
-			if (!string.IsNullOrEmpty(carriedSkill) && (carriedSkill == cifu.Name || (flag && NormalizeHighSkillName(carriedSkill) == text)))
+			if (!string.IsNullOrEmpty(carriedSkill) && (carriedSkill == cifu.Name || (tiered && NormalizeHighSkillName(carriedSkill) == normalized)))
 			{
 				return true;
 			}
@@ -267,17 +267,17 @@ public static class PetCodexSource
 			using JsonDocument jsonDocument = JsonDocument.Parse(_summonText);
 			// The loaders fill _petMustHave and _petMustHaveMagic as a side effect, so they must
 			// run before the ResolveByName calls below.
-			Dictionary<string, string[]> dictionary = LoadPetSkills();
-			Dictionary<string, double[]> dictionary2 = LoadPetGrowth();
-			Dictionary<string, string[]> dictionary3 = LoadPetMagicSkills();
+			Dictionary<string, string[]> petSkills = LoadPetSkills();
+			Dictionary<string, double[]> petGrowth = LoadPetGrowth();
+			Dictionary<string, string[]> petMagic = LoadPetMagicSkills();
 			var (starBlessings, starCifuMap) = LoadStarBlessings();
-			Dictionary<string, int[]> dictionary4 = LoadPetApt();
-			_petSkills = dictionary;
-			_petGrowth = dictionary2;
-			_petMagic = dictionary3;
+			Dictionary<string, int[]> petApt = LoadPetApt();
+			_petSkills = petSkills;
+			_petGrowth = petGrowth;
+			_petMagic = petMagic;
 			_starBlessings = starBlessings;
 			_starCifuMap = starCifuMap;
-			_petApt = dictionary4;
+			_petApt = petApt;
 			foreach (JsonProperty item in jsonDocument.RootElement.EnumerateObject())
 			{
 				PetCodexEntry petCodexEntry = new PetCodexEntry
@@ -306,22 +306,22 @@ public static class PetCodexSource
 				};
 				// The aliased original name, when given, is the key into every pets.json table;
 				// the display name stays the summon_models key.
-				string text = petCodexEntry.AliasName ?? item.Name;
-				petCodexEntry.Apt = ResolveByName(dictionary4, text, petCodexEntry.Apt);
-				petCodexEntry.Growth = ResolveByName(dictionary2, text, Array.Empty<double>());
-				petCodexEntry.Skills = ResolveByName(dictionary, text, Array.Empty<string>());
-				petCodexEntry.SkillsMagic = ResolveByName(dictionary3, text, Array.Empty<string>());
-				petCodexEntry.MustHave = ResolveByName(_petMustHave, text, new HashSet<string>());
-				petCodexEntry.MustHaveMagic = ResolveByName(_petMustHaveMagic, text, new HashSet<string>());
-				if (starBlessings.TryGetValue(text, out var value))
+				string tableKey = petCodexEntry.AliasName ?? item.Name;
+				petCodexEntry.Apt = ResolveByName(petApt, tableKey, petCodexEntry.Apt);
+				petCodexEntry.Growth = ResolveByName(petGrowth, tableKey, Array.Empty<double>());
+				petCodexEntry.Skills = ResolveByName(petSkills, tableKey, Array.Empty<string>());
+				petCodexEntry.SkillsMagic = ResolveByName(petMagic, tableKey, Array.Empty<string>());
+				petCodexEntry.MustHave = ResolveByName(_petMustHave, tableKey, new HashSet<string>());
+				petCodexEntry.MustHaveMagic = ResolveByName(_petMustHaveMagic, tableKey, new HashSet<string>());
+				if (starBlessings.TryGetValue(tableKey, out var blessing))
 				{
-					petCodexEntry.StarBlessing = value.silver;
-					petCodexEntry.StarBlessingMagic = value.magic;
+					petCodexEntry.StarBlessing = blessing.silver;
+					petCodexEntry.StarBlessingMagic = blessing.magic;
 				}
-				if (starCifuMap.TryGetValue(text, out var value2))
+				if (starCifuMap.TryGetValue(tableKey, out var cifu))
 				{
-					petCodexEntry.StarCifu = value2.silver;
-					petCodexEntry.StarCifuMagic = value2.magic;
+					petCodexEntry.StarCifu = cifu.silver;
+					petCodexEntry.StarCifuMagic = cifu.magic;
 				}
 				petCodexEntry.IsNpc = petCodexEntry.NoResource;
 				petCodexEntry.IsShenshou = petCodexEntry.Category.Contains("神兽");
@@ -329,9 +329,9 @@ public static class PetCodexSource
 				// blanked to empty stats and never flagged as pending or NPC. Plain "其他" entries
 				// are bosses and keep their stats only when the growth table knows the name under
 				// some candidate spelling.
-				bool flag = IsNonSummonCatalogEntry(petCodexEntry);
-				petCodexEntry.IsBoss = petCodexEntry.Category == "其他" || flag;
-				if (flag)
+				bool nonSummon = IsNonSummonCatalogEntry(petCodexEntry);
+				petCodexEntry.IsBoss = petCodexEntry.Category == "其他" || nonSummon;
+				if (nonSummon)
 				{
 					petCodexEntry.NoResource = false;
 					petCodexEntry.IsNpc = false;
@@ -344,7 +344,7 @@ public static class PetCodexSource
 					petCodexEntry.MustHave = new HashSet<string>();
 					petCodexEntry.MustHaveMagic = new HashSet<string>();
 				}
-				else if (petCodexEntry.IsBoss && !InRoster(dictionary2, item.Name) && !InRoster(dictionary2, text))
+				else if (petCodexEntry.IsBoss && !InRoster(petGrowth, item.Name) && !InRoster(petGrowth, tableKey))
 				{
 					petCodexEntry.Apt = new int[6];
 					petCodexEntry.Growth = Array.Empty<double>();
@@ -386,11 +386,11 @@ public static class PetCodexSource
 		{
 			GameLog.E("[PetCodexSource] 解析失败: " + ex.Message);
 		}
-		int num = _all.FindAll((PetCodexEntry e) => e.IsShenshou).Count;
-		int num2 = _all.FindAll((PetCodexEntry e) => e.DataPending).Count;
-		int num3 = _all.FindAll((PetCodexEntry e) => e.NoResource).Count;
-		int num4 = _all.FindAll((PetCodexEntry e) => e.NoAvatar).Count;
-		GameLog.D($"[PetCodexSource] 载 summon_models {_all.Count} 模型 · 神兽 {num} · 待补数据 {num2} · 无资源 {num3} · 头像全缺 {num4}(排末尾)");
+		int shenshouCount = _all.FindAll((PetCodexEntry e) => e.IsShenshou).Count;
+		int pendingCount = _all.FindAll((PetCodexEntry e) => e.DataPending).Count;
+		int noResourceCount = _all.FindAll((PetCodexEntry e) => e.NoResource).Count;
+		int noAvatarCount = _all.FindAll((PetCodexEntry e) => e.NoAvatar).Count;
+		GameLog.D($"[PetCodexSource] 载 summon_models {_all.Count} 模型 · 神兽 {shenshouCount} · 待补数据 {pendingCount} · 无资源 {noResourceCount} · 头像全缺 {noAvatarCount}(排末尾)");
 		return _all;
 	}
 
@@ -430,26 +430,26 @@ public static class PetCodexSource
 			stage = new PetStarStageData(e.Apt ?? new int[6], e.Growth ?? Array.Empty<double>(), e.Skills ?? Array.Empty<string>(), e.SkillsMagic ?? Array.Empty<string>(), e.MustHave ?? new HashSet<string>(), e.MustHaveMagic ?? new HashSet<string>(), e.StarBlessing ?? "", e.StarBlessingMagic ?? "", e.StarCifu ?? Array.Empty<PetCifuSkillEntry>(), e.StarCifuMagic ?? Array.Empty<PetCifuSkillEntry>());
 			return true;
 		}
-		string text = starLevel switch
+		string starSuffix = starLevel switch
 		{
 			1 => "（一星）", 
 			2 => "（二星）", 
 			3 => "（三星）", 
 			_ => "", 
 		};
-		string text2 = baseName + text;
-		bool flag = _petApt.TryGetValue(text2, out var value2);
-		bool flag2 = _petGrowth.TryGetValue(text2, out var value3);
-		bool flag3 = _petSkills.TryGetValue(text2, out var value4);
-		string[] value5 = null;
-		bool flag4 = _petMagic != null && _petMagic.TryGetValue(text2, out value5);
-		(string silver, string magic) value6 = default;
-		bool flag5 = _starBlessings != null && _starBlessings.TryGetValue(text2, out value6);
-		(PetCifuSkillEntry[] silver, PetCifuSkillEntry[] magic) value7 = default;
-		bool flag6 = _starCifuMap != null && _starCifuMap.TryGetValue(text2, out value7);
+		string stageName = baseName + starSuffix;
+		bool hasApt = _petApt.TryGetValue(stageName, out var stageApt);
+		bool hasGrowth = _petGrowth.TryGetValue(stageName, out var stageGrowth);
+		bool hasSkills = _petSkills.TryGetValue(stageName, out var stageSkills);
+		string[] stageMagic = null;
+		bool hasMagic = _petMagic != null && _petMagic.TryGetValue(stageName, out stageMagic);
+		(string silver, string magic) stageBlessing = default;
+		bool hasBlessing = _starBlessings != null && _starBlessings.TryGetValue(stageName, out stageBlessing);
+		(PetCifuSkillEntry[] silver, PetCifuSkillEntry[] magic) stageCifu = default;
+		bool hasCifu = _starCifuMap != null && _starCifuMap.TryGetValue(stageName, out stageCifu);
 		// A star stage with no entry in any table is reported as absent rather than copied from
 		// the base creature.
-		if (!flag && !flag2 && !flag3 && !flag4 && !flag5 && !flag6)
+		if (!hasApt && !hasGrowth && !hasSkills && !hasMagic && !hasBlessing && !hasCifu)
 		{
 			return false;
 		}
@@ -457,12 +457,12 @@ public static class PetCodexSource
 		// the stage lists its own skills but no must-haves, it gets an empty set rather than the
 		// base creature's set, so base must-haves never attach to a different skill list. Only
 		// when the stage has no skill list does it fall back to the base set.
-		HashSet<string> item = (_petMustHave != null && _petMustHave.TryGetValue(text2, out var value8)) ? value8 : ((!flag3) ? (((e != null) ? e.MustHave : null) ?? new HashSet<string>()) : new HashSet<string>());
-		HashSet<string> item2 = (_petMustHaveMagic != null && _petMustHaveMagic.TryGetValue(text2, out var value9)) ? value9 : ((!flag4) ? (((e != null) ? e.MustHaveMagic : null) ?? new HashSet<string>()) : new HashSet<string>());
+		HashSet<string> mustHave = (_petMustHave != null && _petMustHave.TryGetValue(stageName, out var stageMustHave)) ? stageMustHave : ((!hasSkills) ? (((e != null) ? e.MustHave : null) ?? new HashSet<string>()) : new HashSet<string>());
+		HashSet<string> mustHaveMagic = (_petMustHaveMagic != null && _petMustHaveMagic.TryGetValue(stageName, out var stageMustHaveMagic)) ? stageMustHaveMagic : ((!hasMagic) ? (((e != null) ? e.MustHaveMagic : null) ?? new HashSet<string>()) : new HashSet<string>());
 		// Each field falls back to the base creature separately, so a stage entry that gives only
 		// growth still shows the base aptitudes and skills. Blessings and blessing slots never
 		// fall back; a stage without them shows none.
-		stage = new PetStarStageData(flag ? value2 : ((e != null) ? e.Apt : null) ?? new int[6], flag2 ? value3 : ((e != null) ? e.Growth : null) ?? Array.Empty<double>(), flag3 ? value4 : ((e != null) ? e.Skills : null) ?? Array.Empty<string>(), flag4 ? value5 : ((e != null) ? e.SkillsMagic : null) ?? Array.Empty<string>(), item, item2, flag5 ? value6.silver : "", flag5 ? value6.magic : "", flag6 ? value7.silver : Array.Empty<PetCifuSkillEntry>(), flag6 ? value7.magic : Array.Empty<PetCifuSkillEntry>());
+		stage = new PetStarStageData(hasApt ? stageApt : ((e != null) ? e.Apt : null) ?? new int[6], hasGrowth ? stageGrowth : ((e != null) ? e.Growth : null) ?? Array.Empty<double>(), hasSkills ? stageSkills : ((e != null) ? e.Skills : null) ?? Array.Empty<string>(), hasMagic ? stageMagic : ((e != null) ? e.SkillsMagic : null) ?? Array.Empty<string>(), mustHave, mustHaveMagic, hasBlessing ? stageBlessing.silver : "", hasBlessing ? stageBlessing.magic : "", hasCifu ? stageCifu.silver : Array.Empty<PetCifuSkillEntry>(), hasCifu ? stageCifu.magic : Array.Empty<PetCifuSkillEntry>());
 		return true;
 	}
 
@@ -536,11 +536,11 @@ public static class PetCodexSource
 		}
 		list.Sort(delegate(PetCodexEntry a, PetCodexEntry b)
 		{
-			int num = SortGroup(a);
-			int num2 = SortGroup(b);
-			if (num != num2)
+			int groupA = SortGroup(a);
+			int groupB = SortGroup(b);
+			if (groupA != groupB)
 			{
-				return num.CompareTo(num2);
+				return groupA.CompareTo(groupB);
 			}
 			// Within a group, entries sort by battle level and then by file order, which makes the
 			// sort deterministic even though List.Sort is unstable.
@@ -749,64 +749,64 @@ public static class PetCodexSource
 
 	private static (Dictionary<string, (string silver, string magic)> blessings, Dictionary<string, (PetCifuSkillEntry[] silver, PetCifuSkillEntry[] magic)> cifuMap) LoadStarBlessings()
 	{
-		Dictionary<string, (string, string)> dictionary = new Dictionary<string, (string, string)>();
-		Dictionary<string, (PetCifuSkillEntry[], PetCifuSkillEntry[])> dictionary2 = new Dictionary<string, (PetCifuSkillEntry[], PetCifuSkillEntry[])>();
+		Dictionary<string, (string, string)> blessings = new Dictionary<string, (string, string)>();
+		Dictionary<string, (PetCifuSkillEntry[], PetCifuSkillEntry[])> cifuMap = new Dictionary<string, (PetCifuSkillEntry[], PetCifuSkillEntry[])>();
 		if (string.IsNullOrEmpty(_petsText))
 		{
-			return (blessings: dictionary, cifuMap: dictionary2);
+			return (blessings: blessings, cifuMap: cifuMap);
 		}
 		using JsonDocument jsonDocument = JsonDocument.Parse(_petsText);
-		foreach (JsonProperty item in jsonDocument.RootElement.EnumerateObject())
+		foreach (JsonProperty pet in jsonDocument.RootElement.EnumerateObject())
 		{
-			if (!item.Value.TryGetProperty("星级赐福", out var value) || value.ValueKind != JsonValueKind.Object)
+			if (!pet.Value.TryGetProperty("星级赐福", out var blessingObj) || blessingObj.ValueKind != JsonValueKind.Object)
 			{
 				continue;
 			}
-			string item2 = "";
-			string item3 = "";
-			PetCifuSkillEntry[] item4 = Array.Empty<PetCifuSkillEntry>();
-			PetCifuSkillEntry[] item5 = Array.Empty<PetCifuSkillEntry>();
+			string silverText = "";
+			string magicText = "";
+			PetCifuSkillEntry[] silverSlots = Array.Empty<PetCifuSkillEntry>();
+			PetCifuSkillEntry[] magicSlots = Array.Empty<PetCifuSkillEntry>();
 			// Only the "物理" and "法术" arrays are kept; other keys are parsed and dropped. Unnamed
 			// slots still count in the slot array but not in the joined text.
-			foreach (JsonProperty item6 in value.EnumerateObject())
+			foreach (JsonProperty branch in blessingObj.EnumerateObject())
 			{
-				if (item6.Value.ValueKind != JsonValueKind.Array)
+				if (branch.Value.ValueKind != JsonValueKind.Array)
 				{
 					continue;
 				}
-				List<string> list = new List<string>();
-				List<PetCifuSkillEntry> list2 = new List<PetCifuSkillEntry>();
-				foreach (JsonElement item7 in item6.Value.EnumerateArray())
+				List<string> names = new List<string>();
+				List<PetCifuSkillEntry> slots = new List<PetCifuSkillEntry>();
+				foreach (JsonElement slot in branch.Value.EnumerateArray())
 				{
-					if (item7.ValueKind != JsonValueKind.Object)
+					if (slot.ValueKind != JsonValueKind.Object)
 					{
 						continue;
 					}
-					string text = (item7.TryGetProperty("技能", out var value2) && value2.ValueKind == JsonValueKind.String) ? (value2.GetString() ?? "") : "";
-					int num = ((item7.TryGetProperty("官服编号", out var value3) && value3.ValueKind == JsonValueKind.Number && value3.TryGetInt32(out var value4)) ? value4 : 0);
-					string text2 = ((item7.TryGetProperty("说明", out var value5) && value5.ValueKind == JsonValueKind.String) ? (value5.GetString() ?? "") : "");
-					if (!string.IsNullOrEmpty(text))
+					string skillName = (slot.TryGetProperty("技能", out var skillEl) && skillEl.ValueKind == JsonValueKind.String) ? (skillEl.GetString() ?? "") : "";
+					int officialId = ((slot.TryGetProperty("官服编号", out var idEl) && idEl.ValueKind == JsonValueKind.Number && idEl.TryGetInt32(out var id)) ? id : 0);
+					string desc = ((slot.TryGetProperty("说明", out var descEl) && descEl.ValueKind == JsonValueKind.String) ? (descEl.GetString() ?? "") : "");
+					if (!string.IsNullOrEmpty(skillName))
 					{
-						list.Add(text);
+						names.Add(skillName);
 					}
-					list2.Add(new PetCifuSkillEntry(num, text, text2));
+					slots.Add(new PetCifuSkillEntry(officialId, skillName, desc));
 				}
-				if (item6.Name == "物理")
+				if (branch.Name == "物理")
 				{
-					item2 = string.Join("、", list);
-					item4 = list2.ToArray();
+					silverText = string.Join("、", names);
+					silverSlots = slots.ToArray();
 				}
-				else if (item6.Name == "法术")
+				else if (branch.Name == "法术")
 				{
-					item3 = string.Join("、", list);
-					item5 = list2.ToArray();
+					magicText = string.Join("、", names);
+					magicSlots = slots.ToArray();
 				}
 			}
 			// An entry with a blessing object always gets both tuples, even when they are empty.
-			dictionary[item.Name] = (silver: item2, magic: item3);
-			dictionary2[item.Name] = (silver: item4, magic: item5);
+			blessings[pet.Name] = (silver: silverText, magic: magicText);
+			cifuMap[pet.Name] = (silver: silverSlots, magic: magicSlots);
 		}
-		return (blessings: dictionary, cifuMap: dictionary2);
+		return (blessings: blessings, cifuMap: cifuMap);
 	}
 
 	private static Dictionary<string, string[]> LoadPetMagicSkills()
@@ -867,34 +867,34 @@ public static class PetCodexSource
 		{
 			return dictionary;
 		}
-		string[] array = new string[6] { "攻击资质", "防御资质", "体力资质", "法力资质", "速度资质", "躲闪资质" };
-		string[] array2 = new string[6] { "攻击资质上限", "防御资质上限", "体力资质上限", "法力资质上限", "速度资质上限", "躲闪资质上限" };
+		string[] aptKeys = new string[6] { "攻击资质", "防御资质", "体力资质", "法力资质", "速度资质", "躲闪资质" };
+		string[] aptCapKeys = new string[6] { "攻击资质上限", "防御资质上限", "体力资质上限", "法力资质上限", "速度资质上限", "躲闪资质上限" };
 		try
 		{
 			using JsonDocument jsonDocument = JsonDocument.Parse(_petsText);
 			foreach (JsonProperty item in jsonDocument.RootElement.EnumerateObject())
 			{
 				JsonElement value = item.Value;
-				int[] array3 = new int[6];
-				bool flag = false;
+				int[] apt = new int[6];
+				bool anyPositive = false;
 				for (int i = 0; i < 6; i++)
 				{
 					// GetInt32 throws on a non-integer number. That aborts the whole table, and
 					// the catch below keeps the rows read so far.
-					int num = ((value.TryGetProperty(array2[i], out var value2) && value2.ValueKind == JsonValueKind.Number) ? value2.GetInt32() : 0);
-					int num2 = ((value.TryGetProperty(array[i], out var value3) && value3.ValueKind == JsonValueKind.Number) ? value3.GetInt32() : 0);
+					int cap = ((value.TryGetProperty(aptCapKeys[i], out var capEl) && capEl.ValueKind == JsonValueKind.Number) ? capEl.GetInt32() : 0);
+					int plain = ((value.TryGetProperty(aptKeys[i], out var plainEl) && plainEl.ValueKind == JsonValueKind.Number) ? plainEl.GetInt32() : 0);
 					// Each aptitude takes the larger of the cap and the plain value, so a missing
 					// cap falls back to the plain value. A creature whose six results are all zero
 					// gets no entry.
-					array3[i] = ((num > num2) ? num : num2);
-					if (array3[i] > 0)
+					apt[i] = ((cap > plain) ? cap : plain);
+					if (apt[i] > 0)
 					{
-						flag = true;
+						anyPositive = true;
 					}
 				}
-				if (flag)
+				if (anyPositive)
 				{
-					dictionary[item.Name] = array3;
+					dictionary[item.Name] = apt;
 				}
 			}
 		}

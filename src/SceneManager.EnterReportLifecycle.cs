@@ -329,7 +329,7 @@ public partial class SceneManager : Node
         return true;
     }
 
-    private async Task<(bool Ok, bool HasManifest)> EnsureTargetMapManifestBeforeLoadAsync(
+    private async Task<(bool Ok, bool PreflightEntered)> EnsureTargetMapManifestBeforeLoadAsync(
         int toSceneId,
         int pixelX,
         int pixelY,
@@ -365,8 +365,8 @@ public partial class SceneManager : Node
 
         // 客户端已有 manifest
         var restoredManifest = ClientStore.Instance?.GetMapTileManifest(toSceneId);
-        // A cached manifest skips the server preflight entirely; HasManifest is false here, so no
-        // preflight encounter is set up on this path.
+        // A cached manifest skips the server preflight entirely; PreflightEntered is false here,
+        // so no preflight encounter is set up on this path.
         if (restoredManifest != null)
         {
             ClientStore.IngestSceneNpcVisuals(restoredManifest.SceneNpcViews, restoredManifest.SceneModelBindings);

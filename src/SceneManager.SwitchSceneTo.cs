@@ -254,7 +254,7 @@ public partial class SceneManager : Node
 						handoff.handedOffInstanceOwnerId = ctx.instanceOwnerId;
 						handoff.handedOffEntrySnap = ctx.entrySnap;
 						handoff.handedOffOnlineSwitch = ctx.onlineSwitch;
-						deferDrainedTeleportFinalizers(handoff.IsHandoffStillValid, handoff.FinalizeHandoff);
+						deferDrainedTeleportFinalizers(handoff.CommitHandoff, handoff.AbortHandoff);
 					}
 					else if (!sameScene.TryCommitSameSceneDrained())
 					{

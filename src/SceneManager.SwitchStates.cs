@@ -94,8 +94,8 @@ public partial class SceneManager : Node
     }
 
     /// <summary>
-    /// 同图切换把已排空批次与暂存遇敌交给调用方延后收口：IsHandoffStillValid 提交（返回是否已提交），
-    /// FinalizeHandoff 放弃提交。
+    /// 同图切换把已排空批次与暂存遇敌交给调用方延后收口：CommitHandoff 提交（返回是否已提交），
+    /// AbortHandoff 放弃提交。
     /// </summary>
     private sealed class DrainedHandoffState
     {
@@ -109,9 +109,9 @@ public partial class SceneManager : Node
         public SessionGenSnapshot handedOffEntrySnap;
         public bool handedOffOnlineSwitch;
 
-        public bool IsHandoffStillValid() => Report.SameScene.Switch.Owner.ContinueHandedOffUnifiedCommit(this);
+        public bool CommitHandoff() => Report.SameScene.Switch.Owner.ContinueHandedOffUnifiedCommit(this);
 
-        public void FinalizeHandoff() => Report.SameScene.Switch.Owner.AbortHandedOffUnifiedCommit(this);
+        public void AbortHandoff() => Report.SameScene.Switch.Owner.AbortHandedOffUnifiedCommit(this);
     }
 
     /// <summary>重载切图（reloadScene=true）的预检遇敌与上报超越状态。</summary>

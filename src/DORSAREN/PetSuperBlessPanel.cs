@@ -935,13 +935,13 @@ public partial class PetSuperBlessPanel : DataBoundPanel
             if (action == "roll")
             {
                 // A key is created only when none is pending, so a resend after a lost or failed
-                // call carries the same key. It is dropped when the call reports the roll was not
-                // applied, and on pet switch in OnSelectPet.
+                // call carries the same key. It is dropped once the server has answered (even with a
+                // failure), and on pet switch in OnSelectPet.
                 if (string.IsNullOrEmpty(_pendingRollOpId))
                     _pendingRollOpId = Guid.NewGuid().ToString("N");
-                var (rollResp, applied) = await PetSuperBlessNetClient.RollWithStatusAsync(targetPetId, _pendingRollOpId);
+                var (rollResp, requestFailed) = await PetSuperBlessNetClient.RollWithStatusAsync(targetPetId, _pendingRollOpId);
                 resp = rollResp;
-                if (!applied) _pendingRollOpId = null;
+                if (!requestFailed) _pendingRollOpId = null;
             }
             else
             {

@@ -45,7 +45,7 @@ public static partial class CharacterOpsClient
         // slot that changes after sending.
         var expectUid = expectedUid ?? __srcPrev.Uid;
         var expectItemId = expectedItemId ?? __srcPrev.ItemId;
-        var (generation, token) = StateApplier.CaptureCurrentSession();
+        var (accountId, token) = StateApplier.CaptureCurrentSession();
 
         var resp = await net.SendRequestAsync<ConvertEquipRequestDto, ConvertEquipResponseDto>(
             "convert_equip_request",
@@ -57,12 +57,12 @@ public static partial class CharacterOpsClient
             });
         // A reply that outlives a wipe or reconnect is dropped unread, so an old inventory is
         // never applied to a new session.
-        if (!StateApplier.IsCurrentSession(generation, token)) return;
+        if (!StateApplier.IsCurrentSession(accountId, token)) return;
 
         if (resp != null && resp.Success)
         {
             if (resp.Inventory != null)
-                StateApplier.ApplyInventory(resp.Inventory, generation, token);
+                StateApplier.ApplyInventory(resp.Inventory, accountId, token);
             Ok("转换",
                $"转换成功{(resp.ConsumedStone ? " · 耗1转换石" : " · 免费")}",
                "打造");
@@ -162,7 +162,7 @@ public static partial class CharacterOpsClient
             }
         }
 
-        var (generation, token) = StateApplier.CaptureCurrentSession();
+        var (accountId, token) = StateApplier.CaptureCurrentSession();
         // 奇袭同槽请求在首次发出前就是稳定身份：使用坐标加参数指纹，
         // 应答到达前 UI 可重新交互，不能等响应后才建立身份。
         string? rollIdentity = null,
@@ -175,13 +175,13 @@ public static partial class CharacterOpsClient
                            $":{expectedMatUid?.ToString() ?? ""}:{expectedMatItemId?.ToString() ?? ""}";
             lock (_yuPoQixiRetrySync)
             {
-                // A different session (generation or token) makes every stored id stale, so the
+                // A different session (account id or token) makes every stored id stale, so the
                 // map is reset before use. Otherwise ids from before a wipe or reconnect could be
                 // reused.
-                if (_pendingYuPoQixiAcc != generation ||
+                if (_pendingYuPoQixiAcc != accountId ||
                     !string.Equals(_pendingYuPoQixiTok, token, StringComparison.Ordinal))
                 {
-                    _pendingYuPoQixiAcc = generation;
+                    _pendingYuPoQixiAcc = accountId;
                     _pendingYuPoQixiTok = token;
                     _pendingYuPoQixiRequestIds.Clear();
                 }
@@ -217,30 +217,30 @@ public static partial class CharacterOpsClient
                 RequestId = stableRequestId
             });
         // 请求可能跨越清档/重连：旧应答只能丢弃，并清除本次的 request_id。
-        if (!StateApplier.IsCurrentSession(generation, token))
+        if (!StateApplier.IsCurrentSession(accountId, token))
         {
             if (rollIdentity != null && stableRequestId != null)
-                ClearPendingYuPoQixiRequestId(generation, token, rollIdentity, stableRequestId);
+                ClearPendingYuPoQixiRequestId(accountId, token, rollIdentity, stableRequestId);
             return false;
         }
         if (resp == null) { Err(actionName, "网络请求超时，请稍后再试"); return false; }
         // The stored id is cleared only after a reply arrives. A null reply keeps it, so a retry
         // of the same identity reuses the same request_id.
         if (rollIdentity != null && stableRequestId != null)
-            ClearPendingYuPoQixiRequestId(generation, token, rollIdentity,
+            ClearPendingYuPoQixiRequestId(accountId, token, rollIdentity,
                 stableRequestId);
         if (!resp.Success) { Err(actionName, resp.Reason ?? "操作失败"); return false; }
 
         // Inventory and wallet each apply only when present, and both apply under the captured
         // session.
-        if (resp.Inventory != null) StateApplier.ApplyInventory(resp.Inventory, generation, token);
-        if (resp.Wallet != null) StateApplier.ApplyWallet(resp.Wallet, generation, token);
+        if (resp.Inventory != null) StateApplier.ApplyInventory(resp.Inventory, accountId, token);
+        if (resp.Wallet != null) StateApplier.ApplyWallet(resp.Wallet, accountId, token);
         // 响应携带炉状态时一并应用。
         if (resp.LifeForge != null)
             ApplyForgeLifeForge(resp.LifeForge,
                 // 0 表示尚未见到服务端版本。
                 resp.Wallet?.SnapshotVersion ?? resp.Inventory?.SnapshotVersion ?? 0L,
-                generation, token);
+                accountId, token);
 
         switch (op)
         {

@@ -16,7 +16,7 @@ namespace DORSAREN.Net;
 // and the manifest publish and HTTP helpers SyncManifestAsync and the fetch paths call.
 public static partial class RuntimeDataStore
 {
-    private sealed class caz
+    private sealed class PersistContext
     {
         public SessionGenSnapshot expectedSnap;
         public string acctDir;
@@ -26,16 +26,16 @@ public static partial class RuntimeDataStore
         public byte[] cachedBytes;
         public long actualExpTicks;
         public bool scheduleDebounce;
-        public Func<bool> sib;
+        public Func<bool> stillListedCheck;
 
         /// <summary>The atomic move goes ahead only while the manifest still lists this hash.</summary>
-        internal bool sic() => MatchesCurrentManifestLocked(expectedSnap, cleanRel, normSha);
+        internal bool IsStillListedInManifest() => MatchesCurrentManifestLocked(expectedSnap, cleanRel, normSha);
     }
 
-    private sealed partial class cbb
+    private sealed partial class PersistDiskWrite
     {
-        public caz sih;
-        public Action sii;
+        public PersistContext ctx;
+        public Action commitMemoryOnlyAction;
         public bool committed;
         public byte[] envelope;
     }
@@ -49,7 +49,7 @@ public static partial class RuntimeDataStore
     {
         if (bytes == null || string.IsNullOrWhiteSpace(actualSha) || !SessionGenGuard.IsCurrent(expectedSnap))
             return false;
-        var ctx = new caz
+        var ctx = new PersistContext
         {
             expectedSnap = expectedSnap,
             cleanRel = cleanRel,
@@ -64,11 +64,11 @@ public static partial class RuntimeDataStore
         }
 
         EnsureDiskVerifiedIndexLoaded(expectedSnap);
-        var persist = new cbb { sih = ctx };
+        var persist = new PersistDiskWrite { ctx = ctx };
         try
         {
             persist.envelope = EncryptEnvelope(expectedSnap.HttpBaseUrl, ctx.accountId, cleanRel, ctx.normSha, bytes, out ctx.actualExpTicks);
-            if (!TryExecuteWithAccountCacheMutex(ctx.acctDir, IsRunningOnMainThread() ? 0 : 3000, persist.sij))
+            if (!TryExecuteWithAccountCacheMutex(ctx.acctDir, IsRunningOnMainThread() ? 0 : 3000, persist.WriteUnderAccountMutex))
                 throw new IOException("获取账号缓存跨进程互斥锁超时 rel=" + cleanRel);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or KeystoreUnavailableException or CryptographicException)
@@ -84,10 +84,10 @@ public static partial class RuntimeDataStore
         return persist.committed;
     }
 
-    private static bool CommitPersistToMemoryOnly(caz ctx)
+    private static bool CommitPersistToMemoryOnly(PersistContext ctx)
     {
-        var mem = new cbe { sin = ctx };
-        SessionGenGuard.ExecuteIfCurrent(ctx.expectedSnap, mem.sio);
+        var mem = new MemoryOnlyCommit { ctx = ctx };
+        SessionGenGuard.ExecuteIfCurrent(ctx.expectedSnap, mem.Commit);
         return mem.memCommitted;
     }
 
@@ -107,19 +107,19 @@ public static partial class RuntimeDataStore
         if (!TryGetAccountCacheDirectory(expectedSnap, out string acctDir))
             return;
 
-        var st = new cbq { expectedSnap = expectedSnap, path = VerifiedIndexFilePath(acctDir) };
+        var st = new VerifiedIndexLoad { expectedSnap = expectedSnap, path = VerifiedIndexFilePath(acctDir) };
         st.hasFileStamp = TryCaptureFileStamp(st.path, out st.fileLength, out st.fileLastWriteUtcTicks);
         DiskIndexMergeReadResult result = TryReadDiskVerifiedIndexForMerge(expectedSnap, st.path, out Dictionary<string, VerifiedEntry> disk);
         if (result == DiskIndexMergeReadResult.TransientFailure)
         {
-            SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.sjg);
+            SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.MarkRetryIfNotOwned);
             return;
         }
         st.corruptFile = result == DiskIndexMergeReadResult.Corrupt;
         st.loaded = result == DiskIndexMergeReadResult.Loaded
             ? new Dictionary<string, VerifiedEntry>(disk, StringComparer.Ordinal)
             : new Dictionary<string, VerifiedEntry>(StringComparer.Ordinal);
-        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.sjh);
+        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.AttachLoadedIndex);
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ public static partial class RuntimeDataStore
         if (!TryGetAccountCacheDirectory(expectedSnap, out string acctDir))
             return;
 
-        var st = new cbx { expectedSnap = expectedSnap, path = ManifestCacheFilePath(acctDir) };
+        var st = new ManifestLoad { expectedSnap = expectedSnap, path = ManifestCacheFilePath(acctDir) };
         st.hasFileStamp = TryCaptureFileStamp(st.path, out st.fileLength, out st.fileLastWriteUtcTicks);
         DiskManifestReadStatus status = TryReadDiskManifestSnapshot(expectedSnap, acctDir, out Dictionary<string, string>? disk, out string rawSha);
         if (status == DiskManifestReadStatus.Loaded && disk != null)
@@ -155,7 +155,7 @@ public static partial class RuntimeDataStore
         {
             return;
         }
-        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.sjn);
+        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.ApplyLoadedManifest);
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public static partial class RuntimeDataStore
         if (string.IsNullOrWhiteSpace(expectedSha) || !TryGetAccountCacheDirectory(expectedSnap, out string acctDir))
             return false;
 
-        var st = new cbl
+        var st = new CachedRead
         {
             cleanRel = cleanRel,
             expectedSnap = expectedSnap,
@@ -205,7 +205,7 @@ public static partial class RuntimeDataStore
             return false;
         }
 
-        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.siy);
+        SessionGenGuard.ExecuteIfCurrent(expectedSnap, st.AcceptRead);
         if (st.dirty && Volatile.Read(ref _syncBatchDepth) == 0)
             ScheduleVerifiedIndexFlush();
         if (!st.accepted)
@@ -223,7 +223,7 @@ public static partial class RuntimeDataStore
     {
         if (manifest == null || !TryGetAccountCacheDirectory(expectedSnap, out string acctDir) || !Directory.Exists(acctDir))
             return 0;
-        var ctx = new cbm { expectedSnap = expectedSnap, acctDir = acctDir, trustedAnchor = ResolveTrustedCacheAnchorDirectory(), manifest = manifest };
+        var ctx = new PruneContext { expectedSnap = expectedSnap, acctDir = acctDir, trustedAnchor = ResolveTrustedCacheAnchorDirectory(), manifest = manifest };
         if (!RuntimeCachePathBoundaryGuard.IsTrustedRootChainSafe(acctDir, ctx.trustedAnchor))
             return 0;
 
@@ -258,14 +258,14 @@ public static partial class RuntimeDataStore
             }
             if (!TryCaptureFileStamp(full, out long preLen, out long preTicks))
                 continue;
-            var n = new cbn
+            var n = new PruneFile
             {
                 full = full,
                 preLen = preLen,
                 preTicks = preTicks,
                 rel = rel,
                 isReservedIsoDir = RuntimeCaseInsensitivePathResolver.IsReservedIsolationDirRelPath(rel),
-                siz = ctx,
+                ctx = ctx,
             };
             if (isoMap.TryGetValue(rel, out string logical))
             {
@@ -274,14 +274,14 @@ public static partial class RuntimeDataStore
                 if (string.Equals(rel, RuntimeCaseInsensitivePathResolver.BuildLegacyIsolatedRelPath(logical), StringComparison.OrdinalIgnoreCase)
                     && File.Exists(migratedIsoPath))
                 {
-                    var migrate = new cbp { matchedKey = logical, migratedIsoPath = migratedIsoPath, sje = n };
-                    if (TryExecuteWithAccountCacheMutex(acctDir, lockTimeout, migrate.sjf) && migrate.legacyMigratedDeleted)
+                    var migrate = new LegacyCopyDelete { matchedKey = logical, migratedIsoPath = migratedIsoPath, file = n };
+                    if (TryExecuteWithAccountCacheMutex(acctDir, lockTimeout, migrate.DeleteLegacyIfMigrated) && migrate.legacyMigratedDeleted)
                         pruned++;
                 }
                 continue;
             }
-            var orphan = new cbo { sja = n };
-            if (TryExecuteWithAccountCacheMutex(acctDir, lockTimeout, orphan.sjc) && orphan.isoDeleted)
+            var orphan = new OrphanDelete { file = n };
+            if (TryExecuteWithAccountCacheMutex(acctDir, lockTimeout, orphan.CheckReferencesAndDelete) && orphan.isoDeleted)
                 pruned++;
         }
 

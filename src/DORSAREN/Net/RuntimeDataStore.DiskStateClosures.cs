@@ -8,20 +8,20 @@ namespace DORSAREN.Net;
 
 public static partial class RuntimeDataStore
 {
-    private sealed partial class cbb
+    private sealed partial class PersistDiskWrite
     {
-        internal void sij()
+        internal void WriteUnderAccountMutex()
         {
             PersistPublishState publishState = new PersistPublishState();
             publishState.owner = this;
-            publishState.cachePath = ResolvePrimaryCachePath(sih.expectedSnap, sih.acctDir, sih.cleanRel);
-            DiskManifestReadStatus diskManifestReadStatus = TryReadDiskManifestSnapshot(sih.expectedSnap, sih.acctDir, out var diskSnapshot, out var _);
+            publishState.cachePath = ResolvePrimaryCachePath(ctx.expectedSnap, ctx.acctDir, ctx.cleanRel);
+            DiskManifestReadStatus diskManifestReadStatus = TryReadDiskManifestSnapshot(ctx.expectedSnap, ctx.acctDir, out var diskSnapshot, out var _);
             string diskManifestSha = null;
-            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && diskSnapshot != null && diskSnapshot.TryGetValue(sih.cleanRel, out var manifestSha) && !string.IsNullOrWhiteSpace(manifestSha))
+            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && diskSnapshot != null && diskSnapshot.TryGetValue(ctx.cleanRel, out var manifestSha) && !string.IsNullOrWhiteSpace(manifestSha))
             {
                 diskManifestSha = manifestSha.Trim().ToLowerInvariant();
             }
-            string filePath = VerifiedIndexFilePath(sih.acctDir);
+            string filePath = VerifiedIndexFilePath(ctx.acctDir);
             DiskIndexMergeReadResult diskIndexMergeReadResult = DiskIndexMergeReadResult.NotFound;
             Dictionary<string, VerifiedEntry> diskIndex = null;
             // Windows and macOS disks are treated as case-insensitive, so two manifest names
@@ -30,37 +30,37 @@ public static partial class RuntimeDataStore
             bool caseInsensitiveFs = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();
             if (diskManifestReadStatus != DiskManifestReadStatus.Loaded || caseInsensitiveFs)
             {
-                diskIndexMergeReadResult = TryReadDiskVerifiedIndexForMerge(sih.expectedSnap, filePath, out diskIndex);
+                diskIndexMergeReadResult = TryReadDiskVerifiedIndexForMerge(ctx.expectedSnap, filePath, out diskIndex);
             }
-            if (caseInsensitiveFs && !RuntimeCaseInsensitivePathResolver.IsReservedIsolationDirRelPath(Path.GetRelativePath(sih.acctDir, publishState.cachePath).Replace('\\', '/')))
+            if (caseInsensitiveFs && !RuntimeCaseInsensitivePathResolver.IsReservedIsolationDirRelPath(Path.GetRelativePath(ctx.acctDir, publishState.cachePath).Replace('\\', '/')))
             {
                 // Isolate when the relative name folds to the same key as another entry in either
                 // the disk manifest or the disk verified index; a clash in either source is
                 // enough.
-                bool isolate = diskManifestReadStatus == DiskManifestReadStatus.Loaded && diskSnapshot != null && RuntimeCaseInsensitivePathResolver.HasCaseFoldingCollision(sih.cleanRel, diskSnapshot.Keys, null) || diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && RuntimeCaseInsensitivePathResolver.HasCaseFoldingCollision(sih.cleanRel, null, diskIndex.Keys);
+                bool isolate = diskManifestReadStatus == DiskManifestReadStatus.Loaded && diskSnapshot != null && RuntimeCaseInsensitivePathResolver.HasCaseFoldingCollision(ctx.cleanRel, diskSnapshot.Keys, null) || diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && RuntimeCaseInsensitivePathResolver.HasCaseFoldingCollision(ctx.cleanRel, null, diskIndex.Keys);
                 if (!isolate && File.Exists(publishState.cachePath))
                 {
                     // An existing file counts as ours only if the index has an entry for this name
                     // and the file's length and last-write ticks both match it exactly; a touched
                     // or resized file fails this check.
-                    bool existingValid = diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(sih.cleanRel, out var indexEntry) && TryCaptureFileStamp(publishState.cachePath, out var length, out var lastWriteUtcTicks) && length == indexEntry.Size && lastWriteUtcTicks == indexEntry.LastWriteUtcTicks;
+                    bool existingValid = diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(ctx.cleanRel, out var indexEntry) && TryCaptureFileStamp(publishState.cachePath, out var length, out var lastWriteUtcTicks) && length == indexEntry.Size && lastWriteUtcTicks == indexEntry.LastWriteUtcTicks;
                     if (!existingValid)
                     {
                         string trustedAnchor = ResolveTrustedCacheAnchorDirectory();
-                        if (RuntimeCachePathBoundaryGuard.TryReadBoundedRegularFileWithinRoot(sih.acctDir, publishState.cachePath, trustedAnchor, MaxEnvelopeFileBytes, out byte[] bytes, out RuntimeCachePathBoundaryGuard.SafeRegularFileReadStatus _, out var expiresAtUtcTicks, out var _))
+                        if (RuntimeCachePathBoundaryGuard.TryReadBoundedRegularFileWithinRoot(ctx.acctDir, publishState.cachePath, trustedAnchor, MaxEnvelopeFileBytes, out byte[] bytes, out RuntimeCachePathBoundaryGuard.SafeRegularFileReadStatus _, out var expiresAtUtcTicks, out var _))
                         {
                             CandidateShaState candidates;
                             candidates.candidateShas = new List<string>(4);
                             // Candidate hashes are tried in this order: the hash being persisted,
                             // the disk manifest hash, the disk index hash, then the in-memory
                             // index hash. Null or blank entries are skipped by AddCandidateSha.
-                            AddCandidateSha(sih.normSha, ref candidates);
+                            AddCandidateSha(ctx.normSha, ref candidates);
                             AddCandidateSha(diskManifestSha, ref candidates);
-                            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(sih.cleanRel, out var mergedEntry))
+                            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(ctx.cleanRel, out var mergedEntry))
                             {
                                 AddCandidateSha(mergedEntry.Sha256, ref candidates);
                             }
-                            if (TryGetVerifiedIndexEntry(sih.expectedSnap, sih.cleanRel, out var memoryEntry))
+                            if (TryGetVerifiedIndexEntry(ctx.expectedSnap, ctx.cleanRel, out var memoryEntry))
                             {
                                 AddCandidateSha(memoryEntry.Sha256, ref candidates);
                             }
@@ -69,7 +69,7 @@ public static partial class RuntimeDataStore
                             // isolated.
                             for (int i = 0; i < candidates.candidateShas.Count; i++)
                             {
-                                if (TryDecryptEnvelope(sih.expectedSnap.HttpBaseUrl, sih.accountId, sih.cleanRel, candidates.candidateShas[i], bytes, out var _, out expiresAtUtcTicks, out var _, true))
+                                if (TryDecryptEnvelope(ctx.expectedSnap.HttpBaseUrl, ctx.accountId, ctx.cleanRel, candidates.candidateShas[i], bytes, out var _, out expiresAtUtcTicks, out var _, true))
                                 {
                                     existingValid = true;
                                     break;
@@ -87,13 +87,13 @@ public static partial class RuntimeDataStore
                 }
                 if (isolate)
                 {
-                    publishState.cachePath = ToOsPath(sih.acctDir, RuntimeCaseInsensitivePathResolver.BuildIsolatedRelPath(sih.cleanRel));
+                    publishState.cachePath = ToOsPath(ctx.acctDir, RuntimeCaseInsensitivePathResolver.BuildIsolatedRelPath(ctx.cleanRel));
                 }
             }
             bool cacheExists = File.Exists(publishState.cachePath);
             // A loaded manifest whose hash for this name is missing or different from the one
             // being persisted is a conflict: the disk file must be left untouched.
-            bool manifestConflict = diskManifestReadStatus == DiskManifestReadStatus.Loaded && !string.Equals(diskManifestSha ?? string.Empty, sih.normSha, StringComparison.OrdinalIgnoreCase);
+            bool manifestConflict = diskManifestReadStatus == DiskManifestReadStatus.Loaded && !string.Equals(diskManifestSha ?? string.Empty, ctx.normSha, StringComparison.OrdinalIgnoreCase);
             // A transient manifest read only blocks the disk write when a cached file already
             // exists, since there is then something that could be wrongly overwritten.
             bool manifestTransient = diskManifestReadStatus == DiskManifestReadStatus.TransientReadFailure && cacheExists;
@@ -107,7 +107,7 @@ public static partial class RuntimeDataStore
                 {
                     indexTransient = true;
                 }
-                else if (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(sih.cleanRel, out var conflictEntry) && !string.Equals(conflictEntry.Sha256, sih.normSha, StringComparison.OrdinalIgnoreCase) && TryCaptureFileStamp(publishState.cachePath, out var diskLength, out var diskLastWriteUtcTicks) && diskLength == conflictEntry.Size && diskLastWriteUtcTicks == conflictEntry.LastWriteUtcTicks)
+                else if (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.TryGetValue(ctx.cleanRel, out var conflictEntry) && !string.Equals(conflictEntry.Sha256, ctx.normSha, StringComparison.OrdinalIgnoreCase) && TryCaptureFileStamp(publishState.cachePath, out var diskLength, out var diskLastWriteUtcTicks) && diskLength == conflictEntry.Size && diskLastWriteUtcTicks == conflictEntry.LastWriteUtcTicks)
                 {
                     // The index conflicts only if it records a different hash and the file on disk
                     // still carries that entry's exact stamp, meaning the recorded other version
@@ -119,22 +119,22 @@ public static partial class RuntimeDataStore
             // process's memory cache is updated, and only while the session is still current.
             if (manifestConflict || manifestTransient || indexConflict || indexTransient)
             {
-                LogW($"[RuntimeDataStore] PersistVerified 保留共享盘现有文件并降级仅提交本进程内存缓存 rel={sih.cleanRel} localSha={sih.normSha} manifestStatus={diskManifestReadStatus} manifestConflict={manifestConflict} indexConflict={indexConflict} indexTransient={indexTransient}");
-                SessionGenGuard.ExecuteIfCurrent(sih.expectedSnap, sii ?? (sii = CommitMemoryOnly));
+                LogW($"[RuntimeDataStore] PersistVerified 保留共享盘现有文件并降级仅提交本进程内存缓存 rel={ctx.cleanRel} localSha={ctx.normSha} manifestStatus={diskManifestReadStatus} manifestConflict={manifestConflict} indexConflict={indexConflict} indexTransient={indexTransient}");
+                SessionGenGuard.ExecuteIfCurrent(ctx.expectedSnap, commitMemoryOnlyAction ?? (commitMemoryOnlyAction = CommitMemoryOnly));
                 return;
             }
             // The atomic write runs only if the session is still current; on success the memory
             // cache and verified index are published from the final path.
-            committed = WriteFileAtomicIfSessionCurrent(sih.expectedSnap, publishState.cachePath, envelope, publishState.PublishToMemoryAndIndex, sih.sib ?? (sih.sib = sih.sic));
+            committed = WriteFileAtomicIfSessionCurrent(ctx.expectedSnap, publishState.cachePath, envelope, publishState.PublishToMemoryAndIndex, ctx.stillListedCheck ?? (ctx.stillListedCheck = ctx.IsStillListedInManifest));
         }
 
         internal void CommitMemoryOnly()
         {
             // Memory is filled only when the current manifest still lists this name with this
             // hash, so a manifest change made meanwhile leaves the cache untouched.
-            if (MatchesCurrentManifestLocked(sih.expectedSnap, sih.cleanRel, sih.normSha))
+            if (MatchesCurrentManifestLocked(ctx.expectedSnap, ctx.cleanRel, ctx.normSha))
             {
-                MemoryCache[sih.cleanRel] = CreateMemoryCacheEntry(sih.cachedBytes, sih.normSha, sih.actualExpTicks);
+                MemoryCache[ctx.cleanRel] = CreateMemoryCacheEntry(ctx.cachedBytes, ctx.normSha, ctx.actualExpTicks);
                 committed = true;
             }
         }
@@ -144,7 +144,7 @@ public static partial class RuntimeDataStore
     {
         public string cachePath;
 
-        public cbb owner;
+        public PersistDiskWrite owner;
 
         /// <summary>
         /// The index entry is recorded with the stamp read after the write, so later stamp checks
@@ -152,32 +152,32 @@ public static partial class RuntimeDataStore
         /// </summary>
         internal void PublishToMemoryAndIndex()
         {
-            MemoryCache[owner.sih.cleanRel] = CreateMemoryCacheEntry(owner.sih.cachedBytes, owner.sih.normSha, owner.sih.actualExpTicks);
+            MemoryCache[owner.ctx.cleanRel] = CreateMemoryCacheEntry(owner.ctx.cachedBytes, owner.ctx.normSha, owner.ctx.actualExpTicks);
             FileInfo fileInfo = new FileInfo(cachePath);
             if (fileInfo.Exists)
             {
-                owner.sih.scheduleDebounce = UpsertVerifiedIndexLocked(owner.sih.expectedSnap, owner.sih.cleanRel, fileInfo.Length, fileInfo.LastWriteTimeUtc.Ticks, owner.sih.normSha);
+                owner.ctx.scheduleDebounce = UpsertVerifiedIndexLocked(owner.ctx.expectedSnap, owner.ctx.cleanRel, fileInfo.Length, fileInfo.LastWriteTimeUtc.Ticks, owner.ctx.normSha);
             }
         }
     }
 
-    private sealed class cbe
+    private sealed class MemoryOnlyCommit
     {
         public bool memCommitted;
 
-        public caz sin;
+        public PersistContext ctx;
 
-        internal void sio()
+        internal void Commit()
         {
-            if (MatchesCurrentManifestLocked(sin.expectedSnap, sin.cleanRel, sin.normSha))
+            if (MatchesCurrentManifestLocked(ctx.expectedSnap, ctx.cleanRel, ctx.normSha))
             {
-                MemoryCache[sin.cleanRel] = CreateMemoryCacheEntry(sin.cachedBytes, sin.normSha, sin.actualExpTicks);
+                MemoryCache[ctx.cleanRel] = CreateMemoryCacheEntry(ctx.cachedBytes, ctx.normSha, ctx.actualExpTicks);
                 memCommitted = true;
             }
         }
     }
 
-    private sealed class cbl
+    private sealed class CachedRead
     {
         public string cleanRel;
 
@@ -205,7 +205,7 @@ public static partial class RuntimeDataStore
 
         public long expiresAtTicks;
 
-        internal void siy()
+        internal void AcceptRead()
         {
             // A memory hit is used only if it has not expired and its verified hash is still the
             // current manifest hash for this name.
@@ -244,7 +244,7 @@ public static partial class RuntimeDataStore
         }
     }
 
-    private sealed class cbm
+    private sealed class PruneContext
     {
         public SessionGenSnapshot expectedSnap;
 
@@ -255,7 +255,7 @@ public static partial class RuntimeDataStore
         public Dictionary<string, string> manifest;
     }
 
-    private sealed class cbn
+    private sealed class PruneFile
     {
         public string full;
 
@@ -267,26 +267,26 @@ public static partial class RuntimeDataStore
 
         public bool isReservedIsoDir;
 
-        public cbm siz;
+        public PruneContext ctx;
     }
 
-    private sealed class cbo
+    private sealed class OrphanDelete
     {
         public bool isoDeleted;
 
-        public cbn sja;
+        public PruneFile file;
 
         public Action deleteIsolatedAction;
 
-        internal void sjc()
+        internal void CheckReferencesAndDelete()
         {
             // Deletion of an isolated file stops if the session changed, the root chain is not
             // safe, or the file's stamp differs from the one taken before, meaning it changed.
-            if (!SessionGenGuard.IsCurrent(sja.siz.expectedSnap) || !RuntimeCachePathBoundaryGuard.IsTrustedRootChainSafe(sja.siz.acctDir, sja.siz.trustedAnchor) || !FileStampMatches(sja.full, sja.preLen, sja.preTicks))
+            if (!SessionGenGuard.IsCurrent(file.ctx.expectedSnap) || !RuntimeCachePathBoundaryGuard.IsTrustedRootChainSafe(file.ctx.acctDir, file.ctx.trustedAnchor) || !FileStampMatches(file.full, file.preLen, file.preTicks))
             {
                 return;
             }
-            DiskManifestReadStatus diskManifestReadStatus = TryReadDiskManifestSnapshot(sja.siz.expectedSnap, sja.siz.acctDir, out var snapshot, out var _);
+            DiskManifestReadStatus diskManifestReadStatus = TryReadDiskManifestSnapshot(file.ctx.expectedSnap, file.ctx.acctDir, out var snapshot, out var _);
             // A transient manifest failure counts as "may still be referenced", so nothing is
             // deleted.
             if (diskManifestReadStatus == DiskManifestReadStatus.TransientReadFailure)
@@ -296,18 +296,18 @@ public static partial class RuntimeDataStore
             // The file is kept if the manifest names it directly, through a case-folded match
             // (skipped for the reserved isolation directory), or as the physical path of an
             // isolated entry.
-            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && snapshot != null && (snapshot.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(snapshot.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(snapshot).ContainsKey(sja.rel)))
+            if (diskManifestReadStatus == DiskManifestReadStatus.Loaded && snapshot != null && (snapshot.ContainsKey(file.rel) || (!file.isReservedIsoDir && ContainsKeyIgnoreCase(snapshot.Keys, file.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(snapshot).ContainsKey(file.rel)))
             {
                 return;
             }
-            DiskIndexMergeReadResult diskIndexMergeReadResult = TryReadDiskVerifiedIndexForMerge(sja.siz.expectedSnap, VerifiedIndexFilePath(sja.siz.acctDir), out var diskIndex);
+            DiskIndexMergeReadResult diskIndexMergeReadResult = TryReadDiskVerifiedIndexForMerge(file.ctx.expectedSnap, VerifiedIndexFilePath(file.ctx.acctDir), out var diskIndex);
             // The same reference checks run against the disk index; an empty index gives no reason
             // to keep the file.
-            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.TransientFailure || (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.Count > 0 && (diskIndex.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(diskIndex.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(diskIndex.Keys).ContainsKey(sja.rel))))
+            if (diskIndexMergeReadResult == DiskIndexMergeReadResult.TransientFailure || (diskIndexMergeReadResult == DiskIndexMergeReadResult.Loaded && diskIndex != null && diskIndex.Count > 0 && (diskIndex.ContainsKey(file.rel) || (!file.isReservedIsoDir && ContainsKeyIgnoreCase(diskIndex.Keys, file.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(diskIndex.Keys).ContainsKey(file.rel))))
             {
                 return;
             }
-            SessionGenGuard.ExecuteIfCurrent(sja.siz.expectedSnap, deleteIsolatedAction ?? (deleteIsolatedAction = DeleteIsolatedIfUnreferenced));
+            SessionGenGuard.ExecuteIfCurrent(file.ctx.expectedSnap, deleteIsolatedAction ?? (deleteIsolatedAction = DeleteIsolatedIfUnreferenced));
         }
 
         internal void DeleteIsolatedIfUnreferenced()
@@ -316,21 +316,21 @@ public static partial class RuntimeDataStore
             {
                 // A last check against the in-memory manifest under its lock catches entries added
                 // after the disk reads, but only for the same generation.
-                if (_manifestGeneration == sja.siz.expectedSnap.Generation && _manifestFiles != null && (_manifestFiles.ContainsKey(sja.rel) || (!sja.isReservedIsoDir && ContainsKeyIgnoreCase(_manifestFiles.Keys, sja.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(_manifestFiles).ContainsKey(sja.rel)))
+                if (_manifestGeneration == file.ctx.expectedSnap.Generation && _manifestFiles != null && (_manifestFiles.ContainsKey(file.rel) || (!file.isReservedIsoDir && ContainsKeyIgnoreCase(_manifestFiles.Keys, file.rel)) || RuntimeCaseInsensitivePathResolver.BuildIsolatedPhysicalToLogicalMap(_manifestFiles).ContainsKey(file.rel)))
                 {
                     return;
                 }
             }
             // The stamp is checked again just before deletion to narrow the window in which the
             // file could be replaced.
-            if (FileStampMatches(sja.full, sja.preLen, sja.preTicks) && File.Exists(sja.full))
+            if (FileStampMatches(file.full, file.preLen, file.preTicks) && File.Exists(file.full))
             {
-                isoDeleted = RuntimeCachePathBoundaryGuard.TryDeleteFileSafelyWithinRoot(sja.siz.acctDir, sja.full, sja.siz.trustedAnchor);
+                isoDeleted = RuntimeCachePathBoundaryGuard.TryDeleteFileSafelyWithinRoot(file.ctx.acctDir, file.full, file.ctx.trustedAnchor);
             }
         }
     }
 
-    private sealed class cbp
+    private sealed class LegacyCopyDelete
     {
         public string matchedKey;
 
@@ -338,22 +338,22 @@ public static partial class RuntimeDataStore
 
         public bool legacyMigratedDeleted;
 
-        public cbn sje;
+        public PruneFile file;
 
-        internal void sjf()
+        internal void DeleteLegacyIfMigrated()
         {
             // The legacy file is deleted only after the migrated isolated copy reads within bounds
             // and decrypts under the manifest hash; the legacy stamp is checked both before and
             // after that.
-            if (!SessionGenGuard.IsCurrent(sje.siz.expectedSnap) || !RuntimeCachePathBoundaryGuard.IsTrustedRootChainSafe(sje.siz.acctDir, sje.siz.trustedAnchor) || !FileStampMatches(sje.full, sje.preLen, sje.preTicks) || !File.Exists(migratedIsoPath) || !RuntimeCachePathBoundaryGuard.TryReadBoundedRegularFileWithinRoot(sje.siz.acctDir, migratedIsoPath, sje.siz.trustedAnchor, MaxEnvelopeFileBytes, out var bytes, out var _, out var _, out var genCheckTicks) || !TryDecryptEnvelope(sje.siz.expectedSnap.HttpBaseUrl, sje.siz.expectedSnap.AccountId, matchedKey, sje.siz.manifest[matchedKey], bytes, out var _, out genCheckTicks, out var _, false) || !FileStampMatches(sje.full, sje.preLen, sje.preTicks))
+            if (!SessionGenGuard.IsCurrent(file.ctx.expectedSnap) || !RuntimeCachePathBoundaryGuard.IsTrustedRootChainSafe(file.ctx.acctDir, file.ctx.trustedAnchor) || !FileStampMatches(file.full, file.preLen, file.preTicks) || !File.Exists(migratedIsoPath) || !RuntimeCachePathBoundaryGuard.TryReadBoundedRegularFileWithinRoot(file.ctx.acctDir, migratedIsoPath, file.ctx.trustedAnchor, MaxEnvelopeFileBytes, out var bytes, out var _, out var _, out var genCheckTicks) || !TryDecryptEnvelope(file.ctx.expectedSnap.HttpBaseUrl, file.ctx.expectedSnap.AccountId, matchedKey, file.ctx.manifest[matchedKey], bytes, out var _, out genCheckTicks, out var _, false) || !FileStampMatches(file.full, file.preLen, file.preTicks))
             {
                 return;
             }
-            legacyMigratedDeleted = RuntimeCachePathBoundaryGuard.TryDeleteFileSafelyWithinRoot(sje.siz.acctDir, sje.full, sje.siz.trustedAnchor);
+            legacyMigratedDeleted = RuntimeCachePathBoundaryGuard.TryDeleteFileSafelyWithinRoot(file.ctx.acctDir, file.full, file.ctx.trustedAnchor);
         }
     }
 
-    private sealed class cbq
+    private sealed class VerifiedIndexLoad
     {
         public SessionGenSnapshot expectedSnap;
 
@@ -369,7 +369,7 @@ public static partial class RuntimeDataStore
 
         public Dictionary<string, VerifiedEntry> loaded;
 
-        internal void sjg()
+        internal void MarkRetryIfNotOwned()
         {
             lock (VerifiedIndexGate)
             {
@@ -383,7 +383,7 @@ public static partial class RuntimeDataStore
             }
         }
 
-        internal void sjh()
+        internal void AttachLoadedIndex()
         {
             lock (VerifiedIndexGate)
             {
@@ -521,7 +521,7 @@ public static partial class RuntimeDataStore
         }
     }
 
-    private sealed class cbx
+    private sealed class ManifestLoad
     {
         public SessionGenSnapshot expectedSnap;
 
@@ -539,7 +539,7 @@ public static partial class RuntimeDataStore
 
         public string sha;
 
-        internal void sjn()
+        internal void ApplyLoadedManifest()
         {
             lock (ManifestGate)
             {

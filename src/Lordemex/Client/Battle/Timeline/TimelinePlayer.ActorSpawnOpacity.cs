@@ -391,8 +391,8 @@ public partial class TimelinePlayer
             _drawAbove.Remove(promoted);
             if (promoted != id)
             {
-                var entity2 = _resolve(promoted);
-                if (entity2 != null) { entity2.ZIndex = (int)entity2.Position.Y + entity2.ZBoost; SyncAttachedFxDepth(entity2); }
+                var promotedEntity = _resolve(promoted);
+                if (promotedEntity != null) { promotedEntity.ZIndex = (int)promotedEntity.Position.Y + promotedEntity.ZBoost; SyncAttachedFxDepth(promotedEntity); }
             }
         }
         _visualRemovalAt.Remove(id); _spawnPalettes.Remove(id); _hiddenShadows.Remove(id); _spawnScales.Remove(id);
