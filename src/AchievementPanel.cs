@@ -61,7 +61,7 @@ public partial class AchievementPanel : BasePanel
     private string? _selectedSubcategoryId;
     private string _filter = "all";
     private int _totalPoints;
-    private int _maxPoints = 15;
+    private int _maxPoints = DefaultMaxPoints;
     private int _unlockedCount;
     private int _totalCount;
     private int _claimableCount;

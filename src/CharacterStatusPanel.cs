@@ -350,7 +350,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
         // window 5 back to the front.
         if (wm != null && !wm.IsWindowVisible(12))
             UIManager.Instance?.ToggleWindow(12);
-        wm?.FocusWindow(5);
+        wm?.FocusWindow(WINDOW_ID);
         GameLog.D("[UI] CharacterStatusPanel Opened · 联动开更多属性12");
     }
 
@@ -488,7 +488,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
         WindowManager wm = WindowManager.Instance;
         // Window 12 shows data for the same character, so it is refreshed too when visible.
         if (wm != null && wm.IsWindowVisible(12))
-            wm.GetPanel<MoreStatsPanel>(12)?.RefreshFromCharacterView();
+            wm.GetPanel<MoreStatsPanel>(MoreStatsPanel.WINDOW_ID)?.RefreshFromCharacterView();
     }
 
     // ----------------------------------------------------------------------
@@ -497,7 +497,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
     // ----------------------------------------------------------------------
     private void ShowRenameDialog()
     {
-        var rp = WindowManager.Instance?.GetOrCreatePanel<RenamePanel>(43);
+        var rp = WindowManager.Instance?.GetOrCreatePanel<RenamePanel>(RenamePanel.WINDOW_ID);
         rp?.OpenFor("改名", _name, async nn =>
         {
             var (ok, reason) = await _vm.TryRenameAsync(nn);

@@ -74,7 +74,7 @@ public partial class DialogueClient : Node
     private void OpenShopFromNpc(string shopId)
     {
         DialoguePanel.Instance?.CloseDialogue();
-        var panel = WindowManager.Instance?.GetOrCreatePanel<ShopPanel>(19);
+        var panel = WindowManager.Instance?.GetOrCreatePanel<ShopPanel>(ShopPanel.WINDOW_ID);
         panel?.OpenShop(shopId);
         GameLog.D($"[DialogueClient] 收 open_shop → 开商店面板 shop={shopId}");
     }
@@ -374,7 +374,7 @@ public partial class DialogueClient : Node
             // 服务器仍要求奖励选择 → 刷新奖励选择面板的选项并提示
             if (resp.RequiresRewardChoice && resp.RewardChoices != null && resp.RewardChoices.Count > 0)
             {
-                var rewardPanel = WindowManager.Instance?.GetOrCreatePanel<QuestRewardChoicePanel>(72);
+                var rewardPanel = WindowManager.Instance?.GetOrCreatePanel<QuestRewardChoicePanel>(QuestRewardChoicePanel.WINDOW_ID);
                 rewardPanel?.UpdateChoices(resp.RewardChoices);
                 ToastManager.Instance?.ShowToast("选项无效",
                     string.IsNullOrWhiteSpace(resp.Message) ? "请重新选择一项任务奖励。" : resp.Message,
@@ -438,7 +438,7 @@ public partial class DialogueClient : Node
             var title = string.IsNullOrWhiteSpace(resp.RewardChoiceQuestName)
                 ? (string.IsNullOrWhiteSpace(resp.Name) ? "任务奖励" : resp.Name)
                 : resp.RewardChoiceQuestName;
-            var rewardPanel = WindowManager.Instance?.GetOrCreatePanel<QuestRewardChoicePanel>(72);
+            var rewardPanel = WindowManager.Instance?.GetOrCreatePanel<QuestRewardChoicePanel>(QuestRewardChoicePanel.WINDOW_ID);
             if (rewardPanel != null)
             {
                 // The same option is resent with the chosen reward id; the dialogue panel is left

@@ -55,8 +55,8 @@ public partial class DirectorStagePanel : BasePanel
             var windowManager = UIManager.Instance?.GetWindowManager();
             // Pet views are refreshed only after a successful switch, because the server has
             // replaced the team's pets and gear. 16 and 17 are panel ids passed to GetPanel.
-            windowManager?.GetPanel<PetPanel>(16)?.RefreshOwnedPets();
-            windowManager?.GetPanel<InventoryPanel>(17)?.RefreshPetTab();
+            windowManager?.GetPanel<PetPanel>(PetPanel.WINDOW_ID)?.RefreshOwnedPets();
+            windowManager?.GetPanel<InventoryPanel>(InventoryPanel.WINDOW_ID)?.RefreshPetTab();
             UIManager.Instance?.RefreshActivePet();
 
             // Server labels win when present; otherwise the client-side metadata label is used.

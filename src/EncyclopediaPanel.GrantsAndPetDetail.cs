@@ -54,8 +54,8 @@ public partial class EncyclopediaPanel : BasePanel
             await PetOpsClient.ActivePetSkillAsync(0L, skillName, true, 0L, skillId, sourceType);
             ToastManager.Instance?.ShowToast("快捷加技", $"已为当前队长出战召唤兽添加技能「{skillName}」", 2f, 0.4f, true);
             WindowManager windowManager = UIManager.Instance?.GetWindowManager();
-            windowManager?.GetPanel<PetPanel>(16)?.RefreshOwnedPets();
-            windowManager?.GetPanel<InventoryPanel>(17)?.RefreshPetTab();
+            windowManager?.GetPanel<PetPanel>(PetPanel.WINDOW_ID)?.RefreshOwnedPets();
+            windowManager?.GetPanel<InventoryPanel>(InventoryPanel.WINDOW_ID)?.RefreshPetTab();
             UIManager.Instance?.RefreshActivePet();
         }
         catch (Exception ex)
@@ -195,7 +195,7 @@ public partial class EncyclopediaPanel : BasePanel
             magicPower, false, false, "", -1, 0, 0, false, 0,
             magicPower, 0, 0, null, 0);
 
-        PetPanel petPanel = UIManager.Instance?.GetWindowManager()?.GetOrCreatePanel<PetPanel>(36);
+        PetPanel petPanel = UIManager.Instance?.GetWindowManager()?.GetOrCreatePanel<PetPanel>(PetPanel.CODEX_WINDOW_ID);
         if (petPanel != null)
         {
             try

@@ -324,8 +324,8 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
         if (__wm == null) return;
         // The panel is created before the window is shown, so OpenAtTab can put in the material
         // slot first.
-        __wm.GetOrCreatePanel<OfficialForgePanel>(20)?.OpenAtTab(3, matPage, matSlot);
-        __wm.ShowWindow(20);
+        __wm.GetOrCreatePanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.OpenAtTab(3, matPage, matSlot);
+        __wm.ShowWindow(OfficialForgePanel.WINDOW_ID);
     }
     #endregion
     #region 灵饰特性道具（点化/吸取/镶嵌）

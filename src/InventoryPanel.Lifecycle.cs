@@ -72,7 +72,7 @@ public partial class InventoryPanel : DataBoundPanel, IPanelView<InventoryViewMo
     /// <summary>刷新已开的召唤兽面板与出战宠显示。</summary>
     private static void RefreshPetPanelAndHud()
     {
-        UIManager.Instance?.GetWindowManager()?.GetPanel<PetPanel>(16)?.RefreshOwnedPets();
+        UIManager.Instance?.GetWindowManager()?.GetPanel<PetPanel>(PetPanel.WINDOW_ID)?.RefreshOwnedPets();
         UIManager.Instance?.RefreshActivePet();
     }
 

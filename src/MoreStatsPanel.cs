@@ -155,7 +155,7 @@ public partial class MoreStatsPanel : DataBoundPanel
         if (charCount <= 0) return 0;
         // Must resolve the same character as the status panel, otherwise this window shows stats
         // for a different character.
-        var csp = WindowManager.Instance?.GetPanel<CharacterStatusPanel>(5);
+        var csp = WindowManager.Instance?.GetPanel<CharacterStatusPanel>(CharacterStatusPanel.WINDOW_ID);
         var v = csp?.ViewedCharacterIndex ?? 0;
         return v < 0 || v >= charCount ? 0 : v;
     }
@@ -243,7 +243,7 @@ public partial class MoreStatsPanel : DataBoundPanel
         // The position is recomputed every frame, so this window keeps docked while the status
         // panel is dragged.
         if (!Visible) return;
-        var csp = WindowManager.Instance?.GetPanel<CharacterStatusPanel>(5);
+        var csp = WindowManager.Instance?.GetPanel<CharacterStatusPanel>(CharacterStatusPanel.WINDOW_ID);
         if (csp == null || !csp.Visible) return;
         // Dock to the left of the status panel, top aligned, with a gap of FOLLOW_GAP pixels.
         GlobalPosition = OfficialSkinPresets.Vec(csp.GlobalPosition.X - Size.X - FOLLOW_GAP, csp.GlobalPosition.Y);

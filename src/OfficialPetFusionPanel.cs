@@ -1574,8 +1574,8 @@ public partial class OfficialPetFusionPanel : DataBoundPanel
                     if (res.Inventory != null) StateApplier.ApplyInventory(res.Inventory);
                     if (res.PetStorage != null) StateApplier.ApplyPetStorage(res.PetStorage);
                     WindowManager? wm = UIManager.Instance?.GetWindowManager();
-                    wm?.GetPanel<PetPanel>(16)?.RefreshOwnedPetsAndSelect(res.NewPetId);
-                    wm?.GetPanel<InventoryPanel>(17)?.RefreshPetTab();
+                    wm?.GetPanel<PetPanel>(PetPanel.WINDOW_ID)?.RefreshOwnedPetsAndSelect(res.NewPetId);
+                    wm?.GetPanel<InventoryPanel>(InventoryPanel.WINDOW_ID)?.RefreshPetTab();
                     UIManager.Instance?.RefreshActivePet();
                     // Reloading the pool also clears both picks and the favoured skills, since the
                     // two source pets no longer exist.

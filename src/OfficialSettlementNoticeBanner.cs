@@ -355,7 +355,7 @@ public partial class OfficialSettlementNoticeBanner : Control
         if (WindowManager.Instance != null)
         {
             if (WindowManager.Instance.IsWindowVisible(66)) return true;
-            LoginAnnouncementPanel announcement = WindowManager.Instance.GetPanel<LoginAnnouncementPanel>(66);
+            LoginAnnouncementPanel announcement = WindowManager.Instance.GetPanel<LoginAnnouncementPanel>(LoginAnnouncementPanel.WINDOW_ID);
             if (announcement != null && GodotObject.IsInstanceValid(announcement) && announcement.Visible) return true;
         }
 

@@ -199,7 +199,7 @@ public partial class PetPanel : DataBoundPanel, IPanelView<PetPanelViewModel>
     {
         if (_selectedIdx < 0 || _selectedIdx >= _ownedPets.Count) return;
         var petId = _ownedPets[_selectedIdx].Id;
-        var rn = WindowManager.Instance?.GetOrCreatePanel<RenamePanel>(43);
+        var rn = WindowManager.Instance?.GetOrCreatePanel<RenamePanel>(RenamePanel.WINDOW_ID);
         if (rn == null) return;
         // The pet id is captured now, so the rename still targets the same pet if the selection
         // changes while the dialog is open.

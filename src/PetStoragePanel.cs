@@ -538,7 +538,7 @@ public partial class PetStoragePanel : DataBoundPanel, IPanelView<PetStorageView
     {
         if (dto == null) return;
         // panel_id=16 为召唤兽详情面板
-        var pp = WindowManager.Instance?.GetOrCreatePanel<PetPanel>(16);
+        var pp = WindowManager.Instance?.GetOrCreatePanel<PetPanel>(PetPanel.WINDOW_ID);
         if (pp == null)
         {
             GameLog.E("[PetStoragePanel·View] PetPanel 未注册");

@@ -278,7 +278,7 @@ public partial class ReincarnationVaultPanel : DataBoundPanel
 
         // 逛魂玉商店
         OfficialModalHelper.CreatePresetButton(inset, "HunYuShopBtn", "逛 魂 玉 商 店",
-            p, py, innerW, 28, () => WindowManager.Instance?.GetOrCreatePanel<ShopPanel>(19)?.OpenShop("魂玉商店"), false);
+            p, py, innerW, 28, () => WindowManager.Instance?.GetOrCreatePanel<ShopPanel>(ShopPanel.WINDOW_ID)?.OpenShop("魂玉商店"), false);
     }
 
     private static void AddSectionHeader(Node parent, string name, string title, float x, float y, float w)

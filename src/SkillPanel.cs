@@ -842,9 +842,9 @@ public partial class SkillPanel : DataBoundPanel
 		page.AddChild(grid);
 		for (int i = 0; i < COLS * ROWS; i++)
 		{
-			int col = i % 10;
-			int row = i / 10;
-			var frame = CreateSkillSlotFrame(grid, $"LifeSlot{i}", col * SLOT_SZ, row * SLOT_SZ, 50);
+			int col = i % COLS;
+			int row = i / COLS;
+			var frame = CreateSkillSlotFrame(grid, $"LifeSlot{i}", col * SLOT_SZ, row * SLOT_SZ, SLOT_SZ);
 			_lifeSlotFrames.Add(frame);
 		}
 

@@ -188,8 +188,8 @@ public partial class TestEntryPanel
         var wm = UIManager.Instance?.GetWindowManager();
         // Each panel is refreshed only if the window manager returns it, so panels that are not
         // open are skipped.
-        wm?.GetPanel<PetPanel>(16)?.RefreshOwnedPets();
-        wm?.GetPanel<InventoryPanel>(17)?.RefreshPetTab();
+        wm?.GetPanel<PetPanel>(PetPanel.WINDOW_ID)?.RefreshOwnedPets();
+        wm?.GetPanel<InventoryPanel>(InventoryPanel.WINDOW_ID)?.RefreshPetTab();
         UIManager.Instance?.RefreshActivePet();
     }
 

@@ -42,7 +42,7 @@ public partial class UIManager
                 Feedback.Emit(FeedbackEvent.Warning, "元身重洗", "元身重洗次数数据异常或槽位已变化，请刷新后重新放入", null);
                 // Refreshes the forge panel (id 20) so the player sees the current slot state
                 // before placing items again. Other ops only warn and return.
-                windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                 return;
             }
 

@@ -297,7 +297,7 @@ public partial class UIManager : Node
                 _lastAutoPresentedSettlement is var (lastBidInFinally, _) &&
                 string.Equals(lastBidInFinally, battleId, StringComparison.Ordinal))
             {
-                var panelInner = windowManager?.GetPanel<BattleSettlementPanel>(76);
+                var panelInner = windowManager?.GetPanel<BattleSettlementPanel>(BattleSettlementPanel.WINDOW_ID);
                 bool panelStillOpen = panelInner != null && panelInner.Visible &&
                                       panelInner.CurrentSummary != null &&
                                       string.Equals(panelInner.CurrentSummary.BattleId, battleId, StringComparison.Ordinal);
@@ -316,7 +316,7 @@ public partial class UIManager : Node
         if (summary == null || windowManager == null || hudLayer == null || !GodotObject.IsInstanceValid(hudLayer))
             return;
 
-        var existingPanel = windowManager.GetPanel<BattleSettlementPanel>(76);
+        var existingPanel = windowManager.GetPanel<BattleSettlementPanel>(BattleSettlementPanel.WINDOW_ID);
         // The same battle and status are already visible, so it is not reopened; reopening would
         // reset the panel's step. The marker is still written so banner paths stay suppressed.
         if (existingPanel != null &&
@@ -331,7 +331,7 @@ public partial class UIManager : Node
             return;
         }
 
-        var panel = windowManager.GetOrCreatePanel<BattleSettlementPanel>(76);
+        var panel = windowManager.GetOrCreatePanel<BattleSettlementPanel>(BattleSettlementPanel.WINDOW_ID);
         if (panel == null)
             return;
 
@@ -670,7 +670,7 @@ public partial class UIManager : Node
             !TryResolvePinnedForgeSlotIdentity(matPage, matSlot, out var expectedMatUid, out var expectedMatItemId))
         {
             Feedback.Emit(FeedbackEvent.Warning, "灵饰特性", "灵饰或材料槽位道具已变化，请刷新后重新放入");
-            windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+            windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
             return;
         }
 
@@ -679,7 +679,7 @@ public partial class UIManager : Node
         if (await svc.LingShiTraitOpAsync(op, equipSlotId, matSlotId, false,
             expectedEquipUid, expectedEquipItemId, expectedMatUid))
         {
-            windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+            windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
         }
     }
 
@@ -734,7 +734,7 @@ public partial class UIManager : Node
         if (!TryVerifyBagSlotIdentity(targetPage, targetSlot, expectedTargetUid, expectedTargetItemId))
         {
             Feedback.Emit(FeedbackEvent.Warning, opName, "目标槽位道具已变化，请刷新后重新放入");
-            windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+            windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
             return;
         }
 
@@ -746,7 +746,7 @@ public partial class UIManager : Node
                 !TryVerifyBagSlotIdentity(matPage, matSlot, expectedMatUid.Value, expectedMatItemId.Value))
             {
                 Feedback.Emit(FeedbackEvent.Warning, opName, "材料槽位道具已变化，请刷新后重新放入");
-                windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                 return;
             }
         }
@@ -754,7 +754,7 @@ public partial class UIManager : Node
         if (await svc.EquipCraftExOpAsync(op, targetPage, targetSlot, matPage, matSlot, useSilverFallback,
             expectedTargetUid, expectedTargetItemId, expectedMatUid, expectedMatItemId, expectedReforgeCount))
         {
-            windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+            windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
         }
     }
 
@@ -767,7 +767,7 @@ public partial class UIManager : Node
     {
         uid = 0;
         itemId = 0;
-        var panel = windowManager?.GetPanel<OfficialForgePanel>(20);
+        var panel = windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID);
         if (panel == null || !panel.TryGetPinnedWorkSlotIdentity(page, slot, out uid, out itemId))
             return false;
         return TryVerifyBagSlotIdentity(page, slot, uid, itemId);

@@ -270,13 +270,13 @@ public partial class UIManager : Node
         if (rightClick)
         {
             GameLog.D($"[UIManager·头像] 右击 charIdx={charIdx}({members[charIdx].Name}) inBattle={inBattle} → 召唤兽面板只读列表(charId={members[charIdx].Id})");
-            windowManager.GetOrCreatePanel<PetPanel>(16)?
+            windowManager.GetOrCreatePanel<PetPanel>(PetPanel.WINDOW_ID)?
                 .OpenForCharacterBattleView(members[charIdx].Id);
         }
         else
         {
             GameLog.D($"[UIManager·头像] 左击 charIdx={charIdx}({members[charIdx].Name}) inBattle={inBattle} → 人物属性面板只读");
-            windowManager.GetOrCreatePanel<CharacterStatusPanel>(5)?
+            windowManager.GetOrCreatePanel<CharacterStatusPanel>(CharacterStatusPanel.WINDOW_ID)?
                 .OpenForBattleView(charIdx);
         }
     }

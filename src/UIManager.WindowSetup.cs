@@ -222,8 +222,8 @@ public partial class UIManager : Node
             // Panel 27 has no constructor of its own. It is only reached by building window 16
             // first, which is expected to create 27 along with it, and then reading 27 back. If
             // 16's factory stops creating 27, this GetPanel finds nothing.
-            windowManager.GetOrCreatePanel<PetPanel>(16);
-            return windowManager.GetPanel<PetQualPanel>(27);
+            windowManager.GetOrCreatePanel<PetPanel>(PetPanel.WINDOW_ID);
+            return windowManager.GetPanel<PetQualPanel>(PetQualPanel.WINDOW_ID);
         });
         windowManager.RegisterFactory(36, () =>
         {
@@ -233,8 +233,8 @@ public partial class UIManager : Node
         {
             // This mirrors the 16/27 pair for the codex: opening 37 first forces 36 to be built,
             // then reads 37 back as the type requested here.
-            windowManager.GetOrCreatePanel<PetPanel>(36);
-            return windowManager.GetPanel<PetQualPanel>(37);
+            windowManager.GetOrCreatePanel<PetPanel>(PetPanel.CODEX_WINDOW_ID);
+            return windowManager.GetPanel<PetQualPanel>(PetQualPanel.CODEX_WINDOW_ID);
         });
         GameLog.D("[UI] SetupWindows: PetPanel 详情 ID=16(+qual27)· 图鉴 ID=36(+qual37)懒注册");
 
@@ -374,7 +374,7 @@ public partial class UIManager : Node
                     Feedback.Emit(FeedbackEvent.Warning, "打造", "图纸或材料槽位道具已变化，请刷新后重新放入");
                     // Both null-conditionals mean a missing manager or an unbuilt panel 20 skips
                     // the refresh silently.
-                    windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                    windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                     return;
                 }
                 // The returned task is discarded. Any fault or result from the call is not
@@ -417,7 +417,7 @@ public partial class UIManager : Node
                     || !TryResolvePinnedForgeSlotIdentity(dstBag, dstSlotId, out var dstIid, out var dstTid))
                 {
                     Feedback.Emit(FeedbackEvent.Warning, "宝石镶嵌", "装备或宝石槽位道具已变化，请刷新后重新放入");
-                    windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                    windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                     return;
                 }
                 _ = csvc.GemInlayAsync(slot1Id, slot2Id, srcIid, srcTid, dstIid, dstTid);
@@ -430,7 +430,7 @@ public partial class UIManager : Node
                     || !TryResolvePinnedForgeSlotIdentity(bagA, slotA, out var srcIid, out var srcTid))
                 {
                     Feedback.Emit(FeedbackEvent.Warning, "合成", "合成槽位材料已变化，请刷新后重新放入");
-                    windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                    windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                     return;
                 }
                 _ = csvc.GemSynthesizeAsync(slot1Id, slot2Id, srcIid, srcTid);
@@ -451,7 +451,7 @@ public partial class UIManager : Node
                     || !TryResolvePinnedForgeSlotIdentity(repBag, repSlotId, out var repIid, out var repTid))
                 {
                     Feedback.Emit(FeedbackEvent.Warning, "修理", "装备槽位道具已变化，请刷新后重新放入");
-                    windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                    windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                     return;
                 }
                 // The pearl is optional. A null, empty or whitespace slot2 leaves both values
@@ -464,7 +464,7 @@ public partial class UIManager : Node
                         || !TryResolvePinnedForgeSlotIdentity(pBag, pId, out var pInstVal, out var pTidVal))
                     {
                         Feedback.Emit(FeedbackEvent.Warning, "修理", "珍珠槽位道具已变化，请刷新后重新放入");
-                        windowManager?.GetPanel<OfficialForgePanel>(20)?.RefreshFromExternalOp();
+                        windowManager?.GetPanel<OfficialForgePanel>(OfficialForgePanel.WINDOW_ID)?.RefreshFromExternalOp();
                         return;
                     }
                     pInst = pInstVal;

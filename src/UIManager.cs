@@ -299,7 +299,7 @@ public partial class UIManager : Node
             }
 
             // 仅当存在至少 1 条已发布公告时才弹出 LoginAnnouncementPanel（窗口 66=登录更新公告）
-            var panel = windowManager?.GetOrCreatePanel<LoginAnnouncementPanel>(66);
+            var panel = windowManager?.GetOrCreatePanel<LoginAnnouncementPanel>(LoginAnnouncementPanel.WINDOW_ID);
             if (panel != null)
             {
                 panel.SetInitialAnnouncements(fetch.Items);

@@ -82,7 +82,7 @@ public static class AccountSkillUnlockClient
 		{
 			// Only an already open panel is updated; if it is not found the state is still changed
 			// on the server and only the notice is shown.
-			var panel = UIManager.Instance?.GetWindowManager()?.GetPanel<SkillPanel>(15);
+			var panel = UIManager.Instance?.GetWindowManager()?.GetPanel<SkillPanel>(SkillPanel.WINDOW_ID);
 			if (panel != null)
 			{
 				// Either part may be missing in a response, and each present part is applied

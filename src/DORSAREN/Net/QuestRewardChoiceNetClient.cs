@@ -217,7 +217,7 @@ public static class QuestRewardChoiceNetClient
     private static void OpenPromptPanel(QuestRewardChoicePromptDto dto)
     {
         var panel = WindowManager.Instance?.GetOrCreatePanel<QuestRewardChoicePanel>(
-            72);
+            QuestRewardChoicePanel.WINDOW_ID);
         if (panel is null)
         {
             GameLog.W("[QuestRewardChoiceNet] QuestRewardChoicePanel 未在 WindowManager 注册，无法弹出领奖窗口");

@@ -854,7 +854,7 @@ public partial class OfficialBuyingConfirmModal : Godot.Control, IOfficialIntera
             AcceptEvent();
             if (_target.PetDetail != null)
             {
-                var panel = WindowManager.Instance?.GetOrCreatePanel<PetPanel>(16);
+                var panel = WindowManager.Instance?.GetOrCreatePanel<PetPanel>(PetPanel.WINDOW_ID);
                 panel?.OpenForView(_target.PetDetail, MarketClient.LeaderId());
             }
             else

@@ -22,7 +22,7 @@ namespace Lordemex.Client.ContentPlay;
 public partial class ContentPlayer : Node {
 	private async Task OpenNativeStorage(ContentPanelShowDto description) {
 		var windows = WindowManager.Instance;
-		_nativePanel = windows.GetOrCreatePanel<StoragePanel>(50);
+		_nativePanel = windows.GetOrCreatePanel<StoragePanel>(StoragePanel.OFFICIAL_WINDOW_ID);
 		_bar?.HideBar();
 		if (windows.IsWindowVisible(_nativePanel.WindowId))
 			windows.FocusWindow(_nativePanel.WindowId);

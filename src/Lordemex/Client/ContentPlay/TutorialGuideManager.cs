@@ -337,7 +337,7 @@ public partial class TutorialGuideManager : Node
                     return false;
                 // 17 is the window id passed to GetPanel for the inventory panel. A null
                 // TargetItemId is passed on as 0.
-                var inv = wm?.GetPanel<InventoryPanel>(17);
+                var inv = wm?.GetPanel<InventoryPanel>(InventoryPanel.WINDOW_ID);
                 if (inv is not null && GodotObject.IsInstanceValid(inv) && inv.Visible && inv.IsInsideTree())
                 {
                     if (inv.TryGetTutorialBagItemRect(dto.TargetItemId ?? 0, out rect))
@@ -383,7 +383,7 @@ public partial class TutorialGuideManager : Node
                 // 16 is the window id passed to GetPanel for the pet panel. Lookups go from most
                 // specific to least: the in-panel button, then the pet avatar frame, then a box
                 // derived from the leader frame.
-                var petPanel = wm?.GetPanel<PetPanel>(16);
+                var petPanel = wm?.GetPanel<PetPanel>(PetPanel.WINDOW_ID);
                 if (petPanel is not null && GodotObject.IsInstanceValid(petPanel) && petPanel.Visible && petPanel.IsInsideTree())
                 {
                     if (petPanel.TryGetCanZhanButtonRect(out rect))
