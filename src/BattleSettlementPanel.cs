@@ -1116,9 +1116,8 @@ public partial class BattleSettlementPanel : BasePanel
         string body =
             $"{bodyRaw}\n\n确认后将传往【轮回司 ({revivalSceneId} · {revivalX}, {revivalY})】，抵达后可与【白无常】对话传回长安城 ({ChanganSceneId} · {ChanganSpawnX}, {ChanganSpawnY})。";
 
-        var option2 = option;
-        string optionId = option2?.OptionId ?? "reincarnation_1125";
-        string revivalLabel = string.IsNullOrWhiteSpace(option2?.Label) ? "前往轮回司" : option2.Label;
+        string optionId = option?.OptionId ?? "reincarnation_1125";
+        string revivalLabel = string.IsNullOrWhiteSpace(option?.Label) ? "前往轮回司" : option.Label;
         OfficialConfirmModal? modalRef = null;
         modalRef = OfficialModalHelper.ShowConfirm(
             title: title,

@@ -39,8 +39,7 @@ public partial class DayNightClientStore : Node
             // 0..cycle-1 when the local clock is behind the anchor. For example, elapsedSec = -100
             // with a 5760 cycle gives 5660, which is index 11.
             long elapsedCycle = ((elapsedSec % _cycleSeconds) + _cycleSeconds) % _cycleSeconds;
-            int idx = (int)(elapsedCycle / _shichenSeconds);
-            return idx;
+            return (int)(elapsedCycle / _shichenSeconds);
         }
     }
 

@@ -429,15 +429,13 @@ public static class ItemTooltipFactory
         }
 
         // Log the root frame size once layout has run (deferred).
-        var _capSize = root;
-        var _hi = hasIcon; var _fs = iconSz;
         // Sizes are only final after layout, so the log runs deferred. The validity check covers a
         // tooltip freed before then.
         Callable.From(() =>
         {
-            if (GodotObject.IsInstanceValid(_capSize))
+            if (GodotObject.IsInstanceValid(root))
                 GameLog.D(
-                    $"[tooltip几何·根框] hasIcon={_hi} 根Size=({_capSize.Size.X:F0},{_capSize.Size.Y:F0}) icon地板={_fs}");
+                    $"[tooltip几何·根框] hasIcon={hasIcon} 根Size=({root.Size.X:F0},{root.Size.Y:F0}) icon地板={iconSz}");
         }).CallDeferred();
         return root;
     }

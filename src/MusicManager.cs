@@ -1410,8 +1410,7 @@ public partial class MusicManager : Node
         string uidKey = $"0x{entryUid:X8}";
         try
         {
-            AudioStreamWav result = OfficialAudioLoader.DecodeFsbStreamOnce(uidKey, sampleIndex, true);
-            return result;
+            return OfficialAudioLoader.DecodeFsbStreamOnce(uidKey, sampleIndex, true);
         }
         catch (Exception ex)
         {

@@ -182,8 +182,7 @@ public static class OfficialAudioLoader
         // MP3: frame sync (11 bits, 0xFF 0xE?) at the start, or ID3v2 header.
         if ((b0 == 0xFF && (b1 & 0xE0) == 0xE0) || (b0 == 0x49 && b1 == 0x44 && b2 == 0x33)) // "ID3"
         {
-            var mp = new AudioStreamMP3 { Data = raw, Loop = false };
-            return mp;
+            return new AudioStreamMP3 { Data = raw, Loop = false };
         }
         // OGG: OggS magic at start
         if (b0 == 0x4F && b1 == 0x67 && b2 == 0x67 && b3 == 0x53) // "OggS"

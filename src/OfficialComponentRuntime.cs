@@ -1406,8 +1406,7 @@ private static readonly JsonDocumentOptions DeepJsonDocumentOptions = new()
     {
         var descriptor = await DescribeAsync(model, selection, context, action, direction, loop, owner, tryOnPreview, interactive, cancellationToken);
         var prepared = await PrepareSourcesAsync(descriptor, interactive, cancellationToken);
-        var playback = new WasReader.ComponentPlayback(descriptor, sources, previous, prepared);
-        return playback;
+        return new WasReader.ComponentPlayback(descriptor, sources, previous, prepared);
     }
     public static Task<Dictionary<string, WasReader.SpriteClip>> PrepareSourcesAsync(JsonElement descriptor)
     {

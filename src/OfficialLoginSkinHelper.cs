@@ -665,8 +665,7 @@ internal static class OfficialLoginSkinHelper
         missing = false;
         try
         {
-            var asset = OfficialStaticUiAssets.Describe(tex);
-            return asset;
+            return OfficialStaticUiAssets.Describe(tex);
         }
         catch (Exception ex)
         {

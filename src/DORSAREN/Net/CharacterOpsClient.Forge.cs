@@ -57,9 +57,7 @@ public static partial class CharacterOpsClient
         // enhance argument is. Its fingerprint uses the same values.
         if (bookDto.ItemId == ANCIENT_FORGE_ID)
         {
-            var (pendingScope, pendingSessionToken) = StateApplier.CaptureCurrentSession();
-            var pendingForgeEquipAcc = pendingScope;
-            string pendingForgeEquipTok = pendingSessionToken;
+            var (pendingForgeEquipAcc, pendingForgeEquipTok) = StateApplier.CaptureCurrentSession();
             string pendingAncientForgeRequestFingerprint = BuildForgeEquipPendingKey(bp, bs, bookUid, bookItemId, ip, isn, ironUid, ironItemId, false, 0, 0);
             string pendingAncientForgeRequestId = ResolvePendingForgeEquipRequestId(
                 pendingForgeEquipAcc, pendingForgeEquipTok, pendingAncientForgeRequestFingerprint, requestId);

@@ -227,11 +227,7 @@ public partial class TimelinePlayer : Node
         // The controller is created lazily on first access and reused after that; the unit
         // resolver is wrapped so a null resolver gives a null unit.
         return _hudIndicators ??= new Lordemex.Client.Battle.Visual.BattleHudIndicatorsController(
-            resolveUnit: id =>
-            {
-                var entity = _resolve?.Invoke(id);
-                return entity;
-            },
+            resolveUnit: id => _resolve?.Invoke(id),
             footExclusionPolicy: BattleFootExclusionPolicy.HudIndicatorStaysFoot,
             resolveExtraHeadLiftPx: GetHeadOverlayLiftPx);
     }
