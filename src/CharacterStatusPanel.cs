@@ -135,7 +135,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
             d.Speed - _spd,
             d.FaShang - _fshang,
             d.FaFang - _fdef,
-            d.Dodge - (int)Mathf.RoundToInt(_dge));
+            d.Dodge - Mathf.RoundToInt(_dge));
     }
 
     /// <summary>待加点但预览未对齐时显示 "..."/"失败"。</summary>
@@ -416,7 +416,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
         MakeAttrStepper(0, "体质"), MakeAttrStepper(1, "魔力"),
         MakeAttrStepper(2, "力量"), MakeAttrStepper(3, "耐力"),
         MakeAttrStepper(4, "敏捷"),
-        new StatField("潜力", () => _free.ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => _free > 0 ? ClassicColorRules.SUCCESS : (Color?)null, ValueWidth: 80),
+        new StatField("潜力", () => _free.ToString(), StatFieldKind.ReadOnly, ValueColorFn: () => _free > 0 ? ClassicColorRules.SUCCESS : null, ValueWidth: 80),
     };
 
     private string FormatCharSpeedText(int deltaSpd, bool hasPendingPreview)
@@ -449,7 +449,7 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
                 int n = Mathf.Min(Input.IsKeyPressed(Key.Alt) || Input.IsKeyPressed(Key.Shift) ? 5 : 1, _pend[idx]);
                 _free += n; _pend[idx] -= n; ReFillBody();
             },
-            ValueColorFn: () => _pend[idx] > 0 ? ClassicColorRules.DANGER : (Color?)null, ValueWidth: 80);
+            ValueColorFn: () => _pend[idx] > 0 ? ClassicColorRules.DANGER : null, ValueWidth: 80);
     private void ReFillBody()
     {
         ScheduleCharAttrPreview();
@@ -791,5 +791,5 @@ public partial class CharacterStatusPanel : DataBoundPanel, IPanelView<Character
     /// <summary>
     /// Colours a field in the danger colour when its value changed, otherwise leaves the default.
     /// </summary>
-    internal static Color? ChangedValueColor(bool changed) => changed ? ClassicColorRules.DANGER : (Color?)null;
+    internal static Color? ChangedValueColor(bool changed) => changed ? ClassicColorRules.DANGER : null;
 }

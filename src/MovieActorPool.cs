@@ -917,8 +917,8 @@ public sealed class MovieActorPool {
 		// Each axis is capped at 256 samples, so a huge rectangle cannot produce an unbounded
 		// loop. For example, minPx 0 with maxPx 100000 stops at 255 * 60 = 15300. The fallback
 		// pass below uses the same cap with a 20px step.
-		int safeMaxX = (int)Math.Min((long)maxPx, minPx + 255L * gridStepPx);
-		int safeMaxY = (int)Math.Min((long)maxPy, minPy + 255L * gridStepPx);
+		int safeMaxX = (int)Math.Min(maxPx, minPx + 255L * gridStepPx);
+		int safeMaxY = (int)Math.Min(maxPy, minPy + 255L * gridStepPx);
 		List<(int x, int y)> rectPoints = new();
 		for (int y = minPy; y <= safeMaxY; y += gridStepPx) {
 			for (int x = minPx; x <= safeMaxX; x += gridStepPx) {
@@ -936,8 +936,8 @@ public sealed class MovieActorPool {
 
 		// 3 格网格一个都没命中时，退到 1 格网格兜底，避免整批失败。
 		if (rectPoints.Count == 0) {
-			int fallbackSafeMaxX = (int)Math.Min((long)maxPx, minPx + 255L * tileWorldPx);
-			int fallbackSafeMaxY = (int)Math.Min((long)maxPy, minPy + 255L * tileWorldPx);
+			int fallbackSafeMaxX = (int)Math.Min(maxPx, minPx + 255L * tileWorldPx);
+			int fallbackSafeMaxY = (int)Math.Min(maxPy, minPy + 255L * tileWorldPx);
 			for (int y = minPy; y <= fallbackSafeMaxY; y += tileWorldPx) {
 				for (int x = minPx; x <= fallbackSafeMaxX; x += tileWorldPx) {
 					if (hasNavGrid) {

@@ -137,8 +137,8 @@ public class SharedLogicNetworkAndBattleTests
     public void BattleUiActionBuilder_ParsesLingBaoParam()
     {
         Assert.Equal(("s1", "lb9"), BattleUiActionBuilder.ParseLingBaoParam("s1|lb9"));
-        Assert.Equal(("s1", (string?)null), BattleUiActionBuilder.ParseLingBaoParam("s1"));
-        Assert.Equal(("s1", (string?)null), BattleUiActionBuilder.ParseLingBaoParam("s1|"));
+        Assert.Equal(("s1", null), BattleUiActionBuilder.ParseLingBaoParam("s1"));
+        Assert.Equal(("s1", null), BattleUiActionBuilder.ParseLingBaoParam("s1|"));
     }
 
     [Fact]

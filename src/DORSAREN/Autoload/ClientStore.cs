@@ -810,7 +810,7 @@ namespace DORSAREN.Autoload
             // cleared in either case.
             bool runtimeCleared = DORSAREN.Net.StaticDataClient.TryClearSessionIfCurrent(expectedSnap);
             ClearLocalStoreState(
-                expectedSnap.ExternalConnectionGen > 0 ? expectedSnap.ExternalConnectionGen : (long?)null,
+                expectedSnap.ExternalConnectionGen > 0 ? expectedSnap.ExternalConnectionGen : null,
                 expectedSnap);
             // 运行时/store 都已经不再绑定这条登录会话时，消费层只能清理因此会话而建立的缓存；
             // 不能用全局 generation 判断，否则竞态会遗留上一个账号的缓存。

@@ -21,9 +21,9 @@ public partial class ContentPlayer : Node
         // Each static hook is cleared only while it still holds this instance's delegate. A newer
         // ContentPlayer may already have registered its own handler, and that one must not be
         // cleared.
-        if (MovieScriptPlayer.ExternalWarScriptHandler == (Action<int, MovieScriptPlayer>)HandleExternalWarScript)
+        if (MovieScriptPlayer.ExternalWarScriptHandler == HandleExternalWarScript)
             MovieScriptPlayer.ExternalWarScriptHandler = null;
-        if (MovieScriptPlayer.ExternalBlockingHookHandler == (Action<string, IReadOnlyDictionary<string, string>, MovieScriptPlayer, System.Action>)HandleExternalBlockingHook)
+        if (MovieScriptPlayer.ExternalBlockingHookHandler == HandleExternalBlockingHook)
             MovieScriptPlayer.ExternalBlockingHookHandler = null;
         // Bumping the sequence invalidates any blocking hook still awaiting completion, so a
         // callback that arrives late will not resume this destroyed player.

@@ -265,7 +265,7 @@ public partial class TimelinePlayer
 
             // Converts microseconds to 60 Hz ticks, e.g. 500000 us gives 30 ticks; a fade of zero
             // ticks finishes on the first reached frame.
-            var elapsedTicks = (float)(time - fade.Start) * 60f / 1_000_000f;
+            var elapsedTicks = (time - fade.Start) * 60f / 1_000_000f;
             var finished = elapsedTicks >= fade.Ticks;
             ApplyOpacity(id, finished ? fade.To : Mathf.Lerp(fade.From, fade.To, elapsedTicks / fade.Ticks));
             if (finished)

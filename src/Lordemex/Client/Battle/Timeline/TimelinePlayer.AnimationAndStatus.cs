@@ -70,7 +70,7 @@ public partial class TimelinePlayer : Node
 			{
 				Name = "TimelineShadow",
 				Centered = false,
-				Texture = (Texture2D)entry.Textures[0],
+				Texture = entry.Textures[0],
 				ShowBehindParent = true,
 				ZIndex = -10,
 				Position = new Vector2(
@@ -480,7 +480,7 @@ public partial class TimelinePlayer : Node
 		// image, or a shorter texture list, shows the final image instead of throwing.
 		int selected = Math.Clamp(frame, 0, Math.Min(status.Images.Frames.Length, status.Images.Textures.Length) - 1);
 		var data = status.Images.Frames[selected];
-		status.Sprite.Texture = (Texture2D)status.Images.Textures[selected];
+		status.Sprite.Texture = status.Images.Textures[selected];
 		status.Sprite.Offset = new Vector2(-data.X, -data.Y);
 	}
 	private static string OfficialNoticeFontPath()

@@ -404,7 +404,7 @@ public partial class TimelinePlayer
             unitId,
             out var sourceFacing)
             ? sourceFacing
-            : (int?)null;
+            : null;
         _terminal.Add(unitId);
         // Drawings of the unit are removed so the actor's own model shows the death pose.
         if (_animations.Remove(unitId, out var drawing))

@@ -236,7 +236,7 @@ public partial class TimelinePlayer : Node
         // with playback speed; otherwise wall time is used and expiry 0 is passed.
         bool liveTimelineClock = _completion != null && _started != 0;
         ulong nowUsec = liveTimelineClock ? TickToTimeUsec(op.T) : Time.GetTicksUsec();
-        ulong expireUsec = (ulong) (liveTimelineClock ? TickToTimeUsec(op.T + lifeTicks) : 0);
+        ulong expireUsec = liveTimelineClock ? TickToTimeUsec(op.T + lifeTicks) : 0;
         BattleGraphicTipTone tone = MapCueTone(cue.Tone);
         try
         {

@@ -324,7 +324,7 @@ public partial class TimelinePlayer
             ulong elapsedUsec = sampleUsec > loop.Started ? sampleUsec - loop.Started : 0UL;
             // Looping drawings run on their own start time, scaled by speed. Example: 500,000 µs
             // at speed 2 gives Op.T + 60.
-            Sample(loop, loop.Op.T + (int)((float)(elapsedUsec * 60UL) * SpeedMultiplier / 1000000.0f));
+            Sample(loop, loop.Op.T + (int)(elapsedUsec * 60UL * SpeedMultiplier / 1000000.0f));
         }
         ulong carrySampleUsec = Time.GetTicksUsec();
         AdvanceAlphaTracks(carrySampleUsec);
@@ -335,7 +335,7 @@ public partial class TimelinePlayer
         {
             ulong elapsedUsec = carrySampleUsec > carry.Started
                 ? carrySampleUsec - carry.Started : 0UL;
-            int elapsedTick = carry.Op.T + (int)((float)(elapsedUsec * 60UL) * SpeedMultiplier / 1000000.0f);
+            int elapsedTick = carry.Op.T + (int)(elapsedUsec * 60UL * SpeedMultiplier / 1000000.0f);
             if (carry.Animation)
             {
                 // Carried animations clamp at Op.T + duration and then freeze on their last frame.
@@ -368,7 +368,7 @@ public partial class TimelinePlayer
             // If there is no valid start time, the masked wall-clock tick is used so the value
             // stays non-negative.
             int preCompletionTick = _started > 0 && tailUsec >= _started
-                ? (int)((float)((tailUsec - _started) * 60UL) * SpeedMultiplier / 1000000.0f)
+                ? (int)((tailUsec - _started) * 60UL * SpeedMultiplier / 1000000.0f)
                 : (int)(sourceTick & int.MaxValue);
             TickTrackPrimitives(0.0, isTimelineTick: false, delta);
             TickMaterialAndPose(preCompletionTick);

@@ -315,7 +315,7 @@ namespace Lordemex.Client.Battle.Visual
             if (ev.Fields.TryGetValue("all_units_progress", out var p))
             {
                 progress = ParseUnitMap<float>(p, ConvertFloat, je =>
-                    je.ValueKind == JsonValueKind.Number ? je.GetSingle() : (float?)null);
+                    je.ValueKind == JsonValueKind.Number ? je.GetSingle() : null);
             }
             else
             {
@@ -326,7 +326,7 @@ namespace Lordemex.Client.Battle.Visual
             if (ev.Fields.TryGetValue("all_units_action_count", out var ac))
             {
                 actionCount = ParseUnitMap<int>(ac, ConvertInt, je =>
-                    je.ValueKind == JsonValueKind.Number ? je.GetInt32() : (int?)null);
+                    je.ValueKind == JsonValueKind.Number ? je.GetInt32() : null);
             }
             else
             {
@@ -381,7 +381,7 @@ namespace Lordemex.Client.Battle.Visual
             var wuxing = GetStr(ev, "wuxing");
             // remaining_items is first read as a number and then as numeric text. If it is absent
             // or unparsable it stays null, not 0.
-            int? remaining = ev.Fields.TryGetValue("remaining_items", out var ri) ? (ConvertInt(ri) ?? (int.TryParse(ri?.ToString(), out var rii) ? rii : (int?)null)) : (int?)null;
+            int? remaining = ev.Fields.TryGetValue("remaining_items", out var ri) ? (ConvertInt(ri) ?? (int.TryParse(ri?.ToString(), out var rii) ? rii : null)) : null;
             Feedback.ShowBattleRevealInfo(
                 GetStr(ev, "target_name"),
                 GetInt(ev, "hp"), GetInt(ev, "mp"), GetInt(ev, "rage"),
