@@ -605,8 +605,8 @@ public sealed partial class BubbleFrameSubpageController : Node
         float localH = textH + 4f + 5f;
         _stageDefaultBg.Visible = true;
         _stageDefaultBg.SetBubbleRect(-localW * 0.5f, -localH * 0.5f, localW, localH);
-        // The text sits 6 right and 4 down from the default background's node position. This
-        // matches the left and top padding only while that node stays at the origin.
+        // The text sits 6 right and 4 down from the default background's node position, which
+        // SetBubbleRect has just moved to the box's top-left corner: the left and top padding.
         _stagePreviewText.Position = _stageDefaultBg.Position + OfficialSkinPresets.Vec(6f, 4f);
     }
 
