@@ -503,7 +503,8 @@ public partial class BattleScene
         _officialBattleRound = Math.Max(1, snapshot.CurrentRound);
         foreach (var u in snapshot.Units)
         {
-            var e = _unitEntityMap[u.Number];
+            // Units the builder made no entity for (number 0) have nothing to restore.
+            if (!_unitEntityMap.TryGetValue(u.Number, out var e)) continue;
             e.设置初始气血(u.Hp, u.MaxHp);
             e.设置初始魔法(u.Mp, u.MaxMp);
             e.设置初始愤怒(u.Rage, u.MaxRage);

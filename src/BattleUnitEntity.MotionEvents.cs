@@ -615,7 +615,7 @@ public partial class BattleUnitEntity : Node2D
         Rect2 区域 = new Rect2(锚点 + new Vector2(-40f, 0f), new Vector2(80f, 20f));
         TooltipManager.Instance.Show(
             ItemTooltipFactory.Stats(
-                new[] { UnitName, $"HP {(int)(BloodBar.HpRatio * 100f)}%", $"MP {(int)(BloodBar.MpRatio * 100f)}%" },
+                new[] { UnitName, $"HP {(int)((BloodBar?.HpRatio ?? 1f) * 100f)}%", $"MP {(int)((BloodBar?.MpRatio ?? 1f) * 100f)}%" },
                 new[] { ClassicColorRules.ACCENT_BD, ClassicColorRules.WHITE, ClassicColorRules.OUTLINE_DIM }),
             区域);
     }

@@ -29,7 +29,8 @@ public partial class BattleUnitEntity : Node2D
     public void 开启物理抖动(float amplitudePx, int periodFrames, string boundTo = "")
     {
         物理抖动开关 = true;
-        _物理抖动基点 = this.Position;
+        // A shake still running has moved the unit by its offset, which is not part of the base.
+        _物理抖动基点 = this.Position - 法术坐标;
         物理抖动幅度 = amplitudePx > 0 ? amplitudePx : 1f;
         物理抖动周期帧 = periodFrames > 0 ? periodFrames : 4;
         _物理抖动计时 = 0f;

@@ -513,7 +513,7 @@ public partial class BattleUnitEntity : Node2D
 	public void 确保战意Overlay()
 	{
 		// 视觉资源仍是 战意1/2/3 的显示层级名；数值不再使用战意节点。
-		确保资源Overlay("", 3);
+		确保资源Overlay("战意", 3);
 	}
 
 	/// <summary>门派资源的 1..layers 层状态一次性加入；已加入过则不重复添加，

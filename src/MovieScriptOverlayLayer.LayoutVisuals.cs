@@ -781,9 +781,11 @@ public partial class MovieScriptOverlayLayer : CanvasLayer
                 if (row < col.Count)
                 {
                     var (cellColor, cellVisible) = col[row];
-                    if (!string.Equals(cellColor, renderedInRtl, System.StringComparison.Ordinal) && !string.IsNullOrEmpty(cellColor))
+                    // Rows mix columns, so an uncoloured cell after a coloured one goes back to the
+                    // default colour with "#D".
+                    if (!string.Equals(cellColor, renderedInRtl, System.StringComparison.Ordinal))
                     {
-                        sb.Append(cellColor);
+                        sb.Append(string.IsNullOrEmpty(cellColor) ? "#D" : cellColor);
                         renderedInRtl = cellColor;
                     }
                     sb.Append(cellVisible);

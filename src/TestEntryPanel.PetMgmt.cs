@@ -413,12 +413,16 @@ public partial class TestEntryPanel
         var i = _genDropdown.Selected;
         // Guards the parallel _genIds list against an empty dropdown or a stale index.
         if (i < 0 || i >= _genIds.Count) return;
-        _genItemId = _genIds[i];
+        var itemId = _genItemId = _genIds[i];
         // Old fields are dropped before the await so editors for the previous item cannot be sent
         // with the new id.
         ClearGenFields();
         _genStatus?.SetContent("查询实例字段...");
-        var resp = await ServiceLocator.Get<ICharacterService>().DescribeItemAsync(_genItemId);
+        var resp = await ServiceLocator.Get<ICharacterService>().DescribeItemAsync(itemId);
+        // A reply for an item that is no longer selected is dropped; the fields are cleared again
+        // so that picking the same item twice builds them once.
+        if (itemId != _genItemId) return;
+        ClearGenFields();
         if (resp is null || !resp.Success) { _genStatus?.SetContent(resp?.Reason ?? "查询失败(看控制台)"); return; }
         BuildGenFields(resp.DefaultInstanceJson);
         _genStatus?.SetContent(string.IsNullOrEmpty(resp.DefaultInstanceJson)

@@ -354,16 +354,14 @@ public partial class WasReader
                 for (int i = 0; i < decoded.Length; i++)
                 {
                     var pair = decoded[i];
-                    // Layer 0 is written directly with no index shift, but every later layer's
-                    // indices are shifted by the composition offset. This keeps the fixed-colour
-                    // table aligned with the indices that are finally shaded.
-                    int displayOffset = layer == 0 ? 0 : offset;
-                    fixedColors[pair.Back.Index + displayOffset & 255] = part.blend & 255;
+                    // Every layer records its blend at the offset-adjusted index that Pairs gives and
+                    // that is finally shaded.
+                    fixedColors[pair.Back.Index & 255] = part.blend & 255;
                     // A front fragment exists only when bit 7 of the control byte is set. Without
-                    // this check, an empty default front would mark index 0 (plus offset) with
-                    // this part's blend.
+                    // this check, an empty default front would mark index 0 with this part's
+                    // blend.
                     if ((part.frame.Pixels[i * 4 + 3] & 128) != 0)
-                        fixedColors[pair.Front.Index + displayOffset & 255] = part.blend & 255;
+                        fixedColors[pair.Front.Index & 255] = part.blend & 255;
                     if (pair.Back.Alpha == 0 && pair.Front.Alpha == 0) continue;
                     int px = i % part.frame.Width - part.frame.KeyX - minX;
                     int py = i / part.frame.Width - part.frame.KeyY - minY;

@@ -126,6 +126,16 @@ public class NpcContentAndQuestJobTests
     }
 
     [Fact]
+    public void CutsceneVerticalWordsGoBackToTheDefaultColourAfterAColouredColumn()
+    {
+        // Rows are written from the rightmost column, so the uncoloured first column follows the red one.
+        var format = typeof(MovieScriptOverlayLayer).GetMethod("FormatVerticalRichText", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        object?[] args = { "一二#R三四", 2, 0 };
+        Assert.Equal("#R三　#D一\n#R四　#D二", format.Invoke(null, args));
+        Assert.Equal(2, args[2]);
+    }
+
+    [Fact]
     public void QuestLog_TrackerLineTurnsQuestCoordinatesIntoWalkLinks()
     {
         var sync = Payload<QuestSyncDto>("""{"snapshot_version":4,"quests":[{"quest_id":9,"name":"除妖","tracker_prompt":"去[url=hotspot:pos:1001,30,40]长安[/url]\n\n找{pos:1070_5_6}"}]}""");

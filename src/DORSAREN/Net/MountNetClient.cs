@@ -629,8 +629,8 @@ namespace DORSAREN.Net
             int TotalUnitCount);
 
         /// <summary>
-        /// Passing null as the mount still creates the list and marks the character as loaded; this
-        /// is how the active ride can be changed without a mount.
+        /// Passing null as the mount still creates the list; this is how the active ride can be
+        /// changed without a mount. Only a full list fetch marks the character as loaded.
         /// </summary>
         private static void UpsertCache(long charId, MountInfoDto mount, long? explicitActiveId = null)
         {
@@ -658,9 +658,6 @@ namespace DORSAREN.Net
                 _activeRideByChar[charId] = mount.MountId;
                 foreach (var m in list) m.IsActiveRide = (m.MountId == mount.MountId);
             }
-            // Any upsert marks the cache as loaded, even if only a single mount was added. A later
-            // GetMountsAsync without force will then return this partial list.
-            _loadedChars.Add(charId);
             MountDataUpdated?.Invoke(charId);
         }
 

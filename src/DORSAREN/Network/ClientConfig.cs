@@ -73,7 +73,7 @@ namespace DORSAREN.Network
         {
             // Setters for non-network keys reload the file first so other keys survive the save.
             // When the load came from the fallback path, the server URL keys may be stripped
-            // before saving, so a non-network write can move a stale URL from the fallback file
+            // before saving, so a non-network write does not move a stale URL from the fallback file
             // into the primary path.
             if (!LoadConfig(cfg, out var usedFallback) ||
                 !ClientConfigStorage.ShouldStripServerUrlOnFallbackMigration(usedFallback, savingNonNetworkKey: true))
