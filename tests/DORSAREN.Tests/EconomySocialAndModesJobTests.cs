@@ -17,6 +17,32 @@ public class EconomySocialAndModesJobTests
     }
 
     [Fact]
+    public void Wardrobe_ComposedLaterLayerBlendsAtItsOffsetAdjustedIndex()
+    {
+        // Two visible parts under IndexOffset 16, decoded as ReadAssemblyPlan does but from memory: part a (raw index 17 -> 1,
+        // opaque, blue), part b (raw index 18 -> 2, alpha 16, red, BlendMode 3). Mode 3 adds the unscaled red; mode 0 would halve it.
+        static WasReader.SpriteClip Clip(byte index, byte depth, byte control) => new(WasReader.SpritePixelFormat.IndexedDepth, 1, 1,
+            [new WasReader.SpriteFrame(0, 0, 1, 1, WasReader.SpritePixelFormat.IndexedDepth, [index, 0, depth, control], [])]);
+        var clips = new Dictionary<string, WasReader.SpriteClip> { ["a"] = Clip(17, 1, 31), ["b"] = Clip(18, 2, 16) };
+        const string spec = "\"Spec\":{\"direct\":\"\",\"visible\":true,\"context\":0}";
+        var plan = System.Text.Json.JsonDocument.Parse("{\"Success\":true,\"Schema\":2,\"PixelFormat\":\"premultiplied_rgba8\",\"SceneMaskAnchor\":\"none\",\"Resources\":{},"
+            + "\"Capabilities\":{\"native_special_palette_clip\":false,\"adaptive_palette_ranges\":false,\"tcp2_oversaturated\":false},"
+            + "\"Palettes\":{\"p\":[[0,0,0],[0,0,200],[200,0,0]]},\"Compositions\":[{\"Id\":0,\"IndexOffset\":16,\"Contexts\":[0],\"Resolved\":{\"0\":["
+            + "{" + spec + ",\"SourceId\":\"a\",\"BlendMode\":0},{" + spec + ",\"SourceId\":\"b\",\"BlendMode\":3}]}}]}").RootElement;
+        var sample = System.Text.Json.JsonDocument.Parse("{\"SceneMaskAnchor\":\"none\",\"DrawOrder\":[0],\"Nodes\":[{\"Id\":0,\"RootId\":0,\"Visible\":true,\"MaskEntityId\":null,"
+            + "\"PaletteId\":\"p\",\"Direction\":0,\"Frame\":0,\"CompositionId\":0,\"ResourceFrames\":[0,0],\"CompositionSocket\":[0,0,0],"
+            + "\"ParentId\":null,\"Position\":[0,0],\"ImageAnchor\":[0,0],\"Alpha\":255}]}").RootElement;
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var type = typeof(WasReader).GetNestedType("AssemblyPlanDecoder", System.Reflection.BindingFlags.NonPublic)!;
+        var args = new object?[15];
+        (args[0], args[2], args[3], args[4], args[5]) = (plan, new Dictionary<string, byte[]>(), new Dictionary<string, WasReader.SpriteClip>(), false, false);
+        args[6] = new Func<string, WasReader.SpriteClip>(sha => clips[sha]);
+        var decoder = type.GetConstructors(flags).Single(c => c.GetParameters().Length == 15).Invoke(args);
+        var frame = (OfficialWardrobeLibrary.Frame)type.GetMethod("Render", flags)!.Invoke(decoder, [sample, 0])!;
+        Assert.Equal(new byte[] { 200, 0, 100, 255 }, frame.Pixels);
+    }
+
+    [Fact]
     public void Wardrobe_DiskQuotaEvictsLeastRecentlyUsedButNeverTheFileJustWritten()
     {
         string root = Path.Combine(Path.GetTempPath(), "dorsaren-quota-" + Guid.NewGuid().ToString("N"));
